@@ -1,0 +1,12 @@
+using Lib.Engine.Components;
+using UnityEngine;
+
+namespace Game.UIControllers.Common
+{
+
+	public class StatsListItem : MonoBehaviour
+	{
+		public ContextLabelComponent mStatInfo;
+		public UISprite mStatBackground;
+	}
+}

@@ -1,0 +1,81 @@
+using UnityEngine;
+using TweenLib.Tween;
+using Hashtable = System.Collections.Hashtable;
+using VO;
+using Lib.Core;
+using Lib.Engine;
+using Lib.Engine.Controllers;
+using Lib.Engine.Entity;
+using Lib.Engine.Graphics;
+using Lib.Engine.Collision;
+using Lib.Engine.Audio;
+using Game.Controllers.Meta;
+using Game.Controllers.Meta.Planet;
+using Game.Entity;
+using Game.Entity.Meta;
+using Game.Entity.Meta.Sector;
+using Game.Controllers.Meta.Sector;
+using VCProto;
+using VCConstProto;
+using GameHeroStates = VCProto.GameHero.ConstGameHeroState;
+
+/**
+ * RU: Инопланетный комплекс на планетах.
+ */
+public class PlanetComplex : MetaObject
+{
+    private SoundObject mLoopSound = null;
+    private SoundInitParams mSoundInitParams_Loop = null;
+
+    //COMPLEX EFFECT
+    private static string GATE_SELECTION_EFFECT = "fxsystem/hud/meta_complex_01";
+    protected override string SelectedEffectUrl { get { return GATE_SELECTION_EFFECT; } }
+
+
+    public override void Init()
+    {
+        base.Init();
+
+        mSoundInitParams_Loop = Utils.Singleton<AudioEngine>.Inst.GetSoundFromBankName("objectloop", this);
+        mSoundInitParams_Loop.OnPlay.Add(new SoundInitParams.SoundObjectCallback(OnLoopSoundPlayed));
+        mSoundInitParams_Loop.OnDispose.Add(new SoundInitParams.SoundObjectCallback(OnLoopSoundDisposed));
+        mSoundInitParams_Loop.SetPos(new Vector3(999, 999, 999));
+        Utils.Singleton<AudioEngine>.Inst.Play(mSoundInitParams_Loop);
+    }
+    public override void Dispose()
+    {
+        if (mLoopSound != null)
+        {
+            mLoopSound.FadeOut();
+            mLoopSound = null;
+        }
+
+        base.Dispose();
+    }
+    public override void AudioPositionUpdate(float x, float y)
+    {
+        if (mLoopSound != null) { mLoopSound.OnPosChanged(new Vector2(x, y)); }
+        base.AudioPositionUpdate(x, y);
+    }
+    private void OnLoopSoundDisposed(SoundObject so)
+    {
+        if (mLoopSound == so)
+        {
+            mLoopSound = null;
+        }
+    }
+    public void OnLoopSoundPlayed(SoundObject so)
+    {
+        mLoopSound = so;
+    }
+
+    public override bool HasAudioProperty(string key, string value)
+    {
+        switch (key)
+        {
+            case "name": { return value == "vega processing"; }
+            default:
+                return base.HasAudioProperty(key, value);
+        }
+    }
+}

@@ -1,0 +1,41 @@
+using UnityEngine;
+using Assets.Scripts.Game.Lib;
+
+using Newtonsoft.Json;
+
+using Lib.Core.Events;
+using Lib.Core.Utils;
+using Lib.Core.Process;
+
+using PelteLin;
+
+using Lib.Engine.Components;
+using Lib.Engine.GameData;
+using UI.GenericPopupDialog;
+using Game.Entity;
+using Assets.Game.Src.Game.Comms.Messages;
+using Game.UIControllers.Common;
+
+[RequireComponent(typeof(ContextPathComponent))]
+public class RosterViewController : ContextComponent, IScrollViewPageFlipController
+{
+    [SerializeField]
+    private GameObject RowPrefab;
+
+    [SerializeField]
+    private UITable Table;
+
+    public void Init()
+    {
+    }
+
+    public ScrollViewFlipPageResponse OnFlipPage(bool forward)
+    {
+        return ScrollViewFlipPageResponse.ReturnToNormal;
+    }
+
+    public void OnFlipComplete()
+    {
+    
+    }
+}

@@ -1,0 +1,49 @@
+using Lib.Core;
+using Lib.Core.Logging;
+using Lib.Core.Process;
+using Lib.Core.Serialization;
+using Lib.Core.Utils;
+using Lib.Core.VM;
+using Lib.Engine;
+using Lib.Engine.Event;
+using Lib.Engine.GameData;
+using Lib.Engine.GameState;
+using Lib.Engine.Resources;
+using Lib.Engine.UI;
+using Lib.Engine.UI.Form;
+
+using Game.Utils;
+using Game.Comms.Sector;
+using Game.Entity;
+using Game.Enums;
+using Game.Comms;
+using Game.Controllers.Meta.Mock;
+using Game.Visual;
+
+namespace Game.Controllers.Meta.Planet
+{
+	public class PlanetArtifactController : MetaObjectController
+	{
+		public PlanetArtifactController()
+		{
+		}
+
+		public override void Init(MetaController controller, string contextStr)
+		{
+			base.Init(controller, contextStr);
+
+			// A generic context that maybe used by other objects for a timer on it.
+			CurrentContext["timer.rem"] = -1.0f;
+		}
+
+		protected override void ResponseOnVarAttr(string[] tokens)
+		{
+			// What type of events are we looking at?
+			if (tokens.Length > 2)
+			{
+				// Timer progress
+				SetTimer(float.Parse(tokens[2]) * 0.001f, 0.0f, "timer", 0);
+			}
+		}
+	}
+}

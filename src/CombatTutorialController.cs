@@ -1,0 +1,17 @@
+using Game.Comms.Combat;
+using Game.Controllers;
+using Game.Controllers.Combat;
+
+using Lib.Core.Game.Conditions;
+using Lib.Core.Utils;
+
+namespace Game.Controllers
+{
+	public class CombatTutorialController : CombatController
+	{
+		// ------------------------------------------------------------------------------
+		public CombatTutorialController (IBattleComms battleComms, IBattleStateListener stateListener) : base(battleComms, stateListener)
+		{
+		}
+	}
+}

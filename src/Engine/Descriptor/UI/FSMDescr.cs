@@ -1,0 +1,6 @@
+namespace Lib.Engine.Descriptor.UI
+{
+	public class FSMDescr : InterfaceDescr
+	{
+	}
+}

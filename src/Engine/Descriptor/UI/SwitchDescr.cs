@@ -1,0 +1,7 @@
+namespace Lib.Engine.Descriptor.UI
+{
+	public class SwitchDescr : TextDescr
+	{
+		public bool SaveSettingsOnStateChanged;
+	}
+}

@@ -1,0 +1,7 @@
+namespace Lib.Engine.Descriptor.UI
+{
+	public class TextDescr : VisualDescr
+	{
+        public string Value = string.Empty;
+	}
+}

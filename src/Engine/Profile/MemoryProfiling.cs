@@ -1,0 +1,7 @@
+using UnityEngine;
+
+namespace Lib.Core.Profile {
+	public class MemoryProfileViewer : MonoBehaviour {
+		public MemoryProfileViewer() { }
+	}
+}

@@ -1,0 +1,12 @@
+using UnityEngine;
+
+namespace Lib.Engine.Components
+{
+    public class RemoveInFinal : MonoBehaviour
+    {
+        private void Start()
+        {
+            Destroy(gameObject);
+        }
+    }
+}

@@ -1,0 +1,58 @@
+using System;
+using UnityEngine;
+
+namespace Lib.Core.Process.Detail
+{
+	internal class Call2<A, B> : Call
+	{
+		private Delegate<A, B> mFunc;
+
+		private A mA;
+
+		private B mB;
+
+		public Call2(Delegate<A, B> fun, A a, B b)
+		{
+			this.mFunc = fun;
+			this.mA = a;
+			this.mB = b;
+		}
+
+		public override bool IsCallbackTargetDisposed()
+		{
+			return !Call.ShouldCall(this.mFunc.Target);
+		}
+
+		public override void Process()
+		{
+			if (Call.ShouldCall(this.mFunc.Target))
+			{
+				this.mFunc(this.mA, this.mB);
+			}
+		}
+
+		public override string ToString()
+		{
+			string text = "null";
+			string text2 = "null";
+			if (this.mFunc != null)
+			{
+				if (this.mFunc.Target != null)
+				{
+					text = this.mFunc.Target.GetType().FullName;
+				}
+				if (this.mFunc.Method != null)
+				{
+					text2 = this.mFunc.Method.Name;
+				}
+			}
+			return string.Format("{0}:{1}({2},{3})", new object[]
+			{
+				text,
+				text2,
+				this.mA,
+				this.mB
+			});
+		}
+	}
+}

@@ -1,0 +1,24 @@
+namespace Game.UIControllers
+{
+	using Game.Controllers;
+	using Game.UIControllers.ContextMenu;
+
+	public static class UIEventController
+	{
+		#region Delegates
+
+		public delegate void OnContextMenuClick(ObjectController controller, ContextMenuController.ContextButton type);
+
+		public delegate void OnClearNotifications();
+
+		#endregion
+
+		#region Static Fields
+
+		public static OnContextMenuClick onContextMenuClick = (controller, type) => { };
+
+		public static OnClearNotifications onClearNotifications = () => { };
+
+		#endregion
+	}
+}

@@ -1,0 +1,41 @@
+using Lib.Core.Data;
+using Lib.Engine.GameData;
+
+namespace Game {
+  public class ComponentObjectContext : ObjectContext {
+    public ComponentObjectContext() { }
+
+    public ComponentObjectContext(string n)
+      : base(n) {
+    }
+
+    #region Functions
+
+    public override string ObjectType { get { return "component-object"; } }
+
+    private static string[] stringKeys = new string[] {
+      "name", "tag", "type", "friendlyName", "race", "filter", "rootPath",
+      "dependsOn", "descriptor",
+      "techType", "category", "equipSlotRestriction", "equipCategoryRestriction", "visible",
+      "effects", "description", "researchGroup", "blueprintType", "shortDescription",
+      "iconAtlas", "iconSprite", "blueprinticonSprite", "miniIconSprite", "stats", "keyStats", "commonStats"
+    };
+    private static string[] intKeys = new string[] {
+       "cb", "max", "level", "minModuleLevel",
+       "objectorder", "mass", "rarity",
+       "power", "health", "cargo_capacity", "pieces", "cur", "xp",
+       "maxFleetMass"
+    };
+    private static string[] floatKeys = new string[] {
+      "stealRatio"
+    };
+    private static string[] contextKeys = new string[] {
+      "cost", "refund"
+    };
+    public override string[] StringKeys { get { return stringKeys; } }
+    public override string[] IntKeys { get { return intKeys; } }
+    public override string[] FloatKeys { get { return floatKeys; } }
+    public override string[] ContextKeys { get { return contextKeys; } }
+    #endregion
+  }
+}

@@ -1,0 +1,33 @@
+using Lib.Core.Data;
+using Lib.Engine.GameData;
+
+namespace Game {
+  public class LootObjectContext : ObjectContext {
+    public LootObjectContext() { }
+
+    public LootObjectContext(string n)
+      : base(n) {
+    }
+
+    #region Functions
+
+    public override string ObjectType { get { return "loot-object"; } }
+
+    private static string[] stringKeys = new string[] {
+    };
+    private static string[] intKeys = new string[] {
+      "minVersion"
+    };
+    private static string[] floatKeys = new string[] {
+    };
+    private static string[] contextKeys = new string[] {
+      "type"
+    };
+    public override string[] StringKeys { get { return stringKeys; } }
+    public override string[] IntKeys { get { return intKeys; } }
+    public override string[] FloatKeys { get { return floatKeys; } }
+    public override string[] ContextKeys { get { return contextKeys; } }
+
+    #endregion
+  }
+}

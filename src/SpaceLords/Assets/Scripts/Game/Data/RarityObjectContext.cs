@@ -1,0 +1,32 @@
+using Lib.Core.Data;
+using Lib.Engine.GameData;
+
+namespace Game {
+  public class RarityObjectcontext : ObjectContext {
+    public RarityObjectcontext() { }
+
+    public RarityObjectcontext(string n)
+      : base(n) {
+    }
+
+    #region Functions
+
+    public override string ObjectType { get { return "rarity-object"; } }
+
+    private static string[] stringKeys = new string[] {
+       "name", "color"
+    };
+    private static string[] intKeys = new string[] {
+      "level"
+    };
+    private static string[] floatKeys = new string[] {
+    };
+    private static string[] contextKeys = new string[] {
+    };
+    public override string[] StringKeys { get { return stringKeys; } }
+    public override string[] IntKeys { get { return intKeys; } }
+    public override string[] FloatKeys { get { return floatKeys; } }
+    public override string[] ContextKeys { get { return contextKeys; } }
+    #endregion
+  }
+}

@@ -1,0 +1,11 @@
+using UnityEngine;
+using Game.Visual.Meta;
+using Lib.Core.Data;
+using Lib.Engine.Descriptor;
+
+namespace Game.Descriptor.Meta
+{
+    public class MetaEffectDescr : MetaObjectDescr
+    {
+    }
+}

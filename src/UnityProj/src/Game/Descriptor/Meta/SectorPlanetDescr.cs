@@ -1,0 +1,10 @@
+using Lib.Core.Data;
+using Lib.Engine.Descriptor;
+
+namespace Game.Descriptor.Meta
+{
+    public class SectorPlanetDescr : MetaObjectDescr
+    {
+        public string PlanetOwnerUrl;
+    }
+}

@@ -1,0 +1,6 @@
+namespace Game.Descriptor.Achievements
+{
+    public class PlatformAchievementUnsupported : Lib.Core.TaldevexObject, IPlatformAchievementResultDesc
+    {
+    }
+}
