@@ -1,7 +1,5 @@
 using System.Collections.Generic;
-using Game.Descriptor.PersonalityTraveler;
 using Game.Entity;
-using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.Descriptor;

@@ -2,7 +2,6 @@ using Game.Comms.Combat;
 using Game.Controllers;
 using Game.Controllers.Combat;
 
-using Lib.Core.Game.Conditions;
 using Lib.Core.Utils;
 
 namespace Game.Controllers

@@ -47,7 +47,7 @@ namespace Game.Visual
             base.Dispose();
         }
 
-        public void SetRadius(float radius, uint animTime)
+        public void SetRadius(float radius, uint animTime = 0)
         {
             if(mTargetRadius != radius)
             {
@@ -56,7 +56,7 @@ namespace Game.Visual
             }
         }
 
-        public void SetPosition(UnityEngine.Vector2 pos, uint targetTime)
+        public void SetPosition(UnityEngine.Vector2 pos, uint targetTime = 0)
         {
             if(mTargetPos.x != pos.x || mTargetPos.y != pos.y)
             {

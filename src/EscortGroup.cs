@@ -1,11 +1,9 @@
 using Game.Entity.Meta;
 
-using VCProto;
 using UnityEngine;
 
 using Lib.Core;
 using Lib.Core.Utils;
-using Lib.Core.Logging;
 
 namespace Game.Controllers.Fleet
 {

@@ -1,4 +1,3 @@
-using Game.Descriptor.PersonalityTraveler;
 using Game.Entity;
 using Lib.Core.Logging;
 using Lib.Core.Process;

@@ -27,7 +27,7 @@ namespace Game.Visual
             DebugUtils.Assert(mat != null);
             mAtlasTextureCache = mTextureAtlas.AtlasBase.Texture;
             mat.SetTexture("_MainTex", mAtlasTextureCache);
-            Gfx.SetMaterialAlphaBlendMode(mat, mModuleFireArcDescr.AlphaBlendMode == "add" ? Gfx.AlphaBlend.Add : Gfx.AlphaBlend.Alpha);
+            Gfx.SetMaterialAlphaBlendMode(mat, mModuleFireArcDescr.AlphaBlendMode == "add" ? Gfx.AlphaBlend.Add : Gfx.AlphaBlend.Lerp);
             Primitive.Material = mat;
             UseColors = true;
         }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Lib.Core.Logging;
 using Lib.Core.Utils;
-using VCProto;
 using Game.Controllers.Base;
 using Game.Controllers.Meta;
 using Game.Controllers.Interfaces;

@@ -1,16 +1,10 @@
 using UnityEngine;
 using Lib.Core.Utils;
-using Lib.Core.Logging;
 using Game.Entity;
-using Lib.Engine.IO;
 using Game.UIControllers.Common;
-using Lib.Core.IO;
 using Lib.Core.Math;
 using Game.UIControllers;
-using Lib.Core.Exception;
-using Game.State;
 using Lib.Core;
-using Lib.Client.IO;
 
 public class UserFacingErrorMessage : Singleton<UserFacingErrorMessage>
 {
@@ -94,7 +88,7 @@ public class UserFacingErrorMessage : Singleton<UserFacingErrorMessage>
 			SimpleButton simpleButton = mDialog.GetComponentsInChildren<SimpleButton>(true)[0];
 			simpleButton.gameObject.SetActive(true);
 
-            MultiStateButton.MultiStateButton button = simpleButton.Button;
+            Game.UIControllers.Common.MultiStateButton.MultiStateButton button = simpleButton.Button;
 
 			UILocalize btnLabel = simpleButton.GetComponentInChildren<UILocalize>();
 			if (btnLabel != null)

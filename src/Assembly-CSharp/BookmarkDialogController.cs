@@ -1,7 +1,5 @@
 using Game.Controllers.Base;
-using Game.Data.Base;
 using Game.Entity;
-using Game.UIComponents;
 using Lib.Core.Utils;
 using Lib.Engine.Entity.UI.UIManagement;
 using System;
@@ -26,7 +24,7 @@ namespace Game.UIControllers.Bookmarks
 
 		private string mBookmarkMode = "BM";
 
-		private Game.Entity.RootView.ViewType mCurrentView;
+		private global::Game.Entity.RootView.ViewType mCurrentView;
 
 		public Common.MultiStateButton.MultiStateButton mRecentAttackerBtn;
 

@@ -1,7 +1,5 @@
 using Game.Descriptor.Framework;
 using Game.Entity;
-using Game.UIControllers.CoinStore;
-using Game.Utils;
 using System;
 using UnityEngine;
 

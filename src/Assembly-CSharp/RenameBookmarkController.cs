@@ -1,7 +1,5 @@
 using Game.Controllers.Base;
-using Game.Data.Base;
 using Game.Entity;
-using Game.UIComponents;
 using Game.Utils;
 using Lib.Core.Utils;
 using Lib.Engine.Entity.UI.UIManagement;

@@ -1,5 +1,4 @@
 using UnityEngine;
-using Lib.Core.Logging;
 
 public class TableRepositionComponent : MonoBehaviour
 {

@@ -1,8 +1,6 @@
 using UnityEngine;
 using Lib.Engine.GameData;
 using Lib.Core.Logging;
-using Lib.Engine.Util.Web;
-using Lib.Engine.Util.Web.SOS;
 
 namespace Lib.Engine.Components.TestContext
 {

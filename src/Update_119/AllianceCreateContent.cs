@@ -7,11 +7,8 @@ using Lib.Core.Utils;
 using Lib.Engine.GameData;
 
 using Game.Comms.Hydra;
-using Game.Utils;
 using Game.Controllers.Base;
 
-using Game.Exceptions;
-using Belvora.Assertion;
 
 using Game.UIControllers.Common.MultiStateButton;
 using Game.UIControllers.Common.Tab;

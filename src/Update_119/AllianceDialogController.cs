@@ -7,12 +7,8 @@ using Lib.Engine.GameData;
 using Game.Controllers;
 using Game.Entity;
 using Assets.Game.Src.Game.Comms.Messages;
-using Game.Exceptions;
 using Lib.Engine.Components;
-using Belvora.Assertion;
-using Lib.Core.Logging;
 using Game.Controllers.Base;
-using Assets.Game.Src.Lib.Engine;
 using Game.UIControllers.Common.MultiStateButton;
 using Game.UIControllers.Common.Tab;
 

@@ -1,13 +1,10 @@
 using Game.Controllers.Base;
-using Game.Controllers.Interfaces;
 using Game.Entity;
-using Game.Meta;
 using Game.UIControllers.TBar.Components;
 using Lib.Core;
 using Lib.Core.Utils;
 using Lib.Engine.Components;
 using Lib.Engine.GameData;
-using Lib.NGUI.Validators.Parameters;
 using UnityEngine;
 namespace Game.UIControllers.ManageModuleDialog.Components
 {

@@ -1,8 +1,5 @@
 using UnityEngine;
-using Lib.AccessorTypes;
 using Lib.Engine.GameData;
-using Lib.AccessorContainers;
-using Proto;
 
 using AllianceContext = Lib.Engine.GameData.Context;
 

@@ -1,13 +1,5 @@
 using UnityEngine;
-using Lib.AccessorTypes;
-using Game.Logic;
-using Lib.Services;
-using Lib.AccessorContainers;
 using Lib.Engine.GameData;
-using Game.Logic.Events;
-using Game.Logic.Forms;
-using Game.Logic.Procedures;
-using Proto;
 
 namespace Game.Controllers.Alliance
 {

@@ -4,8 +4,6 @@ using System.Linq;
 
 namespace Game.Controllers
 {
-    using Lib.AccessorTypes;
-    using Lib.AccessorContainers;
     using Lib.Engine.GameData;
     /// <summary>
     /// Represents a single search result for an alliance

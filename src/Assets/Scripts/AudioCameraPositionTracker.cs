@@ -1,7 +1,6 @@
 using Lib.Core.Utils;
 using Lib.Engine.Audio;
 using UnityEngine;
-using Plugins.Debugging;
 
 public class AudioCameraPositionTracker : MonoBehaviour 
 {

@@ -3,11 +3,10 @@ using System.IO;
 using System.Collections.Generic;
 
 using UnityEngine;
+using Vector2 = UnityEngine.Vector2;
 
 using Lib.Core;
 using Lib.Core.Data;
-using Lib.Core.Input;
-using Lib.Core.GUI;
 using Lib.Core.Utils;
 using Lib.Core.Math;
 using Lib.Core.Logging;
@@ -18,7 +17,6 @@ using Lib.Engine.Entity;
 using Lib.Engine.GameData;
 using Lib.Engine.Descriptor;
 using Lib.Engine.Graphics.Display;
-using Lib.Engine.Graphics.Particle;
 
 using Game.Descriptor;
 using Game.Entity;
@@ -32,7 +30,6 @@ using Game.Visual;
 using Game.Controllers.Combat;
 
 
-using Game.Descriptor.Type;
 namespace Game {
     // Code responsible for the "game view"
     public class GameView : CommonView {
@@ -270,10 +267,10 @@ namespace Game {
             if (mMainDirectionalLight == null) {
                 mMainDirectionalLight = new GameObject();
                 mMainDirectionalLight.name = "MainDirectionalLight";
-                mMainDirectionalLight.layer = (int)CommonView.CullingLayer.GfxPlanetBackground;
+                mMainDirectionalLight.layer = (int)CommonView.CullingLayer.GfxBackgroundPlanet;
                 Light lightComp = mMainDirectionalLight.AddComponent<Light>();
                 lightComp.type = LightType.Directional;
-                lightComp.cullingMask = 1 << (int)CommonView.CullingLayer.GfxPlanetBackground;
+                lightComp.cullingMask = 1 << (int)CommonView.CullingLayer.GfxBackgroundPlanet;
                 CommonView.UpdateLight(mMainDirectionalLight, mGameViewParams.Data.Background.MainLight, GetSectorIndex());
             }
 
@@ -410,10 +407,10 @@ namespace Game {
                 mLoadingPlanetMesh = true;
 
                 PlanetMesh pm = new PlanetMesh();
-                pm.Load(value + "_LOD", "", OnPlanetMeshLODCreated);
+                pm.Load<object>(value + "_LOD", "", OnPlanetMeshLODCreated, null);
 
                 PlanetMesh pm2 = new PlanetMesh();
-                pm2.Load(value, "", OnPlanetMeshCreated);
+                pm2.Load<object>(value, "", OnPlanetMeshCreated, null);
             }
         }
 
@@ -429,8 +426,8 @@ namespace Game {
 
             CommonView.SetupRenderAction("_ShieldBuildingCamera", out mShieldBuildingCamera, out mShieldBuildingRenderAction);
             CommonView.SetupRenderAction("_ShieldShipCamera", out mShieldShipCamera, out mShieldShipRenderAction);
-            mViewportShieldBuilding = mShieldBuildingRenderAction.CreateViewport("shieldadd", (int)CommonView.CullingLayer.GfxParticles0, 0.0f, 0.0f, null, false, s.ViewportRefreshMedium);
-            mViewportShieldShip = mShieldShipRenderAction.CreateViewport("shieldshipadd", (int)CommonView.CullingLayer.GfxShield, 0.0f, 0.0f, null, false, s.ViewportRefreshMedium);
+            mViewportShieldBuilding = mShieldBuildingRenderAction.CreateViewport("shieldadd", (int)CommonView.CullingLayer.GfxShieldBuilding, 0.0f, 0.0f, null, false, s.ViewportRefreshMedium);
+            mViewportShieldShip = mShieldShipRenderAction.CreateViewport("shieldshipadd", (int)CommonView.CullingLayer.GfxShieldShip, 0.0f, 0.0f, null, false, s.ViewportRefreshMedium);
             
             mModuleMaterial = new Material(Gfx.Inst.GetMaterialTemplate("MaterialTemplates/TexturedColorSpriteTint"));
             DebugUtils.Assert(mModuleMaterial != null);
@@ -814,7 +811,7 @@ namespace Game {
             var baseObj = entity as BaseObject;
             if (baseObj != null) {
                 baseObj.SetGameView(this);
-                baseObj.InitController(controller);
+                baseObj.InitController((ObjectController)controller);
                 baseObj.ContextStr = controller.FullContextStr;
 
                 baseObj.Init();
@@ -969,7 +966,7 @@ namespace Game {
                         if (effectIndex >= shootFx.Count)
                             effectIndex = 0;
 
-                        fxobjectid[i] = Gfx.Inst.FxManager.CreateFxObjectInternal(effectToUse);
+                        fxobjectid[i] = Gfx.Inst.FxManager.CreateFxObjectInternal(effectToUse, 0f, 0f);
                         var o = Gfx.Inst.FxManager.GetFxObjectInternalId(fxobjectid[i]);
                         if (o != null) {
                             o.TimeToLive = UnityEngine.Random.value * 5.0f + 5.0f;

@@ -1,18 +1,12 @@
 using Lib.Core;
 using UnityEngine;
-using Lib.Core.Logging;
 using Lib.Core.Utils;
 using Lib.Engine.Descriptor.UI;
 using Lib.Engine.Entity.UI;
 using Lib.Engine.Entity;
-using Lib.Engine.GameData.Command;
-using Lib.Engine.Mechanics;
 using Lib.Core.Data;
-using Lib.Engine.Network;
 using Lib.Engine.GameData;
 using Lib.Engine.Descriptor;
-using Lib.Engine.Gas;
-using Game.Command;
 using Game.Descriptor;
 using Game.Descriptor.Combat;
 using Game.Descriptor.Meta;
@@ -20,10 +14,6 @@ using Game.Entity;
 using Game.Entity.Base;
 using Game.Entity.Combat;
 using Game.Entity.Meta;
-using Game.Presentation;
-using Lib.Core.Rand;
-using Lib.Core.Statistics;
-using Lib.Engine.Account;
 using Game.Descriptor.UIMobile;
 
 namespace Game

@@ -6,6 +6,7 @@ using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.Descriptor;
 using UnityEngine;
+using Vector2 = UnityEngine.Vector2;
 
 namespace Lib.Engine.Graphics
 {
@@ -37,7 +38,7 @@ namespace Lib.Engine.Graphics
             }
             mTextureAtlas.Cached = mTextureAtlas.AtlasBase.Url.Contains("backgroundatlas_stars") || mTextureAtlas.AtlasBase.Url.Contains("backgroundatlas_small_stars");
 
-            Gfx.SetMaterialAlphaBlendMode(mat, mBackgroundMeshDescr.AlphaBlendMode == "add" ? Gfx.AlphaBlend.Add : Gfx.AlphaBlend.Blend);
+            Gfx.SetMaterialAlphaBlendMode(mat, mBackgroundMeshDescr.AlphaBlendMode == "add" ? Gfx.AlphaBlend.Add : Gfx.AlphaBlend.Lerp);
             Primitive.Material = mat;
             UseColors = true;
         }        

@@ -1,8 +1,6 @@
 using UnityEngine;
 
 using Game.Entity;
-using Game.StarMap;
-using Game.Team;
 
 using Lib.Core.Utils;
 using Lib.Core.Math;

@@ -2,18 +2,12 @@ using System.Collections.Generic;
 using UnityEngine;
 using Game.Descriptor;
 using Game.Entity;
-using Game.Team;
 using Lib.Engine.Entity;
 using Lib.Core.Math;
 using Lib.Core.Utils;
 using Lib.Core.Process;
 using Lib.Core.Logging;
 using Lib.Engine.Graphics;
-using Lib.Engine.Graphics.Primitives;
-using FleetDescr = Game.Descriptor.FleetDescr.ShipFleetDescr;
-using FleetGroupDescr = Game.Descriptor.FleetDescr.ShipFleetGroupDescr;
-using SubsystemDescr = Game.Descriptor.FleetDescr.ShipFleetSubsystemDescr;
-using ShipDir = Game.Descriptor.FleetDescr.ShipFleetDirectionDescr;
 
 namespace Game.Visual
 {

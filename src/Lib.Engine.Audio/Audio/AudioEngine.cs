@@ -78,7 +78,7 @@ namespace Lib.Engine.Audio
             uiCategory.MinimumEventRepeatTime = 0.05f;
         }
 
-        public SoundInitParams GetSoundFromBankName(string bankName, IAudioPropertyProvider iapp)
+        public SoundInitParams GetSoundFromBankName(string bankName, IAudioPropertyProvider iapp = null)
         {
             if (mSoundLibrary != null)
             {

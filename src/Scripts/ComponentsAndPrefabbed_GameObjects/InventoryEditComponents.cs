@@ -17,7 +17,6 @@ using Game.Entity;
 using Game.UIControllers.TBar.Components;
 using Game.Controllers.Interfaces;
 using Game.UIControllers.Common.MultiStateButton;
-using Game.InternalAssets;
 
 namespace Game.UIControllers.ShipFactory.Components
 {

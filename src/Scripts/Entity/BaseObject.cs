@@ -7,7 +7,6 @@ using Lib.Core.Utils;
 using Lib.Engine.Descriptor;
 using Lib.Engine.Entity;
 using UnityEngine;
-using ZenMath = Game.Math;
 
 
 namespace Game.Entity.Base
@@ -36,7 +35,7 @@ namespace Game.Entity.Base
 
         public override void Dispose()
         {
-            var current = Utils.Singleton<RootView>.Inst.CurrentView as GameView;
+            var current = Lib.Core.Utils.Singleton<RootView>.Inst.CurrentView as GameView;
             if (current != null)
             {
                 current.OnBaseObjectDisposing(this);
@@ -111,7 +110,7 @@ namespace Game.Entity.Base
 
         public virtual void UpdatePos()
         {
-            var current = Utils.Singleton<RootView>.Inst.CurrentView as GameView;
+            var current = Lib.Core.Utils.Singleton<RootView>.Inst.CurrentView as GameView;
 
             if (current != null)
             {

@@ -1,14 +1,9 @@
 using System;
 using Game.Controllers;
-using Game.Controllers.Interfaces;
 using Game.Descriptor;
 using Lib.Core.Math;
 using Lib.Core.Utils;
-using Lib.Engine.Assets;
-using Lib.Engine.Controller;
 using Lib.Engine.Audio;
-using ZenMath = Game.Math;
-using Lib.Engine.GameData.Event;
 using Lib.Engine.Event;
 
 namespace Game.Entity.Base
@@ -50,8 +45,8 @@ namespace Game.Entity.Base
         {
             if(label == "depleted" && mCurrentState == "low")
             {
-                Utils.Singleton<AudioEngine>.Inst.Play(
-                    Utils.Singleton<AudioEngine>.Inst.GetSoundFromBankName("uiasteroiddepleted"));
+                Lib.Core.Utils.Singleton<AudioEngine>.Inst.Play(
+                    Lib.Core.Utils.Singleton<AudioEngine>.Inst.GetSoundFromBankName("uiasteroiddepleted"));
             }
             base.SetState(label);
         }
@@ -66,16 +61,16 @@ namespace Game.Entity.Base
         {
             if(message == ObjectController.MessageForView.AsteroidDisposed)
             {
-                Utils.Singleton<AudioEngine>.Inst.Play(
-                    Utils.Singleton<AudioEngine>.Inst.GetSoundFromBankName("uiasteroiddispose"));
+                Lib.Core.Utils.Singleton<AudioEngine>.Inst.Play(
+                    Lib.Core.Utils.Singleton<AudioEngine>.Inst.GetSoundFromBankName("uiasteroiddispose"));
             }
 
         }
 
         public override bool OnInputChanged(Int32 action)
         {
-            if(Utils.Singleton<RootView>.Inst.CurrentView != null
-                && Utils.Singleton<RootView>.Inst.CurrentView is BaseView)
+            if(Lib.Core.Utils.Singleton<RootView>.Inst.CurrentView != null
+                && Lib.Core.Utils.Singleton<RootView>.Inst.CurrentView is BaseView)
             {
                 return BaseInput(action);
             }
@@ -94,12 +89,12 @@ namespace Game.Entity.Base
         private Boolean IsBonusNodeSelect(Int32 action)
         {
             return action == (Int32)GameAction.left_clipped_shot
-                && !Utils.Singleton<InputManager>.Inst.HasBeenDragged();
+                && !Lib.Core.Utils.Singleton<InputManager>.Inst.HasBeenDragged();
         }
 
         private Boolean BonusNodeSelect()
         {
-            Utils.Singleton<InputManager>.Inst.LastProcessedAction = "BonusNodeSelect";
+            Lib.Core.Utils.Singleton<InputManager>.Inst.LastProcessedAction = "BonusNodeSelect";
             if (mView != null)
             {
                 if (mView is BaseView)
@@ -109,7 +104,7 @@ namespace Game.Entity.Base
 
                 if (mSoundInitParams_Select == null)
                 {
-                    mSoundInitParams_Select = Utils.Singleton<AudioEngine>.Inst.GetSoundFromBankName("uiselectmodule",this);
+                    mSoundInitParams_Select = Lib.Core.Utils.Singleton<AudioEngine>.Inst.GetSoundFromBankName("uiselectmodule",this);
                 }
                 PlaySoundWithPosition(mSoundInitParams_Select);
             }
@@ -121,7 +116,7 @@ namespace Game.Entity.Base
         {
             sip.SetPos(MathUtils.ToVector3(Pos));
 
-            Utils.Singleton<AudioEngine>.Inst.Play(sip);
+            Lib.Core.Utils.Singleton<AudioEngine>.Inst.Play(sip);
         }
 
         public override bool HasAudioProperty(string key, string value)

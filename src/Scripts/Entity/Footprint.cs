@@ -5,11 +5,10 @@ using System;
 using UnityEngine;
 using Lib.Core;
 using System.Collections.Generic;
-using ZenMath = Game.Math;
 
 namespace Game.Entity.Base
 {
-    public class Footprint : Visual
+    public class Footprint : Lib.Engine.Entity.Visual
     {
         private Lib.Core.Math.IsoCartXForms mIso;
         private Module mModule;

@@ -2,20 +2,15 @@ using Lib.Engine.Event;
 using UnityEngine;
 using Lib.Core.Utils;
 using Lib.Core.Math;
-using Ext.NGUI;
 using Lib.Engine.Descriptor;
 using Lib.Engine.ClientSettings;
 using Lib.Engine.Graphics;
-using Lib.Core.Config.ThreeStar;
-using Game.Model;
 using Game.Entity;
 using Game.Controllers.Managers;
-using Game.CommandCenters;
-using Ext.SPAPI;
 using Lib.Core;
 
 
-public class ScrollCamera : MonoBehaviour, IKeyboardEvent
+public class ScrollCamera : MonoBehaviour, IKeyboardEvent, IEvent
 {
     public float                    DampenFactor     = 5.0f;
     private const float             BUTTON_ZOOM_SPEED = 0.05f;

@@ -1,7 +1,7 @@
 namespace Game.UIControllers
 {
-	using Game.Controllers;
-	using Game.UIControllers.ContextMenu;
+	using global::Game.Controllers;
+	using global::Game.UIControllers.ContextMenu;
 
 	public static class UIEventController
 	{

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using UnityEngine;
-using Game.Entity.RootView;
+using static Game.Entity.RootView;
 using Lib.Engine.Entity;
 using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Core.Logging;
@@ -920,7 +920,7 @@ namespace Lib.Engine.Script
 					params_[i] = args[i + 2];
 				}
 
-				SetNextSuspendTimeout(timeout, Call.Make(Run, null, null, null, command, params_, true));
+				SetNextSuspendTimeout(timeout, Call.Make<string, string, string, string, string[], bool>(Run, null, null, null, command, params_, true));
 				wasHandled = true;
 			}
 			else

@@ -5,7 +5,6 @@ using Lib.Core.Logging;
 using Lib.Core.Utils;
 using Lib.Engine.Components;
 using Lib.Engine.GameData;
-using Lib.Engine.Network;
 using UnityEngine;
 using Logger = Lib.Core.Logging.Logger;
 

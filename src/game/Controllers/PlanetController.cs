@@ -1,5 +1,6 @@
 using Lib.Core.Utils;
 using Game.Comms.Sector;
+using Lib.Engine.GameData;
 using Game.Entity;
 using Game.Utils;
 using Game.Controllers.Meta;

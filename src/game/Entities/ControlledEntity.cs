@@ -1,19 +1,15 @@
 using System;
-using Lib.Core.Config;
-using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.Entity;
 using Lib.Engine.Graphics;
 using Lib.Engine.Graphics.Display;
-using Lib.Engine.Graphics.Transform;
 using UnityEngine;
-using Game.States;
 using Game.Controllers;
 
 namespace Game.Entity
 {
-   public class ControlledEntity : Visual
+   public class ControlledEntity : Lib.Engine.Entity.Visual
    {
 // -----private member vars
       protected ObjectController mController;

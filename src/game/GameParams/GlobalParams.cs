@@ -1,6 +1,5 @@
 using Game.Comms;
 using Lib.Core.Math;
-using Lib.Core.Scene.Spatial;
 using System.Collections.Generic;
 
 namespace Game

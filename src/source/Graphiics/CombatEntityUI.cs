@@ -1,33 +1,16 @@
 using UnityEngine;
-using VoidCrew;
-using Lib.Descriptor;
-using Lib.Rules;
 using Lib.Engine;
 using Lib.Engine.Graphics;
 using Lib.Engine.Graphics.Display;
 using Lib.Engine.Descriptor;
-using Lib.Engine.Resource;
 using Lib.Engine.GameData;
 using Lib.Core.Process;
-using Lib.Core.Logging;
-using Lib.Core.Controllers;
 using Lib.Core.Utils;
 using Game.Entity;
 using Game.Entity.Base;
 using Game.Entity.Combat;
-using Game.Entity.Combat.ComponentTypes;
-using Game.Entity.Combat.ComponentController;
-using Game.Entity.Combat.Components;
-using Game.Entity.Effects;
-using Game.Entity.Param;
-using Game.Entity.Controller;
-using Game.View.SlotWidget;
-using Game.Combat;
 using Game.Controllers;
 using Game.Controllers.Combat;
-using Game.Team;
-using Game.Audio;
-using Game.VisualEffect;
 
 public class CombatEntityUI : Lib.Core.Process.Disposable {
 	

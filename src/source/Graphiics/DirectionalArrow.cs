@@ -1,20 +1,15 @@
 using Game.Entity;
 using Game.Entity.Combat;
 using Game.Visual;
-using Game.Entity.Combat.ComponentTypes;
 using Game.Entity.Base;
-using Game.Entity.Combat.Components;
 using Lib.Core.Process;
 using Lib.Engine.Graphics;
 using Lib.Engine.Descriptor;
 using Lib.Engine.Graphics.Display;
-using Lib.Descriptor;
 using Lib.Engine.GameData;
 using UnityEngine;
 using Game.Controllers.Combat;
 using Game.Descriptor;
-using Game.Combat;
-using Game.Controllers.VisualFx;
 
 public class DirectionalArrow{
 

@@ -9,15 +9,11 @@ using Lib.Core.Utils;
 
 using MiniJSON;
 
-using Game.Comms.Analytics;
 using Game.Comms.Platform;
 using Game.Data;
 using Game.Entity;
-using Game.Social.Facebook;
 using Game.Utils;
 
-using Lib.Core.Net;
-using Lib.Core.Types;
 
 public class GameClientManager : MonoBehaviour
 {

@@ -36,13 +36,11 @@ using Game.Utils;
 using Lib.Engine.Audio;
 using Game.Descriptor;
 using Game.Comms.Platform;
-using Facebook;
 using Game.Controllers.Managers;
 using System.Net;
 using Game.Comms.Sector;
 using com.belvora.net.proto;
 using Game.Data;
-using Ionic.Zlib.CF;
 using System.IO;
 using GameDataContext = Lib.Engine.GameData.Context;
 
@@ -1311,7 +1309,7 @@ return;
 		{
 
 		var bugAttachment = Lib.Core.Logging.Targets.BugContext.Create();
-		AnalyticsService.Inst.LogEvent("client_info", 
+		AnalyticsService.Inst.LogEvent("client_info", new AnalyticEventData[] {
 		new AnalyticEventData("uuid", bugAttachment.uuid),
 		new AnalyticEventData("arc", bugAttachment.arch),
 		new AnalyticEventData("os", bugAttachment.os),
@@ -1334,7 +1332,7 @@ return;
 		new AnalyticEventData("qualitySettings", GfxQualitySettings.Inst.QualitySettingsDictionary()),
 		new AnalyticEventData("bundleId", bugAttachment.bundleId),
 		new AnalyticEventData("version", bugAttachment.version)
-		);
+		});
 }
 
 		private void OnGameReady()

@@ -44,7 +44,7 @@ public class ContextStringSplitComponent : ContextBindComponent
         string processedText = context.Process(SourceText);
         if (SanitiseValue)
         {
-            processedText = StringUtil.SanitiseUserStringForDisplay(processedText, forBasicUI: true);
+            processedText = StringUtil.SanitiseUserStringForDisplay(processedText, filterProfanity: true);
         }
 
         if (processedText != mPreviousValue)

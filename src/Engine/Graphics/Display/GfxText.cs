@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
+using Rect = UnityEngine.Rect;
+using Vector2 = UnityEngine.Vector2;
 
 using Lib.Core;
 using Lib.Core.Data;
@@ -9,11 +11,7 @@ using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.Descriptor;
 using Lib.Engine.GameData;
-using Lib.Engine.GameData.Expare;
 using Lib.Engine.Graphics.Display;
-using Lib.Engine.Graphics.Mixins;
-using Lib.Engine.Graphics.Mixins.Visitors;
-using Lib.Engine.Params;
 
 namespace Lib.Engine.Graphics.Display
 {

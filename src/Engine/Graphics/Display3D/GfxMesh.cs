@@ -4,8 +4,6 @@ using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.Graphics.Components;
 using Lib.Engine.Graphics.Display;
-using Lib.Engine.Params;
-using Lib.Mixins;
 using UnityEngine;
 
 namespace Lib.Engine.Graphics.Display3D

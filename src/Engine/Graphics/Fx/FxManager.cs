@@ -2,16 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
+using Vector2 = UnityEngine.Vector2;
 using Lib.Core;
 using Lib.Engine.Descriptor;
 using Lib.Engine.Graphics;
 using Lib.Core.Utils;
-using Lib.Mixins;
 using Lib.Core.Data;
 using Lib.Core.Math;
 using Lib.Core.Process;
 using Lib.Engine.Audio;
-using Lib.Engine.Audio.Wwise;
 using Lib.Core.Logging;
 using game.combat.comms;
 using Lib.Engine.GameData;
@@ -332,7 +331,7 @@ namespace Lib.Engine.Graphics.Fx
             }
             else
             {
-                Debug.Log("FXSystem: missing descriptor: '" + descID + "'");
+                UnityEngine.Debug.Log("FXSystem: missing descriptor: '" + descID + "'");
             }
 
             return UNUSED_FXOBJECT_ID;

@@ -1,8 +1,6 @@
 using Lib.Core.Data;
-using Lib.Core.Debugging;
 using Lib.Core.Math;
 using Lib.Core.Process;
-using Lib.Engine.Params;
 using Lib.Core.Utils;
 using System;
 using UnityEngine;

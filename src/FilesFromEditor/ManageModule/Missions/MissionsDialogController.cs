@@ -3,11 +3,7 @@ using Game.Controllers.Base;
 using Game.Entity;
 using Game.UIControllers.Common.AccordionList;
 using Lib.Core.Data;
-using Lib.Core.Event;
-using Lib.Core.Event.System;
-using Lib.Core.Event.Arguments;
 using Lib.Core.Utils;
-using Lib.Engine.Avatar;
 using Lib.Engine.Components;
 using Lib.Engine.Entity.UI.UIManagement;
 

@@ -115,7 +115,7 @@ namespace Game.Controllers.Base
 				log.Remote("ERROR.RateGameController.MarkEventRead", "Attempted to mark a rate game event as read from a disposed controller");
 				return;
 			}
-			Comms.MarkRead(Id, responseCode);
+			Controller.BaseComms.MarkRead(Id, responseCode);
 		}
 		
 		public void MarkComplete()
@@ -125,7 +125,7 @@ namespace Game.Controllers.Base
 				log.Remote("ERROR.RateGameController.MarkEventRead", "Attempted to complete rate game from a disposed controller");
 				return;
 			}
-			Comms.Cancel(Id);
+			Controller.BaseComms.Cancel(Id);
 		}
 	}
 }

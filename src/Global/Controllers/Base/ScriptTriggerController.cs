@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Lib.Engine.Comm;
 using Lib.Engine.GameData;
 using Lib.Core.Utils;
 using Lib.Engine;

@@ -1,8 +1,6 @@
 using Lib.Core.Utils;
 using Lib.Engine;
-using Lib.Engine.Comm;
 using Lib.Engine.GameData;
-using Lib.Core.Logging;
 using Game.Entity;
 
 namespace Game.Controllers.Base

@@ -1,5 +1,4 @@
 using Lib.Core.Converter;
-using Lib.Core.Logging;
 using Lib.Core.Utils;
 using Lib.Engine.Audio;
 using Lib.Engine.Descriptor;

@@ -18,17 +18,17 @@ namespace Game.Entity.Base
 	using Lib.Engine.Graphics;
 	using Lib.Engine.Descriptor;
 	using Lib.Engine.Graphics.Fx;
-	using Game.Controllers.Interfaces;
-	using Game.Controllers;
-	using Game.Controllers.Base;
-	using Game.Controllers.Combat;
-	using Game.Descriptor.Combat;
-	using Game.Descriptor;
-	using Game.Entity.Combat;
-	using Game.Entity.Combat.CombatUI;
-	using Game.UIControllers;
-	using Game.Visual.ShieldMesh;
-	using Game.Utils;
+	using global::Game.Controllers.Interfaces;
+	using global::Game.Controllers;
+	using global::Game.Controllers.Base;
+	using global::Game.Controllers.Combat;
+	using global::Game.Descriptor.Combat;
+	using global::Game.Descriptor;
+	using global::Game.Entity.Combat;
+	using global::Game.Entity.Combat.CombatUI;
+	using global::Game.UIControllers;
+	using static global::Game.Visual.ShieldMesh;
+	using global::Game.Utils;
 	
 	/// <summary>
 	/// Module Base class for a Module

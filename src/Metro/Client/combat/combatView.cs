@@ -1,4 +1,3 @@
-using VCProto;
 using Game.Comms.Combat;
 using Game.Controllers;
 using game.combat.comms.client;
@@ -8,7 +7,6 @@ using Game.UIControllers.CombatHUD.Components;
 using Lib.Core.Data;
 using Lib.Core.Math;
 using Lib.Core.Process;
-using Lib.Core.Settings;
 using Lib.Core.Utils;
 using Lib.Engine.Audio;
 using Lib.Engine.ClientSettings;
@@ -18,7 +16,6 @@ using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.Event;
 using Lib.Engine.Graphics;
 using Lib.Engine.Graphics.Display;
-using Game.Physics;
 using System.Collections.Generic;
 using System.Linq;
 using Game.Entity;
@@ -28,6 +25,8 @@ using Game.UIControllers.CombatHUD;
 using System;
 using Lib.Engine.GameData;
 using UnityEngine;
+using Rect = UnityEngine.Rect;
+using Vector2 = UnityEngine.Vector2;
 
 namespace Game
 {
@@ -1505,7 +1504,7 @@ namespace Game
             float xOffset = 0.0f;
             float yOffset = 0.0f;
             //Move to world position based on previously selected ship
-            if (GfxQualitySettings.Inst.CurrentDevice != GfxQualitySettings.GfxDevice.MobileLow && mPrimarySelectedShip != null)
+            if (GfxQualitySettings.Inst.CurrentDevice != GfxQualitySettings.DeviceType.Mobile && mPrimarySelectedShip != null)
             {
                 xOffset = x - mPrimarySelectedShip.Pos.x;
                 yOffset = y - mPrimarySelectedShip.Pos.y;
@@ -2153,7 +2152,7 @@ namespace Game
         public void TriggerIndicator(Vector3 worldPos)
         {
             // Don't render destination cursor on low-quality device, and as current prefab has native particle.
-            if (GfxQualitySettings.Inst.CurrentDevice == GfxQualitySettings.GfxDevice.MobileLow)
+            if (GfxQualitySettings.Inst.CurrentDevice == GfxQualitySettings.DeviceType.Mobile)
                 return;
 
             if (mIndicator)

@@ -12,7 +12,6 @@ using Lib.Engine.GameData;
 using UnityEngine;
 using Game.Entity;
 using Game.Utils;
-using Lib.Engine.Entity.Bookmark;
 
 namespace UIControllers.PersistentBaseHUD.Components.Desktop
 {

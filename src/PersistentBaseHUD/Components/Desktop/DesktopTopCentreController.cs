@@ -28,7 +28,7 @@ namespace UIControllers.PersistentBaseHUD.Components.Desktop
 
         public void OnResourcesButtonPressed()
         {
-            Singleton<RootView>.Inst.SpawnStoreDialog("resources");
+            Singleton<RootView>.Inst.SpawnStoreDialog("resources", string.Empty);
         }
 
         public void OnCoinsButtonPressed()

@@ -1,7 +1,6 @@
 using Game.Controllers;
 using Game.Controllers.Base;
 using Game.UIControllers.PersistentBaseHUD.Components;
-using Game.Utils;
 using Lib.Core.Utils;
 using Lib.Engine.Components.GUI;
 using Lib.Engine.Graphics;
@@ -11,8 +10,6 @@ using Game.Controllers;
 using Game.Controllers.Base;
 using Game.UIControllers.Common.MultiStateButton;
 using Game.UIControllers.PersistentBaseHUD.Components;
-using Game.UIControllers.Side.BuildSideMenu;
-using Game.Utils;
 using Lib.Core.Utils;
 using Lib.Engine.Components;
 using Lib.Engine.Components.GUI;
@@ -126,7 +123,7 @@ namespace UIControllers.PersistentBaseHUD.Components.Desktop
 
         public void OnQueueButtonPress()
         {
-            Singleton<RootView>.Inst.SpawnPlayerSettings();
+            Singleton<RootView>.Inst.SpawnPlayerSettings(string.Empty);
         }
 
         public void OnBookmarkButtonPress()
@@ -136,7 +133,7 @@ namespace UIControllers.PersistentBaseHUD.Components.Desktop
 
         public void OnMissonsButtionPress()
         {
-            Singleton<RootView>.Inst.SpawnMissionsDialog();
+            Singleton<RootView>.Inst.SpawnMissionsDialog(string.Empty);
         }
 
         public void OnAllianceButtonPress()

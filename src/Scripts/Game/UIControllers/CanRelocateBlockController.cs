@@ -6,8 +6,6 @@ using Game.UIControllers;
 using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.GameData;
 using Game.UIControllers.Common.MultiStateButton;
-using Game.UIControllers.Common.MultiStateSlider;
-using Game.UIControllers.Common.MultiStateDropdown;
 
 public class CanRelocateBlockController : DialogController
 {

@@ -1,4 +1,3 @@
-using Lib.Core.Logging;
 using Lib.Core.Utils;
 using Lib.Core.Process;
 using Lib.Engine.Entity.UI.UIManagement;
@@ -6,8 +5,6 @@ using Lib.Engine.Components;
 using Lib.Engine.GameData;
 using Game.UIControllers.Script;
 using Game.Data;
-using Game.Utils;
-using Game.Managers;
 using Game.UIControllers.TBar.Components;
 using UnityEngine;
 
@@ -43,8 +40,8 @@ namespace Game.UIControllers.Script
 					"EditEquipmentAnimationControllerTarget", 
 					PrefabToLoadAtTargetWhenDragging, 
 					Call<GameObject>.Make<GameObject>(OnTargetPrefabLoad, to), 
-					UIManager.DialogPriority.UI_DIALOGS,
-					UIManager.DialogLayout.CLASSIC);
+					global::Game.Entity.RootView.LAYER_TUTORIAL,
+					0);
 			}
 		}		
 				

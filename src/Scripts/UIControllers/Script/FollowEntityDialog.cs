@@ -1,6 +1,5 @@
 using System;
 using Game.Entity;
-using Game.Managers;
 using Game.Utils;
 using Lib.Core.Logging;
 using Lib.Core.Math;

@@ -2,8 +2,6 @@ using UnityEngine;
 
 using Lib.Core.Utils;
 using Lib.Engine.GameData;
-using Lib.Core.Logging;
-using Game.Utils;
 
 namespace Game.UIControllers.Script
 {

@@ -1,7 +1,6 @@
 using UnityEngine;
 using Lib.Core.Math;
 using Lib.Engine.Entity;
-using Game.Utils;
 
 namespace Game.UIControllers.Script{
     public class ResizableSizeTweenedFollowEntityDialog : FollowEntityDialog

@@ -2,19 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Game.Controllers.Base;
-using Game.Controllers.Levelling;
-using Game.Controllers.Ship;
-using Game.Controllers.Ship.Hull;
-using Game.Controllers.Ship.ItemSlotGroup;
-using Game.QA;
 using Game.UIControllers.TBar.Components;
 using Lib.Core;
-using Lib.Core.Configuration.Types.Localisation;
 using Lib.Engine;
 using Lib.Engine.Entity;
 using Lib.Engine.Entity.UI;
 using Lib.Engine.Entity.UI.UIManagement;
-using UIEngine.UIControllers.Common;
 using Game.UIControllers.Common;
 using UnityEngine;
 
@@ -623,7 +616,7 @@ public class TBarController : DialogController
         return false;
     }
 
-    public void AddSlotGroup(BaseObjectController groupController, GameObject prefab, bool preloadSlotData)
+    public void AddSlotGroup(BaseObjectController groupController, GameObject prefab, bool preloadSlotData = false)
     {
         if (mSlotScroller != null)
         {

@@ -3,15 +3,13 @@ namespace Game.UIControllers.Tooltip
 	using System;
 	using System.Text;
 
-	using Game.Entity;
+	using global::Game.Entity;
 
-	using Game.Utils;
 
 	using Lib.Core.Logging;
 	using Lib.Core.Utils;
 	using Lib.Engine.Components;
 	using Lib.Engine.GameData;
-	using Lib.Engine.Utils.Tools;
 
 	using UnityEngine;
 

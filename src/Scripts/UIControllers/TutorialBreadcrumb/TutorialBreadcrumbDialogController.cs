@@ -4,17 +4,16 @@ namespace Game.UIControllers.TutorialBreadcrumb
 	using System.Collections.Generic;
 	using System.Linq;
 
-	using Game.Controllers;
-	using Game.Controllers.Base;
-	using Game.Entity;
-	using Game.Entity.Base;
-	using Game.Utils;
+	using global::Game.Controllers;
+	using global::Game.Controllers.Base;
+	using global::Game.Entity;
+	using global::Game.Entity.Base;
+	using global::Game.Utils;
 
 	using Lib.Core.Utils;
 	using Lib.Engine.Components;
 	using Lib.Engine.Entity.UI.UIManagement;
 	using Lib.Engine.GameData;
-	using Lib.Engine.Utils.Tools;
 
 	using UnityEngine;
 

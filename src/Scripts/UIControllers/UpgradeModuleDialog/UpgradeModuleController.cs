@@ -1,7 +1,7 @@
 namespace Game.UIControllers.UpgradeModuleDialog
 {
-	using Game.Controllers.Base;
-	using Game.UIControllers.UpgradeModuleDialog.Components;
+	using global::Game.Controllers.Base;
+	using global::Game.UIControllers.UpgradeModuleDialog.Components;
 
 	using Lib.Engine.Components;
 	using Lib.Engine.Entity.UI.UIManagement;

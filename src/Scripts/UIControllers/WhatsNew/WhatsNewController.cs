@@ -1,11 +1,11 @@
 namespace Game.UIControllers.WhatsNew
 {
 	using System.Collections.Generic;
-	using Game.Comms.Framework;
-	using Game.Descriptor;
-	using Game.Descriptor.Framework;
-	using Game.Entity;
-	using Game.UIControllers.Common.MultiStateButton;
+	using global::Game.Comms.Framework;
+	using global::Game.Descriptor;
+	using global::Game.Descriptor.Framework;
+	using global::Game.Entity;
+	using global::Game.UIControllers.Common.MultiStateButton;
 	using Lib.Core.Logging;
 	using Lib.Core.Process;
 	using Lib.Core.Utils;

@@ -12,6 +12,7 @@ using Lib.Engine.Entity;
 using Lib.Engine.Graphics;
 using Newtonsoft.Json;
 using UnityEngine;
+using Fx = Lib.Engine.Graphics.Fx;
 
 #endregion
 
@@ -394,14 +395,14 @@ namespace Lib.Engine.Descriptor {
             Viewport = Singleton<Gfx>.Inst.GetViewport(ViewportName);
             SpriteAtlasInstance = Viewport.GetFxSpriteAtlasInstance(AtlasUrl, ta,
                                                                     ViewportName.IndexOf("add") >= 0
-                                                                        ? Gfx.AlphaBlend.AlphaAdd
-                                                                        : Gfx.AlphaBlend.AlphaLerp);
+                                                                        ? Gfx.AlphaBlend.Add
+                                                                        : Gfx.AlphaBlend.Lerp);
             if (ViewportName1 != null && ViewportName1 != String.Empty) {
                 Viewport1 = Singleton<Gfx>.Inst.GetViewport(ViewportName1);
                 SpriteAtlasInstance1 = Viewport1.GetFxSpriteAtlasInstance(AtlasUrl, ta,
                                                                           ViewportName1.IndexOf("add") >= 0
-                                                                              ? Gfx.AlphaBlend.AlphaAdd
-                                                                              : Gfx.AlphaBlend.AlphaLerp);
+                                                                              ? Gfx.AlphaBlend.Add
+                                                                              : Gfx.AlphaBlend.Lerp);
             } else {
                 Viewport1 = Viewport;
                 SpriteAtlasInstance1 = SpriteAtlasInstance;
@@ -530,14 +531,14 @@ namespace Lib.Engine.Descriptor {
             Viewport = Singleton<Gfx>.Inst.GetViewport(ViewportName);
             TrailAtlasInstance = Viewport.GetFxTrailAtlasInstance(AtlasUrl, ta,
                                                                   ViewportName.IndexOf("add") >= 0
-                                                                      ? Gfx.AlphaBlend.AlphaAdd
-                                                                      : Gfx.AlphaBlend.AlphaLerp);
+                                                                      ? Gfx.AlphaBlend.Add
+                                                                      : Gfx.AlphaBlend.Lerp);
             if (ViewportName1 != null && ViewportName1 != String.Empty) {
                 Viewport1 = Singleton<Gfx>.Inst.GetViewport(ViewportName1);
                 TrailAtlasInstance1 = Viewport1.GetFxTrailAtlasInstance(AtlasUrl, ta,
                                                                         ViewportName1.IndexOf("add") >= 0
-                                                                            ? Gfx.AlphaBlend.AlphaAdd
-                                                                            : Gfx.AlphaBlend.AlphaLerp);
+                                                                            ? Gfx.AlphaBlend.Add
+                                                                            : Gfx.AlphaBlend.Lerp);
             } else {
                 Viewport1 = Viewport;
                 TrailAtlasInstance1 = TrailAtlasInstance;

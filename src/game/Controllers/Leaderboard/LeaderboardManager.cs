@@ -79,7 +79,7 @@ namespace Game.Leaderboard
 
         public override void SendQuery()
         {
-            Game.Entity.RootView.Inst.BaseComms.SendAllianceCommand(mCommand);
+            global::Game.Entity.RootView.Inst.BaseComms.SendAllianceCommand(mCommand);
         }
     }
 
@@ -198,7 +198,7 @@ namespace Game.Leaderboard
 
         public PlayerLeaderboardRequest RequestTargetsLeaderboard(int mapId, int from, int to, Call<LeaderboardResponse> callback)
         {
-            int playerLevel = Game.Entity.RootView.Inst.PlayerLevel;
+            int playerLevel = global::Game.Entity.RootView.Inst.PlayerLevel;
             string query = StringUtil.EmptyStringBuilder.Append("ta:").Append(Config.Inst.USER_ID).Append(':').Append(playerLevel).Append(':').Append(from).Append(':').Append(to).ToString();
             return QueryPlayerLeaderboard(mapId, query, callback);
         }

@@ -7,6 +7,7 @@ using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.Entity;
 using UnityEngine;
+using Vector2 = UnityEngine.Vector2;
 using Entity = Lib.Engine.Entity.Entity;
 
 public class CombatTargetingManager : TaldevexObject

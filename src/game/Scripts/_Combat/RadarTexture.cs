@@ -4,7 +4,7 @@ using Lib.Core.Utils;
 using Lib.Engine.Event;
 using UnityEngine;
 
-public class RadarTexture : MonoBehaviour, IKeyboardEvent
+public class RadarTexture : MonoBehaviour, IKeyboardEvent, IEvent
 {
     public GameObject CameraFrameDisplay = null;
 

@@ -16,7 +16,7 @@ public class Spectator : MonoBehaviour
         Id = userId;
         Name = name;
 
-        ProfilePicture.Init(userId, itsMe: false);
+        ProfilePicture.Init(userId);
     }
 
     private void OnHover(bool isOver)

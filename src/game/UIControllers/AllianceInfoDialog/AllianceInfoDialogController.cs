@@ -7,7 +7,6 @@ using Game.UIControllers.Common;
 using Game.Controllers;
 using Game.Controllers.Base;
 using Game.Entity;
-using Game.Comms.MessageTypes.Structs;
 using Assets.Game.Src.Game.Comms.Messages;
 
 namespace Game.UIControllers.AllianceInfoDialog
@@ -94,7 +93,7 @@ namespace Game.UIControllers.AllianceInfoDialog
 			///</summary>
 			private string FindAllianceInvite(string allianceId)
 			{
-				BaseAllianceInviteController[] results = Singleton<RootView>.Inst.BaseControl.FindAllObjectsOf<BaseAllianceInviteController>();
+				BaseAllianceInviteController[] results = Singleton<RootView>.Inst.BaseControl.FindAllObjectsOf<BaseAllianceInviteController>().ToArray();
 				foreach (BaseAllianceInviteController invite in results)
 				{
 					if (invite.AllianceId == allianceId)

@@ -1,18 +1,11 @@
 using UnityEngine;
 using Lib.Core.Process;
 using Lib.Core.Utils;
-using Lib.Core.Timers;
-using Lib.Core.Lang;
 using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.Components;
 using Game.Entity.Base;
 using Lib.Engine.GameData;
-using Game.Data.DefaultHEX;
 using Game.Entity;
-using Game.Entity.Artifacts;
-using Game.Entity.NGUIWidgets;
-using Game.Entity.Base.Actions.Util;
-using Game.Entity.Base.Actions;
 using Game.Utils;
 using Game.Data;
 

@@ -32,9 +32,9 @@ namespace Game.Controllers.Base
 
         public void CancelCurrentTransation()
         {
-            if (mTransactionId != -1 && Singleton<Game.Entity.RootView>.Inst != null && Singleton<Game.Entity.RootView>.Inst.BaseComms != null)
+            if (mTransactionId != -1 && Singleton<global::Game.Entity.RootView>.Inst != null && Singleton<global::Game.Entity.RootView>.Inst.BaseComms != null)
             {
-                Singleton<Game.Entity.RootView>.Inst.BaseComms.CancelCoinPurchaseTransaction(mTransactionId);
+                Singleton<global::Game.Entity.RootView>.Inst.BaseComms.CancelCoinPurchaseTransaction(mTransactionId);
                 mTransactionId = -1;
                 if (CurrentContext != null)
                 {

@@ -405,7 +405,7 @@ namespace Game.Controllers.Base
             ProgressProcess timer = new ProgressProcess();
             timer.Init(
                 onComplete, time,
-                startProgress: 0,
+                completed: 0,
                 context: context
             );
             Singleton<Scheduler>.Inst.Register(timer);

@@ -105,7 +105,7 @@ namespace Game.Controllers.Base
 
         public void Cancel()
         {
-            Singleton<Game.Entity.RootView>.Inst.BaseComms.Cancel(Id);
+            Singleton<global::Game.Entity.RootView>.Inst.BaseComms.Cancel(Id);
         }
     }
 }

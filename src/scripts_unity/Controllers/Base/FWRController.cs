@@ -1,4 +1,3 @@
-using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.Entity.UI.UIManagement;
@@ -70,11 +69,11 @@ namespace Game.Controllers.Base
 
         private void ResponseOnOpenDialog(float time, bool forceCollect)
         {
-            if (Singleton<Game.Entity.RootView>.Inst.CurrentView is BaseView)
+            if (Singleton<global::Game.Entity.RootView>.Inst.CurrentView is BaseView)
             {
-                if (Singleton<Game.Entity.RootView>.Inst.ScriptTriggerRunning)
+                if (Singleton<global::Game.Entity.RootView>.Inst.ScriptTriggerRunning)
                 {
-                    Singleton<Game.Entity.RootView>.Inst.CallOnScriptTriggerConcluded = Call.Make(ResponseOnOpenDialog, time, forceCollect);
+                    Singleton<global::Game.Entity.RootView>.Inst.CallOnScriptTriggerConcluded = Call.Make(ResponseOnOpenDialog, time, forceCollect);
                 }
                 else
                 {
@@ -84,7 +83,7 @@ namespace Game.Controllers.Base
             }
             else
             {
-                Singleton<Game.Entity.RootView>.Inst.CallOnReturnToBase = Call.Make(ResponseOnOpenDialog, time, forceCollect);
+                Singleton<global::Game.Entity.RootView>.Inst.CallOnReturnToBase = Call.Make(ResponseOnOpenDialog, time, forceCollect);
             }
         }
 
@@ -124,7 +123,7 @@ namespace Game.Controllers.Base
 
         private void OnFWRetDialogLoaded(UnityEngine.GameObject dialog)
         {
-            Game.UIControllers.FWRetention.FWRetController dialogController = dialog.GetComponent<Game.UIControllers.FWRetention.FWRetController>();
+            global::Game.UIControllers.FWRetention.FWRetController dialogController = dialog.GetComponent<global::Game.UIControllers.FWRetention.FWRetController>();
             if (dialogController != null)
             {
                 dialogController.Init(this);

@@ -3,10 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 
 using UnityEngine;
+using Vector2 = UnityEngine.Vector2;
 
 using Lib.Core;
 using Lib.Core.Data;
-using Lib.Core.Geometry;
 using Lib.Core.Logging;
 using Lib.Core.Math;
 using Lib.Core.Process;
@@ -22,13 +22,10 @@ using Lib.Engine.Graphics.Display;
 using Lib.Engine.GameData;
 
 using Game.Controllers;
-using Game.Controllers.ContextMenu;
 using Game.Controllers.Base;
 using Game.Controllers.Meta;
-using Game.Controllers.Meta.MetaCombat;
 using Game.Controllers.Meta.Planet;
 using Game.Controllers.Meta.Sector;
-using Game.Controllers.Events;
 using Game.Controllers.Fleet;
 using Game.Controllers.Managers;
 
@@ -968,7 +965,7 @@ namespace Game
 		
 		private Boolean IsEmptySpaceDefault(int action)
 		{
-            return (action == (int)InputManager.ON_ACTION.EMPTYSPACE_TAP);
+            return (action == (int)GameInputMap.ACTION_TYPE.DefaultActionSelect);
 		}
 		
 		public Boolean DefaultEmptySpaceClick(Vector2 screenPosition)
@@ -1011,7 +1008,7 @@ namespace Game
 		
 		private Boolean IsEmptySpaceClick(int action)
 		{
-            return (action == (int)InputManager.ON_ACTION.EMPTYSPACE_CLICK && !Singleton<InputManager>.Inst.HasBeenDragged());
+            return (action == (int)GameInputMap.ACTION_TYPE.Select && !Singleton<InputManager>.Inst.HasBeenDragged());
 		}
 
         public Boolean EmptySpaceClick(Vector2 screenPosition)

@@ -2,7 +2,6 @@ using Game.Descriptor;
 using Game.Leaderboard;
 
 using Lib.Core.Logging;
-using Lib.Engine.Network;
 
 namespace Game.Comms.Sector
 {

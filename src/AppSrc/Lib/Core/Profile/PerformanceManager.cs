@@ -120,7 +120,7 @@ namespace Lib.Core.Profile
                         new AnalyticEventData("duration", TotalDurationOfBucketSamples),
                         new AnalyticEventData("fps", ranges)
                     },
-                    limitFuq: false);
+                    sendToNewSystem: true);
                 }
 
             }

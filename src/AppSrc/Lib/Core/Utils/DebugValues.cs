@@ -1,5 +1,4 @@
 using Lib.Core.Data;
-using Lib.Core.Logging;
 using UnityEngine;
 
 namespace Lib.Core.Utils

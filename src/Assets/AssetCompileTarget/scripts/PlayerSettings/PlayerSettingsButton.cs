@@ -221,7 +221,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
         {
             Singleton<UIManager>.Inst.QueueDialog("Control Settings Popup",
                 "UIAssets/Prefabs/PlayerSettingsDialog/ControlSettingsPopup.prefab",
-                Call<GameObject>.Make(OnControlSettingsPopupLoaded));
+                Call<GameObject>.Make(OnControlSettingsPopupLoaded), RootView.LAYER_PRIMARY_SUB_DIALOGS);
         }
 
         private void OnControlSettingsPopupLoaded(object obj)
@@ -250,7 +250,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
         {
             Singleton<UIManager>.Inst.QueueDialog( "Language Settings Popup",
             "UIAssets/Prefabs/PlayerSettingsDialog/SelectLanguagePopup.prefab",
-                Call<GameObject>.Make(OnSelectLanguagePopupLoaded));
+                Call<GameObject>.Make(OnSelectLanguagePopupLoaded), RootView.LAYER_PRIMARY_SUB_DIALOGS);
         }
 		
 		private void OnSelectLanguagePopupLoaded(object obj)

@@ -1,4 +1,3 @@
-using Db;
 using Game.Controllers;
 using Game.Descriptor.Framework;
 using Game.Entity;

@@ -2,7 +2,6 @@ using Game.Controllers;
 using Game.Controllers.Base;
 using Game.Controllers.Managers;
 using Game.Entity;
-using Lib.Core.EditorConsole;
 using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Utils;

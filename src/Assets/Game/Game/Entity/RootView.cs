@@ -1,55 +1,27 @@
 using System;
 using Game.Event;
-using Game.UIControllers.AccountLinking;
-using Game.UIControllers.Formation;
-using Game.UIControllers.Utils;
 using Game.UIControllers.WhatsNew;
 using Lib.Core;
-using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine;
 using Lib.Engine.Entity;
-using Lib.Engine.Entity.App;
-using Lib.Engine.Entity.Notification;
 using Lib.Engine.Entity.UI;
-using Lib.Engine.Entity.UI.Layers;
-using Lib.Engine.Entity.UI.Project;
 using Lib.Engine.Event;
 using Lib.Engine.GameData;
 using Lib.Engine.Utils;
 using Game.Comms.Framework;
 using Game.Comms;
-using Game.Comms.Http;
 using Game.Data;
-using Game.Data.Cache;
 using Game.Descriptor;
 using Game.Descriptor.Framework;
-using Game.Descriptor.UserActivity;
-using Game.Resource;
 using Game.UIControllers;
-using Game.UIControllers.Alliance;
-using Game.UIControllers.Base;
-using Game.UIControllers.Speedup;
-using Game.UIControllers.Combat;
-using Game.UIControllers.Combat.Ship.MainList;
-using Game.UIControllers.Promocode;
 using Game.UIControllers.PlayerFeed;
-using Game.UIControllers.QuestDetail.Mobile;
 using Game.UIControllers.Relocation;
 using UnityEngine;
 using Lib.Engine.Entity.UI.UIManagement;
-using Game.Comms.Simulation;
 using Game.Controllers;
 using Game.Controllers.Base;
-using Game.Controllers.DiamondExchange;
-using Game.Controllers.Formation;
-using Game.Controllers.Formation.RelocatedController;
-using Game.Logic;
-using Game.UIControllers.Supplier;
-using Game.UIControllers.Supplier.BarterShop;
-using Game.UIControllers.Supplier.Pawnbroker;
-using Lib.Engine.Entity.Notification.Descriptor;
 using Assets.Game.Src.Game.Descriptor.Framework;
 
 namespace Game.Entity
@@ -450,13 +422,6 @@ namespace Game.Entity
             }
         };
 
-        class SetCurrentViewInfo
-        {
-            public ViewType viewType;
-            public object initParams;
-            public float delay;
-        }
-
         public enum ViewType
         {
             None,
@@ -468,6 +433,9 @@ namespace Game.Entity
             BaseCombat,
             CombatReplay,
             CombatReplayPending,
+            BaseCombatPending,
+            CombatPending,
+            WarpGateInteraction,
             Loading
         };
 

@@ -1,5 +1,4 @@
 using System;
-using Game.MTPanel;
 using UnityEngine;
 using Lib.Core;
 using Lib.Engine.Entity.UI.UIManagement;

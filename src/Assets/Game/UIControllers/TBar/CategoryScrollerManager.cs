@@ -1,5 +1,4 @@
 using System;
-using Game.MTPanel;
 using UnityEngine;
 using Game.Controllers;
 using Lib.Core.Utils;

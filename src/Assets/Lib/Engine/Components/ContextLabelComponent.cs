@@ -40,7 +40,7 @@ namespace Lib.Engine.Components
 			string processedText = context.Process(SourceText);
 			if (SanitiseValue)
 			{
-				processedText = StringUtil.SanitiseUserStringForDisplay(processedText, forBasicUI: true);
+				processedText = StringUtil.SanitiseUserStringForDisplay(processedText, filterProfanity: true);
 			}
 
 			mLabel.text = processedText;

@@ -80,7 +80,7 @@ public class AccountLinkingDialogController : DialogController
     private UserAccountManager.AccountType mRemoteBaseSource;
 
     // A stack of function calls corresponding to the physical back button
-    private Stack<Action> mBackButtonFunction = new Stack<Action>();
+    private Stack<System.Action> mBackButtonFunction = new Stack<System.Action>();
 
     private bool mGooglePlayGamesAccountLink = false;
 

@@ -1,6 +1,8 @@
 using System;
 
 using UnityEngine;
+using Rect = UnityEngine.Rect;
+using Vector2 = UnityEngine.Vector2;
 
 using Lib.Core;
 using Lib.Core.Data;
@@ -10,34 +12,22 @@ using Lib.Core.Process;
 using Lib.Core.Utils;
 
 using Lib.Engine.Components;
-using Lib.Engine.Controllers;
 using Lib.Engine.Descriptor;
 using Lib.Engine.Entity;
 using Lib.Engine.GameData;
 using Lib.Engine.Graphics;
 using Lib.Engine.Graphics.Display;
-using Lib.Engine.Input;
-using Lib.Engine.Scenes;
-using Lib.Network;
 
-using VoidCore.Model;
-using VoidCore.Model.Detail.Definition;
 
-using Game.Component;
-using Game.Compound;
 using Game.Controllers;
 using Game.Controllers.Meta;
 using Game.Controllers.Meta.Planet;
 using Game.Controllers.Meta.Sector;
 using Game.Descriptor;
 using Game.Entity.Meta;
-using Game.HUD;
-using Game.Scenes;
 using Game.Visual;
 using Game.Utils;
 
-using VCProto;
-using IFacebook;
 
 namespace Game
 {
@@ -387,7 +377,7 @@ namespace Game
 		int sectorIndex = this.GetSectorIndex();
 		
 		BackgroundSystemDescr.Element elem = Singleton<global::Game.Entity.RootView>.Inst.BackgroundSystem.PlanetBackgrounds[sectorIndex];
-		this.InitBackground(elem);
+		this.InitBackground(elem, true);
 	}
 
 		public override void InitPostGfx()

@@ -4,7 +4,6 @@ using Game.Controllers.Managers;
 using Game.Entity;
 using Game.UIControllers.FleetManagerDialogV2.Components;
 using Lib.Core.Utils;
-using Lib.Engine.Entity.UI.Config.Constructs;
 using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.GameData;
 using System.Collections.Generic;

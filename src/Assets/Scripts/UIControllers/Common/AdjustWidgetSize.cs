@@ -1,6 +1,4 @@
 using UnityEngine;
-using Engine.Utility;
-using Game.UIControllers.TechLab.Nodes.Mobile;
 
 public class AdjustWidgetSize : MonoBehaviour
 {

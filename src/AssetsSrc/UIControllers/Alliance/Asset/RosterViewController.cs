@@ -1,17 +1,13 @@
 using UnityEngine;
-using Assets.Scripts.Game.Lib;
 
 using Newtonsoft.Json;
 
-using Lib.Core.Events;
 using Lib.Core.Utils;
 using Lib.Core.Process;
 
-using PelteLin;
 
 using Lib.Engine.Components;
 using Lib.Engine.GameData;
-using UI.GenericPopupDialog;
 using Game.Entity;
 using Assets.Game.Src.Game.Comms.Messages;
 using Game.UIControllers.Common;

@@ -4,16 +4,12 @@ using UnityEngine;
 using Lib.Core.Data;
 using Lib.Core.Process;
 using Lib.Core.Utils;
-using Lib.Engine.Animations;
 using Lib.Engine.Components;
-using Lib.Engine.Entity.UI.Components;
-using Lib.Engine.Entity.UI.Interfaces;
 using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.Event;
 using Lib.Engine.GameData;
 using Game.Controllers;
 using Game.Controllers.Base;
-using Game.Controllers.Interfaces;
 using Game.Entity;
 using Game.UIControllers.Common;
 using Game.UIControllers.Common.GetResourcesComponent;
@@ -184,7 +180,7 @@ namespace Game.UIControllers.ShipFactory
 
         private void GetSingleRefitHull(string id)
         {
-            BaseObjectController shipobj = Controller.FindObj(id);
+            BaseObjectController shipobj = Controller.FindObj<BaseObjectController>(id);
 
             BaseShipController shipcont = shipobj as BaseShipController;
             if (shipcont != null && shipcont.IsAvailableShip == true)

@@ -1,20 +1,12 @@
 using System;
 
 using Lib.Core;
-using Lib.Core.GameService;
 using Lib.Core.Logging;
 using Lib.Core.Process;
-using Lib.Core.Serialization;
 using Lib.Core.Utils;
-using Lib.Core.VM;
 using Lib.Engine;
 using Lib.Engine.Event;
 using Lib.Engine.GameData;
-using Lib.Engine.GameState;
-using Lib.Engine.Resources;
-using Lib.Engine.UI;
-using Lib.Engine.UI.Form;
-using Lib.Engine.GameService;
 
 using Game.Comms;
 using Game.Comms.Sector;
@@ -23,7 +15,6 @@ using Game.Entity;
 using Game.Utils;
 using Game.Visual;
 using UnityEngine;
-using PDel = Lib.Core.Process.Delegate;
 
 namespace Game.Controllers.Meta
 {

@@ -2,12 +2,12 @@ using UnityEngine;
 
 using Lib.Core.Utils;
 using Lib.Engine.Event;
-using Game.Game;
+using static Game.Game;
 
 /// <summary>
 /// Checks for a user doing gestures with the touch input so that the dialog can be closed when the maintenance page is displayed
 /// </summary>
-public class MaintenancePageBypass : MonoBehaviour, IKeyboardEvent
+public class MaintenancePageBypass : MonoBehaviour, IKeyboardEvent, IEvent
 {
     private SimpleDelayedCallback mCallback;
 
@@ -18,7 +18,7 @@ public class MaintenancePageBypass : MonoBehaviour, IKeyboardEvent
 
     bool IEvent.OnInputChanged(int action)
     {
-        if (action == (int)InputManager.InputAction.Move)
+        if (action == (int)GameInputMap.ACTION_TYPE.Pan)
         {
             if (Vector2.Distance(InputManager.Inst.AbsoluteCurrentPosition, mPoints[mProgressIndex + 1]) < mRange)
             {

@@ -6,24 +6,13 @@ using System.Text;
 using Game.Entity;
 
 using Lib.Core.Utils;
-using Lib.Core.Text;
 using Lib.Engine.Components;
-using Lib.Engine.Input;
 using Lib.Engine.GameData;
-using Lib.Engine.Math;
 using Game.Data;
-using Game.Controllers.Input;
 using UnityEngine;
-using Lib.Engine.Entity.Core;
-using Lib.Engine.Local;
-using Engine.Networking.Request;
 using Game.Controllers.Base;
-using Lib.Engine.GameData.Integration;
-using Game.UIControllers.Fleet.Components.FleetEditor;
-using Lib.Engine.Controllers.Input.Binding;
 using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.Script;
-using Game.UIControllers.Fleet.Components.FleetPopup;
 
 #endregion
 

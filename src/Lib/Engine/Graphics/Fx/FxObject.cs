@@ -5,11 +5,7 @@ using Lib.Core.Utils;
 using Lib.Engine.Descriptor;
 using Lib.Engine.Audio;
 using game.combat.comms;
-using VooDooCommsObjects;
 using UnityEngine;
-using game.testing;
-using game.session;
-using game.sound;
 
 /**
 * FxObject is just a container of FxSprites and some common logic.
@@ -395,7 +391,7 @@ namespace Lib.Engine.Graphics.Fx
               // Check whether we should create this effect or not. (Based on graphics settings and such.)
               bool isTargetingFollowing = (fxObjEventDescr.Flags & FxObjectEventDescrFxObject.Flag.TargetFollow) != 0;
               if (!isTargetingFollowing &&
-                  Singleton<Gfx>.Inst.QualitySettings.FxObjects <= QualitySettings.FxQuality.Medium2) {
+                  Singleton<Gfx>.Inst.QualitySettings.FxObjects <= GfxQualitySettings.Level.Medium) {
                 continue;
               }
 
@@ -497,7 +493,7 @@ namespace Lib.Engine.Graphics.Fx
       }
         
       // update world events
-      if (Singleton<Gfx>.Inst.QualitySettings.FxWorldEvents > QualitySettings.FxQuality.Medium1
+      if (Singleton<Gfx>.Inst.QualitySettings.FxWorldEvents > GfxQualitySettings.Level.Low
         && mDescriptor.WorldEvents != null 
          && Intensity > 0.001f
          && !timeWarp

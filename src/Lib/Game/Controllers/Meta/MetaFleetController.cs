@@ -161,8 +161,8 @@ namespace Game.Controllers.Meta
             context["homePlanet"] = string.Empty;
             context["homeSector"] = -1;
             context["isInHomeSector"] = 0;
-            context["allianceId"] = Game.Controllers.Base.BaseAllianceController.INVALID_ALLIANCE_ID;
-            context["allianceTag"] = Game.Controllers.Base.BaseAllianceController.INVALID_ALLIANCE_TAG;
+            context["allianceId"] = global::Game.Controllers.Base.BaseAllianceController.INVALID_ALLIANCE_ID;
+            context["allianceTag"] = global::Game.Controllers.Base.BaseAllianceController.INVALID_ALLIANCE_TAG;
             var escortData = context.Get("escort");
             escortData["state"] = 0;
             escortData["isTarget"] = 0;
@@ -345,7 +345,7 @@ namespace Game.Controllers.Meta
             else
             {
                 var builder = StringUtil.EmptyStringBuilder;
-                if (allianceTag.Length > 0 && allianceTag != Game.Controllers.Base.BaseAllianceController.INVALID_ALLIANCE_TAG)
+                if (allianceTag.Length > 0 && allianceTag != global::Game.Controllers.Base.BaseAllianceController.INVALID_ALLIANCE_TAG)
                 {
                   builder.Append("&#91;").Append(allianceTag).Append("&#93; ");
                 }

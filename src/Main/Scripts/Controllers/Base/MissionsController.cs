@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using Game.Entity;
-using Lib.Core.Logging;
 using Lib.Core.Utils;
 using Lib.Engine.GameData;
 

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using Game.Controllers.Base.ModuleStates;
 using Game.Controllers.Interfaces;
 using Game.Entity;
-using Game.Models.Base;
 using Game.UIControllers.TBar.Components;
 using Lib.Core.Logging;
 using Lib.Core.Process;
@@ -13,7 +12,6 @@ using Lib.Core.Utils;
 using Lib.Engine.ClientSettings;
 using Lib.Engine.Event;
 using Lib.Engine.GameData;
-using Lib.Engine.GameData.UI.Mutable;
 
 #endregion
 

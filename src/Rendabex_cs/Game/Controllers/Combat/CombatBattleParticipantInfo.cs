@@ -1,6 +1,5 @@
 using game.combat.comms;
 using Lib.Core;
-using Lib.Core.Logging;
 using Lib.Core.Utils;
 using Lib.Engine.GameData;
 using System;

@@ -1,6 +1,4 @@
-using Lib.Core.Logging;
 using Lib.Core.Utils;
-using User = game.user.comms.User;
 
 using System;
 using UnityEngine;

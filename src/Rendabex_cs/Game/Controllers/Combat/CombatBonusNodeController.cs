@@ -1,4 +1,3 @@
-using Game.Controllers.Interfaces;
 using Lib.Engine.GameData;
 using UnityEngine;
 

@@ -1,7 +1,5 @@
 using Lib.Core;
-using Lib.Core.Debug;
 using Lib.Engine.GameData;
-using Lib.Core.Logging;
 using System;
 using System.Collections.Generic;
 using System.Linq;

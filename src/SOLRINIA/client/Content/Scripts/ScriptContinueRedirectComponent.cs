@@ -1,5 +1,4 @@
 using UnityEngine;
-using Lib.Core.Presentation.Scripting.Events;
 
 namespace Game.Script
 {

@@ -1,5 +1,4 @@
 using System;
-using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Game.Entity;

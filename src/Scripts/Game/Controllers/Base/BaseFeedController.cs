@@ -1,4 +1,3 @@
-using Lib.Core.Logging;
 using Lib.Core.Process;
 
 namespace Game.Controllers.Base

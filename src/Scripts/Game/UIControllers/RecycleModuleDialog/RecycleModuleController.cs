@@ -7,8 +7,6 @@ using Game.Entity;
 using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.GameData;
 using Game.UIControllers.Common.MultiStateButton;
-using Game.UIControllers.Common.MultiStateSlider;
-using Game.UIControllers.Common.MultiStateDropdown;
 
 namespace Game.UIControllers.RecycleModuleDialog{
 	public class RecycleModuleController : DialogController 

@@ -10,8 +10,6 @@ using Lib.Engine.GameData;
 using Game.UIControllers;
 using Lib.Engine.Entity.UI.UIManagement;
 using Game.UIControllers.Common.MultiStateButton;
-using Game.UIControllers.Common.MultiStateSlider;
-using Game.UIControllers.Common.MultiStateDropdown;
 
 namespace Game.UIControllers.Relocation{
 	public class FriendSelectionController : DialogController{

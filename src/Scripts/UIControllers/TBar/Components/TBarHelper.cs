@@ -1,17 +1,10 @@
 using System;
-using Game.Events.Types.Fleet;
 using Lib.Core.Utils;
 using Lib.Engine.GameData;
-using Lib.Interfaces.Data;
-using Lib.Interfaces.Events;
 using System.Linq;
-using Game.Controllers.Ship.Hull;
 using Lib.Core;
 using Lib.Engine.Entity;
-using Game.Controllers.Player;
 using Game.Controllers.Fleet;
-using Game.Controllers.Ship;
-using Lib.Core.Configuration.Types.Localisation;
 
 #if UNITY_EDITOR || UNITY_STANDALONE_WIN
 using UnityEngine;
@@ -121,6 +114,7 @@ namespace Game.UIControllers.TBar.Components
 			DP,      // _dp1 - warpdrives
 			Research,// ru1  - refer to slot key defines
             Hull,
+            WE,      // weapons
 
 			_LastDoNotUse,
 

@@ -1,4 +1,3 @@
-using Game.Events.Types.Fleet;
 using Lib.Core;
 using UnityEngine;
 using System.Collections.Generic;

@@ -1,10 +1,10 @@
 namespace Game.UIControllers.UpgradeModuleDialog.Components
 {
-	using Game.Controllers;
-	using Game.Controllers.Base;
-	using Game.Descriptor;
-	using Game.Entity;
-	using Game.UIControllers.TBar.Components;
+	using global::Game.Controllers;
+	using global::Game.Controllers.Base;
+	using global::Game.Descriptor;
+	using global::Game.Entity;
+	using global::Game.UIControllers.TBar.Components;
 
 	using Lib.Core.Utils;
 

@@ -1,7 +1,7 @@
 namespace Game.UIControllers.UpgradeModuleDialog.Components
 {
-	using Game.Controllers.Base;
-	using Game.UIControllers.TBar.Components;
+	using global::Game.Controllers.Base;
+	using global::Game.UIControllers.TBar.Components;
 
 	using Lib.Core.Utils;
 	using Lib.Engine.Components;

@@ -80,7 +80,7 @@ namespace Game.Descriptor.UIMobile
                     if (messageCondition.Condition != null)
                     {
                         messageCondition.Expression =
-                            Utils.Singleton<ExpressionManager>.Inst.Lookup(messageCondition.Condition);
+                            Lib.Core.Utils.Singleton<ExpressionManager>.Inst.Lookup(messageCondition.Condition);
                         if (messageCondition.Expression != null)
                         {
                             messageCondition.Condition = null;

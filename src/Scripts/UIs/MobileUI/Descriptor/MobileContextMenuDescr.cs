@@ -138,7 +138,7 @@ namespace Game.Descriptor.UIMobile
                             for (int l = 0; l < BaseData[i].States[j].DynamicButtons[k].UpdateStates.Length; l++)
                             {
                                 BaseData[i].States[j].DynamicButtons[k].UpdateStates[l].Expression =
-                                    Utils.Singleton<ExpressionManager>.Inst.Lookup(
+                                    Lib.Core.Utils.Singleton<ExpressionManager>.Inst.Lookup(
                                         BaseData[i].States[j].DynamicButtons[k].UpdateStates[l].Cause
                                     );
                             }

@@ -2,12 +2,9 @@ using UnityEngine;
 using Lib.Core;
 using Lib.Core.Utils;
 using Lib.Core.Process;
-using Lib.Core.Logging;
 using Lib.Engine.GameData;
 using Lib.Engine.Components;
 using Lib.Engine.Descriptor;
-using Lib.Engine.FileSystem;
-using Lib.Engine.Version;
 using Lib.Engine.Graphics.Display;
 
 [RequireComponent(typeof(UITexture))]

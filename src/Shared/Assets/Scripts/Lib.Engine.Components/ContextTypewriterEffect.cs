@@ -8,7 +8,6 @@ using Lib.Engine.Audio;
 using Lib.Engine.GameData;
 using Lib.Core;
 using Lib.Core.Utils;
-using Lib.Core.Logging;
 
 namespace Lib.Engine.Components
 {

@@ -4,7 +4,6 @@ using Lib.Core.Process;
 using com.belvora.net.proto;
 using Lib.Core.Utils;
 using Lib.Core.Logging;
-using Lib.Core.Time;
 using ProtoBuf;
 using Lib.Engine.Comms;
 

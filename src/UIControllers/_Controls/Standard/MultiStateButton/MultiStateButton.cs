@@ -4,7 +4,6 @@ using Lib.Core.Logging;
 using Lib.Core.Utils;
 using Lib.Engine.Components;
 using Lib.Engine.Components.Interfaces;
-using Lib.Core.Experimental.Audio;
 
 
 namespace Game.UIControllers.Common.MultiStateButton

@@ -4,20 +4,13 @@ using System;
 
 using Game.Controllers.Base;
 
-using Lib.Core.Messages;
 using Lib.Core.Utils;
-using Lib.Core.Model;
-using Lib.Engine.Components.Event;
-using Lib.Common.Utils;
 using Lib.Engine.Components;
 using Lib.Engine.Event;
-using Lib.Engine.Utils;
 
 using UnityEngine;
-using Lib.Common.Utils.Events;
 
 using Game.Entity;
-using Lib.Engine.Media;
 
 #endregion
 

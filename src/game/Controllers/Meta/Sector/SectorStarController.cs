@@ -1,4 +1,3 @@
-using Game.Utils;
 using Lib.Core.Utils;
 using UnityEngine;
 

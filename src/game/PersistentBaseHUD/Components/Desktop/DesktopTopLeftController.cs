@@ -1,11 +1,7 @@
-using Game.Controllers.PlayerProfile;
 using Game.Entity;
 using Game.UIControllers.PersistentBaseHUD.Components;
-using Game.Utils;
 using Game.Controllers;
-using Game.Controllers.PlayerProfile;
 using Game.UIControllers.Common.MultiStateButton;
-using Game.UIControllers.Mission;
 using Lib.Core.Utils;
 using Lib.Engine.Components.GUI;
 using Lib.Engine.Entity.UI.UIManagement;

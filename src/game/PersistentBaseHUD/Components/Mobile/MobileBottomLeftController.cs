@@ -2,15 +2,11 @@ using UIControllers.PersistentBaseHUD.Components.Desktop;
 using Game.Entity;
 using Game.UIControllers.PersistentBaseHUD.Components;
 using Game.UIControllers.ShipFactory;
-using Game.UIControllers.Store;
 using Game.UIControllers.Common.MultiStateButton;
 using Game.Entity;
 using UIControllers.Breadcrumb;
 using Game.UIControllers.Common.MultiStateButton;
-using Game.UIControllers.Mission;
 using Lib.Core.Utils;
-using Lib.Engine.Entity.Bookmark;
-using Lib.Engine.Entity.Timer;
 using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.Event;
 using Lib.Engine.GameData;
@@ -18,7 +14,7 @@ using System.Collections.Generic;
 
 namespace UIControllers.PersistentBaseHUD.Components.Mobile
 {
-    public class MobileBottomLeftController : DesktopBottomLeftController, IKeyboardEvent
+    public class MobileBottomLeftController : DesktopBottomLeftController, IKeyboardEvent, IEvent
     {
         [UnityEngine.SerializeField] UIPlayTween PlayTween;
         [UnityEngine.SerializeField] UnityEngine.Collider ButtonCollider;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Game.Controllers.Base;
-using Game.Controllers.Map;
 using Game.UIControllers.TBar.Components;
 using Lib.Core.Data;
 using Lib.Core.Utils;
@@ -8,7 +7,6 @@ using Lib.Engine.Components;
 using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.GameData;
 using UnityEngine;
-using Lib.Core.Logging;
 using Game.Controllers.Interfaces;
 
 namespace Game.UIControllers.FleetManagerDialog.Components

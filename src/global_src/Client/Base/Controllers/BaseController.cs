@@ -9,6 +9,7 @@ using Game.Entity;
 using Game.Comms.Base;
 
 using Game.Controllers.Base;
+using ModuleStates = Game.Controllers.Base.ModuleStates;
 
 
 namespace Game.Controllers
@@ -679,7 +680,7 @@ namespace Game.Controllers
         {
             log.Info("Combat started: ", battleId);
             
-            Singleton<AudioStateMixer>.Inst.OnPeaceStateChanged(isInPeaceMode: false);
+            Singleton<AudioStateMixer>.Inst.OnPeaceStateChanged(peace: false);
         }
 
         private void ResponseOnCombatCompleted(string battleId)
@@ -694,7 +695,7 @@ namespace Game.Controllers
             
             BaseComms.RequestPostCombatHealth();
 
-            Singleton<AudioStateMixer>.Inst.OnPeaceStateChanged(isInPeaceMode: true);
+            Singleton<AudioStateMixer>.Inst.OnPeaceStateChanged(peace: true);
         }
 
 

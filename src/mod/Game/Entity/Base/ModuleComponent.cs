@@ -18,7 +18,7 @@ namespace Game.Entity.Base
 	{
 		// Fields
 		protected Module mModule = null;
-		protected SlotDescr.Slot mSlotData = null;
+		protected SlotDescr.Slot mSlotData;
 		protected Vector2 mRelativePos = Vector2.zero;
 		protected bool mRegisteredForUpdate = false;
 		protected float mSpinAnimRandWait = 0.0f;

@@ -1,6 +1,4 @@
 using Game.Controllers.Base;
-using Game.GameData;
-using Game.UIControllers.ContextExtension;
 using Lib.Engine.Components;
 using Lib.Engine.Entity;
 using Lib.Engine.Entity.UI.UIManagement;

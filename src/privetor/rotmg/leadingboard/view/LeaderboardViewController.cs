@@ -32,7 +32,7 @@ public class LeaderboardViewController : ContextComponent, IScrollViewPageFlipCo
 	private const string ROW_FORMAT_STR = "0000";
 	
 	[Serializable]
-	public class BragMessageData : KixObject
+	public class BragMessageData : TaldevexObject
 	{
 		public string Ident;
 		public string MessageId;
@@ -77,7 +77,7 @@ public class LeaderboardViewController : ContextComponent, IScrollViewPageFlipCo
 	
 	private LeaderboardResponse mLastResponse;
 	
-	private abstract class LeaderBoardRow : KixObject
+	private abstract class LeaderBoardRow : TaldevexObject
 	{
 		public abstract int Index { get; }
 		

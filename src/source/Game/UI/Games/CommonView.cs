@@ -4,14 +4,11 @@ using System.IO;
 
 using UnityEngine;
 
-using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Profile;
 using Lib.Core.Utils;
 using Lib.Engine;
 using Lib.Engine.Audio;
-using Lib.Engine.Collision;
-using Lib.Engine.Collision.Bounds;
 using Lib.Engine.Descriptor;
 using Lib.Engine.Entity;
 using Lib.Engine.Entity.UI.UIManagement;
@@ -23,7 +20,6 @@ using Game.Controllers;
 using Game.Descriptor;
 using Game.Entity;
 using Game.UIControllers.NUX;
-using Game.Utils;
 using Game.Visual;
 
 namespace Game
@@ -239,7 +235,7 @@ namespace Game
             }
         }
 
-        protected int GetSectorIndex() { return Game.Utils.MetaUtils.GetSectorIndex(mController.MapId); }
+        protected int GetSectorIndex() { return global::Game.Utils.MetaUtils.GetSectorIndex(mController.MapId); }
 
         public virtual void ReloadBackground() { }
         protected void InitBackground(BackgroundSystemDescr.Element bgElement, bool isPlanet)
@@ -391,10 +387,10 @@ namespace Game
             float moveIntensityHold = Mathf.Clamp01(mCameraMovementIntensityHold);
 
             HudKeyframeInterpolators[(int)GfxKeyframeData.InterpolatorType.Zoom] = zoom;
-            HudKeyframeInterpolators[(int)GfxKeyframeData.InterpolatorType.IsMovingQuick] = moveIntensity;
-            HudKeyframeInterpolators[(int)GfxKeyframeData.InterpolatorType.IsMovingQuickAndZoom] = (moveIntensity + zoom) * 0.5f;
-            HudKeyframeInterpolators[(int)GfxKeyframeData.InterpolatorType.IsMovingSlow] = moveIntensityHold;
-            HudKeyframeInterpolators[(int)GfxKeyframeData.InterpolatorType.IsMovingSlowAndZoom] = (moveIntensityHold + zoom) * 0.5f;
+            HudKeyframeInterpolators[(int)GfxKeyframeData.InterpolatorType.CameraMovement] = moveIntensity;
+            HudKeyframeInterpolators[(int)GfxKeyframeData.InterpolatorType.CameraMovementAndZoom] = (moveIntensity + zoom) * 0.5f;
+            HudKeyframeInterpolators[(int)GfxKeyframeData.InterpolatorType.CameraMovementHold] = moveIntensityHold;
+            HudKeyframeInterpolators[(int)GfxKeyframeData.InterpolatorType.CameraMovementAndZoomHold] = (moveIntensityHold + zoom) * 0.5f;
         }
 
         private void UpdateLensFlareScale()
@@ -659,7 +655,7 @@ namespace Game
 
 
             bool forceRefresh = true;
-            if (isGameView && platform == GfxQualitySettings.Platform.Windows)
+            if (isGameView && platform == GfxQualitySettings.Platform.Desktop)
                 forceRefresh = ForceRefreshHud;
             ForceRefreshHud = false;
 
@@ -797,7 +793,7 @@ namespace Game
             FromDisplayPos(d.x, d.y, x, y, out gameX, out gameY);
         }
 
-        public virtual void OnContextMenuClick(ObjectController controller, Game.UIControllers.ContextMenu.ContextMenuController.ContextButton type)
+        public virtual void OnContextMenuClick(ObjectController controller, global::Game.UIControllers.ContextMenu.ContextMenuController.ContextButton type)
         {
         }
 

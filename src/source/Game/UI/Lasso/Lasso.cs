@@ -11,8 +11,6 @@ using Game.Entity;
 using UnityEngine;
 using Lib.Engine.Graphics;
 using Lib.Engine.Graphics.Display;
-using Lib.Engine.Graphics.Utility;
-using Lib.Engine.Graphics.ColorInfo;
 
 public class Lasso : Disposable
 {

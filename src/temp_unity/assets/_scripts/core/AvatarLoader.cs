@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using UnityEngine;

@@ -9,75 +9,29 @@ using Lib.Core;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 
-using Lib.Engine.Entity.UI.Tooltip;
 using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.GameData;
-using Lib.Engine.Network;
-using Lib.Engine.Util;
 using Lib.Engine.Audio;
-using Lib.Engine.Entity.UI.UIMarker;
-using Game.Comms.Frontpage;
-using Game.Comms.DirectoryServer;
-using Game.Comms.WebService;
 using Game.Comms.Framework;
-using Game.Constants;
 using Game.Controllers.Base;
-using Game.Controllers.Item;
 using Game.Controllers.Managers;
-using Game.Controllers.Module;
 using Game.Controllers.Fleet;
-using Game.Controllers.Timer;
-using Game.Controllers.Unknown;
 
 using Game.Descriptor;
 using Game.Descriptor.Framework;
-using Game.Descriptor.Instance;
 
-using Game.Entities.ObjectMap;
 
-using Game.Network;
 
-using Game.UIConfig;
-using Game.UIConfig.Alliance;
-using Game.UIConfig.FAQ;
-using Game.UIConfig.Leaderboard;
-using Game.UIConfig.HUD;
-using Game.UIConfig.Mail;
-using Game.UIConfig.Player;
-using Game.UIConfig.RallyPoint;
-using Game.UIConfig.Storage;
-using Game.UICallbacks.HullSelector;
 using Game.UIControllers;
 
 using Game.UIControllers.HullSelector;
-using Game.UIControllers.Purchasing;
-using Game.UIControllers.HUD;
 
-using Game.UIWidgets.Alliance;
-using Game.UIWidgets.Leaderboard;
-using Game.UIWidgets.Mail;
-using Game.UIWidgets.RallyPoint;
-using Game.UIWidgets.Storage;
-using Game.UIWidgets.ItemDetails;
 
 using Game.Entity;
 
-using Lib.Core.Interface;
 
-using Game.BattleReport.View;
-using Game.UIComponents.NGUI;
-using Game.EventHandler;
-using Game.Layer;
-using Game.Modules;
-using Game.Notification;
-using Game.Sound;
-using Game.Comms.PhaseMatch;
 
-using Game.MapCommands;
 
-using Lib.Engine.Entity.Layer;
-using Lib.Engine.Entity.EventHandler;
-using Lib.Engine.GameData.Property;
 
 
 namespace Game.Entity

@@ -368,7 +368,7 @@ namespace Lib.Core.Utils
             return text;
         }
 
-        public static string FormatNumberPlacesStr(string text)
+        public static string FormatNumberPlacesStr(this string text)
         {
             if (text.Length == 0)
             {
@@ -572,7 +572,7 @@ namespace Lib.Core.Utils
                     case 'E':
                         break;
                     case 'a':
-                        text = Math.Abs(float.Parse(text)).ToString();
+                        text = System.Math.Abs(float.Parse(text)).ToString();
                         break;
                     case 'f':
                         text = text.Split(' ')[0];
@@ -598,7 +598,7 @@ namespace Lib.Core.Utils
             return str;
         }
 
-        public static string UnsanitiseString(string str)
+        public static string UnsanitiseString(this string str)
         {
             foreach (var replacement in NGUIText.htmlCodeReplacements)
             {

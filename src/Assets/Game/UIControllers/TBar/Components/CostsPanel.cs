@@ -1,13 +1,9 @@
 using UnityEngine;
 using Lib.Core;
 using Lib.Core.Utils;
-using Lib.Entity;
 using Game.Entity;
 using Game.Controllers;
-using Lib.Engine.Util;
 using Game.Controllers.Base;
-using VCProto;
-using Game.MTPanel;
 
 namespace Game.UIControllers.TBar.Components
 {

@@ -1,6 +1,5 @@
 using UnityEngine;
 using Lib.Core;
-using Lib.Entity;
 using Game.Entity;
 using Game.Controllers;
 using Lib.Engine.Components;

@@ -7,7 +7,6 @@ using Game.Controllers;
 using Game.Controllers.Base;
 using Game.UIControllers.Common.ContextSwitch;
 using Game.UIControllers.Common.MultiStateButton;
-using Game.UIControllers.Common.ChampionCard;
 using Game.UIControllers.HullSelector.Components;
 using Game.UIControllers.FleetManagerDialogV2;
 using System;
@@ -232,7 +231,7 @@ namespace Game.UIControllers.HullSelector
 		{
 		}
 		
-		void HandleOnSwitchDoubleClickedEvent(int switchIndex, Game.UIControllers.Common.ContextSwitch.SwitchGroup.SWITCH_GROUP level, string category)
+		void HandleOnSwitchDoubleClickedEvent(int switchIndex, global::Game.UIControllers.Common.ContextSwitch.SwitchGroup.SWITCH_GROUP level, string category)
 		{
 			if(mHullList.mShipDetails.CurrentShipInFleet())
 			{

@@ -17,7 +17,7 @@ namespace Game.UIControllers.HullSelector.Components
 		
 		#endregion
 		
-		protected override Game.UIControllers.Common.ContextSwitch.ContextSwitch SetUpSwitch(Game.UIControllers.Common.ContextSwitch.ContextSwitch s, BaseObjectController controller)
+		protected override global::Game.UIControllers.Common.ContextSwitch.ContextSwitch SetUpSwitch(global::Game.UIControllers.Common.ContextSwitch.ContextSwitch s, BaseObjectController controller)
 		{
 			(s as Hull).mShipDetails = mShipDetails;
 			if(mCategory != null)
@@ -32,9 +32,9 @@ namespace Game.UIControllers.HullSelector.Components
 			return s;
 		}
 
-		public override Game.UIControllers.Common.ContextSwitch.ContextSwitch AddSwitch (BaseObjectController controllers)
+		public override global::Game.UIControllers.Common.ContextSwitch.ContextSwitch AddSwitch (BaseObjectController controllers)
 		{
-			Game.UIControllers.Common.ContextSwitch.ContextSwitch s = base.AddSwitch (controllers);
+			global::Game.UIControllers.Common.ContextSwitch.ContextSwitch s = base.AddSwitch (controllers);
 			if(mLayoutTable != null)
 			{
 				mLayoutTable.repositionNow = true;

@@ -7,8 +7,6 @@ using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Core.Utils;
 using Game.Entity;
 using Game.UIControllers.Common.MultiStateButton;
-using Game.UIControllers.Common.MultiStateSlider;
-using Game.UIControllers.Common.MultiStateDropdown;
 using Game.UIControllers.Bookmarks;
 
 namespace Game.UIControllers

@@ -232,7 +232,7 @@ namespace Game
 
 			ITutorialTag	tagObject	= null;
 
-			Game.Entity.ControlledEntity	controlled	= e as Game.Entity.ControlledEntity;
+			global::Game.Entity.ControlledEntity	controlled	= e as global::Game.Entity.ControlledEntity;
 			if ( controlled != null )
 				tagObject	= controlled.Controller as ITutorialTag;
 			else if ( targetId >= 0 )

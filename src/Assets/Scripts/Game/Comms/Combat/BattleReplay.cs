@@ -25,7 +25,7 @@ namespace Game.Comms.Combat
 		private const uint KEY_FRAME_DESC_SIZE = 8;
 
 		List<BattleState> mPendingBattleStates;
-		VCProto mProtoBuffSerialiser = new VCProto ();
+		com.belvora.net.proto.VCProto mProtoBuffSerialiser = new com.belvora.net.proto.VCProto ();
 
 		long mTimeOffset;
 		UnityEngine.WWW mRequest;

@@ -14,7 +14,6 @@ using Game.Controllers;
 using Game.Descriptor.Combat;
 using Game.Descriptor;
 
-using Game.Descriptor.Effects;
 
 using System.Collections.Generic;
 
@@ -208,7 +207,7 @@ namespace Game.Entity.Combat {
 					if (visual.TriggerTriggerFx) {
 						visual.TriggerTriggerFx = false;
 
-						visual.TriggerFxId = fxm.CreateFxObjectInternal(visual.Desc.TriggerFx, backPosX, backPosY, (visual.Controller.TargetIsShip ? FxObject.Flag.IsShip : FxObject.Flag.None));
+						visual.TriggerFxId = fxm.CreateFxObjectInternal(visual.Desc.TriggerFx, backPosX, backPosY, (visual.Controller.TargetIsShip ? FxObject.Flag.TargetShip : FxObject.Flag.None));
 					} else if (visual.TriggerFxId != 0) {
 						FxObject fxObject = fxm.GetFxObjectInternalId(visual.TriggerFxId);
 
@@ -222,9 +221,9 @@ namespace Game.Entity.Combat {
 
 					if (visual.UpdateTargetFx || (!visual.IsUntargetted && visual.TargetFxId == 0)) {
 						if (!missing) {
-							FxObject.Flag fxFlags = (visual.Controller.TargetIsShip ? FxObject.Flag.IsShip : FxObject.Flag.None);
+							FxObject.Flag fxFlags = (visual.Controller.TargetIsShip ? FxObject.Flag.TargetShip : FxObject.Flag.None);
 
-							fxFlags |= (visual.Controller.TargetShielded ? FxObject.Flag.HasShieldUp : FxObject.Flag.None);
+							fxFlags |= (visual.Controller.TargetShielded ? FxObject.Flag.TargetShielded : FxObject.Flag.None);
 
 							if (visual.HittingTarget) {
 								fxm.DisposeFxObjectInternalId(visual.TargetFxId);

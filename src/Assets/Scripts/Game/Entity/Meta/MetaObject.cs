@@ -1,6 +1,5 @@
 using Lib.Core;
 using Lib.Core.Process;
-using Lib.Core.Extensions;
 using Lib.Core.Logging;
 
 using Lib.Engine.Graphics;
@@ -15,11 +14,11 @@ namespace Game.Entity.Meta
 	public struct MetaFxInstance 
 	{
 		public uint Id;
-		public Game.Descriptor.FxPlacementDescr FxPlacement;
+		public global::Game.Descriptor.FxPlacementDescr FxPlacement;
 		public bool DirectionAlwaysUp;
 		public bool SelectionEffect;
 
-		public MetaFxInstance( uint id0, Game.Descriptor.FxPlacementDescr fxDesc, bool alwaysUp, bool selectionEffect)
+		public MetaFxInstance( uint id0, global::Game.Descriptor.FxPlacementDescr fxDesc, bool alwaysUp, bool selectionEffect)
 		{
 			Id = id0 ;
 			FxPlacement = fxDesc ;
@@ -99,7 +98,7 @@ namespace Game.Entity.Meta
         }
 
 
-        public override void InitController(Game.Controllers.ObjectController controller)
+        public override void InitController(global::Game.Controllers.ObjectController controller)
         {
             base.InitController(controller);
             if (controller is MetaFleetController)
@@ -107,12 +106,12 @@ namespace Game.Entity.Meta
                 mCullAreaExtraWidth = 600;
                 mCullAreaExtraHeight = 100;
             }
-            else if (controller is Game.Controllers.Meta.Planet.PlanetAsteroidController)
+            else if (controller is global::Game.Controllers.Meta.Planet.PlanetAsteroidController)
             {
                 mCullAreaExtraWidth = 100;
                 mCullAreaExtraHeight = 60;
             }
-            else if (controller is Game.Controllers.Meta.Planet.PlanetBaseController)
+            else if (controller is global::Game.Controllers.Meta.Planet.PlanetBaseController)
             {
                 mCullAreaExtraWidth = 2000;
                 mCullAreaExtraHeight = 2000;
@@ -169,7 +168,7 @@ namespace Game.Entity.Meta
             }
         }
 
-        public virtual void OnMessageForViewReceived ( Game.Controllers.ObjectController.MessageForView message, Game.Controllers.ObjectController obj )
+        public virtual void OnMessageForViewReceived ( global::Game.Controllers.ObjectController.MessageForView message, global::Game.Controllers.ObjectController obj )
 	    {
 	
 	    }
@@ -230,7 +229,7 @@ namespace Game.Entity.Meta
 		{
 			Lib.Core.Utils.Singleton<Lib.Engine.Event.InputManager>.Inst.LastProcessedAction = "DefaultMetaObjectSelect";
 
-            if (mView != null && Lib.Core.Utils.Singleton<Game.Controllers.Managers.FleetManager>.Inst.CurrentSelectedFleet != null && Lib.Core.Utils.Singleton<Game.Controllers.Managers.FleetManager>.Inst.CurrentSelectedFleet.IsAvailableForInteraction() && mView.OnNewContextMenuTarget(this))
+            if (mView != null && Lib.Core.Utils.Singleton<global::Game.Controllers.Managers.FleetManager>.Inst.CurrentSelectedFleet != null && Lib.Core.Utils.Singleton<global::Game.Controllers.Managers.FleetManager>.Inst.CurrentSelectedFleet.IsAvailableForInteraction() && mView.OnNewContextMenuTarget(this))
             {
                     mView.OnActionNodeTarget(this);
             }
@@ -282,7 +281,7 @@ namespace Game.Entity.Meta
         protected override void OnStateChanged(string label)
         {
             DisposeAllEffects(mEffects);
-            Game.Descriptor.Meta.MetaObjectDescr descr = mDescr as Game.Descriptor.Meta.MetaObjectDescr;
+            global::Game.Descriptor.Meta.MetaObjectDescr descr = mDescr as global::Game.Descriptor.Meta.MetaObjectDescr;
             if (descr != null)
             {
                 if (descr.FxPlacements != null && descr.FxPlacements.Length > 0)
@@ -450,7 +449,7 @@ namespace Game.Entity.Meta
                     mStaticVisual.Color = mView.AsteroidLevelTextColor;
                 }
             }
-            if (mTimerVisual != null && GetMetaObjectController is Game.Controllers.Meta.Planet.PlanetAsteroidController)
+            if (mTimerVisual != null && GetMetaObjectController is global::Game.Controllers.Meta.Planet.PlanetAsteroidController)
             {
                 mTimerVisual.SetPosition ( posX, posY ) ;
                 if (mTimerVisual is GfxContainer)
@@ -533,7 +532,7 @@ namespace Game.Entity.Meta
 	            for (int i = 0; i < n; i++)
 	            {
 	                MetaFxInstance effectInst = collection[i];
-	                Game.Descriptor.FxPlacementDescr fxDesc = effectInst.FxPlacement;
+	                global::Game.Descriptor.FxPlacementDescr fxDesc = effectInst.FxPlacement;
 					FxObject fxObj = fxMan.GetFxObjectInternalId(effectInst.Id);
 					
 	                if (fxObj != null)
@@ -601,12 +600,12 @@ namespace Game.Entity.Meta
 			}
         }
 
-        public void EffectsCreateForState(string stateName, Game.Descriptor.FxPlacementDescr[] placements, System.Collections.Generic.List<MetaFxInstance > collection)
+        public void EffectsCreateForState(string stateName, global::Game.Descriptor.FxPlacementDescr[] placements, System.Collections.Generic.List<MetaFxInstance > collection)
         {
             if (!IsHidden && placements != null)
             {
                 FxManager fxMan = Gfx.Inst.FxManager;
-                foreach (Game.Descriptor.FxPlacementDescr placement in placements)
+                foreach (global::Game.Descriptor.FxPlacementDescr placement in placements)
                 {
 					bool isDefault = placement.State == "default" ;
 					if (isDefault || placement.State == stateName)
@@ -639,7 +638,7 @@ namespace Game.Entity.Meta
         {
             if (GetEffectID(effectType, mSpecialEffects) == -1)
             {
-                Game.Descriptor.Meta.MetaObjectDescr descr = mDescr as Game.Descriptor.Meta.MetaObjectDescr;
+                global::Game.Descriptor.Meta.MetaObjectDescr descr = mDescr as global::Game.Descriptor.Meta.MetaObjectDescr;
                 if (descr != null)
                 {
                     if (descr.SpecialFxPlacements != null && descr.SpecialFxPlacements.FxPlacements != null)
@@ -739,7 +738,7 @@ namespace Game.Entity.Meta
 		
         protected override void InitVisual()
         {
-            Game.Descriptor.Meta.MetaObjectDescr descr = mDescr as Game.Descriptor.Meta.MetaObjectDescr;
+            global::Game.Descriptor.Meta.MetaObjectDescr descr = mDescr as global::Game.Descriptor.Meta.MetaObjectDescr;
             if (descr != null)
             {
                 if (descr.StaticUrl != null && descr.StaticUrl.Length > 0)
@@ -747,7 +746,7 @@ namespace Game.Entity.Meta
                     Gfx.Inst.createInstance(descr.StaticUrl, Call<GfxDisplay>.Make(new Delegate<GfxDisplay>(OnStaticVisualsLoaded)));
                 }
             }
-			if ( GetMetaObjectController is Game.Controllers.Meta.Planet.PlanetAsteroidController )
+			if ( GetMetaObjectController is global::Game.Controllers.Meta.Planet.PlanetAsteroidController )
 			{
                 Gfx.Inst.createInstance("sector/asteroid/common/timer/visual.txt", Call<GfxDisplay>.Make(new Delegate<GfxDisplay>(OnTimerVisualsLoaded)));				
 			}
@@ -763,7 +762,7 @@ namespace Game.Entity.Meta
         {
             mStaticVisual = disp;
             mStaticVisual.SetContext(CurrentContext);
-            Game.Descriptor.Meta.MetaObjectDescr descr = mDescr as Game.Descriptor.Meta.MetaObjectDescr;
+            global::Game.Descriptor.Meta.MetaObjectDescr descr = mDescr as global::Game.Descriptor.Meta.MetaObjectDescr;
             if (descr.StaticUrl != null)
             {
                 this.StaticUrlZoomCutOff = descr.StaticUrlZoomCutOff;

@@ -150,7 +150,7 @@ namespace Game.UIControllers {
 					buttonSetups,
 					Call<GameObject>.Make(OnCloseLocateFailed),
 					true,
-					gfxPath: "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab"
+					prefab: "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab"
 				);
 
 				return;
@@ -162,7 +162,7 @@ namespace Game.UIControllers {
 			}
 			else
 			{
-				RootView.Inst.RequestMetaView(Data.MapId,scrollTo: Data.Pos);
+				RootView.Inst.RequestMetaView(Data.MapId, viewPosition: Data.Pos);
 			}
 
 			RootView.Inst.CloseBookmarksPanel();
@@ -175,7 +175,7 @@ namespace Game.UIControllers {
 
 		public void OnEditClick() {
 			if(mSlideToNewIndex || mFunctionsLocked) {return;}
-			UIManager.Inst.QueueDialog("RenameBookmark", "UIAssets/Prefabs/Bookmarks/RenameBM.prefab", Call<GameObject>.Make(OnBookmarkEditorOpen));
+			UIManager.Inst.QueueDialog("RenameBookmark", "UIAssets/Prefabs/Bookmarks/RenameBM.prefab", Call<GameObject>.Make(OnBookmarkEditorOpen), RootView.LAYER_PRIMARY_SUB_DIALOGS);
 		}
 
 		public void OnDeleteClick() {

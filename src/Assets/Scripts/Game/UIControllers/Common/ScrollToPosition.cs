@@ -1,15 +1,10 @@
 using UnityEngine;
-using Lib.Core.DataBinding;
 using Game.Entity;
 using Game.Controllers;
-using Game.GameData;
-using Game.GameCamera;
-using Lib.GameData.Logic;
 using Game.UIControllers.TBar;
 using Game.UIControllers.TBar.Components;
 using Lib.Core;
 using System.Linq;
-using Game.GameData.Logic;
 
 namespace Game.UIControllers.Common
 {

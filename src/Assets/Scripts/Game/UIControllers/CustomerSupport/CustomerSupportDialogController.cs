@@ -340,7 +340,7 @@ namespace Game.UIControllers.CustomerSupport
             Singleton<UIManager>.Inst.QueueDialog("Control Settings Popup", 
                                                   "UIAssets/Prefabs/CustomerSupport/CSCategoryPopup.prefab",
                                                   Call<GameObject>.Make(OnCategoryPopupLoaded), 
-                                                  UIManager.UI_Layer.Popup_3);
+                                                  RootView.LAYER_PRIMARY_SUB_DIALOGS);
         }
 
 

@@ -4,7 +4,6 @@ using Lib.Core.Utils;
 using Lib.Engine.Components.GUI;
 using Lib.Engine.Entity.UI.UIManagement;
 using Game.Entity;
-using Game.Entity.Physical;
 using Lib.Engine.Components;
 using Lib.Engine.GameData;
 using Game.Utils;

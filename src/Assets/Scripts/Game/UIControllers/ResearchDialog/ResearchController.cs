@@ -89,7 +89,7 @@ namespace Game.UIControllers.ResearchDialog
 		        mTBar.Init(this);
 
 		        // every lab for the controller..
-		        ModuleController[] controls = Controller.FindAllObjectsOf<ModuleController>();
+		        ModuleController[] controls = Controller.FindAllObjectsOf<ModuleController>().ToArray();
 		        for (int i = 0; i < controls.Length; ++i )
 		        {
 			        ModuleController cont = controls[ i ];

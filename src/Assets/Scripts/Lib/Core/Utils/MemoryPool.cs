@@ -1,3 +1,4 @@
+using Lib.Core;
 using System.Collections;
 using System.Collections.Generic;
 

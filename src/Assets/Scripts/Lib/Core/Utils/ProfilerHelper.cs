@@ -1,3 +1,4 @@
+using Lib.Core;
 using System;
 
 public static class ProfilerHelper {

@@ -4,7 +4,6 @@ using ProtoBuf;
 using ProtoBuf.Meta;
 using Ionic.Zlib;
 
-using Lib.Core.Logging;
 
 namespace Lib.Core.Utils {
 	/// Delimited will not work well in the current pattern that is being used. Currently I've been using a tiered model

@@ -1,6 +1,7 @@
 using UnityEngine;
 using System;
 using System.Collections.Generic;
+using Lib.Core.Utils;
 
 // this is a singleton style singleton just for easy of binding through the app.
 public class Services : Singleton<Services> {

@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using Lib.Core.Logging;
-using Lib.Core.Series;
 using Lib.Core.Utils;
 
 namespace Lib.Engine.Comms {

@@ -1,18 +1,14 @@
 using Game.Controllers.Base;
 using Game.UIControllers.Common;
 using Game.UIControllers.Common.ContextSwitch;
-using Game.UIControllers.Common.ContextIndications;
 using Lib.Core.Utils;
 using Lib.Engine.Components;
 using UnityEngine;
-using Lib.Engine.Utils;
 using Game.UIControllers.Common.MultiStateButton;
 using Lib.Engine.GameData;
 using Game.Entity;
 using Game.UIControllers.StoreDialog;
 using Lib.Engine.Entity.UI;
-using Lib.Engine.Sound;
-using GameShared._work.Code.Engine.Sound;
 
 namespace Game.UIControllers.StoreDialog.Components.Blueprints
 {
@@ -98,7 +94,7 @@ namespace Game.UIControllers.StoreDialog.Components.Blueprints
 
             if (mStats == null)
             {
-                mStats = mDetailsPanelContextPath.gameObject.GetComponent<Game.UIControllers.StoreDialog.Components.Blueprints.BlueprintDetailsPanel>().StatsList;
+                mStats = mDetailsPanelContextPath.gameObject.GetComponent<global::Game.UIControllers.StoreDialog.Components.Blueprints.BlueprintDetailsPanel>().StatsList;
             }
 
             if (selected)

@@ -5,11 +5,8 @@ using Game.UIControllers.Common.AccordionList;
 using Lib.Engine.Components;
 using Lib.Core.Utils;
 using Lib.Engine.GameData;
-using Lib.Engine.Components.Localization;
 using Lib.Engine.Entity.UI;
 
-using Lib.Engine.Sound;
-using GameShared._work.Code.Engine.Sound;
 
 namespace Game.UIControllers.StoreDialog.Components.Blueprints
 {

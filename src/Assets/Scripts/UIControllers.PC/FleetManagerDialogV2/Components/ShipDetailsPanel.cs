@@ -13,7 +13,6 @@ using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.GameData;
-using Lib.Engine.Mesh;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -22,7 +21,7 @@ namespace Game.UIControllers.FleetManagerDialogV2.Components
 {
     public class ShipDetailsPanel : DetailsPanel
     {
-        private static Lib.Core.Logging.Logger log = Log.GetLoggerForClass(typeof(Game.UIControllers.FleetManagerDialog.Components.FleetDetailsPanel));
+        private static Lib.Core.Logging.Logger log = Log.GetLoggerForClass(typeof(global::Game.UIControllers.FleetManagerDialog.Components.FleetDetailsPanel));
 
         public GameObject TriggerObject
         {
@@ -127,7 +126,7 @@ namespace Game.UIControllers.FleetManagerDialogV2.Components
             }
         }
 
-        public override void SetContext(Game.Controllers.Base.BaseObjectController controller)
+        public override void SetContext(global::Game.Controllers.Base.BaseObjectController controller)
         {
             base.SetContext(controller);
             int health = 0;
@@ -138,7 +137,7 @@ namespace Game.UIControllers.FleetManagerDialogV2.Components
                 {
                     mBaseShipController.OnRepaired -= OnShipRepaired;
                 }
-                mBaseShipController = controller as Game.Controllers.Base.BaseShipController;
+                mBaseShipController = controller as global::Game.Controllers.Base.BaseShipController;
                 if (mBaseShipController != null)
                 {
                     LoadPaperDoll(mBaseShipController);
@@ -351,7 +350,7 @@ namespace Game.UIControllers.FleetManagerDialogV2.Components
 
         private void RegisterShipFactory()
         {
-            mShipFactoryController = Singleton<RootView>.Inst.BaseControl.GetMainBaseObject("ShipFactory") as Game.Controllers.Base.ModuleController;
+            mShipFactoryController = Singleton<RootView>.Inst.BaseControl.GetMainBaseObject("ShipFactory") as global::Game.Controllers.Base.ModuleController;
 
             // The context data for this panel is across two contexts, listen for 
             // the ship factory coming on and off-line so we can swap out the binding
@@ -426,10 +425,10 @@ namespace Game.UIControllers.FleetManagerDialogV2.Components
 
                 // Huge hack - knowing about how the factory is navigated to is crazy here!
                 
-                if (mParentDialog is Game.UIControllers.HullSelector.HullSelectorController && mTriggerObject != null)
+                if (mParentDialog is global::Game.UIControllers.HullSelector.HullSelectorController && mTriggerObject != null)
                 {
 
-                    Game.UIControllers.HullSelector.Components.Hull hull = mTriggerObject.GetComponent<Game.UIControllers.HullSelector.Components.Hull>();
+                    global::Game.UIControllers.HullSelector.Components.Hull hull = mTriggerObject.GetComponent<global::Game.UIControllers.HullSelector.Components.Hull>();
                     hull.QuedForRefit = true;
 
                 }
@@ -441,7 +440,7 @@ namespace Game.UIControllers.FleetManagerDialogV2.Components
                 }
             }
         }
-        private void OnNewBaseObject(Game.Controllers.Base.BaseObjectController obj)
+        private void OnNewBaseObject(global::Game.Controllers.Base.BaseObjectController obj)
         {
             if (obj is EditHullController)
             {
@@ -461,9 +460,9 @@ namespace Game.UIControllers.FleetManagerDialogV2.Components
             {
                 Singleton<RootView>.Inst.BaseComms.RecycleRequest(mCurrentController.Id);
 
-                if (mParentDialog is Game.UIControllers.HullSelector.HullSelectorController && mTriggerObject != null)
+                if (mParentDialog is global::Game.UIControllers.HullSelector.HullSelectorController && mTriggerObject != null)
                 {
-                    Game.UIControllers.HullSelector.Components.Hull hull = mTriggerObject.GetComponent<Game.UIControllers.HullSelector.Components.Hull>();
+                    global::Game.UIControllers.HullSelector.Components.Hull hull = mTriggerObject.GetComponent<global::Game.UIControllers.HullSelector.Components.Hull>();
                     hull.QuedForScrap = true;
                 }
             }
@@ -484,7 +483,7 @@ namespace Game.UIControllers.FleetManagerDialogV2.Components
                         {
                             var fleetShipsDict = fleet.getFleetShips();
                             // locate this ship in the fleet
-                            foreach (KeyValuePair<int, Game.Controllers.Base.BaseShipController> kvPair in fleetShipsDict)
+                            foreach (KeyValuePair<int, global::Game.Controllers.Base.BaseShipController> kvPair in fleetShipsDict)
                             {
                                 if (kvPair.Value.Id == mBaseShipController.Id)
                                 {
@@ -493,9 +492,9 @@ namespace Game.UIControllers.FleetManagerDialogV2.Components
 
                                     Singleton<Lib.Engine.ClientSettings.ClientSettingsManager>.Inst.AddHull(mBaseShipController.Id);
 
-                                    if (mParentDialog is Game.UIControllers.HullSelector.HullSelectorController && mTriggerObject != null)
+                                    if (mParentDialog is global::Game.UIControllers.HullSelector.HullSelectorController && mTriggerObject != null)
                                     {
-                                        Game.UIControllers.HullSelector.Components.Hull hull = mTriggerObject.GetComponent<Game.UIControllers.HullSelector.Components.Hull>();
+                                        global::Game.UIControllers.HullSelector.Components.Hull hull = mTriggerObject.GetComponent<global::Game.UIControllers.HullSelector.Components.Hull>();
                                         hull.mFleetID.SetActive(false);
                                         mFleetBind.gameObject.SetActive(false);
                                         mFleetButtonBind.RefreshContext();
@@ -507,10 +506,10 @@ namespace Game.UIControllers.FleetManagerDialogV2.Components
                         }
                     }
                 }
-                else if (mParentDialog is Game.UIControllers.HullSelector.HullSelectorController)
+                else if (mParentDialog is global::Game.UIControllers.HullSelector.HullSelectorController)
                 {
                     Singleton<Lib.Engine.ClientSettings.ClientSettingsManager>.Inst.RemoveHull(mBaseShipController.Id);
-                    (mParentDialog as Game.UIControllers.HullSelector.HullSelectorController).AddShipToFleet(mRepairYard.Id, mBaseShipController);
+                    (mParentDialog as global::Game.UIControllers.HullSelector.HullSelectorController).AddShipToFleet(mRepairYard.Id, mBaseShipController);
                 }
             }
         }

@@ -1,12 +1,9 @@
 using UnityEngine;
 using Lib.Core;
 using Lib.Core.Utils;
-using Game.Utils;
-using Game.Logic;
 using Game.Controllers;
 using Lib.Engine.Components;
 using Game.Entity;
-using Game.Logic.Descriptors;
 using Game.Controllers.Managers;
 using Game.Controllers.Base;
 using Lib.Engine.GameData;

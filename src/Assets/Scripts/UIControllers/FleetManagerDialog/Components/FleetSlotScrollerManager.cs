@@ -1,7 +1,6 @@
 using Game.Controllers.Base;
 using Game.Controllers.Meta;
 using Game.UIControllers.TBar.Components;
-using Lib.Core.Anim;
 using UnityEngine;
 
 namespace Game.UIControllers.FleetManagerDialog.Components

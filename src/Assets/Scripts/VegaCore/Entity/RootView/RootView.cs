@@ -11,12 +11,9 @@ using Game.Comms.Platform;
 using Game.Comms.Sector;
 using Game.Controllers;
 using Game.Controllers.Base;
-using Game.Controllers.Base.UI;
 using Game.Controllers.Managers;
 using Game.Descriptor;
 using Game.Descriptor.Framework;
-using Game.Entity.Events;
-using Game.UIControllers.ConstructionDialog;
 using Game.UIControllers.PlayerFeed;
 using Lib.Core.Data;
 using Lib.Core.Logging;
@@ -27,14 +24,10 @@ using Lib.Engine.Audio;
 using Lib.Engine.Descriptor;
 using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.Event;
-using Lib.Engine.Event.Processes;
 using UnityEngine;
-using Game.Assets.Dev.Scripts.Base.UI;
+using Vector2 = UnityEngine.Vector2;
 using Game.Utils;
-using Lib.Core.HelpScreens;
 using Lib.Engine.Analytics;
-using Lib.Engine.Descriptor.ServerFile;
-using Lib.Engine.Entity.Key;
 using GameData = Lib.Engine.GameData;
 
 namespace Game.Entity

@@ -294,7 +294,7 @@ namespace Game {
         private static string[]                                                         mResearchListTAL                = null;
         private static string[]                                                         mBlueprintsList                 = null;
         private static string[]                                                         mEventBlueprints                = null;
-        private static Game.Data.FleetLevelRange[]                                      mAttackableFleetLevelData       = null;
+        private static global::Game.Data.FleetLevelRange[]                                      mAttackableFleetLevelData       = null;
         private Lib.Core.Process.Call                                           mOnComplete;
         private bool                                                            mCostDiscountEnabled            = false;
         private bool                                                            mCostCalcLoaded                 = false;
@@ -353,7 +353,7 @@ namespace Game {
             get { return mEventBlueprints; }
         }
 
-        public Game.Data.FleetLevelRange[] AttackableFleetLevels
+        public global::Game.Data.FleetLevelRange[] AttackableFleetLevels
         {
             get { return mAttackableFleetLevelData; }
         }
@@ -495,7 +495,7 @@ namespace Game {
 
         void ParseAttackableFleetLevels()
         {
-            var tmp = new List<Game.Data.FleetLevelRange>();
+            var tmp = new List<global::Game.Data.FleetLevelRange>();
             var aflList = Context.Root.Get("attackThresholds.attackableFleetLevel");
 
             if (aflList != null)
@@ -1396,7 +1396,7 @@ namespace Game {
                         bool value = false;
                         if (!bool.TryParse(propValue, out value))
                         {
-                            Game.GameState.log.Error("Failed to parse bool key value. Key=\"", key, "\", Property=\"", prop, "\", Property Value=", propValue);
+                            global::Game.GameState.log.Error("Failed to parse bool key value. Key=\"", key, "\", Property=\"", prop, "\", Property Value=", propValue);
                         }
                         else
                         {
@@ -1408,7 +1408,7 @@ namespace Game {
                         float value = 0.0f;
                         if (!float.TryParse(propValue, out value))
                         {
-                            Game.GameState.log.Error("Failed to parse float key value. Key=\"", key, "\", Property=\"", prop, "\", Property Value=", propValue);
+                            global::Game.GameState.log.Error("Failed to parse float key value. Key=\"", key, "\", Property=\"", prop, "\", Property Value=", propValue);
                         }
                         else
                         {
@@ -1420,7 +1420,7 @@ namespace Game {
                         int value = 0;
                         if (!int.TryParse(propValue, out value))
                         {
-                            Game.GameState.log.Error("Failed to parse int key value. Key=\"", key, "\", Property=\"", prop, "\", Property Value=", propValue);
+                            global::Game.GameState.log.Error("Failed to parse int key value. Key=\"", key, "\", Property=\"", prop, "\", Property Value=", propValue);
                         }
                         else
                         {
@@ -1608,7 +1608,7 @@ namespace Game {
                     }
                     else
                     {
-                        Game.GameState.log.Error("Error: Attempted override of damage matrix data failed with category: " + cat);
+                        global::Game.GameState.log.Error("Error: Attempted override of damage matrix data failed with category: " + cat);
                     }
                 }
             }
@@ -1712,7 +1712,7 @@ namespace Game {
                         obj["turretRangeModifier"] = rangeMod;
                         var sb = StringUtil.SharedStringBuilder;
                         sb.Length = 0;
-                        if (direction == (int)Game.Data.ShipDirection.Forward)
+                        if (direction == (int)global::Game.Data.ShipDirection.Forward)
                         {
                             obj["turretArc"] = arc;
                         }
@@ -1876,7 +1876,7 @@ namespace Game {
             worked = context.TryGetValue("discountAmount", out mCostDiscountAmount) && worked;
             if (!worked)
             {
-                Game.GameState.log.Error("Failed loading cost data");
+                global::Game.GameState.log.Error("Failed loading cost data");
             }
             mCostCalcLoaded = worked;
         }

@@ -1,18 +1,14 @@
 using System;
 using UnityEngine;
-using Assets.Scripts.Game.Lib;
 
 using Newtonsoft.Json;
 
-using Lib.Core.Events;
 using Lib.Core.Utils;
 using Lib.Core.Process;
 
-using PelteLin;
 
 using Lib.Engine.GameData;
 using Lib.Engine.Entity.UI.UIManagement;
-using UI.GenericPopupDialog;
 using Game.Entity;
 using Assets.Game.Src.Game.Comms.Messages;
 using Game.Controllers.Alliance;

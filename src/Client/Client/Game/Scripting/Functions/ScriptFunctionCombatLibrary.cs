@@ -9,10 +9,8 @@ using Game.Controllers.Interfaces;
 using Lib.Engine.Entity;
 using UnityEngine;
 using Game.Controllers.Combat;
-using JetBrains.Annotations;
 using Lib.Core.Logging;
 using Game.Entity.Combat;
-using Lib.Core.Data.Structures.Grids;
 using Lib.Engine.GameData;
 
 namespace Game.Script

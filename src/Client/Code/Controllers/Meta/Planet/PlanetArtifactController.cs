@@ -1,23 +1,13 @@
 using Lib.Core;
-using Lib.Core.Logging;
 using Lib.Core.Process;
-using Lib.Core.Serialization;
 using Lib.Core.Utils;
-using Lib.Core.VM;
 using Lib.Engine;
 using Lib.Engine.Event;
 using Lib.Engine.GameData;
-using Lib.Engine.GameState;
-using Lib.Engine.Resources;
-using Lib.Engine.UI;
-using Lib.Engine.UI.Form;
 
-using Game.Utils;
 using Game.Comms.Sector;
 using Game.Entity;
-using Game.Enums;
 using Game.Comms;
-using Game.Controllers.Meta.Mock;
 using Game.Visual;
 
 namespace Game.Controllers.Meta.Planet

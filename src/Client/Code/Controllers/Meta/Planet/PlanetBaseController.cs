@@ -4,26 +4,16 @@ using System.Linq;
 using System.Text;
 
 using Lib.Core;
-using Lib.Core.Logging;
 using Lib.Core.Process;
-using Lib.Core.Serialization;
 using Lib.Core.Utils;
-using Lib.Core.VM;
 using Lib.Engine;
 using Lib.Engine.Event;
 using Lib.Engine.GameData;
-using Lib.Engine.GameState;
-using Lib.Engine.Resources;
-using Lib.Engine.UI;
-using Lib.Engine.UI.Form;
 
-using Game.Utils;
 using Game.Comms.Sector;
 using Game.Controllers.Base;
 using Game.Entity;
-using Game.Enums;
 using Game.Comms;
-using Game.Controllers.Meta.Mock;
 using Game.Visual;
 
 using UnityEngine;
@@ -136,6 +126,12 @@ namespace Game.Controllers.Meta.Planet
 			Context context = CurrentContext;
 			WriteNameContext(context);
 			context[CONTEXT_PROTECTION_STR] = mProtection;
+		}
+
+		// true while the base's battle has no battle server to join yet (announced, not created): its owner then goes to the base view
+		public bool GetFirstBaseBattle()
+		{
+			return mBattleId != null && string.IsNullOrEmpty(mBattleServerId);
 		}
 
 		public void OnScanResourceResponse(object jsonData)

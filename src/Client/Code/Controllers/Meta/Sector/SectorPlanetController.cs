@@ -2,27 +2,16 @@ using System;
 using System.Linq;
 
 using Lib.Core;
-using Lib.Core.Logging;
 using Lib.Core.Process;
-using Lib.Core.Serialization;
 using Lib.Core.Utils;
-using Lib.Core.VM;
 using Lib.Engine;
 using Lib.Engine.Event;
 using Lib.Engine.GameData;
-using Lib.Engine.GameState;
-using Lib.Engine.Resources;
-using Lib.Engine.UI;
-using Lib.Engine.UI.Form;
 
-using Game.Utils;
 using Game.Entity;
-using Game.Enums;
 using Game.Comms;
 using Game.Comms.Sector;
 using Game.Controllers.Base;
-using Game.Controllers.Meta.Mock;
-using Game.Controllers.Mock;
 using Game.Visual;
 
 using UnityEngine;

@@ -4,44 +4,24 @@ using Lib.Core.Logging;
 using Lib.Core.Data;
 using Lib.Core.Utils;
 using Lib.Core.Process;
-using Lib.Core.XML;
-using Lib.Core.Reflection;
 using Lib.Engine.GameData;
 using Lib.Engine.Descriptor;
 using Lib.Engine.Descriptor.UI;
-using Lib.Engine.Entity.Scripts.Dialog;
 using Lib.Engine.Entity.UI;
 using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.Entity.Mode;
 using Lib.Engine.Entity.Detail;
-using Lib.Engine.Persist;
 using Lib.Engine.Event;
 using Lib.Engine.Graphics;
 using Lib.Engine.Params;
-using Lib.Engine.Notification;
-using Lib.Engine.SaveLoad;
-using Lib.Engine.Sound;
-using Lib.Engine.Descriptor.Flatten;
 using Lib.Engine.Entity.Script;
-using Lib.Engine.Visitor;
 
 using UnityEngine;
 
 using Game;
 using Game.Entity.Meta;
-using Game.Entity.Meta.Stage;
 using Game.Entity.Combat;
 using Game.Entity;
-using Game.Logic;
-using Game.Logic.Meta;
-using Game.Logic.Meta.Stage;
-using Game.Logic.Combat;
-using Game.Logic.Combat.Skills;
-using Game.Logic.Combat.Hexes;
-using Game.Logic.Combat.ProximitySystem;
-using Game.MapUI.Stage;
-using Game.DialogScripts;
-using Game.Content;
 
 namespace Lib.Engine.Entity
 {

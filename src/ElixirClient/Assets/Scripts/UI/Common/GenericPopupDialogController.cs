@@ -5,11 +5,7 @@ using Lib.Core;
 using Lib.Core.Data;
 using Lib.Core.Process;
 using Lib.Core.Logging;
-using Lib.Core.Port;
-using Lib.Core.Net;
 using Lib.Core.Utils;
-using Lib.Core.Collections;
-using Lib.Core.Stats;
 using Lib.Engine;
 using Lib.Engine.GameData;
 using Lib.Engine.Components;
@@ -19,12 +15,9 @@ using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.Script;
 using Game.Controllers.Base;
 using Game.Controllers.Managers;
-using Game.Controllers.Processes;
 using Game.Entity;
-using Game.Utils;
 using Game.UIControllers.Common;
 using Game.UIControllers.FleetManagerDialogV2.Components;
-using ClientSettingS = Lib.Engine.ClientSettings;
 using GameDataS = Lib.Engine.GameData;
 
 

@@ -679,7 +679,7 @@ namespace Lib.Engine.Comms
         {
 			log.Error("ERROR.GatewayConnection.OnConnectionError", obj);
 			log.Remote ("ERROR.GatewayConnection.OnConnectionError", string.Empty);
-			Lib.Engine.Game.Game.Inst.OnCommsDisconnection("GatewayConnection" + obj.Message, "dc");
+			Game.Game.Inst.OnCommsDisconnection("GatewayConnection" + obj.Message, "dc");
 		}
 		
 		private void OnConnectFailed(IConnection sender)
@@ -708,7 +708,7 @@ namespace Lib.Engine.Comms
 			
 			log.Error("Connection failed: ", reason);
 			log.Remote ("CRITICAL.GatewayConnection." + reason, "Failed to connect");
-			Lib.Engine.Game.Game.Inst.OnCommsDisconnection("GatewayConnection. Connection failed: " + reason, "dc");
+			Game.Game.Inst.OnCommsDisconnection("GatewayConnection. Connection failed: " + reason, "dc");
 		}
 		#endregion
 

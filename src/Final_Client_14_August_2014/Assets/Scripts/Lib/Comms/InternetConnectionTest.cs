@@ -29,6 +29,7 @@ public class InternetConnectionTest : Lib.Core.TaldevexObject
 	public void Init ()
 	{
 		log.Info ("InternetCheck Setup Started");
+		if (Game.Config.Inst.INTERNET_CHECK_HOSTS != null && Game.Config.Inst.INTERNET_CHECK_HOSTS.Length > 0) mInternetPingTests = new List<string>(Game.Config.Inst.INTERNET_CHECK_HOSTS);
 
 		if( NUM_SERVERS_TO_PING_TEST > mInternetPingTests.Count ) log.Info ("NUM_SERVERS_TO_PING_TEST is greater than the number of IPs to PING");
 		int seed = System.DateTime.UtcNow.Minute * System.DateTime.UtcNow.Second;

@@ -1,8 +1,6 @@
 using System;
-using Lib.Core.Assertions;
 using Lib.Core.Utils;
 using Lib.Core.Process;
-using Lib.Core.Logging;
 using Lib.Core.Data;
 using Lib.Engine.GameData;
 

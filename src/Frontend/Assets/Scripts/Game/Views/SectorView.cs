@@ -1,4 +1,6 @@
 using UnityEngine;
+using Rect = UnityEngine.Rect;
+using Vector2 = UnityEngine.Vector2;
 using System.Collections.Generic;
 
 using Lib.Core.Utils;
@@ -9,27 +11,25 @@ using Lib.Core.Data;
 using Lib.Engine.Entity;
 using Lib.Engine.GameData;
 using Lib.Engine.Graphics.Display;
-using Lib.Engine.Graphics.Parameters;
-using Lib.Engine.Graphics.ObjectRepresentation.Background;
 using Lib.Engine.Descriptor;
 
-using Game.Descriptor.GfxDescriptor;
 using Game.Controllers.Meta.Sector;
 using Game.Controllers;
+using Game.Controllers.Meta;
 
-using Game.Logic;
-using Game.Logic.Announcement;
 using Game.Visual;
 using Game.Entity.Meta;
 using Game.Utils;
 using Game.Entity;
-using Game.Trails;
 
 namespace Game
 {
 	public class SectorView : MetaView
 	{
 		private static Logger log = Log.GetLoggerForClass(typeof(PlanetView));
+
+		// destination ids with a meaning of their own: JoinError, a warp gate leads nowhere (-1, as SectorWarpGateController sets it)
+		public enum SpecialPlanet { JoinError = -1 }
 
 		private RealtimeParameters<SectorViewParams> mSectorViewParams = null;
 				
@@ -105,7 +105,7 @@ namespace Game
             base.InitGfx();
 
             mGameRenderAction.RemoveViewport(mViewportSolarSystemNeg1);
-            mViewportSolarSystemNeg1 = mBackgroundPlanetRenderAction.CreateViewport("solarsystem-1", (int)CommonView.SolarSystemLayer.SolarSystemNeg1);
+            mViewportSolarSystemNeg1 = mBackgroundPlanetRenderAction.CreateViewport("solarsystem-1", (int)CommonView.CullingLayer.GfxBackgroundPlanet);
 
             if (Config.Inst.USE_SERVER == false)
             {
@@ -236,7 +236,7 @@ namespace Game
 
 			if (controller is SectorStarController)
 			{
-				PlanetMesh.UpdatePlanetRing(mBackgroundPlanetCamera, mesh, 0, 1, (int)CommonView.SolarSystemLayer.PlanetBeacon, true);
+				PlanetMesh.UpdatePlanetRing(mBackgroundPlanetCamera, mesh, 0, 1, 1, true);
 			}
 
 			if(mesh.Root != null)

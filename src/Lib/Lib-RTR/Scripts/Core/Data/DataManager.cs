@@ -6,9 +6,6 @@ using Lib.Core.Logging;
 using Lib.Core.Utils;
 using Lib.Core.Process;
 using Lib.Engine.Descriptor;
-using Game.Component;
-using Game.FrontendSupport;
-using Lib.Core.Net;
 using Lib.Engine;
 using Lib.Engine.Graphics;
 
@@ -1299,7 +1296,7 @@ namespace Lib.Core.Data
 
         public void InitDeviceSpecificStrings()
         {
-            if( GfxQualitySettings.Inst.CurrentDevice == GfxQualitySettings.Device.XBoxOne )
+            if( GfxQualitySettings.Inst.CurrentDevice == GfxQualitySettings.DeviceType.Desktop )
             {
                 Context.Root["dialog.inputtext.module_rotate"] = "[/s.input_mouse_rotate_module]";
             }

@@ -6,8 +6,6 @@ using Game.UIControllers.Bookmarks;
 using Game.UIControllers.Common.MultiStateButton;
 using Game.UIControllers.StoreDialog;
 using Game.Utils;
-using Game.View;
-using Lib.Core.Events;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.Audio;

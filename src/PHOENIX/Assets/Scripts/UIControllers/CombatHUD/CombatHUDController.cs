@@ -114,7 +114,7 @@ namespace Game.UIControllers.CombatHUD
         public void OnToggleAIClicked()
         {
             CombatView view = Singleton<Entity.RootView>.Inst.CurrentView as CombatView;
-            if (view != null) view.ToggleAIMode();
+            if (view != null) view.ToggleAIMode(true);
         }
 
         public void SetAIButtonState(bool value)

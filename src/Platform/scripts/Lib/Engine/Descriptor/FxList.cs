@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Lib.Core;
 using Lib.Core.Data;
+using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.Graphics;
 using Lib.Engine.Graphics.Display;

@@ -8,7 +8,6 @@ using Lib.Core.Logging;
 using Lib.Core.Utils;
 using Lib.Engine.Audio;
 using Lib.Engine.Audio.AudioData;
-using VC.Data;
 
 public class AudioStateMixer : Singleton<AudioStateMixer>, IAudioPropertyProvider
 {

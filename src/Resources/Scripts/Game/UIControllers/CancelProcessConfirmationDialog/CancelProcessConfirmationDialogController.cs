@@ -1,11 +1,7 @@
 using Game.Controllers.Base;
-using Game.UIControllers.CancelModuleConfirmationDialog;
-using Lib.Components;
 using Lib.Core.Process;
 using Lib.Engine.Components;
 using Lib.Engine.GameData;
-using Lib.Unity.Core;
-using Lib.Unity.Core.Logging;
 using UnityEngine;
 
 namespace Game.UIControllers.CancelProcessConfirmationDialog

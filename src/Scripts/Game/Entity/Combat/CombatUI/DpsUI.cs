@@ -12,6 +12,7 @@ namespace Game.Entity.Combat.CombatUI
 {
     public class DpsUI : Disposable, IShipCombatUI
     {
+        private const float DEGTORAD = Mathf.Deg2Rad;
         //this and opposite of arc description value (unit: radian).
         private const float LEFT_ARC_DIR = -90.0f * DEGTORAD;
         private const float RIGHT_ARC_DIR = 90.0f * DEGTORAD;

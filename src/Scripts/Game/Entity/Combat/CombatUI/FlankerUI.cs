@@ -12,6 +12,7 @@ namespace Game.Entity.Combat.CombatUI
 {
     public class FlankerUI : Disposable, IShipCombatUI
     {
+        private const float DEGTORAD = Mathf.Deg2Rad;
         private Ship mTargetShip = null;
         private GameView mGameView = null;
         private CappedArc mCappedArc = null;

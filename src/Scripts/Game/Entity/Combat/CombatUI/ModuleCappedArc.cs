@@ -1,6 +1,5 @@
 using UnityEngine;
 
-using Lib.Descriptor;
 using Lib.Core.Process;
 using Lib.Engine.Descriptor;
 using Lib.Core.Utils;
@@ -91,7 +90,7 @@ namespace Game.Entity.Combat.CombatUI
 
             if ((mMaxRange > 0) && (mDescr != null))
             {
-                mMesh = mDescr.CreateMeshInstance() as Game.Visual.ModuleFireArcMesh;
+                mMesh = mDescr.CreateMeshInstance() as global::Game.Visual.ModuleFireArcMesh;
                 if (mMesh != null)
                 {
                     mMesh.Init(mMinRange, mMaxRange);
@@ -125,7 +124,7 @@ namespace Game.Entity.Combat.CombatUI
         }
 
         private Descriptor.Combat.ModuleFireArcDescr mDescr = null;
-        private Game.Visual.ModuleFireArcMesh mMesh = null;
+        private global::Game.Visual.ModuleFireArcMesh mMesh = null;
         private float mMinRange = -1;
         private float mMaxRange = -1;
 

@@ -1,11 +1,6 @@
-using Lib.Descriptor;
 using Game.Descriptor.Combat;
 using Game.Entity.Base;
 using Game.Entity.Combat.CombatUI;
-using Game.Entity.Combat.ComponentController;
-using Game.Entity.Combat.Components;
-using Game.Entity.Combat.ComponentTypes;
-using Game.Entity.Controller;
 using Lib.Core.Process;
 using Lib.Engine.Descriptor;
 using Lib.Engine.Graphics;
@@ -15,9 +10,7 @@ using Lib.Core.Utils;
 
 using System;
 using System.Collections.Generic;
-using Game.Controllers.Interfaces;
 using Game.Controllers.Combat;
-using Lib.Core.Logging;
 
 using UnityEngine;
 using Component = Game.Controllers.Combat.CombatComponentController;
@@ -98,7 +91,7 @@ namespace Game.Entity.Combat.CombatUI
             {
                 if (at.StartsWith("DC") || at.StartsWith("SC"))
                 {
-                    IModuleCombatUI vis = new Game.Entity.Combat.CombatUI.ModuleComponentUI();
+                    IModuleCombatUI vis = new global::Game.Entity.Combat.CombatUI.ModuleComponentUI();
                     vis.Init(mTargetModule, mGameView, equipData.Component, mViewport);
                     vis.Visible = mVisible;
 

@@ -4,13 +4,11 @@ using Lib.Engine.Graphics;
 using Lib.Engine.Graphics.Display;
 using Lib.Engine.GameData;
 using Game.Entity.Combat.CombatUI;
-using Game.Entity.Combat.ComponentController;
 using Game.Controllers.Interfaces;
 using Lib.Core.Utils;
 using UnityEngine;
-using Game.Team;
 using Game.Entity;
-using Lib.Descriptor;
+using Game.Entity.Base;
 
 namespace Game.Entity.Combat.CombatUI
 {
@@ -69,8 +67,8 @@ namespace Game.Entity.Combat.CombatUI
             bool useRect = (targetModule.GridSize.x == 2 && targetModule.GridSize.y == 2);
             string path = "ui/shapes/modulecombatui/";
 
-            if((gameView is CombatView) && (targetModule.Controller is Game.Controllers.Combat.CombatModuleController) 
-               && ((((Game.Controllers.Combat.CombatModuleController)targetModule.Controller).ParticipantIndex) != 0))
+            if((gameView is CombatView) && (targetModule.Controller is global::Game.Controllers.Combat.CombatModuleController) 
+               && ((((global::Game.Controllers.Combat.CombatModuleController)targetModule.Controller).ParticipantIndex) != 0))
                 path += "enemy_";
 
             if (useRect)

@@ -3,20 +3,14 @@ using System.Collections.Generic;
 using Lib.Core.Process;
 using Lib.Engine.Graphics;
 
-using Game.Entity.Combat.ComponentController;
 using Game.Controllers.Combat;
-using Lib.Core.Logging;
 using Lib.Engine.Descriptor;
-using Lib.Descriptor;
 using Lib.Engine.GameData;
-using Lib.Rules;
 
 using UnityEngine;
 using Lib.Engine.Graphics.Display;
 using Game.Entity.Combat.CombatUI;
 using Game.Descriptor;
-using Game.Team;
-using Game.VisualEffect.Entity;
 
 namespace Game.Entity.Combat.CombatUI
 {
@@ -68,7 +62,7 @@ namespace Game.Entity.Combat.CombatUI
             }
         }
 
-        public void AddUIForComponent(Game.Controllers.Combat.CombatComponentController component)
+        public void AddUIForComponent(global::Game.Controllers.Combat.CombatComponentController component)
         {
             string at = (string)component.CurrentContext["slotId"];
             if (!mTurretVisTypes.Contains(at))

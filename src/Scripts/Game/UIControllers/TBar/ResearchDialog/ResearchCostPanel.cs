@@ -2,7 +2,6 @@ using UnityEngine;
 using Game.Entity;
 using Game.Controllers;
 using Game.Controllers.Base;
-using Lib.Core.Concurrent;
 using Lib.Core.Data;
 using Lib.Core.Process;
 using Lib.Core.Profile;

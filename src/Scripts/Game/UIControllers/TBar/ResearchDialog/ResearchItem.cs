@@ -1,7 +1,6 @@
 using UnityEngine;
 using System;
 using Lib.Core.Utils;
-using Lib.Core.Concurrent;
 using Lib.Core.Data;
 using Lib.Core.Process;
 using Lib.Core.Profile;

@@ -1,6 +1,5 @@
 using UnityEngine;
 using Lib.Core.Utils;
-using Lib.Core.Concurrent;
 using Lib.Core.Data;
 using Lib.Core.Process;
 using Lib.Core.Profile;

@@ -3,16 +3,13 @@
 using System;
 using Lib.Core.Logging;
 using Lib.Core.Process;
-using Lib.Core.Script;
 using Lib.Core.Utils;
-using Lib.Core.VectorMath;
 using Lib.Engine.Script;
 using Game.Controllers;
 using Game.Controllers.Base;
 using Game.Controllers.Managers;
 using Game.Controllers.Meta;
 using Game.Controllers.Meta.Planet;
-using Game.Controllers.Meta.Rendering;
 using Game.Entity;
 using Game.Utils;
 using UnityEngine;

@@ -3,8 +3,6 @@ using UnityEngine;
 using Game.UIControllers.Common;
 using Game.Entity;
 using Lib.Core.Utils;
-using Lib.Core.Logging;
-using Lib.Core.Serialize;
 using Lib.Engine.GameData;
 using Lib.Engine.Entity.UI.UIManagement;
 

@@ -1,12 +1,9 @@
 using UnityEngine;
 
 using Lib.Core.Utils;
-using Lib.Core.Logging;
 
 using Game.Entity;
-using Game.Utils;
 using Game.UIControllers.Common;
-using Game.UIControllers.Common.ItemLib;
 
 using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.GameData;

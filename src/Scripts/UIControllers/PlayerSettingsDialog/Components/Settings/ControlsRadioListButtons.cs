@@ -2,7 +2,6 @@ using System;
 
 using Game.UIControllers.Common;
 
-using Lib.Core.Logging;
 using Lib.Engine.ClientSettings;
 using Lib.Engine.Event;
 using Lib.Core.Utils;

@@ -8,9 +8,7 @@ using Lib.Core.Utils;
 using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.GameData;
 using Lib.Engine.Event;
-using Lib.Engine.Camera;
 using Game.Entity;
-using Lib.Engine.ClientSettings;
 
 namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
 {

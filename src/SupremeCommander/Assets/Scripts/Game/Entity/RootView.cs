@@ -1,25 +1,20 @@
 using UnityEngine;
+using Vector2 = UnityEngine.Vector2;
 using System.Collections.Generic;
 using System;
 
 using Lib.Core;
 using Lib.Core.Data;
-using Lib.Core.Logging;
-using Lib.Core.Net;
 using Lib.Core.Process;
 using Lib.Core.Profile;
-using Lib.Core.UI;
 using Lib.Core.Utils;
 using Lib.Engine;
 using Lib.Engine.Descriptor;
 using Lib.Engine.Entity;
-using Lib.Engine.Entity.Nav;
 using Lib.Engine.Entity.UI;
-using Lib.Engine.Entity.UI.Managers;
 using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.Event;
 using Lib.Engine.Graphics;
-using Lib.Engine.Input;
 
 using Game.Comms;
 using Game.Comms.Combat;
@@ -28,15 +23,12 @@ using Game.Controllers.Base;
 using Game.Controllers.Combat;
 using Game.Controllers.Fleet;
 using Game.Controllers.Managers;
-using Game.UI;
-using Game.UIControllers.Base;
 using Game.UIControllers.ContextMenu;
 using Game.UIControllers.PlayerFeed;
 using Game.UIControllers.PlayerSettingsDialog;
 using Game.Utils;
 using Game.Entity;
 
-using SupremeCommander;
 
 namespace Game.Entity
 {

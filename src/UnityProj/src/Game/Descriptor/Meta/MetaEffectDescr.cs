@@ -1,5 +1,4 @@
 using UnityEngine;
-using Game.Visual.Meta;
 using Lib.Core.Data;
 using Lib.Engine.Descriptor;
 

@@ -1,6 +1,5 @@
 using System;
 using UnityEngine;
-using Game.Visual.Meta;
 using Lib.Core.Data;
 using Lib.Core.Converter;
 using Lib.Core.Logging;

@@ -13,7 +13,6 @@ using Lib.Engine.Params;
 using Lib.Engine.Event;
 using Lib.Engine.Graphics.Display;
 using Lib.Engine.Graphics.Display3D;
-using Lib.Engine.Graphics.Effect;
 using Lib.Engine.Graphics.Fx;
 
 namespace Lib.Engine.Graphics

@@ -1,5 +1,5 @@
 using Game.Controllers.Base;
-using Game.Controllers.Map;
+using Game.Entity;
 using Game.UIControllers.TBar.Components;
 using Lib.Core.Data;
 using Lib.Core.Utils;
@@ -7,7 +7,6 @@ using Lib.Engine.Components;
 using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.GameData;
 using UnityEngine;
-using Lib.Core.Logging;
 
 namespace Game.UIControllers.FleetManagerDialog.Components
 {

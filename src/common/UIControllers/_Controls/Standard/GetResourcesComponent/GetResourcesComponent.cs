@@ -1,7 +1,6 @@
 using Game.Entity;
 using Game.Controllers;
 using Game.Controllers.Base;
-using Game.UIControllers.UI;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.Entity.UI.UIManagement;

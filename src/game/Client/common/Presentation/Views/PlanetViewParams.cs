@@ -1,6 +1,5 @@
 using Lib.Core;
 using Lib.Core.Data;
-using Lib.Core.Presentation.View;
 using UnityEngine;
 
 namespace Game

@@ -5,7 +5,6 @@ using Lib.Engine.ClientSettings;
 using UnityEngine;
 using Lib.Core.Logging;
 using Lib.Core.Utils;
-using LanvoFen.Utils;
 using Game.Entity;
 
 namespace Lib.Engine.Event
@@ -809,7 +808,7 @@ namespace Lib.Engine.Event
 		{
 			for(int i=start; i<mKeys.Count; i++)
 			{
-				if(key == InputMap.NUM_PAD || key == InputMap.OneOff(InputMap.NUM_PAD))
+				if(key == (int)INPUT_TYPE.NUM_PAD || key == InputMap.OneOff((int)INPUT_TYPE.NUM_PAD))
 				{
 					if(mKeys[i] >= (int)INPUT_TYPE.NUM_0 && mKeys[i] <= (int)INPUT_TYPE.NUM_9)
 					{

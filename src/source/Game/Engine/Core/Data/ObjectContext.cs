@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using Lib.Core.Data;
 using Lib.Engine.GameData;
 
-using Lib.Core.Logging;
 
 namespace Game
 {

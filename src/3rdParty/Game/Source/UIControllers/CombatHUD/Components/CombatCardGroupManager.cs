@@ -1,12 +1,11 @@
 using UnityEngine;
-using GameEnums;
 using System.Collections.Generic;
 
 namespace Game.UIControllers.CombatHUD.Components
 {
     public class CombatCardGroupManager : MonoBehaviour 
     {
-        public enum GROUPS {FIRST = 0, SECOND = 1, THIRD = 2, FOURTH = 3, FIFTH = 4, SIXTH = 5, NONE = 6};
+        public enum GROUPS {FIRST = 0, SECOND = 1, THIRD = 2, FOURTH = 3, FIFTH = 4, SIXTH = 5, NONE = 6, COUNT = 7};
         
         public GameObject mTabCollection;
         public CombatCardGroupTab[] mTabs;
@@ -54,7 +53,7 @@ namespace Game.UIControllers.CombatHUD.Components
             this.mGroups[group].updateTabAnchorTarget(t, pos);
         }
         
-        public GROUPS AddToEmptyGroup(int shipIndex, Transform t){
+        public GROUPS AddToEmptyGroup(int shipIndex, Transform t = null){
             foreach(KeyValuePair<GROUPS, CombatCardGroup> item in this.mGroups)
             {
                 if(item.Value.MemberCount() == 0){

@@ -1,5 +1,4 @@
 using UnityEngine;
-using GameEnums;
 
 namespace Game.UIControllers.CombatHUD.Components
 {

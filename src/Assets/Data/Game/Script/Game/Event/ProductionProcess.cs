@@ -2,9 +2,7 @@ namespace Game.Event
 {
     using System;
     using Lib.Core;
-    using Lib.Core.Inject;
     using Lib.Core.Process;
-    using Lib.Core.Property;
     using Lib.Core.Utils;
     using Lib.Engine.Event;
     using Lib.Engine.GameData;
@@ -37,7 +35,7 @@ namespace Game.Event
             return local1;
         }
 
-        public void Init(Process.Call onComplete, float duration, float
+        public void Init(Lib.Core.Process.Call onComplete, float duration, float
          completed, Context context, float capacity, Context moduleContext, string
          moduleContextPath)
         {

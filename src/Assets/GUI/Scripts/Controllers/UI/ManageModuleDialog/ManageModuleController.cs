@@ -8,13 +8,9 @@ using Game.Controllers.Base;
 using Game.Entity;
 using Game.UIControllers.Common.MultiStateButton;
 using Game.UIControllers.TBar.Components;
-using Game.UIControllers.Tbar;
 using Lib.Core.Data;
-using Lib.Core.Event.Arguments;
-using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Utils;
-using Lib.Engine.Avatar;
 using Lib.Engine.Components;
 using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.GameData;
@@ -27,7 +23,7 @@ namespace Game.UIControllers.ManageModuleDialog {
 		public ManageModuleDialog.Components.ModuleSlotGroupScrollerManager ModuleScroller;
 
 		//Members
-		private Game.Controllers.BaseController mController;
+		private global::Game.Controllers.BaseController mController;
 		private string[] mModuleEquipmentList;
 		private string mTargetID;
 

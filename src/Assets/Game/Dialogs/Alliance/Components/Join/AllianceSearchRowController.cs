@@ -1,14 +1,10 @@
 using System;
-using ElementTree;
 using UnityEngine;
-using Lib.Core.Logging;
 using Lib.Core.Utils;
 using Lib.Engine.GameData;
 using Lib.Engine.Components;
 using Lib.Engine.Entity.UI.UIManagement;
-using Lib.Engine.UI.Widgets;
 
-using Game.Utils;
 using Game.Controllers;
 using Game.Entity;
 using Game.UIControllers.Common;

@@ -2,8 +2,6 @@ using System;
 
 using Lib.Core;
 using Lib.Core.Utils;
-using Lib.Core.Timing;
-using Lib.Core.Logging;
 using Lib.Engine.GameData;
 using Game.Controllers;
 

@@ -1,5 +1,4 @@
 using Lib.Core.Math;
-using Lib.Engine.Params;
 using System;
 using UnityEngine;
 

@@ -2,9 +2,7 @@ using UnityEngine;
 using System;
 using Lib.Core;
 using Lib.Core.Utils;
-using Lib.Core.Debugging;
 using Lib.Engine.Entity;
-using Lib.Engine.Loading;
 using Lib.Engine.Graphics;
 using Lib.Engine.Event;
 using Game.Utils;
@@ -12,7 +10,7 @@ using Game.Entity.Meta.MetaUI;
 
 namespace Game.Entity.Combat.CombatUI
 {
-    public sealed class CombatActionNode : MetaActionNode, IKeyboardEvent
+    public sealed class CombatActionNode : MetaActionNode, IKeyboardEvent, IEvent
     {
         private const float SHIP_TO_NODE_VISIBILITY_THRESHOLD = 30;
         
@@ -353,9 +351,9 @@ namespace Game.Entity.Combat.CombatUI
             }
             set
             {
-                if (value is Game.Entity.Base.ModuleComponent)
+                if (value is global::Game.Entity.Base.ModuleComponent)
                 {
-                    value = ((Game.Entity.Base.ModuleComponent)value).ModuleOwner;
+                    value = ((global::Game.Entity.Base.ModuleComponent)value).ModuleOwner;
                 }
 
 				mHoverEntity = value;
@@ -388,9 +386,9 @@ namespace Game.Entity.Combat.CombatUI
                 return;
             }
 
-            if (mTrackingEntity is Game.Entity.Base.Module)
+            if (mTrackingEntity is global::Game.Entity.Base.Module)
             {
-                Game.Entity.Base.Module module = mTrackingEntity as Game.Entity.Base.Module;
+                global::Game.Entity.Base.Module module = mTrackingEntity as global::Game.Entity.Base.Module;
 
                 if (isTracking)
                 {
@@ -456,9 +454,9 @@ namespace Game.Entity.Combat.CombatUI
 			
 			if( mTrackingEntity != null)
 			{
-				if( mTrackingEntity is Game.Entity.Base.Module)
+				if( mTrackingEntity is global::Game.Entity.Base.Module)
 				{
-					UpdateWorldPosition( ((Game.Entity.Base.Module)mTrackingEntity).ModuleCenterPointFromGridPosition());
+					UpdateWorldPosition( ((global::Game.Entity.Base.Module)mTrackingEntity).ModuleCenterPointFromGridPosition());
 				}
 				else
 				{					
@@ -862,11 +860,11 @@ namespace Game.Entity.Combat.CombatUI
 
             if (e != null && !(e is Root))
             {
-                if (e is Game.Entity.Base.Module)
+                if (e is global::Game.Entity.Base.Module)
                 {
                     if (RootView.Inst.CombatControl.BaseOwner != Convert.ToInt32(Config.Inst.USER_ID))
                     {
-                        id = (e as Game.Entity.Base.Module).ServerIdInt;
+                        id = (e as global::Game.Entity.Base.Module).ServerIdInt;
                     }
                 }
                 else if (e is Ship)
@@ -885,10 +883,10 @@ namespace Game.Entity.Combat.CombatUI
         {
             if (e != null && !(e is Root))
             {
-                if (e is Game.Entity.Base.Module)
+                if (e is global::Game.Entity.Base.Module)
                 {
-                    return (e as Game.Entity.Base.Module).CombatModuleControl != null &&
-                        (e as Game.Entity.Base.Module).CombatModuleControl.Health != 0;
+                    return (e as global::Game.Entity.Base.Module).CombatModuleControl != null &&
+                        (e as global::Game.Entity.Base.Module).CombatModuleControl.Health != 0;
                 }
                 else if (e is Ship)
                 {

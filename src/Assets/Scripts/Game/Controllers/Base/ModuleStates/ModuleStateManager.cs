@@ -1,5 +1,4 @@
 using Game.Entity;
-using Game.Logic.Events;
 using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Utils;

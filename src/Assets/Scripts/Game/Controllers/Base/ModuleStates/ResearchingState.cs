@@ -1,4 +1,3 @@
-using Game.Logic;
 using Lib.Core.Utils;
 using Lib.Engine.GameData;
 

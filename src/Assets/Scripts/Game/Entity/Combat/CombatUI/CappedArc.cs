@@ -1,5 +1,4 @@
 using System;
-using Game.Engine;
 using UnityEngine;
 
 using Lib.Core.Process;

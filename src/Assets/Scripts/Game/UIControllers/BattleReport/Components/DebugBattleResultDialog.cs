@@ -1,7 +1,5 @@
 using Game.Controllers.Base;
 using Game.Descriptor;
-using Lib.Core.Json;
-using Lib.Core.Logging;
 using Lib.Core.Process;
 
 using UnityEngine;

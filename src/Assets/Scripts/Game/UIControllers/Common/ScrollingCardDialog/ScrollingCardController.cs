@@ -1,6 +1,5 @@
 using System;
 using Game.Controllers;
-using Game.GameData.Logic;
 using Game.UIControllers.Common.TBar;
 using Lib.Core;
 using UnityEngine;

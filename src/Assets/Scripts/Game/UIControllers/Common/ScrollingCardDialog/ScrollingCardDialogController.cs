@@ -1,22 +1,12 @@
 using System.Collections.Generic;
-using Engine.API;
 using Lib.Core;
-using Lib.Core.Logging;
 using Lib.Engine.Entity.UI.UIManagement;
 using UnityEngine;
-using Game.GameCamera;
-using Game.GameData;
 using Lib.Core.Utils;
 using Game.Entity;
+using Game.Controllers;
 using Game;
-using Game.Interfaces.Entity;
-using Lib.Core.DataBinding;
-using Game.ResourceManagement;
-using Lib.GameData.Logic;
-using Game.GameData.Logic;
 using Lib.Engine.GameData;
-using Lib.GameData;
-using Lib.GameData.Items;
 using Game.UIControllers.TBar;
 
 namespace Game.UIControllers.Common.ScrollingCardDialog

@@ -4,15 +4,11 @@ using Lib.Core.Utils;
 using Lib.Core.Process;
 using UnityEngine;
 
-using Game.Market;
 using Game.Entity;
 using Game.UIControllers.Common.MultiStateButton;
-using Game.UIControllers.UIState;
-using Lib.Defs;
 using Lib.Engine.Components;
 using Game.UIControllers.TBar.Components;
 using Game.Controllers.Base;
-using Game.Data.Definitions;
 
 namespace Game.UIControllers.ShipFactory.Components
 {

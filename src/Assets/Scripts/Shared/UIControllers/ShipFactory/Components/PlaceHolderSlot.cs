@@ -12,7 +12,7 @@ namespace Game.UIControllers.ShipFactory.Components
         #region Serialized Fields
 
         public int mSlotNumber;
-        public Game.UIControllers.TBar.Components.TBarHelper.SLOT_TYPE mType;
+        public global::Game.UIControllers.TBar.Components.TBarHelper.SLOT_TYPE mType;
 
         #endregion
 
@@ -43,37 +43,37 @@ namespace Game.UIControllers.ShipFactory.Components
         {
             switch (mType)
             {
-                case Game.UIControllers.TBar.Components.TBarHelper.SLOT_TYPE.AM:
+                case global::Game.UIControllers.TBar.Components.TBarHelper.SLOT_TYPE.AM:
                     mCachedPrefabID = mArmor;
                     break;
-                case Game.UIControllers.TBar.Components.TBarHelper.SLOT_TYPE.AR:
+                case global::Game.UIControllers.TBar.Components.TBarHelper.SLOT_TYPE.AR:
                     mCachedPrefabID = mAR;
                     break;
-                case Game.UIControllers.TBar.Components.TBarHelper.SLOT_TYPE.BW:
+                case global::Game.UIControllers.TBar.Components.TBarHelper.SLOT_TYPE.BW:
                     mCachedPrefabID = mBW;
                     break;
-                case Game.UIControllers.TBar.Components.TBarHelper.SLOT_TYPE.DP:
+                case global::Game.UIControllers.TBar.Components.TBarHelper.SLOT_TYPE.DP:
                     mCachedPrefabID = mDP;
                     break;
-                case Game.UIControllers.TBar.Components.TBarHelper.SLOT_TYPE.FL:
+                case global::Game.UIControllers.TBar.Components.TBarHelper.SLOT_TYPE.FL:
                     mCachedPrefabID = mFL;
                     break;
-                case Game.UIControllers.TBar.Components.TBarHelper.SLOT_TYPE.RU:
+                case global::Game.UIControllers.TBar.Components.TBarHelper.SLOT_TYPE.RU:
                     mCachedPrefabID = mRU;
                     break;
-                case Game.UIControllers.TBar.Components.TBarHelper.SLOT_TYPE.HI:
+                case global::Game.UIControllers.TBar.Components.TBarHelper.SLOT_TYPE.HI:
                     mCachedPrefabID = mShield;
                     break;
-                case Game.UIControllers.TBar.Components.TBarHelper.SLOT_TYPE.LB:
+                case global::Game.UIControllers.TBar.Components.TBarHelper.SLOT_TYPE.LB:
                     mCachedPrefabID = mLB;
                     break;
-                case Game.UIControllers.TBar.Components.TBarHelper.SLOT_TYPE.SP:
+                case global::Game.UIControllers.TBar.Components.TBarHelper.SLOT_TYPE.SP:
                     mCachedPrefabID = mSpecial;
                     break;
-                case Game.UIControllers.TBar.Components.TBarHelper.SLOT_TYPE.DC:
+                case global::Game.UIControllers.TBar.Components.TBarHelper.SLOT_TYPE.DC:
                     mCachedPrefabID = mDC;
                     break;
-                case Game.UIControllers.TBar.Components.TBarHelper.SLOT_TYPE.SC:
+                case global::Game.UIControllers.TBar.Components.TBarHelper.SLOT_TYPE.SC:
                     mCachedPrefabID = mSC;
                     break;
                 default:

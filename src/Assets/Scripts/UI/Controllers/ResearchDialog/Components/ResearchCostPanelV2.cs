@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace Game.UIControllers.ResearchDialogV2.Components
 {
-    public class ResearchCostPanelV2 : Game.UIControllers.TBar.Components.CostsPanel
+    public class ResearchCostPanelV2 : global::Game.UIControllers.TBar.Components.CostsPanel
     {
         private enum PREREQ_TYPE
         {
@@ -29,7 +29,7 @@ namespace Game.UIControllers.ResearchDialogV2.Components
         public UIGrid mList;
         public global::Game.UIControllers.Common.StatsList mStats;
         public ContextBindDispatchComponent mBindDispatchComp;
-        private Game.Controllers.Base.ModuleController mLabController;
+        private global::Game.Controllers.Base.ModuleController mLabController;
         private bool mResearchingComplete;
         private bool mCanceled;
         private string mResItemId;
@@ -321,7 +321,7 @@ namespace Game.UIControllers.ResearchDialogV2.Components
             RootView.Inst.OnCancelProcess(mLabController, mLabController.GetCurrentStateTag());
         }
 
-        protected override bool SendPurchaseResourcesCommand(Game.Controllers.BaseController baseControl)
+        protected override bool SendPurchaseResourcesCommand(global::Game.Controllers.BaseController baseControl)
         {
             baseControl.BaseComms.PurchaseResourcesForResearch(mLabController.Id, mResItemId);
             return true;

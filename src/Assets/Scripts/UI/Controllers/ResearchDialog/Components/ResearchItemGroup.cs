@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Game.UIControllers.Common.ContextSwitch;
 using Game.UIControllers.TBar.Components;
+using Game.Entity;
 using Lib.Engine.GameData;
 using UnityEngine;
 
@@ -18,7 +19,7 @@ namespace Game.UIControllers.ResearchDialogV2.Components
         [SerializeField]
         private GameObject mNoAvailMax;
 
-        private Game.Controllers.Base.ModuleController mLab;
+        private global::Game.Controllers.Base.ModuleController mLab;
         private int mVisibleCount;
 
         protected override void OnDestroy()
@@ -31,7 +32,7 @@ namespace Game.UIControllers.ResearchDialogV2.Components
             base.OnDestroy();
         }
 
-        protected override Common.ContextSwitch.ContextSwitch SetUpSwitch(Common.ContextSwitch.ContextSwitch s, Game.Controllers.Base.BaseObjectController controller)
+        protected override Common.ContextSwitch.ContextSwitch SetUpSwitch(Common.ContextSwitch.ContextSwitch s, global::Game.Controllers.Base.BaseObjectController controller)
         {
             if (mCategory != null)
             {

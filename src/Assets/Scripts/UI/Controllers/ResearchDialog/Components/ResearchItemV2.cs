@@ -15,7 +15,7 @@ namespace Game.UIControllers.ResearchDialogV2.Components
         private bool mForceComplete;
         private bool mForceStart;
 
-        private Game.Controllers.Base.ModuleController mLabController;
+        private global::Game.Controllers.Base.ModuleController mLabController;
         private bool mCanceled;
         private bool mRegistered;
 
@@ -32,7 +32,7 @@ namespace Game.UIControllers.ResearchDialogV2.Components
             set { mRIGroup = value; }
         }
 
-        public Game.Controllers.Base.ModuleController Lab
+        public global::Game.Controllers.Base.ModuleController Lab
         {
             set { mLabController = value; }
         }

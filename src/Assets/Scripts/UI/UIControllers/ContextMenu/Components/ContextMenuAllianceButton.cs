@@ -15,8 +15,8 @@ namespace Game.UIControllers.ContextMenu.Components
         {
             if (mButton != null)
             {
-                var inAlnControl = mButton.GetComponent<Game.UIControllers.Common.MultiStateButton.MultiStateButton>();
-				bool validAlliance = targetAllianceId != Game.Controllers.Base.BaseAllianceController.INVALID_ALLIANCE_ID;
+                var inAlnControl = mButton.GetComponent<global::Game.UIControllers.Common.MultiStateButton.MultiStateButton>();
+				bool validAlliance = targetAllianceId != global::Game.Controllers.Base.BaseAllianceController.INVALID_ALLIANCE_ID;
                 if (Singleton<RootView>.Inst.AllianceControl.IsInAlliance && !validAlliance)
                 {
                     bool inviteSent = Singleton<RootView>.Inst.AllianceControl.HasUserInvitedPlayer(playerId);

@@ -4,7 +4,6 @@ using Game.UIControllers.Common.MultiStateButton;
 using Lib.Core;
 using Lib.Core.Utils;
 using Lib.Engine.Script;
-using Game.Controllers.Combat.Entity;
 using Lib.Engine.GameData;
 using Lib.Engine.Components;
 using Game.Entity;
@@ -23,7 +22,7 @@ namespace Game.UIControllers.ContextMenu.Components
 
         UISoundScript mSoundScript = null;
         ScriptIDComponent mScriptId = null;
-        Game.Descriptor.UIMobile.MobileContextMenuDescr.UpdateStates[] mCurrentButtonStates = null;
+        global::Game.Descriptor.UIMobile.MobileContextMenuDescr.UpdateStates[] mCurrentButtonStates = null;
         ContextMenuController.ContextButton mButtonType;
 
         public ContextMenuController.ContextButton ButtonType
@@ -125,7 +124,7 @@ namespace Game.UIControllers.ContextMenu.Components
             }
         }
 
-        public void SetUpdateStates(Game.Descriptor.UIMobile.MobileContextMenuDescr.UpdateStates[] states)
+        public void SetUpdateStates(global::Game.Descriptor.UIMobile.MobileContextMenuDescr.UpdateStates[] states)
         {
             if (BindDispatchComponent ==null)
             {

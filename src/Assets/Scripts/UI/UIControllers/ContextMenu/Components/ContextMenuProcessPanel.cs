@@ -1,6 +1,5 @@
 using UnityEngine;
 using Lib.Engine.Components;
-using Game.Tasks;
 
 namespace Game.UIControllers.ContextMenu.Components
 {

@@ -20,12 +20,12 @@ public class PlanetArtifact : MetaObject
     {
         base.Init();
 
-        mSoundInitParams_Loop = Utils.Singleton<AudioEngine>.Inst.GetSoundFromBankName("objectloop", this);
+        mSoundInitParams_Loop = Lib.Core.Utils.Singleton<AudioEngine>.Inst.GetSoundFromBankName("objectloop", this);
 
         mSoundInitParams_Loop.OnPlay.Add(new SoundInitParams.SoundObjectCallback(OnLoopSoundPlayed));
         mSoundInitParams_Loop.OnDispose.Add(new SoundInitParams.SoundObjectCallback(OnLoopSoundDisposed));
         mSoundInitParams_Loop.SetPos(new Vector3(999, 999, 999));
-        Utils.Singleton<AudioEngine>.Inst.Play(mSoundInitParams_Loop);
+        Lib.Core.Utils.Singleton<AudioEngine>.Inst.Play(mSoundInitParams_Loop);
     }
 
     public override void Dispose()

@@ -1,23 +1,15 @@
 using UnityEngine;
-using TweenLib.Tween;
 using Hashtable = System.Collections.Hashtable;
-using VO;
 using Lib.Core;
 using Lib.Engine;
-using Lib.Engine.Controllers;
 using Lib.Engine.Entity;
 using Lib.Engine.Graphics;
-using Lib.Engine.Collision;
 using Lib.Engine.Audio;
 using Game.Controllers.Meta;
 using Game.Controllers.Meta.Planet;
 using Game.Entity;
 using Game.Entity.Meta;
-using Game.Entity.Meta.Sector;
 using Game.Controllers.Meta.Sector;
-using VCProto;
-using VCConstProto;
-using GameHeroStates = VCProto.GameHero.ConstGameHeroState;
 
 /**
  * RU: Инопланетный комплекс на планетах.
@@ -36,11 +28,11 @@ public class PlanetComplex : MetaObject
     {
         base.Init();
 
-        mSoundInitParams_Loop = Utils.Singleton<AudioEngine>.Inst.GetSoundFromBankName("objectloop", this);
+        mSoundInitParams_Loop = Lib.Core.Utils.Singleton<AudioEngine>.Inst.GetSoundFromBankName("objectloop", this);
         mSoundInitParams_Loop.OnPlay.Add(new SoundInitParams.SoundObjectCallback(OnLoopSoundPlayed));
         mSoundInitParams_Loop.OnDispose.Add(new SoundInitParams.SoundObjectCallback(OnLoopSoundDisposed));
         mSoundInitParams_Loop.SetPos(new Vector3(999, 999, 999));
-        Utils.Singleton<AudioEngine>.Inst.Play(mSoundInitParams_Loop);
+        Lib.Core.Utils.Singleton<AudioEngine>.Inst.Play(mSoundInitParams_Loop);
     }
     public override void Dispose()
     {

@@ -1,22 +1,14 @@
 using UnityEngine;
-using TweenLib.Tween;
 using Hashtable = System.Collections.Hashtable;
-using VO;
 using Lib.Core;
 using Lib.Engine;
-using Lib.Engine.Controllers;
 using Lib.Engine.Entity;
 using Lib.Engine.Graphics;
-using Lib.Engine.Collision;
 using Lib.Engine.Audio;
 using Game.Controllers.Meta;
 using Game.Controllers.Meta.Sector;
 using Game.Entity;
 using Game.Entity.Meta;
-using Game.Entity.Meta.Sector;
-using VCProto;
-using VCConstProto;
-using GameHeroStates = VCProto.GameHero.ConstGameHeroState;
 
 /**
  * RU: Warp холи на уровне системы.
@@ -34,13 +26,13 @@ public class WarpGate : MetaCelestial
     public override void Init()
     {
         base.Init();
-        mSoundInitParams_Loop = Utils.Singleton<AudioEngine>.Inst.GetSoundFromBankName("objectloop", this);
+        mSoundInitParams_Loop = Lib.Core.Utils.Singleton<AudioEngine>.Inst.GetSoundFromBankName("objectloop", this);
         mSoundInitParams_Loop.OnPlay.Add(new SoundInitParams.SoundObjectCallback(OnLoopSoundPlayed));
         mSoundInitParams_Loop.OnDispose.Add(new SoundInitParams.SoundObjectCallback(OnLoopSoundDisposed));
         mSoundInitParams_Loop.SetPos(new Vector3(999, 999, 999));
-        Utils.Singleton<AudioEngine>.Inst.Play(mSoundInitParams_Loop);
+        Lib.Core.Utils.Singleton<AudioEngine>.Inst.Play(mSoundInitParams_Loop);
 
-        PlanetParams = Utils.Singleton<RootView>.Inst.GlobalParams.PlanetDatabase.FindPlanet("WarpGate_" + CurrentState);
+        PlanetParams = Lib.Core.Utils.Singleton<RootView>.Inst.GlobalParams.PlanetDatabase.FindPlanet("WarpGate_" + CurrentState);
     }
 
     public override void Dispose()
@@ -90,7 +82,7 @@ public class WarpGate : MetaCelestial
         if (mView != null && !mView.MetaInitParamsProcessed)
         {
             if (mView.InitParams.ViewPreviousDestination == WarpGateController.DestId &&
-                WarpGateController.DestId != (int)SectorView.SpecialPlanet.JoinError)
+                WarpGateController.DestId != (int)Game.SectorView.SpecialPlanet.JoinError)
             {
                 if (mView.ScrollCamera != null)
                 {

@@ -1,12 +1,12 @@
 namespace Game.UIControllers.AllianceDialog.Components.Join {
-   using Game.Entity;
+   using global::Game.Entity;
    using Lib.Core;
    using Lib.Core.Logging;
    using Lib.Core.Process;
    using Lib.Core.Utils;
 
-   using Call = global::Lib.Core.Process.Call<Game.UIControllers.AllianceDialog.Components.Join.AllianceSearchResponse>;
-   using Delegate = global::Lib.Core.Process.Delegate<Game.UIControllers.AllianceDialog.Components.Join.AllianceSearchResponse>;
+   using Call = global::Lib.Core.Process.Call<global::Game.UIControllers.AllianceDialog.Components.Join.AllianceSearchResponse>;
+   using Delegate = global::Lib.Core.Process.Delegate<global::Game.UIControllers.AllianceDialog.Components.Join.AllianceSearchResponse>;
 
    public class AllianceSearchRequest : TaldevexObject {
       static Logger log = Log.GetLoggerForClass(typeof(AllianceSearchRequest));

@@ -13,8 +13,9 @@ using Lib.Engine.Entity;
 using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.Event;
 using UnityEngine;
+using Vector2 = UnityEngine.Vector2;
 
-public class MultiObjectSelectController : DialogController, IKeyboardEvent
+public class MultiObjectSelectController : DialogController, IKeyboardEvent, IEvent
 {
 		[SerializeField]
 		private UIGrid mButtonGrid;

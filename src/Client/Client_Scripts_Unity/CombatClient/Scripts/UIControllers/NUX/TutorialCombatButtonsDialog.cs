@@ -12,7 +12,7 @@ using Logger = Lib.Core.Logging.Logger;
 
 namespace Game.UIControllers.NUX
 {
-		public sealed class TutorialCombatButtonsDialog : DialogController, IKeyboardEvent
+		public sealed class TutorialCombatButtonsDialog : DialogController, IKeyboardEvent, IEvent
 		{
 				private const string ENABLE_AI_CONTEXT_STR = "enableAI";
 				private const string ENABLE_SELECT_ALL_CONTEXT_STR = "enableSelectAll";

@@ -4,12 +4,10 @@ using Game.Controllers.Base.ModuleStates;
 using Game.Controllers.Interfaces;
 using Lib;
 using Lib.Core;
-using Lib.Core.Core.Components;
 using Lib.Core.Logging;
 using Lib.Core.Utils;
 using Lib.Engine.Audio;
 using Lib.Engine.GameData;
-using Lib.Engine.Gameplay.Sequence;
 using UnityEngine;
 
 namespace Game.Controllers.Base

@@ -4,27 +4,22 @@ using Game;
 using Game.Entity;
 using Game.Entity.Combat;
 using Game.Entity.Meta;
-using Game.LayoutManager;
 
 using Lib.Core.Utils;
 using Lib.Engine.Event;
 using Lib.Engine.Entity;
 using Lib.Engine.Entity.UI.UIManagement;
 using UnityEngine;
+using Rect = UnityEngine.Rect;
+using Vector2 = UnityEngine.Vector2;
 
-using Lib.Engine.Graphics.Display.NGUISystem;
 
 using Lib.Engine.Entity.Script;
 using Lib.Core.Process;
-using Lib.Core.Logging;
-using Lib.Core.Middleware;
-using Lib.Core.Notifications;
 
 using Lib.Engine.Entity.UI;
 using Lib.Core.Data;
 using System.Linq;
-using Lib.Core.Serialize;
-using Lib.Core.Middleware.Command;
 
 namespace Lib.Engine.Entity.Mode
 {

@@ -4,9 +4,6 @@ using Lib.Engine.Entity.Mode;
 using Lib.Core.Data;
 using Lib.Core.Utils;
 using Lib.Core.Process;
-using Lib.Core.XML;
-using Lib.Core.Resource;
-using Lib.Core.Logging;
 
 namespace Lib.Engine.Entity.UI
 {

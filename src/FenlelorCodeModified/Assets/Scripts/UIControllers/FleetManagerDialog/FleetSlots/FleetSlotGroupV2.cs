@@ -7,7 +7,6 @@ using Game.Controllers.Interfaces;
 using Game.Controllers.Managers;
 using Game.Entity;
 using Game.UIControllers.Common.Tab;
-using Game.UIControllers.FleetManagerDialog.FleetSlots;
 using Game.UIControllers.TBar.Components;
 using Game.Utils;
 using Lib.Core.Utils;

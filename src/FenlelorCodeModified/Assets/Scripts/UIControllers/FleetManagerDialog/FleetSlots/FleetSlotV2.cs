@@ -2,7 +2,6 @@ using Game.Controllers.Base;
 using Game.Controllers.Fleet;
 using Game.Controllers.Managers;
 using Game.UIControllers.Common.Tab;
-using Game.UIControllers.FleetManagerDialog.FleetSlots;
 using Game.UIControllers.HullSelector;
 using Game.UIControllers.TBar.Components;
 using Lib.Core.Process;

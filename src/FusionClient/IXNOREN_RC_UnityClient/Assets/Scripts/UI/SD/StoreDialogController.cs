@@ -8,7 +8,6 @@ using Game.UIControllers.Common.Tab;
 using Game.UIControllers.StoreDialog.Components;
 using Game.UIControllers.ShipFactory.Components;
 
-using Game.Train.Controllers;
 using Game.Controllers.Base;
 
 namespace Game.UIControllers.StoreDialog

@@ -3,9 +3,7 @@ using Game.Entity;
 using Lib.Core.Utils;
 using Game.UIControllers.PlayerSettingsDialog.Components.Feed;
 using Game.Controllers;
-using Lib.Core.EventManagement;
 using Assets.Game.Src.Game.Comms.Messages;
-using Game.Controllers.Alliance.Feed;
 using Game.UIControllers.Common.Tab;
 
 namespace Game.UIControllers.AllianceDialog.Components

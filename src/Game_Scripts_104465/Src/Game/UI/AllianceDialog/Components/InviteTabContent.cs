@@ -7,7 +7,6 @@ using Lib.Engine.GameData;
 using Game.Controllers.Base;
 using Lib.Core.Process;
 using Game.Controllers;
-using Game.UIControllers.AllianceDialog.Popups;
 using Game.Controllers.Alliance;
 using Assets.Game.Src.Game.Comms.Messages;
 

@@ -2,15 +2,10 @@ using UnityEngine;
 using Lib.Engine.Components;
 using Game.UIControllers.Common;
 using Lib.Engine.GameData;
-using Lib.Core.Feature;
 using Game.Entity;
 using Lib.Core.Utils;
-using Lib.Engine.Entity.Systems;
-using Game.GameData;
 using Lib.Engine.Entity.UI.UIManagement;
-using Game.Events;
 
-using Game.Train.Controllers;
 using Game.Controllers.Base;
 
 namespace Game.UIControllers.TBar.Components

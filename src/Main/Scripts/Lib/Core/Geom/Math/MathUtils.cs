@@ -52,7 +52,7 @@ namespace Lib.Core.Math
 			return (num >= min) ? ((num <= max) ? num : max) : min;
 		}
 
-		public static float Frac(float value)
+		public static float Frac(this float value)
 		{
 			return value - (float)((int)value);
 		}
@@ -120,7 +120,7 @@ namespace Lib.Core.Math
 			return new Vector2(self.y, -self.x);
 		}
 
-		public static float Saturate(float x)
+		public static float Saturate(this float x)
 		{
 			return (x >= 0f) ? ((x <= 1f) ? x : 1f) : 0f;
 		}

@@ -7,7 +7,7 @@ using System;
 
 namespace Game.UIControllers.CombatHUD.Components
 {
-    public class CombatCard : MonoBehaviour, IKeyboardEvent
+    public class CombatCard : MonoBehaviour, IKeyboardEvent, IEvent
     {
         public enum CARD_STATE
         {
@@ -555,22 +555,22 @@ namespace Game.UIControllers.CombatHUD.Components
 
         private bool IsSelectCombatCard(int action)
         {
-            return action == (int)InputManager.Action.SELECT_COMBAT_CARD;
+            return action == (int)GameInputMap.ACTION_TYPE.SelectCombatCard;
         }
 
         private bool IsSelectAllCombatCards(int action)
         {
-            return action == (int)InputManager.Action.SELECT_ALL_COMBAT_CARDS;
+            return action == (int)GameInputMap.ACTION_TYPE.SelectAllCombatCards;
         }
 
         private bool IsPickUpCombatCard(int action)
         {
-            return action == (int)InputManager.Action.PICK_UP_COMBAT_CARD;
+            return action == (int)GameInputMap.ACTION_TYPE.PickUpCombatCard;
         }
 
         private bool IsDragging(int action)
         {
-            return action == (int)InputManager.Action.DRAG_COMBAT_CARD;
+            return action == (int)GameInputMap.ACTION_TYPE.DragCombatCard;
         }
 
         #region IKeyboardEvent implementation

@@ -1,7 +1,6 @@
 using System;
 using Lib.Engine.GameData;
 using Lib.Core.Process;
-using Lib.Engine.Utils;
 
 namespace Game.Event
 {

@@ -3,8 +3,8 @@ namespace Game.UIControllers.FleetTabs.Components
     using System;
     using System.Collections.Generic;
     using System.Text;
-    using Game.Controllers.Fleet;
-    using Game.Controllers.Managers;
+    using global::Game.Controllers.Fleet;
+    using global::Game.Controllers.Managers;
     using UnityEngine;
 
     using global::Lib.Core.Utils;
@@ -13,8 +13,8 @@ namespace Game.UIControllers.FleetTabs.Components
     using global::Lib.Engine.Graphics;
     using global::Lib.Engine.Script;
 
-    using Game.UIControllers.FleetTabs;
-    using Game.Entity;
+    using global::Game.UIControllers.FleetTabs;
+    using global::Game.Entity;
 
     public class FleetTabController : MonoBehaviour, IKeyboardEvent, IEvent
     {
@@ -385,12 +385,12 @@ namespace Game.UIControllers.FleetTabs.Components
 
         private bool IsSelectFleetTab(int action)
         {
-            return Singleton<RootView>.Inst.FleetTabs != null && !Singleton<RootView>.Inst.FleetTabs.FleetSelectionDisabled && action == (int)InputManager.InputAction.Select;
+            return Singleton<RootView>.Inst.FleetTabs != null && !Singleton<RootView>.Inst.FleetTabs.FleetSelectionDisabled && action == (int)GameInputMap.ACTION_TYPE.Select;
         }
 
         private bool IsDoubleTabFleetTab(int action)
         {
-            return Singleton<RootView>.Inst.FleetTabs != null && !Singleton<RootView>.Inst.FleetTabs.FleetSelectionDisabled && action == (int)InputManager.InputAction.DoubleTapSelect;
+            return Singleton<RootView>.Inst.FleetTabs != null && !Singleton<RootView>.Inst.FleetTabs.FleetSelectionDisabled && action == (int)GameInputMap.ACTION_TYPE.MetaBookmarkOpen;
         }
 
         private void OnFleetTabSelected()

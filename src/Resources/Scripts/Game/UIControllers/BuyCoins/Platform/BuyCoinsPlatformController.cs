@@ -1,7 +1,6 @@
 using Game.Comms.Framework;
 using Game.Descriptor.Framework;
 using Game.UIControllers.BuyCoins.Platform.Implementation;
-using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 

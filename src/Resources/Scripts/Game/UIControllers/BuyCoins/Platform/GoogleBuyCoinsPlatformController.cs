@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Game.Comms.Framework;
-using Game.Controllers.Framework;
 using Game.Descriptor.Framework;
 using Lib.Core.Process;
 using Lib.Core.Utils;
@@ -93,7 +92,7 @@ namespace Game.UIControllers.BuyCoins.Platform.Implementation
         /// <returns>the combined data structure with all blocks ready to display</returns>
         public override void LoadBlocks(Call<FrameworkTopupFullDescr> callback)
         {
-            Singleton<Game.Entity.RootView>.Inst.FrameworkComms.GetCreditsBlock(
+            Singleton<global::Game.Entity.RootView>.Inst.FrameworkComms.GetCreditsBlock(
                 Call<FrameworkResponse>.Make<Call<FrameworkTopupFullDescr>>(OnBlocksLoaded, callback));
 
             mPurchaseStatusLabel = Context.Root.Process("[/s.purchase_load_belvora]");
@@ -216,7 +215,7 @@ namespace Game.UIControllers.BuyCoins.Platform.Implementation
             data.Add("transaction_id", transactionId);
 
             var jsonstr = MiniJSON.Json.Serialize(data);
-            Singleton<Game.Entity.RootView>.Inst.FrameworkComms.PutGooglePayment(jsonstr, Call<FrameworkResponse>.Make(ShowPaymentDialog));
+            Singleton<global::Game.Entity.RootView>.Inst.FrameworkComms.PutGooglePayment(jsonstr, Call<FrameworkResponse>.Make(ShowPaymentDialog));
 
             mPurchaseStatusLabel = Context.Root.Process("[/s.purchase_starting_belvora]");
 
@@ -281,7 +280,7 @@ namespace Game.UIControllers.BuyCoins.Platform.Implementation
             var jsonstr = MiniJSON.Json.Serialize(data);
             mPurchaseStatusLabel = Context.Root.Process("[/s.purchase_google_complete]");
 
-            Singleton<Game.Entity.RootView>.Inst.FrameworkComms.PostGooglePayment(jsonstr, Call<FrameworkResponse>.Make(finalisePayment));
+            Singleton<global::Game.Entity.RootView>.Inst.FrameworkComms.PostGooglePayment(jsonstr, Call<FrameworkResponse>.Make(finalisePayment));
         }
 
         /// <summary>
@@ -301,7 +300,7 @@ namespace Game.UIControllers.BuyCoins.Platform.Implementation
                 {
                     // Currently we are safe to use the same SKUs, may need to so something different later if this changes
                     GoogleIAB.consumeProduct(mCurrentPurchaseBlock.google_sku);
-                    Singleton<Game.Entity.RootView>.Inst.PlatformComms.CallPurchasePixels(priceObject.ToString(), mCurrentPurchaseBlock.google_currency);
+                    Singleton<global::Game.Entity.RootView>.Inst.PlatformComms.CallPurchasePixels(priceObject.ToString(), mCurrentPurchaseBlock.google_currency);
                     mPurchaseStatusLabel = string.Empty;
                     mPurchaseStatus = PurchaseStatus.COMPLETED;
                 }

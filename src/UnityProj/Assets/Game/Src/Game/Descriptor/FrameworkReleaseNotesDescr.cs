@@ -1,5 +1,4 @@
 using Lib.Core;
-using Lib.Core.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 

@@ -4,9 +4,9 @@
 
 using Game.Controllers.Base;
 using Game.Descriptor;
+using Game.Entity;
 using Lib.Core;
 using Lib.Core.Data;
-using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine;

@@ -3,17 +3,16 @@ using Game.Controllers.Base;
 using Game.Entity;
 using Game.UIControllers.Bookmarks;
 using Lib.Core;
-using Lib.Core.AssetPool;
 using Lib.Core.Data;
-using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.Entity;
 using Lib.Engine.Entity.UI.UIManagement;
 using UnityEngine;
+using Vector2 = UnityEngine.Vector2;
 using Vector3 = UnityEngine.Vector3;
 
-namespace Game.UIControllers {
+namespace Game.UIControllers.Bookmarks {
 	public class BookmarkItemController : MonoBehaviour {
 
 		private const float BOOKMARK_ITEM_OFFSET = 53.0f;

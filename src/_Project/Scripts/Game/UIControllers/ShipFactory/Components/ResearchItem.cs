@@ -5,21 +5,14 @@ using Lib.Core.Utils;
 using Lib.Engine.Components;
 using Lib.Engine.GameData;
 
-using CoreToCombat;
 
 using Game.Controllers;
 using Game.Controllers.Base;
 using Game.Controllers.Combat;
 using Game.Data;
-using Game.Data.Combat;
 using Game.Entity;
 using Game.Entity.Combat;
-using Game.UIControllers.ItemPanel;
 using Game.UIControllers.ManageModuleDialog;
-using Game.UIControllers.ManageModuleDialog.Views;
-using Game.UIControllers.TBar.Views;
-using Game.Utils;
-using Game.View;
 
 namespace Game.UIControllers.ShipFactory.Components
 {
@@ -231,7 +224,7 @@ namespace Game.UIControllers.ShipFactory.Components
 							contextpath = string.Empty
 						}
 					};
-					Singleton<RootView>.Inst.AddPopupDialog("START_INLAB_RESEARCH", "[/s.common_unity_button_startresearch]", message, buttons, Call<GameObject>.Make(EditingLabPopupConfirmationClick), useRealtimeForDurability: true, NGUIStack: false, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab");
+					Singleton<RootView>.Inst.AddPopupDialog("START_INLAB_RESEARCH", "[/s.common_unity_button_startresearch]", message, buttons, Call<GameObject>.Make(EditingLabPopupConfirmationClick), dismissable: true, forceInteractableInTutorial: false, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab");
 					return;
 				}
 			}
@@ -329,7 +322,7 @@ namespace Game.UIControllers.ShipFactory.Components
 							contextpath = string.Empty
 						}
 					};
-					Singleton<RootView>.Inst.AddPopupDialog("START_INLAB_RESEARCH", "[/s.common_unity_button_startresearch]", message, buttons, Call<GameObject>.Make(EditingLabPopupgetResConfirmationClick), useRealtimeForDurability: true, NGUIStack: false, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab");
+					Singleton<RootView>.Inst.AddPopupDialog("START_INLAB_RESEARCH", "[/s.common_unity_button_startresearch]", message, buttons, Call<GameObject>.Make(EditingLabPopupgetResConfirmationClick), dismissable: true, forceInteractableInTutorial: false, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab");
 					return;
 				}
 			}

@@ -6,7 +6,6 @@ using Lib.Engine.Components;
 
 using Game.Controllers.Base;
 using Game.Controllers.Combat;
-using Game.Controllers.Shipyards;
 using Game.Entity;
 using Game.Entity.Combat;
 using Game.UIControllers.Common;

@@ -300,7 +300,7 @@ namespace Lib.Engine.Graphics.Display
         private static Vector3 mStaticVec3 = new Vector3();
 
 
-        public void Init(ShapeDescr shapeDescr, string viewportName, int shapeShareId)
+        public void Init(ShapeDescr shapeDescr, string viewportName, int shapeShareId = 0)
         {
             Descr = shapeDescr;
             mShapeShareId = shapeShareId;

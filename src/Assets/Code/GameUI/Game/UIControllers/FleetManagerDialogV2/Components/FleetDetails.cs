@@ -180,8 +180,8 @@ namespace Game.UIControllers.FleetManagerDialogV2.Components
             currentLevel = currentLevel + 1;
             Context.Root.TryGetValue(StringUtil.EmptyStringBuilder.Append(FLEET_LEVEL).Append(currentLevel).Append(".xp").ToString(), out nextLevelXp);
 
-            Dictionary<int, Game.Controllers.Base.BaseShipController> fleetShipHash = mFleetController.getFleetShips();
-            foreach(KeyValuePair<int, Game.Controllers.Base.BaseShipController> hull in fleetShipHash)
+            Dictionary<int, global::Game.Controllers.Base.BaseShipController> fleetShipHash = mFleetController.getFleetShips();
+            foreach(KeyValuePair<int, global::Game.Controllers.Base.BaseShipController> hull in fleetShipHash)
             {
                 int hullVar;
 
@@ -299,8 +299,8 @@ namespace Game.UIControllers.FleetManagerDialogV2.Components
                 return;
             }
             mItemPrefab = itemPrefab;
-            Dictionary<int, Game.Controllers.Base.BaseShipController> fleetSlotHash = mFleetController.getFleetShips();
-            foreach (KeyValuePair<int, Game.Controllers.Base.BaseShipController> entry in fleetSlotHash)
+            Dictionary<int, global::Game.Controllers.Base.BaseShipController> fleetSlotHash = mFleetController.getFleetShips();
+            foreach (KeyValuePair<int, global::Game.Controllers.Base.BaseShipController> entry in fleetSlotHash)
             {
                 if (string.IsNullOrEmpty(mEditingHullOnOpen) || entry.Value.Id != mEditingHullOnOpen)
                 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Lib.Core;
-using Lib.Core.Logging;
 using Lib.Core.Process;
 using UnityEngine;
 

@@ -301,7 +301,7 @@ namespace Lib.Engine.Entity.UI.UIManagement {
 		}
 
 		// This function is in charge of opening a dialog that we have already ensured we can open. If we can open the dialog it is pushed to the queue for scheduling, but not necessarily open.
-		public void QueueDialog( string tag, string path, Call< GameObject > onLoad, int priorityQueue, int subPriority ) {
+		public void QueueDialog( string tag, string path, Call< GameObject > onLoad, int priorityQueue, int subPriority = 0 ) {
 
 			if( !mIsGameReady ) {
 				mGameReadyPendingCalls.Add( new PendingQueueCall() { Tag = tag, Path = path, OnLoad = onLoad, PriorityQueue = priorityQueue, SubPriority = subPriority } );

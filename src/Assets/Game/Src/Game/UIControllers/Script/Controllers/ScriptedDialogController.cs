@@ -1,4 +1,3 @@
-using Lib.Core.Logging;
 using Lib.Engine.GameData;
 using Lib.Engine.Script;
 using Lib.Engine.Entity.UI.UIManagement;

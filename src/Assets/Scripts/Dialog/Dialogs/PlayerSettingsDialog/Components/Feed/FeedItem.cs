@@ -1,11 +1,8 @@
 using UnityEngine;
 using Lib.Core.Utils;
-using Lib.Core.Utils.Logging;
 using Lib.Engine.GameData;
-using Game.UIControllers.Button;
 using Game.UIControllers.PlayerFeed;
 using Lib.Engine.Audio;
-using Lib.Engine.GameData.Converter;
 
 namespace Game.UIControllers.PlayerSettingsDialog.Components.Feed
 {

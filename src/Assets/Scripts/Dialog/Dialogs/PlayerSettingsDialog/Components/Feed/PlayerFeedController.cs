@@ -6,7 +6,6 @@ using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.GameData;
 
-using Game.UIControllers.Button;
 using Game.UIControllers.PlayerFeed;
 using Game.Entity;
 

@@ -1,7 +1,6 @@
 using UnityEngine;
 using Game.UIControllers.Common.MultiStateButton;
 using Lib.Core.Utils;
-using Lib.Engine.Video;
 
 namespace Game.UIControllers.PlayerSettingsDialog.Components.Missions
 {

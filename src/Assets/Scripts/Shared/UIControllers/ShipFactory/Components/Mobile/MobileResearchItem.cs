@@ -1,7 +1,6 @@
 using Game.Controllers.Base;
 using Game.Entity;
 using Game.UIControllers.Common.ResearchPopupDialog.Mobile;
-using Game.UIControllers.LabTable.Components;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.Entity.UI.UIManagement;

@@ -5,7 +5,6 @@ using UnityEngine;
 using Lib.Engine.Components;
 using Lib.Core.Utils;
 using Lib.Engine.GameData;
-using Lib.Core.Logging;
 using Lib.Engine.Entity.UI.UIManagement;
 using Game.UIControllers.TBar.Components;
 using Game.UIControllers.Common.MultiStateButton;

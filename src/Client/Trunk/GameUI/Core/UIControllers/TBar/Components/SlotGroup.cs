@@ -20,7 +20,7 @@ namespace Game.UIControllers.TBar.Components
         public ItemSlot[] mSlots;
         bool mIsDisposed=false;
 
-        private Game.Controllers.Base.BaseObjectController mController;
+        private global::Game.Controllers.Base.BaseObjectController mController;
         protected bool mActiveGroup;
         protected UIWidget mWidget;
 
@@ -40,7 +40,7 @@ namespace Game.UIControllers.TBar.Components
             }
         }
 
-        public Game.Controllers.Base.BaseObjectController Controller
+        public global::Game.Controllers.Base.BaseObjectController Controller
         {
             get
             {

@@ -52,7 +52,7 @@ namespace Game.UIControllers.TBar.Components
             mGroupSelector.onFinished -= ActivateSlotGroup;
         }
 
-        public void SpawnSlotGroupList(Game.Controllers.Base.BaseObjectController[] items, GameObject prefab)
+        public void SpawnSlotGroupList(global::Game.Controllers.Base.BaseObjectController[] items, GameObject prefab)
         {
             if (mSlotGroups == null)
             {
@@ -83,7 +83,7 @@ namespace Game.UIControllers.TBar.Components
             }
         }
 
-        public virtual void AddSlotGroup(Game.Controllers.Base.BaseObjectController controller, GameObject prefab)
+        public virtual void AddSlotGroup(global::Game.Controllers.Base.BaseObjectController controller, GameObject prefab)
         {
             if (mSlotGroups == null)
             {
@@ -102,7 +102,7 @@ namespace Game.UIControllers.TBar.Components
             mLayoutGrid.repositionNow = true;
         }
 
-        protected virtual string SetSlotSortingName(Game.Controllers.Base.BaseObjectController controller)
+        protected virtual string SetSlotSortingName(global::Game.Controllers.Base.BaseObjectController controller)
         {
             return controller.Id;
         }

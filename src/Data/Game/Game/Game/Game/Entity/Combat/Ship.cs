@@ -4,13 +4,14 @@ using System;
 using System.Collections.Generic;
 
 using UnityEngine;
+using Rect = UnityEngine.Rect;
+using Vector2 = UnityEngine.Vector2;
 
 using Lib.Engine.Entity;
 using Lib.Core.Utils;
 using Lib.Core.Math;
 using Game.Controllers;
 using Game.Entity.Combat;
-using game.combat.utils;
 using Lib.Engine.Audio;
 using Lib.Core.Logging;
 using Lib.Core.Data;
@@ -19,23 +20,16 @@ using Lib.Engine.Descriptor;
 using Game.Descriptor;
 using Game.Utils;
 using Lib.Engine.Graphics.Display;
-using Lib.Engine.Graphics.Impl;
 using Game.Entity.Combat.CombatUI;
-using Lib.Core.Enums;
 using Lib.Engine.Graphics;
 using Lib.Engine.Graphics.Display3D;
 using Lib.Engine.Graphics.Fx;
-using Lib.Core.Scripting;
 using Game.Controllers.Combat;
-using Lib.Core.Scripting.Object;
 using Lib.Engine.Graphics.Components;
 using Lib.Core.Math;
-using Lib.Engine.View;
 using Game.Visual;
 using Lib.Engine.Event;
 using Lib.Engine.Params;
-using Game.Params;
-using Game.Params.Combat;
 
 namespace Game.Entity.Combat
 {
@@ -189,7 +183,7 @@ namespace Game.Entity.Combat
             {
                 mIsStrafing = value;
                 if (mActionNode != null) {
-                    mActionNode.MoveState = mIsStrafing ? CombatActionNode.MOVE_STATE.STRAFE : CombatActionNode.MOVE_STATE.MOVE;
+                    mActionNode.MoveState = mIsStrafing ? CombatActionNode.MOVE_STATE.strafe : CombatActionNode.MOVE_STATE.normal;
                 }
             }
         }
@@ -1031,7 +1025,7 @@ namespace Game.Entity.Combat
                     float len = targetPos.magnitude - mActionNode.Radius;
                     targetPos.Normalize();
                     mMovementLine.SetLine(Pos.x, Pos.y, Pos.x + targetPos.x * len, Pos.y + targetPos.y * len);
-                    mMovementLine.Color = mActionNode.MoveState == CombatActionNode.MOVE_STATE.MOVE 
+                    mMovementLine.Color = mActionNode.MoveState == CombatActionNode.MOVE_STATE.normal 
                         ? MOVE_LINE_COLOR : STRAFE_LINE_COLOR;
                     mMovementLine.Visible = mActionNode.Visible;
                 }
@@ -1620,7 +1614,7 @@ namespace Game.Entity.Combat
             if (cView != null)
             {
                 cView.UnselectAllShips(false, this);
-                cView.SelectShip(this, true, forceExpandLog: true, triggerIndicator: false);
+                cView.SelectShip(this, true);
             }
             return true;
         }
@@ -1654,7 +1648,7 @@ namespace Game.Entity.Combat
             CombatView cView = (CombatView)RootView.Inst.CurrentView;
             if (cView != null)
             {
-                cView.SelectShip(this, true, true, triggerIndicator: false);
+                cView.SelectShip(this, true, true);
             }
             return true;
         }
@@ -1671,7 +1665,7 @@ namespace Game.Entity.Combat
             CombatView cView = (CombatView)RootView.Inst.CurrentView;
             if (cView != null)
             {
-                cView.SelectShip(this, cView.IsShipSelected(this) ? false : true, forceExpandLog: true, triggerIndicator: false);
+                cView.SelectShip(this, cView.IsShipSelected(this) ? false : true);
             }
             return true;
         }

@@ -9,21 +9,9 @@ using Lib.Engine.Graphics.Display;
 using Game.Descriptor.Meta;
 using Game.Controllers.Meta;
 using Lib.Core.Process;
-using Lib.Engine.Net;
 using Lib.Engine.Audio;
-using Lib.Engine.EventAnalytics;
-using Lib.Analytics;
 using UnityEngine;
-using Game.Model;
 using Game.Controllers.Meta.Sector;
-using Game.Controllers.Meta.Sector.Descr;
-using Lib.Core.Events;
-using Game.DataController;
-using Game.Utils;
-using Lib.Network.Socket;
-using Lib.Model;
-using Lib.Engine.Ui;
-using CommonProto;
 
 namespace Game.Entity.Meta
 {

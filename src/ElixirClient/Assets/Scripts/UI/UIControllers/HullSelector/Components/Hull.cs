@@ -2,8 +2,6 @@ using System;
 using UnityEngine;
 using Lib.Core;
 using Lib.Core.Logging;
-using Lib.Core.Port;
-using Lib.Core.Net;
 using Lib.Core.Utils;
 using Lib.Core.Process;
 using Lib.Core.Data;
@@ -13,24 +11,16 @@ using Lib.Engine.Entity.UI;
 using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine;
 using Lib.Engine.GameData;
-using Lib.Engine.ObjectLibrary;
 using Lib.Engine.Script;
-using Lib.Engine.ClientSettings;
 using GameData = Lib.Engine.GameData;
 using Game.Entity;
 using Game.Controllers;
 using Game.Controllers.Base;
 using Game.Controllers.Managers;
 using Game.Controllers.Fleet;
-using Game.Controllers.ComponentControllers;
-using Game.Controllers.Processes;
-using Game.Controllers.Factory;
-using Game.Controllers.Library;
-using Game.UIControllers.SpawnLibrary;
 using Game.UIControllers.Common;
 using Game.UIControllers.FleetManagerDialogV2.Components;
 using Game.UIControllers.Common.ContextSwitch;
-using PlayerDataS = Lib.Engine.PlayerData;
 
 namespace Game.UIControllers.HullSelector.Components
 {

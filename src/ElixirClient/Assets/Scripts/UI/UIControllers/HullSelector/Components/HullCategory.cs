@@ -1,12 +1,8 @@
 using System;
 using Lib.Core;
-using Lib.Core.Port;
-using Lib.Core.Logging;
 using Lib.Core.Utils;
-using Lib.Core.Collections;
 using Lib.Core.Data;
 using Lib.Core.Process;
-using Lib.Core.Pipeline;
 using Lib.Engine;
 using Lib.Engine.GameData;
 using Lib.Engine.Components;
@@ -21,7 +17,6 @@ using Game.Entity;
 using Game.UIControllers.Common;
 using Game.UIControllers.FleetManagerDialogV2.Components;
 using Game.UIControllers.Common.ContextSwitch;
-using PackageS = Game.Utils.Package;
 
 
 namespace Game.UIControllers.HullSelector.Components

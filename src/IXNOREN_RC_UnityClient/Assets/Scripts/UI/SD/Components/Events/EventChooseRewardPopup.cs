@@ -4,14 +4,10 @@ using System.Text;
 using Lib.Core.Utils;
 using Game.Entity;
 using Game.Controllers.Base;
-using Game.Controllers.Games;
-using Lib.Engine.Utilities;
 using Lib.Engine.GameData;
 using Lib.Engine.Components;
-using Lib.Core.Logging;
 using Game.UIControllers.StoreDialog.Components;
 using Lib.Engine.Entity.UI.UIManagement;
-using Game.UIControllers.ShipDetailsDialog.Components;
 
 namespace Game.UIControllers.StoreDialog.Components.Events
 {
@@ -31,9 +27,9 @@ namespace Game.UIControllers.StoreDialog.Components.Events
 		public class PrizeComponents : Lib.Core.TaldevexObject
 		{
 			public ContextPathComponent ContextPath;
-			public Game.UIControllers.Common.StatsList Stats;
+			public global::Game.UIControllers.Common.StatsList Stats;
 			public UIEventTrigger ClaimButton;
-			public Game.UIControllers.ShipFactory.Components.PrerequisiteItem[] PrereqItems;
+			public global::Game.UIControllers.ShipFactory.Components.PrerequisiteItem[] PrereqItems;
 		}
 		
 		[Serializable]
@@ -76,7 +72,7 @@ namespace Game.UIControllers.StoreDialog.Components.Events
 			}
 		}
 		
-		private void LoadPrereqs(Context prizeContext, Game.UIControllers.ShipFactory.Components.PrerequisiteItem[] preReqItems)
+		private void LoadPrereqs(Context prizeContext, global::Game.UIControllers.ShipFactory.Components.PrerequisiteItem[] preReqItems)
 		{
 			if(preReqItems == null || preReqItems.Length == 0 || prizeContext == null)
 			{

@@ -2,7 +2,6 @@ using Game.Controllers.Base;
 using Game.Entity;
 using Game.UIControllers.PlayerFeed;
 using Lib.Core.Utils;
-using Game.Events;
 using UnityEngine;
 
 namespace Game.UIControllers.StoreDialog.Components.Events

@@ -3,7 +3,6 @@ using Lib.Core.Utils;
 using Game.Controllers.Base;
 using Lib.Engine.Components;
 using Lib.Engine.Entity.UI.UIManagement;
-using Lib.Engine.UI;
 using UnityEngine;
 
 namespace Game.UIControllers.StoreDialog.Components.Events

@@ -9,12 +9,12 @@ namespace Game.Entity.Base
     using Lib.Core.Utils;
     using Lib.Engine.Graphics;
     using Lib.Engine.Graphics.Display;
-    using Game;
+    using global::Game;
     using UnityEngine;
 
     public class PowerGrid : Disposable
     {
-        private static Logger log = Log.GetLoggerForClass(typeof(Game.Entity.Base.PowerGrid));
+        private static Logger log = Log.GetLoggerForClass(typeof(global::Game.Entity.Base.PowerGrid));
         private const float EPSILON = 1E-05F;
         private const int DISTANCE_LESS = -1;
         private const int DISTANCE_EQUAL = 0;
@@ -413,7 +413,7 @@ namespace Game.Entity.Base
                     int dist = ((int) ((Mathf.Max(0F, dx) + Mathf.Max(0F, dy)) + 0.5F));
                     if (dist <= this.mPoweredDistance)
                     {
-                        bool diagonal = (dx > Game.Entity.Base.PowerGrid.EPSILON) && (dy > Game.Entity.Base.PowerGrid.EPSILON);
+                        bool diagonal = (dx > global::Game.Entity.Base.PowerGrid.EPSILON) && (dy > global::Game.Entity.Base.PowerGrid.EPSILON);
                         PowerGridLink.BlockedTypes blocked = PowerGridLink.BlockedTypes.NotBlocked;
                         int count = 0;
                         if (diagonal)
@@ -457,7 +457,7 @@ namespace Game.Entity.Base
                             for (int i = 0; i < n; i++)
                             {
                                 PowerGridObstacle o = obstacles[i];
-                                if ((Mathf.Abs(o.x - x0) < Game.Entity.Base.PowerGrid.EPSILON) && (Mathf.Abs(o.y - y0) < Game.Entity.Base.PowerGrid.EPSILON) || (Mathf.Abs(o.x - x1) < Game.Entity.Base.PowerGrid.EPSILON) && (Mathf.Abs(o.y - y1) < Game.Entity.Base.PowerGrid.EPSILON))
+                                if ((Mathf.Abs(o.x - x0) < global::Game.Entity.Base.PowerGrid.EPSILON) && (Mathf.Abs(o.y - y0) < global::Game.Entity.Base.PowerGrid.EPSILON) || (Mathf.Abs(o.x - x1) < global::Game.Entity.Base.PowerGrid.EPSILON) && (Mathf.Abs(o.y - y1) < global::Game.Entity.Base.PowerGrid.EPSILON))
                                 {
                                     blocked = PowerGridLink.BlockedTypes.NoConnection;
                                     if (++count == 2)
@@ -471,7 +471,7 @@ namespace Game.Entity.Base
                                 blocked = PowerGridLink.BlockedTypes.NotBlocked;
                             }
                         }
-                        else if (dx > Game.Entity.Base.PowerGrid.EPSILON)
+                        else if (dx > global::Game.Entity.Base.PowerGrid.EPSILON)
                         {
                             float y0 = Mathf.Max(a.y, b.y);
                             float y1 = Mathf.Min(a.y + a.height, b.y + b.height);
@@ -497,7 +497,7 @@ namespace Game.Entity.Base
                                 blocked = PowerGridLink.BlockedTypes.NotBlocked;
                             }
                         }
-                        else if (dy > Game.Entity.Base.PowerGrid.EPSILON)
+                        else if (dy > global::Game.Entity.Base.PowerGrid.EPSILON)
                         {
                             float x0 = Mathf.Max(a.x, b.x);
                             float x1 = Mathf.Min(a.x + a.width, b.x + b.width);
@@ -534,47 +534,47 @@ namespace Game.Entity.Base
         {
             if (lhsBlockedLinks < rhsNode.BlockedLinks)
             {
-                return Game.Entity.Base.PowerGrid.DISTANCE_LESS;
+                return global::Game.Entity.Base.PowerGrid.DISTANCE_LESS;
             }
             if (lhsBlockedLinks == rhsNode.BlockedLinks)
             {
                 if (lhsAirLinks < rhsNode.AirLinks)
                 {
-                    return Game.Entity.Base.PowerGrid.DISTANCE_LESS;
+                    return global::Game.Entity.Base.PowerGrid.DISTANCE_LESS;
                 }
                 if (lhsAirLinks == rhsNode.AirLinks)
                 {
                     if (lhsDiagonalAirLinks < rhsNode.DiagonalAirLinks)
                     {
-                        return Game.Entity.Base.PowerGrid.DISTANCE_LESS;
+                        return global::Game.Entity.Base.PowerGrid.DISTANCE_LESS;
                     }
                     if (lhsDiagonalAirLinks == rhsNode.DiagonalAirLinks)
                     {
                         if (lhsDirectLinks < rhsNode.DirectLinks)
                         {
-                            return Game.Entity.Base.PowerGrid.DISTANCE_LESS;
+                            return global::Game.Entity.Base.PowerGrid.DISTANCE_LESS;
                         }
                         if (lhsDirectLinks == rhsNode.DirectLinks)
                         {
-                            return Game.Entity.Base.PowerGrid.DISTANCE_EQUAL;
+                            return global::Game.Entity.Base.PowerGrid.DISTANCE_EQUAL;
                         }
                     }
                 }
             }
-            return Game.Entity.Base.PowerGrid.DISTANCE_GREATER;
+            return global::Game.Entity.Base.PowerGrid.DISTANCE_GREATER;
         }
 
         private int QuadrantFloat(Vector2 pos)
         {
-            if (pos.x >= -Game.Entity.Base.PowerGrid.EPSILON && pos.y > Game.Entity.Base.PowerGrid.EPSILON)
+            if (pos.x >= -global::Game.Entity.Base.PowerGrid.EPSILON && pos.y > global::Game.Entity.Base.PowerGrid.EPSILON)
             {
                 return 0;
             }
-            if (pos.x > Game.Entity.Base.PowerGrid.EPSILON && pos.y <= Game.Entity.Base.PowerGrid.EPSILON)
+            if (pos.x > global::Game.Entity.Base.PowerGrid.EPSILON && pos.y <= global::Game.Entity.Base.PowerGrid.EPSILON)
             {
                 return 1;
             }
-            if (pos.x <= Game.Entity.Base.PowerGrid.EPSILON && pos.y < -Game.Entity.Base.PowerGrid.EPSILON)
+            if (pos.x <= global::Game.Entity.Base.PowerGrid.EPSILON && pos.y < -global::Game.Entity.Base.PowerGrid.EPSILON)
             {
                 return 2;
             }
@@ -594,16 +594,16 @@ namespace Game.Entity.Base
                 switch (lQ)
                 {
                     case 0:
-                        return (dy > Game.Entity.Base.PowerGrid.EPSILON) || (dy > -Game.Entity.Base.PowerGrid.EPSILON && dx > Game.Entity.Base.PowerGrid.EPSILON);
+                        return (dy > global::Game.Entity.Base.PowerGrid.EPSILON) || (dy > -global::Game.Entity.Base.PowerGrid.EPSILON && dx > global::Game.Entity.Base.PowerGrid.EPSILON);
 
                     case 1:
-                        return (dx > Game.Entity.Base.PowerGrid.EPSILON) || (dx > -Game.Entity.Base.PowerGrid.EPSILON && dy < -Game.Entity.Base.PowerGrid.EPSILON);
+                        return (dx > global::Game.Entity.Base.PowerGrid.EPSILON) || (dx > -global::Game.Entity.Base.PowerGrid.EPSILON && dy < -global::Game.Entity.Base.PowerGrid.EPSILON);
 
                     case 2:
-                        return (dy < -Game.Entity.Base.PowerGrid.EPSILON) || (dy < Game.Entity.Base.PowerGrid.EPSILON && dx < -Game.Entity.Base.PowerGrid.EPSILON);
+                        return (dy < -global::Game.Entity.Base.PowerGrid.EPSILON) || (dy < global::Game.Entity.Base.PowerGrid.EPSILON && dx < -global::Game.Entity.Base.PowerGrid.EPSILON);
 
                     default:
-                        return (dx < -Game.Entity.Base.PowerGrid.EPSILON) || (dx < Game.Entity.Base.PowerGrid.EPSILON && dy > Game.Entity.Base.PowerGrid.EPSILON);
+                        return (dx < -global::Game.Entity.Base.PowerGrid.EPSILON) || (dx < global::Game.Entity.Base.PowerGrid.EPSILON && dy > global::Game.Entity.Base.PowerGrid.EPSILON);
                 }
             }
             if (lQ == 3 && rQ == 0)
@@ -648,7 +648,7 @@ namespace Game.Entity.Base
             float x1 = Mathf.Min(source.x + source.width, target.x + target.width);
             float y0 = Mathf.Max(source.y, target.y);
             float y1 = Mathf.Min(source.y + source.height, target.y + target.height);
-            if ((x1 - x0) > Game.Entity.Base.PowerGrid.EPSILON)
+            if ((x1 - x0) > global::Game.Entity.Base.PowerGrid.EPSILON)
             {
                 float y, ys;
                 if (source.y == y0)
@@ -673,7 +673,7 @@ namespace Game.Entity.Base
                     }
                 }
             }
-            else if ((y1 - y0) > Game.Entity.Base.PowerGrid.EPSILON)
+            else if ((y1 - y0) > global::Game.Entity.Base.PowerGrid.EPSILON)
             {
                 float x, xs;
                 if (source.x == x0)
@@ -786,7 +786,7 @@ namespace Game.Entity.Base
             {
                 if (sources == null)
                 {
-                    Game.Entity.Base.PowerGrid.log.Error("Error: Failed to power some buildings that should be connected");
+                    global::Game.Entity.Base.PowerGrid.log.Error("Error: Failed to power some buildings that should be connected");
                     break;
                 }
                 PowerGridNode path = null;
@@ -807,7 +807,7 @@ namespace Game.Entity.Base
                         n.DiagonalAirLinks = path.DiagonalAirLinks + (pathNeighbour.Diagonal ? pathNeighbour.Distance - 1 : 0);
                         n.BlockedLinks = path.BlockedLinks + (pathNeighbour.Blocked == PowerGridLink.BlockedTypes.NotBlocked ? 0 : 1);
                         int cmp = this.PathLessThan(directLinks, airLinks, diagonalAirLinks, blockedLinks, n);
-                        if (cmp == Game.Entity.Base.PowerGrid.DISTANCE_GREATER)
+                        if (cmp == global::Game.Entity.Base.PowerGrid.DISTANCE_GREATER)
                         {
                             if (pathEnd != null)
                             {
@@ -844,10 +844,10 @@ namespace Game.Entity.Base
                             }
                             else
                             {
-                                Game.Entity.Base.PowerGrid.log.Error("Error: Node should not have a parent at this time");
+                                global::Game.Entity.Base.PowerGrid.log.Error("Error: Node should not have a parent at this time");
                             }
                         }
-                        else if (cmp == Game.Entity.Base.PowerGrid.DISTANCE_EQUAL)
+                        else if (cmp == global::Game.Entity.Base.PowerGrid.DISTANCE_EQUAL)
                         {
                             if (n.Parent != null)
                             {

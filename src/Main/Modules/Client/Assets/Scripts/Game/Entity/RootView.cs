@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 
 using Lib.Core.Data;
-using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 
@@ -13,40 +12,25 @@ using Lib.Engine.Entity;
 using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.GameData;
 using Lib.Engine.Graphics;
-using Lib.Engine.Instance;
 using Lib.Engine.Params;
 using Lib.Engine.Script;
 
 using UnityEngine;
+using Vector2 = UnityEngine.Vector2;
 
 using Game.Comms;
 using Game.Comms.Base;
 using Game.Comms.Combat;
-using Game.Comms.Meta;
 using Game.Controllers;
 using Game.Controllers.Base;
 using Game.Controllers.Managers;
 using Game.Controllers.Meta;
-using Game.Controllers.Planets;
-using Game.Controllers.Sectors;
-using Game.Controllers.Tutorial;
 using Game.Data;
 using Game.Descriptor;
 using Game.Entity.Base;
-using Game.Entity.Sectors;
-using Game.Fleets;
 using Game.UIControllers;
-using Game.UIControllers.BaseHUD;
 using Game.UIControllers.FleetTabs;
 using Game.UIControllers.ContextMenu;
-using Game.UIControllers.DialogBoxes;
-using Game.UIControllers.ParticipantInfoView;
-using Game.UIControllers.Terrain;
-using Game.UIControllers.GameUpgrade;
-using Game.UIControllers.GCUpgrade;
-using Game.UIControllers.PVEComponentRequester;
-using Game.UIControllers.PVEPredefinedFleetListView;
-using Game.UIControllers.FleetList;
 using Game.UIControllers.PersistentBaseHUD;
 using Game.UIControllers.PlayerFeed;
 using Game.Utils;
@@ -351,12 +335,12 @@ namespace Game.Entity
                 else if (name == "Combat")
                 {
                     mWaitingForCombatResetCommand_HACK = true;
-                    RequestCombatView(Config.Inst.COMBAT_SERVER_TEST_COMBAT);
+                    RequestCombatView(Config.Inst.COMBAT_SERVER_TEST_COMBAT, HomeClientCoords);
                 }
 				else if (name == "Combat 2")
                 {
                     mWaitingForCombatResetCommand_HACK = true;
-                    RequestCombatView(Config.Inst.COMBAT_SERVER_TEST_COMBAT2);
+                    RequestCombatView(Config.Inst.COMBAT_SERVER_TEST_COMBAT2, HomeClientCoords);
                 }
                 else if (name == "Base")
                 {

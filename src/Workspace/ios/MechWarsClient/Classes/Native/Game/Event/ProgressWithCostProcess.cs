@@ -1,9 +1,8 @@
 namespace Game.Event
 {
-    using Game.Entity;
+    using global::Game.Entity;
     using Lib.Core;
     using Lib.Core.Process;
-    using Lib.Core.Time;
     using Lib.Engine.Event;
     using Lib.Engine.GameData;
 
@@ -21,7 +20,7 @@ namespace Game.Event
         public override void UpdateProgress()
         {
             base.UpdateProgress();
-            int cost = Utils.Singleton<RootView>.Inst.CalculateInstantCost(base.Remaining);
+            int cost = Lib.Core.Utils.Singleton<RootView>.Inst.CalculateInstantCost(base.Remaining);
             if (cost != this.mPrevCost)
             {
                 this.mContext[STR_INST_COST] = cost;

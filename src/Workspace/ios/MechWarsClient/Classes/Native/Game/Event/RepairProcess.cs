@@ -1,12 +1,9 @@
 namespace Game.Event
 {
-    using Game.Entity;
+    using global::Game.Entity;
     using Lib.Core;
-    using Lib.Core.Inject;
     using Lib.Core.Process;
     using Lib.Core.Utils;
-    using Lib.Engine.Action.Command;
-    using Lib.Engine.Action.Operator;
     using Lib.Engine.Event;
     using Lib.Engine.GameData;
     using System;

@@ -570,7 +570,7 @@ namespace Game.UIControllers.CombatHUD.Components
                 CombatShipController cscr = mPlayerShips[mCombatCards[j].ShipIndex];
                 if (cscr.GroupIndex != (int)mCombatCards[j].Group)
                 {
-                    mCombatView.OnGroupChanged(cscr.ServerIndex, (int)mCombatCards[j].Group);
+                    mCombatView.OnGroupChanged((int)cscr.ServerIndex, (int)mCombatCards[j].Group);
                     cscr.GroupIndex = (int)mCombatCards[j].Group;
                 }
                 Ship s = mCombatView.GetEntityFromController(cscr) as Ship;

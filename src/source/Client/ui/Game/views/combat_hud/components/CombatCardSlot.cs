@@ -1,5 +1,4 @@
 using UnityEngine;
-using Game.UIHelpers;
 
 
 namespace Game.UIControllers.CombatHUD.Components

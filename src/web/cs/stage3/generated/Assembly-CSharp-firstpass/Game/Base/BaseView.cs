@@ -8,15 +8,12 @@ using Lib.Engine.Audio;
 using Lib.Engine.Entity;
 using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.GameData;
-using Lib.Engine.GameData.Context;
-using Lib.Engine.Particle;
 using Lib.Core.Math;
 
 using Game;
 using Game.Entity;
+using Game.Descriptor;
 using Game.Entity.Base;
-using Game.Entity.Base.Industry;
-using Game.Entity.Base.Defensive;
 using Game.Controllers;
 using Game.UIControllers;
 using Game.UIControllers.StoreDialog;
@@ -243,7 +240,7 @@ public sealed class BaseView : GameView
     }
 	
 
-	protected override void LookAtModule(Game.Entity.Base.Module module, IModuleController controller)
+	protected override void LookAtModule(global::Game.Entity.Base.Module module, IModuleController controller)
 	{
 		if (GetBaseController.InitialDataLoaded) {
 			mScrollCamera.JumpTo(module.Pos);
@@ -354,7 +351,7 @@ public sealed class BaseView : GameView
         genericPopup.Init( "[/s.dialog_recmod_title]",
 			               "[/s.unity_scrap_ship_confirmation]",
 			Call<GameObject>.Make<string>(this.OnScrapShipConfirmation, shipID),
-			(int)GenericPopupDialogController.StringSelectFlags.Body,
+			2,
 			StringUtil.EmptyStringBuilder.Append("/instances.base.").Append(shipID).ToString(), false);
         genericPopup.AddButton(GenericPopupDialogController.ButtonType.GenBlue, "[/s.dialog_recycleship_visual_accept_value]", string.Empty,"ok", null);
         genericPopup.AddButton(GenericPopupDialogController.ButtonType.GenBlue, "[/s.dialog_recycleship_visual_cancel_value]", string.Empty, "cancel", null);

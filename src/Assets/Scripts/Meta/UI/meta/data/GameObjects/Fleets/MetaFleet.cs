@@ -9,7 +9,6 @@ using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.Event;
 using Lib.Engine.Graphics;
 using Lib.Engine.Graphics.Display;
-using Lib.Engine.Resources;
 
 using Game.Controllers.Fleet;
 using Game.Controllers.Managers;

@@ -99,7 +99,7 @@ public class GfxRenderAction : MonoBehaviour
 		return CreateViewport(name, cullingLayer, 0, 0, null, false, 1);
 	}
 	
-	public GfxViewport CreateViewport(string name, int cullingLayer, float depthNear, float depthFar, Material viewportMaterial, bool atFront, int refreshFrequency)
+	public GfxViewport CreateViewport(string name, int cullingLayer, float depthNear, float depthFar, Material viewportMaterial = null, bool atFront = false, int refreshFrequency = 1)
 	{
 		var vp = new GfxViewport(this, name, cullingLayer, depthNear, depthFar, viewportMaterial, refreshFrequency);
 		

@@ -8,7 +8,6 @@ using Game.Entity;
 using Lib.Engine.GameData;
 using Game.UIControllers.Common;
 using Game.UIControllers.ShipFactory.Components;
-using Lib.Engine.Platform;
 using System;
 
 

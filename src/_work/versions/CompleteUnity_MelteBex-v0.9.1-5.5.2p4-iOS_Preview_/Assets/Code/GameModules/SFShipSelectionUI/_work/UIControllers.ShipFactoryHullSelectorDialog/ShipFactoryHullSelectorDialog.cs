@@ -6,7 +6,6 @@ using Game.Controllers.Base;
 using System.Collections.Generic;
 using Game.Entity;
 using Game.UIControllers.Common;
-using Lib.Engine.Platform;
 using System;
 using Game.UIControllers.Common.ContextSwitch;
 
@@ -90,7 +89,7 @@ namespace Game.UIControllers.ShipFactoryHullSelectorDialog
 
         private void LoadHulls()
         {
-            Game.Controllers.BaseController bc = Singleton<RootView>.Inst.BaseControl;
+            global::Game.Controllers.BaseController bc = Singleton<RootView>.Inst.BaseControl;
             List<BaseShipController> shipControllers = bc.FindAllObjectsOf<BaseShipController>();
 
             mSwitches = new List<ContextSwitch>();
@@ -273,7 +272,7 @@ namespace Game.UIControllers.ShipFactoryHullSelectorDialog
             }
         }
 
-        void OnNewBaseObject(Game.Controllers.Base.BaseObjectController obj)
+        void OnNewBaseObject(global::Game.Controllers.Base.BaseObjectController obj)
         {
             if (obj is EditHullController)
             {

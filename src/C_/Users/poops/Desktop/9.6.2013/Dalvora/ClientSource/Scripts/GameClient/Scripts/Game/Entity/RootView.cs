@@ -8,7 +8,6 @@ using Game.Controllers;
 using Game.Controllers.Managers;
 using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.GameData;
-using Game.Game;
 using Lib.Engine.Audio;
 using Game.UIControllers.Bookmarks;
 using Game.UIControllers.Tooltip;
@@ -17,10 +16,7 @@ using Game.UIControllers.BattleReportDialog;
 using Game.UIControllers.EventPointsSplash;
 
 using Game.Descriptor;
-using Lib.Engine.Entity.Debug;
-using Game.UIControllers.Popups;
 using Game.UIControllers.PlayerFeed;
-using Lib.World;
 using Game.Entity.Base;
 using Game.UIControllers.FleetManagerDialogV2;
 using Game.Controllers.Fleet;
@@ -304,7 +300,7 @@ namespace Game.Entity
             string tButtonLabel;
             string tButtonId;
             string tDesc;
-            if (BaseControl.CurrentBaseState != BaseController.BaseState.Repair)
+            if (BaseControl.CurrentBaseState != BaseController.BaseState.Repairing)
             {
                 tButtonLabel = "[/s.dialog_baserepair_visual_accept_value]";
                 tButtonId = ID_START;

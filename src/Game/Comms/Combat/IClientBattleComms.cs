@@ -1,0 +1,7 @@
+namespace Game.Comms.Combat
+{
+	/// <summary>The sending side of a live battle connection.</summary>
+	public interface IClientBattleComms : IBattleComms
+	{
+	}
+}

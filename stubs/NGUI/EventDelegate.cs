@@ -1,0 +1,264 @@
+// Stand-in for NGUI's EventDelegate: a callback (delegate, or target + method name found by reflection) kept in lists that widgets execute.
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using UnityEngine;
+
+public class EventDelegate
+{
+	public delegate void Callback();
+
+	private MonoBehaviour mTarget;
+	private string mMethodName;
+	private Callback mCachedCallback;
+	private MethodInfo mMethod;
+
+	public bool oneShot = false;
+
+	public EventDelegate(Callback call)
+	{
+		Set(call);
+	}
+
+	public EventDelegate(MonoBehaviour target, string methodName)
+	{
+		Set(target, methodName);
+	}
+
+	// Valid while there is a delegate whose target (if a Unity object) is alive, or a named method on a live target.
+	public bool isValid
+	{
+		get
+		{
+			if (mCachedCallback != null)
+			{
+				UnityEngine.Object uo = mCachedCallback.Target as UnityEngine.Object;
+				return ReferenceEquals(uo, null) || uo != null;
+			}
+			return mTarget != null && !string.IsNullOrEmpty(mMethodName);
+		}
+	}
+
+	public bool isEnabled
+	{
+		get
+		{
+			if (!isValid)
+			{
+				return false;
+			}
+			MonoBehaviour mb = (mCachedCallback != null ? mCachedCallback.Target : mTarget) as MonoBehaviour;
+			return ReferenceEquals(mb, null) || mb.enabled;
+		}
+	}
+
+	public void Set(Callback call)
+	{
+		mCachedCallback = call;
+		mMethod = null;
+		if (call != null)
+		{
+			mTarget = call.Target as MonoBehaviour;
+			mMethodName = call.Method.Name;
+		}
+		else
+		{
+			mTarget = null;
+			mMethodName = null;
+		}
+	}
+
+	public void Set(MonoBehaviour target, string methodName)
+	{
+		mCachedCallback = null;
+		mMethod = null;
+		mTarget = target;
+		mMethodName = methodName;
+	}
+
+	// Runs the callback; a named method is looked up on the target's type (public or not, no parameters).
+	public bool Execute()
+	{
+		if (mCachedCallback != null)
+		{
+			mCachedCallback();
+			return true;
+		}
+		if (mTarget == null || string.IsNullOrEmpty(mMethodName))
+		{
+			return false;
+		}
+		if (mMethod == null)
+		{
+			for (Type t = mTarget.GetType(); t != null && mMethod == null; t = t.BaseType)
+			{
+				mMethod = t.GetMethod(mMethodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+			}
+			if (mMethod == null)
+			{
+				Debug.LogError("Could not find method '" + mMethodName + "' on " + mTarget.GetType());
+				return false;
+			}
+		}
+		mMethod.Invoke(mTarget, null);
+		return true;
+	}
+
+	public void Clear()
+	{
+		mTarget = null;
+		mMethodName = null;
+		mCachedCallback = null;
+		mMethod = null;
+	}
+
+	public override bool Equals(object obj)
+	{
+		if (obj is Callback)
+		{
+			Callback cb = (Callback)obj;
+			if (cb.Equals(mCachedCallback))
+			{
+				return true;
+			}
+			return ReferenceEquals(mTarget, cb.Target) && string.Equals(mMethodName, cb.Method.Name);
+		}
+		EventDelegate del = obj as EventDelegate;
+		if (del != null)
+		{
+			return ReferenceEquals(mTarget, del.mTarget) && string.Equals(mMethodName, del.mMethodName)
+				&& (mCachedCallback == null || del.mCachedCallback == null || mCachedCallback.Equals(del.mCachedCallback));
+		}
+		return false;
+	}
+
+	public override int GetHashCode()
+	{
+		return mMethodName != null ? mMethodName.GetHashCode() : 0;
+	}
+
+	public override string ToString()
+	{
+		if (mTarget != null)
+		{
+			return mTarget.GetType().Name + "." + mMethodName;
+		}
+		return mMethodName ?? "[delegate]";
+	}
+
+	// Runs every enabled delegate of the list (a copy, so callbacks may edit the list); one-shot ones are removed.
+	public static void Execute(List<EventDelegate> list)
+	{
+		if (list == null)
+		{
+			return;
+		}
+		EventDelegate[] copy = list.ToArray();
+		for (int i = 0; i < copy.Length; ++i)
+		{
+			EventDelegate del = copy[i];
+			if (del == null)
+			{
+				continue;
+			}
+			if (del.oneShot)
+			{
+				list.Remove(del);
+			}
+			if (del.isEnabled)
+			{
+				del.Execute();
+			}
+		}
+	}
+
+	public static EventDelegate Set(List<EventDelegate> list, Callback callback)
+	{
+		if (list == null)
+		{
+			return null;
+		}
+		EventDelegate del = new EventDelegate(callback);
+		list.Clear();
+		list.Add(del);
+		return del;
+	}
+
+	public static EventDelegate Add(List<EventDelegate> list, Callback callback)
+	{
+		return Add(list, callback, false);
+	}
+
+	public static EventDelegate Add(List<EventDelegate> list, Callback callback, bool oneShot)
+	{
+		if (list == null)
+		{
+			return null;
+		}
+		foreach (EventDelegate existing in list)
+		{
+			if (existing != null && existing.Equals(callback))
+			{
+				return existing;
+			}
+		}
+		EventDelegate del = new EventDelegate(callback);
+		del.oneShot = oneShot;
+		list.Add(del);
+		return del;
+	}
+
+	public static void Add(List<EventDelegate> list, EventDelegate ev)
+	{
+		Add(list, ev, ev.oneShot);
+	}
+
+	public static void Add(List<EventDelegate> list, EventDelegate ev, bool oneShot)
+	{
+		if (list == null || ev == null)
+		{
+			return;
+		}
+		foreach (EventDelegate existing in list)
+		{
+			if (existing != null && existing.Equals(ev))
+			{
+				return;
+			}
+		}
+		ev.oneShot = oneShot;
+		list.Add(ev);
+	}
+
+	public static bool Remove(List<EventDelegate> list, Callback callback)
+	{
+		if (list != null)
+		{
+			for (int i = 0; i < list.Count; ++i)
+			{
+				if (list[i] != null && list[i].Equals(callback))
+				{
+					list.RemoveAt(i);
+					return true;
+				}
+			}
+		}
+		return false;
+	}
+
+	public static bool Remove(List<EventDelegate> list, EventDelegate ev)
+	{
+		if (list != null)
+		{
+			for (int i = 0; i < list.Count; ++i)
+			{
+				if (list[i] != null && list[i].Equals(ev))
+				{
+					list.RemoveAt(i);
+					return true;
+				}
+			}
+		}
+		return false;
+	}
+}

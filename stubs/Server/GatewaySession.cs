@@ -1,0 +1,302 @@
+// Stand-in for the game's servers: one client's TLS connection to the gateway and the services behind it.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Authentication;
+using System.Threading;
+using com.belvora.net.proto;
+using ProtoBuf;
+
+namespace Stubs.Server
+{
+	/// <summary>
+	/// Reads the client's length-prefixed Actions and answers them: PING with PONG, AUTHENTICATE with an
+	/// AuthenticationResponse, base/sector/hydra text commands from the answer table, framework requests
+	/// with success. Every answer carries the server time.
+	/// </summary>
+	internal sealed class GatewaySession
+	{
+		private readonly StandInServer mServer;
+		private readonly TcpClient mClient;
+		private readonly object mWriteLock = new object();
+		private SslStream mStream;
+		private Thread mThread;
+		private volatile bool mClosed;
+		private bool mAuthenticated;
+
+		public GatewaySession(StandInServer server, TcpClient client)
+		{
+			mServer = server;
+			mClient = client;
+		}
+
+		public void Start()
+		{
+			mThread = new Thread(Run);
+			mThread.IsBackground = true;
+			mThread.Name = "StandInServer.Session";
+			mThread.Start();
+		}
+
+		public void Close()
+		{
+			if (mClosed)
+			{
+				return;
+			}
+			mClosed = true;
+			try
+			{
+				if (mStream != null)
+				{
+					mStream.Dispose();
+				}
+			}
+			catch (Exception)
+			{
+				// closing a broken stream
+			}
+			mClient.Close();
+			mServer.OnSessionClosed(this);
+		}
+
+		private void Run()
+		{
+			try
+			{
+				mStream = new SslStream(mClient.GetStream(), false);
+				SslServerAuthenticationOptions tls = new SslServerAuthenticationOptions();
+				tls.ServerCertificate = mServer.Certificate;
+				tls.ClientCertificateRequired = false;
+#pragma warning disable SYSLIB0039 // the game's client asks for TLS 1.0
+				tls.EnabledSslProtocols = SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12 | SslProtocols.Tls13;
+#pragma warning restore SYSLIB0039
+				mStream.AuthenticateAsServer(tls);
+
+				while (!mClosed)
+				{
+					com.belvora.net.proto.Action action = (com.belvora.net.proto.Action)mServer.Model.DeserializeWithLengthPrefix(
+						mStream, null, typeof(com.belvora.net.proto.Action), PrefixStyle.Base128, 0);
+					if (action == null)
+					{
+						break;
+					}
+					Handle(action);
+				}
+			}
+			catch (Exception ex)
+			{
+				if (!mClosed)
+				{
+					Console.Error.WriteLine("StandInServer: session ended: " + ex.Message);
+				}
+			}
+			finally
+			{
+				Close();
+			}
+		}
+
+		private void Handle(com.belvora.net.proto.Action action)
+		{
+			if (action.handler == ActionHandler.PUBLIC)
+			{
+				switch ((Actions)action.actionId)
+				{
+					case Actions.PING:
+						Send(ActionHandler.PUBLIC, (int)Actions.PONG, null, false);
+						break;
+					case Actions.AUTHENTICATE:
+						Authenticate(Decode<UserInfo>(action.payload));
+						break;
+					default:
+						mServer.OnMessageReceived("gateway", "unhandled public action " + action.actionId);
+						break;
+				}
+			}
+			else if (action.handler == ActionHandler.CONNECTION)
+			{
+				if (action.actionId == (int)ConnectionAction.PING)
+				{
+					Send(ActionHandler.PUBLIC, (int)Actions.PONG, null, false);
+				}
+			}
+			else if (action.handler == ActionHandler.GP)
+			{
+				if (mAuthenticated)
+				{
+					HandleGP((GPActions)action.actionId, action.payload);
+				}
+				else
+				{
+					mServer.OnMessageReceived("gateway", "GP action " + action.actionId + " dropped: not authenticated");
+				}
+			}
+		}
+
+		private void Authenticate(UserInfo user)
+		{
+			StandInServerOptions options = mServer.Options;
+			mServer.OnMessageReceived("gateway", "AUTHENTICATE " + user.authPlatform + " " + user.authType + " v" + user.clientVersion + " " + user.clientTechnology);
+
+			AuthenticationResponse response = new AuthenticationResponse();
+			if (options.RefuseLoginCode != null)
+			{
+				response.authenticated = false;
+				response.code = options.RefuseLoginCode;
+			}
+			else
+			{
+				response.authenticated = true;
+				response.playerid = options.PlayerId;
+				response.isNew = options.IsNewPlayer;
+				response.code = "LOGIN_SUCCESS";
+			}
+			mAuthenticated = response.authenticated;
+			Send(ActionHandler.PUBLIC, (int)Actions.AUTHENTICATE_RESPONSE, Encode(response), false);
+		}
+
+		private void HandleGP(GPActions gpAction, byte[] payload)
+		{
+			switch (gpAction)
+			{
+				case GPActions.GP_BASE_REQUEST:
+				{
+					string msg = Decode<GPBaseMessage>(payload).msg ?? string.Empty;
+					mServer.OnMessageReceived("base", msg);
+					foreach (string answer in mServer.Answers.Answer("base", msg, mServer.Options.PlayerId))
+					{
+						SendBase(answer);
+					}
+					break;
+				}
+				case GPActions.GP_SECTOR_REQUEST:
+				{
+					GPSectorMessage request = Decode<GPSectorMessage>(payload);
+					string msg = request.msg ?? string.Empty;
+					mServer.OnMessageReceived("sector", request.mapId + " " + msg);
+					foreach (string answer in mServer.Answers.Answer("sector", msg, mServer.Options.PlayerId))
+					{
+						GPSectorMessage response = new GPSectorMessage();
+						response.mapId = request.mapId;
+						response.msg = answer;
+						Send(ActionHandler.GP, (int)GPActions.GP_SECTOR_RESPONSE, Encode(response), false);
+					}
+					break;
+				}
+				case GPActions.GP_HYDRA_REQUEST:
+				{
+					GPHydraMessage request = Decode<GPHydraMessage>(payload);
+					string msg = request.msg ?? string.Empty;
+					mServer.OnMessageReceived("hydra", request.taskType + " " + msg);
+					foreach (string answer in mServer.Answers.Answer("hydra", msg, mServer.Options.PlayerId))
+					{
+						GPHydraResponse response = new GPHydraResponse();
+						response.msg = answer;
+						Send(ActionHandler.GP, (int)GPActions.GP_HYDRA_RESPONSE, Encode(response), false);
+					}
+					break;
+				}
+				case GPActions.GP_FRAMEWORK_REQUEST:
+				{
+					GPFrameworkApiMessage request = Decode<GPFrameworkApiMessage>(payload);
+					mServer.OnMessageReceived("framework", request.correlationId + " " + request.endpointId + " [" + string.Join(",", request.@params) + "] " + (request.dataSpecified ? request.data : string.Empty));
+					GPFrameworkApiResponse response = new GPFrameworkApiResponse();
+					response.correlationId = request.correlationId;
+					response.success = true;
+					response.data = "{}";
+					Send(ActionHandler.GP, (int)GPActions.GP_FRAMEWORK_RESPONSE, Encode(response), false);
+					break;
+				}
+				case GPActions.GP_LOG_GENERIC_EVENT_MESSAGE:
+				{
+					GPLogGenericEventMessage message = Decode<GPLogGenericEventMessage>(payload);
+					mServer.OnMessageReceived("analytics", message.tag + " " + message.data);
+					break;
+				}
+				default:
+					mServer.OnMessageReceived("gateway", "unhandled GP action " + (int)gpAction);
+					break;
+			}
+		}
+
+		public void SendBase(string msg)
+		{
+			GPBaseResponse response = new GPBaseResponse();
+			response.msg = msg;
+			Send(ActionHandler.GP, (int)GPActions.GP_BASE_RESPONSE, Encode(response), false);
+		}
+
+		public void Send(ActionHandler handler, int actionId, byte[] payload, bool compress)
+		{
+			com.belvora.net.proto.Action action = new com.belvora.net.proto.Action();
+			action.actionId = actionId;
+			action.timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+			if (compress)
+			{
+				action.handler = ActionHandler.ZLIB_COMPRESSED;
+				action.payload = Compress(payload ?? new byte[0]);
+			}
+			else
+			{
+				action.handler = handler;
+				action.payload = payload;
+			}
+
+			using (MemoryStream ms = new MemoryStream())
+			{
+				mServer.Model.SerializeWithLengthPrefix(ms, action, typeof(com.belvora.net.proto.Action), PrefixStyle.Base128, 0);
+				lock (mWriteLock)
+				{
+					if (mClosed || mStream == null)
+					{
+						return;
+					}
+					try
+					{
+						ms.WriteTo(mStream);
+						mStream.Flush();
+					}
+					catch (Exception ex)
+					{
+						Console.Error.WriteLine("StandInServer: send failed: " + ex.Message);
+					}
+				}
+			}
+		}
+
+		// Compression flag byte 1, then the zlib stream.
+		private static byte[] Compress(byte[] data)
+		{
+			using (MemoryStream ms = new MemoryStream())
+			{
+				ms.WriteByte(1);
+				using (ZLibStream zlib = new ZLibStream(ms, CompressionLevel.Optimal, true))
+				{
+					zlib.Write(data, 0, data.Length);
+				}
+				return ms.ToArray();
+			}
+		}
+
+		private byte[] Encode<T>(T message) where T : class
+		{
+			using (MemoryStream ms = new MemoryStream())
+			{
+				mServer.Model.Serialize(ms, message);
+				return ms.ToArray();
+			}
+		}
+
+		private T Decode<T>(byte[] payload) where T : class
+		{
+			using (MemoryStream ms = new MemoryStream(payload ?? new byte[0]))
+			{
+				return (T)mServer.Model.Deserialize(ms, null, typeof(T));
+			}
+		}
+	}
+}

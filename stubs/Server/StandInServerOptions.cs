@@ -1,0 +1,33 @@
+// Stand-in for the game's servers: the settings a test or the Player gives the stand-in server.
+using System;
+using System.IO;
+
+namespace Stubs.Server
+{
+	/// <summary>How the stand-in server is set up. Ports 0 mean "any free port"; the bound ports are on the server.</summary>
+	public sealed class StandInServerOptions
+	{
+		/// <summary>Host name the gateway certificate is made for (the client checks it against Config.GATEWAY_SERVER_HOSTNAME_SSL).</summary>
+		public string GatewayHostName = "localhost";
+
+		public int GatewayPort = 0;
+		public int MaintenancePort = 0;
+
+		/// <summary>The player id the gateway gives the client when it authenticates.</summary>
+		public string PlayerId = "1001";
+		public bool IsNewPlayer = false;
+
+		/// <summary>Refuse every login with this code (e.g. "INVALID_LOGIN"); null lets everyone in with "LOGIN_SUCCESS".</summary>
+		public string RefuseLoginCode = null;
+
+		/// <summary>The client's version: the maintenance JSON's minVersion is "v{hard}.v{soft}".</summary>
+		public int ClientHardVersion = 1;
+		public int ClientSoftVersion = 14;
+
+		/// <summary>The maintenance JSON's "maintenance" flag.</summary>
+		public bool Maintenance = false;
+
+		/// <summary>The answers of the text services (see data/services.txt for the format).</summary>
+		public string ServicesFile = Path.Combine(AppContext.BaseDirectory, "data", "services.txt");
+	}
+}

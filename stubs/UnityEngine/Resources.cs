@@ -1,0 +1,221 @@
+// Stand-in for Unity's Resources and TextAsset (UnityEngine): loads text/binary assets (and PNG textures) from the repository's Resources/ folder; other assets are absent (null).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+
+namespace UnityEngine
+{
+	public class TextAsset : Object
+	{
+		private byte[] mBytes;
+
+		public TextAsset() : this("")
+		{
+		}
+
+		public TextAsset(string text)
+		{
+			mBytes = Encoding.UTF8.GetBytes(text ?? "");
+		}
+
+		internal TextAsset(string name, byte[] bytes)
+		{
+			this.name = name;
+			mBytes = bytes;
+		}
+
+		public byte[] bytes
+		{
+			get { return mBytes; }
+		}
+
+		public string text
+		{
+			get
+			{
+				int start = mBytes.Length >= 3 && mBytes[0] == 0xEF && mBytes[1] == 0xBB && mBytes[2] == 0xBF ? 3 : 0;
+				return Encoding.UTF8.GetString(mBytes, start, mBytes.Length - start);
+			}
+		}
+
+		public override string ToString()
+		{
+			return text;
+		}
+	}
+
+	public static class Resources
+	{
+		private static readonly string[] kTextExtensions = { "", ".txt", ".json", ".bytes", ".xml", ".csv", ".html", ".htm", ".yaml" };
+		private static string sRootPath;
+
+		// The folder that holds the assets. Found by walking up from the current directory and the program's directory to the
+		// repository root (the folder with Resources/ beside src/Game.csproj or stubs/); tests may set it.
+		public static string RootPath
+		{
+			get
+			{
+				if (sRootPath == null)
+				{
+					sRootPath = FindRoot(Directory.GetCurrentDirectory()) ?? FindRoot(AppContext.BaseDirectory);
+				}
+				return sRootPath;
+			}
+			set { sRootPath = value; }
+		}
+
+		private static string FindRoot(string start)
+		{
+			for (DirectoryInfo d = new DirectoryInfo(start); d != null; d = d.Parent)
+			{
+				string res = Path.Combine(d.FullName, "Resources");
+				if (Directory.Exists(res) && (File.Exists(Path.Combine(d.FullName, "src", "Game.csproj")) || Directory.Exists(Path.Combine(d.FullName, "stubs"))))
+				{
+					return res;
+				}
+			}
+			return null;
+		}
+
+		public static Object Load(string path)
+		{
+			return Load(path, typeof(Object));
+		}
+
+		public static T Load<T>(string path) where T : Object
+		{
+			return Load(path, typeof(T)) as T;
+		}
+
+		public static Object Load(string path, Type systemTypeInstance)
+		{
+			if (string.IsNullOrEmpty(path) || RootPath == null)
+			{
+				return null;
+			}
+			string name = Path.GetFileName(path);
+			if (systemTypeInstance.IsAssignableFrom(typeof(TextAsset)))
+			{
+				string file = FindFile(path, kTextExtensions);
+				if (file != null && !file.EndsWith(".png", StringComparison.OrdinalIgnoreCase))
+				{
+					return new TextAsset(name, File.ReadAllBytes(file));
+				}
+			}
+			if (systemTypeInstance.IsAssignableFrom(typeof(Texture2D)))
+			{
+				string png = FindFile(path, new string[] { ".png", "" });
+				if (png != null)
+				{
+					Texture2D t = new Texture2D(2, 2);
+					if (t.LoadImage(File.ReadAllBytes(png)))
+					{
+						t.name = name;
+						return t;
+					}
+				}
+			}
+			return null;
+		}
+
+		public static Object[] LoadAll(string path)
+		{
+			return LoadAll(path, typeof(Object));
+		}
+
+		public static Object[] LoadAll(string path, Type systemTypeInstance)
+		{
+			List<Object> list = new List<Object>();
+			string dir = FindDirectory(path);
+			if (dir != null && systemTypeInstance.IsAssignableFrom(typeof(TextAsset)))
+			{
+				foreach (string f in Directory.GetFiles(dir))
+				{
+					list.Add(new TextAsset(Path.GetFileNameWithoutExtension(f), File.ReadAllBytes(f)));
+				}
+			}
+			return list.ToArray();
+		}
+
+		public static T[] LoadAll<T>(string path) where T : Object
+		{
+			Object[] all = LoadAll(path, typeof(T));
+			T[] r = new T[all.Length];
+			for (int i = 0; i < all.Length; i++)
+			{
+				r[i] = (T)all[i];
+			}
+			return r;
+		}
+
+		public static Object[] FindObjectsOfTypeAll(Type type)
+		{
+			return FrameLoop.AllObjects(type, true).ToArray();
+		}
+
+		public static AsyncOperation UnloadUnusedAssets()
+		{
+			return new AsyncOperation();
+		}
+
+		public static void UnloadAsset(Object assetToUnload)
+		{
+			// Assets are plain objects in memory; the garbage collector frees them.
+		}
+
+		private static string FindFile(string path, string[] extensions)
+		{
+			foreach (string ext in extensions)
+			{
+				string f = Resolve(path + ext, false);
+				if (f != null)
+				{
+					return f;
+				}
+			}
+			return null;
+		}
+
+		private static string FindDirectory(string path)
+		{
+			return Resolve(path, true);
+		}
+
+		// Unity's asset paths ignore case; each part of the path is matched exactly first, then without case.
+		private static string Resolve(string path, bool directory)
+		{
+			string cur = RootPath;
+			string[] parts = path.Replace('\\', '/').Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+			for (int i = 0; i < parts.Length; i++)
+			{
+				bool last = i == parts.Length - 1;
+				string exact = Path.Combine(cur, parts[i]);
+				bool wantDir = !last || directory;
+				if (wantDir ? Directory.Exists(exact) : File.Exists(exact))
+				{
+					cur = exact;
+					continue;
+				}
+				string match = null;
+				if (Directory.Exists(cur))
+				{
+					foreach (string e in wantDir ? Directory.GetDirectories(cur) : Directory.GetFiles(cur))
+					{
+						if (string.Equals(Path.GetFileName(e), parts[i], StringComparison.OrdinalIgnoreCase))
+						{
+							match = e;
+							break;
+						}
+					}
+				}
+				if (match == null)
+				{
+					return null;
+				}
+				cur = match;
+			}
+			return parts.Length == 0 ? null : cur;
+		}
+	}
+}
