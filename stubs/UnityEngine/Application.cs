@@ -42,7 +42,8 @@ namespace UnityEngine
 		private static string sBaseFolder;
 
 		public static RuntimePlatform platform { get { return RuntimePlatform.Android; } }
-		public static bool isPlaying { get { return true; } }
+		// true as in a player; tests may set false to take the editor's paths (DataManager then reads text descriptors from files).
+		public static bool isPlaying { get; set; }
 		public static bool isWebPlayer { get { return false; } }
 		public static bool genuine { get { return true; } }
 		public static bool genuineCheckAvailable { get { return false; } }
@@ -58,6 +59,7 @@ namespace UnityEngine
 
 		static Application()
 		{
+			isPlaying = true;
 			version = "1.0";
 			targetFrameRate = -1;
 			internetReachability = NetworkReachability.ReachableViaLocalAreaNetwork;

@@ -134,6 +134,21 @@ namespace UnityEngine
 			return c;
 		}
 
+		// The old by-name form: the component class is looked up among the loaded assemblies.
+		public Component AddComponent(string className)
+		{
+			foreach (System.Reflection.Assembly a in AppDomain.CurrentDomain.GetAssemblies())
+			{
+				Type t = a.GetType(className, false);
+				if (t != null && typeof(Component).IsAssignableFrom(t))
+				{
+					return AddComponent(t);
+				}
+			}
+			Debug.LogError("AddComponent: no component class named " + className);
+			return null;
+		}
+
 		internal void AttachClonedComponent(Component c)
 		{
 			c.mGameObject = this;

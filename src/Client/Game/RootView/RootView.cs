@@ -491,7 +491,7 @@ namespace Game.Entity
 
 		private void OnNotificationPanelLoaded (object obj)
 		{
-			Disposable.SafeDispose<GameObject> (ref this.mNotificationPanel);
+			Disposable.SafeDispose (ref this.mNotificationPanel);
 			this.mNotificationPanel = UIManager.Inst.GetDialogPackageWithTag ("NotificationHUD").DialogObj;
 			this.mNotificationController = this.mNotificationPanel.GetComponent<NotificationDisplayController> ();
 			if (this.mNotificationController != null) {

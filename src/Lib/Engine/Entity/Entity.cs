@@ -700,14 +700,26 @@ namespace Lib.Engine.Entity
 			return false;
 		}
 
+		public event System.Action OnSelect;
+
+		public event System.Action OnDeselect;
+
 		public virtual void Select()
 		{
 			SetOption(Option.Selected);
+			if (OnSelect != null)
+			{
+				OnSelect();
+			}
 		}
 
 		public virtual void Deselect()
 		{
 			ClearOption(Option.Selected);
+			if (OnDeselect != null)
+			{
+				OnDeselect();
+			}
 		}
 
 		public virtual bool OnEnter()

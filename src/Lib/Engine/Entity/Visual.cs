@@ -160,9 +160,15 @@ namespace Lib.Engine.Entity
 			}
 		}
 
+		public event System.Action<string> OnVisualStateChanged;
+
 		protected virtual void OnStateChanged(string label)
 		{
 			SendEntityEvent("OnStateChanged", label);
+			if (OnVisualStateChanged != null)
+			{
+				OnVisualStateChanged(label);
+			}
 		}
 
 		private void LoadDisplay(string url)

@@ -93,7 +93,7 @@ namespace Game.Controllers.Base
             ProgressProcess timer = new ProgressProcess();
             timer.Init(Call.Make(OnCompleteTimer),
                 time,
-                startProgress: 0,
+                completed: 0,
                 context: CurrentContext.Get("timer"));
             mTimer = timer;
             Singleton<Scheduler>.Inst.Register(mTimer);

@@ -66,6 +66,10 @@ public class Context : ContextNode
         return node == null ? null : node.Value;
     }
     
+    public void Set(string key, object value) {
+        SetData(key, value);
+    }
+
     public override bool TryGetValue(string key, out float value) 
     {
         value = 0;

@@ -94,7 +94,7 @@ namespace Game.UIControllers.FleetManagerDialog.Components.Mobile
 			string type;
 			mBaseShipController.CurrentContext.TryGetValue("type.type", out type);
 			Singleton<DataManager>.Inst.Load<BaseShipController>("UIAssets/Prefabs/HullLayouts/Flipped/" + type + ".prefab",
-				Call<object, BaseShipController>.Make(OnHullLoaded), mBaseShipController);
+				OnHullLoaded, mBaseShipController);
 		}
 				
 		private void OnHullLoaded(System.Object obj, BaseShipController ship)

@@ -172,7 +172,7 @@ namespace Lib.Engine.Graphics.Display
 
         private bool mVisible = true;
         private Color32 mColor = Color32Utils.White;
-        private Color mColorF = Color.white;
+        private Color mColorF = UnityEngine.Color.white;
         private int mNumQuads = 16;
 
         private int mShapeShareId;
