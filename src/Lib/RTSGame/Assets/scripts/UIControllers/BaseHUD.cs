@@ -12,6 +12,7 @@ using Lib.Engine.Audio;
 using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.Event;
 using Lib.Engine.Graphics;
+using Lib.Engine.GameData;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
