@@ -104,6 +104,20 @@ public class EventDelegate
 		return true;
 	}
 
+	// Instantiate's copy (Unity serialises target and method name): it calls the method on the copy of its target when
+	// the target is in the copied hierarchy.
+	internal EventDelegate CloneFor(Dictionary<UnityEngine.Object, UnityEngine.Object> map)
+	{
+		UnityEngine.Object mapped;
+		if (ReferenceEquals(mTarget, null) || !map.TryGetValue(mTarget, out mapped))
+		{
+			return this;
+		}
+		EventDelegate copy = new EventDelegate((MonoBehaviour)mapped, mMethodName);
+		copy.oneShot = oneShot;
+		return copy;
+	}
+
 	public void Clear()
 	{
 		mTarget = null;

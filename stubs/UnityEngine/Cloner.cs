@@ -93,6 +93,15 @@ namespace UnityEngine
 
 		private static object Remap(object v, Dictionary<Object, Object> map)
 		{
+			return Remap(v, map, 0);
+		}
+
+		// Unity copies the values of the scripts' own [Serializable] classes and structs (to a limited depth) with
+		// the references in them remapped; EventDelegates keep their method on the copied target.
+		private const int kMaxDataDepth = 7;
+
+		private static object Remap(object v, Dictionary<Object, Object> map, int depth)
+		{
 			if (v == null)
 			{
 				return null;
@@ -103,15 +112,21 @@ namespace UnityEngine
 				Object mapped;
 				return map.TryGetValue(o, out mapped) ? mapped : v;
 			}
+			EventDelegate ed = v as EventDelegate;
+			if (ed != null)
+			{
+				return ed.CloneFor(map);
+			}
 			Array a = v as Array;
 			if (a != null && a.Rank == 1)
 			{
 				Array copy = (Array)a.Clone();
-				if (typeof(Object).IsAssignableFrom(a.GetType().GetElementType()))
+				Type et = a.GetType().GetElementType();
+				if (typeof(Object).IsAssignableFrom(et) || et == typeof(EventDelegate) || IsSerializableData(et))
 				{
 					for (int i = 0; i < copy.Length; i++)
 					{
-						copy.SetValue(Remap(copy.GetValue(i), map), i);
+						copy.SetValue(Remap(copy.GetValue(i), map, depth + 1), i);
 					}
 				}
 				return copy;
@@ -123,11 +138,34 @@ namespace UnityEngine
 				IList copy = (IList)Activator.CreateInstance(vt);
 				foreach (object e in src)
 				{
-					copy.Add(e is Object ? Remap(e, map) : e);
+					copy.Add(e is Object || e is EventDelegate || (e != null && IsSerializableData(e.GetType())) ? Remap(e, map, depth + 1) : e);
+				}
+				return copy;
+			}
+			if (depth < kMaxDataDepth && IsSerializableData(vt))
+			{
+				object copy = kMemberwiseClone.Invoke(v, null);
+				for (Type t = vt; t != null && t != typeof(object) && t != typeof(ValueType); t = t.BaseType)
+				{
+					foreach (FieldInfo f in t.GetFields(kFlags))
+					{
+						if (!f.IsInitOnly && !f.IsLiteral)
+						{
+							f.SetValue(copy, Remap(f.GetValue(copy), map, depth + 1));
+						}
+					}
 				}
 				return copy;
 			}
 			return v;
+		}
+
+		private static readonly MethodInfo kMemberwiseClone = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
+
+		private static bool IsSerializableData(Type t)
+		{
+			return t.IsSerializable && !t.IsPrimitive && !t.IsEnum && !t.IsArray && t.Assembly != typeof(object).Assembly
+				&& !typeof(Object).IsAssignableFrom(t) && !typeof(Delegate).IsAssignableFrom(t);
 		}
 	}
 }

@@ -25,10 +25,13 @@ namespace UnityEngine
 				{
 					using (System.Net.NetworkInformation.Ping p = new System.Net.NetworkInformation.Ping())
 					{
+						System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
 						PingReply reply = p.Send(address, kTimeoutMs);
 						if (reply.Status == IPStatus.Success)
 						{
-							mTime = (int)reply.RoundtripTime;
+							// The reply's own figure is rounded down to whole milliseconds (0 on loopback); a round
+							// trip that was made took time, so the measured time is rounded up.
+							mTime = (int)System.Math.Ceiling(clock.Elapsed.TotalMilliseconds);
 						}
 					}
 				}

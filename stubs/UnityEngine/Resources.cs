@@ -1,4 +1,4 @@
-// Stand-in for Unity's Resources and TextAsset (UnityEngine): loads text/binary assets (and PNG textures) from the repository's Resources/ folder; other assets are absent (null).
+// Stand-in for Unity's Resources and TextAsset (UnityEngine): loads text/binary assets (and PNG textures, and materials from placeholder .mat files naming their shader) from the repository's Resources/ folder; other assets are absent (null).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -95,6 +95,17 @@ namespace UnityEngine
 				return null;
 			}
 			string name = Path.GetFileName(path);
+			if (systemTypeInstance.IsAssignableFrom(typeof(Material)))
+			{
+				// a material asset: its placeholder file holds the name of its shader
+				string mat = FindFile(path, new string[] { ".mat" });
+				if (mat != null)
+				{
+					Material m = new Material(Shader.Find(File.ReadAllText(mat).Trim()));
+					m.name = name;
+					return m;
+				}
+			}
 			if (systemTypeInstance.IsAssignableFrom(typeof(TextAsset)))
 			{
 				string file = FindFile(path, kTextExtensions);

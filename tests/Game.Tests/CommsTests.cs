@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using com.belvora.net.proto;
 using Game.Comms;
@@ -21,15 +23,21 @@ namespace Game.Tests
 	[Collection("Engine")]
 	public class CommsTests : IDisposable
 	{
-		private const int WAIT_MS = 10000;
+		private const int WAIT_MS = 5000;
 
 		private StandInServer mServer;
 		private global::Game.Game mGame;
 		private GameServiceProvider mGatewayComms;
+		private bool mGameComms;
 
 		public CommsTests()
 		{
 			FrameLoop.Reset();
+			if (Resources.RootPath == null)
+			{
+				// built outside the repository (--artifacts-path): the data files are beside this source tree
+				Resources.RootPath = Path.GetFullPath(Path.Combine(SourceDirectory(), "..", "..", "Resources"));
+			}
 			ThreadManager.Inst.Init();
 			Config.Inst.Init();
 			GatewayConnection.CurrentPortSuccessful = false;
@@ -37,15 +45,10 @@ namespace Game.Tests
 
 		public void Dispose()
 		{
-			if (mGame != null)
+			if (mGameComms)
 			{
-				// what Game.DisposeComms does to the gateway and the inactivity timer
-				Disposable.SafeDispose(ref mGatewayComms);
-				System.Threading.Timer timeout = GetField<System.Threading.Timer>(mGame, "mGameTimeoutThreaded");
-				if (timeout != null)
-				{
-					timeout.Dispose();
-				}
+				// Game.DisposeComms' first stage: keep-alive process, inactivity timer and every comms object
+				typeof(global::Game.Game).GetMethod("DisposeCommsInternalDisposeEntities", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(mGame, null);
 			}
 			else if (mGatewayComms != null)
 			{
@@ -54,6 +57,10 @@ namespace Game.Tests
 			if (mServer != null)
 			{
 				mServer.Stop();
+			}
+			if (mGame != null)
+			{
+				typeof(global::Game.Game).GetField("mInst", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
 			}
 			FrameLoop.Reset();
 		}
@@ -97,7 +104,7 @@ namespace Game.Tests
 
 			// authenticated, Game connects the player's base through BaseGatewayConnection ("c <id>"); the server's
 			// "r" goes to Game.DispatchBase, which answers with the device type ("dif android <graphics tier>")
-			Assert.True(Pump(delegate { return Received("base: dif android "); }, mGatewayComms.Update), "no answer to \"r\" reached the server");
+			Assert.True(Pump(delegate { return Received("base: dif android "); }, mGatewayComms.Update), "no answer to \"r\" reached the server: " + string.Join(" / ", mServer.ReceivedMessages));
 			Assert.Contains("base: c " + Config.Inst.USER_ID, mServer.ReceivedMessages);
 			Assert.True(Array.IndexOf(mServer.ReceivedMessages, "base: c " + Config.Inst.USER_ID) < IndexOf("base: dif android "));
 		}
@@ -179,8 +186,14 @@ namespace Game.Tests
 		private void ConnectGame()
 		{
 			mGame.InitComms();
+			mGameComms = true;
 			mGatewayComms = GetField<GameServiceProvider>(mGame, "mGatewayComms");
 			typeof(global::Game.Game).GetMethod("ConnectGateway", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(mGame, null);
+		}
+
+		private static string SourceDirectory([CallerFilePath] string path = "")
+		{
+			return Path.GetDirectoryName(path);
 		}
 
 		private static T GetField<T>(object obj, string name) where T : class

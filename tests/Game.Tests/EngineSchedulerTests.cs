@@ -20,12 +20,15 @@ namespace Game.Tests
 
 			public void On(string what)
 			{
-				Calls.Add(what + "@" + Time.time.ToString("0.0"));
+				Calls.Add(what + "@" + sFrame);
 			}
 		}
 
+		private static int sFrame;
+
 		public EngineSchedulerTests()
 		{
+			sFrame = 0;
 			FrameLoop.Reset();
 			sTimeManagerUpdate.Invoke(null, null);
 		}
@@ -38,6 +41,7 @@ namespace Game.Tests
 		// One frame as Game.Update drives it: the clock, TimeManager, then the Scheduler.
 		private static void Frame(float dt)
 		{
+			sFrame++;
 			FrameLoop.RunFrame(dt);
 			sTimeManagerUpdate.Invoke(null, null);
 			Scheduler.Inst.Update();
@@ -60,9 +64,9 @@ namespace Game.Tests
 
 			for (int i = 0; i < 4; i++)
 			{
-				Frame(0.5f);
+				Frame(0.5f);	// 0.5 s each
 			}
-			Assert.Equal(new string[] { "ping@1.0", "build@1.5", "ping@2.0" }, listener.Calls);
+			Assert.Equal(new string[] { "ping@2", "build@3", "ping@4" }, listener.Calls);
 			Assert.False(Scheduler.Inst.IsRegistered(build));
 
 			Scheduler.Inst.Unregister(ping);
@@ -90,7 +94,7 @@ namespace Game.Tests
 			Assert.Equal(0.5f, build.Remaining, 3);
 			Assert.Empty(listener.Calls);
 			Frame(0.5f);
-			Assert.Equal(new string[] { "build@1.0" }, listener.Calls);
+			Assert.Equal(new string[] { "build@2" }, listener.Calls);
 		}
 	}
 }

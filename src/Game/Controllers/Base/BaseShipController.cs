@@ -37,6 +37,7 @@ namespace Game.Controllers.Base
 		protected Context mSlotContext;
 
 		private int mFleetId = NO_FLEET;
+		private BaseFleetController mFleet;
 		private bool mIsHull;
 		private bool mRepairing;
 
@@ -278,11 +279,49 @@ namespace Game.Controllers.Base
 			}
 		}
 
-		// the ship was put into a slot of a fleet
+		// the ship was put into a slot of a fleet; the fleet dialogs follow the "Fleet" link to it
 		public void OnEquippedTo(IComponentController obj, string slotId)
 		{
-			CurrentContext["fleet"] = ">/" + obj.FullContextStr;
+			CurrentContext.ClearData("Fleet");
+			CurrentContext["Fleet"] = ">/" + obj.FullContextStr;
 			CurrentContext["fleetSlot"] = slotId;
+			WatchFleet(obj as BaseFleetController);
+		}
+
+		private void WatchFleet(BaseFleetController fleet)
+		{
+			if (mFleet != null)
+			{
+				mFleet.OnEquipmentChange -= OnFleetEquipmentChange;
+			}
+			mFleet = fleet;
+			if (mFleet != null)
+			{
+				mFleet.OnEquipmentChange += OnFleetEquipmentChange;
+			}
+		}
+
+		// the server put another item (the empty hull) into this ship's slot: unless the fleet keeps it in another slot, the ship has left it
+		private void OnFleetEquipmentChange(EquipedComponent previous, EquipedComponent next)
+		{
+			if (previous.Component != this || next.Component == this)
+			{
+				return;
+			}
+			foreach (KeyValuePair<int, BaseShipController> slot in mFleet.getFleetShips())
+			{
+				if (slot.Value == this && slot.Key.ToString() != previous.SlotId)
+				{
+					return;
+				}
+			}
+			CurrentContext.ClearData("Fleet");
+			CurrentContext.ClearData("fleetSlot");
+			if (mFleetId.ToString() == mFleet.Id)
+			{
+				SetInFleet(NO_FLEET);
+			}
+			WatchFleet(null);
 		}
 
 		public override void Dispose()
@@ -291,6 +330,7 @@ namespace Game.Controllers.Base
 			OnRepaired = null;
 			OnNewComponentEquiped = null;
 			OnEquipDenied = null;
+			WatchFleet(null);
 			mEquipedComponents.Clear();
 			mSlotContext = null;
 			base.Dispose();

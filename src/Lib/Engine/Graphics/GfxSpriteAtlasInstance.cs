@@ -184,7 +184,8 @@ namespace Lib.Engine.Graphics
 		}
 
 		/// <summary>
-		/// Where the sprite is drawn: its own area when it has a size, else the frame's size placed by the frame's hot spot.
+		/// Where the sprite is drawn: its own area when it has a size, else the frame's size placed by the frame's hot spot
+		/// from where the sprite's position, hot spot and indent in its container put it.
 		/// </summary>
 		private static Rect SpriteArea(GfxSprite sprite)
 		{
@@ -201,7 +202,7 @@ namespace Lib.Engine.Graphics
 			{
 				sprite.AtlasInfo.GetArea(sprite.GetFrameIndex(), out hotX, out hotY, out width, out height);
 			}
-			return new Rect(sprite.PosX - hotX, sprite.PosY - hotY, width, height);
+			return new Rect(area.x - hotX, area.y - hotY, width, height);
 		}
 
 		public override void Dispose()

@@ -1,0 +1,502 @@
+using System;
+using com.belvora.net.proto;
+using Game.Entity;
+using Game.UIControllers;
+using Game.UIControllers.Bookmarks;
+using Game.UIControllers.Common;
+using Game.UIControllers.Common.ContextSwitch;
+using Game.UIControllers.Common.Tab;
+using Game.UIControllers.ResearchDialogV2;
+using Game.UIControllers.ResearchDialogV2.Components;
+using Game.UIControllers.StoreDialog;
+using Game.UIControllers.TBar.Components;
+using Game.UIControllers.StoreDialog.Components.Construct;
+using Game.UIControllers.ChatDialog.Components;
+using Game.UIControllers.Common.MultiStateButton;
+using Lib.Core.Process;
+using Lib.Core.Utils;
+using Lib.Engine.Components;
+using Lib.Engine.GameData;
+using UnityEngine;
+using Xunit;
+using static Game.Tests.UiScene;
+
+namespace Game.Tests
+{
+	// The dialogs through their own controllers, spawned as RootView spawns them from prefabs built here the way the
+	// prefabs hold them, in a scene signed in to the stand-in server (UiScene).
+	[Collection("Engine")]
+	public class DialogTests : IDisposable
+	{
+		private UiScene mScene;
+
+		public void Dispose()
+		{
+			if (mScene != null)
+			{
+				mScene.Dispose();
+			}
+		}
+
+		// The base's data is in ("hs"): RootView brings up the chat HUD; a line said on a sector channel shows on that
+		// channel's tab, not on the group tab that is open.
+		[Fact]
+		public void ChatHudShowsIncomingLineOnItsChannel()
+		{
+			mScene = new UiScene();
+			mScene.CachePrefab("UIAssets/Prefabs/UI/HUD/Chat.prefab", ChatPrefab());
+
+			mScene.ServerSays("hs");
+			ChatUIController chat = null;
+			Assert.True(mScene.Pump(delegate { chat = UnityEngine.Object.FindObjectOfType<ChatUIController>(); return chat != null; }), "no chat HUD");
+
+			SayOnHydra("chat client map_200 join ok");
+			SayOnHydra("chat client map_200 say 1002:Red_Baron:RB@0:1700000000@Meet at 200,15,-4");
+			ChatTab sector = Get<ChatTab[]>(chat, "mTabs")[1];
+			Assert.True(mScene.Pump(delegate { return sector.MessageCount >= 2; }), "the line did not reach the chat");
+			ChatRowController[] shown = VisibleRows(chat);
+			Assert.DoesNotContain(shown, r => r.Text.Contains("Meet at"));
+
+			TabControllerComponent tabs = chat.GetComponentInChildren<TabControllerComponent>();
+			Click(Get<TabControllerComponent.TabData[]>(tabs, "Tabs")[1].TabButton);
+			shown = VisibleRows(chat);
+
+			ChatRowController line = Array.Find(shown, r => r.Text.Contains("Meet at"));
+			Assert.True(line != null, string.Join(" | ", Array.ConvertAll(shown, r => r.Text)) + " tab=" + tabs.CurrentTabName);
+			Assert.Contains("Red Baron-1002", line.Text);
+			Assert.Equal("200,15,-4", line.Hyperlink);
+			Assert.Equal(1, Context.Root["chat.Sector.connected"]);
+		}
+
+		// The game data's modules: the store's construct tab lists the level-1 ones the player may build (not Zyn
+		// production, not labs or yards without "cb"); picking one and its construct button sends the base's build command.
+		[Fact]
+		public void StoreListsConstructibleModulesAndBuysOne()
+		{
+			mScene = new UiScene();
+			Module("MOD_OreMine1", "Production", 1, "Ore Mine", 3).Set("produces", "Ore");
+			Module("MOD_OreMine2", "Production", 2, "Ore Mine", 3).Set("produces", "Ore");
+			Module("MOD_ZynMine1", "Production", 1, "Zyn Mine", 4).Set("produces", "Zyn");
+			Module("MOD_Lab1", "Research", 1, "Research Lab", 1).Set("cb", 1);
+			Module("MOD_Yard1", "RepairYard", 1, "Repair Yard", 2).Set("cb", 0);
+			Module("MOD_Shield1", "Module", 1, "Shield", 5);
+			Context.Root["objects.GameFeatures.tag"] = "GameFeatures";
+			mScene.ServerSays("t 120 GameFeatures", "i 120 events 1");
+			Assert.True(mScene.Pump(delegate { return RootView.Inst.BaseControl.GameFeatures != null && RootView.Inst.BaseControl.GameFeatures.IsEnabled("events"); }), "no game features");
+			InBaseView();
+			mScene.CachePrefab("UIAssets/Prefabs/ConstructDialog/ConstructDialog.prefab", StorePrefab());
+
+			RootView.Inst.SpawnStoreDialog(null, null);
+			StoreButton[] buttons = null;
+			Assert.True(mScene.Pump(delegate { buttons = UnityEngine.Object.FindObjectsOfType<StoreButton>(); return buttons.Length > 0; }), "no modules listed");
+			mScene.Frames(20);
+			string[] listed = Array.ConvertAll(buttons, b => b.GetComponentInChildren<UILabel>().text);
+			Array.Sort(listed);
+			Assert.Equal(new[] { "Ore Mine", "Research Lab", "Shield" }, listed);
+
+			StoreButton lab = Array.Find(buttons, b => b.ContextPath == "MOD_Lab1");
+			Click(lab.Selected);
+			Assert.True(lab.Selected.Selected);
+			Click(UnityEngine.Object.FindObjectOfType<ConstructModuleDetails>().mConstruct);
+			Assert.True(mScene.WaitReceived("base", "n MOD_Lab1"), mScene.Log);
+			Assert.False(mScene.Received("base", "n MOD_Lab1 1"));
+		}
+
+		private static Context Module(string type, string tag, int level, string name, int order)
+		{
+			Context.Root["objects." + type + ".tag"] = tag;
+			Context.Root["objects." + type + ".level"] = level;
+			Context.Root["objects." + type + ".name"] = name;
+			Context.Root["objects." + type + ".objectorder"] = order;
+			return Context.Root.Get("objects." + type);
+		}
+
+		// The player is in the base view (RootView's view type once the base view is up).
+		private static void InBaseView()
+		{
+			Set(RootView.Inst, "mCurrentViewType", RootView.ViewType.Base);
+		}
+
+		// ConstructDialog.prefab: the store with its tab group; the construct tab builds its content from its own prefab
+		// into the content container.
+		private GameObject StorePrefab()
+		{
+			GameObject root = mScene.Prefab("ConstructDialog");
+			root.AddComponent<UIWidget>();
+			StoreDialogController store = root.AddComponent<StoreDialogController>();
+			UIGrid grid = Child<UIGrid>(root, "Tabs");
+			TabGroupManager tabGroup = grid.gameObject.AddComponent<TabGroupManager>();
+			tabGroup.mLayouGrid = grid;
+			tabGroup.mLevel = TabGroupManager.TabGroupLevel.First;
+			GameObject content = Child(root, "Content");
+			Tab construct = Child<Tab>(grid.gameObject, "ConstructTab");
+			construct.mSelected = Button(construct.gameObject, "Button", construct, "OnTabClicked", "selected");
+			construct.mLabel = new UILabel[0];
+			construct.mTabId = "construct";
+			construct.mLevel = TabGroupManager.TabGroupLevel.First;
+			construct.mTabGroupManager = tabGroup;
+			construct.mDialogController = store;
+			construct.mContentContainer = content;
+			construct.mContentPrefab = ConstructContentPrefab();
+			tabGroup.mTabs = new Tab[] { construct };
+			GameObject eventTab = Child(grid.gameObject, "EventTab");
+			eventTab.SetActive(false);
+			store.mTabGroup = tabGroup;
+			Set(store, "mTabGroupGrid", grid);
+			Set(store, "mEventTab", eventTab);
+			return root;
+		}
+
+		// The construct tab's content: the module switches (one StoreButton each, from its prefab) over the game data's
+		// objects, and the details panel of the selected module with its construct buttons and stats.
+		private GameObject ConstructContentPrefab()
+		{
+			GameObject root = mScene.Prefab("ConstructTabContent");
+			root.AddComponent<UIWidget>();
+			root.AddComponent<ContextPathComponent>().Path = "objects";
+			ModuleTabContent tabContent = root.AddComponent<ModuleTabContent>();
+			GameObject detailsObject = Child(root, "Details");
+			ContextPathComponent detailsPath = detailsObject.AddComponent<ContextPathComponent>();
+			ConstructModuleDetails details = detailsObject.AddComponent<ConstructModuleDetails>();
+			details.mContext = detailsPath;
+			details.mTabContent = tabContent;
+			details.mConstruct = Button(detailsObject, "Construct", details, "OnConstructModuleClick");
+			details.mInstant = Button(detailsObject, "Instant", details, "OnInstantConstructModuleClick");
+			details.mBuyResource = Button(detailsObject, "BuyResources", details, "OnBuyResourcesButtonClick");
+			details.mStatsList = Child<StatsList>(detailsObject, "Stats");
+			details.mStatsList.mRootDialog = root;
+			details.mStatsList.mStatsTable = Child<UITable>(details.mStatsList.gameObject, "Table");
+			SwitchGroup modules = Child<SwitchGroup>(root, "Modules");
+			Set(modules, "mLayoutTable", Child<UITable>(modules.gameObject, "Table"));
+			Set(modules, "mLevel", SwitchGroup.SWITCH_GROUP.First);
+			Set(modules, "mDetailsPanelPath", detailsPath);
+			Set(modules, "mSwitchPrefab", StoreButtonPrefab());
+			tabContent.mBuildModuleDetails = details;
+			tabContent.mModuleGroup = modules;
+			return root;
+		}
+
+		private GameObject StoreButtonPrefab()
+		{
+			GameObject root = mScene.Prefab("StoreButton");
+			root.AddComponent<UIWidget>();
+			ContextPathComponent path = root.AddComponent<ContextPathComponent>();
+			StoreButton button = root.AddComponent<StoreButton>();
+			ContextLabelComponent name = Child<ContextLabelComponent>(root, "Name");
+			Set(name, "SourceText", "[name]");
+			Set(button, "mSelected", Button(root, "Switch", button, "OnSwitchClicked", "selected"));
+			Set(button, "mSwitchContextPath", path);
+			Set(button, "mLevel", SwitchGroup.SWITCH_GROUP.First);
+			return root;
+		}
+
+		// The game data's technologies: the research dialog of a weapons lab (NAL) lists that lab's research items (not
+		// another lab's, not blueprints), those of the open tab shown; picking the available one and its research button
+		// sends the lab's research command.
+		[Fact]
+		public void ResearchDialogListsResearchItemsAndStartsOne()
+		{
+			mScene = new UiScene();
+			Module("MOD_Lab1", "Research", 1, "Weapons Lab", 1).Set("techType", "NAL");
+			Technology("TEC_Laser2", "NAL", "Laser II", "WE", 0, 2);
+			Technology("TEC_Laser1", "NAL", "Laser", "WE", 1, 1);
+			Technology("TEC_Plate1", "NAL", "Plating", "AM", 1, 3);
+			Technology("TEC_Engine1", "TAL", "Engine", "SP", 1, 4);
+			Technology("BLU_Laser1", "NAL", "Laser Blueprint", "WE", 1, 5).Set("filter", "Technology,Blueprint,Equipment");
+			new GameState().LoadStaticLists(MultiStageCallback.Create("gamestate", Call.Make(delegate { })));
+			mScene.ServerSays("t 150 MOD_Lab1");
+			Assert.True(mScene.Pump(delegate { return RootView.Inst.BaseControl.FindObj("150") != null; }), "no lab in the base");
+			mScene.CachePrefab("UIAssets/Prefabs/ResearchV2/ResearchDialog.prefab", ResearchPrefab());
+
+			new BaseView().SpawnResearchDialog("150");
+			ResearchItemV2[] items = null;
+			Assert.True(mScene.Pump(delegate { items = ListedItems(); return items.Length > 0; }), "no research items listed");
+			mScene.Frames(20);
+			string[] listed = Array.ConvertAll(items, i => i.Type);
+			Array.Sort(listed);
+			Assert.Equal(new[] { "TEC_Laser1", "TEC_Laser2", "TEC_Plate1" }, listed);
+			ResearchItemV2[] shown = Array.FindAll(items, i => i.gameObject.activeSelf);
+			Assert.Equal(new[] { "Laser", "Laser II" }, Array.ConvertAll(Sorted(shown), i => i.GetComponentInChildren<UILabel>().text));
+			ResearchItemV2 laser = Array.Find(items, i => i.Type == "TEC_Laser1");
+			Assert.Equal("avail", laser.GetState());
+
+			ResearchCostPanelV2 costs = UnityEngine.Object.FindObjectOfType<ResearchCostPanelV2>();
+			Click(laser.Selected);
+			Assert.True(costs.mResearch.activeSelf, "the available item offers no research");
+			Click(costs.mResearch.GetComponentInChildren<MultiStateButton>());
+			Assert.True(mScene.WaitReceived("base", "c 150 b,TEC_Laser1"), mScene.Log);
+			Assert.False(mScene.Received("base", "c 150 b,TEC_Laser1,1"));
+		}
+
+		private static Context Technology(string type, string techType, string name, string slot, int available, int order)
+		{
+			Context.Root["objects." + type + ".filter"] = "Technology,Equipment";
+			Context.Root["objects." + type + ".techType"] = techType;
+			Context.Root["objects." + type + ".type"] = type;
+			Context.Root["objects." + type + ".name"] = name;
+			Context.Root["objects." + type + ".cb"] = available;
+			Context.Root["objects." + type + ".objectorder"] = order;
+			Context.Root["objects." + type + ".researchItem.filter"] = "Equipment";
+			Context.Root["objects." + type + ".researchItem.equipSlotRestriction"] = slot;
+			Context.Root["objects." + type + ".researchItem.type"] = type;
+			return Context.Root.Get("objects." + type);
+		}
+
+		private static ResearchItemV2[] ListedItems()
+		{
+			ResearchControllerV2 dialog = UnityEngine.Object.FindObjectOfType<ResearchControllerV2>();
+			if (dialog == null || dialog.mResearchItemList.Switches == null)
+			{
+				return new ResearchItemV2[0];
+			}
+			return Array.ConvertAll(dialog.mResearchItemList.Switches, s => (ResearchItemV2)s);
+		}
+
+		private static ResearchItemV2[] Sorted(ResearchItemV2[] items)
+		{
+			Array.Sort(items, (a, b) => string.CompareOrdinal(a.name, b.name));
+			return items;
+		}
+
+		// ResearchDialog.prefab (research V2): lab header, the tabs of each lab's item categories (from a tab prefab),
+		// the item list (from an item prefab) in a scroll view, the "show available" switch and the cost panel with
+		// its research button.
+		private GameObject ResearchPrefab()
+		{
+			GameObject root = mScene.Prefab("ResearchDialog");
+			root.AddComponent<UIWidget>();
+			ResearchControllerV2 dialog = root.AddComponent<ResearchControllerV2>();
+			dialog.mHeaderContext = Child<ContextPathComponent>(root, "Header");
+			dialog.mShowAvailSwitch = Button(root, "ShowAvailable", dialog, "OnFilterAToggle");
+			dialog.mGridAnchor = Child<UIAnchor>(root, "GridAnchor");
+			UIGrid tabGrid = Child<UIGrid>(root, "Tabs");
+			dialog.mTabManager = tabGrid.gameObject.AddComponent<TabGroupManager>();
+			dialog.mTabManager.mLayouGrid = tabGrid;
+			dialog.mTabManager.mLevel = TabGroupManager.TabGroupLevel.First;
+			dialog.mTabPrefab = ResearchTabPrefab();
+			ResearchControllerV2.LabTabList weapons = new ResearchControllerV2.LabTabList();
+			weapons.lab = "NAL";
+			weapons.Tabs = new ResearchControllerV2.LabTab[] { LabTab(TBarHelper.CATEGORY_FILTERS.Ship_Weapon), LabTab(TBarHelper.CATEGORY_FILTERS.Ship_Armor) };
+			dialog.mLabTabs = new ResearchControllerV2.LabTabList[] { weapons };
+
+			GameObject costsObject = Child(root, "Costs");
+			ResearchCostPanelV2 costs = costsObject.AddComponent<ResearchCostPanelV2>();
+			costs.mContextPath = costsObject.AddComponent<ContextPathComponent>();
+			costs.mParentDialog = dialog;
+			costs.mPreReqs = Child(costsObject, "PreReqs");
+			costs.mReseached = Child(costsObject, "Researched");
+			costs.mResearching = Child(costsObject, "Researching");
+			costs.mResearching.AddComponent<ContextPathComponent>();
+			costs.mResearchingHeading = Child(costs.mResearching, "ResearchingHeading");
+			costs.mReseachBusyHeading = Child(costs.mResearching, "BusyHeading");
+			costs.mResearch = Child(costsObject, "Research");
+			Button(costs.mResearch, "ResearchButton", costs, "OnResearchClicked");
+			Button(costs.mResearch, "InstantButton", costs, "OnResearchInstantClicked");
+			costs.mList = Child<UIGrid>(costs.mPreReqs, "List");
+			costs.mStats = Child<StatsList>(costsObject, "Stats");
+			costs.mStats.mRootDialog = root;
+			costs.mStats.mStatsTable = Child<UITable>(costs.mStats.gameObject, "Table");
+
+			GameObject listObject = Child(root, "Items");
+			UIScrollView scroll = listObject.AddComponent<UIScrollView>();
+			ResearchItemGroup group = listObject.AddComponent<ResearchItemGroup>();
+			Set(group, "mLayoutTable", Child<UITable>(listObject, "Table"));
+			Set(group, "mLevel", SwitchGroup.SWITCH_GROUP.First);
+			Set(group, "mScrollView", scroll);
+			Set(group, "mSwitchPrefab", ResearchItemPrefab());
+			Set(group, "mCostPanel", costs);
+			Set(group, "mResDialog", dialog);
+			dialog.mResearchItemList = group;
+			return root;
+		}
+
+		private static ResearchControllerV2.LabTab LabTab(TBarHelper.CATEGORY_FILTERS filter)
+		{
+			ResearchControllerV2.LabTab tab = new ResearchControllerV2.LabTab();
+			tab.Tab = filter;
+			tab.SpriteName = filter.ToString();
+			return tab;
+		}
+
+		private GameObject ResearchTabPrefab()
+		{
+			GameObject root = mScene.Prefab("ResearchTab");
+			root.AddComponent<UIWidget>();
+			ResearchTab tab = root.AddComponent<ResearchTab>();
+			tab.mSelected = Button(root, "Button", tab, "OnTabClicked", "selected");
+			tab.mLabel = new UILabel[] { Child<UILabel>(root, "Label") };
+			Set(tab, "mIcon", Child<UISprite>(root, "Icon"));
+			return root;
+		}
+
+		private GameObject ResearchItemPrefab()
+		{
+			GameObject root = mScene.Prefab("ResearchItem");
+			root.AddComponent<UIWidget>();
+			ContextPathComponent path = root.AddComponent<ContextPathComponent>();
+			ResearchItemV2 item = root.AddComponent<ResearchItemV2>();
+			ContextLabelComponent name = Child<ContextLabelComponent>(root, "Name");
+			Set(name, "SourceText", "[name]");
+			Set(item, "mSelected", Button(root, "Switch", item, "OnSwitchClicked", "avail", "inprogress", "locked"));
+			Set(item, "mSwitchContextPath", path);
+			Set(item, "mLevel", SwitchGroup.SWITCH_GROUP.First);
+			Set(item, "mScroller", root.AddComponent<UIDragScrollView>());
+			return root;
+		}
+
+		// The base holds two bookmarks (server data): RootView's bookmarks dialog lists them, newest first; the edit
+		// button's rename dialog sends the typed name; the delete button recycles the bookmark and its row goes.
+		[Fact]
+		public void BookmarkDialogListsRenamesAndDeletesBookmark()
+		{
+			mScene = new UiScene();
+			Context.Root["objects.Bookmark.tag"] = "Bookmark";
+			mScene.ServerSays("t 301 Bookmark", "s 301 name Home_Sector", "i 301 mapId 200", "t 302 Bookmark", "s 302 name Ore_Field", "i 302 mapId 315");
+			Assert.True(mScene.Pump(delegate { return RootView.Inst.BaseControl.FindObj("302") != null && "Ore_Field".Equals(Context.Root["instances.base.302.name"]); }), "no bookmarks in the base");
+			mScene.CachePrefab("UIAssets/Prefabs/Bookmarks/Bookmarks.prefab", BookmarksPrefab());
+			mScene.CachePrefab("UIAssets/Prefabs/Bookmarks/BMItemV2.prefab", BookmarkItemPrefab());
+			mScene.CachePrefab("UIAssets/Prefabs/Bookmarks/RenameBM.prefab", RenamePrefab());
+
+			RootView.Inst.SpawnBookmarksDialog();
+			BookmarkPanelItem[] rows = null;
+			Assert.True(mScene.Pump(delegate { rows = UnityEngine.Object.FindObjectsOfType<BookmarkPanelItem>(); return rows.Length == 2; }), "bookmarks not listed");
+			Array.Sort(rows, (a, b) => a.Index.CompareTo(b.Index));
+			Assert.Equal(new[] { "302", "301" }, Array.ConvertAll(rows, r => r.Data.Id));
+			Assert.Equal(new[] { "Ore_Field", "Home_Sector" }, Array.ConvertAll(rows, r => r.GetComponentInChildren<UILabel>().text));
+
+			Click(rows[1].transform.Find("Edit"));
+			RenameBookmarkController rename = null;
+			Assert.True(mScene.Pump(delegate { rename = UnityEngine.Object.FindObjectOfType<RenameBookmarkController>(); return rename != null; }), "no rename dialog");
+			UIInput input = rename.GetComponentInChildren<UIInput>();
+			input.value = string.Empty;
+			input.Insert("Home Base");
+			Click(rename.transform.Find("Accept"));
+			Assert.True(mScene.WaitReceived("base", "c 301 v,name,Home_Base"), mScene.Log);
+
+			Click(rows[0].transform.Find("Delete"));
+			Assert.True(mScene.WaitReceived("base", "c 302 r"), mScene.Log);
+			Assert.True(mScene.Pump(delegate { return UnityEngine.Object.FindObjectsOfType<BookmarkPanelItem>().Length == 1; }), "the deleted bookmark's row stayed");
+			Assert.Null(RootView.Inst.BaseControl.FindObj("302"));
+		}
+
+		// Bookmarks.prefab: the dialog with its bookmarks / recent attackers tab buttons and the scrolled container
+		// that holds the item controller.
+		private GameObject BookmarksPrefab()
+		{
+			GameObject root = mScene.Prefab("Bookmarks");
+			root.AddComponent<UIWidget>();
+			BookmarkDialogController dialog = root.AddComponent<BookmarkDialogController>();
+			dialog.mBookmarkBtn = Button(root, "BookmarksTab", dialog, "OnBookmarkTabClick", "TabSelected");
+			dialog.mRecentAttackerBtn = Button(root, "AttackersTab", dialog, "OnRecentAttackersTabClick", "TabSelected");
+			UIPanel container = Child<UIPanel>(root, "Container");
+			GameObject items = Child(container.gameObject, "Items");
+			items.AddComponent<BookmarkItemController>().mContainer = container;
+			dialog.mBookmarkContainer = container.gameObject;
+			return root;
+		}
+
+		// BMItemV2.prefab: a row bound to its bookmark's context, showing its name, with edit and delete buttons.
+		private GameObject BookmarkItemPrefab()
+		{
+			GameObject root = mScene.Prefab("BMItem");
+			root.AddComponent<UIWidget>();
+			root.AddComponent<ContextPathComponent>();
+			BookmarkPanelItem item = root.AddComponent<BookmarkPanelItem>();
+			ContextLabelComponent name = Child<ContextLabelComponent>(root, "Name");
+			Set(name, "SourceText", "[name]");
+			Set(name, "DynamicBind", true);
+			item.mIconBG = Child<UISprite>(root, "Icon");
+			item.mTitleTween = name.gameObject.AddComponent<TweenColor>();
+			item.mCoordsTween = Child<TweenColor>(root, "Coords");
+			item.mBackgroundTween = item.mIconBG.gameObject.AddComponent<TweenColor>();
+			Button(root, "Edit", item, "OnEditClick");
+			Button(root, "Delete", item, "OnDeleteClick");
+			return root;
+		}
+
+		// RenameBM.prefab: the name input (its label is the text the dialog reads), the flag colours and accept.
+		private GameObject RenamePrefab()
+		{
+			GameObject root = mScene.Prefab("RenameBM");
+			root.AddComponent<UIWidget>();
+			RenameBookmarkController rename = root.AddComponent<RenameBookmarkController>();
+			rename.mBookmarkNameInput = Child<UIInput>(root, "NameInput");
+			rename.mUILabel = Child<UILabel>(rename.mBookmarkNameInput.gameObject, "Label");
+			rename.mBookmarkNameInput.label = rename.mUILabel;
+			rename.mGrey = Child<UISprite>(root, "Grey");
+			rename.mBlue = Child<UISprite>(root, "Blue");
+			rename.mGold = Child<UISprite>(root, "Gold");
+			rename.mTeal = Child<UISprite>(root, "Teal");
+			rename.mRed = Child<UISprite>(root, "Red");
+			Button(root, "Accept", rename, "OnAcceptChangeClick");
+			return root;
+		}
+
+		private void SayOnHydra(string message)
+		{
+			GPHydraResponse response = new GPHydraResponse();
+			response.msg = message;
+			mScene.Server.SendToClients(ActionHandler.GP, (int)GPActions.GP_HYDRA_RESPONSE, ProtoBufferUtils.Encode(new VCProto(), response), false);
+		}
+
+		private static ChatRowController[] VisibleRows(ChatUIController chat)
+		{
+			return Get<System.Collections.Generic.List<ChatRowController>>(chat, "mVisibleRows").ToArray();
+		}
+
+		// Chat.prefab: the HUD's rows (pooled from a row prefab) in a clipped scroll view, floating rows, the input line
+		// and the four channel tabs, whose buttons pick their tab through the tab controller.
+		private GameObject ChatPrefab()
+		{
+			GameObject root = mScene.Prefab("Chat");
+			ChatUIController chat = root.AddComponent<ChatUIController>();
+			ContextPathComponent path = root.AddComponent<ContextPathComponent>();
+			path.Path = "chat";
+			UIPanel rowPanel = Child<UIPanel>(root, "RowPanel");
+			UIScrollView scroll = rowPanel.gameObject.AddComponent<UIScrollView>();
+			GameObject rowParent = Child(rowPanel.gameObject, "Rows");
+			GameObject floating = Child(root, "FloatingRows");
+			GameObject pool = Child(root, "RowPool");
+			TabControllerComponent tabs = Child<TabControllerComponent>(root, "Tabs");
+			string[] channels = { "Group", "Sector", "Planet", "Alliance" };
+			TabControllerComponent.TabData[] tabData = new TabControllerComponent.TabData[channels.Length];
+			for (int i = 0; i < channels.Length; i++)
+			{
+				tabData[i] = new TabControllerComponent.TabData();
+				tabData[i].Name = channels[i];
+				tabData[i].TabButton = Button(tabs.gameObject, channels[i], null, null);
+				tabData[i].TabButton.gameObject.AddComponent<UIEventTrigger>().onClick.Add(new EventDelegate(tabs, "OnTabButtonClick"));
+			}
+			Set(tabs, "Tabs", tabData);
+			Set(tabs, "SelectedTab", string.Empty);
+
+			Set(chat, "ContextPath", path);
+			Set(chat, "ScrollView", scroll);
+			Set(chat, "TabController", tabs);
+			Set(chat, "InputLabel", Child<UIInput>(root, "Input"));
+			Set(chat, "RowPanel", rowPanel);
+			Set(chat, "RowPrefab", ChatRowPrefab("Row"));
+			Set(chat, "RowPoolRoot", pool);
+			Set(chat, "RowParent", rowParent.transform);
+			Set(chat, "RowWidgit", rowParent.AddComponent<UIWidget>());
+			Set(chat, "RowCollider", rowParent.AddComponent<BoxCollider>());
+			Set(chat, "FloatingRowPrefab", ChatRowPrefab("FloatingRow"));
+			Set(chat, "FloatingRowRoot", floating);
+			Set(chat, "HyperlinkBegin", "[u]");
+			Set(chat, "HyperlinkEnd", "[/u]");
+			return root;
+		}
+
+		private GameObject ChatRowPrefab(string name)
+		{
+			GameObject row = mScene.Prefab(name);
+			UIWidget widget = row.AddComponent<UIWidget>();
+			widget.height = 20;
+			row.AddComponent<TweenAlpha>();
+			ChatRowController controller = row.AddComponent<ChatRowController>();
+			Set(controller, "Widget", widget);
+			Set(controller, "MessageLabel", Child<UILabel>(row, "Message"));
+			return row;
+		}
+	}
+}
