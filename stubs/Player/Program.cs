@@ -33,7 +33,6 @@ namespace Stubs.Player
 				{
 					double now = clock.Elapsed.TotalSeconds;
 					FrameLoop.RunFrame((float)(now - last));
-					if (Time.frameCount % 300 == 0) { Lib.Core.Process.MultiStageCallback.LogDebugInfo(); Lib.Core.Data.DataManager.Inst.LogPendingRequests(); Lib.Engine.Descriptor.DescrManager.Inst.GetType(); } // TEMPDIAG
 					last = now;
 					int wait = (int)((last + FRAME_TIME - clock.Elapsed.TotalSeconds) * 1000);
 					if (wait > 0)

@@ -207,7 +207,9 @@ namespace Stubs.Server
 					GPFrameworkApiResponse response = new GPFrameworkApiResponse();
 					response.correlationId = request.correlationId;
 					response.success = true;
-					response.data = "{}";
+					// the framework's answer to the endpoint from the answer table; an empty JSON object otherwise
+					List<string> answers = mServer.Answers.Answer("framework", request.endpointId ?? string.Empty, mServer.Options.PlayerId);
+					response.data = answers.Count > 0 ? answers[0] : "{}";
 					Send(ActionHandler.GP, (int)GPActions.GP_FRAMEWORK_RESPONSE, Encode(response), false);
 					break;
 				}

@@ -8,7 +8,7 @@ namespace Stubs.Server
 {
 	/// <summary>
 	/// The answers of the text services, read from a data file. Each line is "service|command|answer":
-	/// command is the first token of a received message, or "token/N" to match only messages of N tokens;
+	/// command is the whole received message, its first token, or "token/N" to match only messages of N tokens;
 	/// in the answer, {1}, {2}... are the received message's tokens and {player} is the player id.
 	/// A message with no line gets no answer.
 	/// </summary>
@@ -52,7 +52,8 @@ namespace Stubs.Server
 			}
 
 			List<string> answers;
-			if (!mAnswers.TryGetValue(service + "|" + tokens[0] + "/" + tokens.Length, out answers) &&
+			if (!mAnswers.TryGetValue(service + "|" + message, out answers) &&
+				!mAnswers.TryGetValue(service + "|" + tokens[0] + "/" + tokens.Length, out answers) &&
 				!mAnswers.TryGetValue(service + "|" + tokens[0], out answers))
 			{
 				return result;

@@ -128,6 +128,7 @@ namespace UnityEngine
 				}
 			}
 			Component c = (Component)Activator.CreateInstance(componentType, true);
+			SerializedDefaults.Fill(c);
 			c.mGameObject = this;
 			mComponents.Add(c);
 			Lifecycle.ComponentAdded(c);

@@ -1,24 +1,27 @@
 using System;
-using com.belvora.net.proto;
 using Game.Entity;
 using Game.UIControllers;
+using Game.UIControllers.AllianceDialog;
+using Game.UIControllers.AllianceDialog.Components;
+using Game.UIControllers.AllianceDialog.Components.Create;
 using Game.UIControllers.Bookmarks;
+using Game.UIControllers.ChatDialog.Components;
 using Game.UIControllers.Common;
 using Game.UIControllers.Common.ContextSwitch;
+using Game.UIControllers.Common.MultiStateButton;
 using Game.UIControllers.Common.Tab;
 using Game.UIControllers.ResearchDialogV2;
 using Game.UIControllers.ResearchDialogV2.Components;
 using Game.UIControllers.StoreDialog;
-using Game.UIControllers.TBar.Components;
 using Game.UIControllers.StoreDialog.Components.Construct;
-using Game.UIControllers.ChatDialog.Components;
-using Game.UIControllers.Common.MultiStateButton;
+using Game.UIControllers.TBar.Components;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.Components;
 using Lib.Engine.GameData;
 using UnityEngine;
 using Xunit;
+using com.belvora.net.proto;
 using static Game.Tests.UiScene;
 
 namespace Game.Tests
@@ -62,7 +65,7 @@ namespace Game.Tests
 			shown = VisibleRows(chat);
 
 			ChatRowController line = Array.Find(shown, r => r.Text.Contains("Meet at"));
-			Assert.True(line != null, string.Join(" | ", Array.ConvertAll(shown, r => r.Text)) + " tab=" + tabs.CurrentTabName);
+			Assert.True(line != null, "rows shown: " + string.Join(" | ", Array.ConvertAll(shown, r => r.Text)));
 			Assert.Contains("Red Baron-1002", line.Text);
 			Assert.Equal("200,15,-4", line.Hyperlink);
 			Assert.Equal(1, Context.Root["chat.Sector.connected"]);
@@ -221,6 +224,7 @@ namespace Game.Tests
 			Assert.Equal("avail", laser.GetState());
 
 			ResearchCostPanelV2 costs = UnityEngine.Object.FindObjectOfType<ResearchCostPanelV2>();
+			Assert.False(costs.mResearch.activeSelf, "the locked item offers research");
 			Click(laser.Selected);
 			Assert.True(costs.mResearch.activeSelf, "the available item offers no research");
 			Click(costs.mResearch.GetComponentInChildren<MultiStateButton>());
@@ -342,6 +346,135 @@ namespace Game.Tests
 			Set(item, "mLevel", SwitchGroup.SWITCH_GROUP.First);
 			Set(item, "mScroller", root.AddComponent<UIDragScrollView>());
 			return root;
+		}
+
+		// Not in an alliance: the alliance dialog's create tab, as its validator does, refuses leading blanks and takes an
+		// emptied name for too short, asks nothing about it and keeps accept off; a valid name and tag go to the alliance manager to be checked and, once
+		// available, accept sends the base's create command with them.
+		[Fact]
+		public void AllianceCreateTabRefusesEmptyNameAndSendsValidOne()
+		{
+			mScene = new UiScene("hydra|alli/5|alli client name_ok 1 {4}", "hydra|alli/5|alli client tag_ok 1 {4}");
+			Context.Root["objects.GameFeatures.tag"] = "GameFeatures";
+			Context.Root["objects.PlayerInfo.tag"] = "PlayerInfo";
+			Context.Root["objects.BaseAlliance.nameLengthMin"] = 3;
+			mScene.ServerSays("t 120 GameFeatures", "i 120 alliances 1", "t 110 PlayerInfo", "i 110 level 25");
+			Assert.True(mScene.Pump(delegate { return RootView.Inst.BaseControl.GameFeatures != null && RootView.Inst.BaseControl.GameFeatures.IsEnabled("alliances") && RootView.Inst.PlayerLevel == 25; }), "no player data");
+			RootView.Inst.BaseControl.OnDataReady();
+			mScene.CachePrefab("UIAssets/Prefabs/Alliance/Alliance.prefab", AlliancePrefab());
+
+			RootView.Inst.SpawnAllianceDialog(AllianceDialogController.TAB_CREATE);
+			AllianceCreateContent create = null;
+			Assert.True(mScene.Pump(delegate { create = UnityEngine.Object.FindObjectOfType<AllianceCreateContent>(); return create != null; }), "no create tab");
+			UIInput name = Get<UIInput>(create, "mName");
+			UIInput tag = Get<UIInput>(create, "mTag");
+			MultiStateButton accept = Get<MultiStateButton>(create, "mAccept");
+
+			name.Insert("   ");
+			Assert.Equal(string.Empty, name.value);
+			name.Insert("S");
+			name.value = string.Empty;
+			tag.Insert("SG");
+			Assert.True(mScene.WaitReceived("hydra", "alliance_manager alli mngr check_tag " + Config.Inst.USER_ID + " SG"), mScene.Log);
+			Assert.Equal("short", Context.Root["alliancecreate.name.state"]);
+			Assert.False(mScene.Received("hydra", "alliance_manager alli mngr check_name"), mScene.Log);
+			Assert.False(accept.ButtonEnabled);
+			Click(accept);
+			mScene.Frames(5);
+			Assert.False(mScene.Received("base", "alli base create"), mScene.Log);
+
+			name.value = string.Empty;
+			name.Insert(" StarGuard ");
+			Assert.True(mScene.WaitReceived("hydra", "alliance_manager alli mngr check_name " + Config.Inst.USER_ID + " StarGuard"), mScene.Log);
+			Assert.True(mScene.Pump(delegate { return accept.ButtonEnabled; }), "the checked name was not taken as available");
+			Assert.Equal("available", Context.Root["alliancecreate.name.state"]);
+			Click(accept);
+			Assert.True(mScene.WaitReceived("base", "alli base create StarGuard|SG|1|"), mScene.Log);
+		}
+
+		// Alliance.prefab: the dialog's tab group (create, join and the members' overview); the create tab builds its
+		// content from its prefab.
+		private GameObject AlliancePrefab()
+		{
+			GameObject root = mScene.Prefab("Alliance");
+			root.AddComponent<UIWidget>();
+			AllianceDialogController dialog = root.AddComponent<AllianceDialogController>();
+			UIGrid grid = Child<UIGrid>(root, "Tabs");
+			TabGroupManager tabGroup = grid.gameObject.AddComponent<TabGroupManager>();
+			tabGroup.mLayouGrid = grid;
+			tabGroup.mLevel = TabGroupManager.TabGroupLevel.First;
+			GameObject content = Child(root, "Content");
+			Tab create = AllianceTab(grid.gameObject, AllianceDialogController.TAB_CREATE, tabGroup, dialog, content);
+			create.mContentPrefab = AllianceCreatePrefab();
+			tabGroup.mTabs = new Tab[]
+			{
+				create,
+				AllianceTab(grid.gameObject, AllianceDialogController.TAB_JOIN, tabGroup, dialog, content),
+				AllianceTab(grid.gameObject, AllianceDialogController.TAB_OVERVIEW, tabGroup, dialog, content)
+			};
+			dialog.mTabGroup = tabGroup;
+			Set(dialog, "TabManager", tabGroup);
+			Set(dialog, "BusyScreen", Child<UIWidget>(root, "Busy"));
+			return root;
+		}
+
+		private static Tab AllianceTab(GameObject grid, string id, TabGroupManager tabGroup, AllianceDialogController dialog, GameObject content)
+		{
+			Tab tab = Child<Tab>(grid, id);
+			tab.mSelected = Button(tab.gameObject, "Button", tab, "OnTabClicked", "selected");
+			tab.mLabel = new UILabel[0];
+			tab.mTabId = id;
+			tab.mLevel = TabGroupManager.TabGroupLevel.First;
+			tab.mTabGroupManager = tabGroup;
+			tab.mDialogController = dialog;
+			tab.mContentContainer = content;
+			return tab;
+		}
+
+		// The create tab's content: name, tag and description inputs with the validator, public switch, availability
+		// feedback for name and tag, the low-level notice and accept.
+		private GameObject AllianceCreatePrefab()
+		{
+			GameObject root = mScene.Prefab("AllianceCreate");
+			root.AddComponent<UIWidget>();
+			AllianceCreateContent create = root.AddComponent<AllianceCreateContent>();
+			Set(create, "mInputValidator", root.AddComponent<AllianceInputValidator>());
+			UIInput name = Input(root, "Name");
+			UIInput tag = Input(root, "Tag");
+			Set(create, "mName", name);
+			Set(create, "mTag", tag);
+			Set(create, "mDescription", Input(root, "Description"));
+			Set(create, "mInputColliders", new Collider[] { name.GetComponent<Collider>(), tag.GetComponent<Collider>() });
+			Set(create, "mPublic", Button(root, "Public", null, null));
+			Set(create, "mAccept", Button(root, "Accept", create, "createAlliance"));
+			Set(create, "mCheckDelay", 0.1f);
+			Set(create, "mLevelLow", Child<UIWidget>(root, "LevelLow"));
+			Set(create, "mNameFeedback", Feedback(root, "alliancecreate.name"));
+			Set(create, "mTagFeedback", Feedback(root, "alliancecreate.tag"));
+			return root;
+		}
+
+		private static UIInput Input(GameObject parent, string name)
+		{
+			UIInput input = Child<UIInput>(parent, name);
+			input.gameObject.AddComponent<BoxCollider>();
+			input.label = Child<UILabel>(input.gameObject, "Label");
+			return input;
+		}
+
+		private static AllianceInputFeedback Feedback(GameObject parent, string path)
+		{
+			GameObject go = Child(parent, path);
+			go.SetActive(false);
+			AllianceInputFeedback feedback = go.AddComponent<AllianceInputFeedback>();
+			ContextPathComponent context = go.GetComponent<ContextPathComponent>();
+			context.Path = path;
+			Set(feedback, "mPath", context);
+			Set(feedback, "mSprite", Child<UISprite>(go, "Sprite"));
+			Set(feedback, "mLabel", Child<UILabel>(go, "Label"));
+			Set(feedback, "mProcessing", Child<UISprite>(go, "Processing"));
+			go.SetActive(true);
+			return feedback;
 		}
 
 		// The base holds two bookmarks (server data): RootView's bookmarks dialog lists them, newest first; the edit

@@ -28,6 +28,8 @@ for pack in sorted(os.listdir(ROOT)):
             if f.endswith((".txt", ".json")):
                 urls.append(os.path.relpath(os.path.join(d, f), ROOT).replace(os.sep, "/"))
     urls.sort()
+    if not urls:
+        continue
     index, data = bytearray(), bytearray()
     for url in urls:
         with open(os.path.join(ROOT, url), "rb") as fh:
