@@ -20,6 +20,11 @@ namespace Stubs.Player
 			using (StandInServer server = new StandInServer(options).Start())
 			{
 				Console.WriteLine("Player: stand-in servers on 127.0.0.1, gateway " + server.GatewayPort + ", maintenance " + server.MaintenanceUrl);
+				// what the client sends the servers, beside the game's own log
+				server.MessageReceived += delegate(string service, string message)
+				{
+					Console.WriteLine("Server received: " + service + ": " + (message.Length > 120 ? message.Substring(0, 120) + "..." : message));
+				};
 				Scene.Build();
 				bool stop = false;
 				Console.CancelKeyPress += delegate(object sender, ConsoleCancelEventArgs e)

@@ -107,6 +107,7 @@ namespace Stubs.Server
 				switch ((Actions)action.actionId)
 				{
 					case Actions.PING:
+						mServer.OnMessageReceived("gateway", "PING");
 						Send(ActionHandler.PUBLIC, (int)Actions.PONG, null, false);
 						break;
 					case Actions.AUTHENTICATE:
@@ -121,6 +122,7 @@ namespace Stubs.Server
 			{
 				if (action.actionId == (int)ConnectionAction.PING)
 				{
+					mServer.OnMessageReceived("gateway", "PING");
 					Send(ActionHandler.PUBLIC, (int)Actions.PONG, null, false);
 				}
 			}

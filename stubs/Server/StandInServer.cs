@@ -44,7 +44,7 @@ namespace Stubs.Server
 		public StandInServerOptions Options { get { return mOptions; } }
 		public int GatewayPort { get; private set; }
 		public int MaintenancePort { get { return mMaintenance != null ? mMaintenance.Port : 0; } }
-		public string MaintenanceUrl { get { return "http://127.0.0.1:" + MaintenancePort + "/maintenance"; } }
+		public string MaintenanceUrl { get { return "http://127.0.0.1:" + MaintenancePort + "/maintenance.json"; } }
 		public X509Certificate2 Certificate { get { return mCertificate; } }
 		internal VCProto Model { get { return mModel; } }
 		internal ServiceAnswers Answers { get { return mAnswers; } }

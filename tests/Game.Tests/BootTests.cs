@@ -1,0 +1,116 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.CompilerServices;
+using Game.Controllers.Base;
+using Game.Entity;
+using Game.Entity.Base;
+using DataManager = Lib.Core.Data.DataManager;
+using Lib.Core.Utils;
+using Lib.Engine.Entity.UI.UIManagement;
+using Stubs.Player;
+using Stubs.Server;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+	// The start as `dotnet run --project stubs/Player` runs it: the Player's scene, the stand-in servers (here on free
+	// ports) and frames; the game boots by itself from Game.Awake/Start to the base view.
+	[Collection("Engine")]
+	public class BootTests : IDisposable
+	{
+		private const float FRAME_TIME = 1f / 30f;
+		private const int BOOT_SECONDS = 60;
+
+		private StandInServer mServer;
+
+		public BootTests()
+		{
+			FrameLoop.Reset();
+			if (Resources.RootPath == null)
+			{
+				// built outside the repository (--artifacts-path): the data files are beside this source tree
+				Resources.RootPath = Path.GetFullPath(Path.Combine(SourceDirectory(), "..", "..", "Resources"));
+			}
+			// the game's singletons as a fresh process has them
+			RootView.RecreateSingleton();
+			UIManager.RecreateSingleton();
+			DataManager.RecreateSingleton();
+			mServer = new StandInServer(new StandInServerOptions()).Start();
+		}
+
+		public void Dispose()
+		{
+			FrameLoop.SendApplicationQuit();
+			FrameLoop.Reset();
+			mServer.Dispose();
+			RootView.RecreateSingleton();
+			UIManager.RecreateSingleton();
+			DataManager.RecreateSingleton();
+		}
+
+		[Fact]
+		public void BootReachesTheBaseViewWithTheModulesTheServerSent()
+		{
+			Scene.Build();
+			// the first frame: Game.Awake and Start (the game reads its settings), then the settings point at this test's servers
+			FrameLoop.RunFrame(FRAME_TIME);
+			global::Game.Config.Inst.SetMaintenanceURL(mServer.MaintenanceUrl);
+			global::Game.Config.Inst.SetServerHosts("127.0.0.1", null, null);
+			global::Game.Config.Inst.SetServerPorts(mServer.GatewayPort.ToString(), null);
+
+			Dictionary<string, Vector2> sent = ModulesSent();
+			bool booted = FrameLoop.RunUntil(delegate
+			{
+				GameView view = RootView.Inst.CurrentView as GameView;
+				return view != null && view.Modules.Count == sent.Count && !RootView.Inst.LoadingScreen.IsEnabled;
+			}, FRAME_TIME, (int)(BOOT_SECONDS / FRAME_TIME), true);
+
+			Assert.True(booted, "the base view did not come up; the server received: " + string.Join(" | ", mServer.ReceivedMessages));
+			Assert.Equal(RootView.ViewType.Base, RootView.Inst.CurrentViewType);
+			Assert.IsType<BaseView>(RootView.Inst.CurrentView);
+			foreach (Module module in ((GameView)RootView.Inst.CurrentView).Modules)
+			{
+				ModuleController controller = module.BaseModuleControl;
+				Assert.True(sent.ContainsKey(controller.Id), "a module the server did not send: " + controller.Id);
+				Assert.Equal(sent[controller.Id], controller.GridPos);
+				Assert.Equal(controller.Id, module.Id);
+			}
+			Assert.Contains("base: vb", mServer.ReceivedMessages);
+
+			// frames go on in the base view
+			FrameLoop.RunUntil(delegate { return false; }, FRAME_TIME, 30, true);
+			Assert.Equal(RootView.ViewType.Base, RootView.Inst.CurrentViewType);
+		}
+
+		private static string SourceDirectory([CallerFilePath] string path = "")
+		{
+			return Path.GetDirectoryName(path);
+		}
+
+		// The modules of the server's answer to "pi" in its data file: "t <id> <type> ..." creates one, "p <id> <x> <y>" places it.
+		private Dictionary<string, Vector2> ModulesSent()
+		{
+			Dictionary<string, Vector2> modules = new Dictionary<string, Vector2>();
+			foreach (string line in File.ReadAllLines(mServer.Options.ServicesFile))
+			{
+				if (!line.StartsWith("base|pi|"))
+				{
+					continue;
+				}
+				string[] tokens = line.Substring("base|pi|".Length).Split(' ');
+				if (tokens[0] == "t")
+				{
+					modules[tokens[1]] = Vector2.zero;
+				}
+				else if (tokens[0] == "p")
+				{
+					modules[tokens[1]] = new Vector2(float.Parse(tokens[2]), float.Parse(tokens[3]));
+				}
+			}
+			Assert.NotEmpty(modules);
+			return modules;
+		}
+	}
+}
