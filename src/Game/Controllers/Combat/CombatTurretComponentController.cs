@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Game.Controllers.Base;
 using Game.Controllers.Interfaces;
 using game.combat.comms;
 using Lib.Engine.GameData;
@@ -112,48 +113,12 @@ namespace Game.Controllers.Combat
 		public void UpdateWeaponBoosters(IModuleController moduleController)
 		{
 			ReadBaseRange();
-
 			string boostCategory;
-			if (moduleController == null || !CurrentContext.TryGetValue("type.boostCategory", out boostCategory))
+			ModuleController module = moduleController as ModuleController;
+			if (module != null && CurrentContext.TryGetValue("type.boostCategory", out boostCategory))
 			{
-				return;
+				module.CalculateRange(boostCategory, ref mRangeMin, ref mRangeMax);
 			}
-
-			float rangeBoostMin = 0f;
-			float rangeBoostMax = 0f;
-			float rangePercentMin = 1f;
-			float rangePercentMax = 1f;
-
-			List<EquipedComponent> components = moduleController.EquipedComponents;
-			if (components == null)
-			{
-				return;
-			}
-			for (int i = 0, count = components.Count; i < count; i++)
-			{
-				Context type = components[i].Component.CurrentContext.Exists("type") as Context;
-				string category;
-				string boostCat;
-				if (type == null || !type.TryGetValue("category", out category) || category != "weaponbooster")
-				{
-					continue;
-				}
-				if (type.TryGetValue("boostCategory", out boostCat) && boostCat == boostCategory)
-				{
-					float amount;
-					type.TryGetValue("weaponBoost_rangeMin", out amount);
-					rangeBoostMin += amount;
-					type.TryGetValue("weaponBoost_rangeMax", out amount);
-					rangeBoostMax += amount;
-					type.TryGetValue("weaponBoost_rangeMinPercent", out amount);
-					rangePercentMin *= (1f - amount);
-					type.TryGetValue("weaponBoost_rangeMaxPercent", out amount);
-					rangePercentMax *= (1f - amount);
-				}
-			}
-
-			mRangeMin = mRangeMin * (2f - rangePercentMin) + rangeBoostMin;
-			mRangeMax = mRangeMax * (2f - rangePercentMax) + rangeBoostMax;
 		}
 
 		public override bool HasAudioProperty(string key, string value)
