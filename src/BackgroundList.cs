@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Game.Entity;
+using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.Descriptor;

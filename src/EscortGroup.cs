@@ -4,6 +4,7 @@ using UnityEngine;
 
 using Lib.Core;
 using Lib.Core.Utils;
+using Lib.Core.Logging;
 
 namespace Game.Controllers.Fleet
 {

@@ -24,11 +24,6 @@ public class LeaderboardController : DialogController
 	private bool mAlliancesHidden;
 	private LeaderboardViewController mActiveView;
 
-	public LeaderboardViewController ActiveView
-	{
-		get { return mActiveView; }
-	}
-
 	/// <summary>Builds the views once and opens the tab of the given name ("Planet", "Sector", "Alliance").</summary>
 	public void Init(string tabName)
 	{

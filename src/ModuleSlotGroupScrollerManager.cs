@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Text;
 using Game.Controllers.Base;
+using Game.Controllers.Interfaces;
 using Game.Entity;
 using Game.UIControllers.ShipFactory.Components;
 using Game.UIControllers.TBar.Components;

@@ -1,5 +1,6 @@
 using UnityEngine;
 using Lib.Core.Utils;
+using Lib.Core.Logging;
 using Game.Entity;
 using Game.UIControllers.Common;
 using Lib.Core.Math;

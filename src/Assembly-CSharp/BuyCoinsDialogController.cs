@@ -4,12 +4,14 @@ using Game.Descriptor.Framework;
 using Game.Entity;
 using Game.UIControllers.BuyCoins.Components;
 using Game.UIControllers.BuyCoins.Platform;
+using Game.Utils;
 using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.Components;
 using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.GameData;
+using Lib.Engine.Utils;
 using System.Linq;
 using UnityEngine;
 

@@ -1,5 +1,6 @@
 using Game.Descriptor.Framework;
 using Game.Entity;
+using Game.Utils;
 using System;
 using UnityEngine;
 

@@ -1,4 +1,5 @@
 using UnityEngine;
+using Lib.Core.Logging;
 
 public class TableRepositionComponent : MonoBehaviour
 {

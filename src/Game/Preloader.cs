@@ -15,16 +15,6 @@ namespace Game
 
 		private Call mOnDone;
 		private int mPending;
-		private Dictionary<string, object> mLoaded = new Dictionary<string, object>();
-
-		public Preloader()
-		{
-		}
-
-		public int PendingCount
-		{
-			get { return mPending; }
-		}
 
 		public void Init(Call onDone, List<string> urls)
 		{
@@ -48,7 +38,6 @@ namespace Game
 			{
 				log.Warn("preload of [", url, "] found nothing");
 			}
-			mLoaded[url] = data;
 			mPending--;
 			if (mPending == 0)
 			{

@@ -7,6 +7,7 @@ using Lib.Core.Utils;
 using Lib.Engine.GameData;
 
 using Game.Comms.Hydra;
+using Game.Utils;
 using Game.Controllers.Base;
 
 

@@ -8,6 +8,7 @@ using Game.Controllers;
 using Game.Entity;
 using Assets.Game.Src.Game.Comms.Messages;
 using Lib.Engine.Components;
+using Lib.Core.Logging;
 using Game.Controllers.Base;
 using Game.UIControllers.Common.MultiStateButton;
 using Game.UIControllers.Common.Tab;

@@ -1,4 +1,5 @@
 using Game.Controllers.Base;
+using Game.Controllers.Interfaces;
 using Game.Entity;
 using Game.UIControllers.TBar.Components;
 using Lib.Core;

@@ -2,6 +2,7 @@ using Game.Controllers.Base;
 using Game.UIControllers.ShipFactory.Components;
 using Game.UIControllers.TBar.Components;
 using Lib.Core;
+using Game.Controllers.Interfaces;
 using Game.UIControllers.ManageModuleDialog.Components;
 
 public class ModuleSimpleSlotGroupManager : SimpleSlotGroupManager

@@ -4,14 +4,6 @@ using UnityEngine;
 
 public static class NGUITools
 {
-	// Creates an empty child under parent, on the parent's layer.
-	public static GameObject AddChild(GameObject parent)
-	{
-		GameObject go = new GameObject();
-		Attach(parent, go);
-		return go;
-	}
-
 	// Instantiates prefab under parent, on the parent's layer, with an identity local transform.
 	public static GameObject AddChild(GameObject parent, GameObject prefab)
 	{

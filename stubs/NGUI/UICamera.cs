@@ -20,7 +20,6 @@ public class UICamera : MonoBehaviour
 	public static int currentTouchID = -1;
 
 	private static Camera mCurrentCamera;
-	private static GameObject mSelected;
 
 	// The game's input lock: everything, or everything but the lock objects; required parents confine input to their subtrees.
 	private static bool mLockUIInput;
@@ -56,28 +55,6 @@ public class UICamera : MonoBehaviour
 	{
 		get { return mCurrentCamera != null ? mCurrentCamera : mainCamera; }
 		set { mCurrentCamera = value; }
-	}
-
-	public static GameObject selectedObject
-	{
-		get { return mSelected; }
-		set
-		{
-			if (mSelected == value)
-			{
-				return;
-			}
-			GameObject old = mSelected;
-			mSelected = value;
-			if (old != null)
-			{
-				Notify(old, "OnSelect", false);
-			}
-			if (value != null)
-			{
-				Notify(value, "OnSelect", true);
-			}
-		}
 	}
 
 	// True while a text input is selected (keyboard input goes to it).

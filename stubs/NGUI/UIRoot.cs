@@ -11,8 +11,6 @@ public class UIRoot : MonoBehaviour
 		FixedSizeOnMobiles,
 	}
 
-	public static List<UIRoot> list = new List<UIRoot>();
-
 	public Scaling scalingStyle = Scaling.PixelPerfect;
 	public int manualHeight = 720;
 	public int minimumHeight = 320;
@@ -43,16 +41,6 @@ public class UIRoot : MonoBehaviour
 	{
 		UIRoot root = NGUITools.FindInParents<UIRoot>(go);
 		return root != null ? root.GetPixelSizeAdjustment(Screen.height) : 1f;
-	}
-
-	protected virtual void Awake()
-	{
-		list.Add(this);
-	}
-
-	protected virtual void OnDestroy()
-	{
-		list.Remove(this);
 	}
 
 	protected virtual void Start()

@@ -81,15 +81,6 @@ public class UIWidget : UIRect
 		}
 	}
 
-	public Pivot pivot
-	{
-		get { return mPivot; }
-		set
-		{
-			mPivot = value;
-		}
-	}
-
 	// Where the transform's origin sits within the rectangle (0,0 = bottom-left, 1,1 = top-right).
 	public Vector2 pivotOffset
 	{

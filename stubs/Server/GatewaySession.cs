@@ -154,7 +154,7 @@ namespace Stubs.Server
 			{
 				response.authenticated = true;
 				response.playerid = options.PlayerId;
-				response.isNew = options.IsNewPlayer;
+				response.isNew = false;
 				response.code = "LOGIN_SUCCESS";
 			}
 			mAuthenticated = response.authenticated;

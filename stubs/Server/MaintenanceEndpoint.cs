@@ -11,7 +11,7 @@ namespace Stubs.Server
 {
 	/// <summary>
 	/// A minimal HTTP endpoint on 127.0.0.1 that answers every GET with the maintenance JSON: the gateway's
-	/// address, host name and port, the minimum client version (the client's own) and the maintenance flag.
+	/// address, host name and port, the minimum client version (the client's own) and no maintenance.
 	/// </summary>
 	internal sealed class MaintenanceEndpoint
 	{
@@ -63,9 +63,9 @@ namespace Stubs.Server
 				json.WritePropertyName("gatewaySSLPorts");
 				json.WriteValue(mServer.GatewayPort.ToString());
 				json.WritePropertyName("minVersion");
-				json.WriteValue("v" + options.ClientHardVersion + ".v" + options.ClientSoftVersion);
+				json.WriteValue(global::Game.Config.BUILD_MARK);
 				json.WritePropertyName("maintenance");
-				json.WriteValue(options.Maintenance);
+				json.WriteValue(false);
 				json.WritePropertyName("clientIp");
 				json.WriteValue("127.0.0.1");
 				json.WriteEndObject();

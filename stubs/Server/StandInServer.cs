@@ -55,11 +55,6 @@ namespace Stubs.Server
 			get { lock (mReceived) { return mReceived.ToArray(); } }
 		}
 
-		public int SessionCount
-		{
-			get { lock (mSessions) { return mSessions.Count; } }
-		}
-
 		public StandInServer Start()
 		{
 			if (mRunning)

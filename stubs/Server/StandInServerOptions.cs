@@ -15,17 +15,9 @@ namespace Stubs.Server
 
 		/// <summary>The player id the gateway gives the client when it authenticates.</summary>
 		public string PlayerId = "1001";
-		public bool IsNewPlayer = false;
 
 		/// <summary>Refuse every login with this code (e.g. "INVALID_LOGIN"); null lets everyone in with "LOGIN_SUCCESS".</summary>
 		public string RefuseLoginCode = null;
-
-		/// <summary>The client's version: the maintenance JSON's minVersion is "v{hard}.v{soft}".</summary>
-		public int ClientHardVersion = 1;
-		public int ClientSoftVersion = 14;
-
-		/// <summary>The maintenance JSON's "maintenance" flag.</summary>
-		public bool Maintenance = false;
 
 		/// <summary>The answers of the text services (see data/services.txt for the format).</summary>
 		public string ServicesFile = Path.Combine(AppContext.BaseDirectory, "data", "services.txt");

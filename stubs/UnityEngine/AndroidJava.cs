@@ -12,35 +12,19 @@ namespace UnityEngine
 			mClassName = className;
 		}
 
-		private void Note(string what, string method)
+		private void Note(string method)
 		{
-			Debug.Log("Android Java " + what + " " + mClassName + "." + method + " is not available on this device");
-		}
-
-		public void Call(string methodName, params object[] args)
-		{
-			Note("call", methodName);
-		}
-
-		public T Call<T>(string methodName, params object[] args)
-		{
-			Note("call", methodName);
-			return default(T);
+			Debug.Log("Android Java static call " + mClassName + "." + method + " is not available on this device");
 		}
 
 		public void CallStatic(string methodName, params object[] args)
 		{
-			Note("static call", methodName);
+			Note(methodName);
 		}
 
 		public T CallStatic<T>(string methodName, params object[] args)
 		{
-			Note("static call", methodName);
-			return default(T);
-		}
-
-		public T GetStatic<T>(string fieldName)
-		{
+			Note(methodName);
 			return default(T);
 		}
 

@@ -1,4 +1,4 @@
-// Stand-in for Unity's Animator, AnimationEvent, AnimationCurve and Keyframe (UnityEngine): the animator records the state asked for; curves evaluate with real Hermite interpolation.
+// Stand-in for Unity's Animator, AnimationEvent, AnimationCurve and Keyframe (UnityEngine): the animator draws nothing, so playing a state has nothing to advance; curves evaluate with real Hermite interpolation.
 using System;
 using System.Collections.Generic;
 
@@ -8,33 +8,15 @@ namespace UnityEngine
 	{
 		public float speed = 1f;
 
-		// The state last asked for with Play, per layer 0.
-		public string currentStateName { get; private set; }
-
-		public void Play(string stateName)
-		{
-			Play(stateName, -1, float.NegativeInfinity);
-		}
-
 		public void Play(string stateName, int layer)
 		{
-			Play(stateName, layer, float.NegativeInfinity);
-		}
-
-		public void Play(string stateName, int layer, float normalizedTime)
-		{
-			currentStateName = stateName;
+			// Nothing is drawn: there is no pose to move to the state.
 		}
 	}
 
 	public sealed class AnimationEvent
 	{
 		public string stringParameter = "";
-		public float floatParameter;
-		public int intParameter;
-		public Object objectReferenceParameter;
-		public string functionName = "";
-		public float time;
 	}
 
 	public struct Keyframe
@@ -43,22 +25,6 @@ namespace UnityEngine
 		public float value;
 		public float inTangent;
 		public float outTangent;
-
-		public Keyframe(float time, float value)
-		{
-			this.time = time;
-			this.value = value;
-			inTangent = 0f;
-			outTangent = 0f;
-		}
-
-		public Keyframe(float time, float value, float inTangent, float outTangent)
-		{
-			this.time = time;
-			this.value = value;
-			this.inTangent = inTangent;
-			this.outTangent = outTangent;
-		}
 	}
 
 	[Serializable]
@@ -74,16 +40,6 @@ namespace UnityEngine
 
 		public AnimationCurve() : this(new Keyframe[0])
 		{
-		}
-
-		public Keyframe[] keys
-		{
-			get { return (Keyframe[])mKeys.Clone(); }
-			set
-			{
-				mKeys = value == null ? new Keyframe[0] : (Keyframe[])value.Clone();
-				Array.Sort(mKeys, delegate(Keyframe a, Keyframe b) { return a.time.CompareTo(b.time); });
-			}
 		}
 
 		// Cubic Hermite between the surrounding keys; clamped outside the first and last key.

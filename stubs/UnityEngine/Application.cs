@@ -47,11 +47,8 @@ namespace UnityEngine
 		public static bool isWebPlayer { get { return false; } }
 		public static bool genuine { get { return true; } }
 		public static bool genuineCheckAvailable { get { return false; } }
-		public static string version { get; set; }
 		public static string unityVersion { get { return "4.6.9f1"; } }
 		public static int targetFrameRate { get; set; }
-		public static bool runInBackground { get; set; }
-		public static string loadedLevelName { get { return "Main"; } }
 		public static string absoluteURL { get { return ""; } }
 		public static string srcValue { get { return ""; } }
 		public static int streamedBytes { get { return 0; } }
@@ -60,7 +57,6 @@ namespace UnityEngine
 		static Application()
 		{
 			isPlaying = true;
-			version = "1.0";
 			targetFrameRate = -1;
 			internetReachability = NetworkReachability.ReachableViaLocalAreaNetwork;
 		}
@@ -77,7 +73,6 @@ namespace UnityEngine
 		}
 
 		public static string persistentDataPath { get { return Folder("persistent"); } }
-		public static string temporaryCachePath { get { return Folder("cache"); } }
 		public static string dataPath { get { return Folder("data"); } }
 
 		// From the machine's UI culture.

@@ -81,11 +81,6 @@ namespace UnityEngine
 			}
 		}
 
-		public static int allCamerasCount
-		{
-			get { return allCameras.Length; }
-		}
-
 		public Rect pixelRect
 		{
 			get
@@ -102,16 +97,6 @@ namespace UnityEngine
 			}
 		}
 
-		public int pixelWidth
-		{
-			get { return (int)pixelRect.width; }
-		}
-
-		public int pixelHeight
-		{
-			get { return (int)pixelRect.height; }
-		}
-
 		public float aspect
 		{
 			get
@@ -124,11 +109,6 @@ namespace UnityEngine
 				return r.height <= 0f ? 1f : r.width / r.height;
 			}
 			set { mAspect = value; }
-		}
-
-		public void ResetAspect()
-		{
-			mAspect = -1f;
 		}
 
 		public Matrix4x4 projectionMatrix

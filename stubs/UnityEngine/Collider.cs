@@ -1,4 +1,4 @@
-// Stand-in for Unity's Collider and BoxCollider (UnityEngine): shapes that answer ray tests against their box; there is no physics simulation.
+// Stand-in for Unity's Collider and BoxCollider (UnityEngine): shapes with a world-space box around them; there is no physics simulation.
 namespace UnityEngine
 {
 	public class Collider : Component
@@ -11,29 +11,10 @@ namespace UnityEngine
 			set { mEnabled = value; }
 		}
 
-		public bool isTrigger { get; set; }
-
-		public Material sharedMaterial { get; set; }
-
 		// The world-space box around the shape.
 		public virtual Bounds bounds
 		{
 			get { return new Bounds(transform.position, Vector3.zero); }
-		}
-
-		public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
-		{
-			hitInfo = new RaycastHit();
-			float d;
-			if (!mEnabled || !bounds.IntersectRay(ray, out d) || d > maxDistance)
-			{
-				return false;
-			}
-			hitInfo.point = ray.GetPoint(d);
-			hitInfo.distance = d;
-			hitInfo.collider = this;
-			hitInfo.normal = -ray.direction;
-			return true;
 		}
 	}
 
@@ -41,13 +22,8 @@ namespace UnityEngine
 	{
 		public Vector3 center { get; set; }
 
-		private Vector3 mSize = Vector3.one;
-
-		public Vector3 size
-		{
-			get { return mSize; }
-			set { mSize = value; }
-		}
+		// Unity's default box size; nothing in the game changes it.
+		private readonly Vector3 mSize = Vector3.one;
 
 		public override Bounds bounds
 		{

@@ -34,12 +34,6 @@ namespace UnityEngine
 			}
 		}
 
-		public string tag
-		{
-			get { return mGameObject.tag; }
-			set { mGameObject.tag = value; }
-		}
-
 		public bool CompareTag(string t)
 		{
 			return mGameObject.CompareTag(t);
@@ -55,44 +49,14 @@ namespace UnityEngine
 			return mGameObject.GetComponent<T>();
 		}
 
-		public Component GetComponent(string type)
-		{
-			return mGameObject.GetComponent(type);
-		}
-
-		public Component[] GetComponents(Type type)
-		{
-			return mGameObject.GetComponents(type);
-		}
-
 		public T[] GetComponents<T>()
 		{
 			return mGameObject.GetComponents<T>();
 		}
 
-		public Component GetComponentInChildren(Type type)
-		{
-			return mGameObject.GetComponentInChildren(type);
-		}
-
 		public T GetComponentInChildren<T>()
 		{
 			return mGameObject.GetComponentInChildren<T>();
-		}
-
-		public T GetComponentInChildren<T>(bool includeInactive)
-		{
-			return mGameObject.GetComponentInChildren<T>(includeInactive);
-		}
-
-		public Component[] GetComponentsInChildren(Type type)
-		{
-			return mGameObject.GetComponentsInChildren(type);
-		}
-
-		public Component[] GetComponentsInChildren(Type type, bool includeInactive)
-		{
-			return mGameObject.GetComponentsInChildren(type, includeInactive);
 		}
 
 		public T[] GetComponentsInChildren<T>()
@@ -105,56 +69,6 @@ namespace UnityEngine
 			return mGameObject.GetComponentsInChildren<T>(includeInactive);
 		}
 
-		public void GetComponentsInChildren<T>(bool includeInactive, List<T> result)
-		{
-			mGameObject.GetComponentsInChildren<T>(includeInactive, result);
-		}
-
-		public Component GetComponentInParent(Type type)
-		{
-			return mGameObject.GetComponentInParent(type);
-		}
-
-		public T GetComponentInParent<T>()
-		{
-			return mGameObject.GetComponentInParent<T>();
-		}
-
-		public void SendMessage(string methodName)
-		{
-			mGameObject.SendMessage(methodName);
-		}
-
-		public void SendMessage(string methodName, object value)
-		{
-			mGameObject.SendMessage(methodName, value);
-		}
-
-		public void SendMessage(string methodName, SendMessageOptions options)
-		{
-			mGameObject.SendMessage(methodName, options);
-		}
-
-		public void SendMessage(string methodName, object value, SendMessageOptions options)
-		{
-			mGameObject.SendMessage(methodName, value, options);
-		}
-
-		public void BroadcastMessage(string methodName)
-		{
-			mGameObject.BroadcastMessage(methodName);
-		}
-
-		public void BroadcastMessage(string methodName, object parameter)
-		{
-			mGameObject.BroadcastMessage(methodName, parameter);
-		}
-
-		public void BroadcastMessage(string methodName, object parameter, SendMessageOptions options)
-		{
-			mGameObject.BroadcastMessage(methodName, parameter, options);
-		}
-
 		// Legacy component shortcuts
 
 		public Camera camera
@@ -165,11 +79,6 @@ namespace UnityEngine
 		public Collider collider
 		{
 			get { return GetComponent<Collider>(); }
-		}
-
-		public Renderer renderer
-		{
-			get { return GetComponent<Renderer>(); }
 		}
 
 		internal override void DestroyNow()

@@ -45,22 +45,16 @@ namespace UnityEngine
 	public class AsyncOperation : YieldInstruction
 	{
 		public bool isDone { get; internal set; }
-		public float progress { get; internal set; }
-		public int priority { get; set; }
-		public bool allowSceneActivation { get; set; }
 
 		public AsyncOperation()
 		{
 			isDone = true;
-			progress = 1f;
-			allowSceneActivation = true;
 		}
 	}
 
 	public sealed class Coroutine : YieldInstruction
 	{
 		internal MonoBehaviour mOwner;
-		internal IEnumerator mRoot;
 		internal string mMethodName;
 		internal bool mDone;
 		internal int mLastStepFrame = -1;
@@ -71,7 +65,6 @@ namespace UnityEngine
 		internal Coroutine(MonoBehaviour owner, IEnumerator root, string methodName)
 		{
 			mOwner = owner;
-			mRoot = root;
 			mMethodName = methodName;
 			mStack.Push(root);
 		}

@@ -1,4 +1,4 @@
-// Stand-in for Unity's GUI Event (UnityEngine): the event that OnGUI sees; key and mouse events come from InputSimulator, then a Repaint each frame.
+// Stand-in for Unity's GUI Event (UnityEngine): the event that OnGUI sees; mouse button events come from InputSimulator, then a Repaint each frame.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -39,23 +39,13 @@ namespace UnityEngine
 		public EventType type { get; set; }
 		public KeyCode keyCode { get; set; }
 		public char character { get; set; }
-		public int button { get; set; }
-		public int clickCount { get; set; }
 		public Vector2 mousePosition { get; set; }
-		public Vector2 delta { get; set; }
 		public EventModifiers modifiers { get; set; }
 
 		public bool shift { get { return (modifiers & EventModifiers.Shift) != 0; } }
 		public bool control { get { return (modifiers & EventModifiers.Control) != 0; } }
-		public bool alt { get { return (modifiers & EventModifiers.Alt) != 0; } }
 		public bool command { get { return (modifiers & EventModifiers.Command) != 0; } }
 		public bool isKey { get { return type == EventType.KeyDown || type == EventType.KeyUp; } }
-		public bool isMouse { get { return type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseMove || type == EventType.MouseDrag; } }
-
-		public void Use()
-		{
-			type = EventType.Used;
-		}
 
 		private static EventModifiers HeldModifiers()
 		{
@@ -73,23 +63,10 @@ namespace UnityEngine
 			return new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y);
 		}
 
-		internal static Event KeyEvent(EventType t, KeyCode key, char c)
+		internal static Event MouseEvent(EventType t)
 		{
 			Event e = new Event();
 			e.type = t;
-			e.keyCode = key;
-			e.character = c;
-			e.modifiers = HeldModifiers();
-			e.mousePosition = GuiMouse();
-			return e;
-		}
-
-		internal static Event MouseEvent(EventType t, int button)
-		{
-			Event e = new Event();
-			e.type = t;
-			e.button = button;
-			e.clickCount = 1;
 			e.modifiers = HeldModifiers();
 			e.mousePosition = GuiMouse();
 			return e;

@@ -11,12 +11,9 @@ namespace UnityEngine
 
 	public struct CharacterInfo
 	{
-		public int index;
 		public Rect uv;
 		public Rect vert;
 		public float width;
-		public int size;
-		public FontStyle style;
 		public bool flipped;
 	}
 
@@ -34,8 +31,6 @@ namespace UnityEngine
 		}
 
 		public Material material { get; set; }
-		public bool dynamic { get { return true; } }
-		public int fontSize { get { return kDefaultSize; } }
 
 		public static Font CreateDynamicFontFromOSFont(string fontname, int size)
 		{
@@ -80,9 +75,6 @@ namespace UnityEngine
 				size = kDefaultSize;
 			}
 			float advance = ch == ' ' ? size * 0.3f : size * 0.6f;
-			info.index = ch;
-			info.size = size;
-			info.style = style;
 			info.width = (float)System.Math.Round(advance);
 			info.vert = new Rect(0f, 0f, info.width, -size);
 			int cell = ch % 256;

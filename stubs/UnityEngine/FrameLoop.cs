@@ -6,14 +6,6 @@ namespace UnityEngine
 {
 	public static class FrameLoop
 	{
-		private class InvokeEntry
-		{
-			public MonoBehaviour Owner;
-			public string Method;
-			public float Due;
-			public float Rate;
-		}
-
 		private class PendingDestroy
 		{
 			public Object Target;
@@ -23,28 +15,16 @@ namespace UnityEngine
 		private static List<GameObject> sGameObjects = new List<GameObject>();
 		private static List<MonoBehaviour> sBehaviours = new List<MonoBehaviour>();
 		private static List<Coroutine> sCoroutines = new List<Coroutine>();
-		private static List<InvokeEntry> sInvokes = new List<InvokeEntry>();
 		private static List<PendingDestroy> sDestroys = new List<PendingDestroy>();
 		private static List<Exception> sExceptions = new List<Exception>();
 
 		// When true, an exception thrown by a script message or coroutine is rethrown by RunFrame instead of only being logged (Unity logs and goes on).
 		public static bool ThrowExceptions { get; set; }
 
-		// Every exception that script messages and coroutines threw since the last Reset.
-		public static IList<Exception> Exceptions
-		{
-			get { return sExceptions; }
-		}
-
 		// Set by Application.Quit.
 		public static bool QuitRequested { get; internal set; }
 
-		public static int GameObjectCount
-		{
-			get { return sGameObjects.Count; }
-		}
-
-		// One frame: Start for new scripts, Update, coroutines, invokes, LateUpdate, end-of-frame coroutines, then the due destructions.
+		// One frame: Start for new scripts, Update, coroutines, LateUpdate, end-of-frame coroutines, then the due destructions.
 		public static void RunFrame(float deltaTime)
 		{
 			Time.Advance(deltaTime);
@@ -61,7 +41,6 @@ namespace UnityEngine
 			SendToStarted("FixedUpdate");
 			SendToStarted("Update");
 			StepCoroutines(false);
-			RunInvokes();
 			SendToStarted("LateUpdate");
 			Camera.RenderAll();
 			SendGUI();
@@ -111,7 +90,6 @@ namespace UnityEngine
 			sGameObjects.Clear();
 			sBehaviours.Clear();
 			sCoroutines.Clear();
-			sInvokes.Clear();
 			sDestroys.Clear();
 			sExceptions.Clear();
 			QuitRequested = false;
@@ -121,23 +99,16 @@ namespace UnityEngine
 			Camera.ResetCurrent();
 			RenderTexture.active = null;
 			Screen.ResetSize();
-			WWW.AllowRemoteHosts = false;
 		}
 
 		// Sends OnApplicationQuit to every live script (the Player calls this before leaving).
 		public static void SendApplicationQuit()
 		{
-			SendToAll("OnApplicationQuit");
-		}
-
-		// Sends OnApplicationPause(paused) to every live script.
-		public static void SendApplicationPause(bool paused)
-		{
 			foreach (MonoBehaviour mb in sBehaviours.ToArray())
 			{
 				if (!mb.mDestroyed && mb.mAwoken)
 				{
-					Lifecycle.InvokeMessage(mb, "OnApplicationPause", paused);
+					Lifecycle.Send(mb, "OnApplicationQuit");
 				}
 			}
 		}
@@ -183,17 +154,6 @@ namespace UnityEngine
 				}
 			}
 			Event.current = null;
-		}
-
-		private static void SendToAll(string message)
-		{
-			foreach (MonoBehaviour mb in sBehaviours.ToArray())
-			{
-				if (!mb.mDestroyed && mb.mAwoken)
-				{
-					Lifecycle.Send(mb, message);
-				}
-			}
 		}
 
 		// Registries
@@ -254,10 +214,6 @@ namespace UnityEngine
 			PendingDestroy p = new PendingDestroy();
 			p.Target = target;
 			p.Due = Time.time + delay;
-			if (delay <= 0f)
-			{
-				target.mDestroyPending = true;
-			}
 			sDestroys.Add(p);
 		}
 
@@ -281,11 +237,11 @@ namespace UnityEngine
 			sCoroutines.Add(c);
 		}
 
-		internal static void StopCoroutines(MonoBehaviour owner, string methodName, System.Collections.IEnumerator routine, Coroutine co)
+		internal static void StopCoroutines(MonoBehaviour owner, string methodName)
 		{
 			foreach (Coroutine c in sCoroutines)
 			{
-				if (c.mOwner == owner && (methodName == null || c.mMethodName == methodName) && (routine == null || c.mRoot == routine) && (co == null || c == co))
+				if (c.mOwner == owner && (methodName == null || c.mMethodName == methodName))
 				{
 					c.mDone = true;
 				}
@@ -322,60 +278,6 @@ namespace UnityEngine
 				}
 			}
 			sCoroutines.RemoveAll(delegate(Coroutine c) { return c.mDone || c.mOwner.mDestroyed; });
-		}
-
-		// Invoke
-
-		internal static void AddInvoke(MonoBehaviour owner, string method, float delay, float rate)
-		{
-			InvokeEntry e = new InvokeEntry();
-			e.Owner = owner;
-			e.Method = method;
-			e.Due = Time.time + delay;
-			e.Rate = rate;
-			sInvokes.Add(e);
-		}
-
-		internal static void CancelInvokes(MonoBehaviour owner, string method)
-		{
-			sInvokes.RemoveAll(delegate(InvokeEntry e) { return e.Owner == owner && (method == null || e.Method == method); });
-		}
-
-		internal static bool IsInvoking(MonoBehaviour owner, string method)
-		{
-			return sInvokes.Exists(delegate(InvokeEntry e) { return e.Owner == owner && (method == null || e.Method == method); });
-		}
-
-		private static void RunInvokes()
-		{
-			foreach (InvokeEntry e in sInvokes.ToArray())
-			{
-				if (!sInvokes.Contains(e) || e.Due > Time.time)
-				{
-					continue;
-				}
-				if (e.Owner.mDestroyed)
-				{
-					sInvokes.Remove(e);
-					continue;
-				}
-				if (e.Rate > 0f)
-				{
-					e.Due += e.Rate;
-					if (e.Due <= Time.time)
-					{
-						e.Due = Time.time + e.Rate;
-					}
-				}
-				else
-				{
-					sInvokes.Remove(e);
-				}
-				if (!Lifecycle.Send(e.Owner, e.Method))
-				{
-					Debug.LogError("Trying to Invoke method: " + e.Owner.GetType().Name + "." + e.Method + " couldn't be called.");
-				}
-			}
 		}
 	}
 }

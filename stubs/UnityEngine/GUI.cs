@@ -4,7 +4,6 @@ namespace UnityEngine
 	public class GUIStyleState
 	{
 		public Color textColor = Color.black;
-		public Texture2D background;
 	}
 
 	public class GUIStyle
@@ -23,7 +22,6 @@ namespace UnityEngine
 
 		public int fontSize { get; set; }
 		public FontStyle fontStyle { get; set; }
-		public Font font { get; set; }
 	}
 
 	public class TouchScreenKeyboard

@@ -78,12 +78,6 @@ namespace UnityEngine
 			}
 		}
 
-		public bool active
-		{
-			get { return activeInHierarchy; }
-			set { SetActive(value); }
-		}
-
 		public void SetActive(bool value)
 		{
 			if (mActiveSelf == value || mDestroyed)
@@ -202,13 +196,6 @@ namespace UnityEngine
 			return false;
 		}
 
-		public Component[] GetComponents(Type type)
-		{
-			List<Component> list = new List<Component>();
-			CollectComponents(type, list);
-			return list.ToArray();
-		}
-
 		public T[] GetComponents<T>()
 		{
 			List<Component> list = new List<Component>();
@@ -235,11 +222,6 @@ namespace UnityEngine
 				a[i] = (T)(object)list[i];
 			}
 			return a;
-		}
-
-		public Component GetComponentInChildren(Type type)
-		{
-			return GetComponentInChildren(type, false);
 		}
 
 		public Component GetComponentInChildren(Type type, bool includeInactive)
@@ -269,23 +251,6 @@ namespace UnityEngine
 			return (T)(object)GetComponentInChildren(typeof(T), false);
 		}
 
-		public T GetComponentInChildren<T>(bool includeInactive)
-		{
-			return (T)(object)GetComponentInChildren(typeof(T), includeInactive);
-		}
-
-		public Component[] GetComponentsInChildren(Type type, bool includeInactive)
-		{
-			List<Component> list = new List<Component>();
-			CollectInChildren(type, includeInactive, list);
-			return list.ToArray();
-		}
-
-		public Component[] GetComponentsInChildren(Type type)
-		{
-			return GetComponentsInChildren(type, false);
-		}
-
 		public T[] GetComponentsInChildren<T>()
 		{
 			return GetComponentsInChildren<T>(false);
@@ -296,12 +261,6 @@ namespace UnityEngine
 			List<Component> list = new List<Component>();
 			CollectInChildren(typeof(T), includeInactive, list);
 			return ToArray<T>(list);
-		}
-
-		public void GetComponentsInChildren<T>(bool includeInactive, List<T> result)
-		{
-			result.Clear();
-			result.AddRange(GetComponentsInChildren<T>(includeInactive));
 		}
 
 		internal void CollectInChildren(Type type, bool includeInactive, List<Component> list)
@@ -317,38 +276,7 @@ namespace UnityEngine
 			}
 		}
 
-		public Component GetComponentInParent(Type type)
-		{
-			for (Transform t = mTransform; t != null; t = t.parent)
-			{
-				if (t.gameObject.activeInHierarchy)
-				{
-					Component c = t.gameObject.GetComponent(type);
-					if (c != null)
-					{
-						return c;
-					}
-				}
-			}
-			return null;
-		}
-
-		public T GetComponentInParent<T>()
-		{
-			return (T)(object)GetComponentInParent(typeof(T));
-		}
-
 		// Messages
-
-		public void SendMessage(string methodName)
-		{
-			SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
-		}
-
-		public void SendMessage(string methodName, object value)
-		{
-			SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
-		}
 
 		public void SendMessage(string methodName, SendMessageOptions options)
 		{
@@ -368,34 +296,6 @@ namespace UnityEngine
 			if (!received && options == SendMessageOptions.RequireReceiver)
 			{
 				Debug.LogError("SendMessage " + methodName + " has no receiver on " + name);
-			}
-		}
-
-		public void BroadcastMessage(string methodName)
-		{
-			BroadcastMessage(methodName, null, SendMessageOptions.RequireReceiver);
-		}
-
-		public void BroadcastMessage(string methodName, object parameter)
-		{
-			BroadcastMessage(methodName, parameter, SendMessageOptions.RequireReceiver);
-		}
-
-		public void BroadcastMessage(string methodName, SendMessageOptions options)
-		{
-			BroadcastMessage(methodName, null, options);
-		}
-
-		public void BroadcastMessage(string methodName, object parameter, SendMessageOptions options)
-		{
-			if (!activeInHierarchy)
-			{
-				return;
-			}
-			SendMessage(methodName, parameter, SendMessageOptions.DontRequireReceiver);
-			foreach (Transform child in mTransform.ChildrenSnapshot())
-			{
-				child.gameObject.BroadcastMessage(methodName, parameter, options);
 			}
 		}
 
@@ -446,11 +346,6 @@ namespace UnityEngine
 		public Camera camera
 		{
 			get { return GetComponent<Camera>(); }
-		}
-
-		public Collider collider
-		{
-			get { return GetComponent<Collider>(); }
 		}
 
 		public Renderer renderer

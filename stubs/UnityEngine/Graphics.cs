@@ -11,7 +11,6 @@ namespace UnityEngine
 		private static int sMode = -1;
 
 		public static Matrix4x4 modelview { get; set; }
-		public static bool invertCulling { get; set; }
 
 		static GL()
 		{
@@ -30,7 +29,7 @@ namespace UnityEngine
 
 		public static void SetRevertBackfacing(bool revertBackFaces)
 		{
-			invertCulling = revertBackFaces;
+			// Nothing is drawn, so there are no back faces to cull either way.
 		}
 
 		public static void Begin(int mode)
@@ -55,15 +54,6 @@ namespace UnityEngine
 		public static void Color(Color c)
 		{
 		}
-
-		public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor)
-		{
-			RenderTexture rt = RenderTexture.active;
-			if (clearColor && rt != null)
-			{
-				rt.Clear(backgroundColor);
-			}
-		}
 	}
 
 	public static class Graphics
@@ -80,11 +70,6 @@ namespace UnityEngine
 				dest.Create();
 			}
 			dest.CopyFrom(source);
-		}
-
-		public static void Blit(Texture source, RenderTexture dest, Material mat)
-		{
-			Blit(source, dest);
 		}
 	}
 

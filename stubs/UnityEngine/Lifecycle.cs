@@ -158,7 +158,7 @@ namespace UnityEngine
 				else
 				{
 					Deactivate(mb);
-					FrameLoop.StopCoroutines(mb, null, null, null);
+					FrameLoop.StopCoroutines(mb, null);
 				}
 			}
 			foreach (Transform child in go.transform.ChildrenSnapshot())
@@ -189,8 +189,7 @@ namespace UnityEngine
 				{
 					Send(mb, "OnDestroy");
 				}
-				FrameLoop.StopCoroutines(mb, null, null, null);
-				FrameLoop.CancelInvokes(mb, null);
+				FrameLoop.StopCoroutines(mb, null);
 			}
 			if (c.mGameObject != null)
 			{
@@ -205,7 +204,6 @@ namespace UnityEngine
 			{
 				return;
 			}
-			go.mDestroyPending = true;
 			bool wasActive = go.activeInHierarchy;
 			foreach (Component c in go.mComponents.ToArray())
 			{
@@ -228,8 +226,7 @@ namespace UnityEngine
 					{
 						Send(mb, "OnDestroy");
 					}
-					FrameLoop.StopCoroutines(mb, null, null, null);
-					FrameLoop.CancelInvokes(mb, null);
+					FrameLoop.StopCoroutines(mb, null);
 				}
 			}
 			Transform t = go.transform;

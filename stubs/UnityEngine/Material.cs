@@ -99,28 +99,10 @@ namespace UnityEngine
 		}
 
 		public void SetFloat(string propertyName, float value) { mFloats[propertyName] = value; }
-		public void SetInt(string propertyName, int value) { mFloats[propertyName] = value; }
 		public void SetVector(string propertyName, Vector4 value) { mVectors[propertyName] = value; }
 		public void SetColor(string propertyName, Color value) { mColors[propertyName] = value; }
 		public void SetTexture(string propertyName, Texture value) { mTextures[propertyName] = value; }
 		public void SetTextureOffset(string propertyName, Vector2 value) { mOffsets[propertyName] = value; }
-
-		public float GetFloat(string propertyName)
-		{
-			float v;
-			return mFloats.TryGetValue(propertyName, out v) ? v : 0f;
-		}
-
-		public int GetInt(string propertyName)
-		{
-			return (int)GetFloat(propertyName);
-		}
-
-		public Vector4 GetVector(string propertyName)
-		{
-			Vector4 v;
-			return mVectors.TryGetValue(propertyName, out v) ? v : Vector4.zero;
-		}
 
 		public Color GetColor(string propertyName)
 		{

@@ -6,8 +6,6 @@ namespace UnityEngine
 	public static class Mathf
 	{
 		public const float PI = 3.14159274f;
-		public const float Infinity = float.PositiveInfinity;
-		public const float NegativeInfinity = float.NegativeInfinity;
 		public const float Deg2Rad = 0.0174532924f;
 		public const float Rad2Deg = 57.29578f;
 		public static readonly float Epsilon = float.Epsilon;
@@ -24,39 +22,8 @@ namespace UnityEngine
 		public static float Max(float a, float b) { return a > b ? a : b; }
 		public static int Max(int a, int b) { return a > b ? a : b; }
 
-		public static float Min(params float[] values)
-		{
-			float m = values.Length == 0 ? 0f : values[0];
-			foreach (float v in values) m = Math.Min(m, v);
-			return m;
-		}
-
-		public static float Max(params float[] values)
-		{
-			float m = values.Length == 0 ? 0f : values[0];
-			foreach (float v in values) m = Math.Max(m, v);
-			return m;
-		}
-
-		public static int Min(params int[] values)
-		{
-			int m = values.Length == 0 ? 0 : values[0];
-			foreach (int v in values) m = Math.Min(m, v);
-			return m;
-		}
-
-		public static int Max(params int[] values)
-		{
-			int m = values.Length == 0 ? 0 : values[0];
-			foreach (int v in values) m = Math.Max(m, v);
-			return m;
-		}
-
 		public static float Pow(float f, float p) { return (float)Math.Pow(f, p); }
 		public static float Exp(float power) { return (float)Math.Exp(power); }
-		public static float Log(float f) { return (float)Math.Log(f); }
-		public static float Log(float f, float p) { return (float)Math.Log(f, p); }
-		public static float Log10(float f) { return (float)Math.Log10(f); }
 		public static float Ceil(float f) { return (float)Math.Ceiling(f); }
 		public static float Floor(float f) { return (float)Math.Floor(f); }
 		public static float Round(float f) { return (float)Math.Round(f, MidpointRounding.ToEven); }

@@ -120,14 +120,6 @@ namespace UnityEngine
 				m20 * p.x + m21 * p.y + m22 * p.z + m23);
 		}
 
-		public Vector3 MultiplyVector(Vector3 v)
-		{
-			return new Vector3(
-				m00 * v.x + m01 * v.y + m02 * v.z,
-				m10 * v.x + m11 * v.y + m12 * v.z,
-				m20 * v.x + m21 * v.y + m22 * v.z);
-		}
-
 		public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
 		{
 			Vector3 c0 = q * new Vector3(s.x, 0f, 0f);
@@ -141,7 +133,6 @@ namespace UnityEngine
 			return m;
 		}
 
-		public static Matrix4x4 Translate(Vector3 v) { return TRS(v, Quaternion.identity, Vector3.one); }
 		public static Matrix4x4 Scale(Vector3 v) { return TRS(Vector3.zero, Quaternion.identity, v); }
 
 		public static Matrix4x4 Ortho(float left, float right, float bottom, float top, float zNear, float zFar)
@@ -166,11 +157,6 @@ namespace UnityEngine
 			m.m23 = -2f * zFar * zNear / (zFar - zNear);
 			m.m32 = -1f;
 			return m;
-		}
-
-		public static Matrix4x4 Inverse(Matrix4x4 m)
-		{
-			return m.inverse;
 		}
 
 		// Gauss-Jordan inversion; a singular matrix gives zero (as Unity).

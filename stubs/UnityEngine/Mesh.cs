@@ -3,14 +3,6 @@ namespace UnityEngine
 {
 	public struct BoneWeight
 	{
-		public int boneIndex0;
-		public int boneIndex1;
-		public int boneIndex2;
-		public int boneIndex3;
-		public float weight0;
-		public float weight1;
-		public float weight2;
-		public float weight3;
 	}
 
 	public sealed class Mesh : Object
@@ -31,17 +23,11 @@ namespace UnityEngine
 		public BoneWeight[] boneWeights { get; set; }
 		public Matrix4x4[] bindposes { get; set; }
 		public Bounds bounds { get; set; }
-		public int subMeshCount { get; set; }
 
 		public Vector2[] uv1
 		{
 			get { return uv2; }
 			set { uv2 = value; }
-		}
-
-		public int vertexCount
-		{
-			get { return vertices == null ? 0 : vertices.Length; }
 		}
 
 		internal override Object CloneAsset()
@@ -83,43 +69,17 @@ namespace UnityEngine
 			boneWeights = new BoneWeight[0];
 			bindposes = new Matrix4x4[0];
 			bounds = new Bounds(Vector3.zero, Vector3.zero);
-			subMeshCount = 1;
 		}
 
 		public void MarkDynamic()
 		{
 			// Only a hint for the GPU upload.
 		}
-
-		public void RecalculateBounds()
-		{
-			if (vertices == null || vertices.Length == 0)
-			{
-				bounds = new Bounds(Vector3.zero, Vector3.zero);
-				return;
-			}
-			Vector3 min = vertices[0];
-			Vector3 max = vertices[0];
-			foreach (Vector3 v in vertices)
-			{
-				min = Vector3.Min(min, v);
-				max = Vector3.Max(max, v);
-			}
-			Bounds b = new Bounds();
-			b.SetMinMax(min, max);
-			bounds = b;
-		}
 	}
 
 	public sealed class MeshFilter : Component
 	{
 		private Mesh mMesh;
-
-		public Mesh sharedMesh
-		{
-			get { return mMesh; }
-			set { mMesh = value; }
-		}
 
 		// Unity gives each filter its own mesh on first access (a new empty one when none is set).
 		public Mesh mesh

@@ -1,4 +1,4 @@
-// Stand-in for Unity's MonoBehaviour (UnityEngine): base of game scripts; FrameLoop sends it messages, runs its coroutines and invokes.
+// Stand-in for Unity's MonoBehaviour (UnityEngine): base of game scripts; FrameLoop sends it messages and runs its coroutines.
 using System;
 using System.Collections;
 using System.Reflection;
@@ -57,63 +57,12 @@ namespace UnityEngine
 
 		public void StopCoroutine(string methodName)
 		{
-			FrameLoop.StopCoroutines(this, methodName, null, null);
-		}
-
-		public void StopCoroutine(IEnumerator routine)
-		{
-			if (routine != null)
-			{
-				FrameLoop.StopCoroutines(this, null, routine, null);
-			}
-		}
-
-		public void StopCoroutine(Coroutine routine)
-		{
-			if (routine != null)
-			{
-				FrameLoop.StopCoroutines(this, null, null, routine);
-			}
+			FrameLoop.StopCoroutines(this, methodName);
 		}
 
 		public void StopAllCoroutines()
 		{
-			FrameLoop.StopCoroutines(this, null, null, null);
-		}
-
-		public void Invoke(string methodName, float time)
-		{
-			FrameLoop.AddInvoke(this, methodName, time, -1f);
-		}
-
-		public void InvokeRepeating(string methodName, float time, float repeatRate)
-		{
-			FrameLoop.AddInvoke(this, methodName, time, repeatRate);
-		}
-
-		public void CancelInvoke()
-		{
-			FrameLoop.CancelInvokes(this, null);
-		}
-
-		public void CancelInvoke(string methodName)
-		{
-			FrameLoop.CancelInvokes(this, methodName);
-		}
-
-		public bool IsInvoking()
-		{
-			return FrameLoop.IsInvoking(this, null);
-		}
-
-		public bool IsInvoking(string methodName)
-		{
-			return FrameLoop.IsInvoking(this, methodName);
-		}
-
-		public static void print(object message)
-		{
-			Debug.Log(message);
+			FrameLoop.StopCoroutines(this, null);
 		}
 	}
 }

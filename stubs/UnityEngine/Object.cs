@@ -9,7 +9,6 @@ namespace UnityEngine
 		private static int sNextId = 1;
 
 		internal bool mDestroyed;
-		internal bool mDestroyPending;
 		private int mInstanceId = sNextId++;
 		private string mName = "";
 
@@ -20,11 +19,6 @@ namespace UnityEngine
 		}
 
 		public HideFlags hideFlags { get; set; }
-
-		public int GetInstanceID()
-		{
-			return mInstanceId;
-		}
 
 		internal static bool IsNull(Object o)
 		{
@@ -100,11 +94,6 @@ namespace UnityEngine
 			obj.DestroyNow();
 		}
 
-		public static void DestroyObject(Object obj)
-		{
-			Destroy(obj);
-		}
-
 		internal virtual void DestroyNow()
 		{
 			mDestroyed = true;
@@ -118,40 +107,25 @@ namespace UnityEngine
 
 		public static Object Instantiate(Object original)
 		{
-			return CloneObject(original, null, false, null, null);
+			return CloneObject(original, null, null);
 		}
 
 		public static Object Instantiate(Object original, Vector3 position, Quaternion rotation)
 		{
-			return CloneObject(original, null, false, position, rotation);
-		}
-
-		public static Object Instantiate(Object original, Transform parent)
-		{
-			return CloneObject(original, parent, false, null, null);
-		}
-
-		public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace)
-		{
-			return CloneObject(original, parent, instantiateInWorldSpace, null, null);
+			return CloneObject(original, position, rotation);
 		}
 
 		public static T Instantiate<T>(T original) where T : Object
 		{
-			return (T)CloneObject(original, null, false, null, null);
-		}
-
-		public static T Instantiate<T>(T original, Transform parent) where T : Object
-		{
-			return (T)CloneObject(original, parent, false, null, null);
+			return (T)CloneObject(original, null, null);
 		}
 
 		public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
 		{
-			return (T)CloneObject(original, null, false, position, rotation);
+			return (T)CloneObject(original, position, rotation);
 		}
 
-		private static Object CloneObject(Object original, Transform parent, bool worldSpace, Vector3? position, Quaternion? rotation)
+		private static Object CloneObject(Object original, Vector3? position, Quaternion? rotation)
 		{
 			if (IsNull(original))
 			{
@@ -173,10 +147,6 @@ namespace UnityEngine
 			GameObject clone = Cloner.CloneHierarchy(go, map);
 			clone.name = go.name + "(Clone)";
 			Transform t = clone.transform;
-			if (parent != null)
-			{
-				t.SetParent(parent, worldSpace);
-			}
 			if (position.HasValue)
 			{
 				t.position = position.Value;
@@ -204,7 +174,6 @@ namespace UnityEngine
 			Object o = (Object)MemberwiseClone();
 			o.mInstanceId = sNextId++;
 			o.mDestroyed = false;
-			o.mDestroyPending = false;
 			return o;
 		}
 
@@ -220,11 +189,6 @@ namespace UnityEngine
 		public static T FindObjectOfType<T>() where T : Object
 		{
 			return (T)FindObjectOfType(typeof(T));
-		}
-
-		public static Object[] FindObjectsOfType(Type type)
-		{
-			return FrameLoop.AllObjects(type, false).ToArray();
 		}
 
 		public static T[] FindObjectsOfType<T>() where T : Object

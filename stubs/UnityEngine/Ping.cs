@@ -13,7 +13,7 @@ namespace UnityEngine
 		public Ping(string address)
 		{
 			ip = address;
-			if (!WWW.AllowRemoteHosts && !WWW.IsLoopback(address))
+			if (!WWW.IsLoopback(address))
 			{
 				// Only this machine may be reached: a remote host never answers.
 				mDone = true;

@@ -39,16 +39,7 @@ namespace UnityEngine
 
 	public struct RaycastHit
 	{
-		public Vector3 point { get; set; }
-		public Vector3 normal { get; set; }
-		public float distance { get; set; }
 		public Collider collider { get; set; }
-		public Vector2 textureCoord { get; set; }
-
-		public Transform transform
-		{
-			get { return collider == null ? null : collider.transform; }
-		}
 	}
 
 	public struct Plane
@@ -56,28 +47,10 @@ namespace UnityEngine
 		private Vector3 mNormal;
 		private float mDistance;
 
-		public Plane(Vector3 inNormal, Vector3 inPoint)
-		{
-			mNormal = inNormal.normalized;
-			mDistance = -Vector3.Dot(mNormal, inPoint);
-		}
-
 		public Plane(Vector3 inNormal, float d)
 		{
 			mNormal = inNormal.normalized;
 			mDistance = d;
-		}
-
-		public Vector3 normal
-		{
-			get { return mNormal; }
-			set { mNormal = value; }
-		}
-
-		public float distance
-		{
-			get { return mDistance; }
-			set { mDistance = value; }
 		}
 
 		// As Unity: false when the ray is parallel or points away; enter is the distance along the ray.

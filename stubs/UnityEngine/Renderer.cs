@@ -1,4 +1,4 @@
-// Stand-in for Unity's Renderer, MeshRenderer and SkinnedMeshRenderer (UnityEngine): hold materials, visibility and bones; draw nothing.
+// Stand-in for Unity's Renderer, MeshRenderer and SkinnedMeshRenderer (UnityEngine): hold a material and bones; draw nothing.
 namespace UnityEngine
 {
 	public enum SkinQuality
@@ -11,25 +11,18 @@ namespace UnityEngine
 
 	public class Renderer : Component
 	{
-		private Material[] mMaterials = new Material[0];
+		private Material mMaterial;
 		private bool mOwnMaterial;
-		private bool mEnabled = true;
-
-		public bool enabled
-		{
-			get { return mEnabled; }
-			set { mEnabled = value; }
-		}
 
 		public bool castShadows { get; set; }
 		public bool receiveShadows { get; set; }
 
 		public Material sharedMaterial
 		{
-			get { return mMaterials.Length > 0 ? mMaterials[0] : null; }
+			get { return mMaterial; }
 			set
 			{
-				mMaterials = new Material[] { value };
+				mMaterial = value;
 				mOwnMaterial = false;
 			}
 		}
@@ -39,50 +32,19 @@ namespace UnityEngine
 		{
 			get
 			{
-				if (mMaterials.Length == 0)
+				if (!mOwnMaterial && mMaterial != null)
 				{
-					return null;
-				}
-				if (!mOwnMaterial && mMaterials[0] != null)
-				{
-					mMaterials[0] = new Material(mMaterials[0]);
-					mMaterials[0].name += " (Instance)";
+					mMaterial = new Material(mMaterial);
+					mMaterial.name += " (Instance)";
 					mOwnMaterial = true;
 				}
-				return mMaterials[0];
+				return mMaterial;
 			}
 			set
 			{
-				mMaterials = new Material[] { value };
+				mMaterial = value;
 				mOwnMaterial = true;
 			}
-		}
-
-		// The world box around the mesh of this object, from its MeshFilter if there is one.
-		public virtual Bounds bounds
-		{
-			get
-			{
-				MeshFilter f = GetComponent<MeshFilter>();
-				return WorldBounds(f == null ? null : f.sharedMesh);
-			}
-		}
-
-		internal Bounds WorldBounds(Mesh mesh)
-		{
-			Transform t = transform;
-			if (mesh == null)
-			{
-				return new Bounds(t.position, Vector3.zero);
-			}
-			Bounds local = mesh.bounds;
-			Bounds b = new Bounds(t.TransformPoint(local.center), Vector3.zero);
-			for (int i = 0; i < 8; i++)
-			{
-				Vector3 corner = local.center + Vector3.Scale(local.extents, new Vector3((i & 1) == 0 ? -1f : 1f, (i & 2) == 0 ? -1f : 1f, (i & 4) == 0 ? -1f : 1f));
-				b.Encapsulate(t.TransformPoint(corner));
-			}
-			return b;
 		}
 	}
 
@@ -94,13 +56,7 @@ namespace UnityEngine
 	{
 		public Mesh sharedMesh { get; set; }
 		public Transform[] bones { get; set; }
-		public Transform rootBone { get; set; }
 		public SkinQuality quality { get; set; }
 		public bool updateWhenOffscreen { get; set; }
-
-		public override Bounds bounds
-		{
-			get { return WorldBounds(sharedMesh); }
-		}
 	}
 }

@@ -130,36 +130,6 @@ namespace UnityEngine
 			return null;
 		}
 
-		public static Object[] LoadAll(string path)
-		{
-			return LoadAll(path, typeof(Object));
-		}
-
-		public static Object[] LoadAll(string path, Type systemTypeInstance)
-		{
-			List<Object> list = new List<Object>();
-			string dir = FindDirectory(path);
-			if (dir != null && systemTypeInstance.IsAssignableFrom(typeof(TextAsset)))
-			{
-				foreach (string f in Directory.GetFiles(dir))
-				{
-					list.Add(new TextAsset(Path.GetFileNameWithoutExtension(f), File.ReadAllBytes(f)));
-				}
-			}
-			return list.ToArray();
-		}
-
-		public static T[] LoadAll<T>(string path) where T : Object
-		{
-			Object[] all = LoadAll(path, typeof(T));
-			T[] r = new T[all.Length];
-			for (int i = 0; i < all.Length; i++)
-			{
-				r[i] = (T)all[i];
-			}
-			return r;
-		}
-
 		public static Object[] FindObjectsOfTypeAll(Type type)
 		{
 			return FrameLoop.AllObjects(type, true).ToArray();
@@ -179,7 +149,7 @@ namespace UnityEngine
 		{
 			foreach (string ext in extensions)
 			{
-				string f = Resolve(path + ext, false);
+				string f = Resolve(path + ext);
 				if (f != null)
 				{
 					return f;
@@ -188,21 +158,15 @@ namespace UnityEngine
 			return null;
 		}
 
-		private static string FindDirectory(string path)
-		{
-			return Resolve(path, true);
-		}
-
 		// Unity's asset paths ignore case; each part of the path is matched exactly first, then without case.
-		private static string Resolve(string path, bool directory)
+		private static string Resolve(string path)
 		{
 			string cur = RootPath;
 			string[] parts = path.Replace('\\', '/').Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
 			for (int i = 0; i < parts.Length; i++)
 			{
-				bool last = i == parts.Length - 1;
 				string exact = Path.Combine(cur, parts[i]);
-				bool wantDir = !last || directory;
+				bool wantDir = i < parts.Length - 1;
 				if (wantDir ? Directory.Exists(exact) : File.Exists(exact))
 				{
 					cur = exact;

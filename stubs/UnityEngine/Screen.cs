@@ -13,20 +13,8 @@ namespace UnityEngine
 		}
 	}
 
-	public enum ScreenOrientation
-	{
-		Unknown = 0,
-		Portrait = 1,
-		PortraitUpsideDown = 2,
-		LandscapeLeft = 3,
-		LandscapeRight = 4,
-		AutoRotation = 5,
-		Landscape = 3
-	}
-
 	public static class SleepTimeout
 	{
-		public const int NeverSleep = -1;
 		public const int SystemSetting = -2;
 	}
 
@@ -37,7 +25,6 @@ namespace UnityEngine
 		public static float dpi { get; set; }
 		public static bool fullScreen { get; set; }
 		public static int sleepTimeout { get; set; }
-		public static ScreenOrientation orientation { get; set; }
 
 		static Screen()
 		{
@@ -50,7 +37,6 @@ namespace UnityEngine
 			width = 1280;
 			height = 800;
 			dpi = 160f;
-			orientation = ScreenOrientation.LandscapeLeft;
 			sleepTimeout = SleepTimeout.SystemSetting;
 		}
 
@@ -71,11 +57,6 @@ namespace UnityEngine
 			width = w;
 			height = h;
 			fullScreen = full;
-		}
-
-		public static void SetResolution(int w, int h, bool full, int preferredRefreshRate)
-		{
-			SetResolution(w, h, full);
 		}
 	}
 }

@@ -22,9 +22,7 @@ namespace UnityEngine.SocialPlatforms
 
 	public interface ILocalUser : IUserProfile
 	{
-		bool authenticated { get; }
 		bool underage { get; }
-		void Authenticate(Action<bool> callback);
 	}
 
 	internal sealed class LocalUser : ILocalUser
@@ -33,18 +31,7 @@ namespace UnityEngine.SocialPlatforms
 		public string id { get { return "0"; } }
 		public UserState state { get { return UserState.Offline; } }
 		public Texture2D image { get { return null; } }
-		public bool authenticated { get; private set; }
 		public bool underage { get { return false; } }
-
-		// There is no platform to sign in to.
-		public void Authenticate(Action<bool> callback)
-		{
-			authenticated = false;
-			if (callback != null)
-			{
-				callback(false);
-			}
-		}
 	}
 }
 

@@ -189,19 +189,9 @@ namespace UnityEngine
 			return c;
 		}
 
-		public Color32[] GetPixels32()
-		{
-			return GetPixels32(0);
-		}
-
 		public Color32[] GetPixels32(int miplevel)
 		{
 			return (Color32[])mPixels.Clone();
-		}
-
-		public void SetPixels(Color[] colors)
-		{
-			SetPixels(colors, 0);
 		}
 
 		public void SetPixels(Color[] colors, int miplevel)
@@ -214,11 +204,6 @@ namespace UnityEngine
 			{
 				mPixels[i] = colors[i];
 			}
-		}
-
-		public void SetPixels32(Color32[] colors)
-		{
-			SetPixels32(colors, 0);
 		}
 
 		public void SetPixels32(Color32[] colors, int miplevel)
@@ -300,10 +285,6 @@ namespace UnityEngine
 		private Color32[] mPixels;
 		private bool mCreated;
 
-		public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default)
-		{
-		}
-
 		public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
 		{
 			mWidth = width;
@@ -380,16 +361,6 @@ namespace UnityEngine
 				return new Color32(0, 0, 0, 255);
 			}
 			return mPixels[y * mWidth + x];
-		}
-
-		public static RenderTexture GetTemporary(int width, int height)
-		{
-			return GetTemporary(width, height, 0, RenderTextureFormat.Default);
-		}
-
-		public static RenderTexture GetTemporary(int width, int height, int depthBuffer)
-		{
-			return GetTemporary(width, height, depthBuffer, RenderTextureFormat.Default);
 		}
 
 		public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format)

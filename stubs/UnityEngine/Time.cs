@@ -3,22 +3,13 @@ namespace UnityEngine
 {
 	public static class Time
 	{
-		private static float sTimeScale = 1f;
-
 		public static float time { get; private set; }
 		public static float deltaTime { get; private set; }
 		public static float unscaledTime { get; private set; }
 		public static float unscaledDeltaTime { get; private set; }
 		public static float realtimeSinceStartup { get; private set; }
 		public static int frameCount { get; private set; }
-		public static float fixedDeltaTime { get; set; }
 		public static float maximumDeltaTime { get; set; }
-
-		public static float timeScale
-		{
-			get { return sTimeScale; }
-			set { sTimeScale = value < 0f ? 0f : value; }
-		}
 
 		static Time()
 		{
@@ -36,7 +27,7 @@ namespace UnityEngine
 			unscaledTime += dt;
 			realtimeSinceStartup += dt;
 			// As Unity, a long frame advances game time by at most maximumDeltaTime.
-			deltaTime = System.Math.Min(dt, maximumDeltaTime) * sTimeScale;
+			deltaTime = System.Math.Min(dt, maximumDeltaTime);
 			time += deltaTime;
 		}
 
@@ -48,8 +39,6 @@ namespace UnityEngine
 			unscaledDeltaTime = 0f;
 			realtimeSinceStartup = 0f;
 			frameCount = 0;
-			sTimeScale = 1f;
-			fixedDeltaTime = 0.02f;
 			maximumDeltaTime = 0.3333333f;
 		}
 	}

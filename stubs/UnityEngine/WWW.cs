@@ -18,21 +18,13 @@ namespace UnityEngine
 		private volatile bool mDone;
 		private byte[] mBytes = new byte[0];
 		private string mError;
-		private Dictionary<string, string> mResponseHeaders = new Dictionary<string, string>();
 		private Texture2D mTexture;
-
-		// Stand-in-only switch (not in Unity): requests to hosts other than this machine fail unless a test turns this on.
-		public static bool AllowRemoteHosts { get; set; }
 
 		public WWW(string url) : this(url, null, null, "GET")
 		{
 		}
 
 		public WWW(string url, WWWForm form) : this(url, form.data, form.headers, "POST")
-		{
-		}
-
-		public WWW(string url, byte[] postData) : this(url, postData, null, null)
 		{
 		}
 
@@ -69,11 +61,6 @@ namespace UnityEngine
 			get { return !mDone; }
 		}
 
-		public float progress
-		{
-			get { return mDone ? 1f : 0f; }
-		}
-
 		public string error
 		{
 			get { return mDone ? mError : null; }
@@ -97,12 +84,6 @@ namespace UnityEngine
 				int start = b.Length >= 3 && b[0] == 0xEF && b[1] == 0xBB && b[2] == 0xBF ? 3 : 0;
 				return Encoding.UTF8.GetString(b, start, b.Length - start);
 			}
-		}
-
-		// Header names in upper case, with the status line under "STATUS", as Unity 4 gave them.
-		public Dictionary<string, string> responseHeaders
-		{
-			get { return mDone ? mResponseHeaders : new Dictionary<string, string>(); }
 		}
 
 		public Texture2D texture
@@ -138,11 +119,6 @@ namespace UnityEngine
 			return HttpUtility.UrlEncode(s, Encoding.UTF8);
 		}
 
-		public static string UnEscapeURL(string s)
-		{
-			return HttpUtility.UrlDecode(s, Encoding.UTF8);
-		}
-
 		// There is no bundle cache and no bundles: the request fails at once.
 		public static WWW LoadFromCacheOrDownload(string url, int version)
 		{
@@ -169,7 +145,7 @@ namespace UnityEngine
 			Uri uri;
 			if (!Uri.TryCreate(address, UriKind.Absolute, out uri))
 			{
-				Finish(null, null, "<url> malformed");
+				Finish(null, "<url> malformed");
 				return;
 			}
 			if (uri.IsFile)
@@ -178,18 +154,18 @@ namespace UnityEngine
 				{
 					try
 					{
-						Finish(File.ReadAllBytes(uri.LocalPath), null, null);
+						Finish(File.ReadAllBytes(uri.LocalPath), null);
 					}
 					catch (Exception e)
 					{
-						Finish(null, null, "Couldn't open file " + uri.LocalPath + ": " + e.Message);
+						Finish(null, "Couldn't open file " + uri.LocalPath + ": " + e.Message);
 					}
 				});
 				return;
 			}
-			if (!AllowRemoteHosts && !IsLoopback(uri.Host))
+			if (!IsLoopback(uri.Host))
 			{
-				Finish(null, null, "Couldn't resolve host '" + uri.Host + "' (only this machine is reachable)");
+				Finish(null, "Couldn't resolve host '" + uri.Host + "' (only this machine is reachable)");
 				return;
 			}
 			HttpRequestMessage req = new HttpRequestMessage(new HttpMethod(method), uri);
@@ -220,38 +196,24 @@ namespace UnityEngine
 					using (HttpResponseMessage resp = await sClient.SendAsync(req, mCancel.Token))
 					{
 						byte[] body = await resp.Content.ReadAsByteArrayAsync();
-						Dictionary<string, string> rh = new Dictionary<string, string>();
-						rh["STATUS"] = "HTTP/" + resp.Version + " " + (int)resp.StatusCode + " " + resp.ReasonPhrase;
-						foreach (KeyValuePair<string, IEnumerable<string>> h in resp.Headers)
-						{
-							rh[h.Key.ToUpperInvariant()] = string.Join(", ", h.Value);
-						}
-						foreach (KeyValuePair<string, IEnumerable<string>> h in resp.Content.Headers)
-						{
-							rh[h.Key.ToUpperInvariant()] = string.Join(", ", h.Value);
-						}
 						string err = resp.IsSuccessStatusCode ? null : (int)resp.StatusCode + " " + resp.ReasonPhrase;
-						Finish(body, rh, err);
+						Finish(body, err);
 					}
 				}
 				catch (OperationCanceledException)
 				{
-					Finish(null, null, "Request aborted");
+					Finish(null, "Request aborted");
 				}
 				catch (Exception e)
 				{
-					Finish(null, null, e.GetBaseException().Message);
+					Finish(null, e.GetBaseException().Message);
 				}
 			});
 		}
 
-		private void Finish(byte[] body, Dictionary<string, string> headers, string err)
+		private void Finish(byte[] body, string err)
 		{
 			mBytes = body ?? new byte[0];
-			if (headers != null)
-			{
-				mResponseHeaders = headers;
-			}
 			mError = err;
 			mDone = true;
 		}
@@ -260,47 +222,12 @@ namespace UnityEngine
 	public sealed class WWWForm
 	{
 		private List<string> mNames = new List<string>();
-		private List<byte[]> mValues = new List<byte[]>();
-		private List<string> mFileNames = new List<string>();
-		private List<string> mTypes = new List<string>();
-		private string mBoundary = "----UnityStandIn" + Guid.NewGuid().ToString("N");
+		private List<string> mValues = new List<string>();
 
 		public void AddField(string fieldName, string value)
 		{
-			Add(fieldName, Encoding.UTF8.GetBytes(value ?? ""), null, "text/plain; charset=\"utf-8\"");
-		}
-
-		public void AddField(string fieldName, int i)
-		{
-			AddField(fieldName, i.ToString());
-		}
-
-		public void AddBinaryData(string fieldName, byte[] contents)
-		{
-			AddBinaryData(fieldName, contents, fieldName + ".dat", "application/octet-stream");
-		}
-
-		public void AddBinaryData(string fieldName, byte[] contents, string fileName)
-		{
-			AddBinaryData(fieldName, contents, fileName, "application/octet-stream");
-		}
-
-		public void AddBinaryData(string fieldName, byte[] contents, string fileName, string mimeType)
-		{
-			Add(fieldName, contents, fileName ?? fieldName + ".dat", mimeType ?? "application/octet-stream");
-		}
-
-		private void Add(string name, byte[] value, string fileName, string type)
-		{
-			mNames.Add(name);
-			mValues.Add(value);
-			mFileNames.Add(fileName);
-			mTypes.Add(type);
-		}
-
-		private bool IsMultipart
-		{
-			get { return mFileNames.Exists(delegate(string f) { return f != null; }); }
+			mNames.Add(fieldName);
+			mValues.Add(value ?? "");
 		}
 
 		public Dictionary<string, string> headers
@@ -308,38 +235,22 @@ namespace UnityEngine
 			get
 			{
 				Dictionary<string, string> h = new Dictionary<string, string>();
-				h["Content-Type"] = IsMultipart ? "multipart/form-data; boundary=\"" + mBoundary + "\"" : "application/x-www-form-urlencoded";
+				h["Content-Type"] = "application/x-www-form-urlencoded";
 				return h;
 			}
 		}
 
-		// URL-encoded fields, or a multipart body when binary data was added.
+		// The fields URL-encoded, as name=value pairs joined by '&'.
 		public byte[] data
 		{
 			get
 			{
-				MemoryStream s = new MemoryStream();
-				if (!IsMultipart)
-				{
-					for (int i = 0; i < mNames.Count; i++)
-					{
-						string part = (i > 0 ? "&" : "") + WWW.EscapeURL(mNames[i]) + "=" + WWW.EscapeURL(Encoding.UTF8.GetString(mValues[i]));
-						byte[] b = Encoding.UTF8.GetBytes(part);
-						s.Write(b, 0, b.Length);
-					}
-					return s.ToArray();
-				}
+				StringBuilder s = new StringBuilder();
 				for (int i = 0; i < mNames.Count; i++)
 				{
-					string head = "--" + mBoundary + "\r\nContent-Type: " + mTypes[i] + "\r\nContent-disposition: form-data; name=\"" + mNames[i] + "\"" + (mFileNames[i] != null ? "; filename=\"" + mFileNames[i] + "\"" : "") + "\r\n\r\n";
-					byte[] hb = Encoding.UTF8.GetBytes(head);
-					s.Write(hb, 0, hb.Length);
-					s.Write(mValues[i], 0, mValues[i].Length);
-					s.Write(new byte[] { 13, 10 }, 0, 2);
+					s.Append(i > 0 ? "&" : "").Append(WWW.EscapeURL(mNames[i])).Append('=').Append(WWW.EscapeURL(mValues[i]));
 				}
-				byte[] tail = Encoding.UTF8.GetBytes("--" + mBoundary + "--\r\n");
-				s.Write(tail, 0, tail.Length);
-				return s.ToArray();
+				return Encoding.UTF8.GetBytes(s.ToString());
 			}
 		}
 	}

@@ -1,5 +1,6 @@
 using Lib.Core;
 using UnityEngine;
+using Lib.Core.Logging;
 using Lib.Core.Utils;
 using Lib.Engine.Descriptor.UI;
 using Lib.Engine.Entity.UI;

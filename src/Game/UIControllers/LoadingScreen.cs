@@ -39,7 +39,6 @@ namespace Game.UIControllers
 		private float mDisabledAt;
 		private int mTextIndex = -1;
 		private bool mDisableLoadingTimer;
-		private RootView.ViewType mViewType = RootView.ViewType.Loading;
 
 		public bool IsEnabled
 		{
@@ -50,11 +49,6 @@ namespace Game.UIControllers
 		public float Progress
 		{
 			get { return LoadUnits > 0f ? Mathf.Clamp01(mLoaded / LoadUnits) : 1f; }
-		}
-
-		public RootView.ViewType ViewType
-		{
-			get { return mViewType; }
 		}
 
 		/// <summary>Stops (true) or restarts (false) the slow-loading timer.</summary>
@@ -98,7 +92,6 @@ namespace Game.UIControllers
 		public void Enable(RootView.ViewType viewType)
 		{
 			log.Info("Enable loading screen for ", viewType);
-			mViewType = viewType;
 			mEnabled = true;
 			mLoaded = 0f;
 			mEnabledTime = 0f;

@@ -1,5 +1,6 @@
 using System;
 using Game.Controllers;
+using Game.Controllers.Interfaces;
 using Game.Descriptor;
 using Lib.Core.Math;
 using Lib.Core.Utils;

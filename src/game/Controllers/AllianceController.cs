@@ -6,6 +6,7 @@ using Game.Controllers;
 using Game.Controllers.Alliance;
 using Game.Controllers.Base;
 using Game.Entity;
+using Game.Utils;
 using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Utils;

@@ -5,6 +5,7 @@ using Lib.Engine.Graphics.Display;
 using Lib.Engine.Descriptor;
 using Lib.Engine.GameData;
 using Lib.Core.Process;
+using Lib.Core.Logging;
 using Lib.Core.Utils;
 using Game.Entity;
 using Game.Entity.Base;

@@ -4,10 +4,8 @@ public static class Airship
 	// Set by GameClientManager.OnRegisterDeviceToken when a push service hands out a token; stays null here.
 	public static string DEVICE_TOKEN;
 
-	private static bool mNotificationsRequested;
-
 	public static void requestNotifications()
 	{
-		mNotificationsRequested = true;
+		// No push service answers here, so no token ever arrives.
 	}
 }

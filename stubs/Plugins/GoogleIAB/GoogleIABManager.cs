@@ -19,14 +19,6 @@ public static class GoogleIABManager
 		}
 	}
 
-	internal static void RaiseBillingNotSupported(string error)
-	{
-		if (billingNotSupportedEvent != null)
-		{
-			billingNotSupportedEvent(error);
-		}
-	}
-
 	internal static void RaiseQueryInventorySucceeded(List<GooglePurchase> purchases, List<GoogleSkuInfo> skus)
 	{
 		if (queryInventorySucceededEvent != null)

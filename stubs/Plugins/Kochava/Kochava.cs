@@ -1,6 +1,5 @@
-// Stand-in for the Kochava SDK's Kochava component: keeps the identity links and events in memory and sends nothing.
+// Stand-in for the Kochava SDK's Kochava component: sends nothing, as no attribution service is reachable from this machine.
 using System.Collections;
-using System.Collections.Generic;
 using UnityEngine;
 
 public class Kochava : MonoBehaviour
@@ -8,16 +7,13 @@ public class Kochava : MonoBehaviour
 	public string kochavaAppId = string.Empty;
 	public bool debugMode;
 
-	private static Dictionary<string, string> mIdentityLinks = new Dictionary<string, string>();
-	private static List<Hashtable> mEvents = new List<Hashtable>();
-
 	public static void IdentityLink(string key, string value)
 	{
-		mIdentityLinks[key] = value;
+		// No attribution service is reachable from here: the link goes nowhere.
 	}
 
 	public static void FireEvent(Hashtable eventInfo)
 	{
-		mEvents.Add(eventInfo);
+		// No attribution service is reachable from here: the event goes nowhere.
 	}
 }

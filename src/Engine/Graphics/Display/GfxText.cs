@@ -12,6 +12,7 @@ using Lib.Core.Utils;
 using Lib.Engine.Descriptor;
 using Lib.Engine.GameData;
 using Lib.Engine.Graphics.Display;
+using Lib.Engine.Params;
 
 namespace Lib.Engine.Graphics.Display
 {

@@ -4,6 +4,7 @@ using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.Graphics.Components;
 using Lib.Engine.Graphics.Display;
+using Lib.Engine.Params;
 using UnityEngine;
 
 namespace Lib.Engine.Graphics.Display3D

@@ -1,6 +1,7 @@
 using Lib.Core.Data;
 using Lib.Core.Math;
 using Lib.Core.Process;
+using Lib.Engine.Params;
 using Lib.Core.Utils;
 using System;
 using UnityEngine;

@@ -13,29 +13,29 @@ namespace Game.Comms.Framework
 	{
 		private static Logger log = Log.GetLoggerForClass(typeof(FrameworkGatewayConnection));
 
-		public const string KEEP_ALIVE_CORRELATION_ID = "-1";
+		private const string KEEP_ALIVE_CORRELATION_ID = "-1";
 
 		// Endpoints: "<verb> <resource>".
-		public const string ENDPOINT_RELEASE_NOTES = "GET releasenotes";
-		public const string ENDPOINT_ACTIVE_LINKS = "GET accountlinks/active";
-		public const string ENDPOINT_VALID_LINKS = "GET accountlinks/valid";
-		public const string ENDPOINT_ACCOUNT_LINK_COMPARE = "GET accountlinks/compare";
-		public const string ENDPOINT_ACCOUNT_LINK = "PUT accountlinks";
-		public const string ENDPOINT_TUTORIAL = "PUT tutorial";
-		public const string ENDPOINT_GET_SETTINGS = "GET player/settings";
-		public const string ENDPOINT_SET_SETTINGS = "PUT player/settings";
-		public const string ENDPOINT_LANGUAGE = "PUT player/language";
-		public const string ENDPOINT_DEVICE = "PUT player/device";
-		public const string ENDPOINT_GET_AVATAR = "GET player/avatar";
-		public const string ENDPOINT_SET_AVATAR = "PUT player/avatar";
-		public const string ENDPOINT_GET_FRIENDS = "GET friends";
-		public const string ENDPOINT_POST_FRIENDS = "POST friends";
-		public const string ENDPOINT_CREDITS_BLOCK = "GET credits/blocks";
-		public const string ENDPOINT_CREDITS_BLOCK_TIMER = "GET credits/blocks/timer";
-		public const string ENDPOINT_PUT_GOOGLE_PAYMENT = "PUT payment/google";
-		public const string ENDPOINT_POST_GOOGLE_PAYMENT = "POST payment/google";
-		public const string ENDPOINT_AUTHORISATION_CODE = "PUT auth/code";
-		public const string ENDPOINT_KEEP_ALIVE = "GET keepalive";
+		private const string ENDPOINT_RELEASE_NOTES = "GET releasenotes";
+		private const string ENDPOINT_ACTIVE_LINKS = "GET accountlinks/active";
+		private const string ENDPOINT_VALID_LINKS = "GET accountlinks/valid";
+		private const string ENDPOINT_ACCOUNT_LINK_COMPARE = "GET accountlinks/compare";
+		private const string ENDPOINT_ACCOUNT_LINK = "PUT accountlinks";
+		private const string ENDPOINT_TUTORIAL = "PUT tutorial";
+		private const string ENDPOINT_GET_SETTINGS = "GET player/settings";
+		private const string ENDPOINT_SET_SETTINGS = "PUT player/settings";
+		private const string ENDPOINT_LANGUAGE = "PUT player/language";
+		private const string ENDPOINT_DEVICE = "PUT player/device";
+		private const string ENDPOINT_GET_AVATAR = "GET player/avatar";
+		private const string ENDPOINT_SET_AVATAR = "PUT player/avatar";
+		private const string ENDPOINT_GET_FRIENDS = "GET friends";
+		private const string ENDPOINT_POST_FRIENDS = "POST friends";
+		private const string ENDPOINT_CREDITS_BLOCK = "GET credits/blocks";
+		private const string ENDPOINT_CREDITS_BLOCK_TIMER = "GET credits/blocks/timer";
+		private const string ENDPOINT_PUT_GOOGLE_PAYMENT = "PUT payment/google";
+		private const string ENDPOINT_POST_GOOGLE_PAYMENT = "POST payment/google";
+		private const string ENDPOINT_AUTHORISATION_CODE = "PUT auth/code";
+		private const string ENDPOINT_KEEP_ALIVE = "GET keepalive";
 
 		private GameServiceProvider mGatewayProvider;
 		private readonly Dictionary<string, Call<FrameworkResponse>> mPending = new Dictionary<string, Call<FrameworkResponse>>();

@@ -20,17 +20,11 @@ namespace Game.Controllers.Base
 		public const string PROP_FLEET_ID = "fleetId";
 		public const string TAG_EMPTY_HULL = "EmptyHull";
 
+		// the hull categories callers tell apart (type.hullCategory); any other category reads as None
 		public enum HULL_CATEGORIES
 		{
 			None,
-			EmptyHull,
-			Corvette,
-			Frigate,
-			Destroyer,
-			Cruiser,
-			Battleship,
-			Carrier,
-			Artillery
+			EmptyHull
 		}
 
 		protected List<EquipedComponent> mEquipedComponents = new List<EquipedComponent>();

@@ -6,8 +6,5 @@ namespace Game.Controllers.Combat
 	// OnEquippedTo links it to its ship ("ship", "slotId", "fullSlotId" in its context).
 	public class CombatShipComponentController : CombatTurretComponentController
 	{
-		public CombatShipComponentController() : base()
-		{
-		}
 	}
 }

@@ -190,7 +190,7 @@ namespace Game.Controllers.Combat
 		// (that state sets them exactly and reports damage, shield loss or death)
 		public void InitWorldPositionable(float x, float y, float rotation, float z, float health, float shieldHealth)
 		{
-			InitPosition(x, y, rotation, z);
+			InitPosition(x, y, rotation);
 			mHealth = health;
 			mShieldHealth = shieldHealth;
 			CurrentContext[HEALTH_CONTEXT] = mHealth;
@@ -209,7 +209,7 @@ namespace Game.Controllers.Combat
 			ServerIndex = state.entity.serverInd;
 
 			bool wasTurning = IsTurning;
-			SetInterpolationTarget(state.x, state.y, state.rotation, state.z, endStateTime);
+			SetInterpolationTarget(state.x, state.y, state.rotation, endStateTime);
 			UpdateMovementMessages(wasTurning);
 
 			EntityState entity = state.entity;

@@ -19,7 +19,6 @@ namespace Game.Controllers.Combat
 		private Vector2 mPos;
 		private Vector2 mStartPos;
 		private Vector2 mTargetPos;
-		private float mZ;
 		private float mRot;
 		private float mStartRot;
 		private float mTargetRot;
@@ -31,11 +30,6 @@ namespace Game.Controllers.Combat
 		public Vector2 Position
 		{
 			get { return mPos; }
-		}
-
-		public float Z
-		{
-			get { return mZ; }
 		}
 
 		// current rotation in radians, server space
@@ -61,17 +55,16 @@ namespace Game.Controllers.Combat
 			get { return mMovementVector; }
 		}
 
-		protected void InitPosition(float x, float y, float rotation, float z)
+		protected void InitPosition(float x, float y, float rotation)
 		{
 			mPos = mStartPos = mTargetPos = new Vector2(x, y);
 			mRot = mStartRot = mTargetRot = rotation;
-			mZ = z;
 			mMovementVector = Vector2.zero;
 			mStartTime = mTargetTime = mCurrTime;
 		}
 
 		// the object will be at (x, y) facing rotation (radians) at targetTime (battle milliseconds)
-		protected void SetInterpolationTarget(float x, float y, float rotation, float z, uint targetTime)
+		protected void SetInterpolationTarget(float x, float y, float rotation, uint targetTime)
 		{
 			mStartPos = mPos;
 			mStartRot = mRot;
@@ -80,7 +73,6 @@ namespace Game.Controllers.Combat
 			// turn the short way round
 			mTargetRot = mRot + (float)Math.IEEERemainder(rotation - mRot, 2.0 * Math.PI);
 			mTargetTime = targetTime;
-			mZ = z;
 			mMovementVector = mTargetPos - mStartPos;
 		}
 

@@ -22,11 +22,6 @@ namespace Game.UIControllers.CombatHUD
 		private List<uint> mEarned = new List<uint>();
 		private int mPendingReveals;
 
-		public int NumStars
-		{
-			get { return mEarned.Count; }
-		}
-
 		/// <summary>The server says star id was earned; delayed stars are revealed one after another.</summary>
 		public void HandleStarState(uint id, bool delayed)
 		{

@@ -24,11 +24,6 @@ namespace Game.UIControllers.PlayerFeed
 		/// <summary>The view of the feed goes away.</summary>
 		public event Action OnDestroyed;
 
-		public int Count
-		{
-			get { return mPackages.Count; }
-		}
-
 		public void AddFeedData(string feedType, string message, long timeStamp, Call onClick, string contextString = "")
 		{
 			mNextId++;

@@ -85,7 +85,6 @@ namespace Game.UIControllers.PlayerFeed
 		public string PrefabPath { get { return mPrefabPath; } }
 		public string ContextPath { get { return mContextPath; } }
 		public string FrameworkResponseData { get { return mFrameworkResponseData; } }
-		public bool IsClosed { get { return mClosed; } }
 
 		public bool HasBeenRead
 		{

@@ -54,11 +54,6 @@ namespace Game.UIControllers.PlayerFeed
 			}
 		}
 
-		public string GameMode
-		{
-			get { return mGameMode; }
-		}
-
 		/// <summary>All open notifications, in the order they were added.</summary>
 		public List<HUDNotificationItem> Items
 		{

@@ -1,6 +1,7 @@
 using Lib.Core.Utils;
 using Lib.Engine;
 using Lib.Engine.GameData;
+using Lib.Core.Logging;
 using Game.Entity;
 
 namespace Game.Controllers.Base

@@ -30,17 +30,15 @@ namespace Lib.Core.Converter
 			return values;
 		}
 
+		// Descriptors are only read, as with the other converters here.
+		public override bool CanWrite
+		{
+			get { return false; }
+		}
+
 		public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
 		{
-			string[] values = (string[])value;
-			if (values == null)
-			{
-				writer.WriteNull();
-			}
-			else
-			{
-				writer.WriteValue(string.Join(",", values));
-			}
+			//Not supporting writing this way
 		}
 	}
 }

@@ -33,21 +33,15 @@ namespace Lib.Core.Converter
 			return values.ToArray();
 		}
 
+		// Descriptors are only read, as with the other converters here.
+		public override bool CanWrite
+		{
+			get { return false; }
+		}
+
 		public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
 		{
-			TypeConverter converter = TypeDescriptor.GetConverter(typeof(T));
-			T[] values = value as T[];
-			if (values == null)
-			{
-				writer.WriteValue(converter.ConvertToInvariantString(value));
-				return;
-			}
-			writer.WriteStartArray();
-			foreach (T item in values)
-			{
-				writer.WriteValue(converter.ConvertToInvariantString(item));
-			}
-			writer.WriteEndArray();
+			//Not supporting writing this way
 		}
 
 		private static T FromString(string text)

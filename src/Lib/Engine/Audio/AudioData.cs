@@ -1,4 +1,5 @@
 using Lib.Core.Converter;
+using Lib.Core.Logging;
 using Lib.Core.Utils;
 using Lib.Engine.Audio;
 using Lib.Engine.Descriptor;

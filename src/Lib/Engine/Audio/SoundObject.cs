@@ -198,7 +198,6 @@ namespace Lib.Engine.Audio
 
 		private void Finish()
 		{
-			bool wasPlaying = mPlaying;
 			mPlaying = false;
 			mFadingOut = false;
 			if (mSource != null)
@@ -208,12 +207,9 @@ namespace Lib.Engine.Audio
 			List<SoundInitParams.SoundObjectCallback> onDispose = new List<SoundInitParams.SoundObjectCallback>(mOnDispose);
 			mOnDispose.Clear();
 			mOnPlay.Clear();
-			if (wasPlaying || onDispose.Count > 0)
+			for (int i = 0; i < onDispose.Count; i++)
 			{
-				for (int i = 0; i < onDispose.Count; i++)
-				{
-					onDispose[i](this);
-				}
+				onDispose[i](this);
 			}
 			mEvent = null;
 			mCategory = null;

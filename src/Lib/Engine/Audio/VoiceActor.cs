@@ -47,11 +47,6 @@ namespace Lib.Engine.Audio
 		{
 		}
 
-		public bool IsSpeaking
-		{
-			get { return mSpeaking != null; }
-		}
-
 		public void Play(int actor, string bankName, IAudioPropertyProvider speaker)
 		{
 			Play(actor, bankName, speaker, AudioEngine.Inst.ListenerPosition);

@@ -35,7 +35,7 @@ namespace Lib.Engine.Comms
 
 		protected const int BUFFER_SIZE = 16384;
 
-		new protected static Logger log = Log.GetLoggerForClass(typeof(ConnectionAsync));
+		protected static Logger log = Log.GetLoggerForClass(typeof(ConnectionAsync));
 
 		protected Socket mSocket = null;
 		protected string mHostName = null;

@@ -72,7 +72,6 @@ namespace Lib.Engine.Descriptor
 		public Frame[] Frames = new Frame[0];
 
 		private Texture mTexture;
-		private string mDescrUrl;
 		private Dictionary<string, SpriteInfo> mSprites = new Dictionary<string, SpriteInfo>();
 
 		public AtlasDescr() : base()
@@ -82,14 +81,6 @@ namespace Lib.Engine.Descriptor
 		public Texture Texture
 		{
 			get { return mTexture; }
-		}
-
-		/// <summary>
-		/// The url of the atlas descriptor itself.
-		/// </summary>
-		public string DescrUrl
-		{
-			get { return mDescrUrl; }
 		}
 
 		public override void Serialize(ISerializer serializer)
@@ -103,7 +94,6 @@ namespace Lib.Engine.Descriptor
 
 		public override void AfterLoad(string parentUrl)
 		{
-			mDescrUrl = parentUrl;
 			BuildSprites();
 			if (!string.IsNullOrEmpty(Url))
 			{

@@ -156,27 +156,12 @@ namespace Lib.Engine.Entity
 			set { mDepth = value; }
 		}
 
-		public DockMode Dock
-		{
-			get { return mDockMode; }
-		}
-
-		public StretchMode Stretch
-		{
-			get { return mStretchMode; }
-		}
-
 		/// <summary>
 		/// Where the last FindAt hit this entity, relative to its area.
 		/// </summary>
 		public Vector2 FindAtLocalPosition
 		{
 			get { return mFindAtLocalPosition; }
-		}
-
-		public List<Entity> Children
-		{
-			get { return mChildren; }
 		}
 
 		public bool IsHidden

@@ -13,8 +13,6 @@ namespace Lib.Engine.GameData
 
 		IContext Exists(string key);
 
-		IContext Exists(IEnumerable<string> keys);
-
 		object GetRawValue(string key);
 	}
 }

@@ -57,11 +57,6 @@ namespace Lib.Engine.Graphics
 			set { mForceRefresh = value; }
 		}
 
-		public int SpriteCount
-		{
-			get { return mSprites.Count; }
-		}
-
 		public void AddSprite(GfxSprite sprite)
 		{
 			if (!mSprites.Contains(sprite))

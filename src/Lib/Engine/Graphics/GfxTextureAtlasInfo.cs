@@ -30,11 +30,6 @@ namespace Lib.Engine.Graphics
 			mFrames = new AtlasDescr.SpriteInfo[] { frame };
 		}
 
-		public string Key
-		{
-			get { return mKey; }
-		}
-
 		private AtlasDescr.SpriteInfo[] Frames
 		{
 			get

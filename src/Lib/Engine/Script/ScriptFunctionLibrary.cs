@@ -124,21 +124,6 @@ namespace Lib.Engine.Script
 			AddFunction(name, 7, delegate(string[] args) { function(Arg<A0>(args, 0), Arg<A1>(args, 1), Arg<A2>(args, 2), Arg<A3>(args, 3), Arg<A4>(args, 4), Arg<A5>(args, 5), Arg<A6>(args, 6)); });
 		}
 
-		public void Register<A0,A1,A2,A3,A4,A5,A6,A7>(string name, Action<A0,A1,A2,A3,A4,A5,A6,A7> function)
-		{
-			AddFunction(name, 8, delegate(string[] args) { function(Arg<A0>(args, 0), Arg<A1>(args, 1), Arg<A2>(args, 2), Arg<A3>(args, 3), Arg<A4>(args, 4), Arg<A5>(args, 5), Arg<A6>(args, 6), Arg<A7>(args, 7)); });
-		}
-
-		public void Register<A0,A1,A2,A3,A4,A5,A6,A7,A8>(string name, Action<A0,A1,A2,A3,A4,A5,A6,A7,A8> function)
-		{
-			AddFunction(name, 9, delegate(string[] args) { function(Arg<A0>(args, 0), Arg<A1>(args, 1), Arg<A2>(args, 2), Arg<A3>(args, 3), Arg<A4>(args, 4), Arg<A5>(args, 5), Arg<A6>(args, 6), Arg<A7>(args, 7), Arg<A8>(args, 8)); });
-		}
-
-		public void Register<A0,A1,A2,A3,A4,A5,A6,A7,A8,A9>(string name, Action<A0,A1,A2,A3,A4,A5,A6,A7,A8,A9> function)
-		{
-			AddFunction(name, 10, delegate(string[] args) { function(Arg<A0>(args, 0), Arg<A1>(args, 1), Arg<A2>(args, 2), Arg<A3>(args, 3), Arg<A4>(args, 4), Arg<A5>(args, 5), Arg<A6>(args, 6), Arg<A7>(args, 7), Arg<A8>(args, 8), Arg<A9>(args, 9)); });
-		}
-
 		public void Register<A0,A1,A2,A3,A4,A5,A6,A7,A8,A9,A10>(string name, Action<A0,A1,A2,A3,A4,A5,A6,A7,A8,A9,A10> function)
 		{
 			AddFunction(name, 11, delegate(string[] args) { function(Arg<A0>(args, 0), Arg<A1>(args, 1), Arg<A2>(args, 2), Arg<A3>(args, 3), Arg<A4>(args, 4), Arg<A5>(args, 5), Arg<A6>(args, 6), Arg<A7>(args, 7), Arg<A8>(args, 8), Arg<A9>(args, 9), Arg<A10>(args, 10)); });

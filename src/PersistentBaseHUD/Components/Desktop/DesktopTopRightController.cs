@@ -1,6 +1,7 @@
 using Game.Controllers;
 using Game.Controllers.Base;
 using Game.UIControllers.PersistentBaseHUD.Components;
+using Game.Utils;
 using Lib.Core.Utils;
 using Lib.Engine.Components.GUI;
 using Lib.Engine.Graphics;

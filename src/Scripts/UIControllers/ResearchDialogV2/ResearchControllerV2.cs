@@ -8,6 +8,7 @@ using Lib.Engine.GameData;
 using Lib.Engine.Entity;
 using Game.Controllers.Base;
 using Game.Entity;
+using Game.Utils;
 using Game.UIControllers.Common.Tab;
 using Game.UIControllers.TBar.Components;
 using Game.UIControllers.ResearchDialogV2.Components;

@@ -10,6 +10,7 @@ using Lib.Engine.GameData;
 using Lib.Engine.Entity;
 using Lib.Engine.Entity.UI.UIManagement;
 using Game.Entity;
+using Game.Utils;
 using Game.Controllers.Base;
 using Game.UIControllers.Common.MultiStateButton;
 using UnityEngine;

@@ -1,3 +1,4 @@
+using Lib.Core.Logging;
 using Lib.Core.Utils;
 using Lib.Core.Process;
 using Lib.Engine.Entity.UI.UIManagement;
@@ -5,6 +6,7 @@ using Lib.Engine.Components;
 using Lib.Engine.GameData;
 using Game.UIControllers.Script;
 using Game.Data;
+using Game.Utils;
 using Game.UIControllers.TBar.Components;
 using UnityEngine;
 

@@ -2,6 +2,8 @@ using UnityEngine;
 
 using Lib.Core.Utils;
 using Lib.Engine.GameData;
+using Lib.Core.Logging;
+using Game.Utils;
 
 namespace Game.UIControllers.Script
 {

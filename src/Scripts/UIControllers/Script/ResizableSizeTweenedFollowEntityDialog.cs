@@ -1,6 +1,7 @@
 using UnityEngine;
 using Lib.Core.Math;
 using Lib.Engine.Entity;
+using Game.Utils;
 
 namespace Game.UIControllers.Script{
     public class ResizableSizeTweenedFollowEntityDialog : FollowEntityDialog

@@ -5,6 +5,7 @@ namespace Game.UIControllers.Tooltip
 
 	using global::Game.Entity;
 
+	using global::Game.Utils;
 
 	using Lib.Core.Logging;
 	using Lib.Core.Utils;

@@ -1,4 +1,5 @@
 using Lib.Core.Data;
+using Lib.Core.Logging;
 using UnityEngine;
 
 namespace Lib.Core.Utils

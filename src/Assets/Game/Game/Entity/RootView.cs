@@ -2,6 +2,7 @@ using System;
 using Game.Event;
 using Game.UIControllers.WhatsNew;
 using Lib.Core;
+using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine;

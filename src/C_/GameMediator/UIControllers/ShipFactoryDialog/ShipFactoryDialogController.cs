@@ -11,6 +11,7 @@ using Lib.Engine.Event;
 using Lib.Engine.GameData;
 using Game.Controllers;
 using Game.Controllers.Base;
+using Game.Controllers.Interfaces;
 using Game.Entity;
 using Game.UIControllers.Common;
 using Game.UIControllers.Common.GetResourcesComponent;

@@ -36,10 +36,6 @@ namespace Game.UIControllers.ChatDialog.Components
 		private CombatController mBattle;
 		private List<string> mOptions = new List<string>();
 
-		public string Location { get { return mLocation; } }
-		public List<string> Options { get { return mOptions; } }
-		public bool IsShown { get { return MenuRoot != null && MenuRoot.activeSelf; } }
-
 		/// <summary>Offers lines about the object (or, with none, the empty place) at the location.</summary>
 		public void ShowContext(string location, ObjectController controller)
 		{

@@ -11,7 +11,6 @@ namespace Game.UIControllers.ChatDialog.Components
 	/// </summary>
 	public class ChatTab
 	{
-		private readonly ChatUIController mOwner;
 		private readonly ChatChannelType mChannel;
 		private readonly UISprite mAlertSprite;
 		private readonly float mFadeAlertTime;
@@ -24,7 +23,6 @@ namespace Game.UIControllers.ChatDialog.Components
 
 		public ChatTab(ChatUIController owner, ChatChannelType channel, UISprite alertSprite, float fadeAlertTime, int maxMessages)
 		{
-			mOwner = owner;
 			mChannel = channel;
 			mAlertSprite = alertSprite;
 			mFadeAlertTime = fadeAlertTime;
@@ -38,7 +36,6 @@ namespace Game.UIControllers.ChatDialog.Components
 			}
 		}
 
-		public ChatUIController Owner { get { return mOwner; } }
 		public ChatChannelType Channel { get { return mChannel; } }
 
 		/// <summary>The channel the tab is joined to; not valid while it is joined to none.</summary>
@@ -48,8 +45,6 @@ namespace Game.UIControllers.ChatDialog.Components
 		public IEnumerable<ChatMessageInfo> Messages { get { return mMessages; } }
 
 		public int MessageCount { get { return mMessages.Count; } }
-		public bool IsActive { get { return mActive; } }
-		public bool AlertShowing { get { return mAlertShowing; } }
 
 		/// <summary>A line a player said on the channel.</summary>
 		public void AddMessage(ChatMessageInfo message)

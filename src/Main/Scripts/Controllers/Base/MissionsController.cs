@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using Game.Entity;
+using Lib.Core.Logging;
 using Lib.Core.Utils;
 using Lib.Engine.GameData;
 

@@ -1,5 +1,6 @@
 using game.combat.comms;
 using Lib.Core;
+using Lib.Core.Logging;
 using Lib.Core.Utils;
 using Lib.Engine.GameData;
 using System;

@@ -1,3 +1,4 @@
+using Lib.Core.Logging;
 using Lib.Core.Utils;
 
 using System;

@@ -1,3 +1,4 @@
+using Game.Controllers.Interfaces;
 using Lib.Engine.GameData;
 using UnityEngine;
 

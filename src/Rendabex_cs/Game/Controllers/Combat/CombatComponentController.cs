@@ -1,6 +1,7 @@
 using Game.Controllers.Interfaces;
 using game.combat.comms;
 using Lib.Core;
+using Lib.Core.Logging;
 using Lib.Engine.GameData;
 using System;
 using UnityEngine;

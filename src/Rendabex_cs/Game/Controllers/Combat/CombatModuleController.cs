@@ -1,5 +1,6 @@
 using Lib.Core;
 using Lib.Engine.GameData;
+using Lib.Core.Logging;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,5 @@
 using System;
+using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Game.Entity;

@@ -2,6 +2,7 @@ using UnityEngine;
 using Lib.Core;
 using Lib.Core.Utils;
 using Lib.Core.Process;
+using Lib.Core.Logging;
 using Lib.Engine.GameData;
 using Lib.Engine.Components;
 using Lib.Engine.Descriptor;

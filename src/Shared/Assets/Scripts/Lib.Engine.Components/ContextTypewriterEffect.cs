@@ -8,6 +8,7 @@ using Lib.Engine.Audio;
 using Lib.Engine.GameData;
 using Lib.Core;
 using Lib.Core.Utils;
+using Lib.Core.Logging;
 
 namespace Lib.Engine.Components
 {

@@ -7,6 +7,7 @@ using Game.Controllers.Base;
 using Lib.Core.Utils;
 using Lib.Engine.Components;
 using Lib.Engine.Event;
+using Lib.Engine.Utils;
 
 using UnityEngine;
 

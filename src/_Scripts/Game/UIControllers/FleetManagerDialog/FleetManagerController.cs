@@ -5,6 +5,7 @@ using Game.Controllers.Base;
 using Game.Entity;
 using Game.UIControllers.TBar.Components;
 using Lib.Core.Data;
+using Lib.Core.Logging;
 using Lib.Core.Utils;
 using Lib.Engine.Components;
 using Lib.Engine.Entity.UI.UIManagement;

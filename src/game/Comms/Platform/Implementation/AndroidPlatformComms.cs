@@ -14,6 +14,7 @@ using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Core.Data;
+using Lib.Engine.Utils;
 
 using Game.Descriptor.Achievements;
 

@@ -8,6 +8,7 @@ using UnityEngine;
 using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Utils;
+using Lib.Engine.Utils;
 
 namespace Game.Comms.Platform.Implementation
 {

@@ -1,3 +1,4 @@
+using Game.Utils;
 using Lib.Core.Utils;
 using UnityEngine;
 

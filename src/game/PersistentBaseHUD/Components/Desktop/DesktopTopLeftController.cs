@@ -1,5 +1,6 @@
 using Game.Entity;
 using Game.UIControllers.PersistentBaseHUD.Components;
+using Game.Utils;
 using Game.Controllers;
 using Game.UIControllers.Common.MultiStateButton;
 using Lib.Core.Utils;

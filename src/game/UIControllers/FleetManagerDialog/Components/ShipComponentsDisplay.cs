@@ -7,6 +7,7 @@ using Lib.Engine.Components;
 using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.GameData;
 using UnityEngine;
+using Lib.Core.Logging;
 using Game.Controllers.Interfaces;
 
 namespace Game.UIControllers.FleetManagerDialog.Components

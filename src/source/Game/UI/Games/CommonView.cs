@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 
 using UnityEngine;
+using Lib.Core.Logging;
 
 using Lib.Core.Process;
 using Lib.Core.Profile;
@@ -20,6 +21,7 @@ using Game.Controllers;
 using Game.Descriptor;
 using Game.Entity;
 using Game.UIControllers.NUX;
+using Game.Utils;
 using Game.Visual;
 
 namespace Game

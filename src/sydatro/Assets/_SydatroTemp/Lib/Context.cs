@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text;
 using System.Reflection;
 using System.Collections.Generic;
+using Lib.Core.Logging;
 using Lib.Core.Data;
 using Lib.Core.Utils;
 

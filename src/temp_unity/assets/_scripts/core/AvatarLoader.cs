@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using UnityEngine;

@@ -1,5 +1,6 @@
 using Lib;
 using Lib.Core;
+using Lib.Core.Logging;
 using Lib.Core.Utils;
 
 namespace Game.Controllers.Base

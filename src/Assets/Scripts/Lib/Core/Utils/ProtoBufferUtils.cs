@@ -3,6 +3,7 @@ using System.IO;
 using ProtoBuf;
 using ProtoBuf.Meta;
 using Ionic.Zlib;
+using Lib.Core.Logging;
 
 
 namespace Lib.Core.Utils {

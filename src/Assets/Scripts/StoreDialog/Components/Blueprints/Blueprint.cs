@@ -4,6 +4,7 @@ using Game.UIControllers.Common.ContextSwitch;
 using Lib.Core.Utils;
 using Lib.Engine.Components;
 using UnityEngine;
+using Lib.Engine.Utils;
 using Game.UIControllers.Common.MultiStateButton;
 using Lib.Engine.GameData;
 using Game.Entity;

@@ -1,6 +1,7 @@
 using UnityEngine;
 using Lib.Core;
 using Lib.Core.Utils;
+using Game.Utils;
 using Game.Controllers;
 using Lib.Engine.Components;
 using Game.Entity;

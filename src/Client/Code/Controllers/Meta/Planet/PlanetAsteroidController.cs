@@ -1,9 +1,11 @@
 using Lib.Core;
+using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine;
 using Lib.Engine.Event;
 using Lib.Engine.GameData;
+using Game.Utils;
 
 using Game.Comms.Sector;
 using Game.Entity;

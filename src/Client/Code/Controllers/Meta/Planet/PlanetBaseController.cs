@@ -4,11 +4,13 @@ using System.Linq;
 using System.Text;
 
 using Lib.Core;
+using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine;
 using Lib.Engine.Event;
 using Lib.Engine.GameData;
+using Game.Utils;
 
 using Game.Comms.Sector;
 using Game.Controllers.Base;

@@ -2,11 +2,13 @@ using System;
 using System.Linq;
 
 using Lib.Core;
+using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine;
 using Lib.Engine.Event;
 using Lib.Engine.GameData;
+using Game.Utils;
 
 using Game.Entity;
 using Game.Comms;

@@ -16,8 +16,10 @@ using Lib.Engine.Script;
 using Game.Controllers.Base;
 using Game.Controllers.Managers;
 using Game.Entity;
+using Game.Utils;
 using Game.UIControllers.Common;
 using Game.UIControllers.FleetManagerDialogV2.Components;
+using ClientSettingS = Lib.Engine.ClientSettings;
 using GameDataS = Lib.Engine.GameData;
 
 

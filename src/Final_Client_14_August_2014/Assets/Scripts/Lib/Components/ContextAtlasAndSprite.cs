@@ -1,6 +1,7 @@
 using System;
 using Lib.Core.Utils;
 using Lib.Core.Process;
+using Lib.Core.Logging;
 using Lib.Core.Data;
 using Lib.Engine.GameData;
 

@@ -10,7 +10,9 @@ using Lib.Core.Utils;
 
 using System;
 using System.Collections.Generic;
+using Game.Controllers.Interfaces;
 using Game.Controllers.Combat;
+using Lib.Core.Logging;
 
 using UnityEngine;
 using Component = Game.Controllers.Combat.CombatComponentController;

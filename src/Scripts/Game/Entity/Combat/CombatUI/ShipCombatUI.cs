@@ -4,6 +4,7 @@ using Lib.Core.Process;
 using Lib.Engine.Graphics;
 
 using Game.Controllers.Combat;
+using Lib.Core.Logging;
 using Lib.Engine.Descriptor;
 using Lib.Engine.GameData;
 

@@ -3,6 +3,7 @@ using UnityEngine;
 using Game.UIControllers.Common;
 using Game.Entity;
 using Lib.Core.Utils;
+using Lib.Core.Logging;
 using Lib.Engine.GameData;
 using Lib.Engine.Entity.UI.UIManagement;
 

@@ -9,6 +9,7 @@ using Game.Controllers.Base;
 using Lib.Core.Utils;
 using Lib.Core.Logging;
 using Lib.Core.Process;
+using Lib.Engine.ClientSettings;
 using Lib.Engine.GameData;
 using Lib.Engine.Components;
 using Lib.Engine.Entity.UI.UIManagement;

@@ -1,8 +1,10 @@
 using UnityEngine;
 
 using Lib.Core.Utils;
+using Lib.Core.Logging;
 
 using Game.Entity;
+using Game.Utils;
 using Game.UIControllers.Common;
 
 using Lib.Engine.Entity.UI.UIManagement;

@@ -1,6 +1,7 @@
 using System;
 
 using Game.UIControllers.Common;
+using Lib.Core.Logging;
 
 using Lib.Engine.ClientSettings;
 using Lib.Engine.Event;

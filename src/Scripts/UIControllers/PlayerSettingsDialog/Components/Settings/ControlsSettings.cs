@@ -9,6 +9,7 @@ using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.GameData;
 using Lib.Engine.Event;
 using Game.Entity;
+using Lib.Engine.ClientSettings;
 
 namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
 {

@@ -3,6 +3,7 @@ using Game.Controllers;
 using Game.Controllers.Base;
 using Game.UIControllers.TBar.Components;
 using Lib.Core.Data;
+using Lib.Core.Logging;
 using Lib.Core.Utils;
 using Lib.Engine.Components;
 using UnityEngine;

@@ -1,5 +1,6 @@
 using System.Text;
 using Lib.Core.Utils;
+using Lib.Core.Logging;
 
 namespace Assets.Game.Src.Game.Comms.Messages
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 
 using Lib.Core.Data;
 using Lib.Engine.GameData;
+using Lib.Core.Logging;
 
 
 namespace Game

@@ -9,6 +9,7 @@ using Game.Entity;
 using Game.UIControllers.Common.MultiStateButton;
 using Game.UIControllers.TBar.Components;
 using Lib.Core.Data;
+using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.Components;

@@ -8,6 +8,7 @@ using Game.UIControllers.Common.GetResourcesComponent;
 using Game.UIControllers.Common.MultiStateButton;
 using Game.UIControllers.TBar.Components;
 using Lib.Core.Data;
+using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.Components;

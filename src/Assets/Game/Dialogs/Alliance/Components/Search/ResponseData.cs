@@ -2,6 +2,7 @@ using System;
 
 using Lib.Core;
 using Lib.Core.Utils;
+using Lib.Core.Logging;
 using Lib.Engine.GameData;
 using Game.Controllers;
 

@@ -1,4 +1,5 @@
 using Lib.Core.Math;
+using Lib.Engine.Params;
 using System;
 using UnityEngine;
 

@@ -1,5 +1,6 @@
 using Game.Controllers.Base;
 using Game.Descriptor;
+using Lib.Core.Logging;
 using Lib.Core.Process;
 
 using UnityEngine;

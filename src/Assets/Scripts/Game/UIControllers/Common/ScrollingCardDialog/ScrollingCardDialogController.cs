@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Lib.Core;
+using Lib.Core.Logging;
 using Lib.Engine.Entity.UI.UIManagement;
 using UnityEngine;
 using Lib.Core.Utils;

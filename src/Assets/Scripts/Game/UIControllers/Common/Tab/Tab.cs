@@ -6,6 +6,7 @@ using Lib.Engine.Components;
 using Lib.Engine.Entity.UI.UIManagement;
 using UnityEngine;
 using Game.Entity;
+using Lib.Core.Logging;
 
 namespace Game.UIControllers.Common.Tab
 {

@@ -16,6 +16,7 @@ using Vector2 = UnityEngine.Vector2;
 
 using Lib.Engine.Entity.Script;
 using Lib.Core.Process;
+using Lib.Core.Logging;
 
 using Lib.Engine.Entity.UI;
 using Lib.Core.Data;

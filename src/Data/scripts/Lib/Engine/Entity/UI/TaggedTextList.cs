@@ -4,6 +4,7 @@ using Lib.Engine.Entity.Mode;
 using Lib.Core.Data;
 using Lib.Core.Utils;
 using Lib.Core.Process;
+using Lib.Core.Logging;
 
 namespace Lib.Engine.Entity.UI
 {

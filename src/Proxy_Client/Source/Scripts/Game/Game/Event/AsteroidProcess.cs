@@ -1,6 +1,7 @@
 using System;
 using Lib.Engine.GameData;
 using Lib.Core.Process;
+using Lib.Engine.Utils;
 
 namespace Game.Event
 {

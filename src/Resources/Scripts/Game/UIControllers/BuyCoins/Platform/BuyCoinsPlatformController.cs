@@ -1,6 +1,7 @@
 using Game.Comms.Framework;
 using Game.Descriptor.Framework;
 using Game.UIControllers.BuyCoins.Platform.Implementation;
+using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 

@@ -2,6 +2,7 @@ using Game.Comms.Framework;
 using Game.Descriptor.Framework;
 using Lib.Core.Process;
 using Lib.Core.Utils;
+using Lib.Engine.Utils;
 
 namespace Game.UIControllers.BuyCoins.Platform.Implementation
 {

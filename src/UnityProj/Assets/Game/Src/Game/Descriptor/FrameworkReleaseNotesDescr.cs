@@ -1,4 +1,5 @@
 using Lib.Core;
+using Lib.Core.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 

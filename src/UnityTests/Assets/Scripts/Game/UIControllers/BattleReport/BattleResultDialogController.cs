@@ -7,6 +7,7 @@ using Game.Descriptor;
 using Game.Entity;
 using Lib.Core;
 using Lib.Core.Data;
+using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine;

@@ -4,6 +4,7 @@ using Game.Entity;
 using Game.UIControllers.Bookmarks;
 using Lib.Core;
 using Lib.Core.Data;
+using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.Entity;

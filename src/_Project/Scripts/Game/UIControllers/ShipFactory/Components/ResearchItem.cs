@@ -13,6 +13,7 @@ using Game.Data;
 using Game.Entity;
 using Game.Entity.Combat;
 using Game.UIControllers.ManageModuleDialog;
+using Game.Utils;
 
 namespace Game.UIControllers.ShipFactory.Components
 {

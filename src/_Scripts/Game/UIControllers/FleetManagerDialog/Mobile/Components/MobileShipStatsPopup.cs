@@ -12,6 +12,7 @@ using Lib.Engine.Components;
 using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.GameData;
 using UnityEngine;
+using Lib.Core.Logging;
 using Game.UIControllers.FleetManagerDialog;
 using Game.UIControllers.HullSelector;
 using Game.UIControllers.HullSelector.Components;

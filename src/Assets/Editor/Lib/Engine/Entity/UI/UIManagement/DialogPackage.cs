@@ -2,6 +2,7 @@ using System;
 
 using Lib.Core;
 using Lib.Core.Data;
+using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 

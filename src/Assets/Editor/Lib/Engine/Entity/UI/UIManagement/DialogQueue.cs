@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Lib.Core;
+using Lib.Core.Logging;
 using Lib.Core.Process;
 using UnityEngine;
 

@@ -3,6 +3,7 @@ using System.Text;
 using UnityEngine;
 
 using Assets.Game.Src.Game.Comms.Messages;
+using Lib.Core.Logging;
 using Lib.Core.Utils;
 using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.GameData;

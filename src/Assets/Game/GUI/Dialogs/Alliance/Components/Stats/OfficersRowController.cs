@@ -1,9 +1,11 @@
 using System;
 using UnityEngine;
+using Lib.Core.Logging;
 using Lib.Core.Utils;
 using Lib.Engine.GameData;
 using Lib.Engine.Components;
 using Lib.Engine.Entity.UI.UIManagement;
+using Game.Utils;
 
 using Game.Controllers;
 

@@ -1,3 +1,4 @@
+using Lib.Core.Logging;
 using Lib.Engine.GameData;
 using Lib.Engine.Script;
 using Lib.Engine.Entity.UI.UIManagement;

@@ -5,6 +5,7 @@ using UnityEngine;
 using Lib.Engine.Components;
 using Lib.Core.Utils;
 using Lib.Engine.GameData;
+using Lib.Core.Logging;
 using Lib.Engine.Entity.UI.UIManagement;
 using Game.UIControllers.TBar.Components;
 using Game.UIControllers.Common.MultiStateButton;

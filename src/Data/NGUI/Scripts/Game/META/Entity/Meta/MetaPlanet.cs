@@ -12,6 +12,7 @@ using Lib.Core.Process;
 using Lib.Engine.Audio;
 using UnityEngine;
 using Game.Controllers.Meta.Sector;
+using Game.Utils;
 
 namespace Game.Entity.Meta
 {

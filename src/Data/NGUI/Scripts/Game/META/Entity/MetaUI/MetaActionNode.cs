@@ -1,11 +1,11 @@
 using System;
+using Game.Utils;
 using Lib.Core.Utils;
 using Lib.Engine.Entity;
 using UnityEngine;
 using Lib.Engine.Event;
 using Lib.Engine.Audio;
 using Lib.Core.Math;
-using Game.Utils;
 using System.Runtime.CompilerServices;
 
 namespace Game.Entity.Meta.MetaUI

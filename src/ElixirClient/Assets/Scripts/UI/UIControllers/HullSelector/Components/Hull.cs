@@ -12,6 +12,7 @@ using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine;
 using Lib.Engine.GameData;
 using Lib.Engine.Script;
+using Lib.Engine.ClientSettings;
 using GameData = Lib.Engine.GameData;
 using Game.Entity;
 using Game.Controllers;

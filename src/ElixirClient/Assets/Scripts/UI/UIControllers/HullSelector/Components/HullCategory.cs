@@ -1,5 +1,6 @@
 using System;
 using Lib.Core;
+using Lib.Core.Logging;
 using Lib.Core.Utils;
 using Lib.Core.Data;
 using Lib.Core.Process;

@@ -6,6 +6,7 @@ using Game.UIControllers.Common;
 using Game.UIControllers.Common.ContextSwitch;
 using Lib.Engine.Components;
 using Lib.Core.Process;
+using Lib.Core.Logging;
 
 namespace Game.UIControllers.StoreDialog.Components.Construct
 {

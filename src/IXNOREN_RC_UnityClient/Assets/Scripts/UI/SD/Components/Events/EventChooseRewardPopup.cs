@@ -6,6 +6,7 @@ using Game.Entity;
 using Game.Controllers.Base;
 using Lib.Engine.GameData;
 using Lib.Engine.Components;
+using Lib.Core.Logging;
 using Game.UIControllers.StoreDialog.Components;
 using Lib.Engine.Entity.UI.UIManagement;
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 
 using Lib.Core.Data;
+using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 

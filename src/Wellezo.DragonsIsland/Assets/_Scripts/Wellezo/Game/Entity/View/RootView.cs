@@ -5,6 +5,7 @@ using Game.Controllers;
 using Game.UIControllers.Relocation;
 using Lib.Core.Process;
 using Lib.Core.Utils;
+using Lib.Core.Logging;
 using Lib.Engine.Event;
 using Lib.Engine.Entity.UI.UIManagement;
 using UnityEngine;

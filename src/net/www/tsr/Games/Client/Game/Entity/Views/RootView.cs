@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using Vector2 = UnityEngine.Vector2;
 using Lib.Core.Data;
+using Lib.Core.Logging;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.Audio;
@@ -21,6 +22,7 @@ using Game.UIControllers;
 using Game.UIControllers.ContextMenu;
 using Game.UIControllers.PlayerFeed;
 using Game.UIControllers.RateGame;
+using Game.Utils;
 using Game.UIControllers.BattleReportDialog;
 using Game.UIControllers.PersistentBaseHUD;
 
