@@ -72,6 +72,13 @@ namespace UnityEngine
 			return e;
 		}
 
+		internal static Event KeyEvent(EventType t, KeyCode key)
+		{
+			Event e = MouseEvent(t);
+			e.keyCode = key;
+			return e;
+		}
+
 		internal static void Enqueue(Event e)
 		{
 			sQueue.Add(e);

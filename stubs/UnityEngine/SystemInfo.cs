@@ -1,4 +1,5 @@
-// Stand-in for Unity's SystemInfo (UnityEngine): facts about this machine where .NET knows them, and a plain desktop GPU description.
+// Stand-in for Unity's SystemInfo (UnityEngine): facts about this machine where .NET knows them; as a device, the Android tablet that the Player plays
+// (Application.platform), with a plain GPU description.
 using System;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
@@ -23,7 +24,7 @@ namespace UnityEngine
 
 	public static class SystemInfo
 	{
-		public static DeviceType deviceType { get { return DeviceType.Desktop; } }
+		public static DeviceType deviceType { get { return DeviceType.Handheld; } }
 		public static string deviceModel { get { return "PC"; } }
 		public static string operatingSystem { get { return RuntimeInformation.OSDescription; } }
 		public static int processorCount { get { return Environment.ProcessorCount; } }

@@ -71,8 +71,8 @@ namespace Game.Tests
 			FrameLoop.RunFrame(0.1f);
 		}
 
-		// A left press reaches the listeners as OnDown and the press actions of the desktop scheme (Activate, TBar select...),
-		// the release as OnUp and the release actions (select, move-to...), each once.
+		// A touch (the mouse's left button) reaches the listeners as OnDown and the press action of the tablet's scheme
+		// (Activate), the release as OnUp and the release actions (select, TBar select...), each once.
 		[Fact]
 		public void MousePressAndReleaseBecomeTheListenersEvents()
 		{
@@ -83,7 +83,7 @@ namespace Game.Tests
 			FrameLoop.RunFrame(0.1f);
 			Assert.Equal("down", listener.Log[0]);
 			Assert.Contains("Activate", listener.Log);
-			Assert.Contains("TBarSelectItem", listener.Log);
+			Assert.DoesNotContain("TBarSelectItem", listener.Log);
 			Assert.DoesNotContain("up", listener.Log);
 			Assert.DoesNotContain("SelectShipIndividual", listener.Log);
 
@@ -93,7 +93,7 @@ namespace Game.Tests
 			FrameLoop.RunFrame(0.1f);
 			Assert.Equal("up", listener.Log[0]);
 			Assert.Contains("SelectShipIndividual", listener.Log);
-			Assert.Contains("OpenSpaceMoveSelectedShipsToPosition", listener.Log);
+			Assert.Contains("TBarSelectItem", listener.Log);
 			Assert.DoesNotContain("Activate", listener.Log);
 			Assert.DoesNotContain("down", listener.Log);
 
@@ -109,14 +109,14 @@ namespace Game.Tests
 		{
 			Listener first = new Listener();
 			Listener second = new Listener();
-			first.Consumes = Action.Activate;
+			first.Consumes = Action.SelectShipIndividual;
 			InputManager.Inst.Register(first);
 			InputManager.Inst.Register(second);
 
 			Click();
-			Assert.Contains("Activate", first.Log);
+			Assert.Contains("SelectShipIndividual", first.Log);
 			Assert.DoesNotContain("TBarSelectItem", first.Log);
-			Assert.DoesNotContain("Activate", second.Log);
+			Assert.DoesNotContain("SelectShipIndividual", second.Log);
 			Assert.Contains("up", second.Log);
 
 			Listener dragged = new Listener();
