@@ -53,7 +53,9 @@ namespace Stubs.Player
 			debugText.transform.parent = services.transform;
 
 			// The cameras that the views find by name, each with the render action that draws its layers, in drawing order.
+			// The game camera is orthographic (the game sets only its orthographicSize) and scrolls with the player's input.
 			GameObject renderActions = new GameObject("RenderActions");
+			Camera gameCamera = null;
 			for (int i = 0; i < RENDER_ACTIONS.Length; i++)
 			{
 				GameObject camera = new GameObject(RENDER_ACTIONS[i], typeof(Camera), typeof(GfxRenderAction));
@@ -62,13 +64,20 @@ namespace Stubs.Player
 				camera.GetComponent<GfxRenderAction>().Name = RENDER_ACTIONS[i];
 				if (RENDER_ACTIONS[i] == "GameCamera")
 				{
+					gameCamera = camera.GetComponent<Camera>();
+					gameCamera.orthographic = true;
 					camera.AddComponent<ScrollCamera>();
 				}
 			}
 			GameObject audio = new GameObject("AudioSettings", typeof(AudioSettings), typeof(Lib.Engine.Audio.AudioEngineGameObject));
 			GameObject music = new GameObject("MusicGameObject", typeof(Lib.Engine.Audio.AudioEngineGameObject));
 			music.transform.parent = audio.transform;
+			// the sound listener, which follows the game camera
+			GameObject listener = new GameObject("AudioListener", typeof(AudioCameraPositionTracker));
+			listener.GetComponent<AudioCameraPositionTracker>().CameraToTrack = gameCamera;
 			new GameObject("_Kochava Analytics", typeof(Kochava));
+			// the object to which the Android and web hosts send their callbacks (UnitySendMessage)
+			new GameObject("GameClientManager", typeof(GameClientManager));
 
 			GameObject entityRoot = new GameObject("EntityGameObjectRoot");
 
