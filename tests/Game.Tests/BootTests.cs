@@ -8,6 +8,9 @@ using Game.Entity.Base;
 using DataManager = Lib.Core.Data.DataManager;
 using Lib.Core.Utils;
 using Lib.Engine.Entity.UI.UIManagement;
+using Lib.Engine.Event;
+using Lib.Engine.GameData;
+using Lib.Engine.Graphics;
 using Stubs.Player;
 using Stubs.Server;
 using UnityEngine;
@@ -27,45 +30,63 @@ namespace Game.Tests
 
 		public BootTests()
 		{
+			mServer = StartFresh();
+		}
+
+		public void Dispose()
+		{
+			Stop(mServer);
+		}
+
+		// The game's singletons as a fresh process has them (the game boots once a process), and the stand-in servers.
+		internal static StandInServer StartFresh()
+		{
 			FrameLoop.Reset();
 			if (Resources.RootPath == null)
 			{
 				// built outside the repository (--artifacts-path): the data files are beside this source tree
 				Resources.RootPath = Path.GetFullPath(Path.Combine(SourceDirectory(), "..", "..", "Resources"));
 			}
-			// the game's singletons as a fresh process has them
 			RootView.RecreateSingleton();
 			UIManager.RecreateSingleton();
 			DataManager.RecreateSingleton();
-			mServer = new StandInServer(new StandInServerOptions()).Start();
+			ExpressionManager.RecreateSingleton();
+			Singleton<Gfx>.RecreateSingleton();
+			Singleton<InputManager>.RecreateSingleton();
+			return new StandInServer(new StandInServerOptions()).Start();
 		}
 
-		public void Dispose()
+		internal static void Stop(StandInServer server)
 		{
 			FrameLoop.SendApplicationQuit();
 			FrameLoop.Reset();
-			mServer.Dispose();
+			server.Dispose();
 			RootView.RecreateSingleton();
 			UIManager.RecreateSingleton();
 			DataManager.RecreateSingleton();
+		}
+
+		// The Player's scene and frames until booted: the first frame runs Game.Awake and Start (the game reads its
+		// settings), then the settings point at the test's servers.
+		internal static bool Boot(StandInServer server, Func<bool> booted)
+		{
+			Scene.Build();
+			FrameLoop.RunFrame(FRAME_TIME);
+			global::Game.Config.Inst.SetMaintenanceURL(server.MaintenanceUrl);
+			global::Game.Config.Inst.SetServerHosts("127.0.0.1", null, null);
+			global::Game.Config.Inst.SetServerPorts(server.GatewayPort.ToString(), null);
+			return FrameLoop.RunUntil(booted, FRAME_TIME, (int)(BOOT_SECONDS / FRAME_TIME), true);
 		}
 
 		[Fact]
 		public void BootReachesTheBaseViewWithTheModulesTheServerSent()
 		{
-			Scene.Build();
-			// the first frame: Game.Awake and Start (the game reads its settings), then the settings point at this test's servers
-			FrameLoop.RunFrame(FRAME_TIME);
-			global::Game.Config.Inst.SetMaintenanceURL(mServer.MaintenanceUrl);
-			global::Game.Config.Inst.SetServerHosts("127.0.0.1", null, null);
-			global::Game.Config.Inst.SetServerPorts(mServer.GatewayPort.ToString(), null);
-
 			Dictionary<string, Vector2> sent = ModulesSent();
-			bool booted = FrameLoop.RunUntil(delegate
+			bool booted = Boot(mServer, delegate
 			{
 				GameView view = RootView.Inst.CurrentView as GameView;
 				return view != null && view.Modules.Count == sent.Count && !RootView.Inst.LoadingScreen.IsEnabled;
-			}, FRAME_TIME, (int)(BOOT_SECONDS / FRAME_TIME), true);
+			});
 
 			Assert.True(booted, "the base view did not come up; the server received: " + string.Join(" | ", mServer.ReceivedMessages));
 			Assert.Equal(RootView.ViewType.Base, RootView.Inst.CurrentViewType);

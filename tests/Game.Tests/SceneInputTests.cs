@@ -1,0 +1,129 @@
+using System;
+using System.Globalization;
+using System.Reflection;
+using Game.Entity;
+using Game.UIControllers.Common;
+using Game.UIControllers.Common.MultiStateButton;
+using DataManager = Lib.Core.Data.DataManager;
+using Lib.Engine.Audio;
+using Lib.Engine.Components;
+using Lib.Engine.Entity.UI.UIManagement;
+using Stubs.Server;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+	// The player's input in the Player's scene booted to the base view (BootTests.Boot): the tablet's touches (the
+	// mouse's left button is the first finger) and its back key, through InputManager to the game camera and the view.
+	[Collection("Engine")]
+	public class SceneInputTests : IDisposable
+	{
+		private const float FRAME_TIME = 1f / 30f;
+
+		private StandInServer mServer;
+
+		public SceneInputTests()
+		{
+			mServer = BootTests.StartFresh();
+			Assert.True(BootTests.Boot(mServer, delegate
+			{
+				return RootView.Inst.CurrentViewType == RootView.ViewType.Base && !RootView.Inst.LoadingScreen.IsEnabled;
+			}), "the base view did not come up");
+		}
+
+		public void Dispose()
+		{
+			BootTests.Stop(mServer);
+		}
+
+		private static bool Frames(int count, Func<bool> until = null)
+		{
+			return FrameLoop.RunUntil(until ?? delegate { return false; }, FRAME_TIME, count, true);
+		}
+
+		// A drag moves the game camera against the drag (and the sound listener with it); two fingers spreading zoom in,
+		// and a second later the zoom is saved on the server under the base view's setting.
+		[Fact]
+		public void ADragPansTheGameCameraAndAPinchZoomsItAndSavesTheZoom()
+		{
+			Transform camera = GameObject.Find("GameCamera").transform;
+			ScrollCamera scroll = camera.GetComponent<ScrollCamera>();
+			Vector3 start = camera.position;
+
+			InputSimulator.SetMousePosition(new Vector3(600, 400, 0));
+			InputSimulator.PressMouseButton(0);
+			Frames(2);
+			for (int i = 1; i <= 5; i++)
+			{
+				InputSimulator.SetMousePosition(new Vector3(600 + 30 * i, 400, 0));
+				Frames(1);
+			}
+			InputSimulator.ReleaseMouseButton(0);
+			Frames(2);
+			Assert.True(camera.position.x < start.x - 100f, "the camera did not pan: " + start + " -> " + camera.position);
+			Frames(15);
+			// the listener follows a frame behind, as the camera glides to a stop
+			Assert.True(Vector2.Distance(camera.position, AudioEngine.Inst.ListenerPosition) < 10f, "the listener is at " + AudioEngine.Inst.ListenerPosition);
+
+			float zoom = scroll.GetZoom();
+			InputSimulator.SetMousePosition(new Vector3(580, 400, 0));
+			InputSimulator.PressMouseButton(0);
+			InputSimulator.SetFinger(1, new Vector2(620, 400));
+			Frames(2);
+			for (int i = 1; i <= 3; i++)
+			{
+				InputSimulator.SetMousePosition(new Vector3(580 - 20 * i, 400, 0));
+				InputSimulator.SetFinger(1, new Vector2(620 + 20 * i, 400));
+				Frames(1);
+			}
+			InputSimulator.ReleaseMouseButton(0);
+			InputSimulator.LiftFinger(1);
+			Frames(10);
+			Assert.True(scroll.GetZoom() < zoom, "the pinch did not zoom in: " + zoom + " -> " + scroll.GetZoom());
+			string prefix = "base: scs camera.basezoom,";
+			Func<string, bool> isSave = delegate(string m) { return m.StartsWith(prefix, StringComparison.Ordinal); };
+			Assert.True(Frames(60, delegate { return Array.Exists(mServer.ReceivedMessages, new Predicate<string>(isSave)); }), string.Join(" | ", mServer.ReceivedMessages));
+			Assert.True(float.Parse(Array.Find(mServer.ReceivedMessages, new Predicate<string>(isSave)).Substring(prefix.Length), CultureInfo.InvariantCulture) < zoom);
+		}
+
+		// The device's back key (Escape) in the base view with no dialog open asks whether to quit: the popup opens with
+		// its two buttons.
+		[Fact]
+		public void TheBackKeyOpensTheQuitPopup()
+		{
+			GameObject prefabs = new GameObject("Prefabs");
+			prefabs.SetActive(false);
+			GameObject popup = UiScene.Child(prefabs, "GenericPopupDialog");
+			popup.AddComponent<UIPanel>();
+			GenericPopupDialogController controller = popup.AddComponent<GenericPopupDialogController>();
+			controller.ButtonContainer = UiScene.Child(popup, "Buttons");
+			UiScene.Child<UITable>(controller.ButtonContainer, "Table");
+			UiScene.Child<UIAnchor>(controller.ButtonContainer, "Anchor");
+			UiScene.Child<UIStretch>(controller.ButtonContainer, "Stretch");
+			controller.HeaderLabel = UiScene.Child<UILabel>(popup, "Header");
+			controller.ContentLabel = UiScene.Child<ContextLabelComponent>(popup, "Content");
+			MultiStateButton blueButton = UiScene.Button(prefabs, "GenericBlueButton", null, null);
+			SimpleButton button = blueButton.gameObject.AddComponent<SimpleButton>();
+			button.PathComponent = blueButton.gameObject.AddComponent<ContextPathComponent>();
+			button.Button = blueButton;
+			Cache("UIAssets/Prefabs/UI/Popups/GenericPopupDialog", popup);
+			Cache("UIAssets/Prefabs/GenericComponents/GenericBlueButton", button.gameObject);
+			Assert.False(RootView.Inst.IsQuitGameVisible());
+
+			InputSimulator.PressKey(KeyCode.Escape);
+			Frames(2);
+			InputSimulator.ReleaseKey(KeyCode.Escape);
+			Assert.True(Frames(60, delegate { return RootView.Inst.IsQuitGameVisible(); }), "the quit popup did not open");
+			GenericPopupDialogController opened = UIManager.Inst.GetOpenDialogOfType<GenericPopupDialogController>();
+			Assert.NotNull(opened.transform.Find("Buttons/Table/cancel"));
+			Assert.NotNull(opened.transform.Find("Buttons/Table/yes"));
+		}
+
+		// A loaded prefab as the DataManager holds it (its cache, keyed by the lower-case path without extension).
+		private static void Cache(string path, GameObject prefab)
+		{
+			typeof(DataManager).GetMethod("AddToCache", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(DataManager.Inst, new object[] { path.ToLower(), prefab });
+		}
+	}
+}
