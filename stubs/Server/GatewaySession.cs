@@ -14,8 +14,8 @@ namespace Stubs.Server
 {
 	/// <summary>
 	/// Reads the client's length-prefixed Actions and answers them: PING with PONG, AUTHENTICATE with an
-	/// AuthenticationResponse, base/sector/hydra text commands from the answer table, framework requests
-	/// with success. Every answer carries the server time.
+	/// AuthenticationResponse (its code from the answer table), base/sector/hydra text commands and framework
+	/// requests from the answer table. Every answer carries the server time.
 	/// </summary>
 	internal sealed class GatewaySession
 	{
@@ -155,7 +155,9 @@ namespace Stubs.Server
 				response.authenticated = true;
 				response.playerid = options.PlayerId;
 				response.isNew = false;
-				response.code = "LOGIN_SUCCESS";
+				// the login code for the kind of login (a guest token gets its own) from the answer table
+				List<string> code = mServer.Answers.Answer("gateway", user.authType ?? string.Empty, options.PlayerId);
+				response.code = code.Count > 0 ? code[0] : "LOGIN_SUCCESS";
 			}
 			mAuthenticated = response.authenticated;
 			Send(ActionHandler.PUBLIC, (int)Actions.AUTHENTICATE_RESPONSE, Encode(response), false);
@@ -169,10 +171,7 @@ namespace Stubs.Server
 				{
 					string msg = Decode<GPBaseMessage>(payload).msg ?? string.Empty;
 					mServer.OnMessageReceived("base", msg);
-					foreach (string answer in mServer.Answers.Answer("base", msg, mServer.Options.PlayerId))
-					{
-						SendBase(answer);
-					}
+					Reply("base", 0, mServer.Answers.Answer("base", msg, mServer.Options.PlayerId));
 					break;
 				}
 				case GPActions.GP_SECTOR_REQUEST:
@@ -180,13 +179,7 @@ namespace Stubs.Server
 					GPSectorMessage request = Decode<GPSectorMessage>(payload);
 					string msg = request.msg ?? string.Empty;
 					mServer.OnMessageReceived("sector", request.mapId + " " + msg);
-					foreach (string answer in mServer.Answers.Answer("sector", msg, mServer.Options.PlayerId))
-					{
-						GPSectorMessage response = new GPSectorMessage();
-						response.mapId = request.mapId;
-						response.msg = answer;
-						Send(ActionHandler.GP, (int)GPActions.GP_SECTOR_RESPONSE, Encode(response), false);
-					}
+					Reply("sector", request.mapId, mServer.Answers.Answer("sector", msg, mServer.Options.PlayerId));
 					break;
 				}
 				case GPActions.GP_HYDRA_REQUEST:
@@ -194,12 +187,7 @@ namespace Stubs.Server
 					GPHydraMessage request = Decode<GPHydraMessage>(payload);
 					string msg = request.msg ?? string.Empty;
 					mServer.OnMessageReceived("hydra", request.taskType + " " + msg);
-					foreach (string answer in mServer.Answers.Answer("hydra", msg, mServer.Options.PlayerId))
-					{
-						GPHydraResponse response = new GPHydraResponse();
-						response.msg = answer;
-						Send(ActionHandler.GP, (int)GPActions.GP_HYDRA_RESPONSE, Encode(response), false);
-					}
+					Reply("hydra", 0, mServer.Answers.Answer("hydra", msg, mServer.Options.PlayerId));
 					break;
 				}
 				case GPActions.GP_FRAMEWORK_REQUEST:
@@ -209,8 +197,8 @@ namespace Stubs.Server
 					GPFrameworkApiResponse response = new GPFrameworkApiResponse();
 					response.correlationId = request.correlationId;
 					response.success = true;
-					// the framework's answer to the endpoint from the answer table; an empty JSON object otherwise
-					List<string> answers = mServer.Answers.Answer("framework", request.endpointId ?? string.Empty, mServer.Options.PlayerId);
+					// the framework's answer to the endpoint and its parameters from the answer table; an empty JSON object otherwise
+					List<string> answers = mServer.Answers.Answer("framework", request.endpointId + " " + string.Join(" ", request.@params), mServer.Options.PlayerId);
 					response.data = answers.Count > 0 ? answers[0] : "{}";
 					Send(ActionHandler.GP, (int)GPActions.GP_FRAMEWORK_RESPONSE, Encode(response), false);
 					break;
@@ -224,6 +212,39 @@ namespace Stubs.Server
 				default:
 					mServer.OnMessageReceived("gateway", "unhandled GP action " + (int)gpAction);
 					break;
+			}
+		}
+
+		// Sends the answers on the service that asked, or on the one an answer names ("@hydra ..."); {map} is the map asked about.
+		private void Reply(string service, int mapId, List<string> answers)
+		{
+			foreach (string answer in answers)
+			{
+				string msg = answer.Replace("{map}", mapId.ToString());
+				string to = service;
+				if (msg.StartsWith("@"))
+				{
+					int space = msg.IndexOf(' ');
+					to = msg.Substring(1, space - 1);
+					msg = msg.Substring(space + 1);
+				}
+				if (to == "base")
+				{
+					SendBase(msg);
+				}
+				else if (to == "sector")
+				{
+					GPSectorMessage response = new GPSectorMessage();
+					response.mapId = mapId;
+					response.msg = msg;
+					Send(ActionHandler.GP, (int)GPActions.GP_SECTOR_RESPONSE, Encode(response), false);
+				}
+				else
+				{
+					GPHydraResponse response = new GPHydraResponse();
+					response.msg = msg;
+					Send(ActionHandler.GP, (int)GPActions.GP_HYDRA_RESPONSE, Encode(response), false);
+				}
 			}
 		}
 

@@ -1,20 +1,23 @@
-// Stand-in for the game's servers: the maintenance JSON that the client fetches over HTTP before it logs in.
+// Stand-in for the game's servers: the HTTP answers (the maintenance JSON that the client fetches before it logs in, avatars, support).
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using Newtonsoft.Json;
 
 namespace Stubs.Server
 {
 	/// <summary>
-	/// A minimal HTTP endpoint on 127.0.0.1 that answers every GET with the maintenance JSON: the gateway's
-	/// address, host name and port, the minimum client version (the client's own) and no maintenance.
+	/// A minimal HTTP endpoint on 127.0.0.1: the maintenance JSON (data/maintenance.json: the gateway's address, host
+	/// name and port, the minimum client version, whether the game is in maintenance), the avatars under
+	/// AWS_ROOT_URL's avatar bucket, and the answer table's "http" lines (customer support).
 	/// </summary>
 	internal sealed class MaintenanceEndpoint
 	{
+		private const string AVATARS_PATH = "/aws/avatars/";
+
 		private readonly StandInServer mServer;
 		private TcpListener mListener;
 		private Thread mThread;
@@ -49,28 +52,11 @@ namespace Stubs.Server
 			}
 		}
 
+		// The maintenance JSON: the data file as it is now (it can be edited while the server runs), with the gateway's
+		// host name and port put in.
 		public string MaintenanceJson()
 		{
-			StandInServerOptions options = mServer.Options;
-			StringWriter text = new StringWriter();
-			using (JsonTextWriter json = new JsonTextWriter(text))
-			{
-				json.WriteStartObject();
-				json.WritePropertyName("gatewaySSL");
-				json.WriteValue("127.0.0.1");
-				json.WritePropertyName("gatewaySSLHost");
-				json.WriteValue(options.GatewayHostName);
-				json.WritePropertyName("gatewaySSLPorts");
-				json.WriteValue(mServer.GatewayPort.ToString());
-				json.WritePropertyName("minVersion");
-				json.WriteValue(global::Game.Config.BUILD_MARK);
-				json.WritePropertyName("maintenance");
-				json.WriteValue(false);
-				json.WritePropertyName("clientIp");
-				json.WriteValue("127.0.0.1");
-				json.WriteEndObject();
-			}
-			return text.ToString();
+			return File.ReadAllText(mServer.Options.MaintenanceFile).Replace("{host}", mServer.Options.GatewayHostName).Replace("{gatewayPort}", mServer.GatewayPort.ToString());
 		}
 
 		private void AcceptLoop()
@@ -106,29 +92,51 @@ namespace Stubs.Server
 			}
 		}
 
-		// Reads the request head and answers it; the path and query (e.g. "?timestamp=") do not change the answer.
+		// Reads the request and answers it by its path (the query, e.g. "?timestamp=", does not change the answer): the
+		// maintenance JSON, an avatar (the placeholder image, base64 as the avatar bucket holds it), or the answer table's
+		// line for "METHOD /path" (service "http"); other paths are not found.
 		private void Answer(TcpClient client)
 		{
 			NetworkStream stream = client.GetStream();
 			StreamReader reader = new StreamReader(stream, Encoding.ASCII);
-			string requestLine = reader.ReadLine();
+			string requestLine = reader.ReadLine() ?? string.Empty;
+			int length = 0;
 			string line;
 			while ((line = reader.ReadLine()) != null && line.Length > 0)
 			{
-				// headers are not needed
+				if (line.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
+				{
+					length = int.Parse(line.Substring("Content-Length:".Length).Trim());
+				}
 			}
-
-			string status;
-			string body;
-			if (requestLine != null && (requestLine.StartsWith("GET ") || requestLine.StartsWith("HEAD ")))
+			char[] data = new char[length];
+			for (int read = 0; read < length; )
 			{
-				status = "200 OK";
+				read += reader.Read(data, read, length - read);
+			}
+			mServer.OnMessageReceived("http", requestLine + (length > 0 ? " " + new string(data) : string.Empty));
+
+			string[] request = requestLine.Split(' ');
+			string method = request[0] == "HEAD" ? "GET" : request[0];
+			string path = request.Length > 1 ? request[1].Split('?')[0] : "/";
+			string status = "200 OK";
+			string body;
+			List<string> answers;
+			if (method == "GET" && path == "/maintenance.json")
+			{
 				body = MaintenanceJson();
-				mServer.OnMessageReceived("maintenance", requestLine);
+			}
+			else if (method == "GET" && path.StartsWith(AVATARS_PATH))
+			{
+				body = Convert.ToBase64String(File.ReadAllBytes(mServer.Options.AvatarFile));
+			}
+			else if ((answers = mServer.Answers.Answer("http", method + " " + path, mServer.Options.PlayerId)).Count > 0)
+			{
+				body = answers[0];
 			}
 			else
 			{
-				status = "405 Method Not Allowed";
+				status = "404 Not Found";
 				body = string.Empty;
 			}
 
@@ -140,7 +148,7 @@ namespace Stubs.Server
 			head.Append("Connection: close\r\n\r\n");
 			byte[] headBytes = Encoding.ASCII.GetBytes(head.ToString());
 			stream.Write(headBytes, 0, headBytes.Length);
-			if (requestLine == null || !requestLine.StartsWith("HEAD "))
+			if (!requestLine.StartsWith("HEAD "))
 			{
 				stream.Write(content, 0, content.Length);
 			}

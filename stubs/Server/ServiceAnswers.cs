@@ -1,23 +1,33 @@
-// Stand-in for the game's servers: the table of plain answers the text services (base, sector, hydra) give.
+// Stand-in for the game's servers: the table of plain answers the services (gateway, base, sector, hydra, framework) give.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
 
 namespace Stubs.Server
 {
 	/// <summary>
-	/// The answers of the text services, read from a data file. Each line is "service|command|answer":
-	/// command is the whole received message, its first token, or "token/N" to match only messages of N tokens;
-	/// in the answer, {1}, {2}... are the received message's tokens and {player} is the player id.
+	/// The answers of the services, read from a data file. Each line is "service|key|answer". A received message's
+	/// tokens are its words, split at spaces and commas ("c 200 m,4,6,0" has six). The key is the message's first
+	/// tokens ("alli mngr get_full", "*" for any token; the longest key that matches wins), with "/N" to match only
+	/// messages of N tokens.
+	/// In the answer, {1}, {2}... are the message's tokens, {player} is the player id, {new} a fresh instance id and
+	/// {time+S} the Unix time S seconds from now; an answer "@service text" goes out on that service.
 	/// A message with no line gets no answer.
 	/// </summary>
 	public sealed class ServiceAnswers
 	{
-		private readonly Dictionary<string, List<string>> mAnswers = new Dictionary<string, List<string>>();
+		private static readonly char[] TOKEN_SEPARATORS = new char[] { ' ', ',' };
+		private static readonly Regex TIME = new Regex(@"\{time(?:\+(\d+))?\}");
+
+		private readonly List<Entry> mEntries = new List<Entry>();
+		private int mLastInstanceId = 1000;
 
 		public ServiceAnswers(string path)
 		{
+			Dictionary<string, Entry> byKey = new Dictionary<string, Entry>();
 			foreach (string raw in File.ReadAllLines(path))
 			{
 				string line = raw.Trim();
@@ -30,14 +40,18 @@ namespace Stubs.Server
 				{
 					throw new FormatException("Bad line in " + path + ": " + raw);
 				}
-				string key = parts[0] + "|" + parts[1];
-				List<string> list;
-				if (!mAnswers.TryGetValue(key, out list))
+				Entry entry;
+				if (!byKey.TryGetValue(parts[0] + "|" + parts[1], out entry))
 				{
-					list = new List<string>();
-					mAnswers[key] = list;
+					Match count = Regex.Match(parts[1], @"^(.*)/(\d+)$");
+					entry = new Entry();
+					entry.Service = parts[0];
+					entry.Tokens = (count.Success ? count.Groups[1].Value : parts[1]).Split(TOKEN_SEPARATORS, StringSplitOptions.RemoveEmptyEntries);
+					entry.Count = count.Success ? int.Parse(count.Groups[2].Value) : -1;
+					byKey[parts[0] + "|" + parts[1]] = entry;
+					mEntries.Add(entry);
 				}
-				list.Add(parts[2]);
+				entry.Answers.Add(parts[2]);
 			}
 		}
 
@@ -45,31 +59,67 @@ namespace Stubs.Server
 		public List<string> Answer(string service, string message, string playerId)
 		{
 			List<string> result = new List<string>();
-			string[] tokens = message.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-			if (tokens.Length == 0)
+			string[] tokens = message.Split(TOKEN_SEPARATORS, StringSplitOptions.RemoveEmptyEntries);
+			Entry best = null;
+			foreach (Entry entry in mEntries)
+			{
+				if (entry.Matches(service, tokens) && (best == null || entry.Tokens.Length > best.Tokens.Length ||
+					(entry.Tokens.Length == best.Tokens.Length && best.Count < 0 && entry.Count >= 0)))
+				{
+					best = entry;
+				}
+			}
+			if (best == null)
 			{
 				return result;
 			}
 
-			List<string> answers;
-			if (!mAnswers.TryGetValue(service + "|" + message, out answers) &&
-				!mAnswers.TryGetValue(service + "|" + tokens[0] + "/" + tokens.Length, out answers) &&
-				!mAnswers.TryGetValue(service + "|" + tokens[0], out answers))
-			{
-				return result;
-			}
-
-			foreach (string answer in answers)
+			string newId = null;
+			foreach (string answer in best.Answers)
 			{
 				StringBuilder sb = new StringBuilder(answer);
 				sb.Replace("{player}", playerId);
+				if (answer.Contains("{new}"))
+				{
+					newId = newId ?? Interlocked.Increment(ref mLastInstanceId).ToString();
+					sb.Replace("{new}", newId);
+				}
 				for (int i = tokens.Length - 1; i >= 1; i--)
 				{
 					sb.Replace("{" + i + "}", tokens[i]);
 				}
-				result.Add(sb.ToString());
+				result.Add(TIME.Replace(sb.ToString(), delegate(Match m)
+				{
+					long seconds = m.Groups[1].Success ? long.Parse(m.Groups[1].Value) : 0;
+					return (DateTimeOffset.UtcNow.ToUnixTimeSeconds() + seconds).ToString();
+				}));
 			}
 			return result;
+		}
+
+		// A line's key: the service, the first tokens ("*" stands for any token) and the number of tokens (-1: any).
+		private sealed class Entry
+		{
+			public string Service;
+			public string[] Tokens;
+			public int Count;
+			public readonly List<string> Answers = new List<string>();
+
+			public bool Matches(string service, string[] tokens)
+			{
+				if (service != Service || tokens.Length < Tokens.Length || Tokens.Length == 0 || (Count >= 0 && tokens.Length != Count))
+				{
+					return false;
+				}
+				for (int i = 0; i < Tokens.Length; i++)
+				{
+					if (Tokens[i] != "*" && Tokens[i] != tokens[i])
+					{
+						return false;
+					}
+				}
+				return true;
+			}
 		}
 	}
 }

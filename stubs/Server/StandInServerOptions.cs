@@ -21,5 +21,11 @@ namespace Stubs.Server
 
 		/// <summary>The answers of the text services (see data/services.txt for the format).</summary>
 		public string ServicesFile = Path.Combine(AppContext.BaseDirectory, "data", "services.txt");
+
+		/// <summary>The maintenance JSON, read at every request ({host} and {gatewayPort} are put in).</summary>
+		public string MaintenanceFile = Path.Combine(AppContext.BaseDirectory, "data", "maintenance.json");
+
+		/// <summary>The image every avatar is (a blank placeholder).</summary>
+		public string AvatarFile = Path.Combine(AppContext.BaseDirectory, "data", "avatar.png");
 	}
 }

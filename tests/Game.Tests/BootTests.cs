@@ -89,7 +89,8 @@ namespace Game.Tests
 			return Path.GetDirectoryName(path);
 		}
 
-		// The modules of the server's answer to "pi" in its data file: "t <id> <type> ..." creates one, "p <id> <x> <y>" places it.
+		// The modules of the server's answer to "pi" in its data file: "p <id> <x> <y>" places one on the grid (the other
+		// objects that "t <id> <type>" creates are not modules).
 		private Dictionary<string, Vector2> ModulesSent()
 		{
 			Dictionary<string, Vector2> modules = new Dictionary<string, Vector2>();
@@ -100,11 +101,7 @@ namespace Game.Tests
 					continue;
 				}
 				string[] tokens = line.Substring("base|pi|".Length).Split(' ');
-				if (tokens[0] == "t")
-				{
-					modules[tokens[1]] = Vector2.zero;
-				}
-				else if (tokens[0] == "p")
+				if (tokens[0] == "p")
 				{
 					modules[tokens[1]] = new Vector2(float.Parse(tokens[2]), float.Parse(tokens[3]));
 				}

@@ -88,7 +88,7 @@ namespace Game.Tests
 			Assert.True(connected);
 			Assert.True(mGatewayComms.IsConnected);
 			Assert.True(auth.authenticated);
-			Assert.Equal("LOGIN_SUCCESS", auth.code);
+			Assert.Equal("LOGIN_SUCCESS_GUEST|guest-" + mServer.Options.PlayerId, auth.code);
 			Assert.True(mGatewayComms.IsAuthenticated);
 			Assert.Equal(mServer.Options.PlayerId, mGatewayComms.UserId);
 			Assert.Contains("gateway: AUTHENTICATE GUEST guest_token v" + Config.Inst.CLIENT_VERSION + " unity", mServer.ReceivedMessages);
