@@ -17,9 +17,10 @@ namespace Stubs.Player
 			StandInServerOptions options = new StandInServerOptions();
 			options.GatewayPort = 8443;
 			options.MaintenancePort = 8080;
+			options.CombatPort = 8444;
 			using (StandInServer server = new StandInServer(options).Start())
 			{
-				Console.WriteLine("Player: stand-in servers on 127.0.0.1, gateway " + server.GatewayPort + ", maintenance " + server.MaintenanceUrl);
+				Console.WriteLine("Player: stand-in servers on 127.0.0.1, gateway " + server.GatewayPort + ", maintenance " + server.MaintenanceUrl + ", combat " + server.CombatPort);
 				// what the client sends the servers, beside the game's own log
 				server.MessageReceived += delegate(string service, string message)
 				{

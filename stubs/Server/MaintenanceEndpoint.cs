@@ -109,13 +109,17 @@ namespace Stubs.Server
 		// Reads the request head and answers it; the path and query (e.g. "?timestamp=") do not change the answer.
 		private void Answer(TcpClient client)
 		{
-			NetworkStream stream = client.GetStream();
+			Stream stream = BattleReplays.Open(client, mServer.Certificate);
 			StreamReader reader = new StreamReader(stream, Encoding.ASCII);
 			string requestLine = reader.ReadLine();
 			string line;
 			while ((line = reader.ReadLine()) != null && line.Length > 0)
 			{
 				// headers are not needed
+			}
+			if (mServer.Replays.Answer(requestLine, stream))
+			{
+				return;
 			}
 
 			string status;

@@ -1,4 +1,4 @@
-// Stand-in for the game's servers: starts the TLS gateway and the maintenance HTTP endpoint on 127.0.0.1.
+// Stand-in for the game's servers: starts the TLS gateway, the maintenance HTTP endpoint and the combat listener on 127.0.0.1.
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -28,6 +28,7 @@ namespace Stubs.Server
 		private readonly List<string> mReceived = new List<string>();
 		private TcpListener mGatewayListener;
 		private MaintenanceEndpoint mMaintenance;
+		private CombatListener mCombat;
 		private X509Certificate2 mCertificate;
 		private Thread mAcceptThread;
 		private volatile bool mRunning;
@@ -36,6 +37,8 @@ namespace Stubs.Server
 		{
 			mOptions = options ?? new StandInServerOptions();
 			mAnswers = new ServiceAnswers(mOptions.ServicesFile);
+			Battles = new Battles(mOptions.BattlesFile);
+			Replays = new BattleReplays(this);
 		}
 
 		/// <summary>Raised (on a session thread) for every text or JSON message the services receive: (service, message).</summary>
@@ -46,6 +49,10 @@ namespace Stubs.Server
 		public int MaintenancePort { get { return mMaintenance != null ? mMaintenance.Port : 0; } }
 		public string MaintenanceUrl { get { return "http://127.0.0.1:" + MaintenancePort + "/maintenance.json"; } }
 		public X509Certificate2 Certificate { get { return mCertificate; } }
+		/// <summary>The combat listener's port (the client's COMBAT_SERVER_PORTS).</summary>
+		public int CombatPort { get { return mCombat != null ? mCombat.Port : 0; } }
+		internal Battles Battles { get; private set; }
+		internal BattleReplays Replays { get; private set; }
 		internal VCProto Model { get { return mModel; } }
 		internal ServiceAnswers Answers { get { return mAnswers; } }
 
@@ -69,6 +76,8 @@ namespace Stubs.Server
 
 			mMaintenance = new MaintenanceEndpoint(this);
 			mMaintenance.Start(mOptions.MaintenancePort);
+			mCombat = new CombatListener(this);
+			mCombat.Start(mOptions.CombatPort);
 
 			mRunning = true;
 			mAcceptThread = new Thread(AcceptLoop);
@@ -87,6 +96,7 @@ namespace Stubs.Server
 			mRunning = false;
 			mGatewayListener.Stop();
 			mMaintenance.Stop();
+			mCombat.Stop();
 			GatewaySession[] sessions;
 			lock (mSessions)
 			{

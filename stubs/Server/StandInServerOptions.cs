@@ -12,6 +12,7 @@ namespace Stubs.Server
 
 		public int GatewayPort = 0;
 		public int MaintenancePort = 0;
+		public int CombatPort = 0;
 
 		/// <summary>The player id the gateway gives the client when it authenticates.</summary>
 		public string PlayerId = "1001";
@@ -21,5 +22,8 @@ namespace Stubs.Server
 
 		/// <summary>The answers of the text services (see data/services.txt for the format).</summary>
 		public string ServicesFile = Path.Combine(AppContext.BaseDirectory, "data", "services.txt");
+
+		/// <summary>The battles the combat listener knows and the replays made from them (see data/battles.txt).</summary>
+		public string BattlesFile = Path.Combine(AppContext.BaseDirectory, "data", "battles.txt");
 	}
 }

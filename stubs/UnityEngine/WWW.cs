@@ -4,6 +4,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Http;
+using System.Net.Security;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -13,7 +15,9 @@ namespace UnityEngine
 {
 	public class WWW : CustomYieldInstruction, IDisposable
 	{
-		private static readonly HttpClient sClient = new HttpClient();
+		// https to this machine: the stand-in servers make their own certificates, which the client takes as the
+		// game's own servers' certificates
+		private static readonly HttpClient sClient = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = delegate(HttpRequestMessage request, X509Certificate2 certificate, X509Chain chain, SslPolicyErrors errors) { return errors == SslPolicyErrors.None || IsLoopback(request.RequestUri.Host); } });
 		private readonly CancellationTokenSource mCancel = new CancellationTokenSource();
 		private volatile bool mDone;
 		private byte[] mBytes = new byte[0];

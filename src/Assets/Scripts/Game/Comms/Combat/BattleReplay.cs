@@ -110,7 +110,7 @@ namespace Game.Comms.Combat
             mTimeOffset = timeOffset;
 
 			string expireStr = (OSTime.GetUTCTime () + mTimeOffset + 1800 /*Duration: 30 minutes*/ ).ToString ();
-			string resource = filename [0] == '/' ? filename : StringUtil.EmptyStringBuilder.Append (Singleton<Config>.Inst.AWS_TARGET_BUCKET).Append ('/').Append (filename).ToString ();
+			string resource = filename [0] == '/' ? filename : StringUtil.EmptyStringBuilder.Append ('/').Append (Singleton<Config>.Inst.AWS_TARGET_BUCKET).Append ('/').Append (filename).ToString ();
 			string http_proto = secure ? "https://" : "http://";
 			string authStr = GetAuthenticationString ("GET", expireStr, resource);
 			string invokeString = StringUtil.EmptyStringBuilder.Append(http_proto).Append (Singleton<Config>.Inst.AWS_ROOT_URL).Append(resource).Append ("?AWSAccessKeyId=").Append (Singleton<Config>.Inst.AWS_ACCESS_KEY).Append ("&Expires=").Append (expireStr).Append ("&Signature=").Append (authStr).ToString ();
