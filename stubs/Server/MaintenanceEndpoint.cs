@@ -97,7 +97,7 @@ namespace Stubs.Server
 		// line for "METHOD /path" (service "http"); other paths are not found.
 		private void Answer(TcpClient client)
 		{
-			NetworkStream stream = client.GetStream();
+			Stream stream = BattleReplays.Open(client, mServer.Certificate);
 			StreamReader reader = new StreamReader(stream, Encoding.ASCII);
 			string requestLine = reader.ReadLine() ?? string.Empty;
 			int length = 0;
@@ -115,6 +115,10 @@ namespace Stubs.Server
 				read += reader.Read(data, read, length - read);
 			}
 			mServer.OnMessageReceived("http", requestLine + (length > 0 ? " " + new string(data) : string.Empty));
+			if (mServer.Replays.Answer(requestLine, stream))
+			{
+				return;
+			}
 
 			string[] request = requestLine.Split(' ');
 			string method = request[0] == "HEAD" ? "GET" : request[0];
