@@ -37,7 +37,10 @@ namespace Game.Tests
 			RootView.RecreateSingleton();
 			UIManager.RecreateSingleton();
 			DataManager.RecreateSingleton();
-			mServer = new StandInServer(new StandInServerOptions()).Start();
+			// the gateway gives another player id than the settings' (1001)
+			StandInServerOptions options = new StandInServerOptions();
+			options.PlayerId = "2002";
+			mServer = new StandInServer(options).Start();
 		}
 
 		public void Dispose()
@@ -78,6 +81,9 @@ namespace Game.Tests
 				Assert.Equal(controller.Id, module.Id);
 			}
 			Assert.Contains("base: vb", mServer.ReceivedMessages);
+			// the base is joined as the player the gateway authenticated
+			Assert.Equal("base: c 2002", Array.Find(mServer.ReceivedMessages, m => m.StartsWith("base: c ")));
+			Assert.Equal("2002", global::Game.Config.Inst.USER_ID);
 
 			// frames go on in the base view
 			FrameLoop.RunUntil(delegate { return false; }, FRAME_TIME, 30, true);

@@ -1471,7 +1471,7 @@ return;
 		
 		LoadingScreen.ItemFinishedLoading(1f);
 		
-
+		Config.Inst.SetPlayerId(playerId);
 		ResponseOnConnectedBase();
 		
 		if(mPingGatewaySendHandle.IsValid)
@@ -1510,8 +1510,6 @@ return;
 		mGameTimeoutThreaded = new System.Threading.Timer(OnGameTimeoutThreaded_Elapsed, null, GAME_TIMEOUT_MILLIS, System.Threading.Timeout.Infinite);
 }
 
-		Config.Inst.SetPlayerId(playerId);
-		
 		mPlatformComms.SetPlayerId(playerId);
 		if(isNew)
 		{
