@@ -478,9 +478,10 @@ namespace Game.Tests
 		}
 
 		// The base holds two bookmarks (server data): RootView's bookmarks dialog lists them, newest first; the edit
-		// button's rename dialog sends the typed name; the delete button recycles the bookmark and its row goes.
+		// button's rename dialog sends the typed name; the delete button recycles the bookmark and its row goes. A
+		// recent attackers list ("ral") that arrives while the attackers tab is open shows its rows there.
 		[Fact]
-		public void BookmarkDialogListsRenamesAndDeletesBookmark()
+		public void BookmarkDialogListsRenamesDeletesAndShowsRecentAttackers()
 		{
 			mScene = new UiScene();
 			Context.Root["objects.Bookmark.tag"] = "Bookmark";
@@ -510,6 +511,18 @@ namespace Game.Tests
 			Assert.True(mScene.WaitReceived("base", "c 302 r"), mScene.Log);
 			Assert.True(mScene.Pump(delegate { return UnityEngine.Object.FindObjectsOfType<BookmarkPanelItem>().Length == 1; }), "the deleted bookmark's row stayed");
 			Assert.Null(RootView.Inst.BaseControl.FindObj("302"));
+
+			mScene.CachePrefab("UIAssets/Prefabs/Bookmarks/RAItemV2.prefab", RecentAttackerPrefab());
+			mScene.ServerSays("ral");
+			Assert.True(mScene.Pump(delegate { return "".Equals(Context.Root["dialog.bookmarks.recentattackers"]); }), "no recent attackers list");
+			Click(UnityEngine.Object.FindObjectOfType<BookmarkDialogController>().mRecentAttackerBtn);
+			mScene.ServerSays("s 501 attackerId 1002", "s 501 winnerId 1002", "s 501 winner Red_Baron", "ral 501:3");
+			RecentAttPanelItem attacker = null;
+			Assert.True(mScene.Pump(delegate { attacker = UnityEngine.Object.FindObjectOfType<RecentAttPanelItem>(); return attacker != null; }), "the attacker that arrived is not listed");
+			Assert.Equal("501", attacker.BattleId);
+			Assert.Equal("1002", attacker.PlayerId);
+			Assert.Equal("Red Baron", Context.Root["instances.base.501.attackerName"]);
+			Assert.Empty(UnityEngine.Object.FindObjectsOfType<BookmarkPanelItem>());
 		}
 
 		// Bookmarks.prefab: the dialog with its bookmarks / recent attackers tab buttons and the scrolled container
@@ -544,6 +557,21 @@ namespace Game.Tests
 			item.mBackgroundTween = item.mIconBG.gameObject.AddComponent<TweenColor>();
 			Button(root, "Edit", item, "OnEditClick");
 			Button(root, "Delete", item, "OnDeleteClick");
+			return root;
+		}
+
+		// RAItemV2.prefab: a recent attacker's row bound to its battle, with the nemesis skulls.
+		private GameObject RecentAttackerPrefab()
+		{
+			GameObject root = mScene.Prefab("RAItem");
+			root.AddComponent<UIWidget>();
+			root.AddComponent<ContextPathComponent>();
+			RecentAttPanelItem item = root.AddComponent<RecentAttPanelItem>();
+			item.mSkull1 = Child<UISprite>(root, "Skull1");
+			item.mSkull2 = Child<UISprite>(root, "Skull2");
+			item.mSkull3 = Child<UISprite>(root, "Skull3");
+			item.mSkull4 = Child<UISprite>(root, "Skull4");
+			item.mSkull5 = Child<UISprite>(root, "Skull5");
 			return root;
 		}
 

@@ -1966,6 +1966,11 @@ return;
 }
 		GameDataContext bookmarks = GameDataContext.Root.Get("dialog");
 		bookmarks["bookmarks.recentattackers"] = stringBuilder.ToString();
+		DialogPackage bookmarksPackage = RootView.Inst.BookmarksPackage;
+		if(bookmarksPackage != null && bookmarksPackage.Dialog is global::Game.UIControllers.Bookmarks.BookmarkDialogController)
+		{
+		((global::Game.UIControllers.Bookmarks.BookmarkDialogController)bookmarksPackage.Dialog).UpdateRecentAttackers();
+}
 }
 		
 		void ResponseOnConnectedBase()
