@@ -1,8 +1,10 @@
 using System;
 using com.belvora.net.proto;
 using Game.Comms.Platform;
+using Game.Entity;
 using Lib.Core.Logging;
 using Lib.Core.Process;
+using Lib.Engine.Entity.UI.UIManagement;
 using UnityEngine;
 using Logger = Lib.Core.Logging.Logger;
 
@@ -15,6 +17,7 @@ namespace Lib.Core.Utils
 	/// come back through GameClientManager (OnGoogleLogin, OnFacebookWebLogin, OnSELVAVOWebLogin,
 	/// OnCancelLink). A finished sign-in is handed on as (network, auth type, auth data, tracking ids)
 	/// to the game's login callback, or to the account-linking dialog's while it links a second account.
+	/// Where the game asks for an account selection, the play-now dialog lets the player pick a guest or a social login.
 	/// </summary>
 	public class UserAccountManager : Singleton<UserAccountManager>
 	{
@@ -40,6 +43,7 @@ namespace Lib.Core.Utils
 		public const string AUTH_TYPE_AUTH_CODE = "auth_code";
 
 		private const string ACTIVITY_CLASS = "com.belvora.vegaconflict.google.vcapplication.MainActivity";
+		private const string ACCOUNT_SELECTION_DIALOG_PATH = "UIAssets/Prefabs/AccountLinking/Mobile-PlayNowDialog.prefab";
 
 		private AccountType mCurrentAccountType = AccountType.NONE;
 		private AccountType mPendingAccountType = AccountType.NONE;
@@ -79,7 +83,8 @@ namespace Lib.Core.Utils
 
 		/// <summary>
 		/// Signs in for the game: with the account used last when useDefaultLogin is set and one is
-		/// remembered, otherwise (and for a player who never signed in) as a guest.
+		/// remembered (as a guest for a player who never signed in); otherwise the player picks the
+		/// account in the play-now dialog.
 		/// </summary>
 		public void InitAccountLogin(bool useDefaultLogin, LoginCallback onLoggedIn)
 		{
@@ -92,6 +97,12 @@ namespace Lib.Core.Utils
 
 			AccountType type = useDefaultLogin ? LoadLoginPreference() : AccountType.NONE;
 			log.Info("Init account login. Use default: ", useDefaultLogin, ", account type: ", type);
+
+			if (!useDefaultLogin)
+			{
+				Singleton<UIManager>.Inst.QueueDialog("PlayNow", ACCOUNT_SELECTION_DIALOG_PATH, Call<GameObject>.Make(OnAccountSelectionLoaded), RootView.LAYER_UNCLOSABLE_SYSTEM_DIALOG);
+				return;
+			}
 
 			switch (type)
 			{
@@ -108,6 +119,11 @@ namespace Lib.Core.Utils
 					GuestInit();
 					break;
 			}
+		}
+
+		private void OnAccountSelectionLoaded(GameObject dialog)
+		{
+			dialog.GetComponent<PlayNowDialogController>().Init(GuestInit, delegate { GoogleInit(AUTH_TYPE_ID_TOKEN); });
 		}
 
 		/// <summary>Called when the device's signed-in user changes under a running game.</summary>
@@ -232,8 +248,9 @@ namespace Lib.Core.Utils
 
 		/// <summary>
 		/// The gateway refused the sign-in. Unless the player cancelled, sign in again and hand the
-		/// result to onLoggedIn: the same way (resetLogin false), or from scratch (resetLogin true; a
-		/// refused guest token is dropped so that the gateway makes a new guest).
+		/// result to onLoggedIn: the same way (resetLogin false), or from scratch (resetLogin true: the
+		/// callers cleared the login preference, and a refused guest token is dropped so that the
+		/// gateway makes a new guest).
 		/// </summary>
 		public void OnLoginFailed(string reason, bool resetLogin, LoginCallback onLoggedIn)
 		{
@@ -253,7 +270,7 @@ namespace Lib.Core.Utils
 			{
 				ClearGuestToken();
 			}
-			InitAccountLogin(!resetLogin, onLoggedIn);
+			InitAccountLogin(true, onLoggedIn);
 		}
 
 		/// <summary>Asks the Google sign-in for a new server auth code (the gateway's refresh token expired).</summary>
