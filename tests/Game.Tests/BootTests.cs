@@ -7,6 +7,9 @@ using Game.Entity;
 using Game.Entity.Base;
 using DataManager = Lib.Core.Data.DataManager;
 using Lib.Core.Utils;
+using Lib.Engine.Descriptor;
+using Lib.Engine.GameData;
+using Lib.Engine.Graphics;
 using Lib.Engine.Entity.UI.UIManagement;
 using Stubs.Player;
 using Stubs.Server;
@@ -37,6 +40,9 @@ namespace Game.Tests
 			RootView.RecreateSingleton();
 			UIManager.RecreateSingleton();
 			DataManager.RecreateSingleton();
+			ExpressionManager.RecreateSingleton();
+			DescrManager.RecreateSingleton();
+			Gfx.RecreateSingleton();
 			// the gateway gives another player id than the settings' (1001)
 			StandInServerOptions options = new StandInServerOptions();
 			options.PlayerId = "2002";

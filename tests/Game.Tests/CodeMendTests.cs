@@ -1,0 +1,268 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using Game.Controllers.Managers;
+using Game.Entity;
+using Game.UIControllers.FleetTabs;
+using Game.UIControllers.FleetTabs.Components;
+using Game.UIControllers.PersistentBaseHUD;
+using Lib.Core.Data;
+using Lib.Core.Utils;
+using Lib.Engine.Components;
+using Lib.Engine.Descriptor;
+using Lib.Engine.Entity.UI.UIManagement;
+using Lib.Engine.GameData;
+using Lib.Engine.Graphics;
+using Stubs.Server;
+using UnityEngine;
+using Xunit;
+using static Game.Tests.UiScene;
+
+namespace Game.Tests
+{
+	// Jobs whose parts meet only when run from their entry: the account selection after a logout, the HUD's coin
+	// counter, the fleet tabs' numbers. Those that need the game's own boot (a view, Game's disconnect and login) start
+	// as the Player does (BootTests), with the prefabs they load in the DataManager's cache.
+	[Collection("Engine")]
+	public class CodeMendTests : IDisposable
+	{
+		private const float FRAME = 1f / 30f;
+		private const string PLAY_NOW_PATH = "UIAssets/Prefabs/AccountLinking/Mobile-PlayNowDialog.prefab";
+
+		private UiScene mScene;
+		private StandInServer mServer;
+		private GameObject mPrefabs;
+
+		public void Dispose()
+		{
+			if (mScene != null)
+			{
+				mScene.Dispose();
+			}
+			if (mServer != null)
+			{
+				FrameLoop.SendApplicationQuit();
+				mServer.Dispose();
+				RootView.RecreateSingleton();
+				UIManager.RecreateSingleton();
+				DataManager.RecreateSingleton();
+			}
+			FrameLoop.Reset();
+		}
+
+		// Game.Logout reloads to the account selection: the play-now dialog, no new login until the player picks. Play
+		// now signs in a guest; log in opens the Google sign-in, whose answer (through GameClientManager, as the Android
+		// activity sends it) signs in with Google. Each login comes back to the base view.
+		[Fact]
+		public void LogoutOpensAccountSelectionThatSignsInAsGuestOrWithGoogle()
+		{
+			Boot();
+			Assert.True(Until(BaseViewUp), "no base view");
+			GameObject playNow = PlayNowPrefab();
+
+			PlayNowDialogController dialog = LogoutToAccountSelection(playNow);
+			Assert.Equal(1, Count("gateway: AUTHENTICATE"));
+			// the dialog is disabled until pressed: its buttons reach it by message, as NGUI's button message sends it
+			dialog.gameObject.SendMessage("OnPlayNowPressed", SendMessageOptions.RequireReceiver);
+			Assert.True(Until(delegate { return Count("gateway: AUTHENTICATE GUEST guest_token") == 2 && BaseViewUp(); }), string.Join(" | ", mServer.ReceivedMessages));
+			Assert.Null(UnityEngine.Object.FindObjectOfType<PlayNowDialogController>());
+
+			dialog = LogoutToAccountSelection(playNow);
+			dialog.gameObject.SendMessage("OnLoginPress", SendMessageOptions.RequireReceiver);
+			Assert.True(Until(delegate { return UserAccountManager.Inst.ExternalLoginActivityOpen; }), "the Google sign-in did not open");
+			new GameObject("GameClientManager").AddComponent<GameClientManager>().OnGooglePlusLoginComplete("google-id-token");
+			Assert.True(Until(delegate { return Count("gateway: AUTHENTICATE GOOGLE_PLAY_GAMES id_token") == 1 && BaseViewUp(); }), string.Join(" | ", mServer.ReceivedMessages));
+			Assert.Equal(UserAccountManager.AccountType.GOOGLE, UserAccountManager.Inst.CurrentAccountType);
+		}
+
+		// The base's coins come with its data ("hs" ends it and brings up the HUD): the corner's label bound to them
+		// shows them, and follows when the server sets them again.
+		[Fact]
+		public void HudCoinLabelFollowsTheBasesCoins()
+		{
+			mScene = new UiScene();
+			mPrefabs = mScene.Prefab("HUDPrefabs");
+			mScene.CachePrefab("UIAssets/Prefabs/UI/HUD/PersistentBaseHUD/PersistentBaseHUD.prefab", HudPrefab());
+			mScene.ServerSays("t 110 Coins", "i 110 count 900", "hs");
+			ContextLabelComponent coins = null;
+			Assert.True(mScene.Pump(delegate { coins = UnityEngine.Object.FindObjectOfType<ContextLabelComponent>(); return coins != null; }), "no HUD");
+			UILabel label = coins.GetComponent<UILabel>();
+			Assert.True(mScene.Pump(delegate { return label.text == "900"; }), "coins shown: '" + label.text + "'");
+
+			mScene.ServerSays("i 110 count 1250");
+			Assert.True(mScene.Pump(delegate { return label.text == "1250"; }), "coins shown: '" + label.text + "'");
+		}
+
+		// Two fleets, two tabs: SelectFleetTab takes the number key pressed (CommonView hands on InputManager.LastNumKey),
+		// so 1 and 2 select the first and second fleet through their tabs, and 0 selects none.
+		[Fact]
+		public void SelectFleetTabSelectsTheFleetOfItsNumber()
+		{
+			Boot();
+			Cache("UIAssets/Prefabs/UI/FleetTabs/FleetTabGroup.prefab", FleetTabGroupPrefab());
+			Assert.True(Until(BaseViewUp), "no base view");
+			mServer.SendBaseMessage("t 200 Fleet");
+			mServer.SendBaseMessage("t 201 Fleet");
+			Assert.True(Until(delegate { return UnityEngine.Object.FindObjectsOfType<FleetTabController>().Length == 2; }), "no fleet tabs");
+
+			RootView.Inst.SelectFleetTab(0);
+			Assert.Null(FleetManager.Inst.CurrentSelectedFleet);
+			RootView.Inst.SelectFleetTab(1);
+			Assert.Equal("200", FleetManager.Inst.CurrentSelectedFleet.BaseFleet.Id);
+			RootView.Inst.SelectFleetTab(2);
+			Assert.Equal("201", FleetManager.Inst.CurrentSelectedFleet.BaseFleet.Id);
+			Assert.True(RootView.Inst.FleetTabs.FindTabForFleet(FleetManager.Inst.CurrentSelectedFleet).IsOpen);
+		}
+
+		private PlayNowDialogController LogoutToAccountSelection(GameObject playNow)
+		{
+			global::Game.Game.Inst.Logout();
+			PlayNowDialogController dialog = null;
+			// the disconnect clears the DataManager's cache: the prefab goes back in before the login loads it
+			Assert.True(Until(delegate { Cache(PLAY_NOW_PATH, playNow); dialog = UnityEngine.Object.FindObjectOfType<PlayNowDialogController>(); return dialog != null; }), "no account selection");
+			return dialog;
+		}
+
+		// ---- the start as the Player runs it (BootTests) ----
+
+		private void Boot()
+		{
+			FrameLoop.Reset();
+			if (Resources.RootPath == null)
+			{
+				// built outside the repository (--artifacts-path): the data files are beside this source tree
+				Resources.RootPath = Path.GetFullPath(Path.Combine(SourceDirectory(), "..", "..", "Resources"));
+			}
+			FreshGame();
+			mServer = new StandInServer(new StandInServerOptions()).Start();
+
+			Stubs.Player.Scene.Build();
+			FrameLoop.RunFrame(FRAME);
+			global::Game.Config.Inst.SetMaintenanceURL(mServer.MaintenanceUrl);
+			global::Game.Config.Inst.SetServerHosts("127.0.0.1", null, null);
+			global::Game.Config.Inst.SetServerPorts(mServer.GatewayPort.ToString(), null);
+			mPrefabs = new GameObject("Prefabs");
+			mPrefabs.SetActive(false);
+		}
+
+		// the game's singletons as a fresh process has them (Game.Start registers the expressions and descriptors, the
+		// views their viewports, Gfx loads the effects)
+		private static void FreshGame()
+		{
+			RootView.RecreateSingleton();
+			UIManager.RecreateSingleton();
+			DataManager.RecreateSingleton();
+			ExpressionManager.RecreateSingleton();
+			DescrManager.RecreateSingleton();
+			Gfx.RecreateSingleton();
+		}
+
+		private static bool Until(Func<bool> condition)
+		{
+			return FrameLoop.RunUntil(condition, FRAME, 600, true);
+		}
+
+		private static bool BaseViewUp()
+		{
+			return RootView.Inst.CurrentView is BaseView && !RootView.Inst.LoadingScreen.IsEnabled;
+		}
+
+		private int Count(string prefix)
+		{
+			return Array.FindAll(mServer.ReceivedMessages, m => m.StartsWith(prefix, StringComparison.Ordinal)).Length;
+		}
+
+		private static string SourceDirectory([CallerFilePath] string path = "")
+		{
+			return Path.GetDirectoryName(path);
+		}
+
+		// as UiScene.CachePrefab: the DataManager's cache, keyed by the path without extension
+		private static void Cache(string path, GameObject prefab)
+		{
+			string url = path.Substring(0, path.LastIndexOf('.')).ToLower();
+			typeof(DataManager).GetMethod("AddToCache", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(DataManager.Inst, new object[] { url, prefab });
+		}
+
+		private GameObject Prefab(string name)
+		{
+			return Child(mPrefabs, name);
+		}
+
+		// ---- widgets as the prefabs hold them ----
+
+		// the play-now dialog with its panel (faded out on a choice)
+		private GameObject PlayNowPrefab()
+		{
+			GameObject root = Prefab("PlayNow");
+			root.AddComponent<UIWidget>();
+			PlayNowDialogController dialog = root.AddComponent<PlayNowDialogController>();
+			Set(dialog, "PlayNowPanel", Child<UIPanel>(root, "Panel"));
+			return root;
+		}
+
+		// PersistentBaseHUD.prefab: the top-left corner's prefab at its anchor, with the coins label bound to the base's coins.
+		private GameObject HudPrefab()
+		{
+			GameObject root = Prefab("PersistentBaseHUD");
+			root.AddComponent<UIWidget>();
+			BaseHudController hud = root.AddComponent<BaseHudController>();
+			GameObject corner = Prefab("TopLeftCorner");
+			corner.AddComponent<global::UIControllers.PersistentBaseHUD.Components.Desktop.DesktopTopLeftController>();
+			GameObject coins = Child(corner, "Coins");
+			coins.AddComponent<UILabel>();
+			ContextLabelComponent label = coins.AddComponent<ContextLabelComponent>();
+			Set(label, "SourceText", "[/instances.base.Coins.count]");
+			Set(label, "DynamicBind", true);
+			BaseHudController.HUDAnchorPoint point = new BaseHudController.HUDAnchorPoint();
+			point.Label = "TopLeft";
+			point.Anchor = Child(root, "TopLeft");
+			point.Prefab = corner;
+			Set(hud, "DesktopAnchorPoints", new[] { point });
+			Set(hud, "MobileAnchorPoints", new[] { point });
+			Set(hud, "TabletAnchorPoints", new[] { point });
+			return root;
+		}
+
+		// FleetTabGroup.prefab: the tray with its table, anchors and stretches, and the tab prefab with a style per state.
+		private GameObject FleetTabGroupPrefab()
+		{
+			GameObject root = Prefab("FleetTabGroup");
+			root.AddComponent<UIWidget>();
+			FleetTabGroupController group = root.AddComponent<FleetTabGroupController>();
+			GameObject tray = Child(root, "Tray");
+			group.MinimiseTween = tray.AddComponent<TweenPosition>();
+			group.FleetTabTable = Child<UITable>(tray, "Table");
+			UIStretch background = Child<UIStretch>(tray, "Background");
+			background.gameObject.AddComponent<UISprite>();
+			Set(group, "BackgroundStretch", background);
+			Set(group, "BackgroundAnchor", background.gameObject.AddComponent<UIAnchor>());
+			Set(group, "CentreAnchor", Child<UIAnchor>(tray, "Centre"));
+			Set(group, "CentreStretch", Child<UIStretch>(tray, "CentreStretch"));
+			Set(group, "TopBorderAnchor", Child<UIAnchor>(tray, "TopBorder"));
+			Set(group, "BottomBorderAnchor", Child<UIAnchor>(tray, "BottomBorder"));
+
+			GameObject tab = Prefab("FleetTab");
+			tab.AddComponent<UIWidget>();
+			tab.AddComponent<ContextPathComponent>();
+			FleetTabController controller = tab.AddComponent<FleetTabController>();
+			controller.TabOpenTween = tab.AddComponent<TweenHeight>();
+			controller.TabOpenAlpha = tab.AddComponent<TweenAlpha>();
+			controller.ContentContainer = Child(tab, "Content");
+			controller.HealthBar = Child<ContextFilledSpriteProgressComponent>(tab, "Health");
+			controller.JoinButton = Child(tab, "Join");
+			Array states = Enum.GetValues(typeof(FleetTabController.TabStates));
+			controller.StateList = new FleetTabController.StatePair[states.Length];
+			for (int i = 0; i < states.Length; i++)
+			{
+				controller.StateList[i] = new FleetTabController.StatePair();
+				controller.StateList[i].Key = (FleetTabController.TabStates)states.GetValue(i);
+				controller.StateList[i].Style = Child<FleetTabStyle>(tab, controller.StateList[i].Key.ToString());
+				controller.StateList[i].Style.SelectedSprite = Child<UISprite>(controller.StateList[i].Style.gameObject, "Selected");
+			}
+			group.FleetTabPrefab = tab;
+			return root;
+		}
+	}
+}
