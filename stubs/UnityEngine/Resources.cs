@@ -48,7 +48,27 @@ namespace UnityEngine
 	public static class Resources
 	{
 		private static readonly string[] kTextExtensions = { "", ".txt", ".json", ".bytes", ".xml", ".csv", ".html", ".htm", ".yaml" };
+		private static readonly Dictionary<string, Object> sAssets = new Dictionary<string, Object>();
 		private static string sRootPath;
+
+		// The stand-in's own: an asset built in code (a prefab: engine assets are not in the repository) that Load finds
+		// under its path, with or without its extension, as the engine finds the assets of a Resources folder.
+		// FrameLoop.Reset forgets them.
+		public static void AddAsset(string path, Object asset)
+		{
+			sAssets[AssetKey(path)] = asset;
+		}
+
+		internal static void ForgetAssets()
+		{
+			sAssets.Clear();
+		}
+
+		private static string AssetKey(string path)
+		{
+			int dot = path.LastIndexOf('.');
+			return (dot > path.LastIndexOf('/') ? path.Substring(0, dot) : path).ToLowerInvariant();
+		}
 
 		// The folder that holds the assets. Found by walking up from the current directory and the program's directory to the
 		// repository root (the folder with Resources/ beside src/Game.csproj or stubs/); tests may set it.
@@ -90,6 +110,11 @@ namespace UnityEngine
 
 		public static Object Load(string path, Type systemTypeInstance)
 		{
+			Object asset;
+			if (!string.IsNullOrEmpty(path) && sAssets.TryGetValue(AssetKey(path), out asset) && systemTypeInstance.IsInstanceOfType(asset))
+			{
+				return asset;
+			}
 			if (string.IsNullOrEmpty(path) || RootPath == null)
 			{
 				return null;

@@ -7,6 +7,7 @@ using Game.Entity;
 using Game.Entity.Base;
 using DataManager = Lib.Core.Data.DataManager;
 using Lib.Core.Utils;
+using Lib.Engine.Descriptor;
 using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.Event;
 using Lib.Engine.GameData;
@@ -51,9 +52,13 @@ namespace Game.Tests
 			UIManager.RecreateSingleton();
 			DataManager.RecreateSingleton();
 			ExpressionManager.RecreateSingleton();
+			DescrManager.RecreateSingleton();
 			Singleton<Gfx>.RecreateSingleton();
 			Singleton<InputManager>.RecreateSingleton();
-			return new StandInServer(new StandInServerOptions()).Start();
+			// the gateway gives another player id than the settings' (1001)
+			StandInServerOptions options = new StandInServerOptions();
+			options.PlayerId = "2002";
+			return new StandInServer(options).Start();
 		}
 
 		internal static void Stop(StandInServer server)
@@ -99,6 +104,9 @@ namespace Game.Tests
 				Assert.Equal(controller.Id, module.Id);
 			}
 			Assert.Contains("base: vb", mServer.ReceivedMessages);
+			// the base is joined as the player the gateway authenticated
+			Assert.Equal("base: c 2002", Array.Find(mServer.ReceivedMessages, m => m.StartsWith("base: c ")));
+			Assert.Equal("2002", global::Game.Config.Inst.USER_ID);
 
 			// frames go on in the base view
 			FrameLoop.RunUntil(delegate { return false; }, FRAME_TIME, 30, true);

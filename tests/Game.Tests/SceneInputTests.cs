@@ -113,8 +113,8 @@ namespace Game.Tests
 			SimpleButton button = blueButton.gameObject.AddComponent<SimpleButton>();
 			button.PathComponent = blueButton.gameObject.AddComponent<ContextPathComponent>();
 			button.Button = blueButton;
-			Cache("UIAssets/Prefabs/UI/Popups/GenericPopupDialog", popup);
-			Cache("UIAssets/Prefabs/GenericComponents/GenericBlueButton", button.gameObject);
+			Resources.AddAsset("UIAssets/Prefabs/UI/Popups/GenericPopupDialog", popup);
+			Resources.AddAsset("UIAssets/Prefabs/GenericComponents/GenericBlueButton", button.gameObject);
 			// the boot opens What's new (the server has release notes): the back key closes that dialog first
 			GameObject whatsNew = UiScene.Child(prefabs, "WhatsNewDlg");
 			whatsNew.AddComponent<UIPanel>();
@@ -124,7 +124,7 @@ namespace Game.Tests
 			notes.mBtnPrev = UiScene.Button(whatsNew, "Prev", notes, "OnPrevClick");
 			notes.mImage = UiScene.Child<UITexture>(whatsNew, "Image");
 			notes.mScrollbar = UiScene.Child<UIScrollBar>(whatsNew, "Scrollbar");
-			Cache("UIAssets/Prefabs/WhatsNew/WhatsNewDlg", whatsNew);
+			Resources.AddAsset("UIAssets/Prefabs/WhatsNew/WhatsNewDlg", whatsNew);
 			Boot();
 			Assert.True(Frames(60, delegate { return UIManager.Inst.GetOpenDialogOfType<WhatsNewController>() != null; }), "What's new did not open");
 			Assert.False(RootView.Inst.IsQuitGameVisible());
@@ -133,8 +133,8 @@ namespace Game.Tests
 			Assert.True(Frames(30, delegate { return UIManager.Inst.GetOpenDialogOfType<WhatsNewController>() == null; }), "What's new stayed open");
 			Assert.False(RootView.Inst.IsQuitGameVisible());
 			BackKey();
-			Assert.True(Frames(60, delegate { return RootView.Inst.IsQuitGameVisible(); }), "the quit popup did not open");
-			GenericPopupDialogController opened = UIManager.Inst.GetOpenDialogOfType<GenericPopupDialogController>();
+			GenericPopupDialogController opened = null;
+			Assert.True(Frames(60, delegate { opened = UIManager.Inst.GetOpenDialogOfType<GenericPopupDialogController>(); return opened != null && RootView.Inst.IsQuitGameVisible(); }), "the quit popup did not open");
 			Assert.NotNull(opened.transform.Find("Buttons/Table/cancel"));
 			Assert.NotNull(opened.transform.Find("Buttons/Table/yes"));
 		}
@@ -144,12 +144,6 @@ namespace Game.Tests
 			InputSimulator.PressKey(KeyCode.Escape);
 			Frames(2);
 			InputSimulator.ReleaseKey(KeyCode.Escape);
-		}
-
-		// A loaded prefab as the DataManager holds it (its cache, keyed by the lower-case path without extension).
-		private static void Cache(string path, GameObject prefab)
-		{
-			typeof(DataManager).GetMethod("AddToCache", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(DataManager.Inst, new object[] { path.ToLower(), prefab });
 		}
 	}
 }

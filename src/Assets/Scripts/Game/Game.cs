@@ -1471,7 +1471,7 @@ return;
 		
 		LoadingScreen.ItemFinishedLoading(1f);
 		
-
+		Config.Inst.SetPlayerId(playerId);
 		ResponseOnConnectedBase();
 		
 		if(mPingGatewaySendHandle.IsValid)
@@ -1510,8 +1510,6 @@ return;
 		mGameTimeoutThreaded = new System.Threading.Timer(OnGameTimeoutThreaded_Elapsed, null, GAME_TIMEOUT_MILLIS, System.Threading.Timeout.Infinite);
 }
 
-		Config.Inst.SetPlayerId(playerId);
-		
 		mPlatformComms.SetPlayerId(playerId);
 		if(isNew)
 		{
@@ -1968,6 +1966,11 @@ return;
 }
 		GameDataContext bookmarks = GameDataContext.Root.Get("dialog");
 		bookmarks["bookmarks.recentattackers"] = stringBuilder.ToString();
+		DialogPackage bookmarksPackage = RootView.Inst.BookmarksPackage;
+		if(bookmarksPackage != null && bookmarksPackage.Dialog is global::Game.UIControllers.Bookmarks.BookmarkDialogController)
+		{
+		((global::Game.UIControllers.Bookmarks.BookmarkDialogController)bookmarksPackage.Dialog).UpdateRecentAttackers();
+}
 }
 		
 		void ResponseOnConnectedBase()
