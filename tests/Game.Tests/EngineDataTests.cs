@@ -89,15 +89,16 @@ namespace Game.Tests
 				SoundLibrary.libLoadedCallback -= onLoaded;
 			}
 
-			SoundInitParams byEvent = AudioEngine.Inst.GetSoundFromEventName("ui_click");
+			SoundInitParams byEvent = AudioEngine.Inst.GetSoundFromEventName("ui_bank_all");
 			Assert.NotNull(byEvent);
-			Assert.Equal("ui_click", byEvent.BankName);
+			Assert.Equal("ui_bank_all", byEvent.BankName);
 			Assert.Equal("UI", byEvent.BankObject.CategoryObject.Category);
 			Assert.Equal(0.05f, byEvent.BankObject.CategoryObject.MinimumEventRepeatTime);
-			Assert.Equal("audio/ui/click", byEvent.EventObject.URL);
+			Assert.Equal("audio/blank", byEvent.EventObject.URL);
 
-			SoundInitParams byBank = AudioEngine.Inst.GetSoundFromBankName("ui_click");
-			Assert.Equal("ui_click", byBank.EventName);
+			SoundInitParams byBank = AudioEngine.Inst.GetSoundFromBankName("musicbase");
+			Assert.Equal("musicbase", byBank.EventName);
+			Assert.Equal(CategoryMuteGroup.Music, byBank.BankObject.CategoryObject.MuteGroup);
 			Assert.Null(AudioEngine.Inst.GetSoundFromEventName("no_such_event"));
 		}
 	}
