@@ -1,0 +1,114 @@
+using System;
+using System.IO;
+using System.Runtime.CompilerServices;
+using Game.Entity;
+using Game.UIControllers.Common.MultiStateButton;
+using Game.UIControllers.PlayerSettingsDialog.Components.Settings;
+using Lib.Core.Utils;
+using Lib.Engine.Audio;
+using Lib.Engine.Entity.UI.UIManagement;
+using Stubs.Player;
+using Stubs.Server;
+using UnityEngine;
+using Xunit;
+using DataManager = Lib.Core.Data.DataManager;
+
+namespace Game.Tests
+{
+	// The game's sound as the booted game plays it (the Player's scene, the stand-in servers, frames): the sound lists
+	// in Resources/audio and the client settings' defaults.
+	[Collection("Engine")]
+	public class SoundTests : IDisposable
+	{
+		private const float FRAME_TIME = 1f / 30f;
+
+		private StandInServer mServer;
+
+		public SoundTests()
+		{
+			FrameLoop.Reset();
+			if (Resources.RootPath == null)
+			{
+				Resources.RootPath = Path.GetFullPath(Path.Combine(SourceDirectory(), "..", "..", "Resources"));
+			}
+			RootView.RecreateSingleton();
+			UIManager.RecreateSingleton();
+			DataManager.RecreateSingleton();
+			mServer = new StandInServer(new StandInServerOptions()).Start();
+		}
+
+		public void Dispose()
+		{
+			FrameLoop.SendApplicationQuit();
+			FrameLoop.Reset();
+			mServer.Dispose();
+			RootView.RecreateSingleton();
+			UIManager.RecreateSingleton();
+			DataManager.RecreateSingleton();
+		}
+
+		private static string SourceDirectory([CallerFilePath] string path = "")
+		{
+			return Path.GetDirectoryName(path);
+		}
+
+		// The game boots by itself to its base view, as in BootTests.
+		private void BootToBase()
+		{
+			Scene.Build();
+			FrameLoop.RunFrame(FRAME_TIME);
+			global::Game.Config.Inst.SetMaintenanceURL(mServer.MaintenanceUrl);
+			global::Game.Config.Inst.SetServerHosts("127.0.0.1", null, null);
+			global::Game.Config.Inst.SetServerPorts(mServer.GatewayPort.ToString(), null);
+			Assert.True(Frames(delegate { return RootView.Inst.CurrentView is BaseView && !RootView.Inst.LoadingScreen.IsEnabled; }), "no base view");
+		}
+
+		private static bool Frames(Func<bool> done, int frames = 600)
+		{
+			return FrameLoop.RunUntil(done, FRAME_TIME, frames, true);
+		}
+
+		// The bank of the music that MusicManager plays, or loads to play.
+		private static string Music()
+		{
+			MusicManager music = Singleton<MusicManager>.Inst;
+			Lib.Engine.Audio.AudioData.AudioEventDescr e = music.CurrentlyPlayingEvent ?? music.CurrentlyLoadingEvent;
+			return e != null ? e.BankObject.Bank : null;
+		}
+
+		// The music follows the view (base, sector, base again) as RootView sets the mixer's view; the server's "cls" that
+		// sets only the volume leaves music and sound on (their keys are mute flags); the player's music switch in the
+		// settings stops the music, and it stays stopped.
+		[Fact]
+		public void MusicFollowsTheViewAndStopsWhenMusicIsTurnedOff()
+		{
+			BootToBase();
+			Assert.True(Frames(delegate { return Music() == "musicbase"; }), "music: " + Music());
+			mServer.SendBaseMessage("cls interface volume=0.5");
+			Assert.True(Frames(delegate { return global::AudioSettings.Inst.GlobalVolume == 0.5f; }), "no cls");
+			Assert.False(global::AudioSettings.Inst.MuteMusic);
+			Assert.False(global::AudioSettings.Inst.MuteSound);
+
+			Singleton<AudioStateMixer>.Inst.CurrentView = "sector";
+			Assert.True(Frames(delegate { return Music() == "musicsector"; }), "music: " + Music());
+			Singleton<AudioStateMixer>.Inst.CurrentView = "base";
+			Assert.True(Frames(delegate { return Music() == "musicbase"; }), "music: " + Music());
+
+			GameObject settings = new GameObject("Settings");
+			MultiStateButton musicSwitch = UiScene.Button(settings, "MusicSwitch", null, null);
+			UiScene.Set(musicSwitch, "isSwitch", true);
+			UiScene.Set(musicSwitch, "isToggle", true);
+			PlayerSettingsButton setting = musicSwitch.gameObject.AddComponent<PlayerSettingsButton>();
+			UiScene.Set(setting, "mSetting", PlayerSettingsButton.PLAYER_SETTINGS.music);
+			UiScene.Set(setting, "mSettingSwitch", musicSwitch);
+			FrameLoop.RunFrame(FRAME_TIME);
+			Assert.True(musicSwitch.Selected);
+			UiScene.Click(musicSwitch);
+
+			Assert.True(global::AudioSettings.Inst.MuteMusic);
+			Assert.Null(Music());
+			Frames(delegate { return false; }, 30);
+			Assert.Null(Music());
+		}
+	}
+}
