@@ -1,17 +1,13 @@
 using System;
-using System.IO;
-using System.Runtime.CompilerServices;
 using Game.Entity;
 using Game.UIControllers.Common.MultiStateButton;
 using Game.UIControllers.PlayerSettingsDialog.Components.Settings;
 using Lib.Core.Utils;
 using Lib.Engine.Audio;
-using Lib.Engine.Entity.UI.UIManagement;
-using Stubs.Player;
+using Lib.Engine.Audio.AudioData;
 using Stubs.Server;
 using UnityEngine;
 using Xunit;
-using DataManager = Lib.Core.Data.DataManager;
 
 namespace Game.Tests
 {
@@ -26,41 +22,17 @@ namespace Game.Tests
 
 		public SoundTests()
 		{
-			FrameLoop.Reset();
-			if (Resources.RootPath == null)
-			{
-				Resources.RootPath = Path.GetFullPath(Path.Combine(SourceDirectory(), "..", "..", "Resources"));
-			}
-			RootView.RecreateSingleton();
-			UIManager.RecreateSingleton();
-			DataManager.RecreateSingleton();
-			mServer = new StandInServer(new StandInServerOptions()).Start();
+			mServer = BootTests.StartFresh();
 		}
 
 		public void Dispose()
 		{
-			FrameLoop.SendApplicationQuit();
-			FrameLoop.Reset();
-			mServer.Dispose();
-			RootView.RecreateSingleton();
-			UIManager.RecreateSingleton();
-			DataManager.RecreateSingleton();
+			BootTests.Stop(mServer);
 		}
 
-		private static string SourceDirectory([CallerFilePath] string path = "")
-		{
-			return Path.GetDirectoryName(path);
-		}
-
-		// The game boots by itself to its base view, as in BootTests.
 		private void BootToBase()
 		{
-			Scene.Build();
-			FrameLoop.RunFrame(FRAME_TIME);
-			global::Game.Config.Inst.SetMaintenanceURL(mServer.MaintenanceUrl);
-			global::Game.Config.Inst.SetServerHosts("127.0.0.1", null, null);
-			global::Game.Config.Inst.SetServerPorts(mServer.GatewayPort.ToString(), null);
-			Assert.True(Frames(delegate { return RootView.Inst.CurrentView is BaseView && !RootView.Inst.LoadingScreen.IsEnabled; }), "no base view");
+			Assert.True(BootTests.Boot(mServer, delegate { return RootView.Inst.CurrentView is BaseView && !RootView.Inst.LoadingScreen.IsEnabled; }), "no base view");
 		}
 
 		private static bool Frames(Func<bool> done, int frames = 600)
@@ -72,7 +44,7 @@ namespace Game.Tests
 		private static string Music()
 		{
 			MusicManager music = Singleton<MusicManager>.Inst;
-			Lib.Engine.Audio.AudioData.AudioEventDescr e = music.CurrentlyPlayingEvent ?? music.CurrentlyLoadingEvent;
+			AudioEventDescr e = music.CurrentlyPlayingEvent ?? music.CurrentlyLoadingEvent;
 			return e != null ? e.BankObject.Bank : null;
 		}
 
