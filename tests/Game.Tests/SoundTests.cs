@@ -1,5 +1,6 @@
 using System;
 using Game.Entity;
+using Game.Entity.Base;
 using Game.UIControllers.Common.MultiStateButton;
 using Game.UIControllers.PlayerSettingsDialog.Components.Settings;
 using Lib.Core.Utils;
@@ -81,6 +82,30 @@ namespace Game.Tests
 			Assert.Null(Music());
 			Frames(delegate { return false; }, 30);
 			Assert.Null(Music());
+		}
+
+		// The store's construct button in the base (ConstructModuleDetails.OnConstructModuleClick) asks the base for a
+		// new module; the server's new instance ("n") is placed by the base view, which selects it (its sound bank
+		// "uiselectmodule") and sends the move that the server's "p" confirms: the module stays in the base view there.
+		[Fact]
+		public void ConstructedModuleAppearsInTheBaseView()
+		{
+			BootToBase();
+			GameView view = (GameView)RootView.Inst.CurrentView;
+			int before = view.Modules.Count;
+
+			RootView.Inst.BaseComms.Build("ResearchLab", false);
+			Module built = null;
+			Assert.True(Frames(delegate
+			{
+				built = view.Modules.Find(m => m.BaseModuleControl.Kind == "Research" && m.Id != "103");
+				return built != null && Array.Exists(mServer.ReceivedMessages, r => r.StartsWith("base: c " + built.Id + " m,"));
+			}), "no new module; the server received: " + string.Join(" | ", mServer.ReceivedMessages));
+			Assert.Contains("base: n ResearchLab", mServer.ReceivedMessages);
+			Vector2 placed = built.BaseModuleControl.GridPos;
+			Frames(delegate { return false; }, 15);
+			Assert.Equal(before + 1, view.Modules.Count);
+			Assert.Equal(placed, built.BaseModuleControl.GridPos);
 		}
 	}
 }
