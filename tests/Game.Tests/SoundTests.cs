@@ -49,7 +49,8 @@ namespace Game.Tests
 			return e != null ? e.BankObject.Bank : null;
 		}
 
-		// The music follows the view (base, sector, base again) as RootView sets the mixer's view; the server's "cls" that
+		// The music follows the view (base, sector, base again), the view set on the mixer as RootView's On*ViewLoaded set
+		// it (SectorView.Init still throws before that line with the sector data as it is); the server's "cls" that
 		// sets only the volume leaves music and sound on (their keys are mute flags); the player's music switch in the
 		// settings stops the music, and it stays stopped.
 		[Fact]
