@@ -1,0 +1,112 @@
+using System;
+using Game.Entity;
+using Game.Entity.Base;
+using Game.UIControllers.Common.MultiStateButton;
+using Game.UIControllers.PlayerSettingsDialog.Components.Settings;
+using Lib.Core.Utils;
+using Lib.Engine.Audio;
+using Lib.Engine.Audio.AudioData;
+using Stubs.Server;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+	// The game's sound as the booted game plays it (the Player's scene, the stand-in servers, frames): the sound lists
+	// in Resources/audio and the client settings' defaults.
+	[Collection("Engine")]
+	public class SoundTests : IDisposable
+	{
+		private const float FRAME_TIME = 1f / 30f;
+
+		private StandInServer mServer;
+
+		public SoundTests()
+		{
+			mServer = BootTests.StartFresh();
+		}
+
+		public void Dispose()
+		{
+			BootTests.Stop(mServer);
+		}
+
+		private void BootToBase()
+		{
+			Assert.True(BootTests.Boot(mServer, delegate { return RootView.Inst.CurrentView is BaseView && !RootView.Inst.LoadingScreen.IsEnabled; }), "no base view");
+		}
+
+		private static bool Frames(Func<bool> done, int frames = 600)
+		{
+			return FrameLoop.RunUntil(done, FRAME_TIME, frames, true);
+		}
+
+		// The bank of the music that MusicManager plays, or loads to play.
+		private static string Music()
+		{
+			MusicManager music = Singleton<MusicManager>.Inst;
+			AudioEventDescr e = music.CurrentlyPlayingEvent ?? music.CurrentlyLoadingEvent;
+			return e != null ? e.BankObject.Bank : null;
+		}
+
+		// The music follows the view (base, sector, base again), the view set on the mixer as RootView's On*ViewLoaded set
+		// it (SectorView.Init still throws before that line with the sector data as it is); the server's "cls" that
+		// sets only the volume leaves music and sound on (their keys are mute flags); the player's music switch in the
+		// settings stops the music, and it stays stopped.
+		[Fact]
+		public void MusicFollowsTheViewAndStopsWhenMusicIsTurnedOff()
+		{
+			BootToBase();
+			Assert.True(Frames(delegate { return Music() == "musicbase"; }), "music: " + Music());
+			mServer.SendBaseMessage("cls interface volume=0.5");
+			Assert.True(Frames(delegate { return global::AudioSettings.Inst.GlobalVolume == 0.5f; }), "no cls");
+			Assert.False(global::AudioSettings.Inst.MuteMusic);
+			Assert.False(global::AudioSettings.Inst.MuteSound);
+
+			Singleton<AudioStateMixer>.Inst.CurrentView = "sector";
+			Assert.True(Frames(delegate { return Music() == "musicsector"; }), "music: " + Music());
+			Singleton<AudioStateMixer>.Inst.CurrentView = "base";
+			Assert.True(Frames(delegate { return Music() == "musicbase"; }), "music: " + Music());
+
+			GameObject settings = new GameObject("Settings");
+			MultiStateButton musicSwitch = UiScene.Button(settings, "MusicSwitch", null, null);
+			UiScene.Set(musicSwitch, "isSwitch", true);
+			UiScene.Set(musicSwitch, "isToggle", true);
+			PlayerSettingsButton setting = musicSwitch.gameObject.AddComponent<PlayerSettingsButton>();
+			UiScene.Set(setting, "mSetting", PlayerSettingsButton.PLAYER_SETTINGS.music);
+			UiScene.Set(setting, "mSettingSwitch", musicSwitch);
+			FrameLoop.RunFrame(FRAME_TIME);
+			Assert.True(musicSwitch.Selected);
+			UiScene.Click(musicSwitch);
+
+			Assert.True(global::AudioSettings.Inst.MuteMusic);
+			Assert.Null(Music());
+			Frames(delegate { return false; }, 30);
+			Assert.Null(Music());
+		}
+
+		// The store's construct button in the base (ConstructModuleDetails.OnConstructModuleClick) asks the base for a
+		// new module; the server's new instance ("n") is placed by the base view, which selects it (its sound bank
+		// "uiselectmodule") and sends the move that the server's "p" confirms: the module stays in the base view there.
+		[Fact]
+		public void ConstructedModuleAppearsInTheBaseView()
+		{
+			BootToBase();
+			GameView view = (GameView)RootView.Inst.CurrentView;
+			int before = view.Modules.Count;
+
+			RootView.Inst.BaseComms.Build("ResearchLab", false);
+			Module built = null;
+			Assert.True(Frames(delegate
+			{
+				built = view.Modules.Find(m => m.BaseModuleControl.Kind == "Research" && m.Id != "103");
+				return built != null && Array.Exists(mServer.ReceivedMessages, r => r.StartsWith("base: c " + built.Id + " m,"));
+			}), "no new module; the server received: " + string.Join(" | ", mServer.ReceivedMessages));
+			Assert.Contains("base: n ResearchLab", mServer.ReceivedMessages);
+			Vector2 placed = built.BaseModuleControl.GridPos;
+			Frames(delegate { return false; }, 15);
+			Assert.Equal(before + 1, view.Modules.Count);
+			Assert.Equal(placed, built.BaseModuleControl.GridPos);
+		}
+	}
+}
