@@ -1,4 +1,4 @@
-// Stand-in for Unity's Resources and TextAsset (UnityEngine): loads text/binary assets (and PNG textures, and materials from placeholder .mat files naming their shader) from the repository's Resources/ folder; other assets are absent (null).
+// Stand-in for Unity's Resources and TextAsset (UnityEngine): loads text/binary assets (and PNG textures, materials from placeholder .mat files naming their shader, and empty models from placeholder .fbx files) from the repository's Resources/ folder; other assets are absent (null).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -49,6 +49,7 @@ namespace UnityEngine
 	{
 		private static readonly string[] kTextExtensions = { "", ".txt", ".json", ".bytes", ".xml", ".csv", ".html", ".htm", ".yaml" };
 		private static string sRootPath;
+		private static GameObject sAssets;
 
 		// The folder that holds the assets. Found by walking up from the current directory and the program's directory to the
 		// repository root (the folder with Resources/ beside src/Game.csproj or stubs/); tests may set it.
@@ -112,6 +113,24 @@ namespace UnityEngine
 				if (file != null && !file.EndsWith(".png", StringComparison.OrdinalIgnoreCase))
 				{
 					return new TextAsset(name, File.ReadAllBytes(file));
+				}
+			}
+			if (systemTypeInstance.IsAssignableFrom(typeof(GameObject)))
+			{
+				// a model asset: its placeholder file stands for an empty mesh, imported as Unity imports a model (a GameObject
+				// with the mesh in a MeshFilter and a MeshRenderer), held out of the scene under an inactive holder
+				string model = FindFile(path, new string[] { ".fbx" });
+				if (model != null)
+				{
+					if (sAssets == null || sAssets.mDestroyed)
+					{
+						sAssets = new GameObject("Resources");
+						sAssets.SetActive(false);
+					}
+					GameObject go = new GameObject(name, typeof(MeshFilter), typeof(MeshRenderer));
+					go.GetComponent<MeshFilter>().mesh = new Mesh();
+					go.transform.parent = sAssets.transform;
+					return go;
 				}
 			}
 			if (systemTypeInstance.IsAssignableFrom(typeof(Texture2D)))

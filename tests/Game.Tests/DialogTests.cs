@@ -72,19 +72,13 @@ namespace Game.Tests
 		}
 
 		// The game data's modules: the store's construct tab lists the level-1 ones the player may build (not Zyn
-		// production, not labs or yards without "cb"); picking one and its construct button sends the base's build command.
+		// production, not labs or yards the server has not marked buildable, "cb"); picking one and its construct button
+		// sends the base's build command.
 		[Fact]
 		public void StoreListsConstructibleModulesAndBuysOne()
 		{
 			mScene = new UiScene();
-			Module("MOD_OreMine1", "Production", 1, "Ore Mine", 3).Set("produces", "Ore");
-			Module("MOD_OreMine2", "Production", 2, "Ore Mine", 3).Set("produces", "Ore");
-			Module("MOD_ZynMine1", "Production", 1, "Zyn Mine", 4).Set("produces", "Zyn");
-			Module("MOD_Lab1", "Research", 1, "Research Lab", 1).Set("cb", 1);
-			Module("MOD_Yard1", "RepairYard", 1, "Repair Yard", 2).Set("cb", 0);
-			Module("MOD_Shield1", "Module", 1, "Shield", 5);
-			Context.Root["objects.GameFeatures.tag"] = "GameFeatures";
-			mScene.ServerSays("t 120 GameFeatures", "i 120 events 1");
+			mScene.ServerSays("t 120 GameFeatures", "i 120 events 1", "i ResearchLab cb 1");
 			Assert.True(mScene.Pump(delegate { return RootView.Inst.BaseControl.GameFeatures != null && RootView.Inst.BaseControl.GameFeatures.IsEnabled("events"); }), "no game features");
 			InBaseView();
 			mScene.CachePrefab("UIAssets/Prefabs/ConstructDialog/ConstructDialog.prefab", StorePrefab());
@@ -95,23 +89,14 @@ namespace Game.Tests
 			mScene.Frames(20);
 			string[] listed = Array.ConvertAll(buttons, b => b.GetComponentInChildren<UILabel>().text);
 			Array.Sort(listed);
-			Assert.Equal(new[] { "Ore Mine", "Research Lab", "Shield" }, listed);
+			Assert.Equal(new[] { "Defense Turret", "Naval Research Lab", "Ore Mine" }, listed);
 
-			StoreButton lab = Array.Find(buttons, b => b.ContextPath == "MOD_Lab1");
+			StoreButton lab = Array.Find(buttons, b => b.ContextPath == "ResearchLab");
 			Click(lab.Selected);
 			Assert.True(lab.Selected.Selected);
 			Click(UnityEngine.Object.FindObjectOfType<ConstructModuleDetails>().mConstruct);
-			Assert.True(mScene.WaitReceived("base", "n MOD_Lab1"), mScene.Log);
-			Assert.False(mScene.Received("base", "n MOD_Lab1 1"));
-		}
-
-		private static Context Module(string type, string tag, int level, string name, int order)
-		{
-			Context.Root["objects." + type + ".tag"] = tag;
-			Context.Root["objects." + type + ".level"] = level;
-			Context.Root["objects." + type + ".name"] = name;
-			Context.Root["objects." + type + ".objectorder"] = order;
-			return Context.Root.Get("objects." + type);
+			Assert.True(mScene.WaitReceived("base", "n ResearchLab"), mScene.Log);
+			Assert.False(mScene.Received("base", "n ResearchLab 1"));
 		}
 
 		// The player is in the base view (RootView's view type once the base view is up).
@@ -193,21 +178,14 @@ namespace Game.Tests
 			return root;
 		}
 
-		// The game data's technologies: the research dialog of a weapons lab (NAL) lists that lab's research items (not
-		// another lab's, not blueprints), those of the open tab shown; picking the available one and its research button
-		// sends the lab's research command.
+		// The game data's technologies: the research dialog of the naval lab (NAL) lists that lab's research items, those of
+		// the open tab (weapons) shown; picking the one the server marks available and its research button sends the lab's
+		// research command.
 		[Fact]
 		public void ResearchDialogListsResearchItemsAndStartsOne()
 		{
 			mScene = new UiScene();
-			Module("MOD_Lab1", "Research", 1, "Weapons Lab", 1).Set("techType", "NAL");
-			Technology("TEC_Laser2", "NAL", "Laser II", "WE", 0, 2);
-			Technology("TEC_Laser1", "NAL", "Laser", "WE", 1, 1);
-			Technology("TEC_Plate1", "NAL", "Plating", "AM", 1, 3);
-			Technology("TEC_Engine1", "TAL", "Engine", "SP", 1, 4);
-			Technology("BLU_Laser1", "NAL", "Laser Blueprint", "WE", 1, 5).Set("filter", "Technology,Blueprint,Equipment");
-			new GameState().LoadStaticLists(MultiStageCallback.Create("gamestate", Call.Make(delegate { })));
-			mScene.ServerSays("t 150 MOD_Lab1");
+			mScene.ServerSays("t 150 ResearchLab", "i RES_WEA_LASER_01 cb 1");
 			Assert.True(mScene.Pump(delegate { return RootView.Inst.BaseControl.FindObj("150") != null; }), "no lab in the base");
 			mScene.CachePrefab("UIAssets/Prefabs/ResearchV2/ResearchDialog.prefab", ResearchPrefab());
 
@@ -217,33 +195,22 @@ namespace Game.Tests
 			mScene.Frames(20);
 			string[] listed = Array.ConvertAll(items, i => i.Type);
 			Array.Sort(listed);
-			Assert.Equal(new[] { "TEC_Laser1", "TEC_Laser2", "TEC_Plate1" }, listed);
+			Assert.Equal(new[] { "RES_ARM_PLATE_01", "RES_HUL_REB_ART_MET_04", "RES_HUL_REB_DPS_MET_01", "RES_WEA_LASER_01", "RES_WEA_LASER_02" }, listed);
 			ResearchItemV2[] shown = Array.FindAll(items, i => i.gameObject.activeSelf);
-			Assert.Equal(new[] { "Laser", "Laser II" }, Array.ConvertAll(Sorted(shown), i => i.GetComponentInChildren<UILabel>().text));
-			ResearchItemV2 laser = Array.Find(items, i => i.Type == "TEC_Laser1");
+			string[] weapons = Array.ConvertAll(shown, i => i.Type);
+			Array.Sort(weapons);
+			Assert.Equal(new[] { "RES_WEA_LASER_01", "RES_WEA_LASER_02" }, weapons);
+			ResearchItemV2 laser = Array.Find(items, i => i.Type == "RES_WEA_LASER_01");
 			Assert.Equal("avail", laser.GetState());
 
 			ResearchCostPanelV2 costs = UnityEngine.Object.FindObjectOfType<ResearchCostPanelV2>();
+			Click(Array.Find(items, i => i.Type == "RES_WEA_LASER_02").Selected);
 			Assert.False(costs.mResearch.activeSelf, "the locked item offers research");
 			Click(laser.Selected);
 			Assert.True(costs.mResearch.activeSelf, "the available item offers no research");
 			Click(costs.mResearch.GetComponentInChildren<MultiStateButton>());
-			Assert.True(mScene.WaitReceived("base", "c 150 b,TEC_Laser1"), mScene.Log);
-			Assert.False(mScene.Received("base", "c 150 b,TEC_Laser1,1"));
-		}
-
-		private static Context Technology(string type, string techType, string name, string slot, int available, int order)
-		{
-			Context.Root["objects." + type + ".filter"] = "Technology,Equipment";
-			Context.Root["objects." + type + ".techType"] = techType;
-			Context.Root["objects." + type + ".type"] = type;
-			Context.Root["objects." + type + ".name"] = name;
-			Context.Root["objects." + type + ".cb"] = available;
-			Context.Root["objects." + type + ".objectorder"] = order;
-			Context.Root["objects." + type + ".researchItem.filter"] = "Equipment";
-			Context.Root["objects." + type + ".researchItem.equipSlotRestriction"] = slot;
-			Context.Root["objects." + type + ".researchItem.type"] = type;
-			return Context.Root.Get("objects." + type);
+			Assert.True(mScene.WaitReceived("base", "c 150 b,RES_WEA_LASER_01"), mScene.Log);
+			Assert.False(mScene.Received("base", "c 150 b,RES_WEA_LASER_01,1"));
 		}
 
 		private static ResearchItemV2[] ListedItems()
@@ -254,12 +221,6 @@ namespace Game.Tests
 				return new ResearchItemV2[0];
 			}
 			return Array.ConvertAll(dialog.mResearchItemList.Switches, s => (ResearchItemV2)s);
-		}
-
-		private static ResearchItemV2[] Sorted(ResearchItemV2[] items)
-		{
-			Array.Sort(items, (a, b) => string.CompareOrdinal(a.name, b.name));
-			return items;
 		}
 
 		// ResearchDialog.prefab (research V2): lab header, the tabs of each lab's item categories (from a tab prefab),
@@ -355,9 +316,6 @@ namespace Game.Tests
 		public void AllianceCreateTabRefusesEmptyNameAndSendsValidOne()
 		{
 			mScene = new UiScene("hydra|alli/5|alli client name_ok 1 {4}", "hydra|alli/5|alli client tag_ok 1 {4}");
-			Context.Root["objects.GameFeatures.tag"] = "GameFeatures";
-			Context.Root["objects.PlayerInfo.tag"] = "PlayerInfo";
-			Context.Root["objects.BaseAlliance.nameLengthMin"] = 3;
 			mScene.ServerSays("t 120 GameFeatures", "i 120 alliances 1", "t 110 PlayerInfo", "i 110 level 25");
 			Assert.True(mScene.Pump(delegate { return RootView.Inst.BaseControl.GameFeatures != null && RootView.Inst.BaseControl.GameFeatures.IsEnabled("alliances") && RootView.Inst.PlayerLevel == 25; }), "no player data");
 			RootView.Inst.BaseControl.OnDataReady();
@@ -483,7 +441,6 @@ namespace Game.Tests
 		public void BookmarkDialogListsRenamesAndDeletesBookmark()
 		{
 			mScene = new UiScene();
-			Context.Root["objects.Bookmark.tag"] = "Bookmark";
 			mScene.ServerSays("t 301 Bookmark", "s 301 name Home_Sector", "i 301 mapId 200", "t 302 Bookmark", "s 302 name Ore_Field", "i 302 mapId 315");
 			Assert.True(mScene.Pump(delegate { return RootView.Inst.BaseControl.FindObj("302") != null && "Ore_Field".Equals(Context.Root["instances.base.302.name"]); }), "no bookmarks in the base");
 			mScene.CachePrefab("UIAssets/Prefabs/Bookmarks/Bookmarks.prefab", BookmarksPrefab());
