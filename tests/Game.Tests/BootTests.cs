@@ -8,6 +8,9 @@ using Game.Entity.Base;
 using DataManager = Lib.Core.Data.DataManager;
 using Lib.Core.Utils;
 using Lib.Engine.Entity.UI.UIManagement;
+using Game.Visual;
+using Lib.Core.Logging;
+using Lib.Engine.Graphics;
 using Stubs.Player;
 using Stubs.Server;
 using UnityEngine;
@@ -23,7 +26,31 @@ namespace Game.Tests
 		private const float FRAME_TIME = 1f / 30f;
 		private const int BOOT_SECONDS = 60;
 
+		// the errors the game logs (the boot's data readers log what they can't find or parse)
+		private class ErrorLog : ILogTarget
+		{
+			public readonly List<string> Lines = new List<string>();
+
+			public void Write(LogEntry entry)
+			{
+				if (entry.Level >= LogLevel.Error)
+				{
+					lock (Lines)
+					{
+						Lines.Add(entry.LoggerName + ": " + entry.Message);
+					}
+				}
+			}
+		}
+
+		private static readonly ErrorLog sErrors = new ErrorLog();
+
 		private StandInServer mServer;
+
+		static BootTests()
+		{
+			Log.AddTarget(sErrors);
+		}
 
 		public BootTests()
 		{
@@ -61,6 +88,7 @@ namespace Game.Tests
 			global::Game.Config.Inst.SetServerPorts(mServer.GatewayPort.ToString(), null);
 
 			Dictionary<string, Vector2> sent = ModulesSent();
+			sErrors.Lines.Clear();
 			bool booted = FrameLoop.RunUntil(delegate
 			{
 				GameView view = RootView.Inst.CurrentView as GameView;
@@ -78,6 +106,22 @@ namespace Game.Tests
 				Assert.Equal(controller.Id, module.Id);
 			}
 			Assert.Contains("base: vb", mServer.ReceivedMessages);
+			// nothing on the way logged an error (the game data's readers: the A/B setup, the power grid...)
+			Assert.Empty(sErrors.Lines);
+
+			// the base view's graphics from the game data: its background, the home planet's mesh, the power lines' shapes,
+			// and the selection effect of a module that the player selects
+			GameView baseView = (GameView)RootView.Inst.CurrentView;
+			object backgrounds = UiScene.Get<object>(baseView, "mBackgrounds");
+			object background = UiScene.Get<System.Collections.IList>(backgrounds, "Backgrounds")[0];
+			Assert.NotNull(UiScene.Get<object>(background, "backgroundInstance"));
+			Assert.NotNull(UiScene.Get<PlanetMesh>(baseView, "mMainPlanet").Root);
+			Assert.Equal(0, UiScene.Get<int>(UiScene.Get<PowerGrid>(baseView, "mPowerGrid"), "mLoadingCount"));
+			Module outpost = baseView.Modules.Find(m => m.BaseModuleControl.Kind == "Outpost");
+			baseView.SelectedEntity = outpost;
+			List<Module.FxInstance> effects = UiScene.Get<List<Module.FxInstance>>(outpost, "mEffects");
+			Assert.Equal(Module.FRIENDLY_SELECT_DESCRIPTOR, effects[0].name);
+			Assert.NotNull(Gfx.Inst.FxManager.GetFxObjectInternalId(effects[0].id));
 
 			// frames go on in the base view
 			FrameLoop.RunUntil(delegate { return false; }, FRAME_TIME, 30, true);
