@@ -46,6 +46,7 @@ namespace Game.Tests
 			mGame.LoadingScreen.enabled = false;
 			typeof(global::Game.Game).GetField("mInst", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, mGame);
 			mGame.InitialiseGameCore();
+			UiScene.LoadGameData((GameState)typeof(global::Game.Game).GetField("mGameState", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(mGame));
 		}
 
 		public void Dispose()
@@ -55,10 +56,6 @@ namespace Game.Tests
 			ScriptManager.RecreateSingleton();
 			Scheduler.RecreateSingleton();
 			Context.Root.ClearData(BaseController.INSTANCE_CONTEXT_PATH);
-			foreach (string type in new string[] { "Hull_A", "Mod_Lab", "Hull_C", "EmptyHull", "BLU_Laser" })
-			{
-				Context.Root.ClearData("objects." + type);
-			}
 			Context.Root.ClearData(BaseController.BUILD_QUEUE);
 			FrameLoop.Reset();
 		}
@@ -102,13 +99,13 @@ namespace Game.Tests
 			Base("i 7 level 4");
 			Base("f 7 xp 12.5");
 			Base("b 7 online 1");
-			Base("i Hull_A maxMass 40");
+			Base("i HUL_REB_DPS_MET_01 maxMass 40");
 
 			Assert.Equal("Ann_Lee", (string)Context.Root["instances.base.7.name"]);
 			Assert.Equal(4, (int)Context.Root["instances.base.7.level"]);
 			Assert.Equal(12.5f, (float)Context.Root["instances.base.7.xp"]);
 			Assert.Equal(1, (int)Context.Root["instances.base.7.online"]);
-			Assert.Equal(40, (int)Context.Root["objects.Hull_A.maxMass"]);
+			Assert.Equal(40, (int)Context.Root["objects.HUL_REB_DPS_MET_01.maxMass"]);
 			Assert.Equal(new string[] { "name=Ann_Lee:String", "level=4:Int32", "xp=12.5:Single", "online=1:Int32" }, heard);
 			Assert.Equal("Ann Lee", info.PlayerNameForDisplay);
 			Assert.Equal(4, info.PlayerLevel);
@@ -119,10 +116,7 @@ namespace Game.Tests
 		[Fact]
 		public void ModuleGoesFromBuildingToIdleWhenItsProcessEnds()
 		{
-			Base("s Mod_Lab tag Module");
-			Base("s Mod_Lab name Lab");
-			Base("s Mod_Lab type Mod_Lab");
-			Base("t 300 Mod_Lab 0");
+			Base("t 300 Turret1 0");
 			ModuleController module = Controller.FindObj<ModuleController>("300");
 			List<string> states = new List<string>();
 			module.OnStateChanged += delegate(string tag) { states.Add(tag); };
@@ -147,11 +141,8 @@ namespace Game.Tests
 		[Fact]
 		public void ShipJoinsAndLeavesFleet()
 		{
-			Base("s Hull_C tag Hull");
-			Base("s EmptyHull tag Hull");
-			Base("s EmptyHull hullCategory EmptyHull");
 			Base("t 20 Fleet");
-			Base("t 21 Hull_C");
+			Base("t 21 HUL_REB_DPS_MET_01");
 			Base("t 22 EmptyHull");
 			BaseFleetController fleet = Controller.FindObj<BaseFleetController>("20");
 			BaseShipController ship = Controller.FindObj<BaseShipController>("21");
@@ -181,11 +172,8 @@ namespace Game.Tests
 		[Fact]
 		public void BlueprintCompletesWithItsLastPiece()
 		{
-			Base("s BLU_Laser tag Blueprint");
-			Base("s BLU_Laser type Laser");
-			Base("i BLU_Laser pieces 3");
-			Base("t 400 BLU_Laser");
-			BlueprintController blueprint = Controller.GetBlueprint("BLU_Laser");
+			Base("t 400 BLU_HUL_REB_ART_MET_04");
+			BlueprintController blueprint = Controller.GetBlueprint("BLU_HUL_REB_ART_MET_04");
 			List<string> completed = new List<string>();
 			blueprint.OnBlueprintComplete += delegate(string type) { completed.Add(type); };
 
@@ -196,7 +184,7 @@ namespace Game.Tests
 			Base("i 400 curPieces 3");
 			Assert.True(blueprint.IsComplete);
 			Base("i 400 curPieces 4");
-			Assert.Equal(new string[] { "Laser" }, completed);
+			Assert.Equal(new string[] { "BLU_HUL_REB_ART_MET_04" }, completed);
 		}
 	}
 }
