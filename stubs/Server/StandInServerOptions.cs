@@ -12,6 +12,7 @@ namespace Stubs.Server
 
 		public int GatewayPort = 0;
 		public int MaintenancePort = 0;
+		public int CombatPort = 0;
 
 		/// <summary>The player id the gateway gives the client when it authenticates.</summary>
 		public string PlayerId = "1001";
@@ -21,5 +22,14 @@ namespace Stubs.Server
 
 		/// <summary>The answers of the text services (see data/services.txt for the format).</summary>
 		public string ServicesFile = Path.Combine(AppContext.BaseDirectory, "data", "services.txt");
+
+		/// <summary>The maintenance JSON, read at every request ({host} and {gatewayPort} are put in).</summary>
+		public string MaintenanceFile = Path.Combine(AppContext.BaseDirectory, "data", "maintenance.json");
+
+		/// <summary>The image every avatar is (a blank placeholder).</summary>
+		public string AvatarFile = Path.Combine(AppContext.BaseDirectory, "data", "avatar.png");
+
+		/// <summary>The battles the combat listener knows and the replays made from them (see data/battles.txt).</summary>
+		public string BattlesFile = Path.Combine(AppContext.BaseDirectory, "data", "battles.txt");
 	}
 }

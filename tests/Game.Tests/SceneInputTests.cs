@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Reflection;
 using Game.Entity;
 using Game.UIControllers.Common;
+using Game.UIControllers.WhatsNew;
 using Game.UIControllers.Common.MultiStateButton;
 using DataManager = Lib.Core.Data.DataManager;
 using Lib.Engine.Audio;
@@ -26,6 +27,10 @@ namespace Game.Tests
 		public SceneInputTests()
 		{
 			mServer = BootTests.StartFresh();
+		}
+
+		private void Boot()
+		{
 			Assert.True(BootTests.Boot(mServer, delegate
 			{
 				return RootView.Inst.CurrentViewType == RootView.ViewType.Base && !RootView.Inst.LoadingScreen.IsEnabled;
@@ -47,6 +52,7 @@ namespace Game.Tests
 		[Fact]
 		public void ADragPansTheGameCameraAndAPinchZoomsItAndSavesTheZoom()
 		{
+			Boot();
 			Transform camera = GameObject.Find("GameCamera").transform;
 			ScrollCamera scroll = camera.GetComponent<ScrollCamera>();
 			Vector3 start = camera.position;
@@ -87,8 +93,8 @@ namespace Game.Tests
 			Assert.True(float.Parse(Array.Find(mServer.ReceivedMessages, new Predicate<string>(isSave)).Substring(prefix.Length), CultureInfo.InvariantCulture) < zoom);
 		}
 
-		// The device's back key (Escape) in the base view with no dialog open asks whether to quit: the popup opens with
-		// its two buttons.
+		// The device's back key (Escape) closes the open dialog first (the boot's What's new); in the base view with no
+		// dialog open it asks whether to quit: the popup opens with its two buttons.
 		[Fact]
 		public void TheBackKeyOpensTheQuitPopup()
 		{
@@ -109,15 +115,35 @@ namespace Game.Tests
 			button.Button = blueButton;
 			Cache("UIAssets/Prefabs/UI/Popups/GenericPopupDialog", popup);
 			Cache("UIAssets/Prefabs/GenericComponents/GenericBlueButton", button.gameObject);
+			// the boot opens What's new (the server has release notes): the back key closes that dialog first
+			GameObject whatsNew = UiScene.Child(prefabs, "WhatsNewDlg");
+			whatsNew.AddComponent<UIPanel>();
+			WhatsNewController notes = whatsNew.AddComponent<WhatsNewController>();
+			notes.IsDismissable = true;
+			notes.mBtnNext = UiScene.Button(whatsNew, "Next", notes, "OnNextClick");
+			notes.mBtnPrev = UiScene.Button(whatsNew, "Prev", notes, "OnPrevClick");
+			notes.mImage = UiScene.Child<UITexture>(whatsNew, "Image");
+			notes.mScrollbar = UiScene.Child<UIScrollBar>(whatsNew, "Scrollbar");
+			Cache("UIAssets/Prefabs/WhatsNew/WhatsNewDlg", whatsNew);
+			Boot();
+			Assert.True(Frames(60, delegate { return UIManager.Inst.GetOpenDialogOfType<WhatsNewController>() != null; }), "What's new did not open");
 			Assert.False(RootView.Inst.IsQuitGameVisible());
 
-			InputSimulator.PressKey(KeyCode.Escape);
-			Frames(2);
-			InputSimulator.ReleaseKey(KeyCode.Escape);
+			BackKey();
+			Assert.True(Frames(30, delegate { return UIManager.Inst.GetOpenDialogOfType<WhatsNewController>() == null; }), "What's new stayed open");
+			Assert.False(RootView.Inst.IsQuitGameVisible());
+			BackKey();
 			Assert.True(Frames(60, delegate { return RootView.Inst.IsQuitGameVisible(); }), "the quit popup did not open");
 			GenericPopupDialogController opened = UIManager.Inst.GetOpenDialogOfType<GenericPopupDialogController>();
 			Assert.NotNull(opened.transform.Find("Buttons/Table/cancel"));
 			Assert.NotNull(opened.transform.Find("Buttons/Table/yes"));
+		}
+
+		private static void BackKey()
+		{
+			InputSimulator.PressKey(KeyCode.Escape);
+			Frames(2);
+			InputSimulator.ReleaseKey(KeyCode.Escape);
 		}
 
 		// A loaded prefab as the DataManager holds it (its cache, keyed by the lower-case path without extension).
