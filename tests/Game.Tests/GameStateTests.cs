@@ -26,6 +26,8 @@ namespace Game.Tests
 		public GameStateTests()
 		{
 			FrameLoop.Reset();
+			// the data context as a fresh process has it (other tests load the game's data into it)
+			Context.Init();
 			if (Resources.RootPath == null)
 			{
 				// built outside the repository (--artifacts-path): the data files are beside this source tree
