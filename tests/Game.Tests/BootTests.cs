@@ -5,8 +5,10 @@ using System.Runtime.CompilerServices;
 using Game.Controllers.Base;
 using Game.Entity;
 using Game.Entity.Base;
+using Game.Visual;
 using DataManager = Lib.Core.Data.DataManager;
 using Lib.Core.Utils;
+using Lib.Core.Logging;
 using Lib.Engine.Descriptor;
 using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.Event;
@@ -27,7 +29,31 @@ namespace Game.Tests
 		private const float FRAME_TIME = 1f / 30f;
 		private const int BOOT_SECONDS = 60;
 
+		// the errors the game logs (the boot's data readers log what they can't find or parse)
+		private class ErrorLog : ILogTarget
+		{
+			public readonly List<string> Lines = new List<string>();
+
+			public void Write(LogEntry entry)
+			{
+				if (entry.Level >= LogLevel.Error)
+				{
+					lock (Lines)
+					{
+						Lines.Add(entry.LoggerName + ": " + entry.Message);
+					}
+				}
+			}
+		}
+
+		private static readonly ErrorLog sErrors = new ErrorLog();
+
 		private StandInServer mServer;
+
+		static BootTests()
+		{
+			Log.AddTarget(sErrors);
+		}
 
 		public BootTests()
 		{
@@ -87,6 +113,7 @@ namespace Game.Tests
 		public void BootReachesTheBaseViewWithTheModulesTheServerSent()
 		{
 			Dictionary<string, Vector2> sent = ModulesSent();
+			sErrors.Lines.Clear();
 			bool booted = Boot(mServer, delegate
 			{
 				GameView view = RootView.Inst.CurrentView as GameView;
@@ -107,6 +134,22 @@ namespace Game.Tests
 			// the base is joined as the player the gateway authenticated
 			Assert.Equal("base: c 2002", Array.Find(mServer.ReceivedMessages, m => m.StartsWith("base: c ")));
 			Assert.Equal("2002", global::Game.Config.Inst.USER_ID);
+			// nothing on the way logged an error (the game data's readers: the A/B setup, the power grid...)
+			Assert.Empty(sErrors.Lines);
+
+			// the base view's graphics from the game data: its background, the home planet's mesh, the power lines' shapes,
+			// and the selection effect of a module that the player selects
+			GameView baseView = (GameView)RootView.Inst.CurrentView;
+			object backgrounds = UiScene.Get<object>(baseView, "mBackgrounds");
+			object background = UiScene.Get<System.Collections.IList>(backgrounds, "Backgrounds")[0];
+			Assert.NotNull(UiScene.Get<object>(background, "backgroundInstance"));
+			Assert.NotNull(UiScene.Get<PlanetMesh>(baseView, "mMainPlanet").Root);
+			Assert.Equal(0, UiScene.Get<int>(UiScene.Get<PowerGrid>(baseView, "mPowerGrid"), "mLoadingCount"));
+			Module outpost = baseView.Modules.Find(m => m.BaseModuleControl.Kind == "Outpost");
+			baseView.SelectedEntity = outpost;
+			List<Module.FxInstance> effects = UiScene.Get<List<Module.FxInstance>>(outpost, "mEffects");
+			Assert.Equal(Module.FRIENDLY_SELECT_DESCRIPTOR, effects[0].name);
+			Assert.NotNull(Gfx.Inst.FxManager.GetFxObjectInternalId(effects[0].id));
 
 			// frames go on in the base view
 			FrameLoop.RunUntil(delegate { return false; }, FRAME_TIME, 30, true);
