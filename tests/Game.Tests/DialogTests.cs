@@ -1,4 +1,5 @@
 using System;
+using Game.Controllers.Base;
 using Game.Entity;
 using Game.UIControllers;
 using Game.UIControllers.AllianceDialog;
@@ -18,6 +19,7 @@ using Game.UIControllers.TBar.Components;
 using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.Components;
+using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.GameData;
 using UnityEngine;
 using Xunit;
@@ -179,15 +181,17 @@ namespace Game.Tests
 		}
 
 		// The game data's technologies: the research dialog of the naval lab (NAL) lists that lab's research items, those of
-		// the open tab (weapons) shown; picking the one the server marks available and its research button sends the lab's
-		// research command.
+		// the open tab (weapons) shown. The armor plating is more than the base can afford: the server denies its research
+		// with a message. Picking the laser and its research button sends the lab's research command; the server's answer
+		// starts the process, which shows on the laser and in the cost panel and, its time passed, ends in the model.
 		[Fact]
 		public void ResearchDialogListsResearchItemsAndStartsOne()
 		{
 			mScene = new UiScene();
-			mScene.ServerSays("t 150 ResearchLab", "i RES_WEA_LASER_01 cb 1");
+			mScene.ServerSays("t 150 ResearchLab", "i RES_WEA_LASER_01 cb 1", "i RES_ARM_PLATE_01 cb 1");
 			Assert.True(mScene.Pump(delegate { return RootView.Inst.BaseControl.FindObj("150") != null; }), "no lab in the base");
 			mScene.CachePrefab("UIAssets/Prefabs/ResearchV2/ResearchDialog.prefab", ResearchPrefab());
+			PopupPrefabs(mScene.Prefab("Popups"), "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab");
 
 			new BaseView().SpawnResearchDialog("150");
 			ResearchItemV2[] items = null;
@@ -204,6 +208,19 @@ namespace Game.Tests
 			Assert.Equal("avail", laser.GetState());
 
 			ResearchCostPanelV2 costs = UnityEngine.Object.FindObjectOfType<ResearchCostPanelV2>();
+			ModuleController lab = (ModuleController)RootView.Inst.BaseControl.FindObj("150");
+			ResearchTab[] tabs = UnityEngine.Object.FindObjectsOfType<ResearchTab>();
+			Click(Array.Find(tabs, t => t.Tab == TBarHelper.CATEGORY_FILTERS.Ship_Armor).mSelected);
+			ResearchItemV2 plating = Array.Find(items, i => i.Type == "RES_ARM_PLATE_01");
+			Assert.True(mScene.Pump(delegate { return plating.gameObject.activeSelf && !laser.gameObject.activeSelf; }), "the armor tab shows no plating");
+			Click(plating.Selected);
+			Click(costs.mResearch.GetComponentInChildren<MultiStateButton>());
+			Assert.True(mScene.Pump(delegate { return UIManager.Inst.GetDialogPackageWithTag(RootView.Inst.GetGenericPopupTag("nres")) != null; }), "no message for the research denied");
+			Assert.Equal("RES_ARM_PLATE_01", Context.Root["dialogs.nres.obj.type"]);
+			Assert.Equal("idle", lab.GetCurrentStateTag());
+
+			Click(Array.Find(tabs, t => t.Tab == TBarHelper.CATEGORY_FILTERS.Ship_Weapon).mSelected);
+			Assert.True(mScene.Pump(delegate { return laser.gameObject.activeSelf; }), "the weapons tab shows no laser");
 			Click(Array.Find(items, i => i.Type == "RES_WEA_LASER_02").Selected);
 			Assert.False(costs.mResearch.activeSelf, "the locked item offers research");
 			Click(laser.Selected);
@@ -211,6 +228,16 @@ namespace Game.Tests
 			Click(costs.mResearch.GetComponentInChildren<MultiStateButton>());
 			Assert.True(mScene.WaitReceived("base", "c 150 b,RES_WEA_LASER_01"), mScene.Log);
 			Assert.False(mScene.Received("base", "c 150 b,RES_WEA_LASER_01,1"));
+			Assert.True(mScene.Pump(delegate { return lab.GetCurrentStateTag() == "research"; }), "the research did not start");
+			Assert.Equal("inprogress", laser.GetState());
+			Assert.True(costs.mResearching.activeSelf && costs.mResearchingHeading.activeSelf, "the cost panel does not show the research");
+			Assert.Equal(300f, lab.CurrentProcess.Duration);
+
+			// five minutes pass: the process ends in the model
+			FrameLoop.RunFrame(300f);
+			mScene.Frames(2);
+			Assert.Equal("idle", lab.GetCurrentStateTag());
+			Assert.NotEqual("inprogress", laser.GetState());
 		}
 
 		private static ResearchItemV2[] ListedItems()

@@ -126,13 +126,12 @@ namespace Game.UIControllers.RecycleModuleDialog{
 		}
 		
 		public void OnRecycleClicked(){
+			CloseAll();
             if (RootView.Inst.CurrentView is BaseView)
             {
                 BaseView baseView = RootView.Inst.CurrentView as BaseView;
                 baseView.RecycleBuilding(mController, mRefundLost);
             }
-			
-			CloseAll();
 		}
 		
 		public void OnCancelClicked(){
