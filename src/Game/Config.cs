@@ -28,12 +28,14 @@ namespace Game
 		public const int CLIENT_SOFT_VERSION = 14;
 		public static readonly string BUILD_MARK = "v" + CLIENT_HARD_VERSION + ".v" + CLIENT_SOFT_VERSION;
 
-		public static readonly string[] LanguageList = new string[] { "en_US" };
-		public static readonly string[] LanguageDisplay = new string[] { "English" };
+		// the languages whose string tables ship (Resources/config/localization/<language>/AllTextMaster.txt)
+		public static readonly string[] LanguageList = new string[] { "en_US", "fr_FR" };
+		public static readonly string[] LanguageDisplay = new string[] { "English", "Français" };
 		// system language -> index into LanguageList
 		public static readonly Dictionary<SystemLanguage, int> SystemLanguageMapping = new Dictionary<SystemLanguage, int>()
 		{
-			{ SystemLanguage.English, 0 }
+			{ SystemLanguage.English, 0 },
+			{ SystemLanguage.French, 1 }
 		};
 
 		// build and environment

@@ -1,5 +1,6 @@
 // Stand-in for NGUI's Localization (old instance API): key -> text for the current language, read from the
-// Resources text asset named after the language ("KEY = Value" lines).
+// Resources text asset named after the language ("KEY = Value" lines, Resources/<language>.txt). Until the game sets a
+// language, the scene's starting language is read, as NGUI's Localization object does.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -9,6 +10,9 @@ public class Localization
 
 	private string mLanguage;
 	private readonly Dictionary<string, string> mDictionary = new Dictionary<string, string>();
+
+	// the language the scene's Localization object starts with (its inspector value)
+	public string startingLanguage = "en_US";
 
 	public static Localization instance
 	{
@@ -72,6 +76,10 @@ public class Localization
 	// The text for key in the current language; the key itself when it has none.
 	public string Get(string key)
 	{
+		if (mLanguage == null)
+		{
+			currentLanguage = startingLanguage;
+		}
 		string val;
 		if (key != null && mDictionary.TryGetValue(key, out val))
 		{

@@ -1025,7 +1025,7 @@ else
 		if(Config.Inst.DISABLE_BINARY_GAME_STATE)
 		{
 		mGameState.LoadObjectList("config/load/ClientCfg.txt", gameStateLoadCB.CreateChildCall("ClientCfg"));
-		mGameState.LoadLocaleData("config/localization/AllTextMaster.txt", gameStateLoadCB.CreateChildCall("AllTextMaster"));
+		mGameState.LoadLocaleData("config/localization/" + Config.Inst.DEFAULT_LANGUAGE + "/AllTextMaster.txt", gameStateLoadCB.CreateChildCall("AllTextMaster"));
 }
 		else
 		{
