@@ -213,6 +213,11 @@ namespace Stubs.Server
 					List<string> answers = mServer.Answers.Answer("framework", request.endpointId ?? string.Empty, mServer.Options.PlayerId);
 					response.data = answers.Count > 0 ? answers[0] : "{}";
 					Send(ActionHandler.GP, (int)GPActions.GP_FRAMEWORK_RESPONSE, Encode(response), false);
+					// the base events that follow the request (the language change's "v -1 lang <code>"), {field}s from its data
+					foreach (string answer in mServer.Answers.Answer("framework>base", request.endpointId ?? string.Empty, mServer.Options.PlayerId))
+					{
+						SendBase(ServiceAnswers.Fill(answer, request.dataSpecified ? request.data : null));
+					}
 					break;
 				}
 				case GPActions.GP_LOG_GENERIC_EVENT_MESSAGE:

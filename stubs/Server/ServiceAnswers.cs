@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using Newtonsoft.Json.Linq;
 
 namespace Stubs.Server
 {
@@ -70,6 +71,21 @@ namespace Stubs.Server
 				result.Add(sb.ToString());
 			}
 			return result;
+		}
+
+		/// <summary>An answer with each {field} replaced by that field of a request's JSON object data.</summary>
+		public static string Fill(string answer, string jsonData)
+		{
+			if (string.IsNullOrEmpty(jsonData))
+			{
+				return answer;
+			}
+			StringBuilder sb = new StringBuilder(answer);
+			foreach (KeyValuePair<string, JToken> field in JObject.Parse(jsonData))
+			{
+				sb.Replace("{" + field.Key + "}", field.Value.ToString());
+			}
+			return sb.ToString();
 		}
 	}
 }
