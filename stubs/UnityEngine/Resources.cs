@@ -1,4 +1,4 @@
-// Stand-in for Unity's Resources and TextAsset (UnityEngine): loads text/binary assets (and PNG textures, and materials from placeholder .mat files naming their shader) from the repository's Resources/ folder; other assets are absent (null).
+// Stand-in for Unity's Resources and TextAsset (UnityEngine): loads text/binary assets (and PNG textures, and materials from placeholder .mat files naming their shader) from the repository's Resources/ folder; other assets are absent (null) unless built in code and put here by SetAsset.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -49,6 +49,21 @@ namespace UnityEngine
 	{
 		private static readonly string[] kTextExtensions = { "", ".txt", ".json", ".bytes", ".xml", ".csv", ".html", ".htm", ".yaml" };
 		private static string sRootPath;
+		// assets built in code (prefabs are engine assets, not in the repository), found by Load under their Resources path
+		private static readonly Dictionary<string, Object> sAssets = new Dictionary<string, Object>(StringComparer.OrdinalIgnoreCase);
+
+		// Puts an asset built in code under path (without extension), as if it were in a Resources folder; null takes it away.
+		public static void SetAsset(string path, Object asset)
+		{
+			if (asset == null)
+			{
+				sAssets.Remove(path);
+			}
+			else
+			{
+				sAssets[path] = asset;
+			}
+		}
 
 		// The folder that holds the assets. Found by walking up from the current directory and the program's directory to the
 		// repository root (the folder with Resources/ beside src/Game.csproj or stubs/); tests may set it.
@@ -90,6 +105,11 @@ namespace UnityEngine
 
 		public static Object Load(string path, Type systemTypeInstance)
 		{
+			Object built;
+			if (path != null && sAssets.TryGetValue(path, out built) && systemTypeInstance.IsInstanceOfType(built))
+			{
+				return built;
+			}
 			if (string.IsNullOrEmpty(path) || RootPath == null)
 			{
 				return null;

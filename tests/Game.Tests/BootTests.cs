@@ -33,10 +33,7 @@ namespace Game.Tests
 				// built outside the repository (--artifacts-path): the data files are beside this source tree
 				Resources.RootPath = Path.GetFullPath(Path.Combine(SourceDirectory(), "..", "..", "Resources"));
 			}
-			// the game's singletons as a fresh process has them
-			RootView.RecreateSingleton();
-			UIManager.RecreateSingleton();
-			DataManager.RecreateSingleton();
+			UiScene.FreshSingletons();
 			mServer = new StandInServer(new StandInServerOptions()).Start();
 		}
 

@@ -1,0 +1,248 @@
+using System;
+using System.IO;
+using System.Runtime.CompilerServices;
+using Game.Entity;
+using Game.UIControllers.Common;
+using Game.UIControllers.PlayerSettingsDialog.Components.Settings;
+using Lib.Engine.Components;
+using Lib.Engine.Entity.UI.UIManagement;
+using Lib.Engine.GameData;
+using Stubs.Player;
+using Stubs.Server;
+using UnityEngine;
+using Xunit;
+using DataManager = Lib.Core.Data.DataManager;
+
+namespace Game.Tests
+{
+	// The game's text from the start: the Player's scene boots against the stand-in servers (as in BootTests) and reads
+	// the string table, the message boxes and the pre-game table from Resources/. The popups' prefabs (engine assets,
+	// not written) are built in code as UiScene builds them and put where Resources finds them: the game clears the
+	// DataManager's cache when it reconnects and then loads them again.
+	[Collection("Engine")]
+	public class GameTextTests : IDisposable
+	{
+		private const float FRAME_TIME = 1f / 30f;
+		private const string POPUP = "UIAssets/Prefabs/UI/Popups/GenericPopupDialog";
+		private const string LANGUAGE_POPUP = "UIAssets/Prefabs/PlayerSettingsDialog/SelectLanguagePopup";
+		private static readonly string[] BUTTONS = { "UIAssets/Prefabs/GenericComponents/GenericBlueButton", "UIAssets/Prefabs/GenericComponents/RedButton" };
+
+		private readonly StandInServer mServer;
+		private readonly GameObject mPrefabs;
+
+		public GameTextTests()
+		{
+			FrameLoop.Reset();
+			if (Resources.RootPath == null)
+			{
+				Resources.RootPath = Path.GetFullPath(Path.Combine(SourceDirectory(), "..", "..", "Resources"));
+			}
+			UiScene.FreshSingletons();
+			PlayerPrefs.DeleteKey("game.locale");
+			mServer = new StandInServer(new StandInServerOptions()).Start();
+
+			mPrefabs = new GameObject("Prefabs");
+			mPrefabs.SetActive(false);
+			Resources.SetAsset(POPUP, PopupPrefab());
+			GameObject button = ButtonPrefab();
+			foreach (string path in BUTTONS)
+			{
+				Resources.SetAsset(path, button);
+			}
+			Resources.SetAsset(LANGUAGE_POPUP, LanguagePopupPrefab());
+		}
+
+		public void Dispose()
+		{
+			FrameLoop.SendApplicationQuit();
+			FrameLoop.Reset();
+			mServer.Dispose();
+			foreach (string path in new string[] { POPUP, LANGUAGE_POPUP, BUTTONS[0], BUTTONS[1] })
+			{
+				Resources.SetAsset(path, null);
+			}
+			PlayerPrefs.DeleteKey("game.locale");
+			Localization.instance.currentLanguage = null;
+			Config.Inst.Init();
+			Context.Init();
+			RootView.RecreateSingleton();
+			UIManager.RecreateSingleton();
+			DataManager.RecreateSingleton();
+		}
+
+		[Fact]
+		public void DroppedGatewayShowsTheDisconnectionMessageWhoseButtonReconnectsToTheBase()
+		{
+			Boot();
+			int baseViews = Received("base: vb");
+
+			// the gateway drops: GatewayConnection.OnDisconnect reports it with the message-box type "dc"
+			global::Game.Game.Inst.OnCommsDisconnection("OnDisconnect", global::Game.Game.STANDARD_DISCONNECT_MESSAGE);
+			GenericPopupDialogController popup = null;
+			SimpleButton ok = null;
+			Assert.True(Run(delegate { return (ok = PopupButton(popup = Popup("dc"), "ok")) != null; }), "no disconnection message");
+			Assert.Equal("Disconnected", popup.HeaderLabel.text);
+			Assert.Equal("The connection to the server was lost.", popup.ContentLabel.GetComponent<UILabel>().text);
+			Assert.Equal("OK", ok.LabelComponent.GetComponent<UILabel>().text);
+
+			UiScene.Click(ok.Button);
+			Assert.True(Run(delegate { return InBaseView() && Received("base: vb") > baseViews; }), "no reconnection; the server received: " + string.Join(" | ", mServer.ReceivedMessages));
+			Assert.Null(UIManager.Inst.GetDialogPackageWithTag(RootView.Inst.GetGenericPopupTag("dc")));
+		}
+
+		[Fact]
+		public void LanguageChangeIsSavedToTheServerAndTheReloadedGameShowsItsStrings()
+		{
+			Boot();
+			Assert.Equal(new string[] { "QUIT GAME", "Do you want to quit the game?" }, QuitPopupTexts());
+
+			// the settings' language button opens the language popup, which lists the languages whose tables ship
+			GameObject settings = new GameObject("LanguageSetting");
+			UILabel current = settings.AddComponent<UILabel>();
+			PlayerSettingsButton languageButton = settings.AddComponent<PlayerSettingsButton>();
+			UiScene.Set(languageButton, "mSetting", PlayerSettingsButton.PLAYER_SETTINGS.language);
+			UiScene.Set(languageButton, "mSettingLabel", current);
+			FrameLoop.RunFrame(FRAME_TIME);
+			Assert.Equal("English", current.text);
+			UiScene.Click(languageButton);
+			RadioButton[] choices = null;
+			Assert.True(Run(delegate { return (choices = UnityEngine.Object.FindObjectsOfType<RadioButton>()).Length == 2; }), "no language popup");
+			RadioButton french = Array.Find(choices, delegate(RadioButton r) { return r.Identifier == "fr_FR"; });
+			Assert.Equal("Français", UiScene.Get<UILabel>(french, "mHeading").text);
+
+			// choosing it asks first; the confirmation saves it to the server, whose event reloads the game
+			UiScene.Click(UiScene.Get<UIEventTrigger>(french, "mEvent"));
+			SimpleButton confirm = null;
+			Assert.True(Run(delegate { return (confirm = PopupButton(Popup("LOCALE_CONFIRMATION"), "ok")) != null; }), "no confirmation");
+			UiScene.Click(confirm.Button);
+			Assert.True(Run(delegate { return Config.Inst.DEFAULT_LANGUAGE == "fr_FR"; }), "the server's language event did not come");
+			Assert.Contains(mServer.ReceivedMessages, delegate(string m) { return m.Contains("PUT player/language") && m.Contains("\"language\":\"fr_FR\""); });
+			Assert.True(Run(delegate { return InBaseView() && Received("base: vb") > 1; }), "the game did not reload");
+
+			Assert.Equal("fr_FR", PlayerPrefs.GetString("game.locale"));
+			Assert.Equal(new string[] { "QUITTER LE JEU", "Voulez-vous quitter le jeu ?" }, QuitPopupTexts());
+			Assert.Equal("Les serveurs du jeu sont en maintenance. Revenez bientôt.", Localization.instance.Get("pre_maintenance"));
+		}
+
+		// ---- the game ----
+
+		private void Boot()
+		{
+			Scene.Build();
+			// Game.Awake and Start read the settings; then they point at this test's servers
+			FrameLoop.RunFrame(FRAME_TIME);
+			Config.Inst.SetMaintenanceURL(mServer.MaintenanceUrl);
+			Config.Inst.SetServerHosts("127.0.0.1", null, null);
+			Config.Inst.SetServerPorts(mServer.GatewayPort.ToString(), null);
+			Assert.True(Run(InBaseView), "the base view did not come up; the server received: " + string.Join(" | ", mServer.ReceivedMessages));
+		}
+
+		private static bool Run(Func<bool> condition)
+		{
+			return FrameLoop.RunUntil(condition, FRAME_TIME, 60 * 30, true);
+		}
+
+		private static bool InBaseView()
+		{
+			return RootView.Inst.CurrentView is BaseView && !RootView.Inst.LoadingScreen.IsEnabled;
+		}
+
+		private int Received(string prefix)
+		{
+			return Array.FindAll(mServer.ReceivedMessages, delegate(string m) { return m.StartsWith(prefix, StringComparison.Ordinal); }).Length;
+		}
+
+		// The quit popup's title and question, as the back button opens it; its cancel button closes it again.
+		private static string[] QuitPopupTexts()
+		{
+			RootView.Inst.SpawnQuitGamePopup();
+			GenericPopupDialogController popup = null;
+			SimpleButton cancel = null;
+			Assert.True(Run(delegate { return (cancel = PopupButton(popup = Popup("quitgame"), "cancel")) != null; }), "no quit popup");
+			string[] texts = { popup.HeaderLabel.text, popup.ContentLabel.GetComponent<UILabel>().text };
+			UiScene.Click(cancel.Button);
+			Assert.True(Run(delegate { return Popup("quitgame") == null; }), "the quit popup stayed");
+			return texts;
+		}
+
+		private static GenericPopupDialogController Popup(string tag)
+		{
+			DialogPackage package = UIManager.Inst.GetDialogPackageWithTag(RootView.Inst.GetGenericPopupTag(tag));
+			return package == null ? null : package.Dialog as GenericPopupDialogController;
+		}
+
+		private static SimpleButton PopupButton(GenericPopupDialogController popup, string id)
+		{
+			if (popup == null)
+			{
+				return null;
+			}
+			return Array.Find(popup.GetComponentsInChildren<SimpleButton>(true), delegate(SimpleButton b) { return b.Button.name == id; });
+		}
+
+		// ---- prefabs, shaped as the game's ----
+
+		private GameObject Prefab(string name)
+		{
+			GameObject go = new GameObject(name);
+			go.transform.parent = mPrefabs.transform;
+			return go;
+		}
+
+		// GenericPopupDialog.prefab: header and body labels, and the button container with its table, anchor and stretch.
+		private GameObject PopupPrefab()
+		{
+			GameObject go = Prefab("GenericPopupDialog");
+			go.AddComponent<UIPanel>();
+			GenericPopupDialogController popup = go.AddComponent<GenericPopupDialogController>();
+			popup.HeaderLabel = UiScene.Child<UILabel>(go, "Header");
+			GameObject content = UiScene.Child(go, "Content");
+			content.AddComponent<UILabel>();
+			popup.ContentLabel = content.AddComponent<ContextLabelComponent>();
+			popup.ButtonContainer = UiScene.Child(go, "Buttons");
+			popup.ButtonContainer.AddComponent<UIAnchor>();
+			popup.ButtonContainer.AddComponent<UIStretch>();
+			UiScene.Child<UITable>(popup.ButtonContainer, "Table");
+			return go;
+		}
+
+		// GenericBlueButton.prefab / RedButton.prefab: the SimpleButton with its label and the MultiStateButton.
+		private GameObject ButtonPrefab()
+		{
+			GameObject go = Prefab("Button");
+			SimpleButton button = go.AddComponent<SimpleButton>();
+			button.PathComponent = go.AddComponent<ContextPathComponent>();
+			GameObject label = UiScene.Child(go, "Label");
+			label.AddComponent<UILabel>();
+			button.LabelComponent = label.AddComponent<ContextLabelComponent>();
+			button.Button = UiScene.Button(go, "Button", null, null, "selected");
+			return go;
+		}
+
+		// SelectLanguagePopup.prefab: the radio list (a radio button per language in its table) and the loading panel.
+		private GameObject LanguagePopupPrefab()
+		{
+			GameObject radio = Prefab("RadioButton");
+			RadioButton radioButton = radio.AddComponent<RadioButton>();
+			UiScene.Set(radioButton, "mHeading", UiScene.Child<UILabel>(radio, "Heading"));
+			UiScene.Set(radioButton, "mButton", UiScene.Button(radio, "Button", null, null, "selected"));
+			UiScene.Set(radioButton, "mEvent", radio.AddComponent<UIEventTrigger>());
+
+			GameObject go = Prefab("SelectLanguagePopup");
+			go.AddComponent<UIPanel>();
+			SelectLanguagePopup popup = go.AddComponent<SelectLanguagePopup>();
+			GameObject list = UiScene.Child(go, "Languages");
+			RadioButtonList radioList = list.AddComponent<RadioButtonList>();
+			UiScene.Set(radioList, "RadioPrefab", radio);
+			UiScene.Set(radioList, "LayoutTable", UiScene.Child<UITable>(list, "Table"));
+			UiScene.Set(popup, "mRadioButtonList", radioList);
+			UiScene.Set(popup, "mLoadingPanel", UiScene.Child<UIPanel>(go, "Loading"));
+			return go;
+		}
+
+		private static string SourceDirectory([CallerFilePath] string path = "")
+		{
+			return Path.GetDirectoryName(path);
+		}
+	}
+}
