@@ -1,17 +1,14 @@
 using System;
-using System.IO;
-using System.Runtime.CompilerServices;
 using Game.Entity;
 using Game.UIControllers.Common;
 using Game.UIControllers.PlayerSettingsDialog.Components.Settings;
+using Game.UIControllers.WhatsNew;
 using Lib.Engine.Components;
 using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.GameData;
-using Stubs.Player;
 using Stubs.Server;
 using UnityEngine;
 using Xunit;
-using DataManager = Lib.Core.Data.DataManager;
 
 namespace Game.Tests
 {
@@ -25,6 +22,7 @@ namespace Game.Tests
 		private const float FRAME_TIME = 1f / 30f;
 		private const string POPUP = "UIAssets/Prefabs/UI/Popups/GenericPopupDialog";
 		private const string LANGUAGE_POPUP = "UIAssets/Prefabs/PlayerSettingsDialog/SelectLanguagePopup";
+		private const string WHATS_NEW = "UIAssets/Prefabs/WhatsNew/WhatsNewDlg";
 		private static readonly string[] BUTTONS = { "UIAssets/Prefabs/GenericComponents/GenericBlueButton", "UIAssets/Prefabs/GenericComponents/RedButton" };
 
 		private readonly StandInServer mServer;
@@ -32,15 +30,8 @@ namespace Game.Tests
 
 		public GameTextTests()
 		{
-			FrameLoop.Reset();
-			if (Resources.RootPath == null)
-			{
-				Resources.RootPath = Path.GetFullPath(Path.Combine(SourceDirectory(), "..", "..", "Resources"));
-			}
-			UiScene.FreshSingletons();
+			mServer = BootTests.StartFresh();
 			PlayerPrefs.DeleteKey("game.locale");
-			mServer = new StandInServer(new StandInServerOptions()).Start();
-
 			mPrefabs = new GameObject("Prefabs");
 			mPrefabs.SetActive(false);
 			Resources.SetAsset(POPUP, PopupPrefab());
@@ -50,14 +41,13 @@ namespace Game.Tests
 				Resources.SetAsset(path, button);
 			}
 			Resources.SetAsset(LANGUAGE_POPUP, LanguagePopupPrefab());
+			Resources.SetAsset(WHATS_NEW, WhatsNewPrefab());
 		}
 
 		public void Dispose()
 		{
-			FrameLoop.SendApplicationQuit();
-			FrameLoop.Reset();
-			mServer.Dispose();
-			foreach (string path in new string[] { POPUP, LANGUAGE_POPUP, BUTTONS[0], BUTTONS[1] })
+			BootTests.Stop(mServer);
+			foreach (string path in new string[] { POPUP, LANGUAGE_POPUP, WHATS_NEW, BUTTONS[0], BUTTONS[1] })
 			{
 				Resources.SetAsset(path, null);
 			}
@@ -65,9 +55,6 @@ namespace Game.Tests
 			Localization.instance.currentLanguage = null;
 			Config.Inst.Init();
 			Context.Init();
-			RootView.RecreateSingleton();
-			UIManager.RecreateSingleton();
-			DataManager.RecreateSingleton();
 		}
 
 		[Fact]
@@ -118,6 +105,7 @@ namespace Game.Tests
 			Assert.True(Run(delegate { return Config.Inst.DEFAULT_LANGUAGE == "fr_FR"; }), "the server's language event did not come");
 			Assert.Contains(mServer.ReceivedMessages, delegate(string m) { return m.Contains("PUT player/language") && m.Contains("\"language\":\"fr_FR\""); });
 			Assert.True(Run(delegate { return InBaseView() && Received("base: vb") > 1; }), "the game did not reload");
+			CloseWhatsNew();
 
 			Assert.Equal("fr_FR", PlayerPrefs.GetString("game.locale"));
 			Assert.Equal(new string[] { "QUITTER LE JEU", "Voulez-vous quitter le jeu ?" }, QuitPopupTexts());
@@ -126,15 +114,17 @@ namespace Game.Tests
 
 		// ---- the game ----
 
+		// The boot to the base view, and What's new (the server has release notes) closed, as it keeps the popups back.
 		private void Boot()
 		{
-			Scene.Build();
-			// Game.Awake and Start read the settings; then they point at this test's servers
-			FrameLoop.RunFrame(FRAME_TIME);
-			Config.Inst.SetMaintenanceURL(mServer.MaintenanceUrl);
-			Config.Inst.SetServerHosts("127.0.0.1", null, null);
-			Config.Inst.SetServerPorts(mServer.GatewayPort.ToString(), null);
-			Assert.True(Run(InBaseView), "the base view did not come up; the server received: " + string.Join(" | ", mServer.ReceivedMessages));
+			Assert.True(BootTests.Boot(mServer, InBaseView), "the base view did not come up; the server received: " + string.Join(" | ", mServer.ReceivedMessages));
+			CloseWhatsNew();
+		}
+
+		private static void CloseWhatsNew()
+		{
+			Assert.True(Run(delegate { return UIManager.Inst.GetOpenDialogOfType<WhatsNewController>() != null; }), "What's new did not open");
+			UIManager.Inst.CloseDialogWithTag("WhatsNew");
 		}
 
 		private static bool Run(Func<bool> condition)
@@ -219,6 +209,19 @@ namespace Game.Tests
 			return go;
 		}
 
+		// WhatsNewDlg.prefab: the release notes' pages and their buttons.
+		private GameObject WhatsNewPrefab()
+		{
+			GameObject go = Prefab("WhatsNewDlg");
+			go.AddComponent<UIPanel>();
+			WhatsNewController notes = go.AddComponent<WhatsNewController>();
+			notes.mBtnNext = UiScene.Button(go, "Next", notes, "OnNextClick");
+			notes.mBtnPrev = UiScene.Button(go, "Prev", notes, "OnPrevClick");
+			notes.mImage = UiScene.Child<UITexture>(go, "Image");
+			notes.mScrollbar = UiScene.Child<UIScrollBar>(go, "Scrollbar");
+			return go;
+		}
+
 		// SelectLanguagePopup.prefab: the radio list (a radio button per language in its table) and the loading panel.
 		private GameObject LanguagePopupPrefab()
 		{
@@ -238,11 +241,6 @@ namespace Game.Tests
 			UiScene.Set(popup, "mRadioButtonList", radioList);
 			UiScene.Set(popup, "mLoadingPanel", UiScene.Child<UIPanel>(go, "Loading"));
 			return go;
-		}
-
-		private static string SourceDirectory([CallerFilePath] string path = "")
-		{
-			return Path.GetDirectoryName(path);
 		}
 	}
 }
