@@ -53,6 +53,8 @@ namespace Game.Tests
 			ExpressionManager.RecreateSingleton();
 			Singleton<Gfx>.RecreateSingleton();
 			Singleton<InputManager>.RecreateSingleton();
+			// (the analytics of an earlier test may hold its closed gateway)
+			Singleton<Lib.Engine.Analytics.AnalyticsService>.RecreateSingleton();
 			return new StandInServer(new StandInServerOptions()).Start();
 		}
 
