@@ -96,6 +96,7 @@ namespace UnityEngine
 			Time.ResetClock();
 			Input.ResetState();
 			PlayerPrefs.DeleteAll();
+			Resources.ForgetAssets();
 			Camera.ResetCurrent();
 			RenderTexture.active = null;
 			Screen.ResetSize();

@@ -1,4 +1,4 @@
-// Stand-in for Unity's Resources and TextAsset (UnityEngine): loads text/binary assets (and PNG textures, and materials from placeholder .mat files naming their shader) from the repository's Resources/ folder; other assets are absent (null) unless built in code and put here by SetAsset.
+// Stand-in for Unity's Resources and TextAsset (UnityEngine): loads text/binary assets (and PNG textures, and materials from placeholder .mat files naming their shader) from the repository's Resources/ folder; other assets are absent (null).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -48,21 +48,26 @@ namespace UnityEngine
 	public static class Resources
 	{
 		private static readonly string[] kTextExtensions = { "", ".txt", ".json", ".bytes", ".xml", ".csv", ".html", ".htm", ".yaml" };
+		private static readonly Dictionary<string, Object> sAssets = new Dictionary<string, Object>();
 		private static string sRootPath;
-		// assets built in code (prefabs are engine assets, not in the repository), found by Load under their Resources path
-		private static readonly Dictionary<string, Object> sAssets = new Dictionary<string, Object>(StringComparer.OrdinalIgnoreCase);
 
-		// Puts an asset built in code under path (without extension), as if it were in a Resources folder; null takes it away.
-		public static void SetAsset(string path, Object asset)
+		// The stand-in's own: an asset built in code (a prefab: engine assets are not in the repository) that Load finds
+		// under its path, with or without its extension, as the engine finds the assets of a Resources folder.
+		// FrameLoop.Reset forgets them.
+		public static void AddAsset(string path, Object asset)
 		{
-			if (asset == null)
-			{
-				sAssets.Remove(path);
-			}
-			else
-			{
-				sAssets[path] = asset;
-			}
+			sAssets[AssetKey(path)] = asset;
+		}
+
+		internal static void ForgetAssets()
+		{
+			sAssets.Clear();
+		}
+
+		private static string AssetKey(string path)
+		{
+			int dot = path.LastIndexOf('.');
+			return (dot > path.LastIndexOf('/') ? path.Substring(0, dot) : path).ToLowerInvariant();
 		}
 
 		// The folder that holds the assets. Found by walking up from the current directory and the program's directory to the
@@ -105,10 +110,10 @@ namespace UnityEngine
 
 		public static Object Load(string path, Type systemTypeInstance)
 		{
-			Object built;
-			if (path != null && sAssets.TryGetValue(path, out built) && systemTypeInstance.IsInstanceOfType(built))
+			Object asset;
+			if (!string.IsNullOrEmpty(path) && sAssets.TryGetValue(AssetKey(path), out asset) && systemTypeInstance.IsInstanceOfType(asset))
 			{
-				return built;
+				return asset;
 			}
 			if (string.IsNullOrEmpty(path) || RootPath == null)
 			{

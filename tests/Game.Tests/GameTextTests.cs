@@ -34,23 +34,19 @@ namespace Game.Tests
 			PlayerPrefs.DeleteKey("game.locale");
 			mPrefabs = new GameObject("Prefabs");
 			mPrefabs.SetActive(false);
-			Resources.SetAsset(POPUP, PopupPrefab());
+			Resources.AddAsset(POPUP, PopupPrefab());
 			GameObject button = ButtonPrefab();
 			foreach (string path in BUTTONS)
 			{
-				Resources.SetAsset(path, button);
+				Resources.AddAsset(path, button);
 			}
-			Resources.SetAsset(LANGUAGE_POPUP, LanguagePopupPrefab());
-			Resources.SetAsset(WHATS_NEW, WhatsNewPrefab());
+			Resources.AddAsset(LANGUAGE_POPUP, LanguagePopupPrefab());
+			Resources.AddAsset(WHATS_NEW, WhatsNewPrefab());
 		}
 
 		public void Dispose()
 		{
 			BootTests.Stop(mServer);
-			foreach (string path in new string[] { POPUP, LANGUAGE_POPUP, WHATS_NEW, BUTTONS[0], BUTTONS[1] })
-			{
-				Resources.SetAsset(path, null);
-			}
 			PlayerPrefs.DeleteKey("game.locale");
 			Localization.instance.currentLanguage = null;
 			Config.Inst.Init();
