@@ -1,4 +1,4 @@
-// Stand-in for Unity's Resources and TextAsset (UnityEngine): loads text/binary assets (and PNG textures, and materials from placeholder .mat files naming their shader) from the repository's Resources/ folder; other assets are absent (null).
+// Stand-in for Unity's Resources and TextAsset (UnityEngine): loads text/binary assets (and PNG textures, materials from placeholder .mat files naming their shader, and empty models from placeholder .fbx files) from the repository's Resources/ folder; other assets are absent (null).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -50,6 +50,7 @@ namespace UnityEngine
 		private static readonly string[] kTextExtensions = { "", ".txt", ".json", ".bytes", ".xml", ".csv", ".html", ".htm", ".yaml" };
 		private static readonly Dictionary<string, Object> sAssets = new Dictionary<string, Object>();
 		private static string sRootPath;
+		private static GameObject sModels;
 
 		// The stand-in's own: an asset built in code (a prefab: engine assets are not in the repository) that Load finds
 		// under its path, with or without its extension, as the engine finds the assets of a Resources folder.
@@ -137,6 +138,24 @@ namespace UnityEngine
 				if (file != null && !file.EndsWith(".png", StringComparison.OrdinalIgnoreCase))
 				{
 					return new TextAsset(name, File.ReadAllBytes(file));
+				}
+			}
+			if (systemTypeInstance.IsAssignableFrom(typeof(GameObject)))
+			{
+				// a model asset: its placeholder file stands for an empty mesh, imported as Unity imports a model (a GameObject
+				// with the mesh in a MeshFilter and a MeshRenderer), held out of the scene under an inactive holder
+				string model = FindFile(path, new string[] { ".fbx" });
+				if (model != null)
+				{
+					if (sModels == null || sModels.mDestroyed)
+					{
+						sModels = new GameObject("Resources");
+						sModels.SetActive(false);
+					}
+					GameObject go = new GameObject(name, typeof(MeshFilter), typeof(MeshRenderer));
+					go.GetComponent<MeshFilter>().mesh = new Mesh();
+					go.transform.parent = sModels.transform;
+					return go;
 				}
 			}
 			if (systemTypeInstance.IsAssignableFrom(typeof(Texture2D)))

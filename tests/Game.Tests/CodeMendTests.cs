@@ -7,6 +7,7 @@ using Game.Entity;
 using Game.UIControllers.FleetTabs;
 using Game.UIControllers.FleetTabs.Components;
 using Game.UIControllers.PersistentBaseHUD;
+using Game.UIControllers.WhatsNew;
 using Lib.Core.Data;
 using Lib.Core.Utils;
 using Lib.Engine.Components;
@@ -97,7 +98,12 @@ namespace Game.Tests
 		{
 			Boot();
 			Resources.AddAsset("UIAssets/Prefabs/UI/FleetTabs/FleetTabGroup.prefab", FleetTabGroupPrefab());
+			WhatsNewPrefab(mPrefabs);
 			Assert.True(BootTests.Boot(mServer, BaseViewUp), "no base view");
+			// the boot's What's new is over the HUD until the player closes it
+			WhatsNewController notes = null;
+			Assert.True(Until(delegate { notes = UIManager.Inst.GetOpenDialogOfType<WhatsNewController>(); return notes != null; }), "no What's new");
+			notes.Close();
 			mServer.SendBaseMessage("t 200 Fleet");
 			mServer.SendBaseMessage("t 201 Fleet");
 			Assert.True(Until(delegate { return UnityEngine.Object.FindObjectsOfType<FleetTabController>().Length == 2; }), "no fleet tabs");

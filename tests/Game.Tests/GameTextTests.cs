@@ -22,7 +22,6 @@ namespace Game.Tests
 		private const float FRAME_TIME = 1f / 30f;
 		private const string POPUP = "UIAssets/Prefabs/UI/Popups/GenericPopupDialog";
 		private const string LANGUAGE_POPUP = "UIAssets/Prefabs/PlayerSettingsDialog/SelectLanguagePopup";
-		private const string WHATS_NEW = "UIAssets/Prefabs/WhatsNew/WhatsNewDlg";
 		private static readonly string[] BUTTONS = { "UIAssets/Prefabs/GenericComponents/GenericBlueButton", "UIAssets/Prefabs/GenericComponents/RedButton" };
 
 		private readonly StandInServer mServer;
@@ -41,7 +40,7 @@ namespace Game.Tests
 				Resources.AddAsset(path, button);
 			}
 			Resources.AddAsset(LANGUAGE_POPUP, LanguagePopupPrefab());
-			Resources.AddAsset(WHATS_NEW, WhatsNewPrefab());
+			UiScene.WhatsNewPrefab(mPrefabs);
 		}
 
 		public void Dispose()
@@ -202,19 +201,6 @@ namespace Game.Tests
 			label.AddComponent<UILabel>();
 			button.LabelComponent = label.AddComponent<ContextLabelComponent>();
 			button.Button = UiScene.Button(go, "Button", null, null, "selected");
-			return go;
-		}
-
-		// WhatsNewDlg.prefab: the release notes' pages and their buttons.
-		private GameObject WhatsNewPrefab()
-		{
-			GameObject go = Prefab("WhatsNewDlg");
-			go.AddComponent<UIPanel>();
-			WhatsNewController notes = go.AddComponent<WhatsNewController>();
-			notes.mBtnNext = UiScene.Button(go, "Next", notes, "OnNextClick");
-			notes.mBtnPrev = UiScene.Button(go, "Prev", notes, "OnPrevClick");
-			notes.mImage = UiScene.Child<UITexture>(go, "Image");
-			notes.mScrollbar = UiScene.Child<UIScrollBar>(go, "Scrollbar");
 			return go;
 		}
 

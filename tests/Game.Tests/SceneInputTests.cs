@@ -116,15 +116,7 @@ namespace Game.Tests
 			Resources.AddAsset("UIAssets/Prefabs/UI/Popups/GenericPopupDialog", popup);
 			Resources.AddAsset("UIAssets/Prefabs/GenericComponents/GenericBlueButton", button.gameObject);
 			// the boot opens What's new (the server has release notes): the back key closes that dialog first
-			GameObject whatsNew = UiScene.Child(prefabs, "WhatsNewDlg");
-			whatsNew.AddComponent<UIPanel>();
-			WhatsNewController notes = whatsNew.AddComponent<WhatsNewController>();
-			notes.IsDismissable = true;
-			notes.mBtnNext = UiScene.Button(whatsNew, "Next", notes, "OnNextClick");
-			notes.mBtnPrev = UiScene.Button(whatsNew, "Prev", notes, "OnPrevClick");
-			notes.mImage = UiScene.Child<UITexture>(whatsNew, "Image");
-			notes.mScrollbar = UiScene.Child<UIScrollBar>(whatsNew, "Scrollbar");
-			Resources.AddAsset("UIAssets/Prefabs/WhatsNew/WhatsNewDlg", whatsNew);
+			UiScene.WhatsNewPrefab(prefabs);
 			Boot();
 			Assert.True(Frames(60, delegate { return UIManager.Inst.GetOpenDialogOfType<WhatsNewController>() != null; }), "What's new did not open");
 			Assert.False(RootView.Inst.IsQuitGameVisible());
