@@ -116,7 +116,7 @@ namespace Game.Tests
 		[Fact]
 		public void ModuleGoesFromBuildingToIdleWhenItsProcessEnds()
 		{
-			Base("t 300 Turret1 0");
+			Base("t 300 Turret01 0");
 			ModuleController module = Controller.FindObj<ModuleController>("300");
 			List<string> states = new List<string>();
 			module.OnStateChanged += delegate(string tag) { states.Add(tag); };

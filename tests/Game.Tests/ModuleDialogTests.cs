@@ -1,15 +1,24 @@
 using System;
 using Game.Controllers.Base;
 using Game.Entity;
+using Game.UIControllers.CancelProcessConfirmationDialog;
 using Game.UIControllers.Common;
+using Game.UIControllers.Common.GetResourcesComponent;
 using Game.UIControllers.Common.MultiStateButton;
+using Game.UIControllers.Common.Tab;
+using Game.UIControllers.Common.TBar;
 using Game.UIControllers.ContextMenu;
+using Game.UIControllers.ManageModuleDialog;
+using Game.UIControllers.ManageModuleDialog.Components;
 using Game.UIControllers.RecycleModuleDialog;
+using Game.UIControllers.ShipFactory.Components;
+using Game.UIControllers.TBar.Components;
 using Game.UIControllers.UpgradeModuleDialog;
 using Game.UIControllers.UpgradeModuleDialog.Components;
 using Game.UIControllers.WhatsNew;
 using Lib.Engine.Components;
 using Lib.Engine.Entity.UI.UIManagement;
+using Lib.Engine.Event;
 using Stubs.Server;
 using UnityEngine;
 using Xunit;
@@ -70,12 +79,51 @@ namespace Game.Tests
 			Assert.Null(view.Controller.FindObj("133"));
 		}
 
+		// The context menu's manage on the turret asks the server to edit it; the edit instance it sends opens the manage
+		// dialog with the turret's two weapon slots and the module components, by category. The second laser is not built
+		// yet: equipping it does nothing. The first goes into the slot the player picked; the server equips it there, and
+		// the build, enabled by the change, refits the turret.
+		[Fact]
+		public void ManageModuleDialogEquipsTheTurret()
+		{
+			ManagePrefabs();
+			BaseView view = Boot();
+
+			view.OnContextMenuClick(view.Controller.FindObj("135"), ContextMenuController.ContextButton.Manage);
+			ManageModuleV2Controller dialog = OpenDialog<ManageModuleV2Controller>(null);
+			HullSlot[] slots = null;
+			Assert.True(Until(delegate { slots = dialog.GetComponentsInChildren<HullSlot>(); return slots.Length == 2; }), "no turret slots");
+			EditModuleController edit = view.Controller.FindFirstObj<EditModuleController>();
+			Assert.Contains("base: c 135 e", mServer.ReceivedMessages);
+			Assert.Equal(new[] { "DC_00", "DC_01" }, Array.ConvertAll(slots, h => h.SlotId));
+			ItemSlotTypeByContext[] items = dialog.transform.Find("TBar/Items/Grid").GetComponentsInChildren<ItemSlotTypeByContext>();
+			Assert.Equal(new[] { "MOD_WEA_LASER_01", "MOD_WEA_LASER_02" }, Array.ConvertAll(items, i => i.Id));
+			MultiStateButton build = dialog.transform.Find("Build").GetComponent<MultiStateButton>();
+			Assert.True(Until(delegate { return !build.ButtonEnabled; }), "the build is enabled with nothing changed");
+
+			Click(slots[1]);
+			DoubleTap(items[1]);
+			// a third of a second passes
+			Until(delegate { return false; }, 10);
+			Assert.DoesNotContain(mServer.ReceivedMessages, m => m.StartsWith("base: c " + edit.Id + " e,", StringComparison.Ordinal));
+			DoubleTap(items[0]);
+			Assert.True(Until(delegate { return edit.GetComponentInSlot("DC_01") != null; }), Log());
+			Assert.Contains("base: c " + edit.Id + " e,DC_01,MOD_WEA_LASER_01", mServer.ReceivedMessages);
+			Assert.Equal("MOD_WEA_LASER_01", ((ItemSlotTypeByContext)slots[1].Occupied).Id);
+			Assert.Null(slots[0].Occupied);
+			Assert.True(Until(delegate { return build.ButtonEnabled; }), "the build is not enabled");
+
+			Click(build);
+			Assert.True(Until(delegate { return Received("base: c " + edit.Id + " y,0"); }), Log());
+			Assert.Null(UIManager.Inst.GetOpenDialogOfType<ManageModuleV2Controller>());
+		}
+
 		// The context menu's upgrade: the lab is at its highest level, its dialog says so and offers no upgrade; the ore
 		// mine's dialog offers the next level, and its upgrade button sends the upgrade, which the server starts.
 		[Fact]
 		public void UpgradeModuleDialogUpgradesTheOreMine()
 		{
-			UpgradeModuleController dialog = UpgradePrefab();
+			UpgradePrefab();
 			BaseView view = Boot();
 
 			view.OnContextMenuClick(view.Controller.FindObj("103"), ContextMenuController.ContextButton.Upgrade);
@@ -122,6 +170,43 @@ namespace Game.Tests
 			Assert.Null(view.Controller.FindObj("102"));
 		}
 
+		// The context menu's cancel on a module at work asks first. The lab researches (as the research dialog starts it),
+		// the ore mine upgrades (as the upgrade dialog starts it): no keeps the research; yes cancels it, with the full
+		// refund while its minute lasts. A minute later, the upgrade's cancel says there is no refund any more.
+		[Fact]
+		public void CancelProcessDialogCancelsTheResearchAndTheUpgrade()
+		{
+			CancelPrefab();
+			PopupPrefabs(mPrefabs);
+			BaseView view = Boot();
+			ModuleController lab = (ModuleController)view.Controller.FindObj("103");
+			ModuleController mine = (ModuleController)view.Controller.FindObj("134");
+			RootView.Inst.BaseComms.BuildVia("103", "RES_WEA_LASER_01", false);
+			RootView.Inst.BaseComms.Upgrade("134", false);
+			Assert.True(Until(delegate { return lab.GetCurrentStateTag() == "research" && mine.GetCurrentStateTag() == "upgrade"; }), Log());
+
+			view.OnContextMenuClick(lab, ContextMenuController.ContextButton.Cancel);
+			CancelProcessConfirmationDialogController dialog = (CancelProcessConfirmationDialogController)NextPopup(null);
+			Assert.True(dialog.RefundContainer.activeSelf && !dialog.NoRefundContainer.activeSelf, "no full refund offered");
+			PopupButton(dialog, "no");
+			view.OnContextMenuClick(lab, ContextMenuController.ContextButton.Cancel);
+			dialog = (CancelProcessConfirmationDialogController)NextPopup(dialog);
+			Assert.Equal("research", lab.GetCurrentStateTag());
+			Assert.DoesNotContain("base: c 103 c,research", mServer.ReceivedMessages);
+			PopupButton(dialog, "yes");
+			Assert.True(Until(delegate { return lab.GetCurrentStateTag() == "idle"; }), Log());
+			Assert.Contains("base: c 103 c,research", mServer.ReceivedMessages);
+
+			// a minute passes
+			FrameLoop.RunFrame(61f);
+			view.OnContextMenuClick(mine, ContextMenuController.ContextButton.Cancel);
+			dialog = (CancelProcessConfirmationDialogController)NextPopup(dialog);
+			Assert.True(dialog.NoRefundContainer.activeSelf && !dialog.RefundContainer.activeSelf, "a full refund offered after its time");
+			PopupButton(dialog, "yes");
+			Assert.True(Until(delegate { return mine.GetCurrentStateTag() == "idle"; }), Log());
+			Assert.Contains("base: c 134 c,upgrade", mServer.ReceivedMessages);
+		}
+
 		private RecycleModuleController OpenRecycle(BaseView view, string moduleId, RecycleModuleController previous)
 		{
 			view.OnContextMenuClick(view.Controller.FindObj(moduleId), ContextMenuController.ContextButton.Upgrade);
@@ -145,9 +230,15 @@ namespace Game.Tests
 			return (BaseView)RootView.Inst.CurrentView;
 		}
 
-		private static bool Until(Func<bool> condition)
+		private static bool Until(Func<bool> condition, int frames = 300)
 		{
-			return FrameLoop.RunUntil(condition, FRAME, 300, true);
+			return FrameLoop.RunUntil(condition, FRAME, frames, true);
+		}
+
+		// A double tap on an item of a list, as the InputManager hands it to the item under the finger.
+		private static void DoubleTap(Item item)
+		{
+			((IEvent)item).OnInputChanged(11);
 		}
 
 		private bool Received(string message)
@@ -191,7 +282,7 @@ namespace Game.Tests
 
 		// UpgradeModuleDialog.prefab: the module's name, the next level's (or the top level's) part with its cost panel
 		// and upgrade buttons, the stats and requirements tables, and the recycle button.
-		private UpgradeModuleController UpgradePrefab()
+		private void UpgradePrefab()
 		{
 			GameObject root = Child(mPrefabs, "UpgradeModuleDialog");
 			root.AddComponent<UIPanel>();
@@ -215,7 +306,135 @@ namespace Game.Tests
 			dialog.mReqsPanel.mUpgradeReqsTable = Child<UITable>(dialog.mReqsPanel.gameObject, "Table");
 			Child<ContextLabelComponent>(dialog.mReqsPanel.mUpgradeReqsTable.gameObject, "Requirement");
 			Resources.AddAsset("UIAssets/Prefabs/UI/Dialogs/UpgradeModule/UpgradeModuleDialog.prefab", root);
-			return dialog;
+		}
+
+		// ManageModuleV2Dialog.prefab, with the parts it loads: the turret's slot group (Turret01.prefab, placeholders that
+		// load the weapon slot prefab), the items, categories and tabs of its bar, and the build buttons.
+		private void ManagePrefabs()
+		{
+			GameObject root = Child(mPrefabs, "ManageModuleV2Dialog");
+			root.AddComponent<UIPanel>();
+			GameObject bar = Child(root, "TBar");
+			DoubleiController tbar = bar.AddComponent<DoubleiController>();
+			ManageModuleV2Controller dialog = root.AddComponent<ManageModuleV2Controller>();
+			dialog.IsDismissable = true;
+			dialog.IsFullscreen = true;
+			Set(dialog, "mDoubleIController", tbar);
+			ContextPathComponent buildPath = Child<ContextPathComponent>(root, "BuildPath");
+			Set(dialog, "mBuildPathComponent", buildPath);
+			ContextBindDispatchComponent changed = Child<ContextBindDispatchComponent>(buildPath.gameObject, "Changed");
+			Set(changed, "BindString", "[changed]");
+			Set(changed, "DynamicBind", true);
+			Set(dialog, "mChangedListener", changed);
+			Set(dialog, "mGetResourcesComponent", Child<GetResourcesComponent>(root, "GetResources"));
+			Set(dialog, "mBuildButtons", new MultiStateButton[] { Button(root, "Build", dialog, "OnBuildPressed"), Button(root, "Instant", dialog, "OnInstantPressed") });
+
+			GameObject categories = Child(bar, "Categories");
+			categories.AddComponent<UIPanel>();
+			categories.AddComponent<UIScrollView>();
+			CategoryScrollerManager categoryScroller = categories.AddComponent<CategoryScrollerManager>();
+			categoryScroller.mLayoutGrid = Child<UIGrid>(categories, "Grid");
+			categoryScroller.mEnableWhenNoItems = new GameObject[0];
+			categoryScroller.mDisableWhenNoItems = new GameObject[0];
+			Set(tbar, "mCategoryScroller", categoryScroller);
+			GameObject itemList = Child(bar, "Items");
+			ItemScrollerManager itemScroller = itemList.AddComponent<ItemScrollerManager>();
+			itemScroller.mLayoutGrid = Child<UIGrid>(itemList, "Grid");
+			itemScroller.mScroller = itemList.AddComponent<UIScrollView>();
+			itemScroller.mDialogManager = dialog;
+			Set(tbar, "mItemScroller", itemScroller);
+			TabManager tabs = Child<TabManager>(bar, "Tabs");
+			tabs.mTabLayoutTable = Child<UITable>(tabs.gameObject, "Table");
+			tabs.mCategoryScroller = categoryScroller;
+			tabs.mCategoryColors = new Color[(int)TBarHelper.CATEGORY_FILTERS._LastDoNotUse];
+			Set(tbar, "mTabManager", tabs);
+			Set(tbar, "mTabCategoryLabel", Child<UILabel>(bar, "TabCategory"));
+			Set(tbar, "mSlotGroupContainer", Child(bar, "SlotGroup"));
+			ModuleSimpleSlotGroupManager slotGroups = Child<ModuleSimpleSlotGroupManager>(bar, "SlotGroupManager");
+			slotGroups.mDialog = dialog;
+			Set(tbar, "mSlotGroupManager", slotGroups);
+			DetailsPanel details = Child<DetailsPanel>(bar, "Details");
+			details.mContextPath = details.gameObject.AddComponent<ContextPathComponent>();
+			details.mParentDialog = dialog;
+			Set(tbar, "mDetailsPanelContext", details);
+			TabGroupManager detailTabs = Child<TabGroupManager>(bar, "DetailTabs");
+			detailTabs.mLayouGrid = detailTabs.gameObject.AddComponent<UIGrid>();
+			detailTabs.mTabs = new Tab[] { DetailTab(detailTabs, "ship"), DetailTab(detailTabs, "item") };
+			Set(tbar, "mDetailsPanelTabManager", detailTabs);
+			Set(tbar, "mStatsList", Child<ModifiableStatsList>(bar, "Stats"));
+			Set(tbar, "mStatsListPath", Child<ContextPathComponent>(bar, "StatsPath"));
+
+			GameObject item = Child(mPrefabs, "Item");
+			item.AddComponent<UIWidget>();
+			item.AddComponent<BoxCollider>();
+			ItemSlotTypeByContext itemSlot = item.AddComponent<ItemSlotTypeByContext>();
+			itemSlot.mContextPath = item.AddComponent<ContextPathComponent>();
+			itemSlot.mAcceptableDropSlots = new TBarHelper.SLOT_TYPE[0];
+			itemSlot.mIcon = Child<UISprite>(item, "Icon");
+			itemSlot.mLabel = Child<UILabel>(item, "Label");
+			Set(tbar, "mItemPrefab", item);
+			GameObject category = Child(mPrefabs, "Category");
+			Category categoryButton = category.AddComponent<Category>();
+			categoryButton.mLabel = Child<UILabel>(category, "Label");
+			categoryButton.mButton = category.AddComponent<UIButton>();
+			categoryButton.mContextPath = category.AddComponent<ContextPathComponent>();
+			Set(tbar, "mCategoryPrefab", category);
+			GameObject tab = Child(mPrefabs, "Tab");
+			CategoryFilterTab filterTab = tab.AddComponent<CategoryFilterTab>();
+			filterTab.mButton = tab.AddComponent<UIButton>();
+			filterTab.mLabel = Child<UILabel>(tab, "Label");
+			filterTab.mSelectedImage = Child(tab, "Selected");
+			Set(tbar, "mTabPrefab", tab);
+			Resources.AddAsset("UIAssets/Prefabs/ManageModule/ManageModuleV2Dialog.prefab", root);
+
+			GameObject group = Child(mPrefabs, "Turret01");
+			group.AddComponent<UIWidget>();
+			ModuleSlotGroup slots = group.AddComponent<ModuleSlotGroup>();
+			slots.mContextPath = group.AddComponent<ContextPathComponent>();
+			slots.mSlots = new ItemSlot[0];
+			slots.mItemPrefab = item;
+			for (int i = 0; i < 2; i++)
+			{
+				PlaceHolderSlot placeholder = Child<PlaceHolderSlot>(group, "Placeholder" + i);
+				placeholder.gameObject.AddComponent<UIWidget>();
+				placeholder.mType = TBarHelper.SLOT_TYPE.DC;
+				placeholder.mSlotNumber = i;
+				placeholder.mContainer = slots;
+			}
+			Resources.AddAsset("UIAssets/Prefabs/ManageModule/Modules/Turret01.prefab", group);
+			GameObject weaponSlot = Child(mPrefabs, "WeaponSlot _DC");
+			weaponSlot.AddComponent<UIWidget>();
+			weaponSlot.AddComponent<BoxCollider>();
+			HullSlot hullSlot = weaponSlot.AddComponent<HullSlot>();
+			hullSlot.mType = TBarHelper.SLOT_TYPE.DC;
+			hullSlot.mStretch = weaponSlot.AddComponent<UIStretch>();
+			Button(weaponSlot, "Frame", null, null, "selected");
+			Resources.AddAsset("UIAssets/Prefabs/HullSlots/WeaponSlot _DC.prefab", weaponSlot);
+		}
+
+		private static Tab DetailTab(TabGroupManager manager, string id)
+		{
+			Tab tab = Child<Tab>(manager.gameObject, id);
+			tab.mTabId = id;
+			tab.mLabel = new UILabel[0];
+			tab.mSelected = Button(tab.gameObject, "Button", tab, "OnTabClicked", "selected");
+			return tab;
+		}
+
+		// CancelProcessConfirmationDialog.prefab: the generic popup's parts, the texts with and without refund, the cost.
+		private void CancelPrefab()
+		{
+			GameObject root = Child(mPrefabs, "CancelProcessConfirmationDialog");
+			root.AddComponent<UIPanel>();
+			CancelProcessConfirmationDialogController dialog = root.AddComponent<CancelProcessConfirmationDialogController>();
+			PopupWidgets(dialog);
+			dialog.RefundContainer = Child(root, "Refund");
+			dialog.NoRefundContainer = Child(root, "NoRefund");
+			dialog.NoRefundContentLabel = Child<ContextLabelComponent>(dialog.NoRefundContainer, "Content");
+			dialog.CostPath = Child<ContextPathComponent>(dialog.RefundContainer, "Cost");
+			dialog.CostObjectType = Child(dialog.CostPath.gameObject, "Type");
+			dialog.CostObjectBreakdown = Child(dialog.CostPath.gameObject, "Breakdown");
+			Resources.AddAsset("UIAssets/Prefabs/UI/Popups/CancelProcessConfirmationDialog.prefab", root);
 		}
 
 		// RecycleDialog.prefab: the text on what the recycle gives back, recycle and cancel.
