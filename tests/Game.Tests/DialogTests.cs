@@ -216,6 +216,8 @@ namespace Game.Tests
 			Click(plating.Selected);
 			Click(costs.mResearch.GetComponentInChildren<MultiStateButton>());
 			Assert.True(mScene.Pump(delegate { return UIManager.Inst.GetDialogPackageWithTag(RootView.Inst.GetGenericPopupTag("nres")) != null; }), "no message for the research denied");
+			// the message's context: the lab it is about, and the item denied
+			Assert.Equal("Naval Research Lab", Context.Root["dialogs.nres.type.name"]);
 			Assert.Equal("RES_ARM_PLATE_01", Context.Root["dialogs.nres.obj.type"]);
 			Assert.Equal("idle", lab.GetCurrentStateTag());
 

@@ -524,7 +524,7 @@ namespace Game.Entity
         {
             string contextStr = StringUtil.EmptyStringBuilder.Append("/dialogs.").Append(messageType).ToString();
             Context tContext = Context.Root.Get(contextStr);
-            tContext["_inherits"] = StringUtil.EmptyStringBuilder.Append("/instances.base.").Append(instanceTarget).ToString();
+            tContext["_inherits"] = StringUtil.EmptyStringBuilder.Append(">/instances.base.").Append(instanceTarget).ToString();
             if (!string.IsNullOrEmpty(objTarget))
             {
                 tContext.ClearData("obj");
