@@ -208,7 +208,7 @@ namespace Lib.Core.Utils
 		{
 			mExternalLoginActivityOpen = false;
 			mPendingAccountType = AccountType.FACEBOOK;
-			CompleteLogin(SocialNetwork.FACEBOOK, AUTH_TYPE_ACCESS_TOKEN, token);
+			CompleteLogin(SocialNetwork.FACEBOOK_GAMEPLAY, AUTH_TYPE_ACCESS_TOKEN, token);
 		}
 
 		public void OnSELVAVOWebLogin(string token)
@@ -243,6 +243,11 @@ namespace Lib.Core.Utils
 			else if (mOnFailed != null)
 			{
 				mOnFailed();
+			}
+			else if (mOnLoggedIn != null)
+			{
+				// the game's own sign-in: the player picks an account again
+				InitAccountLogin(false, mOnLoggedIn);
 			}
 		}
 
