@@ -142,7 +142,7 @@ namespace Stubs.Server
 		private void Authenticate(UserInfo user)
 		{
 			StandInServerOptions options = mServer.Options;
-			mServer.OnMessageReceived("gateway", "AUTHENTICATE " + user.authPlatform + " " + user.authType + " v" + user.clientVersion + " " + user.clientTechnology);
+			mServer.OnMessageReceived("gateway", "AUTHENTICATE " + user.authPlatform + " " + user.authType + " v" + user.clientVersion + " " + user.clientTechnology + (string.IsNullOrEmpty(user.trackingIds) ? string.Empty : " " + user.trackingIds));
 
 			AuthenticationResponse response = new AuthenticationResponse();
 			if (options.RefuseLoginCode != null)
