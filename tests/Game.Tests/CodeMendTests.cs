@@ -49,8 +49,10 @@ namespace Game.Tests
 		}
 
 		// Game.Logout reloads to the account selection: the play-now dialog, no new login until the player picks. Play
-		// now signs in a guest; log in opens the Google sign-in, whose answer (through GameClientManager, as the Android
-		// activity sends it) signs in with Google. Each login comes back to the base view.
+		// now signs in a guest; log in opens the Google sign-in, whose answer (through the scene's GameClientManager, as
+		// the Android activity sends it) signs in with Google; a sign-in cancelled there comes back to the selection.
+		// Each login comes back to the base view. (The dialog's code has these two choices only: its Facebook and
+		// Belvora icons are fields that nothing reads; those sign-ins are the account linking's.)
 		[Fact]
 		public void LogoutOpensAccountSelectionThatSignsInAsGuestOrWithGoogle()
 		{
@@ -65,10 +67,16 @@ namespace Game.Tests
 			Assert.True(Until(delegate { return Count("gateway: AUTHENTICATE GUEST guest_token") == 2 && BaseViewUp(); }), string.Join(" | ", mServer.ReceivedMessages));
 			Assert.Null(UnityEngine.Object.FindObjectOfType<PlayNowDialogController>());
 
+			// a sign-in the player backs out of (the host's cancel) comes back to the account selection
 			dialog = LogoutToAccountSelection();
 			dialog.gameObject.SendMessage("OnLoginPress", SendMessageOptions.RequireReceiver);
 			Assert.True(Until(delegate { return UserAccountManager.Inst.ExternalLoginActivityOpen; }), "the Google sign-in did not open");
-			new GameObject("GameClientManager").AddComponent<GameClientManager>().OnGooglePlusLoginComplete("google-id-token");
+			GameObject host = GameObject.Find("GameClientManager");
+			host.SendMessage("CancelWebLogin", null, SendMessageOptions.RequireReceiver);
+			Assert.True(Until(delegate { return (dialog = UnityEngine.Object.FindObjectOfType<PlayNowDialogController>()) != null; }), "no account selection after the cancel");
+			dialog.gameObject.SendMessage("OnLoginPress", SendMessageOptions.RequireReceiver);
+			Assert.True(Until(delegate { return UserAccountManager.Inst.ExternalLoginActivityOpen; }), "the Google sign-in did not open again");
+			host.SendMessage("OnGooglePlusLoginComplete", "google-id-token", SendMessageOptions.RequireReceiver);
 			Assert.True(Until(delegate { return Count("gateway: AUTHENTICATE GOOGLE_PLAY_GAMES id_token") == 1 && BaseViewUp(); }), string.Join(" | ", mServer.ReceivedMessages));
 			Assert.Equal(UserAccountManager.AccountType.GOOGLE, UserAccountManager.Inst.CurrentAccountType);
 		}

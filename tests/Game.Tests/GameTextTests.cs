@@ -20,9 +20,7 @@ namespace Game.Tests
 	public class GameTextTests : IDisposable
 	{
 		private const float FRAME_TIME = 1f / 30f;
-		private const string POPUP = "UIAssets/Prefabs/UI/Popups/GenericPopupDialog";
 		private const string LANGUAGE_POPUP = "UIAssets/Prefabs/PlayerSettingsDialog/SelectLanguagePopup";
-		private static readonly string[] BUTTONS = { "UIAssets/Prefabs/GenericComponents/GenericBlueButton", "UIAssets/Prefabs/GenericComponents/RedButton" };
 
 		private readonly StandInServer mServer;
 		private readonly GameObject mPrefabs;
@@ -33,12 +31,7 @@ namespace Game.Tests
 			PlayerPrefs.DeleteKey("game.locale");
 			mPrefabs = new GameObject("Prefabs");
 			mPrefabs.SetActive(false);
-			Resources.AddAsset(POPUP, PopupPrefab());
-			GameObject button = ButtonPrefab();
-			foreach (string path in BUTTONS)
-			{
-				Resources.AddAsset(path, button);
-			}
+			UiScene.PopupPrefabs(mPrefabs);
 			Resources.AddAsset(LANGUAGE_POPUP, LanguagePopupPrefab());
 			UiScene.WhatsNewPrefab(mPrefabs);
 		}
@@ -70,6 +63,25 @@ namespace Game.Tests
 			UiScene.Click(ok.Button);
 			Assert.True(Run(delegate { return InBaseView() && Received("base: vb") > baseViews; }), "no reconnection; the server received: " + string.Join(" | ", mServer.ReceivedMessages));
 			Assert.Null(UIManager.Inst.GetDialogPackageWithTag(RootView.Inst.GetGenericPopupTag("dc")));
+
+			// the idle timeout (600 s, here 2 s): each touch puts it off; after 2 s without one the game closes the
+			// connection with the message-box type "to", whose button reconnects too
+			CloseWhatsNew();
+			UiScene.Set(global::Game.Game.Inst, "GAME_TIMEOUT", 2);
+			for (int i = 0; i < 4; i++)
+			{
+				InputSimulator.SetMousePosition(new Vector3(200, 200, 0));
+				InputSimulator.PressMouseButton(0);
+				FrameLoop.RunUntil(delegate { return false; }, FRAME_TIME, 2, true);
+				InputSimulator.ReleaseMouseButton(0);
+				Assert.False(Run(delegate { return Popup("to") != null; }, 30), "timed out while touched");
+			}
+			Assert.True(Run(delegate { return (ok = PopupButton(popup = Popup("to"), "ok")) != null; }), "no timeout message");
+			Assert.Equal("Welcome back", popup.HeaderLabel.text);
+			Assert.Equal("You were away for a while, so the game closed the connection.", popup.ContentLabel.GetComponent<UILabel>().text);
+			baseViews = Received("base: vb");
+			UiScene.Click(ok.Button);
+			Assert.True(Run(delegate { return InBaseView() && Received("base: vb") > baseViews; }), "no reconnection after the timeout");
 		}
 
 		[Fact]
@@ -122,9 +134,9 @@ namespace Game.Tests
 			UIManager.Inst.CloseDialogWithTag("WhatsNew");
 		}
 
-		private static bool Run(Func<bool> condition)
+		private static bool Run(Func<bool> condition, int frames = 60 * 30)
 		{
-			return FrameLoop.RunUntil(condition, FRAME_TIME, 60 * 30, true);
+			return FrameLoop.RunUntil(condition, FRAME_TIME, frames, true);
 		}
 
 		private static bool InBaseView()
@@ -171,36 +183,6 @@ namespace Game.Tests
 		{
 			GameObject go = new GameObject(name);
 			go.transform.parent = mPrefabs.transform;
-			return go;
-		}
-
-		// GenericPopupDialog.prefab: header and body labels, and the button container with its table, anchor and stretch.
-		private GameObject PopupPrefab()
-		{
-			GameObject go = Prefab("GenericPopupDialog");
-			go.AddComponent<UIPanel>();
-			GenericPopupDialogController popup = go.AddComponent<GenericPopupDialogController>();
-			popup.HeaderLabel = UiScene.Child<UILabel>(go, "Header");
-			GameObject content = UiScene.Child(go, "Content");
-			content.AddComponent<UILabel>();
-			popup.ContentLabel = content.AddComponent<ContextLabelComponent>();
-			popup.ButtonContainer = UiScene.Child(go, "Buttons");
-			popup.ButtonContainer.AddComponent<UIAnchor>();
-			popup.ButtonContainer.AddComponent<UIStretch>();
-			UiScene.Child<UITable>(popup.ButtonContainer, "Table");
-			return go;
-		}
-
-		// GenericBlueButton.prefab / RedButton.prefab: the SimpleButton with its label and the MultiStateButton.
-		private GameObject ButtonPrefab()
-		{
-			GameObject go = Prefab("Button");
-			SimpleButton button = go.AddComponent<SimpleButton>();
-			button.PathComponent = go.AddComponent<ContextPathComponent>();
-			GameObject label = UiScene.Child(go, "Label");
-			label.AddComponent<UILabel>();
-			button.LabelComponent = label.AddComponent<ContextLabelComponent>();
-			button.Button = UiScene.Button(go, "Button", null, null, "selected");
 			return go;
 		}
 

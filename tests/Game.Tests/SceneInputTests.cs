@@ -94,7 +94,7 @@ namespace Game.Tests
 		}
 
 		// The device's back key (Escape) closes the open dialog first (the boot's What's new); in the base view with no
-		// dialog open it asks whether to quit: the popup opens with its two buttons.
+		// dialog open it asks whether to quit: the popup opens with its two buttons, and yes quits.
 		[Fact]
 		public void TheBackKeyOpensTheQuitPopup()
 		{
@@ -128,7 +128,11 @@ namespace Game.Tests
 			GenericPopupDialogController opened = null;
 			Assert.True(Frames(60, delegate { opened = UIManager.Inst.GetOpenDialogOfType<GenericPopupDialogController>(); return opened != null && RootView.Inst.IsQuitGameVisible(); }), "the quit popup did not open");
 			Assert.NotNull(opened.transform.Find("Buttons/Table/cancel"));
-			Assert.NotNull(opened.transform.Find("Buttons/Table/yes"));
+			// yes quits the game (half a second later, behind the loading screen)
+			UiScene.Click(opened.transform.Find("Buttons/Table/yes"));
+			Assert.False(FrameLoop.QuitRequested);
+			Assert.True(Frames(60, delegate { return FrameLoop.QuitRequested; }), "the game did not quit");
+			Assert.True(RootView.Inst.LoadingScreen.IsEnabled);
 		}
 
 		private static void BackKey()
