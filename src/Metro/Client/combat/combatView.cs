@@ -359,6 +359,8 @@ namespace Game
         {
             base.InitGfx();
             mCombatRadius = (float)Context.Root["global.vars.combatRadius"];
+            mRadarDisplay = new global::Game.Visual.RadarDisplay();
+            mRadarDisplay.Init(mGameCamera);
         }
 
         void LoadCombatBounds()
