@@ -197,10 +197,14 @@ namespace Stubs.Server
 					GPFrameworkApiResponse response = new GPFrameworkApiResponse();
 					response.correlationId = request.correlationId;
 					response.success = true;
-					// the framework's answer to the endpoint and its parameters from the answer table; an empty JSON object otherwise
-					List<string> answers = mServer.Answers.Answer("framework", request.endpointId + " " + string.Join(" ", request.@params), mServer.Options.PlayerId);
+					// the framework's answer to the endpoint, its parameters and its data from the answer table; an empty JSON object
+					// otherwise. Answers "@base ..." go out on that service (the language change's event "v -1 lang <code>").
+					List<string> answers = mServer.Answers.Answer("framework", request.endpointId + " " + string.Join(" ", request.@params) + " " + (request.dataSpecified ? request.data : string.Empty), mServer.Options.PlayerId);
+					List<string> events = answers.FindAll(delegate(string a) { return a.StartsWith("@"); });
+					answers.RemoveAll(delegate(string a) { return a.StartsWith("@"); });
 					response.data = answers.Count > 0 ? answers[0] : "{}";
 					Send(ActionHandler.GP, (int)GPActions.GP_FRAMEWORK_RESPONSE, Encode(response), false);
+					Reply("framework", 0, events);
 					break;
 				}
 				case GPActions.GP_LOG_GENERIC_EVENT_MESSAGE:
