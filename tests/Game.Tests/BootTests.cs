@@ -83,6 +83,8 @@ namespace Game.Tests
 			Singleton<InputManager>.RecreateSingleton();
 			// (the analytics of an earlier test may hold its closed gateway)
 			Singleton<Lib.Engine.Analytics.AnalyticsService>.RecreateSingleton();
+			// (and the settings that an earlier test's player changed)
+			Singleton<Lib.Engine.ClientSettings.ClientSettingsManager>.RecreateSingleton();
 			// the gateway gives another player id than the settings' (1001)
 			StandInServerOptions options = new StandInServerOptions();
 			options.PlayerId = "2002";
