@@ -1,4 +1,4 @@
-// Stand-in for Unity's Resources and TextAsset (UnityEngine): loads text/binary assets (and PNG textures, materials from placeholder .mat files naming their shader, and empty models from placeholder .fbx files) from the repository's Resources/ folder; other assets are absent (null).
+// Stand-in for Unity's Resources and TextAsset (UnityEngine): loads text/binary assets (and PNG textures, materials from placeholder .mat files naming their shader, empty models from placeholder .fbx files, and empty sound clips from placeholder .wav files) from the repository's Resources/ folder; other assets are absent (null).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -157,6 +157,13 @@ namespace UnityEngine
 					go.transform.parent = sModels.transform;
 					return go;
 				}
+			}
+			if (systemTypeInstance.IsAssignableFrom(typeof(AudioClip)) && FindFile(path, new string[] { ".wav" }) != null)
+			{
+				// a sound asset: its placeholder file (a blank sound) is imported as an empty clip
+				AudioClip clip = new AudioClip();
+				clip.name = name;
+				return clip;
 			}
 			if (systemTypeInstance.IsAssignableFrom(typeof(Texture2D)))
 			{

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Game.Entity;
 using Game.Entity.Base;
 using Game.UIControllers.Common.MultiStateButton;
@@ -41,12 +42,18 @@ namespace Game.Tests
 			return FrameLoop.RunUntil(done, FRAME_TIME, frames, true);
 		}
 
-		// The bank of the music that MusicManager plays, or loads to play.
+		// The bank of the music that MusicManager plays (its clip loaded, from the placeholder audio/blank.wav).
 		private static string Music()
 		{
-			MusicManager music = Singleton<MusicManager>.Inst;
-			AudioEventDescr e = music.CurrentlyPlayingEvent ?? music.CurrentlyLoadingEvent;
+			AudioEventDescr e = Singleton<MusicManager>.Inst.CurrentlyPlayingEvent;
 			return e != null ? e.BankObject.Bank : null;
+		}
+
+		// The music's sources that play.
+		private static AudioSource[] MusicSources()
+		{
+			List<SoundObject> music = UiScene.Get<List<SoundObject>>(Singleton<MusicManager>.Inst, "mMusicPlaying");
+			return music.ConvertAll(so => so.GetComponent<AudioSource>()).FindAll(source => source.isPlaying).ToArray();
 		}
 
 		// The music follows the view (base, sector, base again), the view set on the mixer as RootView's On*ViewLoaded set
@@ -58,6 +65,7 @@ namespace Game.Tests
 		{
 			BootToBase();
 			Assert.True(Frames(delegate { return Music() == "musicbase"; }), "music: " + Music());
+			AudioSource playing = Assert.Single(MusicSources());
 			mServer.SendBaseMessage("cls interface volume=0.5");
 			Assert.True(Frames(delegate { return global::AudioSettings.Inst.GlobalVolume == 0.5f; }), "no cls");
 			Assert.False(global::AudioSettings.Inst.MuteMusic);
@@ -83,6 +91,8 @@ namespace Game.Tests
 			Assert.Null(Music());
 			Frames(delegate { return false; }, 30);
 			Assert.Null(Music());
+			Assert.Empty(MusicSources());
+			Assert.False(playing.isPlaying);
 		}
 
 		// The store's construct button in the base (ConstructModuleDetails.OnConstructModuleClick) asks the base for a
