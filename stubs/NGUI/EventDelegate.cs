@@ -160,7 +160,8 @@ public class EventDelegate
 		return mMethodName ?? "[delegate]";
 	}
 
-	// Runs every enabled delegate of the list (a copy, so callbacks may edit the list); one-shot ones are removed.
+	// Runs every delegate of the list (a copy, so callbacks may edit the list), as NGUI does also for a target that is
+	// disabled (a behaviour that turns its Update off still takes its buttons' clicks); one-shot ones are removed.
 	public static void Execute(List<EventDelegate> list)
 	{
 		if (list == null)
@@ -179,10 +180,7 @@ public class EventDelegate
 			{
 				list.Remove(del);
 			}
-			if (del.isEnabled)
-			{
-				del.Execute();
-			}
+			del.Execute();
 		}
 	}
 
