@@ -4,6 +4,7 @@ using Lib.Core.Process;
 using Lib.Core.Utils;
 using Lib.Engine.ClientSettings;
 using Lib.Engine.Entity.UI.UIManagement;
+using Lib.Engine.GameData;
 using Lib.Engine.Graphics;
 using UnityEngine;
 
@@ -125,7 +126,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
                     {
                         string keybind;
                         Singleton<ClientSettingsManager>.Inst.TryGetSetting("interface." + mSetting, out keybind);
-                        mSettingLabel.text = "[/s.common_combat_keybinds_categories_" + keybind.ToLower() + "]";
+                        mSettingLabel.text = Context.Root.Process("[/s.common_combat_keybinds_categories_" + keybind.ToLower() + "]");
                     }
                     break;
                 case PLAYER_SETTINGS.volume:
@@ -242,7 +243,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
             string keybind;
             if(Singleton<ClientSettingsManager>.Inst.TryGetSetting("interface." + PLAYER_SETTINGS.keybind, out keybind))
             {
-                mSettingLabel.text = "[/s.common_combat_keybinds_categories_" + keybind.ToLower() + "]";
+                mSettingLabel.text = Context.Root.Process("[/s.common_combat_keybinds_categories_" + keybind.ToLower() + "]");
             }
         }
 

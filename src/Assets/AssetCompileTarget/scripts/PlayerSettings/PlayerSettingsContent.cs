@@ -77,7 +77,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
                     if (button.Switch != null)
                     {
                         button.Switch.Selected = framework.NotificationSettings[button.SettingKey];
-                        if (button.Switch.Selected)
+                        if (!button.Switch.Selected)
                             count++;
                     }
                 }

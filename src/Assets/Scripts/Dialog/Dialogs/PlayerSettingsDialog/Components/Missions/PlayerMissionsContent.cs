@@ -26,7 +26,8 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Missions
 		// -- Method --
 		private void Start()
 		{
-			string startMissionId = (mDialogController as MissionsDialogController).StartMissionId;
+			MissionsDialogController missionsDialog = mDialogController as MissionsDialogController;
+			string startMissionId = missionsDialog != null ? missionsDialog.StartMissionId : null;
 
 			if (!string.IsNullOrEmpty(startMissionId))
 			{
