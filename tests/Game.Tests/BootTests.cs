@@ -77,6 +77,8 @@ namespace Game.Tests
 			RootView.RecreateSingleton();
 			UIManager.RecreateSingleton();
 			DataManager.RecreateSingleton();
+			// (the game data's objects keep their values in static tables, which every load of the data fills further)
+			ObjectContext.ResetStaticData();
 			ExpressionManager.RecreateSingleton();
 			DescrManager.RecreateSingleton();
 			Singleton<Gfx>.RecreateSingleton();
@@ -85,6 +87,9 @@ namespace Game.Tests
 			Singleton<Lib.Engine.Analytics.AnalyticsService>.RecreateSingleton();
 			// (and the settings that an earlier test's player changed)
 			Singleton<Lib.Engine.ClientSettings.ClientSettingsManager>.RecreateSingleton();
+			// (and the sound channels and music, which played on the earlier test's scene)
+			Singleton<Lib.Engine.Audio.AudioEngine>.RecreateSingleton();
+			Singleton<Lib.Engine.Audio.MusicManager>.RecreateSingleton();
 			// the gateway gives another player id than the settings' (1001)
 			StandInServerOptions options = new StandInServerOptions();
 			options.PlayerId = "2002";
