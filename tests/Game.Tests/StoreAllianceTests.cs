@@ -1,0 +1,193 @@
+using System;
+using Game.Controllers.Base;
+using Game.Entity;
+using Game.UIControllers;
+using Game.UIControllers.BuyCoins;
+using Game.UIControllers.BuyCoins.Components;
+using Game.UIControllers.WhatsNew;
+using Lib.Engine.Components;
+using Lib.Engine.Entity.UI.UIManagement;
+using Lib.Engine.GameData;
+using Stubs.Server;
+using UnityEngine;
+using Xunit;
+using static Game.Tests.UiScene;
+
+namespace Game.Tests
+{
+	// The store's tabs, the coin store and its new-user sale, and the alliance dialog with its model: each from the call
+	// the game makes (the boot, RootView's spawn calls, the server's messages), with the stand-in server's answers and
+	// prefabs built as they hold their widgets.
+	[Collection("Engine")]
+	public class StoreAllianceTests : IDisposable
+	{
+		private const float FRAME = 1f / 30f;
+
+		private StandInServer mServer;
+		private GameObject mPrefabs;
+
+		public void Dispose()
+		{
+			if (mServer != null)
+			{
+				BootTests.Stop(mServer);
+			}
+			GoogleIAB.TestPurchaseHandler = null;
+			FrameLoop.Reset();
+		}
+
+		// After the boot (not in the tutorial, the base's data in) the game asks the framework whether the new-user sale
+		// runs: it does, for a day, so the HUD's notifications show it with the time left, bound to the coin store's object.
+		// A click while it is still sliding in is ignored; a click then opens the coin store (the base's "cs").
+		[Fact]
+		public void NewUserSaleShowsOnTheHudAndOpensTheCoinStore()
+		{
+			Boot();
+			Resources.AddAsset("UIAssets/Prefabs/UI/HUD/NotificationPanel.prefab", NotificationPanelPrefab());
+			Resources.AddAsset("UIAssets/Prefabs/UI/HUD/NotificationNUS.prefab", NusNotificationPrefab());
+			Assert.True(BootTests.Boot(mServer, BaseViewUp), "no base view");
+			CloseWhatsNew();
+
+			NUSNotifController sale = null;
+			Assert.True(Until(delegate { sale = UnityEngine.Object.FindObjectOfType<NUSNotifController>(); return sale != null; }), "no sale on the HUD: " + string.Join(" | ", mServer.ReceivedMessages));
+			Assert.Contains("framework: ", Array.Find(mServer.ReceivedMessages, m => m.Contains("credits/blocks/timer")));
+			Assert.Equal(RootView.Inst.BuyCoinsController.FullContextStr, sale.mContextPathComponent.FullContextPath);
+			Context coinStore = RootView.Inst.BuyCoinsController.CurrentContext;
+			Assert.True(Until(delegate { float left; return coinStore.TryGetValue("nusTimeRem", out left) && left > 86000f && left <= 86400f; }), "no time left shown");
+			Assert.Equal(1, coinStore["gpl_bonus"]);
+			Assert.Equal("hul_reb_art_met_04_icon", coinStore["iconSprite"]);
+
+			sale.gameObject.SendMessage("OnBarClick", SendMessageOptions.RequireReceiver);
+			Assert.Equal(0, Count("base: cs"));
+			Frames(20);
+			sale.gameObject.SendMessage("OnBarClick", SendMessageOptions.RequireReceiver);
+			Assert.True(Until(delegate { return Count("base: cs") == 1; }), "the coin store was not asked for");
+		}
+
+		// The HUD's coins open the coin store (the base's "cs", whose answer "bc" brings the dialog): the five blocks from the
+		// framework, with their coins and prices. Opening it again while it is open asks nothing more. A block bought goes to
+		// the framework's payment start and to Google billing, which answers unpaid: the dialog stays, ready again, no
+		// payment is posted and no coins are credited.
+		[Fact]
+		public void BuyCoinsListsTheBlocksAndAnUnpaidPurchaseCreditsNothing()
+		{
+			Boot();
+			Resources.AddAsset("UIAssets/Prefabs/BuyCoins/BuyCoinsDialog.prefab", BuyCoinsPrefab());
+			Assert.True(BootTests.Boot(mServer, BaseViewUp), "no base view");
+			CloseWhatsNew();
+
+			RootView.Inst.OpenBuyCoinsDialog();
+			BuyCoinsItemController[] blocks = null;
+			Assert.True(Until(delegate { blocks = UnityEngine.Object.FindObjectsOfType<BuyCoinsItemController>(); return blocks.Length == 5; }), "blocks listed: " + (blocks == null ? 0 : blocks.Length));
+			RootView.Inst.OpenBuyCoinsDialog();
+			Frames(10);
+			Assert.Equal(1, Count("base: cs"));
+			Context items = RootView.Inst.BuyCoinsController.CurrentContext.Get("coinItems");
+			Assert.Equal(100, items["0.coins"]);
+			Assert.Equal(8000, items["4.coins"]);
+			Assert.Equal("49.99 USD", items["4.price"]);
+			Assert.Equal(0, RootView.Inst.BuyCoinsController.CurrentContext["loading"]);
+
+			Array.Sort(blocks, (a, b) => string.CompareOrdinal(a.name, b.name));
+			blocks[2].OnPurchaseButtonClick();
+			Assert.Equal(1, RootView.Inst.BuyCoinsController.CurrentContext["processing"]);
+			Assert.True(Until(delegate { return Count("framework: ", "PUT payment/google") == 1 && (int)RootView.Inst.BuyCoinsController.CurrentContext["processing"] == 0; }), string.Join(" | ", mServer.ReceivedMessages));
+			Assert.Contains("\"blockid\":\"3\"", Array.Find(mServer.ReceivedMessages, m => m.Contains("PUT payment/google")));
+			Frames(30);
+			Assert.Equal(0, Count("framework: ", "POST payment/google"));
+			Assert.NotNull(UIManager.Inst.GetOpenDialogOfType<BuyCoinsDialogController>());
+		}
+
+		// ---- the start as the Player runs it (BootTests), the prefabs it loads built first ----
+
+		private void Boot()
+		{
+			mServer = BootTests.StartFresh();
+			mPrefabs = new GameObject("Prefabs");
+			mPrefabs.SetActive(false);
+			WhatsNewPrefab(mPrefabs);
+		}
+
+		// the boot's What's new is over the HUD until the player closes it
+		private static void CloseWhatsNew()
+		{
+			WhatsNewController notes = null;
+			Assert.True(Until(delegate { notes = UIManager.Inst.GetOpenDialogOfType<WhatsNewController>(); return notes != null; }), "no What's new");
+			notes.Close();
+		}
+
+		private static bool Until(Func<bool> condition)
+		{
+			return FrameLoop.RunUntil(condition, FRAME, 600, true);
+		}
+
+		private static void Frames(int count)
+		{
+			FrameLoop.RunUntil(delegate { return false; }, FRAME, count, true);
+		}
+
+		private static bool BaseViewUp()
+		{
+			return RootView.Inst.CurrentView is BaseView && !RootView.Inst.LoadingScreen.IsEnabled;
+		}
+
+		private int Count(string prefix, string part = "")
+		{
+			return Array.FindAll(mServer.ReceivedMessages, m => m.StartsWith(prefix, StringComparison.Ordinal) && m.Contains(part)).Length;
+		}
+
+		private GameObject Prefab(string name)
+		{
+			return Child(mPrefabs, name);
+		}
+
+		// ---- widgets as the prefabs hold them ----
+
+		// NotificationPanel.prefab: the HUD's list of notifications.
+		private GameObject NotificationPanelPrefab()
+		{
+			GameObject root = Prefab("NotificationPanel");
+			root.AddComponent<UIPanel>();
+			root.AddComponent<NotificationDisplayController>();
+			return root;
+		}
+
+		// NotificationNUS.prefab: the sale's bar (clicked through NGUI's message) bound to the coin store's object, with its
+		// time left.
+		private GameObject NusNotificationPrefab()
+		{
+			GameObject root = Prefab("NotificationNUS");
+			root.AddComponent<UIWidget>();
+			NUSNotifController sale = root.AddComponent<NUSNotifController>();
+			sale.mContextPathComponent = root.AddComponent<ContextPathComponent>();
+			Set(sale, "mIcons", new NotificationItem.StateIcons[0]);
+			Set(sale, "mMessageType", Child<UILabel>(root, "Type"));
+			Set(Child<ContextLabelComponent>(root, "TimeLeft"), "SourceText", "[nusTimeRem]");
+			return root;
+		}
+
+		// BuyCoinsDialog.prefab: the grid of coin blocks (one item prefab each, its buy button), the status line and the
+		// bonus offer sections.
+		private GameObject BuyCoinsPrefab()
+		{
+			GameObject root = Prefab("BuyCoinsDialog");
+			root.AddComponent<UIPanel>();
+			BuyCoinsDialogController dialog = root.AddComponent<BuyCoinsDialogController>();
+			dialog.IsDismissable = true;
+			Set(dialog, "ItemGrid", Child<UIGrid>(root, "Grid"));
+			Set(dialog, "StatusLabel", Child<UILabel>(root, "Status"));
+			Set(dialog, "BonusOfferSection", Child(root, "Bonus"));
+			Set(dialog, "BonusOfferSectionGPL", Child(root, "BonusGPL"));
+			GameObject item = Prefab("BuyCoinsItem");
+			item.AddComponent<UIWidget>();
+			item.AddComponent<ContextPathComponent>();
+			BuyCoinsItemController controller = item.AddComponent<BuyCoinsItemController>();
+			Set(controller, "BonusGoldOffsetContainer", Child<UIWidget>(item, "Gold"));
+			Set(controller, "BonusGoldOffsetAmount", 20);
+			Set(Child<ContextLabelComponent>(item, "Coins"), "SourceText", "[coins]");
+			Button(item, "Buy", controller, "OnPurchaseButtonClick");
+			Set(dialog, "ItemPrefab", item);
+			return root;
+		}
+	}
+}
