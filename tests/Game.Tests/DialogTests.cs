@@ -53,8 +53,8 @@ namespace Game.Tests
 			ChatUIController chat = null;
 			Assert.True(mScene.Pump(delegate { chat = UnityEngine.Object.FindObjectOfType<ChatUIController>(); return chat != null; }), "no chat HUD");
 
-			SayOnHydra("chat client map_200 join ok");
-			SayOnHydra("chat client map_200 say 1002:Red_Baron:RB@0:1700000000@Meet at 200,15,-4");
+			mScene.HydraSays("chat client map_200 join ok");
+			mScene.HydraSays("chat client map_200 say 1002:Red_Baron:RB@0:1700000000@Meet at 200,15,-4");
 			ChatTab sector = Get<ChatTab[]>(chat, "mTabs")[1];
 			Assert.True(mScene.Pump(delegate { return sector.MessageCount >= 2; }), "the line did not reach the chat");
 			ChatRowController[] shown = VisibleRows(chat);
@@ -548,13 +548,6 @@ namespace Game.Tests
 			rename.mRed = Child<UISprite>(root, "Red");
 			Button(root, "Accept", rename, "OnAcceptChangeClick");
 			return root;
-		}
-
-		private void SayOnHydra(string message)
-		{
-			GPHydraResponse response = new GPHydraResponse();
-			response.msg = message;
-			mScene.Server.SendToClients(ActionHandler.GP, (int)GPActions.GP_HYDRA_RESPONSE, ProtoBufferUtils.Encode(new VCProto(), response), false);
 		}
 
 		private static ChatRowController[] VisibleRows(ChatUIController chat)

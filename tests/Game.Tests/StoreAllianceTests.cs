@@ -1,4 +1,8 @@
 using System;
+using System.Collections.Generic;
+using Assets.Game.Src.Game.Comms.Messages;
+using Game.Controllers;
+using Game.Controllers.Alliance;
 using Game.Controllers.Base;
 using Game.Entity;
 using Game.UIControllers;
@@ -25,9 +29,14 @@ namespace Game.Tests
 
 		private StandInServer mServer;
 		private GameObject mPrefabs;
+		private UiScene mScene;
 
 		public void Dispose()
 		{
+			if (mScene != null)
+			{
+				mScene.Dispose();
+			}
 			if (mServer != null)
 			{
 				BootTests.Stop(mServer);
@@ -96,6 +105,62 @@ namespace Game.Tests
 			Frames(30);
 			Assert.Equal(0, Count("framework: ", "POST payment/google"));
 			Assert.NotNull(UIManager.Inst.GetOpenDialogOfType<BuyCoinsDialogController>());
+		}
+
+		// The alliance model from the alliance service's messages: joining alliance 301 sets the base's alliance, and the
+		// alliance's objects fill the model: its ranks with their permissions (those of a public alliance), the members
+		// sorted by rank and medals, the player's own member (a plain member: no permission, leave but no kick on others),
+		// the officers counted, the top player. A message for another alliance does not touch it. The leader promotes the
+		// player: officers kick but do not change ranks, so Vex's row offers a kick and no promotion; the alliance turns
+		// private and its officers lose the kick.
+		[Fact]
+		public void AllianceModelFollowsRanksAndPermissions()
+		{
+			mScene = new UiScene();
+			mScene.ServerSays("t 108 BaseAlliance", "s 108 allianceId 0");
+			AllianceController alliance = RootView.Inst.AllianceControl;
+			Assert.True(mScene.Pump(delegate { return alliance.BaseAlliance != null; }), "no base alliance");
+			Assert.False(alliance.IsInAlliance);
+
+			RootView.Inst.BaseComms.SendAllianceCommand(AllianceMessage.AllianceClient2BaseJoin("301"));
+			Assert.True(mScene.Pump(delegate { return alliance.FullDataRecieved; }), mScene.Log);
+			Assert.Equal("301", alliance.AllianceId);
+			AllianceMemberController user = alliance.FindUserMember();
+			Assert.Equal("Commander", user.CurrentContext["name"]);
+			Assert.Equal(AllianceRankController.DefaultLevels.MEMBER, user.Rank);
+			Assert.False(user.FindRank().HasPermission(AllianceRankController.Permissions.INVITE));
+			List<AllianceMemberController> members = new List<AllianceMemberController>(alliance.FindAllObjectsOf<AllianceMemberController>());
+			members.Sort();
+			Assert.Equal(new[] { "Red_Baron", "Nova", "Commander", "Vex" }, members.ConvertAll(m => (string)m.CurrentContext["name"]).ToArray());
+			AllianceMemberController vex = members[3];
+			Assert.Equal(0, vex.CurrentContext["ui.canKick"]);
+			Assert.Equal(1, user.CurrentContext["ui.canLeave"]);
+			Context info = Context.Root.Get("instances.alliance.info");
+			Assert.Equal("Star_Wardens", info["name"]);
+			Assert.Equal(1, info["officers"]);
+			Assert.Equal("Red_Baron", info["topPlayer.name"]);
+			Assert.Equal("4", info["averageLevel"]);
+			Assert.Equal(2, Context.Root["instances.base.BaseAlliance.current.player.rankLink.level"]);
+
+			mScene.HydraSays("alli client msg 302 s,13,rank,2");
+			mScene.Frames(5);
+			Assert.Equal(AllianceRankController.DefaultLevels.MEMBER, user.Rank);
+			mScene.HydraSays("alli client msg 301 s,13,rank,3", "alli client msg 301 vp," + NowMs() + ",1,Officer,Commander,|,13,ar,3,1");
+			Assert.True(mScene.Pump(delegate { return user.Rank == AllianceRankController.DefaultLevels.OFFICER; }), "no promotion");
+			Assert.True(user.FindRank().HasPermission(AllianceRankController.Permissions.KICK));
+			Assert.Equal(1, vex.CurrentContext["ui.canKick"]);
+			Assert.Equal(0, vex.CurrentContext["ui.canPromote"]);
+			Assert.Equal(0, members[0].CurrentContext["ui.canKick"]);
+			Assert.Equal(2, info["officers"]);
+
+			mScene.HydraSays("alli client msg 301 i,1,public,0");
+			Assert.True(mScene.Pump(delegate { return !user.FindRank().HasPermission(AllianceRankController.Permissions.KICK); }), "the private ranks do not apply");
+			Assert.True(user.FindRank().HasPermission(AllianceRankController.Permissions.INVITE));
+		}
+
+		private static string NowMs()
+		{
+			return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString();
 		}
 
 		// ---- the start as the Player runs it (BootTests), the prefabs it loads built first ----
