@@ -6,8 +6,13 @@ using Game.Controllers.Alliance;
 using Game.Controllers.Base;
 using Game.Entity;
 using Game.UIControllers;
+using Game.UIControllers.AllianceDialog;
+using Game.UIControllers.AllianceDialog.Components;
+using Game.UIControllers.AllianceDialog.Components.Join;
 using Game.UIControllers.BuyCoins;
 using Game.UIControllers.BuyCoins.Components;
+using Game.UIControllers.Common.MultiStateButton;
+using Game.UIControllers.Common.Tab;
 using Game.UIControllers.WhatsNew;
 using Lib.Engine.Components;
 using Lib.Engine.Entity.UI.UIManagement;
@@ -158,9 +163,80 @@ namespace Game.Tests
 			Assert.True(user.FindRank().HasPermission(AllianceRankController.Permissions.INVITE));
 		}
 
+		// Not in an alliance, the dialog opens at the join tab: the alliances of the home planet are listed (full ones left
+		// out). The name filter searches for what is typed, from two letters on: one letter leaves the search button off
+		// and asks nothing. Joining the public Star Wardens from its row brings the alliance's data, and the dialog turns to
+		// the member tabs at its overview.
+		[Fact]
+		public void AllianceJoinTabSearchesAndJoinsAPublicAlliance()
+		{
+			InAllianceScene();
+			RootView.Inst.SpawnAllianceDialog(AllianceDialogController.TAB_JOIN);
+			AllianceJoinContent join = null;
+			Assert.True(mScene.Pump(delegate { join = UnityEngine.Object.FindObjectOfType<AllianceJoinContent>(); return join != null; }), "no join tab");
+			Assert.True(mScene.WaitReceived("base", "alli base find_planet 0 3 0 49"), mScene.Log);
+			Context rows = Context.Root.Get("alliancejoin.rows");
+			Assert.True(mScene.Pump(delegate { return (int)rows["1.valid"] == 1; }), "no alliances of the planet listed");
+			Assert.Equal("Star_Wardens", rows["0.name"]);
+			Assert.Equal("Iron_Fleet", rows["1.name"]);
+			Assert.Equal(0, rows["2.valid"]);
+
+			TabGroupManager filters = Get<TabGroupManager>(join, "mSearchFilters");
+			mScene.Frames(15);
+			Click(filters.GetTabByString("search_name").mSelected);
+			UIInput search = Get<UIInput>(join, "mSearchField");
+			MultiStateButton searchButton = Get<MultiStateButton>(join, "mSearchButton");
+			Assert.True(search.gameObject.activeSelf);
+			Assert.Equal(0, rows["0.valid"]);
+			search.Insert("S");
+			Assert.False(searchButton.ButtonEnabled);
+			join.SearchByNameOrTag();
+			search.Insert("t");
+			Assert.True(searchButton.ButtonEnabled);
+			Click(searchButton);
+			Assert.True(mScene.WaitReceived("base", "alli base find_name 0 1 St"), mScene.Log);
+			Assert.False(mScene.Received("base", "alli base find_name 0 1 S "), mScene.Log);
+			Assert.True(mScene.Pump(delegate { return (int)rows["1.valid"] == 1; }), "no alliances found by name");
+
+			AllianceSearchRowController row = Array.Find(UnityEngine.Object.FindObjectsOfType<AllianceSearchRowController>(), r => r.name == "0000");
+			row.OnJoinButtonClick();
+			Assert.True(mScene.WaitReceived("base", "alli base join 301"), mScene.Log);
+			TabContent overview = null;
+			Assert.True(mScene.Pump(delegate { overview = Find("OverviewTabContent"); return overview != null; }), "no overview");
+			mScene.Frames(5);
+			AllianceDialogController dialog = RootView.Inst.AllianceUI;
+			Assert.False(dialog.mTabGroup.GetTabByString(AllianceDialogController.TAB_JOIN).gameObject.activeSelf);
+			Assert.True(dialog.mTabGroup.GetTabByString(AllianceDialogController.TAB_ROSTER).gameObject.activeSelf);
+			Assert.Equal("Star_Wardens", Label(overview, "Name").text);
+			Assert.Equal("Red_Baron", Get<ContextLabelComponent>(overview, "TopPlayer").GetComponent<UILabel>().text);
+		}
+
 		private static string NowMs()
 		{
 			return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString();
+		}
+
+		// The base's data that the alliance dialog reads: the alliances feature, the player's level, the base's alliance
+		// (none) and the home planet.
+		private void InAllianceScene()
+		{
+			mScene = new UiScene();
+			mScene.ServerSays("t 120 GameFeatures", "i 120 alliances 1", "t 110 PlayerInfo", "i 110 level 25", "t 108 BaseAlliance",
+				"s 108 allianceId 0", "mid 101 400 -300 1000 600 Planet;");
+			Assert.True(mScene.Pump(delegate { return RootView.Inst.PlayerLevel == 25 && RootView.Inst.HomePlanet == 101 && RootView.Inst.AllianceControl.BaseAlliance != null; }), "no base data");
+			mPrefabs = mScene.Prefab("AlliancePrefabs");
+			mScene.CachePrefab("UIAssets/Prefabs/Alliance/Alliance.prefab", AlliancePrefab());
+		}
+
+		// the dialog's tab contents that the game keeps internal, by class name
+		private static TabContent Find(string className)
+		{
+			return (TabContent)UnityEngine.Object.FindObjectOfType(typeof(TabContent).Assembly.GetType(className));
+		}
+
+		private static UILabel Label(Component parent, string name)
+		{
+			return Array.Find(parent.GetComponentsInChildren<UILabel>(true), l => l.name == name);
 		}
 
 		// ---- the start as the Player runs it (BootTests), the prefabs it loads built first ----
@@ -207,6 +283,121 @@ namespace Game.Tests
 		}
 
 		// ---- widgets as the prefabs hold them ----
+
+		// Alliance.prefab: the dialog's tabs (level one): those of a player without an alliance (create, join,
+		// invitations) and those of a member, each building its content from its prefab.
+		private GameObject AlliancePrefab()
+		{
+			GameObject root = Prefab("Alliance");
+			root.AddComponent<UIPanel>();
+			AllianceDialogController dialog = root.AddComponent<AllianceDialogController>();
+			dialog.IsDismissable = true;
+			UIGrid grid = Child<UIGrid>(root, "Tabs");
+			TabGroupManager tabGroup = grid.gameObject.AddComponent<TabGroupManager>();
+			tabGroup.mLayouGrid = grid;
+			tabGroup.mLevel = TabGroupManager.TabGroupLevel.First;
+			tabGroup.mSelectDefaultTab = false;
+			GameObject content = Child(root, "Content");
+			string[] ids = { AllianceDialogController.TAB_CREATE, AllianceDialogController.TAB_JOIN, AllianceDialogController.TAB_INVITATIONS,
+				AllianceDialogController.TAB_OVERVIEW, AllianceDialogController.TAB_ROSTER, "officers", AllianceDialogController.TAB_REQUESTS,
+				AllianceDialogController.TAB_FEED, AllianceDialogController.TAB_NOTICES };
+			GameObject[] contents = { null, JoinPrefab(), null, OverviewPrefab(), null, null, null, null, null };
+			tabGroup.mTabs = new Tab[ids.Length];
+			for (int i = 0; i < ids.Length; i++)
+			{
+				tabGroup.mTabs[i] = Tab(grid.gameObject, ids[i], TabGroupManager.TabGroupLevel.First, tabGroup);
+				tabGroup.mTabs[i].mDialogController = dialog;
+				tabGroup.mTabs[i].mContentContainer = content;
+				tabGroup.mTabs[i].mContentPrefab = contents[i];
+			}
+			dialog.mTabGroup = tabGroup;
+			Set(dialog, "TabManager", tabGroup);
+			Set(dialog, "BusyScreen", Child<UIWidget>(root, "Busy"));
+			return root;
+		}
+
+		private static Tab Tab(GameObject grid, string id, TabGroupManager.TabGroupLevel level, TabGroupManager tabGroup)
+		{
+			Tab tab = Child<Tab>(grid, id);
+			tab.mSelected = Button(tab.gameObject, "Button", tab, "OnTabClicked", "selected");
+			tab.mLabel = new UILabel[0];
+			tab.mTabId = id;
+			tab.mLevel = level;
+			tab.mTabGroupManager = tabGroup;
+			return tab;
+		}
+
+		// the join tab: the search filters (level two: home planet, home sector, name, tag), the search field and button,
+		// the switch that leaves full alliances out, and the result pages (rows of the context "alliancejoin.rows").
+		private GameObject JoinPrefab()
+		{
+			GameObject root = Prefab("AllianceJoin");
+			root.AddComponent<UIWidget>();
+			root.AddComponent<ContextPathComponent>().Path = "alliancejoin";
+			AllianceJoinContent join = root.AddComponent<AllianceJoinContent>();
+			UIGrid grid = Child<UIGrid>(root, "Filters");
+			TabGroupManager filters = grid.gameObject.AddComponent<TabGroupManager>();
+			filters.mLayouGrid = grid;
+			filters.mLevel = TabGroupManager.TabGroupLevel.Second;
+			string[] ids = { "search_planet", "search_sector", "search_name", "search_tag" };
+			filters.mTabs = Array.ConvertAll(ids, id => Tab(grid.gameObject, id, TabGroupManager.TabGroupLevel.Second, filters));
+			Set(join, "mSearchFilters", filters);
+			Set(join, "mInputValidator", root.AddComponent<AllianceInputValidator>());
+			Set(join, "mSearchField", Input(root, "Search"));
+			Set(join, "mSearchButton", Button(root, "SearchButton", join, "SearchByNameOrTag"));
+			Set(join, "mFilterFull", Button(root, "FilterFull", null, null, "selected"));
+
+			GameObject pages = Child(root, "Pages");
+			AllianceSearchController search = pages.AddComponent<AllianceSearchController>();
+			UITable page = Child<UITable>(pages, "Page");
+			page.gameObject.AddComponent<ContextPathComponent>().Path = "rows";
+			UITable flip = Child<UITable>(pages, "FlipPage");
+			flip.gameObject.AddComponent<ContextPathComponent>().Path = "rows";
+			Set(search, "MainController", join);
+			Set(search, "PageStretchWidgit", Child<UIWidget>(pages, "Stretch"));
+			Set(search, "PageTable", page);
+			Set(search, "PageFlipTable", flip);
+			Set(search, "ScrollView", Child<UIScrollView>(pages, "ScrollView"));
+			Set(search, "NumRowsPerPage", 3);
+			Set(search, "NumLinesToEndForNextQuery", 1);
+			Set(join, "mSearchController", search);
+
+			GameObject row = Prefab("AllianceSearchRow");
+			row.AddComponent<UIWidget>();
+			row.AddComponent<UIStretch>();
+			row.AddComponent<ContextPathComponent>();
+			AllianceSearchRowController rowController = row.AddComponent<AllianceSearchRowController>();
+			Set(Child<ContextLabelComponent>(row, "Name"), "SourceText", "[name]");
+			Button(row, "Join", rowController, "OnJoinButtonClick");
+			Button(row, "Info", rowController, "OnInfoButtonClick");
+			Set(join, "RowPrefab", rowController);
+			return root;
+		}
+
+		// the overview tab: the alliance's name and tag, its top player, and the leave and edit buttons.
+		private GameObject OverviewPrefab()
+		{
+			GameObject root = Prefab("AllianceOverview");
+			root.AddComponent<UIWidget>();
+			root.AddComponent<ContextPathComponent>().Path = "/instances.base.BaseAlliance.current.info";
+			TabContent overview = (TabContent)root.AddComponent("OverviewTabContent");
+			Set(Child<ContextLabelComponent>(root, "Name"), "SourceText", "[name]");
+			Set(Child<ContextLabelComponent>(root, "Tag"), "SourceText", "[tag]");
+			ContextLabelComponent top = Child<ContextLabelComponent>(root, "TopPlayer");
+			Set(top, "SourceText", "[topPlayer.name]");
+			Set(overview, "TopPlayer", top);
+			Button(root, "Leave", overview, "OnLeaveButtonClick");
+			Button(root, "Edit", overview, "OnEditButtonClick");
+			return root;
+		}
+
+		private static UIInput Input(GameObject parent, string name)
+		{
+			UIInput input = Child<UIInput>(parent, name);
+			input.gameObject.AddComponent<BoxCollider>();
+			input.label = Child<UILabel>(input.gameObject, "Label");
+			return input;
+		}
 
 		// NotificationPanel.prefab: the HUD's list of notifications.
 		private GameObject NotificationPanelPrefab()
