@@ -20,9 +20,7 @@ namespace Game.Tests
 	public class GameTextTests : IDisposable
 	{
 		private const float FRAME_TIME = 1f / 30f;
-		private const string POPUP = "UIAssets/Prefabs/UI/Popups/GenericPopupDialog";
 		private const string LANGUAGE_POPUP = "UIAssets/Prefabs/PlayerSettingsDialog/SelectLanguagePopup";
-		private static readonly string[] BUTTONS = { "UIAssets/Prefabs/GenericComponents/GenericBlueButton", "UIAssets/Prefabs/GenericComponents/RedButton" };
 
 		private readonly StandInServer mServer;
 		private readonly GameObject mPrefabs;
@@ -33,12 +31,7 @@ namespace Game.Tests
 			PlayerPrefs.DeleteKey("game.locale");
 			mPrefabs = new GameObject("Prefabs");
 			mPrefabs.SetActive(false);
-			Resources.AddAsset(POPUP, PopupPrefab());
-			GameObject button = ButtonPrefab();
-			foreach (string path in BUTTONS)
-			{
-				Resources.AddAsset(path, button);
-			}
+			UiScene.PopupPrefabs(mPrefabs);
 			Resources.AddAsset(LANGUAGE_POPUP, LanguagePopupPrefab());
 			UiScene.WhatsNewPrefab(mPrefabs);
 		}
@@ -62,7 +55,7 @@ namespace Game.Tests
 			global::Game.Game.Inst.OnCommsDisconnection("OnDisconnect", global::Game.Game.STANDARD_DISCONNECT_MESSAGE);
 			GenericPopupDialogController popup = null;
 			SimpleButton ok = null;
-			Assert.True(Run(delegate { return (ok = PopupButton(popup = Popup("dc"), "ok")) != null; }), "no disconnection message");
+			Assert.True(Run(delegate { return (ok = UiScene.PopupButton(popup = Popup("dc"), "ok")) != null; }), "no disconnection message");
 			Assert.Equal("Disconnected", popup.HeaderLabel.text);
 			Assert.Equal("The connection to the server was lost.", popup.ContentLabel.GetComponent<UILabel>().text);
 			Assert.Equal("OK", ok.LabelComponent.GetComponent<UILabel>().text);
@@ -95,7 +88,7 @@ namespace Game.Tests
 			// choosing it asks first; the confirmation saves it to the server, whose event reloads the game
 			UiScene.Click(UiScene.Get<UIEventTrigger>(french, "mEvent"));
 			SimpleButton confirm = null;
-			Assert.True(Run(delegate { return (confirm = PopupButton(Popup("LOCALE_CONFIRMATION"), "ok")) != null; }), "no confirmation");
+			Assert.True(Run(delegate { return (confirm = UiScene.PopupButton(Popup("LOCALE_CONFIRMATION"), "ok")) != null; }), "no confirmation");
 			UiScene.Click(confirm.Button);
 			Assert.True(Run(delegate { return Config.Inst.DEFAULT_LANGUAGE == "fr_FR"; }), "the server's language event did not come");
 			Assert.Contains(mServer.ReceivedMessages, delegate(string m) { return m.Contains("PUT player/language") && m.Contains("\"language\":\"fr_FR\""); });
@@ -143,7 +136,7 @@ namespace Game.Tests
 			RootView.Inst.SpawnQuitGamePopup();
 			GenericPopupDialogController popup = null;
 			SimpleButton cancel = null;
-			Assert.True(Run(delegate { return (cancel = PopupButton(popup = Popup("quitgame"), "cancel")) != null; }), "no quit popup");
+			Assert.True(Run(delegate { return (cancel = UiScene.PopupButton(popup = Popup("quitgame"), "cancel")) != null; }), "no quit popup");
 			string[] texts = { popup.HeaderLabel.text, popup.ContentLabel.GetComponent<UILabel>().text };
 			UiScene.Click(cancel.Button);
 			Assert.True(Run(delegate { return Popup("quitgame") == null; }), "the quit popup stayed");
@@ -156,51 +149,12 @@ namespace Game.Tests
 			return package == null ? null : package.Dialog as GenericPopupDialogController;
 		}
 
-		private static SimpleButton PopupButton(GenericPopupDialogController popup, string id)
-		{
-			if (popup == null)
-			{
-				return null;
-			}
-			return Array.Find(popup.GetComponentsInChildren<SimpleButton>(true), delegate(SimpleButton b) { return b.Button.name == id; });
-		}
-
 		// ---- prefabs, shaped as the game's ----
 
 		private GameObject Prefab(string name)
 		{
 			GameObject go = new GameObject(name);
 			go.transform.parent = mPrefabs.transform;
-			return go;
-		}
-
-		// GenericPopupDialog.prefab: header and body labels, and the button container with its table, anchor and stretch.
-		private GameObject PopupPrefab()
-		{
-			GameObject go = Prefab("GenericPopupDialog");
-			go.AddComponent<UIPanel>();
-			GenericPopupDialogController popup = go.AddComponent<GenericPopupDialogController>();
-			popup.HeaderLabel = UiScene.Child<UILabel>(go, "Header");
-			GameObject content = UiScene.Child(go, "Content");
-			content.AddComponent<UILabel>();
-			popup.ContentLabel = content.AddComponent<ContextLabelComponent>();
-			popup.ButtonContainer = UiScene.Child(go, "Buttons");
-			popup.ButtonContainer.AddComponent<UIAnchor>();
-			popup.ButtonContainer.AddComponent<UIStretch>();
-			UiScene.Child<UITable>(popup.ButtonContainer, "Table");
-			return go;
-		}
-
-		// GenericBlueButton.prefab / RedButton.prefab: the SimpleButton with its label and the MultiStateButton.
-		private GameObject ButtonPrefab()
-		{
-			GameObject go = Prefab("Button");
-			SimpleButton button = go.AddComponent<SimpleButton>();
-			button.PathComponent = go.AddComponent<ContextPathComponent>();
-			GameObject label = UiScene.Child(go, "Label");
-			label.AddComponent<UILabel>();
-			button.LabelComponent = label.AddComponent<ContextLabelComponent>();
-			button.Button = UiScene.Button(go, "Button", null, null, "selected");
 			return go;
 		}
 

@@ -11,8 +11,10 @@ using Game.UIControllers.AllianceDialog.Components;
 using Game.UIControllers.AllianceDialog.Components.Join;
 using Game.UIControllers.BuyCoins;
 using Game.UIControllers.BuyCoins.Components;
+using Game.UIControllers.Common;
 using Game.UIControllers.Common.MultiStateButton;
 using Game.UIControllers.Common.Tab;
+using Game.UIControllers.PlayerSettingsDialog.Components.Feed;
 using Game.UIControllers.WhatsNew;
 using Lib.Engine.Components;
 using Lib.Engine.Entity.UI.UIManagement;
@@ -170,7 +172,7 @@ namespace Game.Tests
 		[Fact]
 		public void AllianceJoinTabSearchesAndJoinsAPublicAlliance()
 		{
-			InAllianceScene();
+			AllianceScene();
 			RootView.Inst.SpawnAllianceDialog(AllianceDialogController.TAB_JOIN);
 			AllianceJoinContent join = null;
 			Assert.True(mScene.Pump(delegate { join = UnityEngine.Object.FindObjectOfType<AllianceJoinContent>(); return join != null; }), "no join tab");
@@ -211,6 +213,53 @@ namespace Game.Tests
 			Assert.Equal("Red_Baron", Get<ContextLabelComponent>(overview, "TopPlayer").GetComponent<UILabel>().text);
 		}
 
+		// A member of Star Wardens opens the roster: its four members by rank and medals, each row offering what the player
+		// may do there (a plain member kicks nobody and leaves from his own row). Locating the leader asks the base for her
+		// base; leaving within the hour after joining is refused with a popup and nothing is sent. The officers tab holds the
+		// leader and the officer. The feed tab shows the alliance's events, newest first, and asks for the older ones, which
+		// come in below them.
+		[Fact]
+		public void AllianceMemberTabsShowRosterOfficersAndFeed()
+		{
+			AllianceScene();
+			RootView.Inst.BaseComms.SendAllianceCommand(AllianceMessage.AllianceClient2BaseJoin("301"));
+			Assert.True(mScene.Pump(delegate { return RootView.Inst.AllianceControl.FullDataRecieved; }), mScene.Log);
+			mScene.CachePrefab("UIAssets/Prefabs/UI/Dialogs/PlayerSettings/PlayerFeedItem.prefab", FeedItemPrefab());
+
+			RootView.Inst.SpawnAllianceDialog(AllianceDialogController.TAB_ROSTER);
+			TabContent roster = null;
+			Assert.True(mScene.Pump(delegate { roster = Find("RosterTabContent"); return roster != null; }), "no roster");
+			List<RosterRowController> rows = Get<List<RosterRowController>>(roster, "mRows");
+			mScene.Frames(15);
+			Assert.Equal(new[] { "Red_Baron", "Nova", "Commander", "Vex" }, rows.ConvertAll(r => Label(r, "Name").text).ToArray());
+			Assert.Equal("Leader", Label(rows[0], "Rank").text);
+			Assert.All(rows, r => Assert.False(r.transform.Find("Actions/Kick").gameObject.activeSelf));
+			Assert.Equal(new[] { false, false, true, false }, rows.ConvertAll(r => r.transform.Find("Actions/Leave").gameObject.activeSelf).ToArray());
+			rows[0].OnLocateClick();
+			Assert.True(mScene.WaitReceived("base", "lb 1002"), mScene.Log);
+			rows[2].OnLeaveClick();
+			ClosePopup(RootView.Inst.GetErrorPopupTag("ALLI_CANNOT_LEAVE"), "ok");
+			Assert.False(mScene.Received("base", "alli base leave"), mScene.Log);
+
+			AllianceDialogController dialog = RootView.Inst.AllianceUI;
+			Click(dialog.mTabGroup.GetTabByString("officers").mSelected);
+			TabContent officers = null;
+			Assert.True(mScene.Pump(delegate { officers = Find("OfficersTabContent"); return officers != null; }), "no officers tab");
+			mScene.Frames(5);
+			Assert.Equal("Red_Baron", Label(Get<UITable>(officers, "LeaderTable"), "Name").text);
+			Assert.Equal(new[] { "Nova" }, Array.ConvertAll(Get<UITable>(officers, "OfficersTable").GetComponentsInChildren<OfficersRowController>(), r => Label(r, "Name").text));
+
+			Click(dialog.mTabGroup.GetTabByString(AllianceDialogController.TAB_FEED).mSelected);
+			Assert.True(mScene.WaitReceived("base", "alli base feed 1700000000000"), mScene.Log);
+			FeedItem[] feed = null;
+			Assert.True(mScene.Pump(delegate { feed = UnityEngine.Object.FindObjectsOfType<FeedItem>(); return feed.Length == 5; }), "feed items: " + (feed == null ? 0 : feed.Length));
+			Array.Sort(feed, (a, b) => b.transform.localPosition.y.CompareTo(a.transform.localPosition.y));
+			string[] messages = Array.ConvertAll(feed, f => f.mMessage.GetComponent<UILabel>().text);
+			Assert.Equal("Commander joined the alliance.", messages[0]);
+			Assert.Equal("Red Baron created the alliance Star Wardens.", messages[3]);
+			Assert.Equal("The alliance is now public.", messages[4]);
+		}
+
 		private static string NowMs()
 		{
 			return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString();
@@ -218,13 +267,14 @@ namespace Game.Tests
 
 		// The base's data that the alliance dialog reads: the alliances feature, the player's level, the base's alliance
 		// (none) and the home planet.
-		private void InAllianceScene()
+		private void AllianceScene()
 		{
 			mScene = new UiScene();
 			mScene.ServerSays("t 120 GameFeatures", "i 120 alliances 1", "t 110 PlayerInfo", "i 110 level 25", "t 108 BaseAlliance",
 				"s 108 allianceId 0", "mid 101 400 -300 1000 600 Planet;");
 			Assert.True(mScene.Pump(delegate { return RootView.Inst.PlayerLevel == 25 && RootView.Inst.HomePlanet == 101 && RootView.Inst.AllianceControl.BaseAlliance != null; }), "no base data");
 			mPrefabs = mScene.Prefab("AlliancePrefabs");
+			PopupPrefabs(mPrefabs);
 			mScene.CachePrefab("UIAssets/Prefabs/Alliance/Alliance.prefab", AlliancePrefab());
 		}
 
@@ -232,6 +282,19 @@ namespace Game.Tests
 		private static TabContent Find(string className)
 		{
 			return (TabContent)UnityEngine.Object.FindObjectOfType(typeof(TabContent).Assembly.GetType(className));
+		}
+
+		// The popup of that tag opens; the player presses its button.
+		private void ClosePopup(string tag, string button)
+		{
+			SimpleButton pressed = null;
+			Assert.True(mScene.Pump(delegate
+			{
+				DialogPackage package = UIManager.Inst.GetDialogPackageWithTag(tag);
+				return (pressed = PopupButton(package == null ? null : package.Dialog as GenericPopupDialogController, button)) != null;
+			}), "no popup " + tag);
+			Click(pressed.Button);
+			Assert.True(mScene.Pump(delegate { return UIManager.Inst.GetDialogPackageWithTag(tag) == null; }), "the popup stayed");
 		}
 
 		private static UILabel Label(Component parent, string name)
@@ -301,7 +364,7 @@ namespace Game.Tests
 			string[] ids = { AllianceDialogController.TAB_CREATE, AllianceDialogController.TAB_JOIN, AllianceDialogController.TAB_INVITATIONS,
 				AllianceDialogController.TAB_OVERVIEW, AllianceDialogController.TAB_ROSTER, "officers", AllianceDialogController.TAB_REQUESTS,
 				AllianceDialogController.TAB_FEED, AllianceDialogController.TAB_NOTICES };
-			GameObject[] contents = { null, JoinPrefab(), null, OverviewPrefab(), null, null, null, null, null };
+			GameObject[] contents = { null, JoinPrefab(), null, OverviewPrefab(), RosterPrefab(), OfficersPrefab(), null, FeedPrefab(), null };
 			tabGroup.mTabs = new Tab[ids.Length];
 			for (int i = 0; i < ids.Length; i++)
 			{
@@ -388,6 +451,104 @@ namespace Game.Tests
 			Set(overview, "TopPlayer", top);
 			Button(root, "Leave", overview, "OnLeaveButtonClick");
 			Button(root, "Edit", overview, "OnEditButtonClick");
+			return root;
+		}
+
+		// the roster tab: a row per member with its name and rank, its action buttons (kick shown where the player may kick,
+		// leave on the player's own row) and those that pick a new leader.
+		private GameObject RosterPrefab()
+		{
+			GameObject root = Prefab("AllianceRoster");
+			root.AddComponent<UIWidget>();
+			TabContent roster = (TabContent)root.AddComponent("RosterTabContent");
+			Set(roster, "Table", Child<UITable>(root, "Table"));
+			Set(roster, "ScrollView", Child<UIWidget>(root, "ScrollView"));
+			Set(roster, "ScrollBar", Child<UIScrollBar>(root, "ScrollBar"));
+
+			GameObject row = Prefab("RosterRow");
+			row.AddComponent<UIWidget>();
+			row.AddComponent<ContextPathComponent>();
+			RosterRowController controller = row.AddComponent<RosterRowController>();
+			Set(Child<ContextLabelComponent>(row, "Name"), "SourceText", "[name]");
+			Set(Child<ContextLabelComponent>(row, "Rank"), "SourceText", "[rankLink.name]");
+			UIWidget actions = Child<UIWidget>(row, "Actions");
+			MultiStateButton kick = Button(actions.gameObject, "Kick", controller, "OnKickButtonClick");
+			MultiStateButton leave = Button(actions.gameObject, "Leave", controller, "OnLeaveClick");
+			Button(actions.gameObject, "Promote", controller, "OnPromoteButtonClick");
+			Button(actions.gameObject, "Demote", controller, "OnDemoteButtonClick");
+			Button(actions.gameObject, "Locate", controller, "OnLocateClick");
+			ShownWhen(row, "[ui.canKick]", kick.gameObject);
+			ShownWhen(row, "[ui.canLeave]", leave.gameObject);
+			UIWidget newLeader = Child<UIWidget>(row, "NewLeader");
+			Button(newLeader.gameObject, "Choose", controller, "OnChooseButtonClick");
+			Button(newLeader.gameObject, "Cancel", controller, "OnCancelClick");
+			Set(controller, "KickButton", kick.GetComponent<UIButton>());
+			Set(controller, "ButtonWidget", actions);
+			Set(controller, "ButtonNewLeader", newLeader);
+			Set(controller, "ButtonStepDown", Button(row, "StepDown", controller, "OnStepDownButtonClick"));
+			Set(roster, "RowPrefab", row);
+			return root;
+		}
+
+		// target shown while the flag in the row's context is 1
+		private static void ShownWhen(GameObject row, string flag, GameObject target)
+		{
+			ContextConditionalEnabledComponent shown = row.AddComponent<ContextConditionalEnabledComponent>();
+			ContextConditionBool condition = new ContextConditionBool();
+			condition.ContextValue1 = flag;
+			condition.Condition = ContextConditionType.Equals;
+			condition.ContextValue2 = "1";
+			condition.Value = true;
+			Set(shown, "Conditions", new ContextConditionBool[] { condition });
+			Set(shown, "Targets", new UnityEngine.Object[] { target });
+			Set(shown, "Default", false);
+		}
+
+		// the officers tab: the leader's table and the officers', a row each with its name, and the promote button.
+		private GameObject OfficersPrefab()
+		{
+			GameObject root = Prefab("AllianceOfficers");
+			root.AddComponent<UIWidget>();
+			TabContent officers = (TabContent)root.AddComponent("OfficersTabContent");
+			Set(officers, "LeaderTable", Child<UITable>(root, "LeaderTable"));
+			Set(officers, "OfficersTable", Child<UITable>(root, "OfficersTable"));
+			Set(officers, "ScrollView", Child<UIWidget>(root, "ScrollView"));
+			Set(officers, "PromoteButton", Button(root, "Promote", officers, "OnPromotePlayerClick").gameObject.AddComponent<ContextConditionalEnabledComponent>());
+			GameObject row = Prefab("OfficersRow");
+			row.AddComponent<UIWidget>();
+			row.AddComponent<ContextPathComponent>();
+			OfficersRowController controller = row.AddComponent<OfficersRowController>();
+			Set(Child<ContextLabelComponent>(row, "Name"), "SourceText", "[name]");
+			Button(row, "Remove", controller, "OnRemoveButtonClick");
+			Button(row, "StepDown", controller, "OnStepDownButtonClick");
+			Set(officers, "RowPrefab", row);
+			return root;
+		}
+
+		// the feed tab: the alliance's feed list (its items from PlayerFeedItem.prefab) and its scroll bar.
+		private GameObject FeedPrefab()
+		{
+			GameObject root = Prefab("AllianceFeed");
+			root.AddComponent<UIWidget>();
+			TabContent feed = (TabContent)root.AddComponent("Game.UIControllers.AllianceDialog.Components.FeedTabContent");
+			PlayerFeedController list = Child<PlayerFeedController>(root, "Feed");
+			list.mFeedRoot = Child(list.gameObject, "Items");
+			Set(feed, "mFeedController", list);
+			Set(feed, "mFeedScroll", Child<UIScrollBar>(root, "ScrollBar"));
+			return root;
+		}
+
+		// PlayerFeedItem.prefab: a feed line's message and time, faded in.
+		private GameObject FeedItemPrefab()
+		{
+			GameObject root = Prefab("PlayerFeedItem");
+			root.AddComponent<UIWidget>();
+			FeedItem item = root.AddComponent<FeedItem>();
+			item.mMessage = Child<UILabel>(root, "Message").gameObject;
+			item.mTimeStamp = Child<UILabel>(root, "Time").gameObject;
+			item.mTweenContainer = Child<UIWidget>(root, "Tween");
+			item.mTweenAlpha = item.mTweenContainer.gameObject.AddComponent<TweenAlpha>();
+			item.mIcons = new FeedItem.StateIcons[0];
 			return root;
 		}
 
