@@ -311,12 +311,12 @@ namespace Game.Tests
 
 		// Not in an alliance: the alliance dialog's create tab, as its validator does, refuses leading blanks and takes an
 		// emptied name for too short, asks nothing about it and keeps accept off; a valid name and tag go to the alliance manager to be checked and, once
-		// available, accept sends the base's create command with them.
+		// available, accept sends the base's create command with them. The alliance made, the dialog shows it.
 		[Fact]
 		public void AllianceCreateTabRefusesEmptyNameAndSendsValidOne()
 		{
 			mScene = new UiScene("hydra|alli/5|alli client name_ok 1 {4}", "hydra|alli/5|alli client tag_ok 1 {4}");
-			mScene.ServerSays("t 120 GameFeatures", "i 120 alliances 1", "t 110 PlayerInfo", "i 110 level 25");
+			mScene.ServerSays("t 120 GameFeatures", "i 120 alliances 1", "t 110 PlayerInfo", "i 110 level 25", "t 108 BaseAlliance", "s 108 allianceId 0");
 			Assert.True(mScene.Pump(delegate { return RootView.Inst.BaseControl.GameFeatures != null && RootView.Inst.BaseControl.GameFeatures.IsEnabled("alliances") && RootView.Inst.PlayerLevel == 25; }), "no player data");
 			RootView.Inst.BaseControl.OnDataReady();
 			mScene.CachePrefab("UIAssets/Prefabs/Alliance/Alliance.prefab", AlliancePrefab());
@@ -348,10 +348,18 @@ namespace Game.Tests
 			Assert.Equal("available", Context.Root["alliancecreate.name.state"]);
 			Click(accept);
 			Assert.True(mScene.WaitReceived("base", "alli base create StarGuard|SG|1|"), mScene.Log);
+
+			// the server's answer: the new alliance, led by the player; the dialog turns to its member tabs, at the overview,
+			// with the leader's requests tab
+			AllianceDialogController dialog = RootView.Inst.AllianceUI;
+			Assert.True(mScene.Pump(delegate { return dialog.mTabGroup.GetSelectedTab().mTabId == AllianceDialogController.TAB_OVERVIEW; }), "no overview");
+			Assert.Equal("StarGuard", Context.Root["instances.base.BaseAlliance.current.info.name"]);
+			Assert.False(dialog.mTabGroup.GetTabByString(AllianceDialogController.TAB_CREATE).gameObject.activeSelf);
+			Assert.True(dialog.mTabGroup.GetTabByString(AllianceDialogController.TAB_REQUESTS).gameObject.activeSelf);
 		}
 
-		// Alliance.prefab: the dialog's tab group (create, join and the members' overview); the create tab builds its
-		// content from its prefab.
+		// Alliance.prefab: the dialog's tab group (create, join and the members' overview and requests); the create tab
+		// builds its content from its prefab.
 		private GameObject AlliancePrefab()
 		{
 			GameObject root = mScene.Prefab("Alliance");
@@ -368,7 +376,8 @@ namespace Game.Tests
 			{
 				create,
 				AllianceTab(grid.gameObject, AllianceDialogController.TAB_JOIN, tabGroup, dialog, content),
-				AllianceTab(grid.gameObject, AllianceDialogController.TAB_OVERVIEW, tabGroup, dialog, content)
+				AllianceTab(grid.gameObject, AllianceDialogController.TAB_OVERVIEW, tabGroup, dialog, content),
+				AllianceTab(grid.gameObject, AllianceDialogController.TAB_REQUESTS, tabGroup, dialog, content)
 			};
 			dialog.mTabGroup = tabGroup;
 			Set(dialog, "TabManager", tabGroup);
@@ -412,7 +421,7 @@ namespace Game.Tests
 			return root;
 		}
 
-		private static UIInput Input(GameObject parent, string name)
+		internal static UIInput Input(GameObject parent, string name)
 		{
 			UIInput input = Child<UIInput>(parent, name);
 			input.gameObject.AddComponent<BoxCollider>();
@@ -420,7 +429,7 @@ namespace Game.Tests
 			return input;
 		}
 
-		private static AllianceInputFeedback Feedback(GameObject parent, string path)
+		internal static AllianceInputFeedback Feedback(GameObject parent, string path)
 		{
 			GameObject go = Child(parent, path);
 			go.SetActive(false);

@@ -8,7 +8,9 @@ using Game.Entity;
 using Game.UIControllers;
 using Game.UIControllers.AllianceDialog;
 using Game.UIControllers.AllianceDialog.Components;
+using Game.UIControllers.AllianceDialog.Components.Edit;
 using Game.UIControllers.AllianceDialog.Components.Join;
+using Game.UIControllers.AllianceDialog.Components.Notices;
 using Game.UIControllers.BuyCoins;
 using Game.UIControllers.BuyCoins.Components;
 using Game.UIControllers.Common;
@@ -260,6 +262,65 @@ namespace Game.Tests
 			Assert.Equal("The alliance is now public.", messages[4]);
 		}
 
+		// The leader of the alliance just created (the server's answer to creating it) opens the notices: the announcement
+		// and the notices are hers to change. A longer announcement goes out; a notice goes out in base64 with the time of
+		// the one it replaces and comes back as the alliance's notices. From the overview the edit dialog takes a new description at once; a one-letter name is too short and leaves the paid accept off,
+		// a longer one is checked with the alliance manager, then the paid accept renames the alliance.
+		[Fact]
+		public void AllianceLeaderEditsNoticesAndTheAlliance()
+		{
+			AllianceScene();
+			RootView.Inst.BaseComms.SendAllianceCommand(AllianceMessage.AllianceClient2BaseCreate(AllianceMessage.AllianceDetails("StarGuard", "SG", true)));
+			Assert.True(mScene.Pump(delegate { return RootView.Inst.AllianceControl.FullDataRecieved; }), mScene.Log);
+			mScene.CachePrefab("UIAssets/Prefabs/Alliance/Edit.prefab", EditPrefab());
+
+			RootView.Inst.SpawnAllianceDialog(AllianceDialogController.TAB_NOTICES);
+			AllianceNoticesContent notices = null;
+			Assert.True(mScene.Pump(delegate { notices = UnityEngine.Object.FindObjectOfType<AllianceNoticesContent>(); return notices != null; }), "no notices");
+			UIInput announce = Get<UIInput>(notices, "mAnnounce");
+			UIInput notice = Get<UIInput>(notices, "mNotice");
+			MultiStateButton changeAnnounce = Get<MultiStateButton>(notices, "mChangeAnnounce");
+			MultiStateButton changeNotice = Get<MultiStateButton>(notices, "mChangeNotice");
+			Assert.Equal("Welcome to StarGuard", announce.value);
+			Assert.False(announce.readOnly || notice.readOnly);
+			Assert.False(changeAnnounce.ButtonEnabled);
+			announce.Insert(" today");
+			Assert.True(changeAnnounce.ButtonEnabled);
+			Click(changeAnnounce);
+			Assert.True(mScene.WaitReceived("base", "alli base announce Welcome to StarGuard today"), mScene.Log);
+			notice.Insert("Shields up at night");
+			Click(changeNotice);
+			Assert.True(mScene.WaitReceived("base", "alli base notice 0 U2hpZWxkcyB1cCBhdCBuaWdodA=="), mScene.Log);
+			Context info = Context.Root.Get("instances.alliance.info");
+			Assert.True(mScene.Pump(delegate { return (string)info["notices"] == "Shields up at night"; }), "the notice did not come back");
+			Assert.False(changeNotice.ButtonEnabled);
+
+			AllianceDialogController dialog = RootView.Inst.AllianceUI;
+			Click(dialog.mTabGroup.GetTabByString(AllianceDialogController.TAB_OVERVIEW).mSelected);
+			TabContent overview = null;
+			Assert.True(mScene.Pump(delegate { overview = Find("OverviewTabContent"); return overview != null; }), "no overview");
+			Click(overview.transform.Find("Edit").GetComponent<MultiStateButton>());
+			AllianceEditContent edit = null;
+			Assert.True(mScene.Pump(delegate { edit = UIManager.Inst.GetOpenDialogOfType<AllianceEditContent>(); return edit != null; }), "no edit dialog");
+			MultiStateButton accept = Get<MultiStateButton>(edit, "mAccept");
+			MultiStateButton acceptCost = Get<MultiStateButton>(edit, "mAcceptCost");
+			Assert.Equal("StarGuard", Get<UIInput>(edit, "mName").defaultText);
+			Get<UIInput>(edit, "mDescription").Insert("Guards of Hearth");
+			Assert.True(accept.ButtonEnabled);
+			Click(accept);
+			Assert.True(mScene.WaitReceived("base", "alli base desc Guards of Hearth"), mScene.Log);
+
+			UIInput name = Get<UIInput>(edit, "mName");
+			name.Insert("S");
+			Assert.Equal("short", Context.Root["allianceedit.name.state"]);
+			Assert.False(acceptCost.ButtonEnabled);
+			name.Insert("tarGuards");
+			Assert.True(mScene.WaitReceived("hydra", "alliance_manager alli mngr check_name " + Config.Inst.USER_ID + " StarGuards"), mScene.Log);
+			Assert.True(mScene.Pump(delegate { return acceptCost.gameObject.activeSelf && acceptCost.ButtonEnabled; }), "the name was not taken as available");
+			Click(acceptCost);
+			Assert.True(mScene.WaitReceived("base", "alli base name StarGuards:SG"), mScene.Log);
+		}
+
 		private static string NowMs()
 		{
 			return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString();
@@ -364,7 +425,7 @@ namespace Game.Tests
 			string[] ids = { AllianceDialogController.TAB_CREATE, AllianceDialogController.TAB_JOIN, AllianceDialogController.TAB_INVITATIONS,
 				AllianceDialogController.TAB_OVERVIEW, AllianceDialogController.TAB_ROSTER, "officers", AllianceDialogController.TAB_REQUESTS,
 				AllianceDialogController.TAB_FEED, AllianceDialogController.TAB_NOTICES };
-			GameObject[] contents = { null, JoinPrefab(), null, OverviewPrefab(), RosterPrefab(), OfficersPrefab(), null, FeedPrefab(), null };
+			GameObject[] contents = { null, JoinPrefab(), null, OverviewPrefab(), RosterPrefab(), OfficersPrefab(), null, FeedPrefab(), NoticesPrefab() };
 			tabGroup.mTabs = new Tab[ids.Length];
 			for (int i = 0; i < ids.Length; i++)
 			{
@@ -406,7 +467,7 @@ namespace Game.Tests
 			filters.mTabs = Array.ConvertAll(ids, id => Tab(grid.gameObject, id, TabGroupManager.TabGroupLevel.Second, filters));
 			Set(join, "mSearchFilters", filters);
 			Set(join, "mInputValidator", root.AddComponent<AllianceInputValidator>());
-			Set(join, "mSearchField", Input(root, "Search"));
+			Set(join, "mSearchField", DialogTests.Input(root, "Search"));
 			Set(join, "mSearchButton", Button(root, "SearchButton", join, "SearchByNameOrTag"));
 			Set(join, "mFilterFull", Button(root, "FilterFull", null, null, "selected"));
 
@@ -552,12 +613,50 @@ namespace Game.Tests
 			return root;
 		}
 
-		private static UIInput Input(GameObject parent, string name)
+		// the notices tab: the announcement and the notices, each with its change and cancel buttons.
+		private GameObject NoticesPrefab()
 		{
-			UIInput input = Child<UIInput>(parent, name);
-			input.gameObject.AddComponent<BoxCollider>();
-			input.label = Child<UILabel>(input.gameObject, "Label");
-			return input;
+			GameObject root = Prefab("AllianceNotices");
+			root.AddComponent<UIWidget>();
+			AllianceNoticesContent notices = root.AddComponent<AllianceNoticesContent>();
+			Set(notices, "mInputValidator", root.AddComponent<AllianceInputValidator>());
+			UIInput notice = DialogTests.Input(root, "Notice");
+			notice.label.maxLineCount = 6;
+			Set(notices, "mAnnounce", DialogTests.Input(root, "Announce"));
+			Set(notices, "mNotice", notice);
+			GameObject announceButtons = Child(root, "AnnounceButtons");
+			GameObject noticeButtons = Child(root, "NoticeButtons");
+			Set(notices, "mAnnounceButtons", announceButtons);
+			Set(notices, "mNoticeButtons", noticeButtons);
+			Set(notices, "mChangeAnnounce", Button(announceButtons, "Change", notices, "OnAnnounceAccept"));
+			Set(notices, "mCancelAnnounce", Button(announceButtons, "Cancel", notices, "OnAnnounceCancel"));
+			Set(notices, "mChangeNotice", Button(noticeButtons, "Change", notices, "OnNoticeAccept"));
+			Set(notices, "mCancelNotice", Button(noticeButtons, "Cancel", notices, "OnNoticeCancel"));
+			return root;
+		}
+
+		// Edit.prefab: name, tag and description inputs with the validator and the availability feedback, the public switch,
+		// and the accept buttons (free, and paid for a new name or tag).
+		private GameObject EditPrefab()
+		{
+			GameObject root = Prefab("AllianceEdit");
+			root.AddComponent<UIPanel>();
+			AllianceEditContent edit = root.AddComponent<AllianceEditContent>();
+			edit.IsDismissable = true;
+			Set(edit, "mInputValidator", root.AddComponent<AllianceInputValidator>());
+			UIInput name = DialogTests.Input(root, "Name");
+			UIInput tag = DialogTests.Input(root, "Tag");
+			Set(edit, "mName", name);
+			Set(edit, "mTag", tag);
+			Set(edit, "mDescription", DialogTests.Input(root, "Description"));
+			Set(edit, "mInputColliders", new Collider[] { name.GetComponent<Collider>(), tag.GetComponent<Collider>() });
+			Set(edit, "mPublic", Button(root, "Public", null, null, "selected"));
+			Set(edit, "mAccept", Button(root, "Accept", edit, "EditAlliance"));
+			Set(edit, "mAcceptCost", Button(root, "AcceptCost", edit, "EditAlliance"));
+			Set(edit, "mCheckDelay", 0.1f);
+			Set(edit, "mNameFeedback", DialogTests.Feedback(root, "allianceedit.name"));
+			Set(edit, "mTagFeedback", DialogTests.Feedback(root, "allianceedit.tag"));
+			return root;
 		}
 
 		// NotificationPanel.prefab: the HUD's list of notifications.

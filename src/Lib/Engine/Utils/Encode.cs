@@ -3,7 +3,8 @@ using System;
 namespace Lib.Engine.Utils
 {
 	/// <summary>
-	/// Decoding of text values in the base protocol, which sends them as one token: UTF-8 bytes, percent-escaped.
+	/// Decoding of text values in the base protocol, which sends them as one token ("s64"): UTF-8 bytes in base64, as
+	/// the client encodes the texts it sends (the alliance notices).
 	/// </summary>
 	public static class Encode
 	{
@@ -13,7 +14,7 @@ namespace Lib.Engine.Utils
 			{
 				return string.Empty;
 			}
-			return Uri.UnescapeDataString(token.Replace('+', ' '));
+			return System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(token));
 		}
 	}
 }
