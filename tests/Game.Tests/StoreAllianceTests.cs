@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Assets.Game.Src.Game.Comms.Messages;
 using Game.Controllers;
 using Game.Controllers.Alliance;
@@ -11,6 +12,7 @@ using Game.UIControllers.AllianceDialog.Components;
 using Game.UIControllers.AllianceDialog.Components.Edit;
 using Game.UIControllers.AllianceDialog.Components.Join;
 using Game.UIControllers.AllianceDialog.Components.Notices;
+using Game.UIControllers.AllianceInfoDialog;
 using Game.UIControllers.BuyCoins;
 using Game.UIControllers.BuyCoins.Components;
 using Game.UIControllers.Common;
@@ -321,6 +323,92 @@ namespace Game.Tests
 			Assert.True(mScene.WaitReceived("base", "alli base name StarGuards:SG"), mScene.Log);
 		}
 
+		// Three alliances have invited the player (the base's invites): the invitations tab lists them with what the alliance
+		// manager says of each, marks the new ones viewed, and shows the one from an alliance that no longer exists as such.
+		// Refusing that one and accepting the Star Wardens' go to the base as the invites' commands.
+		[Fact]
+		public void AllianceInvitationsTabListsInvitesAndAnswersThem()
+		{
+			AllianceScene();
+			mScene.ServerSays("t 109 AllianceIncomingInvite", "s 109 alliance 301", "i 109 viewed 0", "t 111 AllianceIncomingInvite",
+				"s 111 alliance 302", "i 111 viewed 1", "t 112 AllianceIncomingInvite", "s 112 alliance 304", "i 112 viewed 0");
+			RootView.Inst.SpawnAllianceDialog(AllianceDialogController.TAB_INVITATIONS);
+			InviteRowController[] rows = null;
+			Assert.True(mScene.Pump(delegate { rows = UnityEngine.Object.FindObjectsOfType<InviteRowController>(); return rows.Length == 3; }), "no invites listed");
+			Context invites = Context.Root.Get("instances.base");
+			Assert.True(mScene.Pump(delegate { return (string)invites["111.info.name"] == "Iron_Fleet" && (int)invites["112.info.exists"] == 0; }), mScene.Log);
+			Assert.Equal("Star_Wardens", invites["109.info.name"]);
+			Assert.Equal(1, invites["109.info.exists"]);
+			Assert.True(mScene.WaitReceived("base", "c 112 vw"), mScene.Log);
+			Assert.True(mScene.Received("base", "c 109 vw"));
+			Assert.False(mScene.Received("base", "c 111 vw"));
+
+			Array.Find(rows, r => r.InviteId == "112").OnRejectButtonClick();
+			Assert.True(mScene.WaitReceived("base", "c 112 c"), mScene.Log);
+			Array.Find(rows, r => r.InviteId == "109").OnAcceptButtonClick();
+			Assert.True(mScene.WaitReceived("base", "c 109 y"), mScene.Log);
+			mScene.Frames(2);
+			Assert.Equal(new[] { "111" }, Array.ConvertAll(UnityEngine.Object.FindObjectsOfType<InviteRowController>(), r => r.InviteId));
+		}
+
+		// The leader of a new alliance has the requests tab open when two players ask to join (the alliance service sends
+		// their requests): both are listed, and the HUD is told. Accepting Vex invites him; Nova's is ignored.
+		[Fact]
+		public void AllianceRequestsTabInvitesOrIgnoresThoseWhoAsk()
+		{
+			AllianceScene();
+			RootView.Inst.BaseComms.SendAllianceCommand(AllianceMessage.AllianceClient2BaseCreate(AllianceMessage.AllianceDetails("StarGuard", "SG", true)));
+			Assert.True(mScene.Pump(delegate { return RootView.Inst.AllianceControl.FullDataRecieved; }), mScene.Log);
+			RootView.Inst.SpawnAllianceDialog(AllianceDialogController.TAB_REQUESTS);
+			Assert.True(mScene.Pump(delegate { return Find("InvitationRequestTabContent") != null; }), "no requests tab");
+
+			mScene.HydraSays("alli client msg 303 t,20,AllianceInvite", "alli client msg 303 s,20,source,1004", "alli client msg 303 s,20,target,1004",
+				"alli client msg 303 s,20,targetName,Vex", "alli client msg 303 v,20,ivr", "alli client msg 303 t,21,AllianceInvite",
+				"alli client msg 303 s,21,source,1003", "alli client msg 303 s,21,target,1003", "alli client msg 303 s,21,targetName,Nova");
+			InvitationRequestRowController[] rows = null;
+			Assert.True(mScene.Pump(delegate { rows = UnityEngine.Object.FindObjectsOfType<InvitationRequestRowController>(); return rows.Length == 2; }), "no requests listed");
+			mScene.Frames(2);
+			Assert.Equal(new[] { "Nova", "Vex" }, Array.ConvertAll(rows, r => Label(r, "Name").text).OrderBy(n => n).ToArray());
+			Assert.Contains(RootView.Inst.NotificationManager.Items, n => n.ID.StartsWith("Alliance.allireq") && n.MessageTarget == "Vex");
+
+			InvitationRequestRowController nova = Array.Find(rows, r => Label(r, "Name").text == "Nova");
+			Array.Find(rows, r => r != nova).OnAcceptButtonClick();
+			Assert.True(mScene.WaitReceived("base", "alli base invite 1004 Vex"), mScene.Log);
+			Assert.True(RootView.Inst.AllianceControl.HasUserInvitedPlayer("1004"));
+			nova.OnDeclineButtonClick();
+			Assert.True(mScene.WaitReceived("base", "alli base ignore 1003"), mScene.Log);
+			mScene.Frames(2);
+			Assert.Empty(UnityEngine.Object.FindObjectsOfType<InvitationRequestRowController>());
+		}
+
+		// RootView's alliance info popup asks the alliance manager about the alliance and shows it; not in an alliance, the
+		// player may join: joining the public Star Wardens closes it. Now a member, the info of another alliance comes
+		// without the join button.
+		[Fact]
+		public void AllianceInfoPopupShowsAnAllianceAndJoinsIt()
+		{
+			AllianceScene();
+			mScene.CachePrefab("UIAssets/Prefabs/UI/Popups/AllianceInfoDialog.prefab", AllianceInfoPrefab());
+			RootView.Inst.AddAllianceInfoPopup("301", null);
+			AllianceInfoDialogController popup = null;
+			Assert.True(mScene.Pump(delegate { popup = UIManager.Inst.GetOpenDialogOfType<AllianceInfoDialogController>(); return popup != null; }), "no popup");
+			Assert.True(mScene.WaitReceived("hydra", "alliance_manager alli mngr get_full " + Config.Inst.USER_ID + " 301"), mScene.Log);
+			Assert.True(mScene.Pump(delegate { return popup.transform.Find("Info").gameObject.activeSelf; }), "no info shown");
+			Assert.Equal("Star_Wardens", Label(popup, "Name").text);
+			Assert.Equal("12", Label(popup, "Members").text);
+			Assert.False(popup.transform.Find("Loading").gameObject.activeSelf);
+			SimpleButton join = Get<SimpleButton>(popup, "mJoinButton");
+			Assert.True(join.gameObject.activeSelf);
+			Click(join.Button);
+			Assert.True(mScene.WaitReceived("base", "alli base join 301"), mScene.Log);
+			Assert.True(mScene.Pump(delegate { return UIManager.Inst.GetOpenDialogOfType<AllianceInfoDialogController>() == null && RootView.Inst.AllianceControl.FullDataRecieved; }), "still open");
+
+			RootView.Inst.AddAllianceInfoPopup("302", null);
+			Assert.True(mScene.Pump(delegate { popup = UIManager.Inst.GetOpenDialogOfType<AllianceInfoDialogController>(); return popup != null && popup.transform.Find("Info").gameObject.activeSelf; }), "no second popup");
+			Assert.Equal("Iron_Fleet", Label(popup, "Name").text);
+			Assert.False(Get<SimpleButton>(popup, "mJoinButton").gameObject.activeSelf);
+		}
+
 		private static string NowMs()
 		{
 			return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString();
@@ -425,7 +513,8 @@ namespace Game.Tests
 			string[] ids = { AllianceDialogController.TAB_CREATE, AllianceDialogController.TAB_JOIN, AllianceDialogController.TAB_INVITATIONS,
 				AllianceDialogController.TAB_OVERVIEW, AllianceDialogController.TAB_ROSTER, "officers", AllianceDialogController.TAB_REQUESTS,
 				AllianceDialogController.TAB_FEED, AllianceDialogController.TAB_NOTICES };
-			GameObject[] contents = { null, JoinPrefab(), null, OverviewPrefab(), RosterPrefab(), OfficersPrefab(), null, FeedPrefab(), NoticesPrefab() };
+			GameObject[] contents = { null, JoinPrefab(), InvitesPrefab(), OverviewPrefab(), RosterPrefab(), OfficersPrefab(), RequestsPrefab(), FeedPrefab(),
+				NoticesPrefab() };
 			tabGroup.mTabs = new Tab[ids.Length];
 			for (int i = 0; i < ids.Length; i++)
 			{
@@ -611,6 +700,76 @@ namespace Game.Tests
 			item.mTweenAlpha = item.mTweenContainer.gameObject.AddComponent<TweenAlpha>();
 			item.mIcons = new FeedItem.StateIcons[0];
 			return root;
+		}
+
+		// the invitations tab: a row per invite with the inviting alliance's name, its "new" mark, and the accept, refuse
+		// and info buttons.
+		private GameObject InvitesPrefab()
+		{
+			GameObject root = Prefab("AllianceInvites");
+			root.AddComponent<UIWidget>();
+			TabContent invites = (TabContent)root.AddComponent("InviteTabContent");
+			Set(invites, "mTable", Child<UITable>(root, "Table"));
+			Set(invites, "mRowDepth", Child<UIWidget>(root, "Depth"));
+			GameObject row = Prefab("InviteRow");
+			row.AddComponent<UIWidget>();
+			row.AddComponent<ContextPathComponent>();
+			InviteRowController controller = row.AddComponent<InviteRowController>();
+			Set(controller, "mNewInvite", Child(row, "New"));
+			Set(Child<ContextLabelComponent>(row, "Name"), "SourceText", "[info.name]");
+			Button(row, "Accept", controller, "OnAcceptButtonClick");
+			Button(row, "Refuse", controller, "OnRejectButtonClick");
+			Button(row, "Info", controller, "OnInfoButtonClick");
+			Set(invites, "mRowPrefab", row);
+			return root;
+		}
+
+		// the requests tab: a row per player asking to join, with the name and the accept and decline buttons.
+		private GameObject RequestsPrefab()
+		{
+			GameObject root = Prefab("AllianceRequests");
+			root.AddComponent<UIWidget>();
+			TabContent requests = (TabContent)root.AddComponent("InvitationRequestTabContent");
+			Set(requests, "Table", Child<UITable>(root, "Table"));
+			Set(requests, "ScrollView", Child<UIWidget>(root, "ScrollView"));
+			GameObject row = Prefab("RequestRow");
+			row.AddComponent<UIWidget>();
+			row.AddComponent<ContextPathComponent>();
+			InvitationRequestRowController controller = row.AddComponent<InvitationRequestRowController>();
+			Set(Child<ContextLabelComponent>(row, "Name"), "SourceText", "[targetName]");
+			Button(row, "Accept", controller, "OnAcceptButtonClick");
+			Button(row, "Decline", controller, "OnDeclineButtonClick");
+			Set(requests, "RowPrefab", row);
+			return root;
+		}
+
+		// AllianceInfoDialog.prefab: the alliance's info (name, members, description) shown once it has come, the loading
+		// mark until then, and the join and close buttons.
+		private GameObject AllianceInfoPrefab()
+		{
+			GameObject root = Prefab("AllianceInfoDialog");
+			root.AddComponent<UIPanel>();
+			root.AddComponent<ContextPathComponent>().Path = "allianceinfo";
+			AllianceInfoDialogController popup = root.AddComponent<AllianceInfoDialogController>();
+			popup.IsDismissable = true;
+			GameObject info = Child(root, "Info");
+			Set(Child<ContextLabelComponent>(info, "Name"), "SourceText", "[info.name]");
+			Set(Child<ContextLabelComponent>(info, "Members"), "SourceText", "[info.members]");
+			Set(Child<ContextLabelComponent>(info, "Description"), "SourceText", "[info.description]");
+			Set(popup, "mInfoContainer", info);
+			Set(popup, "mLoading", Child(root, "Loading"));
+			Set(popup, "mJoinButton", PopupSimpleButton(root, "Join", popup, "Join"));
+			Set(popup, "mCloseButton", PopupSimpleButton(root, "Close", popup, "Close"));
+			return root;
+		}
+
+		private static SimpleButton PopupSimpleButton(GameObject parent, string name, MonoBehaviour target, string method)
+		{
+			GameObject go = Child(parent, name);
+			SimpleButton button = go.AddComponent<SimpleButton>();
+			button.PathComponent = go.AddComponent<ContextPathComponent>();
+			button.Button = Button(go, "Button", target, method);
+			return button;
 		}
 
 		// the notices tab: the announcement and the notices, each with its change and cancel buttons.
