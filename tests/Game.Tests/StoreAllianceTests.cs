@@ -580,7 +580,7 @@ namespace Game.Tests
 			row.AddComponent<UIStretch>();
 			row.AddComponent<ContextPathComponent>();
 			AllianceSearchRowController rowController = row.AddComponent<AllianceSearchRowController>();
-			Set(Child<ContextLabelComponent>(row, "Name"), "SourceText", "[name]");
+			Bound(row, "Name", "[name]");
 			Button(row, "Join", rowController, "OnJoinButtonClick");
 			Button(row, "Info", rowController, "OnInfoButtonClick");
 			Set(join, "RowPrefab", rowController);
@@ -638,6 +638,14 @@ namespace Game.Tests
 			Set(controller, "ButtonStepDown", Button(row, "StepDown", controller, "OnStepDownButtonClick"));
 			Set(roster, "RowPrefab", row);
 			return root;
+		}
+
+		// a label that follows its context's value as it changes (the data comes after the row is made)
+		private static void Bound(GameObject parent, string name, string source)
+		{
+			ContextLabelComponent label = Child<ContextLabelComponent>(parent, name);
+			Set(label, "SourceText", source);
+			Set(label, "DynamicBind", true);
 		}
 
 		// target shown while the flag in the row's context is 1
@@ -716,7 +724,7 @@ namespace Game.Tests
 			row.AddComponent<ContextPathComponent>();
 			InviteRowController controller = row.AddComponent<InviteRowController>();
 			Set(controller, "mNewInvite", Child(row, "New"));
-			Set(Child<ContextLabelComponent>(row, "Name"), "SourceText", "[info.name]");
+			Bound(row, "Name", "[info.name]");
 			Button(row, "Accept", controller, "OnAcceptButtonClick");
 			Button(row, "Refuse", controller, "OnRejectButtonClick");
 			Button(row, "Info", controller, "OnInfoButtonClick");
@@ -736,7 +744,7 @@ namespace Game.Tests
 			row.AddComponent<UIWidget>();
 			row.AddComponent<ContextPathComponent>();
 			InvitationRequestRowController controller = row.AddComponent<InvitationRequestRowController>();
-			Set(Child<ContextLabelComponent>(row, "Name"), "SourceText", "[targetName]");
+			Bound(row, "Name", "[targetName]");
 			Button(row, "Accept", controller, "OnAcceptButtonClick");
 			Button(row, "Decline", controller, "OnDeclineButtonClick");
 			Set(requests, "RowPrefab", row);
@@ -753,9 +761,9 @@ namespace Game.Tests
 			AllianceInfoDialogController popup = root.AddComponent<AllianceInfoDialogController>();
 			popup.IsDismissable = true;
 			GameObject info = Child(root, "Info");
-			Set(Child<ContextLabelComponent>(info, "Name"), "SourceText", "[info.name]");
-			Set(Child<ContextLabelComponent>(info, "Members"), "SourceText", "[info.members]");
-			Set(Child<ContextLabelComponent>(info, "Description"), "SourceText", "[info.description]");
+			Bound(info, "Name", "[info.name]");
+			Bound(info, "Members", "[info.members]");
+			Bound(info, "Description", "[info.description]");
 			Set(popup, "mInfoContainer", info);
 			Set(popup, "mLoading", Child(root, "Loading"));
 			Set(popup, "mJoinButton", PopupSimpleButton(root, "Join", popup, "Join"));
