@@ -17,7 +17,11 @@ using Game.UIControllers.BuyCoins;
 using Game.UIControllers.BuyCoins.Components;
 using Game.UIControllers.Common;
 using Game.UIControllers.Common.MultiStateButton;
+using Game.UIControllers.Common.ContextSwitch;
 using Game.UIControllers.Common.Tab;
+using Game.UIControllers.StoreDialog;
+using Game.UIControllers.StoreDialog.Components.Blueprints;
+using Game.UIControllers.TBar.Components;
 using Game.UIControllers.PlayerSettingsDialog.Components.Feed;
 using Game.UIControllers.WhatsNew;
 using Lib.Engine.Components;
@@ -116,6 +120,43 @@ namespace Game.Tests
 			Frames(30);
 			Assert.Equal(0, Count("framework: ", "POST payment/google"));
 			Assert.NotNull(UIManager.Inst.GetOpenDialogOfType<BuyCoinsDialogController>());
+		}
+
+		// The HUD's blueprints button opens the store at its blueprints tab: the game data's loot table lists its two
+		// blueprints under its name. The Naginata's, whose pieces the base holds two of three, is found: it shows them and
+		// may be picked; the Rancor's is not, and its switch is off. Picked, the Naginata's details buy the missing piece:
+		// the base completes the blueprint.
+		[Fact]
+		public void StoreBlueprintsTabListsTheLootTableAndCompletesOne()
+		{
+			mScene = new UiScene();
+			mScene.ServerSays("t 120 GameFeatures", "i 120 events 1", "i 120 loot 1", "t 109 BLU_HUL_REB_ART_MET_04", "i 109 curPieces 2");
+			Assert.True(mScene.Pump(delegate { return RootView.Inst.BaseControl.FindObj("109") != null && RootView.Inst.BaseControl.GameFeatures != null && RootView.Inst.BaseControl.GameFeatures.IsEnabled("loot"); }), "no base data");
+			mPrefabs = mScene.Prefab("StorePrefabs");
+			mScene.CachePrefab("UIAssets/Prefabs/ConstructDialog/ConstructDialog.prefab", StorePrefab());
+
+			RootView.Inst.SpawnStoreDialog("blueprints", string.Empty);
+			Blueprint[] blueprints = null;
+			Assert.True(mScene.Pump(delegate { blueprints = UnityEngine.Object.FindObjectsOfType<Blueprint>(); return blueprints.Length == 2; }), "no blueprints listed");
+			mScene.Frames(15);
+			Assert.Equal("Vega salvage", UnityEngine.Object.FindObjectOfType<BlueprintCategory>().mLabel.text);
+			Blueprint naginata = Array.Find(blueprints, b => b.SwitchId == "objects.BLU_HUL_REB_ART_MET_04");
+			Blueprint rancor = Array.Find(blueprints, b => b.SwitchId == "objects.BLU_HUL_REB_DPS_MET_01");
+			Assert.Equal("Naginata Blueprint", Label(naginata, "Name").text);
+			Assert.Equal("2", Label(naginata, "Pieces").text);
+			Assert.True(naginata.BlueprintDiscovered);
+			Assert.False(naginata.Undiscovered.activeSelf);
+			Assert.False(rancor.BlueprintDiscovered);
+			Assert.True(rancor.Undiscovered.activeSelf);
+			Assert.False(rancor.Selected.ButtonEnabled);
+
+			Click(naginata.Selected);
+			BlueprintDetailsPanel details = UnityEngine.Object.FindObjectOfType<BlueprintDetailsPanel>();
+			Assert.True(details != null && details.mContextPath.FullContextPath == "instances.base.109", "the Naginata's details are not shown");
+			mScene.Frames(2);
+			Click(details.transform.Find("Buy").GetComponent<MultiStateButton>());
+			Assert.True(mScene.WaitReceived("base", "bp BLU_HUL_REB_ART_MET_04"), mScene.Log);
+			Assert.True(mScene.Pump(delegate { return naginata.BlueprintFinished; }), "the blueprint was not completed");
 		}
 
 		// The alliance model from the alliance service's messages: joining alliance 301 sets the base's alliance, and the
@@ -495,6 +536,101 @@ namespace Game.Tests
 		}
 
 		// ---- widgets as the prefabs hold them ----
+
+		// ConstructDialog.prefab: the store with its tab group (level one): the blueprints tab builds its content from its
+		// prefab; the events tab shows while an event runs.
+		private GameObject StorePrefab()
+		{
+			GameObject root = Prefab("ConstructDialog");
+			root.AddComponent<UIPanel>();
+			StoreDialogController store = root.AddComponent<StoreDialogController>();
+			store.IsDismissable = true;
+			UIGrid grid = Child<UIGrid>(root, "Tabs");
+			TabGroupManager tabGroup = grid.gameObject.AddComponent<TabGroupManager>();
+			tabGroup.mLayouGrid = grid;
+			tabGroup.mLevel = TabGroupManager.TabGroupLevel.First;
+			GameObject content = Child(root, "Content");
+			Tab blueprints = Tab(grid.gameObject, "blueprints", TabGroupManager.TabGroupLevel.First, tabGroup);
+			blueprints.mContentPrefab = BlueprintsPrefab();
+			Tab events = Tab(grid.gameObject, "event", TabGroupManager.TabGroupLevel.First, tabGroup);
+			events.gameObject.SetActive(false);
+			tabGroup.mTabs = new Tab[] { blueprints, events };
+			foreach (Tab tab in tabGroup.mTabs)
+			{
+				tab.mDialogController = store;
+				tab.mContentContainer = content;
+			}
+			store.mTabGroup = tabGroup;
+			Set(store, "mTabGroupGrid", grid);
+			Set(store, "mEventTab", events.gameObject);
+			return root;
+		}
+
+		// the blueprints tab: the "completable only" switch, the categories' list (a category per loot table, a switch per
+		// blueprint in it) and the selected blueprint's details with its buy button.
+		private GameObject BlueprintsPrefab()
+		{
+			GameObject root = Prefab("BlueprintsTab");
+			root.AddComponent<UIWidget>();
+			BlueprintsTabController tab = root.AddComponent<BlueprintsTabController>();
+			tab.mCompletableBlueprintsSwitch = Button(root, "Completable", null, null, "selected");
+			tab.mContentAnchor = Child<UIAnchor>(root, "Anchor");
+
+			GameObject detailsObject = Child(root, "Details");
+			detailsObject.SetActive(false);
+			BlueprintDetailsPanel details = detailsObject.AddComponent<BlueprintDetailsPanel>();
+			details.mContextPath = detailsObject.AddComponent<ContextPathComponent>();
+			details.mContextBlueprint = details.mContextPath;
+			details.mStatsList = Child<StatsList>(detailsObject, "Stats");
+			details.mStatsList.mRootDialog = root;
+			details.mStatsList.mStatsTable = Child<UITable>(details.mStatsList.gameObject, "Table");
+			Set(Child<ContextLabelComponent>(detailsObject, "Name"), "SourceText", "[type.name]");
+			Button(detailsObject, "Buy", details, "BuyBlueprint");
+
+			BlueprintCategoryManager list = Child<BlueprintCategoryManager>(root, "Categories");
+			list.mSwitchList = Child<UITable>(list.gameObject, "Table");
+			list.mScrollView = Child<UIScrollView>(list.gameObject, "ScrollView");
+			list.mDetailsPanelPath = details.mContextPath;
+			list.mSelectBlueprint = Child(root, "SelectBlueprint");
+			list.mDetails = detailsObject;
+			list.mSelectDefault = false;
+
+			GameObject category = Prefab("BlueprintCategory");
+			category.AddComponent<UIWidget>();
+			BlueprintCategory categoryController = category.AddComponent<BlueprintCategory>();
+			categoryController.mLabel = Child<UILabel>(category, "Label");
+			categoryController.mCollapseTween = category.AddComponent<TweenHeight>();
+			categoryController.mFadeTween = category.AddComponent<TweenAlpha>();
+			BlueprintGroup group = Child<BlueprintGroup>(category, "Blueprints");
+			Set(group, "mLayoutTable", Child<UITable>(group.gameObject, "Table"));
+			Set(group, "mLevel", SwitchGroup.SWITCH_GROUP.First);
+			Set(group, "mSwitchPrefab", BlueprintPrefab());
+			Set(group, "mCategory", categoryController);
+			categoryController.mSwitchGroup = group;
+			list.mCategoryPrefab = category;
+			tab.mListManager = list;
+			return root;
+		}
+
+		// a blueprint's switch: its name, the pieces found (bound to the base's blueprint once it is found) and the
+		// undiscovered mark.
+		private GameObject BlueprintPrefab()
+		{
+			GameObject root = Prefab("Blueprint");
+			root.AddComponent<UIWidget>();
+			ContextPathComponent path = root.AddComponent<ContextPathComponent>();
+			Blueprint blueprint = root.AddComponent<Blueprint>();
+			Set(Child<ContextLabelComponent>(root, "Name"), "SourceText", "[name]");
+			GameObject pieces = Child(root, "PiecesFound");
+			Bound(pieces, "Pieces", "[curPieces]");
+			Set(blueprint, "mPiecesFoundPath", pieces.AddComponent<ContextPathComponent>());
+			Set(blueprint, "mSwitchButton", Child(root, "SwitchButton"));
+			Set(blueprint, "mUndiscovered", Child(root, "Undiscovered"));
+			Set(blueprint, "mSelected", Button(root, "Switch", blueprint, "OnSwitchClicked", "selected"));
+			Set(blueprint, "mSwitchContextPath", path);
+			Set(blueprint, "mLevel", SwitchGroup.SWITCH_GROUP.First);
+			return root;
+		}
 
 		// Alliance.prefab: the dialog's tabs (level one): those of a player without an alliance (create, join,
 		// invitations) and those of a member, each building its content from its prefab.
