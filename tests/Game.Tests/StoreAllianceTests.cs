@@ -21,6 +21,7 @@ using Game.UIControllers.Common.ContextSwitch;
 using Game.UIControllers.Common.Tab;
 using Game.UIControllers.StoreDialog;
 using Game.UIControllers.StoreDialog.Components.Blueprints;
+using Game.UIControllers.StoreDialog.Components.Events;
 using Game.UIControllers.TBar.Components;
 using Game.UIControllers.PlayerSettingsDialog.Components.Feed;
 using Game.UIControllers.WhatsNew;
@@ -157,6 +158,43 @@ namespace Game.Tests
 			Click(details.transform.Find("Buy").GetComponent<MultiStateButton>());
 			Assert.True(mScene.WaitReceived("base", "bp BLU_HUL_REB_ART_MET_04"), mScene.Log);
 			Assert.True(mScene.Pump(delegate { return naginata.BlueprintFinished; }), "the blueprint was not completed");
+		}
+
+		// A cargo event is on its way (the base's event object and its timers): the store opened before it starts has no
+		// events tab. Once it starts the tab shows: a row per prize tier, the highest first, and only the lowest tier open
+		// (its prizes come one tier after another), with the points the player has. When the event's shop closes the
+		// tab goes. (The full start: the tab's store music needs the game's audio.)
+		[Fact]
+		public void StoreEventsTabShowsWhileTheEventsShopIsOpen()
+		{
+			Boot();
+			Resources.AddAsset("UIAssets/Prefabs/ConstructDialog/ConstructDialog.prefab", StorePrefab());
+			Assert.True(BootTests.Boot(mServer, BaseViewUp), "no base view");
+			CloseWhatsNew();
+			foreach (string message in new[] { "t 113 CargoEvent", "i 113 points 250", "v 113 et 0.3 0 2 3" })
+			{
+				mServer.SendBaseMessage(message);
+			}
+			Assert.True(Until(delegate { return RootView.Inst.EventController != null; }), "no event");
+
+			RootView.Inst.SpawnStoreDialog(null, null);
+			StoreDialogController store = null;
+			Assert.True(Until(delegate { store = UIManager.Inst.GetOpenDialogOfType<StoreDialogController>(); return store != null; }), "no store");
+			Tab events = store.mTabGroup.GetTabByString("event");
+			Assert.False(events.gameObject.activeSelf);
+			Assert.True(Until(delegate { return events.gameObject.activeSelf; }), "the events tab did not show");
+			Frames(15);
+			Click(events.mSelected);
+			EventPrizeRowController[] rows = null;
+			Assert.True(Until(delegate { rows = UnityEngine.Object.FindObjectsOfType<EventPrizeRowController>(); return rows.Length == 2; }), "no prize tiers");
+			Array.Sort(rows, (a, b) => string.CompareOrdinal(a.name, b.name));
+			Frames(2);
+			Assert.Equal(new[] { "300", "100" }, Array.ConvertAll(rows, r => Label(r, "Cost").text));
+			Assert.Equal(new[] { "0", "1" }, Array.ConvertAll(rows, r => Label(r, "Unlocked").text));
+			Assert.Equal("250", Label(UnityEngine.Object.FindObjectOfType<EventTabContent>(), "Points").text);
+
+			Assert.True(Until(delegate { return !events.gameObject.activeSelf; }), "the events tab stayed after the shop closed");
+			Assert.Null(RootView.Inst.EventController);
 		}
 
 		// The alliance model from the alliance service's messages: joining alliance 301 sets the base's alliance, and the
@@ -553,6 +591,7 @@ namespace Game.Tests
 			Tab blueprints = Tab(grid.gameObject, "blueprints", TabGroupManager.TabGroupLevel.First, tabGroup);
 			blueprints.mContentPrefab = BlueprintsPrefab();
 			Tab events = Tab(grid.gameObject, "event", TabGroupManager.TabGroupLevel.First, tabGroup);
+			events.mContentPrefab = EventsPrefab();
 			events.gameObject.SetActive(false);
 			tabGroup.mTabs = new Tab[] { blueprints, events };
 			foreach (Tab tab in tabGroup.mTabs)
@@ -583,6 +622,7 @@ namespace Game.Tests
 			details.mContextBlueprint = details.mContextPath;
 			details.mStatsList = Child<StatsList>(detailsObject, "Stats");
 			details.mStatsList.mRootDialog = root;
+			details.mStatsList.mContextPath = details.mStatsList.gameObject.AddComponent<ContextPathComponent>();
 			details.mStatsList.mStatsTable = Child<UITable>(details.mStatsList.gameObject, "Table");
 			Set(Child<ContextLabelComponent>(detailsObject, "Name"), "SourceText", "[type.name]");
 			Button(detailsObject, "Buy", details, "BuyBlueprint");
@@ -606,9 +646,39 @@ namespace Game.Tests
 			Set(group, "mLevel", SwitchGroup.SWITCH_GROUP.First);
 			Set(group, "mSwitchPrefab", BlueprintPrefab());
 			Set(group, "mCategory", categoryController);
+			Set(group, "mBackgroundWidget", Child<UIWidget>(group.gameObject, "Background"));
 			categoryController.mSwitchGroup = group;
 			list.mCategoryPrefab = category;
 			tab.mListManager = list;
+			return root;
+		}
+
+		// the events tab: the player's points and the prize tiers, a row per tier (one prefab for a tier of one prize, one
+		// for two) with its cost and whether it is open.
+		private GameObject EventsPrefab()
+		{
+			GameObject root = Prefab("EventsTab");
+			root.AddComponent<UIWidget>();
+			root.AddComponent<ContextPathComponent>().Path = "instances.base.Event";
+			EventTabContent events = root.AddComponent<EventTabContent>();
+			Bound(root, "Points", "[points]");
+			GameObject table = Child(root, "Prizes");
+			table.AddComponent<ContextPathComponent>().Path = "prizes";
+			Set(events, "ItemTable", table.AddComponent<UITable>());
+			Set(events, "SingleRewardRow", PrizeRowPrefab("SingleReward"));
+			Set(events, "DoubleRewardRow", PrizeRowPrefab("DoubleReward"));
+			return root;
+		}
+
+		private GameObject PrizeRowPrefab(string name)
+		{
+			GameObject root = Prefab(name);
+			root.AddComponent<UIWidget>();
+			EventPrizeRowController row = root.AddComponent<EventPrizeRowController>();
+			Set(row, "Path", root.AddComponent<ContextPathComponent>());
+			Set(Child<ContextLabelComponent>(root, "Cost"), "SourceText", "[type.cost]");
+			Bound(root, "Unlocked", "[tierUnlocked]");
+			Button(root, "Background", row, "OnClickBackground");
 			return root;
 		}
 
