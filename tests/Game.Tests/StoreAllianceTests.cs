@@ -57,7 +57,6 @@ namespace Game.Tests
 			{
 				BootTests.Stop(mServer);
 			}
-			GoogleIAB.TestPurchaseHandler = null;
 			FrameLoop.Reset();
 		}
 
@@ -74,8 +73,8 @@ namespace Game.Tests
 			CloseWhatsNew();
 
 			NUSNotifController sale = null;
-			Assert.True(Until(delegate { sale = UnityEngine.Object.FindObjectOfType<NUSNotifController>(); return sale != null; }), "no sale on the HUD: " + string.Join(" | ", mServer.ReceivedMessages));
-			Assert.Contains("framework: ", Array.Find(mServer.ReceivedMessages, m => m.Contains("credits/blocks/timer")));
+			Assert.True(Until(delegate { sale = UnityEngine.Object.FindObjectOfType<NUSNotifController>(); return sale != null; }), "no sale on the HUD");
+			Assert.Equal(1, Count("framework: ", "GET credits/blocks/timer"));
 			Assert.Equal(RootView.Inst.BuyCoinsController.FullContextStr, sale.mContextPathComponent.FullContextPath);
 			Context coinStore = RootView.Inst.BuyCoinsController.CurrentContext;
 			Assert.True(Until(delegate { float left; return coinStore.TryGetValue("nusTimeRem", out left) && left > 86000f && left <= 86400f; }), "no time left shown");
@@ -114,7 +113,7 @@ namespace Game.Tests
 			Assert.Equal(0, RootView.Inst.BuyCoinsController.CurrentContext["loading"]);
 
 			Array.Sort(blocks, (a, b) => string.CompareOrdinal(a.name, b.name));
-			blocks[2].OnPurchaseButtonClick();
+			Click(blocks[2].transform.Find("Buy").GetComponent<MultiStateButton>());
 			Assert.Equal(1, RootView.Inst.BuyCoinsController.CurrentContext["processing"]);
 			Assert.True(Until(delegate { return Count("framework: ", "PUT payment/google") == 1 && (int)RootView.Inst.BuyCoinsController.CurrentContext["processing"] == 0; }), string.Join(" | ", mServer.ReceivedMessages));
 			Assert.Contains("\"blockid\":\"3\"", Array.Find(mServer.ReceivedMessages, m => m.Contains("PUT payment/google")));
