@@ -63,6 +63,25 @@ namespace Game.Tests
 			UiScene.Click(ok.Button);
 			Assert.True(Run(delegate { return InBaseView() && Received("base: vb") > baseViews; }), "no reconnection; the server received: " + string.Join(" | ", mServer.ReceivedMessages));
 			Assert.Null(UIManager.Inst.GetDialogPackageWithTag(RootView.Inst.GetGenericPopupTag("dc")));
+
+			// the idle timeout (600 s, here 2 s): each touch puts it off; after 2 s without one the game closes the
+			// connection with the message-box type "to", whose button reconnects too
+			CloseWhatsNew();
+			UiScene.Set(global::Game.Game.Inst, "GAME_TIMEOUT", 2);
+			for (int i = 0; i < 4; i++)
+			{
+				InputSimulator.SetMousePosition(new Vector3(200, 200, 0));
+				InputSimulator.PressMouseButton(0);
+				FrameLoop.RunUntil(delegate { return false; }, FRAME_TIME, 2, true);
+				InputSimulator.ReleaseMouseButton(0);
+				Assert.False(Run(delegate { return Popup("to") != null; }, 30), "timed out while touched");
+			}
+			Assert.True(Run(delegate { return (ok = UiScene.PopupButton(popup = Popup("to"), "ok")) != null; }), "no timeout message");
+			Assert.Equal("Welcome back", popup.HeaderLabel.text);
+			Assert.Equal("You were away for a while, so the game closed the connection.", popup.ContentLabel.GetComponent<UILabel>().text);
+			baseViews = Received("base: vb");
+			UiScene.Click(ok.Button);
+			Assert.True(Run(delegate { return InBaseView() && Received("base: vb") > baseViews; }), "no reconnection after the timeout");
 		}
 
 		[Fact]
@@ -115,9 +134,9 @@ namespace Game.Tests
 			UIManager.Inst.CloseDialogWithTag("WhatsNew");
 		}
 
-		private static bool Run(Func<bool> condition)
+		private static bool Run(Func<bool> condition, int frames = 60 * 30)
 		{
-			return FrameLoop.RunUntil(condition, FRAME_TIME, 60 * 30, true);
+			return FrameLoop.RunUntil(condition, FRAME_TIME, frames, true);
 		}
 
 		private static bool InBaseView()

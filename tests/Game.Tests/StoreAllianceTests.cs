@@ -61,7 +61,8 @@ namespace Game.Tests
 		}
 
 		// After the boot (not in the tutorial, the base's data in) the game asks the framework whether the new-user sale
-		// runs: it does, for a day, so the HUD's notifications show it with the time left, bound to the coin store's object.
+		// runs: it does, for a day, so the HUD's notifications show it with the time left, bound to the coin store's object,
+		// and the Naginata's icon (the Google Play bonus ship).
 		// A click while it is still sliding in is ignored; a click then opens the coin store (the base's "cs").
 		[Fact]
 		public void NewUserSaleShowsOnTheHudAndOpensTheCoinStore()
@@ -79,7 +80,8 @@ namespace Game.Tests
 			Context coinStore = RootView.Inst.BuyCoinsController.CurrentContext;
 			Assert.True(Until(delegate { float left; return coinStore.TryGetValue("nusTimeRem", out left) && left > 86000f && left <= 86400f; }), "no time left shown");
 			Assert.Equal(1, coinStore["gpl_bonus"]);
-			Assert.Equal("hul_reb_art_met_04_icon", coinStore["iconSprite"]);
+			Assert.Equal(Context.Root["objects.HUL_REB_ART_MET_04.iconSprite"], coinStore["iconSprite"]);
+			Assert.NotEqual(Context.Root["objects.HUL_REB_DPS_MET_01.iconSprite"], coinStore["iconSprite"]);
 
 			sale.gameObject.SendMessage("OnBarClick", SendMessageOptions.RequireReceiver);
 			Assert.Equal(0, Count("base: cs"));
@@ -501,7 +503,7 @@ namespace Game.Tests
 				"s 108 allianceId 0", "mid 101 400 -300 1000 600 Planet;");
 			Assert.True(mScene.Pump(delegate { return RootView.Inst.PlayerLevel == 25 && RootView.Inst.HomePlanet == 101 && RootView.Inst.AllianceControl.BaseAlliance != null; }), "no base data");
 			mPrefabs = mScene.Prefab("AlliancePrefabs");
-			PopupPrefabs(mPrefabs);
+			PopupPrefabs(mPrefabs, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", "UIAssets/Prefabs/UI/Popups/ErrorPopupDialog.prefab");
 			mScene.CachePrefab("UIAssets/Prefabs/Alliance/Alliance.prefab", AlliancePrefab());
 		}
 
