@@ -74,6 +74,9 @@ namespace Game.Tests
 				// built outside the repository (--artifacts-path): the data files are beside this source tree
 				Resources.RootPath = Path.GetFullPath(Path.Combine(SourceDirectory(), "..", "..", "Resources"));
 			}
+			// the game data's static pools and context (the boot loads the data again)
+			GameState.Reset();
+			Context.Init();
 			RootView.RecreateSingleton();
 			UIManager.RecreateSingleton();
 			DataManager.RecreateSingleton();
