@@ -91,8 +91,8 @@ namespace Game.Tests
 			Assert.True(mScene.Pump(delegate { return label.text == "1250"; }), "coins shown: '" + label.text + "'");
 		}
 
-		// Two fleets, two tabs: SelectFleetTab takes the number key pressed (CommonView hands on InputManager.LastNumKey),
-		// so 1 and 2 select the first and second fleet through their tabs, and 0 selects none.
+		// The base's two fleets, two tabs: SelectFleetTab takes the number key pressed (CommonView hands on
+		// InputManager.LastNumKey), so 1 and 2 select the first and second fleet through their tabs, and 0 selects none.
 		[Fact]
 		public void SelectFleetTabSelectsTheFleetOfItsNumber()
 		{
@@ -104,8 +104,7 @@ namespace Game.Tests
 			WhatsNewController notes = null;
 			Assert.True(Until(delegate { notes = UIManager.Inst.GetOpenDialogOfType<WhatsNewController>(); return notes != null; }), "no What's new");
 			notes.Close();
-			mServer.SendBaseMessage("t 200 Fleet");
-			mServer.SendBaseMessage("t 201 Fleet");
+			// the base's two fleets come with its data
 			Assert.True(Until(delegate { return UnityEngine.Object.FindObjectsOfType<FleetTabController>().Length == 2; }), "no fleet tabs");
 
 			RootView.Inst.SelectFleetTab(0);

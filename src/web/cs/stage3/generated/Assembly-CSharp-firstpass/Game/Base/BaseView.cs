@@ -291,7 +291,7 @@ public sealed class BaseView : GameView
 			case ContextMenuController.ContextButton.Manage_Fleet:
 				Lib.Core.Utils.Singleton<Lib.Engine.Entity.UI.UIManagement.UIManager>.Inst.QueueDialog(
 					"Repair Yard","UIAssets/Prefabs/FleetManager/FleetManagerDialogV2.prefab",
-					Call<UnityEngine.GameObject>.Make<string>(this.OnFleetManagementDialogLoaded, string.Empty), 50);				
+					Call<UnityEngine.GameObject>.Make<string>(this.OnFleetManagementDialogLoaded, string.Empty), 50, 10);				
 				break;
 			case ContextMenuController.ContextButton.Build:
 				//forward teh request to RootView since RootView is not associated with a particular player towards so can attribute the heroComms request
@@ -568,7 +568,7 @@ public sealed class BaseView : GameView
 			if (controller.IsPowered) {
 				Lib.Core.Utils.Singleton<Lib.Engine.Entity.UI.UIManagement.UIManager>.Inst.QueueDialog(
 					"Repair Yard","UIAssets/Prefabs/FleetManager/FleetManagerDialogV2.prefab",
-					Call<UnityEngine.GameObject>.Make<string>(this.OnFleetManagementDialogLoaded, fleetId), 50);				
+					Call<UnityEngine.GameObject>.Make<string>(this.OnFleetManagementDialogLoaded, fleetId), 50, 10);				
 			}
 			else {
 				Lib.Core.Utils.Singleton<RootView>.Inst.SpawnModuleUnpoweredDialog(controller.FullContextStr, false);
@@ -577,7 +577,7 @@ public sealed class BaseView : GameView
 		else {
 			Lib.Core.Utils.Singleton<Lib.Engine.Entity.UI.UIManagement.UIManager>.Inst.QueueDialog(
 				"Repair Yard","UIAssets/Prefabs/FleetManager/FleetManagerDialogV2.prefab",
-				Call<UnityEngine.GameObject>.Make<string>(this.OnFleetManagementDialogLoaded, fleetId), 50);						
+				Call<UnityEngine.GameObject>.Make<string>(this.OnFleetManagementDialogLoaded, fleetId), 50, 10);						
 		}
 
     }
