@@ -81,6 +81,8 @@ namespace Game.Tests
 			DescrManager.RecreateSingleton();
 			Singleton<Gfx>.RecreateSingleton();
 			Singleton<InputManager>.RecreateSingleton();
+			// a fresh analytics service queues events (crash reports of earlier runs) until the new gateway is up
+			Singleton<Lib.Engine.Analytics.AnalyticsService>.RecreateSingleton();
 			// the gateway gives another player id than the settings' (1001)
 			StandInServerOptions options = new StandInServerOptions();
 			options.PlayerId = "2002";
