@@ -58,25 +58,25 @@ namespace Game.Tests
 			PopupPrefabs(mPrefabs, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", "UIAssets/Prefabs/UI/Popups/ScrapShipConfirmationDialog.prefab");
 			BaseView view = Boot();
 
-			RootView.Inst.BaseComms.RecycleRequest("132");
+			RootView.Inst.BaseComms.RecycleRequest("313");
 			GenericPopupDialogController popup = NextPopup(null);
 			PopupButton(popup, "cancel");
-			Assert.NotNull(view.Controller.FindObj("132"));
-			RootView.Inst.BaseComms.RecycleRequest("132");
+			Assert.NotNull(view.Controller.FindObj("313"));
+			RootView.Inst.BaseComms.RecycleRequest("313");
 			popup = NextPopup(popup);
 			PopupButton(popup, "ok");
-			Assert.True(Until(delegate { return Received("base: c 132 r"); }), Log());
-			Assert.Null(view.Controller.FindObj("132"));
+			Assert.True(Until(delegate { return Received("base: c 313 r"); }), Log());
+			Assert.Null(view.Controller.FindObj("313"));
 
-			RootView.Inst.BaseComms.RecycleRequest("133");
+			RootView.Inst.BaseComms.RecycleRequest("311");
 			popup = NextPopup(popup);
 			PopupButton(popup, "ok");
 			GenericPopupDialogController warning = NextPopup(popup);
 			Assert.Same(warning, UIManager.Inst.GetDialogPackageWithTag(RootView.Inst.GetGenericPopupTag("scraprefundloss")).Dialog);
-			Assert.False(Received("base: c 133 r"));
+			Assert.False(Received("base: c 311 r"));
 			PopupButton(warning, "ok");
-			Assert.True(Until(delegate { return Received("base: c 133 r"); }), Log());
-			Assert.Null(view.Controller.FindObj("133"));
+			Assert.True(Until(delegate { return Received("base: c 311 r"); }), Log());
+			Assert.Null(view.Controller.FindObj("311"));
 		}
 
 		// The context menu's manage on the turret asks the server to edit it; the edit instance it sends opens the manage
