@@ -5,8 +5,9 @@ namespace Game.Utils
 	// Places NGUI widgets over the game world, and adds loaded dialog prefabs under the UI root.
 	public static class NGUIHelper
 	{
-		// moves the widget so that it sits over the given point of the game world (seen by the
-		// main camera); its depth in the UI is kept. Also called as gameObject.AttachToWorldPosition(pos).
+		// moves the widget so that it sits over the given point of the game world (where the current view
+		// displays it, seen by the main camera); its depth in the UI is kept. Also called as
+		// gameObject.AttachToWorldPosition(pos).
 		public static void AttachToWorldPosition(this GameObject widget, Vector3 worldPos)
 		{
 			Camera gameCamera = Camera.main;
@@ -15,7 +16,13 @@ namespace Game.Utils
 			{
 				return;
 			}
-			Vector3 screenPos = gameCamera.WorldToScreenPoint(new Vector3(worldPos.x, worldPos.y, 0f));
+			float x = worldPos.x;
+			float y = worldPos.y;
+			if (global::Game.Entity.RootView.Inst.CurrentView != null)
+			{
+				global::Game.Entity.RootView.Inst.CurrentView.ToDisplayPos(worldPos.x, worldPos.y, out x, out y);
+			}
+			Vector3 screenPos = gameCamera.WorldToScreenPoint(new Vector3(x, y, 0f));
 			Vector3 uiPos = uiCamera.ScreenToWorldPoint(new Vector3(screenPos.x, screenPos.y, 0f));
 			Transform t = widget.transform;
 			t.position = new Vector3(uiPos.x, uiPos.y, t.position.z);

@@ -33,6 +33,14 @@ namespace Lib.Engine.Entity
 			return "LayerName: " + (string.IsNullOrEmpty(Id) ? "<noname>" : Id);
 		}
 		
+		public override void Construct(Lib.Engine.Descriptor.Descr descr)
+		{
+			base.Construct(descr);
+			if (((Lib.Engine.Descriptor.EntityDescr)descr).Class == "LayerGfx") {
+				RegisterForGfxUpdate();
+			}
+		}
+
 		public override void Init()
 		{
 			base.Init();
