@@ -5,7 +5,7 @@ namespace Game.Utils
 	// Meta map ids and the coordinates shown to players.
 	// Map ids: a sector map's id is a multiple of SECTOR_ID_STRIDE (sector n = n * SECTOR_ID_STRIDE);
 	// the planets of that sector follow it (sector map id + 1 .. + SECTOR_ID_STRIDE - 1).
-	// Planet maps lie at y in [-height, 0] (PlanetController bounds), sector maps at y in [0, size];
+	// Planet maps lie at y in [0, height] (PlanetView's display and bounds check), sector maps at y in [0, size];
 	// players see both with x to the right and y downwards from the map's top-left corner.
 	public static class MetaUtils
 	{
@@ -30,12 +30,12 @@ namespace Game.Utils
 
 		public static Vector2 PlanetToUserCoord(Vector2 pos, float width, float height)
 		{
-			return new Vector2(Mathf.Clamp(pos.x, 0f, width), Mathf.Clamp(-pos.y, 0f, height));
+			return new Vector2(Mathf.Clamp(pos.x, 0f, width), Mathf.Clamp(pos.y, 0f, height));
 		}
 
 		public static Vector2 UserToPlanetCoord(Vector2 userCoord, float width, float height)
 		{
-			return new Vector2(Mathf.Clamp(userCoord.x, 0f, width), -Mathf.Clamp(userCoord.y, 0f, height));
+			return new Vector2(Mathf.Clamp(userCoord.x, 0f, width), Mathf.Clamp(userCoord.y, 0f, height));
 		}
 
 		public static Vector2 SectorToUserCoord(Vector2 pos, float width, float height)
