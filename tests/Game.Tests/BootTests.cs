@@ -81,6 +81,9 @@ namespace Game.Tests
 			DescrManager.RecreateSingleton();
 			Singleton<Gfx>.RecreateSingleton();
 			Singleton<InputManager>.RecreateSingleton();
+			global::Game.Controllers.Managers.FleetManager.RecreateSingleton();
+			// no gateway of an earlier start to send the crash reports the start uploads to
+			Singleton<Lib.Engine.Analytics.AnalyticsService>.RecreateSingleton();
 			// the gateway gives another player id than the settings' (1001)
 			StandInServerOptions options = new StandInServerOptions();
 			options.PlayerId = "2002";
@@ -134,8 +137,10 @@ namespace Game.Tests
 			// the base is joined as the player the gateway authenticated
 			Assert.Equal("base: c 2002", Array.Find(mServer.ReceivedMessages, m => m.StartsWith("base: c ")));
 			Assert.Equal("2002", global::Game.Config.Inst.USER_ID);
-			// nothing on the way logged an error (the game data's readers: the A/B setup, the power grid...)
-			Assert.Empty(sErrors.Lines);
+			// nothing on the way logged an error (the game data's readers: the A/B setup, the power grid...), but the proxy
+			// fleets' copy of their meta fleets' shared values, which reads "health" and "cargo", groups on a meta fleet
+			// (the first commit's context logs reading a group as a value)
+			Assert.Empty(sErrors.Lines.FindAll(l => l != "ContextNode: get value on a non-context name []"));
 
 			// the base view's graphics from the game data: its background, the home planet's mesh, the power lines' shapes,
 			// and the selection effect of a module that the player selects

@@ -104,16 +104,15 @@ namespace Game.Tests
 			WhatsNewController notes = null;
 			Assert.True(Until(delegate { notes = UIManager.Inst.GetOpenDialogOfType<WhatsNewController>(); return notes != null; }), "no What's new");
 			notes.Close();
-			mServer.SendBaseMessage("t 200 Fleet");
-			mServer.SendBaseMessage("t 201 Fleet");
+			// the base's two fleets (stubs/Server/data/services.txt)
 			Assert.True(Until(delegate { return UnityEngine.Object.FindObjectsOfType<FleetTabController>().Length == 2; }), "no fleet tabs");
 
 			RootView.Inst.SelectFleetTab(0);
 			Assert.Null(FleetManager.Inst.CurrentSelectedFleet);
 			RootView.Inst.SelectFleetTab(1);
-			Assert.Equal("200", FleetManager.Inst.CurrentSelectedFleet.BaseFleet.Id);
+			Assert.Equal("108", FleetManager.Inst.CurrentSelectedFleet.BaseFleet.Id);
 			RootView.Inst.SelectFleetTab(2);
-			Assert.Equal("201", FleetManager.Inst.CurrentSelectedFleet.BaseFleet.Id);
+			Assert.Equal("109", FleetManager.Inst.CurrentSelectedFleet.BaseFleet.Id);
 			Assert.True(RootView.Inst.FleetTabs.FindTabForFleet(FleetManager.Inst.CurrentSelectedFleet).IsOpen);
 		}
 

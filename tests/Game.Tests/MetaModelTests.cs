@@ -1,8 +1,17 @@
 using System;
 using Game.Controllers;
+using Game.Controllers.Fleet;
+using Game.Controllers.Managers;
+using Game.Entity;
+using Game.UIControllers.Common;
+using Game.UIControllers.ContextMenu;
+using Game.UIControllers.WhatsNew;
+using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Core.Process;
 using Lib.Engine.Event;
 using Lib.Engine.GameData;
+using Stubs.Server;
+using UnityEngine;
 using Xunit;
 
 namespace Game.Tests
@@ -23,9 +32,15 @@ namespace Game.Tests
 			}
 		}
 
+		private StandInServer mServer;
+
 		public void Dispose()
 		{
 			Context.Root.ClearData(ROOT);
+			if (mServer != null)
+			{
+				BootTests.Stop(mServer);
+			}
 		}
 
 		// A bar of 4 segments over 10 s: the context shows whole segments only, and the end fills it.
@@ -76,6 +91,70 @@ namespace Game.Tests
 			Assert.Equal(12, (int)context["members"]);
 			Assert.Equal(3, (int)context["rank"]);
 			Assert.Equal("We hunt|at night", (string)context["description"]);
+		}
+
+		// The player's fleets as the Player boots: the base's two fleets (proxy fleets) are out on the home planet, so the
+		// fleet manager joins that map and each proxy takes its meta fleet. Fleet 109 ordered to escort (its menu's Escort,
+		// then the fleet to escort): another player's fleet is refused with the warning and nothing is sent; fleet 108 is
+		// escorted as the server answers, both proxies showing the escort group. Fleet 108 recalled leaves the map and
+		// docks; 109 stays out.
+		[Fact]
+		public void TheFleetManagerJoinsTheBasesFleetsToTheirMetaFleetsAndEscorts()
+		{
+			mServer = BootTests.StartFresh();
+			GameObject prefabs = new GameObject("Prefabs");
+			prefabs.SetActive(false);
+			UiScene.GenericPopupPrefab(prefabs);
+			UiScene.WhatsNewPrefab(prefabs);
+			Assert.True(BootTests.Boot(mServer, delegate { return RootView.Inst.CurrentView is BaseView; }), "no base view");
+			// the boot's What's new, closed as the player closes it
+			WhatsNewController notes = null;
+			Assert.True(Until(delegate { notes = UIManager.Inst.GetOpenDialogOfType<WhatsNewController>(); return notes != null; }), "no What's new");
+			notes.Close();
+			ProxyFleet first = null;
+			ProxyFleet second = null;
+			Assert.True(Until(delegate
+			{
+				first = FleetManager.Inst.GetFleetFromBaseId("108");
+				second = FleetManager.Inst.GetFleetFromBaseId("109");
+				return first != null && second != null && first.MetaFleet != null && second.MetaFleet != null;
+			}), "the fleets did not join their meta fleets");
+			Assert.Equal("101004", first.MetaFleet.Id);
+			Assert.Equal("101007", second.MetaFleet.Id);
+			Assert.Equal("normal", first.GetCurrentContextMenuState());
+			Assert.Equal(5, first.Level);
+			MetaController planet = (MetaController)first.MetaFleet.Controller;
+
+			FleetManager.Inst.SelectFleet("109");
+			FleetManager.Inst.OnContextMenuClick(second, ContextMenuController.ContextButton.Escort);
+			Assert.True(FleetManager.Inst.HasPendingEscort);
+			FleetManager.Inst.ProcessPendingEscort(planet.FindObj("101005"));
+			Assert.False(FleetManager.Inst.HasPendingEscort);
+			Assert.True(Until(delegate { return UIManager.Inst.GetOpenDialogOfType<GenericPopupDialogController>() != null; }), "no warning");
+			Assert.True(UIManager.Inst.DialogPackageWithTagExists(RootView.Inst.GetGenericPopupTag("feit")));
+			UIManager.Inst.GetOpenDialogOfType<GenericPopupDialogController>().Close();
+
+			FleetManager.Inst.OnContextMenuClick(second, ContextMenuController.ContextButton.Escort);
+			FleetManager.Inst.ProcessPendingEscort(planet.FindObj("101004"));
+			Assert.True(Until(delegate { return (int)first.CurrentContext["escort.state"] == 1; }), "no escort");
+			Assert.Equal(1, (int)second.CurrentContext["escort.state"]);
+			Assert.Equal(1, (int)first.CurrentContext["escort.index"]);
+			Assert.Equal(1, (int)second.CurrentContext["escort.index"]);
+			Assert.Equal(1, (int)first.CurrentContext["escort.isTarget"]);
+			Assert.Equal(0, (int)second.CurrentContext["escort.isTarget"]);
+			Assert.Equal("normal_escort", first.GetCurrentContextMenuState());
+			Assert.Single(Array.FindAll(mServer.ReceivedMessages, m => m.StartsWith("sector: 101 c 101007 e,", StringComparison.Ordinal)));
+
+			FleetManager.Inst.OnContextMenuClick(first, ContextMenuController.ContextButton.Recall);
+			Assert.True(Until(delegate { return first.MetaFleet == null && first.BaseFleet.MetaId == 0; }), "fleet 108 did not dock");
+			Assert.Equal("docked", first.GetSimpleState());
+			Assert.Null(planet.FindObj("101004"));
+			Assert.Equal("101007", second.MetaFleet.Id);
+		}
+
+		private static bool Until(Func<bool> condition)
+		{
+			return FrameLoop.RunUntil(condition, 1f / 30f, 600, true);
 		}
 	}
 }

@@ -100,21 +100,7 @@ namespace Game.Tests
 		{
 			GameObject prefabs = new GameObject("Prefabs");
 			prefabs.SetActive(false);
-			GameObject popup = UiScene.Child(prefabs, "GenericPopupDialog");
-			popup.AddComponent<UIPanel>();
-			GenericPopupDialogController controller = popup.AddComponent<GenericPopupDialogController>();
-			controller.ButtonContainer = UiScene.Child(popup, "Buttons");
-			UiScene.Child<UITable>(controller.ButtonContainer, "Table");
-			UiScene.Child<UIAnchor>(controller.ButtonContainer, "Anchor");
-			UiScene.Child<UIStretch>(controller.ButtonContainer, "Stretch");
-			controller.HeaderLabel = UiScene.Child<UILabel>(popup, "Header");
-			controller.ContentLabel = UiScene.Child<ContextLabelComponent>(popup, "Content");
-			MultiStateButton blueButton = UiScene.Button(prefabs, "GenericBlueButton", null, null);
-			SimpleButton button = blueButton.gameObject.AddComponent<SimpleButton>();
-			button.PathComponent = blueButton.gameObject.AddComponent<ContextPathComponent>();
-			button.Button = blueButton;
-			Resources.AddAsset("UIAssets/Prefabs/UI/Popups/GenericPopupDialog", popup);
-			Resources.AddAsset("UIAssets/Prefabs/GenericComponents/GenericBlueButton", button.gameObject);
+			UiScene.GenericPopupPrefab(prefabs);
 			// the boot opens What's new (the server has release notes): the back key closes that dialog first
 			UiScene.WhatsNewPrefab(prefabs);
 			Boot();

@@ -1,0 +1,561 @@
+using System;
+using System.Linq;
+using Game.Controllers.Managers;
+using Game.Entity;
+using Game.Entity.Meta;
+using Game.Entity.Meta.MetaUI;
+using Game.UIControllers.Common;
+using Game.UIControllers.Common.MultiStateButton;
+using Game.UIControllers.ContextMenu;
+using Game.UIControllers.ContextMenu.Components;
+using Game.UIControllers.PersistentBaseHUD;
+using Game.UIControllers.WhatsNew;
+using Lib.Engine.Components;
+using Lib.Engine.Components.GUI;
+using Lib.Engine.Entity.UI.UIManagement;
+using Stubs.Server;
+using UIControllers.PersistentBaseHUD.Components.Desktop;
+using UnityEngine;
+using Xunit;
+using static Game.Tests.UiScene;
+
+namespace Game.Tests
+{
+	// The sector and planet maps as the player reaches them: booted as the Player boots (BootTests), the HUD's Sector and
+	// Planet buttons, then the player's touches on the map (the tablet's first finger), with the stand-in server's
+	// answers (stubs/Server/data/services.txt: the home sector 100; the home planet 101 with the player's fleets 101004
+	// and 101007, another player's fleet and a Vega fleet). The prefabs the maps load are built here as engine assets.
+	[Collection("Engine")]
+	public class MapTests : IDisposable
+	{
+		private const float FRAME = 1f / 30f;
+		private const string CONTEXT_MENU_PATH = "UIAssets/Prefabs/UI/ContextMenu/ContextMenu.prefab";
+
+		private readonly StandInServer mServer;
+		private readonly GameObject mPrefabs;
+		private DesktopBottomRightController mViewButtons;
+
+		public MapTests()
+		{
+			mServer = BootTests.StartFresh();
+			mPrefabs = new GameObject("Prefabs");
+			mPrefabs.SetActive(false);
+			Resources.AddAsset("UIAssets/Prefabs/UI/HUD/PersistentBaseHUD/PersistentBaseHUD.prefab", HudPrefab());
+			Resources.AddAsset("GameAssets/GlobalParamsPrefab", GlobalParamsPrefab());
+			WhatsNewPrefab(mPrefabs);
+		}
+
+		public void Dispose()
+		{
+			BootTests.Stop(mServer);
+		}
+
+		// The HUD's Sector button opens the home sector with the server's star, two planets and warp gate drawn, and the
+		// loading screen goes; pressed again on the home sector it only scrolls there (the map is not asked for again).
+		// The Planet button opens the home planet with its bases, asteroid and fleets, the player's own fleet joined to
+		// the base's fleet 108; the HUD names the map shown.
+		[Fact]
+		public void TheHudOpensTheSectorAndPlanetMapsWithTheServersObjects()
+		{
+			BootToHud();
+			Press("Sector");
+			SectorView sector = null;
+			Assert.True(Until(delegate { sector = RootView.Inst.CurrentView as SectorView; return sector != null && !RootView.Inst.LoadingScreen.IsEnabled; }), "no sector map");
+			Assert.Equal(new[] { "100001 MetaStar", "100002 MetaPlanet", "100003 MetaPlanet", "100004 WarpGate" }, Drawn(sector));
+			Assert.True(Until(delegate { return HudLabel("Location").text == "100"; }), "location: " + HudLabel("Location").text);
+			Press("Sector");
+			Frames(10);
+			Assert.Same(sector, RootView.Inst.CurrentView);
+			Assert.Single(Array.FindAll(mServer.ReceivedMessages, m => m == "sector: 100 n 100"));
+
+			Press("Planet");
+			PlanetView planet = OpenedPlanet();
+			Assert.Equal(new[] { "101001 MetaBase", "101002 MetaBase", "101003 PlanetAsteroid", "101004 MetaFleet", "101005 MetaFleet", "101006 MetaFleet", "101007 MetaFleet" }, Drawn(planet));
+			Assert.True(Until(delegate { return HudLabel("Location").text == "101"; }), "location: " + HudLabel("Location").text);
+			Assert.Equal("101004", FleetManager.Inst.GetFleetFromBaseId("108").MetaFleet.Id);
+			Assert.Equal("101007", FleetManager.Inst.GetFleetFromBaseId("109").MetaFleet.Id);
+		}
+
+		// A tap on open space opens the space's menu; with no fleet selected its Move is disabled and sends nothing. A tap
+		// on the player's fleet selects it (its own menu); Move from the space's menu then sends the fleet there, and the
+		// fleet flies from where it idled as the server answers.
+		[Fact]
+		public void ASelectedFleetMovesWhereThePlayerSendsIt()
+		{
+			Resources.AddAsset(CONTEXT_MENU_PATH, ContextMenuPrefab());
+			PlanetView planet = BootToPlanet();
+			ContextMenuController menu = null;
+			Assert.True(Until(delegate { menu = RootView.Inst.ContextMenu; return menu != null; }), "no context menu");
+
+			Tap(planet, new Vector2(600, 450));
+			Assert.Equal(new[] { "Move", "Warp", "Add_Bookmark" }, Buttons(menu));
+			Assert.False(MenuButton(menu, "Move").IsEnabled);
+			Click(MenuButton(menu, "Move"));
+			Frames(10);
+			Assert.Null(Sent("101 c "));
+
+			Tap(planet, new Vector2(420, 320));
+			Assert.Equal("108", FleetManager.Inst.CurrentSelectedFleet.Id);
+			Assert.Equal(new[] { "Info", "Manage_Fleet", "Recall" }, Buttons(menu));
+			Tap(planet, new Vector2(600, 450));
+			Click(MenuButton(menu, "Move"));
+			Assert.True(Until(delegate { return Sent("101 c 101004 m,") != null; }), mServer.ReceivedMessages.Length + " messages");
+			string[] move = Sent("101 c 101004 m,").Split(' ', ',');
+			Vector2 to = new Vector2(int.Parse(move[5]), int.Parse(move[6]));
+			Assert.True(Vector2.Distance(to, new Vector2(600, 450)) < 10f, "sent to " + to);
+			Assert.Equal("101", move[7]);
+			global::Game.Controllers.Meta.MetaFleetController fleet = FleetManager.Inst.CurrentSelectedFleet.MetaFleet;
+			Assert.True(Until(delegate { return fleet.ActivityState == "move" && fleet.Pos.x > 440f; }), "the fleet did not move: " + fleet.Pos);
+			Assert.True(Until(delegate { return Vector2.Distance(fleet.Pos, to) < 1f; }, 150), "the fleet did not arrive: " + fleet.Pos);
+		}
+
+		// The action node: a drag from the player's fleet pulls its node out, and where it is let go the fleet goes: to
+		// open space it moves, onto the Vega fleet it attacks (the node's target takes the target's first action). A
+		// drag from another player's fleet pulls no node and sends nothing.
+		[Fact]
+		public void TheFleetsActionNodeMovesOrAttacksWhereItIsDropped()
+		{
+			Resources.AddAsset(CONTEXT_MENU_PATH, ContextMenuPrefab());
+			Resources.AddAsset("UIAssets/Prefabs/UI/MetaHUD/MetaActionNode.prefab", ActionNodePrefab());
+			PlanetView planet = BootToPlanet();
+			MetaActionNode node = null;
+			Assert.True(Until(delegate { node = Get<MetaActionNode>(planet, "mShipActionNode"); return node != null && RootView.Inst.ContextMenu != null; }), "no action node");
+
+			Drag(planet, new Vector2(432, 312), new Vector2(440, 300));
+			Assert.False(node.Visible);
+			Assert.Null(Sent("101 c "));
+
+			Drag(planet, new Vector2(420, 320), new Vector2(430, 305));
+			Assert.Equal("108", FleetManager.Inst.CurrentSelectedFleet.Id);
+			Assert.True(Until(delegate { return Sent("101 c 101004 m,") != null; }), "no move: " + string.Join(" | ", mServer.ReceivedMessages));
+			string[] move = Sent("101 c 101004 m,").Split(' ', ',');
+			Assert.True(Vector2.Distance(new Vector2(int.Parse(move[5]), int.Parse(move[6])), new Vector2(430, 305)) < 2f, "moved to " + move[5] + "," + move[6]);
+			Assert.Equal(MetaActionNode.INPUT_STATE.Normal, node.InputState);
+
+			global::Game.Controllers.Meta.MetaFleetController fleet = FleetManager.Inst.CurrentSelectedFleet.MetaFleet;
+			Assert.True(Until(delegate { return Vector2.Distance(fleet.Pos, new Vector2(430, 305)) < 1f; }), "the fleet did not arrive: " + fleet.Pos);
+			Drag(planet, fleet.Pos, new Vector2(411, 331));
+			Assert.True(Until(delegate { return Sent("101 c 101004 a,101006,f") != null; }), "no attack: " + string.Join(" | ", mServer.ReceivedMessages));
+			Assert.Equal("101006", ((MetaObject)node.TrackingEntity).GetMetaObjectController.Id);
+		}
+
+		// A double tap where several objects lie opens the multi-select menu with a button for each (the player's base and
+		// the three fleets beside it, named as their owners show them); a button selects its object, and the menu goes.
+		// A double tap on open space, with nothing to choose between, opens no menu.
+		[Fact]
+		public void ADoubleTapAmongObjectsListsThemToChooseFrom()
+		{
+			Resources.AddAsset(CONTEXT_MENU_PATH, ContextMenuPrefab());
+			Resources.AddAsset("UIAssets/Prefabs/UI/MultiObjectSelectMenu/MultiSelectMenu.prefab", MultiSelectMenuPrefab());
+			Resources.AddAsset("UIAssets/Prefabs/GenericComponents/GenericBlueButtonThin.prefab", ThinButtonPrefab());
+			PlanetView planet = BootToPlanet();
+			MultiObjectSelectController select = null;
+			Assert.True(Until(delegate { select = Get<MultiObjectSelectController>(planet, "mMultiObjectSelectMenu"); return select != null && RootView.Inst.ContextMenu != null; }), "no multi-select menu");
+
+			DoubleTap(planet, new Vector2(600, 450));
+			Assert.False(select.Visible);
+
+			DoubleTap(planet, new Vector2(418, 318));
+			SimpleButton[] buttons = null;
+			Assert.True(Until(delegate { buttons = select.GetComponentsInChildren<SimpleButton>(); return select.Visible && buttons.Length == 4; }), "no menu of four");
+			Assert.Equal(new[] { "101001", "101004", "101005", "101006" }, Array.ConvertAll(buttons, b => b.Button.name).OrderBy(n => n).ToArray());
+			Assert.Equal("Fleet1 (5)", Array.Find(buttons, b => b.Button.name == "101004").LabelComponent.GetText());
+			Assert.Equal("Vega Fleet", Array.Find(buttons, b => b.Button.name == "101006").LabelComponent.GetText());
+			Click(Array.Find(buttons, b => b.Button.name == "101005").Button);
+			Assert.False(select.Visible);
+			Assert.Equal("101005", RootView.Inst.ContextMenu.CurrentContextTarget().Id);
+			Assert.Equal(new[] { "Info", "Attack" }, Buttons(RootView.Inst.ContextMenu));
+		}
+
+		// Each of the player's fleets on the map gets its effects overlay (other players' and Vega fleets none). The
+		// selected fleet's selection rectangle shows over it, sized for the zoom; selecting the other fleet moves the
+		// selection to that one. Tapping another player's fleet leaves the player's selection as it was.
+		[Fact]
+		public void TheSelectedFleetsEffectsShowOverIt()
+		{
+			Resources.AddAsset("UIAssets/Prefabs/UI/MetaHUD/FleetEffects.prefab", FleetEffectsPrefab());
+			PlanetView planet = BootToPlanet();
+			FleetEffectsController first = null;
+			FleetEffectsController second = null;
+			Assert.True(Until(delegate { first = Effects(planet, "101004"); second = Effects(planet, "101007"); return first != null && second != null; }), "no fleet effects");
+			Assert.Null(Effects(planet, "101005"));
+			Assert.Null(Effects(planet, "101006"));
+			Assert.False(first.gameObject.activeSelf || second.gameObject.activeSelf);
+
+			Tap(planet, new Vector2(420, 320));
+			Assert.True(first.gameObject.activeSelf);
+			Assert.False(second.gameObject.activeSelf);
+			Assert.Equal((int)(FleetEffectsController.DEFAULT_SIZE / (1f + planet.ScrollCamera.GetZoom())), first.SelectionRectangle.width);
+			Vector3 over = ScreenPos(planet, new Vector2(420, 320));
+			Vector3 shown = UICamera.mainCamera.WorldToScreenPoint(first.SelectionRectangle.transform.position);
+			Assert.True(Vector2.Distance(over, shown) < 2f, "the selection is at " + shown + ", the fleet at " + over);
+
+			Tap(planet, new Vector2(520, 360));
+			Assert.Equal("109", FleetManager.Inst.CurrentSelectedFleet.Id);
+			Assert.False(first.gameObject.activeSelf);
+			Assert.True(second.gameObject.activeSelf);
+			Tap(planet, new Vector2(432, 312));
+			Assert.Equal("109", FleetManager.Inst.CurrentSelectedFleet.Id);
+			Assert.True(second.gameObject.activeSelf);
+		}
+
+		// The map's menus with the player's fleet selected: Attack on another player's fleet far above the fleet's level is
+		// refused with the warning (nothing sent); Warp from the open space's menu warps the fleet there, and while its
+		// warp drive cools down the space's Warp is disabled, with the reason, and sends nothing.
+		[Fact]
+		public void TheMapsMenusWarpTheFleetAndRefuseAnAttackAboveItsLevel()
+		{
+			Resources.AddAsset(CONTEXT_MENU_PATH, ContextMenuPrefab());
+			GenericPopupPrefab(mPrefabs);
+			PlanetView planet = BootToPlanet();
+			ContextMenuController menu = null;
+			Assert.True(Until(delegate { menu = RootView.Inst.ContextMenu; return menu != null; }), "no context menu");
+			Tap(planet, new Vector2(420, 320));
+
+			Tap(planet, new Vector2(432, 312));
+			Assert.Equal(new[] { "Info", "Attack" }, Buttons(menu));
+			Click(MenuButton(menu, "Attack"));
+			Assert.True(Until(delegate { return UIManager.Inst.GetOpenDialogOfType<GenericPopupDialogController>() != null; }), "no warning");
+			Assert.True(UIManager.Inst.DialogPackageWithTagExists(RootView.Inst.GetGenericPopupTag("atkvf")));
+			UIManager.Inst.GetOpenDialogOfType<GenericPopupDialogController>().Close();
+
+			Tap(planet, new Vector2(600, 450));
+			Click(MenuButton(menu, "Warp"));
+			global::Game.Controllers.Meta.MetaFleetController fleet = FleetManager.Inst.CurrentSelectedFleet.MetaFleet;
+			Assert.True(Until(delegate { return Vector2.Distance(fleet.Pos, new Vector2(600, 450)) < 10f; }), "the fleet did not warp: " + fleet.Pos);
+			Assert.Single(Array.FindAll(mServer.ReceivedMessages, m => m.StartsWith("sector: 101 c 101004 w,", StringComparison.Ordinal)));
+			Tap(planet, new Vector2(720, 520));
+			Assert.False(MenuButton(menu, "Warp").IsEnabled);
+			Assert.Contains("Warp drive cooling down", Array.ConvertAll(menu.PanelInfo.GetComponentsInChildren<ContextLabelComponent>(true), l => l.GetText()));
+			Click(MenuButton(menu, "Warp"));
+			Frames(10);
+			Assert.Single(Array.FindAll(mServer.ReceivedMessages, m => m.StartsWith("sector: 101 c 101004 w,", StringComparison.Ordinal)));
+			Assert.Null(Sent("101 c 101004 a,"));
+		}
+
+		// ---- the start: booted to the base view, What's new closed, the HUD's view buttons ----
+
+		private void BootToHud()
+		{
+			Assert.True(BootTests.Boot(mServer, delegate { return RootView.Inst.CurrentView is BaseView && !RootView.Inst.LoadingScreen.IsEnabled; }), "no base view");
+			WhatsNewController notes = null;
+			Assert.True(Until(delegate { notes = UIManager.Inst.GetOpenDialogOfType<WhatsNewController>(); return notes != null; }), "no What's new");
+			notes.Close();
+			Assert.True(Until(delegate { mViewButtons = UnityEngine.Object.FindObjectOfType<DesktopBottomRightController>(); return mViewButtons != null; }), "no HUD");
+		}
+
+		private PlanetView BootToPlanet()
+		{
+			BootToHud();
+			Press("Planet");
+			return OpenedPlanet();
+		}
+
+		// a click on one of the HUD's view buttons (Base, Planet, Sector)
+		private void Press(string button)
+		{
+			Click(mViewButtons.transform.Find(button).GetComponent<UIButton>());
+		}
+
+		private PlanetView OpenedPlanet()
+		{
+			PlanetView planet = null;
+			Assert.True(Until(delegate { planet = RootView.Inst.CurrentView as PlanetView; return planet != null && !RootView.Inst.LoadingScreen.IsEnabled; }), "no planet map");
+			return planet;
+		}
+
+		// A touch of the first finger where the map shows pos, as the tablet delivers it, the map scrolled there first.
+		private static void Tap(MetaView view, Vector2 pos)
+		{
+			view.ScrollToCoordinates(pos, 0f);
+			Frames(3);
+			Vector3 screen = ScreenPos(view, pos);
+			Assert.True(screen.x >= 0 && screen.x < Screen.width && screen.y >= 0 && screen.y < Screen.height, pos + " is off the screen: " + screen);
+			InputSimulator.SetMousePosition(screen);
+			InputSimulator.PressMouseButton(0);
+			Frames(2);
+			InputSimulator.ReleaseMouseButton(0);
+			// a while before the next touch (two within 0.4 s are a double tap)
+			Frames(15);
+		}
+
+		// Two quick touches where the map shows pos.
+		private static void DoubleTap(MetaView view, Vector2 pos)
+		{
+			view.ScrollToCoordinates(pos, 0f);
+			Frames(3);
+			InputSimulator.SetMousePosition(ScreenPos(view, pos));
+			for (int i = 0; i < 2; i++)
+			{
+				InputSimulator.PressMouseButton(0);
+				Frames(1);
+				InputSimulator.ReleaseMouseButton(0);
+				Frames(1);
+			}
+			Frames(3);
+		}
+
+		// The first finger pressed where the map shows from, drawn to where it shows to and lifted there.
+		private static void Drag(MetaView view, Vector2 from, Vector2 to)
+		{
+			view.ScrollToCoordinates((from + to) * 0.5f, 0f);
+			Frames(3);
+			Vector3 start = ScreenPos(view, from);
+			Vector3 end = ScreenPos(view, to);
+			InputSimulator.SetMousePosition(start);
+			InputSimulator.PressMouseButton(0);
+			Frames(2);
+			for (int i = 1; i <= 6; i++)
+			{
+				InputSimulator.SetMousePosition(Vector3.Lerp(start, end, i / 6f));
+				Frames(1);
+			}
+			Frames(2);
+			InputSimulator.ReleaseMouseButton(0);
+			Frames(3);
+		}
+
+		private static Vector3 ScreenPos(MetaView view, Vector2 pos)
+		{
+			float x, y;
+			view.ToDisplayPos(pos.x, pos.y, out x, out y);
+			return view.ScrollCamera.camera.WorldToScreenPoint(new Vector3(x, y, 0));
+		}
+
+		private string Sent(string prefix)
+		{
+			return Array.Find(mServer.ReceivedMessages, m => m.StartsWith("sector: " + prefix, StringComparison.Ordinal));
+		}
+
+		// the context menu's buttons, in the order they were added
+		private static string[] Buttons(ContextMenuController menu)
+		{
+			Transform container = menu.ContextButtonContainer.transform;
+			string[] names = new string[container.childCount];
+			for (int i = 0; i < names.Length; i++)
+			{
+				names[i] = container.GetChild(i).GetComponent<ContextMenuButton>().ButtonType.ToString();
+			}
+			return names;
+		}
+
+		private static ContextMenuButton MenuButton(ContextMenuController menu, string type)
+		{
+			Transform container = menu.ContextButtonContainer.transform;
+			for (int i = 0; i < container.childCount; i++)
+			{
+				ContextMenuButton button = container.GetChild(i).GetComponent<ContextMenuButton>();
+				if (button.ButtonType.ToString() == type)
+				{
+					return button;
+				}
+			}
+			throw new InvalidOperationException("no " + type + " in " + string.Join(",", Buttons(menu)));
+		}
+
+		private static void Frames(int count)
+		{
+			FrameLoop.RunUntil(delegate { return false; }, FRAME, count, true);
+		}
+
+		private static bool Until(Func<bool> condition, int frames = 600)
+		{
+			return FrameLoop.RunUntil(condition, FRAME, frames, true);
+		}
+
+		// the map's objects in the order the server sent them, each with the entity drawn for it (when it has its display
+		// and was last drawn where the view shows its place)
+		private static string[] Drawn(MetaView view)
+		{
+			return view.GetMetaController.AllObjects.ConvertAll(delegate(global::Game.Controllers.ObjectController c)
+			{
+				MetaObject entity = view.GetEntityFromController(c) as MetaObject;
+				float x = 0f;
+				float y = 0f;
+				if (entity != null)
+				{
+					view.ToDisplayPos(entity.Pos.x, entity.Pos.y, out x, out y);
+				}
+				bool drawn = entity != null && entity.HasDisplay && Vector2.Distance(entity.RenderPos, new Vector2(x, y)) < 1f;
+				return c.Id + " " + (drawn ? entity.GetType().Name : "-");
+			}).ToArray();
+		}
+
+		// the effects overlay of a fleet's entity on the map
+		private static FleetEffectsController Effects(MetaView view, string id)
+		{
+			return ((MetaFleet)view.GetEntityFromController(view.GetMetaController.FindObj(id))).mEffectsUI;
+		}
+
+		private static UILabel HudLabel(string name)
+		{
+			return Array.Find(UnityEngine.Object.FindObjectsOfType<UILabel>(), l => l.name == name);
+		}
+
+		// ---- engine assets: the prefabs the maps load ----
+
+		private GameObject Prefab(string name)
+		{
+			return Child(mPrefabs, name);
+		}
+
+		// PersistentBaseHUD.prefab: the top centre (the map's coordinates and name) and the bottom right (the view buttons).
+		private GameObject HudPrefab()
+		{
+			GameObject root = Prefab("PersistentBaseHUD");
+			root.AddComponent<UIWidget>();
+			BaseHudController hud = root.AddComponent<BaseHudController>();
+			GameObject topCentre = Prefab("TopCentreCorner");
+			DesktopTopCentreController centre = topCentre.AddComponent<DesktopTopCentreController>();
+			centre.CoordinatesLabel = Child<UILabel>(topCentre, "Coordinates");
+			centre.LocationLabel = Child<UILabel>(topCentre, "Location");
+			GameObject bottomRight = Prefab("BottomRightCorner");
+			DesktopBottomRightController views = bottomRight.AddComponent<DesktopBottomRightController>();
+			Set(views, "BaseButton", Button(bottomRight, "Base", views, "OnBaseButtonPress", "active"));
+			Set(views, "PlanetButton", Button(bottomRight, "Planet", views, "OnPlanetButtonPress", "active"));
+			Set(views, "SectorButton", Button(bottomRight, "Sector", views, "OnSectorButtonPress", "active"));
+			GameObject tooltip = Child(bottomRight, "Tooltip");
+			tooltip.AddComponent<UILabel>();
+			Set(views, "mTooltipLabel", tooltip.AddComponent<TypeWriterTextComponent>());
+			BaseHudController.HUDAnchorPoint[] points = new BaseHudController.HUDAnchorPoint[2];
+			points[0] = new BaseHudController.HUDAnchorPoint { Label = "TopCentre", Anchor = Child(root, "TopCentre"), Prefab = topCentre };
+			points[1] = new BaseHudController.HUDAnchorPoint { Label = "BottomRight", Anchor = Child(root, "BottomRight"), Prefab = bottomRight };
+			Set(hud, "DesktopAnchorPoints", points);
+			Set(hud, "MobileAnchorPoints", points);
+			Set(hud, "TabletAnchorPoints", points);
+			return root;
+		}
+
+		// ContextMenu.prefab: the title, the floating label with its target sprite, the button pools (a button per
+		// ContextButton state, four slots), the info and process panels, the button names.
+		private GameObject ContextMenuPrefab()
+		{
+			GameObject root = Prefab("ContextMenu");
+			root.AddComponent<UIWidget>();
+			ContextMenuController menu = root.AddComponent<ContextMenuController>();
+			menu.MenuRoot = Child(root, "MenuRoot");
+			menu.BindDispatchComponent = root.AddComponent<ContextBindDispatchComponent>();
+			menu.FleetBindPath = root.AddComponent<ContextPathComponent>();
+			menu.TitleLabel = LabelWidget(menu.MenuRoot, "Title");
+			menu.LevelLabel = LabelWidget(menu.MenuRoot, "Level");
+			menu.FloatingModuleLabel = Child(root, "Floating");
+			LabelWidget(menu.FloatingModuleLabel, "FloatingTitle");
+			Child<UISprite>(menu.FloatingModuleLabel, "Target");
+			Child<ContextMenuButtonSetup>(root, "ButtonNames");
+			menu.ContextButtonPrefab = MenuButtonPrefab("ContextButton");
+			menu.ContextInstantButtonPrefab = MenuButtonPrefab("InstantButton");
+			menu.ContextAllianceButtonPrefab = MenuButtonPrefab("AllianceButton");
+			menu.ContextButtonPool = Child(root, "ButtonPool");
+			menu.InstantButtonPool = Child(root, "InstantPool");
+			menu.AllianceButtonPool = Child(root, "AlliancePool");
+			menu.ContextButtonContainer = Child(menu.MenuRoot, "Buttons");
+			menu.EmptyPool = new GameObject[4];
+			for (int i = 0; i < menu.EmptyPool.Length; i++)
+			{
+				menu.EmptyPool[i] = Child(menu.MenuRoot, "Slot" + i);
+			}
+			menu.ButtonCollection = new System.Collections.Generic.List<ContextMenuController.ContextButton>();
+			menu.ButtonOrders = new System.Collections.Generic.List<int>();
+			foreach (ContextMenuController.ContextButton type in Enum.GetValues(typeof(ContextMenuController.ContextButton)))
+			{
+				menu.ButtonCollection.Add(type);
+				menu.ButtonOrders.Add(menu.ButtonOrders.Count % menu.EmptyPool.Length);
+			}
+			GameObject expandable = Child(menu.MenuRoot, "InfoPanel");
+			expandable.AddComponent<UIWidget>();
+			expandable.AddComponent<TweenAlpha>();
+			expandable.AddComponent<TweenHeight>();
+			menu.InfoPanel = expandable.AddComponent<ExpandableContextPanel>();
+			menu.PanelInfo = Child<ContextMenuInfoPanel>(expandable, "Info");
+			menu.PanelInfo.gameObject.AddComponent<UIWidget>();
+			menu.PanelInfo.PoolObject = Child(expandable, "InfoRows");
+			for (int i = 0; i < 3; i++)
+			{
+				LabelWidget(menu.PanelInfo.PoolObject, "Row" + i);
+			}
+			menu.PanelProcess = Child<ContextMenuProcessPanel>(expandable, "Process");
+			LabelWidget(menu.PanelProcess.gameObject, "ProcessLabel");
+			menu.PanelProcess.ImageSpriteContainer = Child(menu.PanelProcess.gameObject, "Image");
+			ContextAtlasAndSprite image = Child(menu.PanelProcess.ImageSpriteContainer, "Sprite").AddComponent<UISprite>().gameObject.AddComponent<ContextAtlasAndSprite>();
+			Set(image, "AtlasPath", string.Empty);
+			Set(image, "SpriteName", string.Empty);
+			return root;
+		}
+
+		private GameObject MenuButtonPrefab(string name)
+		{
+			string[] states = Enum.GetNames(typeof(ContextMenuController.ContextButton));
+			MultiStateButton state = Button(mPrefabs, name, null, null, Array.ConvertAll(states, s => s.ToLower()));
+			state.gameObject.AddComponent<UIWidget>();
+			state.gameObject.AddComponent<ContextBindDispatchComponent>();
+			ContextMenuButton button = state.gameObject.AddComponent<ContextMenuButton>();
+			button.mButton = state;
+			button.mButtonLabel = Child<UILabel>(state.gameObject, "Label");
+			return state.gameObject;
+		}
+
+		// a label bound to the context (ContextLabelComponent over UILabel, with its path)
+		private static ContextLabelComponent LabelWidget(GameObject parent, string name)
+		{
+			GameObject go = Child(parent, name);
+			go.AddComponent<UILabel>();
+			go.AddComponent<ContextPathComponent>();
+			return go.AddComponent<ContextLabelComponent>();
+		}
+
+		// MultiSelectMenu.prefab: the grid of buttons over its stretched background.
+		private GameObject MultiSelectMenuPrefab()
+		{
+			GameObject root = Prefab("MultiSelectMenu");
+			root.AddComponent<UIWidget>();
+			MultiObjectSelectController menu = root.AddComponent<MultiObjectSelectController>();
+			Set(menu, "mButtonGrid", Child<UIGrid>(root, "Grid"));
+			Set(menu, "mBackgroundStretch", Child<UIStretch>(root, "Background"));
+			return root;
+		}
+
+		// GenericBlueButtonThin.prefab: a button with its label bound to the context.
+		private GameObject ThinButtonPrefab()
+		{
+			MultiStateButton state = Button(mPrefabs, "GenericBlueButtonThin", null, null, "disabled");
+			SimpleButton button = state.gameObject.AddComponent<SimpleButton>();
+			button.Button = state;
+			button.PathComponent = state.gameObject.AddComponent<ContextPathComponent>();
+			button.LabelComponent = LabelWidget(state.gameObject, "Label");
+			return state.gameObject;
+		}
+
+		// FleetEffects.prefab: the selection rectangle.
+		private GameObject FleetEffectsPrefab()
+		{
+			GameObject root = Prefab("FleetEffects");
+			root.AddComponent<UIWidget>();
+			root.AddComponent<FleetEffectsController>().SelectionRectangle = Child<UISprite>(root, "Selection");
+			return root;
+		}
+
+		// MetaActionNode.prefab: the node's sprite (move, attack or action icon).
+		private GameObject ActionNodePrefab()
+		{
+			GameObject root = Prefab("MetaActionNode");
+			root.AddComponent<UIWidget>();
+			root.AddComponent<MetaActionNode>().NodeSprite = Child<UISprite>(root, "Icon");
+			return root;
+		}
+
+		// GlobalParamsPrefab: the planet database the maps draw their star, planets and warp gate from.
+		private GameObject GlobalParamsPrefab()
+		{
+			GameObject root = Prefab("GlobalParams");
+			global::Game.GlobalParams globals = root.AddComponent<global::Game.GlobalParams>();
+			globals.PlanetDatabase = new global::Game.GlobalParams.PlanetDatabaseParams();
+			globals.PlanetDatabase.Planets = new[]
+			{
+				new global::Game.GlobalParams.PlanetParams { Name = "Planet", MeshBase = "planet01", MeshPlanet = "planet01", MeshSmall = "planet01_LOD" },
+				new global::Game.GlobalParams.PlanetParams { Name = "Star", SizeSmall = 300f },
+				new global::Game.GlobalParams.PlanetParams { Name = "WarpGate_normal", SizeSmall = 100f }
+			};
+			return root;
+		}
+	}
+}
