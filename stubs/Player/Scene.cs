@@ -50,8 +50,8 @@ namespace Stubs.Player
 			debugText.transform.parent = services.transform;
 
 			// The cameras that the views find by name, each with the render action that draws its layers, in drawing order.
-			// The game camera is orthographic (the game sets only its orthographicSize) and scrolls with the player's input;
-			// it is the scene's main camera (Camera.main), through which the game maps the screen to the world.
+			// The game camera is orthographic (the game sets only its orthographicSize), scrolls with the player's input, and
+			// is the scene's main camera (Camera.main), through which the game turns screen points into world points.
 			GameObject renderActions = new GameObject("RenderActions");
 			Camera gameCamera = null;
 			for (int i = 0; i < RENDER_ACTIONS.Length; i++)

@@ -82,8 +82,12 @@ namespace Game.Tests
 			Singleton<Gfx>.RecreateSingleton();
 			Singleton<InputManager>.RecreateSingleton();
 			global::Game.Controllers.Managers.FleetManager.RecreateSingleton();
-			// no gateway of an earlier start to send the crash reports the start uploads to
+			// (the game data's object contexts take their values from a fixed store, which each load fills further)
+			global::Game.ObjectContext.ResetStaticData();
+			// (the analytics of an earlier test may hold its closed gateway)
 			Singleton<Lib.Engine.Analytics.AnalyticsService>.RecreateSingleton();
+			// (and the settings that an earlier test's player changed)
+			Singleton<Lib.Engine.ClientSettings.ClientSettingsManager>.RecreateSingleton();
 			// the gateway gives another player id than the settings' (1001)
 			StandInServerOptions options = new StandInServerOptions();
 			options.PlayerId = "2002";

@@ -206,7 +206,7 @@ namespace Game.Tests
 		public void TheMapsMenusWarpTheFleetAndRefuseAnAttackAboveItsLevel()
 		{
 			Resources.AddAsset(CONTEXT_MENU_PATH, ContextMenuPrefab());
-			GenericPopupPrefab(mPrefabs);
+			PopupPrefabs(mPrefabs);
 			PlanetView planet = BootToPlanet();
 			ContextMenuController menu = null;
 			Assert.True(Until(delegate { menu = RootView.Inst.ContextMenu; return menu != null; }), "no context menu");

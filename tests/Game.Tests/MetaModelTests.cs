@@ -104,7 +104,7 @@ namespace Game.Tests
 			mServer = BootTests.StartFresh();
 			GameObject prefabs = new GameObject("Prefabs");
 			prefabs.SetActive(false);
-			UiScene.GenericPopupPrefab(prefabs);
+			UiScene.PopupPrefabs(prefabs);
 			UiScene.WhatsNewPrefab(prefabs);
 			Assert.True(BootTests.Boot(mServer, delegate { return RootView.Inst.CurrentView is BaseView; }), "no base view");
 			// the boot's What's new, closed as the player closes it

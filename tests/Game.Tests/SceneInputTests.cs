@@ -94,13 +94,27 @@ namespace Game.Tests
 		}
 
 		// The device's back key (Escape) closes the open dialog first (the boot's What's new); in the base view with no
-		// dialog open it asks whether to quit: the popup opens with its two buttons.
+		// dialog open it asks whether to quit: the popup opens with its two buttons, and yes quits.
 		[Fact]
 		public void TheBackKeyOpensTheQuitPopup()
 		{
 			GameObject prefabs = new GameObject("Prefabs");
 			prefabs.SetActive(false);
-			UiScene.GenericPopupPrefab(prefabs);
+			GameObject popup = UiScene.Child(prefabs, "GenericPopupDialog");
+			popup.AddComponent<UIPanel>();
+			GenericPopupDialogController controller = popup.AddComponent<GenericPopupDialogController>();
+			controller.ButtonContainer = UiScene.Child(popup, "Buttons");
+			UiScene.Child<UITable>(controller.ButtonContainer, "Table");
+			UiScene.Child<UIAnchor>(controller.ButtonContainer, "Anchor");
+			UiScene.Child<UIStretch>(controller.ButtonContainer, "Stretch");
+			controller.HeaderLabel = UiScene.Child<UILabel>(popup, "Header");
+			controller.ContentLabel = UiScene.Child<ContextLabelComponent>(popup, "Content");
+			MultiStateButton blueButton = UiScene.Button(prefabs, "GenericBlueButton", null, null);
+			SimpleButton button = blueButton.gameObject.AddComponent<SimpleButton>();
+			button.PathComponent = blueButton.gameObject.AddComponent<ContextPathComponent>();
+			button.Button = blueButton;
+			Resources.AddAsset("UIAssets/Prefabs/UI/Popups/GenericPopupDialog", popup);
+			Resources.AddAsset("UIAssets/Prefabs/GenericComponents/GenericBlueButton", button.gameObject);
 			// the boot opens What's new (the server has release notes): the back key closes that dialog first
 			UiScene.WhatsNewPrefab(prefabs);
 			Boot();
@@ -114,7 +128,11 @@ namespace Game.Tests
 			GenericPopupDialogController opened = null;
 			Assert.True(Frames(60, delegate { opened = UIManager.Inst.GetOpenDialogOfType<GenericPopupDialogController>(); return opened != null && RootView.Inst.IsQuitGameVisible(); }), "the quit popup did not open");
 			Assert.NotNull(opened.transform.Find("Buttons/Table/cancel"));
-			Assert.NotNull(opened.transform.Find("Buttons/Table/yes"));
+			// yes quits the game (half a second later, behind the loading screen)
+			UiScene.Click(opened.transform.Find("Buttons/Table/yes"));
+			Assert.False(FrameLoop.QuitRequested);
+			Assert.True(Frames(60, delegate { return FrameLoop.QuitRequested; }), "the game did not quit");
+			Assert.True(RootView.Inst.LoadingScreen.IsEnabled);
 		}
 
 		private static void BackKey()
