@@ -92,7 +92,7 @@ namespace Game.Tests
 			Assert.Equal("HUL_REB_DPS_MET_01", hull);
 		}
 
-		// The repair yard opened at the damaged fleet (as the fleet's context menu opens it) lists the base's two fleets
+		// The repair yard opened at the damaged fleet (as the fleet's context menu opens it) lists the base's fleets
 		// and the ships in their slots. The damaged fleet is repaired; launching it while it repairs is refused (its
 		// launch button is off); the other fleet is launched.
 		[Fact]
@@ -107,7 +107,7 @@ namespace Game.Tests
 			FleetDetails details = dialog.mFleetDetailsPanel;
 			Assert.True(Until(delegate { return details.mContextPath.Path == "instances.base.201"; }), "the fleet shown: " + details.mContextPath.Path);
 			string[] fleets = Array.ConvertAll(dialog.mFleetTabGroupManager.mTabs, t => t.mTabId);
-			Assert.Equal(new[] { "200", "201" }, fleets);
+			Assert.Equal(new[] { "200", "201", "108", "109" }, fleets);
 			Assert.Equal(new[] { "312", null, null, null, null, null }, Ships(details));
 			Assert.Equal("Orion", details.mFleetNameInput.value);
 			FleetDetailsPanelV2 status = details.mFleetStatus;
