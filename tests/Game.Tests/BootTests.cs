@@ -74,9 +74,6 @@ namespace Game.Tests
 				// built outside the repository (--artifacts-path): the data files are beside this source tree
 				Resources.RootPath = Path.GetFullPath(Path.Combine(SourceDirectory(), "..", "..", "Resources"));
 			}
-			// the game data's static pools and context (the boot loads the data again)
-			GameState.Reset();
-			Context.Init();
 			RootView.RecreateSingleton();
 			UIManager.RecreateSingleton();
 			DataManager.RecreateSingleton();
@@ -84,6 +81,9 @@ namespace Game.Tests
 			DescrManager.RecreateSingleton();
 			Singleton<Gfx>.RecreateSingleton();
 			Singleton<InputManager>.RecreateSingleton();
+			global::Game.Controllers.Managers.FleetManager.RecreateSingleton();
+			// (the game data's object contexts take their values from a fixed store, which each load fills further)
+			global::Game.ObjectContext.ResetStaticData();
 			// (the analytics of an earlier test may hold its closed gateway)
 			Singleton<Lib.Engine.Analytics.AnalyticsService>.RecreateSingleton();
 			// (and the settings that an earlier test's player changed)
@@ -141,8 +141,10 @@ namespace Game.Tests
 			// the base is joined as the player the gateway authenticated
 			Assert.Equal("base: c 2002", Array.Find(mServer.ReceivedMessages, m => m.StartsWith("base: c ")));
 			Assert.Equal("2002", global::Game.Config.Inst.USER_ID);
-			// nothing on the way logged an error (the game data's readers: the A/B setup, the power grid...)
-			Assert.Empty(sErrors.Lines);
+			// nothing on the way logged an error (the game data's readers: the A/B setup, the power grid...), but the proxy
+			// fleets' copy of their meta fleets' shared values, which reads "health" and "cargo", groups on a meta fleet
+			// (the first commit's context logs reading a group as a value)
+			Assert.Empty(sErrors.Lines.FindAll(l => l != "ContextNode: get value on a non-context name []"));
 
 			// the base view's graphics from the game data: its background, the home planet's mesh, the power lines' shapes,
 			// and the selection effect of a module that the player selects

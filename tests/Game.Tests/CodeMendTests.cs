@@ -99,8 +99,8 @@ namespace Game.Tests
 			Assert.True(mScene.Pump(delegate { return label.text == "1250"; }), "coins shown: '" + label.text + "'");
 		}
 
-		// Two fleets, two tabs: SelectFleetTab takes the number key pressed (CommonView hands on InputManager.LastNumKey),
-		// so 1 and 2 select the first and second fleet through their tabs, and 0 selects none.
+		// The base's fleets, a tab each: SelectFleetTab takes the number key pressed (CommonView hands on
+		// InputManager.LastNumKey), so 1 and 2 select the first and second fleet through their tabs, and 0 selects none.
 		[Fact]
 		public void SelectFleetTabSelectsTheFleetOfItsNumber()
 		{
@@ -112,16 +112,16 @@ namespace Game.Tests
 			WhatsNewController notes = null;
 			Assert.True(Until(delegate { notes = UIManager.Inst.GetOpenDialogOfType<WhatsNewController>(); return notes != null; }), "no What's new");
 			notes.Close();
-			mServer.SendBaseMessage("t 200 Fleet");
-			mServer.SendBaseMessage("t 201 Fleet");
-			Assert.True(Until(delegate { return UnityEngine.Object.FindObjectsOfType<FleetTabController>().Length == 2; }), "no fleet tabs");
+			// the base's four fleets come with its data
+			Assert.True(Until(delegate { return UnityEngine.Object.FindObjectsOfType<FleetTabController>().Length == 4; }), "no fleet tabs");
 
 			RootView.Inst.SelectFleetTab(0);
 			Assert.Null(FleetManager.Inst.CurrentSelectedFleet);
+			// the fleet manager's order: the fleets out on the map join it first
 			RootView.Inst.SelectFleetTab(1);
-			Assert.Equal("200", FleetManager.Inst.CurrentSelectedFleet.BaseFleet.Id);
+			Assert.Equal("108", FleetManager.Inst.CurrentSelectedFleet.BaseFleet.Id);
 			RootView.Inst.SelectFleetTab(2);
-			Assert.Equal("201", FleetManager.Inst.CurrentSelectedFleet.BaseFleet.Id);
+			Assert.Equal("109", FleetManager.Inst.CurrentSelectedFleet.BaseFleet.Id);
 			Assert.True(RootView.Inst.FleetTabs.FindTabForFleet(FleetManager.Inst.CurrentSelectedFleet).IsOpen);
 		}
 
