@@ -345,7 +345,7 @@ namespace Game.Tests
 		public void AllianceCreateTabRefusesEmptyNameAndSendsValidOne()
 		{
 			mScene = new UiScene("hydra|alli/5|alli client name_ok 1 {4}", "hydra|alli/5|alli client tag_ok 1 {4}");
-			mScene.ServerSays("t 120 GameFeatures", "i 120 alliances 1", "t 110 PlayerInfo", "i 110 level 25", "t 108 BaseAlliance", "s 108 allianceId 0");
+			mScene.ServerSays("t 120 GameFeatures", "i 120 alliances 1", "t 110 PlayerInfo", "i 110 level 25", "t 160 BaseAlliance", "s 160 allianceId 0");
 			Assert.True(mScene.Pump(delegate { return RootView.Inst.BaseControl.GameFeatures != null && RootView.Inst.BaseControl.GameFeatures.IsEnabled("alliances") && RootView.Inst.PlayerLevel == 25; }), "no player data");
 			RootView.Inst.BaseControl.OnDataReady();
 			mScene.CachePrefab("UIAssets/Prefabs/Alliance/Alliance.prefab", AlliancePrefab());

@@ -132,8 +132,8 @@ namespace Game.Tests
 		public void StoreBlueprintsTabListsTheLootTableAndCompletesOne()
 		{
 			mScene = new UiScene();
-			mScene.ServerSays("t 120 GameFeatures", "i 120 events 1", "i 120 loot 1", "t 109 BLU_HUL_REB_ART_MET_04", "i 109 curPieces 2");
-			Assert.True(mScene.Pump(delegate { return RootView.Inst.BaseControl.FindObj("109") != null && RootView.Inst.BaseControl.GameFeatures != null && RootView.Inst.BaseControl.GameFeatures.IsEnabled("loot"); }), "no base data");
+			mScene.ServerSays("t 120 GameFeatures", "i 120 events 1", "i 120 loot 1", "t 161 BLU_HUL_REB_ART_MET_04", "i 161 curPieces 2");
+			Assert.True(mScene.Pump(delegate { return RootView.Inst.BaseControl.FindObj("161") != null && RootView.Inst.BaseControl.GameFeatures != null && RootView.Inst.BaseControl.GameFeatures.IsEnabled("loot"); }), "no base data");
 			mPrefabs = mScene.Prefab("StorePrefabs");
 			mScene.CachePrefab("UIAssets/Prefabs/ConstructDialog/ConstructDialog.prefab", StorePrefab());
 
@@ -154,7 +154,7 @@ namespace Game.Tests
 
 			Click(naginata.Selected);
 			BlueprintDetailsPanel details = UnityEngine.Object.FindObjectOfType<BlueprintDetailsPanel>();
-			Assert.True(details != null && details.mContextPath.FullContextPath == "instances.base.109", "the Naginata's details are not shown");
+			Assert.True(details != null && details.mContextPath.FullContextPath == "instances.base.161", "the Naginata's details are not shown");
 			mScene.Frames(2);
 			Click(details.transform.Find("Buy").GetComponent<MultiStateButton>());
 			Assert.True(mScene.WaitReceived("base", "bp BLU_HUL_REB_ART_MET_04"), mScene.Log);
@@ -208,7 +208,7 @@ namespace Game.Tests
 		public void AllianceModelFollowsRanksAndPermissions()
 		{
 			mScene = new UiScene();
-			mScene.ServerSays("t 108 BaseAlliance", "s 108 allianceId 0");
+			mScene.ServerSays("t 160 BaseAlliance", "s 160 allianceId 0");
 			AllianceController alliance = RootView.Inst.AllianceControl;
 			Assert.True(mScene.Pump(delegate { return alliance.BaseAlliance != null; }), "no base alliance");
 			Assert.False(alliance.IsInAlliance);
@@ -499,8 +499,8 @@ namespace Game.Tests
 		private void AllianceScene()
 		{
 			mScene = new UiScene();
-			mScene.ServerSays("t 120 GameFeatures", "i 120 alliances 1", "t 110 PlayerInfo", "i 110 level 25", "t 108 BaseAlliance",
-				"s 108 allianceId 0", "mid 101 400 -300 1000 600 Planet;");
+			mScene.ServerSays("t 120 GameFeatures", "i 120 alliances 1", "t 110 PlayerInfo", "i 110 level 25", "t 160 BaseAlliance",
+				"s 160 allianceId 0", "mid 101 400 300 1000 600 Planet;");
 			Assert.True(mScene.Pump(delegate { return RootView.Inst.PlayerLevel == 25 && RootView.Inst.HomePlanet == 101 && RootView.Inst.AllianceControl.BaseAlliance != null; }), "no base data");
 			mPrefabs = mScene.Prefab("AlliancePrefabs");
 			PopupPrefabs(mPrefabs, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", "UIAssets/Prefabs/UI/Popups/ErrorPopupDialog.prefab");
