@@ -4,9 +4,11 @@ using Game.Entity;
 using Game.UIControllers;
 using Game.UIControllers.Common;
 using Game.UIControllers.Common.MultiStateButton;
+using Game.UIControllers.FWRetention;
 using Game.UIControllers.WhatsNew;
 using Lib.Engine.Components;
 using Lib.Engine.Entity.UI.UIManagement;
+using Lib.Engine.GameData;
 using Stubs.Server;
 using UnityEngine;
 using Xunit;
@@ -63,6 +65,32 @@ namespace Game.Tests
 			Assert.Null(UIManager.Inst.GetOpenDialogOfType<GenericPopupDialogController>());
 		}
 
+		// The base's first-week retention (108, from its data) opens its dialog on the server's "fwr <time> <force>", its
+		// timer from "fwrt": a row for each day with the day's ship, the prize panel on the focused day, the next day's
+		// countdown and the later ones a day apart. The back key collects the rewards waiting (not those collected,
+		// missed or to come) and closes it.
+		[Fact]
+		public void FirstWeekRetentionListsTheDaysAndCollectsTheWaitingReward()
+		{
+			Resources.AddAsset("UIAssets/Prefabs/FWRetention/FWRetDialog.prefab", RetentionPrefab());
+			BootToHud();
+			mServer.SendBaseMessage("v 108 fwrt 3600");
+			mServer.SendBaseMessage("v 108 fwr 3600 0");
+			FWRetController dialog = null;
+			Assert.True(Until(delegate { dialog = UIManager.Inst.GetOpenDialogOfType<FWRetController>(); return dialog != null; }), "no retention dialog");
+			FWRetItemController[] days = dialog.GetComponentsInChildren<FWRetItemController>();
+			Assert.Equal(new[] { "Rancor", "Rancor", "Naginata", "Naginata" }, Array.ConvertAll(days, d => d.GetComponentInChildren<UILabel>().text));
+			Assert.Equal("reward.1", dialog.mPrizeContext.Path);
+			Context retention = Context.Root.Get("instances.base.108");
+			Assert.InRange((float)retention["reward.2.timer.rem"], 3500f, 3600f);
+			Assert.InRange((float)retention["reward.3.timer.rem"], 3500f + 86400f, 3600f + 86400f);
+
+			UIManager.Inst.CloseCurrentVisibleFullscreenDialog();
+			Assert.True(Until(delegate { return (int)retention["reward.1.state"] == 1; }), string.Join(" | ", mServer.ReceivedMessages));
+			Assert.Single(Array.FindAll(mServer.ReceivedMessages, m => m.StartsWith("base: c 108 r")));
+			Assert.Null(UIManager.Inst.GetOpenDialogOfType<FWRetController>());
+		}
+
 		private void BootToHud()
 		{
 			WhatsNewPrefab(mPrefabs);
@@ -75,6 +103,28 @@ namespace Game.Tests
 		private static bool Until(Func<bool> condition)
 		{
 			return FrameLoop.RunUntil(condition, FRAME, 600, true);
+		}
+
+		// FWRetDialog.prefab: the days' grid under the retention's rewards, the day prefab with its ship's name, and the
+		// prize panel.
+		private GameObject RetentionPrefab()
+		{
+			GameObject root = Child(mPrefabs, "FWRetDialog");
+			root.AddComponent<UIWidget>();
+			FWRetController dialog = root.AddComponent<FWRetController>();
+			dialog.IsDismissable = true;
+			UIGrid grid = Child<UIGrid>(root, "Days");
+			grid.gameObject.AddComponent<ContextPathComponent>().Path = "reward";
+			Set(dialog, "mGrid", grid);
+			GameObject day = Child(mPrefabs, "Day");
+			day.AddComponent<UIWidget>();
+			day.AddComponent<FWRetItemController>();
+			ContextLabelComponent ship = Child<ContextLabelComponent>(day, "Ship");
+			Set(ship, "SourceText", "[ship.name]");
+			Set(ship, "DynamicBind", true);
+			Set(dialog, "ItemPrefab", day);
+			dialog.mPrizeContext = Child<ContextPathComponent>(root, "Prize");
+			return root;
 		}
 
 		// GenericPopupDialog.prefab's shape (its other styles have the same): header, content, the button container with its
