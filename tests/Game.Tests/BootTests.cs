@@ -9,6 +9,7 @@ using Game.Visual;
 using DataManager = Lib.Core.Data.DataManager;
 using Lib.Core.Utils;
 using Lib.Core.Logging;
+using Lib.Engine.Analytics;
 using Lib.Engine.Descriptor;
 using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.Event;
@@ -81,6 +82,8 @@ namespace Game.Tests
 			DescrManager.RecreateSingleton();
 			Singleton<Gfx>.RecreateSingleton();
 			Singleton<InputManager>.RecreateSingleton();
+			// not the last start's gateway (a new start sends the stored crash reports before it has its own)
+			Singleton<AnalyticsService>.RecreateSingleton();
 			// the gateway gives another player id than the settings' (1001)
 			StandInServerOptions options = new StandInServerOptions();
 			options.PlayerId = "2002";

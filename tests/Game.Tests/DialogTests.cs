@@ -47,7 +47,7 @@ namespace Game.Tests
 		public void ChatHudShowsIncomingLineOnItsChannel()
 		{
 			mScene = new UiScene();
-			mScene.CachePrefab("UIAssets/Prefabs/UI/HUD/Chat.prefab", ChatPrefab());
+			ChatPrefab(mScene.Prefab("ChatPrefabs"));
 
 			mScene.ServerSays("hs");
 			ChatUIController chat = null;
@@ -560,61 +560,6 @@ namespace Game.Tests
 		private static ChatRowController[] VisibleRows(ChatUIController chat)
 		{
 			return Get<System.Collections.Generic.List<ChatRowController>>(chat, "mVisibleRows").ToArray();
-		}
-
-		// Chat.prefab: the HUD's rows (pooled from a row prefab) in a clipped scroll view, floating rows, the input line
-		// and the four channel tabs, whose buttons pick their tab through the tab controller.
-		private GameObject ChatPrefab()
-		{
-			GameObject root = mScene.Prefab("Chat");
-			ChatUIController chat = root.AddComponent<ChatUIController>();
-			ContextPathComponent path = root.AddComponent<ContextPathComponent>();
-			path.Path = "chat";
-			UIPanel rowPanel = Child<UIPanel>(root, "RowPanel");
-			UIScrollView scroll = rowPanel.gameObject.AddComponent<UIScrollView>();
-			GameObject rowParent = Child(rowPanel.gameObject, "Rows");
-			GameObject floating = Child(root, "FloatingRows");
-			GameObject pool = Child(root, "RowPool");
-			TabControllerComponent tabs = Child<TabControllerComponent>(root, "Tabs");
-			string[] channels = { "Group", "Sector", "Planet", "Alliance" };
-			TabControllerComponent.TabData[] tabData = new TabControllerComponent.TabData[channels.Length];
-			for (int i = 0; i < channels.Length; i++)
-			{
-				tabData[i] = new TabControllerComponent.TabData();
-				tabData[i].Name = channels[i];
-				tabData[i].TabButton = Button(tabs.gameObject, channels[i], null, null);
-				tabData[i].TabButton.gameObject.AddComponent<UIEventTrigger>().onClick.Add(new EventDelegate(tabs, "OnTabButtonClick"));
-			}
-			Set(tabs, "Tabs", tabData);
-			Set(tabs, "SelectedTab", string.Empty);
-
-			Set(chat, "ContextPath", path);
-			Set(chat, "ScrollView", scroll);
-			Set(chat, "TabController", tabs);
-			Set(chat, "InputLabel", Child<UIInput>(root, "Input"));
-			Set(chat, "RowPanel", rowPanel);
-			Set(chat, "RowPrefab", ChatRowPrefab("Row"));
-			Set(chat, "RowPoolRoot", pool);
-			Set(chat, "RowParent", rowParent.transform);
-			Set(chat, "RowWidgit", rowParent.AddComponent<UIWidget>());
-			Set(chat, "RowCollider", rowParent.AddComponent<BoxCollider>());
-			Set(chat, "FloatingRowPrefab", ChatRowPrefab("FloatingRow"));
-			Set(chat, "FloatingRowRoot", floating);
-			Set(chat, "HyperlinkBegin", "[u]");
-			Set(chat, "HyperlinkEnd", "[/u]");
-			return root;
-		}
-
-		private GameObject ChatRowPrefab(string name)
-		{
-			GameObject row = mScene.Prefab(name);
-			UIWidget widget = row.AddComponent<UIWidget>();
-			widget.height = 20;
-			row.AddComponent<TweenAlpha>();
-			ChatRowController controller = row.AddComponent<ChatRowController>();
-			Set(controller, "Widget", widget);
-			Set(controller, "MessageLabel", Child<UILabel>(row, "Message"));
-			return row;
 		}
 	}
 }

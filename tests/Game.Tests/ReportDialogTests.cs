@@ -5,7 +5,9 @@ using Game.UIControllers;
 using Game.UIControllers.Common;
 using Game.UIControllers.Common.MultiStateButton;
 using Game.UIControllers.FWRetention;
+using Game.UIControllers.Relocation;
 using Game.UIControllers.WhatsNew;
+using Lib.Core.Utils;
 using Lib.Engine.Components;
 using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.GameData;
@@ -39,6 +41,8 @@ namespace Game.Tests
 		public void Dispose()
 		{
 			BootTests.Stop(mServer);
+			// the account the relocation test signs in with is not the next start's
+			UserAccountManager.RecreateSingleton();
 		}
 
 		// The base's rate-game tracker starts its timer with "rgp <seconds> <response code>": a time that is not a number
@@ -91,6 +95,58 @@ namespace Game.Tests
 			Assert.Null(UIManager.Inst.GetOpenDialogOfType<FWRetController>());
 		}
 
+		// Relocation from the profile's button (RootView.QueryRelocate): the blocker while the server answers "qr", then the
+		// main dialog, the free relocation available but no friend picked. The friend selector lists the friends (the
+		// framework's list) on planets that take a relocation (the base's "fpl"); picked and confirmed, the friend is the
+		// target and the free relocation is on. It asks to confirm ("prl"), the confirmation relocates next to the friend
+		// ("rl"), and the video plays. Asked again with a fleet out (the server's "sr"), it fails with that reason.
+		[Fact]
+		public void RelocationNextToAFriendPlaysTheVideoAndFailsWithAFleetOut()
+		{
+			PopupPrefab("UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab");
+			PopupPrefab("UIAssets/Prefabs/UI/Popups/ErrorPopupDialog.prefab");
+			RelocationPrefabs();
+			ChatPrefab(mPrefabs);
+			BootToHud();
+			// the player has signed in with Google (CodeMendTests signs in so): a guest has no friends to pick from
+			UserAccountManager.Inst.CurrentAccountType = UserAccountManager.AccountType.GOOGLE;
+
+			RootView.Inst.QueryRelocate();
+			Assert.NotNull(UIManager.Inst.GetDialogPackageWithTag("RelocationBlocker"));
+			RelocationController main = null;
+			Assert.True(Until(delegate { main = UIManager.Inst.GetOpenDialogOfType<RelocationController>(); return main != null; }), "no relocation dialog");
+			Assert.Null(UIManager.Inst.GetDialogPackageWithTag("RelocationBlocker"));
+			Assert.False(main.mBtnRelocateFree.ButtonEnabled);
+			Assert.False(main.mBtnRelocateInst.ButtonEnabled);
+
+			Click(main.mBtnFriendSelector);
+			FriendItem[] friends = null;
+			Assert.True(Until(delegate { friends = UnityEngine.Object.FindObjectsOfType<FriendItem>(); return friends.Length == 2; }), string.Join(" | ", mServer.ReceivedMessages));
+			Assert.Contains("base: fpl en_US 101,102", mServer.ReceivedMessages);
+			FriendItem baron = Array.Find(friends, f => f.Id == "1002");
+			UILabel baronName = baron.GetComponentInChildren<UILabel>();
+			Assert.True(Until(delegate { return baronName.text == "Red_Baron"; }), "the friend's name: '" + baronName.text + "'");
+			Click(baron.mButton);
+			Click(UIManager.Inst.GetOpenDialogOfType<FriendSelectionController>().mConfirmButton);
+			Assert.True(Until(delegate { return main.mBtnRelocateFree.ButtonEnabled; }), "the free relocation stayed off");
+			Assert.Equal("1002", Context.Root["dialog.relocate.target.id"]);
+
+			Click(main.mBtnRelocateFree);
+			GenericPopupDialogController confirm = null;
+			Assert.True(Until(delegate { confirm = Popup("GenericPopup_relocateconfirm"); return confirm != null && confirm.transform.Find("Buttons/Table/ok") != null; }), "no confirmation");
+			object oldBase = RootView.Inst.CurrentView;
+			Click(confirm.transform.Find("Buttons/Table/ok"));
+			Assert.True(Until(delegate { return UIManager.Inst.GetOpenDialogOfType<RelocationVideo>() != null; }), string.Join(" | ", mServer.ReceivedMessages));
+			Assert.Contains("base: rl 1002 101", mServer.ReceivedMessages);
+			// the base view comes up again at the new place
+			Assert.True(Until(delegate { return RootView.Inst.CurrentView is BaseView && RootView.Inst.CurrentView != oldBase && !RootView.Inst.LoadingScreen.IsEnabled; }), "the base did not come back");
+
+			mServer.SendBaseMessage("v -1 sr 0 0 0 0 en_US 0");
+			GenericPopupDialogController failed = null;
+			Assert.True(Until(delegate { failed = Popup("ErrorPopup_relocateinitfail"); return failed != null; }), "no failure");
+			Assert.Equal("[/s.relocation_fail_fleet]", failed.ContentLabel.GetText());
+		}
+
 		private void BootToHud()
 		{
 			WhatsNewPrefab(mPrefabs);
@@ -125,6 +181,65 @@ namespace Game.Tests
 			Set(dialog, "ItemPrefab", day);
 			dialog.mPrizeContext = Child<ContextPathComponent>(root, "Prize");
 			return root;
+		}
+
+		// The relocation's prefabs: the blocker with its message; Reloc_Main with the friend / random tabs and their
+		// messages, the relocate buttons with their timers and the friend selector button; Reloc_FriendSelect with the
+		// friends' container and its confirm and cancel buttons; a friend's row (its name, a selectable button); the video.
+		private void RelocationPrefabs()
+		{
+			GameObject blocker = Child(mPrefabs, "RelocationBlocker");
+			blocker.AddComponent<UIWidget>();
+			blocker.AddComponent<CanRelocateBlockController>().mRelocateMessage = Child<UILabel>(blocker, "Message");
+			Resources.AddAsset("UIAssets/Prefabs/Relocation/RelocationBlocker.prefab", blocker);
+
+			GameObject root = Child(mPrefabs, "Reloc_Main");
+			root.AddComponent<UIWidget>();
+			RelocationController main = root.AddComponent<RelocationController>();
+			main.IsDismissable = true;
+			main.mFriendTab = Button(root, "FriendTab", main, "OnFriendTabSelect", "unselected");
+			main.mRandomTab = Button(root, "RandomTab", main, "OnRandomTabSelect", "unselected");
+			main.mMessageFriend = Child<UILabel>(root, "FriendMessage");
+			main.mMessageRandom = Child<UILabel>(root, "RandomMessage");
+			main.mBtnRelocateFree = Button(root, "Free", main, "OnRelocateFreeClick");
+			main.mBtnRelocateInst = Button(root, "Instant", main, "OnRelocateInstClick");
+			main.mBtnFriendSelector = Button(root, "SelectFriend", main, "OnFriendSelectorClick");
+			main.mFreeButtonTimer = Child<UILabel>(main.mBtnRelocateFree.gameObject, "Timer");
+			main.mInstButtonTimer = Child<UILabel>(main.mBtnRelocateInst.gameObject, "Timer");
+			main.mAvatar = Child(root, "Avatar");
+			Resources.AddAsset("UIAssets/Prefabs/Relocation/Reloc_Main.prefab", root);
+
+			root = Child(mPrefabs, "Reloc_FriendSelect");
+			root.AddComponent<UIWidget>();
+			FriendSelectionController select = root.AddComponent<FriendSelectionController>();
+			select.mFriendSelectionInstruction = Child<UILabel>(root, "Instruction");
+			select.mScrollView = Child<UIScrollView>(root, "Scroll");
+			select.mFriendContainer = Child(select.mScrollView.gameObject, "Friends");
+			select.mConfirmButton = Button(root, "Confirm", select, "OnConfirmClick");
+			select.mCancelButton = Button(root, "Cancel", select, "OnCancelSelectionClick");
+			Resources.AddAsset("UIAssets/Prefabs/Relocation/Reloc_FriendSelect.prefab", root);
+
+			root = Child(mPrefabs, "Reloc_FriendItem");
+			root.AddComponent<UIWidget>();
+			FriendItem friend = root.AddComponent<FriendItem>();
+			friend.mContextPath = root.AddComponent<ContextPathComponent>();
+			friend.mScroller = root.AddComponent<UIDragScrollView>();
+			friend.mButton = Button(root, "Button", friend, "OnItemClick", "selected");
+			ContextLabelComponent name = Child<ContextLabelComponent>(root, "Name");
+			Set(name, "SourceText", "[name]");
+			Set(name, "DynamicBind", true);
+			Resources.AddAsset("UIAssets/Prefabs/Relocation/Reloc_FriendItem.prefab", root);
+
+			root = Child(mPrefabs, "RelocationVideo");
+			root.AddComponent<UIWidget>();
+			root.AddComponent<RelocationVideo>();
+			Resources.AddAsset("UIAssets/Prefabs/Relocation/RelocationVideo.prefab", root);
+		}
+
+		private static GenericPopupDialogController Popup(string tag)
+		{
+			DialogPackage package = UIManager.Inst.GetDialogPackageWithTag(tag);
+			return package != null ? package.Dialog as GenericPopupDialogController : null;
 		}
 
 		// GenericPopupDialog.prefab's shape (its other styles have the same): header, content, the button container with its
