@@ -59,13 +59,13 @@ namespace Game.Tests
 			Assert.True(Until(delegate { return RootView.Inst.RateGameControl != null; }), "no rate-game tracker");
 			GenericPopupDialogController popup = null;
 			Assert.True(FrameLoop.RunUntil(delegate { popup = UIManager.Inst.GetOpenDialogOfType<GenericPopupDialogController>(); return popup != null; }, FRAME, 1200), "no rate popup");
-			Assert.True(Until(delegate { return mServer.ReceivedMessages.Length > 0 && Array.IndexOf(mServer.ReceivedMessages, "base: c 300 r,rc42") >= 0; }), "the event was not marked read");
+			Assert.True(Until(delegate { return Received("base: c 300 r,rc42"); }), "the event was not marked read");
 			Assert.Empty(Array.FindAll(mServer.ReceivedMessages, m => m.Contains("rc41")));
 			Assert.NotNull(popup.transform.Find("Buttons/Table/ratenow"));
 			Assert.NotNull(popup.transform.Find("Buttons/Table/remindlater"));
 
 			Click(popup.transform.Find("Buttons/Table/nothanks"));
-			Assert.True(Until(delegate { return Array.IndexOf(mServer.ReceivedMessages, "base: c 300 c") >= 0; }), "the tracker was not ended");
+			Assert.True(Until(delegate { return Received("base: c 300 c"); }), "the tracker was not ended");
 			Assert.Null(UIManager.Inst.GetOpenDialogOfType<GenericPopupDialogController>());
 		}
 
@@ -147,6 +147,40 @@ namespace Game.Tests
 			Assert.Equal("[/s.relocation_fail_fleet]", failed.ContentLabel.GetText());
 		}
 
+		// The leaderboard (RootView.OpenLeaderboard, as the HUD's medals button opens it) on its planet board: the
+		// player's own row ("pl" query of the home planet's "lbrd"), then the board's top and the page of rows around
+		// the player ("all"). The sector tab asks the home sector's board. Locate on an empty row does nothing; on a
+		// player's row it finds that player's base and closes the board.
+		[Fact]
+		public void LeaderboardShowsThePlayersRowAndTheBoardsAndLocatesAPlayer()
+		{
+			Resources.AddAsset("UIAssets/Prefabs/Leaderboard/Leaderboard.prefab", LeaderboardPrefab());
+			BootToHud();
+
+			RootView.Inst.OpenLeaderboard();
+			Context planet = Context.Root.Get("dialog.leaderboard.planet");
+			Assert.True(Until(delegate { return 1.Equals(planet["rows.2.valid"]); }), string.Join(" | ", mServer.ReceivedMessages));
+			Assert.Equal(new[] { "sector: 101 lbrd pl:2002:1", "sector: 101 lbrd all:2002:1:4" }, Array.FindAll(mServer.ReceivedMessages, m => m.Contains("lbrd")));
+			Assert.Equal("Commander", planet["player.name"]);
+			Assert.Equal(2, planet["player.rank"]);
+			Assert.Equal("&#91;SW&#93;Red_Baron", planet["top.0.name"]);
+			LeaderboardController board = UIManager.Inst.GetOpenDialogOfType<LeaderboardController>();
+			LeaderboardRowController[] rows = board.transform.Find("Planet/Page").GetComponentsInChildren<LeaderboardRowController>();
+			Assert.Equal(new object[] { "&#91;SW&#93;Red_Baron", "Commander", "Nova", null }, Array.ConvertAll(rows, r => r.CurrentContext["name"]));
+			Assert.Equal(new object[] { 1, 1, 1, 0 }, Array.ConvertAll(rows, r => r.CurrentContext["valid"]));
+
+			Click(board.transform.Find("Tabs/Sector"));
+			Assert.True(Until(delegate { return 1.Equals(Context.Root["dialog.leaderboard.sector.rows.0.valid"]); }), string.Join(" | ", mServer.ReceivedMessages));
+			Assert.Contains("sector: 100 lbrd pl:2002:1", mServer.ReceivedMessages);
+			Assert.Equal(100, Context.Root["dialog.leaderboard.sector.player.lbid"]);
+
+			rows = board.transform.Find("Sector/Page").GetComponentsInChildren<LeaderboardRowController>();
+			rows[3].OnLocateButtonClick();
+			rows[0].OnLocateButtonClick();
+			Assert.True(Until(delegate { return UIManager.Inst.GetOpenDialogOfType<LeaderboardController>() == null && Received("base: lb "); }), "the board stayed open");
+			Assert.Equal(new[] { "base: lb 1002" }, Array.FindAll(mServer.ReceivedMessages, m => m.StartsWith("base: lb ")));
+		}
+
 		private void BootToHud()
 		{
 			WhatsNewPrefab(mPrefabs);
@@ -154,6 +188,11 @@ namespace Game.Tests
 			WhatsNewController notes = null;
 			Assert.True(Until(delegate { notes = UIManager.Inst.GetOpenDialogOfType<WhatsNewController>(); return notes != null; }), "no What's new");
 			notes.Close();
+		}
+
+		private bool Received(string prefix)
+		{
+			return Array.Exists(mServer.ReceivedMessages, m => m.StartsWith(prefix, StringComparison.Ordinal));
 		}
 
 		private static bool Until(Func<bool> condition)
@@ -240,6 +279,62 @@ namespace Game.Tests
 		{
 			DialogPackage package = UIManager.Inst.GetDialogPackageWithTag(tag);
 			return package != null ? package.Dialog as GenericPopupDialogController : null;
+		}
+
+		// Leaderboard.prefab: the planet and sector boards, each bound to its context with its top three and its page
+		// tables (and the page-flip table), and the tabs that switch them; a row is bound to its place in the board.
+		private GameObject LeaderboardPrefab()
+		{
+			GameObject root = Child(mPrefabs, "Leaderboard");
+			root.AddComponent<UIWidget>();
+			LeaderboardController board = root.AddComponent<LeaderboardController>();
+			board.IsDismissable = true;
+			GameObject rowObject = Child(mPrefabs, "Row");
+			rowObject.AddComponent<UIWidget>();
+			rowObject.AddComponent<ContextPathComponent>();
+			LeaderboardRowController row = rowObject.AddComponent<LeaderboardRowController>();
+
+			TabControllerComponent tabs = Child<TabControllerComponent>(root, "Tabs");
+			string[] names = { "Planet", "Sector" };
+			TabControllerComponent.TabData[] tabData = new TabControllerComponent.TabData[names.Length];
+			LeaderboardViewController[] views = new LeaderboardViewController[names.Length];
+			for (int i = 0; i < names.Length; i++)
+			{
+				GameObject viewObject = Child(root, names[i]);
+				viewObject.AddComponent<ContextPathComponent>().Path = "/dialog.leaderboard." + names[i].ToLowerInvariant();
+				views[i] = viewObject.AddComponent<LeaderboardViewController>();
+				Set(views[i], "MainController", board);
+				Set(views[i], "TabName", names[i]);
+				Set(views[i], "ViewType", i == 0 ? LeaderboardViewController.LeaderboardViewType.NormalPlanet : LeaderboardViewController.LeaderboardViewType.NormalSector);
+				Set(views[i], "TopStretchWidgit", Child<UIWidget>(viewObject, "TopStretch"));
+				Set(views[i], "TopTable", Table(viewObject, "Top", "top"));
+				Set(views[i], "PageStretchWidgit", Child<UIWidget>(viewObject, "PageStretch"));
+				Set(views[i], "PageTable", Table(viewObject, "Page", "rows"));
+				Set(views[i], "PageFlipTable", Table(viewObject, "PageFlip", "rows"));
+				Set(views[i], "ScrollView", Child<UIScrollView>(viewObject, "Scroll"));
+				Set(views[i], "RowPrefab", row);
+				Set(views[i], "NumRowsPerPage", 4);
+				Set(views[i], "NumLinesToEndForNextQuery", 1);
+				Set(views[i], "PlayerOffsetFromTop", 1);
+				Set(views[i], "MinRankInMainList", 1);
+				tabData[i] = new TabControllerComponent.TabData();
+				tabData[i].Name = names[i];
+				tabData[i].TabButton = Button(tabs.gameObject, names[i], null, null);
+				tabData[i].TabButton.gameObject.AddComponent<UIEventTrigger>().onClick.Add(new EventDelegate(tabs, "OnTabButtonClick"));
+				tabData[i].TabView = viewObject;
+			}
+			Set(tabs, "Tabs", tabData);
+			Set(tabs, "SelectedTab", string.Empty);
+			Set(board, "Tabs", tabs);
+			Set(board, "Views", views);
+			return root;
+		}
+
+		private static UITable Table(GameObject parent, string name, string path)
+		{
+			UITable table = Child<UITable>(parent, name);
+			table.gameObject.AddComponent<ContextPathComponent>().Path = path;
+			return table;
 		}
 
 		// GenericPopupDialog.prefab's shape (its other styles have the same): header, content, the button container with its
