@@ -93,6 +93,7 @@ namespace Stubs.Server
 		private readonly Dictionary<int, ShipState> mShips = new Dictionary<int, ShipState>();
 		private readonly uint mLengthMs;
 		private readonly float mRadius;
+		private readonly string mLog = string.Empty;
 		private uint mTimeMs;
 
 		public Battle(List<string[]> lines, int userId, string playerName)
@@ -114,6 +115,10 @@ namespace Stubs.Server
 					side.fleetLevel = 1;
 					side.fleetstate = new FleetState();
 					mSides.Add(side);
+				}
+				else if (line[0] == "log")
+				{
+					mLog = line[1].Replace("{player}", userId.ToString()).Replace("{name}", playerName);
 				}
 				else if (line[0] == "ship")
 				{
@@ -177,13 +182,13 @@ namespace Stubs.Server
 			return State(STATE_MS);
 		}
 
-		/// <summary>The state that ends the battle (a map id with the battle log).</summary>
+		/// <summary>The state that ends the battle (a map id with the battle log the data file gives it).</summary>
 		public BattleState FinalState()
 		{
 			BattleState state = new BattleState();
 			state.time = 0;
 			state.mapId = 0;
-			state.battleLog = string.Empty;
+			state.battleLog = mLog;
 			return state;
 		}
 

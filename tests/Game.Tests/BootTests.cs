@@ -29,6 +29,7 @@ namespace Game.Tests
 	{
 		private const float FRAME_TIME = 1f / 30f;
 		private const int BOOT_SECONDS = 60;
+		private static readonly System.Reflection.MethodInfo TIME_UPDATE = typeof(Scheduler).Assembly.GetType("Lib.Core.Utils.TimeManager").GetMethod("Update");
 
 		// the errors the game logs (the boot's data readers log what they can't find or parse)
 		private class ErrorLog : ILogTarget
@@ -70,6 +71,9 @@ namespace Game.Tests
 		internal static StandInServer StartFresh()
 		{
 			FrameLoop.Reset();
+			// the game's clock (TimeManager) takes the engine's clock going back to 0 before the game's first frame
+			TIME_UPDATE.Invoke(null, null);
+			global::Game.Game.GameHasQuit = false;
 			if (Resources.RootPath == null)
 			{
 				// built outside the repository (--artifacts-path): the data files are beside this source tree

@@ -1,14 +1,22 @@
 using System;
+using System.IO;
 using Game.Controllers.Managers;
 using Game.Entity;
 using Game.UIControllers;
+using Game.UIControllers.BattleReportDialog;
+using Game.UIControllers.BattleReportDialog.Components;
 using Game.UIControllers.Common;
 using Game.UIControllers.Common.MultiStateButton;
+using Game.UIControllers.Common.Tab;
+using Game.UIControllers.EventPointsSplash;
 using Game.UIControllers.FWRetention;
 using Game.UIControllers.Relocation;
+using Game.UIControllers.StoreDialog;
+using Game.UIControllers.StoreDialog.Components.Events;
 using Game.UIControllers.WhatsNew;
 using Lib.Core.Utils;
 using Lib.Engine.Components;
+using Lib.Engine.Components.GUI;
 using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.GameData;
 using Stubs.Server;
@@ -43,6 +51,120 @@ namespace Game.Tests
 			BootTests.Stop(mServer);
 			// the account the relocation test signs in with is not the next start's
 			UserAccountManager.RecreateSingleton();
+		}
+
+		// The base's battle results (its answer to "bl"): a battle's report, asked as the recent attackers' button asks it
+		// ("c <battle> g"), comes as the base's "blu" event to RootView.LoadBattleLog. Red Baron's raid: lost, no stars,
+		// the base's modules and the raider's ships listed, the replay and locate buttons there (a human enemy); locate
+		// finds the raider's base and closes it. The player's raid on the Raiders (a bot): won with three stars, no replay.
+		[Fact]
+		public void BattleReportsWithAndWithoutStars()
+		{
+			Resources.AddAsset("UIAssets/Prefabs/UI/Dialogs/BattleReportDialog.prefab", BattleReportPrefab());
+			BootToHud();
+			Assert.True(Until(delegate { return RootView.Inst.BaseControl.FindObj("502") != null; }), "no battle log");
+
+			RootView.Inst.BaseComms.RequestBattleLogDetails("501");
+			BattleResultDialogController report = null;
+			Assert.True(Until(delegate { report = UIManager.Inst.GetOpenDialogOfType<BattleResultDialogController>(); return report != null; }), "no report");
+			Context result = Context.Root.Get(BattleResultDialogController.BATTLE_RESULT_CONTEXT);
+			Assert.Equal(0, result["outcome"]);
+			Assert.Equal(0, result["stars"]);
+			Assert.Equal("replay-1", result["replay"]);
+			Assert.Equal("&#91;SW&#93;Red_Baron", result["attacker.name"]);
+			Transform player = report.transform.Find("Player");
+			Until(delegate { return Names(player)[0].Length > 0; });
+			Assert.Equal(new[] { "Outpost", "Ship Factory" }, Names(player));
+			Assert.Equal(new[] { "Rancor", "Naginata" }, Names(report.transform.Find("Enemy")));
+			MultiStateButton replay = Get<MultiStateButton>(report, "ViewSurvellanceButton");
+			MultiStateButton locate = Get<MultiStateButton>(report, "LocateEnemyButton");
+			Assert.True(replay.gameObject.activeSelf);
+			Click(locate);
+			Assert.True(Until(delegate { return UIManager.Inst.GetOpenDialogOfType<BattleResultDialogController>() == null && Received("base: lb 1002"); }), "the report stayed open");
+
+			RootView.Inst.BaseComms.RequestBattleLogDetails("502");
+			Assert.True(Until(delegate { report = UIManager.Inst.GetOpenDialogOfType<BattleResultDialogController>(); return report != null; }), "no second report");
+			Assert.Equal(1, result["outcome"]);
+			Assert.Equal(3, result["stars"]);
+			Assert.Equal(string.Empty, result["replay"]);
+			player = report.transform.Find("Player");
+			Until(delegate { return Names(player)[0].Length > 0; });
+			Assert.Equal(new[] { "Naginata" }, Names(player));
+			Assert.False(Get<MultiStateButton>(report, "ViewSurvellanceButton").gameObject.activeSelf);
+			Assert.False(Get<MultiStateButton>(report, "LocateEnemyButton").gameObject.activeSelf);
+		}
+
+		// After battle 1 (the combat listener's log of it, RootView.LoadBattleLog as the map view calls it) the base's "pg"
+		// gives the event points it won: closing the report shows them (RootView.ShowEventPointsDialog), and the splash
+		// goes by itself. The store's events tab lists the cargo event's prizes (the base's event, the game data's prizes)
+		// by tier; choosing the dearer pair's prize is refused (150 points), the 100-point prize is claimed; then the
+		// points left convert to resources once confirmed.
+		[Fact]
+		public void EventPointsSplashChooseRewardAndConvertResources()
+		{
+			Resources.AddAsset("UIAssets/Prefabs/UI/Dialogs/BattleReportDialog.prefab", BattleReportPrefab());
+			Resources.AddAsset("UIAssets/Prefabs/UI/Popups/EventsPointSplash.prefab", SplashPrefab());
+			Resources.AddAsset("UIAssets/Prefabs/ConstructDialog/ConstructDialog.prefab", EventStorePrefab());
+			Resources.AddAsset("UIAssets/Prefabs/UI/Popups/EventChooseReward.prefab", ChooseRewardPrefab());
+			PopupPrefab("UIAssets/Prefabs/UI/Popups/EventConfirmResources.prefab");
+			BootToHud();
+
+			RootView.Inst.LoadBattleLog(BattleLog("1"), "1");
+			BattleResultDialogController report = null;
+			Assert.True(Until(delegate { report = UIManager.Inst.GetOpenDialogOfType<BattleResultDialogController>(); return report != null; }), "no report");
+			Assert.Equal(2, Context.Root["dialog.battleResult.stars"]);
+			mServer.SendBaseMessage("pg 1 150");
+			Assert.True(Until(delegate { return Get<object>(report, "mPointsCallback") != null; }), "the points did not reach the report");
+			report.Close();
+			EventPointsSplashDialogController splash = null;
+			Assert.True(Until(delegate { splash = UIManager.Inst.GetOpenDialogOfType<EventPointsSplashDialogController>(); return splash != null; }), "no points splash");
+			UILabel points = splash.GetComponentInChildren<UILabel>();
+			Assert.True(Until(delegate { return points.text == "+150"; }), "points shown: " + points.text);
+			Assert.True(Until(delegate { return UIManager.Inst.GetOpenDialogOfType<EventPointsSplashDialogController>() == null; }), "the splash stayed");
+
+			RootView.Inst.SpawnStoreDialog("events", null);
+			EventPrizeRowController[] tiers = null;
+			Assert.True(Until(delegate { tiers = UnityEngine.Object.FindObjectsOfType<EventPrizeRowController>(); return tiers.Length == 2; }), "no prizes");
+			Array.Sort(tiers, (a, b) => string.CompareOrdinal(a.name, b.name));
+			Assert.Equal(new[] { "2", "1" }, Array.ConvertAll(tiers, t => Get<ContextPathComponent>(t, "Path").Path));
+			EventChooseRewardPopup choose = ChooseReward(tiers[0]);
+			EventChooseRewardPopup.PrizeUISetup pair = Get<EventChooseRewardPopup.PrizeUISetup[]>(choose, "ComponentSetup")[1];
+			Assert.True(pair.RootObject.activeSelf);
+			Assert.Equal(new[] { "2", "3" }, Array.ConvertAll(pair.Items, i => i.ContextPath.Path));
+			Click(pair.Items[0].ClaimButton);
+			choose = ChooseReward(tiers[1]);
+			Click(Get<EventChooseRewardPopup.PrizeUISetup[]>(choose, "ComponentSetup")[0].Items[0].ClaimButton);
+			Context cargoEvent = Context.Root.Get("instances.base.109");
+			Assert.True(Until(delegate { return 1.Equals(cargoEvent["prizes.1.claimed"]) && 50.Equals(cargoEvent["points"]); }), string.Join(" | ", mServer.ReceivedMessages));
+			Assert.Equal(new[] { "base: c 109 cz,1" }, Array.FindAll(mServer.ReceivedMessages, m => m.StartsWith("base: c 109 cz")));
+
+			UnityEngine.Object.FindObjectOfType<EventTabContent>().OnClickConvertResources();
+			GenericPopupDialogController confirm = null;
+			Assert.True(Until(delegate { confirm = UIManager.Inst.GetOpenDialogOfType<GenericPopupDialogController>(); return confirm != null && confirm.transform.Find("Buttons/Table/ok") != null; }), "no conversion to confirm");
+			Assert.Equal(500, cargoEvent["refund.Ore.cost"]);
+			Click(confirm.transform.Find("Buttons/Table/ok"));
+			Assert.True(Until(delegate { return 0.Equals(cargoEvent["points"]); }), string.Join(" | ", mServer.ReceivedMessages));
+		}
+
+		// The battle log the end of the battle gives the player (the combat listener's data, as it sends it).
+		private static string BattleLog(string battle)
+		{
+			string line = Array.Find(File.ReadAllLines(new StandInServerOptions().BattlesFile), l => l.StartsWith("log|" + battle + "|"));
+			return line.Substring(line.IndexOf('|', 4) + 1).Replace("{player}", "2002").Replace("{name}", "Commander");
+		}
+
+		private EventChooseRewardPopup ChooseReward(EventPrizeRowController tier)
+		{
+			Click(tier.transform.Find("Background"));
+			EventChooseRewardPopup popup = null;
+			Assert.True(Until(delegate { popup = UIManager.Inst.GetOpenDialogOfType<EventChooseRewardPopup>(); return popup != null; }), "no reward to choose");
+			return popup;
+		}
+
+		// The names in a side's details table of the report.
+		private static string[] Names(Transform side)
+		{
+			return Array.ConvertAll(side.GetComponentsInChildren<ContextLabelComponent>(), l => l.GetComponent<UILabel>().text);
 		}
 
 		// The base's rate-game tracker starts its timer with "rgp <seconds> <response code>": a time that is not a number
@@ -198,6 +320,121 @@ namespace Game.Tests
 		private static bool Until(Func<bool> condition)
 		{
 			return FrameLoop.RunUntil(condition, FRAME, 600, true);
+		}
+
+		// BattleReportDialog.prefab: the replay and locate buttons, each side's details (a table of rows with a unit's
+		// name) and the salvage's blueprint.
+		private GameObject BattleReportPrefab()
+		{
+			GameObject root = Child(mPrefabs, "BattleReportDialog");
+			root.AddComponent<UIWidget>();
+			BattleResultDialogController report = root.AddComponent<BattleResultDialogController>();
+			report.IsDismissable = true;
+			Set(report, "ViewSurvellanceButton", Button(root, "Replay", report, "OnViewSurveillanceButton"));
+			Set(report, "LocateEnemyButton", Button(root, "Locate", report, "OnLocateEnemyButton"));
+			GameObject row = Child(mPrefabs, "DetailsRow");
+			row.AddComponent<UIWidget>();
+			ContextLabelComponent name = Child<ContextLabelComponent>(row, "Name");
+			Set(name, "SourceText", "[name]");
+			Set(name, "DynamicBind", true);
+			foreach (string side in new[] { "Player", "Enemy" })
+			{
+				GameObject details = Child(root, side);
+				details.AddComponent<ContextPathComponent>();
+				PlayerBattleResultDetails table = details.AddComponent<PlayerBattleResultDetails>();
+				Set(table, "RowPrefab", row);
+				Set(table, "Table", Child<UITable>(details, "Table"));
+				Set(report, side + "Details", table);
+			}
+			Set(report, "SalvageTween", Child<UIPlayTween>(root, "Salvage"));
+			Set(report, "BlueprintAnimation", Child(root, "BlueprintAnimation"));
+			Set(report, "BlueprintPath", Child<ContextPathComponent>(root, "Blueprint"));
+			Set(report, "BlueprintLabel", Child<ContextLabelComponent>(root, "BlueprintName"));
+			return root;
+		}
+
+		// EventsPointSplash.prefab: the points typed out, then a short stay.
+		private GameObject SplashPrefab()
+		{
+			GameObject root = Child(mPrefabs, "EventsPointSplash");
+			root.AddComponent<UIWidget>();
+			EventPointsSplashDialogController splash = root.AddComponent<EventPointsSplashDialogController>();
+			UILabel label = Child<UILabel>(root, "Points");
+			Set(splash, "PointsLabel", label.gameObject.AddComponent<TypeWriterTextComponent>());
+			Set(splash, "CloseTimer", 1f);
+			return root;
+		}
+
+		// ConstructDialog.prefab with its events tab (shown while an event runs), whose content lists the prizes' tiers,
+		// one row or a pair a tier, each row opening the choice of its prizes.
+		private GameObject EventStorePrefab()
+		{
+			GameObject root = Child(mPrefabs, "ConstructDialog");
+			root.AddComponent<UIWidget>();
+			StoreDialogController store = root.AddComponent<StoreDialogController>();
+			UIGrid grid = Child<UIGrid>(root, "Tabs");
+			TabGroupManager tabGroup = grid.gameObject.AddComponent<TabGroupManager>();
+			tabGroup.mLayouGrid = grid;
+			tabGroup.mLevel = TabGroupManager.TabGroupLevel.First;
+			Tab events = Child<Tab>(grid.gameObject, "EventTab");
+			events.gameObject.SetActive(false);
+			events.mSelected = Button(events.gameObject, "Button", events, "OnTabClicked", "selected");
+			events.mLabel = new UILabel[0];
+			events.mTabId = "events";
+			events.mLevel = TabGroupManager.TabGroupLevel.First;
+			events.mTabGroupManager = tabGroup;
+			events.mDialogController = store;
+			events.mContentContainer = Child(root, "Content");
+			tabGroup.mTabs = new Tab[] { events };
+			store.mTabGroup = tabGroup;
+			Set(store, "mTabGroupGrid", grid);
+			Set(store, "mEventTab", events.gameObject);
+
+			GameObject content = Child(mPrefabs, "EventTabContent");
+			content.AddComponent<UIWidget>();
+			EventTabContent tiers = content.AddComponent<EventTabContent>();
+			Set(tiers, "ItemTable", Child<UITable>(content, "Tiers"));
+			Set(tiers, "SingleRewardRow", PrizeRowPrefab("SingleRewardRow"));
+			Set(tiers, "DoubleRewardRow", PrizeRowPrefab("DoubleRewardRow"));
+			events.mContentPrefab = content;
+			return root;
+		}
+
+		private GameObject PrizeRowPrefab(string name)
+		{
+			GameObject row = Child(mPrefabs, name);
+			row.AddComponent<UIWidget>();
+			EventPrizeRowController controller = row.AddComponent<EventPrizeRowController>();
+			Set(controller, "Path", row.AddComponent<ContextPathComponent>());
+			Button(row, "Background", controller, "OnClickBackground");
+			return row;
+		}
+
+		// EventChooseReward.prefab: a layout for a tier of one prize and one for a pair, each prize with its context and
+		// claim button.
+		private GameObject ChooseRewardPrefab()
+		{
+			GameObject root = Child(mPrefabs, "EventChooseReward");
+			root.AddComponent<UIWidget>();
+			EventChooseRewardPopup popup = root.AddComponent<EventChooseRewardPopup>();
+			popup.IsDismissable = true;
+			EventChooseRewardPopup.PrizeUISetup[] setups = new EventChooseRewardPopup.PrizeUISetup[2];
+			for (int i = 0; i < setups.Length; i++)
+			{
+				setups[i] = new EventChooseRewardPopup.PrizeUISetup();
+				setups[i].RootObject = Child(root, "Prizes" + (i + 1));
+				setups[i].Items = new EventChooseRewardPopup.PrizeComponents[i + 1];
+				for (int j = 0; j <= i; j++)
+				{
+					GameObject item = Child(setups[i].RootObject, "Prize" + j);
+					setups[i].Items[j] = new EventChooseRewardPopup.PrizeComponents();
+					setups[i].Items[j].ContextPath = item.AddComponent<ContextPathComponent>();
+					setups[i].Items[j].ClaimButton = Child<UIEventTrigger>(item, "Claim");
+					setups[i].Items[j].PrereqItems = new global::Game.UIControllers.ShipFactory.Components.PrerequisiteItem[0];
+				}
+			}
+			Set(popup, "ComponentSetup", setups);
+			return root;
 		}
 
 		// FWRetDialog.prefab: the days' grid under the retention's rewards, the day prefab with its ship's name, and the
