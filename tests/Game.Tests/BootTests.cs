@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.CompilerServices;
 using Game.Controllers.Base;
+using Game.Controllers.Managers;
 using Game.Entity;
 using Game.Entity.Base;
 using Game.Visual;
@@ -88,6 +89,8 @@ namespace Game.Tests
 			Singleton<InputManager>.RecreateSingleton();
 			// not the last start's gateway (a new start sends the stored crash reports before it has its own)
 			Singleton<AnalyticsService>.RecreateSingleton();
+			// the fleets' combat clock (the rate-game popup waits 30 s from it) starts with the game
+			FleetManager.RecreateSingleton();
 			// the gateway gives another player id than the settings' (1001)
 			StandInServerOptions options = new StandInServerOptions();
 			options.PlayerId = "2002";

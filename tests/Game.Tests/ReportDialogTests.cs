@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using Game.Controllers.Managers;
 using Game.Entity;
 using Game.UIControllers;
 using Game.UIControllers.BattleReportDialog;
@@ -40,8 +39,6 @@ namespace Game.Tests
 		public ReportDialogTests()
 		{
 			mServer = BootTests.StartFresh();
-			// the fleets' combat clock starts with the game (a fresh process creates the manager at the boot)
-			FleetManager.RecreateSingleton();
 			mPrefabs = new GameObject("Prefabs");
 			mPrefabs.SetActive(false);
 		}
