@@ -10,7 +10,6 @@ using Game.Visual;
 using DataManager = Lib.Core.Data.DataManager;
 using Lib.Core.Utils;
 using Lib.Core.Logging;
-using Lib.Engine.Analytics;
 using Lib.Engine.Descriptor;
 using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.Event;
@@ -87,9 +86,11 @@ namespace Game.Tests
 			DescrManager.RecreateSingleton();
 			Singleton<Gfx>.RecreateSingleton();
 			Singleton<InputManager>.RecreateSingleton();
-			// not the last start's gateway (a new start sends the stored crash reports before it has its own)
-			Singleton<AnalyticsService>.RecreateSingleton();
-			// the fleets' combat clock (the rate-game popup waits 30 s from it) starts with the game
+			// (the analytics of an earlier test may hold its closed gateway)
+			Singleton<Lib.Engine.Analytics.AnalyticsService>.RecreateSingleton();
+			// (and the settings that an earlier test's player changed)
+			Singleton<Lib.Engine.ClientSettings.ClientSettingsManager>.RecreateSingleton();
+			// (and the fleets' combat clock, which the rate-game popup waits on, starts with the game)
 			FleetManager.RecreateSingleton();
 			// the gateway gives another player id than the settings' (1001)
 			StandInServerOptions options = new StandInServerOptions();

@@ -103,7 +103,7 @@ namespace Game.Tests
 			Resources.AddAsset("UIAssets/Prefabs/UI/Popups/EventsPointSplash.prefab", SplashPrefab());
 			Resources.AddAsset("UIAssets/Prefabs/ConstructDialog/ConstructDialog.prefab", EventStorePrefab());
 			Resources.AddAsset("UIAssets/Prefabs/UI/Popups/EventChooseReward.prefab", ChooseRewardPrefab());
-			PopupPrefab("UIAssets/Prefabs/UI/Popups/EventConfirmResources.prefab");
+			PopupPrefabs(mPrefabs, "UIAssets/Prefabs/UI/Popups/EventConfirmResources.prefab");
 			BootToHud();
 
 			RootView.Inst.LoadBattleLog(BattleLog("1"), "1");
@@ -170,7 +170,7 @@ namespace Game.Tests
 		[Fact]
 		public void RateGameTrackerOpensTheRatePopupOnceTheGameIsQuiet()
 		{
-			PopupPrefab("UIAssets/Prefabs/UI/Popups/FeaturePicturePopupDialog.prefab");
+			PopupPrefabs(mPrefabs, "UIAssets/Prefabs/UI/Popups/FeaturePicturePopupDialog.prefab");
 			BootToHud();
 			mServer.SendBaseMessage("t 300 RateGameTracker");
 			mServer.SendBaseMessage("v 300 rgp soon rc41");
@@ -222,8 +222,7 @@ namespace Game.Tests
 		[Fact]
 		public void RelocationNextToAFriendPlaysTheVideoAndFailsWithAFleetOut()
 		{
-			PopupPrefab("UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab");
-			PopupPrefab("UIAssets/Prefabs/UI/Popups/ErrorPopupDialog.prefab");
+			PopupPrefabs(mPrefabs, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", "UIAssets/Prefabs/UI/Popups/ErrorPopupDialog.prefab");
 			RelocationPrefabs();
 			ChatPrefab(mPrefabs);
 			BootToHud();
@@ -263,7 +262,7 @@ namespace Game.Tests
 			mServer.SendBaseMessage("v -1 sr 0 0 0 0 en_US 0");
 			GenericPopupDialogController failed = null;
 			Assert.True(Until(delegate { failed = Popup("ErrorPopup_relocateinitfail"); return failed != null; }), "no failure");
-			Assert.Equal("[/s.relocation_fail_fleet]", failed.ContentLabel.GetText());
+			Assert.Equal("Bring your fleets home first.", failed.ContentLabel.GetComponent<UILabel>().text);
 		}
 
 		// The leaderboard (RootView.OpenLeaderboard, as the HUD's medals button opens it) on its planet board: the
@@ -569,31 +568,6 @@ namespace Game.Tests
 			UITable table = Child<UITable>(parent, name);
 			table.gameObject.AddComponent<ContextPathComponent>().Path = path;
 			return table;
-		}
-
-		// GenericPopupDialog.prefab's shape (its other styles have the same): header, content, the button container with its
-		// table, and the buttons' prefabs.
-		private GameObject PopupPrefab(string path)
-		{
-			GameObject popup = Child(mPrefabs, "Popup");
-			popup.AddComponent<UIPanel>();
-			GenericPopupDialogController controller = popup.AddComponent<GenericPopupDialogController>();
-			controller.ButtonContainer = Child(popup, "Buttons");
-			Child<UITable>(controller.ButtonContainer, "Table");
-			Child<UIAnchor>(controller.ButtonContainer, "Anchor");
-			Child<UIStretch>(controller.ButtonContainer, "Stretch");
-			controller.HeaderLabel = Child<UILabel>(popup, "Header");
-			controller.ContentLabel = Child<ContextLabelComponent>(popup, "Content");
-			Resources.AddAsset(path, popup);
-			foreach (string kind in new[] { "GenericBlueButton", "GenericGoldButton", "RedButton" })
-			{
-				MultiStateButton buttonObject = Button(mPrefabs, kind, null, null);
-				SimpleButton button = buttonObject.gameObject.AddComponent<SimpleButton>();
-				button.PathComponent = buttonObject.gameObject.AddComponent<ContextPathComponent>();
-				button.Button = buttonObject;
-				Resources.AddAsset("UIAssets/Prefabs/GenericComponents/" + kind + ".prefab", button.gameObject);
-			}
-			return popup;
 		}
 	}
 }
