@@ -74,6 +74,10 @@ namespace Game.Tests
 			// the game's clock (TimeManager) takes the engine's clock going back to 0 before the game's first frame
 			TIME_UPDATE.Invoke(null, null);
 			global::Game.Game.GameHasQuit = false;
+			// the game objects' value pools (each boot's data load takes its own slots from them)
+			ObjectContext.ResetStaticData();
+			StringsContext.ResetStaticData();
+			IntContext.ResetStaticData();
 			if (Resources.RootPath == null)
 			{
 				// built outside the repository (--artifacts-path): the data files are beside this source tree
