@@ -4,7 +4,6 @@ using Game.Entity;
 using Game.UIControllers;
 using Game.UIControllers.BattleReportDialog;
 using Game.UIControllers.BattleReportDialog.Components;
-using Game.UIControllers.Common;
 using Game.UIControllers.Common.MultiStateButton;
 using Game.UIControllers.Common.Tab;
 using Game.UIControllers.EventPointsSplash;
@@ -31,7 +30,6 @@ namespace Game.Tests
 	public class ReportDialogTests : IDisposable
 	{
 		private const float FRAME = 1f / 30f;
-		private const string POPUP = "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab";
 
 		private readonly StandInServer mServer;
 		private readonly GameObject mPrefabs;
@@ -135,7 +133,7 @@ namespace Game.Tests
 			Assert.True(Until(delegate { return 1.Equals(cargoEvent["prizes.1.claimed"]) && 50.Equals(cargoEvent["points"]); }), string.Join(" | ", mServer.ReceivedMessages));
 			Assert.Equal(new[] { "base: c 109 cz,1" }, Array.FindAll(mServer.ReceivedMessages, m => m.StartsWith("base: c 109 cz")));
 
-			UnityEngine.Object.FindObjectOfType<EventTabContent>().OnClickConvertResources();
+			Click(UnityEngine.Object.FindObjectOfType<EventTabContent>().transform.Find("Convert"));
 			GenericPopupDialogController confirm = null;
 			Assert.True(Until(delegate { confirm = UIManager.Inst.GetOpenDialogOfType<GenericPopupDialogController>(); return confirm != null && confirm.transform.Find("Buttons/Table/ok") != null; }), "no conversion to confirm");
 			Assert.Equal(500, cargoEvent["refund.Ore.cost"]);
@@ -180,6 +178,7 @@ namespace Game.Tests
 			Assert.True(FrameLoop.RunUntil(delegate { popup = UIManager.Inst.GetOpenDialogOfType<GenericPopupDialogController>(); return popup != null; }, FRAME, 1200), "no rate popup");
 			Assert.True(Until(delegate { return Received("base: c 300 r,rc42"); }), "the event was not marked read");
 			Assert.Empty(Array.FindAll(mServer.ReceivedMessages, m => m.Contains("rc41")));
+			Assert.Equal("RATE THE GAME", popup.HeaderLabel.text);
 			Assert.NotNull(popup.transform.Find("Buttons/Table/ratenow"));
 			Assert.NotNull(popup.transform.Find("Buttons/Table/remindlater"));
 
@@ -208,7 +207,9 @@ namespace Game.Tests
 			Assert.InRange((float)retention["reward.2.timer.rem"], 3500f, 3600f);
 			Assert.InRange((float)retention["reward.3.timer.rem"], 3500f + 86400f, 3600f + 86400f);
 
-			UIManager.Inst.CloseCurrentVisibleFullscreenDialog();
+			InputSimulator.PressKey(KeyCode.Escape);
+			FrameLoop.RunUntil(delegate { return false; }, FRAME, 2);
+			InputSimulator.ReleaseKey(KeyCode.Escape);
 			Assert.True(Until(delegate { return (int)retention["reward.1.state"] == 1; }), string.Join(" | ", mServer.ReceivedMessages));
 			Assert.Single(Array.FindAll(mServer.ReceivedMessages, m => m.StartsWith("base: c 108 r")));
 			Assert.Null(UIManager.Inst.GetOpenDialogOfType<FWRetController>());
@@ -362,7 +363,7 @@ namespace Game.Tests
 		}
 
 		// ConstructDialog.prefab with its events tab (shown while an event runs), whose content lists the prizes' tiers,
-		// one row or a pair a tier, each row opening the choice of its prizes.
+		// one row or a pair a tier, each row opening the choice of its prizes, and the button that converts the points left.
 		private GameObject EventStorePrefab()
 		{
 			GameObject root = Child(mPrefabs, "ConstructDialog");
@@ -392,6 +393,7 @@ namespace Game.Tests
 			Set(tiers, "ItemTable", Child<UITable>(content, "Tiers"));
 			Set(tiers, "SingleRewardRow", PrizeRowPrefab("SingleRewardRow"));
 			Set(tiers, "DoubleRewardRow", PrizeRowPrefab("DoubleRewardRow"));
+			Button(content, "Convert", tiers, "OnClickConvertResources");
 			events.mContentPrefab = content;
 			return root;
 		}
