@@ -300,6 +300,7 @@ namespace Game.Tests
 			Assert.Equal(new[] { "base: lb 1002" }, Array.FindAll(mServer.ReceivedMessages, m => m.StartsWith("base: lb ")));
 		}
 
+		// The start as the Player runs it, to the base view; the player closes the boot's What's new.
 		private void BootToHud()
 		{
 			WhatsNewPrefab(mPrefabs);
