@@ -170,20 +170,20 @@ namespace Game.Tests
 		{
 			PopupPrefabs(mPrefabs, "UIAssets/Prefabs/UI/Popups/FeaturePicturePopupDialog.prefab");
 			BootToHud();
-			mServer.SendBaseMessage("t 300 RateGameTracker");
-			mServer.SendBaseMessage("v 300 rgp soon rc41");
-			mServer.SendBaseMessage("v 300 rgp 0 rc42");
+			mServer.SendBaseMessage("t 400 RateGameTracker");
+			mServer.SendBaseMessage("v 400 rgp soon rc41");
+			mServer.SendBaseMessage("v 400 rgp 0 rc42");
 			Assert.True(Until(delegate { return RootView.Inst.RateGameControl != null; }), "no rate-game tracker");
 			GenericPopupDialogController popup = null;
 			Assert.True(FrameLoop.RunUntil(delegate { popup = UIManager.Inst.GetOpenDialogOfType<GenericPopupDialogController>(); return popup != null; }, FRAME, 1200), "no rate popup");
-			Assert.True(Until(delegate { return Received("base: c 300 r,rc42"); }), "the event was not marked read");
+			Assert.True(Until(delegate { return Received("base: c 400 r,rc42"); }), "the event was not marked read");
 			Assert.Empty(Array.FindAll(mServer.ReceivedMessages, m => m.Contains("rc41")));
 			Assert.Equal("RATE THE GAME", popup.HeaderLabel.text);
 			Assert.NotNull(popup.transform.Find("Buttons/Table/ratenow"));
 			Assert.NotNull(popup.transform.Find("Buttons/Table/remindlater"));
 
 			Click(popup.transform.Find("Buttons/Table/nothanks"));
-			Assert.True(Until(delegate { return Received("base: c 300 c"); }), "the tracker was not ended");
+			Assert.True(Until(delegate { return Received("base: c 400 c"); }), "the tracker was not ended");
 			Assert.Null(UIManager.Inst.GetOpenDialogOfType<GenericPopupDialogController>());
 		}
 
