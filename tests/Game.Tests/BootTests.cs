@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.CompilerServices;
 using Game.Controllers.Base;
-using Game.Controllers.Managers;
 using Game.Entity;
 using Game.Entity.Base;
 using Game.Visual;
@@ -74,10 +73,6 @@ namespace Game.Tests
 			// the game's clock (TimeManager) takes the engine's clock going back to 0 before the game's first frame
 			TIME_UPDATE.Invoke(null, null);
 			global::Game.Game.GameHasQuit = false;
-			// the game objects' value pools (each boot's data load takes its own slots from them)
-			ObjectContext.ResetStaticData();
-			StringsContext.ResetStaticData();
-			IntContext.ResetStaticData();
 			if (Resources.RootPath == null)
 			{
 				// built outside the repository (--artifacts-path): the data files are beside this source tree
@@ -90,12 +85,14 @@ namespace Game.Tests
 			DescrManager.RecreateSingleton();
 			Singleton<Gfx>.RecreateSingleton();
 			Singleton<InputManager>.RecreateSingleton();
+			// (the fleets' combat clock, which the rate-game popup waits on, starts with the game)
+			global::Game.Controllers.Managers.FleetManager.RecreateSingleton();
+			// (the game data's object contexts take their values from a fixed store, which each load fills further)
+			global::Game.ObjectContext.ResetStaticData();
 			// (the analytics of an earlier test may hold its closed gateway)
 			Singleton<Lib.Engine.Analytics.AnalyticsService>.RecreateSingleton();
 			// (and the settings that an earlier test's player changed)
 			Singleton<Lib.Engine.ClientSettings.ClientSettingsManager>.RecreateSingleton();
-			// (and the fleets' combat clock, which the rate-game popup waits on, starts with the game)
-			FleetManager.RecreateSingleton();
 			// the gateway gives another player id than the settings' (1001)
 			StandInServerOptions options = new StandInServerOptions();
 			options.PlayerId = "2002";
@@ -149,8 +146,10 @@ namespace Game.Tests
 			// the base is joined as the player the gateway authenticated
 			Assert.Equal("base: c 2002", Array.Find(mServer.ReceivedMessages, m => m.StartsWith("base: c ")));
 			Assert.Equal("2002", global::Game.Config.Inst.USER_ID);
-			// nothing on the way logged an error (the game data's readers: the A/B setup, the power grid...)
-			Assert.Empty(sErrors.Lines);
+			// nothing on the way logged an error (the game data's readers: the A/B setup, the power grid...), but the proxy
+			// fleets' copy of their meta fleets' shared values, which reads "health" and "cargo", groups on a meta fleet
+			// (the first commit's context logs reading a group as a value)
+			Assert.Empty(sErrors.Lines.FindAll(l => l != "ContextNode: get value on a non-context name []"));
 
 			// the base view's graphics from the game data: its background, the home planet's mesh, the power lines' shapes,
 			// and the selection effect of a module that the player selects

@@ -129,9 +129,9 @@ namespace Game.Tests
 			Click(pair.Items[0].ClaimButton);
 			choose = ChooseReward(tiers[1]);
 			Click(Get<EventChooseRewardPopup.PrizeUISetup[]>(choose, "ComponentSetup")[0].Items[0].ClaimButton);
-			Context cargoEvent = Context.Root.Get("instances.base.109");
+			Context cargoEvent = Context.Root.Get("instances.base.141");
 			Assert.True(Until(delegate { return 1.Equals(cargoEvent["prizes.1.claimed"]) && 50.Equals(cargoEvent["points"]); }), string.Join(" | ", mServer.ReceivedMessages));
-			Assert.Equal(new[] { "base: c 109 cz,1" }, Array.FindAll(mServer.ReceivedMessages, m => m.StartsWith("base: c 109 cz")));
+			Assert.Equal(new[] { "base: c 141 cz,1" }, Array.FindAll(mServer.ReceivedMessages, m => m.StartsWith("base: c 141 cz")));
 
 			Click(UnityEngine.Object.FindObjectOfType<EventTabContent>().transform.Find("Convert"));
 			GenericPopupDialogController confirm = null;
@@ -187,7 +187,7 @@ namespace Game.Tests
 			Assert.Null(UIManager.Inst.GetOpenDialogOfType<GenericPopupDialogController>());
 		}
 
-		// The base's first-week retention (108, from its data) opens its dialog on the server's "fwr <time> <force>", its
+		// The base's first-week retention (140, from its data) opens its dialog on the server's "fwr <time> <force>", its
 		// timer from "fwrt": a row for each day with the day's ship, the prize panel on the focused day, the next day's
 		// countdown and the later ones a day apart. The back key collects the rewards waiting (not those collected,
 		// missed or to come) and closes it.
@@ -196,14 +196,14 @@ namespace Game.Tests
 		{
 			Resources.AddAsset("UIAssets/Prefabs/FWRetention/FWRetDialog.prefab", RetentionPrefab());
 			BootToHud();
-			mServer.SendBaseMessage("v 108 fwrt 3600");
-			mServer.SendBaseMessage("v 108 fwr 3600 0");
+			mServer.SendBaseMessage("v 140 fwrt 3600");
+			mServer.SendBaseMessage("v 140 fwr 3600 0");
 			FWRetController dialog = null;
 			Assert.True(Until(delegate { dialog = UIManager.Inst.GetOpenDialogOfType<FWRetController>(); return dialog != null; }), "no retention dialog");
 			FWRetItemController[] days = dialog.GetComponentsInChildren<FWRetItemController>();
 			Assert.Equal(new[] { "Rancor", "Rancor", "Naginata", "Naginata" }, Array.ConvertAll(days, d => d.GetComponentInChildren<UILabel>().text));
 			Assert.Equal("reward.1", dialog.mPrizeContext.Path);
-			Context retention = Context.Root.Get("instances.base.108");
+			Context retention = Context.Root.Get("instances.base.140");
 			Assert.InRange((float)retention["reward.2.timer.rem"], 3500f, 3600f);
 			Assert.InRange((float)retention["reward.3.timer.rem"], 3500f + 86400f, 3600f + 86400f);
 
@@ -211,7 +211,7 @@ namespace Game.Tests
 			FrameLoop.RunUntil(delegate { return false; }, FRAME, 2);
 			InputSimulator.ReleaseKey(KeyCode.Escape);
 			Assert.True(Until(delegate { return (int)retention["reward.1.state"] == 1; }), string.Join(" | ", mServer.ReceivedMessages));
-			Assert.Single(Array.FindAll(mServer.ReceivedMessages, m => m.StartsWith("base: c 108 r")));
+			Assert.Single(Array.FindAll(mServer.ReceivedMessages, m => m.StartsWith("base: c 140 r")));
 			Assert.Null(UIManager.Inst.GetOpenDialogOfType<FWRetController>());
 		}
 
