@@ -161,10 +161,10 @@ namespace Game.Tests
 			Assert.True(mScene.Pump(delegate { return naginata.BlueprintFinished; }), "the blueprint was not completed");
 		}
 
-		// A cargo event is on its way (the base's event object and its timers): the store opened before it starts has no
-		// events tab. Once it starts the tab shows: a row per prize tier, the highest first, and only the lowest tier open
-		// (its prizes come one tier after another), with the points the player has. When the event's shop closes the
-		// tab goes. (The full start: the tab's store music needs the game's audio.)
+		// The base's cargo event is on its way again (the server's new timers for it): the store opened before it starts
+		// has no events tab. Once it starts the tab shows: a row per prize tier, the highest first, and only the lowest tier
+		// open until one of its prizes is claimed, with the points the player has. When the event's shop closes the tab goes.
+		// (The full start: the tab's store music needs the game's audio.)
 		[Fact]
 		public void StoreEventsTabShowsWhileTheEventsShopIsOpen()
 		{
@@ -172,7 +172,7 @@ namespace Game.Tests
 			Resources.AddAsset("UIAssets/Prefabs/ConstructDialog/ConstructDialog.prefab", StorePrefab());
 			Assert.True(BootTests.Boot(mServer, BaseViewUp), "no base view");
 			CloseWhatsNew();
-			foreach (string message in new[] { "t 113 CargoEvent", "i 113 points 250", "v 113 et 0.3 0 2 3" })
+			foreach (string message in new[] { "i 141 points 250", "v 141 et 0.3 0 2 3" })
 			{
 				mServer.SendBaseMessage(message);
 			}
@@ -190,7 +190,7 @@ namespace Game.Tests
 			Assert.True(Until(delegate { rows = UnityEngine.Object.FindObjectsOfType<EventPrizeRowController>(); return rows.Length == 2; }), "no prize tiers");
 			Array.Sort(rows, (a, b) => string.CompareOrdinal(a.name, b.name));
 			Frames(2);
-			Assert.Equal(new[] { "300", "100" }, Array.ConvertAll(rows, r => Label(r, "Cost").text));
+			Assert.Equal(new[] { "250", "100" }, Array.ConvertAll(rows, r => Label(r, "Cost").text));
 			Assert.Equal(new[] { "0", "1" }, Array.ConvertAll(rows, r => Label(r, "Unlocked").text));
 			Assert.Equal("250", Label(UnityEngine.Object.FindObjectOfType<EventTabContent>(), "Points").text);
 
