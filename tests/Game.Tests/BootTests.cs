@@ -153,9 +153,11 @@ namespace Game.Tests
 			Assert.Equal(Module.FRIENDLY_SELECT_DESCRIPTOR, effects[0].name);
 			Assert.NotNull(Gfx.Inst.FxManager.GetFxObjectInternalId(effects[0].id));
 
-			// frames go on in the base view
+			// frames go on in the base view; the power distance that the server sends as the view loads links each module
+			// to the outpost by a power line (its two ends)
 			FrameLoop.RunUntil(delegate { return false; }, FRAME_TIME, 30, true);
 			Assert.Equal(RootView.ViewType.Base, RootView.Inst.CurrentViewType);
+			Assert.Equal(2 * (sent.Count - 1), UiScene.Get<List<Vector2>>(UiScene.Get<PowerGrid>(baseView, "mPowerGrid"), "mPowerLines").Count);
 		}
 
 		private static string SourceDirectory([CallerFilePath] string path = "")
