@@ -92,7 +92,7 @@ namespace Game.Tests
 		}
 
 		// Two fleets, two tabs: SelectFleetTab takes the number key pressed (CommonView hands on InputManager.LastNumKey),
-		// so 1 and 2 select the first and second fleet through their tabs, and 0 selects none.
+		// so 1 and 2 (the key itself) select the first and second fleet through their tabs, and 0 selects none.
 		[Fact]
 		public void SelectFleetTabSelectsTheFleetOfItsNumber()
 		{
@@ -112,7 +112,13 @@ namespace Game.Tests
 			Assert.Null(FleetManager.Inst.CurrentSelectedFleet);
 			RootView.Inst.SelectFleetTab(1);
 			Assert.Equal("200", FleetManager.Inst.CurrentSelectedFleet.BaseFleet.Id);
-			RootView.Inst.SelectFleetTab(2);
+			// the number key itself, with the keys a desktop has (GameInputMap.Init there): the key 2 reaches the view as
+			// SelectFleetTab with InputManager.LastNumKey 2
+			GameInputMap.PopulateDesktopSchemeHere();
+			InputSimulator.PressKey(KeyCode.Alpha2);
+			FrameLoop.RunUntil(delegate { return false; }, FRAME, 2, true);
+			InputSimulator.ReleaseKey(KeyCode.Alpha2);
+			Assert.Equal(2, Lib.Engine.Event.InputManager.Inst.LastNumKey);
 			Assert.Equal("201", FleetManager.Inst.CurrentSelectedFleet.BaseFleet.Id);
 			Assert.True(RootView.Inst.FleetTabs.FindTabForFleet(FleetManager.Inst.CurrentSelectedFleet).IsOpen);
 		}
