@@ -1,0 +1,185 @@
+using System;
+using System.Collections.Generic;
+using Game.Entity;
+using Game.Entity.Base;
+using Game.UIControllers.ContextMenu;
+using Game.UIControllers.ContextMenu.Components;
+using Game.UIControllers.Common.MultiStateButton;
+using Game.UIControllers.WhatsNew;
+using Lib.Engine.Components;
+using Lib.Engine.Entity.UI.UIManagement;
+using Stubs.Server;
+using UnityEngine;
+using Xunit;
+using static Game.Tests.UiScene;
+using ContextButton = Game.UIControllers.ContextMenu.ContextMenuController.ContextButton;
+
+namespace Game.Tests
+{
+	// The in-scene UI of the base view, from the start as the Player runs it (BootTests), with the prefabs it loads built
+	// first: the context menu that RootView.OnViewLoaded queues, opened by a tap on a module.
+	[Collection("Engine")]
+	public class SceneUiTests : IDisposable
+	{
+		private const float FRAME = 1f / 30f;
+
+		private readonly StandInServer mServer;
+		private readonly GameObject mPrefabs;
+
+		public SceneUiTests()
+		{
+			mServer = BootTests.StartFresh();
+			mPrefabs = new GameObject("Prefabs");
+			mPrefabs.SetActive(false);
+		}
+
+		public void Dispose()
+		{
+			BootTests.Stop(mServer);
+		}
+
+		// A tap on a module opens the context menu that RootView.OnViewLoaded queued, with the module's name and the buttons
+		// of its state (mobilecontextmenudescriptor.txt); a tap on another module moves it there, and a second tap on the
+		// same module closes it. A button does its action on the base view: the lab's Research opens the research dialog,
+		// and the menu closes.
+		[Fact]
+		public void ATapOnAModuleOpensItsContextMenuWhoseButtonActs()
+		{
+			ContextMenuPrefab();
+			BaseView view = BootToBase();
+			ContextMenuController menu = RootView.Inst.ContextMenu;
+			Module factory = view.Modules.Find(m => m.BaseModuleControl.Kind == "ShipFactory");
+			Module lab = view.Modules.Find(m => m.BaseModuleControl.Kind == "Research");
+
+			Tap(factory);
+			Assert.True(menu.IsCurrentContextTarget(factory.Controller), "no menu on the ship factory");
+			Assert.Equal("Ship Factory", menu.TitleLabel.GetComponent<UILabel>().text);
+			Assert.Equal(new[] { "Info", "Build" }, MenuButtons(menu));
+			Tap(lab);
+			Assert.True(menu.IsCurrentContextTarget(lab.Controller), "the menu did not move to the lab");
+			Assert.Equal("Naval Research Lab", menu.TitleLabel.GetComponent<UILabel>().text);
+			Assert.Equal(new[] { "Info", "Research" }, MenuButtons(menu));
+			Tap(lab);
+			Assert.Null(menu.CurrentContextTarget());
+			Assert.Empty(MenuButtons(menu));
+
+			Tap(lab);
+			ContextMenuButton research = Array.Find(menu.ContextButtonContainer.GetComponentsInChildren<ContextMenuButton>(), b => b.ButtonType == ContextButton.Research);
+			Click(research);
+			Assert.True(Frames(10, delegate { return UIManager.Inst.GetDialogPackageWithTag("Research Lab") != null; }), "no research dialog");
+			Assert.Null(menu.CurrentContextTarget());
+		}
+
+		private static string[] MenuButtons(ContextMenuController menu)
+		{
+			return Array.ConvertAll(menu.ContextButtonContainer.GetComponentsInChildren<ContextMenuButton>(), b => b.ButtonType.ToString());
+		}
+
+		// ---- the start, and the player's taps ----
+
+		private BaseView BootToBase()
+		{
+			WhatsNewPrefab(mPrefabs);
+			Assert.True(BootTests.Boot(mServer, delegate
+			{
+				return RootView.Inst.CurrentView is BaseView && !RootView.Inst.LoadingScreen.IsEnabled && RootView.Inst.ContextMenu != null;
+			}), "the base view did not come up");
+			WhatsNewController notes = null;
+			Assert.True(Frames(60, delegate { notes = UIManager.Inst.GetOpenDialogOfType<WhatsNewController>(); return notes != null; }), "no What's new");
+			notes.Close();
+			Frames(5);
+			return (BaseView)RootView.Inst.CurrentView;
+		}
+
+		private static bool Frames(int count, Func<bool> until = null)
+		{
+			return FrameLoop.RunUntil(until ?? delegate { return false; }, FRAME, count, true);
+		}
+
+		// A tap (the first finger) on the screen point over the module's centre, apart from an earlier one (no double tap).
+		private static void Tap(Module module)
+		{
+			Frames(15);
+			Camera camera = GameObject.Find("GameCamera").GetComponent<Camera>();
+			Vector3 screen = camera.WorldToScreenPoint(module.ModuleCenterPointFromGridPosition());
+			InputSimulator.SetMousePosition(screen);
+			InputSimulator.PressMouseButton(0);
+			Frames(2);
+			InputSimulator.ReleaseMouseButton(0);
+			Frames(3);
+		}
+
+		// ---- prefabs ----
+
+		// ContextMenu.prefab: the menu with its title, its floating label, the pooled buttons (each with a state for every
+		// button type), the four places the buttons take, the info and process panels, and the buttons' names.
+		private GameObject ContextMenuPrefab()
+		{
+			GameObject root = Child(mPrefabs, "ContextMenu");
+			root.AddComponent<UIPanel>();
+			ContextMenuController menu = root.AddComponent<ContextMenuController>();
+			menu.MenuRoot = Child(root, "Menu");
+			menu.BindDispatchComponent = Child<ContextBindDispatchComponent>(root, "Binds");
+			menu.FleetBindPath = Child<ContextPathComponent>(root, "FleetPath");
+			menu.TitleLabel = Child<ContextLabelComponent>(menu.MenuRoot, "Title");
+			menu.LevelLabel = Child<ContextLabelComponent>(menu.MenuRoot, "Level");
+			menu.FloatingModuleLabel = Child(root, "FloatingLabel");
+			Child<ContextLabelComponent>(menu.FloatingModuleLabel, "Name");
+			Child<UISprite>(menu.FloatingModuleLabel, "Target");
+			menu.ContextButtonPrefab = ContextButtonPrefab("ContextButton");
+			menu.ContextInstantButtonPrefab = ContextButtonPrefab("InstantButton");
+			menu.ContextAllianceButtonPrefab = ContextButtonPrefab("AllianceButton");
+			menu.ContextButtonPool = Child(root, "ButtonPool");
+			menu.InstantButtonPool = Child(root, "InstantPool");
+			menu.AllianceButtonPool = Child(root, "AlliancePool");
+			menu.ContextButtonContainer = Child(menu.MenuRoot, "Buttons");
+			menu.EmptyPool = new GameObject[4];
+			for (int i = 0; i < menu.EmptyPool.Length; i++)
+			{
+				menu.EmptyPool[i] = Child(menu.ContextButtonContainer.transform.parent.gameObject, "Place" + i);
+				menu.EmptyPool[i].transform.localPosition = new Vector3(80 * i, 0, 0);
+			}
+			menu.ButtonCollection = new List<ContextButton>();
+			menu.ButtonOrders = new List<int>();
+			foreach (ContextButton type in Enum.GetValues(typeof(ContextButton)))
+			{
+				menu.ButtonCollection.Add(type);
+				menu.ButtonOrders.Add(type == ContextButton.Info ? 0 : type == ContextButton.Upgrade || type == ContextButton.Instant ? 2 : 1);
+			}
+			GameObject panels = Child(menu.MenuRoot, "Panels");
+			panels.AddComponent<UIWidget>();
+			panels.AddComponent<TweenHeight>();
+			panels.AddComponent<TweenAlpha>();
+			menu.InfoPanel = panels.AddComponent<ExpandableContextPanel>();
+			menu.PanelInfo = Child<ContextMenuInfoPanel>(panels, "Info");
+			menu.PanelInfo.gameObject.AddComponent<UIWidget>();
+			menu.PanelInfo.PoolObject = Child(panels, "InfoRows");
+			for (int i = 0; i < 3; i++)
+			{
+				Child<ContextLabelComponent>(menu.PanelInfo.PoolObject, "Row" + i).gameObject.AddComponent<ContextPathComponent>();
+			}
+			menu.PanelProcess = Child<ContextMenuProcessPanel>(panels, "Process");
+			Child<ContextLabelComponent>(menu.PanelProcess.gameObject, "Text").gameObject.AddComponent<ContextPathComponent>();
+			menu.PanelProcess.ImageSpriteContainer = Child(menu.PanelProcess.gameObject, "Image");
+			ContextAtlasAndSprite image = Child<UISprite>(menu.PanelProcess.ImageSpriteContainer, "Sprite").gameObject.AddComponent<ContextAtlasAndSprite>();
+			Set(image, "AtlasPath", string.Empty);
+			Set(image, "SpriteName", string.Empty);
+			ContextMenuButtonSetup names = Child<ContextMenuButtonSetup>(root, "ButtonNames");
+			names.IconLabelMap.Add(new ContextMenuButtonSetup.ButtonStateName { ButtonType = ContextButton.Bank_All, DisplayName = "Collect all" });
+			Resources.AddAsset("UIAssets/Prefabs/UI/ContextMenu/ContextMenu.prefab", root);
+			return root;
+		}
+
+		// A context-menu button: its label, its button with a state for each button type, and its binds.
+		private GameObject ContextButtonPrefab(string name)
+		{
+			string[] states = Array.ConvertAll(Enum.GetNames(typeof(ContextButton)), s => s.ToLowerInvariant());
+			GameObject go = Button(mPrefabs, name, null, null, states).gameObject;
+			ContextMenuButton button = go.AddComponent<ContextMenuButton>();
+			button.mButton = go.GetComponent<MultiStateButton>();
+			button.mButtonLabel = Child<UILabel>(go, "Label");
+			go.AddComponent<ContextBindDispatchComponent>();
+			return go;
+		}
+	}
+}
