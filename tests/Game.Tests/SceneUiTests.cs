@@ -2,11 +2,15 @@ using System;
 using System.Collections.Generic;
 using Game.Entity;
 using Game.Entity.Base;
+using Game.UIControllers;
 using Game.UIControllers.ContextMenu;
 using Game.UIControllers.ContextMenu.Components;
 using Game.UIControllers.Common.MultiStateButton;
 using Game.UIControllers.WhatsNew;
 using Lib.Engine.Components;
+using Lib.Engine.Descriptor;
+using Lib.Engine.Graphics;
+using Lib.Engine.Graphics.Fx;
 using Lib.Engine.Entity.UI.UIManagement;
 using Stubs.Server;
 using UnityEngine;
@@ -68,6 +72,47 @@ namespace Game.Tests
 			Click(research);
 			Assert.True(Frames(10, delegate { return UIManager.Inst.GetDialogPackageWithTag("Research Lab") != null; }), "no research dialog");
 			Assert.Null(menu.CurrentContextTarget());
+		}
+
+		// Bank_All in a mine's context menu: the server banks its ore (the mine's event "b <amount>"), and
+		// Module.OnResourcesBanked floats "+<amount>" over that mine in the colour of what it produces until the text's
+		// animations end, and the ore bank's effects start. The other mine gets a text of its own; banking the first again
+		// re-uses its text.
+		[Fact]
+		public void BankingAMineFloatsTheBankedOreOverIt()
+		{
+			ContextMenuPrefab();
+			BankedResourceTextPrefab();
+			BaseView view = BootToBase();
+			List<Module> mines = view.Modules.FindAll(m => m.BaseModuleControl.Kind == "Production");
+			Assert.Equal(2, mines.Count);
+
+			BankedResourceTextComponent first = BankAll(mines[0]);
+			UILabel label = first.GetComponentInChildren<UILabel>();
+			Assert.Equal("+250", label.text);
+			Assert.Equal(Color.red, label.color);
+			// and the ore bank's effects start over the mine
+			FxManager fx = Gfx.Inst.FxManager;
+			FxObjectDescr oreBank = Get<Dictionary<string, FxObjectDescr>>(fx, "mObjectsDescrDictionary")["fxsystem/bank_anims/ore_bank_01"];
+			Assert.Contains(Get<Dictionary<uint, FxObject>>(fx, "mObjectsDictionaryInternal").Values, o => o.Descr == oreBank);
+			BankedResourceTextComponent second = BankAll(mines[1]);
+			Assert.NotSame(first, second);
+			Assert.Same(first, BankAll(mines[0]));
+			Assert.True(Frames(90, delegate { return !first.gameObject.activeSelf && !second.gameObject.activeSelf; }), "the texts stayed");
+		}
+
+		// The player's Bank_All on the module's context menu, and the banked-resource text over it.
+		private BankedResourceTextComponent BankAll(Module module)
+		{
+			Tap(module);
+			Click(Array.Find(RootView.Inst.ContextMenu.ContextButtonContainer.GetComponentsInChildren<ContextMenuButton>(), b => b.ButtonType == ContextButton.Bank_All));
+			DialogPackage text = null;
+			Assert.True(Frames(30, delegate
+			{
+				text = UIManager.Inst.GetDialogPackageWithTag("ModuleResources_" + module.Id);
+				return text != null && text.Dialog != null && text.Dialog.gameObject.activeSelf;
+			}), "no banked text");
+			return (BankedResourceTextComponent)text.Dialog;
 		}
 
 		private static string[] MenuButtons(ContextMenuController menu)
@@ -168,6 +213,31 @@ namespace Game.Tests
 			names.IconLabelMap.Add(new ContextMenuButtonSetup.ButtonStateName { ButtonType = ContextButton.Bank_All, DisplayName = "Collect all" });
 			Resources.AddAsset("UIAssets/Prefabs/UI/ContextMenu/ContextMenu.prefab", root);
 			return root;
+		}
+
+		// BankedResourceText.prefab: the label, its two animations (rising and fading out), and the resources' colours.
+		private void BankedResourceTextPrefab()
+		{
+			GameObject root = Child(mPrefabs, "BankedResourceText");
+			root.AddComponent<UIWidget>();
+			BankedResourceTextComponent text = root.AddComponent<BankedResourceTextComponent>();
+			TweenPosition rise = root.AddComponent<TweenPosition>();
+			rise.to = new Vector3(0, 60, 0);
+			TweenAlpha fade = root.AddComponent<TweenAlpha>();
+			fade.to = 0f;
+			foreach (UITweener tween in new UITweener[] { rise, fade })
+			{
+				tween.duration = 1.5f;
+				tween.onFinished.Add(new EventDelegate(text, "OnAnimatiatorComplete"));
+			}
+			EditorStringColorPair ore = new EditorStringColorPair();
+			ore.Key = "Ore";
+			ore.Value = Color.red;
+			Set(text, "Text", Child<UILabel>(root, "Text"));
+			Set(text, "Animators", new UITweener[] { rise, fade });
+			Set(text, "ResourceTypeToColor", new[] { ore });
+			Set(text, "DefaultColor", Color.white);
+			Resources.AddAsset("UIAssets/Prefabs/UI/BankedResourceText.prefab", root);
 		}
 
 		// A context-menu button: its label, its button with a state for each button type, and its binds.
