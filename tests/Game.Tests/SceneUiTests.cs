@@ -5,6 +5,7 @@ using Game.Entity.Base;
 using Game.UIControllers;
 using Game.UIControllers.ContextMenu;
 using Game.UIControllers.ContextMenu.Components;
+using Game.UIControllers.TutorialBreadcrumb;
 using Game.UIControllers.Common.MultiStateButton;
 using Game.UIControllers.WhatsNew;
 using Lib.Engine.Components;
@@ -99,6 +100,40 @@ namespace Game.Tests
 			Assert.NotSame(first, second);
 			Assert.Same(first, BankAll(mines[0]));
 			Assert.True(Frames(90, delegate { return !first.gameObject.activeSelf && !second.gameObject.activeSelf; }), "the texts stayed");
+		}
+
+		// The base's pending script trigger for banking ore puts a breadcrumb over each ore mine
+		// (BaseView.LoadContextTutorialBreadcrumb, as the base view loads); a tap on one opens that mine's context menu
+		// with the breadcrumb on Bank_All, and banking fires the trigger: the server completes it and the mines'
+		// breadcrumbs close. Banking again fires no trigger (the code skips a completed one).
+		[Fact]
+		public void BreadcrumbsOverTheMinesLeadToTheirTrigger()
+		{
+			ContextMenuPrefab();
+			BankedResourceTextPrefab();
+			BreadcrumbPrefab();
+			BaseView view = BootToBase();
+			TutorialBreadcrumbDialogController[] crumbs = null;
+			Assert.True(Frames(30, delegate
+			{
+				crumbs = UnityEngine.Object.FindObjectsOfType<TutorialBreadcrumbDialogController>();
+				return crumbs.Length == 2 && Array.TrueForAll(crumbs, c => Get<UIWidget>(c, "BreadcrumbIcon").gameObject.activeSelf);
+			}), "no breadcrumbs over the mines");
+			Module mine = Get<Module>(crumbs[0], "mModule");
+			Assert.Equal("Production", mine.BaseModuleControl.Kind);
+			Assert.NotSame(mine, Get<Module>(crumbs[1], "mModule"));
+
+			Frames(15);
+			Click(Get<UIWidget>(crumbs[0], "BreadcrumbIcon"));
+			ContextMenuController menu = RootView.Inst.ContextMenu;
+			Assert.True(menu.IsCurrentContextTarget(mine.Controller), "the breadcrumb did not open the mine's menu");
+			ContextMenuButton bank = Array.Find(menu.ContextButtonContainer.GetComponentsInChildren<ContextMenuButton>(), b => b.ButtonType == ContextButton.Bank_All);
+			Assert.True(Get<GameObject>(bank, "ScriptTriggerBreadcrumb").activeSelf);
+			Click(bank);
+			Assert.True(Frames(30, delegate { return Array.TrueForAll(crumbs, c => c == null || !c.gameObject.activeSelf); }), "the breadcrumbs stayed");
+			Assert.Single(mServer.ReceivedMessages, m => m == "base: c 111 t,TUT_BANK_ORE");
+			BankAll(mine);
+			Assert.Single(mServer.ReceivedMessages, m => m.StartsWith("base: c 111 t,"));
 		}
 
 		// The player's Bank_All on the module's context menu, and the banked-resource text over it.
@@ -240,6 +275,19 @@ namespace Game.Tests
 			Resources.AddAsset("UIAssets/Prefabs/UI/BankedResourceText.prefab", root);
 		}
 
+		// ModuleBreadcrumbIcon.prefab: the icon, a button that opens the module's context menu.
+		private void BreadcrumbPrefab()
+		{
+			GameObject root = Child(mPrefabs, "ModuleBreadcrumbIcon");
+			root.AddComponent<UIPanel>();
+			TutorialBreadcrumbDialogController crumb = root.AddComponent<TutorialBreadcrumbDialogController>();
+			UISprite icon = Button(root, "Icon", crumb, "OnClickBreadcrumb").GetComponent<UISprite>();
+			icon.width = 48;
+			icon.height = 48;
+			Set(crumb, "BreadcrumbIcon", icon);
+			Resources.AddAsset("UIAssets/Prefabs/NUX/Breadcrumbs/ModuleBreadcrumbIcon.prefab", root);
+		}
+
 		// A context-menu button: its label, its button with a state for each button type, and its binds.
 		private GameObject ContextButtonPrefab(string name)
 		{
@@ -248,6 +296,7 @@ namespace Game.Tests
 			ContextMenuButton button = go.AddComponent<ContextMenuButton>();
 			button.mButton = go.GetComponent<MultiStateButton>();
 			button.mButtonLabel = Child<UILabel>(go, "Label");
+			Set(button, "ScriptTriggerBreadcrumb", Child(go, "Breadcrumb"));
 			go.AddComponent<ContextBindDispatchComponent>();
 			return go;
 		}
