@@ -26,9 +26,6 @@ namespace Stubs.Player
 		// scene, the Game object's inspector fields are set before it becomes active (before its Awake).
 		public static GameObject Build()
 		{
-			GameObject mainCamera = new GameObject("Main Camera", typeof(Camera));
-			mainCamera.tag = "MainCamera";
-
 			GameObject uiRoot = new GameObject("UIRoot", typeof(UIRoot));
 			GameObject uiCamera = new GameObject("Camera", typeof(Camera), typeof(UICamera));
 			uiCamera.transform.parent = uiRoot.transform;
@@ -53,7 +50,8 @@ namespace Stubs.Player
 			debugText.transform.parent = services.transform;
 
 			// The cameras that the views find by name, each with the render action that draws its layers, in drawing order.
-			// The game camera is orthographic (the game sets only its orthographicSize) and scrolls with the player's input.
+			// The game camera is orthographic (the game sets only its orthographicSize) and scrolls with the player's input;
+			// it is the main camera, through which the game turns screen points into the game world and back.
 			GameObject renderActions = new GameObject("RenderActions");
 			Camera gameCamera = null;
 			for (int i = 0; i < RENDER_ACTIONS.Length; i++)
@@ -66,6 +64,7 @@ namespace Stubs.Player
 				{
 					gameCamera = camera.GetComponent<Camera>();
 					gameCamera.orthographic = true;
+					camera.tag = "MainCamera";
 					camera.AddComponent<ScrollCamera>();
 				}
 			}

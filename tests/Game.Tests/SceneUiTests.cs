@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
+using Game.Controllers.Base;
 using Game.Entity;
 using Game.Entity.Base;
 using Game.UIControllers;
 using Game.UIControllers.ContextMenu;
 using Game.UIControllers.ContextMenu.Components;
+using Game.UIControllers.PersistentBaseHUD;
 using Game.UIControllers.TutorialBreadcrumb;
 using Game.UIControllers.Common.MultiStateButton;
 using Game.UIControllers.WhatsNew;
@@ -136,6 +138,47 @@ namespace Game.Tests
 			Assert.Single(mServer.ReceivedMessages, m => m.StartsWith("base: c 111 t,"));
 		}
 
+		// A tap on empty space in the sector map (MetaView.EmptySpaceClick, the sector view as the HUD's Sector button
+		// requests it) opens the empty-space menu at that point: Move, which wants a selected fleet and stays disabled
+		// without one (its tap does nothing), and Add_Bookmark, which bookmarks the point: the server's new bookmark is on
+		// that map at that position.
+		[Fact]
+		public void ATapOnEmptySpaceInTheSectorOpensItsMenuWhoseBookmarkMarksThePoint()
+		{
+			ContextMenuPrefab();
+			GameObject hud = Child(mPrefabs, "PersistentBaseHUD");
+			hud.AddComponent<UIWidget>();
+			hud.AddComponent<BaseHudController>();
+			Resources.AddAsset("UIAssets/Prefabs/UI/HUD/PersistentBaseHUD/PersistentBaseHUD.prefab", hud);
+			BootToBase();
+			RootView.Inst.RequestMetaView(RootView.Inst.HomeSector);
+			Assert.True(Frames(300, delegate { return RootView.Inst.CurrentView is SectorView && !RootView.Inst.LoadingScreen.IsEnabled; }), "no sector view");
+			SectorView sector = (SectorView)RootView.Inst.CurrentView;
+			float x, y;
+			sector.ToDisplayPos(250f, 260f, out x, out y);
+			Tap(GameObject.Find("GameCamera").GetComponent<Camera>().WorldToScreenPoint(new Vector3(x, y, 0)));
+
+			ContextMenuController menu = RootView.Inst.ContextMenu;
+			Assert.True(menu.IsEmptySpaceMenu(), "no empty-space menu");
+			Assert.Equal("Empty", menu.TitleLabel.GetComponent<UILabel>().text);
+			Assert.Equal(new[] { "Move", "Add_Bookmark" }, MenuButtons(menu));
+			ContextMenuButton[] buttons = menu.ContextButtonContainer.GetComponentsInChildren<ContextMenuButton>();
+			Assert.False(buttons[0].IsEnabled);
+			Click(buttons[0]);
+			Assert.True(menu.IsEmptySpaceMenu());
+			Click(buttons[1]);
+			BookmarkController bookmark = null;
+			Assert.True(Frames(30, delegate
+			{
+				bookmark = RootView.Inst.BaseControl.FindFirstObj<BookmarkController>();
+				return bookmark != null && bookmark.Pos.x > 0f;
+			}), "no bookmark");
+			Assert.Equal(RootView.Inst.HomeSector, bookmark.MapId);
+			Assert.True(Vector2.Distance(new Vector2(250f, 260f), bookmark.Pos) < 2f, "bookmarked at " + bookmark.Pos);
+			Assert.Single(mServer.ReceivedMessages, m => m.StartsWith("base: bm ", StringComparison.Ordinal));
+			Assert.DoesNotContain(mServer.ReceivedMessages, m => m.StartsWith("sector: ", StringComparison.Ordinal) && m.Contains(" mv"));
+		}
+
 		// The player's Bank_All on the module's context menu, and the banked-resource text over it.
 		private BankedResourceTextComponent BankAll(Module module)
 		{
@@ -176,12 +219,16 @@ namespace Game.Tests
 			return FrameLoop.RunUntil(until ?? delegate { return false; }, FRAME, count, true);
 		}
 
-		// A tap (the first finger) on the screen point over the module's centre, apart from an earlier one (no double tap).
+		// A tap (the first finger) on the screen point over the module's centre.
 		private static void Tap(Module module)
 		{
+			Tap(GameObject.Find("GameCamera").GetComponent<Camera>().WorldToScreenPoint(module.ModuleCenterPointFromGridPosition()));
+		}
+
+		// A tap on a screen point, apart from an earlier one (no double tap).
+		private static void Tap(Vector3 screen)
+		{
 			Frames(15);
-			Camera camera = GameObject.Find("GameCamera").GetComponent<Camera>();
-			Vector3 screen = camera.WorldToScreenPoint(module.ModuleCenterPointFromGridPosition());
 			InputSimulator.SetMousePosition(screen);
 			InputSimulator.PressMouseButton(0);
 			Frames(2);
