@@ -232,6 +232,7 @@ namespace Game.Entity.Combat.CombatUI
         private void OnDestroy()
         {
             InputManager.Inst.UnregisterNGUIForActions(this);
+            InputMap.OnSchemeChanged -= OnControlSchemeChanged;
         }
 
         public override void Dispose()
