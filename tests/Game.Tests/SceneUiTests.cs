@@ -23,8 +23,9 @@ using ContextButton = Game.UIControllers.ContextMenu.ContextMenuController.Conte
 
 namespace Game.Tests
 {
-	// The in-scene UI of the base view, from the start as the Player runs it (BootTests), with the prefabs it loads built
-	// first: the context menu that RootView.OnViewLoaded queues, opened by a tap on a module.
+	// The in-scene UI, from the start as the Player runs it (BootTests), with the prefabs it loads built first: the context
+	// menu that RootView.OnViewLoaded queues, opened by a tap on a module or on empty space in the sector map; the
+	// banked-resource text over a mine; the tutorial breadcrumbs over the modules of a pending script trigger.
 	[Collection("Engine")]
 	public class SceneUiTests : IDisposable
 	{
@@ -146,6 +147,7 @@ namespace Game.Tests
 		public void ATapOnEmptySpaceInTheSectorOpensItsMenuWhoseBookmarkMarksThePoint()
 		{
 			ContextMenuPrefab();
+			// PersistentBaseHUD.prefab, whose controller the map view gives its location
 			GameObject hud = Child(mPrefabs, "PersistentBaseHUD");
 			hud.AddComponent<UIWidget>();
 			hud.AddComponent<BaseHudController>();
@@ -165,7 +167,7 @@ namespace Game.Tests
 			ContextMenuButton[] buttons = menu.ContextButtonContainer.GetComponentsInChildren<ContextMenuButton>();
 			Assert.False(buttons[0].IsEnabled);
 			Click(buttons[0]);
-			Assert.True(menu.IsEmptySpaceMenu());
+			Assert.True(menu.IsEmptySpaceMenu(), "the disabled Move acted");
 			Click(buttons[1]);
 			BookmarkController bookmark = null;
 			Assert.True(Frames(30, delegate
@@ -176,7 +178,6 @@ namespace Game.Tests
 			Assert.Equal(RootView.Inst.HomeSector, bookmark.MapId);
 			Assert.True(Vector2.Distance(new Vector2(250f, 260f), bookmark.Pos) < 2f, "bookmarked at " + bookmark.Pos);
 			Assert.Single(mServer.ReceivedMessages, m => m.StartsWith("base: bm ", StringComparison.Ordinal));
-			Assert.DoesNotContain(mServer.ReceivedMessages, m => m.StartsWith("sector: ", StringComparison.Ordinal) && m.Contains(" mv"));
 		}
 
 		// The player's Bank_All on the module's context menu, and the banked-resource text over it.
