@@ -55,7 +55,7 @@ namespace Game.Tests
 			global::Game.Game.Inst.OnCommsDisconnection("OnDisconnect", global::Game.Game.STANDARD_DISCONNECT_MESSAGE);
 			GenericPopupDialogController popup = null;
 			SimpleButton ok = null;
-			Assert.True(Run(delegate { return (ok = PopupButton(popup = Popup("dc"), "ok")) != null; }), "no disconnection message");
+			Assert.True(Run(delegate { return (ok = UiScene.PopupButton(popup = Popup("dc"), "ok")) != null; }), "no disconnection message");
 			Assert.Equal("Disconnected", popup.HeaderLabel.text);
 			Assert.Equal("The connection to the server was lost.", popup.ContentLabel.GetComponent<UILabel>().text);
 			Assert.Equal("OK", ok.LabelComponent.GetComponent<UILabel>().text);
@@ -76,7 +76,7 @@ namespace Game.Tests
 				InputSimulator.ReleaseMouseButton(0);
 				Assert.False(Run(delegate { return Popup("to") != null; }, 30), "timed out while touched");
 			}
-			Assert.True(Run(delegate { return (ok = PopupButton(popup = Popup("to"), "ok")) != null; }), "no timeout message");
+			Assert.True(Run(delegate { return (ok = UiScene.PopupButton(popup = Popup("to"), "ok")) != null; }), "no timeout message");
 			Assert.Equal("Welcome back", popup.HeaderLabel.text);
 			Assert.Equal("You were away for a while, so the game closed the connection.", popup.ContentLabel.GetComponent<UILabel>().text);
 			baseViews = Received("base: vb");
@@ -107,7 +107,7 @@ namespace Game.Tests
 			// choosing it asks first; the confirmation saves it to the server, whose event reloads the game
 			UiScene.Click(UiScene.Get<UIEventTrigger>(french, "mEvent"));
 			SimpleButton confirm = null;
-			Assert.True(Run(delegate { return (confirm = PopupButton(Popup("LOCALE_CONFIRMATION"), "ok")) != null; }), "no confirmation");
+			Assert.True(Run(delegate { return (confirm = UiScene.PopupButton(Popup("LOCALE_CONFIRMATION"), "ok")) != null; }), "no confirmation");
 			UiScene.Click(confirm.Button);
 			Assert.True(Run(delegate { return Config.Inst.DEFAULT_LANGUAGE == "fr_FR"; }), "the server's language event did not come");
 			Assert.Contains(mServer.ReceivedMessages, delegate(string m) { return m.Contains("PUT player/language") && m.Contains("\"language\":\"fr_FR\""); });
@@ -155,7 +155,7 @@ namespace Game.Tests
 			RootView.Inst.SpawnQuitGamePopup();
 			GenericPopupDialogController popup = null;
 			SimpleButton cancel = null;
-			Assert.True(Run(delegate { return (cancel = PopupButton(popup = Popup("quitgame"), "cancel")) != null; }), "no quit popup");
+			Assert.True(Run(delegate { return (cancel = UiScene.PopupButton(popup = Popup("quitgame"), "cancel")) != null; }), "no quit popup");
 			string[] texts = { popup.HeaderLabel.text, popup.ContentLabel.GetComponent<UILabel>().text };
 			UiScene.Click(cancel.Button);
 			Assert.True(Run(delegate { return Popup("quitgame") == null; }), "the quit popup stayed");
@@ -166,15 +166,6 @@ namespace Game.Tests
 		{
 			DialogPackage package = UIManager.Inst.GetDialogPackageWithTag(RootView.Inst.GetGenericPopupTag(tag));
 			return package == null ? null : package.Dialog as GenericPopupDialogController;
-		}
-
-		private static SimpleButton PopupButton(GenericPopupDialogController popup, string id)
-		{
-			if (popup == null)
-			{
-				return null;
-			}
-			return Array.Find(popup.GetComponentsInChildren<SimpleButton>(true), delegate(SimpleButton b) { return b.Button.name == id; });
 		}
 
 		// ---- prefabs, shaped as the game's ----

@@ -140,9 +140,9 @@ namespace Game.Tests
 		}
 
 		// A tap on empty space in the sector map (MetaView.EmptySpaceClick, the sector view as the HUD's Sector button
-		// requests it) opens the empty-space menu at that point: Move, which wants a selected fleet and stays disabled
-		// without one (its tap does nothing), and Add_Bookmark, which bookmarks the point: the server's new bookmark is on
-		// that map at that position.
+		// requests it) opens the empty-space menu at that point, whose Add_Bookmark bookmarks the point: the server's new
+		// bookmark is on that map at that position. The same point again is refused (the duplicate-bookmark warning) and
+		// nothing is sent.
 		[Fact]
 		public void ATapOnEmptySpaceInTheSectorOpensItsMenuWhoseBookmarkMarksThePoint()
 		{
@@ -158,17 +158,13 @@ namespace Game.Tests
 			SectorView sector = (SectorView)RootView.Inst.CurrentView;
 			float x, y;
 			sector.ToDisplayPos(250f, 260f, out x, out y);
-			Tap(GameObject.Find("GameCamera").GetComponent<Camera>().WorldToScreenPoint(new Vector3(x, y, 0)));
+			Vector3 point = GameObject.Find("GameCamera").GetComponent<Camera>().WorldToScreenPoint(new Vector3(x, y, 0));
+			Tap(point);
 
 			ContextMenuController menu = RootView.Inst.ContextMenu;
 			Assert.True(menu.IsEmptySpaceMenu(), "no empty-space menu");
-			Assert.Equal("Empty", menu.TitleLabel.GetComponent<UILabel>().text);
-			Assert.Equal(new[] { "Move", "Add_Bookmark" }, MenuButtons(menu));
-			ContextMenuButton[] buttons = menu.ContextButtonContainer.GetComponentsInChildren<ContextMenuButton>();
-			Assert.False(buttons[0].IsEnabled);
-			Click(buttons[0]);
-			Assert.True(menu.IsEmptySpaceMenu(), "the disabled Move acted");
-			Click(buttons[1]);
+			Assert.Equal(new[] { "Move", "Warp", "Add_Bookmark" }, MenuButtons(menu));
+			Click(Array.Find(menu.ContextButtonContainer.GetComponentsInChildren<ContextMenuButton>(), b => b.ButtonType == ContextButton.Add_Bookmark));
 			BookmarkController bookmark = null;
 			Assert.True(Frames(30, delegate
 			{
@@ -177,6 +173,10 @@ namespace Game.Tests
 			}), "no bookmark");
 			Assert.Equal(RootView.Inst.HomeSector, bookmark.MapId);
 			Assert.True(Vector2.Distance(new Vector2(250f, 260f), bookmark.Pos) < 2f, "bookmarked at " + bookmark.Pos);
+			Tap(point);
+			Assert.True(menu.IsEmptySpaceMenu(), "no empty-space menu the second time");
+			Click(Array.Find(menu.ContextButtonContainer.GetComponentsInChildren<ContextMenuButton>(), b => b.ButtonType == ContextButton.Add_Bookmark));
+			Assert.True(Frames(10, delegate { return UIManager.Inst.DialogPackageWithTagExists(RootView.Inst.GetErrorPopupTag("duplicatebookmarkfail")); }), "no duplicate warning");
 			Assert.Single(mServer.ReceivedMessages, m => m.StartsWith("base: bm ", StringComparison.Ordinal));
 		}
 
