@@ -100,7 +100,8 @@ namespace Game.Tests
 		}
 
 		// The base's fleets, a tab each: SelectFleetTab takes the number key pressed (CommonView hands on
-		// InputManager.LastNumKey), so 1 and 2 select the first and second fleet through their tabs, and 0 selects none.
+		// InputManager.LastNumKey), so 1 and 2 (the key itself) select the first and second fleet through their tabs, and 0
+		// selects none.
 		[Fact]
 		public void SelectFleetTabSelectsTheFleetOfItsNumber()
 		{
@@ -120,7 +121,13 @@ namespace Game.Tests
 			// the fleet manager's order: the fleets out on the map join it first
 			RootView.Inst.SelectFleetTab(1);
 			Assert.Equal("108", FleetManager.Inst.CurrentSelectedFleet.BaseFleet.Id);
-			RootView.Inst.SelectFleetTab(2);
+			// the number key itself, with the keys a desktop has (GameInputMap.Init there): the key 2 reaches the view as
+			// SelectFleetTab with InputManager.LastNumKey 2
+			GameInputMap.PopulateDesktopSchemeHere();
+			InputSimulator.PressKey(KeyCode.Alpha2);
+			FrameLoop.RunUntil(delegate { return false; }, FRAME, 2, true);
+			InputSimulator.ReleaseKey(KeyCode.Alpha2);
+			Assert.Equal(2, Lib.Engine.Event.InputManager.Inst.LastNumKey);
 			Assert.Equal("109", FleetManager.Inst.CurrentSelectedFleet.BaseFleet.Id);
 			Assert.True(RootView.Inst.FleetTabs.FindTabForFleet(FleetManager.Inst.CurrentSelectedFleet).IsOpen);
 		}

@@ -1,0 +1,352 @@
+using System;
+using System.Collections.Generic;
+using Game.Controllers.Base;
+using Game.Entity;
+using Game.Entity.Base;
+using Game.UIControllers;
+using Game.UIControllers.ContextMenu;
+using Game.UIControllers.ContextMenu.Components;
+using Game.UIControllers.PersistentBaseHUD;
+using Game.UIControllers.TutorialBreadcrumb;
+using Game.UIControllers.Common.MultiStateButton;
+using Game.UIControllers.WhatsNew;
+using Lib.Engine.Components;
+using Lib.Engine.Descriptor;
+using Lib.Engine.Graphics;
+using Lib.Engine.Graphics.Fx;
+using Lib.Engine.Entity.UI.UIManagement;
+using Stubs.Server;
+using UnityEngine;
+using Xunit;
+using static Game.Tests.UiScene;
+using ContextButton = Game.UIControllers.ContextMenu.ContextMenuController.ContextButton;
+
+namespace Game.Tests
+{
+	// The in-scene UI, from the start as the Player runs it (BootTests), with the prefabs it loads built first: the context
+	// menu that RootView.OnViewLoaded queues, opened by a tap on a module or on empty space in the sector map; the
+	// banked-resource text over a mine; the tutorial breadcrumbs over the modules of a pending script trigger.
+	[Collection("Engine")]
+	public class SceneUiTests : IDisposable
+	{
+		private const float FRAME = 1f / 30f;
+
+		private readonly StandInServer mServer;
+		private readonly GameObject mPrefabs;
+
+		public SceneUiTests()
+		{
+			mServer = BootTests.StartFresh();
+			mPrefabs = new GameObject("Prefabs");
+			mPrefabs.SetActive(false);
+		}
+
+		public void Dispose()
+		{
+			BootTests.Stop(mServer);
+		}
+
+		// A tap on a module opens the context menu that RootView.OnViewLoaded queued, with the module's name and the buttons
+		// of its state (mobilecontextmenudescriptor.txt); a tap on another module moves it there, and a second tap on the
+		// same module closes it. A button does its action on the base view: the lab's Research opens the research dialog,
+		// and the menu closes.
+		[Fact]
+		public void ATapOnAModuleOpensItsContextMenuWhoseButtonActs()
+		{
+			ContextMenuPrefab();
+			BaseView view = BootToBase();
+			ContextMenuController menu = RootView.Inst.ContextMenu;
+			Module factory = view.Modules.Find(m => m.BaseModuleControl.Kind == "ShipFactory");
+			Module lab = view.Modules.Find(m => m.BaseModuleControl.Kind == "Research");
+
+			Tap(factory);
+			Assert.True(menu.IsCurrentContextTarget(factory.Controller), "no menu on the ship factory");
+			Assert.Equal("Ship Factory", menu.TitleLabel.GetComponent<UILabel>().text);
+			Assert.Equal(new[] { "Info", "Build" }, MenuButtons(menu));
+			Tap(lab);
+			Assert.True(menu.IsCurrentContextTarget(lab.Controller), "the menu did not move to the lab");
+			Assert.Equal("Naval Research Lab", menu.TitleLabel.GetComponent<UILabel>().text);
+			Assert.Equal(new[] { "Info", "Research" }, MenuButtons(menu));
+			Tap(lab);
+			Assert.Null(menu.CurrentContextTarget());
+			Assert.Empty(MenuButtons(menu));
+
+			Tap(lab);
+			ContextMenuButton research = Array.Find(menu.ContextButtonContainer.GetComponentsInChildren<ContextMenuButton>(), b => b.ButtonType == ContextButton.Research);
+			Click(research);
+			Assert.True(Frames(10, delegate { return UIManager.Inst.GetDialogPackageWithTag("Research Lab") != null; }), "no research dialog");
+			Assert.Null(menu.CurrentContextTarget());
+		}
+
+		// Bank_All in a mine's context menu: the server banks its ore (the mine's event "b <amount>"), and
+		// Module.OnResourcesBanked floats "+<amount>" over that mine in the colour of what it produces until the text's
+		// animations end, and the ore bank's effects start. The other mine gets a text of its own; banking the first again
+		// re-uses its text.
+		[Fact]
+		public void BankingAMineFloatsTheBankedOreOverIt()
+		{
+			ContextMenuPrefab();
+			BankedResourceTextPrefab();
+			BaseView view = BootToBase();
+			List<Module> mines = view.Modules.FindAll(m => m.BaseModuleControl.Kind == "Production");
+			Assert.Equal(2, mines.Count);
+
+			BankedResourceTextComponent first = BankAll(mines[0]);
+			UILabel label = first.GetComponentInChildren<UILabel>();
+			Assert.Equal("+250", label.text);
+			Assert.Equal(Color.red, label.color);
+			// and the ore bank's effects start over the mine
+			FxManager fx = Gfx.Inst.FxManager;
+			FxObjectDescr oreBank = Get<Dictionary<string, FxObjectDescr>>(fx, "mObjectsDescrDictionary")["fxsystem/bank_anims/ore_bank_01"];
+			Assert.Contains(Get<Dictionary<uint, FxObject>>(fx, "mObjectsDictionaryInternal").Values, o => o.Descr == oreBank);
+			BankedResourceTextComponent second = BankAll(mines[1]);
+			Assert.NotSame(first, second);
+			Assert.Same(first, BankAll(mines[0]));
+			Assert.True(Frames(90, delegate { return !first.gameObject.activeSelf && !second.gameObject.activeSelf; }), "the texts stayed");
+		}
+
+		// The base's pending script trigger for banking ore puts a breadcrumb over each ore mine
+		// (BaseView.LoadContextTutorialBreadcrumb, as the base view loads); a tap on one opens that mine's context menu
+		// with the breadcrumb on Bank_All, and banking fires the trigger: the server completes it and the mines'
+		// breadcrumbs close. Banking again fires no trigger (the code skips a completed one).
+		[Fact]
+		public void BreadcrumbsOverTheMinesLeadToTheirTrigger()
+		{
+			ContextMenuPrefab();
+			BankedResourceTextPrefab();
+			BreadcrumbPrefab();
+			BaseView view = BootToBase();
+			TutorialBreadcrumbDialogController[] crumbs = null;
+			Assert.True(Frames(30, delegate
+			{
+				crumbs = UnityEngine.Object.FindObjectsOfType<TutorialBreadcrumbDialogController>();
+				return crumbs.Length == 2 && Array.TrueForAll(crumbs, c => Get<UIWidget>(c, "BreadcrumbIcon").gameObject.activeSelf);
+			}), "no breadcrumbs over the mines");
+			Module mine = Get<Module>(crumbs[0], "mModule");
+			Assert.Equal("Production", mine.BaseModuleControl.Kind);
+			Assert.NotSame(mine, Get<Module>(crumbs[1], "mModule"));
+
+			Frames(15);
+			Click(Get<UIWidget>(crumbs[0], "BreadcrumbIcon"));
+			ContextMenuController menu = RootView.Inst.ContextMenu;
+			Assert.True(menu.IsCurrentContextTarget(mine.Controller), "the breadcrumb did not open the mine's menu");
+			ContextMenuButton bank = Array.Find(menu.ContextButtonContainer.GetComponentsInChildren<ContextMenuButton>(), b => b.ButtonType == ContextButton.Bank_All);
+			Assert.True(Get<GameObject>(bank, "ScriptTriggerBreadcrumb").activeSelf);
+			Click(bank);
+			Assert.True(Frames(30, delegate { return Array.TrueForAll(crumbs, c => c == null || !c.gameObject.activeSelf); }), "the breadcrumbs stayed");
+			Assert.Single(mServer.ReceivedMessages, m => m == "base: c 111 t,TUT_BANK_ORE");
+			BankAll(mine);
+			Assert.Single(mServer.ReceivedMessages, m => m.StartsWith("base: c 111 t,"));
+		}
+
+		// A tap on empty space in the sector map (MetaView.EmptySpaceClick, the sector view as the HUD's Sector button
+		// requests it) opens the empty-space menu at that point, whose Add_Bookmark bookmarks the point: the server's new
+		// bookmark is on that map at that position. The same point again is refused (the duplicate-bookmark warning) and
+		// nothing is sent.
+		[Fact]
+		public void ATapOnEmptySpaceInTheSectorOpensItsMenuWhoseBookmarkMarksThePoint()
+		{
+			ContextMenuPrefab();
+			// PersistentBaseHUD.prefab, whose controller the map view gives its location
+			GameObject hud = Child(mPrefabs, "PersistentBaseHUD");
+			hud.AddComponent<UIWidget>();
+			hud.AddComponent<BaseHudController>();
+			Resources.AddAsset("UIAssets/Prefabs/UI/HUD/PersistentBaseHUD/PersistentBaseHUD.prefab", hud);
+			BootToBase();
+			RootView.Inst.RequestMetaView(RootView.Inst.HomeSector);
+			Assert.True(Frames(300, delegate { return RootView.Inst.CurrentView is SectorView && !RootView.Inst.LoadingScreen.IsEnabled; }), "no sector view");
+			SectorView sector = (SectorView)RootView.Inst.CurrentView;
+			float x, y;
+			sector.ToDisplayPos(250f, 260f, out x, out y);
+			Vector3 point = GameObject.Find("GameCamera").GetComponent<Camera>().WorldToScreenPoint(new Vector3(x, y, 0));
+			Tap(point);
+
+			ContextMenuController menu = RootView.Inst.ContextMenu;
+			Assert.True(menu.IsEmptySpaceMenu(), "no empty-space menu");
+			Assert.Equal(new[] { "Move", "Warp", "Add_Bookmark" }, MenuButtons(menu));
+			Click(Array.Find(menu.ContextButtonContainer.GetComponentsInChildren<ContextMenuButton>(), b => b.ButtonType == ContextButton.Add_Bookmark));
+			BookmarkController bookmark = null;
+			Assert.True(Frames(30, delegate
+			{
+				bookmark = RootView.Inst.BaseControl.FindFirstObj<BookmarkController>();
+				return bookmark != null && bookmark.Pos.x > 0f;
+			}), "no bookmark");
+			Assert.Equal(RootView.Inst.HomeSector, bookmark.MapId);
+			Assert.True(Vector2.Distance(new Vector2(250f, 260f), bookmark.Pos) < 2f, "bookmarked at " + bookmark.Pos);
+			Tap(point);
+			Assert.True(menu.IsEmptySpaceMenu(), "no empty-space menu the second time");
+			Click(Array.Find(menu.ContextButtonContainer.GetComponentsInChildren<ContextMenuButton>(), b => b.ButtonType == ContextButton.Add_Bookmark));
+			Assert.True(Frames(10, delegate { return UIManager.Inst.DialogPackageWithTagExists(RootView.Inst.GetErrorPopupTag("duplicatebookmarkfail")); }), "no duplicate warning");
+			Assert.Single(mServer.ReceivedMessages, m => m.StartsWith("base: bm ", StringComparison.Ordinal));
+		}
+
+		// The player's Bank_All on the module's context menu, and the banked-resource text over it.
+		private BankedResourceTextComponent BankAll(Module module)
+		{
+			Tap(module);
+			Click(Array.Find(RootView.Inst.ContextMenu.ContextButtonContainer.GetComponentsInChildren<ContextMenuButton>(), b => b.ButtonType == ContextButton.Bank_All));
+			DialogPackage text = null;
+			Assert.True(Frames(30, delegate
+			{
+				text = UIManager.Inst.GetDialogPackageWithTag("ModuleResources_" + module.Id);
+				return text != null && text.Dialog != null && text.Dialog.gameObject.activeSelf;
+			}), "no banked text");
+			return (BankedResourceTextComponent)text.Dialog;
+		}
+
+		private static string[] MenuButtons(ContextMenuController menu)
+		{
+			return Array.ConvertAll(menu.ContextButtonContainer.GetComponentsInChildren<ContextMenuButton>(), b => b.ButtonType.ToString());
+		}
+
+		// ---- the start, and the player's taps ----
+
+		private BaseView BootToBase()
+		{
+			WhatsNewPrefab(mPrefabs);
+			Assert.True(BootTests.Boot(mServer, delegate
+			{
+				return RootView.Inst.CurrentView is BaseView && !RootView.Inst.LoadingScreen.IsEnabled && RootView.Inst.ContextMenu != null;
+			}), "the base view did not come up");
+			WhatsNewController notes = null;
+			Assert.True(Frames(60, delegate { notes = UIManager.Inst.GetOpenDialogOfType<WhatsNewController>(); return notes != null; }), "no What's new");
+			notes.Close();
+			Frames(5);
+			return (BaseView)RootView.Inst.CurrentView;
+		}
+
+		private static bool Frames(int count, Func<bool> until = null)
+		{
+			return FrameLoop.RunUntil(until ?? delegate { return false; }, FRAME, count, true);
+		}
+
+		// A tap (the first finger) on the screen point over the module's centre.
+		private static void Tap(Module module)
+		{
+			Tap(GameObject.Find("GameCamera").GetComponent<Camera>().WorldToScreenPoint(module.ModuleCenterPointFromGridPosition()));
+		}
+
+		// A tap on a screen point, apart from an earlier one (no double tap).
+		private static void Tap(Vector3 screen)
+		{
+			Frames(15);
+			InputSimulator.SetMousePosition(screen);
+			InputSimulator.PressMouseButton(0);
+			Frames(2);
+			InputSimulator.ReleaseMouseButton(0);
+			Frames(3);
+		}
+
+		// ---- prefabs ----
+
+		// ContextMenu.prefab: the menu with its title, its floating label, the pooled buttons (each with a state for every
+		// button type), the four places the buttons take, the info and process panels, and the buttons' names.
+		private GameObject ContextMenuPrefab()
+		{
+			GameObject root = Child(mPrefabs, "ContextMenu");
+			root.AddComponent<UIPanel>();
+			ContextMenuController menu = root.AddComponent<ContextMenuController>();
+			menu.MenuRoot = Child(root, "Menu");
+			menu.BindDispatchComponent = Child<ContextBindDispatchComponent>(root, "Binds");
+			menu.FleetBindPath = Child<ContextPathComponent>(root, "FleetPath");
+			menu.TitleLabel = Child<ContextLabelComponent>(menu.MenuRoot, "Title");
+			menu.LevelLabel = Child<ContextLabelComponent>(menu.MenuRoot, "Level");
+			menu.FloatingModuleLabel = Child(root, "FloatingLabel");
+			Child<ContextLabelComponent>(menu.FloatingModuleLabel, "Name");
+			Child<UISprite>(menu.FloatingModuleLabel, "Target");
+			menu.ContextButtonPrefab = ContextButtonPrefab("ContextButton");
+			menu.ContextInstantButtonPrefab = ContextButtonPrefab("InstantButton");
+			menu.ContextAllianceButtonPrefab = ContextButtonPrefab("AllianceButton");
+			menu.ContextButtonPool = Child(root, "ButtonPool");
+			menu.InstantButtonPool = Child(root, "InstantPool");
+			menu.AllianceButtonPool = Child(root, "AlliancePool");
+			menu.ContextButtonContainer = Child(menu.MenuRoot, "Buttons");
+			menu.EmptyPool = new GameObject[4];
+			for (int i = 0; i < menu.EmptyPool.Length; i++)
+			{
+				menu.EmptyPool[i] = Child(menu.ContextButtonContainer.transform.parent.gameObject, "Place" + i);
+				menu.EmptyPool[i].transform.localPosition = new Vector3(80 * i, 0, 0);
+			}
+			menu.ButtonCollection = new List<ContextButton>();
+			menu.ButtonOrders = new List<int>();
+			foreach (ContextButton type in Enum.GetValues(typeof(ContextButton)))
+			{
+				menu.ButtonCollection.Add(type);
+				menu.ButtonOrders.Add(type == ContextButton.Info ? 0 : type == ContextButton.Upgrade || type == ContextButton.Instant ? 2 : 1);
+			}
+			GameObject panels = Child(menu.MenuRoot, "Panels");
+			panels.AddComponent<UIWidget>();
+			panels.AddComponent<TweenHeight>();
+			panels.AddComponent<TweenAlpha>();
+			menu.InfoPanel = panels.AddComponent<ExpandableContextPanel>();
+			menu.PanelInfo = Child<ContextMenuInfoPanel>(panels, "Info");
+			menu.PanelInfo.gameObject.AddComponent<UIWidget>();
+			menu.PanelInfo.PoolObject = Child(panels, "InfoRows");
+			for (int i = 0; i < 3; i++)
+			{
+				Child<ContextLabelComponent>(menu.PanelInfo.PoolObject, "Row" + i).gameObject.AddComponent<ContextPathComponent>();
+			}
+			menu.PanelProcess = Child<ContextMenuProcessPanel>(panels, "Process");
+			Child<ContextLabelComponent>(menu.PanelProcess.gameObject, "Text").gameObject.AddComponent<ContextPathComponent>();
+			menu.PanelProcess.ImageSpriteContainer = Child(menu.PanelProcess.gameObject, "Image");
+			ContextAtlasAndSprite image = Child<UISprite>(menu.PanelProcess.ImageSpriteContainer, "Sprite").gameObject.AddComponent<ContextAtlasAndSprite>();
+			Set(image, "AtlasPath", string.Empty);
+			Set(image, "SpriteName", string.Empty);
+			ContextMenuButtonSetup names = Child<ContextMenuButtonSetup>(root, "ButtonNames");
+			names.IconLabelMap.Add(new ContextMenuButtonSetup.ButtonStateName { ButtonType = ContextButton.Bank_All, DisplayName = "Collect all" });
+			Resources.AddAsset("UIAssets/Prefabs/UI/ContextMenu/ContextMenu.prefab", root);
+			return root;
+		}
+
+		// BankedResourceText.prefab: the label, its two animations (rising and fading out), and the resources' colours.
+		private void BankedResourceTextPrefab()
+		{
+			GameObject root = Child(mPrefabs, "BankedResourceText");
+			root.AddComponent<UIWidget>();
+			BankedResourceTextComponent text = root.AddComponent<BankedResourceTextComponent>();
+			TweenPosition rise = root.AddComponent<TweenPosition>();
+			rise.to = new Vector3(0, 60, 0);
+			TweenAlpha fade = root.AddComponent<TweenAlpha>();
+			fade.to = 0f;
+			foreach (UITweener tween in new UITweener[] { rise, fade })
+			{
+				tween.duration = 1.5f;
+				tween.onFinished.Add(new EventDelegate(text, "OnAnimatiatorComplete"));
+			}
+			EditorStringColorPair ore = new EditorStringColorPair();
+			ore.Key = "Ore";
+			ore.Value = Color.red;
+			Set(text, "Text", Child<UILabel>(root, "Text"));
+			Set(text, "Animators", new UITweener[] { rise, fade });
+			Set(text, "ResourceTypeToColor", new[] { ore });
+			Set(text, "DefaultColor", Color.white);
+			Resources.AddAsset("UIAssets/Prefabs/UI/BankedResourceText.prefab", root);
+		}
+
+		// ModuleBreadcrumbIcon.prefab: the icon, a button that opens the module's context menu.
+		private void BreadcrumbPrefab()
+		{
+			GameObject root = Child(mPrefabs, "ModuleBreadcrumbIcon");
+			root.AddComponent<UIPanel>();
+			TutorialBreadcrumbDialogController crumb = root.AddComponent<TutorialBreadcrumbDialogController>();
+			UISprite icon = Button(root, "Icon", crumb, "OnClickBreadcrumb").GetComponent<UISprite>();
+			icon.width = 48;
+			icon.height = 48;
+			Set(crumb, "BreadcrumbIcon", icon);
+			Resources.AddAsset("UIAssets/Prefabs/NUX/Breadcrumbs/ModuleBreadcrumbIcon.prefab", root);
+		}
+
+		// A context-menu button: its label, its button with a state for each button type, and its binds.
+		private GameObject ContextButtonPrefab(string name)
+		{
+			string[] states = Array.ConvertAll(Enum.GetNames(typeof(ContextButton)), s => s.ToLowerInvariant());
+			GameObject go = Button(mPrefabs, name, null, null, states).gameObject;
+			ContextMenuButton button = go.AddComponent<ContextMenuButton>();
+			button.mButton = go.GetComponent<MultiStateButton>();
+			button.mButtonLabel = Child<UILabel>(go, "Label");
+			Set(button, "ScriptTriggerBreadcrumb", Child(go, "Breadcrumb"));
+			go.AddComponent<ContextBindDispatchComponent>();
+			return go;
+		}
+	}
+}
