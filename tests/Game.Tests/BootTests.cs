@@ -28,6 +28,7 @@ namespace Game.Tests
 	{
 		private const float FRAME_TIME = 1f / 30f;
 		private const int BOOT_SECONDS = 60;
+		private static readonly System.Reflection.MethodInfo TIME_UPDATE = typeof(Scheduler).Assembly.GetType("Lib.Core.Utils.TimeManager").GetMethod("Update");
 
 		// the errors the game logs (the boot's data readers log what they can't find or parse)
 		private class ErrorLog : ILogTarget
@@ -69,6 +70,9 @@ namespace Game.Tests
 		internal static StandInServer StartFresh()
 		{
 			FrameLoop.Reset();
+			// the game's clock (TimeManager) takes the engine's clock going back to 0 before the game's first frame
+			TIME_UPDATE.Invoke(null, null);
+			global::Game.Game.GameHasQuit = false;
 			if (Resources.RootPath == null)
 			{
 				// built outside the repository (--artifacts-path): the data files are beside this source tree
@@ -77,12 +81,14 @@ namespace Game.Tests
 			RootView.RecreateSingleton();
 			UIManager.RecreateSingleton();
 			DataManager.RecreateSingleton();
-			// (the game data's objects keep their values in static tables, which every load of the data fills further)
-			ObjectContext.ResetStaticData();
 			ExpressionManager.RecreateSingleton();
 			DescrManager.RecreateSingleton();
 			Singleton<Gfx>.RecreateSingleton();
 			Singleton<InputManager>.RecreateSingleton();
+			// (the fleets' combat clock, which the rate-game popup waits on, starts with the game)
+			global::Game.Controllers.Managers.FleetManager.RecreateSingleton();
+			// (the game data's object contexts take their values from a fixed store, which each load fills further)
+			global::Game.ObjectContext.ResetStaticData();
 			// (the analytics of an earlier test may hold its closed gateway)
 			Singleton<Lib.Engine.Analytics.AnalyticsService>.RecreateSingleton();
 			// (and the settings that an earlier test's player changed)
@@ -143,8 +149,10 @@ namespace Game.Tests
 			// the base is joined as the player the gateway authenticated
 			Assert.Equal("base: c 2002", Array.Find(mServer.ReceivedMessages, m => m.StartsWith("base: c ")));
 			Assert.Equal("2002", global::Game.Config.Inst.USER_ID);
-			// nothing on the way logged an error (the game data's readers: the A/B setup, the power grid...)
-			Assert.Empty(sErrors.Lines);
+			// nothing on the way logged an error (the game data's readers: the A/B setup, the power grid...), but the proxy
+			// fleets' copy of their meta fleets' shared values, which reads "health" and "cargo", groups on a meta fleet
+			// (the first commit's context logs reading a group as a value)
+			Assert.Empty(sErrors.Lines.FindAll(l => l != "ContextNode: get value on a non-context name []"));
 
 			// the base view's graphics from the game data: its background, the home planet's mesh, the power lines' shapes,
 			// and the selection effect of a module that the player selects
@@ -160,9 +168,11 @@ namespace Game.Tests
 			Assert.Equal(Module.FRIENDLY_SELECT_DESCRIPTOR, effects[0].name);
 			Assert.NotNull(Gfx.Inst.FxManager.GetFxObjectInternalId(effects[0].id));
 
-			// frames go on in the base view
+			// frames go on in the base view; the power distance that the server sends as the view loads links each module
+			// to the outpost by a power line (its two ends)
 			FrameLoop.RunUntil(delegate { return false; }, FRAME_TIME, 30, true);
 			Assert.Equal(RootView.ViewType.Base, RootView.Inst.CurrentViewType);
+			Assert.Equal(2 * (sent.Count - 1), UiScene.Get<List<Vector2>>(UiScene.Get<PowerGrid>(baseView, "mPowerGrid"), "mPowerLines").Count);
 		}
 
 		private static string SourceDirectory([CallerFilePath] string path = "")

@@ -49,14 +49,14 @@ namespace Game.Tests
 		public void ChatHudShowsIncomingLineOnItsChannel()
 		{
 			mScene = new UiScene();
-			mScene.CachePrefab("UIAssets/Prefabs/UI/HUD/Chat.prefab", ChatPrefab());
+			ChatPrefab(mScene.Prefab("ChatPrefabs"));
 
 			mScene.ServerSays("hs");
 			ChatUIController chat = null;
 			Assert.True(mScene.Pump(delegate { chat = UnityEngine.Object.FindObjectOfType<ChatUIController>(); return chat != null; }), "no chat HUD");
 
-			SayOnHydra("chat client map_200 join ok");
-			SayOnHydra("chat client map_200 say 1002:Red_Baron:RB@0:1700000000@Meet at 200,15,-4");
+			mScene.HydraSays("chat client map_200 join ok");
+			mScene.HydraSays("chat client map_200 say 1002:Red_Baron:RB@0:1700000000@Meet at 200,15,-4");
 			ChatTab sector = Get<ChatTab[]>(chat, "mTabs")[1];
 			Assert.True(mScene.Pump(delegate { return sector.MessageCount >= 2; }), "the line did not reach the chat");
 			ChatRowController[] shown = VisibleRows(chat);
@@ -340,12 +340,12 @@ namespace Game.Tests
 
 		// Not in an alliance: the alliance dialog's create tab, as its validator does, refuses leading blanks and takes an
 		// emptied name for too short, asks nothing about it and keeps accept off; a valid name and tag go to the alliance manager to be checked and, once
-		// available, accept sends the base's create command with them.
+		// available, accept sends the base's create command with them. The alliance made, the dialog shows it.
 		[Fact]
 		public void AllianceCreateTabRefusesEmptyNameAndSendsValidOne()
 		{
 			mScene = new UiScene("hydra|alli/5|alli client name_ok 1 {4}", "hydra|alli/5|alli client tag_ok 1 {4}");
-			mScene.ServerSays("t 120 GameFeatures", "i 120 alliances 1", "t 110 PlayerInfo", "i 110 level 25");
+			mScene.ServerSays("t 120 GameFeatures", "i 120 alliances 1", "t 110 PlayerInfo", "i 110 level 25", "t 160 BaseAlliance", "s 160 allianceId 0");
 			Assert.True(mScene.Pump(delegate { return RootView.Inst.BaseControl.GameFeatures != null && RootView.Inst.BaseControl.GameFeatures.IsEnabled("alliances") && RootView.Inst.PlayerLevel == 25; }), "no player data");
 			RootView.Inst.BaseControl.OnDataReady();
 			mScene.CachePrefab("UIAssets/Prefabs/Alliance/Alliance.prefab", AlliancePrefab());
@@ -377,10 +377,18 @@ namespace Game.Tests
 			Assert.Equal("available", Context.Root["alliancecreate.name.state"]);
 			Click(accept);
 			Assert.True(mScene.WaitReceived("base", "alli base create StarGuard|SG|1|"), mScene.Log);
+
+			// the server's answer: the new alliance, led by the player; the dialog turns to its member tabs, at the overview,
+			// with the leader's requests tab
+			AllianceDialogController dialog = RootView.Inst.AllianceUI;
+			Assert.True(mScene.Pump(delegate { return dialog.mTabGroup.GetSelectedTab().mTabId == AllianceDialogController.TAB_OVERVIEW; }), "no overview");
+			Assert.Equal("StarGuard", Context.Root["instances.base.BaseAlliance.current.info.name"]);
+			Assert.False(dialog.mTabGroup.GetTabByString(AllianceDialogController.TAB_CREATE).gameObject.activeSelf);
+			Assert.True(dialog.mTabGroup.GetTabByString(AllianceDialogController.TAB_REQUESTS).gameObject.activeSelf);
 		}
 
-		// Alliance.prefab: the dialog's tab group (create, join and the members' overview); the create tab builds its
-		// content from its prefab.
+		// Alliance.prefab: the dialog's tab group (create, join and the members' overview and requests); the create tab
+		// builds its content from its prefab.
 		private GameObject AlliancePrefab()
 		{
 			GameObject root = mScene.Prefab("Alliance");
@@ -397,7 +405,8 @@ namespace Game.Tests
 			{
 				create,
 				AllianceTab(grid.gameObject, AllianceDialogController.TAB_JOIN, tabGroup, dialog, content),
-				AllianceTab(grid.gameObject, AllianceDialogController.TAB_OVERVIEW, tabGroup, dialog, content)
+				AllianceTab(grid.gameObject, AllianceDialogController.TAB_OVERVIEW, tabGroup, dialog, content),
+				AllianceTab(grid.gameObject, AllianceDialogController.TAB_REQUESTS, tabGroup, dialog, content)
 			};
 			dialog.mTabGroup = tabGroup;
 			Set(dialog, "TabManager", tabGroup);
@@ -441,7 +450,7 @@ namespace Game.Tests
 			return root;
 		}
 
-		private static UIInput Input(GameObject parent, string name)
+		internal static UIInput Input(GameObject parent, string name)
 		{
 			UIInput input = Child<UIInput>(parent, name);
 			input.gameObject.AddComponent<BoxCollider>();
@@ -449,7 +458,7 @@ namespace Game.Tests
 			return input;
 		}
 
-		private static AllianceInputFeedback Feedback(GameObject parent, string path)
+		internal static AllianceInputFeedback Feedback(GameObject parent, string path)
 		{
 			GameObject go = Child(parent, path);
 			go.SetActive(false);
@@ -579,71 +588,9 @@ namespace Game.Tests
 			return root;
 		}
 
-		private void SayOnHydra(string message)
-		{
-			GPHydraResponse response = new GPHydraResponse();
-			response.msg = message;
-			mScene.Server.SendToClients(ActionHandler.GP, (int)GPActions.GP_HYDRA_RESPONSE, ProtoBufferUtils.Encode(new VCProto(), response), false);
-		}
-
 		private static ChatRowController[] VisibleRows(ChatUIController chat)
 		{
 			return Get<System.Collections.Generic.List<ChatRowController>>(chat, "mVisibleRows").ToArray();
-		}
-
-		// Chat.prefab: the HUD's rows (pooled from a row prefab) in a clipped scroll view, floating rows, the input line
-		// and the four channel tabs, whose buttons pick their tab through the tab controller.
-		private GameObject ChatPrefab()
-		{
-			GameObject root = mScene.Prefab("Chat");
-			ChatUIController chat = root.AddComponent<ChatUIController>();
-			ContextPathComponent path = root.AddComponent<ContextPathComponent>();
-			path.Path = "chat";
-			UIPanel rowPanel = Child<UIPanel>(root, "RowPanel");
-			UIScrollView scroll = rowPanel.gameObject.AddComponent<UIScrollView>();
-			GameObject rowParent = Child(rowPanel.gameObject, "Rows");
-			GameObject floating = Child(root, "FloatingRows");
-			GameObject pool = Child(root, "RowPool");
-			TabControllerComponent tabs = Child<TabControllerComponent>(root, "Tabs");
-			string[] channels = { "Group", "Sector", "Planet", "Alliance" };
-			TabControllerComponent.TabData[] tabData = new TabControllerComponent.TabData[channels.Length];
-			for (int i = 0; i < channels.Length; i++)
-			{
-				tabData[i] = new TabControllerComponent.TabData();
-				tabData[i].Name = channels[i];
-				tabData[i].TabButton = Button(tabs.gameObject, channels[i], null, null);
-				tabData[i].TabButton.gameObject.AddComponent<UIEventTrigger>().onClick.Add(new EventDelegate(tabs, "OnTabButtonClick"));
-			}
-			Set(tabs, "Tabs", tabData);
-			Set(tabs, "SelectedTab", string.Empty);
-
-			Set(chat, "ContextPath", path);
-			Set(chat, "ScrollView", scroll);
-			Set(chat, "TabController", tabs);
-			Set(chat, "InputLabel", Child<UIInput>(root, "Input"));
-			Set(chat, "RowPanel", rowPanel);
-			Set(chat, "RowPrefab", ChatRowPrefab("Row"));
-			Set(chat, "RowPoolRoot", pool);
-			Set(chat, "RowParent", rowParent.transform);
-			Set(chat, "RowWidgit", rowParent.AddComponent<UIWidget>());
-			Set(chat, "RowCollider", rowParent.AddComponent<BoxCollider>());
-			Set(chat, "FloatingRowPrefab", ChatRowPrefab("FloatingRow"));
-			Set(chat, "FloatingRowRoot", floating);
-			Set(chat, "HyperlinkBegin", "[u]");
-			Set(chat, "HyperlinkEnd", "[/u]");
-			return root;
-		}
-
-		private GameObject ChatRowPrefab(string name)
-		{
-			GameObject row = mScene.Prefab(name);
-			UIWidget widget = row.AddComponent<UIWidget>();
-			widget.height = 20;
-			row.AddComponent<TweenAlpha>();
-			ChatRowController controller = row.AddComponent<ChatRowController>();
-			Set(controller, "Widget", widget);
-			Set(controller, "MessageLabel", Child<UILabel>(row, "Message"));
-			return row;
 		}
 	}
 }
