@@ -77,10 +77,10 @@ namespace Game.Tests
 		}
 
 		// The HUD's settings (RootView.SpawnPlayerSettings) open the profile: the player's name and experience from the
-		// base's PlayerInfo, no nemesis yet. A name with a leading space is refused with an error and the name comes back.
-		// The feed lists the base's two persistent events, newest first. The settings show the notification switches
-		// from the framework's settings; one switched off is saved back when the tab closes. The missions tab lists the
-		// three missions the base offers.
+		// base's PlayerInfo, the nemesis and the player beaten from the base's battle results. A name with a leading
+		// space is refused with an error and the name comes back. The feed lists the base's two persistent events,
+		// newest first. The settings show the notification switches from the framework's settings; one switched off is
+		// saved back when the tab closes. The missions tab lists the three missions the base offers.
 		[Fact]
 		public void PlayerSettingsShowTheProfileFeedSettingsAndMissions()
 		{
@@ -95,7 +95,9 @@ namespace Game.Tests
 			UIInput name = Get<UIInput>(profile, "mNameLabel");
 			Assert.Equal("Commander", name.value);
 			Assert.Equal("XP to the next level", Get<UILabel>(profile, "mToNextLevelLevelLabel").text);
-			Assert.Equal("NOBODY YET", Get<TotalBattleResult>(profile, "mNemesis").mNoOpponent.text);
+			TotalBattleResult nemesis = Get<TotalBattleResult>(profile, "mNemesis"), dominating = Get<TotalBattleResult>(profile, "mDominating");
+			Assert.Equal(new[] { "Red Baron", "1 attacks" }, new[] { nemesis.mOpponentName.text, nemesis.mTotalSuccessfulAttacks.text });
+			Assert.Equal(new[] { "Raiders", "1 wins" }, new[] { dominating.mOpponentName.text, dominating.mTotalSuccessfulAttacks.text });
 			name.value = " Commander";
 			Click(Get<NameChangeButton>(profile, "mNameChangeButton").Button);
 			GenericPopupDialogController error = OpenDialog<GenericPopupDialogController>(null);
