@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using game.combat.comms;
@@ -22,32 +21,23 @@ namespace Stubs.Server
 	{
 		private readonly StandInServer mServer;
 		private readonly List<TcpClient> mClients = new List<TcpClient>();
-		private TcpListener mListener;
-		private Thread mThread;
-		private volatile bool mRunning;
+		private readonly LoopbackListener mListener;
 
 		public CombatListener(StandInServer server)
 		{
 			mServer = server;
+			mListener = new LoopbackListener("StandInServer.Combat", Accept);
 		}
 
-		public int Port { get; private set; }
+		public int Port { get { return mListener.Port; } }
 
 		public void Start(int port)
 		{
-			mListener = new TcpListener(IPAddress.Loopback, port);
-			mListener.Start();
-			Port = ((IPEndPoint)mListener.LocalEndpoint).Port;
-			mRunning = true;
-			mThread = new Thread(AcceptLoop);
-			mThread.IsBackground = true;
-			mThread.Name = "StandInServer.Combat";
-			mThread.Start();
+			mListener.Start(port);
 		}
 
 		public void Stop()
 		{
-			mRunning = false;
 			mListener.Stop();
 			lock (mClients)
 			{
@@ -57,38 +47,19 @@ namespace Stubs.Server
 				}
 				mClients.Clear();
 			}
-			if (mThread != null)
-			{
-				mThread.Join(2000);
-			}
+			mListener.Join();
 		}
 
-		private void AcceptLoop()
+		private void Accept(TcpClient client)
 		{
-			while (mRunning)
+			lock (mClients)
 			{
-				TcpClient client;
-				try
-				{
-					client = mListener.AcceptTcpClient();
-				}
-				catch (SocketException)
-				{
-					break;
-				}
-				catch (ObjectDisposedException)
-				{
-					break;
-				}
-				lock (mClients)
-				{
-					mClients.Add(client);
-				}
-				Thread session = new Thread(delegate() { Run(client); });
-				session.IsBackground = true;
-				session.Name = "StandInServer.CombatSession";
-				session.Start();
+				mClients.Add(client);
 			}
+			Thread session = new Thread(delegate() { Run(client); });
+			session.IsBackground = true;
+			session.Name = "StandInServer.CombatSession";
+			session.Start();
 		}
 
 		// Reads the client's requests; a joined battle's states go out from a second thread.
@@ -99,7 +70,7 @@ namespace Stubs.Server
 			JoinBattle joined = null;
 			try
 			{
-				while (mRunning)
+				while (mListener.Running)
 				{
 					ClientRequest request = (ClientRequest)mServer.Model.DeserializeWithLengthPrefix(stream, null, typeof(ClientRequest), PrefixStyle.Base128, 0);
 					if (request == null)
@@ -146,7 +117,7 @@ namespace Stubs.Server
 			}
 			catch (Exception ex)
 			{
-				if (mRunning)
+				if (mListener.Running)
 				{
 					Console.Error.WriteLine("StandInServer: combat session ended: " + ex.Message);
 				}
@@ -175,7 +146,7 @@ namespace Stubs.Server
 				{
 					Send(stream, battle.FullState());
 				}
-				while (mRunning)
+				while (mListener.Running)
 				{
 					Thread.Sleep(battle.StateMilliseconds);
 					lock (current)

@@ -2,10 +2,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 
 namespace Stubs.Server
 {
@@ -19,37 +17,25 @@ namespace Stubs.Server
 		private const string AVATARS_PATH = "/aws/avatars/";
 
 		private readonly StandInServer mServer;
-		private TcpListener mListener;
-		private Thread mThread;
-		private volatile bool mRunning;
+		private readonly LoopbackListener mListener;
 
 		public MaintenanceEndpoint(StandInServer server)
 		{
 			mServer = server;
+			mListener = new LoopbackListener("StandInServer.Maintenance", Accept);
 		}
 
-		public int Port { get; private set; }
+		public int Port { get { return mListener.Port; } }
 
 		public void Start(int port)
 		{
-			mListener = new TcpListener(IPAddress.Loopback, port);
-			mListener.Start();
-			Port = ((IPEndPoint)mListener.LocalEndpoint).Port;
-			mRunning = true;
-			mThread = new Thread(AcceptLoop);
-			mThread.IsBackground = true;
-			mThread.Name = "StandInServer.Maintenance";
-			mThread.Start();
+			mListener.Start(port);
 		}
 
 		public void Stop()
 		{
-			mRunning = false;
 			mListener.Stop();
-			if (mThread != null)
-			{
-				mThread.Join(2000);
-			}
+			mListener.Join();
 		}
 
 		// The maintenance JSON: the data file as it is now (it can be edited while the server runs), with the gateway's
@@ -59,36 +45,19 @@ namespace Stubs.Server
 			return File.ReadAllText(mServer.Options.MaintenanceFile).Replace("{host}", mServer.Options.GatewayHostName).Replace("{gatewayPort}", mServer.GatewayPort.ToString());
 		}
 
-		private void AcceptLoop()
+		private void Accept(TcpClient client)
 		{
-			while (mRunning)
+			try
 			{
-				TcpClient client;
-				try
-				{
-					client = mListener.AcceptTcpClient();
-				}
-				catch (SocketException)
-				{
-					break;
-				}
-				catch (ObjectDisposedException)
-				{
-					break;
-				}
-
-				try
-				{
-					Answer(client);
-				}
-				catch (Exception ex)
-				{
-					Console.Error.WriteLine("StandInServer: maintenance request failed: " + ex.Message);
-				}
-				finally
-				{
-					client.Close();
-				}
+				Answer(client);
+			}
+			catch (Exception ex)
+			{
+				Console.Error.WriteLine("StandInServer: maintenance request failed: " + ex.Message);
+			}
+			finally
+			{
+				client.Close();
 			}
 		}
 

@@ -5,7 +5,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Threading;
 using com.belvora.net.proto;
 
 namespace Stubs.Server
@@ -26,11 +25,10 @@ namespace Stubs.Server
 		private readonly VCProto mModel = new VCProto();
 		private readonly List<GatewaySession> mSessions = new List<GatewaySession>();
 		private readonly List<string> mReceived = new List<string>();
-		private TcpListener mGatewayListener;
+		private LoopbackListener mGatewayListener;
 		private MaintenanceEndpoint mMaintenance;
 		private CombatListener mCombat;
 		private X509Certificate2 mCertificate;
-		private Thread mAcceptThread;
 		private volatile bool mRunning;
 
 		public StandInServer(StandInServerOptions options)
@@ -45,7 +43,7 @@ namespace Stubs.Server
 		public event Action<string, string> MessageReceived;
 
 		public StandInServerOptions Options { get { return mOptions; } }
-		public int GatewayPort { get; private set; }
+		public int GatewayPort { get { return mGatewayListener != null ? mGatewayListener.Port : 0; } }
 		public int MaintenancePort { get { return mMaintenance != null ? mMaintenance.Port : 0; } }
 		public string MaintenanceUrl { get { return "http://127.0.0.1:" + MaintenancePort + "/maintenance.json"; } }
 		public X509Certificate2 Certificate { get { return mCertificate; } }
@@ -70,9 +68,8 @@ namespace Stubs.Server
 			}
 			mCertificate = MakeCertificate(mOptions.GatewayHostName);
 
-			mGatewayListener = new TcpListener(IPAddress.Loopback, mOptions.GatewayPort);
-			mGatewayListener.Start();
-			GatewayPort = ((IPEndPoint)mGatewayListener.LocalEndpoint).Port;
+			mGatewayListener = new LoopbackListener("StandInServer.Gateway", AcceptGateway);
+			mGatewayListener.Start(mOptions.GatewayPort);
 
 			mMaintenance = new MaintenanceEndpoint(this);
 			mMaintenance.Start(mOptions.MaintenancePort);
@@ -80,10 +77,6 @@ namespace Stubs.Server
 			mCombat.Start(mOptions.CombatPort);
 
 			mRunning = true;
-			mAcceptThread = new Thread(AcceptLoop);
-			mAcceptThread.IsBackground = true;
-			mAcceptThread.Name = "StandInServer.Gateway";
-			mAcceptThread.Start();
 			return this;
 		}
 
@@ -107,10 +100,7 @@ namespace Stubs.Server
 			{
 				session.Close();
 			}
-			if (mAcceptThread != null)
-			{
-				mAcceptThread.Join(2000);
-			}
+			mGatewayListener.Join();
 		}
 
 		public void Dispose()
@@ -170,31 +160,14 @@ namespace Stubs.Server
 			}
 		}
 
-		private void AcceptLoop()
+		private void AcceptGateway(TcpClient client)
 		{
-			while (mRunning)
+			GatewaySession session = new GatewaySession(this, client);
+			lock (mSessions)
 			{
-				TcpClient client;
-				try
-				{
-					client = mGatewayListener.AcceptTcpClient();
-				}
-				catch (SocketException)
-				{
-					break;
-				}
-				catch (ObjectDisposedException)
-				{
-					break;
-				}
-
-				GatewaySession session = new GatewaySession(this, client);
-				lock (mSessions)
-				{
-					mSessions.Add(session);
-				}
-				session.Start();
+				mSessions.Add(session);
 			}
+			session.Start();
 		}
 
 		// A self-signed certificate for the gateway host name (and localhost / 127.0.0.1), made at every start.
