@@ -36,7 +36,8 @@ namespace Lib.Engine.Entity
 		public override void Construct(Lib.Engine.Descriptor.Descr descr)
 		{
 			base.Construct(descr);
-			if (((Lib.Engine.Descriptor.EntityDescr)descr).Class == "LayerGfx") {
+			if (((Lib.Engine.Descriptor.EntityDescr)descr).Class == "LayerGfx")
+			{
 				RegisterForGfxUpdate();
 			}
 		}
