@@ -8,9 +8,9 @@ using Game.UIControllers.WhatsNew;
 using Lib.Core.Utils;
 using Lib.Engine.Components;
 using Lib.Engine.Entity.UI.UIManagement;
-using Stubs.Server;
 using UnityEngine;
 using Xunit;
+using static Game.Tests.BootedGame;
 using static Game.Tests.UiScene;
 
 namespace Game.Tests
@@ -20,25 +20,23 @@ namespace Game.Tests
 	[Collection("Engine")]
 	public class BootPathTests : IDisposable
 	{
-		private const float FRAME = 1f / 30f;
+		// the frames a step of these tests waits at the most
+		private const int WAIT = 900;
 		private const string ERROR_SCREEN = "UIAssets/Prefabs/UI/Popups/UserFacingErrorMessage";
 		private const string ACCOUNT_LINKING = "UIAssets/Prefabs/AccountLinking/Mobile-AccountLinkingDialog.prefab";
 
-		private readonly StandInServer mServer;
-		private readonly GameObject mPrefabs;
+		private readonly BootedGame mGame;
 		private string mMaintenanceFile;
 
 		public BootPathTests()
 		{
-			mServer = BootTests.StartFresh();
-			mPrefabs = new GameObject("Prefabs");
-			mPrefabs.SetActive(false);
+			mGame = new BootedGame();
 			Resources.AddAsset(ERROR_SCREEN, ErrorScreenPrefab());
 		}
 
 		public void Dispose()
 		{
-			BootTests.Stop(mServer);
+			mGame.Dispose();
 			UserFacingErrorMessage.RecreateSingleton();
 			DeviceInformation.RecreateSingleton();
 			Airship.DEVICE_TOKEN = null;
@@ -56,20 +54,20 @@ namespace Game.Tests
 		{
 			Maintenance("\"maintenance\": false", "\"maintenance\": true");
 			UILabel message = null;
-			Assert.True(BootTests.Boot(mServer, delegate { return (message = ErrorMessage()) != null; }), "no maintenance page");
+			Assert.True(mGame.Boot(delegate { return (message = ErrorMessage()) != null; }), "no maintenance page");
 			Frames(30);
 			Assert.Equal("The game servers are down for maintenance. Please come back soon.", message.text);
-			Assert.Equal(0, Count("gateway: AUTHENTICATE"));
+			Assert.Equal(0, mGame.Count("gateway: AUTHENTICATE"));
 
 			Drag(new Vector2(10, 790), new Vector2(1270, 790), new Vector2(10, 10));
 			Frames(10);
 			Assert.NotNull(ErrorMessage());
-			Assert.Equal(0, Count("gateway: AUTHENTICATE"));
+			Assert.Equal(0, mGame.Count("gateway: AUTHENTICATE"));
 
 			Drag(new Vector2(10, 790), new Vector2(1270, 790), new Vector2(1270, 10), new Vector2(10, 10));
-			Assert.True(Until(BaseViewUp), "no base view after the bypass; the server received: " + string.Join(" | ", mServer.ReceivedMessages));
+			Assert.True(Until(BaseViewUp, WAIT), "no base view after the bypass; the server received: " + mGame.Log);
 			Assert.Null(ErrorMessage());
-			Assert.Equal(1, Count("gateway: AUTHENTICATE"));
+			Assert.Equal(1, mGame.Count("gateway: AUTHENTICATE"));
 		}
 
 		// A client below the servers' minVersion (v1.v14 here, v1.v15 asked) is stopped before the login: the update prompt,
@@ -79,7 +77,7 @@ namespace Game.Tests
 		{
 			Maintenance("\"minVersion\": \"v1.v14\"", "\"minVersion\": \"v1.v15\"");
 			UILabel message = null;
-			Assert.True(BootTests.Boot(mServer, delegate { return (message = ErrorMessage()) != null; }), "no update prompt");
+			Assert.True(mGame.Boot(delegate { return (message = ErrorMessage()) != null; }), "no update prompt");
 			Assert.Equal("A new version of the game is out. Please update to keep playing.", message.text);
 			SimpleButton update = ErrorButton();
 			Assert.Equal("OK", update.GetComponentInChildren<UILabel>().text);
@@ -87,7 +85,7 @@ namespace Game.Tests
 			Click(update.Button);
 			Assert.True(FrameLoop.QuitRequested);
 			Frames(30);
-			Assert.Equal(0, Count("gateway: AUTHENTICATE"));
+			Assert.Equal(0, mGame.Count("gateway: AUTHENTICATE"));
 		}
 
 		// The fatal-error screen, as the game shows it when the maintenance JSON can't be had (three tries): its button
@@ -95,19 +93,19 @@ namespace Game.Tests
 		[Fact]
 		public void TheErrorScreenOfUnreachableServersRetriesUntilTheyAnswer()
 		{
-			string shipped = mServer.Options.MaintenanceFile;
-			mServer.Options.MaintenanceFile = Path.Combine(Path.GetTempPath(), "no-maintenance.json");
+			string shipped = mGame.Server.Options.MaintenanceFile;
+			mGame.Server.Options.MaintenanceFile = Path.Combine(Path.GetTempPath(), "no-maintenance.json");
 			UILabel message = null;
-			Assert.True(BootTests.Boot(mServer, delegate { return (message = ErrorMessage()) != null && ErrorButton() != null; }), "no error screen");
+			Assert.True(mGame.Boot(delegate { return (message = ErrorMessage()) != null && ErrorButton() != null; }), "no error screen");
 			Assert.Equal("The game could not reach its servers. Please check your internet connection and try again.", message.text);
 			SimpleButton retry = ErrorButton();
 			Assert.Equal("OK", retry.GetComponentInChildren<UILabel>().text);
 
 			Click(retry.Button);
-			Assert.True(Until(delegate { return ErrorButton() != null && ErrorButton() != retry; }), "no error screen after the retry");
-			mServer.Options.MaintenanceFile = shipped;
+			Assert.True(Until(delegate { return ErrorButton() != null && ErrorButton() != retry; }, WAIT), "no error screen after the retry");
+			mGame.Server.Options.MaintenanceFile = shipped;
 			Click(ErrorButton().Button);
-			Assert.True(Until(BaseViewUp), "no base view after the retry; the server received: " + string.Join(" | ", mServer.ReceivedMessages));
+			Assert.True(Until(BaseViewUp, WAIT), "no base view after the retry; the server received: " + mGame.Log);
 			Assert.Null(ErrorMessage());
 		}
 
@@ -118,17 +116,17 @@ namespace Game.Tests
 		[Fact]
 		public void TheHostsAdvertisingIdAndDeviceTokenReachTheServers()
 		{
-			Assert.True(BootTests.Boot(mServer, delegate { return true; }));
+			Assert.True(mGame.Boot(delegate { return true; }));
 			Host("setGoogleAdvertisingID", "ad-id-7");
-			Assert.True(Until(delegate { return Count("http: GET /maintenance.json") > 0; }), "no maintenance request");
+			Assert.True(Until(delegate { return mGame.Count("http: GET /maintenance.json") > 0; }, WAIT), "no maintenance request");
 			Host("OnRegisterDeviceToken", "push-token-7");
-			Assert.True(Until(BaseViewUp), "no base view");
-			Assert.Contains("gateway: AUTHENTICATE GUEST guest_token v1014 unity ad-id-7", mServer.ReceivedMessages);
-			Assert.Contains(mServer.ReceivedMessages, m => m.StartsWith("framework: ") && m.EndsWith(" PUT player/device [] {\"device_id\":\"push-token-7\",\"device_type\":\"android\"}"));
+			Assert.True(Until(BaseViewUp, WAIT), "no base view");
+			Assert.Contains("gateway: AUTHENTICATE GUEST guest_token v1014 unity ad-id-7", mGame.Server.ReceivedMessages);
+			Assert.Contains(mGame.Server.ReceivedMessages, m => m.StartsWith("framework: ") && m.EndsWith(" PUT player/device [] {\"device_id\":\"push-token-7\",\"device_type\":\"android\"}"));
 
 			Host("GoogleReconnectRequired", "signed out");
 			Frames(30);
-			Assert.Equal(1, Count("gateway: AUTHENTICATE"));
+			Assert.Equal(1, mGame.Count("gateway: AUTHENTICATE"));
 			Assert.True(BaseViewUp());
 		}
 
@@ -140,12 +138,12 @@ namespace Game.Tests
 		public void AGuestAskedToLinkKeepsTheOtherBaseAndReloadsWithFacebook()
 		{
 			BootToBase();
-			mServer.SendBaseMessage("vp " + DateTimeOffset.UtcNow.ToUnixTimeSeconds() + " 1 | -1 lu 5 4");
+			mGame.Server.SendBaseMessage("vp " + DateTimeOffset.UtcNow.ToUnixTimeSeconds() + " 1 | -1 lu 5 4");
 			SimpleButton ok = PopupButton("PROMPT_TO_ACCOUNT_LINK", "ok");
 			Assert.Equal("Save your progress", Popup("PROMPT_TO_ACCOUNT_LINK").HeaderLabel.text);
 			Click(ok.Button);
 			AccountLinkingDialogController dialog = null;
-			Assert.True(Until(delegate { return (dialog = UnityEngine.Object.FindObjectOfType<AccountLinkingDialogController>()) != null && Shown(dialog, "Networks/Google"); }), "no networks to link");
+			Assert.True(Until(delegate { return (dialog = UnityEngine.Object.FindObjectOfType<AccountLinkingDialogController>()) != null && Shown(dialog, "Networks/Google"); }, WAIT), "no networks to link");
 			Assert.True(Shown(dialog, "Networks/Facebook") && Shown(dialog, "Networks/Belvora"));
 
 			ClickIn(dialog, "Networks/Belvora");
@@ -158,7 +156,7 @@ namespace Game.Tests
 
 			ClickIn(dialog, "Networks/Facebook");
 			Host("FacebookWebLogin", "fb-token");
-			Assert.True(Until(delegate { return Shown(dialog, "Bases"); }), "no bases to compare");
+			Assert.True(Until(delegate { return Shown(dialog, "Bases"); }, WAIT), "no bases to compare");
 			Frames(2);
 			Assert.Equal("Commander 5", dialog.transform.Find("Bases/Current/Label").GetComponent<UILabel>().text);
 			Assert.Equal("Commander_Google 9", dialog.transform.Find("Bases/Other/Label").GetComponent<UILabel>().text);
@@ -166,12 +164,12 @@ namespace Game.Tests
 			ClickIn(dialog, "KeepOrLose/Keep");
 			ClickIn(dialog, "Confirm/Link");
 			Click(PopupButton("alinkc", "ok").Button);
-			Assert.Contains(mServer.ReceivedMessages, m => m.Contains(" PUT accountlinks [] ") && m.Contains("\"keepingUserid\":\"3003\",\"platform\":\"fbg\",\"auth_type\":\"access_token\",\"auth_data\":\"fb-token\""));
+			Assert.Contains(mGame.Server.ReceivedMessages, m => m.Contains(" PUT accountlinks [] ") && m.Contains("\"keepingUserid\":\"3003\",\"platform\":\"fbg\",\"auth_type\":\"access_token\",\"auth_data\":\"fb-token\""));
 
 			// the reload signs in with the linked account: the Facebook sign-in, answered by the host
-			Assert.True(Until(delegate { return UserAccountManager.Inst.ExternalLoginActivityOpen; }), "no Facebook sign-in");
+			Assert.True(Until(delegate { return UserAccountManager.Inst.ExternalLoginActivityOpen; }, WAIT), "no Facebook sign-in");
 			Host("FacebookWebLogin", "fb-token");
-			Assert.True(Until(delegate { return Count("gateway: AUTHENTICATE FACEBOOK_GAMEPLAY access_token") == 1 && BaseViewUp(); }), "no reload with Facebook; the server received: " + string.Join(" | ", mServer.ReceivedMessages));
+			Assert.True(Until(delegate { return mGame.Count("gateway: AUTHENTICATE FACEBOOK_GAMEPLAY access_token") == 1 && BaseViewUp(); }, WAIT), "no reload with Facebook; the server received: " + mGame.Log);
 			Assert.Equal(UserAccountManager.AccountType.FACEBOOK, UserAccountManager.Inst.CurrentAccountType);
 		}
 
@@ -187,13 +185,13 @@ namespace Game.Tests
 			bool done = false;
 			RootView.Inst.ShowLinkToGoogleDialog(delegate { done = true; });
 			LoginControllerGoogleOnly window = null;
-			Assert.True(Until(delegate { return (window = UnityEngine.Object.FindObjectOfType<LoginControllerGoogleOnly>()) != null; }), "no Google window");
+			Assert.True(Until(delegate { return (window = UnityEngine.Object.FindObjectOfType<LoginControllerGoogleOnly>()) != null; }, WAIT), "no Google window");
 			ClickIn(window, "Google");
-			Assert.True(Until(delegate { return UserAccountManager.Inst.ExternalLoginActivityOpen; }), "no Google sign-in");
+			Assert.True(Until(delegate { return UserAccountManager.Inst.ExternalLoginActivityOpen; }, WAIT), "no Google sign-in");
 			Assert.Null(UnityEngine.Object.FindObjectOfType<LoginControllerGoogleOnly>());
 			Host("OnGooglePlusLoginComplete", "g-token");
 			AccountLinkingDialogController dialog = UnityEngine.Object.FindObjectOfType<AccountLinkingDialogController>();
-			Assert.True(Until(delegate { return Shown(dialog, "Bases"); }), "no bases to compare");
+			Assert.True(Until(delegate { return Shown(dialog, "Bases"); }, WAIT), "no bases to compare");
 
 			ClickIn(dialog, "Bases/Other/Select");
 			ClickIn(dialog, "KeepOrLose/Back");
@@ -202,14 +200,14 @@ namespace Game.Tests
 			ClickIn(dialog, "KeepOrLose/Keep");
 			ClickIn(dialog, "Confirm/Link");
 			Click(PopupButton("alinkc", "ok").Button);
-			Assert.Contains(mServer.ReceivedMessages, m => m.Contains(" PUT accountlinks [] ") && m.Contains("\"keepingUserid\":\"2002\",\"platform\":\"gpl\",\"auth_type\":\"id_token\""));
+			Assert.Contains(mGame.Server.ReceivedMessages, m => m.Contains(" PUT accountlinks [] ") && m.Contains("\"keepingUserid\":\"2002\",\"platform\":\"gpl\",\"auth_type\":\"id_token\""));
 			Assert.False(done);
 
-			Assert.True(Until(delegate { return UserAccountManager.Inst.ExternalLoginActivityOpen; }), "no Google sign-in after the reload");
+			Assert.True(Until(delegate { return UserAccountManager.Inst.ExternalLoginActivityOpen; }, WAIT), "no Google sign-in after the reload");
 			Host("OnGooglePlusLoginComplete", "g-token");
-			Assert.True(Until(delegate { return done; }), "the window's action did not follow the reload");
-			Assert.Equal(1, Count("gateway: AUTHENTICATE GOOGLE_PLAY_GAMES id_token"));
-			Assert.True(Until(BaseViewUp), "no base view");
+			Assert.True(Until(delegate { return done; }, WAIT), "the window's action did not follow the reload");
+			Assert.Equal(1, mGame.Count("gateway: AUTHENTICATE GOOGLE_PLAY_GAMES id_token"));
+			Assert.True(Until(BaseViewUp, WAIT), "no base view");
 		}
 
 		// ---- the game ----
@@ -217,28 +215,20 @@ namespace Game.Tests
 		// The maintenance JSON the servers answer: the shipped file with one value changed.
 		private void Maintenance(string shipped, string now)
 		{
-			string json = File.ReadAllText(mServer.Options.MaintenanceFile);
+			string json = File.ReadAllText(mGame.Server.Options.MaintenanceFile);
 			Assert.Contains(shipped, json);
 			mMaintenanceFile = Path.GetTempFileName();
 			File.WriteAllText(mMaintenanceFile, json.Replace(shipped, now));
-			mServer.Options.MaintenanceFile = mMaintenanceFile;
+			mGame.Server.Options.MaintenanceFile = mMaintenanceFile;
 		}
 
 		// The boot to the base view with the popups' and the account-linking dialog's prefabs, What's new closed.
 		private void BootToBase()
 		{
-			PopupPrefabs(mPrefabs);
-			WhatsNewPrefab(mPrefabs);
+			PopupPrefabs(mGame.Prefabs);
+			WhatsNewPrefab(mGame.Prefabs);
 			Resources.AddAsset(ACCOUNT_LINKING, AccountLinkingPrefab());
-			Assert.True(BootTests.Boot(mServer, BaseViewUp), "no base view");
-			Assert.True(Until(delegate { return UIManager.Inst.GetOpenDialogOfType<WhatsNewController>() != null; }), "no What's new");
-			UIManager.Inst.GetOpenDialogOfType<WhatsNewController>().Close();
-		}
-
-		private static GenericPopupDialogController Popup(string tag)
-		{
-			DialogPackage package = UIManager.Inst.GetDialogPackageWithTag(RootView.Inst.GetGenericPopupTag(tag));
-			return package == null ? null : package.Dialog as GenericPopupDialogController;
+			mGame.BootToBase(WAIT);
 		}
 
 		// The button of the popup with the tag, once it shows.
@@ -250,7 +240,7 @@ namespace Game.Tests
 				GenericPopupDialogController popup = Popup(tag);
 				button = popup == null ? null : Array.Find(popup.GetComponentsInChildren<SimpleButton>(true), b => b.Button.name == id);
 				return button != null;
-			}), "no popup " + tag);
+			}, WAIT), "no popup " + tag);
 			return button;
 		}
 
@@ -305,33 +295,13 @@ namespace Game.Tests
 			return button != null && button.gameObject.activeInHierarchy ? button : null;
 		}
 
-		private static bool Until(Func<bool> condition)
-		{
-			return FrameLoop.RunUntil(condition, FRAME, 900, true);
-		}
-
-		private static void Frames(int count)
-		{
-			FrameLoop.RunUntil(delegate { return false; }, FRAME, count, true);
-		}
-
-		private static bool BaseViewUp()
-		{
-			return RootView.Inst.CurrentView is BaseView && !RootView.Inst.LoadingScreen.IsEnabled;
-		}
-
-		private int Count(string prefix)
-		{
-			return Array.FindAll(mServer.ReceivedMessages, m => m.StartsWith(prefix, StringComparison.Ordinal)).Length;
-		}
-
 		// ---- prefabs, shaped as the game's ----
 
 		// UserFacingErrorMessage.prefab: the message (a label the pre-game table localises) and its one button, hidden
 		// until a screen asks for it: the SimpleButton with its localised label and the MultiStateButton with its trigger.
 		private GameObject ErrorScreenPrefab()
 		{
-			GameObject root = Child(mPrefabs, "UserFacingErrorMessage");
+			GameObject root = Child(mGame.Prefabs, "UserFacingErrorMessage");
 			root.AddComponent<UIPanel>();
 			GameObject text = Child(root, "Message");
 			text.AddComponent<UILabel>();
@@ -352,7 +322,7 @@ namespace Game.Tests
 		// the dialog shows it.
 		private GameObject AccountLinkingPrefab()
 		{
-			GameObject root = Child(mPrefabs, "Mobile-AccountLinkingDialog");
+			GameObject root = Child(mGame.Prefabs, "Mobile-AccountLinkingDialog");
 			root.AddComponent<UIPanel>();
 			AccountLinkingDialogController dialog = root.AddComponent<AccountLinkingDialogController>();
 			dialog.IsFullscreen = true;
@@ -385,7 +355,7 @@ namespace Game.Tests
 		// Android-LoginWindowGPLonly.prefab: the window with its Google button.
 		private GameObject GoogleOnlyPrefab()
 		{
-			GameObject root = Child(mPrefabs, "Android-LoginWindowGPLonly");
+			GameObject root = Child(mGame.Prefabs, "Android-LoginWindowGPLonly");
 			root.AddComponent<UIPanel>();
 			LoginControllerGoogleOnly window = root.AddComponent<LoginControllerGoogleOnly>();
 			window.IsFullscreen = true;

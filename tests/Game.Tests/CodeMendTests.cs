@@ -6,7 +6,6 @@ using Game.Controllers.Managers;
 using Game.Entity;
 using Game.UIControllers.FleetTabs;
 using Game.UIControllers.FleetTabs.Components;
-using Game.UIControllers.PersistentBaseHUD;
 using Game.UIControllers.WhatsNew;
 using Lib.Core.Data;
 using Lib.Core.Utils;
@@ -15,9 +14,9 @@ using Lib.Engine.Descriptor;
 using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.GameData;
 using Lib.Engine.Graphics;
-using Stubs.Server;
 using UnityEngine;
 using Xunit;
+using static Game.Tests.BootedGame;
 using static Game.Tests.UiScene;
 
 namespace Game.Tests
@@ -28,11 +27,10 @@ namespace Game.Tests
 	[Collection("Engine")]
 	public class CodeMendTests : IDisposable
 	{
-		private const float FRAME = 1f / 30f;
 		private const string PLAY_NOW_PATH = "UIAssets/Prefabs/AccountLinking/Mobile-PlayNowDialog.prefab";
 
 		private UiScene mScene;
-		private StandInServer mServer;
+		private BootedGame mGame;
 		private GameObject mPrefabs;
 
 		public void Dispose()
@@ -41,9 +39,9 @@ namespace Game.Tests
 			{
 				mScene.Dispose();
 			}
-			if (mServer != null)
+			if (mGame != null)
 			{
-				BootTests.Stop(mServer);
+				mGame.Dispose();
 			}
 			FrameLoop.Reset();
 		}
@@ -58,13 +56,13 @@ namespace Game.Tests
 		{
 			Boot();
 			Resources.AddAsset(PLAY_NOW_PATH, PlayNowPrefab());
-			Assert.True(BootTests.Boot(mServer, BaseViewUp), "no base view");
+			Assert.True(mGame.Boot(BaseViewUp), "no base view");
 
 			PlayNowDialogController dialog = LogoutToAccountSelection();
-			Assert.Equal(1, Count("gateway: AUTHENTICATE"));
+			Assert.Equal(1, mGame.Count("gateway: AUTHENTICATE"));
 			// the dialog is disabled until pressed: its buttons reach it by message, as NGUI's button message sends it
 			dialog.gameObject.SendMessage("OnPlayNowPressed", SendMessageOptions.RequireReceiver);
-			Assert.True(Until(delegate { return Count("gateway: AUTHENTICATE GUEST guest_token") == 2 && BaseViewUp(); }), string.Join(" | ", mServer.ReceivedMessages));
+			Assert.True(Until(delegate { return mGame.Count("gateway: AUTHENTICATE GUEST guest_token") == 2 && BaseViewUp(); }), mGame.Log);
 			Assert.Null(UnityEngine.Object.FindObjectOfType<PlayNowDialogController>());
 
 			// a sign-in the player backs out of (the host's cancel) comes back to the account selection
@@ -77,7 +75,7 @@ namespace Game.Tests
 			dialog.gameObject.SendMessage("OnLoginPress", SendMessageOptions.RequireReceiver);
 			Assert.True(Until(delegate { return UserAccountManager.Inst.ExternalLoginActivityOpen; }), "the Google sign-in did not open again");
 			host.SendMessage("OnGooglePlusLoginComplete", "google-id-token", SendMessageOptions.RequireReceiver);
-			Assert.True(Until(delegate { return Count("gateway: AUTHENTICATE GOOGLE_PLAY_GAMES id_token") == 1 && BaseViewUp(); }), string.Join(" | ", mServer.ReceivedMessages));
+			Assert.True(Until(delegate { return mGame.Count("gateway: AUTHENTICATE GOOGLE_PLAY_GAMES id_token") == 1 && BaseViewUp(); }), mGame.Log);
 			Assert.Equal(UserAccountManager.AccountType.GOOGLE, UserAccountManager.Inst.CurrentAccountType);
 		}
 
@@ -88,7 +86,7 @@ namespace Game.Tests
 		{
 			mScene = new UiScene();
 			mPrefabs = mScene.Prefab("HUDPrefabs");
-			mScene.CachePrefab("UIAssets/Prefabs/UI/HUD/PersistentBaseHUD/PersistentBaseHUD.prefab", HudPrefab());
+			HudPrefab(mPrefabs, CoinsCornerPrefab());
 			mScene.ServerSays("t 110 Coins", "i 110 count 900", "hs");
 			ContextLabelComponent coins = null;
 			Assert.True(mScene.Pump(delegate { coins = UnityEngine.Object.FindObjectOfType<ContextLabelComponent>(); return coins != null; }), "no HUD");
@@ -108,11 +106,8 @@ namespace Game.Tests
 			Boot();
 			Resources.AddAsset("UIAssets/Prefabs/UI/FleetTabs/FleetTabGroup.prefab", FleetTabGroupPrefab());
 			WhatsNewPrefab(mPrefabs);
-			Assert.True(BootTests.Boot(mServer, BaseViewUp), "no base view");
-			// the boot's What's new is over the HUD until the player closes it
-			WhatsNewController notes = null;
-			Assert.True(Until(delegate { notes = UIManager.Inst.GetOpenDialogOfType<WhatsNewController>(); return notes != null; }), "no What's new");
-			notes.Close();
+			// the boot to the base view: its What's new is over the HUD until the player closes it
+			mGame.BootToBase();
 			// the base's four fleets come with its data
 			Assert.True(Until(delegate { return UnityEngine.Object.FindObjectsOfType<FleetTabController>().Length == 4; }), "no fleet tabs");
 
@@ -125,7 +120,7 @@ namespace Game.Tests
 			// SelectFleetTab with InputManager.LastNumKey 2
 			GameInputMap.PopulateDesktopSchemeHere();
 			InputSimulator.PressKey(KeyCode.Alpha2);
-			FrameLoop.RunUntil(delegate { return false; }, FRAME, 2, true);
+			Frames(2);
 			InputSimulator.ReleaseKey(KeyCode.Alpha2);
 			Assert.Equal(2, Lib.Engine.Event.InputManager.Inst.LastNumKey);
 			Assert.Equal("109", FleetManager.Inst.CurrentSelectedFleet.BaseFleet.Id);
@@ -144,24 +139,8 @@ namespace Game.Tests
 
 		private void Boot()
 		{
-			mServer = BootTests.StartFresh();
-			mPrefabs = new GameObject("Prefabs");
-			mPrefabs.SetActive(false);
-		}
-
-		private static bool Until(Func<bool> condition)
-		{
-			return FrameLoop.RunUntil(condition, FRAME, 600, true);
-		}
-
-		private static bool BaseViewUp()
-		{
-			return RootView.Inst.CurrentView is BaseView && !RootView.Inst.LoadingScreen.IsEnabled;
-		}
-
-		private int Count(string prefix)
-		{
-			return Array.FindAll(mServer.ReceivedMessages, m => m.StartsWith(prefix, StringComparison.Ordinal)).Length;
+			mGame = new BootedGame();
+			mPrefabs = mGame.Prefabs;
 		}
 
 		private GameObject Prefab(string name)
@@ -181,12 +160,9 @@ namespace Game.Tests
 			return root;
 		}
 
-		// PersistentBaseHUD.prefab: the top-left corner's prefab at its anchor, with the coins label bound to the base's coins.
-		private GameObject HudPrefab()
+		// PersistentBaseHUD.prefab's top-left corner, with the coins label bound to the base's coins.
+		private GameObject CoinsCornerPrefab()
 		{
-			GameObject root = Prefab("PersistentBaseHUD");
-			root.AddComponent<UIWidget>();
-			BaseHudController hud = root.AddComponent<BaseHudController>();
 			GameObject corner = Prefab("TopLeftCorner");
 			corner.AddComponent<global::UIControllers.PersistentBaseHUD.Components.Desktop.DesktopTopLeftController>();
 			GameObject coins = Child(corner, "Coins");
@@ -194,14 +170,7 @@ namespace Game.Tests
 			ContextLabelComponent label = coins.AddComponent<ContextLabelComponent>();
 			Set(label, "SourceText", "[/instances.base.Coins.count]");
 			Set(label, "DynamicBind", true);
-			BaseHudController.HUDAnchorPoint point = new BaseHudController.HUDAnchorPoint();
-			point.Label = "TopLeft";
-			point.Anchor = Child(root, "TopLeft");
-			point.Prefab = corner;
-			Set(hud, "DesktopAnchorPoints", new[] { point });
-			Set(hud, "MobileAnchorPoints", new[] { point });
-			Set(hud, "TabletAnchorPoints", new[] { point });
-			return root;
+			return corner;
 		}
 
 		// FleetTabGroup.prefab: the tray with its table, anchors and stretches, and the tab prefab with a style per state.

@@ -9,16 +9,15 @@ using Game.Entity.Combat.CombatUI;
 using Game.UIControllers.CombatHUD;
 using Game.UIControllers.CombatHUD.Components;
 using Game.UIControllers.Common.MultiStateButton;
-using Game.UIControllers.PersistentBaseHUD;
 using Game.UIControllers.WhatsNew;
 using game.combat.comms;
 using Lib.Engine.Components;
 using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.GameData;
 using Lib.Engine.Graphics.Display;
-using Stubs.Server;
 using UnityEngine;
 using Xunit;
+using static Game.Tests.BootedGame;
 using static Game.Tests.UiScene;
 using DesktopTopRightController = UIControllers.PersistentBaseHUD.Components.Desktop.DesktopTopRightController;
 
@@ -31,20 +30,17 @@ namespace Game.Tests
 	[Collection("Engine")]
 	public class CombatTests : IDisposable
 	{
-		private const float FRAME = 1f / 30f;
 		// the game's clock (Lib.Core.Utils.TimeManager, internal to the game), which a finished replay stops
 		private static readonly FieldInfo TIME_SCALE = typeof(RootView).Assembly.GetType("Lib.Core.Utils.TimeManager").GetField("TimeScale", BindingFlags.Public | BindingFlags.Static);
 
-		private readonly StandInServer mServer;
-		private readonly GameObject mPrefabs;
+		private readonly BootedGame mGame;
 		private readonly object mTimeScale;
 
 		public CombatTests()
 		{
 			mTimeScale = TIME_SCALE.GetValue(null);
-			mServer = BootTests.StartFresh();
-			mPrefabs = new GameObject("Prefabs");
-			mPrefabs.SetActive(false);
+			mGame = new BootedGame();
+			WhatsNewPrefab(mGame.Prefabs);
 			ShipPrefabs();
 			Resources.AddAsset("UIAssets/Prefabs/ShipUI/CombatActionNode.prefab", ActionNodePrefab());
 			Resources.AddAsset("UIAssets/Prefabs/CombatHUD/CombatHUD.prefab", CombatHudPrefab());
@@ -52,7 +48,7 @@ namespace Game.Tests
 
 		public void Dispose()
 		{
-			BootTests.Stop(mServer);
+			mGame.Dispose();
 			TIME_SCALE.SetValue(null, mTimeScale);
 		}
 
@@ -74,7 +70,7 @@ namespace Game.Tests
 			Assert.True(view.IsShipSelected(one) && view.IsShipSelected(two), "the player's ships start selected");
 
 			Tap(view.Iso.serverToIsoCoords(-200, 0));
-			Assert.True(Until(delegate { return Messages("combat: command 1 move").Length == 1; }), Log());
+			Assert.True(Until(delegate { return Messages("combat: command 1 move").Length == 1; }), mGame.Log);
 			foreach (Ship ship in new[] { one, two })
 			{
 				string[] order = Order(ship.ServerIdInt, "move");
@@ -83,7 +79,7 @@ namespace Game.Tests
 			}
 
 			Tap(enemy.Pos);
-			Assert.True(Until(delegate { return Messages("combat: command 1 attack 11, 2 attack 11").Length == 1; }), Log());
+			Assert.True(Until(delegate { return Messages("combat: command 1 attack 11, 2 attack 11").Length == 1; }), mGame.Log);
 			Assert.True(Until(delegate { return Firing(one) && Firing(two); }), "the ships did not fire");
 			Assert.False(Firing(enemy));
 			Assert.Equal(11, two.PrimaryTargetId);
@@ -116,7 +112,7 @@ namespace Game.Tests
 			Assert.False(cards[0].transform.Find("Selected").gameObject.activeSelf);
 
 			hud.OnToggleAIClicked();
-			Assert.True(Until(delegate { return Messages("combat: request aiMode 1").Length == 1; }), Log());
+			Assert.True(Until(delegate { return Messages("combat: request aiMode 1").Length == 1; }), mGame.Log);
 			Assert.True(Get<MultiStateButton>(hud, "mCombatAIButton").Selected);
 			Assert.Equal(1, Context.Root["/dialog.combathud.aimode"]);
 		}
@@ -133,14 +129,14 @@ namespace Game.Tests
 			Vector2 target = view.Iso.serverToIsoCoords(-300, 400);
 			node.NodeDrag(Camera.main.WorldToScreenPoint(target));
 			node.SetMoveTarget();
-			Assert.True(Until(delegate { return Messages("combat: command 2 move -300 400").Length == 1; }), Log());
+			Assert.True(Until(delegate { return Messages("combat: command 2 move -300 400").Length == 1; }), mGame.Log);
 			Assert.True(Until(delegate { return Vector2.Distance(two.Pos, target) < 2f; }), "ship 2 at " + two.Pos);
 			Assert.Equal(target, node.WorldPosition);
 			Assert.Empty(Messages("combat: command 1 move"));
 
 			node.NodeDrag(Camera.main.WorldToScreenPoint(two.Pos));
 			node.SetMoveTarget();
-			Assert.True(Until(delegate { return Messages("combat: command 2 cancel").Length == 1; }), Log());
+			Assert.True(Until(delegate { return Messages("combat: command 2 cancel").Length == 1; }), mGame.Log);
 			Assert.Single(Messages("combat: command 2 move"));
 		}
 
@@ -192,7 +188,7 @@ namespace Game.Tests
 			// as the tutorial's script function enableAIToggle allows it
 			view.EnableAIToggle = true;
 			hud.OnToggleAIClicked();
-			Assert.True(Until(delegate { return Messages("combat: request aiMode 1").Length == 1; }), Log());
+			Assert.True(Until(delegate { return Messages("combat: request aiMode 1").Length == 1; }), mGame.Log);
 		}
 
 		// A stored replay (from the replay bucket under AWS_ROOT_URL) plays the battle with its recorded orders to the
@@ -201,7 +197,7 @@ namespace Game.Tests
 		public void AReplayPlaysTheRecordedBattleAndAMissingOneSaysSo()
 		{
 			Boot();
-			global::Game.Config.Inst.SetAWS("", "", "127.0.0.1:" + mServer.MaintenancePort + "/aws", "battlereplays");
+			global::Game.Config.Inst.SetAWS("", "", "127.0.0.1:" + mGame.Server.MaintenancePort + "/aws", "battlereplays");
 			Resources.AddAsset("UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", PopupPrefab());
 			RootView.Inst.RequestCombatReplayView("replay-1");
 			CombatView view = null;
@@ -229,7 +225,7 @@ namespace Game.Tests
 		[Fact]
 		public void TheExitCombatButtonLeavesTheBattleForTheHomePlanet()
 		{
-			Resources.AddAsset("UIAssets/Prefabs/UI/HUD/PersistentBaseHUD/PersistentBaseHUD.prefab", MainHudPrefab());
+			HudPrefab(mGame.Prefabs, ExitCombatCornerPrefab());
 			Boot();
 			DesktopTopRightController corner = null;
 			Assert.True(Until(delegate { corner = UnityEngine.Object.FindObjectOfType<DesktopTopRightController>(); return corner != null; }), "no HUD");
@@ -252,12 +248,8 @@ namespace Game.Tests
 
 		private void Boot()
 		{
-			WhatsNewPrefab(mPrefabs);
-			Assert.True(BootTests.Boot(mServer, BaseViewUp), "no base view");
-			WhatsNewController notes = null;
-			Assert.True(Until(delegate { notes = UIManager.Inst.GetOpenDialogOfType<WhatsNewController>(); return notes != null; }), "no What's new");
-			notes.Close();
-			global::Game.Config.Inst.SetServerPorts(mServer.GatewayPort.ToString(), mServer.CombatPort.ToString());
+			mGame.BootToBase();
+			global::Game.Config.Inst.SetServerPorts(mGame.Server.GatewayPort.ToString(), mGame.Server.CombatPort.ToString());
 		}
 
 		// Boots and joins battle 1 (as the tutorial) as an alert tapped twice does, and waits for its ships and HUD.
@@ -275,7 +267,7 @@ namespace Game.Tests
 				view = RootView.Inst.CurrentView as CombatView;
 				return view != null && view.GetShipFromServerId(12) != null && view.GetShipFromServerId(2).ActionNode != null
 					&& Cards().Length == 2 && !RootView.Inst.LoadingScreen.IsEnabled;
-			}), "no combat view; " + Log());
+			}), "no combat view; " + mGame.Log);
 			// the cards start on the next frame
 			Frames(2);
 			return view;
@@ -326,21 +318,6 @@ namespace Game.Tests
 			Frames(10);
 		}
 
-		private static bool Until(Func<bool> condition, int frames = 600)
-		{
-			return FrameLoop.RunUntil(condition, FRAME, frames, true);
-		}
-
-		private static void Frames(int count)
-		{
-			FrameLoop.RunUntil(delegate { return false; }, FRAME, count, true);
-		}
-
-		private static bool BaseViewUp()
-		{
-			return RootView.Inst.CurrentView is BaseView && !RootView.Inst.LoadingScreen.IsEnabled;
-		}
-
 		private static bool Firing(Ship ship)
 		{
 			return ship.ShipController.Components.TrueForAll(c => Get<ComponentState.FireStatus>(c, "mCurrentState") == ComponentState.FireStatus.PERFORM);
@@ -348,7 +325,7 @@ namespace Game.Tests
 
 		private string[] Messages(string prefix)
 		{
-			return Array.FindAll(mServer.ReceivedMessages, m => m.StartsWith(prefix, StringComparison.Ordinal));
+			return Array.FindAll(mGame.Server.ReceivedMessages, m => m.StartsWith(prefix, StringComparison.Ordinal));
 		}
 
 		// The coordinates of a ship's last order of a kind that the combat listener received ("<ship> move <x> <y>").
@@ -363,27 +340,17 @@ namespace Game.Tests
 					return new[] { tokens[2], tokens[3] };
 				}
 			}
-			throw new InvalidOperationException("no " + kind + " order for ship " + ship + ": " + Log());
-		}
-
-		private string Log()
-		{
-			return string.Join(" | ", mServer.ReceivedMessages);
+			throw new InvalidOperationException("no " + kind + " order for ship " + ship + ": " + mGame.Log);
 		}
 
 		// ---- the prefabs combat loads ----
-
-		private GameObject Prefab(string name)
-		{
-			return Child(mPrefabs, name);
-		}
 
 		// The hulls' params prefabs (GameAssets/<descriptor's folder>/params.prefab): the Ship entity and its clickable size.
 		private void ShipPrefabs()
 		{
 			foreach (string hull in new[] { "rancor", "naginata" })
 			{
-				GameObject go = Prefab(hull);
+				GameObject go = mGame.Prefab(hull);
 				ShipParams parameters = go.AddComponent<ShipParams>();
 				parameters.EntityClass = "Ship";
 				parameters.ClickableSize = 80f;
@@ -394,7 +361,7 @@ namespace Game.Tests
 		// CombatActionNode.prefab: the node's sprite, its collider and the arrow that turns to the ship.
 		private GameObject ActionNodePrefab()
 		{
-			GameObject go = Prefab("CombatActionNode");
+			GameObject go = mGame.Prefab("CombatActionNode");
 			go.AddComponent<UIWidget>();
 			go.AddComponent<BoxCollider>();
 			CombatActionNode node = go.AddComponent<CombatActionNode>();
@@ -407,7 +374,7 @@ namespace Game.Tests
 		// tabs, six card slots and the card (its ship's name, health and selection).
 		private GameObject CombatHudPrefab()
 		{
-			GameObject go = Prefab("CombatHUD");
+			GameObject go = mGame.Prefab("CombatHUD");
 			go.AddComponent<UIPanel>();
 			CombatHUDController hud = go.AddComponent<CombatHUDController>();
 			hud.mRemTimer = Child<UILabel>(go, "Timer");
@@ -451,7 +418,7 @@ namespace Game.Tests
 				manager.mSlots[i] = slot;
 			}
 
-			GameObject card = Prefab("CombatCard");
+			GameObject card = mGame.Prefab("CombatCard");
 			card.AddComponent<UIWidget>();
 			card.AddComponent<BoxCollider>();
 			CombatCard combatCard = card.AddComponent<CombatCard>();
@@ -471,37 +438,21 @@ namespace Game.Tests
 			return go;
 		}
 
-		// PersistentBaseHUD.prefab with its top-right corner, which holds the exit-combat button.
-		private GameObject MainHudPrefab()
+		// PersistentBaseHUD.prefab's top-right corner, which holds the exit-combat button.
+		private GameObject ExitCombatCornerPrefab()
 		{
-			GameObject go = Prefab("PersistentBaseHUD");
-			go.AddComponent<UIWidget>();
-			BaseHudController hud = go.AddComponent<BaseHudController>();
-			GameObject corner = Prefab("TopRightCorner");
+			GameObject corner = mGame.Prefab("TopRightCorner");
 			DesktopTopRightController controller = corner.AddComponent<DesktopTopRightController>();
 			Set(controller, "ExitCombatButton", Button(corner, "ExitCombat", controller, "OnExitCombatPress"));
-			BaseHudController.HUDAnchorPoint point = new BaseHudController.HUDAnchorPoint();
-			point.Label = "TopRight";
-			point.Anchor = Child(go, "TopRight");
-			point.Prefab = corner;
-			Set(hud, "DesktopAnchorPoints", new[] { point });
-			Set(hud, "MobileAnchorPoints", new[] { point });
-			Set(hud, "TabletAnchorPoints", new[] { point });
-			return go;
+			return corner;
 		}
 
 		// GenericPopupDialog.prefab: header and body labels, and the button container with its table, anchor and stretch.
 		private GameObject PopupPrefab()
 		{
-			GameObject go = Prefab("GenericPopupDialog");
+			GameObject go = mGame.Prefab("GenericPopupDialog");
 			go.AddComponent<UIPanel>();
-			GenericPopupDialogController popup = go.AddComponent<GenericPopupDialogController>();
-			popup.HeaderLabel = Child<UILabel>(go, "Header");
-			popup.ContentLabel = Child<ContextLabelComponent>(go, "Content");
-			popup.ButtonContainer = Child(go, "Buttons");
-			popup.ButtonContainer.AddComponent<UIAnchor>();
-			popup.ButtonContainer.AddComponent<UIStretch>();
-			Child<UITable>(popup.ButtonContainer, "Table");
+			PopupWidgets(go.AddComponent<GenericPopupDialogController>());
 			return go;
 		}
 	}

@@ -18,15 +18,14 @@ using Game.UIControllers.ShipFactoryDialog;
 using Game.UIControllers.ShipFactoryDialog.Components;
 using Game.UIControllers.ShipFactoryHullSelectorDialog;
 using Game.UIControllers.WhatsNew;
-using Game.UIControllers.PersistentBaseHUD;
 using Lib.Engine.Components;
 using Lib.Engine.Components.GUI;
 using Lib.Engine.Entity.UI.UIManagement;
-using Stubs.Server;
 using UIControllers.Breadcrumb;
 using UIControllers.PersistentBaseHUD.Components.Desktop;
 using UnityEngine;
 using Xunit;
+using static Game.Tests.BootedGame;
 using static Game.Tests.UiScene;
 
 namespace Game.Tests
@@ -37,21 +36,18 @@ namespace Game.Tests
 	[Collection("Engine")]
 	public class FleetDialogTests : IDisposable
 	{
-		private const float FRAME = 1f / 30f;
-
-		private StandInServer mServer;
-		private GameObject mPrefabs;
+		private readonly BootedGame mGame;
 
 		public FleetDialogTests()
 		{
-			mServer = BootTests.StartFresh();
-			mPrefabs = new GameObject("Prefabs");
-			mPrefabs.SetActive(false);
+			mGame = new BootedGame();
+			// the boot opens What's new (the server has release notes)
+			WhatsNewPrefab(mGame.Prefabs);
 		}
 
 		public void Dispose()
 		{
-			BootTests.Stop(mServer);
+			mGame.Dispose();
 		}
 
 		// The HUD's ship factory button (on while the factory is powered and idle) opens the hull selector over the
@@ -60,10 +56,10 @@ namespace Game.Tests
 		[Fact]
 		public void HudHullSelectorOpensTheFactoryOnTheHullPicked()
 		{
-			Resources.AddAsset("UIAssets/Prefabs/UI/HUD/PersistentBaseHUD/PersistentBaseHUD.prefab", HudPrefab());
+			HudPrefab(mGame.Prefabs, BuildButtonsCornerPrefab());
 			Resources.AddAsset("UIAssets/Prefabs/ShipFactoryDialog/SFHullSelectorDialog.prefab", HullSelectorPrefab());
 			Resources.AddAsset("UIAssets/Prefabs/ShipFactoryDialog/ShipFactoryDialog.prefab", ShipFactoryPrefab());
-			Start();
+			mGame.BootToBase();
 
 			MultiStateButton shipFactory = null;
 			Assert.True(Until(delegate { shipFactory = Array.Find(UnityEngine.Object.FindObjectsOfType<MultiStateButton>(), b => b.name == "ShipFactory"); return shipFactory != null && shipFactory.ButtonEnabled; }), "no ship factory button");
@@ -79,12 +75,12 @@ namespace Game.Tests
 			Click(naginata.Selected);
 			Click(naginata.Selected);
 			Frames(5);
-			Assert.DoesNotContain(mServer.ReceivedMessages, m => m.StartsWith("base: c 101 e", StringComparison.Ordinal));
+			Assert.DoesNotContain(mGame.Server.ReceivedMessages, m => m.StartsWith("base: c 101 e", StringComparison.Ordinal));
 
 			Frames(15);
 			Click(hulls.First(h => h.Controller.Id == "300").Selected);
 			Click(Get<MultiStateButton>(dialog.GetComponentInChildren<SFHullSelectorStatsPanel>(), "mBuildButton"));
-			Assert.True(Until(delegate { return mServer.ReceivedMessages.Contains("base: c 101 e,300"); }), Log());
+			Assert.True(Until(delegate { return mGame.Server.ReceivedMessages.Contains("base: c 101 e,300"); }), mGame.Log);
 			ShipFactoryDialogController factory = null;
 			Assert.True(Until(delegate { factory = UIManager.Inst.GetOpenDialogOfType<ShipFactoryDialogController>(); return factory != null; }), "no ship factory");
 			string hull;
@@ -99,7 +95,7 @@ namespace Game.Tests
 		public void RepairYardListsFleetsRepairsOneAndLaunchesAnother()
 		{
 			Resources.AddAsset("UIAssets/Prefabs/FleetManager/FleetManagerDialogV2.prefab", FleetManagerPrefab());
-			Start();
+			mGame.BootToBase();
 
 			RootView.Inst.SpawnRepairYardAtFleetRoot("201");
 			FleetManagerControllerV2 dialog = null;
@@ -114,18 +110,18 @@ namespace Game.Tests
 			Assert.True(status.mDamagedPanel.activeSelf);
 
 			Click(status.mDamagedPanel.GetComponentInChildren<UIButton>());
-			Assert.True(Until(delegate { return mServer.ReceivedMessages.Contains("base: c 102 f,201,0"); }), Log());
+			Assert.True(Until(delegate { return mGame.Server.ReceivedMessages.Contains("base: c 102 f,201,0"); }), mGame.Log);
 			Assert.True(Until(delegate { return status.mRepairOverlay.activeSelf; }), "no repair under way");
 			Click(status.mLaunchButton);
 			Frames(10);
-			Assert.DoesNotContain("base: ry lf,201", mServer.ReceivedMessages);
+			Assert.DoesNotContain("base: ry lf,201", mGame.Server.ReceivedMessages);
 
 			Click(dialog.mFleetTabGroupManager.mTabs[0].mSelected);
 			Assert.True(Until(delegate { return details.mContextPath.Path == "instances.base.200"; }), "the fleet shown: " + details.mContextPath.Path);
 			Assert.Equal(new[] { "310", "311", null, null, null, null }, Ships(details));
 			Assert.True(status.mReadyPanel.activeSelf);
 			Click(status.mLaunchButton);
-			Assert.True(Until(delegate { return mServer.ReceivedMessages.Contains("base: ry lf,200"); }), Log());
+			Assert.True(Until(delegate { return mGame.Server.ReceivedMessages.Contains("base: ry lf,200"); }), mGame.Log);
 			Assert.True(Until(delegate { return RootView.Inst.BaseControl.FindObj<BaseFleetController>("200").GetState() == "deployed"; }), "not launched");
 			Assert.Null(UIManager.Inst.GetOpenDialogOfType<FleetManagerControllerV2>());
 		}
@@ -138,7 +134,7 @@ namespace Game.Tests
 		{
 			Resources.AddAsset("UIAssets/Prefabs/FleetManager/FleetManagerDialogV2.prefab", FleetManagerPrefab());
 			Resources.AddAsset("UIAssets/Prefabs/HullSelector/HullSelectorDialog.prefab", HullSelectorDialogPrefab());
-			Start();
+			mGame.BootToBase();
 
 			((BaseView)RootView.Inst.CurrentView).SpawnRepairYardAtFleet("200", null);
 			FleetManagerControllerV2 fleets = null;
@@ -165,7 +161,7 @@ namespace Game.Tests
 			ShipDetailsPanel ship = selector.mHullList.mShipDetails;
 			Assert.True(Until(delegate { return ship.mFleetButton.ButtonEnabled; }), "the ship can't join the fleet");
 			Click(ship.mFleetButton);
-			Assert.True(Until(delegate { return mServer.ReceivedMessages.Contains("base: c 102 e,200,2,313"); }), Log());
+			Assert.True(Until(delegate { return mGame.Server.ReceivedMessages.Contains("base: c 102 e,200,2,313"); }), mGame.Log);
 			Assert.True(Until(delegate { return Ships(details)[2] == "313"; }), "slots: " + string.Join(",", Ships(details)));
 			Assert.Null(UIManager.Inst.GetOpenDialogOfType<HullSelectorController>());
 		}
@@ -182,7 +178,7 @@ namespace Game.Tests
 			Resources.AddAsset("UIAssets/Prefabs/HullSlots/WeaponSlot _BW.prefab", HullSlotPrefab(TBarHelper.SLOT_TYPE.BW));
 			Resources.AddAsset("UIAssets/Prefabs/HullSlots/ArmorSlot.prefab", HullSlotPrefab(TBarHelper.SLOT_TYPE.AM));
 			Resources.AddAsset("UIAssets/Prefabs/HullSlots/ShieldSlot.prefab", HullSlotPrefab(TBarHelper.SLOT_TYPE.HI));
-			Start();
+			mGame.BootToBase();
 
 			RootView.Inst.SpawnRepairYardAtFleetRoot("200");
 			FleetManagerControllerV2 fleets = null;
@@ -194,7 +190,7 @@ namespace Game.Tests
 			ShipDetailsPanel ship = details.mShipStatus;
 			Assert.True(Until(delegate { return ship.mRefitButton.ButtonEnabled; }), "no refit");
 			Click(ship.mRefitButton);
-			Assert.True(Until(delegate { return mServer.ReceivedMessages.Contains("base: c 101 f,310"); }), Log());
+			Assert.True(Until(delegate { return mGame.Server.ReceivedMessages.Contains("base: c 101 f,310"); }), mGame.Log);
 			ShipFactoryDialogController factory = null;
 			Assert.True(Until(delegate { factory = UIManager.Inst.GetOpenDialogOfType<ShipFactoryDialogController>(); return factory != null; }), "no ship factory");
 			HullSlot[] slots = null;
@@ -212,17 +208,17 @@ namespace Game.Tests
 			MultiStateButton refit = Get<MultiStateButton[]>(factory, "mBuildButtons")[0];
 			Click(refit);
 			Frames(5);
-			Assert.DoesNotContain(mServer.ReceivedMessages, m => m.EndsWith(" y,0"));
+			Assert.DoesNotContain(mGame.Server.ReceivedMessages, m => m.EndsWith(" y,0"));
 
 			// a laser into the second weapon slot (picking the slot opens the weapons)
 			Click(slots.First(h => h.SlotId == "BW_01"));
 			Frames(2);
 			ListedItems(factory).First(i => i.Id == "WEA_LASER_01").OnInputChanged(11);
-			Assert.True(Until(delegate { return mServer.ReceivedMessages.Any(m => m.EndsWith(" e,BW_01,WEA_LASER_01")); }), Log());
+			Assert.True(Until(delegate { return mGame.Server.ReceivedMessages.Any(m => m.EndsWith(" e,BW_01,WEA_LASER_01")); }), mGame.Log);
 			Assert.True(Until(delegate { return refit.ButtonEnabled; }), "the refit can't be ordered");
 			Click(refit);
-			string edit = mServer.ReceivedMessages.First(m => m.EndsWith(" e,BW_01,WEA_LASER_01")).Split(' ')[2];
-			Assert.True(Until(delegate { return mServer.ReceivedMessages.Contains("base: c " + edit + " y,0"); }), Log());
+			string edit = mGame.Server.ReceivedMessages.First(m => m.EndsWith(" e,BW_01,WEA_LASER_01")).Split(' ')[2];
+			Assert.True(Until(delegate { return mGame.Server.ReceivedMessages.Contains("base: c " + edit + " y,0"); }), mGame.Log);
 			Assert.Null(UIManager.Inst.GetOpenDialogOfType<ShipFactoryDialogController>());
 		}
 
@@ -237,46 +233,12 @@ namespace Game.Tests
 			return Array.ConvertAll(details.mSlots, s => s.Occupied == null ? null : s.Occupied.Controller.Id);
 		}
 
-		// ---- the start ----
-
-		private void Start()
-		{
-			WhatsNewPrefab(mPrefabs);
-			Assert.True(BootTests.Boot(mServer, delegate { return RootView.Inst.CurrentView is BaseView && !RootView.Inst.LoadingScreen.IsEnabled; }), "no base view");
-			WhatsNewController notes = null;
-			Assert.True(Until(delegate { notes = UIManager.Inst.GetOpenDialogOfType<WhatsNewController>(); return notes != null; }), "no What's new");
-			notes.Close();
-		}
-
-		private static bool Until(Func<bool> condition)
-		{
-			return FrameLoop.RunUntil(condition, FRAME, 600, true);
-		}
-
-		private static void Frames(int count)
-		{
-			FrameLoop.RunUntil(delegate { return false; }, FRAME, count, true);
-		}
-
-		private string Log()
-		{
-			return string.Join(" | ", mServer.ReceivedMessages);
-		}
-
-		private GameObject Prefab(string name)
-		{
-			return Child(mPrefabs, name);
-		}
-
 		// ---- widgets as the prefabs hold them ----
 
-		// PersistentBaseHUD.prefab: the bottom-left corner's prefab (store, ship factory and blueprint buttons) at its anchor.
-		private GameObject HudPrefab()
+		// PersistentBaseHUD.prefab's bottom-left corner (store, ship factory and blueprint buttons).
+		private GameObject BuildButtonsCornerPrefab()
 		{
-			GameObject root = Prefab("PersistentBaseHUD");
-			root.AddComponent<UIWidget>();
-			BaseHudController hud = root.AddComponent<BaseHudController>();
-			GameObject corner = Prefab("BottomLeftCorner");
+			GameObject corner = mGame.Prefab("BottomLeftCorner");
 			DesktopBottomLeftController buttons = corner.AddComponent<DesktopBottomLeftController>();
 			Set(buttons, "mStoreButton", Button(corner, "Store", buttons, "OnStoreButtonPress"));
 			Set(buttons, "mShipFactoryButton", Button(corner, "ShipFactory", buttons, "OnShipFactoryButtonPress"));
@@ -285,21 +247,14 @@ namespace Game.Tests
 			BreadcrumbCounterController count = Child<BreadcrumbCounterController>(corner, "BuildCount");
 			Set(count, "CounterLabel", count.gameObject.AddComponent<UILabel>());
 			Set(buttons, "mBuildBreadcrumb", count);
-			BaseHudController.HUDAnchorPoint point = new BaseHudController.HUDAnchorPoint();
-			point.Label = "BottomLeft";
-			point.Anchor = Child(root, "BottomLeft");
-			point.Prefab = corner;
-			Set(hud, "DesktopAnchorPoints", new[] { point });
-			Set(hud, "MobileAnchorPoints", new[] { point });
-			Set(hud, "TabletAnchorPoints", new[] { point });
-			return root;
+			return corner;
 		}
 
 		// FleetManagerDialogV2.prefab: the fleet tabs, and the selected fleet's details: its six ship slots, its name, and
 		// the fleet and ship tabs with the fleet's status panel (repair, launch, recall) and the selected ship's panel.
 		private GameObject FleetManagerPrefab()
 		{
-			GameObject root = Prefab("FleetManagerDialogV2");
+			GameObject root = mGame.Prefab("FleetManagerDialogV2");
 			root.AddComponent<UIPanel>();
 			FleetManagerControllerV2 dialog = root.AddComponent<FleetManagerControllerV2>();
 			dialog.IsDismissable = true;
@@ -416,7 +371,7 @@ namespace Game.Tests
 		// a fleet's tab: its name and state, bound to the fleet
 		private GameObject FleetTabPrefab()
 		{
-			GameObject root = Prefab("FleetTab");
+			GameObject root = mGame.Prefab("FleetTab");
 			root.AddComponent<UIWidget>();
 			FleetManagerFleetTab tab = root.AddComponent<FleetManagerFleetTab>();
 			tab.mPath = root.AddComponent<ContextPathComponent>();
@@ -436,7 +391,7 @@ namespace Game.Tests
 		// a ship in a fleet's slot
 		private GameObject ShipItemPrefab()
 		{
-			GameObject root = Prefab("ShipItem");
+			GameObject root = mGame.Prefab("ShipItem");
 			root.AddComponent<UIWidget>();
 			ShipItemV2 item = root.AddComponent<ShipItemV2>();
 			item.mContextPath = root.AddComponent<ContextPathComponent>();
@@ -448,7 +403,7 @@ namespace Game.Tests
 		// HullSelectorDialog.prefab: the ships by hull category, the "in fleet" switch, and the selected ship's panel.
 		private GameObject HullSelectorDialogPrefab()
 		{
-			GameObject root = Prefab("HullSelectorDialog");
+			GameObject root = mGame.Prefab("HullSelectorDialog");
 			root.AddComponent<UIPanel>();
 			HullSelectorController dialog = root.AddComponent<HullSelectorController>();
 			// a toggle: the switch changes state, then the button's handler reads it
@@ -476,7 +431,7 @@ namespace Game.Tests
 		// a hull category: its label and the group of its ships
 		private GameObject HullCategoryPrefab()
 		{
-			GameObject root = Prefab("HullCategory");
+			GameObject root = mGame.Prefab("HullCategory");
 			root.AddComponent<UIWidget>();
 			HullCategory category = root.AddComponent<HullCategory>();
 			category.mLabel = Child<UILabel>(root, "Label");
@@ -495,7 +450,7 @@ namespace Game.Tests
 		// a ship's switch: its state, health and fleet
 		private GameObject HullPrefab()
 		{
-			GameObject root = Prefab("Hull");
+			GameObject root = mGame.Prefab("Hull");
 			root.AddComponent<UIWidget>();
 			Hull hull = root.AddComponent<Hull>();
 			Set(hull, "mSelected", Button(root, "Switch", hull, "OnSwitchClicked", "selected", "docked", "dockedanddestroyed", "refitting", "out"));
@@ -512,7 +467,7 @@ namespace Game.Tests
 		// buttons, off until the layout changes.
 		private GameObject ShipFactoryPrefab()
 		{
-			GameObject root = Prefab("ShipFactoryDialog");
+			GameObject root = mGame.Prefab("ShipFactoryDialog");
 			root.AddComponent<UIPanel>();
 			ShipFactoryDialogController dialog = root.AddComponent<ShipFactoryDialogController>();
 			GameObject hull = Child(root, "Hull");
@@ -571,7 +526,7 @@ namespace Game.Tests
 		// an item of the item list (and of a slot)
 		private GameObject EquipItemPrefab()
 		{
-			GameObject root = Prefab("EquipItem");
+			GameObject root = mGame.Prefab("EquipItem");
 			root.AddComponent<UIWidget>();
 			root.AddComponent<BoxCollider>();
 			ItemSlotTypeByContext item = root.AddComponent<ItemSlotTypeByContext>();
@@ -585,7 +540,7 @@ namespace Game.Tests
 		// an item category's button
 		private GameObject CategoryPrefab()
 		{
-			GameObject root = Prefab("Category");
+			GameObject root = mGame.Prefab("Category");
 			root.AddComponent<UIWidget>();
 			Category category = root.AddComponent<Category>();
 			category.mLabel = Child<UILabel>(root, "Label");
@@ -597,7 +552,7 @@ namespace Game.Tests
 		// an item kind's tab (weapons, armor, shields)
 		private GameObject CategoryTabPrefab()
 		{
-			GameObject root = Prefab("CategoryTab");
+			GameObject root = mGame.Prefab("CategoryTab");
 			root.AddComponent<UIWidget>();
 			CategoryFilterTab tab = root.AddComponent<CategoryFilterTab>();
 			tab.mTabType = CategoryFilterTab.CategoryTabType.Label;
@@ -611,7 +566,7 @@ namespace Game.Tests
 		// (HullSlots/...) is loaded in its place
 		private GameObject HullLayoutPrefab(params TBarHelper.SLOT_TYPE[] slotTypes)
 		{
-			GameObject root = Prefab("HullLayout");
+			GameObject root = mGame.Prefab("HullLayout");
 			root.AddComponent<UIWidget>();
 			HullSlotGroup group = root.AddComponent<HullSlotGroup>();
 			group.mContextPath = root.AddComponent<ContextPathComponent>();
@@ -637,7 +592,7 @@ namespace Game.Tests
 		// HullSlots/<kind>.prefab: a slot of one kind
 		private GameObject HullSlotPrefab(TBarHelper.SLOT_TYPE type)
 		{
-			GameObject root = Prefab(type + "Slot");
+			GameObject root = mGame.Prefab(type + "Slot");
 			root.AddComponent<UIWidget>();
 			root.AddComponent<BoxCollider>();
 			HullSlot slot = root.AddComponent<HullSlot>();
@@ -650,7 +605,7 @@ namespace Game.Tests
 		// SFHullSelectorDialog.prefab: the hull switches and the selected hull's stats panel.
 		private GameObject HullSelectorPrefab()
 		{
-			GameObject root = Prefab("SFHullSelectorDialog");
+			GameObject root = mGame.Prefab("SFHullSelectorDialog");
 			root.AddComponent<UIWidget>();
 			ShipFactoryHullSelectorDialogController dialog = root.AddComponent<ShipFactoryHullSelectorDialogController>();
 			dialog.IsDismissable = true;
@@ -684,7 +639,7 @@ namespace Game.Tests
 
 		private GameObject HullSwitchPrefab()
 		{
-			GameObject root = Prefab("HullSwitch");
+			GameObject root = mGame.Prefab("HullSwitch");
 			root.AddComponent<UIWidget>();
 			ContextPathComponent path = root.AddComponent<ContextPathComponent>();
 			ContextSwitch hull = root.AddComponent<ContextSwitch>();

@@ -6,9 +6,9 @@ using Game.UIControllers.WhatsNew;
 using Lib.Engine.Components;
 using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.GameData;
-using Stubs.Server;
 using UnityEngine;
 using Xunit;
+using static Game.Tests.BootedGame;
 
 namespace Game.Tests
 {
@@ -19,26 +19,24 @@ namespace Game.Tests
 	[Collection("Engine")]
 	public class GameTextTests : IDisposable
 	{
-		private const float FRAME_TIME = 1f / 30f;
 		private const string LANGUAGE_POPUP = "UIAssets/Prefabs/PlayerSettingsDialog/SelectLanguagePopup";
+		// the frames a step of these tests waits at the most (the reloads take a while)
+		private const int WAIT = 60 * 30;
 
-		private readonly StandInServer mServer;
-		private readonly GameObject mPrefabs;
+		private readonly BootedGame mGame;
 
 		public GameTextTests()
 		{
-			mServer = BootTests.StartFresh();
+			mGame = new BootedGame();
 			PlayerPrefs.DeleteKey("game.locale");
-			mPrefabs = new GameObject("Prefabs");
-			mPrefabs.SetActive(false);
-			UiScene.PopupPrefabs(mPrefabs);
+			UiScene.PopupPrefabs(mGame.Prefabs);
 			Resources.AddAsset(LANGUAGE_POPUP, LanguagePopupPrefab());
-			UiScene.WhatsNewPrefab(mPrefabs);
+			UiScene.WhatsNewPrefab(mGame.Prefabs);
 		}
 
 		public void Dispose()
 		{
-			BootTests.Stop(mServer);
+			mGame.Dispose();
 			PlayerPrefs.DeleteKey("game.locale");
 			Localization.instance.currentLanguage = null;
 			Config.Inst.Init();
@@ -48,46 +46,46 @@ namespace Game.Tests
 		[Fact]
 		public void DroppedGatewayShowsTheDisconnectionMessageWhoseButtonReconnectsToTheBase()
 		{
-			Boot();
-			int baseViews = Received("base: vb");
+			mGame.BootToBase(WAIT);
+			int baseViews = mGame.Count("base: vb");
 
 			// the gateway drops: GatewayConnection.OnDisconnect reports it with the message-box type "dc"
 			global::Game.Game.Inst.OnCommsDisconnection("OnDisconnect", global::Game.Game.STANDARD_DISCONNECT_MESSAGE);
 			GenericPopupDialogController popup = null;
 			SimpleButton ok = null;
-			Assert.True(Run(delegate { return (ok = UiScene.PopupButton(popup = Popup("dc"), "ok")) != null; }), "no disconnection message");
+			Assert.True(Until(delegate { return (ok = UiScene.PopupButton(popup = Popup("dc"), "ok")) != null; }, WAIT), "no disconnection message");
 			Assert.Equal("Disconnected", popup.HeaderLabel.text);
 			Assert.Equal("The connection to the server was lost.", popup.ContentLabel.GetComponent<UILabel>().text);
 			Assert.Equal("OK", ok.LabelComponent.GetComponent<UILabel>().text);
 
 			UiScene.Click(ok.Button);
-			Assert.True(Run(delegate { return InBaseView() && Received("base: vb") > baseViews; }), "no reconnection; the server received: " + string.Join(" | ", mServer.ReceivedMessages));
+			Assert.True(Until(delegate { return BaseViewUp() && mGame.Count("base: vb") > baseViews; }, WAIT), "no reconnection; the server received: " + mGame.Log);
 			Assert.Null(UIManager.Inst.GetDialogPackageWithTag(RootView.Inst.GetGenericPopupTag("dc")));
 
 			// the idle timeout (600 s, here 2 s): each touch puts it off; after 2 s without one the game closes the
 			// connection with the message-box type "to", whose button reconnects too
-			CloseWhatsNew();
+			CloseWhatsNew(WAIT);
 			UiScene.Set(global::Game.Game.Inst, "GAME_TIMEOUT", 2);
 			for (int i = 0; i < 4; i++)
 			{
 				InputSimulator.SetMousePosition(new Vector3(200, 200, 0));
 				InputSimulator.PressMouseButton(0);
-				FrameLoop.RunUntil(delegate { return false; }, FRAME_TIME, 2, true);
+				Frames(2);
 				InputSimulator.ReleaseMouseButton(0);
-				Assert.False(Run(delegate { return Popup("to") != null; }, 30), "timed out while touched");
+				Assert.False(Until(delegate { return Popup("to") != null; }, 30), "timed out while touched");
 			}
-			Assert.True(Run(delegate { return (ok = UiScene.PopupButton(popup = Popup("to"), "ok")) != null; }), "no timeout message");
+			Assert.True(Until(delegate { return (ok = UiScene.PopupButton(popup = Popup("to"), "ok")) != null; }, WAIT), "no timeout message");
 			Assert.Equal("Welcome back", popup.HeaderLabel.text);
 			Assert.Equal("You were away for a while, so the game closed the connection.", popup.ContentLabel.GetComponent<UILabel>().text);
-			baseViews = Received("base: vb");
+			baseViews = mGame.Count("base: vb");
 			UiScene.Click(ok.Button);
-			Assert.True(Run(delegate { return InBaseView() && Received("base: vb") > baseViews; }), "no reconnection after the timeout");
+			Assert.True(Until(delegate { return BaseViewUp() && mGame.Count("base: vb") > baseViews; }, WAIT), "no reconnection after the timeout");
 		}
 
 		[Fact]
 		public void LanguageChangeIsSavedToTheServerAndTheReloadedGameShowsItsStrings()
 		{
-			Boot();
+			mGame.BootToBase(WAIT);
 			Assert.Equal(new string[] { "QUIT GAME", "Do you want to quit the game?" }, QuitPopupTexts());
 
 			// the settings' language button opens the language popup, which lists the languages whose tables ship
@@ -96,23 +94,23 @@ namespace Game.Tests
 			PlayerSettingsButton languageButton = settings.AddComponent<PlayerSettingsButton>();
 			UiScene.Set(languageButton, "mSetting", PlayerSettingsButton.PLAYER_SETTINGS.language);
 			UiScene.Set(languageButton, "mSettingLabel", current);
-			FrameLoop.RunFrame(FRAME_TIME);
+			FrameLoop.RunFrame(FRAME);
 			Assert.Equal("English", current.text);
 			UiScene.Click(languageButton);
 			RadioButton[] choices = null;
-			Assert.True(Run(delegate { return (choices = UnityEngine.Object.FindObjectsOfType<RadioButton>()).Length == 2; }), "no language popup");
+			Assert.True(Until(delegate { return (choices = UnityEngine.Object.FindObjectsOfType<RadioButton>()).Length == 2; }, WAIT), "no language popup");
 			RadioButton french = Array.Find(choices, delegate(RadioButton r) { return r.Identifier == "fr_FR"; });
 			Assert.Equal("Français", UiScene.Get<UILabel>(french, "mHeading").text);
 
 			// choosing it asks first; the confirmation saves it to the server, whose event reloads the game
 			UiScene.Click(UiScene.Get<UIEventTrigger>(french, "mEvent"));
 			SimpleButton confirm = null;
-			Assert.True(Run(delegate { return (confirm = UiScene.PopupButton(Popup("LOCALE_CONFIRMATION"), "ok")) != null; }), "no confirmation");
+			Assert.True(Until(delegate { return (confirm = UiScene.PopupButton(Popup("LOCALE_CONFIRMATION"), "ok")) != null; }, WAIT), "no confirmation");
 			UiScene.Click(confirm.Button);
-			Assert.True(Run(delegate { return Config.Inst.DEFAULT_LANGUAGE == "fr_FR"; }), "the server's language event did not come");
-			Assert.Contains(mServer.ReceivedMessages, delegate(string m) { return m.Contains("PUT player/language") && m.Contains("\"language\":\"fr_FR\""); });
-			Assert.True(Run(delegate { return InBaseView() && Received("base: vb") > 1; }), "the game did not reload");
-			CloseWhatsNew();
+			Assert.True(Until(delegate { return Config.Inst.DEFAULT_LANGUAGE == "fr_FR"; }, WAIT), "the server's language event did not come");
+			Assert.Contains(mGame.Server.ReceivedMessages, delegate(string m) { return m.Contains("PUT player/language") && m.Contains("\"language\":\"fr_FR\""); });
+			Assert.True(Until(delegate { return BaseViewUp() && mGame.Count("base: vb") > 1; }, WAIT), "the game did not reload");
+			CloseWhatsNew(WAIT);
 
 			Assert.Equal("fr_FR", PlayerPrefs.GetString("game.locale"));
 			Assert.Equal(new string[] { "QUITTER LE JEU", "Voulez-vous quitter le jeu ?" }, QuitPopupTexts());
@@ -121,72 +119,31 @@ namespace Game.Tests
 
 		// ---- the game ----
 
-		// The boot to the base view, and What's new (the server has release notes) closed, as it keeps the popups back.
-		private void Boot()
-		{
-			Assert.True(BootTests.Boot(mServer, InBaseView), "the base view did not come up; the server received: " + string.Join(" | ", mServer.ReceivedMessages));
-			CloseWhatsNew();
-		}
-
-		private static void CloseWhatsNew()
-		{
-			Assert.True(Run(delegate { return UIManager.Inst.GetOpenDialogOfType<WhatsNewController>() != null; }), "What's new did not open");
-			UIManager.Inst.CloseDialogWithTag("WhatsNew");
-		}
-
-		private static bool Run(Func<bool> condition, int frames = 60 * 30)
-		{
-			return FrameLoop.RunUntil(condition, FRAME_TIME, frames, true);
-		}
-
-		private static bool InBaseView()
-		{
-			return RootView.Inst.CurrentView is BaseView && !RootView.Inst.LoadingScreen.IsEnabled;
-		}
-
-		private int Received(string prefix)
-		{
-			return Array.FindAll(mServer.ReceivedMessages, delegate(string m) { return m.StartsWith(prefix, StringComparison.Ordinal); }).Length;
-		}
-
 		// The quit popup's title and question, as the back button opens it; its cancel button closes it again.
 		private static string[] QuitPopupTexts()
 		{
 			RootView.Inst.SpawnQuitGamePopup();
 			GenericPopupDialogController popup = null;
 			SimpleButton cancel = null;
-			Assert.True(Run(delegate { return (cancel = UiScene.PopupButton(popup = Popup("quitgame"), "cancel")) != null; }), "no quit popup");
+			Assert.True(Until(delegate { return (cancel = UiScene.PopupButton(popup = Popup("quitgame"), "cancel")) != null; }, WAIT), "no quit popup");
 			string[] texts = { popup.HeaderLabel.text, popup.ContentLabel.GetComponent<UILabel>().text };
 			UiScene.Click(cancel.Button);
-			Assert.True(Run(delegate { return Popup("quitgame") == null; }), "the quit popup stayed");
+			Assert.True(Until(delegate { return Popup("quitgame") == null; }, WAIT), "the quit popup stayed");
 			return texts;
-		}
-
-		private static GenericPopupDialogController Popup(string tag)
-		{
-			DialogPackage package = UIManager.Inst.GetDialogPackageWithTag(RootView.Inst.GetGenericPopupTag(tag));
-			return package == null ? null : package.Dialog as GenericPopupDialogController;
 		}
 
 		// ---- prefabs, shaped as the game's ----
 
-		private GameObject Prefab(string name)
-		{
-			GameObject go = new GameObject(name);
-			go.transform.parent = mPrefabs.transform;
-			return go;
-		}
-
 		// SelectLanguagePopup.prefab: the radio list (a radio button per language in its table) and the loading panel.
 		private GameObject LanguagePopupPrefab()
 		{
-			GameObject radio = Prefab("RadioButton");
+			GameObject radio = mGame.Prefab("RadioButton");
 			RadioButton radioButton = radio.AddComponent<RadioButton>();
 			UiScene.Set(radioButton, "mHeading", UiScene.Child<UILabel>(radio, "Heading"));
 			UiScene.Set(radioButton, "mButton", UiScene.Button(radio, "Button", null, null, "selected"));
 			UiScene.Set(radioButton, "mEvent", radio.AddComponent<UIEventTrigger>());
 
-			GameObject go = Prefab("SelectLanguagePopup");
+			GameObject go = mGame.Prefab("SelectLanguagePopup");
 			go.AddComponent<UIPanel>();
 			SelectLanguagePopup popup = go.AddComponent<SelectLanguagePopup>();
 			GameObject list = UiScene.Child(go, "Languages");

@@ -8,15 +8,14 @@ using Game.UIControllers.Common;
 using Game.UIControllers.Common.MultiStateButton;
 using Game.UIControllers.ContextMenu;
 using Game.UIControllers.ContextMenu.Components;
-using Game.UIControllers.PersistentBaseHUD;
 using Game.UIControllers.WhatsNew;
 using Lib.Engine.Components;
 using Lib.Engine.Components.GUI;
 using Lib.Engine.Entity.UI.UIManagement;
-using Stubs.Server;
 using UIControllers.PersistentBaseHUD.Components.Desktop;
 using UnityEngine;
 using Xunit;
+using static Game.Tests.BootedGame;
 using static Game.Tests.UiScene;
 
 namespace Game.Tests
@@ -28,26 +27,22 @@ namespace Game.Tests
 	[Collection("Engine")]
 	public class MapTests : IDisposable
 	{
-		private const float FRAME = 1f / 30f;
 		private const string CONTEXT_MENU_PATH = "UIAssets/Prefabs/UI/ContextMenu/ContextMenu.prefab";
 
-		private readonly StandInServer mServer;
-		private readonly GameObject mPrefabs;
+		private readonly BootedGame mGame;
 		private DesktopBottomRightController mViewButtons;
 
 		public MapTests()
 		{
-			mServer = BootTests.StartFresh();
-			mPrefabs = new GameObject("Prefabs");
-			mPrefabs.SetActive(false);
-			Resources.AddAsset("UIAssets/Prefabs/UI/HUD/PersistentBaseHUD/PersistentBaseHUD.prefab", HudPrefab());
+			mGame = new BootedGame();
+			HudPrefab(mGame.Prefabs, TopCentreCornerPrefab(), ViewButtonsCornerPrefab());
 			Resources.AddAsset("GameAssets/GlobalParamsPrefab", GlobalParamsPrefab());
-			WhatsNewPrefab(mPrefabs);
+			WhatsNewPrefab(mGame.Prefabs);
 		}
 
 		public void Dispose()
 		{
-			BootTests.Stop(mServer);
+			mGame.Dispose();
 		}
 
 		// The HUD's Sector button opens the home sector with the server's star, two planets and warp gate drawn, and the
@@ -66,7 +61,7 @@ namespace Game.Tests
 			Press("Sector");
 			Frames(10);
 			Assert.Same(sector, RootView.Inst.CurrentView);
-			Assert.Single(Array.FindAll(mServer.ReceivedMessages, m => m == "sector: 100 n 100"));
+			Assert.Single(Array.FindAll(mGame.Server.ReceivedMessages, m => m == "sector: 100 n 100"));
 
 			Press("Planet");
 			PlanetView planet = OpenedPlanet();
@@ -99,7 +94,7 @@ namespace Game.Tests
 			Assert.Equal(new[] { "Info", "Manage_Fleet", "Recall" }, Buttons(menu));
 			Tap(planet, new Vector2(600, 450));
 			Click(MenuButton(menu, "Move"));
-			Assert.True(Until(delegate { return Sent("101 c 101004 m,") != null; }), mServer.ReceivedMessages.Length + " messages");
+			Assert.True(Until(delegate { return Sent("101 c 101004 m,") != null; }), mGame.Server.ReceivedMessages.Length + " messages");
 			string[] move = Sent("101 c 101004 m,").Split(' ', ',');
 			Vector2 to = new Vector2(int.Parse(move[5]), int.Parse(move[6]));
 			Assert.True(Vector2.Distance(to, new Vector2(600, 450)) < 10f, "sent to " + to);
@@ -127,7 +122,7 @@ namespace Game.Tests
 
 			Drag(planet, new Vector2(420, 320), new Vector2(430, 305));
 			Assert.Equal("108", FleetManager.Inst.CurrentSelectedFleet.Id);
-			Assert.True(Until(delegate { return Sent("101 c 101004 m,") != null; }), "no move: " + string.Join(" | ", mServer.ReceivedMessages));
+			Assert.True(Until(delegate { return Sent("101 c 101004 m,") != null; }), "no move: " + mGame.Log);
 			string[] move = Sent("101 c 101004 m,").Split(' ', ',');
 			Assert.True(Vector2.Distance(new Vector2(int.Parse(move[5]), int.Parse(move[6])), new Vector2(430, 305)) < 2f, "moved to " + move[5] + "," + move[6]);
 			Assert.Equal(MetaActionNode.INPUT_STATE.Normal, node.InputState);
@@ -135,7 +130,7 @@ namespace Game.Tests
 			global::Game.Controllers.Meta.MetaFleetController fleet = FleetManager.Inst.CurrentSelectedFleet.MetaFleet;
 			Assert.True(Until(delegate { return Vector2.Distance(fleet.Pos, new Vector2(430, 305)) < 1f; }), "the fleet did not arrive: " + fleet.Pos);
 			Drag(planet, fleet.Pos, new Vector2(411, 331));
-			Assert.True(Until(delegate { return Sent("101 c 101004 a,101006,f") != null; }), "no attack: " + string.Join(" | ", mServer.ReceivedMessages));
+			Assert.True(Until(delegate { return Sent("101 c 101004 a,101006,f") != null; }), "no attack: " + mGame.Log);
 			Assert.Equal("101006", ((MetaObject)node.TrackingEntity).GetMetaObjectController.Id);
 		}
 
@@ -206,7 +201,7 @@ namespace Game.Tests
 		public void TheMapsMenusWarpTheFleetAndRefuseAnAttackAboveItsLevel()
 		{
 			Resources.AddAsset(CONTEXT_MENU_PATH, ContextMenuPrefab());
-			PopupPrefabs(mPrefabs);
+			PopupPrefabs(mGame.Prefabs);
 			PlanetView planet = BootToPlanet();
 			ContextMenuController menu = null;
 			Assert.True(Until(delegate { menu = RootView.Inst.ContextMenu; return menu != null; }), "no context menu");
@@ -223,13 +218,13 @@ namespace Game.Tests
 			Click(MenuButton(menu, "Warp"));
 			global::Game.Controllers.Meta.MetaFleetController fleet = FleetManager.Inst.CurrentSelectedFleet.MetaFleet;
 			Assert.True(Until(delegate { return Vector2.Distance(fleet.Pos, new Vector2(600, 450)) < 10f; }), "the fleet did not warp: " + fleet.Pos);
-			Assert.Single(Array.FindAll(mServer.ReceivedMessages, m => m.StartsWith("sector: 101 c 101004 w,", StringComparison.Ordinal)));
+			Assert.Single(Array.FindAll(mGame.Server.ReceivedMessages, m => m.StartsWith("sector: 101 c 101004 w,", StringComparison.Ordinal)));
 			Tap(planet, new Vector2(720, 520));
 			Assert.False(MenuButton(menu, "Warp").IsEnabled);
 			Assert.Contains("Warp drive cooling down", Array.ConvertAll(menu.PanelInfo.GetComponentsInChildren<ContextLabelComponent>(true), l => l.GetText()));
 			Click(MenuButton(menu, "Warp"));
 			Frames(10);
-			Assert.Single(Array.FindAll(mServer.ReceivedMessages, m => m.StartsWith("sector: 101 c 101004 w,", StringComparison.Ordinal)));
+			Assert.Single(Array.FindAll(mGame.Server.ReceivedMessages, m => m.StartsWith("sector: 101 c 101004 w,", StringComparison.Ordinal)));
 			Assert.Null(Sent("101 c 101004 a,"));
 		}
 
@@ -237,10 +232,7 @@ namespace Game.Tests
 
 		private void BootToHud()
 		{
-			Assert.True(BootTests.Boot(mServer, delegate { return RootView.Inst.CurrentView is BaseView && !RootView.Inst.LoadingScreen.IsEnabled; }), "no base view");
-			WhatsNewController notes = null;
-			Assert.True(Until(delegate { notes = UIManager.Inst.GetOpenDialogOfType<WhatsNewController>(); return notes != null; }), "no What's new");
-			notes.Close();
+			mGame.BootToBase();
 			Assert.True(Until(delegate { mViewButtons = UnityEngine.Object.FindObjectOfType<DesktopBottomRightController>(); return mViewButtons != null; }), "no HUD");
 		}
 
@@ -324,7 +316,7 @@ namespace Game.Tests
 
 		private string Sent(string prefix)
 		{
-			return Array.Find(mServer.ReceivedMessages, m => m.StartsWith("sector: " + prefix, StringComparison.Ordinal));
+			return Array.Find(mGame.Server.ReceivedMessages, m => m.StartsWith("sector: " + prefix, StringComparison.Ordinal));
 		}
 
 		// the context menu's buttons, in the order they were added
@@ -351,16 +343,6 @@ namespace Game.Tests
 				}
 			}
 			throw new InvalidOperationException("no " + type + " in " + string.Join(",", Buttons(menu)));
-		}
-
-		private static void Frames(int count)
-		{
-			FrameLoop.RunUntil(delegate { return false; }, FRAME, count, true);
-		}
-
-		private static bool Until(Func<bool> condition, int frames = 600)
-		{
-			return FrameLoop.RunUntil(condition, FRAME, frames, true);
 		}
 
 		// the map's objects in the order the server sent them, each with the entity drawn for it (when it has its display
@@ -394,22 +376,20 @@ namespace Game.Tests
 
 		// ---- engine assets: the prefabs the maps load ----
 
-		private GameObject Prefab(string name)
+		// PersistentBaseHUD.prefab's top centre: the map's coordinates and name.
+		private GameObject TopCentreCornerPrefab()
 		{
-			return Child(mPrefabs, name);
-		}
-
-		// PersistentBaseHUD.prefab: the top centre (the map's coordinates and name) and the bottom right (the view buttons).
-		private GameObject HudPrefab()
-		{
-			GameObject root = Prefab("PersistentBaseHUD");
-			root.AddComponent<UIWidget>();
-			BaseHudController hud = root.AddComponent<BaseHudController>();
-			GameObject topCentre = Prefab("TopCentreCorner");
+			GameObject topCentre = mGame.Prefab("TopCentreCorner");
 			DesktopTopCentreController centre = topCentre.AddComponent<DesktopTopCentreController>();
 			centre.CoordinatesLabel = Child<UILabel>(topCentre, "Coordinates");
 			centre.LocationLabel = Child<UILabel>(topCentre, "Location");
-			GameObject bottomRight = Prefab("BottomRightCorner");
+			return topCentre;
+		}
+
+		// PersistentBaseHUD.prefab's bottom right: the view buttons.
+		private GameObject ViewButtonsCornerPrefab()
+		{
+			GameObject bottomRight = mGame.Prefab("BottomRightCorner");
 			DesktopBottomRightController views = bottomRight.AddComponent<DesktopBottomRightController>();
 			Set(views, "BaseButton", Button(bottomRight, "Base", views, "OnBaseButtonPress", "active"));
 			Set(views, "PlanetButton", Button(bottomRight, "Planet", views, "OnPlanetButtonPress", "active"));
@@ -417,20 +397,14 @@ namespace Game.Tests
 			GameObject tooltip = Child(bottomRight, "Tooltip");
 			tooltip.AddComponent<UILabel>();
 			Set(views, "mTooltipLabel", tooltip.AddComponent<TypeWriterTextComponent>());
-			BaseHudController.HUDAnchorPoint[] points = new BaseHudController.HUDAnchorPoint[2];
-			points[0] = new BaseHudController.HUDAnchorPoint { Label = "TopCentre", Anchor = Child(root, "TopCentre"), Prefab = topCentre };
-			points[1] = new BaseHudController.HUDAnchorPoint { Label = "BottomRight", Anchor = Child(root, "BottomRight"), Prefab = bottomRight };
-			Set(hud, "DesktopAnchorPoints", points);
-			Set(hud, "MobileAnchorPoints", points);
-			Set(hud, "TabletAnchorPoints", points);
-			return root;
+			return bottomRight;
 		}
 
 		// ContextMenu.prefab: the title, the floating label with its target sprite, the button pools (a button per
 		// ContextButton state, four slots), the info and process panels, the button names.
 		private GameObject ContextMenuPrefab()
 		{
-			GameObject root = Prefab("ContextMenu");
+			GameObject root = mGame.Prefab("ContextMenu");
 			root.AddComponent<UIWidget>();
 			ContextMenuController menu = root.AddComponent<ContextMenuController>();
 			menu.MenuRoot = Child(root, "MenuRoot");
@@ -485,7 +459,7 @@ namespace Game.Tests
 		private GameObject MenuButtonPrefab(string name)
 		{
 			string[] states = Enum.GetNames(typeof(ContextMenuController.ContextButton));
-			MultiStateButton state = Button(mPrefabs, name, null, null, Array.ConvertAll(states, s => s.ToLower()));
+			MultiStateButton state = Button(mGame.Prefabs, name, null, null, Array.ConvertAll(states, s => s.ToLower()));
 			state.gameObject.AddComponent<UIWidget>();
 			state.gameObject.AddComponent<ContextBindDispatchComponent>();
 			ContextMenuButton button = state.gameObject.AddComponent<ContextMenuButton>();
@@ -506,7 +480,7 @@ namespace Game.Tests
 		// MultiSelectMenu.prefab: the grid of buttons over its stretched background.
 		private GameObject MultiSelectMenuPrefab()
 		{
-			GameObject root = Prefab("MultiSelectMenu");
+			GameObject root = mGame.Prefab("MultiSelectMenu");
 			root.AddComponent<UIWidget>();
 			MultiObjectSelectController menu = root.AddComponent<MultiObjectSelectController>();
 			Set(menu, "mButtonGrid", Child<UIGrid>(root, "Grid"));
@@ -517,7 +491,7 @@ namespace Game.Tests
 		// GenericBlueButtonThin.prefab: a button with its label bound to the context.
 		private GameObject ThinButtonPrefab()
 		{
-			MultiStateButton state = Button(mPrefabs, "GenericBlueButtonThin", null, null, "disabled");
+			MultiStateButton state = Button(mGame.Prefabs, "GenericBlueButtonThin", null, null, "disabled");
 			SimpleButton button = state.gameObject.AddComponent<SimpleButton>();
 			button.Button = state;
 			button.PathComponent = state.gameObject.AddComponent<ContextPathComponent>();
@@ -528,7 +502,7 @@ namespace Game.Tests
 		// FleetEffects.prefab: the selection rectangle.
 		private GameObject FleetEffectsPrefab()
 		{
-			GameObject root = Prefab("FleetEffects");
+			GameObject root = mGame.Prefab("FleetEffects");
 			root.AddComponent<UIWidget>();
 			root.AddComponent<FleetEffectsController>().SelectionRectangle = Child<UISprite>(root, "Selection");
 			return root;
@@ -537,7 +511,7 @@ namespace Game.Tests
 		// MetaActionNode.prefab: the node's sprite (move, attack or action icon).
 		private GameObject ActionNodePrefab()
 		{
-			GameObject root = Prefab("MetaActionNode");
+			GameObject root = mGame.Prefab("MetaActionNode");
 			root.AddComponent<UIWidget>();
 			root.AddComponent<MetaActionNode>().NodeSprite = Child<UISprite>(root, "Icon");
 			return root;
@@ -546,7 +520,7 @@ namespace Game.Tests
 		// GlobalParamsPrefab: the planet database the maps draw their star, planets and warp gate from.
 		private GameObject GlobalParamsPrefab()
 		{
-			GameObject root = Prefab("GlobalParams");
+			GameObject root = mGame.Prefab("GlobalParams");
 			global::Game.GlobalParams globals = root.AddComponent<global::Game.GlobalParams>();
 			globals.PlanetDatabase = new global::Game.GlobalParams.PlanetDatabaseParams();
 			globals.PlanetDatabase.Planets = new[]

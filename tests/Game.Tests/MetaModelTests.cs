@@ -10,9 +10,9 @@ using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Core.Process;
 using Lib.Engine.Event;
 using Lib.Engine.GameData;
-using Stubs.Server;
 using UnityEngine;
 using Xunit;
+using static Game.Tests.BootedGame;
 
 namespace Game.Tests
 {
@@ -32,14 +32,14 @@ namespace Game.Tests
 			}
 		}
 
-		private StandInServer mServer;
+		private BootedGame mGame;
 
 		public void Dispose()
 		{
 			Context.Root.ClearData(ROOT);
-			if (mServer != null)
+			if (mGame != null)
 			{
-				BootTests.Stop(mServer);
+				mGame.Dispose();
 			}
 		}
 
@@ -101,16 +101,12 @@ namespace Game.Tests
 		[Fact]
 		public void TheFleetManagerJoinsTheBasesFleetsToTheirMetaFleetsAndEscorts()
 		{
-			mServer = BootTests.StartFresh();
-			GameObject prefabs = new GameObject("Prefabs");
-			prefabs.SetActive(false);
-			UiScene.PopupPrefabs(prefabs);
-			UiScene.WhatsNewPrefab(prefabs);
-			Assert.True(BootTests.Boot(mServer, delegate { return RootView.Inst.CurrentView is BaseView; }), "no base view");
+			mGame = new BootedGame();
+			UiScene.PopupPrefabs(mGame.Prefabs);
+			UiScene.WhatsNewPrefab(mGame.Prefabs);
+			Assert.True(mGame.Boot(delegate { return RootView.Inst.CurrentView is BaseView; }), "no base view");
 			// the boot's What's new, closed as the player closes it
-			WhatsNewController notes = null;
-			Assert.True(Until(delegate { notes = UIManager.Inst.GetOpenDialogOfType<WhatsNewController>(); return notes != null; }), "no What's new");
-			notes.Close();
+			CloseWhatsNew();
 			ProxyFleet first = null;
 			ProxyFleet second = null;
 			Assert.True(Until(delegate
@@ -143,18 +139,13 @@ namespace Game.Tests
 			Assert.Equal(1, (int)first.CurrentContext["escort.isTarget"]);
 			Assert.Equal(0, (int)second.CurrentContext["escort.isTarget"]);
 			Assert.Equal("normal_escort", first.GetCurrentContextMenuState());
-			Assert.Single(Array.FindAll(mServer.ReceivedMessages, m => m.StartsWith("sector: 101 c 101007 e,", StringComparison.Ordinal)));
+			Assert.Single(Array.FindAll(mGame.Server.ReceivedMessages, m => m.StartsWith("sector: 101 c 101007 e,", StringComparison.Ordinal)));
 
 			FleetManager.Inst.OnContextMenuClick(first, ContextMenuController.ContextButton.Recall);
 			Assert.True(Until(delegate { return first.MetaFleet == null && first.BaseFleet.MetaId == 0; }), "fleet 108 did not dock");
 			Assert.Equal("docked", first.GetSimpleState());
 			Assert.Null(planet.FindObj("101004"));
 			Assert.Equal("101007", second.MetaFleet.Id);
-		}
-
-		private static bool Until(Func<bool> condition)
-		{
-			return FrameLoop.RunUntil(condition, 1f / 30f, 600, true);
 		}
 	}
 }

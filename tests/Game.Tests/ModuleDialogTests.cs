@@ -19,9 +19,9 @@ using Game.UIControllers.WhatsNew;
 using Lib.Engine.Components;
 using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.Event;
-using Stubs.Server;
 using UnityEngine;
 using Xunit;
+using static Game.Tests.BootedGame;
 using static Game.Tests.UiScene;
 
 namespace Game.Tests
@@ -31,22 +31,20 @@ namespace Game.Tests
 	[Collection("Engine")]
 	public class ModuleDialogTests : IDisposable
 	{
-		private const float FRAME = 1f / 30f;
+		// the frames a step of these tests waits at the most
+		private const int WAIT = 300;
 
-		private readonly StandInServer mServer;
-		private readonly GameObject mPrefabs;
+		private readonly BootedGame mGame;
 
 		public ModuleDialogTests()
 		{
-			mServer = BootTests.StartFresh();
-			mPrefabs = new GameObject("Prefabs");
-			mPrefabs.SetActive(false);
-			WhatsNewPrefab(mPrefabs);
+			mGame = new BootedGame();
+			WhatsNewPrefab(mGame.Prefabs);
 		}
 
 		public void Dispose()
 		{
-			BootTests.Stop(mServer);
+			mGame.Dispose();
 		}
 
 		// The fleet manager's scrap asks the server for a ship's recycle data ("rd"); its answer opens the scrap
@@ -55,8 +53,8 @@ namespace Game.Tests
 		[Fact]
 		public void ScrapShipConfirmationScrapsShipsAfterTheRefundWarning()
 		{
-			PopupPrefabs(mPrefabs, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", "UIAssets/Prefabs/UI/Popups/ScrapShipConfirmationDialog.prefab");
-			BaseView view = Boot();
+			PopupPrefabs(mGame.Prefabs, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", "UIAssets/Prefabs/UI/Popups/ScrapShipConfirmationDialog.prefab");
+			BaseView view = mGame.BootToBase(WAIT);
 
 			RootView.Inst.BaseComms.RecycleRequest("313");
 			GenericPopupDialogController popup = NextPopup(null);
@@ -65,7 +63,7 @@ namespace Game.Tests
 			RootView.Inst.BaseComms.RecycleRequest("313");
 			popup = NextPopup(popup);
 			PopupButton(popup, "ok");
-			Assert.True(Until(delegate { return Received("base: c 313 r"); }), Log());
+			Assert.True(Until(delegate { return Received("base: c 313 r"); }, WAIT), mGame.Log);
 			Assert.Null(view.Controller.FindObj("313"));
 
 			RootView.Inst.BaseComms.RecycleRequest("311");
@@ -75,7 +73,7 @@ namespace Game.Tests
 			Assert.Same(warning, UIManager.Inst.GetDialogPackageWithTag(RootView.Inst.GetGenericPopupTag("scraprefundloss")).Dialog);
 			Assert.False(Received("base: c 311 r"));
 			PopupButton(warning, "ok");
-			Assert.True(Until(delegate { return Received("base: c 311 r"); }), Log());
+			Assert.True(Until(delegate { return Received("base: c 311 r"); }, WAIT), mGame.Log);
 			Assert.Null(view.Controller.FindObj("311"));
 		}
 
@@ -87,34 +85,34 @@ namespace Game.Tests
 		public void ManageModuleDialogEquipsTheTurret()
 		{
 			ManagePrefabs();
-			BaseView view = Boot();
+			BaseView view = mGame.BootToBase(WAIT);
 
 			view.OnContextMenuClick(view.Controller.FindObj("135"), ContextMenuController.ContextButton.Manage);
-			ManageModuleV2Controller dialog = OpenDialog<ManageModuleV2Controller>(null);
+			ManageModuleV2Controller dialog = OpenDialog<ManageModuleV2Controller>(null, WAIT);
 			HullSlot[] slots = null;
-			Assert.True(Until(delegate { slots = dialog.GetComponentsInChildren<HullSlot>(); return slots.Length == 2; }), "no turret slots");
+			Assert.True(Until(delegate { slots = dialog.GetComponentsInChildren<HullSlot>(); return slots.Length == 2; }, WAIT), "no turret slots");
 			EditModuleController edit = view.Controller.FindFirstObj<EditModuleController>();
-			Assert.Contains("base: c 135 e", mServer.ReceivedMessages);
+			Assert.Contains("base: c 135 e", mGame.Server.ReceivedMessages);
 			Assert.Equal(new[] { "DC_00", "DC_01" }, Array.ConvertAll(slots, h => h.SlotId));
 			ItemSlotTypeByContext[] items = dialog.transform.Find("TBar/Items/Grid").GetComponentsInChildren<ItemSlotTypeByContext>();
 			Assert.Equal(new[] { "MOD_WEA_LASER_01", "MOD_WEA_LASER_02" }, Array.ConvertAll(items, i => i.Id));
 			MultiStateButton build = dialog.transform.Find("Build").GetComponent<MultiStateButton>();
-			Assert.True(Until(delegate { return !build.ButtonEnabled; }), "the build is enabled with nothing changed");
+			Assert.True(Until(delegate { return !build.ButtonEnabled; }, WAIT), "the build is enabled with nothing changed");
 
 			Click(slots[1]);
 			DoubleTap(items[1]);
 			// a third of a second passes
 			Until(delegate { return false; }, 10);
-			Assert.DoesNotContain(mServer.ReceivedMessages, m => m.StartsWith("base: c " + edit.Id + " e,", StringComparison.Ordinal));
+			Assert.DoesNotContain(mGame.Server.ReceivedMessages, m => m.StartsWith("base: c " + edit.Id + " e,", StringComparison.Ordinal));
 			DoubleTap(items[0]);
-			Assert.True(Until(delegate { return edit.GetComponentInSlot("DC_01") != null; }), Log());
-			Assert.Contains("base: c " + edit.Id + " e,DC_01,MOD_WEA_LASER_01", mServer.ReceivedMessages);
+			Assert.True(Until(delegate { return edit.GetComponentInSlot("DC_01") != null; }, WAIT), mGame.Log);
+			Assert.Contains("base: c " + edit.Id + " e,DC_01,MOD_WEA_LASER_01", mGame.Server.ReceivedMessages);
 			Assert.Equal("MOD_WEA_LASER_01", ((ItemSlotTypeByContext)slots[1].Occupied).Id);
 			Assert.Null(slots[0].Occupied);
-			Assert.True(Until(delegate { return build.ButtonEnabled; }), "the build is not enabled");
+			Assert.True(Until(delegate { return build.ButtonEnabled; }, WAIT), "the build is not enabled");
 
 			Click(build);
-			Assert.True(Until(delegate { return Received("base: c " + edit.Id + " y,0"); }), Log());
+			Assert.True(Until(delegate { return Received("base: c " + edit.Id + " y,0"); }, WAIT), mGame.Log);
 			Assert.Null(UIManager.Inst.GetOpenDialogOfType<ManageModuleV2Controller>());
 		}
 
@@ -124,22 +122,22 @@ namespace Game.Tests
 		public void UpgradeModuleDialogUpgradesTheOreMine()
 		{
 			UpgradePrefab();
-			BaseView view = Boot();
+			BaseView view = mGame.BootToBase(WAIT);
 
 			view.OnContextMenuClick(view.Controller.FindObj("103"), ContextMenuController.ContextButton.Upgrade);
-			UpgradeModuleController lab = OpenDialog<UpgradeModuleController>(null);
+			UpgradeModuleController lab = OpenDialog<UpgradeModuleController>(null, WAIT);
 			Assert.True(lab.MaxUpgradeContainer.activeSelf && !lab.CanUpgradeContainer.activeSelf, "the lab offers an upgrade");
 			Click(lab.transform.Find("Close").GetComponent<MultiStateButton>());
 			ModuleController mine = (ModuleController)view.Controller.FindObj("134");
 			view.OnContextMenuClick(mine, ContextMenuController.ContextButton.Upgrade);
-			UpgradeModuleController upgrade = OpenDialog<UpgradeModuleController>(lab);
+			UpgradeModuleController upgrade = OpenDialog<UpgradeModuleController>(lab, WAIT);
 			Assert.True(upgrade.CanUpgradeContainer.activeSelf && !upgrade.MaxUpgradeContainer.activeSelf, "the ore mine offers no upgrade");
 			UILabel name = upgrade.transform.Find("Name").GetComponent<UILabel>();
-			Assert.True(Until(delegate { return name.text == "Ore Mine 2"; }), "the next level shown: '" + name.text + "'");
+			Assert.True(Until(delegate { return name.text == "Ore Mine 2"; }, WAIT), "the next level shown: '" + name.text + "'");
 
 			Click(upgrade.CanUpgradeContainer.GetComponentInChildren<MultiStateButton>());
-			Assert.True(Until(delegate { return mine.GetCurrentStateTag() == "upgrade"; }), Log());
-			Assert.Contains("base: c 134 u", mServer.ReceivedMessages);
+			Assert.True(Until(delegate { return mine.GetCurrentStateTag() == "upgrade"; }, WAIT), mGame.Log);
+			Assert.Contains("base: c 134 u", mGame.Server.ReceivedMessages);
 			Assert.Null(UIManager.Inst.GetOpenDialogOfType<UpgradeModuleController>());
 		}
 
@@ -151,12 +149,12 @@ namespace Game.Tests
 		{
 			UpgradePrefab();
 			RecyclePrefab();
-			PopupPrefabs(mPrefabs, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab");
-			BaseView view = Boot();
+			PopupPrefabs(mGame.Prefabs, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab");
+			BaseView view = mGame.BootToBase(WAIT);
 
 			RecycleModuleController recycle = OpenRecycle(view, "134", null);
 			Click(recycle.transform.Find("Recycle").GetComponent<MultiStateButton>());
-			Assert.True(Until(delegate { return Received("base: c 134 r"); }), Log());
+			Assert.True(Until(delegate { return Received("base: c 134 r"); }, WAIT), mGame.Log);
 			Assert.Null(view.Controller.FindObj("134"));
 			Assert.Null(UIManager.Inst.GetOpenDialogOfType<GenericPopupDialogController>());
 
@@ -166,7 +164,7 @@ namespace Game.Tests
 			Assert.Same(warning, UIManager.Inst.GetDialogPackageWithTag(RootView.Inst.GetGenericPopupTag("scraprefundloss")).Dialog);
 			Assert.False(Received("base: c 102 r"));
 			PopupButton(warning, "ok");
-			Assert.True(Until(delegate { return Received("base: c 102 r"); }), Log());
+			Assert.True(Until(delegate { return Received("base: c 102 r"); }, WAIT), mGame.Log);
 			Assert.Null(view.Controller.FindObj("102"));
 		}
 
@@ -177,13 +175,13 @@ namespace Game.Tests
 		public void CancelProcessDialogCancelsTheResearchAndTheUpgrade()
 		{
 			CancelPrefab();
-			PopupPrefabs(mPrefabs);
-			BaseView view = Boot();
+			PopupPrefabs(mGame.Prefabs);
+			BaseView view = mGame.BootToBase(WAIT);
 			ModuleController lab = (ModuleController)view.Controller.FindObj("103");
 			ModuleController mine = (ModuleController)view.Controller.FindObj("134");
 			RootView.Inst.BaseComms.BuildVia("103", "RES_WEA_LASER_01", false);
 			RootView.Inst.BaseComms.Upgrade("134", false);
-			Assert.True(Until(delegate { return lab.GetCurrentStateTag() == "research" && mine.GetCurrentStateTag() == "upgrade"; }), Log());
+			Assert.True(Until(delegate { return lab.GetCurrentStateTag() == "research" && mine.GetCurrentStateTag() == "upgrade"; }, WAIT), mGame.Log);
 
 			view.OnContextMenuClick(lab, ContextMenuController.ContextButton.Cancel);
 			CancelProcessConfirmationDialogController dialog = (CancelProcessConfirmationDialogController)NextPopup(null);
@@ -192,10 +190,10 @@ namespace Game.Tests
 			view.OnContextMenuClick(lab, ContextMenuController.ContextButton.Cancel);
 			dialog = (CancelProcessConfirmationDialogController)NextPopup(dialog);
 			Assert.Equal("research", lab.GetCurrentStateTag());
-			Assert.DoesNotContain("base: c 103 c,research", mServer.ReceivedMessages);
+			Assert.DoesNotContain("base: c 103 c,research", mGame.Server.ReceivedMessages);
 			PopupButton(dialog, "yes");
-			Assert.True(Until(delegate { return lab.GetCurrentStateTag() == "idle"; }), Log());
-			Assert.Contains("base: c 103 c,research", mServer.ReceivedMessages);
+			Assert.True(Until(delegate { return lab.GetCurrentStateTag() == "idle"; }, WAIT), mGame.Log);
+			Assert.Contains("base: c 103 c,research", mGame.Server.ReceivedMessages);
 
 			// a minute passes
 			FrameLoop.RunFrame(61f);
@@ -203,37 +201,22 @@ namespace Game.Tests
 			dialog = (CancelProcessConfirmationDialogController)NextPopup(dialog);
 			Assert.True(dialog.NoRefundContainer.activeSelf && !dialog.RefundContainer.activeSelf, "a full refund offered after its time");
 			PopupButton(dialog, "yes");
-			Assert.True(Until(delegate { return mine.GetCurrentStateTag() == "idle"; }), Log());
-			Assert.Contains("base: c 134 c,upgrade", mServer.ReceivedMessages);
+			Assert.True(Until(delegate { return mine.GetCurrentStateTag() == "idle"; }, WAIT), mGame.Log);
+			Assert.Contains("base: c 134 c,upgrade", mGame.Server.ReceivedMessages);
 		}
 
 		private RecycleModuleController OpenRecycle(BaseView view, string moduleId, RecycleModuleController previous)
 		{
 			view.OnContextMenuClick(view.Controller.FindObj(moduleId), ContextMenuController.ContextButton.Upgrade);
-			UpgradeModuleController upgrade = OpenDialog<UpgradeModuleController>(null);
+			UpgradeModuleController upgrade = OpenDialog<UpgradeModuleController>(null, WAIT);
 			Click(upgrade.transform.Find("Recycle").GetComponent<MultiStateButton>());
 			// the recycle dialog opens on the upgrade dialog's layer once that one is closed
-			Assert.True(Until(delegate { return Received("base: c " + moduleId + " rd"); }), Log());
+			Assert.True(Until(delegate { return Received("base: c " + moduleId + " rd"); }, WAIT), mGame.Log);
 			Click(upgrade.transform.Find("Close").GetComponent<MultiStateButton>());
-			return OpenDialog<RecycleModuleController>(previous);
+			return OpenDialog<RecycleModuleController>(previous, WAIT);
 		}
 
-		// ---- the start as the Player runs it, and the player's clicks ----
-
-		private BaseView Boot()
-		{
-			Assert.True(BootTests.Boot(mServer, delegate { return RootView.Inst.CurrentView is BaseView && !RootView.Inst.LoadingScreen.IsEnabled; }), "no base view");
-			// the boot's What's new is over the base until the player closes it
-			WhatsNewController notes = null;
-			Assert.True(Until(delegate { notes = UIManager.Inst.GetOpenDialogOfType<WhatsNewController>(); return notes != null; }), "no What's new");
-			notes.Close();
-			return (BaseView)RootView.Inst.CurrentView;
-		}
-
-		private static bool Until(Func<bool> condition, int frames = 300)
-		{
-			return FrameLoop.RunUntil(condition, FRAME, frames, true);
-		}
+		// ---- the player's clicks, and what the server received ----
 
 		// A double tap on an item of a list, as the InputManager hands it to the item under the finger.
 		private static void DoubleTap(Item item)
@@ -243,20 +226,7 @@ namespace Game.Tests
 
 		private bool Received(string message)
 		{
-			return Array.IndexOf(mServer.ReceivedMessages, message) >= 0;
-		}
-
-		private string Log()
-		{
-			return string.Join(" | ", mServer.ReceivedMessages);
-		}
-
-		// The open dialog of type T, once it is another than previous.
-		private static T OpenDialog<T>(T previous) where T : DialogController
-		{
-			T dialog = null;
-			Assert.True(Until(delegate { dialog = UIManager.Inst.GetOpenDialogOfType<T>(); return dialog != null && dialog != previous; }), "no " + typeof(T).Name);
-			return dialog;
+			return Array.IndexOf(mGame.Server.ReceivedMessages, message) >= 0;
 		}
 
 		// The generic popup that opens after previous, once its buttons are in.
@@ -267,7 +237,7 @@ namespace Game.Tests
 			{
 				popup = UIManager.Inst.GetOpenDialogOfType<GenericPopupDialogController>();
 				return popup != null && popup != previous && popup.enabled == false && popup.transform.Find("Buttons/Table").childCount > 0;
-			}), "no popup");
+			}, WAIT), "no popup");
 			return popup;
 		}
 
@@ -284,7 +254,7 @@ namespace Game.Tests
 		// and upgrade buttons, the stats and requirements tables, and the recycle button.
 		private void UpgradePrefab()
 		{
-			GameObject root = Child(mPrefabs, "UpgradeModuleDialog");
+			GameObject root = Child(mGame.Prefabs, "UpgradeModuleDialog");
 			root.AddComponent<UIPanel>();
 			UpgradeModuleController dialog = root.AddComponent<UpgradeModuleController>();
 			dialog.IsDismissable = true;
@@ -312,7 +282,7 @@ namespace Game.Tests
 		// load the weapon slot prefab), the items, categories and tabs of its bar, and the build buttons.
 		private void ManagePrefabs()
 		{
-			GameObject root = Child(mPrefabs, "ManageModuleV2Dialog");
+			GameObject root = Child(mGame.Prefabs, "ManageModuleV2Dialog");
 			root.AddComponent<UIPanel>();
 			GameObject bar = Child(root, "TBar");
 			DoubleiController tbar = bar.AddComponent<DoubleiController>();
@@ -364,7 +334,7 @@ namespace Game.Tests
 			Set(tbar, "mStatsList", Child<ModifiableStatsList>(bar, "Stats"));
 			Set(tbar, "mStatsListPath", Child<ContextPathComponent>(bar, "StatsPath"));
 
-			GameObject item = Child(mPrefabs, "Item");
+			GameObject item = Child(mGame.Prefabs, "Item");
 			item.AddComponent<UIWidget>();
 			item.AddComponent<BoxCollider>();
 			ItemSlotTypeByContext itemSlot = item.AddComponent<ItemSlotTypeByContext>();
@@ -373,13 +343,13 @@ namespace Game.Tests
 			itemSlot.mIcon = Child<UISprite>(item, "Icon");
 			itemSlot.mLabel = Child<UILabel>(item, "Label");
 			Set(tbar, "mItemPrefab", item);
-			GameObject category = Child(mPrefabs, "Category");
+			GameObject category = Child(mGame.Prefabs, "Category");
 			Category categoryButton = category.AddComponent<Category>();
 			categoryButton.mLabel = Child<UILabel>(category, "Label");
 			categoryButton.mButton = category.AddComponent<UIButton>();
 			categoryButton.mContextPath = category.AddComponent<ContextPathComponent>();
 			Set(tbar, "mCategoryPrefab", category);
-			GameObject tab = Child(mPrefabs, "Tab");
+			GameObject tab = Child(mGame.Prefabs, "Tab");
 			CategoryFilterTab filterTab = tab.AddComponent<CategoryFilterTab>();
 			filterTab.mButton = tab.AddComponent<UIButton>();
 			filterTab.mLabel = Child<UILabel>(tab, "Label");
@@ -387,7 +357,7 @@ namespace Game.Tests
 			Set(tbar, "mTabPrefab", tab);
 			Resources.AddAsset("UIAssets/Prefabs/ManageModule/ManageModuleV2Dialog.prefab", root);
 
-			GameObject group = Child(mPrefabs, "Turret01");
+			GameObject group = Child(mGame.Prefabs, "Turret01");
 			group.AddComponent<UIWidget>();
 			ModuleSlotGroup slots = group.AddComponent<ModuleSlotGroup>();
 			slots.mContextPath = group.AddComponent<ContextPathComponent>();
@@ -402,7 +372,7 @@ namespace Game.Tests
 				placeholder.mContainer = slots;
 			}
 			Resources.AddAsset("UIAssets/Prefabs/ManageModule/Modules/Turret01.prefab", group);
-			GameObject weaponSlot = Child(mPrefabs, "WeaponSlot _DC");
+			GameObject weaponSlot = Child(mGame.Prefabs, "WeaponSlot _DC");
 			weaponSlot.AddComponent<UIWidget>();
 			weaponSlot.AddComponent<BoxCollider>();
 			HullSlot hullSlot = weaponSlot.AddComponent<HullSlot>();
@@ -424,7 +394,7 @@ namespace Game.Tests
 		// CancelProcessConfirmationDialog.prefab: the generic popup's parts, the texts with and without refund, the cost.
 		private void CancelPrefab()
 		{
-			GameObject root = Child(mPrefabs, "CancelProcessConfirmationDialog");
+			GameObject root = Child(mGame.Prefabs, "CancelProcessConfirmationDialog");
 			root.AddComponent<UIPanel>();
 			CancelProcessConfirmationDialogController dialog = root.AddComponent<CancelProcessConfirmationDialogController>();
 			PopupWidgets(dialog);
@@ -440,7 +410,7 @@ namespace Game.Tests
 		// RecycleDialog.prefab: the text on what the recycle gives back, recycle and cancel.
 		private void RecyclePrefab()
 		{
-			GameObject root = Child(mPrefabs, "RecycleDialog");
+			GameObject root = Child(mGame.Prefabs, "RecycleDialog");
 			root.AddComponent<UIPanel>();
 			RecycleModuleController dialog = root.AddComponent<RecycleModuleController>();
 			dialog.IsDismissable = true;

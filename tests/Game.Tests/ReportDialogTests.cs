@@ -20,6 +20,7 @@ using Lib.Engine.GameData;
 using Stubs.Server;
 using UnityEngine;
 using Xunit;
+using static Game.Tests.BootedGame;
 using static Game.Tests.UiScene;
 
 namespace Game.Tests
@@ -29,21 +30,18 @@ namespace Game.Tests
 	[Collection("Engine")]
 	public class ReportDialogTests : IDisposable
 	{
-		private const float FRAME = 1f / 30f;
-
-		private readonly StandInServer mServer;
-		private readonly GameObject mPrefabs;
+		private readonly BootedGame mGame;
 
 		public ReportDialogTests()
 		{
-			mServer = BootTests.StartFresh();
-			mPrefabs = new GameObject("Prefabs");
-			mPrefabs.SetActive(false);
+			mGame = new BootedGame();
+			// the boot opens What's new (the server has release notes)
+			WhatsNewPrefab(mGame.Prefabs);
 		}
 
 		public void Dispose()
 		{
-			BootTests.Stop(mServer);
+			mGame.Dispose();
 			// the account the relocation test signs in with is not the next start's
 			UserAccountManager.RecreateSingleton();
 		}
@@ -56,7 +54,7 @@ namespace Game.Tests
 		public void BattleReportsWithAndWithoutStars()
 		{
 			Resources.AddAsset("UIAssets/Prefabs/UI/Dialogs/BattleReportDialog.prefab", BattleReportPrefab());
-			BootToHud();
+			mGame.BootToBase();
 			Assert.True(Until(delegate { return RootView.Inst.BaseControl.FindObj("502") != null; }), "no battle log");
 
 			RootView.Inst.BaseComms.RequestBattleLogDetails("501");
@@ -75,7 +73,7 @@ namespace Game.Tests
 			MultiStateButton locate = Get<MultiStateButton>(report, "LocateEnemyButton");
 			Assert.True(replay.gameObject.activeSelf);
 			Click(locate);
-			Assert.True(Until(delegate { return UIManager.Inst.GetOpenDialogOfType<BattleResultDialogController>() == null && Received("base: lb 1002"); }), "the report stayed open");
+			Assert.True(Until(delegate { return UIManager.Inst.GetOpenDialogOfType<BattleResultDialogController>() == null && mGame.Count("base: lb 1002") > 0; }), "the report stayed open");
 
 			RootView.Inst.BaseComms.RequestBattleLogDetails("502");
 			Assert.True(Until(delegate { report = UIManager.Inst.GetOpenDialogOfType<BattleResultDialogController>(); return report != null; }), "no second report");
@@ -101,14 +99,14 @@ namespace Game.Tests
 			Resources.AddAsset("UIAssets/Prefabs/UI/Popups/EventsPointSplash.prefab", SplashPrefab());
 			Resources.AddAsset("UIAssets/Prefabs/ConstructDialog/ConstructDialog.prefab", EventStorePrefab());
 			Resources.AddAsset("UIAssets/Prefabs/UI/Popups/EventChooseReward.prefab", ChooseRewardPrefab());
-			PopupPrefabs(mPrefabs, "UIAssets/Prefabs/UI/Popups/EventConfirmResources.prefab");
-			BootToHud();
+			PopupPrefabs(mGame.Prefabs, "UIAssets/Prefabs/UI/Popups/EventConfirmResources.prefab");
+			mGame.BootToBase();
 
 			RootView.Inst.LoadBattleLog(BattleLog("1"), "1");
 			BattleResultDialogController report = null;
 			Assert.True(Until(delegate { report = UIManager.Inst.GetOpenDialogOfType<BattleResultDialogController>(); return report != null; }), "no report");
 			Assert.Equal(2, Context.Root["dialog.battleResult.stars"]);
-			mServer.SendBaseMessage("pg 1 150");
+			mGame.Server.SendBaseMessage("pg 1 150");
 			Assert.True(Until(delegate { return Get<object>(report, "mPointsCallback") != null; }), "the points did not reach the report");
 			report.Close();
 			EventPointsSplashDialogController splash = null;
@@ -130,15 +128,15 @@ namespace Game.Tests
 			choose = ChooseReward(tiers[1]);
 			Click(Get<EventChooseRewardPopup.PrizeUISetup[]>(choose, "ComponentSetup")[0].Items[0].ClaimButton);
 			Context cargoEvent = Context.Root.Get("instances.base.141");
-			Assert.True(Until(delegate { return 1.Equals(cargoEvent["prizes.1.claimed"]) && 50.Equals(cargoEvent["points"]); }), string.Join(" | ", mServer.ReceivedMessages));
-			Assert.Equal(new[] { "base: c 141 cz,1" }, Array.FindAll(mServer.ReceivedMessages, m => m.StartsWith("base: c 141 cz")));
+			Assert.True(Until(delegate { return 1.Equals(cargoEvent["prizes.1.claimed"]) && 50.Equals(cargoEvent["points"]); }), mGame.Log);
+			Assert.Equal(new[] { "base: c 141 cz,1" }, Array.FindAll(mGame.Server.ReceivedMessages, m => m.StartsWith("base: c 141 cz")));
 
 			Click(UnityEngine.Object.FindObjectOfType<EventTabContent>().transform.Find("Convert"));
 			GenericPopupDialogController confirm = null;
 			Assert.True(Until(delegate { confirm = UIManager.Inst.GetOpenDialogOfType<GenericPopupDialogController>(); return confirm != null && confirm.transform.Find("Buttons/Table/ok") != null; }), "no conversion to confirm");
 			Assert.Equal(500, cargoEvent["refund.Ore.cost"]);
 			Click(confirm.transform.Find("Buttons/Table/ok"));
-			Assert.True(Until(delegate { return 0.Equals(cargoEvent["points"]); }), string.Join(" | ", mServer.ReceivedMessages));
+			Assert.True(Until(delegate { return 0.Equals(cargoEvent["points"]); }), mGame.Log);
 		}
 
 		// The battle log the end of the battle gives the player (the combat listener's data, as it sends it).
@@ -168,22 +166,22 @@ namespace Game.Tests
 		[Fact]
 		public void RateGameTrackerOpensTheRatePopupOnceTheGameIsQuiet()
 		{
-			PopupPrefabs(mPrefabs, "UIAssets/Prefabs/UI/Popups/FeaturePicturePopupDialog.prefab");
-			BootToHud();
-			mServer.SendBaseMessage("t 400 RateGameTracker");
-			mServer.SendBaseMessage("v 400 rgp soon rc41");
-			mServer.SendBaseMessage("v 400 rgp 0 rc42");
+			PopupPrefabs(mGame.Prefabs, "UIAssets/Prefabs/UI/Popups/FeaturePicturePopupDialog.prefab");
+			mGame.BootToBase();
+			mGame.Server.SendBaseMessage("t 400 RateGameTracker");
+			mGame.Server.SendBaseMessage("v 400 rgp soon rc41");
+			mGame.Server.SendBaseMessage("v 400 rgp 0 rc42");
 			Assert.True(Until(delegate { return RootView.Inst.RateGameControl != null; }), "no rate-game tracker");
 			GenericPopupDialogController popup = null;
 			Assert.True(FrameLoop.RunUntil(delegate { popup = UIManager.Inst.GetOpenDialogOfType<GenericPopupDialogController>(); return popup != null; }, FRAME, 1200), "no rate popup");
-			Assert.True(Until(delegate { return Received("base: c 400 r,rc42"); }), "the event was not marked read");
-			Assert.Empty(Array.FindAll(mServer.ReceivedMessages, m => m.Contains("rc41")));
+			Assert.True(Until(delegate { return mGame.Count("base: c 400 r,rc42") > 0; }), "the event was not marked read");
+			Assert.Empty(Array.FindAll(mGame.Server.ReceivedMessages, m => m.Contains("rc41")));
 			Assert.Equal("RATE THE GAME", popup.HeaderLabel.text);
 			Assert.NotNull(popup.transform.Find("Buttons/Table/ratenow"));
 			Assert.NotNull(popup.transform.Find("Buttons/Table/remindlater"));
 
 			Click(popup.transform.Find("Buttons/Table/nothanks"));
-			Assert.True(Until(delegate { return Received("base: c 400 c"); }), "the tracker was not ended");
+			Assert.True(Until(delegate { return mGame.Count("base: c 400 c") > 0; }), "the tracker was not ended");
 			Assert.Null(UIManager.Inst.GetOpenDialogOfType<GenericPopupDialogController>());
 		}
 
@@ -195,9 +193,9 @@ namespace Game.Tests
 		public void FirstWeekRetentionListsTheDaysAndCollectsTheWaitingReward()
 		{
 			Resources.AddAsset("UIAssets/Prefabs/FWRetention/FWRetDialog.prefab", RetentionPrefab());
-			BootToHud();
-			mServer.SendBaseMessage("v 140 fwrt 3600");
-			mServer.SendBaseMessage("v 140 fwr 3600 0");
+			mGame.BootToBase();
+			mGame.Server.SendBaseMessage("v 140 fwrt 3600");
+			mGame.Server.SendBaseMessage("v 140 fwr 3600 0");
 			FWRetController dialog = null;
 			Assert.True(Until(delegate { dialog = UIManager.Inst.GetOpenDialogOfType<FWRetController>(); return dialog != null; }), "no retention dialog");
 			FWRetItemController[] days = dialog.GetComponentsInChildren<FWRetItemController>();
@@ -210,8 +208,8 @@ namespace Game.Tests
 			InputSimulator.PressKey(KeyCode.Escape);
 			FrameLoop.RunUntil(delegate { return false; }, FRAME, 2);
 			InputSimulator.ReleaseKey(KeyCode.Escape);
-			Assert.True(Until(delegate { return (int)retention["reward.1.state"] == 1; }), string.Join(" | ", mServer.ReceivedMessages));
-			Assert.Single(Array.FindAll(mServer.ReceivedMessages, m => m.StartsWith("base: c 140 r")));
+			Assert.True(Until(delegate { return (int)retention["reward.1.state"] == 1; }), mGame.Log);
+			Assert.Single(Array.FindAll(mGame.Server.ReceivedMessages, m => m.StartsWith("base: c 140 r")));
 			Assert.Null(UIManager.Inst.GetOpenDialogOfType<FWRetController>());
 		}
 
@@ -223,10 +221,10 @@ namespace Game.Tests
 		[Fact]
 		public void RelocationNextToAFriendPlaysTheVideoAndFailsWithAFleetOut()
 		{
-			PopupPrefabs(mPrefabs, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", "UIAssets/Prefabs/UI/Popups/ErrorPopupDialog.prefab");
+			PopupPrefabs(mGame.Prefabs, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", "UIAssets/Prefabs/UI/Popups/ErrorPopupDialog.prefab");
 			RelocationPrefabs();
-			ChatPrefab(mPrefabs);
-			BootToHud();
+			ChatPrefab(mGame.Prefabs);
+			mGame.BootToBase();
 			// the player has signed in with Google (CodeMendTests signs in so): a guest has no friends to pick from
 			UserAccountManager.Inst.CurrentAccountType = UserAccountManager.AccountType.GOOGLE;
 
@@ -240,8 +238,8 @@ namespace Game.Tests
 
 			Click(main.mBtnFriendSelector);
 			FriendItem[] friends = null;
-			Assert.True(Until(delegate { friends = UnityEngine.Object.FindObjectsOfType<FriendItem>(); return friends.Length == 2; }), string.Join(" | ", mServer.ReceivedMessages));
-			Assert.Contains("base: fpl en_US 101,102", mServer.ReceivedMessages);
+			Assert.True(Until(delegate { friends = UnityEngine.Object.FindObjectsOfType<FriendItem>(); return friends.Length == 2; }), mGame.Log);
+			Assert.Contains("base: fpl en_US 101,102", mGame.Server.ReceivedMessages);
 			FriendItem baron = Array.Find(friends, f => f.Id == "1002");
 			UILabel baronName = baron.GetComponentInChildren<UILabel>();
 			Assert.True(Until(delegate { return baronName.text == "Red_Baron"; }), "the friend's name: '" + baronName.text + "'");
@@ -255,12 +253,12 @@ namespace Game.Tests
 			Assert.True(Until(delegate { confirm = Popup("GenericPopup_relocateconfirm"); return confirm != null && confirm.transform.Find("Buttons/Table/ok") != null; }), "no confirmation");
 			object oldBase = RootView.Inst.CurrentView;
 			Click(confirm.transform.Find("Buttons/Table/ok"));
-			Assert.True(Until(delegate { return UIManager.Inst.GetOpenDialogOfType<RelocationVideo>() != null; }), string.Join(" | ", mServer.ReceivedMessages));
-			Assert.Contains("base: rl 1002 101", mServer.ReceivedMessages);
+			Assert.True(Until(delegate { return UIManager.Inst.GetOpenDialogOfType<RelocationVideo>() != null; }), mGame.Log);
+			Assert.Contains("base: rl 1002 101", mGame.Server.ReceivedMessages);
 			// the base view comes up again at the new place
 			Assert.True(Until(delegate { return RootView.Inst.CurrentView is BaseView && RootView.Inst.CurrentView != oldBase && !RootView.Inst.LoadingScreen.IsEnabled; }), "the base did not come back");
 
-			mServer.SendBaseMessage("v -1 sr 0 0 0 0 en_US 0");
+			mGame.Server.SendBaseMessage("v -1 sr 0 0 0 0 en_US 0");
 			GenericPopupDialogController failed = null;
 			Assert.True(Until(delegate { failed = Popup("ErrorPopup_relocateinitfail"); return failed != null; }), "no failure");
 			Assert.Equal("Bring your fleets home first.", failed.ContentLabel.GetComponent<UILabel>().text);
@@ -274,12 +272,12 @@ namespace Game.Tests
 		public void LeaderboardShowsThePlayersRowAndTheBoardsAndLocatesAPlayer()
 		{
 			Resources.AddAsset("UIAssets/Prefabs/Leaderboard/Leaderboard.prefab", LeaderboardPrefab());
-			BootToHud();
+			mGame.BootToBase();
 
 			RootView.Inst.OpenLeaderboard();
 			Context planet = Context.Root.Get("dialog.leaderboard.planet");
-			Assert.True(Until(delegate { return 1.Equals(planet["rows.2.valid"]); }), string.Join(" | ", mServer.ReceivedMessages));
-			Assert.Equal(new[] { "sector: 101 lbrd pl:2002:1", "sector: 101 lbrd all:2002:1:4" }, Array.FindAll(mServer.ReceivedMessages, m => m.Contains("lbrd")));
+			Assert.True(Until(delegate { return 1.Equals(planet["rows.2.valid"]); }), mGame.Log);
+			Assert.Equal(new[] { "sector: 101 lbrd pl:2002:1", "sector: 101 lbrd all:2002:1:4" }, Array.FindAll(mGame.Server.ReceivedMessages, m => m.Contains("lbrd")));
 			Assert.Equal("Commander", planet["player.name"]);
 			Assert.Equal(2, planet["player.rank"]);
 			Assert.Equal("&#91;SW&#93;Red_Baron", planet["top.0.name"]);
@@ -289,48 +287,28 @@ namespace Game.Tests
 			Assert.Equal(new object[] { 1, 1, 1, 0 }, Array.ConvertAll(rows, r => r.CurrentContext["valid"]));
 
 			Click(board.transform.Find("Tabs/Sector"));
-			Assert.True(Until(delegate { return 1.Equals(Context.Root["dialog.leaderboard.sector.rows.0.valid"]); }), string.Join(" | ", mServer.ReceivedMessages));
-			Assert.Contains("sector: 100 lbrd pl:2002:1", mServer.ReceivedMessages);
+			Assert.True(Until(delegate { return 1.Equals(Context.Root["dialog.leaderboard.sector.rows.0.valid"]); }), mGame.Log);
+			Assert.Contains("sector: 100 lbrd pl:2002:1", mGame.Server.ReceivedMessages);
 			Assert.Equal(100, Context.Root["dialog.leaderboard.sector.player.lbid"]);
 
 			rows = board.transform.Find("Sector/Page").GetComponentsInChildren<LeaderboardRowController>();
 			rows[3].OnLocateButtonClick();
 			rows[0].OnLocateButtonClick();
-			Assert.True(Until(delegate { return UIManager.Inst.GetOpenDialogOfType<LeaderboardController>() == null && Received("base: lb "); }), "the board stayed open");
-			Assert.Equal(new[] { "base: lb 1002" }, Array.FindAll(mServer.ReceivedMessages, m => m.StartsWith("base: lb ")));
-		}
-
-		// The start as the Player runs it, to the base view; the player closes the boot's What's new.
-		private void BootToHud()
-		{
-			WhatsNewPrefab(mPrefabs);
-			Assert.True(BootTests.Boot(mServer, delegate { return RootView.Inst.CurrentView is BaseView && !RootView.Inst.LoadingScreen.IsEnabled; }), "no base view");
-			WhatsNewController notes = null;
-			Assert.True(Until(delegate { notes = UIManager.Inst.GetOpenDialogOfType<WhatsNewController>(); return notes != null; }), "no What's new");
-			notes.Close();
-		}
-
-		private bool Received(string prefix)
-		{
-			return Array.Exists(mServer.ReceivedMessages, m => m.StartsWith(prefix, StringComparison.Ordinal));
-		}
-
-		private static bool Until(Func<bool> condition)
-		{
-			return FrameLoop.RunUntil(condition, FRAME, 600, true);
+			Assert.True(Until(delegate { return UIManager.Inst.GetOpenDialogOfType<LeaderboardController>() == null && mGame.Count("base: lb ") > 0; }), "the board stayed open");
+			Assert.Equal(new[] { "base: lb 1002" }, Array.FindAll(mGame.Server.ReceivedMessages, m => m.StartsWith("base: lb ")));
 		}
 
 		// BattleReportDialog.prefab: the replay and locate buttons, each side's details (a table of rows with a unit's
 		// name) and the salvage's blueprint.
 		private GameObject BattleReportPrefab()
 		{
-			GameObject root = Child(mPrefabs, "BattleReportDialog");
+			GameObject root = Child(mGame.Prefabs, "BattleReportDialog");
 			root.AddComponent<UIWidget>();
 			BattleResultDialogController report = root.AddComponent<BattleResultDialogController>();
 			report.IsDismissable = true;
 			Set(report, "ViewSurvellanceButton", Button(root, "Replay", report, "OnViewSurveillanceButton"));
 			Set(report, "LocateEnemyButton", Button(root, "Locate", report, "OnLocateEnemyButton"));
-			GameObject row = Child(mPrefabs, "DetailsRow");
+			GameObject row = Child(mGame.Prefabs, "DetailsRow");
 			row.AddComponent<UIWidget>();
 			ContextLabelComponent name = Child<ContextLabelComponent>(row, "Name");
 			Set(name, "SourceText", "[name]");
@@ -354,7 +332,7 @@ namespace Game.Tests
 		// EventsPointSplash.prefab: the points typed out, then a short stay.
 		private GameObject SplashPrefab()
 		{
-			GameObject root = Child(mPrefabs, "EventsPointSplash");
+			GameObject root = Child(mGame.Prefabs, "EventsPointSplash");
 			root.AddComponent<UIWidget>();
 			EventPointsSplashDialogController splash = root.AddComponent<EventPointsSplashDialogController>();
 			UILabel label = Child<UILabel>(root, "Points");
@@ -367,7 +345,7 @@ namespace Game.Tests
 		// one row or a pair a tier, each row opening the choice of its prizes, and the button that converts the points left.
 		private GameObject EventStorePrefab()
 		{
-			GameObject root = Child(mPrefabs, "ConstructDialog");
+			GameObject root = Child(mGame.Prefabs, "ConstructDialog");
 			root.AddComponent<UIWidget>();
 			StoreDialogController store = root.AddComponent<StoreDialogController>();
 			UIGrid grid = Child<UIGrid>(root, "Tabs");
@@ -388,7 +366,7 @@ namespace Game.Tests
 			Set(store, "mTabGroupGrid", grid);
 			Set(store, "mEventTab", events.gameObject);
 
-			GameObject content = Child(mPrefabs, "EventTabContent");
+			GameObject content = Child(mGame.Prefabs, "EventTabContent");
 			content.AddComponent<UIWidget>();
 			EventTabContent tiers = content.AddComponent<EventTabContent>();
 			Set(tiers, "ItemTable", Child<UITable>(content, "Tiers"));
@@ -401,7 +379,7 @@ namespace Game.Tests
 
 		private GameObject PrizeRowPrefab(string name)
 		{
-			GameObject row = Child(mPrefabs, name);
+			GameObject row = Child(mGame.Prefabs, name);
 			row.AddComponent<UIWidget>();
 			EventPrizeRowController controller = row.AddComponent<EventPrizeRowController>();
 			Set(controller, "Path", row.AddComponent<ContextPathComponent>());
@@ -413,7 +391,7 @@ namespace Game.Tests
 		// claim button.
 		private GameObject ChooseRewardPrefab()
 		{
-			GameObject root = Child(mPrefabs, "EventChooseReward");
+			GameObject root = Child(mGame.Prefabs, "EventChooseReward");
 			root.AddComponent<UIWidget>();
 			EventChooseRewardPopup popup = root.AddComponent<EventChooseRewardPopup>();
 			popup.IsDismissable = true;
@@ -440,14 +418,14 @@ namespace Game.Tests
 		// prize panel.
 		private GameObject RetentionPrefab()
 		{
-			GameObject root = Child(mPrefabs, "FWRetDialog");
+			GameObject root = Child(mGame.Prefabs, "FWRetDialog");
 			root.AddComponent<UIWidget>();
 			FWRetController dialog = root.AddComponent<FWRetController>();
 			dialog.IsDismissable = true;
 			UIGrid grid = Child<UIGrid>(root, "Days");
 			grid.gameObject.AddComponent<ContextPathComponent>().Path = "reward";
 			Set(dialog, "mGrid", grid);
-			GameObject day = Child(mPrefabs, "Day");
+			GameObject day = Child(mGame.Prefabs, "Day");
 			day.AddComponent<UIWidget>();
 			day.AddComponent<FWRetItemController>();
 			ContextLabelComponent ship = Child<ContextLabelComponent>(day, "Ship");
@@ -463,12 +441,12 @@ namespace Game.Tests
 		// friends' container and its confirm and cancel buttons; a friend's row (its name, a selectable button); the video.
 		private void RelocationPrefabs()
 		{
-			GameObject blocker = Child(mPrefabs, "RelocationBlocker");
+			GameObject blocker = Child(mGame.Prefabs, "RelocationBlocker");
 			blocker.AddComponent<UIWidget>();
 			blocker.AddComponent<CanRelocateBlockController>().mRelocateMessage = Child<UILabel>(blocker, "Message");
 			Resources.AddAsset("UIAssets/Prefabs/Relocation/RelocationBlocker.prefab", blocker);
 
-			GameObject root = Child(mPrefabs, "Reloc_Main");
+			GameObject root = Child(mGame.Prefabs, "Reloc_Main");
 			root.AddComponent<UIWidget>();
 			RelocationController main = root.AddComponent<RelocationController>();
 			main.IsDismissable = true;
@@ -484,7 +462,7 @@ namespace Game.Tests
 			main.mAvatar = Child(root, "Avatar");
 			Resources.AddAsset("UIAssets/Prefabs/Relocation/Reloc_Main.prefab", root);
 
-			root = Child(mPrefabs, "Reloc_FriendSelect");
+			root = Child(mGame.Prefabs, "Reloc_FriendSelect");
 			root.AddComponent<UIWidget>();
 			FriendSelectionController select = root.AddComponent<FriendSelectionController>();
 			select.mFriendSelectionInstruction = Child<UILabel>(root, "Instruction");
@@ -494,7 +472,7 @@ namespace Game.Tests
 			select.mCancelButton = Button(root, "Cancel", select, "OnCancelSelectionClick");
 			Resources.AddAsset("UIAssets/Prefabs/Relocation/Reloc_FriendSelect.prefab", root);
 
-			root = Child(mPrefabs, "Reloc_FriendItem");
+			root = Child(mGame.Prefabs, "Reloc_FriendItem");
 			root.AddComponent<UIWidget>();
 			FriendItem friend = root.AddComponent<FriendItem>();
 			friend.mContextPath = root.AddComponent<ContextPathComponent>();
@@ -505,7 +483,7 @@ namespace Game.Tests
 			Set(name, "DynamicBind", true);
 			Resources.AddAsset("UIAssets/Prefabs/Relocation/Reloc_FriendItem.prefab", root);
 
-			root = Child(mPrefabs, "RelocationVideo");
+			root = Child(mGame.Prefabs, "RelocationVideo");
 			root.AddComponent<UIWidget>();
 			root.AddComponent<RelocationVideo>();
 			Resources.AddAsset("UIAssets/Prefabs/Relocation/RelocationVideo.prefab", root);
@@ -521,11 +499,11 @@ namespace Game.Tests
 		// tables (and the page-flip table), and the tabs that switch them; a row is bound to its place in the board.
 		private GameObject LeaderboardPrefab()
 		{
-			GameObject root = Child(mPrefabs, "Leaderboard");
+			GameObject root = Child(mGame.Prefabs, "Leaderboard");
 			root.AddComponent<UIWidget>();
 			LeaderboardController board = root.AddComponent<LeaderboardController>();
 			board.IsDismissable = true;
-			GameObject rowObject = Child(mPrefabs, "Row");
+			GameObject rowObject = Child(mGame.Prefabs, "Row");
 			rowObject.AddComponent<UIWidget>();
 			rowObject.AddComponent<ContextPathComponent>();
 			LeaderboardRowController row = rowObject.AddComponent<LeaderboardRowController>();

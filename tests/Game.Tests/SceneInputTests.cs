@@ -9,9 +9,9 @@ using DataManager = Lib.Core.Data.DataManager;
 using Lib.Engine.Audio;
 using Lib.Engine.Components;
 using Lib.Engine.Entity.UI.UIManagement;
-using Stubs.Server;
 using UnityEngine;
 using Xunit;
+using static Game.Tests.BootedGame;
 
 namespace Game.Tests
 {
@@ -20,18 +20,16 @@ namespace Game.Tests
 	[Collection("Engine")]
 	public class SceneInputTests : IDisposable
 	{
-		private const float FRAME_TIME = 1f / 30f;
-
-		private StandInServer mServer;
+		private readonly BootedGame mGame;
 
 		public SceneInputTests()
 		{
-			mServer = BootTests.StartFresh();
+			mGame = new BootedGame();
 		}
 
 		private void Boot()
 		{
-			Assert.True(BootTests.Boot(mServer, delegate
+			Assert.True(mGame.Boot(delegate
 			{
 				return RootView.Inst.CurrentViewType == RootView.ViewType.Base && !RootView.Inst.LoadingScreen.IsEnabled;
 			}), "the base view did not come up");
@@ -39,12 +37,7 @@ namespace Game.Tests
 
 		public void Dispose()
 		{
-			BootTests.Stop(mServer);
-		}
-
-		private static bool Frames(int count, Func<bool> until = null)
-		{
-			return FrameLoop.RunUntil(until ?? delegate { return false; }, FRAME_TIME, count, true);
+			mGame.Dispose();
 		}
 
 		// A drag moves the game camera against the drag (and the sound listener with it); two fingers spreading zoom in,
@@ -89,8 +82,8 @@ namespace Game.Tests
 			Assert.True(scroll.GetZoom() < zoom, "the pinch did not zoom in: " + zoom + " -> " + scroll.GetZoom());
 			string prefix = "base: scs camera.basezoom,";
 			Func<string, bool> isSave = delegate(string m) { return m.StartsWith(prefix, StringComparison.Ordinal); };
-			Assert.True(Frames(60, delegate { return Array.Exists(mServer.ReceivedMessages, new Predicate<string>(isSave)); }), string.Join(" | ", mServer.ReceivedMessages));
-			Assert.True(float.Parse(Array.Find(mServer.ReceivedMessages, new Predicate<string>(isSave)).Substring(prefix.Length), CultureInfo.InvariantCulture) < zoom);
+			Assert.True(Until(delegate { return Array.Exists(mGame.Server.ReceivedMessages, new Predicate<string>(isSave)); }, 60), mGame.Log);
+			Assert.True(float.Parse(Array.Find(mGame.Server.ReceivedMessages, new Predicate<string>(isSave)).Substring(prefix.Length), CultureInfo.InvariantCulture) < zoom);
 		}
 
 		// The device's back key (Escape) closes the open dialog first (the boot's What's new); in the base view with no
@@ -98,8 +91,7 @@ namespace Game.Tests
 		[Fact]
 		public void TheBackKeyOpensTheQuitPopup()
 		{
-			GameObject prefabs = new GameObject("Prefabs");
-			prefabs.SetActive(false);
+			GameObject prefabs = mGame.Prefabs;
 			GameObject popup = UiScene.Child(prefabs, "GenericPopupDialog");
 			popup.AddComponent<UIPanel>();
 			GenericPopupDialogController controller = popup.AddComponent<GenericPopupDialogController>();
@@ -118,20 +110,20 @@ namespace Game.Tests
 			// the boot opens What's new (the server has release notes): the back key closes that dialog first
 			UiScene.WhatsNewPrefab(prefabs);
 			Boot();
-			Assert.True(Frames(60, delegate { return UIManager.Inst.GetOpenDialogOfType<WhatsNewController>() != null; }), "What's new did not open");
+			Assert.True(Until(delegate { return UIManager.Inst.GetOpenDialogOfType<WhatsNewController>() != null; }, 60), "What's new did not open");
 			Assert.False(RootView.Inst.IsQuitGameVisible());
 
 			BackKey();
-			Assert.True(Frames(30, delegate { return UIManager.Inst.GetOpenDialogOfType<WhatsNewController>() == null; }), "What's new stayed open");
+			Assert.True(Until(delegate { return UIManager.Inst.GetOpenDialogOfType<WhatsNewController>() == null; }, 30), "What's new stayed open");
 			Assert.False(RootView.Inst.IsQuitGameVisible());
 			BackKey();
 			GenericPopupDialogController opened = null;
-			Assert.True(Frames(60, delegate { opened = UIManager.Inst.GetOpenDialogOfType<GenericPopupDialogController>(); return opened != null && RootView.Inst.IsQuitGameVisible(); }), "the quit popup did not open");
+			Assert.True(Until(delegate { opened = UIManager.Inst.GetOpenDialogOfType<GenericPopupDialogController>(); return opened != null && RootView.Inst.IsQuitGameVisible(); }, 60), "the quit popup did not open");
 			Assert.NotNull(opened.transform.Find("Buttons/Table/cancel"));
 			// yes quits the game (half a second later, behind the loading screen)
 			UiScene.Click(opened.transform.Find("Buttons/Table/yes"));
 			Assert.False(FrameLoop.QuitRequested);
-			Assert.True(Frames(60, delegate { return FrameLoop.QuitRequested; }), "the game did not quit");
+			Assert.True(Until(delegate { return FrameLoop.QuitRequested; }, 60), "the game did not quit");
 			Assert.True(RootView.Inst.LoadingScreen.IsEnabled);
 		}
 

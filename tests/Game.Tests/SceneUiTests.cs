@@ -6,7 +6,6 @@ using Game.Entity.Base;
 using Game.UIControllers;
 using Game.UIControllers.ContextMenu;
 using Game.UIControllers.ContextMenu.Components;
-using Game.UIControllers.PersistentBaseHUD;
 using Game.UIControllers.TutorialBreadcrumb;
 using Game.UIControllers.Common.MultiStateButton;
 using Game.UIControllers.WhatsNew;
@@ -15,9 +14,9 @@ using Lib.Engine.Descriptor;
 using Lib.Engine.Graphics;
 using Lib.Engine.Graphics.Fx;
 using Lib.Engine.Entity.UI.UIManagement;
-using Stubs.Server;
 using UnityEngine;
 using Xunit;
+using static Game.Tests.BootedGame;
 using static Game.Tests.UiScene;
 using ContextButton = Game.UIControllers.ContextMenu.ContextMenuController.ContextButton;
 
@@ -29,21 +28,16 @@ namespace Game.Tests
 	[Collection("Engine")]
 	public class SceneUiTests : IDisposable
 	{
-		private const float FRAME = 1f / 30f;
-
-		private readonly StandInServer mServer;
-		private readonly GameObject mPrefabs;
+		private readonly BootedGame mGame;
 
 		public SceneUiTests()
 		{
-			mServer = BootTests.StartFresh();
-			mPrefabs = new GameObject("Prefabs");
-			mPrefabs.SetActive(false);
+			mGame = new BootedGame();
 		}
 
 		public void Dispose()
 		{
-			BootTests.Stop(mServer);
+			mGame.Dispose();
 		}
 
 		// A tap on a module opens the context menu that RootView.OnViewLoaded queued, with the module's name and the buttons
@@ -74,7 +68,7 @@ namespace Game.Tests
 			Tap(lab);
 			ContextMenuButton research = Array.Find(menu.ContextButtonContainer.GetComponentsInChildren<ContextMenuButton>(), b => b.ButtonType == ContextButton.Research);
 			Click(research);
-			Assert.True(Frames(10, delegate { return UIManager.Inst.GetDialogPackageWithTag("Research Lab") != null; }), "no research dialog");
+			Assert.True(Until(delegate { return UIManager.Inst.GetDialogPackageWithTag("Research Lab") != null; }, 10), "no research dialog");
 			Assert.Null(menu.CurrentContextTarget());
 		}
 
@@ -102,7 +96,7 @@ namespace Game.Tests
 			BankedResourceTextComponent second = BankAll(mines[1]);
 			Assert.NotSame(first, second);
 			Assert.Same(first, BankAll(mines[0]));
-			Assert.True(Frames(90, delegate { return !first.gameObject.activeSelf && !second.gameObject.activeSelf; }), "the texts stayed");
+			Assert.True(Until(delegate { return !first.gameObject.activeSelf && !second.gameObject.activeSelf; }, 90), "the texts stayed");
 		}
 
 		// The base's pending script trigger for banking ore puts a breadcrumb over each ore mine
@@ -117,11 +111,11 @@ namespace Game.Tests
 			BreadcrumbPrefab();
 			BaseView view = BootToBase();
 			TutorialBreadcrumbDialogController[] crumbs = null;
-			Assert.True(Frames(30, delegate
+			Assert.True(Until(delegate
 			{
 				crumbs = UnityEngine.Object.FindObjectsOfType<TutorialBreadcrumbDialogController>();
 				return crumbs.Length == 2 && Array.TrueForAll(crumbs, c => Get<UIWidget>(c, "BreadcrumbIcon").gameObject.activeSelf);
-			}), "no breadcrumbs over the mines");
+			}, 30), "no breadcrumbs over the mines");
 			Module mine = Get<Module>(crumbs[0], "mModule");
 			Assert.Equal("Production", mine.BaseModuleControl.Kind);
 			Assert.NotSame(mine, Get<Module>(crumbs[1], "mModule"));
@@ -133,10 +127,10 @@ namespace Game.Tests
 			ContextMenuButton bank = Array.Find(menu.ContextButtonContainer.GetComponentsInChildren<ContextMenuButton>(), b => b.ButtonType == ContextButton.Bank_All);
 			Assert.True(Get<GameObject>(bank, "ScriptTriggerBreadcrumb").activeSelf);
 			Click(bank);
-			Assert.True(Frames(30, delegate { return Array.TrueForAll(crumbs, c => c == null || !c.gameObject.activeSelf); }), "the breadcrumbs stayed");
-			Assert.Single(mServer.ReceivedMessages, m => m == "base: c 111 t,TUT_BANK_ORE");
+			Assert.True(Until(delegate { return Array.TrueForAll(crumbs, c => c == null || !c.gameObject.activeSelf); }, 30), "the breadcrumbs stayed");
+			Assert.Single(mGame.Server.ReceivedMessages, m => m == "base: c 111 t,TUT_BANK_ORE");
 			BankAll(mine);
-			Assert.Single(mServer.ReceivedMessages, m => m.StartsWith("base: c 111 t,"));
+			Assert.Single(mGame.Server.ReceivedMessages, m => m.StartsWith("base: c 111 t,"));
 		}
 
 		// A tap on empty space in the sector map (MetaView.EmptySpaceClick, the sector view as the HUD's Sector button
@@ -148,13 +142,10 @@ namespace Game.Tests
 		{
 			ContextMenuPrefab();
 			// PersistentBaseHUD.prefab, whose controller the map view gives its location
-			GameObject hud = Child(mPrefabs, "PersistentBaseHUD");
-			hud.AddComponent<UIWidget>();
-			hud.AddComponent<BaseHudController>();
-			Resources.AddAsset("UIAssets/Prefabs/UI/HUD/PersistentBaseHUD/PersistentBaseHUD.prefab", hud);
+			HudPrefab(mGame.Prefabs);
 			BootToBase();
 			RootView.Inst.RequestMetaView(RootView.Inst.HomeSector);
-			Assert.True(Frames(300, delegate { return RootView.Inst.CurrentView is SectorView && !RootView.Inst.LoadingScreen.IsEnabled; }), "no sector view");
+			Assert.True(Until(delegate { return RootView.Inst.CurrentView is SectorView && !RootView.Inst.LoadingScreen.IsEnabled; }, 300), "no sector view");
 			SectorView sector = (SectorView)RootView.Inst.CurrentView;
 			float x, y;
 			sector.ToDisplayPos(250f, 260f, out x, out y);
@@ -166,18 +157,18 @@ namespace Game.Tests
 			Assert.Equal(new[] { "Move", "Warp", "Add_Bookmark" }, MenuButtons(menu));
 			Click(Array.Find(menu.ContextButtonContainer.GetComponentsInChildren<ContextMenuButton>(), b => b.ButtonType == ContextButton.Add_Bookmark));
 			BookmarkController bookmark = null;
-			Assert.True(Frames(30, delegate
+			Assert.True(Until(delegate
 			{
 				bookmark = RootView.Inst.BaseControl.FindFirstObj<BookmarkController>();
 				return bookmark != null && bookmark.Pos.x > 0f;
-			}), "no bookmark");
+			}, 30), "no bookmark");
 			Assert.Equal(RootView.Inst.HomeSector, bookmark.MapId);
 			Assert.True(Vector2.Distance(new Vector2(250f, 260f), bookmark.Pos) < 2f, "bookmarked at " + bookmark.Pos);
 			Tap(point);
 			Assert.True(menu.IsEmptySpaceMenu(), "no empty-space menu the second time");
 			Click(Array.Find(menu.ContextButtonContainer.GetComponentsInChildren<ContextMenuButton>(), b => b.ButtonType == ContextButton.Add_Bookmark));
-			Assert.True(Frames(10, delegate { return UIManager.Inst.DialogPackageWithTagExists(RootView.Inst.GetErrorPopupTag("duplicatebookmarkfail")); }), "no duplicate warning");
-			Assert.Single(mServer.ReceivedMessages, m => m.StartsWith("base: bm ", StringComparison.Ordinal));
+			Assert.True(Until(delegate { return UIManager.Inst.DialogPackageWithTagExists(RootView.Inst.GetErrorPopupTag("duplicatebookmarkfail")); }, 10), "no duplicate warning");
+			Assert.Single(mGame.Server.ReceivedMessages, m => m.StartsWith("base: bm ", StringComparison.Ordinal));
 		}
 
 		// The player's Bank_All on the module's context menu, and the banked-resource text over it.
@@ -186,11 +177,11 @@ namespace Game.Tests
 			Tap(module);
 			Click(Array.Find(RootView.Inst.ContextMenu.ContextButtonContainer.GetComponentsInChildren<ContextMenuButton>(), b => b.ButtonType == ContextButton.Bank_All));
 			DialogPackage text = null;
-			Assert.True(Frames(30, delegate
+			Assert.True(Until(delegate
 			{
 				text = UIManager.Inst.GetDialogPackageWithTag("ModuleResources_" + module.Id);
 				return text != null && text.Dialog != null && text.Dialog.gameObject.activeSelf;
-			}), "no banked text");
+			}, 30), "no banked text");
 			return (BankedResourceTextComponent)text.Dialog;
 		}
 
@@ -203,21 +194,11 @@ namespace Game.Tests
 
 		private BaseView BootToBase()
 		{
-			WhatsNewPrefab(mPrefabs);
-			Assert.True(BootTests.Boot(mServer, delegate
-			{
-				return RootView.Inst.CurrentView is BaseView && !RootView.Inst.LoadingScreen.IsEnabled && RootView.Inst.ContextMenu != null;
-			}), "the base view did not come up");
-			WhatsNewController notes = null;
-			Assert.True(Frames(60, delegate { notes = UIManager.Inst.GetOpenDialogOfType<WhatsNewController>(); return notes != null; }), "no What's new");
-			notes.Close();
+			WhatsNewPrefab(mGame.Prefabs);
+			Assert.True(mGame.Boot(delegate { return BaseViewUp() && RootView.Inst.ContextMenu != null; }), "the base view did not come up");
+			CloseWhatsNew(60);
 			Frames(5);
 			return (BaseView)RootView.Inst.CurrentView;
-		}
-
-		private static bool Frames(int count, Func<bool> until = null)
-		{
-			return FrameLoop.RunUntil(until ?? delegate { return false; }, FRAME, count, true);
 		}
 
 		// A tap (the first finger) on the screen point over the module's centre.
@@ -243,7 +224,7 @@ namespace Game.Tests
 		// button type), the four places the buttons take, the info and process panels, and the buttons' names.
 		private GameObject ContextMenuPrefab()
 		{
-			GameObject root = Child(mPrefabs, "ContextMenu");
+			GameObject root = Child(mGame.Prefabs, "ContextMenu");
 			root.AddComponent<UIPanel>();
 			ContextMenuController menu = root.AddComponent<ContextMenuController>();
 			menu.MenuRoot = Child(root, "Menu");
@@ -301,7 +282,7 @@ namespace Game.Tests
 		// BankedResourceText.prefab: the label, its two animations (rising and fading out), and the resources' colours.
 		private void BankedResourceTextPrefab()
 		{
-			GameObject root = Child(mPrefabs, "BankedResourceText");
+			GameObject root = Child(mGame.Prefabs, "BankedResourceText");
 			root.AddComponent<UIWidget>();
 			BankedResourceTextComponent text = root.AddComponent<BankedResourceTextComponent>();
 			TweenPosition rise = root.AddComponent<TweenPosition>();
@@ -326,7 +307,7 @@ namespace Game.Tests
 		// ModuleBreadcrumbIcon.prefab: the icon, a button that opens the module's context menu.
 		private void BreadcrumbPrefab()
 		{
-			GameObject root = Child(mPrefabs, "ModuleBreadcrumbIcon");
+			GameObject root = Child(mGame.Prefabs, "ModuleBreadcrumbIcon");
 			root.AddComponent<UIPanel>();
 			TutorialBreadcrumbDialogController crumb = root.AddComponent<TutorialBreadcrumbDialogController>();
 			UISprite icon = Button(root, "Icon", crumb, "OnClickBreadcrumb").GetComponent<UISprite>();
@@ -340,7 +321,7 @@ namespace Game.Tests
 		private GameObject ContextButtonPrefab(string name)
 		{
 			string[] states = Array.ConvertAll(Enum.GetNames(typeof(ContextButton)), s => s.ToLowerInvariant());
-			GameObject go = Button(mPrefabs, name, null, null, states).gameObject;
+			GameObject go = Button(mGame.Prefabs, name, null, null, states).gameObject;
 			ContextMenuButton button = go.AddComponent<ContextMenuButton>();
 			button.mButton = go.GetComponent<MultiStateButton>();
 			button.mButtonLabel = Child<UILabel>(go, "Label");

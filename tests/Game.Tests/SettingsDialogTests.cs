@@ -19,9 +19,9 @@ using Lib.Engine.Components;
 using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.Event;
 using Lib.Engine.GameData;
-using Stubs.Server;
 using UnityEngine;
 using Xunit;
+using static Game.Tests.BootedGame;
 using static Game.Tests.UiScene;
 
 namespace Game.Tests
@@ -32,23 +32,21 @@ namespace Game.Tests
 	[Collection("Engine")]
 	public class SettingsDialogTests : IDisposable
 	{
-		private const float FRAME = 1f / 30f;
+		// the frames a step of these tests waits at the most
+		private const int WAIT = 300;
 
-		private readonly StandInServer mServer;
-		private readonly GameObject mPrefabs;
+		private readonly BootedGame mGame;
 
 		public SettingsDialogTests()
 		{
-			mServer = BootTests.StartFresh();
-			mPrefabs = new GameObject("Prefabs");
-			mPrefabs.SetActive(false);
-			WhatsNewPrefab(mPrefabs);
-			PopupPrefabs(mPrefabs, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", "UIAssets/Prefabs/UI/Popups/ErrorPopupDialog.prefab");
+			mGame = new BootedGame();
+			WhatsNewPrefab(mGame.Prefabs);
+			PopupPrefabs(mGame.Prefabs, "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", "UIAssets/Prefabs/UI/Popups/ErrorPopupDialog.prefab");
 		}
 
 		public void Dispose()
 		{
-			BootTests.Stop(mServer);
+			mGame.Dispose();
 		}
 
 		// The boot opens What's new with the newest note (2), which has no newer one: next does nothing. Previous asks the
@@ -56,8 +54,8 @@ namespace Game.Tests
 		[Fact]
 		public void WhatsNewOpensWithTheNewestNoteAndPagesBack()
 		{
-			Assert.True(BootTests.Boot(mServer, InBaseView), "no base view");
-			WhatsNewController notes = OpenDialog<WhatsNewController>(null);
+			Assert.True(mGame.Boot(BaseViewUp), "no base view");
+			WhatsNewController notes = OpenDialog<WhatsNewController>(null, WAIT);
 			Context page = Context.Root.Get("dialog.whatsnew");
 			Assert.Equal("Sector wars", page["name"]);
 			Assert.Equal("Alliances can now hold planets.", page["body"]);
@@ -67,13 +65,13 @@ namespace Game.Tests
 			// (its button is off; the controller's own check)
 			notes.OnNextClick();
 			Click(notes.mBtnPrev);
-			Assert.True(Until(delegate { return (string)page["name"] == "Repair yards"; }), Log());
-			Assert.Equal(2, Count("framework: ", "GET releasenotes"));
+			Assert.True(Until(delegate { return (string)page["name"] == "Repair yards"; }, WAIT), mGame.Log);
+			Assert.Equal(2, mGame.Count("framework: ", "GET releasenotes"));
 			Assert.True(notes.mBtnNext.ButtonEnabled);
 			Assert.False(notes.mBtnPrev.ButtonEnabled);
 			Click(notes.mBtnNext);
 			Assert.Equal("Sector wars", page["name"]);
-			Assert.Equal(2, Count("framework: ", "GET releasenotes"));
+			Assert.Equal(2, mGame.Count("framework: ", "GET releasenotes"));
 		}
 
 		// The HUD's settings (RootView.SpawnPlayerSettings) open the profile: the player's name and experience from the
@@ -85,12 +83,12 @@ namespace Game.Tests
 		public void PlayerSettingsShowTheProfileFeedSettingsAndMissions()
 		{
 			PlayerSettingsPrefabs();
-			Boot();
+			mGame.BootToBase(WAIT);
 
 			RootView.Inst.SpawnPlayerSettings(string.Empty);
-			PlayerSettingsDialog dialog = OpenDialog<PlayerSettingsDialog>(null);
+			PlayerSettingsDialog dialog = OpenDialog<PlayerSettingsDialog>(null, WAIT);
 			PlayerProfileContent profile = null;
-			Assert.True(Until(delegate { return (profile = dialog.GetComponentInChildren<PlayerProfileContent>()) != null; }), "no profile");
+			Assert.True(Until(delegate { return (profile = dialog.GetComponentInChildren<PlayerProfileContent>()) != null; }, WAIT), "no profile");
 			Frames(2);
 			UIInput name = Get<UIInput>(profile, "mNameLabel");
 			Assert.Equal("Commander", name.value);
@@ -100,14 +98,14 @@ namespace Game.Tests
 			Assert.Equal(new[] { "Raiders", "1 wins" }, new[] { dominating.mOpponentName.text, dominating.mTotalSuccessfulAttacks.text });
 			name.value = " Commander";
 			Click(Get<NameChangeButton>(profile, "mNameChangeButton").Button);
-			GenericPopupDialogController error = OpenDialog<GenericPopupDialogController>(null);
+			GenericPopupDialogController error = OpenDialog<GenericPopupDialogController>(null, WAIT);
 			Assert.Equal("That name cannot be used.", error.ContentLabel.GetComponent<UILabel>().text);
 			Click(PopupButton(error, "fail"));
 			Assert.Equal("Commander", name.value);
 
 			OpenTab(dialog, "feed");
 			FeedItem[] feed = null;
-			Assert.True(Until(delegate { return (feed = dialog.mFeed.GetComponentsInChildren<FeedItem>()).Length == 2; }), "no feed");
+			Assert.True(Until(delegate { return (feed = dialog.mFeed.GetComponentsInChildren<FeedItem>()).Length == 2; }, WAIT), "no feed");
 			Array.Sort(feed, (a, b) => b.transform.localPosition.y.CompareTo(a.transform.localPosition.y));
 			Assert.Equal(new[] { "Ore Mine is now level II.", "Defense Turret is built." }, Array.ConvertAll(feed, f => f.mMessage.GetComponent<UILabel>().text));
 
@@ -117,8 +115,8 @@ namespace Game.Tests
 			Assert.False(settings.mTurnOffAllNotifications.Selected);
 			Click(Array.Find(settings.mSettings, s => s.SettingKey == "research").Switch);
 			OpenTab(dialog, "missions");
-			Assert.True(Until(delegate { return Count("framework: ", "PUT player/settings") == 1; }), Log());
-			string saved = Array.Find(mServer.ReceivedMessages, m => m.Contains("PUT player/settings"));
+			Assert.True(Until(delegate { return mGame.Count("framework: ", "PUT player/settings") == 1; }, WAIT), mGame.Log);
+			string saved = Array.Find(mGame.Server.ReceivedMessages, m => m.Contains("PUT player/settings"));
 			Assert.Contains("\"research\":false", saved);
 			Assert.Contains("\"news\":true", saved);
 
@@ -133,29 +131,29 @@ namespace Game.Tests
 		public void MissionsDialogClaimsMissionsAndSeesOneComplete()
 		{
 			MissionsPrefab();
-			Boot();
+			mGame.BootToBase(WAIT);
 
 			RootView.Inst.SpawnMissionsDialog(string.Empty);
-			MissionsDialogController dialog = OpenDialog<MissionsDialogController>(null);
+			MissionsDialogController dialog = OpenDialog<MissionsDialogController>(null, WAIT);
 			Assert.Equal(new[] { "Build a turret", "Mine ore", "Repair your fleet" }, MissionNames(Missions(dialog, 3)));
 			Click(ClaimButton(dialog, "MIS_Fleet1"));
-			Assert.True(Until(delegate { return Count("base: ", "c 105 cl,MIS_Fleet1,0") == 1; }), Log());
+			Assert.True(Until(delegate { return mGame.Count("base: ", "c 105 cl,MIS_Fleet1,0") == 1; }, WAIT), mGame.Log);
 			Assert.Equal(new[] { "Build a turret", "Mine ore" }, MissionNames(Missions(dialog, 2)));
 
 			Click(ClaimButton(dialog, "MIS_Ore1"));
-			GenericPopupDialogController warning = OpenDialog<GenericPopupDialogController>(null);
+			GenericPopupDialogController warning = OpenDialog<GenericPopupDialogController>(null, WAIT);
 			Assert.Equal("Your storage cannot hold the whole reward, so some will be lost. Collect it anyway?", warning.ContentLabel.GetComponent<UILabel>().text);
 			Click(PopupButton(warning, "no"));
 			Frames(10);
-			Assert.Equal(0, Count("base: ", "c 105 cl,MIS_Ore1,1"));
+			Assert.Equal(0, mGame.Count("base: ", "c 105 cl,MIS_Ore1,1"));
 			Assert.Equal(2, Missions(dialog, 2).Length);
 
-			mServer.SendBaseMessage("s 105 MIS_Build1.state complete");
-			mServer.SendBaseMessage("v -1 mis MIS_Build1");
-			Assert.True(Until(delegate { return Count("base: ", "c 105 se,MIS_Build1") == 1; }), Log());
+			mGame.Server.SendBaseMessage("s 105 MIS_Build1.state complete");
+			mGame.Server.SendBaseMessage("v -1 mis MIS_Build1");
+			Assert.True(Until(delegate { return mGame.Count("base: ", "c 105 se,MIS_Build1") == 1; }, WAIT), mGame.Log);
 			Assert.Contains("MIS_Build1", RootView.Inst.BaseControl.FindFirstObj<MissionsController>().CompletedMissionIds);
 			Click(ClaimButton(dialog, "MIS_Build1"));
-			Assert.True(Until(delegate { return Count("base: ", "c 105 cl,MIS_Build1,0") == 1; }), Log());
+			Assert.True(Until(delegate { return mGame.Count("base: ", "c 105 cl,MIS_Build1,0") == 1; }, WAIT), mGame.Log);
 			Assert.Equal(new[] { "Mine ore" }, MissionNames(Missions(dialog, 1)));
 		}
 
@@ -167,7 +165,7 @@ namespace Game.Tests
 		{
 			PlayerSettingsPrefabs();
 			ControlsPrefab();
-			Boot();
+			mGame.BootToBase(WAIT);
 
 			RootView.Inst.SpawnPlayerSettings("settings");
 			PlayerSettingsContent settings = SettingsTab();
@@ -175,9 +173,9 @@ namespace Game.Tests
 			UILabel scheme = Get<UILabel>(controls, "mSettingLabel");
 			Assert.Equal("Hybrid", scheme.text);
 			Click(controls);
-			ControlsSettings popup = OpenDialog<ControlsSettings>(null);
+			ControlsSettings popup = OpenDialog<ControlsSettings>(null, WAIT);
 			RadioButton[] choices = null;
-			Assert.True(Until(delegate { return (choices = popup.GetComponentsInChildren<RadioButton>()).Length == 3; }), "no schemes");
+			Assert.True(Until(delegate { return (choices = popup.GetComponentsInChildren<RadioButton>()).Length == 3; }, WAIT), "no schemes");
 			Assert.Equal(new[] { "Drag", "Tap", "Hybrid" }, Array.ConvertAll(choices, c => Get<UILabel>(c, "mHeading").text));
 			Assert.True(choices[2].Button.Selected);
 
@@ -199,12 +197,12 @@ namespace Game.Tests
 		{
 			PlayerSettingsPrefabs();
 			SupportPrefabs();
-			Boot();
-			Config.Inst.SUPPORT_API_URL = "http://127.0.0.1:" + mServer.MaintenancePort + "/support";
+			mGame.BootToBase(WAIT);
+			Config.Inst.SUPPORT_API_URL = "http://127.0.0.1:" + mGame.Server.MaintenancePort + "/support";
 
 			RootView.Inst.SpawnPlayerSettings("settings");
 			Click(SettingsTab().transform.Find("Table/Support").GetComponent<MultiStateButton>());
-			CustomerSupportDialogController form = OpenDialog<CustomerSupportDialogController>(null);
+			CustomerSupportDialogController form = OpenDialog<CustomerSupportDialogController>(null, WAIT);
 			UIInput email = Get<UIInput>(form, "EmailLabel");
 			UIInput subject = Get<UIInput>(form, "SubjectLabel");
 			UIInput description = Get<UIInput>(form, "DescriptionLabel");
@@ -217,13 +215,13 @@ namespace Game.Tests
 			Assert.Equal("Please choose a category.", NextPopupText(send));
 
 			Click(form.transform.Find("Category").GetComponent<MultiStateButton>());
-			CustomerSupportCategoryPopupController categories = OpenDialog<CustomerSupportCategoryPopupController>(null);
+			CustomerSupportCategoryPopupController categories = OpenDialog<CustomerSupportCategoryPopupController>(null, WAIT);
 			RadioButton[] choices = null;
-			Assert.True(Until(delegate { return (choices = categories.GetComponentsInChildren<RadioButton>()).Length == 2; }), "no categories");
+			Assert.True(Until(delegate { return (choices = categories.GetComponentsInChildren<RadioButton>()).Length == 2; }, WAIT), "no categories");
 			Click(Get<UIEventTrigger>(Array.Find(choices, c => c.Identifier == "gameplay"), "mEvent"));
 			Assert.Equal("Gameplay", Get<UILabel>(form, "CategoryLabel").text);
 			Assert.Equal("Your message was sent.", NextPopupText(send));
-			string report = Array.Find(mServer.ReceivedMessages, m => m.StartsWith("http: POST /support", StringComparison.Ordinal));
+			string report = Array.Find(mGame.Server.ReceivedMessages, m => m.StartsWith("http: POST /support", StringComparison.Ordinal));
 			Assert.Contains("\"email\":\"commander@example.com\"", report);
 			Assert.Contains("\"category\":\"gameplay\"", report);
 			Assert.Contains("\"description\":\"My fleet did not come home.\"", report);
@@ -231,37 +229,7 @@ namespace Game.Tests
 			Assert.Equal(string.Empty, description.value);
 		}
 
-		// ---- the start as the Player runs it, and the player's clicks ----
-
-		private static bool InBaseView()
-		{
-			return RootView.Inst.CurrentView is BaseView && !RootView.Inst.LoadingScreen.IsEnabled;
-		}
-
-		// The boot to the base view, What's new closed as the player closes it.
-		private void Boot()
-		{
-			Assert.True(BootTests.Boot(mServer, InBaseView), "no base view");
-			OpenDialog<WhatsNewController>(null).Close();
-		}
-
-		private static bool Until(Func<bool> condition, int frames = 300)
-		{
-			return FrameLoop.RunUntil(condition, FRAME, frames, true);
-		}
-
-		// The open dialog of type T, once it is another than previous.
-		private static T OpenDialog<T>(T previous) where T : DialogController
-		{
-			T dialog = null;
-			Assert.True(Until(delegate { dialog = UIManager.Inst.GetOpenDialogOfType<T>(); return dialog != null && dialog != previous; }), "no " + typeof(T).Name);
-			return dialog;
-		}
-
-		private static void Frames(int count)
-		{
-			FrameLoop.RunUntil(delegate { return false; }, FRAME, count, true);
-		}
+		// ---- the player's clicks ----
 
 		// A click on a tab of the dialog, a while after the last (two clicks in 0.4 s are a double click).
 		private static void OpenTab(PlayerSettingsDialog dialog, string id)
@@ -281,7 +249,7 @@ namespace Game.Tests
 		private static PlayerSettingsContent SettingsTab()
 		{
 			PlayerSettingsContent settings = null;
-			Assert.True(Until(delegate { return (settings = UnityEngine.Object.FindObjectOfType<PlayerSettingsContent>()) != null; }), "no settings tab");
+			Assert.True(Until(delegate { return (settings = UnityEngine.Object.FindObjectOfType<PlayerSettingsContent>()) != null; }, WAIT), "no settings tab");
 			Frames(2);
 			return settings;
 		}
@@ -290,10 +258,10 @@ namespace Game.Tests
 		private static string NextPopupText(MultiStateButton button)
 		{
 			Click(button);
-			GenericPopupDialogController popup = OpenDialog<GenericPopupDialogController>(null);
+			GenericPopupDialogController popup = OpenDialog<GenericPopupDialogController>(null, WAIT);
 			string text = popup.ContentLabel.GetComponent<UILabel>().text;
 			Click(PopupButton(popup, "ok"));
-			Assert.True(Until(delegate { return UIManager.Inst.GetOpenDialogOfType<GenericPopupDialogController>() == null; }), "the popup stayed");
+			Assert.True(Until(delegate { return UIManager.Inst.GetOpenDialogOfType<GenericPopupDialogController>() == null; }, WAIT), "the popup stayed");
 			return text;
 		}
 
@@ -301,7 +269,7 @@ namespace Game.Tests
 		private static AccordionListMission[] Missions(DialogController dialog, int count)
 		{
 			AccordionListMission[] missions = null;
-			Assert.True(Until(delegate { return (missions = dialog.GetComponentsInChildren<AccordionListMission>()).Length == count; }), "missions listed: " + (missions == null ? 0 : missions.Length));
+			Assert.True(Until(delegate { return (missions = dialog.GetComponentsInChildren<AccordionListMission>()).Length == count; }, WAIT), "missions listed: " + (missions == null ? 0 : missions.Length));
 			// (their labels bind on the next frames)
 			Frames(2);
 			return missions;
@@ -322,34 +290,17 @@ namespace Game.Tests
 			{
 				Click(item.mMenuItemButton);
 			}
-			Assert.True(Until(delegate { return item.mContent.gameObject.activeInHierarchy; }), "the details of " + mission + " did not open");
+			Assert.True(Until(delegate { return item.mContent.gameObject.activeInHierarchy; }, WAIT), "the details of " + mission + " did not open");
 			return item.mContent.transform.Find("Claim").GetComponent<MultiStateButton>();
 		}
 
-		// The messages of a service that the server received, containing text.
-		private int Count(string service, string text)
-		{
-			return Array.FindAll(mServer.ReceivedMessages, m => m.StartsWith(service, StringComparison.Ordinal) && m.Contains(text)).Length;
-		}
-
-		private string Log()
-		{
-			return string.Join(" | ", mServer.ReceivedMessages);
-		}
 		// ---- prefabs, shaped as the game's ----
-
-		private GameObject Prefab(string name)
-		{
-			GameObject go = new GameObject(name);
-			go.transform.parent = mPrefabs.transform;
-			return go;
-		}
 
 		// PlayerSettings.prefab: the tab group over the content (profile, feed, settings, missions), the feed list placed
 		// in it as the feed tab's content, the scroll bar; and the feed's item prefab.
 		private void PlayerSettingsPrefabs()
 		{
-			GameObject root = Prefab("PlayerSettings");
+			GameObject root = mGame.Prefab("PlayerSettings");
 			root.AddComponent<UIPanel>();
 			PlayerSettingsDialog dialog = root.AddComponent<PlayerSettingsDialog>();
 			dialog.IsDismissable = true;
@@ -373,11 +324,11 @@ namespace Game.Tests
 				Tab(dialog, dialog.mTabGroup, content, "profile", ProfilePrefab(), null),
 				Tab(dialog, dialog.mTabGroup, content, "feed", null, dialog.mFeed),
 				Tab(dialog, dialog.mTabGroup, content, "settings", SettingsPrefab(), null),
-				Tab(dialog, dialog.mTabGroup, content, "missions", MissionsContent(Prefab("MissionsContent"), null), null)
+				Tab(dialog, dialog.mTabGroup, content, "missions", MissionsContent(mGame.Prefab("MissionsContent"), null), null)
 			};
 			Resources.AddAsset("UIAssets/Prefabs/PlayerSettingsDialog/PlayerSettings.prefab", root);
 
-			GameObject item = Prefab("PlayerFeedItem");
+			GameObject item = mGame.Prefab("PlayerFeedItem");
 			item.AddComponent<UIWidget>();
 			FeedItem feedItem = item.AddComponent<FeedItem>();
 			feedItem.mMessage = Child<UILabel>(item, "Message").gameObject;
@@ -410,7 +361,7 @@ namespace Game.Tests
 		// the relocation button.
 		private GameObject ProfilePrefab()
 		{
-			GameObject root = Prefab("ProfileContent");
+			GameObject root = mGame.Prefab("ProfileContent");
 			root.AddComponent<UIWidget>();
 			PlayerProfileContent profile = root.AddComponent<PlayerProfileContent>();
 			UIInput name = Child<UIInput>(root, "Name");
@@ -444,7 +395,7 @@ namespace Game.Tests
 		// them all off, the control scheme row (which opens the control settings), the logout row and customer support.
 		private GameObject SettingsPrefab()
 		{
-			GameObject root = Prefab("SettingsContent");
+			GameObject root = mGame.Prefab("SettingsContent");
 			root.AddComponent<UIWidget>();
 			PlayerSettingsContent settings = root.AddComponent<PlayerSettingsContent>();
 			UITable table = Child<UITable>(root, "Table");
@@ -484,7 +435,7 @@ namespace Game.Tests
 		// MissionsDialog.prefab: the missions list in the dialog.
 		private void MissionsPrefab()
 		{
-			GameObject root = Prefab("MissionsDialog");
+			GameObject root = mGame.Prefab("MissionsDialog");
 			root.AddComponent<UIPanel>();
 			MissionsDialogController dialog = root.AddComponent<MissionsDialogController>();
 			dialog.IsDismissable = true;
@@ -496,7 +447,7 @@ namespace Game.Tests
 		// mission, with its name, its objectives and its claim button.
 		private GameObject MissionsContent(GameObject root, DialogController dialog)
 		{
-			GameObject item = Prefab("MissionItem");
+			GameObject item = mGame.Prefab("MissionItem");
 			item.AddComponent<UIWidget>();
 			AccordionListMission mission = item.AddComponent<AccordionListMission>();
 			mission.mContextPath = item.AddComponent<ContextPathComponent>();
@@ -525,7 +476,7 @@ namespace Game.Tests
 		// A radio button of a radio list (its heading, its switch, its click trigger).
 		private GameObject RadioPrefab()
 		{
-			GameObject radio = Prefab("RadioButton");
+			GameObject radio = mGame.Prefab("RadioButton");
 			RadioButton button = radio.AddComponent<RadioButton>();
 			Set(button, "mHeading", Child<UILabel>(radio, "Heading"));
 			Set(button, "mButton", Button(radio, "Button", null, null, "selected"));
@@ -536,7 +487,7 @@ namespace Game.Tests
 		// ControlSettingsPopup.prefab: the radio list of control schemes.
 		private void ControlsPrefab()
 		{
-			GameObject root = Prefab("ControlSettingsPopup");
+			GameObject root = mGame.Prefab("ControlSettingsPopup");
 			root.AddComponent<UIPanel>();
 			ControlsSettings popup = root.AddComponent<ControlsSettings>();
 			popup.IsDismissable = true;
@@ -551,7 +502,7 @@ namespace Game.Tests
 		// inputs with their watermarks, the send button and the waiting panel; CSCategoryPopup.prefab: the categories.
 		private void SupportPrefabs()
 		{
-			GameObject root = Prefab("CustomerSupportForm");
+			GameObject root = mGame.Prefab("CustomerSupportForm");
 			root.AddComponent<UIPanel>();
 			GameObject normal = Child(root, "Form");
 			GameObject waiting = Child(root, "Sending");
@@ -572,7 +523,7 @@ namespace Game.Tests
 			Button(root, "Send", form, "OnSendSupportRequestClick");
 			Resources.AddAsset("UIAssets/Prefabs/CustomerSupport/CustomerSupportForm.prefab", root);
 
-			GameObject popupRoot = Prefab("CSCategoryPopup");
+			GameObject popupRoot = mGame.Prefab("CSCategoryPopup");
 			popupRoot.AddComponent<UIPanel>();
 			CustomerSupportCategoryPopupController popup = popupRoot.AddComponent<CustomerSupportCategoryPopupController>();
 			popup.IsDismissable = true;

@@ -7,9 +7,9 @@ using Game.UIControllers.PlayerSettingsDialog.Components.Settings;
 using Lib.Core.Utils;
 using Lib.Engine.Audio;
 using Lib.Engine.Audio.AudioData;
-using Stubs.Server;
 using UnityEngine;
 using Xunit;
+using static Game.Tests.BootedGame;
 
 namespace Game.Tests
 {
@@ -18,28 +18,21 @@ namespace Game.Tests
 	[Collection("Engine")]
 	public class SoundTests : IDisposable
 	{
-		private const float FRAME_TIME = 1f / 30f;
-
-		private StandInServer mServer;
+		private readonly BootedGame mGame;
 
 		public SoundTests()
 		{
-			mServer = BootTests.StartFresh();
+			mGame = new BootedGame();
 		}
 
 		public void Dispose()
 		{
-			BootTests.Stop(mServer);
+			mGame.Dispose();
 		}
 
 		private void BootToBase()
 		{
-			Assert.True(BootTests.Boot(mServer, delegate { return RootView.Inst.CurrentView is BaseView && !RootView.Inst.LoadingScreen.IsEnabled; }), "no base view");
-		}
-
-		private static bool Frames(Func<bool> done, int frames = 600)
-		{
-			return FrameLoop.RunUntil(done, FRAME_TIME, frames, true);
+			Assert.True(mGame.Boot(BaseViewUp), "no base view");
 		}
 
 		// The bank of the music that MusicManager plays (its clip loaded, from the placeholder audio/blank.wav).
@@ -64,17 +57,17 @@ namespace Game.Tests
 		public void MusicFollowsTheViewAndStopsWhenMusicIsTurnedOff()
 		{
 			BootToBase();
-			Assert.True(Frames(delegate { return Music() == "musicbase"; }), "music: " + Music());
+			Assert.True(Until(delegate { return Music() == "musicbase"; }), "music: " + Music());
 			AudioSource playing = Assert.Single(MusicSources());
-			mServer.SendBaseMessage("cls interface volume=0.5");
-			Assert.True(Frames(delegate { return global::AudioSettings.Inst.GlobalVolume == 0.5f; }), "no cls");
+			mGame.Server.SendBaseMessage("cls interface volume=0.5");
+			Assert.True(Until(delegate { return global::AudioSettings.Inst.GlobalVolume == 0.5f; }), "no cls");
 			Assert.False(global::AudioSettings.Inst.MuteMusic);
 			Assert.False(global::AudioSettings.Inst.MuteSound);
 
 			Singleton<AudioStateMixer>.Inst.CurrentView = "sector";
-			Assert.True(Frames(delegate { return Music() == "musicsector"; }), "music: " + Music());
+			Assert.True(Until(delegate { return Music() == "musicsector"; }), "music: " + Music());
 			Singleton<AudioStateMixer>.Inst.CurrentView = "base";
-			Assert.True(Frames(delegate { return Music() == "musicbase"; }), "music: " + Music());
+			Assert.True(Until(delegate { return Music() == "musicbase"; }), "music: " + Music());
 
 			GameObject settings = new GameObject("Settings");
 			MultiStateButton musicSwitch = UiScene.Button(settings, "MusicSwitch", null, null);
@@ -83,13 +76,13 @@ namespace Game.Tests
 			PlayerSettingsButton setting = musicSwitch.gameObject.AddComponent<PlayerSettingsButton>();
 			UiScene.Set(setting, "mSetting", PlayerSettingsButton.PLAYER_SETTINGS.music);
 			UiScene.Set(setting, "mSettingSwitch", musicSwitch);
-			FrameLoop.RunFrame(FRAME_TIME);
+			FrameLoop.RunFrame(FRAME);
 			Assert.True(musicSwitch.Selected);
 			UiScene.Click(musicSwitch);
 
 			Assert.True(global::AudioSettings.Inst.MuteMusic);
 			Assert.Null(Music());
-			Frames(delegate { return false; }, 30);
+			Frames(30);
 			Assert.Null(Music());
 			Assert.Empty(MusicSources());
 			Assert.False(playing.isPlaying);
@@ -107,14 +100,14 @@ namespace Game.Tests
 
 			RootView.Inst.BaseComms.Build("ResearchLab", false);
 			Module built = null;
-			Assert.True(Frames(delegate
+			Assert.True(Until(delegate
 			{
 				built = view.Modules.Find(m => m.BaseModuleControl.Kind == "Research" && m.Id != "103");
-				return built != null && Array.Exists(mServer.ReceivedMessages, r => r.StartsWith("base: c " + built.Id + " m,"));
-			}), "no new module; the server received: " + string.Join(" | ", mServer.ReceivedMessages));
-			Assert.Contains("base: n ResearchLab", mServer.ReceivedMessages);
+				return built != null && Array.Exists(mGame.Server.ReceivedMessages, r => r.StartsWith("base: c " + built.Id + " m,"));
+			}), "no new module; the server received: " + mGame.Log);
+			Assert.Contains("base: n ResearchLab", mGame.Server.ReceivedMessages);
 			Vector2 placed = built.BaseModuleControl.GridPos;
-			Frames(delegate { return false; }, 15);
+			Frames(15);
 			Assert.Equal(before + 1, view.Modules.Count);
 			Assert.Equal(placed, built.BaseModuleControl.GridPos);
 		}

@@ -28,9 +28,9 @@ using Game.UIControllers.WhatsNew;
 using Lib.Engine.Components;
 using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.GameData;
-using Stubs.Server;
 using UnityEngine;
 using Xunit;
+using static Game.Tests.BootedGame;
 using static Game.Tests.UiScene;
 
 namespace Game.Tests
@@ -41,9 +41,7 @@ namespace Game.Tests
 	[Collection("Engine")]
 	public class StoreAllianceTests : IDisposable
 	{
-		private const float FRAME = 1f / 30f;
-
-		private StandInServer mServer;
+		private BootedGame mGame;
 		private GameObject mPrefabs;
 		private UiScene mScene;
 
@@ -53,9 +51,9 @@ namespace Game.Tests
 			{
 				mScene.Dispose();
 			}
-			if (mServer != null)
+			if (mGame != null)
 			{
-				BootTests.Stop(mServer);
+				mGame.Dispose();
 			}
 			FrameLoop.Reset();
 		}
@@ -70,12 +68,11 @@ namespace Game.Tests
 			Boot();
 			Resources.AddAsset("UIAssets/Prefabs/UI/HUD/NotificationPanel.prefab", NotificationPanelPrefab());
 			Resources.AddAsset("UIAssets/Prefabs/UI/HUD/NotificationNUS.prefab", NusNotificationPrefab());
-			Assert.True(BootTests.Boot(mServer, BaseViewUp), "no base view");
-			CloseWhatsNew();
+			mGame.BootToBase();
 
 			NUSNotifController sale = null;
 			Assert.True(Until(delegate { sale = UnityEngine.Object.FindObjectOfType<NUSNotifController>(); return sale != null; }), "no sale on the HUD");
-			Assert.Equal(1, Count("framework: ", "GET credits/blocks/timer"));
+			Assert.Equal(1, mGame.Count("framework: ", "GET credits/blocks/timer"));
 			Assert.Equal(RootView.Inst.BuyCoinsController.FullContextStr, sale.mContextPathComponent.FullContextPath);
 			Context coinStore = RootView.Inst.BuyCoinsController.CurrentContext;
 			Assert.True(Until(delegate { float left; return coinStore.TryGetValue("nusTimeRem", out left) && left > 86000f && left <= 86400f; }), "no time left shown");
@@ -84,10 +81,10 @@ namespace Game.Tests
 			Assert.NotEqual(Context.Root["objects.HUL_REB_DPS_MET_01.iconSprite"], coinStore["iconSprite"]);
 
 			sale.gameObject.SendMessage("OnBarClick", SendMessageOptions.RequireReceiver);
-			Assert.Equal(0, Count("base: cs"));
+			Assert.Equal(0, mGame.Count("base: cs"));
 			Frames(20);
 			sale.gameObject.SendMessage("OnBarClick", SendMessageOptions.RequireReceiver);
-			Assert.True(Until(delegate { return Count("base: cs") == 1; }), "the coin store was not asked for");
+			Assert.True(Until(delegate { return mGame.Count("base: cs") == 1; }), "the coin store was not asked for");
 		}
 
 		// The HUD's coins open the coin store (the base's "cs", whose answer "bc" brings the dialog): the five blocks from the
@@ -99,15 +96,14 @@ namespace Game.Tests
 		{
 			Boot();
 			Resources.AddAsset("UIAssets/Prefabs/BuyCoins/BuyCoinsDialog.prefab", BuyCoinsPrefab());
-			Assert.True(BootTests.Boot(mServer, BaseViewUp), "no base view");
-			CloseWhatsNew();
+			mGame.BootToBase();
 
 			RootView.Inst.OpenBuyCoinsDialog();
 			BuyCoinsItemController[] blocks = null;
 			Assert.True(Until(delegate { blocks = UnityEngine.Object.FindObjectsOfType<BuyCoinsItemController>(); return blocks.Length == 5; }), "blocks listed: " + (blocks == null ? 0 : blocks.Length));
 			RootView.Inst.OpenBuyCoinsDialog();
 			Frames(10);
-			Assert.Equal(1, Count("base: cs"));
+			Assert.Equal(1, mGame.Count("base: cs"));
 			Context items = RootView.Inst.BuyCoinsController.CurrentContext.Get("coinItems");
 			Assert.Equal(100, items["0.coins"]);
 			Assert.Equal(8000, items["4.coins"]);
@@ -117,10 +113,10 @@ namespace Game.Tests
 			Array.Sort(blocks, (a, b) => string.CompareOrdinal(a.name, b.name));
 			Click(blocks[2].transform.Find("Buy").GetComponent<MultiStateButton>());
 			Assert.Equal(1, RootView.Inst.BuyCoinsController.CurrentContext["processing"]);
-			Assert.True(Until(delegate { return Count("framework: ", "PUT payment/google") == 1 && (int)RootView.Inst.BuyCoinsController.CurrentContext["processing"] == 0; }), string.Join(" | ", mServer.ReceivedMessages));
-			Assert.Contains("\"blockid\":\"3\"", Array.Find(mServer.ReceivedMessages, m => m.Contains("PUT payment/google")));
+			Assert.True(Until(delegate { return mGame.Count("framework: ", "PUT payment/google") == 1 && (int)RootView.Inst.BuyCoinsController.CurrentContext["processing"] == 0; }), mGame.Log);
+			Assert.Contains("\"blockid\":\"3\"", Array.Find(mGame.Server.ReceivedMessages, m => m.Contains("PUT payment/google")));
 			Frames(30);
-			Assert.Equal(0, Count("framework: ", "POST payment/google"));
+			Assert.Equal(0, mGame.Count("framework: ", "POST payment/google"));
 			Assert.NotNull(UIManager.Inst.GetOpenDialogOfType<BuyCoinsDialogController>());
 		}
 
@@ -170,11 +166,10 @@ namespace Game.Tests
 		{
 			Boot();
 			Resources.AddAsset("UIAssets/Prefabs/ConstructDialog/ConstructDialog.prefab", StorePrefab());
-			Assert.True(BootTests.Boot(mServer, BaseViewUp), "no base view");
-			CloseWhatsNew();
+			mGame.BootToBase();
 			foreach (string message in new[] { "i 141 points 250", "v 141 et 0.3 0 2 3" })
 			{
-				mServer.SendBaseMessage(message);
+				mGame.Server.SendBaseMessage(message);
 			}
 			Assert.True(Until(delegate { return RootView.Inst.EventController != null; }), "no event");
 
@@ -535,38 +530,9 @@ namespace Game.Tests
 
 		private void Boot()
 		{
-			mServer = BootTests.StartFresh();
-			mPrefabs = new GameObject("Prefabs");
-			mPrefabs.SetActive(false);
+			mGame = new BootedGame();
+			mPrefabs = mGame.Prefabs;
 			WhatsNewPrefab(mPrefabs);
-		}
-
-		// the boot's What's new is over the HUD until the player closes it
-		private static void CloseWhatsNew()
-		{
-			WhatsNewController notes = null;
-			Assert.True(Until(delegate { notes = UIManager.Inst.GetOpenDialogOfType<WhatsNewController>(); return notes != null; }), "no What's new");
-			notes.Close();
-		}
-
-		private static bool Until(Func<bool> condition)
-		{
-			return FrameLoop.RunUntil(condition, FRAME, 600, true);
-		}
-
-		private static void Frames(int count)
-		{
-			FrameLoop.RunUntil(delegate { return false; }, FRAME, count, true);
-		}
-
-		private static bool BaseViewUp()
-		{
-			return RootView.Inst.CurrentView is BaseView && !RootView.Inst.LoadingScreen.IsEnabled;
-		}
-
-		private int Count(string prefix, string part = "")
-		{
-			return Array.FindAll(mServer.ReceivedMessages, m => m.StartsWith(prefix, StringComparison.Ordinal) && m.Contains(part)).Length;
 		}
 
 		private GameObject Prefab(string name)
