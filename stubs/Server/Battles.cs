@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using game.combat.comms;
 using game.combat.comms.client;
 
@@ -24,18 +23,8 @@ namespace Stubs.Server
 
 		public Battles(string path)
 		{
-			foreach (string raw in File.ReadAllLines(path))
+			foreach (string[] parts in ServiceAnswers.ReadTable(path))
 			{
-				string line = raw.Trim();
-				if (line.Length == 0 || line[0] == '#')
-				{
-					continue;
-				}
-				string[] parts = line.Split(new char[] { '|' }, 3);
-				if (parts.Length != 3)
-				{
-					throw new FormatException("Bad line in " + path + ": " + raw);
-				}
 				string[] values = parts[2].Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 				if (parts[0] == "replay")
 				{

@@ -28,18 +28,8 @@ namespace Stubs.Server
 		public ServiceAnswers(string path)
 		{
 			Dictionary<string, Entry> byKey = new Dictionary<string, Entry>();
-			foreach (string raw in File.ReadAllLines(path))
+			foreach (string[] parts in ReadTable(path))
 			{
-				string line = raw.Trim();
-				if (line.Length == 0 || line[0] == '#')
-				{
-					continue;
-				}
-				string[] parts = line.Split(new char[] { '|' }, 3);
-				if (parts.Length != 3)
-				{
-					throw new FormatException("Bad line in " + path + ": " + raw);
-				}
 				Entry entry;
 				if (!byKey.TryGetValue(parts[0] + "|" + parts[1], out entry))
 				{
@@ -52,6 +42,26 @@ namespace Stubs.Server
 					mEntries.Add(entry);
 				}
 				entry.Answers.Add(parts[2]);
+			}
+		}
+
+		/// <summary>The lines of a data file of "a|b|c" lines, each split into its three parts; blank lines and "#"
+		/// comments are passed over.</summary>
+		internal static IEnumerable<string[]> ReadTable(string path)
+		{
+			foreach (string raw in File.ReadAllLines(path))
+			{
+				string line = raw.Trim();
+				if (line.Length == 0 || line[0] == '#')
+				{
+					continue;
+				}
+				string[] parts = line.Split(new char[] { '|' }, 3);
+				if (parts.Length != 3)
+				{
+					throw new FormatException("Bad line in " + path + ": " + raw);
+				}
+				yield return parts;
 			}
 		}
 
