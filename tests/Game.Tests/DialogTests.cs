@@ -114,25 +114,12 @@ namespace Game.Tests
 			GameObject root = mScene.Prefab("ConstructDialog");
 			root.AddComponent<UIWidget>();
 			StoreDialogController store = root.AddComponent<StoreDialogController>();
-			UIGrid grid = Child<UIGrid>(root, "Tabs");
-			TabGroupManager tabGroup = grid.gameObject.AddComponent<TabGroupManager>();
-			tabGroup.mLayouGrid = grid;
-			tabGroup.mLevel = TabGroupManager.TabGroupLevel.First;
-			GameObject content = Child(root, "Content");
-			Tab construct = Child<Tab>(grid.gameObject, "ConstructTab");
-			construct.mSelected = Button(construct.gameObject, "Button", construct, "OnTabClicked", "selected");
-			construct.mLabel = new UILabel[0];
-			construct.mTabId = "construct";
-			construct.mLevel = TabGroupManager.TabGroupLevel.First;
-			construct.mTabGroupManager = tabGroup;
-			construct.mDialogController = store;
-			construct.mContentContainer = content;
-			construct.mContentPrefab = ConstructContentPrefab();
-			tabGroup.mTabs = new Tab[] { construct };
-			GameObject eventTab = Child(grid.gameObject, "EventTab");
+			TabGroupManager tabGroup = TabGroup(root, "Tabs", TabGroupManager.TabGroupLevel.First);
+			tabGroup.mTabs = new Tab[] { Tab(tabGroup, "construct", store, Child(root, "Content"), ConstructContentPrefab()) };
+			GameObject eventTab = Child(tabGroup.gameObject, "EventTab");
 			eventTab.SetActive(false);
 			store.mTabGroup = tabGroup;
-			Set(store, "mTabGroupGrid", grid);
+			Set(store, "mTabGroupGrid", tabGroup.mLayouGrid);
 			Set(store, "mEventTab", eventTab);
 			return root;
 		}
@@ -263,10 +250,7 @@ namespace Game.Tests
 			dialog.mHeaderContext = Child<ContextPathComponent>(root, "Header");
 			dialog.mShowAvailSwitch = Button(root, "ShowAvailable", dialog, "OnFilterAToggle");
 			dialog.mGridAnchor = Child<UIAnchor>(root, "GridAnchor");
-			UIGrid tabGrid = Child<UIGrid>(root, "Tabs");
-			dialog.mTabManager = tabGrid.gameObject.AddComponent<TabGroupManager>();
-			dialog.mTabManager.mLayouGrid = tabGrid;
-			dialog.mTabManager.mLevel = TabGroupManager.TabGroupLevel.First;
+			dialog.mTabManager = TabGroup(root, "Tabs", TabGroupManager.TabGroupLevel.First);
 			dialog.mTabPrefab = ResearchTabPrefab();
 			ResearchControllerV2.LabTabList weapons = new ResearchControllerV2.LabTabList();
 			weapons.lab = "NAL";
@@ -394,37 +378,19 @@ namespace Game.Tests
 			GameObject root = mScene.Prefab("Alliance");
 			root.AddComponent<UIWidget>();
 			AllianceDialogController dialog = root.AddComponent<AllianceDialogController>();
-			UIGrid grid = Child<UIGrid>(root, "Tabs");
-			TabGroupManager tabGroup = grid.gameObject.AddComponent<TabGroupManager>();
-			tabGroup.mLayouGrid = grid;
-			tabGroup.mLevel = TabGroupManager.TabGroupLevel.First;
+			TabGroupManager tabGroup = TabGroup(root, "Tabs", TabGroupManager.TabGroupLevel.First);
 			GameObject content = Child(root, "Content");
-			Tab create = AllianceTab(grid.gameObject, AllianceDialogController.TAB_CREATE, tabGroup, dialog, content);
-			create.mContentPrefab = AllianceCreatePrefab();
 			tabGroup.mTabs = new Tab[]
 			{
-				create,
-				AllianceTab(grid.gameObject, AllianceDialogController.TAB_JOIN, tabGroup, dialog, content),
-				AllianceTab(grid.gameObject, AllianceDialogController.TAB_OVERVIEW, tabGroup, dialog, content),
-				AllianceTab(grid.gameObject, AllianceDialogController.TAB_REQUESTS, tabGroup, dialog, content)
+				Tab(tabGroup, AllianceDialogController.TAB_CREATE, dialog, content, AllianceCreatePrefab()),
+				Tab(tabGroup, AllianceDialogController.TAB_JOIN, dialog, content),
+				Tab(tabGroup, AllianceDialogController.TAB_OVERVIEW, dialog, content),
+				Tab(tabGroup, AllianceDialogController.TAB_REQUESTS, dialog, content)
 			};
 			dialog.mTabGroup = tabGroup;
 			Set(dialog, "TabManager", tabGroup);
 			Set(dialog, "BusyScreen", Child<UIWidget>(root, "Busy"));
 			return root;
-		}
-
-		private static Tab AllianceTab(GameObject grid, string id, TabGroupManager tabGroup, AllianceDialogController dialog, GameObject content)
-		{
-			Tab tab = Child<Tab>(grid, id);
-			tab.mSelected = Button(tab.gameObject, "Button", tab, "OnTabClicked", "selected");
-			tab.mLabel = new UILabel[0];
-			tab.mTabId = id;
-			tab.mLevel = TabGroupManager.TabGroupLevel.First;
-			tab.mTabGroupManager = tabGroup;
-			tab.mDialogController = dialog;
-			tab.mContentContainer = content;
-			return tab;
 		}
 
 		// The create tab's content: name, tag and description inputs with the validator, public switch, availability

@@ -270,9 +270,7 @@ namespace Game.Tests
 			details.mItemPrefab = ShipItemPrefab();
 
 			// the fleet and ship tabs, and their panels
-			details.mDetailsTabs = Child<TabGroupManager>(detailsObject, "DetailsTabs");
-			details.mDetailsTabs.mLayouGrid = details.mDetailsTabs.gameObject.AddComponent<UIGrid>();
-			details.mDetailsTabs.mLevel = TabGroupManager.TabGroupLevel.Third;
+			details.mDetailsTabs = TabGroup(detailsObject, "DetailsTabs", TabGroupManager.TabGroupLevel.Third);
 			details.mFleetStatus = FleetStatusPanel(detailsObject, dialog, details);
 			details.mShipStatus = ShipPanel(detailsObject, dialog);
 			details.mDetailsTabs.mTabs = new Tab[]
@@ -282,9 +280,7 @@ namespace Game.Tests
 			};
 
 			// the six slots
-			details.mSlotsManager = Child<TabGroupManager>(detailsObject, "Slots");
-			details.mSlotsManager.mLayouGrid = details.mSlotsManager.gameObject.AddComponent<UIGrid>();
-			details.mSlotsManager.mLevel = TabGroupManager.TabGroupLevel.Second;
+			details.mSlotsManager = TabGroup(detailsObject, "Slots", TabGroupManager.TabGroupLevel.Second);
 			details.mSlotsManager.mSelectDefaultTab = false;
 			details.mSlots = new FleetSlotV2[6];
 			for (int i = 0; i < details.mSlots.Length; i++)
@@ -318,12 +314,7 @@ namespace Game.Tests
 
 		private static Tab PanelTab(TabGroupManager group, string id, GameObject content)
 		{
-			Tab tab = Child<Tab>(group.gameObject, id);
-			tab.mSelected = Button(tab.gameObject, "Button", tab, "OnTabClicked", "selected");
-			tab.mLabel = new UILabel[0];
-			tab.mTabId = id;
-			tab.mLevel = group.mLevel;
-			tab.mTabGroupManager = group;
+			Tab tab = Tab(group, id);
 			tab.mTabContent = content;
 			return tab;
 		}
@@ -514,9 +505,7 @@ namespace Game.Tests
 			Set(items, "mDetailsPanelContext", itemDetails);
 			Set(items, "mStatsList", Child<ModifiableStatsList>(tbar, "Stats"));
 			Set(items, "mStatsListPath", Child<ContextPathComponent>(tbar, "StatsPath"));
-			TabGroupManager detailTabs = Child<TabGroupManager>(tbar, "DetailTabs");
-			detailTabs.mLayouGrid = detailTabs.gameObject.AddComponent<UIGrid>();
-			detailTabs.mLevel = TabGroupManager.TabGroupLevel.Fourth;
+			TabGroupManager detailTabs = TabGroup(tbar, "DetailTabs", TabGroupManager.TabGroupLevel.Fourth);
 			detailTabs.mTabs = new Tab[] { PanelTab(detailTabs, "ship", Child(tbar, "ShipStats")), PanelTab(detailTabs, "item", itemDetails.gameObject) };
 			Set(items, "mDetailsPanelTabManager", detailTabs);
 			Set(dialog, "mDoubleIController", items);

@@ -348,22 +348,12 @@ namespace Game.Tests
 			GameObject root = Child(mGame.Prefabs, "ConstructDialog");
 			root.AddComponent<UIWidget>();
 			StoreDialogController store = root.AddComponent<StoreDialogController>();
-			UIGrid grid = Child<UIGrid>(root, "Tabs");
-			TabGroupManager tabGroup = grid.gameObject.AddComponent<TabGroupManager>();
-			tabGroup.mLayouGrid = grid;
-			tabGroup.mLevel = TabGroupManager.TabGroupLevel.First;
-			Tab events = Child<Tab>(grid.gameObject, "EventTab");
+			TabGroupManager tabGroup = TabGroup(root, "Tabs", TabGroupManager.TabGroupLevel.First);
+			Tab events = Tab(tabGroup, "events", store, Child(root, "Content"));
 			events.gameObject.SetActive(false);
-			events.mSelected = Button(events.gameObject, "Button", events, "OnTabClicked", "selected");
-			events.mLabel = new UILabel[0];
-			events.mTabId = "events";
-			events.mLevel = TabGroupManager.TabGroupLevel.First;
-			events.mTabGroupManager = tabGroup;
-			events.mDialogController = store;
-			events.mContentContainer = Child(root, "Content");
 			tabGroup.mTabs = new Tab[] { events };
 			store.mTabGroup = tabGroup;
-			Set(store, "mTabGroupGrid", grid);
+			Set(store, "mTabGroupGrid", tabGroup.mLayouGrid);
 			Set(store, "mEventTab", events.gameObject);
 
 			GameObject content = Child(mGame.Prefabs, "EventTabContent");

@@ -314,18 +314,16 @@ namespace Game.Tests
 			GameObject linking = Child(root, "AccountLinking");
 			linking.SetActive(false);
 			Set(dialog, "mAccountLinkingButton", linking);
-			UIGrid grid = Child<UIGrid>(root, "Tabs");
-			dialog.mTabGroup = grid.gameObject.AddComponent<TabGroupManager>();
-			dialog.mTabGroup.mLayouGrid = grid;
-			dialog.mTabGroup.mLevel = TabGroupManager.TabGroupLevel.First;
+			dialog.mTabGroup = TabGroup(root, "Tabs", TabGroupManager.TabGroupLevel.First);
 			dialog.mTabGroup.mSelectDefaultTab = false;
 			dialog.mTabGroup.mTabs = new Tab[]
 			{
-				Tab(dialog, dialog.mTabGroup, content, "profile", ProfilePrefab(), null),
-				Tab(dialog, dialog.mTabGroup, content, "feed", null, dialog.mFeed),
-				Tab(dialog, dialog.mTabGroup, content, "settings", SettingsPrefab(), null),
-				Tab(dialog, dialog.mTabGroup, content, "missions", MissionsContent(mGame.Prefab("MissionsContent"), null), null)
+				Tab(dialog.mTabGroup, "profile", dialog, content, ProfilePrefab()),
+				Tab(dialog.mTabGroup, "feed", dialog, content),
+				Tab(dialog.mTabGroup, "settings", dialog, content, SettingsPrefab()),
+				Tab(dialog.mTabGroup, "missions", dialog, content, MissionsContent(mGame.Prefab("MissionsContent"), null))
 			};
+			dialog.mTabGroup.mTabs[1].mTabContent = dialog.mFeed;
 			Resources.AddAsset("UIAssets/Prefabs/PlayerSettingsDialog/PlayerSettings.prefab", root);
 
 			GameObject item = mGame.Prefab("PlayerFeedItem");
@@ -338,23 +336,6 @@ namespace Game.Tests
 			feedItem.mIcon = Child<UISprite>(item, "Icon");
 			feedItem.mIcons = new FeedItem.StateIcons[] { new FeedItem.StateIcons { State = "Default", SpriteName = "feed_default" }, new FeedItem.StateIcons { State = "Building", SpriteName = "feed_building" } };
 			Resources.AddAsset("UIAssets/Prefabs/UI/Dialogs/PlayerSettings/PlayerFeedItem.prefab", item);
-		}
-
-		// A tab of the dialog's group: its button, and its content (a prefab it adds to the content container, or an object
-		// placed there).
-		private static Tab Tab(DialogController dialog, TabGroupManager group, GameObject container, string id, GameObject contentPrefab, GameObject placed)
-		{
-			Tab tab = Child<Tab>(group.gameObject, id);
-			tab.mSelected = Button(tab.gameObject, "Button", tab, "OnTabClicked", "selected");
-			tab.mLabel = new UILabel[0];
-			tab.mTabId = id;
-			tab.mLevel = TabGroupManager.TabGroupLevel.First;
-			tab.mTabGroupManager = group;
-			tab.mDialogController = dialog;
-			tab.mContentContainer = container;
-			tab.mContentPrefab = contentPrefab;
-			tab.mTabContent = placed;
-			return tab;
 		}
 
 		// The profile tab: the name (with its change button), the experience, the ranks, the nemesis and domination panels,

@@ -550,24 +550,13 @@ namespace Game.Tests
 			root.AddComponent<UIPanel>();
 			StoreDialogController store = root.AddComponent<StoreDialogController>();
 			store.IsDismissable = true;
-			UIGrid grid = Child<UIGrid>(root, "Tabs");
-			TabGroupManager tabGroup = grid.gameObject.AddComponent<TabGroupManager>();
-			tabGroup.mLayouGrid = grid;
-			tabGroup.mLevel = TabGroupManager.TabGroupLevel.First;
+			TabGroupManager tabGroup = TabGroup(root, "Tabs", TabGroupManager.TabGroupLevel.First);
 			GameObject content = Child(root, "Content");
-			Tab blueprints = Tab(grid.gameObject, "blueprints", TabGroupManager.TabGroupLevel.First, tabGroup);
-			blueprints.mContentPrefab = BlueprintsPrefab();
-			Tab events = Tab(grid.gameObject, "event", TabGroupManager.TabGroupLevel.First, tabGroup);
-			events.mContentPrefab = EventsPrefab();
+			Tab events = Tab(tabGroup, "event", store, content, EventsPrefab());
 			events.gameObject.SetActive(false);
-			tabGroup.mTabs = new Tab[] { blueprints, events };
-			foreach (Tab tab in tabGroup.mTabs)
-			{
-				tab.mDialogController = store;
-				tab.mContentContainer = content;
-			}
+			tabGroup.mTabs = new Tab[] { Tab(tabGroup, "blueprints", store, content, BlueprintsPrefab()), events };
 			store.mTabGroup = tabGroup;
-			Set(store, "mTabGroupGrid", grid);
+			Set(store, "mTabGroupGrid", tabGroup.mLayouGrid);
 			Set(store, "mEventTab", events.gameObject);
 			return root;
 		}
@@ -677,10 +666,7 @@ namespace Game.Tests
 			root.AddComponent<UIPanel>();
 			AllianceDialogController dialog = root.AddComponent<AllianceDialogController>();
 			dialog.IsDismissable = true;
-			UIGrid grid = Child<UIGrid>(root, "Tabs");
-			TabGroupManager tabGroup = grid.gameObject.AddComponent<TabGroupManager>();
-			tabGroup.mLayouGrid = grid;
-			tabGroup.mLevel = TabGroupManager.TabGroupLevel.First;
+			TabGroupManager tabGroup = TabGroup(root, "Tabs", TabGroupManager.TabGroupLevel.First);
 			tabGroup.mSelectDefaultTab = false;
 			GameObject content = Child(root, "Content");
 			string[] ids = { AllianceDialogController.TAB_CREATE, AllianceDialogController.TAB_JOIN, AllianceDialogController.TAB_INVITATIONS,
@@ -691,26 +677,12 @@ namespace Game.Tests
 			tabGroup.mTabs = new Tab[ids.Length];
 			for (int i = 0; i < ids.Length; i++)
 			{
-				tabGroup.mTabs[i] = Tab(grid.gameObject, ids[i], TabGroupManager.TabGroupLevel.First, tabGroup);
-				tabGroup.mTabs[i].mDialogController = dialog;
-				tabGroup.mTabs[i].mContentContainer = content;
-				tabGroup.mTabs[i].mContentPrefab = contents[i];
+				tabGroup.mTabs[i] = Tab(tabGroup, ids[i], dialog, content, contents[i]);
 			}
 			dialog.mTabGroup = tabGroup;
 			Set(dialog, "TabManager", tabGroup);
 			Set(dialog, "BusyScreen", Child<UIWidget>(root, "Busy"));
 			return root;
-		}
-
-		private static Tab Tab(GameObject grid, string id, TabGroupManager.TabGroupLevel level, TabGroupManager tabGroup)
-		{
-			Tab tab = Child<Tab>(grid, id);
-			tab.mSelected = Button(tab.gameObject, "Button", tab, "OnTabClicked", "selected");
-			tab.mLabel = new UILabel[0];
-			tab.mTabId = id;
-			tab.mLevel = level;
-			tab.mTabGroupManager = tabGroup;
-			return tab;
 		}
 
 		// the join tab: the search filters (level two: home planet, home sector, name, tag), the search field and button,
@@ -721,12 +693,9 @@ namespace Game.Tests
 			root.AddComponent<UIWidget>();
 			root.AddComponent<ContextPathComponent>().Path = "alliancejoin";
 			AllianceJoinContent join = root.AddComponent<AllianceJoinContent>();
-			UIGrid grid = Child<UIGrid>(root, "Filters");
-			TabGroupManager filters = grid.gameObject.AddComponent<TabGroupManager>();
-			filters.mLayouGrid = grid;
-			filters.mLevel = TabGroupManager.TabGroupLevel.Second;
+			TabGroupManager filters = TabGroup(root, "Filters", TabGroupManager.TabGroupLevel.Second);
 			string[] ids = { "search_planet", "search_sector", "search_name", "search_tag" };
-			filters.mTabs = Array.ConvertAll(ids, id => Tab(grid.gameObject, id, TabGroupManager.TabGroupLevel.Second, filters));
+			filters.mTabs = Array.ConvertAll(ids, id => Tab(filters, id));
 			Set(join, "mSearchFilters", filters);
 			Set(join, "mInputValidator", root.AddComponent<AllianceInputValidator>());
 			Set(join, "mSearchField", DialogTests.Input(root, "Search"));
