@@ -210,6 +210,17 @@ namespace Game.Tests
 			Assert.True(Until(BaseViewUp, WAIT), "no base view");
 		}
 
+		// A suspended player's login (SUSPENDED with the seconds left): once the game has torn down, the notice of the
+		// suspension with the time left, which cannot be closed, and no loading screen.
+		[Fact]
+		public void ASuspendedLoginShowsTheTimeLeft()
+		{
+			PopupPrefabs(mGame.Prefabs);
+			mGame.Server.Options.RefuseLoginCode = "SUSPENDED|{\"timeleft\": 93780}";
+			Assert.True(mGame.Boot(delegate { return Popup("SUSPENDED_USER") != null && !RootView.Inst.LoadingScreen.IsEnabled; }), "no suspension notice; the server received: " + mGame.Log);
+			Assert.Equal("You have been suspended.\nRemaining: 1 days 2 hours 3 minutes", Popup("SUSPENDED_USER").ContentLabel.GetComponent<UILabel>().text);
+		}
+
 		// ---- the game ----
 
 		// The maintenance JSON the servers answer: the shipped file with one value changed.

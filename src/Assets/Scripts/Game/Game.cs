@@ -1445,7 +1445,7 @@ return;
 }
 		
 		log.Info("User suspended: ", suspensionString);
-		OnCommsDisconnection("User Suspended", Call.Make(RootView.Inst.AddUnclosablePopupDialog, "SUSPENDED_USER", "ATTENTION", suspensionString, string.Empty));
+		OnCommsDisconnection("User Suspended", Call.Make(() => { RootView.Inst.DisableLoadingScreen(); RootView.Inst.AddUnclosablePopupDialog("SUSPENDED_USER", "ATTENTION", suspensionString, string.Empty); }));
 }
 		
 		void ShowInstallFailedMessage()
