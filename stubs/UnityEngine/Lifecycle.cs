@@ -213,10 +213,6 @@ namespace UnityEngine
 					Deactivate(mb);
 				}
 			}
-			foreach (Transform child in go.transform.ChildrenSnapshot())
-			{
-				DestroyGameObject(child.gameObject);
-			}
 			foreach (Component c in go.mComponents.ToArray())
 			{
 				MonoBehaviour mb = c as MonoBehaviour;
@@ -228,6 +224,10 @@ namespace UnityEngine
 					}
 					FrameLoop.StopCoroutines(mb, null);
 				}
+			}
+			foreach (Transform child in go.transform.ChildrenSnapshot())
+			{
+				DestroyGameObject(child.gameObject);
 			}
 			Transform t = go.transform;
 			if (t.parent != null)

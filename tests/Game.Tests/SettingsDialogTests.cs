@@ -78,7 +78,8 @@ namespace Game.Tests
 		// base's PlayerInfo, the nemesis and the player beaten from the base's battle results. A name with a leading
 		// space is refused with an error and the name comes back. The feed lists the base's two persistent events,
 		// newest first. The settings show the notification switches from the framework's settings; one switched off is
-		// saved back when the tab closes. The missions tab lists the three missions the base offers.
+		// saved back when the tab closes, another when the dialog closes. The missions tab lists the three missions the
+		// base offers.
 		[Fact]
 		public void PlayerSettingsShowTheProfileFeedSettingsAndMissions()
 		{
@@ -121,6 +122,11 @@ namespace Game.Tests
 			Assert.Contains("\"news\":true", saved);
 
 			Assert.Equal(new[] { "Build a turret", "Mine ore", "Repair your fleet" }, MissionNames(Missions(dialog, 3)));
+
+			OpenTab(dialog, "settings");
+			Click(Array.Find(dialog.GetComponentInChildren<PlayerSettingsContent>().mSettings, s => s.SettingKey == "news").Switch);
+			dialog.Close();
+			Assert.True(Until(delegate { return mGame.Count("framework: ", "\"news\":false") == 1; }, WAIT), "the change was not saved on close; the server received: " + mGame.Log);
 		}
 
 		// The HUD's missions (RootView.SpawnMissionsDialog) list the base's three missions. The fleet mission is complete:
