@@ -1,6 +1,8 @@
 // Stand-in for Prime31's GoogleIAB: billing answers unpaid; a purchase succeeds only through a test's TestPurchaseHandler.
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using UnityEngine;
 
 public static class GoogleIAB
 {
@@ -37,8 +39,17 @@ public static class GoogleIAB
 		GoogleIABManager.RaiseQueryInventorySucceeded(purchases, new List<GoogleSkuInfo>());
 	}
 
+	// The billing service answers on a later frame: from a coroutine of an object that goes once it has answered.
 	public static void purchaseProduct(string sku, string developerPayload)
 	{
+		Answer answer = new GameObject("GoogleIAB").AddComponent<Answer>();
+		answer.StartCoroutine(Purchase(answer, sku, developerPayload));
+	}
+
+	private static IEnumerator Purchase(Answer answer, string sku, string developerPayload)
+	{
+		yield return null;
+		UnityEngine.Object.Destroy(answer.gameObject);
 		GooglePurchase purchase = null;
 		if (mPublicKey != null && TestPurchaseHandler != null)
 		{
@@ -47,7 +58,7 @@ public static class GoogleIAB
 		if (purchase == null)
 		{
 			GoogleIABManager.RaisePurchaseFailed(BILLING_UNAVAILABLE);
-			return;
+			yield break;
 		}
 		mOwnedPurchases.Add(purchase);
 		GoogleIABManager.RaisePurchaseSucceeded(purchase);
@@ -56,5 +67,9 @@ public static class GoogleIAB
 	public static void consumeProduct(string sku)
 	{
 		mOwnedPurchases.RemoveAll(delegate(GooglePurchase purchase) { return purchase.productId == sku; });
+	}
+
+	private class Answer : MonoBehaviour
+	{
 	}
 }
