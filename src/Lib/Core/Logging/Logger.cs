@@ -3,7 +3,7 @@ using System.Text;
 namespace Lib.Core.Logging
 {
 	// A named logger (one per class, from Log.GetLoggerForClass). The arguments of each call are
-	// joined into one message, e.g. log.Info("Loading: ", url, " (", size, ")").
+	// joined into one message, e.g. log.Info("Loading: ", url, " (", size, ")"); an object[] argument by its items.
 	// Remote and RemoteGameError also file the message under a key for the remote-reporting targets.
 	public class Logger
 	{
@@ -61,7 +61,7 @@ namespace Lib.Core.Logging
 				for (int i = 0; i < args.Length; ++i)
 				{
 					object arg = args[i];
-					sb.Append(arg == null ? "null" : arg.ToString());
+					sb.Append(arg == null ? "null" : arg is object[] ? Join(null, (object[])arg) : arg.ToString());
 				}
 			}
 			return sb.ToString();
