@@ -89,7 +89,7 @@ public class AudioSettings : MonoBehaviour
                 float volume_normal;
                 if (ClientSettingsManager.Inst.TryGetSetting(key, out volume_normal))
                 {
-                    GlobalVolume = Mathf.CeilToInt(volume_normal * 100) / 100.0f;
+                    GlobalVolume = Mathf.RoundToInt(volume_normal * 100) / 100.0f;
                 }
                 break;
         }
