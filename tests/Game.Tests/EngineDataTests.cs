@@ -60,7 +60,7 @@ namespace Game.Tests
 			GameViewDescr view = Assert.IsType<GameViewDescr>(loaded);
 			Assert.Equal("baseview", view.Id);
 			Assert.Equal(100f, view.TileSize);
-			Assert.Equal(30f, view.ViewAngle);
+			Assert.Equal(45f, view.ViewAngle);
 			Assert.Equal(new UnityEngine.Vector2(32, 32), view.Cells.Val);
 			Assert.Same(view, DescrManager.Inst.GetDescriptorIfLoaded("game/TestBaseDescriptor.txt"));
 		}
