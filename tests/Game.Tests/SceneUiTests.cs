@@ -9,6 +9,7 @@ using Game.UIControllers.ContextMenu.Components;
 using Game.UIControllers.TutorialBreadcrumb;
 using Game.UIControllers.Common.MultiStateButton;
 using Game.UIControllers.WhatsNew;
+using Lib.Core.Math;
 using Lib.Engine.Components;
 using Lib.Engine.Descriptor;
 using Lib.Engine.Graphics;
@@ -42,8 +43,8 @@ namespace Game.Tests
 
 		// A tap on a module opens the context menu that RootView.OnViewLoaded queued, with the module's name and the buttons
 		// of its state (mobilecontextmenudescriptor.txt); a tap on another module moves it there, and a second tap on the
-		// same module closes it. A button does its action on the base view: the lab's Research opens the research dialog,
-		// and the menu closes.
+		// same module closes it. A drag from the module under the menu moves the module, its footprint under the finger. A
+		// button does its action on the base view: the lab's Research opens the research dialog, and the menu closes.
 		[Fact]
 		public void ATapOnAModuleOpensItsContextMenuWhoseButtonActs()
 		{
@@ -64,7 +65,21 @@ namespace Game.Tests
 			Tap(lab);
 			Assert.Null(menu.CurrentContextTarget());
 			Assert.Empty(MenuButtons(menu));
+			// a drag from the module whose menu is open picks it up by touch, its footprint under the finger: red where it
+			// overlaps the ship factory; lifted over the free cells at 6,12, the module goes there
+			Module turret = view.Modules.Find(m => m.Id == "136");
+			view.ScrollCamera.LookAt(turret);
+			Tap(turret);
+			InputSimulator.SetMousePosition(Camera.main.WorldToScreenPoint(turret.ModuleCenterPointFromGridPosition()));
+			InputSimulator.PressMouseButton(0);
+			Frames(2);
+			DrawFingerTo(view, new Vector2(7, 14));
+			Assert.Equal(Color32Utils.Red, turret.Footprint.CurrentDisplay.Color);
+			DrawFingerTo(view, new Vector2(6, 12));
+			InputSimulator.ReleaseMouseButton(0);
+			Assert.True(Until(delegate { return mGame.Count("base: c 136 m,6,12,") == 1; }, 30), "no move to 6,12: " + mGame.Log);
 
+			view.ScrollCamera.LookAt(lab);
 			Tap(lab);
 			ContextMenuButton research = Array.Find(menu.ContextButtonContainer.GetComponentsInChildren<ContextMenuButton>(), b => b.ButtonType == ContextButton.Research);
 			Click(research);
@@ -215,6 +230,16 @@ namespace Game.Tests
 			InputSimulator.PressMouseButton(0);
 			Frames(2);
 			InputSimulator.ReleaseMouseButton(0);
+			Frames(3);
+		}
+
+		// The held finger drawn to the middle of the 2x2 cells at cell (the game camera's screen point), in two moves.
+		private static void DrawFingerTo(GameView view, Vector2 cell)
+		{
+			Vector3 to = Camera.main.WorldToScreenPoint(view.Iso.cartGridToIsoCellCenter(cell, 2, 2));
+			InputSimulator.SetMousePosition(Vector3.Lerp(Input.mousePosition, to, 0.5f));
+			Frames(3);
+			InputSimulator.SetMousePosition(to);
 			Frames(3);
 		}
 
