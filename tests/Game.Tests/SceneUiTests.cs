@@ -117,7 +117,8 @@ namespace Game.Tests
 		// The base's pending script trigger for banking ore puts a breadcrumb over each ore mine
 		// (BaseView.LoadContextTutorialBreadcrumb, as the base view loads); a tap on one opens that mine's context menu
 		// with the breadcrumb on Bank_All, and banking fires the trigger: the server completes it and the mines'
-		// breadcrumbs close. Banking again fires no trigger (the code skips a completed one).
+		// breadcrumbs close. Banking again fires no trigger (the code skips a completed one). A server script's lock of all
+		// input then keeps a tap on the mine from opening its menu.
 		[Fact]
 		public void BreadcrumbsOverTheMinesLeadToTheirTrigger()
 		{
@@ -146,6 +147,12 @@ namespace Game.Tests
 			Assert.Single(mGame.Server.ReceivedMessages, m => m == "base: c 111 t,TUT_BANK_ORE");
 			BankAll(mine);
 			Assert.Single(mGame.Server.ReceivedMessages, m => m.StartsWith("base: c 111 t,"));
+			// a server script that locks the input (lockAllInput, as a tutorial step does): a tap on the mine opens no menu
+			mGame.Server.SendBaseMessage("scr 1 1 b 1 lockAllInput");
+			Tap(mine);
+			Assert.Null(menu.CurrentContextTarget());
+			mGame.Server.SendBaseMessage("scrd 1");
+			Assert.True(Until(delegate { return !UICamera.LockUIInput; }, 30), "the script's end left the input locked");
 		}
 
 		// A tap on empty space in the sector map (MetaView.EmptySpaceClick, the sector view as the HUD's Sector button
