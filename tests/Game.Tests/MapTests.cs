@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Game.Controllers.Managers;
 using Game.Entity;
+using Game.Entity.Base;
 using Game.Entity.Meta;
 using Game.Entity.Meta.MetaUI;
 using Game.UIControllers.Common;
@@ -48,7 +50,7 @@ namespace Game.Tests
 		// The HUD's Sector button opens the home sector with the server's star, two planets and warp gate drawn, and the
 		// loading screen goes; pressed again on the home sector it only scrolls there (the map is not asked for again).
 		// The Planet button opens the home planet with its bases, asteroid and fleets, the player's own fleet joined to
-		// the base's fleet 108; the HUD names the map shown.
+		// the base's fleet 108; the HUD names the map shown. The Base button brings the base back.
 		[Fact]
 		public void TheHudOpensTheSectorAndPlanetMapsWithTheServersObjects()
 		{
@@ -69,6 +71,10 @@ namespace Game.Tests
 			Assert.True(Until(delegate { return HudLabel("Location").text == "101"; }), "location: " + HudLabel("Location").text);
 			Assert.Equal("101004", FleetManager.Inst.GetFleetFromBaseId("108").MetaFleet.Id);
 			Assert.Equal("101007", FleetManager.Inst.GetFleetFromBaseId("109").MetaFleet.Id);
+
+			// the Base button brings the base view back, made again, with its power lines at the base's power distance
+			Press("Base");
+			Assert.True(Until(delegate { return BaseViewUp() && Get<List<Vector2>>(Get<PowerGrid>(RootView.Inst.CurrentView, "mPowerGrid"), "mPowerLines").Count > 0; }), "no base view with power lines");
 		}
 
 		// A tap on open space opens the space's menu; with no fleet selected its Move is disabled and sends nothing. A tap

@@ -70,6 +70,7 @@ public sealed class BaseView : GameView
 			bc.OnNewBaseObject += this.OnCreateBaseObjectController;
 			bc.OnPowerDistanceChanged += this.SetPoweredDistance;
 			bc.OnInitialDataLoaded += OnInitialBaseControllersLoaded;
+			this.SetPoweredDistance(bc.PowerDistance);
 		}
 	}
 	protected override void ClearControllerEvents() {
