@@ -188,7 +188,7 @@ namespace Game.Tests
 		// The base's first-week retention (140, from its data) opens its dialog on the server's "fwr <time> <force>", its
 		// timer from "fwrt": a row for each day with the day's ship, the prize panel on the focused day, the next day's
 		// countdown and the later ones a day apart. The back key collects the rewards waiting (not those collected,
-		// missed or to come) and closes it.
+		// missed or to come) and closes it. Opened as forced, it does not close.
 		[Fact]
 		public void FirstWeekRetentionListsTheDaysAndCollectsTheWaitingReward()
 		{
@@ -211,6 +211,12 @@ namespace Game.Tests
 			Assert.True(Until(delegate { return (int)retention["reward.1.state"] == 1; }), mGame.Log);
 			Assert.Single(Array.FindAll(mGame.Server.ReceivedMessages, m => m.StartsWith("base: c 140 r")));
 			Assert.Null(UIManager.Inst.GetOpenDialogOfType<FWRetController>());
+
+			// forced ("fwr <time> 1"), the dialog must be collected from: its close leaves it open
+			mGame.Server.SendBaseMessage("v 140 fwr 3600 1");
+			FWRetController forced = OpenDialog<FWRetController>(dialog);
+			forced.Close();
+			Assert.Same(forced, UIManager.Inst.GetOpenDialogOfType<FWRetController>());
 		}
 
 		// Relocation from the profile's button (RootView.QueryRelocate): the blocker while the server answers "qr", then the

@@ -79,7 +79,7 @@ namespace Game.Controllers.Base
                 else
                 {
                     Singleton<UIManager>.Inst.CloseDialogWithTag("FWRet");
-                    Singleton<UIManager>.Inst.QueueDialog("FWRet", "UIAssets/Prefabs/FWRetention/FWRetDialog.prefab", Call<UnityEngine.GameObject>.Make(OnFWRetDialogLoaded), 1, 10);
+                    Singleton<UIManager>.Inst.QueueDialog("FWRet", "UIAssets/Prefabs/FWRetention/FWRetDialog.prefab", Call<UnityEngine.GameObject>.Make<bool>(OnFWRetDialogLoaded, forceCollect), 1, 10);
                 }
             }
             else
@@ -122,11 +122,12 @@ namespace Game.Controllers.Base
         {
         }
 
-        private void OnFWRetDialogLoaded(UnityEngine.GameObject dialog)
+        private void OnFWRetDialogLoaded(UnityEngine.GameObject dialog, bool forceCollect)
         {
             global::Game.UIControllers.FWRetention.FWRetController dialogController = dialog.GetComponent<global::Game.UIControllers.FWRetention.FWRetController>();
             if (dialogController != null)
             {
+                dialogController.ForceCollect = forceCollect;
                 dialogController.Init(this);
             }
         }
