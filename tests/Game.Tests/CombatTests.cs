@@ -192,7 +192,8 @@ namespace Game.Tests
 		}
 
 		// A stored replay (from the replay bucket under AWS_ROOT_URL) plays the battle with its recorded orders to the
-		// end, and its quit button goes back to the base; a replay the bucket does not hold brings up the failure popup.
+		// end, and its quit button goes back to the base; a replay the bucket does not hold brings up the failure popup. A
+		// battle the combat server does not have takes the loading screen down again.
 		[Fact]
 		public void AReplayPlaysTheRecordedBattleAndAMissingOneSaysSo()
 		{
@@ -218,6 +219,10 @@ namespace Game.Tests
 			Assert.Equal(Context.Root.Process("[/s.dialog_battleReplayFail_title]"), popup.HeaderLabel.text);
 			Assert.IsType<BaseView>(RootView.Inst.CurrentView);
 			Assert.False(RootView.Inst.LoadingScreen.IsEnabled);
+
+			// a battle the combat server does not have: it closes the connection at the join, and the loading screen goes
+			RootView.Inst.RequestCombatView("2", "0,0");
+			Assert.True(Until(delegate { return Messages("combat: join 2 ").Length == 1 && !RootView.Inst.LoadingScreen.IsEnabled; }), "the loading screen stayed for battle 2: " + mGame.Log);
 		}
 
 		// The HUD's exit-combat button, shown in combat only, leaves the battle for the player's home planet (the combat

@@ -184,6 +184,12 @@ namespace Game.Comms.Combat
 		private void OnDisconnect(IConnection sender)
 		{
 			log.Info("Combat server disconnected");
+			if (mJoining)
+			{
+				// closed before the join: the battle could not be joined
+				if (OnConnectionFailed != null) { OnConnectionFailed(); }
+				return;
+			}
 			mJoined = false;
 			global::Game.Entity.RootView.Inst.OnBattleDisconnected(this);
 		}
@@ -214,6 +220,7 @@ namespace Game.Comms.Combat
 					mStates.Enqueue(state);
 					if (mJoining && !mJoined)
 					{
+						mJoining = false;
 						mJoined = true;
 						joinedNow = true;
 					}
