@@ -6,7 +6,9 @@ using System.IO.Compression;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Authentication;
+using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using com.belvora.net.proto;
 using ProtoBuf;
 
@@ -19,6 +21,8 @@ namespace Stubs.Server
 	/// </summary>
 	internal sealed class GatewaySession
 	{
+		private static readonly Regex DELAY = new Regex(@"^\+(\d+) ");
+
 		private readonly StandInServer mServer;
 		private readonly TcpClient mClient;
 		private readonly object mWriteLock = new object();
@@ -220,10 +224,23 @@ namespace Stubs.Server
 		}
 
 		// Sends the answers on the service that asked, or on the one an answer names ("@hydra ..."); {map} is the map asked about.
+		// Answers "+S ..." go out S seconds later (times the options' AnswerDelayScale), in their order.
 		private void Reply(string service, int mapId, List<string> answers)
 		{
+			Dictionary<int, List<string>> later = new Dictionary<int, List<string>>();
 			foreach (string answer in answers)
 			{
+				Match delay = DELAY.Match(answer);
+				if (delay.Success)
+				{
+					int seconds = int.Parse(delay.Groups[1].Value);
+					if (!later.ContainsKey(seconds))
+					{
+						later[seconds] = new List<string>();
+					}
+					later[seconds].Add(answer.Substring(delay.Length));
+					continue;
+				}
 				string msg = answer.Replace("{map}", mapId.ToString());
 				string to = service;
 				if (msg.StartsWith("@"))
@@ -249,6 +266,11 @@ namespace Stubs.Server
 					response.msg = msg;
 					Send(ActionHandler.GP, (int)GPActions.GP_HYDRA_RESPONSE, Encode(response), false);
 				}
+			}
+			foreach (KeyValuePair<int, List<string>> batch in later)
+			{
+				List<string> batchAnswers = batch.Value;
+				Task.Delay(TimeSpan.FromSeconds(batch.Key * mServer.Options.AnswerDelayScale)).ContinueWith(delegate { Reply(service, mapId, batchAnswers); });
 			}
 		}
 

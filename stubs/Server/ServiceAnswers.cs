@@ -16,6 +16,9 @@ namespace Stubs.Server
 	/// In the answer, {1}, {2}... are the message's tokens, {player} is the player id, {new} a fresh instance id and
 	/// {time+S} the Unix time S seconds from now; an answer "@service text" goes out on that service.
 	/// A message with no line gets no answer.
+	/// An answer "&amp;key|answer" is not sent: the table learns the line "service|key|answer" (its placeholders put in now;
+	/// "{&amp;" in it stands for "{", a placeholder of the learned line), which goes ahead of the table's lines of as many
+	/// tokens. An answer "+S text" goes out S seconds later (GatewaySession).
 	/// </summary>
 	public sealed class ServiceAnswers
 	{
@@ -23,26 +26,32 @@ namespace Stubs.Server
 		private static readonly Regex TIME = new Regex(@"\{time(?:\+(\d+))?\}");
 
 		private readonly List<Entry> mEntries = new List<Entry>();
+		private readonly Dictionary<string, Entry> mByKey = new Dictionary<string, Entry>();
 		private int mLastInstanceId = 1000;
 
 		public ServiceAnswers(string path)
 		{
-			Dictionary<string, Entry> byKey = new Dictionary<string, Entry>();
 			foreach (string[] parts in ReadTable(path))
 			{
-				Entry entry;
-				if (!byKey.TryGetValue(parts[0] + "|" + parts[1], out entry))
-				{
-					Match count = Regex.Match(parts[1], @"^(.*)/(\d+)$");
-					entry = new Entry();
-					entry.Service = parts[0];
-					entry.Tokens = (count.Success ? count.Groups[1].Value : parts[1]).Split(TOKEN_SEPARATORS, StringSplitOptions.RemoveEmptyEntries);
-					entry.Count = count.Success ? int.Parse(count.Groups[2].Value) : -1;
-					byKey[parts[0] + "|" + parts[1]] = entry;
-					mEntries.Add(entry);
-				}
-				entry.Answers.Add(parts[2]);
+				Add(parts[0], parts[1], parts[2], false);
 			}
+		}
+
+		// An answer to the line of the service and key; a new line that is learned goes first.
+		private void Add(string service, string key, string answer, bool learned)
+		{
+			Entry entry;
+			if (!mByKey.TryGetValue(service + "|" + key, out entry))
+			{
+				Match count = Regex.Match(key, @"^(.*)/(\d+)$");
+				entry = new Entry();
+				entry.Service = service;
+				entry.Tokens = (count.Success ? count.Groups[1].Value : key).Split(TOKEN_SEPARATORS, StringSplitOptions.RemoveEmptyEntries);
+				entry.Count = count.Success ? int.Parse(count.Groups[2].Value) : -1;
+				mByKey[service + "|" + key] = entry;
+				mEntries.Insert(learned ? 0 : mEntries.Count, entry);
+			}
+			entry.Answers.Add(answer);
 		}
 
 		/// <summary>The lines of a data file of "a|b|c" lines, each split into its three parts; blank lines and "#"
@@ -68,6 +77,14 @@ namespace Stubs.Server
 		/// <summary>The answers to a message received by a service, in order.</summary>
 		public List<string> Answer(string service, string message, string playerId)
 		{
+			lock (mEntries)
+			{
+				return AnswerAndLearn(service, message, playerId);
+			}
+		}
+
+		private List<string> AnswerAndLearn(string service, string message, string playerId)
+		{
 			List<string> result = new List<string>();
 			string[] tokens = message.Split(TOKEN_SEPARATORS, StringSplitOptions.RemoveEmptyEntries);
 			Entry best = null;
@@ -85,7 +102,7 @@ namespace Stubs.Server
 			}
 
 			string newId = null;
-			foreach (string answer in best.Answers)
+			foreach (string answer in best.Answers.ToArray())
 			{
 				StringBuilder sb = new StringBuilder(answer);
 				sb.Replace("{player}", playerId);
@@ -98,11 +115,20 @@ namespace Stubs.Server
 				{
 					sb.Replace("{" + i + "}", tokens[i]);
 				}
-				result.Add(TIME.Replace(sb.ToString(), delegate(Match m)
+				string text = TIME.Replace(sb.ToString(), delegate(Match m)
 				{
 					long seconds = m.Groups[1].Success ? long.Parse(m.Groups[1].Value) : 0;
 					return (DateTimeOffset.UtcNow.ToUnixTimeSeconds() + seconds).ToString();
-				}));
+				});
+				if (text.StartsWith("&"))
+				{
+					string[] line = text.Substring(1).Replace("{&", "{").Split(new char[] { '|' }, 2);
+					Add(service, line[0], line[1], true);
+				}
+				else
+				{
+					result.Add(text);
+				}
 			}
 			return result;
 		}

@@ -23,6 +23,10 @@ namespace Stubs.Server
 		/// <summary>The answers of the text services (see data/services.txt for the format).</summary>
 		public string ServicesFile = Path.Combine(AppContext.BaseDirectory, "data", "services.txt");
 
+		/// <summary>The table's delayed answers ("+S ...") go out S times this many seconds after the message: 1 as the game
+		/// runs; smaller for a test that passes the game's time faster than real time. Read as each message is answered.</summary>
+		public double AnswerDelayScale = 1;
+
 		/// <summary>The maintenance JSON, read at every request ({host} and {gatewayPort} are put in).</summary>
 		public string MaintenanceFile = Path.Combine(AppContext.BaseDirectory, "data", "maintenance.json");
 

@@ -167,20 +167,24 @@ namespace Game.Tests
 			return root;
 		}
 
-		// The game data's technologies: the research dialog of the naval lab (NAL) lists that lab's research items, those of
-		// the open tab (weapons) shown. The armor plating is more than the base can afford: the server denies its research
-		// with a message. Picking the laser and its research button sends the lab's research command; the server's answer
-		// starts the process, which shows on the laser and in the cost panel and, its time passed, ends in the model.
+		// The game data's technologies: the research dialog of the base's naval lab (NAL) lists that lab's research items,
+		// those of the open tab (weapons) shown. The armor plating is more than the base can afford: the server denies its
+		// research with a message. Picking the laser and its research button sends the lab's research command; the server's
+		// answer starts the process, which shows on the laser and in the cost panel and, its time passed, ends in the model:
+		// the server then tells the laser researched, and the laser 2 that needs it becomes available.
 		[Fact]
 		public void ResearchDialogListsResearchItemsAndStartsOne()
 		{
 			mScene = new UiScene();
-			mScene.ServerSays("t 150 ResearchLab", "i RES_WEA_LASER_01 cb 1", "i RES_ARM_PLATE_01 cb 1");
-			Assert.True(mScene.Pump(delegate { return RootView.Inst.BaseControl.FindObj("150") != null; }), "no lab in the base");
+			// the server's minutes pass as seconds
+			mScene.Server.Options.AnswerDelayScale = 1.0 / 60;
+			// the base's data, as the game asks for it once connected
+			mScene.BaseComms.GetBase();
+			Assert.True(mScene.Pump(delegate { return RootView.Inst.BaseControl.InitialDataLoaded; }), "no base data");
 			mScene.CachePrefab("UIAssets/Prefabs/ResearchV2/ResearchDialog.prefab", ResearchPrefab());
 			PopupPrefabs(mScene.Prefab("Popups"), "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab");
 
-			new BaseView().SpawnResearchDialog("150");
+			new BaseView().SpawnResearchDialog("103");
 			ResearchItemV2[] items = null;
 			Assert.True(mScene.Pump(delegate { items = ListedItems(); return items.Length > 0; }), "no research items listed");
 			mScene.Frames(20);
@@ -195,7 +199,7 @@ namespace Game.Tests
 			Assert.Equal("avail", laser.GetState());
 
 			ResearchCostPanelV2 costs = UnityEngine.Object.FindObjectOfType<ResearchCostPanelV2>();
-			ModuleController lab = (ModuleController)RootView.Inst.BaseControl.FindObj("150");
+			ModuleController lab = (ModuleController)RootView.Inst.BaseControl.FindObj("103");
 			ResearchTab[] tabs = UnityEngine.Object.FindObjectsOfType<ResearchTab>();
 			Click(Array.Find(tabs, t => t.Tab == TBarHelper.CATEGORY_FILTERS.Ship_Armor).mSelected);
 			ResearchItemV2 plating = Array.Find(items, i => i.Type == "RES_ARM_PLATE_01");
@@ -215,8 +219,8 @@ namespace Game.Tests
 			Click(laser.Selected);
 			Assert.True(costs.mResearch.activeSelf, "the available item offers no research");
 			Click(costs.mResearch.GetComponentInChildren<MultiStateButton>());
-			Assert.True(mScene.WaitReceived("base", "c 150 b,RES_WEA_LASER_01"), mScene.Log);
-			Assert.False(mScene.Received("base", "c 150 b,RES_WEA_LASER_01,1"));
+			Assert.True(mScene.WaitReceived("base", "c 103 b,RES_WEA_LASER_01"), mScene.Log);
+			Assert.False(mScene.Received("base", "c 103 b,RES_WEA_LASER_01,1"));
 			Assert.True(mScene.Pump(delegate { return lab.GetCurrentStateTag() == "research"; }), "the research did not start");
 			Assert.Equal("inprogress", laser.GetState());
 			Assert.True(costs.mResearching.activeSelf && costs.mResearchingHeading.activeSelf, "the cost panel does not show the research");
@@ -227,6 +231,8 @@ namespace Game.Tests
 			mScene.Frames(2);
 			Assert.Equal("idle", lab.GetCurrentStateTag());
 			Assert.NotEqual("inprogress", laser.GetState());
+			ResearchItemV2 laser2 = Array.Find(items, i => i.Type == "RES_WEA_LASER_02");
+			Assert.True(mScene.Pump(delegate { return laser.GetState() == "normal" && laser2.GetState() == "avail"; }), "the research did not end: " + laser.GetState() + ", " + laser2.GetState());
 		}
 
 		private static ResearchItemV2[] ListedItems()

@@ -52,13 +52,16 @@ namespace Game.Tests
 
 		// The HUD's ship factory button (on while the factory is powered and idle) opens the hull selector over the
 		// factory's hull types: the Rancor, which the base may build, and the Naginata, not yet researched, whose
-		// double-click builds nothing. The Rancor is picked: the server's edit instance of it opens the ship factory.
+		// double-click builds nothing. The Rancor is picked: the server's edit instance of it opens the ship factory. A
+		// laser goes into a weapon slot, and the build is ordered: the server makes the edit instance a Rancor with the
+		// laser, and the factory works on it.
 		[Fact]
 		public void HudHullSelectorOpensTheFactoryOnTheHullPicked()
 		{
 			HudPrefab(mGame.Prefabs, BuildButtonsCornerPrefab());
 			Resources.AddAsset("UIAssets/Prefabs/ShipFactoryDialog/SFHullSelectorDialog.prefab", HullSelectorPrefab());
 			Resources.AddAsset("UIAssets/Prefabs/ShipFactoryDialog/ShipFactoryDialog.prefab", ShipFactoryPrefab());
+			RancorLayoutPrefabs();
 			mGame.BootToBase();
 
 			MultiStateButton shipFactory = null;
@@ -86,16 +89,38 @@ namespace Game.Tests
 			string hull;
 			Lib.Engine.GameData.Context.Root.TryGetValue(Get<ContextPathComponent>(factory, "mBuildShipPathComponent").FullContextPath + ".type.type", out hull);
 			Assert.Equal("HUL_REB_DPS_MET_01", hull);
+
+			HullSlot[] slots = null;
+			Assert.True(Until(delegate { slots = factory.GetComponentsInChildren<HullSlot>(); return slots.Length == 4; }), "the hull's slots");
+			Frames(2);
+			Click(slots.First(h => h.SlotId == "BW_00"));
+			Frames(2);
+			ListedItems(factory).First(i => i.Id == "WEA_LASER_01").OnInputChanged(11);
+			MultiStateButton build = Get<MultiStateButton[]>(factory, "mBuildButtons")[0];
+			Assert.True(Until(delegate { return build.ButtonEnabled; }), "the build can't be ordered");
+			string edit = mGame.Server.ReceivedMessages.First(m => m.EndsWith(" e,BW_00,WEA_LASER_01")).Split(' ')[2];
+			Click(build);
+			Assert.True(Until(delegate { return mGame.Server.ReceivedMessages.Contains("base: c " + edit + " y,0"); }), mGame.Log);
+			BaseShipController ship = null;
+			Assert.True(Until(delegate { ship = RootView.Inst.BaseControl.FindObj<BaseShipController>(edit); return ship != null && ship.IsAvailableShip && ship.GetShipEquipment().ContainsKey("BW_00"); }), mGame.Log);
+			Assert.Equal("HUL_REB_DPS_MET_01", ship.CurrentContext["type.type"]);
+			Assert.Equal("WEA_LASER_01", ship.GetShipEquipment()["BW_00"].CurrentContext["type.type"]);
+			ModuleController factoryModule = (ModuleController)RootView.Inst.BaseControl.FindObj("101");
+			Assert.Equal("conship", factoryModule.GetCurrentStateTag());
+			Assert.Equal(edit, factoryModule.CurrentContext["constructingId"]);
 		}
 
 		// The repair yard opened at the damaged fleet (as the fleet's context menu opens it) lists the base's fleets
 		// and the ships in their slots. The damaged fleet is repaired; launching it while it repairs is refused (its
-		// launch button is off); the other fleet is launched.
+		// launch button is off); the other fleet is launched. The repair's time passed, the server tells the fleet
+		// ready: the yard opened at it again launches it.
 		[Fact]
 		public void RepairYardListsFleetsRepairsOneAndLaunchesAnother()
 		{
 			Resources.AddAsset("UIAssets/Prefabs/FleetManager/FleetManagerDialogV2.prefab", FleetManagerPrefab());
 			mGame.BootToBase();
+			// the server's minutes pass as seconds
+			mGame.Server.Options.AnswerDelayScale = 1.0 / 60;
 
 			RootView.Inst.SpawnRepairYardAtFleetRoot("201");
 			FleetManagerControllerV2 dialog = null;
@@ -124,6 +149,21 @@ namespace Game.Tests
 			Assert.True(Until(delegate { return mGame.Server.ReceivedMessages.Contains("base: ry lf,200"); }), mGame.Log);
 			Assert.True(Until(delegate { return RootView.Inst.BaseControl.FindObj<BaseFleetController>("200").GetState() == "deployed"; }), "not launched");
 			Assert.Null(UIManager.Inst.GetOpenDialogOfType<FleetManagerControllerV2>());
+
+			// five minutes pass: the yard's process ends in the model, the server's answer ends the repair
+			FrameLoop.RunFrame(300f);
+			BaseFleetController orion = RootView.Inst.BaseControl.FindObj<BaseFleetController>("201");
+			Assert.True(Until(delegate { return orion.GetState() == "ready"; }), "the repair did not end: " + orion.GetState());
+			Assert.Equal(1f, orion.CurrentContext["health"]);
+			Assert.Equal("idle", ((ModuleController)RootView.Inst.BaseControl.FindObj("102")).GetCurrentStateTag());
+			RootView.Inst.SpawnRepairYardAtFleetRoot("201");
+			dialog = OpenDialog<FleetManagerControllerV2>(null);
+			Assert.True(Until(delegate { return dialog.mFleetDetailsPanel.mContextPath.Path == "instances.base.201"; }), "the fleet shown: " + dialog.mFleetDetailsPanel.mContextPath.Path);
+			status = dialog.mFleetDetailsPanel.mFleetStatus;
+			Assert.True(Until(delegate { return status.mReadyPanel.activeSelf && status.mLaunchButton.ButtonEnabled; }), "the repaired fleet can't launch");
+			Click(status.mLaunchButton);
+			Assert.True(Until(delegate { return orion.GetState() == "deployed"; }), mGame.Log);
+			Assert.Contains("base: ry lf,201", mGame.Server.ReceivedMessages);
 		}
 
 		// In the repair yard (opened as the ship factory's return opens it), a click on a free slot of the fleet opens the
@@ -168,16 +208,14 @@ namespace Game.Tests
 
 		// The selected ship's refit in the repair yard opens the ship factory on the server's refit instance of the ship:
 		// its hull's slots, and the researched items by kind (weapons, armor). The refit can't be ordered before the
-		// layout changes; a laser goes into a weapon slot, and the refit is ordered.
+		// layout changes; a laser goes into a weapon slot, and the refit is ordered: the server puts the laser on the ship,
+		// and the factory works on it.
 		[Fact]
 		public void ShipRefitEquipsALaserAndOrdersTheRefit()
 		{
 			Resources.AddAsset("UIAssets/Prefabs/FleetManager/FleetManagerDialogV2.prefab", FleetManagerPrefab());
 			Resources.AddAsset("UIAssets/Prefabs/ShipFactoryDialog/ShipFactoryDialog.prefab", ShipFactoryPrefab());
-			Resources.AddAsset("UIAssets/Prefabs/HullLayouts/Flipped/HUL_REB_DPS_MET_01.prefab", HullLayoutPrefab(TBarHelper.SLOT_TYPE.BW, TBarHelper.SLOT_TYPE.BW, TBarHelper.SLOT_TYPE.AM, TBarHelper.SLOT_TYPE.HI));
-			Resources.AddAsset("UIAssets/Prefabs/HullSlots/WeaponSlot _BW.prefab", HullSlotPrefab(TBarHelper.SLOT_TYPE.BW));
-			Resources.AddAsset("UIAssets/Prefabs/HullSlots/ArmorSlot.prefab", HullSlotPrefab(TBarHelper.SLOT_TYPE.AM));
-			Resources.AddAsset("UIAssets/Prefabs/HullSlots/ShieldSlot.prefab", HullSlotPrefab(TBarHelper.SLOT_TYPE.HI));
+			RancorLayoutPrefabs();
 			mGame.BootToBase();
 
 			RootView.Inst.SpawnRepairYardAtFleetRoot("200");
@@ -220,6 +258,23 @@ namespace Game.Tests
 			string edit = mGame.Server.ReceivedMessages.First(m => m.EndsWith(" e,BW_01,WEA_LASER_01")).Split(' ')[2];
 			Assert.True(Until(delegate { return mGame.Server.ReceivedMessages.Contains("base: c " + edit + " y,0"); }), mGame.Log);
 			Assert.Null(UIManager.Inst.GetOpenDialogOfType<ShipFactoryDialogController>());
+
+			// the server refits the ship: the laser in its slot, and the factory at work on the ship
+			BaseShipController rancor = RootView.Inst.BaseControl.FindObj<BaseShipController>("310");
+			Assert.True(Until(delegate { return rancor.GetShipEquipment().ContainsKey("BW_01"); }), mGame.Log);
+			Assert.Equal("WEA_LASER_01", rancor.GetShipEquipment()["BW_01"].CurrentContext["type.type"]);
+			ModuleController shipFactory = (ModuleController)RootView.Inst.BaseControl.FindObj("101");
+			Assert.Equal("conship", shipFactory.GetCurrentStateTag());
+			Assert.Equal("310", shipFactory.CurrentContext["constructingId"]);
+		}
+
+		// the Rancor's slot layout in the ship factory, and its slots' prefabs
+		private void RancorLayoutPrefabs()
+		{
+			Resources.AddAsset("UIAssets/Prefabs/HullLayouts/Flipped/HUL_REB_DPS_MET_01.prefab", HullLayoutPrefab(TBarHelper.SLOT_TYPE.BW, TBarHelper.SLOT_TYPE.BW, TBarHelper.SLOT_TYPE.AM, TBarHelper.SLOT_TYPE.HI));
+			Resources.AddAsset("UIAssets/Prefabs/HullSlots/WeaponSlot _BW.prefab", HullSlotPrefab(TBarHelper.SLOT_TYPE.BW));
+			Resources.AddAsset("UIAssets/Prefabs/HullSlots/ArmorSlot.prefab", HullSlotPrefab(TBarHelper.SLOT_TYPE.AM));
+			Resources.AddAsset("UIAssets/Prefabs/HullSlots/ShieldSlot.prefab", HullSlotPrefab(TBarHelper.SLOT_TYPE.HI));
 		}
 
 		// the items the factory's list shows

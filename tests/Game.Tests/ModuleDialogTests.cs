@@ -49,7 +49,7 @@ namespace Game.Tests
 
 		// The fleet manager's scrap asks the server for a ship's recycle data ("rd"); its answer opens the scrap
 		// confirmation. Cancel keeps the ship; ok scraps one whose refund fits the storage. The other's refund overflows
-		// the ore storage: the refund warning comes first, and proceed scraps it.
+		// the ore storage: the refund warning comes first, and proceed scraps it. The other ship of its fleet (the Rancor) scraps too.
 		[Fact]
 		public void ScrapShipConfirmationScrapsShipsAfterTheRefundWarning()
 		{
@@ -75,12 +75,19 @@ namespace Game.Tests
 			PopupButton(warning, "ok");
 			Assert.True(Until(delegate { return Received("base: c 311 r"); }, WAIT), mGame.Log);
 			Assert.Null(view.Controller.FindObj("311"));
+
+			RootView.Inst.BaseComms.RecycleRequest("310");
+			popup = NextPopup(warning);
+			PopupButton(popup, "ok");
+			Assert.True(Until(delegate { return Received("base: c 310 r"); }, WAIT), mGame.Log);
+			Assert.Null(view.Controller.FindObj("310"));
 		}
 
 		// The context menu's manage on the turret asks the server to edit it; the edit instance it sends opens the manage
 		// dialog with the turret's two weapon slots and the module components, by category. The second laser is not built
 		// yet: equipping it does nothing. The first goes into the slot the player picked; the server equips it there, and
-		// the build, enabled by the change, refits the turret.
+		// the build, enabled by the change, refits the turret: the server puts the laser in the turret's slot, and the
+		// turret works on it.
 		[Fact]
 		public void ManageModuleDialogEquipsTheTurret()
 		{
@@ -114,6 +121,13 @@ namespace Game.Tests
 			Click(build);
 			Assert.True(Until(delegate { return Received("base: c " + edit.Id + " y,0"); }, WAIT), mGame.Log);
 			Assert.Null(UIManager.Inst.GetOpenDialogOfType<ManageModuleV2Controller>());
+			ModuleController turret = (ModuleController)view.Controller.FindObj("135");
+			Assert.True(Until(delegate { return turret.GetComponentInSlot("DC_01") != null; }, WAIT), mGame.Log);
+			string laser;
+			turret.GetComponentInSlot("DC_01").CurrentContext.TryGetValue("type.type", out laser);
+			Assert.Equal("MOD_WEA_LASER_01", laser);
+			Assert.Null(turret.GetComponentInSlot("DC_00"));
+			Assert.Equal("concomp", turret.GetCurrentStateTag());
 		}
 
 		// The context menu's upgrade: the lab is at its highest level, its dialog says so and offers no upgrade; the ore
