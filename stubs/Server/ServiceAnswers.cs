@@ -15,12 +15,14 @@ namespace Stubs.Server
 	/// messages of N tokens.
 	/// In the answer, {1}, {2}... are the message's tokens, {player} is the player id, {new} a fresh instance id and
 	/// {time+S} the Unix time S seconds from now; an answer "@service text" goes out on that service.
+	/// {N-} in the answer is the message from its token N on, as received (with its spaces and commas).
 	/// A message with no line gets no answer.
 	/// </summary>
 	public sealed class ServiceAnswers
 	{
 		private static readonly char[] TOKEN_SEPARATORS = new char[] { ' ', ',' };
 		private static readonly Regex TIME = new Regex(@"\{time(?:\+(\d+))?\}");
+		private static readonly Regex REST = new Regex(@"\{(\d+)-\}");
 
 		private readonly List<Entry> mEntries = new List<Entry>();
 		private int mLastInstanceId = 1000;
@@ -97,6 +99,12 @@ namespace Stubs.Server
 				for (int i = tokens.Length - 1; i >= 1; i--)
 				{
 					sb.Replace("{" + i + "}", tokens[i]);
+				}
+				// {N-}: the message past its first N tokens and the separators after them
+				foreach (Match rest in REST.Matches(answer))
+				{
+					Match head = Regex.Match(message, @"^(?:[ ,]*[^ ,]+){" + rest.Groups[1].Value + @"}[ ,]*");
+					sb.Replace(rest.Value, head.Success ? message.Substring(head.Length) : string.Empty);
 				}
 				result.Add(TIME.Replace(sb.ToString(), delegate(Match m)
 				{

@@ -14,8 +14,9 @@ namespace Stubs.Server
 		public int MaintenancePort = 0;
 		public int CombatPort = 0;
 
-		/// <summary>The player id the gateway gives the client when it authenticates.</summary>
-		public string PlayerId = "1001";
+		/// <summary>The player id the gateway gives the client when it authenticates (not the settings' USER_ID 1001, which
+		/// the game takes for "no player yet").</summary>
+		public string PlayerId = "2002";
 
 		/// <summary>Refuse every login with this code (e.g. "INVALID_LOGIN"); null lets everyone in with "LOGIN_SUCCESS".</summary>
 		public string RefuseLoginCode = null;

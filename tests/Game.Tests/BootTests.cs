@@ -96,10 +96,7 @@ namespace Game.Tests
 			// (and the sound channels and music, which played on the earlier test's scene)
 			Singleton<Lib.Engine.Audio.AudioEngine>.RecreateSingleton();
 			Singleton<Lib.Engine.Audio.MusicManager>.RecreateSingleton();
-			// the gateway gives another player id than the settings' (1001)
-			StandInServerOptions options = new StandInServerOptions();
-			options.PlayerId = "2002";
-			return new StandInServer(options).Start();
+			return new StandInServer(new StandInServerOptions()).Start();
 		}
 
 		internal static void Stop(StandInServer server)

@@ -76,7 +76,7 @@ namespace Game.Tests
 
 		// The HUD's settings (RootView.SpawnPlayerSettings) open the profile: the player's name and experience from the
 		// base's PlayerInfo, the nemesis and the player beaten from the base's battle results. A name with a leading
-		// space is refused with an error and the name comes back. The feed lists the base's two persistent events,
+		// space is refused with an error and the name comes back; another, confirmed, becomes the player's name. The feed lists the base's two persistent events,
 		// newest first. The settings show the notification switches from the framework's settings; one switched off is
 		// saved back when the tab closes. The missions tab lists the three missions the base offers.
 		[Fact]
@@ -102,6 +102,12 @@ namespace Game.Tests
 			Assert.Equal("That name cannot be used.", error.ContentLabel.GetComponent<UILabel>().text);
 			Click(PopupButton(error, "fail"));
 			Assert.Equal("Commander", name.value);
+			name.value = "Nova Prime";
+			Click(Get<NameChangeButton>(profile, "mNameChangeButton").Button);
+			Click(PopupButton(OpenDialog<GenericPopupDialogController>(error, WAIT), "change"));
+			Assert.True(Until(delegate { return RootView.Inst.BaseControl.PlayerInfo.PlayerNameForDisplay == "Nova Prime"; }, WAIT), mGame.Log);
+			Assert.Contains("base: cn Nova_Prime", mGame.Server.ReceivedMessages);
+			Assert.Equal("Nova Prime", Get<NameChangeButton>(profile, "mNameChangeButton").mNameChangeLabel.text);
 
 			OpenTab(dialog, "feed");
 			FeedItem[] feed = null;
