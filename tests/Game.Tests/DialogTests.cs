@@ -75,15 +75,17 @@ namespace Game.Tests
 
 		// The game data's modules: the store's construct tab lists the level-1 ones the player may build (not Zyn
 		// production, not labs or yards the server has not marked buildable, "cb"); picking one and its construct button
-		// sends the base's build command.
+		// sends the base's build command. The turret costs more ore than the base has: the server refuses to build it with
+		// a message, and its missing resources are the base's bulk-buy offer, which the player accepts: the store closes.
 		[Fact]
 		public void StoreListsConstructibleModulesAndBuysOne()
 		{
 			mScene = new UiScene();
-			mScene.ServerSays("t 120 GameFeatures", "i 120 events 1", "i ResearchLab cb 1");
+			mScene.ServerSays("t 120 GameFeatures", "i 120 events 1", "i ResearchLab cb 1", "t 170 BuyBulkResources");
 			Assert.True(mScene.Pump(delegate { return RootView.Inst.BaseControl.GameFeatures != null && RootView.Inst.BaseControl.GameFeatures.IsEnabled("events"); }), "no game features");
 			InBaseView();
 			mScene.CachePrefab("UIAssets/Prefabs/ConstructDialog/ConstructDialog.prefab", StorePrefab());
+			PopupPrefabs(mScene.Prefab("Popups"), "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab");
 
 			RootView.Inst.SpawnStoreDialog(null, null);
 			StoreButton[] buttons = null;
@@ -99,6 +101,32 @@ namespace Game.Tests
 			Click(UnityEngine.Object.FindObjectOfType<ConstructModuleDetails>().mConstruct);
 			Assert.True(mScene.WaitReceived("base", "n ResearchLab"), mScene.Log);
 			Assert.False(mScene.Received("base", "n ResearchLab 1"));
+
+			Click(StoreTurret().Selected);
+			Click(UnityEngine.Object.FindObjectOfType<ConstructModuleDetails>().mConstruct);
+			Assert.True(mScene.Pump(delegate { return BootedGame.Popup("nres") != null; }), "no message for the turret denied; " + mScene.Log);
+			Assert.Equal("Turret01", Context.Root["dialogs.nres.obj.type"]);
+			Click(PopupButton(BootedGame.Popup("nres"), "ok"));
+
+			Click(StoreTurret().Selected);
+			Click(UnityEngine.Object.FindObjectOfType<ConstructModuleDetails>().mBuyResource);
+			GenericPopupDialogController offer = null;
+			Assert.True(mScene.Pump(delegate { return (offer = BootedGame.Popup("BULK_BUY_RESOURCES")) != null; }), "no offer; " + mScene.Log);
+			Assert.Contains("base: nr Turret01", mScene.Server.ReceivedMessages);
+			Assert.Equal("DEFENSE TURRET", offer.HeaderLabel.text);
+			Click(PopupButton(offer, "ok"));
+			Assert.True(mScene.WaitReceived("base", "c 170 y,1"), mScene.Log);
+			Assert.True(mScene.Pump(delegate { return UIManager.Inst.GetOpenDialogOfType<StoreDialogController>() == null; }), "the store stayed open");
+		}
+
+		// The store opened again, its turret once listed.
+		private StoreButton StoreTurret()
+		{
+			RootView.Inst.SpawnStoreDialog(null, null);
+			StoreButton turret = null;
+			Assert.True(mScene.Pump(delegate { turret = Array.Find(UnityEngine.Object.FindObjectsOfType<StoreButton>(), b => b.ContextPath == "Turret01"); return turret != null; }), "no turret listed");
+			mScene.Frames(20);
+			return turret;
 		}
 
 		// The player is in the base view (RootView's view type once the base view is up).
@@ -440,8 +468,9 @@ namespace Game.Tests
 		}
 
 		// The base holds two bookmarks (server data): RootView's bookmarks dialog lists them, newest first; the edit
-		// button's rename dialog sends the typed name; the delete button recycles the bookmark and its row goes. A
-		// recent attackers list ("ral") that arrives while the attackers tab is open shows its rows there.
+		// button's rename dialog sends the typed name, which the server's answer gives the bookmark and its row; the
+		// delete button recycles the bookmark and its row goes. A recent attackers list ("ral") that arrives while the
+		// attackers tab is open shows its rows there.
 		[Fact]
 		public void BookmarkDialogListsRenamesDeletesAndShowsRecentAttackers()
 		{
@@ -467,6 +496,8 @@ namespace Game.Tests
 			input.Insert("Home Base");
 			Click(rename.transform.Find("Accept"));
 			Assert.True(mScene.WaitReceived("base", "c 301 v,name,Home_Base"), mScene.Log);
+			Assert.True(mScene.Pump(delegate { return rows[1].GetComponentInChildren<UILabel>().text == "Home_Base"; }), "the row kept the old name");
+			Assert.Equal("Home_Base", Context.Root["instances.base.301.name"]);
 
 			Click(rows[0].transform.Find("Delete"));
 			Assert.True(mScene.WaitReceived("base", "c 302 r"), mScene.Log);
