@@ -29,16 +29,11 @@ namespace Game.Tests
 	{
 		private const string PLAY_NOW_PATH = "UIAssets/Prefabs/AccountLinking/Mobile-PlayNowDialog.prefab";
 
-		private UiScene mScene;
 		private BootedGame mGame;
 		private GameObject mPrefabs;
 
 		public void Dispose()
 		{
-			if (mScene != null)
-			{
-				mScene.Dispose();
-			}
 			if (mGame != null)
 			{
 				mGame.Dispose();
@@ -79,22 +74,22 @@ namespace Game.Tests
 			Assert.Equal(UserAccountManager.AccountType.GOOGLE, UserAccountManager.Inst.CurrentAccountType);
 		}
 
-		// The base's coins come with its data ("hs" ends it and brings up the HUD): the corner's label bound to them
-		// shows them, and follows when the server sets them again.
+		// The base's coins come with its data (the boot's; "hs" ends it and brings up the HUD): the corner's label bound
+		// to them shows them, and follows when the server sets them again.
 		[Fact]
 		public void HudCoinLabelFollowsTheBasesCoins()
 		{
-			mScene = new UiScene();
-			mPrefabs = mScene.Prefab("HUDPrefabs");
+			Boot();
 			HudPrefab(mPrefabs, CoinsCornerPrefab());
-			mScene.ServerSays("t 110 Coins", "i 110 count 900", "hs");
+			WhatsNewPrefab(mPrefabs);
+			mGame.BootToBase();
 			ContextLabelComponent coins = null;
-			Assert.True(mScene.Pump(delegate { coins = UnityEngine.Object.FindObjectOfType<ContextLabelComponent>(); return coins != null; }), "no HUD");
+			Assert.True(Until(delegate { coins = UnityEngine.Object.FindObjectOfType<ContextLabelComponent>(); return coins != null; }), "no HUD");
 			UILabel label = coins.GetComponent<UILabel>();
-			Assert.True(mScene.Pump(delegate { return label.text == "900"; }), "coins shown: '" + label.text + "'");
+			Assert.True(Until(delegate { return label.text == "250"; }), "coins shown: '" + label.text + "'");
 
-			mScene.ServerSays("i 110 count 1250");
-			Assert.True(mScene.Pump(delegate { return label.text == "1250"; }), "coins shown: '" + label.text + "'");
+			mGame.Server.SendBaseMessage("i 110 count 1250");
+			Assert.True(Until(delegate { return label.text == "1250"; }), "coins shown: '" + label.text + "'");
 		}
 
 		// The base's fleets, a tab each: SelectFleetTab takes the number key pressed (CommonView hands on
