@@ -351,12 +351,13 @@ namespace Game.Tests
 		}
 
 		// Not in an alliance: the alliance dialog's create tab, as its validator does, refuses leading blanks and takes an
-		// emptied name for too short, asks nothing about it and keeps accept off; a valid name and tag go to the alliance manager to be checked and, once
-		// available, accept sends the base's create command with them. The alliance made, the dialog shows it.
+		// emptied name for too short, asks nothing about it and keeps accept off; a valid name (one with a space too) and
+		// tag go to the alliance manager to be checked and, once available, accept sends the base's create command with
+		// them. The alliance made, the dialog shows it.
 		[Fact]
 		public void AllianceCreateTabRefusesEmptyNameAndSendsValidOne()
 		{
-			mScene = new UiScene("hydra|alli/5|alli client name_ok 1 {4}", "hydra|alli/5|alli client tag_ok 1 {4}");
+			mScene = new UiScene();
 			mScene.ServerSays("t 120 GameFeatures", "i 120 alliances 1", "t 110 PlayerInfo", "i 110 level 25", "t 160 BaseAlliance", "s 160 allianceId 0");
 			Assert.True(mScene.Pump(delegate { return RootView.Inst.BaseControl.GameFeatures != null && RootView.Inst.BaseControl.GameFeatures.IsEnabled("alliances") && RootView.Inst.PlayerLevel == 25; }), "no player data");
 			RootView.Inst.BaseControl.OnDataReady();
@@ -382,6 +383,10 @@ namespace Game.Tests
 			mScene.Frames(5);
 			Assert.False(mScene.Received("base", "alli base create"), mScene.Log);
 
+			name.value = string.Empty;
+			name.Insert("Quasar Union");
+			Assert.True(mScene.WaitReceived("hydra", "alliance_manager alli mngr check_name " + Config.Inst.USER_ID + " Quasar Union"), mScene.Log);
+			Assert.True(mScene.Pump(delegate { return accept.ButtonEnabled; }), "the name with a space was not taken as available");
 			name.value = string.Empty;
 			name.Insert(" StarGuard ");
 			Assert.True(mScene.WaitReceived("hydra", "alliance_manager alli mngr check_name " + Config.Inst.USER_ID + " StarGuard"), mScene.Log);

@@ -457,16 +457,25 @@ namespace Game.Tests
 		}
 
 		// RootView's alliance info popup asks the alliance manager about the alliance and shows it; not in an alliance, the
-		// player may join: joining the public Star Wardens closes it. Now a member, the info of another alliance comes
-		// without the join button.
+		// player may join: joining the public Star Wardens closes it. An alliance that no longer exists shows nothing to
+		// join. Now a member, the info of another alliance comes without the join button.
 		[Fact]
 		public void AllianceInfoPopupShowsAnAllianceAndJoinsIt()
 		{
 			AllianceScene();
 			mScene.CachePrefab("UIAssets/Prefabs/UI/Popups/AllianceInfoDialog.prefab", AllianceInfoPrefab());
+			RootView.Inst.AddAllianceInfoPopup("304", null);
+			AllianceInfoDialogController gone = null;
+			Assert.True(mScene.Pump(delegate { gone = UIManager.Inst.GetOpenDialogOfType<AllianceInfoDialogController>(); return gone != null; }), "no popup");
+			Assert.True(mScene.WaitReceived("hydra", "alliance_manager alli mngr get_full " + Config.Inst.USER_ID + " 304"), mScene.Log);
+			mScene.Frames(10);
+			Assert.False(gone.transform.Find("Info").gameObject.activeSelf);
+			Assert.False(Get<SimpleButton>(gone, "mJoinButton").gameObject.activeSelf);
+			gone.Close();
+
 			RootView.Inst.AddAllianceInfoPopup("301", null);
 			AllianceInfoDialogController popup = null;
-			Assert.True(mScene.Pump(delegate { popup = UIManager.Inst.GetOpenDialogOfType<AllianceInfoDialogController>(); return popup != null; }), "no popup");
+			Assert.True(mScene.Pump(delegate { popup = UIManager.Inst.GetOpenDialogOfType<AllianceInfoDialogController>(); return popup != null && popup != gone; }), "no popup");
 			Assert.True(mScene.WaitReceived("hydra", "alliance_manager alli mngr get_full " + Config.Inst.USER_ID + " 301"), mScene.Log);
 			Assert.True(mScene.Pump(delegate { return popup.transform.Find("Info").gameObject.activeSelf; }), "no info shown");
 			Assert.Equal("Star_Wardens", Label(popup, "Name").text);
