@@ -6,7 +6,6 @@ using Game.UIControllers.AllianceDialog;
 using Game.UIControllers.AllianceDialog.Components;
 using Game.UIControllers.AllianceDialog.Components.Create;
 using Game.UIControllers.Bookmarks;
-using Game.UIControllers.ChatDialog.Components;
 using Game.UIControllers.Common;
 using Game.UIControllers.Common.ContextSwitch;
 using Game.UIControllers.Common.MultiStateButton;
@@ -41,36 +40,6 @@ namespace Game.Tests
 			{
 				mScene.Dispose();
 			}
-		}
-
-		// The base's data is in ("hs"): RootView brings up the chat HUD; a line said on a sector channel shows on that
-		// channel's tab, not on the group tab that is open.
-		[Fact]
-		public void ChatHudShowsIncomingLineOnItsChannel()
-		{
-			mScene = new UiScene();
-			ChatPrefab(mScene.Prefab("ChatPrefabs"));
-
-			mScene.ServerSays("hs");
-			ChatUIController chat = null;
-			Assert.True(mScene.Pump(delegate { chat = UnityEngine.Object.FindObjectOfType<ChatUIController>(); return chat != null; }), "no chat HUD");
-
-			mScene.HydraSays("chat client map_200 join ok");
-			mScene.HydraSays("chat client map_200 say 1002:Red_Baron:RB@0:1700000000@Meet at 200,15,-4");
-			ChatTab sector = Get<ChatTab[]>(chat, "mTabs")[1];
-			Assert.True(mScene.Pump(delegate { return sector.MessageCount >= 2; }), "the line did not reach the chat");
-			ChatRowController[] shown = VisibleRows(chat);
-			Assert.DoesNotContain(shown, r => r.Text.Contains("Meet at"));
-
-			TabControllerComponent tabs = chat.GetComponentInChildren<TabControllerComponent>();
-			Click(Get<TabControllerComponent.TabData[]>(tabs, "Tabs")[1].TabButton);
-			shown = VisibleRows(chat);
-
-			ChatRowController line = Array.Find(shown, r => r.Text.Contains("Meet at"));
-			Assert.True(line != null, "rows shown: " + string.Join(" | ", Array.ConvertAll(shown, r => r.Text)));
-			Assert.Contains("Red Baron-1002", line.Text);
-			Assert.Equal("200,15,-4", line.Hyperlink);
-			Assert.Equal(1, Context.Root["chat.Sector.connected"]);
 		}
 
 		// The game data's modules: the store's construct tab lists the level-1 ones the player may build (not Zyn
@@ -588,11 +557,6 @@ namespace Game.Tests
 			rename.mRed = Child<UISprite>(root, "Red");
 			Button(root, "Accept", rename, "OnAcceptChangeClick");
 			return root;
-		}
-
-		private static ChatRowController[] VisibleRows(ChatUIController chat)
-		{
-			return Get<System.Collections.Generic.List<ChatRowController>>(chat, "mVisibleRows").ToArray();
 		}
 	}
 }

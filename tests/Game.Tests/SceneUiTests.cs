@@ -4,6 +4,7 @@ using Game.Controllers.Base;
 using Game.Entity;
 using Game.Entity.Base;
 using Game.UIControllers;
+using Game.UIControllers.ChatDialog.Components;
 using Game.UIControllers.ContextMenu;
 using Game.UIControllers.ContextMenu.Components;
 using Game.UIControllers.TutorialBreadcrumb;
@@ -14,6 +15,7 @@ using Lib.Engine.Descriptor;
 using Lib.Engine.Graphics;
 using Lib.Engine.Graphics.Fx;
 using Lib.Engine.Entity.UI.UIManagement;
+using Lib.Engine.GameData;
 using UnityEngine;
 using Xunit;
 using static Game.Tests.BootedGame;
@@ -24,7 +26,7 @@ namespace Game.Tests
 {
 	// The in-scene UI, from the start as the Player runs it (BootTests), with the prefabs it loads built first: the context
 	// menu that RootView.OnViewLoaded queues, opened by a tap on a module or on empty space in the sector map; the
-	// banked-resource text over a mine; the tutorial breadcrumbs over the modules of a pending script trigger.
+	// banked-resource text over a mine; the tutorial breadcrumbs over the modules of a pending script trigger; the chat HUD.
 	[Collection("Engine")]
 	public class SceneUiTests : IDisposable
 	{
@@ -169,6 +171,47 @@ namespace Game.Tests
 			Click(Array.Find(menu.ContextButtonContainer.GetComponentsInChildren<ContextMenuButton>(), b => b.ButtonType == ContextButton.Add_Bookmark));
 			Assert.True(Until(delegate { return UIManager.Inst.DialogPackageWithTagExists(RootView.Inst.GetErrorPopupTag("duplicatebookmarkfail")); }, 10), "no duplicate warning");
 			Assert.Single(mGame.Server.ReceivedMessages, m => m.StartsWith("base: bm ", StringComparison.Ordinal));
+		}
+
+		// The connect joins the player to the chat channels of its home sector and planet, and RootView brings up the chat
+		// HUD with the base: a line another player says on the sector channel shows on that channel's tab, not on the group
+		// tab that is open. On the planet tab the player's own line goes out on that channel and comes back there.
+		[Fact]
+		public void ChatHudJoinsTheHomeChannelsAndShowsTheirLines()
+		{
+			ChatPrefab(mGame.Prefabs);
+			WhatsNewPrefab(mGame.Prefabs);
+			mGame.BootToBase();
+			ChatUIController chat = null;
+			Assert.True(Until(delegate { chat = UnityEngine.Object.FindObjectOfType<ChatUIController>(); return chat != null && 1.Equals(Context.Root["chat.Planet.connected"]); }), "no chat HUD in its channels; " + mGame.Log);
+			Assert.Equal(1, Context.Root["chat.Sector.connected"]);
+			Assert.Equal(new[] { "100", "101" }, new[] { Context.Root["chat.Sector.id"], Context.Root["chat.Planet.id"] });
+
+			HydraSays(mGame.Server, "chat client map_100 say 1002:Red_Baron:RB@0:1700000000@Meet at 200,15,-4");
+			ChatTab sector = Get<ChatTab[]>(chat, "mTabs")[1];
+			Assert.True(Until(delegate { return sector.MessageCount >= 2; }), "the line did not reach the chat");
+			ChatRowController[] shown = VisibleRows(chat);
+			Assert.DoesNotContain(shown, r => r.Text.Contains("Meet at"));
+
+			TabControllerComponent.TabData[] tabs = Get<TabControllerComponent.TabData[]>(chat.GetComponentInChildren<TabControllerComponent>(), "Tabs");
+			Click(tabs[1].TabButton);
+			shown = VisibleRows(chat);
+			ChatRowController line = Array.Find(shown, r => r.Text.Contains("Meet at"));
+			Assert.True(line != null, "rows shown: " + string.Join(" | ", Array.ConvertAll(shown, r => r.Text)));
+			Assert.Contains("Red Baron-1002", line.Text);
+			Assert.Equal("200,15,-4", line.Hyperlink);
+
+			Click(tabs[2].TabButton);
+			Get<UIInput>(chat, "InputLabel").value = "Hello Hearth";
+			chat.OnTextSubmit();
+			Assert.True(Until(delegate { return Array.Exists(VisibleRows(chat), r => r.Text.Contains("Hello Hearth")); }), "the line did not come back; " + mGame.Log);
+			Assert.Contains("base: chat base map_101 Hello Hearth", mGame.Server.ReceivedMessages);
+			Assert.Contains("Commander-" + Config.Inst.USER_ID, Array.Find(VisibleRows(chat), r => r.Text.Contains("Hello Hearth")).Text);
+		}
+
+		private static ChatRowController[] VisibleRows(ChatUIController chat)
+		{
+			return Get<List<ChatRowController>>(chat, "mVisibleRows").ToArray();
 		}
 
 		// The player's Bank_All on the module's context menu, and the banked-resource text over it.
