@@ -22,6 +22,7 @@ using Game.UIControllers.Common.Tab;
 using Game.UIControllers.StoreDialog;
 using Game.UIControllers.StoreDialog.Components.Blueprints;
 using Game.UIControllers.StoreDialog.Components.Events;
+using Game.UIControllers.StoreDialog.Components.ResourcesProtection;
 using Game.UIControllers.TBar.Components;
 using Game.UIControllers.PlayerSettingsDialog.Components.Feed;
 using Game.UIControllers.WhatsNew;
@@ -191,6 +192,23 @@ namespace Game.Tests
 
 			Assert.True(Until(delegate { return !events.gameObject.activeSelf; }), "the events tab stayed after the shop closed");
 			Assert.Null(RootView.Inst.EventController);
+		}
+
+		// The HUD's resources button opens the store at its resources tab, which asks the base for the store's items ("s"):
+		// the protection package among them. Bought, it protects the player's base.
+		[Fact]
+		public void StoreResourcesTabBuysTheProtectionPackage()
+		{
+			Boot();
+			Resources.AddAsset("UIAssets/Prefabs/ConstructDialog/ConstructDialog.prefab", StorePrefab());
+			mGame.BootToBase();
+
+			RootView.Inst.SpawnStoreDialog("resources", string.Empty);
+			PurchaseStoreButton protection = null;
+			Assert.True(Until(delegate { protection = UnityEngine.Object.FindObjectOfType<PurchaseStoreButton>(); return protection != null && RootView.Inst.BaseControl.FindFirstObj<StoreController>().IsOpen; }), "no store items; " + mGame.Log);
+			Click(protection.transform.Find("Buy").GetComponent<MultiStateButton>());
+			Assert.True(Until(delegate { return 1.Equals(RootView.Inst.BaseControl.PlayerInfo.CurrentContext["protection"]); }), "the base is not protected; " + mGame.Log);
+			Assert.Contains("base: c 107 p,3", mGame.Server.ReceivedMessages);
 		}
 
 		// The alliance model from the alliance service's messages: joining alliance 301 sets the base's alliance, and the
@@ -551,8 +569,8 @@ namespace Game.Tests
 
 		// ---- widgets as the prefabs hold them ----
 
-		// ConstructDialog.prefab: the store with its tab group (level one): the blueprints tab builds its content from its
-		// prefab; the events tab shows while an event runs.
+		// ConstructDialog.prefab: the store with its tab group (level one): the blueprints and resources tabs build their
+		// content from their prefabs; the events tab shows while an event runs.
 		private GameObject StorePrefab()
 		{
 			GameObject root = Prefab("ConstructDialog");
@@ -563,7 +581,7 @@ namespace Game.Tests
 			GameObject content = Child(root, "Content");
 			Tab events = Tab(tabGroup, "event", store, content, EventsPrefab());
 			events.gameObject.SetActive(false);
-			tabGroup.mTabs = new Tab[] { Tab(tabGroup, "blueprints", store, content, BlueprintsPrefab()), events };
+			tabGroup.mTabs = new Tab[] { Tab(tabGroup, "blueprints", store, content, BlueprintsPrefab()), events, Tab(tabGroup, "resources", store, content, ResourcesPrefab()) };
 			store.mTabGroup = tabGroup;
 			Set(store, "mTabGroupGrid", tabGroup.mLayouGrid);
 			Set(store, "mEventTab", events.gameObject);
@@ -615,6 +633,25 @@ namespace Game.Tests
 			categoryController.mSwitchGroup = group;
 			list.mCategoryPrefab = category;
 			tab.mListManager = list;
+			return root;
+		}
+
+		// the resources tab, bound to the store's object: its content (shown once the store's items are in), the loading
+		// sprite, and the protection package (the store's item) with its buy button.
+		private GameObject ResourcesPrefab()
+		{
+			GameObject root = Prefab("ResourcesTab");
+			root.AddComponent<UIWidget>();
+			ResourcesTabContent tab = root.AddComponent<ResourcesTabContent>();
+			tab.mContextPath = root.AddComponent<ContextPathComponent>();
+			tab.mContextPath.Path = "instances.base.Store";
+			tab.mContent = Child(root, "Content");
+			tab.mLoadingSprite = Child(root, "Loading");
+			GameObject package = Child(tab.mContent, "Protection");
+			PurchaseStoreButton buy = package.AddComponent<PurchaseStoreButton>();
+			buy.mContextPath = package.AddComponent<ContextPathComponent>();
+			buy.mContextPath.Path = "obj.StoreProtection";
+			Button(package, "Buy", buy, "OnPurchaseClick");
 			return root;
 		}
 
