@@ -15,6 +15,7 @@ namespace Stubs.Server
 	/// messages of N tokens.
 	/// In the answer, {1}, {2}... are the message's tokens, {player} is the player id, {new} a fresh instance id and
 	/// {time+S} the Unix time S seconds from now; an answer "@service text" goes out on that service.
+	/// {N-} in the answer is the message from its token N on, as received (with its spaces and commas).
 	/// A message with no line gets no answer.
 	/// An answer "&amp;key|answer" is not sent: the table learns the line "service|key|answer" (its placeholders put in now;
 	/// "{&amp;" in it stands for "{", a placeholder of the learned line), which goes ahead of the table's lines of as many
@@ -24,6 +25,7 @@ namespace Stubs.Server
 	{
 		private static readonly char[] TOKEN_SEPARATORS = new char[] { ' ', ',' };
 		private static readonly Regex TIME = new Regex(@"\{time(?:\+(\d+))?\}");
+		private static readonly Regex REST = new Regex(@"\{(\d+)-\}");
 
 		private readonly List<Entry> mEntries = new List<Entry>();
 		private readonly Dictionary<string, Entry> mByKey = new Dictionary<string, Entry>();
@@ -114,6 +116,12 @@ namespace Stubs.Server
 				for (int i = tokens.Length - 1; i >= 1; i--)
 				{
 					sb.Replace("{" + i + "}", tokens[i]);
+				}
+				// {N-}: the message past its first N tokens and the separators after them
+				foreach (Match rest in REST.Matches(answer))
+				{
+					Match head = Regex.Match(message, @"^(?:[ ,]*[^ ,]+){" + rest.Groups[1].Value + @"}[ ,]*");
+					sb.Replace(rest.Value, head.Success ? message.Substring(head.Length) : string.Empty);
 				}
 				string text = TIME.Replace(sb.ToString(), delegate(Match m)
 				{

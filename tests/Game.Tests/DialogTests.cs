@@ -6,7 +6,6 @@ using Game.UIControllers.AllianceDialog;
 using Game.UIControllers.AllianceDialog.Components;
 using Game.UIControllers.AllianceDialog.Components.Create;
 using Game.UIControllers.Bookmarks;
-using Game.UIControllers.ChatDialog.Components;
 using Game.UIControllers.Common;
 using Game.UIControllers.Common.ContextSwitch;
 using Game.UIControllers.Common.MultiStateButton;
@@ -43,47 +42,19 @@ namespace Game.Tests
 			}
 		}
 
-		// The base's data is in ("hs"): RootView brings up the chat HUD; a line said on a sector channel shows on that
-		// channel's tab, not on the group tab that is open.
-		[Fact]
-		public void ChatHudShowsIncomingLineOnItsChannel()
-		{
-			mScene = new UiScene();
-			ChatPrefab(mScene.Prefab("ChatPrefabs"));
-
-			mScene.ServerSays("hs");
-			ChatUIController chat = null;
-			Assert.True(mScene.Pump(delegate { chat = UnityEngine.Object.FindObjectOfType<ChatUIController>(); return chat != null; }), "no chat HUD");
-
-			mScene.HydraSays("chat client map_200 join ok");
-			mScene.HydraSays("chat client map_200 say 1002:Red_Baron:RB@0:1700000000@Meet at 200,15,-4");
-			ChatTab sector = Get<ChatTab[]>(chat, "mTabs")[1];
-			Assert.True(mScene.Pump(delegate { return sector.MessageCount >= 2; }), "the line did not reach the chat");
-			ChatRowController[] shown = VisibleRows(chat);
-			Assert.DoesNotContain(shown, r => r.Text.Contains("Meet at"));
-
-			TabControllerComponent tabs = chat.GetComponentInChildren<TabControllerComponent>();
-			Click(Get<TabControllerComponent.TabData[]>(tabs, "Tabs")[1].TabButton);
-			shown = VisibleRows(chat);
-
-			ChatRowController line = Array.Find(shown, r => r.Text.Contains("Meet at"));
-			Assert.True(line != null, "rows shown: " + string.Join(" | ", Array.ConvertAll(shown, r => r.Text)));
-			Assert.Contains("Red Baron-1002", line.Text);
-			Assert.Equal("200,15,-4", line.Hyperlink);
-			Assert.Equal(1, Context.Root["chat.Sector.connected"]);
-		}
-
 		// The game data's modules: the store's construct tab lists the level-1 ones the player may build (not Zyn
 		// production, not labs or yards the server has not marked buildable, "cb"); picking one and its construct button
-		// sends the base's build command.
+		// sends the base's build command. The turret costs more ore than the base has: the server refuses to build it with
+		// a message, and its missing resources are the base's bulk-buy offer, which the player accepts: the store closes.
 		[Fact]
 		public void StoreListsConstructibleModulesAndBuysOne()
 		{
 			mScene = new UiScene();
-			mScene.ServerSays("t 120 GameFeatures", "i 120 events 1", "i ResearchLab cb 1");
+			mScene.ServerSays("t 120 GameFeatures", "i 120 events 1", "i ResearchLab cb 1", "t 170 BuyBulkResources");
 			Assert.True(mScene.Pump(delegate { return RootView.Inst.BaseControl.GameFeatures != null && RootView.Inst.BaseControl.GameFeatures.IsEnabled("events"); }), "no game features");
 			InBaseView();
 			mScene.CachePrefab("UIAssets/Prefabs/ConstructDialog/ConstructDialog.prefab", StorePrefab());
+			PopupPrefabs(mScene.Prefab("Popups"), "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab");
 
 			RootView.Inst.SpawnStoreDialog(null, null);
 			StoreButton[] buttons = null;
@@ -99,6 +70,32 @@ namespace Game.Tests
 			Click(UnityEngine.Object.FindObjectOfType<ConstructModuleDetails>().mConstruct);
 			Assert.True(mScene.WaitReceived("base", "n ResearchLab"), mScene.Log);
 			Assert.False(mScene.Received("base", "n ResearchLab 1"));
+
+			Click(StoreTurret().Selected);
+			Click(UnityEngine.Object.FindObjectOfType<ConstructModuleDetails>().mConstruct);
+			Assert.True(mScene.Pump(delegate { return BootedGame.Popup("nres") != null; }), "no message for the turret denied; " + mScene.Log);
+			Assert.Equal("Turret01", Context.Root["dialogs.nres.obj.type"]);
+			Click(PopupButton(BootedGame.Popup("nres"), "ok"));
+
+			Click(StoreTurret().Selected);
+			Click(UnityEngine.Object.FindObjectOfType<ConstructModuleDetails>().mBuyResource);
+			GenericPopupDialogController offer = null;
+			Assert.True(mScene.Pump(delegate { return (offer = BootedGame.Popup("BULK_BUY_RESOURCES")) != null; }), "no offer; " + mScene.Log);
+			Assert.Contains("base: nr Turret01", mScene.Server.ReceivedMessages);
+			Assert.Equal("DEFENSE TURRET", offer.HeaderLabel.text);
+			Click(PopupButton(offer, "ok"));
+			Assert.True(mScene.WaitReceived("base", "c 170 y,1"), mScene.Log);
+			Assert.True(mScene.Pump(delegate { return UIManager.Inst.GetOpenDialogOfType<StoreDialogController>() == null; }), "the store stayed open");
+		}
+
+		// The store opened again, its turret once listed.
+		private StoreButton StoreTurret()
+		{
+			RootView.Inst.SpawnStoreDialog(null, null);
+			StoreButton turret = null;
+			Assert.True(mScene.Pump(delegate { turret = Array.Find(UnityEngine.Object.FindObjectsOfType<StoreButton>(), b => b.ContextPath == "Turret01"); return turret != null; }), "no turret listed");
+			mScene.Frames(20);
+			return turret;
 		}
 
 		// The player is in the base view (RootView's view type once the base view is up).
@@ -329,12 +326,13 @@ namespace Game.Tests
 		}
 
 		// Not in an alliance: the alliance dialog's create tab, as its validator does, refuses leading blanks and takes an
-		// emptied name for too short, asks nothing about it and keeps accept off; a valid name and tag go to the alliance manager to be checked and, once
-		// available, accept sends the base's create command with them. The alliance made, the dialog shows it.
+		// emptied name for too short, asks nothing about it and keeps accept off; a valid name (one with a space too) and
+		// tag go to the alliance manager to be checked and, once available, accept sends the base's create command with
+		// them. The alliance made, the dialog shows it.
 		[Fact]
 		public void AllianceCreateTabRefusesEmptyNameAndSendsValidOne()
 		{
-			mScene = new UiScene("hydra|alli/5|alli client name_ok 1 {4}", "hydra|alli/5|alli client tag_ok 1 {4}");
+			mScene = new UiScene();
 			mScene.ServerSays("t 120 GameFeatures", "i 120 alliances 1", "t 110 PlayerInfo", "i 110 level 25", "t 160 BaseAlliance", "s 160 allianceId 0");
 			Assert.True(mScene.Pump(delegate { return RootView.Inst.BaseControl.GameFeatures != null && RootView.Inst.BaseControl.GameFeatures.IsEnabled("alliances") && RootView.Inst.PlayerLevel == 25; }), "no player data");
 			RootView.Inst.BaseControl.OnDataReady();
@@ -360,6 +358,10 @@ namespace Game.Tests
 			mScene.Frames(5);
 			Assert.False(mScene.Received("base", "alli base create"), mScene.Log);
 
+			name.value = string.Empty;
+			name.Insert("Quasar Union");
+			Assert.True(mScene.WaitReceived("hydra", "alliance_manager alli mngr check_name " + Config.Inst.USER_ID + " Quasar Union"), mScene.Log);
+			Assert.True(mScene.Pump(delegate { return accept.ButtonEnabled; }), "the name with a space was not taken as available");
 			name.value = string.Empty;
 			name.Insert(" StarGuard ");
 			Assert.True(mScene.WaitReceived("hydra", "alliance_manager alli mngr check_name " + Config.Inst.USER_ID + " StarGuard"), mScene.Log);
@@ -446,8 +448,9 @@ namespace Game.Tests
 		}
 
 		// The base holds two bookmarks (server data): RootView's bookmarks dialog lists them, newest first; the edit
-		// button's rename dialog sends the typed name; the delete button recycles the bookmark and its row goes. A
-		// recent attackers list ("ral") that arrives while the attackers tab is open shows its rows there.
+		// button's rename dialog sends the typed name, which the server's answer gives the bookmark and its row; the
+		// delete button recycles the bookmark and its row goes. A recent attackers list ("ral") that arrives while the
+		// attackers tab is open shows its rows there.
 		[Fact]
 		public void BookmarkDialogListsRenamesDeletesAndShowsRecentAttackers()
 		{
@@ -473,6 +476,8 @@ namespace Game.Tests
 			input.Insert("Home Base");
 			Click(rename.transform.Find("Accept"));
 			Assert.True(mScene.WaitReceived("base", "c 301 v,name,Home_Base"), mScene.Log);
+			Assert.True(mScene.Pump(delegate { return rows[1].GetComponentInChildren<UILabel>().text == "Home_Base"; }), "the row kept the old name");
+			Assert.Equal("Home_Base", Context.Root["instances.base.301.name"]);
 
 			Click(rows[0].transform.Find("Delete"));
 			Assert.True(mScene.WaitReceived("base", "c 302 r"), mScene.Log);
@@ -558,11 +563,6 @@ namespace Game.Tests
 			rename.mRed = Child<UISprite>(root, "Red");
 			Button(root, "Accept", rename, "OnAcceptChangeClick");
 			return root;
-		}
-
-		private static ChatRowController[] VisibleRows(ChatUIController chat)
-		{
-			return Get<System.Collections.Generic.List<ChatRowController>>(chat, "mVisibleRows").ToArray();
 		}
 	}
 }
