@@ -69,14 +69,14 @@ namespace Game.Tests
 			Assert.Empty(MenuButtons(menu));
 			// a drag from the module whose menu is open picks it up by touch, its footprint under the finger: red where it
 			// overlaps the ship factory; lifted over the free cells at 6,12, the module goes there
-			Module turret = view.Modules.Find(m => m.Id == "136");
-			view.ScrollCamera.LookAt(turret);
-			Tap(turret);
-			InputSimulator.SetMousePosition(Camera.main.WorldToScreenPoint(turret.ModuleCenterPointFromGridPosition()));
+			Module mine = view.Modules.Find(m => m.Id == "136");
+			view.ScrollCamera.LookAt(mine);
+			Tap(mine);
+			InputSimulator.SetMousePosition(Camera.main.WorldToScreenPoint(mine.ModuleCenterPointFromGridPosition()));
 			InputSimulator.PressMouseButton(0);
 			Frames(2);
 			DrawFingerTo(view, new Vector2(7, 14));
-			Assert.Equal(Color32Utils.Red, turret.Footprint.CurrentDisplay.Color);
+			Assert.Equal(Color32Utils.Red, mine.Footprint.CurrentDisplay.Color);
 			DrawFingerTo(view, new Vector2(6, 12));
 			InputSimulator.ReleaseMouseButton(0);
 			Assert.True(Until(delegate { return mGame.Count("base: c 136 m,6,12,") == 1; }, 30), "no move to 6,12: " + mGame.Log);
