@@ -50,8 +50,11 @@ namespace Game.Tests
 		public void StoreListsConstructibleModulesAndBuysOne()
 		{
 			mScene = new UiScene();
-			mScene.ServerSays("t 120 GameFeatures", "i 120 events 1", "i ResearchLab cb 1", "t 170 BuyBulkResources");
-			Assert.True(mScene.Pump(delegate { return RootView.Inst.BaseControl.GameFeatures != null && RootView.Inst.BaseControl.GameFeatures.IsEnabled("events"); }), "no game features");
+			// the base's data, as the game asks for it once connected (its game features, its bulk-buy offer), and a lab
+			// marked buildable
+			mScene.BaseComms.GetBase();
+			mScene.ServerSays("i ResearchLab cb 1");
+			Assert.True(mScene.Pump(delegate { return RootView.Inst.BaseControl.InitialDataLoaded && RootView.Inst.BaseControl.GameFeatures.IsEnabled("events"); }), "no base data");
 			InBaseView();
 			mScene.CachePrefab("UIAssets/Prefabs/ConstructDialog/ConstructDialog.prefab", StorePrefab());
 			PopupPrefabs(mScene.Prefab("Popups"), "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab");

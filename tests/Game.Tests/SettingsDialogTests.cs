@@ -76,10 +76,10 @@ namespace Game.Tests
 
 		// The HUD's settings (RootView.SpawnPlayerSettings) open the profile: the player's name and experience from the
 		// base's PlayerInfo, the nemesis and the player beaten from the base's battle results. A name with a leading
-		// space is refused with an error and the name comes back; another, confirmed, becomes the player's name. The feed lists the base's two persistent events,
-		// newest first. The settings show the notification switches from the framework's settings; one switched off is
-		// saved back when the tab closes, another when the dialog closes. The missions tab lists the three missions the
-		// base offers.
+		// space is refused with an error and the name comes back; another, confirmed, becomes the player's name. The feed
+		// lists the base's two persistent events, newest first. The settings show the notification switches from the
+		// framework's settings; one switched off is saved back when the tab closes, another when the dialog closes. The
+		// missions tab lists the three missions the base offers.
 		[Fact]
 		public void PlayerSettingsShowTheProfileFeedSettingsAndMissions()
 		{
