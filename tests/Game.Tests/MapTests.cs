@@ -29,8 +29,6 @@ namespace Game.Tests
 	[Collection("Engine")]
 	public class MapTests : IDisposable
 	{
-		private const string CONTEXT_MENU_PATH = "UIAssets/Prefabs/UI/ContextMenu/ContextMenu.prefab";
-
 		private readonly BootedGame mGame;
 		private DesktopBottomRightController mViewButtons;
 
@@ -83,7 +81,7 @@ namespace Game.Tests
 		[Fact]
 		public void ASelectedFleetMovesWhereThePlayerSendsIt()
 		{
-			Resources.AddAsset(CONTEXT_MENU_PATH, ContextMenuPrefab());
+			ContextMenuPrefab(mGame.Prefabs);
 			PlanetView planet = BootToPlanet();
 			ContextMenuController menu = null;
 			Assert.True(Until(delegate { menu = RootView.Inst.ContextMenu; return menu != null; }), "no context menu");
@@ -116,7 +114,7 @@ namespace Game.Tests
 		[Fact]
 		public void TheFleetsActionNodeMovesOrAttacksWhereItIsDropped()
 		{
-			Resources.AddAsset(CONTEXT_MENU_PATH, ContextMenuPrefab());
+			ContextMenuPrefab(mGame.Prefabs);
 			Resources.AddAsset("UIAssets/Prefabs/UI/MetaHUD/MetaActionNode.prefab", ActionNodePrefab());
 			PlanetView planet = BootToPlanet();
 			MetaActionNode node = null;
@@ -146,7 +144,7 @@ namespace Game.Tests
 		[Fact]
 		public void ADoubleTapAmongObjectsListsThemToChooseFrom()
 		{
-			Resources.AddAsset(CONTEXT_MENU_PATH, ContextMenuPrefab());
+			ContextMenuPrefab(mGame.Prefabs);
 			Resources.AddAsset("UIAssets/Prefabs/UI/MultiObjectSelectMenu/MultiSelectMenu.prefab", MultiSelectMenuPrefab());
 			Resources.AddAsset("UIAssets/Prefabs/GenericComponents/GenericBlueButtonThin.prefab", ThinButtonPrefab());
 			PlanetView planet = BootToPlanet();
@@ -206,7 +204,7 @@ namespace Game.Tests
 		[Fact]
 		public void TheMapsMenusWarpTheFleetAndRefuseAnAttackAboveItsLevel()
 		{
-			Resources.AddAsset(CONTEXT_MENU_PATH, ContextMenuPrefab());
+			ContextMenuPrefab(mGame.Prefabs);
 			PopupPrefabs(mGame.Prefabs);
 			PlanetView planet = BootToPlanet();
 			ContextMenuController menu = null;
@@ -404,74 +402,6 @@ namespace Game.Tests
 			tooltip.AddComponent<UILabel>();
 			Set(views, "mTooltipLabel", tooltip.AddComponent<TypeWriterTextComponent>());
 			return bottomRight;
-		}
-
-		// ContextMenu.prefab: the title, the floating label with its target sprite, the button pools (a button per
-		// ContextButton state, four slots), the info and process panels, the button names.
-		private GameObject ContextMenuPrefab()
-		{
-			GameObject root = mGame.Prefab("ContextMenu");
-			root.AddComponent<UIWidget>();
-			ContextMenuController menu = root.AddComponent<ContextMenuController>();
-			menu.MenuRoot = Child(root, "MenuRoot");
-			menu.BindDispatchComponent = root.AddComponent<ContextBindDispatchComponent>();
-			menu.FleetBindPath = root.AddComponent<ContextPathComponent>();
-			menu.TitleLabel = LabelWidget(menu.MenuRoot, "Title");
-			menu.LevelLabel = LabelWidget(menu.MenuRoot, "Level");
-			menu.FloatingModuleLabel = Child(root, "Floating");
-			LabelWidget(menu.FloatingModuleLabel, "FloatingTitle");
-			Child<UISprite>(menu.FloatingModuleLabel, "Target");
-			Child<ContextMenuButtonSetup>(root, "ButtonNames");
-			menu.ContextButtonPrefab = MenuButtonPrefab("ContextButton");
-			menu.ContextInstantButtonPrefab = MenuButtonPrefab("InstantButton");
-			menu.ContextAllianceButtonPrefab = MenuButtonPrefab("AllianceButton");
-			menu.ContextButtonPool = Child(root, "ButtonPool");
-			menu.InstantButtonPool = Child(root, "InstantPool");
-			menu.AllianceButtonPool = Child(root, "AlliancePool");
-			menu.ContextButtonContainer = Child(menu.MenuRoot, "Buttons");
-			menu.EmptyPool = new GameObject[4];
-			for (int i = 0; i < menu.EmptyPool.Length; i++)
-			{
-				menu.EmptyPool[i] = Child(menu.MenuRoot, "Slot" + i);
-			}
-			menu.ButtonCollection = new System.Collections.Generic.List<ContextMenuController.ContextButton>();
-			menu.ButtonOrders = new System.Collections.Generic.List<int>();
-			foreach (ContextMenuController.ContextButton type in Enum.GetValues(typeof(ContextMenuController.ContextButton)))
-			{
-				menu.ButtonCollection.Add(type);
-				menu.ButtonOrders.Add(menu.ButtonOrders.Count % menu.EmptyPool.Length);
-			}
-			GameObject expandable = Child(menu.MenuRoot, "InfoPanel");
-			expandable.AddComponent<UIWidget>();
-			expandable.AddComponent<TweenAlpha>();
-			expandable.AddComponent<TweenHeight>();
-			menu.InfoPanel = expandable.AddComponent<ExpandableContextPanel>();
-			menu.PanelInfo = Child<ContextMenuInfoPanel>(expandable, "Info");
-			menu.PanelInfo.gameObject.AddComponent<UIWidget>();
-			menu.PanelInfo.PoolObject = Child(expandable, "InfoRows");
-			for (int i = 0; i < 3; i++)
-			{
-				LabelWidget(menu.PanelInfo.PoolObject, "Row" + i);
-			}
-			menu.PanelProcess = Child<ContextMenuProcessPanel>(expandable, "Process");
-			LabelWidget(menu.PanelProcess.gameObject, "ProcessLabel");
-			menu.PanelProcess.ImageSpriteContainer = Child(menu.PanelProcess.gameObject, "Image");
-			ContextAtlasAndSprite image = Child(menu.PanelProcess.ImageSpriteContainer, "Sprite").AddComponent<UISprite>().gameObject.AddComponent<ContextAtlasAndSprite>();
-			Set(image, "AtlasPath", string.Empty);
-			Set(image, "SpriteName", string.Empty);
-			return root;
-		}
-
-		private GameObject MenuButtonPrefab(string name)
-		{
-			string[] states = Enum.GetNames(typeof(ContextMenuController.ContextButton));
-			MultiStateButton state = Button(mGame.Prefabs, name, null, null, Array.ConvertAll(states, s => s.ToLower()));
-			state.gameObject.AddComponent<UIWidget>();
-			state.gameObject.AddComponent<ContextBindDispatchComponent>();
-			ContextMenuButton button = state.gameObject.AddComponent<ContextMenuButton>();
-			button.mButton = state;
-			button.mButtonLabel = Child<UILabel>(state.gameObject, "Label");
-			return state.gameObject;
 		}
 
 		// a label bound to the context (ContextLabelComponent over UILabel, with its path)

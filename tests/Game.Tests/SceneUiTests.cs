@@ -50,7 +50,7 @@ namespace Game.Tests
 		[Fact]
 		public void ATapOnAModuleOpensItsContextMenuWhoseButtonActs()
 		{
-			ContextMenuPrefab();
+			ContextMenuPrefab(mGame.Prefabs);
 			BaseView view = BootToBase();
 			ContextMenuController menu = RootView.Inst.ContextMenu;
 			Module factory = view.Modules.Find(m => m.BaseModuleControl.Kind == "ShipFactory");
@@ -96,7 +96,7 @@ namespace Game.Tests
 		[Fact]
 		public void BankingAMineFloatsTheBankedOreOverIt()
 		{
-			ContextMenuPrefab();
+			ContextMenuPrefab(mGame.Prefabs);
 			BankedResourceTextPrefab();
 			BaseView view = BootToBase();
 			List<Module> mines = view.Modules.FindAll(m => m.BaseModuleControl.Kind == "Production");
@@ -124,7 +124,7 @@ namespace Game.Tests
 		[Fact]
 		public void BreadcrumbsOverTheMinesLeadToTheirTrigger()
 		{
-			ContextMenuPrefab();
+			ContextMenuPrefab(mGame.Prefabs);
 			BankedResourceTextPrefab();
 			BreadcrumbPrefab();
 			BaseView view = BootToBase();
@@ -164,7 +164,7 @@ namespace Game.Tests
 		[Fact]
 		public void ATapOnEmptySpaceInTheSectorOpensItsMenuWhoseBookmarkMarksThePoint()
 		{
-			ContextMenuPrefab();
+			ContextMenuPrefab(mGame.Prefabs);
 			// PersistentBaseHUD.prefab, whose controller the map view gives its location
 			HudPrefab(mGame.Prefabs);
 			BootToBase();
@@ -295,65 +295,6 @@ namespace Game.Tests
 
 		// ---- prefabs ----
 
-		// ContextMenu.prefab: the menu with its title, its floating label, the pooled buttons (each with a state for every
-		// button type), the four places the buttons take, the info and process panels, and the buttons' names.
-		private GameObject ContextMenuPrefab()
-		{
-			GameObject root = Child(mGame.Prefabs, "ContextMenu");
-			root.AddComponent<UIPanel>();
-			ContextMenuController menu = root.AddComponent<ContextMenuController>();
-			menu.MenuRoot = Child(root, "Menu");
-			menu.BindDispatchComponent = Child<ContextBindDispatchComponent>(root, "Binds");
-			menu.FleetBindPath = Child<ContextPathComponent>(root, "FleetPath");
-			menu.TitleLabel = Child<ContextLabelComponent>(menu.MenuRoot, "Title");
-			menu.LevelLabel = Child<ContextLabelComponent>(menu.MenuRoot, "Level");
-			menu.FloatingModuleLabel = Child(root, "FloatingLabel");
-			Child<ContextLabelComponent>(menu.FloatingModuleLabel, "Name");
-			Child<UISprite>(menu.FloatingModuleLabel, "Target");
-			menu.ContextButtonPrefab = ContextButtonPrefab("ContextButton");
-			menu.ContextInstantButtonPrefab = ContextButtonPrefab("InstantButton");
-			menu.ContextAllianceButtonPrefab = ContextButtonPrefab("AllianceButton");
-			menu.ContextButtonPool = Child(root, "ButtonPool");
-			menu.InstantButtonPool = Child(root, "InstantPool");
-			menu.AllianceButtonPool = Child(root, "AlliancePool");
-			menu.ContextButtonContainer = Child(menu.MenuRoot, "Buttons");
-			menu.EmptyPool = new GameObject[4];
-			for (int i = 0; i < menu.EmptyPool.Length; i++)
-			{
-				menu.EmptyPool[i] = Child(menu.ContextButtonContainer.transform.parent.gameObject, "Place" + i);
-				menu.EmptyPool[i].transform.localPosition = new Vector3(80 * i, 0, 0);
-			}
-			menu.ButtonCollection = new List<ContextButton>();
-			menu.ButtonOrders = new List<int>();
-			foreach (ContextButton type in Enum.GetValues(typeof(ContextButton)))
-			{
-				menu.ButtonCollection.Add(type);
-				menu.ButtonOrders.Add(type == ContextButton.Info ? 0 : type == ContextButton.Upgrade || type == ContextButton.Instant ? 2 : 1);
-			}
-			GameObject panels = Child(menu.MenuRoot, "Panels");
-			panels.AddComponent<UIWidget>();
-			panels.AddComponent<TweenHeight>();
-			panels.AddComponent<TweenAlpha>();
-			menu.InfoPanel = panels.AddComponent<ExpandableContextPanel>();
-			menu.PanelInfo = Child<ContextMenuInfoPanel>(panels, "Info");
-			menu.PanelInfo.gameObject.AddComponent<UIWidget>();
-			menu.PanelInfo.PoolObject = Child(panels, "InfoRows");
-			for (int i = 0; i < 3; i++)
-			{
-				Child<ContextLabelComponent>(menu.PanelInfo.PoolObject, "Row" + i).gameObject.AddComponent<ContextPathComponent>();
-			}
-			menu.PanelProcess = Child<ContextMenuProcessPanel>(panels, "Process");
-			Child<ContextLabelComponent>(menu.PanelProcess.gameObject, "Text").gameObject.AddComponent<ContextPathComponent>();
-			menu.PanelProcess.ImageSpriteContainer = Child(menu.PanelProcess.gameObject, "Image");
-			ContextAtlasAndSprite image = Child<UISprite>(menu.PanelProcess.ImageSpriteContainer, "Sprite").gameObject.AddComponent<ContextAtlasAndSprite>();
-			Set(image, "AtlasPath", string.Empty);
-			Set(image, "SpriteName", string.Empty);
-			ContextMenuButtonSetup names = Child<ContextMenuButtonSetup>(root, "ButtonNames");
-			names.IconLabelMap.Add(new ContextMenuButtonSetup.ButtonStateName { ButtonType = ContextButton.Bank_All, DisplayName = "Collect all" });
-			Resources.AddAsset("UIAssets/Prefabs/UI/ContextMenu/ContextMenu.prefab", root);
-			return root;
-		}
-
 		// BankedResourceText.prefab: the label, its two animations (rising and fading out), and the resources' colours.
 		private void BankedResourceTextPrefab()
 		{
@@ -390,19 +331,6 @@ namespace Game.Tests
 			icon.height = 48;
 			Set(crumb, "BreadcrumbIcon", icon);
 			Resources.AddAsset("UIAssets/Prefabs/NUX/Breadcrumbs/ModuleBreadcrumbIcon.prefab", root);
-		}
-
-		// A context-menu button: its label, its button with a state for each button type, and its binds.
-		private GameObject ContextButtonPrefab(string name)
-		{
-			string[] states = Array.ConvertAll(Enum.GetNames(typeof(ContextButton)), s => s.ToLowerInvariant());
-			GameObject go = Button(mGame.Prefabs, name, null, null, states).gameObject;
-			ContextMenuButton button = go.AddComponent<ContextMenuButton>();
-			button.mButton = go.GetComponent<MultiStateButton>();
-			button.mButtonLabel = Child<UILabel>(go, "Label");
-			Set(button, "ScriptTriggerBreadcrumb", Child(go, "Breadcrumb"));
-			go.AddComponent<ContextBindDispatchComponent>();
-			return go;
 		}
 	}
 }
