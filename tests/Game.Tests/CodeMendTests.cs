@@ -30,7 +30,6 @@ namespace Game.Tests
 		private const string PLAY_NOW_PATH = "UIAssets/Prefabs/AccountLinking/Mobile-PlayNowDialog.prefab";
 
 		private BootedGame mGame;
-		private GameObject mPrefabs;
 
 		public void Dispose()
 		{
@@ -80,8 +79,8 @@ namespace Game.Tests
 		public void HudCoinLabelFollowsTheBasesCoins()
 		{
 			Boot();
-			HudPrefab(mPrefabs, CoinsCornerPrefab());
-			WhatsNewPrefab(mPrefabs);
+			HudPrefab(mGame.Prefabs, CoinsCornerPrefab());
+			WhatsNewPrefab(mGame.Prefabs);
 			mGame.BootToBase();
 			ContextLabelComponent coins = null;
 			Assert.True(Until(delegate { coins = UnityEngine.Object.FindObjectOfType<ContextLabelComponent>(); return coins != null; }), "no HUD");
@@ -100,7 +99,7 @@ namespace Game.Tests
 		{
 			Boot();
 			Resources.AddAsset("UIAssets/Prefabs/UI/FleetTabs/FleetTabGroup.prefab", FleetTabGroupPrefab());
-			WhatsNewPrefab(mPrefabs);
+			WhatsNewPrefab(mGame.Prefabs);
 			// the boot to the base view: its What's new is over the HUD until the player closes it
 			mGame.BootToBase();
 			// the base's four fleets come with its data
@@ -135,12 +134,6 @@ namespace Game.Tests
 		private void Boot()
 		{
 			mGame = new BootedGame();
-			mPrefabs = mGame.Prefabs;
-		}
-
-		private GameObject Prefab(string name)
-		{
-			return Child(mPrefabs, name);
 		}
 
 		// ---- widgets as the prefabs hold them ----
@@ -148,7 +141,7 @@ namespace Game.Tests
 		// the play-now dialog with its panel (faded out on a choice)
 		private GameObject PlayNowPrefab()
 		{
-			GameObject root = Prefab("PlayNow");
+			GameObject root = mGame.Prefab("PlayNow");
 			root.AddComponent<UIWidget>();
 			PlayNowDialogController dialog = root.AddComponent<PlayNowDialogController>();
 			Set(dialog, "PlayNowPanel", Child<UIPanel>(root, "Panel"));
@@ -158,7 +151,7 @@ namespace Game.Tests
 		// PersistentBaseHUD.prefab's top-left corner, with the coins label bound to the base's coins.
 		private GameObject CoinsCornerPrefab()
 		{
-			GameObject corner = Prefab("TopLeftCorner");
+			GameObject corner = mGame.Prefab("TopLeftCorner");
 			corner.AddComponent<global::UIControllers.PersistentBaseHUD.Components.Desktop.DesktopTopLeftController>();
 			GameObject coins = Child(corner, "Coins");
 			coins.AddComponent<UILabel>();
@@ -171,7 +164,7 @@ namespace Game.Tests
 		// FleetTabGroup.prefab: the tray with its table, anchors and stretches, and the tab prefab with a style per state.
 		private GameObject FleetTabGroupPrefab()
 		{
-			GameObject root = Prefab("FleetTabGroup");
+			GameObject root = mGame.Prefab("FleetTabGroup");
 			root.AddComponent<UIWidget>();
 			FleetTabGroupController group = root.AddComponent<FleetTabGroupController>();
 			GameObject tray = Child(root, "Tray");
@@ -186,7 +179,7 @@ namespace Game.Tests
 			Set(group, "TopBorderAnchor", Child<UIAnchor>(tray, "TopBorder"));
 			Set(group, "BottomBorderAnchor", Child<UIAnchor>(tray, "BottomBorder"));
 
-			GameObject tab = Prefab("FleetTab");
+			GameObject tab = mGame.Prefab("FleetTab");
 			tab.AddComponent<UIWidget>();
 			tab.AddComponent<ContextPathComponent>();
 			FleetTabController controller = tab.AddComponent<FleetTabController>();
