@@ -21,7 +21,7 @@ namespace Stubs.Server
 	/// </summary>
 	internal sealed class GatewaySession
 	{
-		private static readonly Regex DELAY = new Regex(@"^\+(\d+) ");
+		private static readonly Regex DELAY = new Regex(@"^\+(\d+)(?::(\S+))? ");
 
 		private readonly StandInServer mServer;
 		private readonly TcpClient mClient;
@@ -30,6 +30,8 @@ namespace Stubs.Server
 		private Thread mThread;
 		private volatile bool mClosed;
 		private bool mAuthenticated;
+		// the named delayed answers that have not gone out, by name ("+S:name ..."), withdrawn by an answer "-name"
+		private readonly Dictionary<string, CancellationTokenSource> mNamedAnswers = new Dictionary<string, CancellationTokenSource>();
 
 		public GatewaySession(StandInServer server, TcpClient client)
 		{
@@ -224,21 +226,34 @@ namespace Stubs.Server
 		}
 
 		// Sends the answers on the service that asked, or on the one an answer names ("@hydra ..."); {map} is the map asked about.
-		// Answers "+S ..." go out S seconds later (times the options' AnswerDelayScale), in their order.
+		// Answers "+S ..." go out S seconds later (times the options' AnswerDelayScale), in their order; "+S:name ..." unless an
+		// answer "-name" withdraws them first.
 		private void Reply(string service, int mapId, List<string> answers)
 		{
-			Dictionary<int, List<string>> later = new Dictionary<int, List<string>>();
+			Dictionary<string, List<string>> later = new Dictionary<string, List<string>>();
 			foreach (string answer in answers)
 			{
+				if (answer.StartsWith("-"))
+				{
+					lock (mNamedAnswers)
+					{
+						CancellationTokenSource named;
+						if (mNamedAnswers.Remove(answer.Substring(1), out named))
+						{
+							named.Cancel();
+						}
+					}
+					continue;
+				}
 				Match delay = DELAY.Match(answer);
 				if (delay.Success)
 				{
-					int seconds = int.Parse(delay.Groups[1].Value);
-					if (!later.ContainsKey(seconds))
+					string when = delay.Value.Trim();
+					if (!later.ContainsKey(when))
 					{
-						later[seconds] = new List<string>();
+						later[when] = new List<string>();
 					}
-					later[seconds].Add(answer.Substring(delay.Length));
+					later[when].Add(answer.Substring(delay.Length));
 					continue;
 				}
 				string msg = answer.Replace("{map}", mapId.ToString());
@@ -267,10 +282,30 @@ namespace Stubs.Server
 					Send(ActionHandler.GP, (int)GPActions.GP_HYDRA_RESPONSE, Encode(response), false);
 				}
 			}
-			foreach (KeyValuePair<int, List<string>> batch in later)
+			foreach (KeyValuePair<string, List<string>> batch in later)
 			{
 				List<string> batchAnswers = batch.Value;
-				Task.Delay(TimeSpan.FromSeconds(batch.Key * mServer.Options.AnswerDelayScale)).ContinueWith(delegate { Reply(service, mapId, batchAnswers); });
+				Match delay = DELAY.Match(batch.Key + " ");
+				CancellationToken withdrawn = CancellationToken.None;
+				if (delay.Groups[2].Success)
+				{
+					lock (mNamedAnswers)
+					{
+						CancellationTokenSource named;
+						if (!mNamedAnswers.TryGetValue(delay.Groups[2].Value, out named))
+						{
+							named = mNamedAnswers[delay.Groups[2].Value] = new CancellationTokenSource();
+						}
+						withdrawn = named.Token;
+					}
+				}
+				Task.Delay(TimeSpan.FromSeconds(int.Parse(delay.Groups[1].Value) * mServer.Options.AnswerDelayScale), withdrawn).ContinueWith(delegate(Task wait)
+				{
+					if (!wait.IsCanceled)
+					{
+						Reply(service, mapId, batchAnswers);
+					}
+				});
 			}
 		}
 

@@ -15,17 +15,19 @@ namespace Stubs.Server
 	/// messages of N tokens.
 	/// In the answer, {1}, {2}... are the message's tokens, {player} is the player id, {new} a fresh instance id and
 	/// {time+S} the Unix time S seconds from now; an answer "@service text" goes out on that service.
-	/// {N-} in the answer is the message from its token N on, as received (with its spaces and commas).
+	/// {N-} in the answer is the message from its token N on, as received (with its spaces and commas); {N-|K} is the
+	/// K-th field (from 0) of it split at '|'.
 	/// A message with no line gets no answer.
 	/// An answer "&amp;key|answer" is not sent: the table learns the line "service|key|answer" (its placeholders put in now;
 	/// "{&amp;" in it stands for "{", a placeholder of the learned line), which goes ahead of the table's lines of as many
-	/// tokens. An answer "+S text" goes out S seconds later (GatewaySession).
+	/// tokens; "&amp;key|" with no answer forgets the line of that key. An answer "+S text" goes out S seconds later, and
+	/// "-name" withdraws those named so ("+S:name text") that have not gone out (GatewaySession).
 	/// </summary>
 	public sealed class ServiceAnswers
 	{
 		private static readonly char[] TOKEN_SEPARATORS = new char[] { ' ', ',' };
 		private static readonly Regex TIME = new Regex(@"\{time(?:\+(\d+))?\}");
-		private static readonly Regex REST = new Regex(@"\{(\d+)-\}");
+		private static readonly Regex REST = new Regex(@"\{(\d+)-(?:\|(\d+))?\}");
 
 		private readonly List<Entry> mEntries = new List<Entry>();
 		private readonly Dictionary<string, Entry> mByKey = new Dictionary<string, Entry>();
@@ -39,10 +41,19 @@ namespace Stubs.Server
 			}
 		}
 
-		// An answer to the line of the service and key; a new line that is learned goes first.
+		// An answer to the line of the service and key; a new line that is learned goes first, and a learned line with no
+		// answer forgets the line of its key.
 		private void Add(string service, string key, string answer, bool learned)
 		{
 			Entry entry;
+			if (learned && answer.Length == 0)
+			{
+				if (mByKey.Remove(service + "|" + key, out entry))
+				{
+					mEntries.Remove(entry);
+				}
+				return;
+			}
 			if (!mByKey.TryGetValue(service + "|" + key, out entry))
 			{
 				Match count = Regex.Match(key, @"^(.*)/(\d+)$");
@@ -117,11 +128,18 @@ namespace Stubs.Server
 				{
 					sb.Replace("{" + i + "}", tokens[i]);
 				}
-				// {N-}: the message past its first N tokens and the separators after them
+				// {N-}: the message past its first N tokens and the separators after them; {N-|K}: its field K
 				foreach (Match rest in REST.Matches(answer))
 				{
 					Match head = Regex.Match(message, @"^(?:[ ,]*[^ ,]+){" + rest.Groups[1].Value + @"}[ ,]*");
-					sb.Replace(rest.Value, head.Success ? message.Substring(head.Length) : string.Empty);
+					string tail = head.Success ? message.Substring(head.Length) : string.Empty;
+					if (rest.Groups[2].Success)
+					{
+						string[] fields = tail.Split('|');
+						int field = int.Parse(rest.Groups[2].Value);
+						tail = field < fields.Length ? fields[field] : string.Empty;
+					}
+					sb.Replace(rest.Value, tail);
 				}
 				string text = TIME.Replace(sb.ToString(), delegate(Match m)
 				{

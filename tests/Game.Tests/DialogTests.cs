@@ -45,7 +45,8 @@ namespace Game.Tests
 		// The game data's modules: the store's construct tab lists the level-1 ones the player may build (not Zyn
 		// production, not labs or yards the server has not marked buildable, "cb"); picking one and its construct button
 		// sends the base's build command. The turret costs more ore than the base has: the server refuses to build it with
-		// a message, and its missing resources are the base's bulk-buy offer, which the player accepts: the store closes.
+		// a message, and its missing resources are the base's bulk-buy offer, which the player accepts: the store closes,
+		// and the turret is built.
 		[Fact]
 		public void StoreListsConstructibleModulesAndBuysOne()
 		{
@@ -89,6 +90,10 @@ namespace Game.Tests
 			Click(PopupButton(offer, "ok"));
 			Assert.True(mScene.WaitReceived("base", "c 170 y,1"), mScene.Log);
 			Assert.True(mScene.Pump(delegate { return UIManager.Inst.GetOpenDialogOfType<StoreDialogController>() == null; }), "the store stayed open");
+
+			Click(StoreTurret().Selected);
+			Click(UnityEngine.Object.FindObjectOfType<ConstructModuleDetails>().mConstruct);
+			Assert.True(mScene.Pump(delegate { return RootView.Inst.BaseControl.AllObjects.Exists(o => o is ModuleController && o.Id != "135" && "Turret01".Equals(o.CurrentContext["type.type"])); }), "the turret was not built; " + mScene.Log);
 		}
 
 		// The store opened again, its turret once listed.
@@ -352,8 +357,8 @@ namespace Game.Tests
 			Assert.Equal(string.Empty, name.value);
 			name.Insert("S");
 			name.value = string.Empty;
-			tag.Insert("SG");
-			Assert.True(mScene.WaitReceived("hydra", "alliance_manager alli mngr check_tag " + Config.Inst.USER_ID + " SG"), mScene.Log);
+			tag.Insert("NP");
+			Assert.True(mScene.WaitReceived("hydra", "alliance_manager alli mngr check_tag " + Config.Inst.USER_ID + " NP"), mScene.Log);
 			Assert.Equal("short", Context.Root["alliancecreate.name.state"]);
 			Assert.False(mScene.Received("hydra", "alliance_manager alli mngr check_name"), mScene.Log);
 			Assert.False(accept.ButtonEnabled);
@@ -366,18 +371,19 @@ namespace Game.Tests
 			Assert.True(mScene.WaitReceived("hydra", "alliance_manager alli mngr check_name " + Config.Inst.USER_ID + " Quasar Union"), mScene.Log);
 			Assert.True(mScene.Pump(delegate { return accept.ButtonEnabled; }), "the name with a space was not taken as available");
 			name.value = string.Empty;
-			name.Insert(" StarGuard ");
-			Assert.True(mScene.WaitReceived("hydra", "alliance_manager alli mngr check_name " + Config.Inst.USER_ID + " StarGuard"), mScene.Log);
+			name.Insert(" Nebula Pact ");
+			Assert.True(mScene.WaitReceived("hydra", "alliance_manager alli mngr check_name " + Config.Inst.USER_ID + " Nebula Pact"), mScene.Log);
 			Assert.True(mScene.Pump(delegate { return accept.ButtonEnabled; }), "the checked name was not taken as available");
 			Assert.Equal("available", Context.Root["alliancecreate.name.state"]);
 			Click(accept);
-			Assert.True(mScene.WaitReceived("base", "alli base create StarGuard|SG|1|"), mScene.Log);
+			Assert.True(mScene.WaitReceived("base", "alli base create Nebula Pact|NP|1|"), mScene.Log);
 
 			// the server's answer: the new alliance, led by the player; the dialog turns to its member tabs, at the overview,
 			// with the leader's requests tab
 			AllianceDialogController dialog = RootView.Inst.AllianceUI;
 			Assert.True(mScene.Pump(delegate { return dialog.mTabGroup.GetSelectedTab().mTabId == AllianceDialogController.TAB_OVERVIEW; }), "no overview");
-			Assert.Equal("StarGuard", Context.Root["instances.base.BaseAlliance.current.info.name"]);
+			Assert.Equal("Nebula Pact", Context.Root["instances.base.BaseAlliance.current.info.name"]);
+			Assert.Equal("NP", Context.Root["instances.base.BaseAlliance.current.info.tag"]);
 			Assert.False(dialog.mTabGroup.GetTabByString(AllianceDialogController.TAB_CREATE).gameObject.activeSelf);
 			Assert.True(dialog.mTabGroup.GetTabByString(AllianceDialogController.TAB_REQUESTS).gameObject.activeSelf);
 		}

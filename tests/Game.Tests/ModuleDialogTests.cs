@@ -184,13 +184,16 @@ namespace Game.Tests
 
 		// The context menu's cancel on a module at work asks first. The lab researches (as the research dialog starts it),
 		// the ore mine upgrades (as the upgrade dialog starts it): no keeps the research; yes cancels it, with the full
-		// refund while its minute lasts. A minute later, the upgrade's cancel says there is no refund any more.
+		// refund while its minute lasts, and its end never comes. A minute later, the upgrade's cancel says there is no
+		// refund any more.
 		[Fact]
 		public void CancelProcessDialogCancelsTheResearchAndTheUpgrade()
 		{
 			CancelPrefab();
 			PopupPrefabs(mGame.Prefabs);
 			BaseView view = mGame.BootToBase(WAIT);
+			// the server's five minutes pass in half a second
+			mGame.Server.Options.AnswerDelayScale = 1.0 / 600;
 			ModuleController lab = (ModuleController)view.Controller.FindObj("103");
 			ModuleController mine = (ModuleController)view.Controller.FindObj("134");
 			RootView.Inst.BaseComms.BuildVia("103", "RES_WEA_LASER_01", false);
@@ -208,6 +211,8 @@ namespace Game.Tests
 			PopupButton(dialog, "yes");
 			Assert.True(Until(delegate { return lab.GetCurrentStateTag() == "idle"; }, WAIT), mGame.Log);
 			Assert.Contains("base: c 103 c,research", mGame.Server.ReceivedMessages);
+			Frames(30);
+			Assert.False(1.Equals(Lib.Engine.GameData.Context.Root["objects.RES_WEA_LASER_01.cur"]), "the cancelled research ended");
 
 			// a minute passes
 			FrameLoop.RunFrame(61f);

@@ -314,7 +314,7 @@ namespace Game.Tests
 		// may do there (a plain member kicks nobody and leaves from his own row). Locating the leader asks the base for her
 		// base; leaving within the hour after joining is refused with a popup and nothing is sent. The officers tab holds the
 		// leader and the officer. The feed tab shows the alliance's events, newest first, and asks for the older ones, which
-		// come in below them.
+		// come in below them. After the hour the player leaves the alliance.
 		[Fact]
 		public void AllianceMemberTabsShowRosterOfficersAndFeed()
 		{
@@ -355,6 +355,14 @@ namespace Game.Tests
 			Assert.Equal("Commander joined the alliance.", messages[0]);
 			Assert.Equal("Red Baron created the alliance Star Wardens.", messages[3]);
 			Assert.Equal("The alliance is now public.", messages[4]);
+
+			// the hour passed, the confirmed leave takes the player out of the alliance
+			FrameLoop.RunFrame(3601f);
+			Click(dialog.mTabGroup.GetTabByString(AllianceDialogController.TAB_ROSTER).mSelected);
+			Assert.True(mScene.Pump(delegate { roster = Find("RosterTabContent"); return roster != null && (rows = Get<List<RosterRowController>>(roster, "mRows")).Count == 4; }), "no roster");
+			rows.Find(r => Label(r, "Name").text == "Commander").OnLeaveClick();
+			ClosePopup(RootView.Inst.GetGenericPopupTag("leaveconfirm"), "ok");
+			Assert.True(mScene.Pump(delegate { return "0".Equals(Context.Root["instances.base.BaseAlliance.allianceId"]) && 0.Equals(Context.Root["instances.base.BaseAlliance.busy"]); }), "still in the alliance; " + mScene.Log);
 		}
 
 		// The leader of the alliance just created (the server's answer to creating it) opens the notices: the announcement
