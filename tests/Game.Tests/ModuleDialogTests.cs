@@ -87,7 +87,7 @@ namespace Game.Tests
 		// dialog with the turret's two weapon slots and the module components, by category. The second laser is not built
 		// yet: equipping it does nothing. The first goes into the slot the player picked; the server equips it there, and
 		// the build, enabled by the change, refits the turret: the server puts the laser in the turret's slot, and the
-		// turret works on it.
+		// turret works on it; that work done, the turret managed again shows the laser in its slot.
 		[Fact]
 		public void ManageModuleDialogEquipsTheTurret()
 		{
@@ -128,6 +128,12 @@ namespace Game.Tests
 			Assert.Equal("MOD_WEA_LASER_01", laser);
 			Assert.Null(turret.GetComponentInSlot("DC_00"));
 			Assert.Equal("concomp", turret.GetCurrentStateTag());
+
+			// the refit's minute passes: the process ends in the model, the turret keeps the laser
+			FrameLoop.RunFrame(60f);
+			view.OnContextMenuClick(turret, ContextMenuController.ContextButton.Manage);
+			dialog = OpenDialog<ManageModuleV2Controller>(dialog, WAIT);
+			Assert.True(Until(delegate { slots = dialog.GetComponentsInChildren<HullSlot>(); return slots.Length == 2 && slots[1].Occupied is ItemSlotTypeByContext && ((ItemSlotTypeByContext)slots[1].Occupied).Id == "MOD_WEA_LASER_01"; }, WAIT), "the turret's slot is empty when managed again");
 		}
 
 		// The context menu's upgrade: the lab is at its highest level, its dialog says so and offers no upgrade; the ore
