@@ -51,8 +51,8 @@ namespace Game.Tests
 
 		// The music follows the view (base, sector, base again), the view set on the mixer as RootView's On*ViewLoaded set
 		// it (SectorView.Init still throws before that line with the sector data as it is); the server's "cls" that
-		// sets only the volume leaves music and sound on (their keys are mute flags); the player's music switch in the
-		// settings stops the music, and it stays stopped.
+		// sets only the volume leaves music and sound on (their keys are mute flags) and the playing music follows the
+		// volume; the player's music switch in the settings stops the music, and it stays stopped.
 		[Fact]
 		public void MusicFollowsTheViewAndStopsWhenMusicIsTurnedOff()
 		{
@@ -61,6 +61,7 @@ namespace Game.Tests
 			AudioSource playing = Assert.Single(MusicSources());
 			mGame.Server.SendBaseMessage("cls interface volume=0.5");
 			Assert.True(Until(delegate { return global::AudioSettings.Inst.GlobalVolume == 0.5f; }), "no cls");
+			Assert.Equal(0.5f, playing.volume);
 			Assert.False(global::AudioSettings.Inst.MuteMusic);
 			Assert.False(global::AudioSettings.Inst.MuteSound);
 

@@ -23,6 +23,7 @@ namespace Lib.Engine.Audio
 
 		private bool mPlaying;
 		private int mLoopsLeft;
+		private float mVolume;
 		private float mTargetVolume;
 		private float mFadeInTime;
 		private float mFadeOutTime;
@@ -95,7 +96,8 @@ namespace Lib.Engine.Audio
 			source.playOnAwake = false;
 
 			float categoryVolume = mCategory != null ? mCategory.Volume : 1f;
-			mTargetVolume = Mathf.Clamp01(categoryVolume * sip.VolumeModifier * (mEvent.Volume + Random.Range(-mEvent.VolumeRandom, mEvent.VolumeRandom)));
+			mVolume = Mathf.Clamp01(categoryVolume * sip.VolumeModifier * (mEvent.Volume + Random.Range(-mEvent.VolumeRandom, mEvent.VolumeRandom)));
+			mTargetVolume = mVolume * AudioSettings.Inst.GlobalVolume;
 			source.pitch = mEvent.Pitch + Random.Range(-mEvent.PitchRandom, mEvent.PitchRandom);
 			source.panStereo = Mathf.Clamp(mEvent.Pan + Random.Range(-mEvent.PanRandom, mEvent.PanRandom), -1f, 1f);
 			source.minDistance = mEvent.DistanceMin;
@@ -125,6 +127,7 @@ namespace Lib.Engine.Audio
 			}
 			source.Play();
 			mPlaying = true;
+			AudioSettings.Inst.onVolumeAdjust += OnVolumeAdjust;
 			for (int i = 0; i < mOnPlay.Count; i++)
 			{
 				mOnPlay[i](this);
@@ -158,6 +161,19 @@ namespace Lib.Engine.Audio
 			mFadingOut = true;
 			mFadeElapsed = 0f;
 			mTargetVolume = Source.volume;
+		}
+
+		private void OnVolumeAdjust()
+		{
+			if (mFadingOut)
+			{
+				return;
+			}
+			mTargetVolume = mVolume * AudioSettings.Inst.GlobalVolume;
+			if (mFadeElapsed >= mFadeInTime)
+			{
+				Source.volume = mTargetVolume;
+			}
 		}
 
 		private void Update()
@@ -199,6 +215,7 @@ namespace Lib.Engine.Audio
 		private void Finish()
 		{
 			mPlaying = false;
+			AudioSettings.Inst.onVolumeAdjust -= OnVolumeAdjust;
 			mFadingOut = false;
 			if (mSource != null)
 			{
