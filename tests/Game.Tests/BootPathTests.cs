@@ -221,6 +221,20 @@ namespace Game.Tests
 			Assert.Equal("You have been suspended.\nRemaining: 1 days 2 hours 3 minutes", Popup("SUSPENDED_USER").ContentLabel.GetComponent<UILabel>().text);
 		}
 
+		// A login the servers could not install (INSTALL_FAILURE): once the game has torn down, the popup's Retry signs in
+		// again and, the servers letting the login through, the game comes back up.
+		[Fact]
+		public void RetryAfterAFailedInstallBringsTheGameBackUp()
+		{
+			PopupPrefabs(mGame.Prefabs);
+			mGame.Server.Options.RefuseLoginCode = "INSTALL_FAILURE";
+			Assert.True(mGame.Boot(delegate { return Popup("InstallFailed") != null; }), "no install-failed popup; the server received: " + mGame.Log);
+			SimpleButton retry = PopupButton("InstallFailed", "Retry");
+			mGame.Server.Options.RefuseLoginCode = null;
+			Click(retry.Button);
+			Assert.True(Until(BaseViewUp, WAIT), "no base view after the retry; the server received: " + mGame.Log);
+		}
+
 		// ---- the game ----
 
 		// The maintenance JSON the servers answer: the shipped file with one value changed.

@@ -1462,7 +1462,7 @@ return;
 		void OnInstallFailedRetry(GameObject obj)
 		{
 		UserAccountManager.Inst.LoginCancelled = false;
-		UserAccountManager.Inst.OnLoginFailed("Install Failed", false, ReauthenticateGateway);
+		ReconnectComms(obj, true);
 }
 		
 		void OnGatewayAuthenticationComplete(string playerId, bool isNew)
