@@ -188,7 +188,7 @@ namespace Game.Tests
 		// The base's first-week retention (140, from its data) opens its dialog on the server's "fwr <time> <force>", its
 		// timer from "fwrt": a row for each day with the day's ship, the prize panel on the focused day, the next day's
 		// countdown and the later ones a day apart. The back key collects the rewards waiting (not those collected,
-		// missed or to come) and closes it. Opened as forced, it does not close.
+		// missed or to come) and closes it. Opened as forced, it does not close until a day is collected.
 		[Fact]
 		public void FirstWeekRetentionListsTheDaysAndCollectsTheWaitingReward()
 		{
@@ -217,6 +217,10 @@ namespace Game.Tests
 			FWRetController forced = OpenDialog<FWRetController>(dialog);
 			forced.Close();
 			Assert.Same(forced, UIManager.Inst.GetOpenDialogOfType<FWRetController>());
+			// until a day is collected (day 2, now waiting, from its row)
+			mGame.Server.SendBaseMessage("i 140 reward.2.state 2");
+			forced.GetComponentsInChildren<FWRetItemController>()[2].OnCollectClick();
+			Assert.True(Until(delegate { return (int)retention["reward.2.state"] == 1 && UIManager.Inst.GetOpenDialogOfType<FWRetController>() == null; }), "the forced dialog stayed open after its collect");
 		}
 
 		// Relocation from the profile's button (RootView.QueryRelocate): the blocker while the server answers "qr", then the

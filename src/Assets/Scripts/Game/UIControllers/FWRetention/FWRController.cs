@@ -127,6 +127,7 @@ namespace Game.UIControllers.FWRetention
         public void OnCollectClick(string id)
         {
             mFWRController.CollectReward(id);
+            mForceCollect = false;
             Close();
         }
 
@@ -165,6 +166,7 @@ namespace Game.UIControllers.FWRetention
         public override void BackButtonClose()
         {
             CollectAllRewards();
+            mForceCollect = false;
             base.BackButtonClose();
         }
     }
