@@ -68,18 +68,17 @@ namespace Game.Tests
 			Assert.Null(menu.CurrentContextTarget());
 			Assert.Empty(MenuButtons(menu));
 			// a drag from the module whose menu is open picks it up by touch, its footprint under the finger: red where it
-			// overlaps the ship factory; lifted over the free cells at 6,12, the module goes there
-			Module mine = view.Modules.Find(m => m.Id == "136");
-			view.ScrollCamera.LookAt(mine);
-			Tap(mine);
-			InputSimulator.SetMousePosition(Camera.main.WorldToScreenPoint(mine.ModuleCenterPointFromGridPosition()));
+			// overlaps the outpost; lifted over the free cells at 14,4, the 3x3 lab goes where its footprint is drawn
+			view.ScrollCamera.LookAt(lab);
+			Tap(lab);
+			InputSimulator.SetMousePosition(Camera.main.WorldToScreenPoint(lab.ModuleCenterPointFromGridPosition()));
 			InputSimulator.PressMouseButton(0);
 			Frames(2);
-			DrawFingerTo(view, new Vector2(7, 14));
-			Assert.Equal(Color32Utils.Red, mine.Footprint.CurrentDisplay.Color);
-			DrawFingerTo(view, new Vector2(6, 12));
+			DrawFingerTo(view, new Vector2(12, 12));
+			Assert.Equal(Color32Utils.Red, lab.Footprint.CurrentDisplay.Color);
+			DrawFingerTo(view, new Vector2(14, 4));
 			InputSimulator.ReleaseMouseButton(0);
-			Assert.True(Until(delegate { return mGame.Count("base: c 136 m,6,12,") == 1; }, 30), "no move to 6,12: " + mGame.Log);
+			Assert.True(Until(delegate { return mGame.Count("base: c 103 m,14,4,") == 1; }, 30), "no move to 14,4: " + mGame.Log);
 
 			view.ScrollCamera.LookAt(lab);
 			Tap(lab);
@@ -283,10 +282,10 @@ namespace Game.Tests
 			Frames(3);
 		}
 
-		// The held finger drawn to the middle of the 2x2 cells at cell (the game camera's screen point), in two moves.
+		// The held finger drawn to the middle of the 3x3 cells at cell (the game camera's screen point), in two moves.
 		private static void DrawFingerTo(GameView view, Vector2 cell)
 		{
-			Vector3 to = Camera.main.WorldToScreenPoint(view.Iso.cartGridToIsoCellCenter(cell, 2, 2));
+			Vector3 to = Camera.main.WorldToScreenPoint(view.Iso.cartGridToIsoCellCenter(cell, 3, 3));
 			InputSimulator.SetMousePosition(Vector3.Lerp(Input.mousePosition, to, 0.5f));
 			Frames(3);
 			InputSimulator.SetMousePosition(to);

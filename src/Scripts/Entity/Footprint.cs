@@ -76,9 +76,8 @@ namespace Game.Entity.Base
             UnityEngine.Vector2 offset = mIso.getIsoOffsetFromSize(BuildingSize);
             loc -= offset;
             isoGridPos = mIso.getCartesianGridCoordinatesAt(loc, true);
+            UnityEngine.Vector2 newGridPos = isoGridPos;
             isoGridPos = mIso.cartGridToIsoCellCenter(isoGridPos, BuildingSize.x, BuildingSize.y);
-            UnityEngine.Vector2 newGridPos = mIso.getCartesianGridCoordinatesAt(isoGridPos, true)
-                - (BuildingSize - UnityEngine.Vector2.one);
             
             if(newGridPos.x != mGridPos.x
                 || newGridPos.y != mGridPos.y
