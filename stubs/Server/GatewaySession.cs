@@ -248,12 +248,11 @@ namespace Stubs.Server
 				Match delay = DELAY.Match(answer);
 				if (delay.Success)
 				{
-					string when = delay.Value.Trim();
-					if (!later.ContainsKey(when))
+					if (!later.ContainsKey(delay.Value))
 					{
-						later[when] = new List<string>();
+						later[delay.Value] = new List<string>();
 					}
-					later[when].Add(answer.Substring(delay.Length));
+					later[delay.Value].Add(answer.Substring(delay.Length));
 					continue;
 				}
 				string msg = answer.Replace("{map}", mapId.ToString());
@@ -285,7 +284,7 @@ namespace Stubs.Server
 			foreach (KeyValuePair<string, List<string>> batch in later)
 			{
 				List<string> batchAnswers = batch.Value;
-				Match delay = DELAY.Match(batch.Key + " ");
+				Match delay = DELAY.Match(batch.Key);
 				CancellationToken withdrawn = CancellationToken.None;
 				if (delay.Groups[2].Success)
 				{

@@ -20,7 +20,8 @@ namespace Stubs.Server
 	/// A message with no line gets no answer.
 	/// An answer "&amp;key|answer" is not sent: the table learns the line "service|key|answer" (its placeholders put in now;
 	/// "{&amp;" in it stands for "{", a placeholder of the learned line), which goes ahead of the table's lines of as many
-	/// tokens; "&amp;key|" with no answer forgets the line of that key. An answer "+S text" goes out S seconds later, and
+	/// tokens; "&amp;+key|answer" learns a line whose answers go out besides those of the line that wins; "&amp;key|" (or
+	/// "&amp;+key|") with no answer forgets the line of that key. An answer "+S text" goes out S seconds later, and
 	/// "-name" withdraws those named so ("+S:name text") that have not gone out (GatewaySession).
 	/// </summary>
 	public sealed class ServiceAnswers
@@ -41,8 +42,8 @@ namespace Stubs.Server
 			}
 		}
 
-		// An answer to the line of the service and key; a new line that is learned goes first, and a learned line with no
-		// answer forgets the line of its key.
+		// An answer to the line of the service and key ("+key": a line that adds its answers); a new line that is learned goes
+		// first, and a learned line with no answer forgets the line of its key.
 		private void Add(string service, string key, string answer, bool learned)
 		{
 			Entry entry;
@@ -59,7 +60,8 @@ namespace Stubs.Server
 				Match count = Regex.Match(key, @"^(.*)/(\d+)$");
 				entry = new Entry();
 				entry.Service = service;
-				entry.Tokens = (count.Success ? count.Groups[1].Value : key).Split(TOKEN_SEPARATORS, StringSplitOptions.RemoveEmptyEntries);
+				entry.Adds = key.StartsWith("+");
+				entry.Tokens = (count.Success ? count.Groups[1].Value : key).TrimStart('+').Split(TOKEN_SEPARATORS, StringSplitOptions.RemoveEmptyEntries);
 				entry.Count = count.Success ? int.Parse(count.Groups[2].Value) : -1;
 				mByKey[service + "|" + key] = entry;
 				mEntries.Insert(learned ? 0 : mEntries.Count, entry);
@@ -101,21 +103,26 @@ namespace Stubs.Server
 			List<string> result = new List<string>();
 			string[] tokens = message.Split(TOKEN_SEPARATORS, StringSplitOptions.RemoveEmptyEntries);
 			Entry best = null;
+			List<string> added = new List<string>();
 			foreach (Entry entry in mEntries)
 			{
-				if (entry.Matches(service, tokens) && (best == null || entry.Tokens.Length > best.Tokens.Length ||
+				if (entry.Matches(service, tokens) && entry.Adds)
+				{
+					added.AddRange(entry.Answers);
+				}
+				else if (entry.Matches(service, tokens) && (best == null || entry.Tokens.Length > best.Tokens.Length ||
 					(entry.Tokens.Length == best.Tokens.Length && best.Count < 0 && entry.Count >= 0)))
 				{
 					best = entry;
 				}
 			}
-			if (best == null)
+			if (best != null)
 			{
-				return result;
+				added.InsertRange(0, best.Answers);
 			}
 
 			string newId = null;
-			foreach (string answer in best.Answers.ToArray())
+			foreach (string answer in added)
 			{
 				StringBuilder sb = new StringBuilder(answer);
 				sb.Replace("{player}", playerId);
@@ -163,6 +170,7 @@ namespace Stubs.Server
 		private sealed class Entry
 		{
 			public string Service;
+			public bool Adds;
 			public string[] Tokens;
 			public int Count;
 			public readonly List<string> Answers = new List<string>();
