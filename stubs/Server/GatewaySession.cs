@@ -30,8 +30,10 @@ namespace Stubs.Server
 		private Thread mThread;
 		private volatile bool mClosed;
 		private bool mAuthenticated;
-		// the named delayed answers that have not gone out, by name ("+S:name ..."), withdrawn by an answer "-name"
+		// the named delayed answers that have not gone out, by name ("+S:name ..."), withdrawn by an answer "-name"; those an
+		// answer "!name" sends at once
 		private readonly Dictionary<string, CancellationTokenSource> mNamedAnswers = new Dictionary<string, CancellationTokenSource>();
+		private readonly HashSet<CancellationTokenSource> mHastened = new HashSet<CancellationTokenSource>();
 
 		public GatewaySession(StandInServer server, TcpClient client)
 		{
@@ -227,7 +229,7 @@ namespace Stubs.Server
 
 		// Sends the answers on the service that asked, or on the one an answer names ("@hydra ..."); {map} is the map asked about.
 		// Answers "+S ..." go out S seconds later (times the options' AnswerDelayScale), in their order; "+S:name ..." unless an
-		// answer "-name" withdraws them first.
+		// answer "-name" withdraws them first, and "!name" (once this message's own are waiting) sends them at once.
 		private void Reply(string service, int mapId, List<string> answers)
 		{
 			Dictionary<string, List<string>> later = new Dictionary<string, List<string>>();
@@ -235,14 +237,11 @@ namespace Stubs.Server
 			{
 				if (answer.StartsWith("-"))
 				{
-					lock (mNamedAnswers)
-					{
-						CancellationTokenSource named;
-						if (mNamedAnswers.Remove(answer.Substring(1), out named))
-						{
-							named.Cancel();
-						}
-					}
+					Withdraw(answer.Substring(1), false);
+					continue;
+				}
+				if (answer.StartsWith("!"))
+				{
 					continue;
 				}
 				Match delay = DELAY.Match(answer);
@@ -285,26 +284,53 @@ namespace Stubs.Server
 			{
 				List<string> batchAnswers = batch.Value;
 				Match delay = DELAY.Match(batch.Key);
-				CancellationToken withdrawn = CancellationToken.None;
+				CancellationTokenSource named = null;
 				if (delay.Groups[2].Success)
 				{
 					lock (mNamedAnswers)
 					{
-						CancellationTokenSource named;
 						if (!mNamedAnswers.TryGetValue(delay.Groups[2].Value, out named))
 						{
 							named = mNamedAnswers[delay.Groups[2].Value] = new CancellationTokenSource();
 						}
-						withdrawn = named.Token;
 					}
 				}
-				Task.Delay(TimeSpan.FromSeconds(int.Parse(delay.Groups[1].Value) * mServer.Options.AnswerDelayScale), withdrawn).ContinueWith(delegate(Task wait)
+				Task.Delay(TimeSpan.FromSeconds(int.Parse(delay.Groups[1].Value) * mServer.Options.AnswerDelayScale), named == null ? CancellationToken.None : named.Token).ContinueWith(delegate(Task wait)
 				{
-					if (!wait.IsCanceled)
+					bool hastened;
+					lock (mNamedAnswers)
+					{
+						hastened = named != null && mHastened.Contains(named);
+					}
+					if (!wait.IsCanceled || hastened)
 					{
 						Reply(service, mapId, batchAnswers);
 					}
 				});
+			}
+			foreach (string answer in answers)
+			{
+				if (answer.StartsWith("!"))
+				{
+					Withdraw(answer.Substring(1), true);
+				}
+			}
+		}
+
+		// Ends the wait of the named delayed answers that have not gone out: withdrawn, or (hastened) sent at once.
+		private void Withdraw(string name, bool hastened)
+		{
+			lock (mNamedAnswers)
+			{
+				CancellationTokenSource named;
+				if (mNamedAnswers.Remove(name, out named))
+				{
+					if (hastened)
+					{
+						mHastened.Add(named);
+					}
+					named.Cancel();
+				}
 			}
 		}
 

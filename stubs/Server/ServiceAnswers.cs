@@ -21,23 +21,35 @@ namespace Stubs.Server
 	/// An answer "&amp;key|answer" is not sent: the table learns the line "service|key|answer" (its placeholders put in now;
 	/// "{&amp;" in it stands for "{", a placeholder of the learned line), which goes ahead of the table's lines of as many
 	/// tokens; "&amp;+key|answer" learns a line whose answers go out besides those of the line that wins; "&amp;key|" (or
-	/// "&amp;+key|") with no answer forgets the line of that key. An answer "+S text" goes out S seconds later, and
-	/// "-name" withdraws those named so ("+S:name text") that have not gone out (GatewaySession).
+	/// "&amp;+key|") with no answer forgets the line of that key; "&amp;@service key|answer" learns it for another service.
+	/// An answer "&gt;message" is replaced by the table's answers to that message; "=name value" is not sent: it sets the
+	/// value that "{=name}" stands for (put in after the tokens, so "{=invite.{1}}" works), which the lines of the service
+	/// "=" give at the start. An answer "+S text" goes out S seconds later, "-name" withdraws those named so
+	/// ("+S:name text") that have not gone out, and "!name" sends them at once (GatewaySession). A message that the
+	/// server pushes (StandInServer.SendBaseMessage, SendHydraMessage) is offered to the lines of the service "push",
+	/// which may learn or set values but send nothing.
 	/// </summary>
 	public sealed class ServiceAnswers
 	{
 		private static readonly char[] TOKEN_SEPARATORS = new char[] { ' ', ',' };
 		private static readonly Regex TIME = new Regex(@"\{time(?:\+(\d+))?\}");
 		private static readonly Regex REST = new Regex(@"\{(\d+)-(?:\|(\d+))?\}");
+		private static readonly Regex VALUE = new Regex(@"\{=([^{}\s]+)\}");
 
 		private readonly List<Entry> mEntries = new List<Entry>();
 		private readonly Dictionary<string, Entry> mByKey = new Dictionary<string, Entry>();
+		private readonly Dictionary<string, string> mValues = new Dictionary<string, string>();
 		private int mLastInstanceId = 1000;
 
 		public ServiceAnswers(string path)
 		{
 			foreach (string[] parts in ReadTable(path))
 			{
+				if (parts[0] == "=")
+				{
+					mValues[parts[1]] = parts[2];
+					continue;
+				}
 				Add(parts[0], parts[1], parts[2], false);
 			}
 		}
@@ -148,7 +160,12 @@ namespace Stubs.Server
 					}
 					sb.Replace(rest.Value, tail);
 				}
-				string text = TIME.Replace(sb.ToString(), delegate(Match m)
+				string text = VALUE.Replace(sb.ToString(), delegate(Match m)
+				{
+					string value;
+					return mValues.TryGetValue(m.Groups[1].Value, out value) ? value : string.Empty;
+				});
+				text = TIME.Replace(text, delegate(Match m)
 				{
 					long seconds = m.Groups[1].Success ? long.Parse(m.Groups[1].Value) : 0;
 					return (DateTimeOffset.UtcNow.ToUnixTimeSeconds() + seconds).ToString();
@@ -156,7 +173,17 @@ namespace Stubs.Server
 				if (text.StartsWith("&"))
 				{
 					string[] line = text.Substring(1).Replace("{&", "{").Split(new char[] { '|' }, 2);
-					Add(service, line[0], line[1], true);
+					Match to = Regex.Match(line[0], @"^@(\S+) ");
+					Add(to.Success ? to.Groups[1].Value : service, line[0].Substring(to.Length), line[1], true);
+				}
+				else if (text.StartsWith("="))
+				{
+					string[] value = text.Substring(1).Split(new char[] { ' ' }, 2);
+					mValues[value[0]] = value.Length > 1 ? value[1] : string.Empty;
+				}
+				else if (text.StartsWith(">"))
+				{
+					result.AddRange(AnswerAndLearn(service, text.Substring(1), playerId));
 				}
 				else
 				{

@@ -125,9 +125,11 @@ namespace Stubs.Server
 			}
 		}
 
-		/// <summary>Sends a base service message to every connected client.</summary>
+		/// <summary>Sends a base service message to every connected client (another player's act, say); the answer table
+		/// sees it as pushed.</summary>
 		public void SendBaseMessage(string msg)
 		{
+			mAnswers.Answer("push", msg, mOptions.PlayerId);
 			GatewaySession[] sessions;
 			lock (mSessions)
 			{
@@ -136,6 +138,20 @@ namespace Stubs.Server
 			foreach (GatewaySession session in sessions)
 			{
 				session.SendBase(msg);
+			}
+		}
+
+		/// <summary>Sends a hydra message (the chat, the alliance service) to every connected client; the answer table sees it
+		/// as pushed.</summary>
+		public void SendHydraMessage(string msg)
+		{
+			mAnswers.Answer("push", msg, mOptions.PlayerId);
+			GPHydraResponse response = new GPHydraResponse();
+			response.msg = msg;
+			using (System.IO.MemoryStream ms = new System.IO.MemoryStream())
+			{
+				mModel.Serialize(ms, response);
+				SendToClients(ActionHandler.GP, (int)GPActions.GP_HYDRA_RESPONSE, ms.ToArray(), false);
 			}
 		}
 
