@@ -16,7 +16,8 @@ namespace Stubs.Server
 	/// In the answer, {1}, {2}... are the message's tokens, {player} is the player id, {new} a fresh instance id and
 	/// {time+S} the Unix time S seconds from now; an answer "@service text" goes out on that service.
 	/// {N-} in the answer is the message from its token N on, as received (with its spaces and commas); {N-|K} is the
-	/// K-th field (from 0) of it split at '|'.
+	/// K-th field (from 0) of it split at '|' ({N-:K} at ':'); {*service} is the answers of all the lines of a service
+	/// (one that only learned lines fill, say), joined with commas.
 	/// A message with no line gets no answer.
 	/// An answer "&amp;key|answer" is not sent: the table learns the line "service|key|answer" (its placeholders put in now;
 	/// "{&amp;" in it stands for "{", a placeholder of the learned line), which goes ahead of the table's lines of as many
@@ -33,7 +34,8 @@ namespace Stubs.Server
 	{
 		private static readonly char[] TOKEN_SEPARATORS = new char[] { ' ', ',' };
 		private static readonly Regex TIME = new Regex(@"\{time(?:\+(\d+))?\}");
-		private static readonly Regex REST = new Regex(@"\{(\d+)-(?:\|(\d+))?\}");
+		private static readonly Regex REST = new Regex(@"\{(\d+)-(?:([|:])(\d+))?\}");
+		private static readonly Regex ALL = new Regex(@"\{\*([^{}\s]+)\}");
 		private static readonly Regex VALUE = new Regex(@"\{=([^{}\s]+)\}");
 
 		private readonly List<Entry> mEntries = new List<Entry>();
@@ -154,8 +156,8 @@ namespace Stubs.Server
 					string tail = head.Success ? message.Substring(head.Length) : string.Empty;
 					if (rest.Groups[2].Success)
 					{
-						string[] fields = tail.Split('|');
-						int field = int.Parse(rest.Groups[2].Value);
+						string[] fields = tail.Split(rest.Groups[2].Value[0]);
+						int field = int.Parse(rest.Groups[3].Value);
 						tail = field < fields.Length ? fields[field] : string.Empty;
 					}
 					sb.Replace(rest.Value, tail);
@@ -164,6 +166,15 @@ namespace Stubs.Server
 				{
 					string value;
 					return mValues.TryGetValue(m.Groups[1].Value, out value) ? value : string.Empty;
+				});
+				text = ALL.Replace(text, delegate(Match m)
+				{
+					List<string> all = new List<string>();
+					foreach (Entry entry in mEntries.FindAll(delegate(Entry e) { return e.Service == m.Groups[1].Value; }))
+					{
+						all.AddRange(entry.Answers);
+					}
+					return string.Join(",", all);
 				});
 				text = TIME.Replace(text, delegate(Match m)
 				{

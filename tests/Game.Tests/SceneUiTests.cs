@@ -230,6 +230,49 @@ namespace Game.Tests
 			Assert.Contains("Commander-" + Config.Inst.USER_ID, Array.Find(VisibleRows(chat), r => r.Text.Contains("Hello Hearth")).Text);
 		}
 
+		// The chat's other channels: joining an alliance joins its channel, where the player's line comes back, under the name
+		// the player has just taken; a private line to a player there comes back private. The player ignores that player and
+		// lists those ignored; on the group tab "/join" joins a group's channel, "/group" lists its members and "/leave"
+		// leaves it. Leaving the alliance leaves its channel.
+		[Fact]
+		public void ChatChannelsFollowTheAllianceTheGroupAndTheName()
+		{
+			ChatPrefab(mGame.Prefabs);
+			WhatsNewPrefab(mGame.Prefabs);
+			mGame.BootToBase();
+			ChatUIController chat = null;
+			Assert.True(Until(delegate { chat = UnityEngine.Object.FindObjectOfType<ChatUIController>(); return chat != null && 1.Equals(Context.Root["chat.Planet.connected"]); }), "no chat HUD; " + mGame.Log);
+			TabControllerComponent.TabData[] tabs = Get<TabControllerComponent.TabData[]>(chat.GetComponentInChildren<TabControllerComponent>(), "Tabs");
+			Func<string, ChatRowController> row = text => Array.Find(VisibleRows(chat), r => r.Text.Contains(text));
+			Action<string> say = line => { Get<UIInput>(chat, "InputLabel").value = line; chat.OnTextSubmit(); };
+
+			RootView.Inst.BaseComms.SendAllianceCommand(Assets.Game.Src.Game.Comms.Messages.AllianceMessage.AllianceClient2BaseJoin("301"));
+			Assert.True(Until(delegate { return 1.Equals(Context.Root["chat.Alliance.connected"]); }), "not in the alliance's channel; " + mGame.Log);
+			Assert.Equal("301", Context.Root["chat.Alliance.id"]);
+			Click(tabs[3].TabButton);
+			RootView.Inst.BaseComms.ChangePlayerName("Nova Prime");
+			say("Muster at Ferrum");
+			Assert.True(Until(delegate { return row("Muster at Ferrum") != null; }), "the line did not come back; " + mGame.Log);
+			Assert.Contains("Nova Prime-" + Config.Inst.USER_ID, row("Muster at Ferrum").Text);
+			HydraSays(mGame.Server, "chat client aln_301 say 1002:Red_Baron:SW@0:1700000000@Hail");
+			say("/pm 1002 Hold the line");
+			Assert.True(Until(delegate { return row("Hold the line") != null; }), "the private line did not come back; " + mGame.Log);
+			Assert.Contains(Get<ChatTab[]>(chat, "mTabs")[3].Messages, m => m.Body == "Hold the line" && m.Private);
+			say("/ignore 1002");
+			say("/list");
+			Assert.True(Until(delegate { return row("End of the list") != null && row("You now ignore") != null; }), "no list of the ignored; " + mGame.Log);
+
+			Click(tabs[0].TabButton);
+			say("/join raiders");
+			Assert.True(Until(delegate { return 1.Equals(Context.Root["chat.Group.connected"]); }), "not in the group; " + mGame.Log);
+			say("/group");
+			Assert.True(Until(delegate { return row("Nova Prime") != null; }), "no members listed; " + mGame.Log);
+			say("/leave");
+			Assert.True(Until(delegate { return 0.Equals(Context.Root["chat.Group.connected"]); }), "still in the group; " + mGame.Log);
+			RootView.Inst.BaseComms.SendAllianceCommand(Assets.Game.Src.Game.Comms.Messages.AllianceMessage.AllianceClient2BaseLeave());
+			Assert.True(Until(delegate { return 0.Equals(Context.Root["chat.Alliance.connected"]); }), "still in the alliance's channel; " + mGame.Log);
+		}
+
 		private static ChatRowController[] VisibleRows(ChatUIController chat)
 		{
 			return Get<List<ChatRowController>>(chat, "mVisibleRows").ToArray();

@@ -6,6 +6,7 @@ using Game.Controllers;
 using Game.Controllers.Alliance;
 using Game.Controllers.Base;
 using Game.Entity;
+using Game.Leaderboard;
 using Game.UIControllers;
 using Game.UIControllers.AllianceDialog;
 using Game.UIControllers.AllianceDialog.Components;
@@ -26,6 +27,7 @@ using Game.UIControllers.StoreDialog.Components.ResourcesProtection;
 using Game.UIControllers.TBar.Components;
 using Game.UIControllers.PlayerSettingsDialog.Components.Feed;
 using Game.UIControllers.WhatsNew;
+using Lib.Core.Process;
 using Lib.Engine.Components;
 using Lib.Engine.Entity.UI.UIManagement;
 using Lib.Engine.GameData;
@@ -246,10 +248,11 @@ namespace Game.Tests
 			Assert.Equal("4", info["averageLevel"]);
 			Assert.Equal(2, Context.Root["instances.base.BaseAlliance.current.player.rankLink.level"]);
 
-			mScene.HydraSays("alli client msg 302 s,13,rank,2");
+			string me = Config.Inst.USER_ID;
+			mScene.HydraSays("alli client msg 302 s," + me + ",rank,2");
 			mScene.Frames(5);
 			Assert.Equal(AllianceRankController.DefaultLevels.MEMBER, user.Rank);
-			mScene.HydraSays("alli client msg 301 s,13,rank,3", "alli client msg 301 vp," + NowMs() + ",1,Officer,Commander,|,13,ar,3,1");
+			mScene.HydraSays("alli client msg 301 s," + me + ",rank,3", "alli client msg 301 vp," + NowMs() + ",1,Officer,Commander,|," + me + ",ar,3,1");
 			Assert.True(mScene.Pump(delegate { return user.Rank == AllianceRankController.DefaultLevels.OFFICER; }), "no promotion");
 			Assert.True(user.FindRank().HasPermission(AllianceRankController.Permissions.KICK));
 			Assert.Equal(1, vex.CurrentContext["ui.canKick"]);
@@ -263,9 +266,10 @@ namespace Game.Tests
 		}
 
 		// Not in an alliance, the dialog opens at the join tab: the alliances of the home planet are listed (full ones left
-		// out). The name filter searches for what is typed, from two letters on: one letter leaves the search button off
-		// and asks nothing. Joining the public Star Wardens from its row brings the alliance's data, and the dialog turns to
-		// the member tabs at its overview.
+		// out), the private Dark Nebula among them. The name filter searches for what is typed (words and all), from two
+		// letters on: one letter leaves the search button off and asks nothing. The private alliance's row asks to join, and
+		// the player is told the request went out. Joining the public Star Wardens from its row brings the alliance's data,
+		// and the dialog turns to the member tabs at its overview.
 		[Fact]
 		public void AllianceJoinTabSearchesAndJoinsAPublicAlliance()
 		{
@@ -273,12 +277,12 @@ namespace Game.Tests
 			RootView.Inst.SpawnAllianceDialog(AllianceDialogController.TAB_JOIN);
 			AllianceJoinContent join = null;
 			Assert.True(mScene.Pump(delegate { join = UnityEngine.Object.FindObjectOfType<AllianceJoinContent>(); return join != null; }), "no join tab");
-			Assert.True(mScene.WaitReceived("base", "alli base find_planet 0 3 0 49"), mScene.Log);
+			Assert.True(mScene.WaitReceived("base", "alli base find_planet 0 4 0 49"), mScene.Log);
 			Context rows = Context.Root.Get("alliancejoin.rows");
 			Assert.True(mScene.Pump(delegate { return (int)rows["1.valid"] == 1; }), "no alliances of the planet listed");
 			Assert.Equal("Star_Wardens", rows["0.name"]);
 			Assert.Equal("Iron_Fleet", rows["1.name"]);
-			Assert.Equal(0, rows["2.valid"]);
+			Assert.Equal(new object[] { "Dark_Nebula", 0 }, new[] { rows["2.name"], rows["2.public"] });
 
 			TabGroupManager filters = Get<TabGroupManager>(join, "mSearchFilters");
 			mScene.Frames(15);
@@ -290,14 +294,18 @@ namespace Game.Tests
 			search.Insert("S");
 			Assert.False(searchButton.ButtonEnabled);
 			join.SearchByNameOrTag();
-			search.Insert("t");
+			search.Insert("tar W");
 			Assert.True(searchButton.ButtonEnabled);
 			Click(searchButton);
-			Assert.True(mScene.WaitReceived("base", "alli base find_name 0 1 St"), mScene.Log);
+			Assert.True(mScene.WaitReceived("base", "alli base find_name 0 1 Star W"), mScene.Log);
 			Assert.False(mScene.Received("base", "alli base find_name 0 1 S "), mScene.Log);
 			Assert.True(mScene.Pump(delegate { return (int)rows["1.valid"] == 1; }), "no alliances found by name");
 
-			AllianceSearchRowController row = Array.Find(UnityEngine.Object.FindObjectsOfType<AllianceSearchRowController>(), r => r.name == "0000");
+			AllianceSearchRowController[] found = UnityEngine.Object.FindObjectsOfType<AllianceSearchRowController>();
+			Array.Find(found, r => r.name == "0002").OnJoinButtonClick();
+			Assert.True(mScene.WaitReceived("base", "alli base ask 305"), mScene.Log);
+			ClosePopup(RootView.Inst.GetGenericPopupTag("ALLI_REQ_INVITE"), "ok");
+			AllianceSearchRowController row = Array.Find(found, r => r.name == "0000");
 			row.OnJoinButtonClick();
 			Assert.True(mScene.WaitReceived("base", "alli base join 301"), mScene.Log);
 			TabContent overview = null;
@@ -308,6 +316,13 @@ namespace Game.Tests
 			Assert.True(dialog.mTabGroup.GetTabByString(AllianceDialogController.TAB_ROSTER).gameObject.activeSelf);
 			Assert.Equal("Star_Wardens", Label(overview, "Name").text);
 			Assert.Equal("Red_Baron", Get<ContextLabelComponent>(overview, "TopPlayer").GetComponent<UILabel>().text);
+
+			// the alliance board (from the overview) asks for the alliance's own row, then its top three
+			List<LeaderboardResponse> boards = new List<LeaderboardResponse>();
+			LeaderboardRequestManager.Inst.RequestAllianceLeaderboardByAlliance("301", 1, Call<LeaderboardResponse>.Make(boards.Add));
+			LeaderboardRequestManager.Inst.RequestAllianceLeaderboard(1, 3, Call<LeaderboardResponse>.Make(boards.Add));
+			Assert.True(mScene.Pump(delegate { return boards.Count == 2; }), "the boards were not answered; " + mScene.Log);
+			Assert.Equal(0, boards[0].FindUser("301"));
 		}
 
 		// A member of Star Wardens opens the roster: its four members by rank and medals, each row offering what the player
@@ -365,10 +380,48 @@ namespace Game.Tests
 			Assert.True(mScene.Pump(delegate { return "0".Equals(Context.Root["instances.base.BaseAlliance.allianceId"]) && 0.Equals(Context.Root["instances.base.BaseAlliance.busy"]); }), "still in the alliance; " + mScene.Log);
 		}
 
+		// A Star Warden votes on the inactive leader from the roster; the leader hands the lead over to him (the alliance
+		// service sends the ranks). Leading now, he promotes Vex to officer and kicks Nova, who is gone from the roster
+		// opened again, then chooses Red Baron as the new leader and steps down to officer.
+		[Fact]
+		public void AllianceRosterVotesPromotesKicksAndHandsOverTheLead()
+		{
+			AllianceScene();
+			AllianceController alliance = RootView.Inst.AllianceControl;
+			RootView.Inst.BaseComms.SendAllianceCommand(AllianceMessage.AllianceClient2BaseJoin("301"));
+			Assert.True(mScene.Pump(delegate { return alliance.FullDataRecieved; }), mScene.Log);
+			Func<string, AllianceMemberController> member = id => alliance.FindAllObjectsOf<AllianceMemberController>().FirstOrDefault(m => m.PlayerId == id);
+			string me = Config.Inst.USER_ID;
+			RootView.Inst.SpawnAllianceDialog(AllianceDialogController.TAB_ROSTER);
+			List<RosterRowController> rows = null;
+			Assert.True(mScene.Pump(delegate { TabContent roster = Find("RosterTabContent"); return roster != null && (rows = Get<List<RosterRowController>>(roster, "mRows")).Count == 4; }), "no roster");
+			rows[2].OnVoteYesClick();
+			Assert.True(mScene.Pump(delegate { return 1.Equals(member(me).CurrentContext["vote"]); }), "the vote did not take; " + mScene.Log);
+
+			mScene.HydraSays("alli client msg 301 s,1002,rank,3", "alli client msg 301 s," + me + ",rank,2");
+			Assert.True(mScene.Pump(delegate { return member(me).Rank == AllianceRankController.DefaultLevels.LEADER; }), "no lead");
+			rows.Find(r => Label(r, "Name").text == "Vex").OnPromoteButtonClick();
+			Assert.True(mScene.WaitReceived("base", "alli base rank 1004 3"), mScene.Log);
+			Assert.True(mScene.Pump(delegate { return member("1004").Rank == AllianceRankController.DefaultLevels.OFFICER; }), "Vex was not promoted");
+			rows.Find(r => Label(r, "Name").text == "Nova").OnKickButtonClick();
+			Assert.True(mScene.Pump(delegate { return member("1003") == null; }), "Nova is still a member; " + mScene.Log);
+			RootView.Inst.AllianceUI.Close();
+			RootView.Inst.SpawnAllianceDialog(AllianceDialogController.TAB_ROSTER);
+			Assert.True(mScene.Pump(delegate { TabContent roster = Find("RosterTabContent"); return roster != null && roster.gameObject.activeInHierarchy && (rows = Get<List<RosterRowController>>(roster, "mRows")).Count > 0; }), "no roster");
+			mScene.Frames(15);
+			Assert.Equal(new[] { "Commander", "Red_Baron", "Vex" }, rows.ConvertAll(r => Label(r, "Name").text).OrderBy(n => n).ToArray());
+
+			rows.Find(r => Label(r, "Name").text == "Red_Baron").OnChooseButtonClick();
+			Assert.True(mScene.WaitReceived("base", "alli base leader 1002"), mScene.Log);
+			Assert.True(mScene.Pump(delegate { return member("1002").Rank == AllianceRankController.DefaultLevels.LEADER && member(me).Rank == AllianceRankController.DefaultLevels.OFFICER; }), "the lead was not handed over");
+		}
+
 		// The leader of the alliance just created (the server's answer to creating it) opens the notices: the announcement
-		// and the notices are hers to change. A longer announcement goes out; a notice goes out in base64 with the time of
-		// the one it replaces and comes back as the alliance's notices. From the overview the edit dialog takes a new description at once; a one-letter name is too short and leaves the paid accept off,
-		// a longer one is checked with the alliance manager, then the paid accept renames the alliance.
+		// and the notices are hers to change. A longer announcement goes out and comes back as the alliance's; a notice goes
+		// out in base64 with the time of the one it replaces and comes back as the alliance's notices. From the overview the
+		// edit dialog takes a new description and privacy at once; a one-letter name is too short and leaves the paid accept
+		// off, a longer one (and a new tag) is checked with the alliance manager, then the paid accept renames the alliance.
+		// The alliance manager's info on the alliance (its popup) has what she gave it, and its one member.
 		[Fact]
 		public void AllianceLeaderEditsNoticesAndTheAlliance()
 		{
@@ -376,6 +429,7 @@ namespace Game.Tests
 			RootView.Inst.BaseComms.SendAllianceCommand(AllianceMessage.AllianceClient2BaseCreate(AllianceMessage.AllianceDetails("StarGuard", "SG", true)));
 			Assert.True(mScene.Pump(delegate { return RootView.Inst.AllianceControl.FullDataRecieved; }), mScene.Log);
 			mScene.CachePrefab("UIAssets/Prefabs/Alliance/Edit.prefab", EditPrefab());
+			mScene.CachePrefab("UIAssets/Prefabs/UI/Popups/AllianceInfoDialog.prefab", AllianceInfoPrefab());
 
 			RootView.Inst.SpawnAllianceDialog(AllianceDialogController.TAB_NOTICES);
 			AllianceNoticesContent notices = null;
@@ -391,14 +445,16 @@ namespace Game.Tests
 			Assert.True(changeAnnounce.ButtonEnabled);
 			Click(changeAnnounce);
 			Assert.True(mScene.WaitReceived("base", "alli base announce Welcome to StarGuard today"), mScene.Log);
+			Context info = Context.Root.Get("instances.alliance.info");
+			Assert.True(mScene.Pump(delegate { return (string)info["announce"] == "Welcome to StarGuard today"; }), "the announcement did not come back");
 			notice.Insert("Shields up at night");
 			Click(changeNotice);
 			Assert.True(mScene.WaitReceived("base", "alli base notice 0 U2hpZWxkcyB1cCBhdCBuaWdodA=="), mScene.Log);
-			Context info = Context.Root.Get("instances.alliance.info");
 			Assert.True(mScene.Pump(delegate { return (string)info["notices"] == "Shields up at night"; }), "the notice did not come back");
 			Assert.False(changeNotice.ButtonEnabled);
 
 			AllianceDialogController dialog = RootView.Inst.AllianceUI;
+			mScene.Frames(15);
 			Click(dialog.mTabGroup.GetTabByString(AllianceDialogController.TAB_OVERVIEW).mSelected);
 			TabContent overview = null;
 			Assert.True(mScene.Pump(delegate { overview = Find("OverviewTabContent"); return overview != null; }), "no overview");
@@ -409,24 +465,35 @@ namespace Game.Tests
 			MultiStateButton acceptCost = Get<MultiStateButton>(edit, "mAcceptCost");
 			Assert.Equal("StarGuard", Get<UIInput>(edit, "mName").defaultText);
 			Get<UIInput>(edit, "mDescription").Insert("Guards of Hearth");
+			Click(Get<MultiStateButton>(edit, "mPublic"));
 			Assert.True(accept.ButtonEnabled);
 			Click(accept);
-			Assert.True(mScene.WaitReceived("base", "alli base desc Guards of Hearth"), mScene.Log);
+			Assert.True(mScene.WaitReceived("base", "alli base public 0"), mScene.Log);
+			Assert.True(mScene.Received("base", "alli base desc Guards of Hearth"), mScene.Log);
+			Assert.True(mScene.Pump(delegate { return (string)info["description"] == "Guards of Hearth" && 0.Equals(info["public"]); }), "the description and privacy did not take");
 
 			UIInput name = Get<UIInput>(edit, "mName");
 			name.Insert("S");
 			Assert.Equal("short", Context.Root["allianceedit.name.state"]);
 			Assert.False(acceptCost.ButtonEnabled);
-			name.Insert("tarGuards");
-			Assert.True(mScene.WaitReceived("hydra", "alliance_manager alli mngr check_name " + Config.Inst.USER_ID + " StarGuards"), mScene.Log);
+			name.Insert("tar Guards");
+			Get<UIInput>(edit, "mTag").Insert("SGX");
+			Assert.True(mScene.WaitReceived("hydra", "alliance_manager alli mngr check_name " + Config.Inst.USER_ID + " Star Guards"), mScene.Log);
 			Assert.True(mScene.Pump(delegate { return acceptCost.gameObject.activeSelf && acceptCost.ButtonEnabled; }), "the name was not taken as available");
 			Click(acceptCost);
-			Assert.True(mScene.WaitReceived("base", "alli base name StarGuards:SG"), mScene.Log);
+			Assert.True(mScene.WaitReceived("base", "alli base name Star Guards:SGX"), mScene.Log);
+			Assert.True(mScene.Pump(delegate { return (string)info["name"] == "Star Guards" && (string)info["tag"] == "SGX"; }), "the alliance was not renamed");
+
+			RootView.Inst.AddAllianceInfoPopup(RootView.Inst.AllianceControl.AllianceId, null);
+			AllianceInfoDialogController popup = null;
+			Assert.True(mScene.Pump(delegate { popup = UIManager.Inst.GetOpenDialogOfType<AllianceInfoDialogController>(); return popup != null && popup.transform.Find("Info").gameObject.activeSelf; }), "no info on the alliance");
+			Assert.Equal(new[] { "Star Guards", "1", "Guards of Hearth" }, new[] { Label(popup, "Name").text, Label(popup, "Members").text, Label(popup, "Description").text });
 		}
 
 		// Three alliances have invited the player (the base's invites): the invitations tab lists them with what the alliance
 		// manager says of each, marks the new ones viewed, and shows the one from an alliance that no longer exists as such.
-		// Refusing that one and accepting the Star Wardens' go to the base as the invites' commands.
+		// Refusing that one and accepting the Star Wardens' go to the base as the invites' commands; the accepted invite
+		// makes the player a Star Warden.
 		[Fact]
 		public void AllianceInvitationsTabListsInvitesAndAnswersThem()
 		{
@@ -450,10 +517,12 @@ namespace Game.Tests
 			Assert.True(mScene.WaitReceived("base", "c 109 y"), mScene.Log);
 			mScene.Frames(2);
 			Assert.Equal(new[] { "111" }, Array.ConvertAll(UnityEngine.Object.FindObjectsOfType<InviteRowController>(), r => r.InviteId));
+			Assert.True(mScene.Pump(delegate { return RootView.Inst.AllianceControl.AllianceId == "301" && RootView.Inst.AllianceControl.FullDataRecieved; }), "not in the alliance; " + mScene.Log);
 		}
 
 		// The leader of a new alliance has the requests tab open when two players ask to join (the alliance service sends
-		// their requests): both are listed, and the HUD is told. Accepting Vex invites him; Nova's is ignored.
+		// their requests): both are listed, and the HUD is told. Accepting Vex invites him, and he becomes a member; Nova's is
+		// ignored. Neither request is there when the tab is opened again.
 		[Fact]
 		public void AllianceRequestsTabInvitesOrIgnoresThoseWhoAsk()
 		{
@@ -463,9 +532,9 @@ namespace Game.Tests
 			RootView.Inst.SpawnAllianceDialog(AllianceDialogController.TAB_REQUESTS);
 			Assert.True(mScene.Pump(delegate { return Find("InvitationRequestTabContent") != null; }), "no requests tab");
 
-			mScene.HydraSays("alli client msg 303 t,20,AllianceInvite", "alli client msg 303 s,20,source,1004", "alli client msg 303 s,20,target,1004",
-				"alli client msg 303 s,20,targetName,Vex", "alli client msg 303 v,20,ivr", "alli client msg 303 t,21,AllianceInvite",
-				"alli client msg 303 s,21,source,1003", "alli client msg 303 s,21,target,1003", "alli client msg 303 s,21,targetName,Nova");
+			string msg = "alli client msg " + RootView.Inst.AllianceControl.AllianceId + " ";
+			mScene.HydraSays(msg + "t,20,AllianceInvite", msg + "s,20,source,1004", msg + "s,20,target,1004", msg + "s,20,targetName,Vex", msg + "v,20,ivr",
+				msg + "t,21,AllianceInvite", msg + "s,21,source,1003", msg + "s,21,target,1003", msg + "s,21,targetName,Nova");
 			InvitationRequestRowController[] rows = null;
 			Assert.True(mScene.Pump(delegate { rows = UnityEngine.Object.FindObjectsOfType<InvitationRequestRowController>(); return rows.Length == 2; }), "no requests listed");
 			mScene.Frames(2);
@@ -478,6 +547,13 @@ namespace Game.Tests
 			Assert.True(RootView.Inst.AllianceControl.HasUserInvitedPlayer("1004"));
 			nova.OnDeclineButtonClick();
 			Assert.True(mScene.WaitReceived("base", "alli base ignore 1003"), mScene.Log);
+			mScene.Frames(2);
+			Assert.Empty(UnityEngine.Object.FindObjectsOfType<InvitationRequestRowController>());
+			AllianceController alliance = RootView.Inst.AllianceControl;
+			Assert.True(mScene.Pump(delegate { return alliance.FindAllObjectsOf<AllianceMemberController>().Any(m => m.PlayerId == "1004") && !alliance.FindAllObjectsOf<AllianceRequestController>().Any(); }), "Vex is no member, or a request stayed");
+			RootView.Inst.AllianceUI.Close();
+			RootView.Inst.SpawnAllianceDialog(AllianceDialogController.TAB_REQUESTS);
+			Assert.True(mScene.Pump(delegate { TabContent requests = Find("InvitationRequestTabContent"); return requests != null && requests.gameObject.activeInHierarchy; }), "no requests tab");
 			mScene.Frames(2);
 			Assert.Empty(UnityEngine.Object.FindObjectsOfType<InvitationRequestRowController>());
 		}
@@ -998,8 +1074,8 @@ namespace Game.Tests
 			return root;
 		}
 
-		// Edit.prefab: name, tag and description inputs with the validator and the availability feedback, the public switch,
-		// and the accept buttons (free, and paid for a new name or tag).
+		// Edit.prefab: name, tag and description inputs with the validator and the availability feedback, the public switch
+		// (a toggle), and the accept buttons (free, and paid for a new name or tag).
 		private GameObject EditPrefab()
 		{
 			GameObject root = Prefab("AllianceEdit");
@@ -1013,7 +1089,10 @@ namespace Game.Tests
 			Set(edit, "mTag", tag);
 			Set(edit, "mDescription", DialogTests.Input(root, "Description"));
 			Set(edit, "mInputColliders", new Collider[] { name.GetComponent<Collider>(), tag.GetComponent<Collider>() });
-			Set(edit, "mPublic", Button(root, "Public", null, null, "selected"));
+			MultiStateButton publicSwitch = Button(root, "Public", null, null, "selected");
+			Set(publicSwitch, "isSwitch", true);
+			Set(publicSwitch, "isToggle", true);
+			Set(edit, "mPublic", publicSwitch);
 			Set(edit, "mAccept", Button(root, "Accept", edit, "EditAlliance"));
 			Set(edit, "mAcceptCost", Button(root, "AcceptCost", edit, "EditAlliance"));
 			Set(edit, "mCheckDelay", 0.1f);
