@@ -176,7 +176,8 @@ namespace Game.Tests
 		// those of the open tab (weapons) shown. The armor plating is more than the base can afford: the server denies its
 		// research with a message. Picking the laser and its research button sends the lab's research command; the server's
 		// answer starts the process, which shows on the laser and in the cost panel and, its time passed, ends in the model:
-		// the server then tells the laser researched, and the laser 2 that needs it becomes available.
+		// the server then tells the laser researched, and the laser 2 that needs it becomes available. The armor plating's
+		// missing resources bought from the cost panel: the server's offer, accepted, researches it.
 		[Fact]
 		public void ResearchDialogListsResearchItemsAndStartsOne()
 		{
@@ -238,6 +239,16 @@ namespace Game.Tests
 			Assert.NotEqual("inprogress", laser.GetState());
 			ResearchItemV2 laser2 = Array.Find(items, i => i.Type == "RES_WEA_LASER_02");
 			Assert.True(mScene.Pump(delegate { return laser.GetState() == "normal" && laser2.GetState() == "avail"; }), "the research did not end: " + laser.GetState() + ", " + laser2.GetState());
+
+			Click(PopupButton(BootedGame.Popup("nres"), "ok"));
+			Click(Array.Find(tabs, t => t.Tab == TBarHelper.CATEGORY_FILTERS.Ship_Armor).mSelected);
+			Click(plating.Selected);
+			Click(costs.mResearch.transform.Find("BuyResources").GetComponent<MultiStateButton>());
+			GenericPopupDialogController offer = null;
+			Assert.True(mScene.Pump(delegate { return (offer = BootedGame.Popup("BULK_BUY_RESOURCES")) != null; }), "no offer; " + mScene.Log);
+			Assert.Equal("ARMOR PLATING I", offer.HeaderLabel.text);
+			Click(PopupButton(offer, "ok"));
+			Assert.True(mScene.Pump(delegate { return lab.GetCurrentStateTag() == "research" && plating.GetState() == "inprogress"; }), "the plating is not researched; " + mScene.Log);
 		}
 
 		private static ResearchItemV2[] ListedItems()
@@ -281,6 +292,7 @@ namespace Game.Tests
 			costs.mResearch = Child(costsObject, "Research");
 			Button(costs.mResearch, "ResearchButton", costs, "OnResearchClicked");
 			Button(costs.mResearch, "InstantButton", costs, "OnResearchInstantClicked");
+			Button(costs.mResearch, "BuyResources", costs, "OnBuyResourcesButtonClicked");
 			costs.mList = Child<UIGrid>(costs.mPreReqs, "List");
 			costs.mStats = Child<StatsList>(costsObject, "Stats");
 			costs.mStats.mRootDialog = root;

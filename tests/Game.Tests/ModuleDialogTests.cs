@@ -87,7 +87,8 @@ namespace Game.Tests
 		// dialog with the turret's two weapon slots and the module components, by category. The second laser is not built
 		// yet: equipping it does nothing. The first goes into the slot the player picked; the server equips it there, and
 		// the build, enabled by the change, refits the turret: the server puts the laser in the turret's slot, and the
-		// turret works on it; that work done, the turret managed again shows the laser in its slot.
+		// turret works on it; that work done, the turret managed again shows the laser in its slot. A laser in its other
+		// slot, ordered instantly: the turret has it at once, its work over.
 		[Fact]
 		public void ManageModuleDialogEquipsTheTurret()
 		{
@@ -134,10 +135,19 @@ namespace Game.Tests
 			view.OnContextMenuClick(turret, ContextMenuController.ContextButton.Manage);
 			dialog = OpenDialog<ManageModuleV2Controller>(dialog, WAIT);
 			Assert.True(Until(delegate { slots = dialog.GetComponentsInChildren<HullSlot>(); return slots.Length == 2 && slots[1].Occupied is ItemSlotTypeByContext && ((ItemSlotTypeByContext)slots[1].Occupied).Id == "MOD_WEA_LASER_01"; }, WAIT), "the turret's slot is empty when managed again");
+
+			EditModuleController first = edit;
+			edit = (EditModuleController)view.Controller.AllObjects.Find(o => o is EditModuleController && o != first);
+			Click(slots[0]);
+			DoubleTap(dialog.transform.Find("TBar/Items/Grid").GetComponentsInChildren<ItemSlotTypeByContext>()[0]);
+			Assert.True(Until(delegate { return edit.GetComponentInSlot("DC_00") != null; }, WAIT), mGame.Log);
+			Click(dialog.transform.Find("Instant").GetComponent<MultiStateButton>());
+			Assert.True(Until(delegate { return Received("base: c " + edit.Id + " y,1") && turret.GetComponentInSlot("DC_00") != null && turret.GetCurrentStateTag() == "idle"; }, WAIT), mGame.Log);
 		}
 
 		// The context menu's upgrade: the lab is at its highest level, its dialog says so and offers no upgrade; the ore
-		// mine's dialog offers the next level, and its upgrade button sends the upgrade, which the server starts.
+		// mine's dialog offers the next level, and its upgrade button sends the upgrade, which the server starts. The
+		// context menu's instant finishes it: the mine is at level 2 at once. The other mine's instant upgrade ends at once.
 		[Fact]
 		public void UpgradeModuleDialogUpgradesTheOreMine()
 		{
@@ -159,6 +169,14 @@ namespace Game.Tests
 			Assert.True(Until(delegate { return mine.GetCurrentStateTag() == "upgrade"; }, WAIT), mGame.Log);
 			Assert.Contains("base: c 134 u", mGame.Server.ReceivedMessages);
 			Assert.Null(UIManager.Inst.GetOpenDialogOfType<UpgradeModuleController>());
+
+			view.OnContextMenuClick(mine, ContextMenuController.ContextButton.Instant);
+			Assert.True(Until(delegate { return mine.GetCurrentStateTag() == "idle" && 2.Equals(mine.CurrentContext["type.level"]); }, WAIT), mGame.Log);
+			ModuleController other = (ModuleController)view.Controller.FindObj("136");
+			view.OnContextMenuClick(other, ContextMenuController.ContextButton.Upgrade);
+			upgrade = OpenDialog<UpgradeModuleController>(upgrade, WAIT);
+			Click(upgrade.CanUpgradeContainer.transform.Find("Instant").GetComponent<MultiStateButton>());
+			Assert.True(Until(delegate { return Received("base: c 136 u,1") && other.GetCurrentStateTag() == "idle" && 2.Equals(other.CurrentContext["type.level"]); }, WAIT), mGame.Log);
 		}
 
 		// The upgrade dialog's recycle asks the server for the module's recycle data; its answer opens the recycle dialog,
@@ -191,7 +209,7 @@ namespace Game.Tests
 		// The context menu's cancel on a module at work asks first. The lab researches (as the research dialog starts it),
 		// the ore mine upgrades (as the upgrade dialog starts it): no keeps the research; yes cancels it, with the full
 		// refund while its minute lasts, and its end never comes. A minute later, the upgrade's cancel says there is no
-		// refund any more.
+		// refund any more. The turret's refit (its edit instance's build) is cancelled as the server asks: confirmed, it ends.
 		[Fact]
 		public void CancelProcessDialogCancelsTheResearchAndTheUpgrade()
 		{
@@ -228,6 +246,16 @@ namespace Game.Tests
 			PopupButton(dialog, "yes");
 			Assert.True(Until(delegate { return mine.GetCurrentStateTag() == "idle"; }, WAIT), mGame.Log);
 			Assert.Contains("base: c 134 c,upgrade", mGame.Server.ReceivedMessages);
+
+			ModuleController turret = (ModuleController)view.Controller.FindObj("135");
+			turret.EditModule();
+			Assert.True(Until(delegate { return view.Controller.FindFirstObj<EditModuleController>() != null; }, WAIT), mGame.Log);
+			view.Controller.FindFirstObj<EditModuleController>().RefitModule(false);
+			Assert.True(Until(delegate { return turret.GetCurrentStateTag() == "concomp"; }, WAIT), mGame.Log);
+			view.OnContextMenuClick(turret, ContextMenuController.ContextButton.Cancel);
+			PopupButton(NextPopup(dialog), "yes");
+			Assert.True(Until(delegate { return turret.GetCurrentStateTag() == "idle"; }, WAIT), mGame.Log);
+			Assert.Contains("base: c 135 c,concomp", mGame.Server.ReceivedMessages);
 		}
 
 		private RecycleModuleController OpenRecycle(BaseView view, string moduleId, RecycleModuleController previous)
