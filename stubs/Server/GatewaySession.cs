@@ -75,6 +75,9 @@ namespace Stubs.Server
 		{
 			try
 			{
+				// the answers to a message go out at once (not held back until the client acknowledges the first), so that the
+				// client reads them together, as it reads a server's answers
+				mClient.NoDelay = true;
 				mStream = new SslStream(mClient.GetStream(), false);
 				SslServerAuthenticationOptions tls = new SslServerAuthenticationOptions();
 				tls.ServerCertificate = mServer.Certificate;
@@ -227,9 +230,11 @@ namespace Stubs.Server
 			}
 		}
 
-		// Sends the answers on the service that asked, or on the one an answer names ("@hydra ..."); {map} is the map asked about.
-		// Answers "+S ..." go out S seconds later (times the options' AnswerDelayScale), in their order; "+S:name ..." unless an
-		// answer "-name" withdraws them first, and "!name" (once this message's own are waiting) sends them at once.
+		// Sends the answers on the service that asked, or on the one an answer names ("@hydra ..."; "@sector:<map> ..." to that
+		// map, not the one asked about, which {map} is). Answers "+S ..." go out S seconds later (times the options'
+		// AnswerDelayScale), in their order; "+S:name ..." unless an answer "-name" withdraws them first, and "!name" (once this
+		// message's own are waiting) sends them at once. An answer ">message" that goes out so (late, or to another service or
+		// map) is the table's answers to that message when it goes out.
 		private void Reply(string service, int mapId, List<string> answers)
 		{
 			Dictionary<string, List<string>> later = new Dictionary<string, List<string>>();
@@ -256,20 +261,30 @@ namespace Stubs.Server
 				}
 				string msg = answer.Replace("{map}", mapId.ToString());
 				string to = service;
+				int map = mapId;
 				if (msg.StartsWith("@"))
 				{
 					int space = msg.IndexOf(' ');
 					to = msg.Substring(1, space - 1);
 					msg = msg.Substring(space + 1);
+					if (to.StartsWith("sector:"))
+					{
+						map = int.Parse(to.Substring(7));
+						to = "sector";
+					}
 				}
-				if (to == "base")
+				if (msg.StartsWith(">"))
+				{
+					Reply(to, map, mServer.Answers.Answer(to, msg.Substring(1), mServer.Options.PlayerId));
+				}
+				else if (to == "base")
 				{
 					SendBase(msg);
 				}
 				else if (to == "sector")
 				{
 					GPSectorMessage response = new GPSectorMessage();
-					response.mapId = mapId;
+					response.mapId = map;
 					response.msg = msg;
 					Send(ActionHandler.GP, (int)GPActions.GP_SECTOR_RESPONSE, Encode(response), false);
 				}

@@ -14,7 +14,8 @@ namespace Stubs.Server
 	/// tokens ("alli mngr get_full", "*" for any token; the longest key that matches wins), with "/N" to match only
 	/// messages of N tokens.
 	/// In the answer, {1}, {2}... are the message's tokens, {player} is the player id, {new} a fresh instance id and
-	/// {time+S} the Unix time S seconds from now; an answer "@service text" goes out on that service.
+	/// {time+S} the Unix time S seconds from now; an answer "@service text" goes out on that service ("@sector:map text" to
+	/// that map of the sector).
 	/// {N-} in the answer is the message from its token N on, as received (with its spaces and commas); {N-|K} is the
 	/// K-th field (from 0) of it split at '|'.
 	/// A message with no line gets no answer.
@@ -22,7 +23,8 @@ namespace Stubs.Server
 	/// "{&amp;" in it stands for "{", a placeholder of the learned line), which goes ahead of the table's lines of as many
 	/// tokens; "&amp;+key|answer" learns a line whose answers go out besides those of the line that wins; "&amp;key|" (or
 	/// "&amp;+key|") with no answer forgets the line of that key; "&amp;@service key|answer" learns it for another service.
-	/// An answer "&gt;message" is replaced by the table's answers to that message; "=name value" is not sent: it sets the
+	/// An answer "&gt;message" is replaced by the table's answers to that message (one that goes out late or to another service
+	/// or map, "+S @sector:map &gt;message", when it goes out: GatewaySession); "=name value" is not sent: it sets the
 	/// value that "{=name}" stands for (put in after the tokens, so "{=invite.{1}}" works), which the lines of the service
 	/// "=" give at the start. An answer "+S text" goes out S seconds later, "-name" withdraws those named so
 	/// ("+S:name text") that have not gone out, and "!name" sends them at once (GatewaySession). A message that the

@@ -692,5 +692,40 @@ namespace Game.Tests
 			Set(hull, "mLevel", SwitchGroup.SWITCH_GROUP.First);
 			return root;
 		}
+
+		// The fleet launched from the yard, opened there again, is recalled and docks. Its Naginata, which carries more than
+		// its hull's mass limit, is refit all the same: the ship factory opens on its slots.
+		[Fact]
+		public void TheYardRecallsAFleetOutAndRefitsAShipOverItsMass()
+		{
+			Resources.AddAsset("UIAssets/Prefabs/FleetManager/FleetManagerDialogV2.prefab", FleetManagerPrefab());
+			Resources.AddAsset("UIAssets/Prefabs/ShipFactoryDialog/ShipFactoryDialog.prefab", ShipFactoryPrefab());
+			Resources.AddAsset("UIAssets/Prefabs/HullLayouts/Flipped/HUL_REB_ART_MET_04.prefab", HullLayoutPrefab(TBarHelper.SLOT_TYPE.BW, TBarHelper.SLOT_TYPE.BW, TBarHelper.SLOT_TYPE.BW, TBarHelper.SLOT_TYPE.AM, TBarHelper.SLOT_TYPE.AM, TBarHelper.SLOT_TYPE.HI));
+			RancorLayoutPrefabs();
+			mGame.BootToBase();
+			BaseFleetController vega = RootView.Inst.BaseControl.FindObj<BaseFleetController>("200");
+			FleetManagerControllerV2 dialog = null;
+			foreach (string state in new[] { "ready", "deployed" })
+			{
+				RootView.Inst.SpawnRepairYardAtFleetRoot("200");
+				dialog = OpenDialog<FleetManagerControllerV2>(null);
+				FleetDetailsPanelV2 status = dialog.mFleetDetailsPanel.mFleetStatus;
+				MultiStateButton button = state == "ready" ? status.mLaunchButton : status.mRecallButton;
+				Assert.True(Until(delegate { return dialog.mFleetDetailsPanel.mContextPath.Path == "instances.base.200" && button.gameObject.activeInHierarchy && button.ButtonEnabled; }), "no button in the " + state + " panel");
+				Click(button);
+				Assert.True(Until(delegate { return vega.GetState() != state; }), mGame.Log);
+			}
+			Assert.Equal("docked", vega.GetState());
+			Assert.Contains("base: c 200 rc", mGame.Server.ReceivedMessages);
+
+			Frames(15);
+			Click(dialog.mFleetDetailsPanel.mSlots[1].mSelected);
+			ShipDetailsPanel ship = dialog.mFleetDetailsPanel.mShipStatus;
+			Assert.True(Until(delegate { return ship.mRefitButton.ButtonEnabled; }), "no refit");
+			Click(ship.mRefitButton);
+			Assert.True(Until(delegate { return mGame.Server.ReceivedMessages.Contains("base: c 101 fm,311"); }), mGame.Log);
+			ShipFactoryDialogController factory = OpenDialog<ShipFactoryDialogController>(null);
+			Assert.True(Until(delegate { return factory.GetComponentsInChildren<HullSlot>().Length == 6; }), "the hull's slots");
+		}
 	}
 }

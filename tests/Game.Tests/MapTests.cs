@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Game.Controllers.Fleet;
 using Game.Controllers.Managers;
 using Game.Entity;
 using Game.Entity.Base;
@@ -230,6 +231,64 @@ namespace Game.Tests
 			Frames(10);
 			Assert.Single(Array.FindAll(mGame.Server.ReceivedMessages, m => m.StartsWith("sector: 101 c 101004 w,", StringComparison.Ordinal)));
 			Assert.Null(Sent("101 c 101004 a,"));
+		}
+
+		// Any of the player's fleets takes the map's commands for the target picked: fleet 109, further off, moves from where
+		// it idles to where the space's Move sends it, and its action node dropped on the Vega fleet attacks it from there.
+		// Leaving the planet (the view's Leave_Planet, as a right click off the planet calls it) it warps out; the warp over,
+		// it is off the planet and on the sector by the home planet, whose Enter (tapped beside the fleet) takes it back to
+		// the planet by the player's base.
+		[Fact]
+		public void AnyOfThePlayersFleetsTakesTheMapsCommands()
+		{
+			ContextMenuPrefab(mGame.Prefabs);
+			Resources.AddAsset("UIAssets/Prefabs/UI/MetaHUD/MetaActionNode.prefab", ActionNodePrefab());
+			PlanetView planet = BootToPlanet();
+			mGame.Server.Options.AnswerDelayScale = 0.1;
+			ContextMenuController menu = null;
+			Assert.True(Until(delegate { menu = RootView.Inst.ContextMenu; return menu != null && Get<MetaActionNode>(planet, "mShipActionNode") != null; }), "no context menu");
+			Tap(planet, new Vector2(520, 360));
+			ProxyFleet proxy = FleetManager.Inst.CurrentSelectedFleet;
+			global::Game.Controllers.Meta.MetaFleetController fleet = proxy.MetaFleet;
+			Assert.Equal("101007", fleet.Id);
+			Tap(planet, new Vector2(600, 450));
+			Click(MenuButton(menu, "Move"));
+			Assert.True(Until(delegate { return fleet.ActivityState == "move" && fleet.Pos.x > 525f; }), "the fleet did not move: " + fleet.Pos);
+			string[] move = Sent("101 c 101007 m,").Split(' ', ',');
+			Vector2 to = new Vector2(int.Parse(move[5]), int.Parse(move[6]));
+			Assert.True(Until(delegate { return Vector2.Distance(fleet.Pos, to) < 1f; }, 150), "the fleet did not arrive: " + fleet.Pos);
+
+			Drag(planet, fleet.Pos, new Vector2(410, 331));
+			Assert.True(Until(delegate { return Sent("101 c 101007 a,101006,f") != null; }), "no attack: " + mGame.Log);
+			Assert.True(Until(delegate { return Vector2.Distance(fleet.Pos, new Vector2(410, 330)) < 1f; }, 150), "the fleet did not close in: " + fleet.Pos);
+
+			planet.OnContextMenuClick(null, ContextMenuController.ContextButton.Leave_Planet);
+			Assert.True(Until(delegate { return fleet.ActivityState == "warp"; }), "no warp out");
+			Assert.True(Until(delegate { return proxy.MetaFleet != null && proxy.MetaFleet.MapId == 100; }), "not on the sector: " + proxy.BaseFleet.MetaId);
+			Assert.Null(planet.GetMetaController.FindObj("101007"));
+			Press("Sector");
+			SectorView sector = null;
+			Assert.True(Until(delegate { sector = RootView.Inst.CurrentView as SectorView; return sector != null && !RootView.Inst.LoadingScreen.IsEnabled; }), "no sector map");
+			Assert.Contains("101007 MetaFleet", Drawn(sector));
+			Tap(sector, ((global::Game.Controllers.Meta.MetaObjectController)sector.GetMetaController.FindObj("100002")).Pos + new Vector2(0, 50));
+			Click(MenuButton(menu, "Enter"));
+			Assert.True(Until(delegate { return proxy.BaseFleet.MetaId == 101 && proxy.MetaFleet != null && proxy.MetaFleet.MapId == 101; }), "not back on the planet");
+			Assert.Equal(new Vector2(400, 300), proxy.MetaFleet.Pos);
+		}
+
+		// Info on Red Baron's base (the view's Info for the base tapped, as an Info button of its menu would call it; the
+		// menus' descriptor gives bases none) asks the base for what is there, and the base's scan shows its resources.
+		[Fact]
+		public void InfoOnAnotherPlayersBaseShowsItsResources()
+		{
+			ContextMenuPrefab(mGame.Prefabs);
+			PlanetView planet = BootToPlanet();
+			Assert.True(Until(delegate { return RootView.Inst.ContextMenu != null; }), "no context menu");
+			Tap(planet, new Vector2(700, 200));
+			global::Game.Controllers.ObjectController red = RootView.Inst.ContextMenu.CurrentContextTarget();
+			Assert.Equal("101002", red.Id);
+			planet.OnContextMenuClick(red, ContextMenuController.ContextButton.Info);
+			Assert.True(Until(delegate { return "1500".Equals(red.CurrentContext["resources.Ore"]); }), mGame.Log);
 		}
 
 		// ---- the start: booted to the base view, What's new closed, the HUD's view buttons ----

@@ -96,8 +96,8 @@ namespace Game.Tests
 		// The player's fleets as the Player boots: the base's two fleets (proxy fleets) are out on the home planet, so the
 		// fleet manager joins that map and each proxy takes its meta fleet. Fleet 109 ordered to escort (its menu's Escort,
 		// then the fleet to escort): another player's fleet is refused with the warning and nothing is sent; fleet 108 is
-		// escorted as the server answers, both proxies showing the escort group. Fleet 108 recalled leaves the map and
-		// docks; 109 stays out.
+		// escorted as the server answers, both proxies showing the escort group, until the escort is disbanded. Fleet 108
+		// recalled leaves the map and docks; 109 stays out.
 		[Fact]
 		public void TheFleetManagerJoinsTheBasesFleetsToTheirMetaFleetsAndEscorts()
 		{
@@ -140,6 +140,9 @@ namespace Game.Tests
 			Assert.Equal(0, (int)second.CurrentContext["escort.isTarget"]);
 			Assert.Equal("normal_escort", first.GetCurrentContextMenuState());
 			Assert.Single(Array.FindAll(mGame.Server.ReceivedMessages, m => m.StartsWith("sector: 101 c 101007 e,", StringComparison.Ordinal)));
+			FleetManager.Inst.OnContextMenuClick(first, ContextMenuController.ContextButton.Disband_Escort);
+			Assert.True(Until(delegate { return (int)second.CurrentContext["escort.state"] == 0; }), "the escort was not disbanded");
+			Assert.Equal("normal", first.GetCurrentContextMenuState());
 
 			FleetManager.Inst.OnContextMenuClick(first, ContextMenuController.ContextButton.Recall);
 			Assert.True(Until(delegate { return first.MetaFleet == null && first.BaseFleet.MetaId == 0; }), "fleet 108 did not dock");

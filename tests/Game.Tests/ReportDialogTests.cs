@@ -49,7 +49,8 @@ namespace Game.Tests
 		// The base's battle results (its answer to "bl"): a battle's report, asked as the recent attackers' button asks it
 		// ("c <battle> g"), comes as the base's "blu" event to RootView.LoadBattleLog. Red Baron's raid: lost, no stars,
 		// the base's modules and the raider's ships listed, the replay and locate buttons there (a human enemy); locate
-		// finds the raider's base and closes it. The player's raid on the Raiders (a bot): won with three stars, no replay.
+		// closes it, and the view goes to the raider's base. The player's raid on the Raiders (a bot): won with three stars,
+		// no replay.
 		[Fact]
 		public void BattleReportsWithAndWithoutStars()
 		{
@@ -74,6 +75,7 @@ namespace Game.Tests
 			Assert.True(replay.gameObject.activeSelf);
 			Click(locate);
 			Assert.True(Until(delegate { return UIManager.Inst.GetOpenDialogOfType<BattleResultDialogController>() == null && mGame.Count("base: lb 1002") > 0; }), "the report stayed open");
+			Assert.True(Until(delegate { return RootView.Inst.CurrentView is PlanetView && !RootView.Inst.LoadingScreen.IsEnabled; }), "the view did not go to the raider's base");
 
 			RootView.Inst.BaseComms.RequestBattleLogDetails("502");
 			Assert.True(Until(delegate { report = UIManager.Inst.GetOpenDialogOfType<BattleResultDialogController>(); return report != null; }), "no second report");
@@ -277,7 +279,7 @@ namespace Game.Tests
 		// The leaderboard (RootView.OpenLeaderboard, as the HUD's medals button opens it) on its planet board: the
 		// player's own row ("pl" query of the home planet's "lbrd"), then the board's top and the page of rows around
 		// the player ("all"). The sector tab asks the home sector's board. Locate on an empty row does nothing; on a
-		// player's row it finds that player's base and closes the board.
+		// player's row it finds that player's base, closes the board, and the view goes there.
 		[Fact]
 		public void LeaderboardShowsThePlayersRowAndTheBoardsAndLocatesAPlayer()
 		{
@@ -306,6 +308,11 @@ namespace Game.Tests
 			rows[0].OnLocateButtonClick();
 			Assert.True(Until(delegate { return UIManager.Inst.GetOpenDialogOfType<LeaderboardController>() == null && mGame.Count("base: lb ") > 0; }), "the board stayed open");
 			Assert.Equal(new[] { "base: lb 1002" }, Array.FindAll(mGame.Server.ReceivedMessages, m => m.StartsWith("base: lb ")));
+			// the view goes to the base: the home planet, at Red Baron's base
+			PlanetView view = null;
+			Assert.True(Until(delegate { view = RootView.Inst.CurrentView as PlanetView; return view != null && !RootView.Inst.LoadingScreen.IsEnabled; }), "no planet map");
+			Assert.Equal(101, view.MapId);
+			Assert.True(Vector2.Distance(view.ScrollCamera.CurrentGamePos, new Vector2(700, 200)) < 1f, "the view is at " + view.ScrollCamera.CurrentGamePos);
 		}
 
 		// BattleReportDialog.prefab: the replay and locate buttons, each side's details (a table of rows with a unit's

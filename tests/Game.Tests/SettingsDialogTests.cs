@@ -137,8 +137,8 @@ namespace Game.Tests
 
 		// The HUD's missions (RootView.SpawnMissionsDialog) list the base's three missions. The fleet mission is complete:
 		// its claim takes it off the list. The ore mission's reward overflows the storage: the server warns, and the player
-		// keeps it for later. The turret mission completes (the base's event "mis"): the client tells the server it has
-		// seen it, and it can be claimed.
+		// keeps it for later, then claims it anyway: the ore storage fills. The turret mission completes (the base's event
+		// "mis"): the client tells the server it has seen it, and it can be claimed.
 		[Fact]
 		public void MissionsDialogClaimsMissionsAndSeesOneComplete()
 		{
@@ -159,6 +159,11 @@ namespace Game.Tests
 			Frames(10);
 			Assert.Equal(0, mGame.Count("base: ", "c 105 cl,MIS_Ore1,1"));
 			Assert.Equal(2, Missions(dialog, 2).Length);
+			// claimed anyway, its reward fills the ore storage
+			Click(ClaimButton(dialog, "MIS_Ore1"));
+			Click(PopupButton(OpenDialog<GenericPopupDialogController>(warning, WAIT), "yes"));
+			Assert.True(Until(delegate { return 1000.Equals(Context.Root["instances.base.Ore.cur"]); }, WAIT), mGame.Log);
+			Assert.Equal(new[] { "Build a turret" }, MissionNames(Missions(dialog, 1)));
 
 			mGame.Server.SendBaseMessage("s 105 MIS_Build1.state complete");
 			mGame.Server.SendBaseMessage("v -1 mis MIS_Build1");
@@ -166,7 +171,7 @@ namespace Game.Tests
 			Assert.Contains("MIS_Build1", RootView.Inst.BaseControl.FindFirstObj<MissionsController>().CompletedMissionIds);
 			Click(ClaimButton(dialog, "MIS_Build1"));
 			Assert.True(Until(delegate { return mGame.Count("base: ", "c 105 cl,MIS_Build1,0") == 1; }, WAIT), mGame.Log);
-			Assert.Equal(new[] { "Mine ore" }, MissionNames(Missions(dialog, 1)));
+			Missions(dialog, 0);
 		}
 
 		// The settings tab opened from the entry (RootView.SpawnPlayerSettings("settings")): its control scheme row shows
