@@ -511,12 +511,13 @@ namespace Game.Tests
 			Assert.True(mScene.Received("base", "c 109 vw"));
 			Assert.False(mScene.Received("base", "c 111 vw"));
 
+			// (the rows are those the tab holds as the accept leaves it: the join that answers the accept closes the tab)
+			List<InviteRowController> left = Get<List<InviteRowController>>(Find("InviteTabContent"), "mRows");
 			Array.Find(rows, r => r.InviteId == "112").OnRejectButtonClick();
 			Assert.True(mScene.WaitReceived("base", "c 112 c"), mScene.Log);
 			Array.Find(rows, r => r.InviteId == "109").OnAcceptButtonClick();
+			Assert.Equal(new[] { "111" }, left.ConvertAll(r => r.InviteId).ToArray());
 			Assert.True(mScene.WaitReceived("base", "c 109 y"), mScene.Log);
-			mScene.Frames(2);
-			Assert.Equal(new[] { "111" }, Array.ConvertAll(UnityEngine.Object.FindObjectsOfType<InviteRowController>(), r => r.InviteId));
 			Assert.True(mScene.Pump(delegate { return RootView.Inst.AllianceControl.AllianceId == "301" && RootView.Inst.AllianceControl.FullDataRecieved; }), "not in the alliance; " + mScene.Log);
 		}
 
