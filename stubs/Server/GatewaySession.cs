@@ -290,9 +290,7 @@ namespace Stubs.Server
 				}
 				else
 				{
-					GPHydraResponse response = new GPHydraResponse();
-					response.msg = msg;
-					Send(ActionHandler.GP, (int)GPActions.GP_HYDRA_RESPONSE, Encode(response), false);
+					SendHydra(msg);
 				}
 			}
 			foreach (KeyValuePair<string, List<string>> batch in later)
@@ -354,6 +352,13 @@ namespace Stubs.Server
 			GPBaseResponse response = new GPBaseResponse();
 			response.msg = msg;
 			Send(ActionHandler.GP, (int)GPActions.GP_BASE_RESPONSE, Encode(response), false);
+		}
+
+		public void SendHydra(string msg)
+		{
+			GPHydraResponse response = new GPHydraResponse();
+			response.msg = msg;
+			Send(ActionHandler.GP, (int)GPActions.GP_HYDRA_RESPONSE, Encode(response), false);
 		}
 
 		public void Send(ActionHandler handler, int actionId, byte[] payload, bool compress)

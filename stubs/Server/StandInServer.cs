@@ -129,6 +129,19 @@ namespace Stubs.Server
 		/// sees it as pushed.</summary>
 		public void SendBaseMessage(string msg)
 		{
+			Push(msg, delegate(GatewaySession session) { session.SendBase(msg); });
+		}
+
+		/// <summary>Sends a hydra message (the chat, the alliance service) to every connected client; the answer table sees it
+		/// as pushed.</summary>
+		public void SendHydraMessage(string msg)
+		{
+			Push(msg, delegate(GatewaySession session) { session.SendHydra(msg); });
+		}
+
+		// A message pushed to every connected client: first offered to the answer table's "push" lines.
+		private void Push(string msg, Action<GatewaySession> send)
+		{
 			mAnswers.Answer("push", msg, mOptions.PlayerId);
 			GatewaySession[] sessions;
 			lock (mSessions)
@@ -137,21 +150,7 @@ namespace Stubs.Server
 			}
 			foreach (GatewaySession session in sessions)
 			{
-				session.SendBase(msg);
-			}
-		}
-
-		/// <summary>Sends a hydra message (the chat, the alliance service) to every connected client; the answer table sees it
-		/// as pushed.</summary>
-		public void SendHydraMessage(string msg)
-		{
-			mAnswers.Answer("push", msg, mOptions.PlayerId);
-			GPHydraResponse response = new GPHydraResponse();
-			response.msg = msg;
-			using (System.IO.MemoryStream ms = new System.IO.MemoryStream())
-			{
-				mModel.Serialize(ms, response);
-				SendToClients(ActionHandler.GP, (int)GPActions.GP_HYDRA_RESPONSE, ms.ToArray(), false);
+				send(session);
 			}
 		}
 

@@ -200,11 +200,7 @@ namespace Game.Tests
 		[Fact]
 		public void ChatHudJoinsTheHomeChannelsAndShowsTheirLines()
 		{
-			ChatPrefab(mGame.Prefabs);
-			WhatsNewPrefab(mGame.Prefabs);
-			mGame.BootToBase();
-			ChatUIController chat = null;
-			Assert.True(Until(delegate { chat = UnityEngine.Object.FindObjectOfType<ChatUIController>(); return chat != null && 1.Equals(Context.Root["chat.Planet.connected"]); }), "no chat HUD in its channels; " + mGame.Log);
+			ChatUIController chat = BootToChat();
 			Assert.Equal(1, Context.Root["chat.Sector.connected"]);
 			Assert.Equal(new[] { "100", "101" }, new[] { Context.Root["chat.Sector.id"], Context.Root["chat.Planet.id"] });
 
@@ -237,11 +233,7 @@ namespace Game.Tests
 		[Fact]
 		public void ChatChannelsFollowTheAllianceTheGroupAndTheName()
 		{
-			ChatPrefab(mGame.Prefabs);
-			WhatsNewPrefab(mGame.Prefabs);
-			mGame.BootToBase();
-			ChatUIController chat = null;
-			Assert.True(Until(delegate { chat = UnityEngine.Object.FindObjectOfType<ChatUIController>(); return chat != null && 1.Equals(Context.Root["chat.Planet.connected"]); }), "no chat HUD; " + mGame.Log);
+			ChatUIController chat = BootToChat();
 			TabControllerComponent.TabData[] tabs = Get<TabControllerComponent.TabData[]>(chat.GetComponentInChildren<TabControllerComponent>(), "Tabs");
 			Func<string, ChatRowController> row = text => Array.Find(VisibleRows(chat), r => r.Text.Contains(text));
 			Action<string> say = line => { Get<UIInput>(chat, "InputLabel").value = line; chat.OnTextSubmit(); };
@@ -271,6 +263,17 @@ namespace Game.Tests
 			Assert.True(Until(delegate { return 0.Equals(Context.Root["chat.Group.connected"]); }), "still in the group; " + mGame.Log);
 			RootView.Inst.BaseComms.SendAllianceCommand(Assets.Game.Src.Game.Comms.Messages.AllianceMessage.AllianceClient2BaseLeave());
 			Assert.True(Until(delegate { return 0.Equals(Context.Root["chat.Alliance.connected"]); }), "still in the alliance's channel; " + mGame.Log);
+		}
+
+		// The boot to the base view with the chat HUD up, in the home channels.
+		private ChatUIController BootToChat()
+		{
+			ChatPrefab(mGame.Prefabs);
+			WhatsNewPrefab(mGame.Prefabs);
+			mGame.BootToBase();
+			ChatUIController chat = null;
+			Assert.True(Until(delegate { chat = UnityEngine.Object.FindObjectOfType<ChatUIController>(); return chat != null && 1.Equals(Context.Root["chat.Planet.connected"]); }), "no chat HUD in its channels; " + mGame.Log);
+			return chat;
 		}
 
 		private static ChatRowController[] VisibleRows(ChatUIController chat)
