@@ -45,8 +45,8 @@ namespace Game.Tests
 		// The game data's modules: the store's construct tab lists the level-1 ones the player may build (not Zyn
 		// production, not labs or yards the server has not marked buildable, "cb"); picking one and its construct button
 		// sends the base's build command. The turret costs more ore than the base has: the server refuses to build it with
-		// a message, and its missing resources are the base's bulk-buy offer, which the player accepts: the store closes,
-		// and the turret is built.
+		// a message, and its missing resources are the base's bulk-buy offer. Declined, it lets nothing through, not even once
+		// the ore mine's offer is accepted; accepted, the store closes, and the turret is built.
 		[Fact]
 		public void StoreListsConstructibleModulesAndBuysOne()
 		{
@@ -75,35 +75,52 @@ namespace Game.Tests
 			Assert.True(mScene.WaitReceived("base", "n ResearchLab"), mScene.Log);
 			Assert.False(mScene.Received("base", "n ResearchLab 1"));
 
-			Click(StoreTurret().Selected);
-			Click(UnityEngine.Object.FindObjectOfType<ConstructModuleDetails>().mConstruct);
-			Assert.True(mScene.Pump(delegate { return BootedGame.Popup("nres") != null; }), "no message for the turret denied; " + mScene.Log);
-			Assert.Equal("Turret01", Context.Root["dialogs.nres.obj.type"]);
-			Click(PopupButton(BootedGame.Popup("nres"), "ok"));
-
-			Click(StoreTurret().Selected);
-			Click(UnityEngine.Object.FindObjectOfType<ConstructModuleDetails>().mBuyResource);
-			GenericPopupDialogController offer = null;
-			Assert.True(mScene.Pump(delegate { return (offer = BootedGame.Popup("BULK_BUY_RESOURCES")) != null; }), "no offer; " + mScene.Log);
-			Assert.Contains("base: nr Turret01", mScene.Server.ReceivedMessages);
-			Assert.Equal("DEFENSE TURRET", offer.HeaderLabel.text);
-			Click(PopupButton(offer, "ok"));
+			TurretDenied();
+			Click(PopupButton(Offer("Turret01", "DEFENSE TURRET"), "cancel"));
+			Assert.True(mScene.WaitReceived("base", "c 170 c"), mScene.Log);
+			Click(PopupButton(Offer("ORE_MINE_01", "ORE MINE"), "ok"));
 			Assert.True(mScene.WaitReceived("base", "c 170 y,1"), mScene.Log);
+			TurretDenied();
+
+			Click(PopupButton(Offer("Turret01", "DEFENSE TURRET"), "ok"));
+			Assert.True(mScene.Pump(delegate { return Array.FindAll(mScene.Server.ReceivedMessages, m => m == "base: c 170 y,1").Length == 2; }), mScene.Log);
 			Assert.True(mScene.Pump(delegate { return UIManager.Inst.GetOpenDialogOfType<StoreDialogController>() == null; }), "the store stayed open");
 
-			Click(StoreTurret().Selected);
+			Click(StoreModule("Turret01").Selected);
 			Click(UnityEngine.Object.FindObjectOfType<ConstructModuleDetails>().mConstruct);
 			Assert.True(mScene.Pump(delegate { return RootView.Inst.BaseControl.AllObjects.Exists(o => o is ModuleController && o.Id != "135" && "Turret01".Equals(o.CurrentContext["type.type"])); }), "the turret was not built; " + mScene.Log);
 		}
 
-		// The store opened again, its turret once listed.
-		private StoreButton StoreTurret()
+		// The turret's construct, refused with the message, which the player closes.
+		private void TurretDenied()
+		{
+			Click(StoreModule("Turret01").Selected);
+			Click(UnityEngine.Object.FindObjectOfType<ConstructModuleDetails>().mConstruct);
+			Assert.True(mScene.Pump(delegate { return BootedGame.Popup("nres") != null; }), "no message for the turret denied; " + mScene.Log);
+			Assert.Equal("Turret01", Context.Root["dialogs.nres.obj.type"]);
+			Click(PopupButton(BootedGame.Popup("nres"), "ok"));
+			Assert.True(mScene.Pump(delegate { return BootedGame.Popup("nres") == null; }), "the message stayed open");
+		}
+
+		// The store opened again, the module of that type once listed.
+		private StoreButton StoreModule(string type)
 		{
 			RootView.Inst.SpawnStoreDialog(null, null);
-			StoreButton turret = null;
-			Assert.True(mScene.Pump(delegate { turret = Array.Find(UnityEngine.Object.FindObjectsOfType<StoreButton>(), b => b.ContextPath == "Turret01"); return turret != null; }), "no turret listed");
+			StoreButton module = null;
+			Assert.True(mScene.Pump(delegate { module = Array.Find(UnityEngine.Object.FindObjectsOfType<StoreButton>(), b => b.ContextPath == type); return module != null; }), "no " + type + " listed");
 			mScene.Frames(20);
-			return turret;
+			return module;
+		}
+
+		// The bulk-buy offer of a module's missing resources, as the store's buy button asks for it.
+		private GenericPopupDialogController Offer(string type, string header)
+		{
+			Click(StoreModule(type).Selected);
+			Click(UnityEngine.Object.FindObjectOfType<ConstructModuleDetails>().mBuyResource);
+			GenericPopupDialogController offer = null;
+			Assert.True(mScene.Pump(delegate { offer = BootedGame.Popup("BULK_BUY_RESOURCES"); return offer != null && offer.HeaderLabel.text == header; }), "no offer; " + mScene.Log);
+			Assert.Contains("base: nr " + type, mScene.Server.ReceivedMessages);
+			return offer;
 		}
 
 		// The player is in the base view (RootView's view type once the base view is up).

@@ -53,8 +53,8 @@ namespace Game.Tests
 		// The HUD's ship factory button (on while the factory is powered and idle) opens the hull selector over the
 		// factory's hull types: the Rancor, which the base may build, and the Naginata, not yet researched, whose
 		// double-click builds nothing. The Rancor is picked: the server's edit instance of it opens the ship factory. A
-		// laser goes into a weapon slot, and the build is ordered: the server makes the edit instance a Rancor with the
-		// laser, and the factory works on it.
+		// laser goes into a weapon slot, and the build is ordered: the factory works on the edit instance, which the server
+		// makes a Rancor with the laser at the build's end.
 		[Fact]
 		public void HudHullSelectorOpensTheFactoryOnTheHullPicked()
 		{
@@ -63,6 +63,8 @@ namespace Game.Tests
 			Resources.AddAsset("UIAssets/Prefabs/ShipFactoryDialog/ShipFactoryDialog.prefab", ShipFactoryPrefab());
 			RancorLayoutPrefabs();
 			mGame.BootToBase();
+			// the server's minutes pass as seconds
+			mGame.Server.Options.AnswerDelayScale = 1.0 / 60;
 
 			MultiStateButton shipFactory = null;
 			Assert.True(Until(delegate { shipFactory = Array.Find(UnityEngine.Object.FindObjectsOfType<MultiStateButton>(), b => b.name == "ShipFactory"); return shipFactory != null && shipFactory.ButtonEnabled; }), "no ship factory button");
@@ -101,13 +103,16 @@ namespace Game.Tests
 			string edit = mGame.Server.ReceivedMessages.First(m => m.EndsWith(" e,BW_00,WEA_LASER_01")).Split(' ')[2];
 			Click(build);
 			Assert.True(Until(delegate { return mGame.Server.ReceivedMessages.Contains("base: c " + edit + " y,0"); }), mGame.Log);
+			ModuleController factoryModule = (ModuleController)RootView.Inst.BaseControl.FindObj("101");
+			Assert.True(Until(delegate { return factoryModule.GetCurrentStateTag() == "conship"; }), mGame.Log);
+			Assert.Equal(edit, factoryModule.CurrentContext["constructingId"]);
+			Assert.False(RootView.Inst.BaseControl.FindObj<BaseShipController>(edit).IsAvailableShip, "the ship is there before its build ends");
+
+			// the build's ten minutes pass (ten seconds): the ship is made, with the laser
 			BaseShipController ship = null;
 			Assert.True(Until(delegate { ship = RootView.Inst.BaseControl.FindObj<BaseShipController>(edit); return ship != null && ship.IsAvailableShip && ship.GetShipEquipment().ContainsKey("BW_00"); }), mGame.Log);
 			Assert.Equal("HUL_REB_DPS_MET_01", ship.CurrentContext["type.type"]);
 			Assert.Equal("WEA_LASER_01", ship.GetShipEquipment()["BW_00"].CurrentContext["type.type"]);
-			ModuleController factoryModule = (ModuleController)RootView.Inst.BaseControl.FindObj("101");
-			Assert.Equal("conship", factoryModule.GetCurrentStateTag());
-			Assert.Equal(edit, factoryModule.CurrentContext["constructingId"]);
 		}
 
 		// The repair yard opened at the damaged fleet (as the fleet's context menu opens it) lists the base's fleets
@@ -693,8 +698,8 @@ namespace Game.Tests
 			return root;
 		}
 
-		// The fleet launched from the yard, opened there again, is recalled and docks. Its Naginata, which carries more than
-		// its hull's mass limit, is refit all the same: the ship factory opens on its slots.
+		// The fleet launched from the yard, opened there again, is recalled: it docks, and, docked, it may launch again. Its
+		// Naginata, which carries more than its hull's mass limit, is refit all the same: the ship factory opens on its slots.
 		[Fact]
 		public void TheYardRecallsAFleetOutAndRefitsAShipOverItsMass()
 		{
@@ -703,6 +708,8 @@ namespace Game.Tests
 			Resources.AddAsset("UIAssets/Prefabs/HullLayouts/Flipped/HUL_REB_ART_MET_04.prefab", HullLayoutPrefab(TBarHelper.SLOT_TYPE.BW, TBarHelper.SLOT_TYPE.BW, TBarHelper.SLOT_TYPE.BW, TBarHelper.SLOT_TYPE.AM, TBarHelper.SLOT_TYPE.AM, TBarHelper.SLOT_TYPE.HI));
 			RancorLayoutPrefabs();
 			mGame.BootToBase();
+			// the server's ten seconds of docking pass in one
+			mGame.Server.Options.AnswerDelayScale = 0.1;
 			BaseFleetController vega = RootView.Inst.BaseControl.FindObj<BaseFleetController>("200");
 			FleetManagerControllerV2 dialog = null;
 			foreach (string state in new[] { "ready", "deployed" })
@@ -715,8 +722,10 @@ namespace Game.Tests
 				Click(button);
 				Assert.True(Until(delegate { return vega.GetState() != state; }), mGame.Log);
 			}
-			Assert.Equal("docked", vega.GetState());
+			Assert.Equal("docking", vega.GetState());
 			Assert.Contains("base: c 200 rc", mGame.Server.ReceivedMessages);
+			FleetDetailsPanelV2 docked = dialog.mFleetDetailsPanel.mFleetStatus;
+			Assert.True(Until(delegate { return vega.GetState() == "ready" && docked.mReadyPanel.activeSelf && docked.mLaunchButton.ButtonEnabled; }), "the docked fleet can't launch: " + vega.GetState());
 
 			Frames(15);
 			Click(dialog.mFleetDetailsPanel.mSlots[1].mSelected);

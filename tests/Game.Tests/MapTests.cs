@@ -236,8 +236,8 @@ namespace Game.Tests
 		// Any of the player's fleets takes the map's commands for the target picked: fleet 109, further off, moves from where
 		// it idles to where the space's Move sends it, and its action node dropped on the Vega fleet attacks it from there.
 		// Leaving the planet (the view's Leave_Planet, as a right click off the planet calls it) it warps out; the warp over,
-		// it is off the planet and on the sector by the home planet, whose Enter (tapped beside the fleet) takes it back to
-		// the planet by the player's base.
+		// it is off the planet and on the sector by the home planet. Ferrum's Enter takes it to Ferrum's map, whose join lists
+		// it by the player's base, and its Recall (the view's, for the fleet selected) calls it home from there.
 		[Fact]
 		public void AnyOfThePlayersFleetsTakesTheMapsCommands()
 		{
@@ -270,10 +270,40 @@ namespace Game.Tests
 			SectorView sector = null;
 			Assert.True(Until(delegate { sector = RootView.Inst.CurrentView as SectorView; return sector != null && !RootView.Inst.LoadingScreen.IsEnabled; }), "no sector map");
 			Assert.Contains("101007 MetaFleet", Drawn(sector));
-			Tap(sector, ((global::Game.Controllers.Meta.MetaObjectController)sector.GetMetaController.FindObj("100002")).Pos + new Vector2(0, 50));
+			Tap(sector, ((global::Game.Controllers.Meta.MetaObjectController)sector.GetMetaController.FindObj("100003")).Pos);
 			Click(MenuButton(menu, "Enter"));
-			Assert.True(Until(delegate { return proxy.BaseFleet.MetaId == 101 && proxy.MetaFleet != null && proxy.MetaFleet.MapId == 101; }), "not back on the planet");
+			Assert.True(Until(delegate { return proxy.BaseFleet.MetaId == 102 && proxy.MetaFleet != null && proxy.MetaFleet.MapId == 102; }), "not on Ferrum: " + mGame.Log);
 			Assert.Equal(new Vector2(400, 300), proxy.MetaFleet.Pos);
+			sector.OnContextMenuClick(null, ContextMenuController.ContextButton.Recall);
+			Assert.True(Until(delegate { return proxy.MetaFleet == null && proxy.BaseFleet.MetaId == 0; }), "not recalled: " + mGame.Log);
+			Assert.NotNull(Sent("102 c 101007 rc"));
+		}
+
+		// The player's fleet recalled from its menu leaves the map and docks: docking, then ready at the base. Still
+		// selected, it is launched by the space's Move: the base deploys it by the player's base, and it flies from there
+		// to where the player sent it.
+		[Fact]
+		public void ARecalledFleetDocksAndTheMapsMoveLaunchesItAgain()
+		{
+			ContextMenuPrefab(mGame.Prefabs);
+			PlanetView planet = BootToPlanet();
+			// the server's ten seconds of docking pass in one
+			mGame.Server.Options.AnswerDelayScale = 0.1;
+			ContextMenuController menu = null;
+			Assert.True(Until(delegate { menu = RootView.Inst.ContextMenu; return menu != null; }), "no context menu");
+			Tap(planet, new Vector2(420, 320));
+			ProxyFleet proxy = FleetManager.Inst.CurrentSelectedFleet;
+			Click(MenuButton(menu, "Recall"));
+			Assert.True(Until(delegate { return proxy.MetaFleet == null && planet.GetMetaController.FindObj("101004") == null; }), "not recalled: " + mGame.Log);
+			Assert.Equal("docking", proxy.BaseFleet.GetState());
+			Assert.True(Until(delegate { return proxy.BaseFleet.GetState() == "ready"; }), "not docked: " + proxy.BaseFleet.GetState());
+
+			Tap(planet, new Vector2(600, 450));
+			Click(MenuButton(menu, "Move"));
+			Assert.True(Until(delegate { return mGame.Count("base: ry lf,108,m,") > 0; }), "no launch: " + mGame.Log);
+			string[] move = Array.Find(mGame.Server.ReceivedMessages, m => m.StartsWith("base: ry lf,108,m,", StringComparison.Ordinal)).Split(',');
+			Vector2 to = new Vector2(int.Parse(move[3]), int.Parse(move[4]));
+			Assert.True(Until(delegate { return proxy.MetaFleet != null && proxy.BaseFleet.GetState() == "deployed" && Vector2.Distance(proxy.MetaFleet.Pos, to) < 1f; }, 150), "the fleet did not fly: " + mGame.Log);
 		}
 
 		// Info on Red Baron's base (the view's Info for the base tapped, as an Info button of its menu would call it; the

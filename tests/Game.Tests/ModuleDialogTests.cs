@@ -145,6 +145,19 @@ namespace Game.Tests
 			Assert.True(Until(delegate { return Received("base: c " + edit.Id + " y,1") && turret.GetComponentInSlot("DC_00") != null && turret.GetCurrentStateTag() == "idle"; }, WAIT), mGame.Log);
 		}
 
+		// The server's need-repair event ("v -1 r") has the base ask for its repair ("rs"): the store's answer opens the base
+		// repair dialog, with the instant repair's cost.
+		[Fact]
+		public void TheServersNeedRepairEventOpensTheBaseRepairDialog()
+		{
+			PopupPrefabs(mGame.Prefabs);
+			mGame.BootToBase(WAIT);
+			mGame.Server.SendBaseMessage("v -1 r");
+			Assert.True(Until(delegate { return Popup("BASE_DAMAGED") != null; }, WAIT), mGame.Log);
+			Assert.True(Received("base: rs"));
+			Assert.Equal(40, Lib.Engine.GameData.Context.Root["dialog.repairAll.cost"]);
+		}
+
 		// The context menu's upgrade: the lab is at its highest level, its dialog says so and offers no upgrade; the ore
 		// mine's dialog offers the next level, and its upgrade button sends the upgrade, which the server starts. The
 		// context menu's instant finishes it: the mine is at level 2 at once. The other mine's instant upgrade ends at once.
@@ -210,6 +223,7 @@ namespace Game.Tests
 		// the ore mine upgrades (as the upgrade dialog starts it): no keeps the research; yes cancels it, with the full
 		// refund while its minute lasts, and its end never comes. A minute later, the upgrade's cancel says there is no
 		// refund any more. The turret's refit (its edit instance's build) is cancelled as the server asks: confirmed, it ends.
+		// So is the ship factory's build of a Rancor, whose ship is never made.
 		[Fact]
 		public void CancelProcessDialogCancelsTheResearchAndTheUpgrade()
 		{
@@ -253,9 +267,24 @@ namespace Game.Tests
 			view.Controller.FindFirstObj<EditModuleController>().RefitModule(false);
 			Assert.True(Until(delegate { return turret.GetCurrentStateTag() == "concomp"; }, WAIT), mGame.Log);
 			view.OnContextMenuClick(turret, ContextMenuController.ContextButton.Cancel);
-			PopupButton(NextPopup(dialog), "yes");
+			GenericPopupDialogController confirm = NextPopup(dialog);
+			PopupButton(confirm, "yes");
 			Assert.True(Until(delegate { return turret.GetCurrentStateTag() == "idle"; }, WAIT), mGame.Log);
 			Assert.Contains("base: c 135 c,concomp", mGame.Server.ReceivedMessages);
+
+			ModuleController factory = (ModuleController)view.Controller.FindObj("101");
+			RootView.Inst.BaseComms.EditInst("101", "300");
+			EditHullController rancor = null;
+			Assert.True(Until(delegate { rancor = view.Controller.FindFirstObj<EditHullController>(); return rancor != null; }, WAIT), mGame.Log);
+			RootView.Inst.BaseComms.Accept(rancor.Id, false);
+			Assert.True(Until(delegate { return factory.GetCurrentStateTag() == "conship"; }, WAIT), mGame.Log);
+			view.OnContextMenuClick(factory, ContextMenuController.ContextButton.Cancel);
+			PopupButton(NextPopup(confirm), "yes");
+			Assert.True(Until(delegate { return factory.GetCurrentStateTag() == "idle"; }, WAIT), mGame.Log);
+			Assert.Contains("base: c 101 c,conship", mGame.Server.ReceivedMessages);
+			// past the build's end (a second)
+			Frames(60);
+			Assert.False(view.Controller.FindObj<BaseShipController>(rancor.Id).IsAvailableShip, "the cancelled build made its ship");
 		}
 
 		private RecycleModuleController OpenRecycle(BaseView view, string moduleId, RecycleModuleController previous)

@@ -279,11 +279,13 @@ namespace Game.Tests
 		// The leaderboard (RootView.OpenLeaderboard, as the HUD's medals button opens it) on its planet board: the
 		// player's own row ("pl" query of the home planet's "lbrd"), then the board's top and the page of rows around
 		// the player ("all"). The sector tab asks the home sector's board. Locate on an empty row does nothing; on a
-		// player's row it finds that player's base, closes the board, and the view goes there.
+		// player's row it finds that player's base, closes the board, and the view goes there. Nova's base, on no map the
+		// maps show, can't be reached: the view stays, and a popup says so.
 		[Fact]
 		public void LeaderboardShowsThePlayersRowAndTheBoardsAndLocatesAPlayer()
 		{
 			Resources.AddAsset("UIAssets/Prefabs/Leaderboard/Leaderboard.prefab", LeaderboardPrefab());
+			PopupPrefabs(mGame.Prefabs);
 			mGame.BootToBase();
 
 			RootView.Inst.OpenLeaderboard();
@@ -312,6 +314,16 @@ namespace Game.Tests
 			PlanetView view = null;
 			Assert.True(Until(delegate { view = RootView.Inst.CurrentView as PlanetView; return view != null && !RootView.Inst.LoadingScreen.IsEnabled; }), "no planet map");
 			Assert.Equal(101, view.MapId);
+			Assert.True(Vector2.Distance(view.ScrollCamera.CurrentGamePos, new Vector2(700, 200)) < 1f, "the view is at " + view.ScrollCamera.CurrentGamePos);
+
+			RootView.Inst.OpenLeaderboard();
+			board = OpenDialog<LeaderboardController>(board);
+			rows = board.transform.Find("Planet/Page").GetComponentsInChildren<LeaderboardRowController>();
+			Assert.True(Until(delegate { return "Nova".Equals(rows[2].CurrentContext["name"]); }), mGame.Log);
+			rows[2].OnLocateButtonClick();
+			Assert.True(Until(delegate { return BootedGame.Popup("LOCATE_FAILED") != null; }), "no popup: " + mGame.Log);
+			Assert.Contains("base: lb 1003", mGame.Server.ReceivedMessages);
+			Assert.Same(view, RootView.Inst.CurrentView);
 			Assert.True(Vector2.Distance(view.ScrollCamera.CurrentGamePos, new Vector2(700, 200)) < 1f, "the view is at " + view.ScrollCamera.CurrentGamePos);
 		}
 
