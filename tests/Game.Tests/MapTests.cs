@@ -96,7 +96,7 @@ namespace Game.Tests
 
 			Tap(planet, new Vector2(420, 320));
 			Assert.Equal("108", FleetManager.Inst.CurrentSelectedFleet.Id);
-			Assert.Equal(new[] { "Info", "Manage_Fleet", "Recall" }, Buttons(menu));
+			Assert.Equal(new[] { "Info", "Manage_Fleet", "Recall", "Escort" }, Buttons(menu));
 			Tap(planet, new Vector2(600, 450));
 			Click(MenuButton(menu, "Move"));
 			Assert.True(Until(delegate { return Sent("101 c 101004 m,") != null; }), mGame.Server.ReceivedMessages.Length + " messages");
@@ -276,19 +276,45 @@ namespace Game.Tests
 			Assert.Equal(new Vector2(400, 300), proxy.MetaFleet.Pos);
 		}
 
-		// Info on Red Baron's base (the view's Info for the base tapped, as an Info button of its menu would call it; the
-		// menus' descriptor gives bases none) asks the base for what is there, and the base's scan shows its resources.
+		// Red Baron's base tapped with the player's fleet selected offers Info and Attack: Info asks the base for what is
+		// there, and the menu shows the base's resources as its scan answers; Attack sends the fleet at the base.
 		[Fact]
-		public void InfoOnAnotherPlayersBaseShowsItsResources()
+		public void AnotherPlayersBaseOffersItsResourcesAndAnAttack()
 		{
 			ContextMenuPrefab(mGame.Prefabs);
 			PlanetView planet = BootToPlanet();
-			Assert.True(Until(delegate { return RootView.Inst.ContextMenu != null; }), "no context menu");
+			ContextMenuController menu = null;
+			Assert.True(Until(delegate { menu = RootView.Inst.ContextMenu; return menu != null; }), "no context menu");
+			Tap(planet, new Vector2(420, 320));
 			Tap(planet, new Vector2(700, 200));
-			global::Game.Controllers.ObjectController red = RootView.Inst.ContextMenu.CurrentContextTarget();
-			Assert.Equal("101002", red.Id);
-			planet.OnContextMenuClick(red, ContextMenuController.ContextButton.Info);
-			Assert.True(Until(delegate { return "1500".Equals(red.CurrentContext["resources.Ore"]); }), mGame.Log);
+			Assert.Equal("101002", menu.CurrentContextTarget().Id);
+			Assert.Equal(new[] { "Info", "Attack" }, Buttons(menu));
+			Click(MenuButton(menu, "Info"));
+			string[] rows = null;
+			Assert.True(Until(delegate { rows = Array.ConvertAll(menu.PanelInfo.GetComponentsInChildren<UILabel>(), l => l.text); return menu.InfoPanel.IsOpen && rows.SequenceEqual(new[] { "Ore: 1500", "Rads: 200", "Zyn: 40" }); }), "rows: " + string.Join(" | ", rows));
+			Click(MenuButton(menu, "Attack"));
+			Assert.True(Until(delegate { return Sent("101 c 101004 a,101002,f") != null; }), "no attack: " + mGame.Log);
+		}
+
+		// The player's fleet's Escort, then a tap on the player's other fleet, sends the fleet to escort that one; once the
+		// server has the escort, the fleet's menu offers Disband_Escort instead, which ends it, and Escort is back.
+		[Fact]
+		public void TheFleetsMenuStartsAnEscortAndDisbandsIt()
+		{
+			ContextMenuPrefab(mGame.Prefabs);
+			PlanetView planet = BootToPlanet();
+			ContextMenuController menu = null;
+			Assert.True(Until(delegate { menu = RootView.Inst.ContextMenu; return menu != null; }), "no context menu");
+			Tap(planet, new Vector2(420, 320));
+			Click(MenuButton(menu, "Escort"));
+			Tap(planet, new Vector2(520, 360));
+			Assert.True(Until(delegate { return Sent("101 c 101004 e,101007") != null; }), "no escort: " + mGame.Log);
+			Tap(planet, new Vector2(420, 320));
+			Assert.True(Until(delegate { return Buttons(menu).Contains("Disband_Escort"); }), "no Disband_Escort: " + string.Join(",", Buttons(menu)));
+			Click(MenuButton(menu, "Disband_Escort"));
+			Assert.True(Until(delegate { return Sent("101 c 101007 de") != null; }), "no disband: " + mGame.Log);
+			Tap(planet, new Vector2(420, 320));
+			Assert.True(Until(delegate { return Buttons(menu).SequenceEqual(new[] { "Info", "Manage_Fleet", "Recall", "Escort" }); }), "escorting still: " + string.Join(",", Buttons(menu)));
 		}
 
 		// ---- the start: booted to the base view, What's new closed, the HUD's view buttons ----
