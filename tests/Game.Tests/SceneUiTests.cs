@@ -265,6 +265,25 @@ namespace Game.Tests
 			Assert.True(Until(delegate { return 0.Equals(Context.Root["chat.Alliance.connected"]); }), "still in the alliance's channel; " + mGame.Log);
 		}
 
+		// A tab's lines read in the order they were said: a click on the sector tab shows the lines said there meanwhile
+		// oldest at the top, and a line said after that shows under the newest.
+		[Fact]
+		public void AChatTabShowsItsLinesOldestAtTheTop()
+		{
+			ChatUIController chat = BootToChat();
+			ChatTab sector = Get<ChatTab[]>(chat, "mTabs")[1];
+			int before = sector.MessageCount;
+			HydraSays(mGame.Server, "chat client map_100 say 1002:Red_Baron:RB@0:1700000000@First");
+			HydraSays(mGame.Server, "chat client map_100 say 1002:Red_Baron:RB@0:1700000001@Second");
+			Assert.True(Until(delegate { return sector.MessageCount == before + 2; }), "the lines did not reach the chat");
+			Click(Get<TabControllerComponent.TabData[]>(chat.GetComponentInChildren<TabControllerComponent>(), "Tabs")[1].TabButton);
+			HydraSays(mGame.Server, "chat client map_100 say 1002:Red_Baron:RB@0:1700000002@Third");
+			Func<string, ChatRowController> row = text => Array.Find(VisibleRows(chat), r => r.Text.Contains(text));
+			Assert.True(Until(delegate { return row("Third") != null; }), "the new line is not shown");
+			float[] y = Array.ConvertAll(new[] { "First", "Second", "Third" }, t => row(t).transform.localPosition.y);
+			Assert.True(y[0] > y[1] && y[1] > y[2], "rows from the top: " + string.Join(" | ", Array.ConvertAll(VisibleRows(chat), r => r.Text)));
+		}
+
 		// The boot to the base view with the chat HUD up, in the home channels.
 		private ChatUIController BootToChat()
 		{

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Game.UIControllers.ChatDialog.Data;
 using UnityEngine;
 
@@ -41,8 +42,8 @@ namespace Game.UIControllers.ChatDialog.Components
 		/// <summary>The channel the tab is joined to; not valid while it is joined to none.</summary>
 		public ChatChannelInfo ChannelInfo { get { return mChannelInfo; } }
 
-		/// <summary>The lines of the tab, oldest first.</summary>
-		public IEnumerable<ChatMessageInfo> Messages { get { return mMessages; } }
+		/// <summary>The lines of the tab, newest first: the chat puts each one it reads above those before it.</summary>
+		public IEnumerable<ChatMessageInfo> Messages { get { return Enumerable.Reverse(mMessages); } }
 
 		public int MessageCount { get { return mMessages.Count; } }
 
