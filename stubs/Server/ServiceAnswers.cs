@@ -18,7 +18,9 @@ namespace Stubs.Server
 	/// that map of the sector).
 	/// {N-} in the answer is the message from its token N on, as received (with its spaces and commas); {N-|K} is the
 	/// K-th field (from 0) of it split at '|' ({N-:K} at ':'); {*service} is the answers of all the lines of a service
-	/// (one that only learned lines fill, say), joined with commas.
+	/// (one that only learned lines fill, say), joined with commas ({*:service}: with ':'), and {#service} their number;
+	/// "~K text" after the service takes only the lines whose key's field K (split at ':') holds the text, "=K text" those
+	/// whose field K is the text (letters in any case, '_' as a space).
 	/// A message with no line gets no answer.
 	/// An answer "&amp;key|answer" is not sent: the table learns the line "service|key|answer" (its placeholders put in now;
 	/// "{&amp;" in it stands for "{", a placeholder of the learned line), which goes ahead of the table's lines of as many
@@ -37,7 +39,7 @@ namespace Stubs.Server
 		private static readonly char[] TOKEN_SEPARATORS = new char[] { ' ', ',' };
 		private static readonly Regex TIME = new Regex(@"\{time(?:\+(\d+))?\}");
 		private static readonly Regex REST = new Regex(@"\{(\d+)-(?:([|:])(\d+))?\}");
-		private static readonly Regex ALL = new Regex(@"\{\*([^{}\s]+)\}");
+		private static readonly Regex ALL = new Regex(@"\{([*#])(:?)([^{}\s~=:]+)(?:([~=])(\d+) ([^{}]*))?\}");
 		private static readonly Regex VALUE = new Regex(@"\{=([^{}\s]+)\}");
 
 		private readonly List<Entry> mEntries = new List<Entry>();
@@ -172,11 +174,15 @@ namespace Stubs.Server
 				text = ALL.Replace(text, delegate(Match m)
 				{
 					List<string> all = new List<string>();
-					foreach (Entry entry in mEntries.FindAll(delegate(Entry e) { return e.Service == m.Groups[1].Value; }))
+					foreach (Entry entry in mEntries)
 					{
-						all.AddRange(entry.Answers);
+						if (entry.Service == m.Groups[3].Value && (!m.Groups[4].Success ||
+							entry.KeyHas(int.Parse(m.Groups[5].Value), m.Groups[6].Value, m.Groups[4].Value == "=")))
+						{
+							all.AddRange(entry.Answers);
+						}
 					}
-					return string.Join(",", all);
+					return m.Groups[1].Value == "#" ? all.Count.ToString() : string.Join(m.Groups[2].Length > 0 ? ":" : ",", all);
 				});
 				text = TIME.Replace(text, delegate(Match m)
 				{
@@ -229,6 +235,23 @@ namespace Stubs.Server
 					}
 				}
 				return true;
+			}
+
+			// whether field K of the key (split at ':') holds the text (whole: is it), letters in any case and '_' as a space
+			public bool KeyHas(int field, string text, bool whole)
+			{
+				string[] fields = string.Join(" ", Tokens).Split(':');
+				if (field >= fields.Length)
+				{
+					return false;
+				}
+				string key = Fold(fields[field]);
+				return whole ? key == Fold(text) : key.Contains(Fold(text));
+			}
+
+			private static string Fold(string text)
+			{
+				return text.Replace('_', ' ').ToLowerInvariant();
 			}
 		}
 	}

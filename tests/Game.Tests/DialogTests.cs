@@ -347,8 +347,9 @@ namespace Game.Tests
 
 		// Not in an alliance: the alliance dialog's create tab, as its validator does, refuses leading blanks and takes an
 		// emptied name for too short, asks nothing about it and keeps accept off; a valid name (one with a space too) and
-		// tag go to the alliance manager to be checked and, once available, accept sends the base's create command with
-		// them. The alliance made, the dialog shows it.
+		// tag go to the alliance manager to be checked: another alliance's (Iron Fleet, IRF) are taken and keep accept off;
+		// once they are available, accept sends the base's create command with them and the description typed. The
+		// alliance made, the dialog shows it, with its description.
 		[Fact]
 		public void AllianceCreateTabRefusesEmptyNameAndSendsValidOne()
 		{
@@ -383,12 +384,22 @@ namespace Game.Tests
 			Assert.True(mScene.WaitReceived("hydra", "alliance_manager alli mngr check_name " + Config.Inst.USER_ID + " Quasar Union"), mScene.Log);
 			Assert.True(mScene.Pump(delegate { return accept.ButtonEnabled; }), "the name with a space was not taken as available");
 			name.value = string.Empty;
+			name.Insert("Iron Fleet");
+			tag.value = string.Empty;
+			tag.Insert("IRF");
+			Assert.True(mScene.WaitReceived("hydra", "alliance_manager alli mngr check_tag " + Config.Inst.USER_ID + " IRF"), mScene.Log);
+			Assert.True(mScene.Pump(delegate { return "unavailable".Equals(Context.Root["alliancecreate.name.state"]) && "unavailable".Equals(Context.Root["alliancecreate.tag.state"]); }), "Iron Fleet and IRF were not taken");
+			Assert.False(accept.ButtonEnabled);
+			tag.value = string.Empty;
+			tag.Insert("NP");
+			name.value = string.Empty;
 			name.Insert(" Nebula Pact ");
 			Assert.True(mScene.WaitReceived("hydra", "alliance_manager alli mngr check_name " + Config.Inst.USER_ID + " Nebula Pact"), mScene.Log);
 			Assert.True(mScene.Pump(delegate { return accept.ButtonEnabled; }), "the checked name was not taken as available");
 			Assert.Equal("available", Context.Root["alliancecreate.name.state"]);
+			Get<UIInput>(create, "mDescription").Insert("Traders of the rim");
 			Click(accept);
-			Assert.True(mScene.WaitReceived("base", "alli base create Nebula Pact|NP|1|"), mScene.Log);
+			Assert.True(mScene.WaitReceived("base", "alli base create Nebula Pact|NP|1|Traders of the rim"), mScene.Log);
 
 			// the server's answer: the new alliance, led by the player; the dialog turns to its member tabs, at the overview,
 			// with the leader's requests tab
@@ -396,6 +407,7 @@ namespace Game.Tests
 			Assert.True(mScene.Pump(delegate { return dialog.mTabGroup.GetSelectedTab().mTabId == AllianceDialogController.TAB_OVERVIEW; }), "no overview");
 			Assert.Equal("Nebula Pact", Context.Root["instances.base.BaseAlliance.current.info.name"]);
 			Assert.Equal("NP", Context.Root["instances.base.BaseAlliance.current.info.tag"]);
+			Assert.Equal("Traders of the rim", Context.Root["instances.base.BaseAlliance.current.info.description"]);
 			Assert.False(dialog.mTabGroup.GetTabByString(AllianceDialogController.TAB_CREATE).gameObject.activeSelf);
 			Assert.True(dialog.mTabGroup.GetTabByString(AllianceDialogController.TAB_REQUESTS).gameObject.activeSelf);
 		}

@@ -25,6 +25,7 @@ using Game.UIControllers.StoreDialog.Components.Blueprints;
 using Game.UIControllers.StoreDialog.Components.Events;
 using Game.UIControllers.StoreDialog.Components.ResourcesProtection;
 using Game.UIControllers.TBar.Components;
+using Game.UIControllers.PlayerFeed;
 using Game.UIControllers.PlayerSettingsDialog.Components.Feed;
 using Game.UIControllers.WhatsNew;
 using Lib.Core.Process;
@@ -266,10 +267,11 @@ namespace Game.Tests
 		}
 
 		// Not in an alliance, the dialog opens at the join tab: the alliances of the home planet are listed (full ones left
-		// out), the private Dark Nebula among them. The name filter searches for what is typed (words and all), from two
-		// letters on: one letter leaves the search button off and asks nothing. The private alliance's row asks to join, and
-		// the player is told the request went out. Joining the public Star Wardens from its row brings the alliance's data,
-		// and the dialog turns to the member tabs at its overview.
+		// out), the private Dark Nebula among them. The name and tag filters search for what is typed (words and all), from
+		// two letters on: one letter leaves the search button off and asks nothing. A search finds the alliances whose name
+		// (or tag) holds the words, none for words that no alliance has. The private alliance's row asks to join, and the
+		// player is told the request went out. Joining the public Star Wardens from its row brings the alliance's data, and
+		// the dialog turns to the member tabs at its overview.
 		[Fact]
 		public void AllianceJoinTabSearchesAndJoinsAPublicAlliance()
 		{
@@ -291,6 +293,26 @@ namespace Game.Tests
 			MultiStateButton searchButton = Get<MultiStateButton>(join, "mSearchButton");
 			Assert.True(search.gameObject.activeSelf);
 			Assert.Equal(0, rows["0.valid"]);
+			search.Insert("Quiet Harbor");
+			Click(searchButton);
+			Assert.True(mScene.WaitReceived("base", "alli base find_name 0 1 Quiet Harbor"), mScene.Log);
+			Assert.True(mScene.Pump(delegate { return 0.Equals(Context.Root["alliancejoin.loading"]); }), "the search was not answered");
+			Assert.Equal(0, rows["0.valid"]);
+
+			// the private alliance found by its tag asks to join from its row
+			Click(filters.GetTabByString("search_tag").mSelected);
+			search.Insert("DN");
+			Click(searchButton);
+			Assert.True(mScene.WaitReceived("base", "alli base find_tag 0 1 DN"), mScene.Log);
+			Assert.True(mScene.Pump(delegate { return (int)rows["0.valid"] == 1; }), "no alliance found by tag");
+			Assert.Equal(new object[] { "Dark_Nebula", 0 }, new[] { rows["0.name"], rows["1.valid"] });
+			AllianceSearchRowController row = Array.Find(UnityEngine.Object.FindObjectsOfType<AllianceSearchRowController>(), r => r.name == "0000");
+			row.OnJoinButtonClick();
+			Assert.True(mScene.WaitReceived("base", "alli base ask 305"), mScene.Log);
+			ClosePopup(RootView.Inst.GetGenericPopupTag("ALLI_REQ_INVITE"), "ok");
+
+			mScene.Frames(15);
+			Click(filters.GetTabByString("search_name").mSelected);
 			search.Insert("S");
 			Assert.False(searchButton.ButtonEnabled);
 			join.SearchByNameOrTag();
@@ -299,13 +321,8 @@ namespace Game.Tests
 			Click(searchButton);
 			Assert.True(mScene.WaitReceived("base", "alli base find_name 0 1 Star W"), mScene.Log);
 			Assert.False(mScene.Received("base", "alli base find_name 0 1 S "), mScene.Log);
-			Assert.True(mScene.Pump(delegate { return (int)rows["1.valid"] == 1; }), "no alliances found by name");
-
-			AllianceSearchRowController[] found = UnityEngine.Object.FindObjectsOfType<AllianceSearchRowController>();
-			Array.Find(found, r => r.name == "0002").OnJoinButtonClick();
-			Assert.True(mScene.WaitReceived("base", "alli base ask 305"), mScene.Log);
-			ClosePopup(RootView.Inst.GetGenericPopupTag("ALLI_REQ_INVITE"), "ok");
-			AllianceSearchRowController row = Array.Find(found, r => r.name == "0000");
+			Assert.True(mScene.Pump(delegate { return (int)rows["0.valid"] == 1; }), "no alliance found by name");
+			Assert.Equal(new object[] { "Star_Wardens", 0 }, new[] { rows["0.name"], rows["1.valid"] });
 			row.OnJoinButtonClick();
 			Assert.True(mScene.WaitReceived("base", "alli base join 301"), mScene.Log);
 			TabContent overview = null;
@@ -418,18 +435,22 @@ namespace Game.Tests
 
 		// The leader of the alliance just created (the server's answer to creating it) opens the notices: the announcement
 		// and the notices are hers to change. A longer announcement goes out and comes back as the alliance's; a notice goes
-		// out in base64 with the time of the one it replaces and comes back as the alliance's notices. From the overview the
-		// edit dialog takes a new description and privacy at once; a one-letter name is too short and leaves the paid accept
-		// off, a longer one (and a new tag) is checked with the alliance manager, then the paid accept renames the alliance.
-		// The alliance manager's info on the alliance (its popup) has what she gave it, and its one member.
+		// out in base64 with the time of the one it replaces and comes back as the alliance's notices. The feed tab asks for
+		// the events before those the creation brought: there are none. From the overview the edit dialog shows the
+		// description given at the creation and takes a new one and privacy at once; the alliance's own tag is taken; a
+		// one-letter name is too short and leaves the paid accept off, a longer one (and a new tag) is checked with the
+		// alliance manager, then the paid accept renames the alliance, whose new name is taken from then on. The alliance
+		// manager's info on the alliance (its popup) has what she gave it, and its one member; its feed has nothing dated
+		// before its creation.
 		[Fact]
 		public void AllianceLeaderEditsNoticesAndTheAlliance()
 		{
 			AllianceScene();
-			RootView.Inst.BaseComms.SendAllianceCommand(AllianceMessage.AllianceClient2BaseCreate(AllianceMessage.AllianceDetails("StarGuard", "SG", true)));
+			RootView.Inst.BaseComms.SendAllianceCommand(AllianceMessage.AllianceClient2BaseCreate(AllianceMessage.AllianceDetails("StarGuard", "SG", true, "Guards of Stars")));
 			Assert.True(mScene.Pump(delegate { return RootView.Inst.AllianceControl.FullDataRecieved; }), mScene.Log);
 			mScene.CachePrefab("UIAssets/Prefabs/Alliance/Edit.prefab", EditPrefab());
 			mScene.CachePrefab("UIAssets/Prefabs/UI/Popups/AllianceInfoDialog.prefab", AllianceInfoPrefab());
+			mScene.CachePrefab("UIAssets/Prefabs/UI/Dialogs/PlayerSettings/PlayerFeedItem.prefab", FeedItemPrefab());
 
 			RootView.Inst.SpawnAllianceDialog(AllianceDialogController.TAB_NOTICES);
 			AllianceNoticesContent notices = null;
@@ -455,15 +476,19 @@ namespace Game.Tests
 
 			AllianceDialogController dialog = RootView.Inst.AllianceUI;
 			mScene.Frames(15);
+			Click(dialog.mTabGroup.GetTabByString(AllianceDialogController.TAB_FEED).mSelected);
+			Assert.True(mScene.WaitReceived("base", "alli base feed "), mScene.Log);
+			mScene.Frames(15);
 			Click(dialog.mTabGroup.GetTabByString(AllianceDialogController.TAB_OVERVIEW).mSelected);
 			TabContent overview = null;
-			Assert.True(mScene.Pump(delegate { overview = Find("OverviewTabContent"); return overview != null; }), "no overview");
+			Assert.True(mScene.Pump(delegate { overview = Find("OverviewTabContent"); return overview != null && overview.gameObject.activeInHierarchy; }), "no overview");
 			Click(overview.transform.Find("Edit").GetComponent<MultiStateButton>());
 			AllianceEditContent edit = null;
 			Assert.True(mScene.Pump(delegate { edit = UIManager.Inst.GetOpenDialogOfType<AllianceEditContent>(); return edit != null; }), "no edit dialog");
 			MultiStateButton accept = Get<MultiStateButton>(edit, "mAccept");
 			MultiStateButton acceptCost = Get<MultiStateButton>(edit, "mAcceptCost");
 			Assert.Equal("StarGuard", Get<UIInput>(edit, "mName").defaultText);
+			Assert.Equal("Guards of Stars", Get<UIInput>(edit, "mDescription").defaultText);
 			Get<UIInput>(edit, "mDescription").Insert("Guards of Hearth");
 			Click(Get<MultiStateButton>(edit, "mPublic"));
 			Assert.True(accept.ButtonEnabled);
@@ -472,53 +497,75 @@ namespace Game.Tests
 			Assert.True(mScene.Received("base", "alli base desc Guards of Hearth"), mScene.Log);
 			Assert.True(mScene.Pump(delegate { return (string)info["description"] == "Guards of Hearth" && 0.Equals(info["public"]); }), "the description and privacy did not take");
 
+			UIInput tag = Get<UIInput>(edit, "mTag");
+			tag.Insert("SG");
+			Assert.True(mScene.Pump(delegate { return "unavailable".Equals(Context.Root["allianceedit.tag.state"]); }), "the alliance's own tag was not taken");
+			tag.value = string.Empty;
 			UIInput name = Get<UIInput>(edit, "mName");
 			name.Insert("S");
 			Assert.Equal("short", Context.Root["allianceedit.name.state"]);
 			Assert.False(acceptCost.ButtonEnabled);
 			name.Insert("tar Guards");
-			Get<UIInput>(edit, "mTag").Insert("SGX");
+			tag.Insert("SGX");
 			Assert.True(mScene.WaitReceived("hydra", "alliance_manager alli mngr check_name " + Config.Inst.USER_ID + " Star Guards"), mScene.Log);
 			Assert.True(mScene.Pump(delegate { return acceptCost.gameObject.activeSelf && acceptCost.ButtonEnabled; }), "the name was not taken as available");
 			Click(acceptCost);
 			Assert.True(mScene.WaitReceived("base", "alli base name Star Guards:SGX"), mScene.Log);
 			Assert.True(mScene.Pump(delegate { return (string)info["name"] == "Star Guards" && (string)info["tag"] == "SGX"; }), "the alliance was not renamed");
+			name.value = string.Empty;
+			name.Insert("Star Guards");
+			Assert.True(mScene.Pump(delegate { return "unavailable".Equals(Context.Root["allianceedit.name.state"]); }), "the alliance's own name was not taken");
 
 			RootView.Inst.AddAllianceInfoPopup(RootView.Inst.AllianceControl.AllianceId, null);
 			AllianceInfoDialogController popup = null;
 			Assert.True(mScene.Pump(delegate { popup = UIManager.Inst.GetOpenDialogOfType<AllianceInfoDialogController>(); return popup != null && popup.transform.Find("Info").gameObject.activeSelf; }), "no info on the alliance");
 			Assert.Equal(new[] { "Star Guards", "1", "Guards of Hearth" }, new[] { Label(popup, "Name").text, Label(popup, "Members").text, Label(popup, "Description").text });
+			// (the answers since the feed's request came after its answer, on the same connection)
+			long created = long.Parse((string)Context.Root["instances.base.BaseAlliance.joinTime"]);
+			List<FeedItemPackage> feed = Get<List<FeedItemPackage>>(RootView.Inst.AllianceControl.FeedManager, "mPackages");
+			Assert.Contains(feed, f => f.Message == "Commander created the alliance StarGuard.");
+			Assert.All(feed, f => Assert.True(f.TimeStamp >= created, f.Message));
 		}
 
 		// Three alliances have invited the player (the base's invites): the invitations tab lists them with what the alliance
 		// manager says of each, marks the new ones viewed, and shows the one from an alliance that no longer exists as such.
-		// Refusing that one and accepting the Star Wardens' go to the base as the invites' commands; the accepted invite
-		// makes the player a Star Warden.
+		// A row's info popup shows its alliance's own description. Refusing Iron Fleet's and accepting the others go to the
+		// base as the invites' commands: the gone alliance's join is refused with a popup, and the private Dark Nebula's
+		// accepted invite makes the player one of its members.
 		[Fact]
 		public void AllianceInvitationsTabListsInvitesAndAnswersThem()
 		{
 			AllianceScene();
-			mScene.ServerSays("t 109 AllianceIncomingInvite", "s 109 alliance 301", "i 109 viewed 0", "t 111 AllianceIncomingInvite",
+			mScene.CachePrefab("UIAssets/Prefabs/UI/Popups/AllianceInfoDialog.prefab", AllianceInfoPrefab());
+			mScene.ServerSays("t 109 AllianceIncomingInvite", "s 109 alliance 305", "i 109 viewed 0", "t 111 AllianceIncomingInvite",
 				"s 111 alliance 302", "i 111 viewed 1", "t 112 AllianceIncomingInvite", "s 112 alliance 304", "i 112 viewed 0");
 			RootView.Inst.SpawnAllianceDialog(AllianceDialogController.TAB_INVITATIONS);
 			InviteRowController[] rows = null;
 			Assert.True(mScene.Pump(delegate { rows = UnityEngine.Object.FindObjectsOfType<InviteRowController>(); return rows.Length == 3; }), "no invites listed");
 			Context invites = Context.Root.Get("instances.base");
-			Assert.True(mScene.Pump(delegate { return (string)invites["111.info.name"] == "Iron_Fleet" && (int)invites["112.info.exists"] == 0; }), mScene.Log);
-			Assert.Equal("Star_Wardens", invites["109.info.name"]);
+			Assert.True(mScene.Pump(delegate { return (string)invites["111.info.name"] == "Iron_Fleet" && (string)invites["109.info.name"] == "Dark_Nebula" && (int)invites["112.info.exists"] == 0; }), mScene.Log);
 			Assert.Equal(1, invites["109.info.exists"]);
 			Assert.True(mScene.WaitReceived("base", "c 112 vw"), mScene.Log);
 			Assert.True(mScene.Received("base", "c 109 vw"));
 			Assert.False(mScene.Received("base", "c 111 vw"));
+			Assert.Equal("Miners of Ferrum", InviteInfo(Array.Find(rows, r => r.InviteId == "111")));
+			Assert.Equal("By invitation only", InviteInfo(Array.Find(rows, r => r.InviteId == "109")));
 
-			// (the rows are those the tab holds as the accept leaves it: the join that answers the accept closes the tab)
+			// (the rows are those the tab holds as the accepts leave it: the join that answers the last closes the tab)
 			List<InviteRowController> left = Get<List<InviteRowController>>(Find("InviteTabContent"), "mRows");
-			Array.Find(rows, r => r.InviteId == "112").OnRejectButtonClick();
-			Assert.True(mScene.WaitReceived("base", "c 112 c"), mScene.Log);
+			Array.Find(rows, r => r.InviteId == "111").OnRejectButtonClick();
+			Assert.True(mScene.WaitReceived("base", "c 111 c"), mScene.Log);
+			Array.Find(rows, r => r.InviteId == "112").OnAcceptButtonClick();
+			Assert.True(mScene.WaitReceived("base", "c 112 y"), mScene.Log);
+			ClosePopup(RootView.Inst.GetErrorPopupTag("ALLI_JOIN_FAILED"), "ok");
+			Assert.False(RootView.Inst.AllianceControl.IsInAlliance);
 			Array.Find(rows, r => r.InviteId == "109").OnAcceptButtonClick();
-			Assert.Equal(new[] { "111" }, left.ConvertAll(r => r.InviteId).ToArray());
+			Assert.Empty(left);
 			Assert.True(mScene.WaitReceived("base", "c 109 y"), mScene.Log);
-			Assert.True(mScene.Pump(delegate { return RootView.Inst.AllianceControl.AllianceId == "301" && RootView.Inst.AllianceControl.FullDataRecieved; }), "not in the alliance; " + mScene.Log);
+			Assert.True(mScene.Pump(delegate { return RootView.Inst.AllianceControl.AllianceId == "305" && RootView.Inst.AllianceControl.FullDataRecieved; }), "not in the alliance; " + mScene.Log);
+			List<AllianceMemberController> members = new List<AllianceMemberController>(RootView.Inst.AllianceControl.FindAllObjectsOf<AllianceMemberController>());
+			members.Sort();
+			Assert.Equal(new[] { "Umbra", "Commander" }, members.ConvertAll(m => (string)m.CurrentContext["name"]).ToArray());
 		}
 
 		// The leader of a new alliance has the requests tab open when two players ask to join (the alliance service sends
@@ -631,6 +678,19 @@ namespace Game.Tests
 			}), "no popup " + tag);
 			Click(pressed.Button);
 			Assert.True(mScene.Pump(delegate { return UIManager.Inst.GetDialogPackageWithTag(tag) == null; }), "the popup stayed");
+		}
+
+		// The info popup of an invite's row (its alliance's basic info, then the extra the alliance manager gives) shows the
+		// alliance's description; the player closes it.
+		private string InviteInfo(InviteRowController row)
+		{
+			row.OnInfoButtonClick();
+			AllianceInfoDialogController popup = null;
+			Assert.True(mScene.Pump(delegate { popup = UIManager.Inst.GetOpenDialogOfType<AllianceInfoDialogController>(); return popup != null && popup.transform.Find("Info").gameObject.activeSelf; }), "no info on the alliance");
+			string description = Label(popup, "Description").text;
+			popup.Close();
+			Assert.True(mScene.Pump(delegate { return UIManager.Inst.GetOpenDialogOfType<AllianceInfoDialogController>() == null; }), "the popup stayed");
+			return description;
 		}
 
 		private static UILabel Label(Component parent, string name)
