@@ -591,8 +591,8 @@ namespace Game.Tests
 
 			InvitationRequestRowController nova = Array.Find(rows, r => Label(r, "Name").text == "Nova");
 			Array.Find(rows, r => r != nova).OnAcceptButtonClick();
-			Assert.True(mScene.WaitReceived("base", "alli base invite 1004 Vex"), mScene.Log);
 			Assert.True(RootView.Inst.AllianceControl.HasUserInvitedPlayer("1004"));
+			Assert.True(mScene.WaitReceived("base", "alli base invite 1004 Vex"), mScene.Log);
 			nova.OnDeclineButtonClick();
 			Assert.True(mScene.WaitReceived("base", "alli base ignore 1003"), mScene.Log);
 			mScene.Frames(2);
