@@ -124,12 +124,16 @@ namespace Stubs.Server
 			List<string> added = new List<string>();
 			foreach (Entry entry in mEntries)
 			{
-				if (entry.Matches(service, tokens) && entry.Adds)
+				if (!entry.Matches(service, tokens))
+				{
+					continue;
+				}
+				if (entry.Adds)
 				{
 					added.AddRange(entry.Answers);
 				}
-				else if (entry.Matches(service, tokens) && (best == null || entry.Tokens.Length > best.Tokens.Length ||
-					(entry.Tokens.Length == best.Tokens.Length && best.Count < 0 && entry.Count >= 0)))
+				else if (best == null || entry.Tokens.Length > best.Tokens.Length ||
+					(entry.Tokens.Length == best.Tokens.Length && best.Count < 0 && entry.Count >= 0))
 				{
 					best = entry;
 				}
