@@ -213,8 +213,8 @@ namespace Game.Tests
 
 		// The selected ship's refit in the repair yard opens the ship factory on the server's refit instance of the ship:
 		// its hull's slots, and the researched items by kind (weapons, armor). The refit can't be ordered before the
-		// layout changes; a laser goes into a weapon slot, and the refit is ordered: the server puts the laser on the ship,
-		// and the factory works on it.
+		// layout changes; a laser goes into a weapon slot, and the refit is ordered: the factory works on the ship, and at
+		// the refit's end the server puts the laser on it.
 		[Fact]
 		public void ShipRefitEquipsALaserAndOrdersTheRefit()
 		{
@@ -259,18 +259,21 @@ namespace Game.Tests
 			ListedItems(factory).First(i => i.Id == "WEA_LASER_01").OnInputChanged(11);
 			Assert.True(Until(delegate { return mGame.Server.ReceivedMessages.Any(m => m.EndsWith(" e,BW_01,WEA_LASER_01")); }), mGame.Log);
 			Assert.True(Until(delegate { return refit.ButtonEnabled; }), "the refit can't be ordered");
+			// the refit's minute passes in three seconds
+			mGame.Server.Options.AnswerDelayScale = 1.0 / 20;
 			Click(refit);
 			string edit = mGame.Server.ReceivedMessages.First(m => m.EndsWith(" e,BW_01,WEA_LASER_01")).Split(' ')[2];
 			Assert.True(Until(delegate { return mGame.Server.ReceivedMessages.Contains("base: c " + edit + " y,0"); }), mGame.Log);
 			Assert.Null(UIManager.Inst.GetOpenDialogOfType<ShipFactoryDialogController>());
 
-			// the server refits the ship: the laser in its slot, and the factory at work on the ship
+			// the factory at work on the ship, which has its laser at the refit's end
 			BaseShipController rancor = RootView.Inst.BaseControl.FindObj<BaseShipController>("310");
+			ModuleController shipFactory = (ModuleController)RootView.Inst.BaseControl.FindObj("101");
+			Assert.True(Until(delegate { return shipFactory.GetCurrentStateTag() == "conship"; }), mGame.Log);
+			Assert.Equal("310", shipFactory.CurrentContext["constructingId"]);
+			Assert.False(rancor.GetShipEquipment().ContainsKey("BW_01"), "the laser before the refit's end");
 			Assert.True(Until(delegate { return rancor.GetShipEquipment().ContainsKey("BW_01"); }), mGame.Log);
 			Assert.Equal("WEA_LASER_01", rancor.GetShipEquipment()["BW_01"].CurrentContext["type.type"]);
-			ModuleController shipFactory = (ModuleController)RootView.Inst.BaseControl.FindObj("101");
-			Assert.Equal("conship", shipFactory.GetCurrentStateTag());
-			Assert.Equal("310", shipFactory.CurrentContext["constructingId"]);
 		}
 
 		// the Rancor's slot layout in the ship factory, and its slots' prefabs
@@ -698,7 +701,7 @@ namespace Game.Tests
 			return root;
 		}
 
-		// The fleet launched from the yard, opened there again, is recalled: it docks, and, docked, it may launch again. Its
+		// A fleet out on the map (Fleet1), opened in the yard, is recalled: it docks, and, docked, it launches again. Vega's
 		// Naginata, which carries more than its hull's mass limit, is refit all the same: the ship factory opens on its slots.
 		[Fact]
 		public void TheYardRecallsAFleetOutAndRefitsAShipOverItsMass()
@@ -710,23 +713,22 @@ namespace Game.Tests
 			mGame.BootToBase();
 			// the server's ten seconds of docking pass in one
 			mGame.Server.Options.AnswerDelayScale = 0.1;
-			BaseFleetController vega = RootView.Inst.BaseControl.FindObj<BaseFleetController>("200");
-			FleetManagerControllerV2 dialog = null;
-			foreach (string state in new[] { "ready", "deployed" })
-			{
-				RootView.Inst.SpawnRepairYardAtFleetRoot("200");
-				dialog = OpenDialog<FleetManagerControllerV2>(null);
-				FleetDetailsPanelV2 status = dialog.mFleetDetailsPanel.mFleetStatus;
-				MultiStateButton button = state == "ready" ? status.mLaunchButton : status.mRecallButton;
-				Assert.True(Until(delegate { return dialog.mFleetDetailsPanel.mContextPath.Path == "instances.base.200" && button.gameObject.activeInHierarchy && button.ButtonEnabled; }), "no button in the " + state + " panel");
-				Click(button);
-				Assert.True(Until(delegate { return vega.GetState() != state; }), mGame.Log);
-			}
-			Assert.Equal("docking", vega.GetState());
-			Assert.Contains("base: c 200 rc", mGame.Server.ReceivedMessages);
-			FleetDetailsPanelV2 docked = dialog.mFleetDetailsPanel.mFleetStatus;
-			Assert.True(Until(delegate { return vega.GetState() == "ready" && docked.mReadyPanel.activeSelf && docked.mLaunchButton.ButtonEnabled; }), "the docked fleet can't launch: " + vega.GetState());
+			BaseFleetController fleet = RootView.Inst.BaseControl.FindObj<BaseFleetController>("108");
+			RootView.Inst.SpawnRepairYardAtFleetRoot("108");
+			FleetManagerControllerV2 dialog = OpenDialog<FleetManagerControllerV2>(null);
+			FleetDetailsPanelV2 status = dialog.mFleetDetailsPanel.mFleetStatus;
+			Assert.True(Until(delegate { return dialog.mFleetDetailsPanel.mContextPath.Path == "instances.base.108" && status.mRecallButton.gameObject.activeInHierarchy && status.mRecallButton.ButtonEnabled; }), "no recall");
+			Click(status.mRecallButton);
+			Assert.True(Until(delegate { return fleet.GetState() == "docking"; }), mGame.Log);
+			Assert.Contains("base: c 108 rc", mGame.Server.ReceivedMessages);
+			Assert.True(Until(delegate { return fleet.GetState() == "ready" && status.mReadyPanel.activeSelf && status.mLaunchButton.ButtonEnabled; }), "the docked fleet can't launch: " + fleet.GetState());
+			Click(status.mLaunchButton);
+			Assert.True(Until(delegate { return fleet.GetState() == "deployed"; }), mGame.Log);
+			Assert.Contains("base: ry lf,108", mGame.Server.ReceivedMessages);
 
+			RootView.Inst.SpawnRepairYardAtFleetRoot("200");
+			dialog = OpenDialog<FleetManagerControllerV2>(null);
+			Assert.True(Until(delegate { return dialog.mFleetDetailsPanel.mContextPath.Path == "instances.base.200"; }), "the fleet shown: " + dialog.mFleetDetailsPanel.mContextPath.Path);
 			Frames(15);
 			Click(dialog.mFleetDetailsPanel.mSlots[1].mSelected);
 			ShipDetailsPanel ship = dialog.mFleetDetailsPanel.mShipStatus;

@@ -1,4 +1,5 @@
 using System;
+using Game.Controllers;
 using Game.Controllers.Base;
 using Game.Entity;
 using Game.UIControllers.CancelProcessConfirmationDialog;
@@ -86,9 +87,9 @@ namespace Game.Tests
 		// The context menu's manage on the turret asks the server to edit it; the edit instance it sends opens the manage
 		// dialog with the turret's two weapon slots and the module components, by category. The second laser is not built
 		// yet: equipping it does nothing. The first goes into the slot the player picked; the server equips it there, and
-		// the build, enabled by the change, refits the turret: the server puts the laser in the turret's slot, and the
-		// turret works on it; that work done, the turret managed again shows the laser in its slot. A laser in its other
-		// slot, ordered instantly: the turret has it at once, its work over.
+		// the build, enabled by the change, refits the turret: the turret works on it, and at the refit's end the server puts
+		// the laser in the turret's slot; that work done, the turret managed again shows the laser in its slot. A laser in
+		// its other slot, ordered instantly: the turret has it at once, its work over.
 		[Fact]
 		public void ManageModuleDialogEquipsTheTurret()
 		{
@@ -119,16 +120,19 @@ namespace Game.Tests
 			Assert.Null(slots[0].Occupied);
 			Assert.True(Until(delegate { return build.ButtonEnabled; }, WAIT), "the build is not enabled");
 
+			// the refit's minute passes in three seconds
+			mGame.Server.Options.AnswerDelayScale = 1.0 / 20;
 			Click(build);
 			Assert.True(Until(delegate { return Received("base: c " + edit.Id + " y,0"); }, WAIT), mGame.Log);
 			Assert.Null(UIManager.Inst.GetOpenDialogOfType<ManageModuleV2Controller>());
 			ModuleController turret = (ModuleController)view.Controller.FindObj("135");
+			Assert.True(Until(delegate { return turret.GetCurrentStateTag() == "concomp"; }, WAIT), mGame.Log);
+			Assert.Null(turret.GetComponentInSlot("DC_01"));
 			Assert.True(Until(delegate { return turret.GetComponentInSlot("DC_01") != null; }, WAIT), mGame.Log);
 			string laser;
 			turret.GetComponentInSlot("DC_01").CurrentContext.TryGetValue("type.type", out laser);
 			Assert.Equal("MOD_WEA_LASER_01", laser);
 			Assert.Null(turret.GetComponentInSlot("DC_00"));
-			Assert.Equal("concomp", turret.GetCurrentStateTag());
 
 			// the refit's minute passes: the process ends in the model, the turret keeps the laser
 			FrameLoop.RunFrame(60f);
@@ -146,7 +150,7 @@ namespace Game.Tests
 		}
 
 		// The server's need-repair event ("v -1 r") has the base ask for its repair ("rs"): the store's answer opens the base
-		// repair dialog, with the instant repair's cost.
+		// repair dialog, with the instant repair's cost. Its instant repair, bought from the store, repairs the base.
 		[Fact]
 		public void TheServersNeedRepairEventOpensTheBaseRepairDialog()
 		{
@@ -156,6 +160,10 @@ namespace Game.Tests
 			Assert.True(Until(delegate { return Popup("BASE_DAMAGED") != null; }, WAIT), mGame.Log);
 			Assert.True(Received("base: rs"));
 			Assert.Equal(40, Lib.Engine.GameData.Context.Root["dialog.repairAll.cost"]);
+			Assert.Equal(BaseController.BaseState.Damaged, RootView.Inst.BaseControl.CurrentBaseState);
+			PopupButton(Popup("BASE_DAMAGED"), RootView.ID_INSTANT);
+			Assert.True(Until(delegate { return RootView.Inst.BaseControl.CurrentBaseState == BaseController.BaseState.Normal; }, WAIT), mGame.Log);
+			Assert.True(Received("base: c 107 p,-1"));
 		}
 
 		// The context menu's upgrade: the lab is at its highest level, its dialog says so and offers no upgrade; the ore
@@ -222,8 +230,8 @@ namespace Game.Tests
 		// The context menu's cancel on a module at work asks first. The lab researches (as the research dialog starts it),
 		// the ore mine upgrades (as the upgrade dialog starts it): no keeps the research; yes cancels it, with the full
 		// refund while its minute lasts, and its end never comes. A minute later, the upgrade's cancel says there is no
-		// refund any more. The turret's refit (its edit instance's build) is cancelled as the server asks: confirmed, it ends.
-		// So is the ship factory's build of a Rancor, whose ship is never made.
+		// refund any more. The turret's refit (its edit instance's build) is cancelled as the server asks: confirmed, it ends,
+		// and the laser it was to fit never comes. So is the ship factory's build of a Rancor, whose ship is never made.
 		[Fact]
 		public void CancelProcessDialogCancelsTheResearchAndTheUpgrade()
 		{
@@ -261,16 +269,25 @@ namespace Game.Tests
 			Assert.True(Until(delegate { return mine.GetCurrentStateTag() == "idle"; }, WAIT), mGame.Log);
 			Assert.Contains("base: c 134 c,upgrade", mGame.Server.ReceivedMessages);
 
+			// the refit's minute passes in three seconds
+			mGame.Server.Options.AnswerDelayScale = 1.0 / 20;
 			ModuleController turret = (ModuleController)view.Controller.FindObj("135");
 			turret.EditModule();
-			Assert.True(Until(delegate { return view.Controller.FindFirstObj<EditModuleController>() != null; }, WAIT), mGame.Log);
-			view.Controller.FindFirstObj<EditModuleController>().RefitModule(false);
+			EditModuleController edit = null;
+			Assert.True(Until(delegate { edit = view.Controller.FindFirstObj<EditModuleController>(); return edit != null; }, WAIT), mGame.Log);
+			RootView.Inst.BaseComms.Equip(edit.Id, "DC_01", "MOD_WEA_LASER_01");
+			Assert.True(Until(delegate { return edit.GetComponentInSlot("DC_01") != null; }, WAIT), mGame.Log);
+			edit.RefitModule(false);
 			Assert.True(Until(delegate { return turret.GetCurrentStateTag() == "concomp"; }, WAIT), mGame.Log);
 			view.OnContextMenuClick(turret, ContextMenuController.ContextButton.Cancel);
 			GenericPopupDialogController confirm = NextPopup(dialog);
 			PopupButton(confirm, "yes");
 			Assert.True(Until(delegate { return turret.GetCurrentStateTag() == "idle"; }, WAIT), mGame.Log);
 			Assert.Contains("base: c 135 c,concomp", mGame.Server.ReceivedMessages);
+			// past the refit's end
+			Frames(120);
+			Assert.Null(turret.GetComponentInSlot("DC_01"));
+			mGame.Server.Options.AnswerDelayScale = 1.0 / 600;
 
 			ModuleController factory = (ModuleController)view.Controller.FindObj("101");
 			RootView.Inst.BaseComms.EditInst("101", "300");

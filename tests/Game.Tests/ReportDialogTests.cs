@@ -280,7 +280,7 @@ namespace Game.Tests
 		// player's own row ("pl" query of the home planet's "lbrd"), then the board's top and the page of rows around
 		// the player ("all"). The sector tab asks the home sector's board. Locate on an empty row does nothing; on a
 		// player's row it finds that player's base, closes the board, and the view goes there. Nova's base, on no map the
-		// maps show, can't be reached: the view stays, and a popup says so.
+		// maps show, can't be reached: the view stays, and a popup says so. The player's own row finds the player's base.
 		[Fact]
 		public void LeaderboardShowsThePlayersRowAndTheBoardsAndLocatesAPlayer()
 		{
@@ -325,6 +325,17 @@ namespace Game.Tests
 			Assert.Contains("base: lb 1003", mGame.Server.ReceivedMessages);
 			Assert.Same(view, RootView.Inst.CurrentView);
 			Assert.True(Vector2.Distance(view.ScrollCamera.CurrentGamePos, new Vector2(700, 200)) < 1f, "the view is at " + view.ScrollCamera.CurrentGamePos);
+
+			// the player's own row finds the player's base
+			BootedGame.Popup("LOCATE_FAILED").Close();
+			RootView.Inst.OpenLeaderboard();
+			board = OpenDialog<LeaderboardController>(board);
+			rows = board.transform.Find("Planet/Page").GetComponentsInChildren<LeaderboardRowController>();
+			Assert.True(Until(delegate { return "Commander".Equals(rows[1].CurrentContext["name"]); }), mGame.Log);
+			rows[1].OnLocateButtonClick();
+			Assert.True(Until(delegate { return Vector2.Distance(view.ScrollCamera.CurrentGamePos, new Vector2(400, 300)) < 1f; }), "the view is at " + view.ScrollCamera.CurrentGamePos);
+			Assert.Contains("base: lb 2002", mGame.Server.ReceivedMessages);
+			Assert.Null(BootedGame.Popup("LOCATE_FAILED"));
 		}
 
 		// BattleReportDialog.prefab: the replay and locate buttons, each side's details (a table of rows with a unit's

@@ -196,7 +196,9 @@ namespace Game.Tests
 
 		// The connect joins the player to the chat channels of its home sector and planet, and RootView brings up the chat
 		// HUD with the base: a line another player says on the sector channel shows on that channel's tab, not on the group
-		// tab that is open. On the planet tab the player's own line goes out on that channel and comes back there.
+		// tab that is open. On the planet tab the player's own line goes out on that channel and comes back there. A line's
+		// link opens its map: Ferrum, a planet of the home sector (its planets listed as its join ends; the join of the
+		// sector behind the warp gate, waiting for that sector's list, released), and that sector.
 		[Fact]
 		public void ChatHudJoinsTheHomeChannelsAndShowsTheirLines()
 		{
@@ -224,6 +226,15 @@ namespace Game.Tests
 			Assert.True(Until(delegate { return Array.Exists(VisibleRows(chat), r => r.Text.Contains("Hello Hearth")); }), "the line did not come back; " + mGame.Log);
 			Assert.Contains("base: chat base map_101 Hello Hearth", mGame.Server.ReceivedMessages);
 			Assert.Contains("Commander-" + Config.Inst.USER_ID, Array.Find(VisibleRows(chat), r => r.Text.Contains("Hello Hearth")).Text);
+
+			Assert.True(Until(delegate { return mGame.Count("sector: 200 x") > 0; }), "the join of 200 held; " + mGame.Log);
+			HydraSays(mGame.Server, "chat client map_101 say 1002:Red_Baron:RB@0:1700000001@Ferrum at 102,500,300");
+			Assert.True(Until(delegate { return Array.Exists(VisibleRows(chat), r => r.Text.Contains("Ferrum at")); }), "the line did not reach the chat");
+			Click(Array.Find(VisibleRows(chat), r => r.Text.Contains("Ferrum at")));
+			Assert.True(Until(delegate { return RootView.Inst.CurrentView is PlanetView && ((PlanetView)RootView.Inst.CurrentView).MapId == 102 && !RootView.Inst.LoadingScreen.IsEnabled; }), "no Ferrum; " + mGame.Log);
+			Click(tabs[1].TabButton);
+			Click(Array.Find(VisibleRows(chat), r => r.Text.Contains("Meet at")));
+			Assert.True(Until(delegate { return RootView.Inst.CurrentView is SectorView && ((SectorView)RootView.Inst.CurrentView).MapId == 200 && !RootView.Inst.LoadingScreen.IsEnabled; }), "no sector 200; " + mGame.Log);
 		}
 
 		// The chat's other channels: joining an alliance joins its channel, where the player's line comes back, under the name
