@@ -96,7 +96,7 @@ namespace Game.Tests
 
 			Tap(planet, new Vector2(420, 320));
 			Assert.Equal("108", FleetManager.Inst.CurrentSelectedFleet.Id);
-			Assert.Equal(new[] { "Info", "Manage_Fleet", "Recall", "Escort" }, Buttons(menu));
+			Assert.Equal(new[] { "Info", "Manage_Docked_Fleet", "Recall", "Escort" }, Buttons(menu));
 			Tap(planet, new Vector2(600, 450));
 			Click(MenuButton(menu, "Move"));
 			Assert.True(Until(delegate { return Sent("101 c 101004 m,") != null; }), mGame.Server.ReceivedMessages.Length + " messages");
@@ -164,7 +164,7 @@ namespace Game.Tests
 			Click(Array.Find(buttons, b => b.Button.name == "101005").Button);
 			Assert.False(select.Visible);
 			Assert.Equal("101005", RootView.Inst.ContextMenu.CurrentContextTarget().Id);
-			Assert.Equal(new[] { "Info", "Attack" }, Buttons(RootView.Inst.ContextMenu));
+			Assert.Equal(new[] { "Info", "Attack", "Alliance" }, Buttons(RootView.Inst.ContextMenu));
 		}
 
 		// Each of the player's fleets on the map gets its effects overlay (other players' and Vega fleets none). The
@@ -213,7 +213,7 @@ namespace Game.Tests
 			Tap(planet, new Vector2(420, 320));
 
 			Tap(planet, new Vector2(432, 312));
-			Assert.Equal(new[] { "Info", "Attack" }, Buttons(menu));
+			Assert.Equal(new[] { "Info", "Attack", "Alliance" }, Buttons(menu));
 			Click(MenuButton(menu, "Attack"));
 			Assert.True(Until(delegate { return UIManager.Inst.GetOpenDialogOfType<GenericPopupDialogController>() != null; }), "no warning");
 			Assert.True(UIManager.Inst.DialogPackageWithTagExists(RootView.Inst.GetGenericPopupTag("atkvf")));
@@ -237,7 +237,8 @@ namespace Game.Tests
 		// it idles to where the space's Move sends it, and its action node dropped on the Vega fleet attacks it from there.
 		// Leaving the planet (the view's Leave_Planet, as a right click off the planet calls it) it warps out; the warp over,
 		// it is off the planet and on the sector by the home planet. Ferrum's Enter takes it to Ferrum's map, whose join lists
-		// it by the player's base, and its Recall (the view's, for the fleet selected) calls it home from there.
+		// it by the player's base, and the Recall of the player's base's menu on the home planet (the view's, for the fleet
+		// selected) calls it home from there.
 		[Fact]
 		public void AnyOfThePlayersFleetsTakesTheMapsCommands()
 		{
@@ -274,7 +275,11 @@ namespace Game.Tests
 			Click(MenuButton(menu, "Enter"));
 			Assert.True(Until(delegate { return proxy.BaseFleet.MetaId == 102 && proxy.MetaFleet != null && proxy.MetaFleet.MapId == 102; }), "not on Ferrum: " + mGame.Log);
 			Assert.Equal(new Vector2(400, 300), proxy.MetaFleet.Pos);
-			sector.OnContextMenuClick(null, ContextMenuController.ContextButton.Recall);
+			Press("Planet");
+			planet = OpenedPlanet();
+			Tap(planet, new Vector2(400, 300));
+			Assert.Equal("101001", menu.CurrentContextTarget().Id);
+			Click(MenuButton(menu, "Recall"));
 			Assert.True(Until(delegate { return proxy.MetaFleet == null && proxy.BaseFleet.MetaId == 0; }), "not recalled: " + mGame.Log);
 			Assert.NotNull(Sent("102 c 101007 rc"));
 		}
@@ -318,12 +323,89 @@ namespace Game.Tests
 			Tap(planet, new Vector2(420, 320));
 			Tap(planet, new Vector2(700, 200));
 			Assert.Equal("101002", menu.CurrentContextTarget().Id);
-			Assert.Equal(new[] { "Info", "Attack" }, Buttons(menu));
+			Assert.Equal(new[] { "Info", "Attack", "Alliance" }, Buttons(menu));
 			Click(MenuButton(menu, "Info"));
 			string[] rows = null;
 			Assert.True(Until(delegate { rows = Array.ConvertAll(menu.PanelInfo.GetComponentsInChildren<UILabel>(), l => l.text); return menu.InfoPanel.IsOpen && rows.SequenceEqual(new[] { "Ore: 1500", "Rads: 200", "Zyn: 40" }); }), "rows: " + string.Join(" | ", rows));
 			Click(MenuButton(menu, "Attack"));
 			Assert.True(Until(delegate { return Sent("101 c 101004 a,101002,f") != null; }), "no attack: " + mGame.Log);
+		}
+
+		// The player's fleet's Manage on the map brings the base view back, with the repair yard opened at the fleet.
+		[Fact]
+		public void TheFleetsManageOpensTheRepairYardAtIt()
+		{
+			ContextMenuController menu = MapWithMenu();
+			Click(MenuButton(menu, "Manage_Docked_Fleet"));
+			Assert.True(Until(delegate { return BaseViewUp() && UIManager.Inst.GetDialogPackageWithTag("Repair Yard") != null; }), "no repair yard: " + mGame.Log);
+		}
+
+		// A fleet's Info opens the panel with its health and cargo: the player's fleet's, and (the panel kept open) those of
+		// another player's fleet and of the Vega fleet, as the server gives them.
+		[Fact]
+		public void AFleetsInfoShowsItsHealthAndCargo()
+		{
+			ContextMenuController menu = MapWithMenu();
+			PlanetView planet = (PlanetView)RootView.Inst.CurrentView;
+			Click(MenuButton(menu, "Info"));
+			AssertInfoRows(menu, "Health: 100%", "Cargo: 0/100");
+			Tap(planet, new Vector2(432, 312));
+			AssertInfoRows(menu, "Health: 100%", "Cargo: 0/100");
+			Tap(planet, new Vector2(408, 332));
+			Assert.Equal("101006", menu.CurrentContextTarget().Id);
+			AssertInfoRows(menu, "Health: 100%", "Cargo: 0/0");
+		}
+
+		// The asteroid's Move sends the player's fleet to the asteroid. A bookmark the player puts on the map (the open
+		// space's Add_Bookmark) offers Move and Dispose_Bookmark, which deletes it.
+		[Fact]
+		public void TheAsteroidsMoveAndABookmarksDispose()
+		{
+			ContextMenuController menu = MapWithMenu();
+			PlanetView planet = (PlanetView)RootView.Inst.CurrentView;
+			Tap(planet, new Vector2(250, 450));
+			Click(MenuButton(menu, "Move"));
+			Assert.True(Until(delegate { return Sent("101 c 101004 m,250,450,101") != null; }), "no move: " + mGame.Log);
+
+			Tap(planet, new Vector2(600, 450));
+			Click(MenuButton(menu, "Add_Bookmark"));
+			global::Game.Controllers.Base.BookmarkController bookmark = null;
+			Assert.True(Until(delegate { bookmark = RootView.Inst.BaseControl.FindFirstObj<global::Game.Controllers.Base.BookmarkController>(); return bookmark != null && bookmark.MapId == 101; }), "no bookmark: " + mGame.Log);
+			// the map shows the bookmark when it is opened again
+			Press("Sector");
+			Assert.True(Until(delegate { return RootView.Inst.CurrentView is SectorView && !RootView.Inst.LoadingScreen.IsEnabled; }), "no sector map");
+			Press("Planet");
+			planet = OpenedPlanet();
+			Assert.True(Until(delegate { return planet.GetEntityFromController(bookmark) != null; }), "the map shows no bookmark");
+			Tap(planet, bookmark.Pos);
+			Assert.Equal(new[] { "Move", "Dispose_Bookmark" }, Buttons(menu));
+			Click(MenuButton(menu, "Dispose_Bookmark"));
+			Assert.True(Until(delegate { return mGame.Count("base: c " + bookmark.Id + " r") == 1; }), "no delete: " + mGame.Log);
+			Assert.Null(RootView.Inst.BaseControl.FindFirstObj<global::Game.Controllers.Base.BookmarkController>());
+		}
+
+		// The player's fleet's action node dropped on the player's own base takes the base's primary action: the fleet is
+		// recalled.
+		[Fact]
+		public void TheFleetsActionNodeDroppedOnItsBaseRecallsIt()
+		{
+			Resources.AddAsset("UIAssets/Prefabs/UI/MetaHUD/MetaActionNode.prefab", ActionNodePrefab());
+			MapWithMenu();
+			PlanetView planet = (PlanetView)RootView.Inst.CurrentView;
+			Assert.True(Until(delegate { return Get<MetaActionNode>(planet, "mShipActionNode") != null; }), "no action node");
+			Drag(planet, new Vector2(420, 320), new Vector2(402, 302));
+			Assert.True(Until(delegate { return Sent("101 c 101004 rc") != null; }), "no recall: " + mGame.Log);
+			Assert.Null(Sent("101 c 101004 m,"));
+		}
+
+		// Red Baron's base offers Alliance, which shows his alliance.
+		[Fact]
+		public void AnotherPlayersBaseShowsHisAlliance()
+		{
+			ContextMenuController menu = MapWithMenu();
+			Tap((PlanetView)RootView.Inst.CurrentView, new Vector2(700, 200));
+			Click(MenuButton(menu, "Alliance"));
+			Assert.True(Until(delegate { return UIManager.Inst.GetDialogPackageWithTag("AllianceInfoPopup") != null; }), "no alliance info");
 		}
 
 		// The player's fleet's Escort, then a tap on the player's other fleet, sends the fleet to escort that one; once the
@@ -344,7 +426,7 @@ namespace Game.Tests
 			Click(MenuButton(menu, "Disband_Escort"));
 			Assert.True(Until(delegate { return Sent("101 c 101007 de") != null; }), "no disband: " + mGame.Log);
 			Tap(planet, new Vector2(420, 320));
-			Assert.True(Until(delegate { return Buttons(menu).SequenceEqual(new[] { "Info", "Manage_Fleet", "Recall", "Escort" }); }), "escorting still: " + string.Join(",", Buttons(menu)));
+			Assert.True(Until(delegate { return Buttons(menu).SequenceEqual(new[] { "Info", "Manage_Docked_Fleet", "Recall", "Escort" }); }), "escorting still: " + string.Join(",", Buttons(menu)));
 		}
 
 		// ---- the start: booted to the base view, What's new closed, the HUD's view buttons ----
@@ -360,6 +442,18 @@ namespace Game.Tests
 			BootToHud();
 			Press("Planet");
 			return OpenedPlanet();
+		}
+
+		// The home planet with the context menu, the player's fleet 101004 selected by a tap (its menu open).
+		private ContextMenuController MapWithMenu()
+		{
+			ContextMenuPrefab(mGame.Prefabs);
+			PlanetView planet = BootToPlanet();
+			ContextMenuController menu = null;
+			Assert.True(Until(delegate { menu = RootView.Inst.ContextMenu; return menu != null; }), "no context menu");
+			Tap(planet, new Vector2(420, 320));
+			Assert.Equal("108", FleetManager.Inst.CurrentSelectedFleet.Id);
+			return menu;
 		}
 
 		// a click on one of the HUD's view buttons (Base, Planet, Sector)
@@ -462,6 +556,13 @@ namespace Game.Tests
 				}
 			}
 			throw new InvalidOperationException("no " + type + " in " + string.Join(",", Buttons(menu)));
+		}
+
+		// the menu's info panel, open, with these rows
+		private static void AssertInfoRows(ContextMenuController menu, params string[] expected)
+		{
+			string[] rows = null;
+			Assert.True(Until(delegate { rows = Array.ConvertAll(menu.PanelInfo.GetComponentsInChildren<UILabel>(), l => l.text); return menu.InfoPanel.IsOpen && rows.SequenceEqual(expected); }), "rows: " + string.Join(" | ", rows));
 		}
 
 		// the map's objects in the order the server sent them, each with the entity drawn for it (when it has its display

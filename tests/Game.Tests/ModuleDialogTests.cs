@@ -8,6 +8,7 @@ using Game.UIControllers.Common.MultiStateButton;
 using Game.UIControllers.Common.Tab;
 using Game.UIControllers.Common.TBar;
 using Game.UIControllers.ContextMenu;
+using Game.UIControllers.ContextMenu.Components;
 using Game.UIControllers.ManageModuleDialog;
 using Game.UIControllers.ManageModuleDialog.Components;
 using Game.UIControllers.RecycleModuleDialog;
@@ -160,11 +161,13 @@ namespace Game.Tests
 
 		// The context menu's upgrade: the lab is at its highest level, its dialog says so and offers no upgrade; the ore
 		// mine's dialog offers the next level, and its upgrade button sends the upgrade, which the server starts. The
-		// context menu's instant finishes it: the mine is at level 2 at once. The other mine's instant upgrade ends at once.
+		// Instant of the mine's context menu (a tap on the mine) finishes it: the mine is at level 2 at once. The other
+		// mine's instant upgrade ends at once.
 		[Fact]
 		public void UpgradeModuleDialogUpgradesTheOreMine()
 		{
 			UpgradePrefab();
+			ContextMenuPrefab(mGame.Prefabs);
 			BaseView view = mGame.BootToBase(WAIT);
 
 			view.OnContextMenuClick(view.Controller.FindObj("103"), ContextMenuController.ContextButton.Upgrade);
@@ -183,7 +186,7 @@ namespace Game.Tests
 			Assert.Contains("base: c 134 u", mGame.Server.ReceivedMessages);
 			Assert.Null(UIManager.Inst.GetOpenDialogOfType<UpgradeModuleController>());
 
-			view.OnContextMenuClick(mine, ContextMenuController.ContextButton.Instant);
+			MenuClick(view, mine, ContextMenuController.ContextButton.Instant);
 			Assert.True(Until(delegate { return mine.GetCurrentStateTag() == "idle" && 2.Equals(mine.CurrentContext["type.level"]); }, WAIT), mGame.Log);
 			ModuleController other = (ModuleController)view.Controller.FindObj("136");
 			view.OnContextMenuClick(other, ContextMenuController.ContextButton.Upgrade);
@@ -219,30 +222,32 @@ namespace Game.Tests
 			Assert.Null(view.Controller.FindObj("102"));
 		}
 
-		// The context menu's cancel on a module at work asks first. The lab researches (as the research dialog starts it),
-		// the ore mine upgrades (as the upgrade dialog starts it): no keeps the research; yes cancels it, with the full
-		// refund while its minute lasts, and its end never comes. A minute later, the upgrade's cancel says there is no
-		// refund any more. The turret's refit (its edit instance's build) is cancelled as the server asks: confirmed, it ends.
-		// So is the ship factory's build of a Rancor, whose ship is never made.
+		// The Cancel of a working module's context menu (opened by a tap on the module; before its work starts where the
+		// server's time passes fast) asks first. The lab researches (as the research dialog starts it): no keeps the research;
+		// yes cancels it, with the full refund while its minute lasts, and its end never comes. The ore mine upgrades (as the
+		// upgrade dialog starts it): a minute later, its cancel says there is no refund any more. The turret's refit (its edit
+		// instance's build) is cancelled as the server asks: confirmed, it ends. So is the ship factory's build of a Rancor,
+		// whose ship is never made.
 		[Fact]
 		public void CancelProcessDialogCancelsTheResearchAndTheUpgrade()
 		{
 			CancelPrefab();
 			PopupPrefabs(mGame.Prefabs);
+			ContextMenuPrefab(mGame.Prefabs);
 			BaseView view = mGame.BootToBase(WAIT);
 			// the server's five minutes pass in half a second
 			mGame.Server.Options.AnswerDelayScale = 1.0 / 600;
 			ModuleController lab = (ModuleController)view.Controller.FindObj("103");
 			ModuleController mine = (ModuleController)view.Controller.FindObj("134");
+			Tap(view, lab);
 			RootView.Inst.BaseComms.BuildVia("103", "RES_WEA_LASER_01", false);
-			RootView.Inst.BaseComms.Upgrade("134", false);
-			Assert.True(Until(delegate { return lab.GetCurrentStateTag() == "research" && mine.GetCurrentStateTag() == "upgrade"; }, WAIT), mGame.Log);
+			Assert.True(Until(delegate { return lab.GetCurrentStateTag() == "research"; }, WAIT), mGame.Log);
 
-			view.OnContextMenuClick(lab, ContextMenuController.ContextButton.Cancel);
+			MenuClick(view, lab, ContextMenuController.ContextButton.Cancel);
 			CancelProcessConfirmationDialogController dialog = (CancelProcessConfirmationDialogController)NextPopup(null);
 			Assert.True(dialog.RefundContainer.activeSelf && !dialog.NoRefundContainer.activeSelf, "no full refund offered");
 			PopupButton(dialog, "no");
-			view.OnContextMenuClick(lab, ContextMenuController.ContextButton.Cancel);
+			MenuClick(view, lab, ContextMenuController.ContextButton.Cancel);
 			dialog = (CancelProcessConfirmationDialogController)NextPopup(dialog);
 			Assert.Equal("research", lab.GetCurrentStateTag());
 			Assert.DoesNotContain("base: c 103 c,research", mGame.Server.ReceivedMessages);
@@ -252,9 +257,12 @@ namespace Game.Tests
 			Frames(30);
 			Assert.False(1.Equals(Lib.Engine.GameData.Context.Root["objects.RES_WEA_LASER_01.cur"]), "the cancelled research ended");
 
+			Tap(view, mine);
+			RootView.Inst.BaseComms.Upgrade("134", false);
+			Assert.True(Until(delegate { return mine.GetCurrentStateTag() == "upgrade"; }, WAIT), mGame.Log);
 			// a minute passes
 			FrameLoop.RunFrame(61f);
-			view.OnContextMenuClick(mine, ContextMenuController.ContextButton.Cancel);
+			MenuClick(view, mine, ContextMenuController.ContextButton.Cancel);
 			dialog = (CancelProcessConfirmationDialogController)NextPopup(dialog);
 			Assert.True(dialog.NoRefundContainer.activeSelf && !dialog.RefundContainer.activeSelf, "a full refund offered after its time");
 			PopupButton(dialog, "yes");
@@ -264,27 +272,52 @@ namespace Game.Tests
 			ModuleController turret = (ModuleController)view.Controller.FindObj("135");
 			turret.EditModule();
 			Assert.True(Until(delegate { return view.Controller.FindFirstObj<EditModuleController>() != null; }, WAIT), mGame.Log);
+			// the refit's minute in six seconds, the time to tap the turret
+			mGame.Server.Options.AnswerDelayScale = 0.1;
 			view.Controller.FindFirstObj<EditModuleController>().RefitModule(false);
 			Assert.True(Until(delegate { return turret.GetCurrentStateTag() == "concomp"; }, WAIT), mGame.Log);
-			view.OnContextMenuClick(turret, ContextMenuController.ContextButton.Cancel);
+			MenuClick(view, turret, ContextMenuController.ContextButton.Cancel);
 			GenericPopupDialogController confirm = NextPopup(dialog);
 			PopupButton(confirm, "yes");
 			Assert.True(Until(delegate { return turret.GetCurrentStateTag() == "idle"; }, WAIT), mGame.Log);
 			Assert.Contains("base: c 135 c,concomp", mGame.Server.ReceivedMessages);
 
+			// the build's ten minutes in a second
+			mGame.Server.Options.AnswerDelayScale = 1.0 / 600;
 			ModuleController factory = (ModuleController)view.Controller.FindObj("101");
-			RootView.Inst.BaseComms.EditInst("101", "300");
-			EditHullController rancor = null;
-			Assert.True(Until(delegate { rancor = view.Controller.FindFirstObj<EditHullController>(); return rancor != null; }, WAIT), mGame.Log);
-			RootView.Inst.BaseComms.Accept(rancor.Id, false);
-			Assert.True(Until(delegate { return factory.GetCurrentStateTag() == "conship"; }, WAIT), mGame.Log);
-			view.OnContextMenuClick(factory, ContextMenuController.ContextButton.Cancel);
+			Tap(view, factory);
+			EditHullController rancor = BuildRancor(view, factory);
+			MenuClick(view, factory, ContextMenuController.ContextButton.Cancel);
 			PopupButton(NextPopup(confirm), "yes");
 			Assert.True(Until(delegate { return factory.GetCurrentStateTag() == "idle"; }, WAIT), mGame.Log);
 			Assert.Contains("base: c 101 c,conship", mGame.Server.ReceivedMessages);
 			// past the build's end (a second)
 			Frames(60);
 			Assert.False(view.Controller.FindObj<BaseShipController>(rancor.Id).IsAvailableShip, "the cancelled build made its ship");
+		}
+
+		// The Instant of the ship factory's context menu, as it builds a Rancor, finishes the build: the ship is made at once.
+		[Fact]
+		public void TheShipFactorysMenuFinishesItsBuildNow()
+		{
+			ContextMenuPrefab(mGame.Prefabs);
+			BaseView view = mGame.BootToBase(WAIT);
+			ModuleController factory = (ModuleController)view.Controller.FindObj("101");
+			EditHullController rancor = BuildRancor(view, factory);
+			MenuClick(view, factory, ContextMenuController.ContextButton.Instant);
+			Assert.True(Until(delegate { return factory.GetCurrentStateTag() == "idle" && view.Controller.FindObj<BaseShipController>(rancor.Id).IsAvailableShip; }, WAIT), mGame.Log);
+			Assert.True(Received("base: c 101 a,conship"));
+		}
+
+		// The ship factory's build of a Rancor, ordered: the server's edit instance of the hull, accepted.
+		private EditHullController BuildRancor(BaseView view, ModuleController factory)
+		{
+			RootView.Inst.BaseComms.EditInst("101", "300");
+			EditHullController rancor = null;
+			Assert.True(Until(delegate { rancor = view.Controller.FindFirstObj<EditHullController>(); return rancor != null; }, WAIT), mGame.Log);
+			RootView.Inst.BaseComms.Accept(rancor.Id, false);
+			Assert.True(Until(delegate { return factory.GetCurrentStateTag() == "conship"; }, WAIT), mGame.Log);
+			return rancor;
 		}
 
 		private RecycleModuleController OpenRecycle(BaseView view, string moduleId, RecycleModuleController previous)
@@ -304,6 +337,34 @@ namespace Game.Tests
 		private static void DoubleTap(Item item)
 		{
 			((IEvent)item).OnInputChanged(11);
+		}
+
+		// A tap (the first finger) on the module, the view scrolled to it, which opens its context menu.
+		private static void Tap(BaseView view, ModuleController module)
+		{
+			Assert.True(Until(delegate { return RootView.Inst.ContextMenu != null; }, WAIT), "no context menu");
+			global::Game.Entity.Base.Module entity = view.Modules.Find(m => m.Controller == module);
+			view.ScrollCamera.LookAt(entity);
+			// apart from an earlier tap (no double tap)
+			Frames(15);
+			InputSimulator.SetMousePosition(Camera.main.WorldToScreenPoint(entity.ModuleCenterPointFromGridPosition()));
+			InputSimulator.PressMouseButton(0);
+			Frames(2);
+			InputSimulator.ReleaseMouseButton(0);
+			Frames(3);
+			Assert.True(RootView.Inst.ContextMenu.IsCurrentContextTarget(module), "no menu on " + module.Id);
+		}
+
+		// A click on a button of the module's context menu, opened by a tap on the module unless it is open there.
+		private static void MenuClick(BaseView view, ModuleController module, ContextMenuController.ContextButton type)
+		{
+			if (RootView.Inst.ContextMenu == null || !RootView.Inst.ContextMenu.IsCurrentContextTarget(module))
+			{
+				Tap(view, module);
+			}
+			ContextMenuButton button = Array.Find(RootView.Inst.ContextMenu.ContextButtonContainer.GetComponentsInChildren<ContextMenuButton>(), b => b.ButtonType == type);
+			Assert.True(button != null, "no " + type + " on the menu of " + module.Id);
+			Click(button);
 		}
 
 		private bool Received(string message)
