@@ -205,12 +205,9 @@ namespace Game.Tests
 		[Fact]
 		public void TheMapsMenusWarpTheFleetAndRefuseAnAttackAboveItsLevel()
 		{
-			ContextMenuPrefab(mGame.Prefabs);
 			PopupPrefabs(mGame.Prefabs);
-			PlanetView planet = BootToPlanet();
-			ContextMenuController menu = null;
-			Assert.True(Until(delegate { menu = RootView.Inst.ContextMenu; return menu != null; }), "no context menu");
-			Tap(planet, new Vector2(420, 320));
+			ContextMenuController menu = MapWithMenu();
+			PlanetView planet = (PlanetView)RootView.Inst.CurrentView;
 
 			Tap(planet, new Vector2(432, 312));
 			Assert.Equal(new[] { "Info", "Attack", "Alliance" }, Buttons(menu));
@@ -290,13 +287,10 @@ namespace Game.Tests
 		[Fact]
 		public void ARecalledFleetDocksAndTheMapsMoveLaunchesItAgain()
 		{
-			ContextMenuPrefab(mGame.Prefabs);
-			PlanetView planet = BootToPlanet();
+			ContextMenuController menu = MapWithMenu();
+			PlanetView planet = (PlanetView)RootView.Inst.CurrentView;
 			// the server's ten seconds of docking pass in one
 			mGame.Server.Options.AnswerDelayScale = 0.1;
-			ContextMenuController menu = null;
-			Assert.True(Until(delegate { menu = RootView.Inst.ContextMenu; return menu != null; }), "no context menu");
-			Tap(planet, new Vector2(420, 320));
 			ProxyFleet proxy = FleetManager.Inst.CurrentSelectedFleet;
 			Click(MenuButton(menu, "Recall"));
 			Assert.True(Until(delegate { return proxy.MetaFleet == null && planet.GetMetaController.FindObj("101004") == null; }), "not recalled: " + mGame.Log);
@@ -316,11 +310,8 @@ namespace Game.Tests
 		[Fact]
 		public void AnotherPlayersBaseOffersItsResourcesAndAnAttack()
 		{
-			ContextMenuPrefab(mGame.Prefabs);
-			PlanetView planet = BootToPlanet();
-			ContextMenuController menu = null;
-			Assert.True(Until(delegate { menu = RootView.Inst.ContextMenu; return menu != null; }), "no context menu");
-			Tap(planet, new Vector2(420, 320));
+			ContextMenuController menu = MapWithMenu();
+			PlanetView planet = (PlanetView)RootView.Inst.CurrentView;
 			Tap(planet, new Vector2(700, 200));
 			Assert.Equal("101002", menu.CurrentContextTarget().Id);
 			Assert.Equal(new[] { "Info", "Attack", "Alliance" }, Buttons(menu));
@@ -413,11 +404,8 @@ namespace Game.Tests
 		[Fact]
 		public void TheFleetsMenuStartsAnEscortAndDisbandsIt()
 		{
-			ContextMenuPrefab(mGame.Prefabs);
-			PlanetView planet = BootToPlanet();
-			ContextMenuController menu = null;
-			Assert.True(Until(delegate { menu = RootView.Inst.ContextMenu; return menu != null; }), "no context menu");
-			Tap(planet, new Vector2(420, 320));
+			ContextMenuController menu = MapWithMenu();
+			PlanetView planet = (PlanetView)RootView.Inst.CurrentView;
 			Click(MenuButton(menu, "Escort"));
 			Tap(planet, new Vector2(520, 360));
 			Assert.True(Until(delegate { return Sent("101 c 101004 e,101007") != null; }), "no escort: " + mGame.Log);
