@@ -164,10 +164,11 @@ namespace Stubs.Server
 			return state;
 		}
 
-		/// <summary>The state after the next step: every ship as the orders left it.</summary>
-		public BattleState NextState()
+		/// <summary>The state after the next step: every ship as the orders left it. The battle's clock runs 1 / timeScale
+		/// times as fast (the server's AnswerDelayScale, as the table's delayed answers do).</summary>
+		public BattleState NextState(double timeScale = 1)
 		{
-			mTimeMs += STATE_MS;
+			mTimeMs += (uint)Math.Round(STATE_MS / timeScale);
 			return State(STATE_MS);
 		}
 

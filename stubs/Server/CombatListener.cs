@@ -13,7 +13,8 @@ namespace Stubs.Server
 	/// <summary>
 	/// Listens for combat connections (plain TCP, as the client's ConnectionAsync makes them). Each connection reads
 	/// the client's length-prefixed ClientRequests: a join to a battle of data/battles.txt gets its full state, then a
-	/// BattleState every step (100 ms) until the battle's time is up and the final state; the orders it sends are
+	/// BattleState every step (100 ms) until the battle's time is up (its clock sped up as the table's delayed answers are)
+	/// and the final state; the orders it sends are
 	/// applied to the next state; a restart begins the battle anew. A join to a battle the file does not hold is
 	/// closed at once.
 	/// </summary>
@@ -160,7 +161,7 @@ namespace Stubs.Server
 							Send(stream, battle.FinalState());
 							return;
 						}
-						Send(stream, battle.NextState());
+						Send(stream, battle.NextState(mServer.Options.AnswerDelayScale));
 					}
 				}
 			}

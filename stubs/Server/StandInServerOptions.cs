@@ -25,7 +25,8 @@ namespace Stubs.Server
 		public string ServicesFile = Path.Combine(AppContext.BaseDirectory, "data", "services.txt");
 
 		/// <summary>The table's delayed answers ("+S ...") go out S times this many seconds after the message: 1 as the game
-		/// runs; smaller for a test that passes the game's time faster than real time. Read as each message is answered.</summary>
+		/// runs; smaller for a test that passes the game's time faster than real time. Read as each message is answered, and by
+		/// the combat listener's battles, whose clock runs as much faster.</summary>
 		public double AnswerDelayScale = 1;
 
 		/// <summary>The maintenance JSON, read at every request ({host} and {gatewayPort} are put in).</summary>

@@ -3,10 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using Game.Controllers.Fleet;
 using Game.Controllers.Managers;
+using Game.Controllers.Meta;
 using Game.Entity;
 using Game.Entity.Base;
 using Game.Entity.Meta;
 using Game.Entity.Meta.MetaUI;
+using Game.UIControllers;
 using Game.UIControllers.Common;
 using Game.UIControllers.Common.MultiStateButton;
 using Game.UIControllers.ContextMenu;
@@ -417,6 +419,88 @@ namespace Game.Tests
 			Assert.True(Until(delegate { return Buttons(menu).SequenceEqual(new[] { "Info", "Manage_Docked_Fleet", "Recall", "Escort" }); }), "escorting still: " + string.Join(",", Buttons(menu)));
 		}
 
+		// An attack is a battle once the fleet has closed in. With no fleet selected the base's Attack sends nothing; fleet 108's
+		// Attack on Red Baron's base puts both in battle, as the map lists them when it is joined again (the fleet's menu in
+		// its battle state, with View), and the HUD's "fleet in combat" notification. Its click opens the combat view of that
+		// battle, which plays to its end and brings the map back with both out of battle. Fleet 109's Attack on the Vega
+		// fleet: the Vega fleet's View (Join, for the player's fleet is in it) opens its combat, whose end leaves the Vega
+		// fleet destroyed, and its Collect sends the fleet to it with no battle.
+		[Fact]
+		public void AnAttackIsABattleThatTheCombatViewPlaysToItsEnd()
+		{
+			NotificationPanelPrefab(mGame.Prefabs);
+			Resources.AddAsset("UIAssets/Prefabs/UI/HUD/NotificationItemWarning.prefab", WarningPrefab());
+			ContextMenuPrefab(mGame.Prefabs);
+			PlanetView planet = BootToPlanet();
+			global::Game.Config.Inst.SetServerPorts(mGame.Server.GatewayPort.ToString(), mGame.Server.CombatPort.ToString());
+			// battle 1's 600 s pass in 18
+			mGame.Server.Options.AnswerDelayScale = 0.03;
+			ContextMenuController menu = null;
+			Assert.True(Until(delegate { menu = RootView.Inst.ContextMenu; return menu != null; }), "no context menu");
+			Tap(planet, new Vector2(700, 200));
+			Click(MenuButton(menu, "Attack"));
+			Frames(30);
+			Assert.Equal(0, mGame.Count("sector: 101 c "));
+
+			Tap(planet, new Vector2(420, 320));
+			Tap(planet, new Vector2(700, 200));
+			Click(MenuButton(menu, "Attack"));
+			MetaObjectController fleet = FleetManager.Inst.CurrentSelectedFleet.MetaFleet;
+			MetaObjectController target = Find(planet, "101002");
+			Assert.True(Until(delegate { return fleet.ActivityState == "battle" && target.ActivityState == "battle"; }), "no battle: " + mGame.Log);
+			Press("Base");
+			Assert.True(Until(BaseViewUp), "no base view");
+			Press("Planet");
+			planet = OpenedPlanet();
+			Assert.Equal("battle", Find(planet, "101002").ActivityState);
+			Tap(planet, new Vector2(700, 200));
+			Assert.Equal("108", menu.CurrentContextTarget().Id);
+			Assert.Equal(new[] { "Info", "Manage_Docked_Fleet", "Recall", "View" }, Buttons(menu));
+			NotificationItem alert = null;
+			Assert.True(Until(delegate { alert = UnityEngine.Object.FindObjectOfType<NotificationItem>(); return alert != null; }), "no notification");
+			Assert.Equal("Fleet1", alert.Item.MessageTarget);
+			Frames(30);
+			alert.OnBarClick();
+			planet = PlayedToItsEnd(1);
+			Assert.Equal("idle", Find(planet, "101004").ActivityState);
+			Assert.Equal("normal", Find(planet, "101002").GetCurrentContextMenuState());
+
+			Tap(planet, new Vector2(520, 360));
+			Assert.Equal("109", FleetManager.Inst.CurrentSelectedFleet.Id);
+			Tap(planet, new Vector2(410, 330));
+			Click(MenuButton(menu, "Attack"));
+			fleet = FleetManager.Inst.CurrentSelectedFleet.MetaFleet;
+			target = Find(planet, "101006");
+			Assert.True(Until(delegate { return fleet.ActivityState == "battle" && target.ActivityState == "battle"; }), "no battle: " + mGame.Log);
+			Tap(planet, new Vector2(410, 330));
+			Assert.Equal(new[] { "Info", "Attack", "Join" }, Buttons(menu));
+			Click(MenuButton(menu, "Join"));
+			planet = PlayedToItsEnd(2);
+			target = Find(planet, "101006");
+			Assert.Equal("destroyed", target.GetCurrentContextMenuState());
+			Tap(planet, new Vector2(410, 330));
+			Assert.Equal(new[] { "Info", "Collect" }, Buttons(menu));
+			Click(MenuButton(menu, "Collect"));
+			Assert.True(Until(delegate { return mGame.Count("sector: 101 c 101007 a,101006,f") == 2; }), "no collect: " + mGame.Log);
+			Frames(60);
+			Assert.NotEqual("battle", Find(planet, "101007").ActivityState);
+			Assert.Equal("destroyed", target.GetCurrentContextMenuState());
+		}
+
+		// The combat view of battle 1 (joined for the count-th time), then the map, back at the battle's end.
+		private PlanetView PlayedToItsEnd(int count)
+		{
+			Assert.True(Until(delegate { return RootView.Inst.CurrentView is CombatView && mGame.Count("combat: join 1 ") == count; }), "no combat: " + mGame.Log);
+			Assert.True(Until(delegate { return RootView.Inst.CurrentView is PlanetView && !RootView.Inst.LoadingScreen.IsEnabled; }, 900), "the battle did not end");
+			return (PlanetView)RootView.Inst.CurrentView;
+		}
+
+		// the map's object of the id
+		private static MetaObjectController Find(MetaView view, string id)
+		{
+			return (MetaObjectController)view.GetMetaController.FindObj(id);
+		}
+
 		// ---- the start: booted to the base view, What's new closed, the HUD's view buttons ----
 
 		private void BootToHud()
@@ -654,6 +738,17 @@ namespace Game.Tests
 			GameObject root = mGame.Prefab("MetaActionNode");
 			root.AddComponent<UIWidget>();
 			root.AddComponent<MetaActionNode>().NodeSprite = Child<UISprite>(root, "Icon");
+			return root;
+		}
+
+		// NotificationItemWarning.prefab: a warning bar on the HUD (the fleet in combat), its message.
+		private GameObject WarningPrefab()
+		{
+			GameObject root = mGame.Prefab("NotificationItemWarning");
+			root.AddComponent<UIWidget>();
+			NotificationItem item = root.AddComponent<NotificationItem>();
+			Set(item, "mIcons", new NotificationItem.StateIcons[0]);
+			Set(item, "mMessageType", Child<UILabel>(root, "Type"));
 			return root;
 		}
 

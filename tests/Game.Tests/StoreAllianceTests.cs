@@ -70,7 +70,7 @@ namespace Game.Tests
 		public void NewUserSaleShowsOnTheHudAndOpensTheCoinStore()
 		{
 			Boot();
-			Resources.AddAsset("UIAssets/Prefabs/UI/HUD/NotificationPanel.prefab", NotificationPanelPrefab());
+			NotificationPanelPrefab(mPrefabs);
 			Resources.AddAsset("UIAssets/Prefabs/UI/HUD/NotificationNUS.prefab", NusNotificationPrefab());
 			mGame.BootToBase();
 
@@ -1159,15 +1159,6 @@ namespace Game.Tests
 			Set(edit, "mCheckDelay", 0.1f);
 			Set(edit, "mNameFeedback", DialogTests.Feedback(root, "allianceedit.name"));
 			Set(edit, "mTagFeedback", DialogTests.Feedback(root, "allianceedit.tag"));
-			return root;
-		}
-
-		// NotificationPanel.prefab: the HUD's list of notifications.
-		private GameObject NotificationPanelPrefab()
-		{
-			GameObject root = Prefab("NotificationPanel");
-			root.AddComponent<UIPanel>();
-			root.AddComponent<NotificationDisplayController>();
 			return root;
 		}
 
