@@ -218,8 +218,8 @@ namespace Game.Tests
 		// alliance's objects fill the model: its ranks with their permissions (those of a public alliance), the members
 		// sorted by rank and medals, the player's own member (a plain member: no permission, leave but no kick on others),
 		// the officers counted, the top player. A message for another alliance does not touch it. The leader promotes the
-		// player: officers kick but do not change ranks, so Vex's row offers a kick and no promotion; the alliance turns
-		// private and its officers lose the kick.
+		// player: officers kick but do not change ranks, so Vex's row offers a kick and no promotion, and the base's alliance
+		// data reaches the player's new rank; the alliance turns private and its officers lose the kick.
 		[Fact]
 		public void AllianceModelFollowsRanksAndPermissions()
 		{
@@ -260,6 +260,7 @@ namespace Game.Tests
 			Assert.Equal(0, vex.CurrentContext["ui.canPromote"]);
 			Assert.Equal(0, members[0].CurrentContext["ui.canKick"]);
 			Assert.Equal(2, info["officers"]);
+			Assert.Equal(1, Context.Root["instances.base.BaseAlliance.current.player.rankLink.level"]);
 
 			mScene.HydraSays("alli client msg 301 i,1,public,0");
 			Assert.True(mScene.Pump(delegate { return !user.FindRank().HasPermission(AllianceRankController.Permissions.KICK); }), "the private ranks do not apply");
@@ -399,7 +400,8 @@ namespace Game.Tests
 
 		// A Star Warden votes on the inactive leader from the roster; the leader hands the lead over to him (the alliance
 		// service sends the ranks). Leading now, he promotes Vex to officer and kicks Nova, who is gone from the roster
-		// opened again, then chooses Red Baron as the new leader and steps down to officer.
+		// opened again, whose rows show the new ranks, then chooses Red Baron as the new leader and steps down to officer,
+		// as their rows show.
 		[Fact]
 		public void AllianceRosterVotesPromotesKicksAndHandsOverTheLead()
 		{
@@ -427,10 +429,13 @@ namespace Game.Tests
 			Assert.True(mScene.Pump(delegate { TabContent roster = Find("RosterTabContent"); return roster != null && roster.gameObject.activeInHierarchy && (rows = Get<List<RosterRowController>>(roster, "mRows")).Count > 0; }), "no roster");
 			mScene.Frames(15);
 			Assert.Equal(new[] { "Commander", "Red_Baron", "Vex" }, rows.ConvertAll(r => Label(r, "Name").text).OrderBy(n => n).ToArray());
+			Func<string, string> rank = name => Label(rows.Find(r => Label(r, "Name").text == name), "Rank").text;
+			Assert.Equal(new[] { "Leader", "Officer", "Officer" }, new[] { rank("Commander"), rank("Red_Baron"), rank("Vex") });
 
 			rows.Find(r => Label(r, "Name").text == "Red_Baron").OnChooseButtonClick();
 			Assert.True(mScene.WaitReceived("base", "alli base leader 1002"), mScene.Log);
 			Assert.True(mScene.Pump(delegate { return member("1002").Rank == AllianceRankController.DefaultLevels.LEADER && member(me).Rank == AllianceRankController.DefaultLevels.OFFICER; }), "the lead was not handed over");
+			Assert.Equal(new[] { "Officer", "Leader" }, new[] { rank("Commander"), rank("Red_Baron") });
 		}
 
 		// The leader of the alliance just created (the server's answer to creating it) opens the notices: the announcement

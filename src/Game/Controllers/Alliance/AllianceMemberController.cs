@@ -111,6 +111,8 @@ namespace Game.Controllers.Alliance
 
 			case PROPERTY_RANK:
 				mRankId = value != null ? value.ToString() : null;
+				// a redirection is only made by a new key: an existing one would keep the path with its ">/"
+				CurrentContext.ClearData(CONTEXT_RANK_LINK);
 				CurrentContext[CONTEXT_RANK_LINK] = StringUtil.EmptyStringBuilder.Append(">/").Append(AllianceController.INSTANCE_CONTEXT_PATH)
 					.Append('.').Append(mRankId).ToString();
 				Controller.UpdateRanks();
@@ -240,6 +242,7 @@ namespace Game.Controllers.Alliance
 		// (instances.base.BaseAlliance.current.player...) reaches the player's rank
 		private void WritePlayerLink()
 		{
+			Context.Root.ClearData(PlayerLinkPath());
 			Context.Root[PlayerLinkPath()] = StringUtil.EmptyStringBuilder.Append(">/").Append(FullContextStr).ToString();
 		}
 
