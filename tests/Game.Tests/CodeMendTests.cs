@@ -93,13 +93,14 @@ namespace Game.Tests
 
 		// The base's fleets, a tab each: SelectFleetTab takes the number key pressed (CommonView hands on
 		// InputManager.LastNumKey), so 1 and 2 (the key itself) select the first and second fleet through their tabs, and 0
-		// selects none.
+		// selects none. A fleet selected opens its context menu with its name and level: the fourth, Orion, at level 1.
 		[Fact]
 		public void SelectFleetTabSelectsTheFleetOfItsNumber()
 		{
 			Boot();
 			Resources.AddAsset("UIAssets/Prefabs/UI/FleetTabs/FleetTabGroup.prefab", FleetTabGroupPrefab());
 			WhatsNewPrefab(mGame.Prefabs);
+			ContextMenuPrefab(mGame.Prefabs);
 			// the boot to the base view: its What's new is over the HUD until the player closes it
 			mGame.BootToBase();
 			// the base's four fleets come with its data
@@ -119,6 +120,13 @@ namespace Game.Tests
 			Assert.Equal(2, Lib.Engine.Event.InputManager.Inst.LastNumKey);
 			Assert.Equal("109", FleetManager.Inst.CurrentSelectedFleet.BaseFleet.Id);
 			Assert.True(RootView.Inst.FleetTabs.FindTabForFleet(FleetManager.Inst.CurrentSelectedFleet).IsOpen);
+
+			RootView.Inst.SelectFleetTab(4);
+			Assert.Equal("201", FleetManager.Inst.CurrentSelectedFleet.BaseFleet.Id);
+			global::Game.UIControllers.ContextMenu.ContextMenuController menu = RootView.Inst.ContextMenu;
+			UILabel title = menu.TitleLabel.GetComponent<UILabel>();
+			Assert.True(Until(delegate { return title.text == "Orion"; }), "the menu's title: " + title.text);
+			Assert.Equal("1", menu.LevelLabel.GetComponent<UILabel>().text);
 		}
 
 		private PlayNowDialogController LogoutToAccountSelection()

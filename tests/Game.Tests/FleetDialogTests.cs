@@ -213,8 +213,8 @@ namespace Game.Tests
 
 		// The selected ship's refit in the repair yard opens the ship factory on the server's refit instance of the ship:
 		// its hull's slots, and the researched items by kind (weapons, armor). The refit can't be ordered before the
-		// layout changes; a laser goes into a weapon slot, and the refit is ordered: the factory works on the ship, and at
-		// the refit's end the server puts the laser on it.
+		// layout changes; a laser goes into a weapon slot, and the laser 2 (researched first) into the other, and the refit
+		// is ordered: the factory works on the ship, and at the refit's end the server puts the lasers on it.
 		[Fact]
 		public void ShipRefitEquipsALaserAndOrdersTheRefit()
 		{
@@ -222,6 +222,11 @@ namespace Game.Tests
 			Resources.AddAsset("UIAssets/Prefabs/ShipFactoryDialog/ShipFactoryDialog.prefab", ShipFactoryPrefab());
 			RancorLayoutPrefabs();
 			mGame.BootToBase();
+			// the lab's lasers researched at once, as the research dialog's instant orders them (laser 1, and the laser 2
+			// that needs it)
+			RootView.Inst.BaseComms.BuildVia("103", "RES_WEA_LASER_01", true);
+			RootView.Inst.BaseComms.BuildVia("103", "RES_WEA_LASER_02", true);
+			Assert.True(Until(delegate { return 1.Equals(Lib.Engine.GameData.Context.Root["objects.RES_WEA_LASER_02.cur"]); }), mGame.Log);
 
 			RootView.Inst.SpawnRepairYardAtFleetRoot("200");
 			FleetManagerControllerV2 fleets = null;
@@ -259,6 +264,11 @@ namespace Game.Tests
 			ListedItems(factory).First(i => i.Id == "WEA_LASER_01").OnInputChanged(11);
 			Assert.True(Until(delegate { return mGame.Server.ReceivedMessages.Any(m => m.EndsWith(" e,BW_01,WEA_LASER_01")); }), mGame.Log);
 			Assert.True(Until(delegate { return refit.ButtonEnabled; }), "the refit can't be ordered");
+			// and the laser 2 into the first
+			Click(slots.First(h => h.SlotId == "BW_00"));
+			Frames(2);
+			ListedItems(factory).First(i => i.Id == "WEA_LASER_02").OnInputChanged(11);
+			Assert.True(Until(delegate { return mGame.Server.ReceivedMessages.Any(m => m.EndsWith(" e,BW_00,WEA_LASER_02")); }), mGame.Log);
 			// the refit's minute passes in three seconds
 			mGame.Server.Options.AnswerDelayScale = 1.0 / 20;
 			Click(refit);
@@ -274,6 +284,7 @@ namespace Game.Tests
 			Assert.False(rancor.GetShipEquipment().ContainsKey("BW_01"), "the laser before the refit's end");
 			Assert.True(Until(delegate { return rancor.GetShipEquipment().ContainsKey("BW_01"); }), mGame.Log);
 			Assert.Equal("WEA_LASER_01", rancor.GetShipEquipment()["BW_01"].CurrentContext["type.type"]);
+			Assert.Equal("WEA_LASER_02", rancor.GetShipEquipment()["BW_00"].CurrentContext["type.type"]);
 		}
 
 		// the Rancor's slot layout in the ship factory, and its slots' prefabs

@@ -26,7 +26,7 @@ namespace Game.Tests
 	// The sector and planet maps as the player reaches them: booted as the Player boots (BootTests), the HUD's Sector and
 	// Planet buttons, then the player's touches on the map (the tablet's first finger), with the stand-in server's
 	// answers (stubs/Server/data/services.txt: the home sector 100; the home planet 101 with the player's fleets 101004
-	// and 101007, another player's fleet and a Vega fleet). The prefabs the maps load are built here as engine assets.
+	// and 101007, two other players' fleets and a Vega fleet). The prefabs the maps load are built here as engine assets.
 	[Collection("Engine")]
 	public class MapTests : IDisposable
 	{
@@ -66,7 +66,7 @@ namespace Game.Tests
 
 			Press("Planet");
 			PlanetView planet = OpenedPlanet();
-			Assert.Equal(new[] { "101001 MetaBase", "101002 MetaBase", "101003 PlanetAsteroid", "101004 MetaFleet", "101005 MetaFleet", "101006 MetaFleet", "101007 MetaFleet" }, Drawn(planet));
+			Assert.Equal(new[] { "101001 MetaBase", "101002 MetaBase", "101003 PlanetAsteroid", "101004 MetaFleet", "101005 MetaFleet", "101006 MetaFleet", "101010 MetaFleet", "101007 MetaFleet" }, Drawn(planet));
 			Assert.True(Until(delegate { return HudLabel("Location").text == "101"; }), "location: " + HudLabel("Location").text);
 			Assert.Equal("101004", FleetManager.Inst.GetFleetFromBaseId("108").MetaFleet.Id);
 			Assert.Equal("101007", FleetManager.Inst.GetFleetFromBaseId("109").MetaFleet.Id);
@@ -399,6 +399,30 @@ namespace Game.Tests
 			Assert.True(Until(delegate { return UIManager.Inst.GetDialogPackageWithTag("AllianceInfoPopup") != null; }), "no alliance info");
 		}
 
+		// The player in an alliance (joined as the alliance dialog's join sends it), the fleet of Nova, who is in none,
+		// offers an invite: its Alliance invites her (the base's "alli base invite"), and then reads that the invite went
+		// out, and is off.
+		[Fact]
+		public void AnotherPlayersFleetWithNoAllianceIsInvited()
+		{
+			ContextMenuController menu = MapWithMenu();
+			PlanetView planet = (PlanetView)RootView.Inst.CurrentView;
+			RootView.Inst.BaseComms.SendAllianceCommand(Assets.Game.Src.Game.Comms.Messages.AllianceMessage.AllianceClient2BaseJoin("301"));
+			Assert.True(Until(delegate { return RootView.Inst.AllianceControl.IsInAlliance; }), "not in an alliance: " + mGame.Log);
+			Tap(planet, new Vector2(150, 250));
+			Assert.Equal("101010", menu.CurrentContextTarget().Id);
+			Assert.Equal(new[] { "Info", "Attack", "Alliance" }, Buttons(menu));
+			ContextMenuButton alliance = MenuButton(menu, "Alliance");
+			Assert.Equal("Invite", alliance.Label);
+			Assert.True(alliance.IsEnabled);
+			Click(alliance);
+			Assert.True(Until(delegate { return mGame.Count("base: alli base invite 1003 Nova") == 1; }), "no invite: " + mGame.Log);
+			Tap(planet, new Vector2(150, 250));
+			alliance = MenuButton(menu, "Alliance");
+			Assert.Equal("Invite sent", alliance.Label);
+			Assert.False(alliance.IsEnabled);
+		}
+
 		// The player's fleet's Escort, then a tap on the player's other fleet, sends the fleet to escort that one; once the
 		// server has the escort, the fleet's menu offers Disband_Escort instead, which ends it, and Escort is back.
 		[Fact]
@@ -415,6 +439,24 @@ namespace Game.Tests
 			Assert.True(Until(delegate { return Sent("101 c 101007 de") != null; }), "no disband: " + mGame.Log);
 			Tap(planet, new Vector2(420, 320));
 			Assert.True(Until(delegate { return Buttons(menu).SequenceEqual(new[] { "Info", "Manage_Docked_Fleet", "Recall", "Escort" }); }), "escorting still: " + string.Join(",", Buttons(menu)));
+		}
+
+		// With no fleet selected, the sector's menus open the maps behind its objects: Ferrum's View_Planet opens Ferrum's
+		// map, and the warp gate's View_Sector the sector 200 behind it.
+		[Theory]
+		[InlineData("100003", "View_Planet", 102)]
+		[InlineData("100004", "View_Sector", 200)]
+		public void TheSectorsMenusViewTheMapBehindAnObject(string id, string button, int map)
+		{
+			ContextMenuPrefab(mGame.Prefabs);
+			BootToHud();
+			Press("Sector");
+			SectorView sector = null;
+			Assert.True(Until(delegate { sector = RootView.Inst.CurrentView as SectorView; return sector != null && !RootView.Inst.LoadingScreen.IsEnabled && RootView.Inst.ContextMenu != null; }), "no sector map");
+			Assert.Null(FleetManager.Inst.CurrentSelectedFleet);
+			Tap(sector, ((global::Game.Controllers.Meta.MetaObjectController)sector.GetMetaController.FindObj(id)).Pos);
+			Click(MenuButton(RootView.Inst.ContextMenu, button));
+			Assert.True(Until(delegate { MetaView view = RootView.Inst.CurrentView as MetaView; return view != null && view.MapId == map && !RootView.Inst.LoadingScreen.IsEnabled; }), "no map " + map + ": " + mGame.Log);
 		}
 
 		// ---- the start: booted to the base view, What's new closed, the HUD's view buttons ----

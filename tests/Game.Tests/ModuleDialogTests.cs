@@ -89,8 +89,9 @@ namespace Game.Tests
 		// dialog with the turret's two weapon slots and the module components, by category. The second laser is not built
 		// yet: equipping it does nothing. The first goes into the slot the player picked; the server equips it there, and
 		// the build, enabled by the change, refits the turret: the turret works on it, and at the refit's end the server puts
-		// the laser in the turret's slot; that work done, the turret managed again shows the laser in its slot. A laser in
-		// its other slot, ordered instantly: the turret has it at once, its work over.
+		// the laser in the turret's slot; that work done, the turret managed again shows the laser in its slot. The lab's
+		// lasers researched then (laser 1, and the laser 2 that needs it), the second laser in its other slot, ordered
+		// instantly: the turret has it at once, its work over.
 		[Fact]
 		public void ManageModuleDialogEquipsTheTurret()
 		{
@@ -137,6 +138,10 @@ namespace Game.Tests
 
 			// the refit's minute passes: the process ends in the model, the turret keeps the laser
 			FrameLoop.RunFrame(60f);
+			// the lasers researched at once, as the research dialog's instant orders them
+			RootView.Inst.BaseComms.BuildVia("103", "RES_WEA_LASER_01", true);
+			RootView.Inst.BaseComms.BuildVia("103", "RES_WEA_LASER_02", true);
+			Assert.True(Until(delegate { return 1.Equals(Lib.Engine.GameData.Context.Root["objects.RES_WEA_LASER_02.cur"]); }, WAIT), mGame.Log);
 			view.OnContextMenuClick(turret, ContextMenuController.ContextButton.Manage);
 			dialog = OpenDialog<ManageModuleV2Controller>(dialog, WAIT);
 			Assert.True(Until(delegate { slots = dialog.GetComponentsInChildren<HullSlot>(); return slots.Length == 2 && slots[1].Occupied is ItemSlotTypeByContext && ((ItemSlotTypeByContext)slots[1].Occupied).Id == "MOD_WEA_LASER_01"; }, WAIT), "the turret's slot is empty when managed again");
@@ -144,10 +149,13 @@ namespace Game.Tests
 			EditModuleController first = edit;
 			edit = (EditModuleController)view.Controller.AllObjects.Find(o => o is EditModuleController && o != first);
 			Click(slots[0]);
-			DoubleTap(dialog.transform.Find("TBar/Items/Grid").GetComponentsInChildren<ItemSlotTypeByContext>()[0]);
+			DoubleTap(dialog.transform.Find("TBar/Items/Grid").GetComponentsInChildren<ItemSlotTypeByContext>()[1]);
 			Assert.True(Until(delegate { return edit.GetComponentInSlot("DC_00") != null; }, WAIT), mGame.Log);
+			Assert.Contains("base: c " + edit.Id + " e,DC_00,MOD_WEA_LASER_02", mGame.Server.ReceivedMessages);
 			Click(dialog.transform.Find("Instant").GetComponent<MultiStateButton>());
 			Assert.True(Until(delegate { return Received("base: c " + edit.Id + " y,1") && turret.GetComponentInSlot("DC_00") != null && turret.GetCurrentStateTag() == "idle"; }, WAIT), mGame.Log);
+			turret.GetComponentInSlot("DC_00").CurrentContext.TryGetValue("type.type", out laser);
+			Assert.Equal("MOD_WEA_LASER_02", laser);
 		}
 
 		// The server's need-repair event ("v -1 r") has the base ask for its repair ("rs"): the store's answer opens the base

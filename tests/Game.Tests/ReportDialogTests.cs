@@ -280,7 +280,8 @@ namespace Game.Tests
 		// player's own row ("pl" query of the home planet's "lbrd"), then the board's top and the page of rows around
 		// the player ("all"). The sector tab asks the home sector's board. Locate on an empty row does nothing; on a
 		// player's row it finds that player's base, closes the board, and the view goes there. Nova's base, on no map the
-		// maps show, can't be reached: the view stays, and a popup says so. The player's own row finds the player's base.
+		// maps show, can't be reached: the view stays, and a popup says so. The player's own row finds the player's base;
+		// after a name change it holds the new name.
 		[Fact]
 		public void LeaderboardShowsThePlayersRowAndTheBoardsAndLocatesAPlayer()
 		{
@@ -336,6 +337,14 @@ namespace Game.Tests
 			Assert.True(Until(delegate { return Vector2.Distance(view.ScrollCamera.CurrentGamePos, new Vector2(400, 300)) < 1f; }), "the view is at " + view.ScrollCamera.CurrentGamePos);
 			Assert.Contains("base: lb 2002", mGame.Server.ReceivedMessages);
 			Assert.Null(BootedGame.Popup("LOCATE_FAILED"));
+
+			// the name changed (as the profile sends it), the board shows the player's row under the new name
+			RootView.Inst.BaseComms.ChangePlayerName("Star Lord");
+			Assert.True(Until(delegate { return RootView.Inst.BaseControl.PlayerInfo.PlayerNameForDisplay == "Star Lord"; }), mGame.Log);
+			RootView.Inst.OpenLeaderboard();
+			board = OpenDialog<LeaderboardController>(board);
+			rows = board.transform.Find("Planet/Page").GetComponentsInChildren<LeaderboardRowController>();
+			Assert.True(Until(delegate { return "Star_Lord".Equals(rows[1].CurrentContext["name"]); }), "the row: " + rows[1].CurrentContext["name"]);
 		}
 
 		// BattleReportDialog.prefab: the replay and locate buttons, each side's details (a table of rows with a unit's

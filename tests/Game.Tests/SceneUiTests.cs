@@ -44,9 +44,10 @@ namespace Game.Tests
 		}
 
 		// A tap on a module opens the context menu that RootView.OnViewLoaded queued, with the module's name and the buttons
-		// of its state (mobilecontextmenudescriptor.txt); a tap on another module moves it there, and a second tap on the
-		// same module closes it. A drag from the module under the menu moves the module, its footprint under the finger. A
-		// button does its action on the base view: the lab's Research opens the research dialog, and the menu closes.
+		// of its state (mobilecontextmenudescriptor.txt), whose Info shows the module's rows; a tap on another module moves
+		// it there, and a second tap on the same module closes it. A drag from the module under the menu moves the module,
+		// its footprint under the finger. A button does its action on the base view: the lab's Research opens the research
+		// dialog, and the menu closes.
 		[Fact]
 		public void ATapOnAModuleOpensItsContextMenuWhoseButtonActs()
 		{
@@ -60,6 +61,10 @@ namespace Game.Tests
 			Assert.True(menu.IsCurrentContextTarget(factory.Controller), "no menu on the ship factory");
 			Assert.Equal("Ship Factory", menu.TitleLabel.GetComponent<UILabel>().text);
 			Assert.Equal(new[] { "Info", "Build" }, MenuButtons(menu));
+			// its Info opens the panel with the factory's health, as its type gives it
+			Click(Array.Find(menu.ContextButtonContainer.GetComponentsInChildren<ContextMenuButton>(), b => b.ButtonType == ContextButton.Info));
+			string[] rows = null;
+			Assert.True(Until(delegate { rows = Array.ConvertAll(menu.PanelInfo.GetComponentsInChildren<UILabel>(), l => l.text); return menu.InfoPanel.IsOpen && rows.Length == 1 && rows[0] == "Health: 2000"; }, 30), "rows: " + string.Join(" | ", rows));
 			Tap(lab);
 			Assert.True(menu.IsCurrentContextTarget(lab.Controller), "the menu did not move to the lab");
 			Assert.Equal("Naval Research Lab", menu.TitleLabel.GetComponent<UILabel>().text);
