@@ -526,21 +526,23 @@ namespace Game.Tests
 		}
 
 		// With no fleet selected, the sector's menus open the maps behind its objects: Ferrum's View_Planet opens Ferrum's
-		// map, and the warp gate's View_Sector the sector 200 behind it.
-		[Theory]
-		[InlineData("100003", "View_Planet", 102)]
-		[InlineData("100004", "View_Sector", 200)]
-		public void TheSectorsMenusViewTheMapBehindAnObject(string id, string button, int map)
+		// map; the HUD's Sector button brings the sector back from there, and the warp gate's View_Sector opens the sector 200
+		// behind it.
+		[Fact]
+		public void TheSectorsMenusViewTheMapBehindAnObject()
 		{
 			ContextMenuPrefab(mGame.Prefabs);
 			BootToHud();
-			Press("Sector");
-			SectorView sector = null;
-			Assert.True(Until(delegate { sector = RootView.Inst.CurrentView as SectorView; return sector != null && !RootView.Inst.LoadingScreen.IsEnabled && RootView.Inst.ContextMenu != null; }), "no sector map");
-			Assert.Null(FleetManager.Inst.CurrentSelectedFleet);
-			Tap(sector, ((global::Game.Controllers.Meta.MetaObjectController)sector.GetMetaController.FindObj(id)).Pos);
-			Click(MenuButton(RootView.Inst.ContextMenu, button));
-			Assert.True(Until(delegate { MetaView view = RootView.Inst.CurrentView as MetaView; return view != null && view.MapId == map && !RootView.Inst.LoadingScreen.IsEnabled; }), "no map " + map + ": " + mGame.Log);
+			foreach (string[] view in new[] { new[] { "100003", "View_Planet", "102" }, new[] { "100004", "View_Sector", "200" } })
+			{
+				Press("Sector");
+				SectorView sector = null;
+				Assert.True(Until(delegate { sector = RootView.Inst.CurrentView as SectorView; return sector != null && !RootView.Inst.LoadingScreen.IsEnabled && RootView.Inst.ContextMenu != null; }), "no sector map");
+				Assert.Null(FleetManager.Inst.CurrentSelectedFleet);
+				Tap(sector, Find(sector, view[0]).Pos);
+				Click(MenuButton(RootView.Inst.ContextMenu, view[1]));
+				Assert.True(Until(delegate { MetaView map = RootView.Inst.CurrentView as MetaView; return map != null && map.MapId == int.Parse(view[2]) && !RootView.Inst.LoadingScreen.IsEnabled; }), "no map " + view[2] + ": " + mGame.Log);
+			}
 		}
 
 		// ---- the start: booted to the base view, What's new closed, the HUD's view buttons ----

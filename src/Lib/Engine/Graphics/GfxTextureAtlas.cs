@@ -27,7 +27,12 @@ namespace Lib.Engine.Graphics
 		public GfxTextureAtlas(string name, AtlasBaseDescr descr)
 		{
 			mName = name;
-			Load();
+			// the descriptor loaded its atlas with itself (AtlasBaseDescr.AfterLoad), though the atlas may have left the cache
+			mAtlasBase = descr != null && descr.AtlasUrl == name ? descr.Atlas : null;
+			if (mAtlasBase == null)
+			{
+				Load();
+			}
 		}
 
 		public string Name
