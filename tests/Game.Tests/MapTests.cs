@@ -84,10 +84,8 @@ namespace Game.Tests
 		[Fact]
 		public void ASelectedFleetMovesWhereThePlayerSendsIt()
 		{
-			ContextMenuPrefab(mGame.Prefabs);
-			PlanetView planet = BootToPlanet();
-			ContextMenuController menu = null;
-			Assert.True(Until(delegate { menu = RootView.Inst.ContextMenu; return menu != null; }), "no context menu");
+			ContextMenuController menu = PlanetWithMenu();
+			PlanetView planet = (PlanetView)RootView.Inst.CurrentView;
 
 			Tap(planet, new Vector2(600, 450));
 			Assert.Equal(new[] { "Move", "Warp", "Add_Bookmark" }, Buttons(menu));
@@ -270,7 +268,7 @@ namespace Game.Tests
 			SectorView sector = null;
 			Assert.True(Until(delegate { sector = RootView.Inst.CurrentView as SectorView; return sector != null && !RootView.Inst.LoadingScreen.IsEnabled; }), "no sector map");
 			Assert.Contains("101007 MetaFleet", Drawn(sector));
-			Tap(sector, ((global::Game.Controllers.Meta.MetaObjectController)sector.GetMetaController.FindObj("100003")).Pos);
+			Tap(sector, Find(sector, "100003").Pos);
 			Click(MenuButton(menu, "Enter"));
 			Assert.True(Until(delegate { return proxy.BaseFleet.MetaId == 102 && proxy.MetaFleet != null && proxy.MetaFleet.MapId == 102; }), "not on Ferrum: " + mGame.Log);
 			Assert.Equal(new Vector2(400, 300), proxy.MetaFleet.Pos);
@@ -454,13 +452,11 @@ namespace Game.Tests
 		{
 			NotificationPanelPrefab(mGame.Prefabs);
 			Resources.AddAsset("UIAssets/Prefabs/UI/HUD/NotificationItemWarning.prefab", WarningPrefab());
-			ContextMenuPrefab(mGame.Prefabs);
-			PlanetView planet = BootToPlanet();
+			ContextMenuController menu = PlanetWithMenu();
+			PlanetView planet = (PlanetView)RootView.Inst.CurrentView;
 			global::Game.Config.Inst.SetServerPorts(mGame.Server.GatewayPort.ToString(), mGame.Server.CombatPort.ToString());
 			// battle 1's 600 s pass in 18
 			mGame.Server.Options.AnswerDelayScale = 0.03;
-			ContextMenuController menu = null;
-			Assert.True(Until(delegate { menu = RootView.Inst.ContextMenu; return menu != null; }), "no context menu");
 			Tap(planet, new Vector2(700, 200));
 			Click(MenuButton(menu, "Attack"));
 			Frames(30);
@@ -560,14 +556,21 @@ namespace Game.Tests
 			return OpenedPlanet();
 		}
 
+		// The home planet with the context menu loaded.
+		private ContextMenuController PlanetWithMenu()
+		{
+			ContextMenuPrefab(mGame.Prefabs);
+			BootToPlanet();
+			ContextMenuController menu = null;
+			Assert.True(Until(delegate { menu = RootView.Inst.ContextMenu; return menu != null; }), "no context menu");
+			return menu;
+		}
+
 		// The home planet with the context menu, the player's fleet 101004 selected by a tap (its menu open).
 		private ContextMenuController MapWithMenu()
 		{
-			ContextMenuPrefab(mGame.Prefabs);
-			PlanetView planet = BootToPlanet();
-			ContextMenuController menu = null;
-			Assert.True(Until(delegate { menu = RootView.Inst.ContextMenu; return menu != null; }), "no context menu");
-			Tap(planet, new Vector2(420, 320));
+			ContextMenuController menu = PlanetWithMenu();
+			Tap((PlanetView)RootView.Inst.CurrentView, new Vector2(420, 320));
 			Assert.Equal("108", FleetManager.Inst.CurrentSelectedFleet.Id);
 			return menu;
 		}
