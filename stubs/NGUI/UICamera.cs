@@ -163,9 +163,21 @@ public class UICamera : MonoBehaviour
 		list.Remove(this);
 	}
 
-	// Raises onScreenResize when the screen size changes.
+	// Raises onScreenResize when the screen size changes. The first UI camera sends each press and release of a touch (the
+	// mouse's button is the first finger) as NGUI does over no widget: OnPress(true) and OnPress(false) to the generic
+	// event handler.
 	protected virtual void Update()
 	{
+		if (list.Count > 0 && list[0] == this && genericEventHandler != null)
+		{
+			foreach (Touch touch in Input.touches)
+			{
+				if (touch.phase == TouchPhase.Began || touch.phase == TouchPhase.Ended)
+				{
+					genericEventHandler.SendMessage("OnPress", touch.phase == TouchPhase.Began, SendMessageOptions.DontRequireReceiver);
+				}
+			}
+		}
 		if (mWidth != Screen.width || mHeight != Screen.height)
 		{
 			mWidth = Screen.width;

@@ -1,7 +1,9 @@
 using System;
+using System.Linq;
 using System.IO;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using Game.Controllers.Base;
 using Game.Controllers.Managers;
 using Game.Entity;
 using Game.UIControllers.FleetTabs;
@@ -93,7 +95,8 @@ namespace Game.Tests
 
 		// The base's fleets, a tab each: SelectFleetTab takes the number key pressed (CommonView hands on
 		// InputManager.LastNumKey), so 1 and 2 (the key itself) select the first and second fleet through their tabs, and 0
-		// selects none. A fleet selected opens its context menu with its name and level: the fourth, Orion, at level 1.
+		// selects none. A fleet selected opens its context menu with its name and level: the fourth, Orion, at level 1. A
+		// docked fleet's menu offers what its state allows, and turns as the state changes.
 		[Fact]
 		public void SelectFleetTabSelectsTheFleetOfItsNumber()
 		{
@@ -127,6 +130,29 @@ namespace Game.Tests
 			UILabel title = menu.TitleLabel.GetComponent<UILabel>();
 			Assert.True(Until(delegate { return title.text == "Orion"; }), "the menu's title: " + title.text);
 			Assert.Equal("1", menu.LevelLabel.GetComponent<UILabel>().text);
+
+			// Orion, docked and damaged: its Repair repairs it at the yard, and the open menu turns to the repair's; Cancel
+			// leaves it damaged, Instant (after another Repair) docked at full health, and Launch launches it
+			Assert.Equal(new[] { "Info", "Repair", "Launch", "Manage_Docked_Fleet" }, Buttons(menu));
+			string[] repairing = { "Cancel", "Instant", "Manage_Docked_Fleet" };
+			// the menu offers these buttons (those that stay from the state before keep their places)
+			Func<string[], bool> offers = delegate(string[] buttons) { return Buttons(menu).OrderBy(b => b).SequenceEqual(buttons.OrderBy(b => b)); };
+			Click(MenuButton(menu, "Repair"));
+			Assert.True(Until(delegate { return mGame.Count("base: c 102 f,201,0") == 1 && offers(repairing); }), "no repair: " + string.Join(",", Buttons(menu)));
+			Click(MenuButton(menu, "Cancel"));
+			Assert.True(Until(delegate { return mGame.Count("base: c 102 c,repairfleet") == 1 && Buttons(menu).Contains("Repair"); }), "no cancel: " + string.Join(",", Buttons(menu)));
+			Click(MenuButton(menu, "Repair"));
+			Assert.True(Until(delegate { return offers(repairing); }), "no repair: " + string.Join(",", Buttons(menu)));
+			Click(MenuButton(menu, "Instant"));
+			Assert.True(Until(delegate { return mGame.Count("base: c 102 a,repairfleet") == 1 && offers(new[] { "Info", "Launch", "Manage_Docked_Fleet" }); }), "not repaired: " + string.Join(",", Buttons(menu)));
+			// its only ship taken out in the fleet manager, Orion is empty: the fleet manager is all its menu offers
+			RootView.Inst.BaseControl.FindObj<BaseFleetController>("201").RemoveShipFromFleet("102", "201", "0", "302");
+			Assert.True(Until(delegate { return offers(new[] { "Manage_Docked_Fleet" }); }), "not empty: " + string.Join(",", Buttons(menu)));
+			// the docked Vega launches from its tab's menu
+			RootView.Inst.SelectFleetTab(3);
+			Assert.True(Until(delegate { return title.text == "Vega" && offers(new[] { "Info", "Launch", "Manage_Docked_Fleet" }); }), "the menu: " + title.text + " " + string.Join(",", Buttons(menu)));
+			Click(MenuButton(menu, "Launch"));
+			Assert.True(Until(delegate { return mGame.Count("base: ry lf,200") == 1; }), "no launch: " + mGame.Log);
 		}
 
 		private PlayNowDialogController LogoutToAccountSelection()

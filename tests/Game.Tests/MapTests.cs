@@ -141,7 +141,8 @@ namespace Game.Tests
 
 		// A double tap where several objects lie opens the multi-select menu with a button for each (the player's base and
 		// the three fleets beside it, named as their owners show them); a button selects its object, and the menu goes.
-		// A double tap on open space, with nothing to choose between, opens no menu.
+		// A double tap on open space, with nothing to choose between, opens no menu. After the choice the map's taps open
+		// the menus of the objects tapped, on it and after a change of view.
 		[Fact]
 		public void ADoubleTapAmongObjectsListsThemToChooseFrom()
 		{
@@ -165,6 +166,15 @@ namespace Game.Tests
 			Assert.False(select.Visible);
 			Assert.Equal("101005", RootView.Inst.ContextMenu.CurrentContextTarget().Id);
 			Assert.Equal(new[] { "Info", "Attack", "Alliance" }, Buttons(RootView.Inst.ContextMenu));
+			// the map takes taps again: one on Red Baron's base opens its menu, and so does one on the player's fleet after
+			// the sector's map and back
+			Tap(planet, new Vector2(700, 200));
+			Assert.Equal("101002", RootView.Inst.ContextMenu.CurrentContextTarget().Id);
+			Press("Sector");
+			Assert.True(Until(delegate { return RootView.Inst.CurrentView is SectorView && !RootView.Inst.LoadingScreen.IsEnabled; }), "no sector map");
+			Press("Planet");
+			Tap(OpenedPlanet(), new Vector2(420, 320));
+			Assert.Equal("108", RootView.Inst.ContextMenu.CurrentContextTarget().Id);
 		}
 
 		// Each of the player's fleets on the map gets its effects overlay (other players' and Vega fleets none). The
@@ -649,32 +659,6 @@ namespace Game.Tests
 		private string Sent(string prefix)
 		{
 			return Array.Find(mGame.Server.ReceivedMessages, m => m.StartsWith("sector: " + prefix, StringComparison.Ordinal));
-		}
-
-		// the context menu's buttons, in the order they were added
-		private static string[] Buttons(ContextMenuController menu)
-		{
-			Transform container = menu.ContextButtonContainer.transform;
-			string[] names = new string[container.childCount];
-			for (int i = 0; i < names.Length; i++)
-			{
-				names[i] = container.GetChild(i).GetComponent<ContextMenuButton>().ButtonType.ToString();
-			}
-			return names;
-		}
-
-		private static ContextMenuButton MenuButton(ContextMenuController menu, string type)
-		{
-			Transform container = menu.ContextButtonContainer.transform;
-			for (int i = 0; i < container.childCount; i++)
-			{
-				ContextMenuButton button = container.GetChild(i).GetComponent<ContextMenuButton>();
-				if (button.ButtonType.ToString() == type)
-				{
-					return button;
-				}
-			}
-			throw new InvalidOperationException("no " + type + " in " + string.Join(",", Buttons(menu)));
 		}
 
 		// the menu's info panel, open, with these rows

@@ -61,10 +61,11 @@ namespace Game.Tests
 			Assert.True(menu.IsCurrentContextTarget(factory.Controller), "no menu on the ship factory");
 			Assert.Equal("Ship Factory", menu.TitleLabel.GetComponent<UILabel>().text);
 			Assert.Equal(new[] { "Info", "Build" }, MenuButtons(menu));
-			// its Info opens the panel with the factory's health, as its type gives it
+			// its Info opens the panel with the factory's own health, damaged as the server says (after an attack on the base)
+			mGame.Server.SendBaseMessage("f 101 health 0.35");
 			Click(Array.Find(menu.ContextButtonContainer.GetComponentsInChildren<ContextMenuButton>(), b => b.ButtonType == ContextButton.Info));
 			string[] rows = null;
-			Assert.True(Until(delegate { rows = Array.ConvertAll(menu.PanelInfo.GetComponentsInChildren<UILabel>(), l => l.text); return menu.InfoPanel.IsOpen && rows.Length == 1 && rows[0] == "Health: 2000"; }, 30), "rows: " + string.Join(" | ", rows));
+			Assert.True(Until(delegate { rows = Array.ConvertAll(menu.PanelInfo.GetComponentsInChildren<UILabel>(), l => l.text); return menu.InfoPanel.IsOpen && rows.Length == 1 && rows[0] == "Health: 35%"; }, 30), "rows: " + string.Join(" | ", rows));
 			Tap(lab);
 			Assert.True(menu.IsCurrentContextTarget(lab.Controller), "the menu did not move to the lab");
 			Assert.Equal("Naval Research Lab", menu.TitleLabel.GetComponent<UILabel>().text);

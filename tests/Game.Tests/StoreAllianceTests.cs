@@ -272,7 +272,7 @@ namespace Game.Tests
 		// two letters on: one letter leaves the search button off and asks nothing. A search finds the alliances whose name
 		// (or tag) holds the words, none for words that no alliance has. The private alliance's row asks to join, and the
 		// player is told the request went out. Joining the public Star Wardens from its row brings the alliance's data, and
-		// the dialog turns to the member tabs at its overview.
+		// the dialog turns to the member tabs at its overview, whose Leaderboards opens the board after the dialog.
 		[Fact]
 		public void AllianceJoinTabSearchesAndJoinsAPublicAlliance()
 		{
@@ -341,6 +341,28 @@ namespace Game.Tests
 			LeaderboardRequestManager.Inst.RequestAllianceLeaderboard(1, 3, Call<LeaderboardResponse>.Make(boards.Add));
 			Assert.True(mScene.Pump(delegate { return boards.Count == 2; }), "the boards were not answered; " + mScene.Log);
 			Assert.Equal(0, boards[0].FindUser("301"));
+
+			// the overview's Leaderboards, on the alliance dialog's layer and sub-priority, opens the board once that dialog
+			// closes, and the dialog is not opened again: the roster opened after the board lists each member once
+			GameObject board = Prefab("Leaderboard");
+			board.AddComponent<UIWidget>();
+			board.AddComponent<LeaderboardController>();
+			mScene.CachePrefab("UIAssets/Prefabs/Leaderboard/Leaderboard.prefab", board);
+			Click(overview.transform.Find("Leaderboards").GetComponent<UIButton>());
+			mScene.Frames(15);
+			Assert.Single(UnityEngine.Object.FindObjectsOfType<AllianceDialogController>());
+			Assert.Null(UIManager.Inst.GetOpenDialogOfType<LeaderboardController>());
+			dialog.Close();
+			LeaderboardController leaderboard = null;
+			Assert.True(mScene.Pump(delegate { leaderboard = UIManager.Inst.GetOpenDialogOfType<LeaderboardController>(); return leaderboard != null; }), "no board");
+			leaderboard.Close();
+			RootView.Inst.SpawnAllianceDialog(AllianceDialogController.TAB_ROSTER);
+			Assert.True(mScene.Pump(delegate { return UnityEngine.Object.FindObjectsOfType<RosterRowController>().Length > 0; }), "no roster");
+			mScene.Frames(15);
+			string[] names = Array.ConvertAll(UnityEngine.Object.FindObjectsOfType<RosterRowController>(), r => Label(r, "Name").text);
+			Assert.Equal(RootView.Inst.AllianceControl.FindAllObjectsOf<AllianceMemberController>().Count(), names.Length);
+			Assert.Equal(names.Length, names.Distinct().Count());
+			Assert.Single(UnityEngine.Object.FindObjectsOfType<AllianceDialogController>());
 		}
 
 		// A member of Star Wardens opens the roster: its four members by rank and medals, each row offering what the player
@@ -925,7 +947,7 @@ namespace Game.Tests
 			return root;
 		}
 
-		// the overview tab: the alliance's name and tag, its top player, and the leave and edit buttons.
+		// the overview tab: the alliance's name and tag, its top player, and the leave, edit and leaderboards buttons.
 		private GameObject OverviewPrefab()
 		{
 			GameObject root = Prefab("AllianceOverview");
@@ -939,6 +961,7 @@ namespace Game.Tests
 			Set(overview, "TopPlayer", top);
 			Button(root, "Leave", overview, "OnLeaveButtonClick");
 			Button(root, "Edit", overview, "OnEditButtonClick");
+			Button(root, "Leaderboards", overview, "OnOpenLeaderboards");
 			return root;
 		}
 

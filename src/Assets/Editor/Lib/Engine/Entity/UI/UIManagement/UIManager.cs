@@ -337,7 +337,7 @@ namespace Lib.Engine.Entity.UI.UIManagement {
 			if( queue.IsHUDLayer || queue.IsDebugLayer || queue.IgnoreSubPriorities ) {
 				OpenHUDElement( queue, package );
 			} else {
-				if( IsPackageHighestPriority( priorityQueue, subPriority ) ) {
+				if( IsPackageHighestPriority( priorityQueue, subPriority ) && queue.GetNextDialogInQueue().IsOpen == false ) {
 					OpenNextDialogInQueue( queue );
 				}
 			}
