@@ -20,7 +20,8 @@ namespace Stubs.Server
 	/// K-th field (from 0) of it split at '|' ({N-:K} at ':'); {*service} is the answers of all the lines of a service
 	/// (one that only learned lines fill, say), joined with commas ({*:service}: with ':'), and {#service} their number;
 	/// "~K text" after the service takes only the lines whose key's field K (split at ':') holds the text, "=K text" those
-	/// whose field K is the text (letters in any case, '_' as a space).
+	/// whose field K is the text (letters in any case, '_' as a space); {64:text} is the text (its placeholders put in
+	/// first) as one token, its UTF-8 bytes in base64, as the base sends a free text ("s64").
 	/// A message with no line gets no answer.
 	/// An answer "&amp;key|answer" is not sent: the table learns the line "service|key|answer" (its placeholders put in now;
 	/// "{&amp;" in it stands for "{", a placeholder of the learned line), which goes ahead of the table's lines of as many
@@ -41,6 +42,7 @@ namespace Stubs.Server
 		private static readonly Regex REST = new Regex(@"\{(\d+)-(?:([|:])(\d+))?\}");
 		private static readonly Regex ALL = new Regex(@"\{([*#])(:?)([^{}\s~=:]+)(?:([~=])(\d+) ([^{}]*))?\}");
 		private static readonly Regex VALUE = new Regex(@"\{=([^{}\s]+)\}");
+		private static readonly Regex BASE64 = new Regex(@"\{64:([^{}]*)\}");
 
 		private readonly List<Entry> mEntries = new List<Entry>();
 		private readonly Dictionary<string, Entry> mByKey = new Dictionary<string, Entry>();
@@ -192,6 +194,10 @@ namespace Stubs.Server
 				{
 					long seconds = m.Groups[1].Success ? long.Parse(m.Groups[1].Value) : 0;
 					return (DateTimeOffset.UtcNow.ToUnixTimeSeconds() + seconds).ToString();
+				});
+				text = BASE64.Replace(text, delegate(Match m)
+				{
+					return Convert.ToBase64String(Encoding.UTF8.GetBytes(m.Groups[1].Value));
 				});
 				if (text.StartsWith("&"))
 				{

@@ -78,6 +78,35 @@ namespace Game.Tests
 			Assert.True(Until(delegate { return BaseViewUp() && Get<List<Vector2>>(Get<PowerGrid>(RootView.Inst.CurrentView, "mPowerGrid"), "mPowerLines").Count > 0; }), "no base view with power lines");
 		}
 
+		// The player's name changed (as the profile's change sends it), the gateway drops and the disconnection message's OK
+		// reconnects: the base's data names the player so, as the profile shows it, and the maps joined again list the
+		// player's home planet on the sector, and the player's base and fleet on the planet, under that name.
+		[Fact]
+		public void TheMapsShowThePlayersNewNameAfterAReconnect()
+		{
+			PopupPrefabs(mGame.Prefabs);
+			BootToHud();
+			RootView.Inst.BaseComms.ChangePlayerName("Star Lord");
+			Assert.True(Until(delegate { return RootView.Inst.BaseControl.PlayerInfo.PlayerNameForDisplay == "Star Lord"; }), mGame.Log);
+			int baseViews = mGame.Count("base: vb");
+			global::Game.Game.Inst.OnCommsDisconnection("OnDisconnect", global::Game.Game.STANDARD_DISCONNECT_MESSAGE);
+			SimpleButton ok = null;
+			Assert.True(Until(delegate { return (ok = PopupButton(Popup("dc"), "ok")) != null; }), "no disconnection message");
+			Click(ok.Button);
+			Assert.True(Until(delegate { return BaseViewUp() && mGame.Count("base: vb") > baseViews; }), "no reconnection: " + mGame.Log);
+			Assert.Equal("Star Lord", RootView.Inst.BaseControl.PlayerInfo.PlayerNameForDisplay);
+
+			CloseWhatsNew();
+			HudUp();
+			Press("Sector");
+			SectorView sector = null;
+			Assert.True(Until(delegate { sector = RootView.Inst.CurrentView as SectorView; return sector != null && !RootView.Inst.LoadingScreen.IsEnabled; }), "no sector map");
+			Assert.Equal("Star_Lord", Find(sector, "100002").CurrentContext["ownerName"]);
+			Press("Planet");
+			PlanetView planet = OpenedPlanet();
+			Assert.Equal(new[] { "Star_Lord", "Star_Lord" }, new[] { Find(planet, "101001").PlayerName, Find(planet, "101004").PlayerName });
+		}
+
 		// A tap on open space opens the space's menu; with no fleet selected its Move is disabled and sends nothing. A tap
 		// on the player's fleet selects it (its own menu); Move from the space's menu then sends the fleet there, and the
 		// fleet flies from where it idled as the server answers.
@@ -401,7 +430,7 @@ namespace Game.Tests
 
 		// The player in an alliance (joined as the alliance dialog's join sends it), the fleet of Nova, who is in none,
 		// offers an invite: its Alliance invites her (the base's "alli base invite"), and then reads that the invite went
-		// out, and is off.
+		// out, and is off. Its Attack sends fleet 108 at her fleet, and once it has closed in both are in battle.
 		[Fact]
 		public void AnotherPlayersFleetWithNoAllianceIsInvited()
 		{
@@ -421,6 +450,10 @@ namespace Game.Tests
 			alliance = MenuButton(menu, "Alliance");
 			Assert.Equal("Invite sent", alliance.Label);
 			Assert.False(alliance.IsEnabled);
+			Click(MenuButton(menu, "Attack"));
+			MetaObjectController fleet = FleetManager.Inst.CurrentSelectedFleet.MetaFleet;
+			MetaObjectController target = Find(planet, "101010");
+			Assert.True(Until(delegate { return fleet.ActivityState == "battle" && target.ActivityState == "battle"; }), "no battle: " + mGame.Log);
 		}
 
 		// The player's fleet's Escort, then a tap on the player's other fleet, sends the fleet to escort that one; once the
@@ -446,7 +479,7 @@ namespace Game.Tests
 		// its battle state, with View), and the HUD's "fleet in combat" notification. Its click opens the combat view of that
 		// battle, which plays to its end and brings the map back with both out of battle. Fleet 109's Attack on the Vega
 		// fleet: the Vega fleet's View (Join, for the player's fleet is in it) opens its combat, whose end leaves the Vega
-		// fleet destroyed, and its Collect sends the fleet to it with no battle.
+		// fleet destroyed, and its Collect sends the fleet to it with no battle: the fleet idles at the wreck.
 		[Fact]
 		public void AnAttackIsABattleThatTheCombatViewPlaysToItsEnd()
 		{
@@ -502,6 +535,8 @@ namespace Game.Tests
 			Assert.Equal(new[] { "Info", "Collect" }, Buttons(menu));
 			Click(MenuButton(menu, "Collect"));
 			Assert.True(Until(delegate { return mGame.Count("sector: 101 c 101007 a,101006,f") == 2; }), "no collect: " + mGame.Log);
+			fleet = Find(planet, "101007");
+			Assert.True(Until(delegate { return fleet.ActivityState == "idle" && Vector2.Distance(fleet.Pos, new Vector2(410, 330)) < 1f; }), "not idle at the wreck: " + fleet.ActivityState + " at " + fleet.Pos);
 			Frames(60);
 			Assert.NotEqual("battle", Find(planet, "101007").ActivityState);
 			Assert.Equal("destroyed", target.GetCurrentContextMenuState());
@@ -546,6 +581,12 @@ namespace Game.Tests
 		private void BootToHud()
 		{
 			mGame.BootToBase();
+			HudUp();
+		}
+
+		// the HUD's view buttons, once the HUD is up (made again after a reconnect)
+		private void HudUp()
+		{
 			Assert.True(Until(delegate { mViewButtons = UnityEngine.Object.FindObjectOfType<DesktopBottomRightController>(); return mViewButtons != null; }), "no HUD");
 		}
 

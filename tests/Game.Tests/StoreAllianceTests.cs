@@ -215,11 +215,12 @@ namespace Game.Tests
 		}
 
 		// The alliance model from the alliance service's messages: joining alliance 301 sets the base's alliance, and the
-		// alliance's objects fill the model: its ranks with their permissions (those of a public alliance), the members
-		// sorted by rank and medals, the player's own member (a plain member: no permission, leave but no kick on others),
-		// the officers counted, the top player. A message for another alliance does not touch it. The leader promotes the
-		// player: officers kick but do not change ranks, so Vex's row offers a kick and no promotion, and the base's alliance
-		// data reaches the player's new rank; the alliance turns private and its officers lose the kick.
+		// alliance's objects fill the model: its description and announcement, its ranks with their permissions (those of a
+		// public alliance), the members sorted by rank and medals, the player's own member (a plain member: no permission,
+		// leave but no kick on others), the officers counted, the top player. A message for another alliance does not touch
+		// it. The leader promotes the player: officers kick but do not change ranks, so Vex's row offers a kick and no
+		// promotion, and the base's alliance data reaches the player's new rank; the alliance turns private and its officers
+		// lose the kick.
 		[Fact]
 		public void AllianceModelFollowsRanksAndPermissions()
 		{
@@ -238,12 +239,13 @@ namespace Game.Tests
 			Assert.False(user.FindRank().HasPermission(AllianceRankController.Permissions.INVITE));
 			List<AllianceMemberController> members = new List<AllianceMemberController>(alliance.FindAllObjectsOf<AllianceMemberController>());
 			members.Sort();
-			Assert.Equal(new[] { "Red_Baron", "Nova", "Commander", "Vex" }, members.ConvertAll(m => (string)m.CurrentContext["name"]).ToArray());
+			Assert.Equal(new[] { "Red_Baron", "Lyra", "Commander", "Vex" }, members.ConvertAll(m => (string)m.CurrentContext["name"]).ToArray());
 			AllianceMemberController vex = members[3];
 			Assert.Equal(0, vex.CurrentContext["ui.canKick"]);
 			Assert.Equal(1, user.CurrentContext["ui.canLeave"]);
 			Context info = Context.Root.Get("instances.alliance.info");
 			Assert.Equal("Star_Wardens", info["name"]);
+			Assert.Equal(new object[] { "Veterans of sector 100", "Muster at Ferrum" }, new[] { info["description"], info["announce"] });
 			Assert.Equal(1, info["officers"]);
 			Assert.Equal("Red_Baron", info["topPlayer.name"]);
 			Assert.Equal("4", info["averageLevel"]);
@@ -361,7 +363,7 @@ namespace Game.Tests
 			Assert.True(mScene.Pump(delegate { roster = Find("RosterTabContent"); return roster != null; }), "no roster");
 			List<RosterRowController> rows = Get<List<RosterRowController>>(roster, "mRows");
 			mScene.Frames(15);
-			Assert.Equal(new[] { "Red_Baron", "Nova", "Commander", "Vex" }, rows.ConvertAll(r => Label(r, "Name").text).ToArray());
+			Assert.Equal(new[] { "Red_Baron", "Lyra", "Commander", "Vex" }, rows.ConvertAll(r => Label(r, "Name").text).ToArray());
 			Assert.Equal("Leader", Label(rows[0], "Rank").text);
 			Assert.All(rows, r => Assert.False(r.transform.Find("Actions/Kick").gameObject.activeSelf));
 			Assert.Equal(new[] { false, false, true, false }, rows.ConvertAll(r => r.transform.Find("Actions/Leave").gameObject.activeSelf).ToArray());
@@ -377,7 +379,7 @@ namespace Game.Tests
 			Assert.True(mScene.Pump(delegate { officers = Find("OfficersTabContent"); return officers != null; }), "no officers tab");
 			mScene.Frames(5);
 			Assert.Equal("Red_Baron", Label(Get<UITable>(officers, "LeaderTable"), "Name").text);
-			Assert.Equal(new[] { "Nova" }, Array.ConvertAll(Get<UITable>(officers, "OfficersTable").GetComponentsInChildren<OfficersRowController>(), r => Label(r, "Name").text));
+			Assert.Equal(new[] { "Lyra" }, Array.ConvertAll(Get<UITable>(officers, "OfficersTable").GetComponentsInChildren<OfficersRowController>(), r => Label(r, "Name").text));
 
 			Click(dialog.mTabGroup.GetTabByString(AllianceDialogController.TAB_FEED).mSelected);
 			Assert.True(mScene.WaitReceived("base", "alli base feed 1700000000000"), mScene.Log);
@@ -399,7 +401,7 @@ namespace Game.Tests
 		}
 
 		// A Star Warden votes on the inactive leader from the roster; the leader hands the lead over to him (the alliance
-		// service sends the ranks). Leading now, he promotes Vex to officer and kicks Nova, who is gone from the roster
+		// service sends the ranks). Leading now, he promotes Vex to officer and kicks Lyra, who is gone from the roster
 		// opened again, whose rows show the new ranks, then chooses Red Baron as the new leader and steps down to officer,
 		// as their rows show.
 		[Fact]
@@ -422,8 +424,8 @@ namespace Game.Tests
 			rows.Find(r => Label(r, "Name").text == "Vex").OnPromoteButtonClick();
 			Assert.True(mScene.WaitReceived("base", "alli base rank 1004 3"), mScene.Log);
 			Assert.True(mScene.Pump(delegate { return member("1004").Rank == AllianceRankController.DefaultLevels.OFFICER; }), "Vex was not promoted");
-			rows.Find(r => Label(r, "Name").text == "Nova").OnKickButtonClick();
-			Assert.True(mScene.Pump(delegate { return member("1003") == null; }), "Nova is still a member; " + mScene.Log);
+			rows.Find(r => Label(r, "Name").text == "Lyra").OnKickButtonClick();
+			Assert.True(mScene.Pump(delegate { return member("1007") == null; }), "Lyra is still a member; " + mScene.Log);
 			RootView.Inst.AllianceUI.Close();
 			RootView.Inst.SpawnAllianceDialog(AllianceDialogController.TAB_ROSTER);
 			Assert.True(mScene.Pump(delegate { TabContent roster = Find("RosterTabContent"); return roster != null && roster.gameObject.activeInHierarchy && (rows = Get<List<RosterRowController>>(roster, "mRows")).Count > 0; }), "no roster");
@@ -439,19 +441,19 @@ namespace Game.Tests
 		}
 
 		// The leader of the alliance just created (the server's answer to creating it) opens the notices: the announcement
-		// and the notices are hers to change. A longer announcement goes out and comes back as the alliance's; a notice goes
-		// out in base64 with the time of the one it replaces and comes back as the alliance's notices. The feed tab asks for
-		// the events before those the creation brought: there are none. From the overview the edit dialog shows the
-		// description given at the creation and takes a new one and privacy at once; the alliance's own tag is taken; a
-		// one-letter name is too short and leaves the paid accept off, a longer one (and a new tag) is checked with the
-		// alliance manager, then the paid accept renames the alliance, whose new name is taken from then on. The alliance
-		// manager's info on the alliance (its popup) has what she gave it, and its one member; its feed has nothing dated
-		// before its creation.
+		// and the notices are hers to change. A longer announcement goes out and comes back as the alliance's, whole with its
+		// comma; a notice goes out in base64 with the time of the one it replaces and comes back as the alliance's notices.
+		// The feed tab asks for the events before those the creation brought: there are none. From the overview the edit
+		// dialog shows the description given at the creation, comma and all, and takes a new one and privacy at once; the
+		// alliance's own tag is taken; a one-letter name is too short and leaves the paid accept off, a longer one (and a
+		// new tag) is checked with the alliance manager, then the paid accept renames the alliance, whose new name is taken
+		// from then on. The alliance manager's info on the alliance (its popup) has what she gave it, and its one member; its
+		// feed has nothing dated before its creation.
 		[Fact]
 		public void AllianceLeaderEditsNoticesAndTheAlliance()
 		{
 			AllianceScene();
-			RootView.Inst.BaseComms.SendAllianceCommand(AllianceMessage.AllianceClient2BaseCreate(AllianceMessage.AllianceDetails("StarGuard", "SG", true, "Guards of Stars")));
+			RootView.Inst.BaseComms.SendAllianceCommand(AllianceMessage.AllianceClient2BaseCreate(AllianceMessage.AllianceDetails("StarGuard", "SG", true, "Guards of Stars, by invite")));
 			Assert.True(mScene.Pump(delegate { return RootView.Inst.AllianceControl.FullDataRecieved; }), mScene.Log);
 			mScene.CachePrefab("UIAssets/Prefabs/Alliance/Edit.prefab", EditPrefab());
 			mScene.CachePrefab("UIAssets/Prefabs/UI/Popups/AllianceInfoDialog.prefab", AllianceInfoPrefab());
@@ -467,12 +469,12 @@ namespace Game.Tests
 			Assert.Equal("Welcome to StarGuard", announce.value);
 			Assert.False(announce.readOnly || notice.readOnly);
 			Assert.False(changeAnnounce.ButtonEnabled);
-			announce.Insert(" today");
+			announce.Insert(", today");
 			Assert.True(changeAnnounce.ButtonEnabled);
 			Click(changeAnnounce);
-			Assert.True(mScene.WaitReceived("base", "alli base announce Welcome to StarGuard today"), mScene.Log);
+			Assert.True(mScene.WaitReceived("base", "alli base announce Welcome to StarGuard, today"), mScene.Log);
 			Context info = Context.Root.Get("instances.alliance.info");
-			Assert.True(mScene.Pump(delegate { return (string)info["announce"] == "Welcome to StarGuard today"; }), "the announcement did not come back");
+			Assert.True(mScene.Pump(delegate { return (string)info["announce"] == "Welcome to StarGuard, today"; }), "the announcement did not come back");
 			notice.Insert("Shields up at night");
 			Click(changeNotice);
 			Assert.True(mScene.WaitReceived("base", "alli base notice 0 U2hpZWxkcyB1cCBhdCBuaWdodA=="), mScene.Log);
@@ -493,14 +495,14 @@ namespace Game.Tests
 			MultiStateButton accept = Get<MultiStateButton>(edit, "mAccept");
 			MultiStateButton acceptCost = Get<MultiStateButton>(edit, "mAcceptCost");
 			Assert.Equal("StarGuard", Get<UIInput>(edit, "mName").defaultText);
-			Assert.Equal("Guards of Stars", Get<UIInput>(edit, "mDescription").defaultText);
-			Get<UIInput>(edit, "mDescription").Insert("Guards of Hearth");
+			Assert.Equal("Guards of Stars, by invite", Get<UIInput>(edit, "mDescription").defaultText);
+			Get<UIInput>(edit, "mDescription").Insert("Guards of Hearth, by invite only");
 			Click(Get<MultiStateButton>(edit, "mPublic"));
 			Assert.True(accept.ButtonEnabled);
 			Click(accept);
 			Assert.True(mScene.WaitReceived("base", "alli base public 0"), mScene.Log);
-			Assert.True(mScene.Received("base", "alli base desc Guards of Hearth"), mScene.Log);
-			Assert.True(mScene.Pump(delegate { return (string)info["description"] == "Guards of Hearth" && 0.Equals(info["public"]); }), "the description and privacy did not take");
+			Assert.True(mScene.Received("base", "alli base desc Guards of Hearth, by invite only"), mScene.Log);
+			Assert.True(mScene.Pump(delegate { return (string)info["description"] == "Guards of Hearth, by invite only" && 0.Equals(info["public"]); }), "the description and privacy did not take");
 
 			UIInput tag = Get<UIInput>(edit, "mTag");
 			tag.Insert("SG");
@@ -524,7 +526,7 @@ namespace Game.Tests
 			RootView.Inst.AddAllianceInfoPopup(RootView.Inst.AllianceControl.AllianceId, null);
 			AllianceInfoDialogController popup = null;
 			Assert.True(mScene.Pump(delegate { popup = UIManager.Inst.GetOpenDialogOfType<AllianceInfoDialogController>(); return popup != null && popup.transform.Find("Info").gameObject.activeSelf; }), "no info on the alliance");
-			Assert.Equal(new[] { "Star Guards", "1", "Guards of Hearth" }, new[] { Label(popup, "Name").text, Label(popup, "Members").text, Label(popup, "Description").text });
+			Assert.Equal(new[] { "Star Guards", "1", "Guards of Hearth, by invite only" }, new[] { Label(popup, "Name").text, Label(popup, "Members").text, Label(popup, "Description").text });
 			// (the answers since the feed's request came after its answer, on the same connection)
 			long created = long.Parse((string)Context.Root["instances.base.BaseAlliance.joinTime"]);
 			List<FeedItemPackage> feed = Get<List<FeedItemPackage>>(RootView.Inst.AllianceControl.FeedManager, "mPackages");
