@@ -384,9 +384,7 @@ namespace Game.Tests
 			{
 				Tap(view, module);
 			}
-			ContextMenuButton button = Array.Find(RootView.Inst.ContextMenu.ContextButtonContainer.GetComponentsInChildren<ContextMenuButton>(), b => b.ButtonType == type);
-			Assert.True(button != null, "no " + type + " on the menu of " + module.Id);
-			Click(button);
+			Click(MenuButton(RootView.Inst.ContextMenu, type.ToString()));
 		}
 
 		private bool Received(string message)

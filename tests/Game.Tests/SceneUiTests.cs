@@ -21,7 +21,6 @@ using UnityEngine;
 using Xunit;
 using static Game.Tests.BootedGame;
 using static Game.Tests.UiScene;
-using ContextButton = Game.UIControllers.ContextMenu.ContextMenuController.ContextButton;
 
 namespace Game.Tests
 {
@@ -60,19 +59,19 @@ namespace Game.Tests
 			Tap(factory);
 			Assert.True(menu.IsCurrentContextTarget(factory.Controller), "no menu on the ship factory");
 			Assert.Equal("Ship Factory", menu.TitleLabel.GetComponent<UILabel>().text);
-			Assert.Equal(new[] { "Info", "Build" }, MenuButtons(menu));
+			Assert.Equal(new[] { "Info", "Build" }, Buttons(menu));
 			// its Info opens the panel with the factory's own health, damaged as the server says (after an attack on the base)
 			mGame.Server.SendBaseMessage("f 101 health 0.35");
-			Click(Array.Find(menu.ContextButtonContainer.GetComponentsInChildren<ContextMenuButton>(), b => b.ButtonType == ContextButton.Info));
+			Click(MenuButton(menu, "Info"));
 			string[] rows = null;
 			Assert.True(Until(delegate { rows = Array.ConvertAll(menu.PanelInfo.GetComponentsInChildren<UILabel>(), l => l.text); return menu.InfoPanel.IsOpen && rows.Length == 1 && rows[0] == "Health: 35%"; }, 30), "rows: " + string.Join(" | ", rows));
 			Tap(lab);
 			Assert.True(menu.IsCurrentContextTarget(lab.Controller), "the menu did not move to the lab");
 			Assert.Equal("Naval Research Lab", menu.TitleLabel.GetComponent<UILabel>().text);
-			Assert.Equal(new[] { "Info", "Research" }, MenuButtons(menu));
+			Assert.Equal(new[] { "Info", "Research" }, Buttons(menu));
 			Tap(lab);
 			Assert.Null(menu.CurrentContextTarget());
-			Assert.Empty(MenuButtons(menu));
+			Assert.Empty(Buttons(menu));
 			// a drag from the module whose menu is open picks it up by touch, its footprint under the finger: red where it
 			// overlaps the outpost; lifted over the free cells at 14,4, the 3x3 lab goes where its footprint is drawn
 			view.ScrollCamera.LookAt(lab);
@@ -88,7 +87,7 @@ namespace Game.Tests
 
 			view.ScrollCamera.LookAt(lab);
 			Tap(lab);
-			ContextMenuButton research = Array.Find(menu.ContextButtonContainer.GetComponentsInChildren<ContextMenuButton>(), b => b.ButtonType == ContextButton.Research);
+			ContextMenuButton research = MenuButton(menu, "Research");
 			Click(research);
 			Assert.True(Until(delegate { return UIManager.Inst.GetDialogPackageWithTag("Research Lab") != null; }, 10), "no research dialog");
 			Assert.Null(menu.CurrentContextTarget());
@@ -147,7 +146,7 @@ namespace Game.Tests
 			Click(Get<UIWidget>(crumbs[0], "BreadcrumbIcon"));
 			ContextMenuController menu = RootView.Inst.ContextMenu;
 			Assert.True(menu.IsCurrentContextTarget(mine.Controller), "the breadcrumb did not open the mine's menu");
-			ContextMenuButton bank = Array.Find(menu.ContextButtonContainer.GetComponentsInChildren<ContextMenuButton>(), b => b.ButtonType == ContextButton.Bank_All);
+			ContextMenuButton bank = MenuButton(menu, "Bank_All");
 			Assert.True(Get<GameObject>(bank, "ScriptTriggerBreadcrumb").activeSelf);
 			Click(bank);
 			Assert.True(Until(delegate { return Array.TrueForAll(crumbs, c => c == null || !c.gameObject.activeSelf); }, 30), "the breadcrumbs stayed");
@@ -183,8 +182,8 @@ namespace Game.Tests
 
 			ContextMenuController menu = RootView.Inst.ContextMenu;
 			Assert.True(menu.IsEmptySpaceMenu(), "no empty-space menu");
-			Assert.Equal(new[] { "Move", "Warp", "Add_Bookmark" }, MenuButtons(menu));
-			Click(Array.Find(menu.ContextButtonContainer.GetComponentsInChildren<ContextMenuButton>(), b => b.ButtonType == ContextButton.Add_Bookmark));
+			Assert.Equal(new[] { "Move", "Warp", "Add_Bookmark" }, Buttons(menu));
+			Click(MenuButton(menu, "Add_Bookmark"));
 			BookmarkController bookmark = null;
 			Assert.True(Until(delegate
 			{
@@ -195,7 +194,7 @@ namespace Game.Tests
 			Assert.True(Vector2.Distance(new Vector2(250f, 260f), bookmark.Pos) < 2f, "bookmarked at " + bookmark.Pos);
 			Tap(point);
 			Assert.True(menu.IsEmptySpaceMenu(), "no empty-space menu the second time");
-			Click(Array.Find(menu.ContextButtonContainer.GetComponentsInChildren<ContextMenuButton>(), b => b.ButtonType == ContextButton.Add_Bookmark));
+			Click(MenuButton(menu, "Add_Bookmark"));
 			Assert.True(Until(delegate { return UIManager.Inst.DialogPackageWithTagExists(RootView.Inst.GetErrorPopupTag("duplicatebookmarkfail")); }, 10), "no duplicate warning");
 			Assert.Single(mGame.Server.ReceivedMessages, m => m.StartsWith("base: bm ", StringComparison.Ordinal));
 		}
@@ -321,7 +320,7 @@ namespace Game.Tests
 		private BankedResourceTextComponent BankAll(Module module)
 		{
 			Tap(module);
-			Click(Array.Find(RootView.Inst.ContextMenu.ContextButtonContainer.GetComponentsInChildren<ContextMenuButton>(), b => b.ButtonType == ContextButton.Bank_All));
+			Click(MenuButton(RootView.Inst.ContextMenu, "Bank_All"));
 			DialogPackage text = null;
 			Assert.True(Until(delegate
 			{
@@ -329,11 +328,6 @@ namespace Game.Tests
 				return text != null && text.Dialog != null && text.Dialog.gameObject.activeSelf;
 			}, 30), "no banked text");
 			return (BankedResourceTextComponent)text.Dialog;
-		}
-
-		private static string[] MenuButtons(ContextMenuController menu)
-		{
-			return Array.ConvertAll(menu.ContextButtonContainer.GetComponentsInChildren<ContextMenuButton>(), b => b.ButtonType.ToString());
 		}
 
 		// ---- the start, and the player's taps ----
