@@ -170,8 +170,8 @@ namespace Game.Tests
 
 		// A double tap where several objects lie opens the multi-select menu with a button for each (the player's base and
 		// the three fleets beside it, named as their owners show them); a button selects its object, and the menu goes.
-		// A double tap on open space, with nothing to choose between, opens no menu. After the choice the map's taps open
-		// the menus of the objects tapped, on it and after a change of view.
+		// A double tap on open space, with nothing to choose between, opens no menu, and a tap there closes the list
+		// unchosen. After the choice the map's taps open the menus of the objects tapped, on it and after a change of view.
 		[Fact]
 		public void ADoubleTapAmongObjectsListsThemToChooseFrom()
 		{
@@ -195,6 +195,11 @@ namespace Game.Tests
 			Assert.False(select.Visible);
 			Assert.Equal("101005", RootView.Inst.ContextMenu.CurrentContextTarget().Id);
 			Assert.Equal(new[] { "Info", "Attack", "Alliance" }, Buttons(RootView.Inst.ContextMenu));
+			// the list again, left with a tap on open space instead of a choice, goes
+			DoubleTap(planet, new Vector2(418, 318));
+			Assert.True(Until(delegate { return select.Visible; }), "no list");
+			Tap(planet, new Vector2(600, 450));
+			Assert.False(select.Visible);
 			// the map takes taps again: one on Red Baron's base opens its menu, and so does one on the player's fleet after
 			// the sector's map and back
 			Tap(planet, new Vector2(700, 200));
