@@ -21,7 +21,8 @@ namespace Stubs.Server
 	/// (one that only learned lines fill, say), joined with commas ({*:service}: with ':'), and {#service} their number;
 	/// "~K text" after the service takes only the lines whose key's field K (split at ':') holds the text, "=K text" those
 	/// whose field K is the text (letters in any case, '_' as a space); {64:text} is the text (its placeholders put in
-	/// first) as one token, its UTF-8 bytes in base64, as the base sends a free text ("s64").
+	/// first) as one token, its UTF-8 bytes in base64, as the base sends a free text ("s64"). The braces of a received
+	/// text are never a placeholder's: they go out as they came.
 	/// A message with no line gets no answer.
 	/// An answer "&amp;key|answer" is not sent: the table learns the line "service|key|answer" (its placeholders put in now;
 	/// "{&amp;" in it stands for "{", a placeholder of the learned line), which goes ahead of the table's lines of as many
@@ -43,6 +44,9 @@ namespace Stubs.Server
 		private static readonly Regex ALL = new Regex(@"\{([*#])(:?)([^{}\s~=:]+)(?:([~=])(\d+) ([^{}]*))?\}");
 		private static readonly Regex VALUE = new Regex(@"\{=([^{}\s]+)\}");
 		private static readonly Regex BASE64 = new Regex(@"\{64:([^{}]*)\}");
+		// the braces of a received text, kept apart from the placeholders' until the answer goes out
+		private const char OPEN = '\uE000';
+		private const char CLOSE = '\uE001';
 
 		private readonly List<Entry> mEntries = new List<Entry>();
 		private readonly Dictionary<string, Entry> mByKey = new Dictionary<string, Entry>();
@@ -157,7 +161,7 @@ namespace Stubs.Server
 				}
 				for (int i = tokens.Length - 1; i >= 1; i--)
 				{
-					sb.Replace("{" + i + "}", tokens[i]);
+					sb.Replace("{" + i + "}", Guard(tokens[i]));
 				}
 				// {N-}: the message past its first N tokens and the separators after them; {N-|K}: its field K
 				foreach (Match rest in REST.Matches(answer))
@@ -170,7 +174,7 @@ namespace Stubs.Server
 						int field = int.Parse(rest.Groups[3].Value);
 						tail = field < fields.Length ? fields[field] : string.Empty;
 					}
-					sb.Replace(rest.Value, tail);
+					sb.Replace(rest.Value, Guard(tail));
 				}
 				string text = VALUE.Replace(sb.ToString(), delegate(Match m)
 				{
@@ -197,7 +201,7 @@ namespace Stubs.Server
 				});
 				text = BASE64.Replace(text, delegate(Match m)
 				{
-					return Convert.ToBase64String(Encoding.UTF8.GetBytes(m.Groups[1].Value));
+					return Convert.ToBase64String(Encoding.UTF8.GetBytes(Unguard(m.Groups[1].Value)));
 				});
 				if (text.StartsWith("&"))
 				{
@@ -216,10 +220,20 @@ namespace Stubs.Server
 				}
 				else
 				{
-					result.Add(text);
+					result.Add(Unguard(text));
 				}
 			}
 			return result;
+		}
+
+		private static string Guard(string text)
+		{
+			return text.Replace('{', OPEN).Replace('}', CLOSE);
+		}
+
+		private static string Unguard(string text)
+		{
+			return text.Replace(OPEN, '{').Replace(CLOSE, '}');
 		}
 
 		// A line's key: the service, the first tokens ("*" stands for any token) and the number of tokens (-1: any).

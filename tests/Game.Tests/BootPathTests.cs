@@ -132,12 +132,15 @@ namespace Game.Tests
 
 		// A guest who reaches level 5 (the server's level-up event) is asked to link an account; the linking dialog offers
 		// the networks the framework allows. A sign-in the player backs out of (Belvora) is reported and the networks come
-		// back; with Facebook the two bases are compared, the player keeps the other one, and after the link the game
+		// back; with Facebook the two bases are compared (this one under the player's name now, after a name change), the
+		// player keeps the other one, and after the link the game
 		// reloads signed in with Facebook.
 		[Fact]
 		public void AGuestAskedToLinkKeepsTheOtherBaseAndReloadsWithFacebook()
 		{
 			BootToBase();
+			RootView.Inst.BaseComms.ChangePlayerName("Star Lord");
+			Assert.True(Until(delegate { return RootView.Inst.BaseControl.PlayerInfo.PlayerNameForDisplay == "Star Lord"; }, WAIT), mGame.Log);
 			mGame.Server.SendBaseMessage("vp " + DateTimeOffset.UtcNow.ToUnixTimeSeconds() + " 1 | -1 lu 5 4");
 			SimpleButton ok = PopupButton("PROMPT_TO_ACCOUNT_LINK", "ok");
 			Assert.Equal("Save your progress", Popup("PROMPT_TO_ACCOUNT_LINK").HeaderLabel.text);
@@ -158,7 +161,7 @@ namespace Game.Tests
 			Host("FacebookWebLogin", "fb-token");
 			Assert.True(Until(delegate { return Shown(dialog, "Bases"); }, WAIT), "no bases to compare");
 			Frames(2);
-			Assert.Equal("Commander 5", dialog.transform.Find("Bases/Current/Label").GetComponent<UILabel>().text);
+			Assert.Equal("Star_Lord 5", dialog.transform.Find("Bases/Current/Label").GetComponent<UILabel>().text);
 			Assert.Equal("Commander_Google 9", dialog.transform.Find("Bases/Other/Label").GetComponent<UILabel>().text);
 			ClickIn(dialog, "Bases/Other/Select");
 			ClickIn(dialog, "KeepOrLose/Keep");

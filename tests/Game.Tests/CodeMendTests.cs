@@ -96,7 +96,8 @@ namespace Game.Tests
 		// The base's fleets, a tab each: SelectFleetTab takes the number key pressed (CommonView hands on
 		// InputManager.LastNumKey), so 1 and 2 (the key itself) select the first and second fleet through their tabs, and 0
 		// selects none. A fleet selected opens its context menu with its name and level: the fourth, Orion, at level 1. A
-		// docked fleet's menu offers what its state allows, and turns as the state changes.
+		// docked fleet's menu offers what its state allows, and turns as the state changes: a fleet with no ships left is
+		// empty, and one that gets a ship again docked.
 		[Fact]
 		public void SelectFleetTabSelectsTheFleetOfItsNumber()
 		{
@@ -134,6 +135,10 @@ namespace Game.Tests
 			// Orion, docked and damaged: its Repair repairs it at the yard, and the open menu turns to the repair's; Cancel
 			// leaves it damaged, Instant (after another Repair) docked at full health, and Launch launches it
 			Assert.Equal(new[] { "Info", "Repair", "Launch", "Manage_Docked_Fleet" }, Buttons(menu));
+			// its Info: its health (a fleet in the base has no cargo capacity)
+			Click(MenuButton(menu, "Info"));
+			string[] rows = null;
+			Assert.True(Until(delegate { rows = Array.ConvertAll(menu.PanelInfo.GetComponentsInChildren<UILabel>(), l => l.text); return menu.InfoPanel.IsOpen && rows.SequenceEqual(new[] { "Health: 40%" }); }), "rows: " + string.Join(" | ", rows));
 			string[] repairing = { "Cancel", "Instant", "Manage_Docked_Fleet" };
 			// the menu offers these buttons (those that stay from the state before keep their places)
 			Func<string[], bool> offers = delegate(string[] buttons) { return Buttons(menu).OrderBy(b => b).SequenceEqual(buttons.OrderBy(b => b)); };
@@ -145,14 +150,25 @@ namespace Game.Tests
 			Assert.True(Until(delegate { return offers(repairing); }), "no repair: " + string.Join(",", Buttons(menu)));
 			Click(MenuButton(menu, "Instant"));
 			Assert.True(Until(delegate { return mGame.Count("base: c 102 a,repairfleet") == 1 && offers(new[] { "Info", "Launch", "Manage_Docked_Fleet" }); }), "not repaired: " + string.Join(",", Buttons(menu)));
-			// its only ship taken out in the fleet manager, Orion is empty: the fleet manager is all its menu offers
-			RootView.Inst.BaseControl.FindObj<BaseFleetController>("201").RemoveShipFromFleet("102", "201", "0", "302");
+			// its only ship taken out in the fleet manager, Orion is empty: the fleet manager is all its menu offers; the ship
+			// put back, it is docked and launches from its menu
+			BaseFleetController orion = RootView.Inst.BaseControl.FindObj<BaseFleetController>("201");
+			orion.RemoveShipFromFleet("102", "201", "0", "302");
 			Assert.True(Until(delegate { return offers(new[] { "Manage_Docked_Fleet" }); }), "not empty: " + string.Join(",", Buttons(menu)));
-			// the docked Vega launches from its tab's menu
+			orion.AddShipToFleet("102", "201", "0", "312");
+			Assert.True(Until(delegate { return offers(new[] { "Info", "Launch", "Manage_Docked_Fleet" }); }), "not refilled: " + string.Join(",", Buttons(menu)));
+			Click(MenuButton(menu, "Launch"));
+			Assert.True(Until(delegate { return mGame.Count("base: ry lf,201") == 1; }), "no launch: " + mGame.Log);
+			// the docked Vega: one ship taken out, it still launches; the other too, its menu offers the fleet manager only
 			RootView.Inst.SelectFleetTab(3);
 			Assert.True(Until(delegate { return title.text == "Vega" && offers(new[] { "Info", "Launch", "Manage_Docked_Fleet" }); }), "the menu: " + title.text + " " + string.Join(",", Buttons(menu)));
-			Click(MenuButton(menu, "Launch"));
-			Assert.True(Until(delegate { return mGame.Count("base: ry lf,200") == 1; }), "no launch: " + mGame.Log);
+			BaseFleetController vega = RootView.Inst.BaseControl.FindObj<BaseFleetController>("200");
+			vega.RemoveShipFromFleet("102", "200", "0", "302");
+			Assert.True(Until(delegate { return mGame.Count("base: c 102 e,200,0,302") == 1; }), mGame.Log);
+			Frames(10);
+			Assert.True(offers(new[] { "Info", "Launch", "Manage_Docked_Fleet" }), string.Join(",", Buttons(menu)));
+			vega.RemoveShipFromFleet("102", "200", "1", "302");
+			Assert.True(Until(delegate { return offers(new[] { "Manage_Docked_Fleet" }); }), "not empty: " + string.Join(",", Buttons(menu)));
 		}
 
 		private PlayNowDialogController LogoutToAccountSelection()

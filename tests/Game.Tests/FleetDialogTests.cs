@@ -173,7 +173,7 @@ namespace Game.Tests
 
 		// In the repair yard (opened as the ship factory's return opens it), a click on a free slot of the fleet opens the
 		// hull selector with the ships by hull: those already in a fleet are left out until the player shows them. The
-		// free Rancor goes into the slot.
+		// free Rancor goes into the slot. A ship taken out of the fleet is free, and goes into another fleet's slot.
 		[Fact]
 		public void FleetSlotHullSelectorPutsAFreeShipInTheSlot()
 		{
@@ -209,6 +209,29 @@ namespace Game.Tests
 			Assert.True(Until(delegate { return mGame.Server.ReceivedMessages.Contains("base: c 102 e,200,2,313"); }), mGame.Log);
 			Assert.True(Until(delegate { return Ships(details)[2] == "313"; }), "slots: " + string.Join(",", Ships(details)));
 			Assert.Null(UIManager.Inst.GetOpenDialogOfType<HullSelectorController>());
+
+			// the ship taken out of the fleet (the Fleet button of its details) is free, as 313 was: it goes into Orion
+			Click(details.mSlots[0].mSelected);
+			Assert.True(Until(delegate { return details.mShipStatus.mFleetButton.ButtonEnabled; }), "the ship can't leave the fleet");
+			Click(details.mShipStatus.mFleetButton);
+			Assert.True(Until(delegate { return mGame.Server.ReceivedMessages.Contains("base: c 102 e,200,0,302") && Ships(details)[0] == null; }), mGame.Log);
+			fleets.Close();
+			RootView.Inst.SpawnRepairYardAtFleetRoot("201");
+			fleets = OpenDialog<FleetManagerControllerV2>(fleets);
+			details = fleets.mFleetDetailsPanel;
+			Assert.True(Until(delegate { return details.mContextPath.Path == "instances.base.201"; }), "the fleet shown: " + details.mContextPath.Path);
+			Frames(15);
+			Click(details.mSlots[1].mSelected);
+			Assert.True(Until(delegate { selector = UIManager.Inst.GetOpenDialogOfType<HullSelectorController>(); return selector != null; }), "no hull selector");
+			Frames(5);
+			hulls = selector.GetComponentsInChildren<Hull>(true);
+			// (among the hulls taken out of a fleet lately too)
+			Assert.Equal(new[] { "310", "310" }, hulls.Where(h => h.gameObject.activeInHierarchy).Select(h => h.SwitchId));
+			Click(hulls.First(h => h.SwitchId == "310").Selected);
+			ship = selector.mHullList.mShipDetails;
+			Assert.True(Until(delegate { return ship.mFleetButton.ButtonEnabled; }), "the ship taken out can't join a fleet");
+			Click(ship.mFleetButton);
+			Assert.True(Until(delegate { return mGame.Server.ReceivedMessages.Contains("base: c 102 e,201,1,310") && Ships(details)[1] == "310"; }), mGame.Log);
 		}
 
 		// The selected ship's refit in the repair yard opens the ship factory on the server's refit instance of the ship:

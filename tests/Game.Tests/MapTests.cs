@@ -109,7 +109,7 @@ namespace Game.Tests
 
 		// A tap on open space opens the space's menu; with no fleet selected its Move is disabled and sends nothing. A tap
 		// on the player's fleet selects it (its own menu); Move from the space's menu then sends the fleet there, and the
-		// fleet flies from where it idled as the server answers.
+		// fleet flies from where it idled as the server answers, and idles there once it has arrived.
 		[Fact]
 		public void ASelectedFleetMovesWhereThePlayerSendsIt()
 		{
@@ -136,6 +136,7 @@ namespace Game.Tests
 			global::Game.Controllers.Meta.MetaFleetController fleet = FleetManager.Inst.CurrentSelectedFleet.MetaFleet;
 			Assert.True(Until(delegate { return fleet.ActivityState == "move" && fleet.Pos.x > 440f; }), "the fleet did not move: " + fleet.Pos);
 			Assert.True(Until(delegate { return Vector2.Distance(fleet.Pos, to) < 1f; }, 150), "the fleet did not arrive: " + fleet.Pos);
+			Assert.True(Until(delegate { return fleet.ActivityState == "idle"; }), "the fleet did not stop: " + fleet.ActivityState);
 		}
 
 		// The action node: a drag from the player's fleet pulls its node out, and where it is let go the fleet goes: to

@@ -47,7 +47,8 @@ namespace Game.Tests
 		}
 
 		// The base's battle results (its answer to "bl"): a battle's report, asked as the recent attackers' button asks it
-		// ("c <battle> g"), comes as the base's "blu" event to RootView.LoadBattleLog. Red Baron's raid: lost, no stars,
+		// ("c <battle> g"), comes as the base's "blu" event to RootView.LoadBattleLog, the player under its name now (after
+		// a name change). Red Baron's raid: lost, no stars,
 		// the base's modules and the raider's ships listed, the replay and locate buttons there (a human enemy); locate
 		// closes it, and the view goes to the raider's base. The player's raid on the Raiders (a bot): won with three stars,
 		// no replay.
@@ -57,6 +58,8 @@ namespace Game.Tests
 			Resources.AddAsset("UIAssets/Prefabs/UI/Dialogs/BattleReportDialog.prefab", BattleReportPrefab());
 			mGame.BootToBase();
 			Assert.True(Until(delegate { return RootView.Inst.BaseControl.FindObj("502") != null; }), "no battle log");
+			RootView.Inst.BaseComms.ChangePlayerName("Star Lord");
+			Assert.True(Until(delegate { return RootView.Inst.BaseControl.PlayerInfo.PlayerNameForDisplay == "Star Lord"; }), mGame.Log);
 
 			RootView.Inst.BaseComms.RequestBattleLogDetails("501");
 			BattleResultDialogController report = null;
@@ -66,6 +69,7 @@ namespace Game.Tests
 			Assert.Equal(0, result["stars"]);
 			Assert.Equal("replay-1", result["replay"]);
 			Assert.Equal("&#91;SW&#93;Red_Baron", result["attacker.name"]);
+			Assert.Equal("Star_Lord", result["player.name"]);
 			Transform player = report.transform.Find("Player");
 			Until(delegate { return Names(player)[0].Length > 0; });
 			Assert.Equal(new[] { "Outpost", "Ship Factory" }, Names(player));

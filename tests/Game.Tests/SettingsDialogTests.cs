@@ -76,10 +76,10 @@ namespace Game.Tests
 
 		// The HUD's settings (RootView.SpawnPlayerSettings) open the profile: the player's name and experience from the
 		// base's PlayerInfo, the nemesis and the player beaten from the base's battle results. A name with a leading
-		// space is refused with an error and the name comes back; another, confirmed, becomes the player's name. The feed
-		// lists the base's two persistent events, newest first. The settings show the notification switches from the
-		// framework's settings; one switched off is saved back when the tab closes, another when the dialog closes. The
-		// missions tab lists the three missions the base offers.
+		// space is refused with an error and the name comes back; another, confirmed (the first change is free, the next
+		// costs coins), becomes the player's name. The feed lists the base's two persistent events, newest first. The
+		// settings show the notification switches from the framework's settings; one switched off is saved back when the
+		// tab closes, another when the dialog closes. The missions tab lists the three missions the base offers.
 		[Fact]
 		public void PlayerSettingsShowTheProfileFeedSettingsAndMissions()
 		{
@@ -105,10 +105,20 @@ namespace Game.Tests
 			Assert.Equal("Commander", name.value);
 			name.value = "Nova Prime";
 			Click(Get<NameChangeButton>(profile, "mNameChangeButton").Button);
-			Click(PopupButton(OpenDialog<GenericPopupDialogController>(error, WAIT), "change"));
+			GenericPopupDialogController confirm = OpenDialog<GenericPopupDialogController>(error, WAIT);
+			Assert.Equal("Your first name change is free.", confirm.ContentLabel.GetComponent<UILabel>().text);
+			Assert.Equal("Free", UiScene.PopupButton(confirm, "change").LabelComponent.GetComponent<UILabel>().text);
+			Click(PopupButton(confirm, "change"));
 			Assert.True(Until(delegate { return RootView.Inst.BaseControl.PlayerInfo.PlayerNameForDisplay == "Nova Prime"; }, WAIT), mGame.Log);
 			Assert.Contains("base: cn Nova_Prime", mGame.Server.ReceivedMessages);
 			Assert.Equal("Nova Prime", Get<NameChangeButton>(profile, "mNameChangeButton").mNameChangeLabel.text);
+			// the next change costs the PlayerInfo's coins
+			name.value = "Nova";
+			Click(Get<NameChangeButton>(profile, "mNameChangeButton").Button);
+			confirm = OpenDialog<GenericPopupDialogController>(confirm, WAIT);
+			Assert.Equal("Changing your name costs coins.", confirm.ContentLabel.GetComponent<UILabel>().text);
+			Assert.Equal("100", UiScene.PopupButton(confirm, "change").LabelComponent.GetComponent<UILabel>().text);
+			Click(PopupButton(confirm, "cancel"));
 
 			OpenTab(dialog, "feed");
 			FeedItem[] feed = null;
@@ -369,7 +379,9 @@ namespace Game.Tests
 			change.mInput = name;
 			change.mNameChangeLabel = name.gameObject.AddComponent<UILabel>();
 			Set(profile, "mNameChangeButton", change);
-			Set(profile, "mContextPathC", root.AddComponent<ContextPathComponent>());
+			ContextPathComponent info = root.AddComponent<ContextPathComponent>();
+			info.Path = "instances.base.PlayerInfo";
+			Set(profile, "mContextPathC", info);
 			Set(profile, "mToNextLevelLevelLabel", Child<UILabel>(root, "Experience"));
 			Set(profile, "mPlanetRank", Child<UILabel>(root, "PlanetRank"));
 			Set(profile, "mSectorRank", Child<UILabel>(root, "SectorRank"));

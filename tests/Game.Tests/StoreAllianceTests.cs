@@ -274,7 +274,7 @@ namespace Game.Tests
 		// two letters on: one letter leaves the search button off and asks nothing. A search finds the alliances whose name
 		// (or tag) holds the words, none for words that no alliance has. The private alliance's row asks to join, and the
 		// player is told the request went out. Joining the public Star Wardens from its row brings the alliance's data, and
-		// the dialog turns to the member tabs at its overview, whose Leaderboards opens the board after the dialog.
+		// the dialog turns to the member tabs at its overview, whose Leaderboards opens the board over the dialog.
 		[Fact]
 		public void AllianceJoinTabSearchesAndJoinsAPublicAlliance()
 		{
@@ -344,21 +344,25 @@ namespace Game.Tests
 			Assert.True(mScene.Pump(delegate { return boards.Count == 2; }), "the boards were not answered; " + mScene.Log);
 			Assert.Equal(0, boards[0].FindUser("301"));
 
-			// the overview's Leaderboards, on the alliance dialog's layer and sub-priority, opens the board once that dialog
-			// closes, and the dialog is not opened again: the roster opened after the board lists each member once
+			// the overview's Leaderboards (and the HUD's), on the alliance dialog's layer and sub-priority, opens the board
+			// over that dialog, which comes back once the board closes and is not opened again: its roster lists each member
+			// once
 			GameObject board = Prefab("Leaderboard");
 			board.AddComponent<UIWidget>();
 			board.AddComponent<LeaderboardController>();
 			mScene.CachePrefab("UIAssets/Prefabs/Leaderboard/Leaderboard.prefab", board);
 			Click(overview.transform.Find("Leaderboards").GetComponent<UIButton>());
-			mScene.Frames(15);
-			Assert.Single(UnityEngine.Object.FindObjectsOfType<AllianceDialogController>());
-			Assert.Null(UIManager.Inst.GetOpenDialogOfType<LeaderboardController>());
-			dialog.Close();
 			LeaderboardController leaderboard = null;
 			Assert.True(mScene.Pump(delegate { leaderboard = UIManager.Inst.GetOpenDialogOfType<LeaderboardController>(); return leaderboard != null; }), "no board");
+			Assert.Null(UIManager.Inst.GetOpenDialogOfType<AllianceDialogController>());
 			leaderboard.Close();
-			RootView.Inst.SpawnAllianceDialog(AllianceDialogController.TAB_ROSTER);
+			Assert.True(mScene.Pump(delegate { return UIManager.Inst.GetOpenDialogOfType<AllianceDialogController>() == dialog; }), "the alliance dialog did not come back");
+			RootView.Inst.OpenLeaderboard();
+			Assert.True(mScene.Pump(delegate { leaderboard = UIManager.Inst.GetOpenDialogOfType<LeaderboardController>(); return leaderboard != null; }), "no board from the HUD");
+			leaderboard.Close();
+			Assert.True(mScene.Pump(delegate { return UIManager.Inst.GetOpenDialogOfType<AllianceDialogController>() == dialog; }), "the alliance dialog did not come back");
+			mScene.Frames(15);
+			Click(dialog.mTabGroup.GetTabByString(AllianceDialogController.TAB_ROSTER).mSelected);
 			Assert.True(mScene.Pump(delegate { return UnityEngine.Object.FindObjectsOfType<RosterRowController>().Length > 0; }), "no roster");
 			mScene.Frames(15);
 			string[] names = Array.ConvertAll(UnityEngine.Object.FindObjectsOfType<RosterRowController>(), r => Label(r, "Name").text);
@@ -464,12 +468,12 @@ namespace Game.Tests
 
 		// The leader of the alliance just created (the server's answer to creating it) opens the notices: the announcement
 		// and the notices are hers to change. A longer announcement goes out and comes back as the alliance's, whole with its
-		// comma; a notice goes out in base64 with the time of the one it replaces and comes back as the alliance's notices.
-		// The feed tab asks for the events before those the creation brought: there are none. From the overview the edit
-		// dialog shows the description given at the creation, comma and all, and takes a new one and privacy at once; the
-		// alliance's own tag is taken; a one-letter name is too short and leaves the paid accept off, a longer one (and a
-		// new tag) is checked with the alliance manager, then the paid accept renames the alliance, whose new name is taken
-		// from then on. The alliance manager's info on the alliance (its popup) has what she gave it, and its one member; its
+		// comma and braces; a notice goes out in base64 with the time of the one it replaces and comes back as the
+		// alliance's notices. The feed tab asks for the events before those the creation brought: there are none. From the
+		// overview the edit dialog shows the description given at the creation, comma and all, and takes a new one (braces
+		// and all) and privacy at once; the alliance's own tag is taken; a one-letter name is too short and leaves the paid
+		// accept off, a longer one (and a new tag) is checked with the alliance manager, then the paid accept renames the
+		// alliance, whose new name is taken from then on. The alliance manager's info on the alliance (its popup) has what she gave it, and its one member; its
 		// feed has nothing dated before its creation.
 		[Fact]
 		public void AllianceLeaderEditsNoticesAndTheAlliance()
@@ -491,12 +495,12 @@ namespace Game.Tests
 			Assert.Equal("Welcome to StarGuard", announce.value);
 			Assert.False(announce.readOnly || notice.readOnly);
 			Assert.False(changeAnnounce.ButtonEnabled);
-			announce.Insert(", today");
+			announce.Insert(", rally {tonight}");
 			Assert.True(changeAnnounce.ButtonEnabled);
 			Click(changeAnnounce);
-			Assert.True(mScene.WaitReceived("base", "alli base announce Welcome to StarGuard, today"), mScene.Log);
+			Assert.True(mScene.WaitReceived("base", "alli base announce Welcome to StarGuard, rally {tonight}"), mScene.Log);
 			Context info = Context.Root.Get("instances.alliance.info");
-			Assert.True(mScene.Pump(delegate { return (string)info["announce"] == "Welcome to StarGuard, today"; }), "the announcement did not come back");
+			Assert.True(mScene.Pump(delegate { return (string)info["announce"] == "Welcome to StarGuard, rally {tonight}"; }), "the announcement did not come back");
 			notice.Insert("Shields up at night");
 			Click(changeNotice);
 			Assert.True(mScene.WaitReceived("base", "alli base notice 0 U2hpZWxkcyB1cCBhdCBuaWdodA=="), mScene.Log);
@@ -518,13 +522,13 @@ namespace Game.Tests
 			MultiStateButton acceptCost = Get<MultiStateButton>(edit, "mAcceptCost");
 			Assert.Equal("StarGuard", Get<UIInput>(edit, "mName").defaultText);
 			Assert.Equal("Guards of Stars, by invite", Get<UIInput>(edit, "mDescription").defaultText);
-			Get<UIInput>(edit, "mDescription").Insert("Guards of Hearth, by invite only");
+			Get<UIInput>(edit, "mDescription").Insert("Rally {tonight}, gate 200");
 			Click(Get<MultiStateButton>(edit, "mPublic"));
 			Assert.True(accept.ButtonEnabled);
 			Click(accept);
 			Assert.True(mScene.WaitReceived("base", "alli base public 0"), mScene.Log);
-			Assert.True(mScene.Received("base", "alli base desc Guards of Hearth, by invite only"), mScene.Log);
-			Assert.True(mScene.Pump(delegate { return (string)info["description"] == "Guards of Hearth, by invite only" && 0.Equals(info["public"]); }), "the description and privacy did not take");
+			Assert.True(mScene.Received("base", "alli base desc Rally {tonight}, gate 200"), mScene.Log);
+			Assert.True(mScene.Pump(delegate { return (string)info["description"] == "Rally {tonight}, gate 200" && 0.Equals(info["public"]); }), "the description and privacy did not take");
 
 			UIInput tag = Get<UIInput>(edit, "mTag");
 			tag.Insert("SG");
@@ -548,7 +552,7 @@ namespace Game.Tests
 			RootView.Inst.AddAllianceInfoPopup(RootView.Inst.AllianceControl.AllianceId, null);
 			AllianceInfoDialogController popup = null;
 			Assert.True(mScene.Pump(delegate { popup = UIManager.Inst.GetOpenDialogOfType<AllianceInfoDialogController>(); return popup != null && popup.transform.Find("Info").gameObject.activeSelf; }), "no info on the alliance");
-			Assert.Equal(new[] { "Star Guards", "1", "Guards of Hearth, by invite only" }, new[] { Label(popup, "Name").text, Label(popup, "Members").text, Label(popup, "Description").text });
+			Assert.Equal(new[] { "Star Guards", "1", "Rally {tonight}, gate 200" }, new[] { Label(popup, "Name").text, Label(popup, "Members").text, Label(popup, "Description").text });
 			// (the answers since the feed's request came after its answer, on the same connection)
 			long created = long.Parse((string)Context.Root["instances.base.BaseAlliance.joinTime"]);
 			List<FeedItemPackage> feed = Get<List<FeedItemPackage>>(RootView.Inst.AllianceControl.FeedManager, "mPackages");

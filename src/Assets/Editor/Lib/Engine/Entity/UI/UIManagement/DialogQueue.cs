@@ -108,8 +108,9 @@ namespace Lib.Engine.Entity.UI.UIManagement {
 		}
 
 		public void AddDialogPackage( DialogPackage package ) {
-			mDialogPackages.Add( package );
-			SortPackagesByPriority();
+			// in front of the packages of its sub-priority, as IsPackageHighestPriorityInQueue's "<=" takes it
+			int index = mDialogPackages.FindIndex( p => p.SubPriority >= package.SubPriority );
+			mDialogPackages.Insert( index < 0 ? mDialogPackages.Count : index, package );
 		}
 
 		private void SortPackagesByPriority() {
