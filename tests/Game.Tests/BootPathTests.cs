@@ -133,8 +133,7 @@ namespace Game.Tests
 		// A guest who reaches level 5 (the server's level-up event) is asked to link an account; the linking dialog offers
 		// the networks the framework allows. A sign-in the player backs out of (Belvora) is reported and the networks come
 		// back; with Facebook the two bases are compared (this one under the player's name now, after a name change), the
-		// player keeps the other one, and after the link the game
-		// reloads signed in with Facebook.
+		// player keeps the other one, and after the link the game reloads signed in with Facebook.
 		[Fact]
 		public void AGuestAskedToLinkKeepsTheOtherBaseAndReloadsWithFacebook()
 		{

@@ -137,8 +137,7 @@ namespace Game.Tests
 			Assert.Equal(new[] { "Info", "Repair", "Launch", "Manage_Docked_Fleet" }, Buttons(menu));
 			// its Info: its health (a fleet in the base has no cargo capacity)
 			Click(MenuButton(menu, "Info"));
-			string[] rows = null;
-			Assert.True(Until(delegate { rows = Array.ConvertAll(menu.PanelInfo.GetComponentsInChildren<UILabel>(), l => l.text); return menu.InfoPanel.IsOpen && rows.SequenceEqual(new[] { "Health: 40%" }); }), "rows: " + string.Join(" | ", rows));
+			AssertInfoRows(menu, "Health: 40%");
 			string[] repairing = { "Cancel", "Instant", "Manage_Docked_Fleet" };
 			// the menu offers these buttons (those that stay from the state before keep their places)
 			Func<string[], bool> offers = delegate(string[] buttons) { return Buttons(menu).OrderBy(b => b).SequenceEqual(buttons.OrderBy(b => b)); };

@@ -361,8 +361,7 @@ namespace Game.Tests
 			Assert.Equal("101002", menu.CurrentContextTarget().Id);
 			Assert.Equal(new[] { "Info", "Attack", "Alliance" }, Buttons(menu));
 			Click(MenuButton(menu, "Info"));
-			string[] rows = null;
-			Assert.True(Until(delegate { rows = Array.ConvertAll(menu.PanelInfo.GetComponentsInChildren<UILabel>(), l => l.text); return menu.InfoPanel.IsOpen && rows.SequenceEqual(new[] { "Ore: 1500", "Rads: 200", "Zyn: 40" }); }), "rows: " + string.Join(" | ", rows));
+			AssertInfoRows(menu, "Ore: 1500", "Rads: 200", "Zyn: 40");
 			Click(MenuButton(menu, "Attack"));
 			Assert.True(Until(delegate { return Sent("101 c 101004 a,101002,f") != null; }), "no attack: " + mGame.Log);
 		}
@@ -709,12 +708,6 @@ namespace Game.Tests
 		}
 
 		// the menu's info panel, open, with these rows
-		private static void AssertInfoRows(ContextMenuController menu, params string[] expected)
-		{
-			string[] rows = null;
-			Assert.True(Until(delegate { rows = Array.ConvertAll(menu.PanelInfo.GetComponentsInChildren<UILabel>(), l => l.text); return menu.InfoPanel.IsOpen && rows.SequenceEqual(expected); }), "rows: " + string.Join(" | ", rows));
-		}
-
 		// the map's objects in the order the server sent them, each with the entity drawn for it (when it has its display
 		// and was last drawn where the view shows its place)
 		private static string[] Drawn(MetaView view)

@@ -48,10 +48,9 @@ namespace Game.Tests
 
 		// The base's battle results (its answer to "bl"): a battle's report, asked as the recent attackers' button asks it
 		// ("c <battle> g"), comes as the base's "blu" event to RootView.LoadBattleLog, the player under its name now (after
-		// a name change). Red Baron's raid: lost, no stars,
-		// the base's modules and the raider's ships listed, the replay and locate buttons there (a human enemy); locate
-		// closes it, and the view goes to the raider's base. The player's raid on the Raiders (a bot): won with three stars,
-		// no replay.
+		// a name change). Red Baron's raid: lost, no stars, the base's modules and the raider's ships listed, the replay and
+		// locate buttons there (a human enemy); locate closes it, and the view goes to the raider's base. The player's raid
+		// on the Raiders (a bot): won with three stars, no replay.
 		[Fact]
 		public void BattleReportsWithAndWithoutStars()
 		{

@@ -107,8 +107,9 @@ namespace Game.Tests
 			Click(Get<NameChangeButton>(profile, "mNameChangeButton").Button);
 			GenericPopupDialogController confirm = OpenDialog<GenericPopupDialogController>(error, WAIT);
 			Assert.Equal("Your first name change is free.", confirm.ContentLabel.GetComponent<UILabel>().text);
-			Assert.Equal("Free", UiScene.PopupButton(confirm, "change").LabelComponent.GetComponent<UILabel>().text);
-			Click(PopupButton(confirm, "change"));
+			SimpleButton change = UiScene.PopupButton(confirm, "change");
+			Assert.Equal("Free", change.LabelComponent.GetComponent<UILabel>().text);
+			Click(change.Button);
 			Assert.True(Until(delegate { return RootView.Inst.BaseControl.PlayerInfo.PlayerNameForDisplay == "Nova Prime"; }, WAIT), mGame.Log);
 			Assert.Contains("base: cn Nova_Prime", mGame.Server.ReceivedMessages);
 			Assert.Equal("Nova Prime", Get<NameChangeButton>(profile, "mNameChangeButton").mNameChangeLabel.text);

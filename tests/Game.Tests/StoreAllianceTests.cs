@@ -473,8 +473,8 @@ namespace Game.Tests
 		// overview the edit dialog shows the description given at the creation, comma and all, and takes a new one (braces
 		// and all) and privacy at once; the alliance's own tag is taken; a one-letter name is too short and leaves the paid
 		// accept off, a longer one (and a new tag) is checked with the alliance manager, then the paid accept renames the
-		// alliance, whose new name is taken from then on. The alliance manager's info on the alliance (its popup) has what she gave it, and its one member; its
-		// feed has nothing dated before its creation.
+		// alliance, whose new name is taken from then on. The alliance manager's info on the alliance (its popup) has what
+		// she gave it, and its one member; its feed has nothing dated before its creation.
 		[Fact]
 		public void AllianceLeaderEditsNoticesAndTheAlliance()
 		{

@@ -113,13 +113,6 @@ namespace Lib.Engine.Entity.UI.UIManagement {
 			mDialogPackages.Insert( index < 0 ? mDialogPackages.Count : index, package );
 		}
 
-		private void SortPackagesByPriority() {
-			mDialogPackages.Sort( delegate( DialogPackage d1, DialogPackage d2 ) {
-				return d1.SubPriority.CompareTo( d2.SubPriority );
-			}
-			);
-		}
-
 		public void CloseAllDialogs() {
 			while( mDialogPackages.Count > 0 ) {
 				DialogPackage package = mDialogPackages[ 0 ];
