@@ -16,6 +16,7 @@ namespace Game.Tests
 	public class EngineUITests : IDisposable
 	{
 		private const int SYSTEM_DIALOGS = 2;
+		private const int PRIORITY_WARNING_DIALOGS = 35;
 		private const int WARNING_DIALOGS = 40;
 		private const int PRIMARY_DIALOGS = 50;
 
@@ -59,7 +60,12 @@ namespace Game.Tests
 
 		private void Queue(string tag, int layer)
 		{
-			UIManager.Inst.QueueDialog(tag, Prefab(tag), Call<GameObject>.Make(go => mLoaded.Add(tag)), layer);
+			Queue(tag, Prefab(tag), layer);
+		}
+
+		private void Queue(string tag, string path, int layer)
+		{
+			UIManager.Inst.QueueDialog(tag, path, Call<GameObject>.Make(go => mLoaded.Add(tag)), layer);
 		}
 
 		private static DialogController Dialog(string tag)
@@ -109,6 +115,36 @@ namespace Game.Tests
 			Assert.True(store.gameObject.activeInHierarchy);
 			Assert.True(UIManager.Inst.DialogPackageWithTagExistsAndVisible("store"));
 			Assert.Equal(2, mLoaded.Count);
+		}
+
+		// As two fleets' "in combat" popups (RootView.AddPriorityErrorPopupDialog): the second is queued while the first's
+		// prefab still loads (a prefab's first load ends in a later frame, the game's Registration.Update). The second goes in
+		// front and opens; the first, open but not loaded, is hidden through its package, stays hidden once it loads, and
+		// comes back when the second closes.
+		[Fact]
+		public void DialogQueuedWhileTheOneBehindLoadsHidesItOnceLoaded()
+		{
+			GameObject prefab = new GameObject("ErrorPopupDialog");
+			prefab.AddComponent<DialogController>();
+			string path = "UIAssets/Prefabs/Test" + (++sPrefabCount) + "/ErrorPopupDialog.prefab";
+			Resources.AddAsset(path, prefab);
+			Queue("FleetInCombat200", path, PRIORITY_WARNING_DIALOGS);
+			Queue("FleetInCombat201", path, PRIORITY_WARNING_DIALOGS);
+			Assert.Empty(mLoaded);
+
+			for (int frame = 0; frame < 5 && mLoaded.Count < 2; frame++)
+			{
+				global::Game.Registration.Update();
+			}
+			Assert.Equal(2, mLoaded.Count);
+			Assert.True(UIManager.Inst.DialogPackageWithTagExistsAndVisible("FleetInCombat201"));
+			DialogController first = Dialog("FleetInCombat200");
+			Assert.False(first.gameObject.activeInHierarchy);
+			Assert.False(UIManager.Inst.DialogPackageWithTagExistsAndVisible("FleetInCombat200"));
+
+			Dialog("FleetInCombat201").Close();
+			Assert.True(first.gameObject.activeInHierarchy);
+			Assert.True(UIManager.Inst.DialogPackageWithTagExistsAndVisible("FleetInCombat200"));
 		}
 	}
 }

@@ -54,13 +54,16 @@ namespace Game.Tests
 		// factory's hull types: the Rancor, which the base may build, and the Naginata, not yet researched, whose
 		// double-click builds nothing. The Rancor is picked: the server's edit instance of it opens the ship factory. A
 		// laser goes into a weapon slot, and the build is ordered: the factory works on the edit instance, which the server
-		// makes a Rancor with the laser at the build's end.
+		// makes a Rancor with the laser at the build's end. The new ship is free: the repair yard's hull selector puts it
+		// into Vega's free slot, and Vega launches with it.
 		[Fact]
 		public void HudHullSelectorOpensTheFactoryOnTheHullPicked()
 		{
 			HudPrefab(mGame.Prefabs, BuildButtonsCornerPrefab());
 			Resources.AddAsset("UIAssets/Prefabs/ShipFactoryDialog/SFHullSelectorDialog.prefab", HullSelectorPrefab());
 			Resources.AddAsset("UIAssets/Prefabs/ShipFactoryDialog/ShipFactoryDialog.prefab", ShipFactoryPrefab());
+			Resources.AddAsset("UIAssets/Prefabs/FleetManager/FleetManagerDialogV2.prefab", FleetManagerPrefab());
+			Resources.AddAsset("UIAssets/Prefabs/HullSelector/HullSelectorDialog.prefab", HullSelectorDialogPrefab());
 			RancorLayoutPrefabs();
 			mGame.BootToBase();
 			// the server's minutes pass as seconds
@@ -113,6 +116,29 @@ namespace Game.Tests
 			Assert.True(Until(delegate { ship = RootView.Inst.BaseControl.FindObj<BaseShipController>(edit); return ship != null && ship.IsAvailableShip && ship.GetShipEquipment().ContainsKey("BW_00"); }), mGame.Log);
 			Assert.Equal("HUL_REB_DPS_MET_01", ship.CurrentContext["type.type"]);
 			Assert.Equal("WEA_LASER_01", ship.GetShipEquipment()["BW_00"].CurrentContext["type.type"]);
+
+			// the factory's process ends in the model too (its ten minutes)
+			FrameLoop.RunFrame(600f);
+			Assert.True(Until(delegate { return factoryModule.GetCurrentStateTag() == "idle"; }), mGame.Log);
+			RootView.Inst.SpawnRepairYardAtFleetRoot("200");
+			FleetDetails details = OpenDialog<FleetManagerControllerV2>(null).mFleetDetailsPanel;
+			Assert.True(Until(delegate { return details.mContextPath.Path == "instances.base.200"; }), "the fleet shown: " + details.mContextPath.Path);
+			Frames(15);
+			Click(details.mSlots[2].mSelected);
+			HullSelectorController selector = OpenDialog<HullSelectorController>(null);
+			Frames(5);
+			Hull built = selector.GetComponentsInChildren<Hull>(true).First(h => h.SwitchId == edit);
+			Assert.True(built.gameObject.activeInHierarchy, "the new ship is not free");
+			Click(built.Selected);
+			ShipDetailsPanel shipDetails = selector.mHullList.mShipDetails;
+			Assert.True(Until(delegate { return shipDetails.mFleetButton.ButtonEnabled; }), "the new ship can't join the fleet");
+			Click(shipDetails.mFleetButton);
+			Assert.True(Until(delegate { return mGame.Server.ReceivedMessages.Contains("base: c 102 e,200,2," + edit) && Ships(details)[2] == edit; }), mGame.Log);
+			Click(details.mFleetStatus.mLaunchButton);
+			BaseFleetController vega = RootView.Inst.BaseControl.FindObj<BaseFleetController>("200");
+			Assert.True(Until(delegate { return vega.GetState() == "deployed"; }), mGame.Log);
+			Assert.Contains("base: ry lf,200", mGame.Server.ReceivedMessages);
+			Assert.Same(ship, vega.getFleetShips()[2]);
 		}
 
 		// The repair yard opened at the damaged fleet (as the fleet's context menu opens it) lists the base's fleets

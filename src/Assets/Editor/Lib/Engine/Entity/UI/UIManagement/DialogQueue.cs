@@ -149,7 +149,7 @@ namespace Lib.Engine.Entity.UI.UIManagement {
 
 			for( int i = 1; i < mDialogPackages.Count; i++ ) {
 				DialogPackage tempPackage = mDialogPackages[ i ];
-				if( tempPackage.IsOpen && !tempPackage.Dialog.HiddenExternally ) {
+				if( tempPackage.IsOpen && ( tempPackage.Dialog == null || !tempPackage.Dialog.HiddenExternally ) ) {
 					tempPackage.HideDialog( true );
 				}
 			}
