@@ -134,6 +134,7 @@ namespace Game.Tests
 			Assert.True(Until(delegate { return shipDetails.mFleetButton.ButtonEnabled; }), "the new ship can't join the fleet");
 			Click(shipDetails.mFleetButton);
 			Assert.True(Until(delegate { return mGame.Server.ReceivedMessages.Contains("base: c 102 e,200,2," + edit) && Ships(details)[2] == edit; }), mGame.Log);
+			Assert.True(ship.IsInFleet, "the new ship is still free in Vega");
 			Click(details.mFleetStatus.mLaunchButton);
 			BaseFleetController vega = RootView.Inst.BaseControl.FindObj<BaseFleetController>("200");
 			Assert.True(Until(delegate { return vega.GetState() == "deployed"; }), mGame.Log);
