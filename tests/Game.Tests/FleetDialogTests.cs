@@ -124,16 +124,9 @@ namespace Game.Tests
 			FleetDetails details = OpenDialog<FleetManagerControllerV2>(null).mFleetDetailsPanel;
 			Assert.True(Until(delegate { return details.mContextPath.Path == "instances.base.200"; }), "the fleet shown: " + details.mContextPath.Path);
 			Frames(15);
-			Click(details.mSlots[2].mSelected);
-			HullSelectorController selector = OpenDialog<HullSelectorController>(null);
-			Frames(5);
-			Hull built = selector.GetComponentsInChildren<Hull>(true).First(h => h.SwitchId == edit);
-			Assert.True(built.gameObject.activeInHierarchy, "the new ship is not free");
-			Click(built.Selected);
-			ShipDetailsPanel shipDetails = selector.mHullList.mShipDetails;
-			Assert.True(Until(delegate { return shipDetails.mFleetButton.ButtonEnabled; }), "the new ship can't join the fleet");
-			Click(shipDetails.mFleetButton);
-			Assert.True(Until(delegate { return mGame.Server.ReceivedMessages.Contains("base: c 102 e,200,2," + edit) && Ships(details)[2] == edit; }), mGame.Log);
+			HullSelectorController selector = SlotHullSelector(details, 2);
+			Assert.True(selector.GetComponentsInChildren<Hull>(true).First(h => h.SwitchId == edit).gameObject.activeInHierarchy, "the new ship is not free");
+			JoinSlot(selector, details, "200", 2, edit);
 			Assert.True(ship.IsInFleet, "the new ship is still free in Vega");
 			Click(details.mFleetStatus.mLaunchButton);
 			BaseFleetController vega = RootView.Inst.BaseControl.FindObj<BaseFleetController>("200");
@@ -215,10 +208,7 @@ namespace Game.Tests
 			Assert.True(Until(delegate { return details.mContextPath.Path == "instances.base.200"; }), "the fleet shown: " + details.mContextPath.Path);
 			Frames(15);
 
-			Click(details.mSlots[2].mSelected);
-			HullSelectorController selector = null;
-			Assert.True(Until(delegate { selector = UIManager.Inst.GetOpenDialogOfType<HullSelectorController>(); return selector != null; }), "no hull selector");
-			Frames(5);
+			HullSelectorController selector = SlotHullSelector(details, 2);
 			Hull[] hulls = selector.GetComponentsInChildren<Hull>(true);
 			Assert.Equal(new[] { "310", "311", "312", "313" }, hulls.Select(h => h.SwitchId).OrderBy(id => id));
 			Assert.Equal(new[] { "313" }, hulls.Where(h => h.gameObject.activeInHierarchy).Select(h => h.SwitchId));
@@ -228,13 +218,7 @@ namespace Game.Tests
 			Click(selector.mInFleetSwitch);
 			Frames(2);
 
-			Hull free = hulls.First(h => h.SwitchId == "313");
-			Click(free.Selected);
-			ShipDetailsPanel ship = selector.mHullList.mShipDetails;
-			Assert.True(Until(delegate { return ship.mFleetButton.ButtonEnabled; }), "the ship can't join the fleet");
-			Click(ship.mFleetButton);
-			Assert.True(Until(delegate { return mGame.Server.ReceivedMessages.Contains("base: c 102 e,200,2,313"); }), mGame.Log);
-			Assert.True(Until(delegate { return Ships(details)[2] == "313"; }), "slots: " + string.Join(",", Ships(details)));
+			JoinSlot(selector, details, "200", 2, "313");
 			Assert.Null(UIManager.Inst.GetOpenDialogOfType<HullSelectorController>());
 
 			// the ship taken out of the fleet (the Fleet button of its details) is free, as 313 was: it goes into Orion
@@ -248,17 +232,11 @@ namespace Game.Tests
 			details = fleets.mFleetDetailsPanel;
 			Assert.True(Until(delegate { return details.mContextPath.Path == "instances.base.201"; }), "the fleet shown: " + details.mContextPath.Path);
 			Frames(15);
-			Click(details.mSlots[1].mSelected);
-			Assert.True(Until(delegate { selector = UIManager.Inst.GetOpenDialogOfType<HullSelectorController>(); return selector != null; }), "no hull selector");
-			Frames(5);
+			selector = SlotHullSelector(details, 1);
 			hulls = selector.GetComponentsInChildren<Hull>(true);
 			// (among the hulls taken out of a fleet lately too)
 			Assert.Equal(new[] { "310", "310" }, hulls.Where(h => h.gameObject.activeInHierarchy).Select(h => h.SwitchId));
-			Click(hulls.First(h => h.SwitchId == "310").Selected);
-			ship = selector.mHullList.mShipDetails;
-			Assert.True(Until(delegate { return ship.mFleetButton.ButtonEnabled; }), "the ship taken out can't join a fleet");
-			Click(ship.mFleetButton);
-			Assert.True(Until(delegate { return mGame.Server.ReceivedMessages.Contains("base: c 102 e,201,1,310") && Ships(details)[1] == "310"; }), mGame.Log);
+			JoinSlot(selector, details, "201", 1, "310");
 		}
 
 		// The selected ship's refit in the repair yard opens the ship factory on the server's refit instance of the ship:
@@ -355,6 +333,25 @@ namespace Game.Tests
 		private static string[] Ships(FleetDetails details)
 		{
 			return Array.ConvertAll(details.mSlots, s => s.Occupied == null ? null : s.Occupied.Controller.Id);
+		}
+
+		// the hull selector that a slot of the fleet's details opens
+		private static HullSelectorController SlotHullSelector(FleetDetails details, int slot)
+		{
+			Click(details.mSlots[slot].mSelected);
+			HullSelectorController selector = OpenDialog<HullSelectorController>(null);
+			Frames(5);
+			return selector;
+		}
+
+		// the selector's ship into the fleet's slot, by the Fleet button of its details
+		private void JoinSlot(HullSelectorController selector, FleetDetails details, string fleet, int slot, string ship)
+		{
+			Click(selector.GetComponentsInChildren<Hull>(true).First(h => h.SwitchId == ship).Selected);
+			ShipDetailsPanel shipDetails = selector.mHullList.mShipDetails;
+			Assert.True(Until(delegate { return shipDetails.mFleetButton.ButtonEnabled; }), ship + " can't join the fleet");
+			Click(shipDetails.mFleetButton);
+			Assert.True(Until(delegate { return mGame.Server.ReceivedMessages.Contains("base: c 102 e," + fleet + "," + slot + "," + ship) && Ships(details)[slot] == ship; }), mGame.Log);
 		}
 
 		// ---- widgets as the prefabs hold them ----
