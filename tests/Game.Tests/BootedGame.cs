@@ -74,6 +74,14 @@ namespace Game.Tests
 			FrameLoop.RunUntil(delegate { return false; }, FRAME, count, true);
 		}
 
+		// The device's back key (Escape), pressed and released.
+		public static void BackKey()
+		{
+			InputSimulator.PressKey(KeyCode.Escape);
+			Frames(2);
+			InputSimulator.ReleaseKey(KeyCode.Escape);
+		}
+
 		public static bool BaseViewUp()
 		{
 			return RootView.Inst.CurrentView is BaseView && !RootView.Inst.LoadingScreen.IsEnabled;

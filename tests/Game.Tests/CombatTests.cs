@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
 using Game;
 using Game.Controllers;
 using Game.Entity;
@@ -223,6 +227,38 @@ namespace Game.Tests
 			// a battle the combat server does not have: it closes the connection at the join, and the loading screen goes
 			RootView.Inst.RequestCombatView("2", "0,0");
 			Assert.True(Until(delegate { return Messages("combat: join 2 ").Length == 1 && !RootView.Inst.LoadingScreen.IsEnabled; }), "the loading screen stayed for battle 2: " + mGame.Log);
+		}
+
+		// A combat server that accepts the connection and closes it at once: the join finds it closed, and the loading screen
+		// goes, each time.
+		[Fact]
+		public void ACombatServerThatClosesAtOnceEndsTheLoading()
+		{
+			Boot();
+			TcpListener closing = new TcpListener(IPAddress.Loopback, 0);
+			closing.Start();
+			int accepted = 0;
+			Task.Run(delegate
+			{
+				while (true)
+				{
+					closing.AcceptTcpClient().Close();
+					Interlocked.Increment(ref accepted);
+				}
+			});
+			try
+			{
+				global::Game.Config.Inst.SetServerPorts(mGame.Server.GatewayPort.ToString(), ((IPEndPoint)closing.LocalEndpoint).Port.ToString());
+				for (int i = 1; i <= 10; i++)
+				{
+					RootView.Inst.RequestCombatView("1", "0,0");
+					Assert.True(Until(delegate { return accepted == i && RootView.Inst.BattleComms == null && !RootView.Inst.LoadingScreen.IsEnabled; }), "the loading screen stayed at join " + i);
+				}
+			}
+			finally
+			{
+				closing.Stop();
+			}
 		}
 
 		// The HUD's exit-combat button, shown in combat only, leaves the battle for the player's home planet (the combat

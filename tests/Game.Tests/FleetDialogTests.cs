@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Game.Controllers.Base;
 using Game.Entity;
+using Game.UIControllers.CancelProcessConfirmationDialog;
 using Game.UIControllers.Common;
 using Game.UIControllers.Common.ContextSwitch;
 using Game.UIControllers.Common.GetResourcesComponent;
@@ -95,21 +96,11 @@ namespace Game.Tests
 			Lib.Engine.GameData.Context.Root.TryGetValue(Get<ContextPathComponent>(factory, "mBuildShipPathComponent").FullContextPath + ".type.type", out hull);
 			Assert.Equal("HUL_REB_DPS_MET_01", hull);
 
-			HullSlot[] slots = null;
-			Assert.True(Until(delegate { slots = factory.GetComponentsInChildren<HullSlot>(); return slots.Length == 4; }), "the hull's slots");
-			Frames(2);
-			Click(slots.First(h => h.SlotId == "BW_00"));
-			Frames(2);
-			ListedItems(factory).First(i => i.Id == "WEA_LASER_01").OnInputChanged(11);
-			MultiStateButton build = Get<MultiStateButton[]>(factory, "mBuildButtons")[0];
-			Assert.True(Until(delegate { return build.ButtonEnabled; }), "the build can't be ordered");
-			string edit = mGame.Server.ReceivedMessages.First(m => m.EndsWith(" e,BW_00,WEA_LASER_01")).Split(' ')[2];
-			Click(build);
-			Assert.True(Until(delegate { return mGame.Server.ReceivedMessages.Contains("base: c " + edit + " y,0"); }), mGame.Log);
+			string edit = LaserAndBuild(factory);
 			ModuleController factoryModule = (ModuleController)RootView.Inst.BaseControl.FindObj("101");
 			Assert.True(Until(delegate { return factoryModule.GetCurrentStateTag() == "conship"; }), mGame.Log);
 			Assert.Equal(edit, factoryModule.CurrentContext["constructingId"]);
-			Assert.False(RootView.Inst.BaseControl.FindObj<BaseShipController>(edit).IsAvailableShip, "the ship is there before its build ends");
+			Assert.False(RootView.Inst.BaseControl.FindObj<BaseShipController>(edit).GetShipEquipment().ContainsKey("BW_00"), "the laser before the build's end");
 
 			// the build's ten minutes pass (ten seconds): the ship is made, with the laser
 			BaseShipController ship = null;
@@ -239,6 +230,88 @@ namespace Game.Tests
 			JoinSlot(selector, details, "201", 1, "310");
 		}
 
+		// A slot's hull selector opened while the factory builds a Rancor (ordered as the factory's Build orders it) lists the
+		// free ships, the Rancor among them as building, and the back key closes it. The build is cancelled from the
+		// Rancor's details in the selector: the selector opened again lists no Rancor.
+		[Fact]
+		public void ASlotsHullSelectorListsTheShipBuildingUntilItsBuildIsCancelled()
+		{
+			Resources.AddAsset("UIAssets/Prefabs/FleetManager/FleetManagerDialogV2.prefab", FleetManagerPrefab());
+			Resources.AddAsset("UIAssets/Prefabs/HullSelector/HullSelectorDialog.prefab", HullSelectorDialogPrefab());
+			CancelPopupPrefab(mGame.Prefabs);
+			PopupPrefabs(mGame.Prefabs);
+			mGame.BootToBase();
+			RootView.Inst.BaseComms.EditInst("101", "300");
+			EditHullController edit = null;
+			Assert.True(Until(delegate { edit = RootView.Inst.BaseControl.FindFirstObj<EditHullController>(); return edit != null; }), mGame.Log);
+			string rancor = edit.Id;
+			edit.BuildShip(rancor, false);
+			ModuleController factory = (ModuleController)RootView.Inst.BaseControl.FindObj("101");
+			Assert.True(Until(delegate { return factory.GetCurrentStateTag() == "conship"; }), mGame.Log);
+
+			RootView.Inst.SpawnRepairYardAtFleetRoot("200");
+			FleetDetails details = OpenDialog<FleetManagerControllerV2>(null).mFleetDetailsPanel;
+			Assert.True(Until(delegate { return details.mContextPath.Path == "instances.base.200"; }), "the fleet shown: " + details.mContextPath.Path);
+			Frames(15);
+			HullSelectorController selector = SlotHullSelector(details, 2);
+			Hull[] hulls = selector.GetComponentsInChildren<Hull>(true);
+			Assert.Equal(new[] { "313", rancor }.OrderBy(id => id), hulls.Where(h => h.gameObject.activeInHierarchy).Select(h => h.SwitchId).OrderBy(id => id));
+			Hull building = hulls.First(h => h.SwitchId == rancor);
+			Assert.True(building.Refitting, "the Rancor is not shown building");
+			Assert.Equal("refitting", building.Selected.CurrentState);
+			BackKey();
+			Assert.True(Until(delegate { return UIManager.Inst.GetOpenDialogOfType<HullSelectorController>() == null; }), "the back key left the selector open");
+
+			// clicks 0.4 s apart are single clicks
+			Frames(15);
+			selector = SlotHullSelector(details, 2);
+			Click(selector.GetComponentsInChildren<Hull>(true).First(h => h.SwitchId == rancor).Selected);
+			ShipDetailsPanel ship = selector.mHullList.mShipDetails;
+			Assert.True(Until(delegate { return ship.mRefitting.gameObject.activeInHierarchy; }), "the Rancor's details are not its build's");
+			Click(ship.mRefitting.transform.Find("Cancel").GetComponent<MultiStateButton>());
+			CancelProcessConfirmationDialogController confirm = OpenDialog<CancelProcessConfirmationDialogController>(null);
+			SimpleButton yes = null;
+			Assert.True(Until(delegate { yes = PopupButton(confirm, "yes"); return yes != null; }), "no yes");
+			Click(yes.Button);
+			Assert.True(Until(delegate { return factory.GetCurrentStateTag() == "idle"; }), mGame.Log);
+			Assert.Contains("base: c 101 c,conship", mGame.Server.ReceivedMessages);
+			selector.Close();
+			Assert.True(Until(delegate { return UIManager.Inst.GetOpenDialogOfType<HullSelectorController>() == null; }), "the selector stayed open");
+			Frames(15);
+			selector = SlotHullSelector(details, 2);
+			Assert.DoesNotContain(rancor, selector.GetComponentsInChildren<Hull>(true).Select(h => h.SwitchId));
+		}
+
+		// Refit pressed in a slot's hull selector on a free ship opens the ship factory over the selector; its Build orders
+		// the refit, and the selector is back, with the ship refitting.
+		[Fact]
+		public void RefitInASlotsHullSelectorOpensTheFactoryOverIt()
+		{
+			Resources.AddAsset("UIAssets/Prefabs/FleetManager/FleetManagerDialogV2.prefab", FleetManagerPrefab());
+			Resources.AddAsset("UIAssets/Prefabs/HullSelector/HullSelectorDialog.prefab", HullSelectorDialogPrefab());
+			Resources.AddAsset("UIAssets/Prefabs/ShipFactoryDialog/ShipFactoryDialog.prefab", ShipFactoryPrefab());
+			RancorLayoutPrefabs();
+			mGame.BootToBase();
+			RootView.Inst.SpawnRepairYardAtFleetRoot("200");
+			FleetDetails details = OpenDialog<FleetManagerControllerV2>(null).mFleetDetailsPanel;
+			Assert.True(Until(delegate { return details.mContextPath.Path == "instances.base.200"; }), "the fleet shown: " + details.mContextPath.Path);
+			Frames(15);
+			HullSelectorController selector = SlotHullSelector(details, 2);
+			Hull free = selector.GetComponentsInChildren<Hull>(true).First(h => h.SwitchId == "313");
+			Click(free.Selected);
+			ShipDetailsPanel ship = selector.mHullList.mShipDetails;
+			Assert.True(Until(delegate { return ship.mRefitButton.ButtonEnabled; }), "no refit");
+			Click(ship.mRefitButton);
+			ShipFactoryDialogController factory = OpenDialog<ShipFactoryDialogController>(null);
+			Assert.True(factory.gameObject.activeInHierarchy && !selector.gameObject.activeInHierarchy, "the factory is not over the selector");
+
+			LaserAndBuild(factory);
+			Assert.True(Until(delegate { return UIManager.Inst.GetOpenDialogOfType<ShipFactoryDialogController>() == null; }), "the factory stayed open");
+			Assert.True(Until(delegate { return selector.gameObject.activeInHierarchy; }), "the selector is not back");
+			Assert.Same(selector, UIManager.Inst.GetOpenDialogOfType<HullSelectorController>());
+			Assert.True(free.Refitting, "the ship is not shown refitting");
+		}
+
 		// The selected ship's refit in the repair yard opens the ship factory on the server's refit instance of the ship:
 		// its hull's slots, and the researched items by kind (weapons, armor). The refit can't be ordered before the
 		// layout changes; a laser goes into a weapon slot, and the laser 2 (researched first) into the other, and the refit
@@ -322,6 +395,24 @@ namespace Game.Tests
 			Resources.AddAsset("UIAssets/Prefabs/HullSlots/WeaponSlot _BW.prefab", HullSlotPrefab(TBarHelper.SLOT_TYPE.BW));
 			Resources.AddAsset("UIAssets/Prefabs/HullSlots/ArmorSlot.prefab", HullSlotPrefab(TBarHelper.SLOT_TYPE.AM));
 			Resources.AddAsset("UIAssets/Prefabs/HullSlots/ShieldSlot.prefab", HullSlotPrefab(TBarHelper.SLOT_TYPE.HI));
+		}
+
+		// a laser into the Rancor's first weapon slot in the factory (picking the slot opens the weapons), then its Build,
+		// once the changed layout lets it order: the edit instance ordered
+		private string LaserAndBuild(ShipFactoryDialogController factory)
+		{
+			HullSlot[] slots = null;
+			Assert.True(Until(delegate { slots = factory.GetComponentsInChildren<HullSlot>(); return slots.Length == 4; }), "the hull's slots");
+			Frames(2);
+			Click(slots.First(h => h.SlotId == "BW_00"));
+			Frames(2);
+			ListedItems(factory).First(i => i.Id == "WEA_LASER_01").OnInputChanged(11);
+			MultiStateButton build = Get<MultiStateButton[]>(factory, "mBuildButtons")[0];
+			Assert.True(Until(delegate { return build.ButtonEnabled; }), "the build can't be ordered");
+			string edit = mGame.Server.ReceivedMessages.First(m => m.EndsWith(" e,BW_00,WEA_LASER_01")).Split(' ')[2];
+			Click(build);
+			Assert.True(Until(delegate { return mGame.Server.ReceivedMessages.Contains("base: c " + edit + " y,0"); }), mGame.Log);
+			return edit;
 		}
 
 		// the items the factory's list shows
@@ -476,6 +567,7 @@ namespace Game.Tests
 			panel.mFleetButtonBind = Child<ContextPathComponent>(panelObject, "FleetButton");
 			panel.mPaperDollContainer = Child<UIWidget>(panelObject, "PaperDoll");
 			panel.mRefitting = Child<ContextPathComponent>(panelObject, "Refitting");
+			Button(panel.mRefitting.gameObject, "Cancel", panel, "OnCancelRefitClick");
 			panelObject.SetActive(true);
 			return panel;
 		}

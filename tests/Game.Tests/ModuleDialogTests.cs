@@ -247,7 +247,7 @@ namespace Game.Tests
 		[Fact]
 		public void CancelProcessDialogCancelsTheResearchAndTheUpgrade()
 		{
-			CancelPrefab();
+			CancelPopupPrefab(mGame.Prefabs);
 			PopupPrefabs(mGame.Prefabs);
 			ContextMenuPrefab(mGame.Prefabs);
 			BaseView view = mGame.BootToBase(WAIT);
@@ -552,22 +552,6 @@ namespace Game.Tests
 			tab.mLabel = new UILabel[0];
 			tab.mSelected = Button(tab.gameObject, "Button", tab, "OnTabClicked", "selected");
 			return tab;
-		}
-
-		// CancelProcessConfirmationDialog.prefab: the generic popup's parts, the texts with and without refund, the cost.
-		private void CancelPrefab()
-		{
-			GameObject root = Child(mGame.Prefabs, "CancelProcessConfirmationDialog");
-			root.AddComponent<UIPanel>();
-			CancelProcessConfirmationDialogController dialog = root.AddComponent<CancelProcessConfirmationDialogController>();
-			PopupWidgets(dialog);
-			dialog.RefundContainer = Child(root, "Refund");
-			dialog.NoRefundContainer = Child(root, "NoRefund");
-			dialog.NoRefundContentLabel = Child<ContextLabelComponent>(dialog.NoRefundContainer, "Content");
-			dialog.CostPath = Child<ContextPathComponent>(dialog.RefundContainer, "Cost");
-			dialog.CostObjectType = Child(dialog.CostPath.gameObject, "Type");
-			dialog.CostObjectBreakdown = Child(dialog.CostPath.gameObject, "Breakdown");
-			Resources.AddAsset("UIAssets/Prefabs/UI/Popups/CancelProcessConfirmationDialog.prefab", root);
 		}
 
 		// RecycleDialog.prefab: the text on what the recycle gives back, recycle and cancel.

@@ -126,12 +126,5 @@ namespace Game.Tests
 			Assert.True(Until(delegate { return FrameLoop.QuitRequested; }, 60), "the game did not quit");
 			Assert.True(RootView.Inst.LoadingScreen.IsEnabled);
 		}
-
-		private static void BackKey()
-		{
-			InputSimulator.PressKey(KeyCode.Escape);
-			Frames(2);
-			InputSimulator.ReleaseKey(KeyCode.Escape);
-		}
 	}
 }

@@ -102,18 +102,19 @@ namespace Lib.Engine.Comms
 			FinaliseComplete();
 		}
 
-		// The transport is ready: start receiving and tell the owner on the main thread.
+		// The transport is ready: tell the owner on the main thread, then start receiving (so that a close received at once
+		// reaches the owner after the connection).
 		protected void FinaliseComplete()
 		{
 			if (mIsDisposed) return;
 			StopTimer();
 			mIsConnected = true;
 			mHasTimedOut = false;
-			BeginReceiveInternal();
 			Singleton<ThreadManager>.Inst.RunInMainThread(() =>
 			{
 				if (!mIsDisposed && Connected != null) { Connected(this); }
 			});
+			BeginReceiveInternal();
 		}
 
 		protected void OnConnectFailed()

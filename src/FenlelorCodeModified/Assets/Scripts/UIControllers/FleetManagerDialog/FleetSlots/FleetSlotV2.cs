@@ -92,7 +92,7 @@ namespace Game.UIControllers.FleetManagerDialogV2.Components
                     {
                         Singleton<UIManager>.Inst.QueueDialog("Hull Selector",
                             "UIAssets/Prefabs/HullSelector/HullSelectorDialog.prefab",
-                            Call<GameObject>.Make(OnHullSelectorLoaded), 50);
+                            Call<GameObject>.Make(OnHullSelectorLoaded), 50, 10);
 
                         this.mClicked = false;
                     }
