@@ -1,4 +1,5 @@
 using System;
+using Game.Controllers.Base;
 using Game.Entity;
 using Game.UIControllers.WhatsNew;
 using Lib.Engine.Entity.UI.UIManagement;
@@ -49,6 +50,19 @@ namespace Game.Tests
 			Assert.True(Boot(BaseViewUp), "no base view; the server received: " + Log);
 			CloseWhatsNew(frames);
 			return (BaseView)RootView.Inst.CurrentView;
+		}
+
+		// The ship factory's build of a Rancor, ordered: the server's edit instance of the hull, accepted, and the factory at
+		// work on it. frames: the wait for each.
+		public EditHullController BuildRancor(int frames = 600)
+		{
+			RootView.Inst.BaseComms.EditInst("101", "300");
+			EditHullController rancor = null;
+			Assert.True(Until(delegate { rancor = RootView.Inst.BaseControl.FindFirstObj<EditHullController>(); return rancor != null; }, frames), Log);
+			RootView.Inst.BaseComms.Accept(rancor.Id, false);
+			ModuleController factory = (ModuleController)RootView.Inst.BaseControl.FindObj("101");
+			Assert.True(Until(delegate { return factory.GetCurrentStateTag() == "conship"; }, frames), Log);
+			return rancor;
 		}
 
 		// The count of the messages the server received that start with prefix (and contain part).

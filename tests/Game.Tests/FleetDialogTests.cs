@@ -111,10 +111,7 @@ namespace Game.Tests
 			// the factory's process ends in the model too (its ten minutes)
 			FrameLoop.RunFrame(600f);
 			Assert.True(Until(delegate { return factoryModule.GetCurrentStateTag() == "idle"; }), mGame.Log);
-			RootView.Inst.SpawnRepairYardAtFleetRoot("200");
-			FleetDetails details = OpenDialog<FleetManagerControllerV2>(null).mFleetDetailsPanel;
-			Assert.True(Until(delegate { return details.mContextPath.Path == "instances.base.200"; }), "the fleet shown: " + details.mContextPath.Path);
-			Frames(15);
+			FleetDetails details = YardAtFleet("200");
 			HullSelectorController selector = SlotHullSelector(details, 2);
 			Assert.True(selector.GetComponentsInChildren<Hull>(true).First(h => h.SwitchId == edit).gameObject.activeInHierarchy, "the new ship is not free");
 			JoinSlot(selector, details, "200", 2, edit);
@@ -218,11 +215,7 @@ namespace Game.Tests
 			Click(details.mShipStatus.mFleetButton);
 			Assert.True(Until(delegate { return mGame.Server.ReceivedMessages.Contains("base: c 102 e,200,0,302") && Ships(details)[0] == null; }), mGame.Log);
 			fleets.Close();
-			RootView.Inst.SpawnRepairYardAtFleetRoot("201");
-			fleets = OpenDialog<FleetManagerControllerV2>(fleets);
-			details = fleets.mFleetDetailsPanel;
-			Assert.True(Until(delegate { return details.mContextPath.Path == "instances.base.201"; }), "the fleet shown: " + details.mContextPath.Path);
-			Frames(15);
+			details = YardAtFleet("201", fleets);
 			selector = SlotHullSelector(details, 1);
 			hulls = selector.GetComponentsInChildren<Hull>(true);
 			// (among the hulls taken out of a fleet lately too)
@@ -241,18 +234,10 @@ namespace Game.Tests
 			CancelPopupPrefab(mGame.Prefabs);
 			PopupPrefabs(mGame.Prefabs);
 			mGame.BootToBase();
-			RootView.Inst.BaseComms.EditInst("101", "300");
-			EditHullController edit = null;
-			Assert.True(Until(delegate { edit = RootView.Inst.BaseControl.FindFirstObj<EditHullController>(); return edit != null; }), mGame.Log);
-			string rancor = edit.Id;
-			edit.BuildShip(rancor, false);
+			string rancor = mGame.BuildRancor().Id;
 			ModuleController factory = (ModuleController)RootView.Inst.BaseControl.FindObj("101");
-			Assert.True(Until(delegate { return factory.GetCurrentStateTag() == "conship"; }), mGame.Log);
 
-			RootView.Inst.SpawnRepairYardAtFleetRoot("200");
-			FleetDetails details = OpenDialog<FleetManagerControllerV2>(null).mFleetDetailsPanel;
-			Assert.True(Until(delegate { return details.mContextPath.Path == "instances.base.200"; }), "the fleet shown: " + details.mContextPath.Path);
-			Frames(15);
+			FleetDetails details = YardAtFleet("200");
 			HullSelectorController selector = SlotHullSelector(details, 2);
 			Hull[] hulls = selector.GetComponentsInChildren<Hull>(true);
 			Assert.Equal(new[] { "313", rancor }.OrderBy(id => id), hulls.Where(h => h.gameObject.activeInHierarchy).Select(h => h.SwitchId).OrderBy(id => id));
@@ -292,10 +277,7 @@ namespace Game.Tests
 			Resources.AddAsset("UIAssets/Prefabs/ShipFactoryDialog/ShipFactoryDialog.prefab", ShipFactoryPrefab());
 			RancorLayoutPrefabs();
 			mGame.BootToBase();
-			RootView.Inst.SpawnRepairYardAtFleetRoot("200");
-			FleetDetails details = OpenDialog<FleetManagerControllerV2>(null).mFleetDetailsPanel;
-			Assert.True(Until(delegate { return details.mContextPath.Path == "instances.base.200"; }), "the fleet shown: " + details.mContextPath.Path);
-			Frames(15);
+			FleetDetails details = YardAtFleet("200");
 			HullSelectorController selector = SlotHullSelector(details, 2);
 			Hull free = selector.GetComponentsInChildren<Hull>(true).First(h => h.SwitchId == "313");
 			Click(free.Selected);
@@ -424,6 +406,17 @@ namespace Game.Tests
 		private static string[] Ships(FleetDetails details)
 		{
 			return Array.ConvertAll(details.mSlots, s => s.Occupied == null ? null : s.Occupied.Controller.Id);
+		}
+
+		// the repair yard opened at the fleet (as the fleet's context menu opens it), once it shows the fleet (previous: the
+		// yard open before)
+		private static FleetDetails YardAtFleet(string fleet, FleetManagerControllerV2 previous = null)
+		{
+			RootView.Inst.SpawnRepairYardAtFleetRoot(fleet);
+			FleetDetails details = OpenDialog<FleetManagerControllerV2>(previous).mFleetDetailsPanel;
+			Assert.True(Until(delegate { return details.mContextPath.Path == "instances.base." + fleet; }), "the fleet shown: " + details.mContextPath.Path);
+			Frames(15);
+			return details;
 		}
 
 		// the hull selector that a slot of the fleet's details opens
@@ -876,12 +869,9 @@ namespace Game.Tests
 			Assert.True(Until(delegate { return fleet.GetState() == "deployed"; }), mGame.Log);
 			Assert.Contains("base: ry lf,108", mGame.Server.ReceivedMessages);
 
-			RootView.Inst.SpawnRepairYardAtFleetRoot("200");
-			dialog = OpenDialog<FleetManagerControllerV2>(null);
-			Assert.True(Until(delegate { return dialog.mFleetDetailsPanel.mContextPath.Path == "instances.base.200"; }), "the fleet shown: " + dialog.mFleetDetailsPanel.mContextPath.Path);
-			Frames(15);
-			Click(dialog.mFleetDetailsPanel.mSlots[1].mSelected);
-			ShipDetailsPanel ship = dialog.mFleetDetailsPanel.mShipStatus;
+			FleetDetails details = YardAtFleet("200");
+			Click(details.mSlots[1].mSelected);
+			ShipDetailsPanel ship = details.mShipStatus;
 			Assert.True(Until(delegate { return ship.mRefitButton.ButtonEnabled; }), "no refit");
 			Click(ship.mRefitButton);
 			Assert.True(Until(delegate { return mGame.Server.ReceivedMessages.Contains("base: c 101 fm,311"); }), mGame.Log);

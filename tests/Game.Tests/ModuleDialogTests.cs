@@ -308,7 +308,7 @@ namespace Game.Tests
 			mGame.Server.Options.AnswerDelayScale = 1.0 / 600;
 			ModuleController factory = (ModuleController)view.Controller.FindObj("101");
 			Tap(view, factory);
-			EditHullController rancor = BuildRancor(view, factory);
+			EditHullController rancor = mGame.BuildRancor(WAIT);
 			MenuClick(view, factory, ContextMenuController.ContextButton.Cancel);
 			PopupButton(NextPopup(confirm), "yes");
 			Assert.True(Until(delegate { return factory.GetCurrentStateTag() == "idle"; }, WAIT), mGame.Log);
@@ -325,21 +325,10 @@ namespace Game.Tests
 			ContextMenuPrefab(mGame.Prefabs);
 			BaseView view = mGame.BootToBase(WAIT);
 			ModuleController factory = (ModuleController)view.Controller.FindObj("101");
-			EditHullController rancor = BuildRancor(view, factory);
+			EditHullController rancor = mGame.BuildRancor(WAIT);
 			MenuClick(view, factory, ContextMenuController.ContextButton.Instant);
 			Assert.True(Until(delegate { return factory.GetCurrentStateTag() == "idle" && view.Controller.FindObj<BaseShipController>(rancor.Id).IsAvailableShip; }, WAIT), mGame.Log);
 			Assert.True(Received("base: c 101 a,conship"));
-		}
-
-		// The ship factory's build of a Rancor, ordered: the server's edit instance of the hull, accepted.
-		private EditHullController BuildRancor(BaseView view, ModuleController factory)
-		{
-			RootView.Inst.BaseComms.EditInst("101", "300");
-			EditHullController rancor = null;
-			Assert.True(Until(delegate { rancor = view.Controller.FindFirstObj<EditHullController>(); return rancor != null; }, WAIT), mGame.Log);
-			RootView.Inst.BaseComms.Accept(rancor.Id, false);
-			Assert.True(Until(delegate { return factory.GetCurrentStateTag() == "conship"; }, WAIT), mGame.Log);
-			return rancor;
 		}
 
 		private RecycleModuleController OpenRecycle(BaseView view, string moduleId, RecycleModuleController previous)
