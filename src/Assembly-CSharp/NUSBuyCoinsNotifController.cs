@@ -65,7 +65,7 @@ namespace Game.UIControllers.BuyCoins
 				}
 				else
 				{
-					float num = this.mBuyCoinsPlatformResponse.timer_data.nus_end_time - (float)OSTime.GetUTCTime();
+					float num = (float)((double)this.mBuyCoinsPlatformResponse.timer_data.nus_end_time - OSTime.GetUTCTime());
 					if (this.mBaseController.CurrentContext != null)
 					{
 						float num2;
