@@ -654,7 +654,7 @@ namespace Lib.Core.Utils
         {
             bytes = ToMd5(bytes);
             string str = System.BitConverter.ToString(bytes);
-            return new string(str.Except("-").ToArray());
+            return new string(str.Where(c => c != '-').ToArray());
         }
     }
 }
