@@ -28,7 +28,7 @@ namespace Game.Event
         private Context GenerateCalculatedRefundContext(Context context, Context
          moduleContext, string produces, string moduleContextPath)
         {
-            Context local1 = context.Get("prodRefund");
+            Context local1 = moduleContext.Get("prodRefund");
             local1[produces] = 0;
             local1["_inherits"] = StringUtil.EmptyStringBuilder.Append(">/").Append
              (moduleContextPath).Append(".type.refund").ToString();
