@@ -38,6 +38,7 @@ internal class OfficersTabContent : TabContent {
 			SetupMember (member);
 		}
 		RefreshTables ();
+		RootView.Inst.AllianceControl.OnRankChanged -= OnRankChanged;
 		RootView.Inst.AllianceControl.OnRankChanged += OnRankChanged;
 	}
 	
