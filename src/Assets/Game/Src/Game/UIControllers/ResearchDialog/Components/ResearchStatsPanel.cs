@@ -43,6 +43,10 @@ namespace Game.UIControllers.ResearchDialog.Components
                         DisplayPreRequs(researchType, dependsOn); 
                         mPreReqs.SetActive(true);
                     }
+                    else
+                    {
+                        mPreReqs.SetActive(false);
+                    }
 		        }
 		        else
 		        {
