@@ -68,12 +68,12 @@ namespace Game.UIControllers.TBar.Components
 
         public bool ItemContextExist(string s)
         {
-            return mItemContextStrings.Contains(s);
+            return mItemContextStrings != null && mItemContextStrings.Contains(s);
         }
 
         public bool ItemContextExist(BaseObjectController s)
         {
-            return mItemContexts.Contains(s);
+            return mItemContexts != null && mItemContexts.Contains(s);
         }
         public void AddItemContextString(string s, int level)
         {
@@ -86,12 +86,12 @@ namespace Game.UIControllers.TBar.Components
         }
         public void RemoveItemContext(BaseObjectController s)
         {
-            mItemContexts.Remove(s);
+            if (mItemContexts != null) mItemContexts.Remove(s);
         }
 
         public void RemoveItemContextString(string s)
         {
-            mItemContextStrings.Remove(s);
+            if (mItemContextStrings != null) mItemContextStrings.Remove(s);
         }
     }
 }
