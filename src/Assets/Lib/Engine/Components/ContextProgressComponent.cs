@@ -149,8 +149,14 @@ namespace Lib.Engine.Components
 			SetDisplayText( mPreviousCurrent);
 			mBarForegroundSprite.width = (int)((mPreviousCurrent / mPreviousMax) * mBarBackgroundSprite.width);
 			
-			NGUITools.SetActive(mPositiveSprite.gameObject, false);
-			NGUITools.SetActive(mNegativeSprite.gameObject, false);
+			if (mPositiveSprite != null)
+			{
+				NGUITools.SetActive(mPositiveSprite.gameObject, false);
+			}
+			if (mNegativeSprite != null)
+			{
+				NGUITools.SetActive(mNegativeSprite.gameObject, false);
+			}
 		}
 
 		void SetDisplayText( float value)
