@@ -104,7 +104,7 @@ namespace Game.UIControllers.HullSelector.Components
 			}
 			mLayoutTable.repositionNow = true;
 			mScrollView.ResetPosition();
-			if(!show && mSwitches.Length == renderedInFleet)
+			if(!show && mSwitches != null && mSwitches.Length == renderedInFleet)
 			{
 				return false;
 			}
