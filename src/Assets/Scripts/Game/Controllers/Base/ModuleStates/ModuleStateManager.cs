@@ -258,7 +258,10 @@ namespace Game.Controllers.Base.ModuleStates
 				State state = mStates[i];
 				if (state != null)
 				{
-					 OwnerModule.RepairWasCanceled = true;
+					if (!completed && tag == RepairingState.TAG && state.Tag == tag)
+					{
+						OwnerModule.RepairWasCanceled = true;
+					}
 	
 						 // Play a completion sound if we are in BaseView
 					if (completed && Singleton<RootView>.Inst.CurrentView != null && Singleton<RootView>.Inst.CurrentViewType == RootView.ViewType.Base)
