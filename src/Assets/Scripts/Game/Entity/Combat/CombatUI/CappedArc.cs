@@ -186,7 +186,8 @@ namespace Game.Entity.Combat.CombatUI {
 			mLeftCap = shape.Clone(mViewport);
 			mRightCap = shape;
 
-			mCapAlphaStart = mLeftCap.Color.a;
+			if (mInnerCap == null)
+				mCapAlphaStart = mLeftCap.Color.a;
 
 			if (!mIsVisible) {
 				mLeftCap.Visible = false;
