@@ -776,6 +776,7 @@ namespace Game
 		
 		public void ScrollToBase(float time = 0.0f)
         {
+			mPlayerBaseNotFound = false;
 			MetaObject found = GetPlayerBase();
 			if (found != null) this.ScrollToMetaObject(found, time);
 		}
@@ -800,7 +801,7 @@ namespace Game
         public bool IsBookmarkableAt(Vector2 location)
         {
             Lib.Engine.Entity.Entity found = this.RootEntity.FindAt(location.x, location.y);
-            return found != null && (found is MetaBase || found is PlanetComplex || found is PlanetArtifact || (found as MetaObject).Controller is PlanetAsteroidController);
+            return found != null && (found is MetaBase || found is PlanetComplex || found is PlanetArtifact || (found is MetaObject && (found as MetaObject).Controller is PlanetAsteroidController));
         }
 
         public override void BookmarkObject(Lib.Engine.Entity.Entity target)
