@@ -692,6 +692,9 @@ else
 		if(mMaintenanceData == null)
 		{
 		log.Error("cannot parse data to json");
+		LoadingScreen.Disable();
+		UserFacingErrorMessage.Inst.ShowMessage("pre_error_long", false);
+		return;
 }
 		
 		ExtractGatewayDataFromMaintenanceData();
@@ -794,6 +797,7 @@ else
 		else
 		{
 		log.Remote("Invalid Maintenance Data","No 'minVersion' field found in Maintenance Data");
+		DoMaintenanceCheck();
 }
 }
 
@@ -2191,7 +2195,7 @@ return;});
 		
 		if(string.IsNullOrEmpty(Config.Inst.MAINTENANCE_URL))
 		{
-		InitUserAccount();
+		InitUserAccount(useDefaultLogin);
 }
 		else
 		{
