@@ -314,7 +314,7 @@ namespace Game.UIControllers.CustomerSupport
             //Form Web Request
             //=============================================//
             var headers = new Dictionary<string,string>() {
-                                 { "Content-Type", "app/json" }
+                                 { "Content-Type", "application/json" }
                           };
 
             enabled = true; //Turn on Update() so we can monitor the callback.
