@@ -119,7 +119,7 @@ namespace Game.UIControllers.ResearchDialog
 						        else if( regex < 7 ) regex = 4;
 						        else if( regex < 10 ) regex = 7;
 						        else regex = 10;
-                                typeName = typeName.Substring(0, typeName.Length - 2) + "0" + regex;
+                                typeName = typeName.Substring(0, typeName.Length - 2) + regex.ToString("00");
 					        }
 
                             Singleton<DataManager>.Inst.Load<ModuleController>("UIAssets/Prefabs/Research/Labs/" + typeName + ".prefab", OnLabLoaded, cont);
