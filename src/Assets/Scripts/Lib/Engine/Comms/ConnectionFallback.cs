@@ -62,8 +62,14 @@ namespace Lib.Engine.Comms {
 					return false;
 				}
 				IPEndPoint endpoint = new IPEndPoint(hostIPAddress, port);
-				mSocket.Blocking = true;
-				mSocket.Connect(endpoint);
+				IAsyncResult connectResult = mSocket.BeginConnect(endpoint, null, null);
+				if (!connectResult.AsyncWaitHandle.WaitOne(connectTimeoutMillis)) {
+					mHasTimedOut = true;
+					mSocket.Close();
+					mSocket = null;
+					return false;
+				}
+				mSocket.EndConnect(connectResult);
 				mSocket.Blocking = false;
 				Receive();
 				PollConnected();
@@ -76,7 +82,9 @@ namespace Lib.Engine.Comms {
 				log.Remote("Catch Exception on ConnectionFallback::ConnectInternal", ex);
 				return false;
 			} finally {
-				mSocket.Blocking = false;
+				if (mSocket != null) {
+					mSocket.Blocking = false;
+				}
 			}
 		}
 
