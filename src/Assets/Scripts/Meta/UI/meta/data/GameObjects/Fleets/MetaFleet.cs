@@ -576,7 +576,7 @@ namespace Game.Entity.Meta
                 if (mMovementLine != null)
                 {
                     mMovementLine.Visible = false;
-                    mTargetLine.Visible = false;
+                    if (mTargetLine != null) mTargetLine.Visible = false;
 
                     mView.HideFleetActionNode(this);
                 }
