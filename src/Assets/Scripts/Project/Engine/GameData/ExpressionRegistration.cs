@@ -24,8 +24,8 @@ namespace Game
             Register("[visstate]==['repairing']&[powered]==['0']", c => (string)c["visstate"] == "repairing" && (int)c["powered"] == 0);
             Register("[visstate]==['building']", c => (string)c["visstate"] == "building");
             Register("[visstate]==['active']", c => (string)c["visstate"] == "active");
-            Register("[visstate]==['repairing']&[hasBonusNode]==['0']&[health]<=['0.5']", c => (string)c["visstate"] == "active" && (int)c["hasBonusNode"] == 0 && (float)c["health"] <= 0.5);
-            Register("[visstate]==['repairing']&[hasBonusNode]==['0']", c => (string)c["visstate"] == "active" && (int)c["hasBonusNode"] == 0);
+            Register("[visstate]==['repairing']&[hasBonusNode]==['0']&[health]<=['0.5']", c => (string)c["visstate"] == "repairing" && (int)c["hasBonusNode"] == 0 && (float)c["health"] <= 0.5);
+            Register("[visstate]==['repairing']&[hasBonusNode]==['0']", c => (string)c["visstate"] == "repairing" && (int)c["hasBonusNode"] == 0);
             Register("[visstate]==['prodfull']", c => (string)c["visstate"] == "prodfull");
             Register("[hasBonusNode]==['0']", c => (int)c["hasBonusNode"] == 0);
             Register("[module.health]<=['0']", c => IsModuleHealthLessThanOrEqual(c, 0));
