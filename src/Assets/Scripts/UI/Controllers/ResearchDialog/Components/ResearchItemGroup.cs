@@ -243,7 +243,7 @@ namespace Game.UIControllers.ResearchDialogV2.Components
                     {
                         t.OnReseachCompleteRefreshState(true);
                     }
-                    else if (t.GetState() != "normal" && t.Type.Substring(0, length) == id.Substring(0, length))
+                    else if (t.GetState() != "normal" && t.Type.Length >= length && t.Type.Substring(0, length) == id.Substring(0, length))
                     {
                         t.OnReseachCompleteRefreshState(false);
                     } 
