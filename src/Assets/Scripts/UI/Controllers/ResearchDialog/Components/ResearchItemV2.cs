@@ -209,6 +209,7 @@ namespace Game.UIControllers.ResearchDialogV2.Components
             if (mRegistered)
             {
                 mLabController.OnContextMenuStateChange -= OnLabStateChange;
+                mRegistered = false;
             }
         }
     }
