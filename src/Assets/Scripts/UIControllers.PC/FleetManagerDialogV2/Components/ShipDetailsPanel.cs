@@ -216,6 +216,7 @@ namespace Game.UIControllers.FleetManagerDialogV2.Components
             {
                 mRegistered = true;
                 mBaseShipController.OnRepaired -= OnShipRepaired;
+                mBaseShipController.OnRepaired += OnShipRepaired;
                 UpdatePanel();
             }
         }
