@@ -1235,7 +1235,7 @@ namespace Game {
                 {
                     if (pair.Key == "tag")
                     {
-                        ProcessTagProperty(pair.Key, obj, modifiers);
+                        ProcessTagProperty(pair.Value.ToString().Trim(), obj, modifiers);
                     }
 
                     ParseProperty(context, key, pair.Key, pair.Value.ToString().Trim(), obj, modifiers);
@@ -1253,7 +1253,7 @@ namespace Game {
                 var costContext = context.Get(costType, () => new CostContext(costType));
                 if (null != modifiers && modifiers.ContainsKey(amount))
                 {
-                    amount = modifiers[amount](costContext.GetOrElse(COST_KEY, (object)0)).ToString();
+                    amount = modifiers[amount](costContext.GetOrElse(id, (object)0)).ToString();
                 }
                 int val = int.Parse(amount);
                 costContext[id] = val;
@@ -1531,7 +1531,7 @@ namespace Game {
 
         private void GenerateTypePropertyData(Context context, string rootKey, string propValue, Dictionary<string, object> data, KeyValuePair<string, string>[] fields, Dictionary<string, Func<object, object>> modifiers)
         {
-            LoadAdditonalFieldsToContext(context, rootKey, propValue, HULL_DATA_PROPERTIES);
+            LoadAdditonalFieldsToContext(context, rootKey, propValue, fields);
 
             if (data.ContainsKey("level"))
                 context[LEVELICON_KEY] = "ui/common/levelnums/level" + data["level"].ToString() + ".txt";
