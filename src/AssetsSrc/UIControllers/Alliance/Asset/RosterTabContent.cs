@@ -64,7 +64,10 @@ class RosterTabContent : TabContent
     {
         if(this.gameObject.activeSelf)
         {
-            mRows[0].SetButtonWidget(true);
+            if (mRows.Count > 0)
+            {
+                mRows[0].SetButtonWidget(true);
+            }
             AddRow(c);
             Table.Reposition();
         }
@@ -74,6 +77,12 @@ class RosterTabContent : TabContent
     {
         if (this.gameObject.activeSelf)
         {
+            RosterRowController row = mRows.Find(r => r.Member == c);
+            if (row != null)
+            {
+                RemoveRow(row);
+                Table.Reposition();
+            }
             if (mRows.Count == 1)
             {
                 mRows[0].SetButtonWidget(false);
