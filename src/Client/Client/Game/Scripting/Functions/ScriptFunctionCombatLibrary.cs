@@ -326,7 +326,7 @@ namespace Game.Script
                 //  get a rotate because we are still holding the finger down
                 // We can just treat RotateStart as a move, but not support rotate for this function
                 if (mode != movementMode && mode == CombatTutorialView.MovementType.RotateStart &&
-                    movementMode == CombatTutorialView.MovementType.Rotate)
+                    movementMode == CombatTutorialView.MovementType.Move)
                 {
                     // Remap to a movement restart start and continue
                     return true;
