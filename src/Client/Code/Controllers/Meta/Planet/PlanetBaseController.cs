@@ -62,7 +62,7 @@ namespace Game.Controllers.Meta.Planet
 			switch (tokens[0])
 			{
 				case "hl": // health
-					ResponseOnInstanceHealth(float.Parse(tokens[2]), float.Parse(tokens[3]));
+					ResponseOnInstanceHealth(float.Parse(tokens[2], System.Globalization.CultureInfo.InvariantCulture), float.Parse(tokens[3], System.Globalization.CultureInfo.InvariantCulture));
 					break;
 				case "aa": // alliance
 					{
