@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 
 using Lib.Core;
@@ -86,10 +87,10 @@ namespace Game.Controllers.Meta.Sector
 			switch (tokens[0])
 			{
 				case "o": // orbit
-					ResponseOnInstanceOrbit(int.Parse(tokens[2]), int.Parse(tokens[3]), int.Parse(tokens[4]), float.Parse(tokens[5]), int.Parse(tokens[6]), tokens[7]);
+					ResponseOnInstanceOrbit(int.Parse(tokens[2]), int.Parse(tokens[3]), int.Parse(tokens[4]), float.Parse(tokens[5], CultureInfo.InvariantCulture), int.Parse(tokens[6]), tokens[7]);
 					break;
 				case "a": // angle
-					ResponseOnInstanceAngle(float.Parse(tokens[2]));
+					ResponseOnInstanceAngle(float.Parse(tokens[2], CultureInfo.InvariantCulture));
 					break;
 				case "n": // name
 					{
@@ -199,7 +200,7 @@ namespace Game.Controllers.Meta.Sector
 			mUpdateTimer -= dt;
 			if (mUpdateTimer <= 0.0f)
 			{
-				float angle = (mOrbitAngle + (mAngularVelocity * UPDATE_TIME_LIMIT)) % 360;
+				float angle = (mOrbitAngle + (mAngularVelocity * (UPDATE_TIME_LIMIT - mUpdateTimer))) % 360;
 
 				// Update angular position
 				this.SetAngularPosition(angle);
