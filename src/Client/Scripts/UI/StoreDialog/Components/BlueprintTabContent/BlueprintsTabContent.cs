@@ -119,6 +119,7 @@ namespace Game.UIControllers.StoreDialog.Components.Blueprints
             			item.mMenuItemButton.ButtonEnabled = true;
             			(item as BlueprintAccordionListItem).Controller = controller;
             			controller.OnNumberOfPiecesChanged += BlueprintDataChanged;
+            			mBlueprintControllers.Add( controller );
             		}
             	}       
 			}
