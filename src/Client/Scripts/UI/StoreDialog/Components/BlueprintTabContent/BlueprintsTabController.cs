@@ -233,6 +233,7 @@ namespace Game.UIControllers.StoreDialog.Components.Blueprints
                         switchObject.Controller = controller as global::Game.Controllers.Base.BaseObjectController;
                         controller.OnNumberOfPiecesChanged += BlueprintDataChanged;
                         controller.OnBlueprintComplete += BlueprintComplete;
+                        mBlueprintControllers.Add(controller);
                     }
                 }
             }
