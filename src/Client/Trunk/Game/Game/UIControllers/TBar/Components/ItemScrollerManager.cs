@@ -120,6 +120,13 @@ public class ItemScrollerManager : MonoBehaviour
     {
         Item.OnItemClicked -= HandleOnItemClicked;
         this.DeregisterBlueprintControllerEvent();
+        if (mResLabs != null)
+        {
+            for (int i = 0; i < mResLabs.Count; i++)
+            {
+                mResLabs[i].OnActivityStateChange -= OnResearchLabActivityStateChange;
+            }
+        }
     }
 
     private void RegisterBlueprintControllerEvent(string context)
