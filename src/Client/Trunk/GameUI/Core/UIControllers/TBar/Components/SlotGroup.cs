@@ -146,7 +146,7 @@ namespace Game.UIControllers.TBar.Components
                             }
                             else
                             {
-                                if (v.x < closest.x || v.y < closest.y)
+                                if (v.sqrMagnitude < closest.sqrMagnitude)
                                 {
                                     sc = collisions[i];
                                     closest = v;
