@@ -1488,7 +1488,7 @@ namespace Game.Entity.Combat
 
                     sca.Sip.OnPlay.Add(OnWeaponWarmupPlayed);
                     sca.Sip.OnDispose.Add(OnWeaponWarmupDisposed);
-                    sca.LastTimePlayed = UnityEngine.Time.time;
+                    sca.LastTimePlayed = -1.0f;
 
                     mShipComponentAudio_WeaponWarmup[category] = sca;
 
