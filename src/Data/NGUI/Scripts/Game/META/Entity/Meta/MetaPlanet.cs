@@ -337,7 +337,7 @@ namespace Game.Entity.Meta
                 Vector3 viewportBottomLeft = Camera.main.ScreenToWorldPoint(new Vector3(1, 1, 0));
                 float worldScreenWidth = viewportBottomLeft.x - viewportTopRight.x;
 
-                mOwnerLabelVisual.SetPosition(mStaticVisual.PosX, mStaticVisual.PosY + (-40f * worldScreenWidth / mView.ScrollCamera.CurrentZoomSizeMultiplier));
+                mOwnerLabelVisual.SetPosition(mStaticVisual != null ? mStaticVisual.PosX : posX, (mStaticVisual != null ? mStaticVisual.PosY : posY) + (-40f * worldScreenWidth / mView.ScrollCamera.CurrentZoomSizeMultiplier));
                 mOwnerLabelVisual.SetScale(mView.ScrollCamera.CurrentZoomSizeMultiplier);
                 mOwnerLabelVisual.Visible = mCurrentDisplay != null && mCurrentDisplay.Visible && !IsHidden && IsSectorObjectVisible;
                 mOwnerLabelVisual.Visible = mOwnerLabelVisual.Visible && mView.FleetTextVisible;
