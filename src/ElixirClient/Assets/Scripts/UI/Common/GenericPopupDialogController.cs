@@ -186,7 +186,7 @@ public class GenericPopupDialogController : DialogController
 		{
 			for(int i = 0; i < mButtons.Length; i++)
 			{
-				if(mButtons[i].Button != null && mButtons[i].Button.gameObject != null)
+				if(mButtons[i] != null && mButtons[i].Button != null && mButtons[i].Button.gameObject != null)
 				{
 					UIEventListener.Get(mButtons[i].Button.gameObject).onClick -= this.CloseDialogCallback;
 				}
