@@ -160,7 +160,7 @@ namespace Game.UIControllers.HullSelector.Components
 			string fleetId = GameData.Context.Root.GetRawValue(context+".Fleet") as string;
 			ProxyFleet otherFleet = null;
 
-			string baseId = string.Empty;
+			string baseId = fleetId == null ? string.Empty : fleetId.Substring(fleetId.LastIndexOf('.') + 1);
 
 			if(Refitting)
 			{
