@@ -156,7 +156,7 @@ namespace Lib.Engine.Graphics.Fx
         /// Hack for loading
         public bool HackIsLoaded()
         {
-            return (mObjectsDescrDictionary != null);
+            return mIsLoaded && (mObjectsDescrDictionary != null);
         }
 
         public void Reset()
