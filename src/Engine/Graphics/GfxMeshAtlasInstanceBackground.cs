@@ -345,7 +345,7 @@ namespace Lib.Engine.Graphics
                 float xpos = offsetX + (p0.x * layerMinRadius + p0.x * Random.value * layerDistance) * distanceScale * (Random.value >= 0.5f ? 1 : -1);
                 float ypos = offsetY + (p0.y * layerMinRadius + p0.y * Random.value * layerDistance) * distanceScale * (Random.value >= 0.5f ? 1 : -1);
 
-                int textureindex = Random.Range(0, numElements - 1);
+                int textureindex = Random.Range(0, numElements);
 
                 var atlasInfo = atlasInfos[textureindex];
                 var element = layer.Elements[textureindex];
