@@ -91,6 +91,11 @@ namespace Lib.Engine.Graphics
 			base.Dispose();
 
 			Material = null;
+			if (Mesh != null)
+			{
+				Object.Destroy(Mesh);
+				Mesh = null;
+			}
 			Object.Destroy(mGameObject);
 			mGameObject = null;
 		}
