@@ -45,7 +45,7 @@ namespace Lib.Core.Process.Detail
 
 		public override object Invoke(string val)
 		{
-			return float.Parse(val);
+			return float.Parse(val, System.Globalization.CultureInfo.InvariantCulture);
 		}
 	}
 
@@ -94,7 +94,7 @@ namespace Lib.Core.Process.Detail
 		public override object Invoke(string val) {
 			string[] split = val.Split(',');
 			DebugUtils.Assert(split.Length == 2, "Expected x,y: ", val);
-			return new Vector2(float.Parse(split[0]), float.Parse(split[1]));
+			return new Vector2(float.Parse(split[0], System.Globalization.CultureInfo.InvariantCulture), float.Parse(split[1], System.Globalization.CultureInfo.InvariantCulture));
 		}
 	}
 
