@@ -46,12 +46,12 @@ namespace UIControllers.Breadcrumb
 
 		public void SetCounter(int value)
 		{
-			this.mCurrentCount = value;
+			this.CurrentCount = value;
 		}
 
 		public void IncreaseCounter(int amount)
 		{
-			this.mCurrentCount += amount;
+			this.CurrentCount += amount;
 		}
 
 		private void AdjustVisibility()
