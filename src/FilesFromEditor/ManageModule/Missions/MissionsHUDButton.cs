@@ -72,9 +72,11 @@ public class MissionsHUDButton : MonoBehaviour
         if (RootView.Inst.BaseControl != null) {
             UnregisterMissionsController();
             mMissionController = RootView.Inst.BaseControl.FindFirstObj<MissionsController>();
-            mMissionController.OnMissionsChanged += LoadMissionList;
-            mMissionController.OnCompletedMissionsChanged += OnCompletedMissionsChanged;
-            mMissionController.OnDisposed += OnMissionsControllerDisposed;
+            if (mMissionController != null) {
+                mMissionController.OnMissionsChanged += LoadMissionList;
+                mMissionController.OnCompletedMissionsChanged += OnCompletedMissionsChanged;
+                mMissionController.OnDisposed += OnMissionsControllerDisposed;
+            }
         }
     }
 
