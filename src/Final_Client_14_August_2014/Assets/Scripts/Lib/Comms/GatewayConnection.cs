@@ -116,6 +116,7 @@ namespace Lib.Engine.Comms
 		public void Reconnect()
         {
             DisposeConnection();
+			mIsConnected = false;
 
 			TryNextPort();
 		}
