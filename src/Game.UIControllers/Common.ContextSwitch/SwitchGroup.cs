@@ -350,7 +350,10 @@ namespace Game.UIControllers.Common.ContextSwitch
 			List<ContextSwitch> s = new List<ContextSwitch>();
 			List<ContextSwitch> used = new List<ContextSwitch>();
 			List<string> contextsUsed = new List<string>();
-			mSwitches[mSelectedTabIndex].SelectSwitch(false);
+			if (mSelectedTabIndex >= 0 && mSelectedTabIndex < mSwitches.Length)
+			{
+				mSwitches[mSelectedTabIndex].SelectSwitch(false);
+			}
 			mSelectedTabIndex = -1;
 			
 			for (int i = 0; i < mSwitches.Length; ++i)
