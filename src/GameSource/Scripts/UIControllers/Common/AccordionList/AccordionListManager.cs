@@ -215,6 +215,10 @@ namespace Game.UIControllers.Common.AccordionList
             {
                 AccordionListItem item = mListItems[toRemove[i]];
                 mListItems.Remove(toRemove[i]);
+                if (!mSingleSelection)
+                {
+                    mSelectedItems.Remove(toRemove[i]);
+                }
                 NGUITools.Destroy(item.gameObject);
             }
 
@@ -287,7 +291,7 @@ namespace Game.UIControllers.Common.AccordionList
                     mSelectedItemKey = name;
                     currentSelected = mListItems[name].gameObject;
                 }
-                else if (mListItems.ContainsKey(mSelectedItemKey) && !mListItems[mSelectedItemKey].IsOpen) // in case the item is closed via panel heights and not the above
+                else if (!string.IsNullOrEmpty(mSelectedItemKey) && mListItems.ContainsKey(mSelectedItemKey) && !mListItems[mSelectedItemKey].IsOpen) // in case the item is closed via panel heights and not the above
                 {
                     mSelectedItemKey = string.Empty;
                 }
@@ -357,7 +361,7 @@ namespace Game.UIControllers.Common.AccordionList
                 {
                     mListItems[mDefaultKey].OnListItemClicked();
                 }
-                else
+                else if (mScrollToPos != null)
                 {
                     mScrollToPos.CentreOnItem(mListItems[mDefaultKey].gameObject);
                 }
@@ -368,7 +372,7 @@ namespace Game.UIControllers.Common.AccordionList
         {
             if (mSingleSelection)
             {
-                if (!string.IsNullOrEmpty(mSelectedItemKey) && mListItems[mSelectedItemKey].IsOpen)
+                if (!string.IsNullOrEmpty(mSelectedItemKey) && mListItems.ContainsKey(mSelectedItemKey) && mListItems[mSelectedItemKey].IsOpen)
                 {
                     mListItems[mSelectedItemKey].OpenDetails();
                     mSelectedItemKey = string.Empty;
