@@ -32,7 +32,7 @@ class InvitationRequestTabContent : TabContent
 
     private void OnDestroy()
     {
-        mTab.OnTabOpenedEvent -= TabOpened;
+        if (mTab != null) mTab.OnTabOpenedEvent -= TabOpened;
         Singleton<RootView>.Inst.AllianceControl.OnRequestCreated -= NewRequestAdded;
     }
 
@@ -115,6 +115,7 @@ class InvitationRequestTabContent : TabContent
     {
         if (opened)
         {
+            RemoveRows();
             UpdateRows();
         }
         else
