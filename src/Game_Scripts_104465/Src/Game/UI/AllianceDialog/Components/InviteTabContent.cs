@@ -150,6 +150,7 @@ class InviteTabContent : TabContent
     {
         if (opened)
         {
+            RemoveRows();
             UpdateRows();
         }
         else
