@@ -87,7 +87,7 @@ namespace Game.Controllers.Base
 				string uiDialogLoadTrigger;
 				if(trigger.TryGetValue("triggerOnUIManagerLoad", out uiDialogLoadTrigger))
 				{
-					mUIManagerEvents.Add(uiDialogLoadTrigger, key);
+					mUIManagerEvents[uiDialogLoadTrigger] = key;
 				}
 				
 				string[] requiredModuleTypes = null;
