@@ -200,7 +200,7 @@ namespace Lib.Engine.Audio
                 rx = mUsedChannels;
             }
 
-            if (rxf > 1)
+            if (rxf > 0)
             {
                 if (rx == null)
                 {
