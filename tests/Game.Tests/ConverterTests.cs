@@ -54,7 +54,7 @@ namespace Game.Tests
 		[InlineData("\"1\"", true)]
 		[InlineData("\"off\"", false)]
 		[InlineData("\"0\"", false)]
-		[InlineData("false", true)]     // not a string: the field keeps its value
+		[InlineData("false", false)]
 		public void BoolConverterReadsOnTrueOneAsTrue(string json, bool expected)
 		{
 			FlagDescr d = JsonConvert.DeserializeObject<FlagDescr>("{\"StaticUrlTextScreenSize\": " + json + "}");

@@ -23,6 +23,10 @@ namespace Lib.Core.Converter
 				bool result = (text == "on" || text == "true" || text == "1");
 				return result;
 			}
+			if (reader.TokenType == JsonToken.Boolean && objectType == typeof(bool))
+			{
+				return (bool)reader.Value;
+			}
 			return existingValue;
 		}
 		
