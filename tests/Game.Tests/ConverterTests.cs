@@ -64,7 +64,7 @@ namespace Game.Tests
 		[Theory]
 		[InlineData("\"2.5\"", 2.5f)]
 		[InlineData("\"-0.25\"", -0.25f)]
-		[InlineData("7", 1.0f)]         // not a string: the field keeps its value
+		[InlineData("7", 7f)]
 		public void FloatConverterReadsNumbersWrittenAsStrings(string json, float expected)
 		{
 			ScaleDescr d = JsonConvert.DeserializeObject<ScaleDescr>("{\"ScaleRange\": " + json + "}");

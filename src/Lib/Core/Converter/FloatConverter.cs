@@ -21,8 +21,12 @@ namespace Lib.Core.Converter
 			{
 				String text = reader.Value.ToString();
 				float value = (float) existingValue;
-				System.Single.TryParse(text, out value);
+				if (!System.Single.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value)) value = (float) existingValue;
 				return value;
+			}
+			if (reader.TokenType == JsonToken.Float || reader.TokenType == JsonToken.Integer)
+			{
+				return Convert.ToSingle(reader.Value, System.Globalization.CultureInfo.InvariantCulture);
 			}
 			return existingValue;
 		}
