@@ -14,7 +14,7 @@ namespace Lib.Core.Converter
 			{
 				return true;
 			}
-			return base.CanConvertFrom( sourceType );
+			return base.CanConvertFrom( context, sourceType );
 		}
 		
 		public override object ConvertFrom( ITypeDescriptorContext context, CultureInfo culture, object value )
