@@ -62,7 +62,14 @@ namespace Lib.Core.Logging.Targets
 				{
 					if (line.Length > 0)
 					{
-						reports.Add(Encoding.UTF8.GetString(Convert.FromBase64String(line)));
+						try
+						{
+							reports.Add(Encoding.UTF8.GetString(Convert.FromBase64String(line)));
+						}
+						catch (FormatException)
+						{
+							// a line cut short mid-append is skipped
+						}
 					}
 				}
 				File.Delete(path);
