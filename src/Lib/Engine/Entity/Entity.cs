@@ -627,7 +627,7 @@ namespace Lib.Engine.Entity
 				{
 					result.Add(child);
 				}
-				child.CollectInArea(pos, dist, type, depth - 1, result);
+				child.CollectInArea(pos - child.Pos, dist, type, depth - 1, result);
 			}
 		}
 
