@@ -209,6 +209,10 @@ namespace Lib.Engine.Script
 			{
 				log.Error(LogPrefix(), "script function [", cmd, "] bad argument: ", e.Message);
 			}
+			catch (ArgumentException e)
+			{
+				log.Error(LogPrefix(), "script function [", cmd, "] bad argument: ", e.Message);
+			}
 			return true;
 		}
 
