@@ -288,8 +288,9 @@ namespace Lib.Core.Data
         {
             mPendingRequests = new List<URLRequest>();
             mRequests = new List<URLRequest>();
+            mPendingSearch.Clear();
 
-            mDescriptorPacks = null;
+            mDescriptorPacks = new Dictionary<string, BinaryDescriptorPack>();
             mUrlToAssetCache = new Dictionary<string, CacheObjectInfo>();
             mUrlToAssetBundleInfo = new Dictionary<string, AssetBundleInfo>();
         }
@@ -642,6 +643,16 @@ namespace Lib.Core.Data
 
         public void OnBundleDownloaded(object www, URLRequest request, AssetBundleInfo bundleInfo)
         {
+            if (www == null)
+            {
+                bundleInfo.status = AssetBundleDownloadStatus.NONE;
+                foreach (URLRequest pending in bundleInfo.pendingRequests)
+                {
+                    mPendingSearch.Remove(pending.url);
+                }
+                bundleInfo.pendingRequests.Clear();
+                return;
+            }
             bundleInfo.status = AssetBundleDownloadStatus.DOWNLOADED;
             StartProcessingBundleRequests(bundleInfo, (UnityEngine.WWW)www);
         }
@@ -1046,6 +1057,7 @@ namespace Lib.Core.Data
                     }
 
                     OnError(request);
+                    ProcessPendingCallbacks<object>(request, null);
                     CleanupWWW(ref request.www);
                     return true;
                 }
