@@ -2217,7 +2217,7 @@ namespace Game.Entity.Base
 							string _component = string.Empty;
 							string delay;
 							
-							if (component.CurrentContext.TryGetValue("type", out _component) && CurrentContext.TryGetValue(string.Format("/objects.{0}.delayBeforeFire", _component), out delay))
+							if (sca.Sip != null && component.CurrentContext.TryGetValue("type", out _component) && CurrentContext.TryGetValue(string.Format("/objects.{0}.delayBeforeFire", _component), out delay))
 							{
 								//whole warmup animation without delay
 								sca.Sip.DelayIncrease = Int32.Parse(delay) * 1000;
@@ -2226,7 +2226,8 @@ namespace Game.Entity.Base
 						else
 						{
 							sca.Sip = AudioEngine.Inst.GetSoundFromBankName("weaponwarmup", component);
-							sca.Sip.DelayIncrease = this.SetupWarmupDelay(sca.Sip, component);
+							if (sca.Sip != null)
+								sca.Sip.DelayIncrease = this.SetupWarmupDelay(sca.Sip, component);
 						}
 					}
 
