@@ -27,7 +27,7 @@ namespace Lib.Core.Math
             {
                 return true;
             }
-            return base.CanConvertFrom(sourceType);
+            return base.CanConvertFrom(context, sourceType);
         }
 
         public override object ConvertFrom(ITypeDescriptorContext context, CultureInfo culture, object value)
