@@ -1950,7 +1950,7 @@ namespace Game
                 }
             }
 
-            if (inputIsDrag)
+            if (inputIsDrag && mSelectionRectangle != null)
             {
                 Rect rect = mSelectionRectangle.GetRect();
                 List<Ship> selectedShips = new List<Ship>();
