@@ -133,7 +133,7 @@ namespace Game.UIControllers.CombatHUD.Components
                         OnCardSelect();
                         return true;     
                     }
-                    else if (InputManager.Inst.IsReleaseAction())
+                    else if (InputManager.Inst.LockedEvent == (IEvent)this && InputManager.Inst.IsReleaseAction())
                     {
                         OnDropCard();
                         return true; 
