@@ -118,11 +118,11 @@ namespace Game.Controllers.Combat
 		}
 		public float ShieldHealth {
 			protected set {
-				if(mShieldHealth == value) {
-					return;
-				}
 				if(value != 0) {
 					mHasShield = true;
+				}
+				if(mShieldHealth == value) {
+					return;
 				}
 				mShieldHealth = value;
 				CurrentContext[SHIELD_HEALTH_CONTEXT] = mShieldHealth;
@@ -252,6 +252,11 @@ namespace Game.Controllers.Combat
 			if(turretComp != null) {
 				turretComp.OnFireStatusChanged -= UpdateChargingState;
 				CurrentChargingState = ChargingState.NoWeapon;
+			} else {
+				float armorHealth;
+				if(component.CurrentContext.TryGetValue("type.armor_health", out armorHealth) && armorHealth > float.Epsilon) {
+					mMaxHealth -= armorHealth;
+				}
 			}
 		}
 		public void EquipComponent(string slotId, IComponentController component) {
@@ -273,8 +278,13 @@ namespace Game.Controllers.Combat
 					OnEquipmentChange(previousComponent, equippedComponent);
 				}
 				OnComponentUnEquipped(previousComponent.Component);
+				CombatComponentController previousComp = previousComponent.Component as CombatComponentController;
+				if(previousComp != null) {
+					previousComp.OnMessageForView -= OnMessageForViewRecieved;
+				}
 				// Replace the one we already have!
 				mEquipedComponents[alreadyEquippedComponentSlotIndex] = equippedComponent;
+				((CombatComponentController)equippedComponent.Component).OnMessageForView += OnMessageForViewRecieved;
 			} else {
 				// Otherwise, if nothing was previously equipped to this slot we just equip it!
 				mEquipedComponents.Add(equippedComponent);
