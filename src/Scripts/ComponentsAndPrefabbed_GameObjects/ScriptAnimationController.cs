@@ -135,6 +135,9 @@ namespace Game.UIControllers.Script
                 return;
             }
 
+            UIEventListener.Get(go).onClick -= OnButtonClick;
+            mWaitingOnClick.Remove(id.ScriptID);
+
             // Start playing the animation again.
             PlayAnimation();
         }
