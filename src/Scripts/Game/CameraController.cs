@@ -186,7 +186,7 @@ public class ScrollCamera : MonoBehaviour, IKeyboardEvent, IEvent
 			if (view != null)
 			{
 				Vector3 currentScrollWorld = Vector3.zero;
-				RootView.Inst.CurrentView.ScreenToGamePos(mZoomPointScreenPosition.x, Screen.height - mZoomPointScreenPosition.y, camera, out currentScrollWorld.x, out currentScrollWorld.y);
+				RootView.Inst.CurrentView.ScreenToGamePos(mZoomPointScreenPosition.x, mZoomPointScreenPosition.y, camera, out currentScrollWorld.x, out currentScrollWorld.y);
 				Vector2 target = new Vector2();
 				Vector2 current = new Vector2();
 				view.GameToScrollPos((Vector2)mLockedWorldPoint, ref target);
