@@ -18,7 +18,7 @@ public class CanRelocateBlockController : DialogController
 
     void Update()
     {
-        this.gameObject.SetActive(UnityEngine.Random.Range(0, 25) != 0);
+        this.gameObject.SetActive(true);
     }
 
     public void Init(string stage)
