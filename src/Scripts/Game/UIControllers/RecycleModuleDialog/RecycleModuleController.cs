@@ -105,7 +105,7 @@ namespace Game.UIControllers.RecycleModuleDialog{
 
                         rContext["resAmount"] = overflowStorageIfFull;
                         descText = "[/s.recycledialog_storage_full]";
-                        antimatterOverflow = antimatter - maxAntimatter + refundAntimatter;
+                        antimatterOverflow = antimatter - maxAntimatter;
                     }
                     else
                     {
