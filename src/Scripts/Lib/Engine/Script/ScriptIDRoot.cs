@@ -44,6 +44,7 @@ namespace Lib.Engine.Script {
 					} else {
 						RemoveObject();
 						GenerateName();
+						AddToRegistry();
 					}
 
 					if (OnNameChanged != null)
