@@ -207,6 +207,7 @@ namespace UIControllers.PersistentBaseHUD.Components.Desktop
 				{
 					ConnectShipFactory();
 				}
+				HandleShipFactoryStateChange();
 			}
 		}
 		#endregion Overrides
