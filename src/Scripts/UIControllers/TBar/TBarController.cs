@@ -260,7 +260,7 @@ public class TBarController : DialogController
 
         if (CurrentSelectedItemSlot != null)
         {
-            if (TBarHelper.TabGroupFromSlotType(CurrentSelectedItemSlot.Type) != mTabManager.CurrentCategory ||
+            if ((mTabManager != null && TBarHelper.TabGroupFromSlotType(CurrentSelectedItemSlot.Type) != mTabManager.CurrentCategory) ||
                 forceFindEmpty)
             {
                 CurrentSelectedItemSlot = mSlotScroller.ActiveSlotGroup.GetNextAvailableSlot(mCurrentSelectedItem.mAcceptableDropSlots);
