@@ -11,7 +11,7 @@ public class WidgetAlphaAnimation : MonoBehaviour {
 	
 	// Update is called once per frame
 	void Update () {
-        mWidget.color = mWidget.color;
+        mWidget.color = new Color(mWidget.color.r, mWidget.color.g, mWidget.color.b, alpha);
 	}
 
     void LateUpdate()
