@@ -74,6 +74,7 @@ public class NGUITextureComponent : ContextBindComponent
         var texture = d as BitmapDescr;
         if(texture != null)
         {
+            Lib.Core.Process.Disposable.SafeDispose(ref mGFXSprite);
             mGFXSprite = texture.CreateDisplay() as GfxSprite;
             mGFXSprite.Visible = false;
             SetTexture(mGFXSprite.SpriteAtlasInstance.TextureAtlas.AtlasBase.Texture);
