@@ -229,7 +229,7 @@ namespace Lib.Engine.Components
 
             yield return waitCommand;
 
-            StringBuilder builder = new StringBuilder(mFullMsgLength, mFullMsgLength);
+            StringBuilder builder = new StringBuilder(mFullMsgLength, Math.Max(mFullMsgLength, 1));
 
             int len = mMessageFormatGroups.Count;
             for(int gIdx = 0; gIdx < len; ++gIdx)
