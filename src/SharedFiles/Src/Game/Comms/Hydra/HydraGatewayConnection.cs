@@ -92,6 +92,11 @@ namespace Game.Comms.Hydra
 
         public void SendAllianceManagerCommand(string command)
         {
+            if (IsDisposed)
+            {
+                log.Warn("Comms have been disposed");
+                return;
+            }
             String str = StringUtil.EmptyStringBuilder.Append("alli mngr ").Append(command).ToString();
 
             log.Info("Alliance Manager: out [", str, "]");
