@@ -362,7 +362,7 @@ public class DoubleiController : MonoBehaviour
         }
         if (CurrentSelectedItemSlot != null)
         {
-            if (TBarHelper.TabGroupFromSlotType(CurrentSelectedItemSlot.Type) != mTabManager.CurrentCategory || forceFindEmpty)
+            if (((mTabManager != null && TBarHelper.TabGroupFromSlotType(CurrentSelectedItemSlot.Type) != mTabManager.CurrentCategory) || forceFindEmpty) && mCurrentSelectedItem != null)
             {
                 CurrentSelectedItemSlot = mSlotGroupManager.SlotGroup.GetNextAvailableSlot(mCurrentSelectedItem.mAcceptableDropSlots);
             }
