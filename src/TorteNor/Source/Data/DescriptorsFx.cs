@@ -38,7 +38,7 @@ namespace Lib.Engine.Descriptor {
                 Time = serializer.SerializeFloat(Time);
                 Width = serializer.SerializeFloat(Width);
                 Height = serializer.SerializeFloat(Height);
-                AngleRad = serializer.SerializeFloat(Angle); // valid since we can only set angle
+                Angle = serializer.SerializeFloat(Angle); // stored in radians
                 Color.r = serializer.SerializeByte(Color.r);
                 Color.g = serializer.SerializeByte(Color.g);
                 Color.b = serializer.SerializeByte(Color.b);
@@ -416,7 +416,7 @@ namespace Lib.Engine.Descriptor {
             var si = ti.GetInfo(0);
             var uStep = (si.Umax - si.Umin)/GridX;
             var vStep = (si.Vmax - si.Vmin)/GridY;
-            var numUVs = GridX*GridY*(Mirrored ? 2 : 1);
+            var numUVs = GridX*GridY;
             UVs = new Vector4[Mirrored ? numUVs*2 : numUVs];
             var j = 0;
             for (var y = 0; y < GridY; y++) {
