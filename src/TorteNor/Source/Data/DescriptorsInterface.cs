@@ -115,11 +115,15 @@ namespace Lib.Engine.Descriptor {
                     // the data clause is read explicitly
                     rd.Read(); // {
                     while (rd.TokenType != JsonToken.EndObject) {
-                        var k = reader.Value.ToString();
+                        var k = reader.Value != null ? reader.Value.ToString() : null;
                         if (rd.TokenType == JsonToken.PropertyName && k == "Data") {
                             rd.Read(); // {
                             ud.Data = (InterfaceDescr.UrlDescr.DataInfo)serializer.Deserialize(reader, typeof(InterfaceDescr.UrlDescr.DataInfo));
                             rd.Read(); // }
+                            continue;
+                        }
+                        if (rd.TokenType == JsonToken.StartObject || rd.TokenType == JsonToken.StartArray) {
+                            rd.Skip();
                         }
                         rd.Read();
                     }
