@@ -133,7 +133,7 @@ namespace Game.UIControllers.Common.MultiStateButton
 
         private void OnEnable()
         {
-            UpdateVisualState();
+            OnDisable();
         }
 
         private void OnDestroy()
