@@ -95,7 +95,7 @@ namespace Game.UIControllers.Common
                 int newValue;
                 // Only update the value if the Controller has it in its current context
 
-                if (mController.CurrentContext.TryGetValue(statsListField, out newValue))
+                if (mController.CurrentContext.TryGetValue(statsListField, out newValue) && mCachedValues.ContainsKey(statsListField))
                 {
                     if (newValue != mCachedValues[mModifiableValues[iNumValues]])
                     {
