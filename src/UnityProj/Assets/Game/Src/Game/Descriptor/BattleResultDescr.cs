@@ -168,7 +168,7 @@ namespace Game.Descriptor
                 
                 WriteCargoData(context);
                 
-                context["health"] = health;
+                WriteHealthData(context);
             }
             
             private void WriteCargoData(Context context)
@@ -218,13 +218,17 @@ namespace Game.Descriptor
                 {
                     context["health"] = health;
                 }
-                else if (ships.Length > 0)
+                else if (ships != null && ships.Length > 0)
                 {
                     context["health"] = CalculateShipTotalHealth();
                 }
-                else
+                else if (modules != null && modules.Length > 0)
                 {
                     context["health"] = CalculateModuleTotalHealth();
+                }
+                else
+                {
+                    context["health"] = 0;
                 }
             }
 
@@ -236,7 +240,7 @@ namespace Game.Descriptor
                 {
                     totalHealth += ships[i].health;
                 }
-                return (int)(totalHealth /= shipCount);
+                return (int)(totalHealth * 100f / shipCount);
             }
             
             private int CalculateModuleTotalHealth()
@@ -247,7 +251,7 @@ namespace Game.Descriptor
                 {
                     totalHealth += modules[i].health;
                 }
-                return (int)(totalHealth /= moduleCount);
+                return (int)(totalHealth * 100f / moduleCount);
             }
         }
         
