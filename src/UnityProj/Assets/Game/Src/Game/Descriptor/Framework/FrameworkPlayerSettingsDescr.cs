@@ -150,6 +150,8 @@ namespace Game.Descriptor.Framework
 					return ((string)val).Equals("true", StringComparison.OrdinalIgnoreCase);
 				else if (val is int)
 					return (int)val == 1;
+				else if (val is long)
+					return (long)val == 1;
 				else if (val is double)
 					return (int)(double)val == 1;
 				else if (val is float)
