@@ -46,6 +46,10 @@ namespace Game.Descriptor.Meta
                 {
                     this.mFxPlacements = ArrayUtils.Join(this.mFxPlacements, this.mSpecialFxPlacements.FxPlacements);
                 }
+                else if (this.mSpecialFxPlacements != null)
+                {
+                    this.mFxPlacements = this.mSpecialFxPlacements.FxPlacements;
+                }
             }
         }
         public string  InheritedFxPlacements;
