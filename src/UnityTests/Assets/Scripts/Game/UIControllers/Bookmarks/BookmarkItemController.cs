@@ -135,7 +135,7 @@ namespace Game.UIControllers.Bookmarks {
 				item.Init(bookmark, index, Call.Make<BookmarkPanelItem>(RemoveBookmark, item));
 				Vector3 objectPos = new Vector3(0.0f, IndexToPos(index), item.transform.localPosition.z);
 				item.transform.localPosition = objectPos;
-				mItems.Add(item);
+				mItems.Insert(0, item);
 
 				NGUITools.AdjustDepth(item.gameObject, mDepthModifier - item.gameObject.GetComponent<UIWidget>().depth);
 
