@@ -100,6 +100,7 @@ public class UserFacingErrorMessage : Singleton<UserFacingErrorMessage>
 						
 			mButtonCallback = callback;			
 			UIEventTrigger evt = button.gameObject.GetComponent<UIEventTrigger>();
+			evt.onClick.Clear();
 			evt.onClick.Add(callback);
 		}
 		catch (System.Exception e)
