@@ -912,7 +912,7 @@ namespace Lib.Engine.Script
 			else if (cmd == "setNextCallTimeoutOrCall" && args.Length >= 2)
 			{
 				// Run a subcommand as soon as time in second has passed or server command is run
-				float timeout = float.Parse(args[0]);
+				float timeout = float.Parse(args[0], System.Globalization.CultureInfo.InvariantCulture);
 				string command = args[1];
 				string[] params_ = new string[args.Length - 2];
 				for (int i = 0; i < args.Length - 2; ++i)
