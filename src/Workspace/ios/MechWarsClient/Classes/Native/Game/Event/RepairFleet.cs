@@ -75,7 +75,7 @@ namespace Game.Event
         public override void UpdateProgress()
         {
             base.UpdateProgress();
-            if (mIndex == mInfo.Length)
+            if (mInfo == null || mIndex == mInfo.Length)
             {
                 //completed all
                 return;
