@@ -209,6 +209,10 @@ namespace Game.UIControllers.ShipFactoryHullSelectorDialog
         {
             string dependsOn;
             c.TryGetValue("type.dependsOn", out dependsOn);
+            if (string.IsNullOrEmpty(dependsOn))
+            {
+                return false;
+            }
 
             string[] pSplit = dependsOn.Split(',');
             for (int i = 0; i < pSplit.Length; ++i)
