@@ -310,6 +310,7 @@ namespace Lib.Engine.Graphics.Display
             {
                 float depth = value;
                 base.Depth = depth;
+                mDepth = depth;
 
                 for (int a = 0; a < mElements.Count; a++)
                 {
