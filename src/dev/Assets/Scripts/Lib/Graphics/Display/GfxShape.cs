@@ -389,7 +389,7 @@ namespace Lib.Engine.Graphics.Display
         private void UpdateUVs()
         {
             MinU = mFrame.Umin + UOffset * (mFrame.Umax - mFrame.Umin);
-            MaxU = mFrame.Umax * UScale;
+            MaxU = mFrame.Umin + (mFrame.Umax - mFrame.Umin) * UScale;
             
             MinV = mFrame.Vmin + mFrameHeight * mCurrentFrame + VOffset * mFrameHeight;
             MaxV = MinV + mFrameHeight * VScale;
