@@ -194,6 +194,8 @@ namespace Game.Comms.Platform.Implementation
 			else
 			{
 				log.Error("Achievements currently not supported in this configuration");
+
+				callback.Process(new PlatformAchievementUnsupported());
 			}	
 		}
 
