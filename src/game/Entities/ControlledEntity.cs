@@ -39,7 +39,9 @@ namespace Game.Entity
       {
          if (mController != null)
          {
-            Singleton<RootView>.Inst.CurrentView.RemoveControllerToEntityMapping(mController, this);
+            CommonView currentView = Singleton<RootView>.Inst.CurrentView;
+            if (currentView != null)
+               currentView.RemoveControllerToEntityMapping(mController, this);
 
             ClearControllerEvents();
             mController = null;
