@@ -487,7 +487,7 @@ namespace Game.Controllers.Managers {
 							HasPendingEscort = true;
 						}
 						else {
-							ProcessPendingEscort(targetFleet);
+							ProcessPendingEscort(targetFleet.MetaFleet);
 						}
 					}
 					break;
