@@ -86,6 +86,7 @@ public class CombatTargetingManager : TaldevexObject
             return;
         Target t = mTargets[id];
         t.count--;
+        mTargets[id] = t;
         if (t.count < 1)
         {
             if (t.display != null)
