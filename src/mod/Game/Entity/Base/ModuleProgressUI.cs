@@ -39,7 +39,7 @@ public class ModuleProgressUI : Disposable
 	// Methods
 	public void Init()
 	{
-		mIsLoaded = false;
+		mIsLoaded = (mProgressBar != null);
 
 		// Set visibility to false in the beginning
 		this.Visible = false;
