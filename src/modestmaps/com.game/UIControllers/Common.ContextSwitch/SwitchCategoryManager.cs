@@ -170,7 +170,7 @@ namespace Game.UIControllers.Common.ContextSwitch
 		
 		public virtual SwitchCategory GetCategory(string categoryName)
 		{
-			if (!string.IsNullOrEmpty(categoryName) &&
+			if (mSwitchCategories != null && !string.IsNullOrEmpty(categoryName) &&
 			    mSwitchCategories.ContainsKey(categoryName))
 			{
 				return mSwitchCategories[categoryName];
@@ -186,6 +186,7 @@ namespace Game.UIControllers.Common.ContextSwitch
 	
 		public virtual void DataLoadComplete()
 		{
+			if (mSwitchCategories != null)
 			foreach (KeyValuePair<string, SwitchCategory> category in mSwitchCategories)
 			{
 				category.Value.DataLoadComplete();
@@ -232,7 +233,10 @@ namespace Game.UIControllers.Common.ContextSwitch
 				}
 			}
 	
-			mSwitchCategories[nextName].SelectDefault();
+			if (!string.IsNullOrEmpty(nextName) && mSwitchCategories != null && mSwitchCategories.ContainsKey(nextName))
+			{
+				mSwitchCategories[nextName].SelectDefault();
+			}
 		}
 	}
 }
