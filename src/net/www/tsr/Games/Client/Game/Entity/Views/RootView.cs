@@ -424,7 +424,7 @@ namespace Game.Entity
 					this.SetHomePlanet(msgTokens[1], msgTokens[2], msgTokens[3], msgTokens[4], msgTokens[5], msgTokens[6]);
 					break;
 				case "lb":
-					this.ResponseOnBaseLocationRequested(int.Parse(msgTokens[1]), float.Parse(msgTokens[2]), float.Parse(msgTokens[3]));
+					this.ResponseOnBaseLocationRequested(int.Parse(msgTokens[1]), float.Parse(msgTokens[2], System.Globalization.CultureInfo.InvariantCulture), float.Parse(msgTokens[3], System.Globalization.CultureInfo.InvariantCulture));
 					return;
 				case "lg":
 					this.ResponseOnBattleLootGained(msgTokens[1], msgTokens[2], int.Parse(msgTokens[3]), msgTokens[4]);
