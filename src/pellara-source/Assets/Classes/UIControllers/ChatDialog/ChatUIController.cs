@@ -482,7 +482,8 @@ public sealed class ChatUIController : DialogController
 	public void SetInputBox( string msg, bool andSend = false )
 	{
 		InputLabel.value = msg;
-		OnTextSubmit();
+		if( andSend )
+			OnTextSubmit();
 	}
 	
 	public void AppendToInputBox(string msg)
