@@ -557,6 +557,8 @@ public class LeaderboardViewController : ContextComponent, IScrollViewPageFlipCo
 				if ( rank <= 3 )
 				{
 					LeaderBoardRow lb=CreateLeaderBoardRow( data, i );
+					if ( lb == null )
+						continue;
 					log.Info( "Updating top context ", rank-1 );
 					lb.WriteToContext(mTopContext.Get((rank - 1).ToString()));
 					DebugUtils.Assert(i<mTopRowResponses.Length);
@@ -570,7 +572,8 @@ public class LeaderboardViewController : ContextComponent, IScrollViewPageFlipCo
 		{
 			log.Info( "Updating player data" );
 			mUserData = CreateLeaderBoardRow( data, userIndex );
-			mUserData.WriteToContext( mRootContext.Get( "player" ) );
+			if ( mUserData != null )
+				mUserData.WriteToContext( mRootContext.Get( "player" ) );
 		}
 	}
 	
@@ -777,6 +780,8 @@ public class LeaderboardViewController : ContextComponent, IScrollViewPageFlipCo
 			{
 				log.Remote( "ERROR.LeaderBoardDialog.onFullLeaderBoardData",
 					"No data returned for leader board query: ", data.OriginalQuery );
+				mProcessingUpdateQuery = null;
+				SetLoadingStatus( false );
 				return;
 			}
 		}
