@@ -846,10 +846,10 @@ namespace Game.UIControllers.CombatHUD.Components
                            j < mCombatCards.Count) ; j++ )
             {
                 mCurrentSelected += dir;
-                if ( mCurrentSelected > CARD_ORDER.SIXTH )
+                if ( (int)mCurrentSelected > mMaxSlotIndex )
                     mCurrentSelected = CARD_ORDER.FIRST;
                 else if(mCurrentSelected < CARD_ORDER.FIRST)
-                    mCurrentSelected = CARD_ORDER.SIXTH;
+                    mCurrentSelected = (CARD_ORDER)mMaxSlotIndex;
                 int cardIndex = GetCardIndexBySlotOrder(mCurrentSelected);
                 group = mCombatCards[cardIndex].Group;
             }
