@@ -121,7 +121,7 @@ namespace Game
 			{
 				string[] split = key.Split('.');
 				int index = Array.IndexOf(ContextKeys, split[0]);
-				if (index >= 0) { ContextNode node = mContextValues[mContextIndex + index]; return node.GetRawValue(split[1]); }
+				if (index >= 0) { ContextNode node = mContextValues[mContextIndex + index]; if (node == null) { return null; } return node.GetRawValue(split[1]); }
 				ContextNode.log.Warn(string.Empty, ObjectType, ": get raw key [", key, "] unsupported on [" , "]"); return null;
 			}
 			
@@ -130,7 +130,7 @@ namespace Game
 			findex = Array.IndexOf(IntKeys, key); if (findex >= 0) { return mIntValues[mIntIndex + findex]; }
 			findex = Array.IndexOf(FloatKeys, key); if (findex >= 0) { return mFloatValues[mFloatIndex + findex]; }
 			findex = Array.IndexOf(ContextKeys, key);
-			if (findex >= 0) { return mContextValues[mContextIndex + findex].GetRawValue(string.Empty); }
+			if (findex >= 0) { ContextNode cnode = mContextValues[mContextIndex + findex]; if (cnode == null) { return null; } return cnode.GetRawValue(string.Empty); }
 			
 			ContextNode.log.Warn(string.Empty, ObjectType, ": get raw key [", key, "] unsupported on [" , "]");
 			return null;
