@@ -53,7 +53,11 @@ public class Lasso : Disposable
        mIsInitialised = false;
       mPoints = null;
 	  mLassoClosed = true;
+      if (mLines != null)
+          DestroyLines();
       mLines = null;
+       if (mLineTemplate != null)
+           mLineTemplate.Dispose();
        mLineTemplate = null;
    }
    #endregion
