@@ -1566,6 +1566,8 @@ namespace Game
 				else
 				{
 					FleetTextColor.a = 255;
+					FleetTextColorAllied.a = 255;
+					FleetTextColorPlayer.a = 255;
 					AsteroidLevelTextColor.a = 255;
 				}
 			}
@@ -1661,6 +1663,7 @@ namespace Game
 			else
 			{
 				BookmarkObject(entity);
+				return;
 			}
 
 			Singleton<RootView>.Inst.BaseComms.Bookmark(displayName, MapId, posx, posy, clientPos);
