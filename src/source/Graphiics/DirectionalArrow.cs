@@ -47,7 +47,7 @@ public class DirectionalArrow{
 	
 	public bool Visible{
 		get{
-			return mArrowShape.Visible;
+			return mArrowShape != null && mArrowShape.Visible;
 		}
 		set{
 			if (mArrowShape != null)
