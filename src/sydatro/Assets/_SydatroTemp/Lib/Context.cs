@@ -235,7 +235,8 @@ public class Context : ContextNode
     }
 
     public Context Get(IEnumerable<string> keys, Context newNode) {
-        return WriteLookupGetData(keys);
+        var list = keys.ToArray();
+        return WriteLookupGetData(list.Take(list.Length - 1)).WriteLookupGetData(list.Skip(list.Length - 1), () => newNode);
     }
 
     #endregion
@@ -804,7 +805,7 @@ public class Context : ContextNode
                 this[key] = obj; //these are handled by SetData directly
             } else if (obj is bool) {
                 this[key] = (bool)obj ? 1: 0;
-            } else {
+            } else if (!(info.IsStatic && info.FieldType == info.DeclaringType)) {
                 Context reflected = Get(key);
                 reflected.WriteTypeReflected(obj);
             }
