@@ -138,6 +138,11 @@ public class AvatarLoader : Singleton<AvatarLoader>
 	{
 		AvatarLoader.log.Warn("Avatar Image failed to download");
 		
+		List<AvatarLoader.AvatarImageCallback> waiting = null;
+		if( wwwr.id != Config.Inst.USER_ID_INT && mPending.TryGetValue(wwwr.id, out waiting) ) {
+			mPending.Remove(wwwr.id);
+		}
+		
 		if( !mFailed.ContainsKey(wwwr.id) ) {
 			mFailed[wwwr.id] = 1;
 		} else {
@@ -148,8 +153,10 @@ public class AvatarLoader : Singleton<AvatarLoader>
 			AvatarLoader.log.Info("Failed to download avatar for ", wwwr.id, " | user - ", Config.Inst.USER_ID_INT);
 			if( wwwr.id == Config.Inst.USER_ID_INT ) {
 				GetNativeDeviceAccountImage ();
-			} else {
-				GetAvatarImage(wwwr.id, null);
+			} else if( waiting != null ) {
+				for( int i=0; i < waiting.Count; i++ ) {
+					GetAvatarImage(wwwr.id, waiting[i]);
+				}
 			}
 		}
 	}
@@ -289,7 +296,7 @@ public class AvatarLoader : Singleton<AvatarLoader>
 		AvatarLoader.log.Info("Attempting to grab FB picture");
 		
 		if( FB.IsLoggedIn ) {
-			DownloadImage(0, "https://graph.facebook.com/" + FB.UserId + "/picture?type=large", this.OnImageLoaded);
+			DownloadImage(0, "https://graph.facebook.com/" + FB.UserId + "/picture?type=large", (id, tex) => { });
 		} else {
 			AvatarLoader.log.Warn("FACEBOOK NOT LOGGED IN. CANT GRAB PROFILE PICTURE");
 		}
