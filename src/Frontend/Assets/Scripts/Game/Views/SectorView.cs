@@ -394,6 +394,7 @@ namespace Game
 
 		public void ScrollToHomePlanet(float time = 0.0f)
 		{
+			mHomePlanetNotFound = false;
 			MetaObject homePlanet = GetHomePlanet();
 			if (homePlanet != null)
 			{				
