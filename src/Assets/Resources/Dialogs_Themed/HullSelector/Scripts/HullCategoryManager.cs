@@ -353,7 +353,10 @@ namespace Game.UIControllers.HullSelector.Components
 					}
 				}
 			}
-			mSwitchCategories[def].SelectDefault ();
+			if (!string.IsNullOrEmpty(def))
+			{
+				mSwitchCategories[def].SelectDefault ();
+			}
 		}		
 	}
 }
