@@ -247,7 +247,7 @@ namespace Game.Controllers
                         case "wi":
                             if(OnWarpIn != null)
                             {
-                                ResponseOnWarpIn(new Vector2(int.Parse(tokens[1]), int.Parse(tokens[2])), tokens[3], float.Parse(tokens[4]), int.Parse(tokens[5]), tokens[6]);
+                                ResponseOnWarpIn(new Vector2(int.Parse(tokens[1]), int.Parse(tokens[2])), tokens[3], float.Parse(tokens[4], System.Globalization.CultureInfo.InvariantCulture), int.Parse(tokens[5]), tokens[6]);
                             }
                             return true;
 
@@ -292,7 +292,7 @@ namespace Game.Controllers
         {
             Clear();
 
-            var mapSize = float.Parse(tokens[1]);
+            var mapSize = float.Parse(tokens[1], System.Globalization.CultureInfo.InvariantCulture);
 
             Bounds = new Rect(0, 0, mapSize, mapSize);
 

@@ -47,8 +47,8 @@ namespace Game.Controllers
         {
             Clear();
 
-            var mapWidth = float.Parse(tokens[1]);
-            var mapHeight = float.Parse(tokens[2]);
+            var mapWidth = float.Parse(tokens[1], System.Globalization.CultureInfo.InvariantCulture);
+            var mapHeight = float.Parse(tokens[2], System.Globalization.CultureInfo.InvariantCulture);
 
             Bounds = new UnityEngine.Rect(0, -mapHeight, mapWidth, mapHeight);
             

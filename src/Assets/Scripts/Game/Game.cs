@@ -1773,7 +1773,7 @@ return;
 }
 		case "f":
 		{
-		ResponseOnBaseSetInstanceProperty(tokens[1], tokens[2], float.Parse(tokens[3]));
+		ResponseOnBaseSetInstanceProperty(tokens[1], tokens[2], float.Parse(tokens[3], CultureInfo.InvariantCulture));
 return;
 }
 		case "b":

@@ -58,7 +58,7 @@ namespace Game.Controllers.Base
 				{
 					GridRot = rot;
 				}
-				GridPos = new Vector2(float.Parse(tokens[2]), float.Parse(tokens[3]));
+				GridPos = new Vector2(float.Parse(tokens[2], System.Globalization.CultureInfo.InvariantCulture), float.Parse(tokens[3], System.Globalization.CultureInfo.InvariantCulture));
 				return true;
 			}
 			return base.Dispatch(tokens);

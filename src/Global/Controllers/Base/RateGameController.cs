@@ -54,7 +54,7 @@ namespace Game.Controllers.Base
 					return true;
 				}
 				float time;
-				if(!float.TryParse(tokens[3], out time))
+				if(!float.TryParse(tokens[3], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out time))
 				{
 					log.Remote("ERROR.RateGameController.StartTimerEvent", "Invalid time parameter");
 					return true;

@@ -5,6 +5,7 @@ using Lib.Engine.Event;
 using Lib.Engine.GameData;
 using System.Collections.Generic;
 using System.Text;
+using System.Globalization;
 using UnityEngine;
 
 namespace Game.Controllers.Base
@@ -461,9 +462,9 @@ namespace Game.Controllers.Base
                 case EVENT_PRIZE_EVENT_TIMES:
                     {
                         ResponseOnEventPriseTimes(
-                            float.Parse(tokens[6]),
-                            float.Parse(tokens[5]),
-                            float.Parse(tokens[3])
+                            float.Parse(tokens[6], CultureInfo.InvariantCulture),
+                            float.Parse(tokens[5], CultureInfo.InvariantCulture),
+                            float.Parse(tokens[3], CultureInfo.InvariantCulture)
                         );
                         mLoading = false;
                         RefreshActiveTiers();

@@ -41,10 +41,10 @@ namespace Game.Controllers.Base
             switch (tokens[2])
             {
                 case "fwr":
-                    ResponseOnOpenDialog(float.Parse(tokens[3]), tokens[4] == "1");
+                    ResponseOnOpenDialog(float.Parse(tokens[3], System.Globalization.CultureInfo.InvariantCulture), tokens[4] == "1");
                     return true;
                 case "fwrt":
-                    ResponseOnTimer(float.Parse(tokens[3]));
+                    ResponseOnTimer(float.Parse(tokens[3], System.Globalization.CultureInfo.InvariantCulture));
                     return true;
                 case "fwrd":
                     ResponseOnDispose();

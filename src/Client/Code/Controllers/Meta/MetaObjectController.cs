@@ -399,7 +399,7 @@ namespace Game.Controllers.Meta
 					ResponseOnBattle(tokens[2], false);
 					break;
 				case "bj": // battle created
-					ResponseOnBattleCreated(tokens[2], tokens[3], float.Parse(tokens[4]), int.Parse(tokens[5]));
+					ResponseOnBattleCreated(tokens[2], tokens[3], float.Parse(tokens[4], System.Globalization.CultureInfo.InvariantCulture), int.Parse(tokens[5]));
 					break;
 				case "bc": // battle cancelled
 					ResponseOnBattleCancelled(tokens[2]);

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Lib.Core.Utils;
 using Lib.Core.Process;
 using Lib.Engine.Event;
@@ -222,29 +223,29 @@ namespace Game.Controllers.Meta
             switch (tokens[0])
             {
                 case "i":
-                    ResponseOnFleetIdle(int.Parse(tokens[2]), int.Parse(tokens[3]), float.Parse(tokens[4]));
+                    ResponseOnFleetIdle(int.Parse(tokens[2]), int.Parse(tokens[3]), float.Parse(tokens[4], CultureInfo.InvariantCulture));
                     return true;
                 case "p":
-                    ResponseOnFleetMoved(int.Parse(tokens[2]), int.Parse(tokens[3]), float.Parse(tokens[4]));
+                    ResponseOnFleetMoved(int.Parse(tokens[2]), int.Parse(tokens[3]), float.Parse(tokens[4], CultureInfo.InvariantCulture));
                     return true;
                 case "m":
                     ResponseOnInstanceMove(int.Parse(tokens[2]), int.Parse(tokens[3]), int.Parse(tokens[4]), int.Parse(tokens[5]),
-                        float.Parse(tokens[6]), float.Parse(tokens[7]), float.Parse(tokens[8]));
+                        float.Parse(tokens[6], CultureInfo.InvariantCulture), float.Parse(tokens[7], CultureInfo.InvariantCulture), float.Parse(tokens[8], CultureInfo.InvariantCulture));
                     return true;
                 case "mi":
                     ResponseOnInstanceIntercept(tokens[2], int.Parse(tokens[3]), int.Parse(tokens[4]), int.Parse(tokens[5]), int.Parse(tokens[6]), int.Parse(tokens[7]),
-                        float.Parse(tokens[8]), float.Parse(tokens[9]), float.Parse(tokens[10]));
+                        float.Parse(tokens[8], CultureInfo.InvariantCulture), float.Parse(tokens[9], CultureInfo.InvariantCulture), float.Parse(tokens[10], CultureInfo.InvariantCulture));
                     return true;
                 case "wo":
-                    ResponseOnInstanceWarpOut(int.Parse(tokens[2]), float.Parse(tokens[3]), float.Parse(tokens[4]), float.Parse(tokens[5]), tokens[6]);
+                    ResponseOnInstanceWarpOut(int.Parse(tokens[2]), float.Parse(tokens[3], CultureInfo.InvariantCulture), float.Parse(tokens[4], CultureInfo.InvariantCulture), float.Parse(tokens[5], CultureInfo.InvariantCulture), tokens[6]);
                     return true;
 
                 case "ww":
-                    ResponseOnInstanceWarpWait(float.Parse(tokens[4]));
+                    ResponseOnInstanceWarpWait(float.Parse(tokens[4], CultureInfo.InvariantCulture));
                     return true;
 
                 case "wc":
-                    ResponseOnInstanceWarpCooldown(float.Parse(tokens[2]), float.Parse(tokens[3]));
+                    ResponseOnInstanceWarpCooldown(float.Parse(tokens[2], CultureInfo.InvariantCulture), float.Parse(tokens[3], CultureInfo.InvariantCulture));
                     return true;
                 case "an":
                     var guildData = tokens[6].Split(new char[] { ':' });
@@ -398,7 +399,7 @@ namespace Game.Controllers.Meta
         {
             base.ResponseOnVarAttr(tokens);
 
-            Health = float.Parse(tokens[2]);
+            Health = float.Parse(tokens[2], CultureInfo.InvariantCulture);
             Score = int.Parse(tokens[5]);
             mCargo = int.Parse(tokens[3]);
             mCapacity = int.Parse(tokens[4]);

@@ -2,6 +2,7 @@
 
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using Game.Controllers.Base.ModuleStates;
 using Game.Controllers.Interfaces;
 using Game.Entity;
@@ -189,8 +190,8 @@ namespace Game.Controllers.Base
                 {
                     ResponseOnInstanceActivity(
                         tokens[2],
-                        float.Parse(tokens[4]),
-                        float.Parse(tokens[3]),
+                        float.Parse(tokens[4], CultureInfo.InvariantCulture),
+                        float.Parse(tokens[3], CultureInfo.InvariantCulture),
                         tokens[5] == "1");
                 }
                     break;
@@ -216,8 +217,8 @@ namespace Game.Controllers.Base
                 case "rf":
                 {
                     ResponseOnInstanceRefund(
-                        float.Parse(tokens[2]),
-                        float.Parse(tokens[3]));
+                        float.Parse(tokens[2], CultureInfo.InvariantCulture),
+                        float.Parse(tokens[3], CultureInfo.InvariantCulture));
                 }
                     break;
 

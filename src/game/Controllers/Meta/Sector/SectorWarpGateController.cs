@@ -45,7 +45,7 @@ namespace Game.Controllers.Meta.Sector
             switch(tokens[0])
             {
                 case "g":
-                    ResponseOnInstanceGate(float.Parse(tokens[2]), float.Parse(tokens[3]), tokens[4]);
+                    ResponseOnInstanceGate(float.Parse(tokens[2], System.Globalization.CultureInfo.InvariantCulture), float.Parse(tokens[3], System.Globalization.CultureInfo.InvariantCulture), tokens[4]);
                     return true;
 
                 default:

@@ -47,7 +47,7 @@ namespace Game.Controllers.Meta.Planet
 			if (tokens.Length > 4)
 			{
 				// Timer progress
-				SetTimer(float.Parse(tokens[4]) * 0.001f, 0.0f, "timer", 0);
+				SetTimer(float.Parse(tokens[4], System.Globalization.CultureInfo.InvariantCulture) * 0.001f, 0.0f, "timer", 0);
 			}
 
 			// poi range

@@ -21,7 +21,7 @@ namespace Game.Controllers.Meta.Planet
 
             PlanetType = metaValues[0];
             PlanetColor = ColorUtils.HexToVec3(metaValues[1]);
-            StarDistance = float.Parse(metaValues[2]);
+            StarDistance = float.Parse(metaValues[2], System.Globalization.CultureInfo.InvariantCulture);
             StarType = metaValues[3];
             StarColor = ColorUtils.HexToVec3(metaValues[4]);
         }

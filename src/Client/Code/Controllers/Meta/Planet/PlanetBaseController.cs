@@ -109,7 +109,7 @@ namespace Game.Controllers.Meta.Planet
 
 		protected override void ResponseOnConstAttr(string[] tokens)
 		{
-			Pos = new Vector2(float.Parse(tokens[2]), float.Parse(tokens[3]));
+			Pos = new Vector2(float.Parse(tokens[2], System.Globalization.CultureInfo.InvariantCulture), float.Parse(tokens[3], System.Globalization.CultureInfo.InvariantCulture));
 			PlayerId = tokens[4];
 
 			// Set this base to the player's base

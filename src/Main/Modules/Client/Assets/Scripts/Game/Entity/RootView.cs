@@ -441,7 +441,7 @@ namespace Game.Entity
             string planetType = homePlanetInfo.Substring(0, homePlanetInfo.IndexOf(';'));
 
             mHomePlanetTypeContext = Context.Root.Get("objects." + planetType);
-            mHomePlanetPos = new Vector2(float.Parse(x), float.Parse(y));
+            mHomePlanetPos = new Vector2(float.Parse(x, System.Globalization.CultureInfo.InvariantCulture), float.Parse(y, System.Globalization.CultureInfo.InvariantCulture));
             mHomePlanet = newHomePlanet;
             mHomePlanetWidth = int.Parse(homePlanetWidth);
             mHomePlanetHeight = int.Parse(homePlanetHeight);

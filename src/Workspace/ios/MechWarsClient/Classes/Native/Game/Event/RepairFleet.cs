@@ -61,7 +61,7 @@ namespace Game.Event
                 {
                     foreach (string s in str.Split(':'))
                     {
-                        float time = float.Parse(s);
+                        float time = float.Parse(s, System.Globalization.CultureInfo.InvariantCulture);
                         mInfo[mIndex].Time = time + startTime;
                         startTime += time;
                         ++mIndex;
