@@ -39,7 +39,7 @@ namespace Game.UIControllers.AllianceDialog.Components
 
         private void OnDestroy()
         {
-            mTab.OnTabOpenedEvent -= TabOpened;
+            if (mTab != null) mTab.OnTabOpenedEvent -= TabOpened;
         }
 
         private void TabOpened(Tab t, bool opened)
