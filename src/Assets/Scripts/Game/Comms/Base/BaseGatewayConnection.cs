@@ -520,7 +520,7 @@ namespace Game.Comms.Base
         {
             string msg = Lib.Core.Utils.StringUtil.EmptyStringBuilder.Append("chat base ").Append(command).ToString();
             log.Info ("Chat: out [", msg, "]");
-            mGatewayProvider.SendBaseMessage(msg);
+            Out (msg);
         }
 
         /// <summary>
@@ -531,7 +531,7 @@ namespace Game.Comms.Base
         {
             string msg = Lib.Core.Utils.StringUtil.EmptyStringBuilder.Append("alli base ").Append(command).ToString();
             log.Info ("Alliance: out [", msg, "]");
-            mGatewayProvider.SendBaseMessage(msg);
+            Out (msg);
         }
         
         //
