@@ -1473,7 +1473,7 @@ namespace Game.Entity.Combat
                         String type = string.Empty;
                         String delayBeforeFire = string.Empty;
 
-                        if (component.CurrentContext.TryGetValue("type", out type)
+                        if (sca.Sip != null && component.CurrentContext.TryGetValue("type", out type)
                             && CurrentContext.TryGetValue("/objects." + type + ".delayBeforeFire", out delayBeforeFire))
                         {
                             sca.Sip.DelayIncrease = int.Parse(delayBeforeFire) * 1000;
