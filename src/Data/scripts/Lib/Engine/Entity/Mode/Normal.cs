@@ -214,7 +214,7 @@ namespace Lib.Engine.Entity.Mode
 				float distance = 9999.0f;
 				for(int i = 0; i < entityList.Count; i++)
 				{
-					float tempDist = Vector2.Distance(entityList[i].Pos, WorldPos);
+					float tempDist = Vector2.Distance(entityList[i].AbsPos, WorldPos);
 					if(tempDist < distance)
 					{
 						distance = tempDist;
@@ -251,7 +251,7 @@ namespace Lib.Engine.Entity.Mode
 				float distance = 9999.0f;
 				for(int i = 0; i < shipList.Count; i++)
 				{
-					float tempDist = Vector2.Distance(shipList[i].Pos, WorldPos);
+					float tempDist = Vector2.Distance(shipList[i].AbsPos, WorldPos);
 					if(tempDist < distance)
 					{
 						distance = tempDist;
