@@ -88,6 +88,39 @@ namespace Game.Tests
 			Assert.Equal(0, mGame.Count("gateway: AUTHENTICATE"));
 		}
 
+		// Maintenance JSON without a minVersion asks for no version: the start goes on to the login and the game comes up.
+		[Fact]
+		public void MaintenanceJsonWithoutAMinimumVersionLetsTheGameUp()
+		{
+			Maintenance("\t\"minVersion\": \"v1.v14\",\n", string.Empty);
+			Assert.True(mGame.Boot(BaseViewUp), "no base view; the server received: " + mGame.Log);
+		}
+
+		// A maintenance answer that is not JSON ends the loading with the error screen.
+		[Fact]
+		public void AMaintenanceAnswerThatIsNotJsonShowsTheErrorScreen()
+		{
+			mMaintenanceFile = Path.GetTempFileName();
+			File.WriteAllText(mMaintenanceFile, "<html>Service Unavailable</html>");
+			mGame.Server.Options.MaintenanceFile = mMaintenanceFile;
+			UILabel message = null;
+			Assert.True(mGame.Boot(delegate { return (message = ErrorMessage()) != null; }), "no error screen");
+			Assert.Equal("Something went wrong and the game lost its connection. Please restart the game.", message.text);
+			Assert.False(RootView.Inst.LoadingScreen.IsEnabled);
+		}
+
+		// A crash report cut short when the game died while writing it is skipped: the start sends the whole report before
+		// it, clears the file and comes up.
+		[Fact]
+		public void ACrashReportCutShortDoesNotStopTheStart()
+		{
+			string reports = Path.Combine(Application.persistentDataPath, "crash_reports.txt");
+			File.WriteAllText(reports, "QUJD\nQUJ\n");
+			Assert.True(mGame.Boot(BaseViewUp), "no base view; the server received: " + mGame.Log);
+			Assert.False(File.Exists(reports));
+			Assert.True(Until(delegate { return mGame.Count("analytics: crash_report", "ABC") == 1; }), "no crash report sent: " + mGame.Log);
+		}
+
 		// The fatal-error screen, as the game shows it when the maintenance JSON can't be had (three tries): its button
 		// tries again; while the servers stay down the screen comes back, once they answer the game comes up.
 		[Fact]

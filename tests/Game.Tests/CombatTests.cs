@@ -93,7 +93,8 @@ namespace Game.Tests
 		}
 
 		// The combat HUD: a card per ship of the player's (its name from the game data), the battle's time left; a card
-		// selects its ship alone, and the AI button hands the player's ships to the server's AI. The replay's pause
+		// selects its ship alone, the group keys' shift goes on to the next card's group (round to the first: the HUD has
+		// more slots than ships), and the AI button hands the player's ships to the server's AI. The replay's pause
 		// button does nothing in a live battle.
 		[Fact]
 		public void TheCombatHudShowsACardPerShipThatSelectsItAndTheAiButtonTurnsTheAiOn()
@@ -114,6 +115,10 @@ namespace Game.Tests
 			Assert.True(view.IsShipSelected(view.GetShipFromServerId(2)));
 			Assert.True(cards[1].transform.Find("Selected").gameObject.activeSelf);
 			Assert.False(cards[0].transform.Find("Selected").gameObject.activeSelf);
+			CombatCardManager manager = UnityEngine.Object.FindObjectOfType<CombatCardManager>();
+			manager.ShiftShipSelection(1);
+			Assert.True(cards[0].transform.Find("Selected").gameObject.activeSelf);
+			Assert.True(view.IsShipSelected(view.GetShipFromServerId(1)));
 
 			hud.OnToggleAIClicked();
 			Assert.True(Until(delegate { return Messages("combat: request aiMode 1").Length == 1; }), mGame.Log);

@@ -96,7 +96,8 @@ namespace Game.Tests
 		// The player's fleets as the Player boots: the base's two fleets (proxy fleets) are out on the home planet, so the
 		// fleet manager joins that map and each proxy takes its meta fleet. Fleet 109 ordered to escort (its menu's Escort,
 		// then the fleet to escort): another player's fleet is refused with the warning and nothing is sent; fleet 108 is
-		// escorted as the server answers, both proxies showing the escort group, until the escort is disbanded. Fleet 108
+		// escorted as the server answers, both proxies showing the escort group, until the escort is disbanded; so it is
+		// again by Escort in 108's own menu while 109 is selected. Fleet 108
 		// recalled leaves the map and docks; 109 stays out.
 		[Fact]
 		public void TheFleetManagerJoinsTheBasesFleetsToTheirMetaFleetsAndEscorts()
@@ -143,6 +144,12 @@ namespace Game.Tests
 			FleetManager.Inst.OnContextMenuClick(first, ContextMenuController.ContextButton.Disband_Escort);
 			Assert.True(Until(delegate { return (int)second.CurrentContext["escort.state"] == 0; }), "the escort was not disbanded");
 			Assert.Equal("normal", first.GetCurrentContextMenuState());
+			// Escort picked in fleet 108's menu while 109 is selected: 109 escorts 108 at once
+			FleetManager.Inst.OnContextMenuClick(first, ContextMenuController.ContextButton.Escort);
+			Assert.True(Until(delegate { return (int)first.CurrentContext["escort.state"] == 1; }), "no escort from 108's menu: " + mGame.Log);
+			Assert.Equal(2, Array.FindAll(mGame.Server.ReceivedMessages, m => m.StartsWith("sector: 101 c 101007 e,", StringComparison.Ordinal)).Length);
+			FleetManager.Inst.OnContextMenuClick(first, ContextMenuController.ContextButton.Disband_Escort);
+			Assert.True(Until(delegate { return (int)second.CurrentContext["escort.state"] == 0; }), "the escort was not disbanded");
 
 			FleetManager.Inst.OnContextMenuClick(first, ContextMenuController.ContextButton.Recall);
 			Assert.True(Until(delegate { return first.MetaFleet == null && first.BaseFleet.MetaId == 0; }), "fleet 108 did not dock");
