@@ -337,7 +337,7 @@ namespace Game.UIControllers.BuyCoins
 				}
 				else
 				{
-					float num = this.mBuyCoinsPlatformResponse.topup_data.nus_end_time - (float)OSTime.GetUTCTime();
+					float num = (float)((double)this.mBuyCoinsPlatformResponse.topup_data.nus_end_time - OSTime.GetUTCTime());
 					float num2;
 					if (!this.mBaseController.CurrentContext.TryGetValue("nusTimeRem", out num2) || Mathf.Abs(num2 - num) > float.Epsilon)
 					{
