@@ -27,7 +27,7 @@ namespace Lib.Engine.Utils
 			{
 				return default(T);
 			}
-			using (NewStreamReader text = new NewStreamReader(new MemoryStream(json)))
+			using (StreamReader text = new StreamReader(new MemoryStream(json)))
 			{
 				return Read<T>(text);
 			}

@@ -531,7 +531,7 @@ namespace Game {
             {
                 using (var memoryStream = new MemoryStream(data as byte[]))
                 {
-                    NewStreamReader  textReader = new NewStreamReader(memoryStream);
+                    StreamReader  textReader = new StreamReader(memoryStream);
                     JsonReader  reader = new NewJsonTextReader(textReader);
 
                     while (reader.Read())
@@ -719,7 +719,7 @@ namespace Game {
 
             using (var memoryStream = new MemoryStream(data))
             {
-                NewStreamReader         textReader = new NewStreamReader(memoryStream);
+                StreamReader         textReader = new StreamReader(memoryStream);
                 JsonReader              jr = new NewJsonTextReader(textReader);
 
                 string                  type = null;

@@ -377,8 +377,8 @@ namespace Lib.Engine.Descriptor
 
             // turn the data into a text reader and a jsonreader
             MemoryStream ms = new MemoryStream(data);
-            NewStreamReader newStreamReader = new NewStreamReader(ms);
-            JsonReader r = new DescriptorJsonTextReader(url, newStreamReader);
+            StreamReader streamReader = new StreamReader(ms);
+            JsonReader r = new DescriptorJsonTextReader(url, streamReader);
             JsonSerializer serializer = new JsonSerializer();
             CreateAsset(
 				klass, r, serializer, 
@@ -417,8 +417,8 @@ namespace Lib.Engine.Descriptor
         string GetClass1(byte[] data)
         {
             MemoryStream ms = new MemoryStream(data);
-	        NewStreamReader newStreamReader = new NewStreamReader(ms);
-            JsonReader r = new NewJsonTextReader(newStreamReader);
+	        StreamReader streamReader = new StreamReader(ms);
+            JsonReader r = new NewJsonTextReader(streamReader);
 
             while( r.Read() )
             {
@@ -478,7 +478,7 @@ namespace Lib.Engine.Descriptor
     public class DescriptorJsonTextReader : NewJsonTextReader 
     {
         public string Url;
-        public DescriptorJsonTextReader(string url, NewStreamReader r) : base(r)
+        public DescriptorJsonTextReader(string url, StreamReader r) : base(r)
         {
             Url = url;
         }
