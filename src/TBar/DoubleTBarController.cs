@@ -16,7 +16,7 @@ using Game.UIControllers.TBar.Components;
 /// <summary>
 /// Controller for the double Tbar family, typically attached to 4 prefabs - 2 tbar, 1 slot group manager, 1 item details panel
 /// </summary>
-public class DoubleiController : MonoBehaviour
+public class DoubleTBarController : MonoBehaviour
 {
     [SerializeField]
     private GameObject mItemPrefab;

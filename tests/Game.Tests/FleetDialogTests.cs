@@ -682,7 +682,7 @@ namespace Game.Tests
 			Set(dialog, "mBuildButtons", new[] { build, instant });
 
 			GameObject tbar = Child(root, "TBar");
-			DoubleiController items = tbar.AddComponent<DoubleiController>();
+			DoubleTBarController items = tbar.AddComponent<DoubleTBarController>();
 			Set(items, "mItemPrefab", EquipItemPrefab());
 			Set(items, "mCategoryPrefab", CategoryPrefab());
 			Set(items, "mTabPrefab", CategoryTabPrefab());

@@ -437,7 +437,7 @@ namespace Game.Tests
 			GameObject root = Child(mGame.Prefabs, "ManageModuleV2Dialog");
 			root.AddComponent<UIPanel>();
 			GameObject bar = Child(root, "TBar");
-			DoubleiController tbar = bar.AddComponent<DoubleiController>();
+			DoubleTBarController tbar = bar.AddComponent<DoubleTBarController>();
 			ManageModuleV2Controller dialog = root.AddComponent<ManageModuleV2Controller>();
 			dialog.IsDismissable = true;
 			dialog.IsFullscreen = true;

@@ -25,7 +25,7 @@ namespace Game.UIControllers.ShipFactoryDialog
     public class ShipFactoryDialogController : DialogController
     {
         [SerializeField]
-        DoubleiController mDoubleIController;
+        DoubleTBarController mDoubleIController;
         [SerializeField]
         ContextPathComponent mBuildShipPathComponent;
         [SerializeField]

@@ -23,7 +23,7 @@ namespace Game.UIControllers.ManageModuleDialog {
 		//--- Variables ---//
 		//----------------//
 
-		[SerializeField] private DoubleiController mDoubleIController;
+		[SerializeField] private DoubleTBarController mDoubleIController;
 		[SerializeField] private ContextPathComponent mBuildPathComponent;
 		[SerializeField] private GetResourcesComponent mGetResourcesComponent;
 		[SerializeField] private MultiStateButton[] mBuildButtons;
