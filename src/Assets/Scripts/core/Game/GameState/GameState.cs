@@ -1155,7 +1155,7 @@ namespace Game {
         Context CreateRarityObject(Dictionary<string, object> data, string contextPath, string idKey)
         {
             string name = data[idKey] as string;
-            return Context.Root.Get(contextPath, () => new RarityObjectcontext(name));
+            return Context.Root.Get(contextPath, () => new RarityObjectContext(name));
         }
 
         private void ParseGameText(Dictionary<string, object> data, Dictionary<string, Func<object, object>> modifiers)

@@ -2,10 +2,10 @@ using Lib.Core.Data;
 using Lib.Engine.GameData;
 
 namespace Game {
-  public class RarityObjectcontext : ObjectContext {
-    public RarityObjectcontext() { }
+  public class RarityObjectContext : ObjectContext {
+    public RarityObjectContext() { }
 
-    public RarityObjectcontext(string n)
+    public RarityObjectContext(string n)
       : base(n) {
     }
 
