@@ -10,7 +10,7 @@ using System;
 using Game.UIControllers.Common.ContextSwitch;
 
 
-internal class SHipFactoryHullSelectorDialog { }
+internal class ShipFactoryHullSelectorDialog { }
 
 namespace Game.UIControllers.ShipFactoryHullSelectorDialog
 {
