@@ -154,13 +154,13 @@ public class PlanetMesh : GfxMesh {
 		log.RemoteGameError(key, message, null);
 	}
 
-	public static void OnAllDataLoaded(PlanetMesh meshmeshLoadInfo,
+	public static void OnAllDataLoaded(PlanetMesh planetMesh,
 		MultiStageCallback multiStageCallback,
 		List<PlanetMeshLoadInfo> meshLoadInfo)
 	{
-		if (!meshmeshLoadInfo.IsDisposed)
+		if (!planetMesh.IsDisposed)
 		{
-			meshmeshLoadInfo.Root = new GameObject(meshmeshLoadInfo.Name);
+			planetMesh.Root = new GameObject(planetMesh.Name);
 			for (int i = 0; i < meshLoadInfo.Count; i ++)
 			{
 				PlanetMeshLoadInfo planetMeshData = meshLoadInfo[i];
@@ -179,16 +179,16 @@ public class PlanetMesh : GfxMesh {
 				{
 				if (planetMeshData.material.shader == null)
 				{
-						LogMaterialIssue("MATERIAL_SHADER", "Planet mesh material has null shader", meshmeshLoadInfo.Name + ", " + planetMeshData.material);
+						LogMaterialIssue("MATERIAL_SHADER", "Planet mesh material has null shader", planetMesh.Name + ", " + planetMeshData.material);
 				}
 					else if (!planetMeshData.material.shader.isSupported)
 				{
-					LogMaterialIssue("MATERIAL_SHADER_NOT_SUPPORTED", "Planet mesh shader is not supported", meshmeshLoadInfo.Name + ", " + planetMeshData.material);
+					LogMaterialIssue("MATERIAL_SHADER_NOT_SUPPORTED", "Planet mesh shader is not supported", planetMesh.Name + ", " + planetMeshData.material);
 					}
 				}
 				else
 				{
-					LogMaterialIssue("MATERIAL_NULL", "Planet mesh material is null", meshmeshLoadInfo.Name + ", " + planetMeshData.material);
+					LogMaterialIssue("MATERIAL_NULL", "Planet mesh material is null", planetMesh.Name + ", " + planetMeshData.material);
 				}
 
 				goPlanetMesh.transform.parent = planetMeshData.planetMesh.Root.transform;
@@ -228,7 +228,7 @@ public class PlanetMesh : GfxMesh {
 											AllDataLoadedCallback.CreateChildCall("AllDataLoaded"),
 											PlanetMeshLoadInfoList))
 				{
-					MultiStageCallback preMesheLoop = meshesLoadedCallback.CreateChildCall("PlanetMeshLoadPreLoop");
+					MultiStageCallback preMeshLoop = meshesLoadedCallback.CreateChildCall("PlanetMeshLoadPreLoop");
 					for (int i= 0 ; i < planetMeshes.Meshes.Count ; ++i)
 					{
 						PlanetMeshesDescr.MeshDescr meshDescr = planetMeshes.Meshes[i];
@@ -244,7 +244,7 @@ public class PlanetMesh : GfxMesh {
 						DataManager.Inst.Load(	String.Format("{0}.mat", meshDescr.Material),
 												Call<object>.Make(OnPlanetMaterialLoaded, materialDelegate, PlanetMeshLoadInfoList[i]));
 					}
-					Disposable.SafeDispose(ref preMesheLoop);
+					Disposable.SafeDispose(ref preMeshLoop);
 				}
 			}
 		}

@@ -142,13 +142,13 @@ namespace Lib.Engine.Components
         {
             if (!string.IsNullOrEmpty(contextString))
             {
-                float contextFLoat;
+                float contextFloat;
                 //try to see if it's a context string since this is an optional bind with a default 
                 //if this string is a literal value then we dont care about the brackets
                 //if it parses then it's a literal value so dont append the brackets
-                if (float.TryParse(contextString, out contextFLoat))
+                if (float.TryParse(contextString, out contextFloat))
                 {
-                    nonContextValue = contextFLoat;
+                    nonContextValue = contextFloat;
                     trimmedContextString = null;
                 }
                 //there's a context str so try parsing it out

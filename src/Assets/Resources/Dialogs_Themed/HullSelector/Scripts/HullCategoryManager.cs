@@ -39,7 +39,7 @@ namespace Game.UIControllers.HullSelector.Components
 		protected override void Start()
 		{			
 			base.Start();
-			mEmtypHullId = Singleton<RootView>.Inst.BaseControl.GetMainBaseObject("EmptyHull").Id;
+			mEmptyHullId = Singleton<RootView>.Inst.BaseControl.GetMainBaseObject("EmptyHull").Id;
 			Hull.OnRefitStarted+= ConstructionStarted;
 			mSelectShip.SetActive(true);
 			mDetails.SetActive(false);
@@ -240,10 +240,10 @@ namespace Game.UIControllers.HullSelector.Components
 			}
 		}
 		
-		string mEmtypHullId;
+		string mEmptyHullId;
 		void OnFleetConfigurationChanged(string equipId)
 		{
-			if(equipId != mEmtypHullId)
+			if(equipId != mEmptyHullId)
 			{
 				mDialogController.ToggleShowInFleet();
 			}

@@ -246,7 +246,7 @@ namespace Game.Entity
 		public int DebugTextCPUTimingDisplayLevel;
 		public int DebugTextNGUIInfo;
 
-		private RootView.SetCurrentViewInfo mSetCurrentViewinfo;
+		private RootView.SetCurrentViewInfo mSetCurrentViewInfo;
 		private global::Game.UIControllers.AllianceDialog.AllianceDialogController mAllianceUI;
 		public RootView()
 		{

@@ -406,7 +406,7 @@ namespace Lib.Engine.Descriptor
 
         // This function scans the json stream ahead to determine what "class" it belongs to.
         string GetClass(byte[] data, string url){
-            string klass = GetClass1(data);
+            string klass = GetClass(data);
             if(!mTypes.ContainsKey(klass))
             {
                 log.Error("found undefined class [", klass, "] in file [", url, "]");
@@ -414,7 +414,7 @@ namespace Lib.Engine.Descriptor
             return klass;
         }
 
-        string GetClass1(byte[] data)
+        string GetClass(byte[] data)
         {
             MemoryStream ms = new MemoryStream(data);
 	        StreamReader streamReader = new StreamReader(ms);

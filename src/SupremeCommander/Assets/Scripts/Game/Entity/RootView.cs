@@ -762,21 +762,21 @@ namespace Game.Entity
 
         public bool IsFirstLoadingFrame
         {
-            get { return mSetCurrentViewinfo == null ? false : mSetCurrentViewinfo.delay <= 0.0f; }
+            get { return mSetCurrentViewInfo == null ? false : mSetCurrentViewInfo.delay <= 0.0f; }
         }
 
         private void UpdateSetCurrentView(float dt)
         {
-            if (mSetCurrentViewinfo != null)
+            if (mSetCurrentViewInfo != null)
             {
-                if (mSetCurrentViewinfo.delay <= 0.0f)
+                if (mSetCurrentViewInfo.delay <= 0.0f)
                 {
-                    StartCoroutineImmediate(mSetCurrentViewinfo.viewType, mSetCurrentViewinfo.initParams);
-                    mSetCurrentViewinfo = null;
+                    StartCoroutineImmediate(mSetCurrentViewInfo.viewType, mSetCurrentViewInfo.initParams);
+                    mSetCurrentViewInfo = null;
                 }
                 else
                 {
-                    mSetCurrentViewinfo.delay -= dt;
+                    mSetCurrentViewInfo.delay -= dt;
                 }
             }
         }
@@ -790,10 +790,10 @@ namespace Game.Entity
             }
             else
             {
-                mSetCurrentViewinfo = new SetCurrentViewInfo();
-                mSetCurrentViewinfo.viewType = viewType;
-                mSetCurrentViewinfo.initParams = initParams;
-                mSetCurrentViewinfo.delay = delay;
+                mSetCurrentViewInfo = new SetCurrentViewInfo();
+                mSetCurrentViewInfo.viewType = viewType;
+                mSetCurrentViewInfo.initParams = initParams;
+                mSetCurrentViewInfo.delay = delay;
             }
         }
 

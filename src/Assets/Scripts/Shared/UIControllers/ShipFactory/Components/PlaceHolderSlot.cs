@@ -99,11 +99,11 @@ namespace Game.UIControllers.ShipFactory.Components
             Vector3 pos = transform.localPosition;
             child.transform.localPosition = new Vector3(pos.x, pos.y, 0);
             child.GetComponent<UIWidget>().depth = GetComponent<UIWidget>().depth;
-            HullSlot hlPeice = child.GetComponent<HullSlot>();
-            if (hlPeice != null)
+            HullSlot hullSlot = child.GetComponent<HullSlot>();
+            if (hullSlot != null)
             {
-                hlPeice.mSlotNumber = mSlotNumber;
-                hlPeice.mStretch.container = mContainer.gameObject;
+                hullSlot.mSlotNumber = mSlotNumber;
+                hullSlot.mStretch.container = mContainer.gameObject;
             }
             child.SetScriptId(string.Format("{0}_{1:D2}", mType, mSlotNumber));
 

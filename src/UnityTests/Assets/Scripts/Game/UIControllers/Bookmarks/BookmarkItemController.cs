@@ -125,11 +125,11 @@ namespace Game.UIControllers.Bookmarks {
 					mItems[i].CommenceSlide(mItems[i].Index+1, IndexToPos(mItems[i].Index + 1));
 				}
 
-				GameObject instantiante = obj as GameObject;
+				GameObject prefab = obj as GameObject;
 
 				mPendingList.Remove(bookmark);
 
-				GameObject spawnObj = NGUITools.AddChild(this.gameObject, instantiante);
+				GameObject spawnObj = NGUITools.AddChild(this.gameObject, prefab);
 
 				BookmarkPanelItem item = spawnObj.GetComponent<BookmarkPanelItem>();
 				item.Init(bookmark, index, Call.Make<BookmarkPanelItem>(RemoveBookmark, item));
@@ -152,11 +152,11 @@ namespace Game.UIControllers.Bookmarks {
 
 			if(obj is GameObject)
 			{
-				GameObject instantiante = obj as GameObject;
+				GameObject prefab = obj as GameObject;
 
 				mPendingList.Remove(bookmark);
 
-				GameObject spawnObj = NGUITools.AddChild(this.gameObject, instantiante);
+				GameObject spawnObj = NGUITools.AddChild(this.gameObject, prefab);
 
 				BookmarkPanelItem item = spawnObj.GetComponent<BookmarkPanelItem>();
 				item.Init(bookmark, index, Call.Make<BookmarkPanelItem>(RemoveBookmark, item));
@@ -179,11 +179,11 @@ namespace Game.UIControllers.Bookmarks {
 		{
 			if(obj is GameObject)
 			{
-				GameObject instantiante = obj as GameObject;
+				GameObject prefab = obj as GameObject;
 
 				mPendingAttackItems.Remove(data);
 
-				GameObject spawnObj = NGUITools.AddChild(this.gameObject, instantiante);
+				GameObject spawnObj = NGUITools.AddChild(this.gameObject, prefab);
 
 				RecentAttPanelItem item = spawnObj.GetComponent<RecentAttPanelItem>();
 				item.Init(data, index);

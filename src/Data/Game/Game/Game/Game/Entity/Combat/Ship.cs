@@ -602,10 +602,10 @@ namespace Game.Entity.Combat
         {
             Vector2 myPos = GetServerPos();
 
-            int numInsects = IntersectUtils.LineCircleIntersect(edge0x, edge0y, edge1x - edge0x, edge1y - edge0y,
+            int numIntersects = IntersectUtils.LineCircleIntersect(edge0x, edge0y, edge1x - edge0x, edge1y - edge0y,
                 myPos.x, myPos.y, GetServerRadius(), out intersect);
 
-            return numInsects > 0;
+            return numIntersects > 0;
         }
 
         public float ClosestToEdge(float edge0x, float edge0y, float edge1x, float edge1y)
@@ -1159,8 +1159,8 @@ namespace Game.Entity.Combat
                         mHoverTimeout -= Time.deltaTime;
                         if (mHoverTimeout < 1.0f)
                         {
-                            float fadeeValue = mHoverTimeout;
-                            mShipCombatUI.Alpha = Mathf.Max(0.0f, fadeeValue);
+                            float fadeValue = mHoverTimeout;
+                            mShipCombatUI.Alpha = Mathf.Max(0.0f, fadeValue);
                         }
                         else if (mHoverTimeout < 0.5f)
                         {

@@ -945,7 +945,7 @@ namespace Game.Entity.Base
             List<PowerGridObstacle> obstacles = new List<PowerGridObstacle>();
             PowerGridNode powerSources = null;
             PowerGridNode nonVitalBuildings = null;
-            Vector2 cortRoyaleCenter = new Vector2(0F, 0F);
+            Vector2 outpostCenter = new Vector2(0F, 0F);
             int n = buildingList.Count;
             for (int i = 0; i < n; i++)
             {
@@ -965,7 +965,7 @@ namespace Game.Entity.Base
                             n2.Building = bd;
                             if (type == "outpost")
                             {
-                                cortRoyaleCenter = n2.Area.center;
+                                outpostCenter = n2.Area.center;
                                 powerSources = n2.InsertBefore(powerSources);
                             }
                             else if (type == "secondaryoutpost")
@@ -990,7 +990,7 @@ namespace Game.Entity.Base
             {
                 this.AddNeighbours(node, nonVitalBuildings, obstacles);
             }
-            this.GeneratePaths(powerSources, nonVitalBuildings, obstacles, cortRoyaleCenter);
+            this.GeneratePaths(powerSources, nonVitalBuildings, obstacles, outpostCenter);
         }
     }
 }

@@ -387,7 +387,7 @@ namespace Game.Entity
             }
 
             RealtimeParameters<ParamsBase>.Update();
-            if (mSetCurrentViewinfo != null)
+            if (mSetCurrentViewInfo != null)
             {
                 UpdateSetCurrentView(dt);
             }

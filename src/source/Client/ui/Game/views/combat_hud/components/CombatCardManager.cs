@@ -286,7 +286,7 @@ namespace Game.UIControllers.CombatHUD.Components
                             mSlots[slotIndex].Order = mSlots[j].Order;
  
                             //update all the slots in between the end points
-                            for(int k = 0, kLender = Mathf.Abs(orderDifference) - 1; k < kLender; ++k)
+                            for(int k = 0, kLength = Mathf.Abs(orderDifference) - 1; k < kLength; ++k)
                             {
                                 int updateCardIndex = GetCardIndexBySlotOrder((CARD_ORDER)(orderDifference > 0 ? currentOrder - (k+1) : currentOrder + (k+1)));
                                 int updateNewSlotIndex = orderDifference > 0 ? currentOrder - k : currentOrder+k;
