@@ -515,73 +515,73 @@ else
 		var uiManager = UIManager.Inst;
 		
 		// Register all the main queues
-		uiManager.AddQueue(new DialogQueue(0, createDialogQueueDisplayRoot("DebugTools"),
+		uiManager.AddQueue(new DialogQueue(RootView.LAYER_DEBUG_TOOLS, createDialogQueueDisplayRoot("DebugTools"),
 		(DialogQueue.Settings.IsDebugLayer | 
 		DialogQueue.Settings.CanBeDisabled)));
 		
 		// UnclosableSystemDialogs
-		uiManager.AddQueue(new DialogQueue(1, createDialogQueueDisplayRoot("UnclosableSystemDialogs"),
+		uiManager.AddQueue(new DialogQueue(RootView.LAYER_UNCLOSABLE_SYSTEM_DIALOG, createDialogQueueDisplayRoot("UnclosableSystemDialogs"),
 		(DialogQueue.Settings.IsFullscreen | 
 		DialogQueue.Settings.DialogsHideLowerPriorityDialogs | 
 		DialogQueue.Settings.ImmuneToViewSwitchClosure)));
 		
-		uiManager.AddQueue(new DialogQueue(2, createDialogQueueDisplayRoot("SystemDialogs"),
+		uiManager.AddQueue(new DialogQueue(RootView.LAYER_SYSTEM_DIALOGS, createDialogQueueDisplayRoot("SystemDialogs"),
 		(DialogQueue.Settings.IsFullscreen | 
 		DialogQueue.Settings.DialogsHideLowerPriorityDialogs | 
 		DialogQueue.Settings.CanBeDisabled)));
 
-		uiManager.AddQueue(new DialogQueue(35, createDialogQueueDisplayRoot("PriorityWarningDialogs"),
+		uiManager.AddQueue(new DialogQueue(RootView.LAYER_PRIORITY_WARNING_DIALOGS, createDialogQueueDisplayRoot("PriorityWarningDialogs"),
 		DialogQueue.Settings.UserSpawnedDialogLayer | 
 		DialogQueue.Settings.IsFullscreen | 
 		DialogQueue.Settings.DialogsHideLowerPriorityDialogs | 
 		DialogQueue.Settings.CanBeDisabled));
 
-		uiManager.AddQueue(new DialogQueue(PING_GATEWAY_TIMEOUT_EXTRA, createDialogQueueDisplayRoot("WarningDialogs"),
+		uiManager.AddQueue(new DialogQueue(RootView.LAYER_WARNING_DIALOGS, createDialogQueueDisplayRoot("WarningDialogs"),
 		DialogQueue.Settings.UserSpawnedDialogLayer | 
 		DialogQueue.Settings.IsFullscreen | 
 		DialogQueue.Settings.CanBeDisabled));
 		
-		uiManager.AddQueue(new DialogQueue(45, createDialogQueueDisplayRoot("PrimarySubDialogs"),
+		uiManager.AddQueue(new DialogQueue(RootView.LAYER_PRIMARY_SUB_DIALOGS, createDialogQueueDisplayRoot("PrimarySubDialogs"),
 		DialogQueue.Settings.UserSpawnedDialogLayer | 
 		DialogQueue.Settings.IsFullscreen | 
 		DialogQueue.Settings.CanBeDisabled));
 		
-		uiManager.AddQueue(new DialogQueue(PING_DURATION_GATEWAY, createDialogQueueDisplayRoot("PrimaryDialogs"),
+		uiManager.AddQueue(new DialogQueue(RootView.LAYER_PRIMARY_DIALOGS, createDialogQueueDisplayRoot("PrimaryDialogs"),
 		DialogQueue.Settings.UserSpawnedDialogLayer | 
 		DialogQueue.Settings.IsFullscreen | 
 		DialogQueue.Settings.DialogsHideLowerPriorityDialogs | 
 		DialogQueue.Settings.CanBeDisabled));
 		
-		uiManager.AddQueue(new DialogQueue(160, createDialogQueueDisplayRoot("Scene"),
+		uiManager.AddQueue(new DialogQueue(RootView.LAYER_SCENE, createDialogQueueDisplayRoot("Scene"),
 		DialogQueue.Settings.HUDLayer | 
 		DialogQueue.Settings.IgnoreSubPriorities | 
 		DialogQueue.Settings.CanBeDisabled));
 		
-		uiManager.AddQueue(new DialogQueue(110, createDialogQueueDisplayRoot("ContextMenus"),
+		uiManager.AddQueue(new DialogQueue(RootView.LAYER_CONTEXT_MENUS, createDialogQueueDisplayRoot("ContextMenus"),
 		DialogQueue.Settings.HUDLayer | 
 		DialogQueue.Settings.CanBeDisabled));
 		
-		uiManager.AddQueue(new DialogQueue(130, createDialogQueueDisplayRoot("Tooltips"),
+		uiManager.AddQueue(new DialogQueue(RootView.LAYER_TOOLTIPS, createDialogQueueDisplayRoot("Tooltips"),
 		DialogQueue.Settings.HUDLayer));
 		
-		uiManager.AddQueue(new DialogQueue(105, createDialogQueueDisplayRoot("HUDFleetTabs"),
+		uiManager.AddQueue(new DialogQueue(RootView.LAYER_HUD_FLEET_TABS, createDialogQueueDisplayRoot("HUDFleetTabs"),
 		DialogQueue.Settings.HUDLayer | 
 		DialogQueue.Settings.CanBeDisabled));
 		
-		uiManager.AddQueue(new DialogQueue(80, createDialogQueueDisplayRoot("HUDChat"),
+		uiManager.AddQueue(new DialogQueue(RootView.LAYER_HUD_CHAT, createDialogQueueDisplayRoot("HUDChat"),
 		DialogQueue.Settings.HUDLayer | 
 		DialogQueue.Settings.CanBeDisabled));
 		
-		uiManager.AddQueue(new DialogQueue(100, createDialogQueueDisplayRoot("HUD"),
+		uiManager.AddQueue(new DialogQueue(RootView.LAYER_HUD, createDialogQueueDisplayRoot("HUD"),
 		DialogQueue.Settings.HUDLayer | 
 		DialogQueue.Settings.CanBeDisabled));
 		
-		uiManager.AddQueue(new DialogQueue(200, createDialogQueueDisplayRoot("TutorialSkip"),
+		uiManager.AddQueue(new DialogQueue(RootView.LAYER_TUTORIAL_SKIP, createDialogQueueDisplayRoot("TutorialSkip"),
 		DialogQueue.Settings.HUDLayer | 
 		DialogQueue.Settings.IgnoreSubPriorities | 
 		DialogQueue.Settings.IsModalDialogTutorialLayer));
 		
-		uiManager.AddQueue(new DialogQueue(201, createDialogQueueDisplayRoot("Tutorial"),
+		uiManager.AddQueue(new DialogQueue(RootView.LAYER_TUTORIAL, createDialogQueueDisplayRoot("Tutorial"),
 		DialogQueue.Settings.HUDLayer | 
 		DialogQueue.Settings.IsModalDialogTutorialLayer));
 

@@ -527,8 +527,8 @@ namespace Game.Entity
         public void RequestMetaView(int mapId, string showBattleLog = null, string viewFleet = null, Vector2 viewPosition = default(Vector2), int warpLocation = -1, string targetId = "", bool pendingFleet = false, string battleID = null, bool posInUserCoords = false)
         {
             log.Info("Requesting meta view: ", mapId);
-            DebugUtils.Assert(mapId >= LAYER_HUD, "Request to connect to an invalid map ID: ", mapId);
-            if (mapId < LAYER_HUD)
+            DebugUtils.Assert(mapId >= MetaUtils.SECTOR_ID_STRIDE, "Request to connect to an invalid map ID: ", mapId);
+            if (mapId < MetaUtils.SECTOR_ID_STRIDE)
             {
                 log.Error("Invalid map ID: ", mapId);
                 log.Remote("ERROR.RequestMetaView", "Requested to connect to an invalid map id");
@@ -708,7 +708,7 @@ namespace Game.Entity
         {
             if (CurrentViewType == ViewType.Combat)
             {
-                if (!BaseInCombat && mMetaInitParams.MapId >= LAYER_HUD)
+                if (!BaseInCombat && mMetaInitParams.MapId >= MetaUtils.SECTOR_ID_STRIDE)
                 {
                     if (string.IsNullOrEmpty(mMetaInitParams.ViewFleetId))
                     {

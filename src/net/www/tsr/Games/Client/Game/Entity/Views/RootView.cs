@@ -541,7 +541,7 @@ namespace Game.Entity
 			if (CurrentView == null)
 				return;
 
-			if (mapId < LAYER_HUD ||
+			if (mapId < MetaUtils.SECTOR_ID_STRIDE ||
 				!IsValidMetaMapId(mapId))
 			{
 				// @LOC:START
