@@ -694,9 +694,7 @@ namespace Game.Entity
 
 			string elementDesc = StringUtil.EmptyStringBuilder.AppendHierarchy(obj).ToString();
 			AnalyticsService.Inst.LogEvent("unity_click", new AnalyticEventData[] { new AnalyticEventData("event_type", "button_pressed"), new AnalyticEventData("target_id", elementDesc) }, true, false);
-			const string eventType = RootView.RELOCATE_FAIL_EVENT;
-			string element = elementDesc;
-			AnalyticsService.Inst.LogEvent("ui_input", new AnalyticEventData[] { new AnalyticEventData(eventType, "tap"), new AnalyticEventData("element", element) }, false, true);
+			AnalyticsService.Inst.LogEvent("ui_input", new AnalyticEventData[] { new AnalyticEventData("event", "tap"), new AnalyticEventData("element", elementDesc) }, false, true);
 		}
 
 		public string VEGA_NAME = "vega";
