@@ -148,7 +148,7 @@ namespace Game.Tests
 			Assert.Equal("2002", global::Game.Config.Inst.USER_ID);
 			// nothing on the way logged an error (the game data's readers: the A/B setup, the power grid...), but the proxy
 			// fleets' copy of their meta fleets' shared values, which reads "health" and "cargo", groups on a meta fleet
-			// (the first commit's context logs reading a group as a value)
+			// (the context logs reading a group as a value)
 			Assert.Empty(sErrors.Lines.FindAll(l => l != "ContextNode: get value on a non-context name []"));
 
 			// the base view's graphics from the game data: its background, the home planet's mesh, the power lines' shapes,

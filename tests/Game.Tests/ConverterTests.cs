@@ -11,7 +11,7 @@ using Xunit;
 namespace Game.Tests
 {
 	// Descriptor JSON is read by Newtonsoft with these converters on the fields (as in FrameBitmapDescr, MetaObjectDescr,
-	// DescriptorsFx, AudioLookupDescr, VisualDescr, AtlasDescr; those files are not in the build yet, so the fields are copied here).
+	// DescriptorsFx, AudioLookupDescr, VisualDescr, AtlasDescr; the fields are copied here).
 	public class ConverterTests
 	{
 		private class FlagDescr

@@ -240,7 +240,7 @@ namespace Game.Tests
 			RelocationPrefabs();
 			ChatPrefab(mGame.Prefabs);
 			mGame.BootToBase();
-			// the player has signed in with Google (CodeMendTests signs in so): a guest has no friends to pick from
+			// the player has signed in with Google (EntryFlowTests signs in so): a guest has no friends to pick from
 			UserAccountManager.Inst.CurrentAccountType = UserAccountManager.AccountType.GOOGLE;
 
 			RootView.Inst.QueryRelocate();

@@ -775,7 +775,7 @@ namespace Game.Entity.Combat.CombatUI
                 return false;
             }
             
-            // PRD-1344 - Attack March cannot change heading
+            // Attack March cannot change heading
             if(mTrackingEntity != null)
             {
             	return false;

@@ -27,7 +27,7 @@ namespace Game.Tests
 	// counter, the fleet tabs' numbers. Those that need the game's own boot (a view, Game's disconnect and login) start
 	// as the Player does (BootTests), with the prefabs they load in the DataManager's cache.
 	[Collection("Engine")]
-	public class CodeMendTests : IDisposable
+	public class EntryFlowTests : IDisposable
 	{
 		private const string PLAY_NOW_PATH = "UIAssets/Prefabs/AccountLinking/Mobile-PlayNowDialog.prefab";
 
