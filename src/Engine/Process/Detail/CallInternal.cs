@@ -271,8 +271,7 @@ namespace Lib.Core.Process.Detail
 
         public override object Invoke(string[] args)
         {
-            R local = this.mFunc();
-            return local;
+            return this.mFunc();
         }
     }
 
@@ -288,8 +287,7 @@ namespace Lib.Core.Process.Detail
         public override object Invoke(string[] args)
         {
             A arg = base.Arg<A>(0, args);
-            R local = this.mFunc(arg);
-            return local;
+            return this.mFunc(arg);
         }
     }
 
@@ -306,8 +304,7 @@ namespace Lib.Core.Process.Detail
         {
             A arg = base.Arg<A>(0, args);
             B bArg = base.Arg<B>(1, args);
-            R local = this.mFunc(arg, bArg);
-            return local;
+            return this.mFunc(arg, bArg);
         }
     }
 
@@ -325,8 +322,7 @@ namespace Lib.Core.Process.Detail
             A arg = base.Arg<A>(0, args);
             B bArg = base.Arg<B>(1, args);
             C cArg = base.Arg<C>(2, args);
-            R local = this.mFunc(arg, bArg, cArg);
-            return local;
+            return this.mFunc(arg, bArg, cArg);
         }
     }
 }

@@ -237,7 +237,7 @@ namespace Game
             DebugUtils.Assert(controller is CombatController);
             mIsReplay = controller is CombatReplayController;
 
-            Context.Root["/dialog.combathud.aimode"] = (int)0;
+            Context.Root["/dialog.combathud.aimode"] = 0;
 
             base.Init(d, controller);
             Singleton<InputManager>.Inst.WaitTimeForDoubleAction = VO_REPEAT_TIME;

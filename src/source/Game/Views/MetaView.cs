@@ -1622,7 +1622,7 @@ namespace Game
             me.Init();
             
             me.Pos = pos;
-            ((MetaEffect)me).SetState(type);
+            me.SetState(type);
 		}
         public void OnMetaEffectDone(MetaEffect effect)
         {

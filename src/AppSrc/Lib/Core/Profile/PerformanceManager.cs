@@ -69,7 +69,7 @@ namespace Lib.Core.Profile
                         Range = (x == NumBuckets - 1) ? i.ToString("00") + "_XX" : i.ToString("00") + "_" + (i + FpsBucketStep - 1).ToString("00"),
                     };
 
-                    i += (int)FpsBucketStep;
+                    i += FpsBucketStep;
                 }
             }
 

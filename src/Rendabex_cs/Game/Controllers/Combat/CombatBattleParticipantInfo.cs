@@ -122,7 +122,7 @@ namespace Game.Controllers.Combat
 			mContext[CONTEXT_USER_ID] = userId;
 			mContext[CONTEXT_PARTICIPANT_INDEX] = participantIndex;
 			mContext[CONTEXT_NAME] = mName;
-			mContext[CONTEXT_LEVEL] = (int)mLevel;
+			mContext[CONTEXT_LEVEL] = mLevel;
 			mContext[CONTEXT_HEALTH_PERCENT] = mHealthPerc;
 			mContext[CONTEXT_BASE_DEF] = 0;
 		}

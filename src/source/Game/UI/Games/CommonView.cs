@@ -120,7 +120,7 @@ namespace Game
             mController = controller;
             mDescriptor = d;
             mRootEntity = new Lib.Engine.Entity.Entity();
-            Game.Inst.LoadingScreen.ItemFinishedLoading((float)1);
+            Game.Inst.LoadingScreen.ItemFinishedLoading(1f);
             ScreenBounds = new Rect(Screen.width * boundingBoxWidthRatio, Screen.height * boundingBoxHeightRatio, Screen.width * (1 - boundingBoxWidthRatio), Screen.height * (1 - boundingBoxHeightRatio));
             EntityManager.Inst.EntityRoot["screen"].AddChild(mRootEntity);
             mGUIStyleTempHud.fontStyle = FontStyle.Bold;
@@ -403,7 +403,7 @@ namespace Game
 
         public virtual bool OnUpdate(float dt)
         {
-            PerformanceManager.Inst.Update((float)dt);
+            PerformanceManager.Inst.Update(dt);
             InvertCamera.CameraReset(mGameCamera);
             InvertCamera.CameraReset(mBackgroundCamera);
             InvertCamera.CameraReset(mBackgroundPlanetCamera);

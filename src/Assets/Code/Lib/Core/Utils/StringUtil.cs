@@ -411,7 +411,7 @@ namespace Lib.Core.Utils
         public static double RoundUpToSignificantFigures(double num, int n)
         {
             if (num == 0.0)
-                return (double)0;
+                return 0.0;
 
             double d = System.Math.Ceiling(System.Math.Log10(num < 0 ? -num : num));
             int power = n - (int)d;
@@ -424,7 +424,7 @@ namespace Lib.Core.Utils
         public static double RoundDownToSignificantFigures(double num, int n)
         {
             if (num == 0.0)
-                return (double)0;
+                return 0.0;
 
             double d = System.Math.Ceiling(System.Math.Log10(num < 0 ? -num : num));
             int power = n - (int)d;

@@ -37,7 +37,7 @@ namespace Game.UIControllers.CombatHUD
 
         public void SetCountdownTimer(float remaining)
         {
-            int val = (int)Mathf.FloorToInt((float)(remaining / 1000f));
+            int val = Mathf.FloorToInt(remaining / 1000f);
             if (val != mCountdownTimerSeconds && mCountdownTimerLabel != null && mCountdownTimerLabel.gameObject.activeInHierarchy == true)
             {
                 mCountdownTimerSeconds = val;
@@ -47,7 +47,7 @@ namespace Game.UIControllers.CombatHUD
 
         public void SetTimer(float remaining)
         {
-            int val = (int)Mathf.FloorToInt((float)(remaining / 1000f));
+            int val = Mathf.FloorToInt(remaining / 1000f);
             if (val != mTimerSeconds && mRemTimer != null && mRemTimer.gameObject.activeInHierarchy == true)
             {
                 mTimerSeconds = val;
@@ -57,7 +57,7 @@ namespace Game.UIControllers.CombatHUD
 
         public void SetReplayTimer(float remaining)
         {
-            int val = (int)Mathf.FloorToInt((float)(remaining / 1000f));
+            int val = Mathf.FloorToInt(remaining / 1000f);
             if (val != mReplayTimerSeconds && mReplayTimerLabel != null && mReplayTimerLabel.gameObject.activeInHierarchy == true)
             {
                 mReplayTimerSeconds = val;

@@ -333,7 +333,7 @@ public class GfxQualitySettings : TaldevexObject
 	    
 	    float widthInches = Screen.width / Screen.dpi;
 	    float heightInches = Screen.height / Screen.dpi;
-	    mScreenArea = (int)Mathf.RoundToInt(Mathf.Sqrt((Mathf.Pow(widthInches,2) + Mathf.Pow(heightInches,2))));
+	    mScreenArea = Mathf.RoundToInt(Mathf.Sqrt((Mathf.Pow(widthInches,2) + Mathf.Pow(heightInches,2))));
 	    
 	    if(mScreenArea >= TABLET_SIZE_CUTOFF)
 	    	CurrentDevice = DeviceType.Tablet;

@@ -145,7 +145,7 @@ namespace Game.UIControllers.ShipFactoryHullSelectorDialog
                         ctrl.CurrentContext.TryGetValue("type.objectorder", out objOrder);
                         if (objOrder < switchIndex)
                         {
-                            switchIndex = (int)objOrder;
+                            switchIndex = objOrder;
                         }
 
                         sw.name = (objOrder + 1000).ToString();
