@@ -44,7 +44,7 @@ namespace Lib.Core.Math
         public IsoCartXForms(float tileSize, float viewAngle)
 		{
 			this.mTileSize = tileSize;
-			this.mViewAngle = Mathf.Sin(viewAngle * 0.017453292f);
+			this.mViewAngle = Mathf.Sin(viewAngle * MathUtils.TO_RADIANS);
             this.mInverseGlobalTileSizeByTileSize = 1f / this.mGlobalTileSize * this.mTileSize;
             this.mInverseGlobalTileSizeByTileSizeByViewAngle = this.mInverseGlobalTileSizeByTileSize * this.mViewAngle;
 		}
@@ -155,7 +155,7 @@ namespace Lib.Core.Math
 		public Matrix4x4 getIsoMatrix()
 		{
 			float d = this.mTileSize / this.mGlobalTileSize;
-			return Matrix4x4.Scale(new Vector3(1f * (1.4142135f * d), this.mViewAngle * 1.4142135f * d, 1f));
+			return Matrix4x4.Scale(new Vector3(1f * (SQRT2 * d), this.mViewAngle * SQRT2 * d, 1f));
 		}
 	}
 }

@@ -25,12 +25,12 @@ namespace Lib.Core.Math
 
 		public static float ToDegrees(float value)
 		{
-			return value * 57.295776f;
+			return value * TO_DEGREES;
 		}
 
 		public static float ToRadians(float value)
 		{
-			return value * 0.0174532924f;
+			return value * TO_RADIANS;
 		}
 
 		public static int Sign(float value)
