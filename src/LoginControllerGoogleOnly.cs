@@ -78,7 +78,7 @@ public class LoginControllerGoogleOnly : DialogController
 		Singleton<UIManager>.Inst.QueueDialog("Account Linking",
 		                                      "UIAssets/Prefabs/AccountLinking/Mobile-AccountLinkingDialog.prefab",
 		                                      Call<GameObject>.Make(OnAccountLinkingDialogLoaded),
-		                                      50, 10);
+		                                      RootView.LAYER_PRIMARY_DIALOGS, 10);
 	}
 
 	public void OnAccountLinkingDialogLoaded (GameObject go)

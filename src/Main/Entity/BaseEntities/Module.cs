@@ -823,7 +823,7 @@ namespace Game.Entity.Base
 			}
 			else
 			{
-				UIManager.Inst.QueueDialog("ModuleResources_" + Controller.Id, "UIAssets/Prefabs/UI/BankedResourceText.prefab", Call<GameObject>.Make(this.OnBankedResourceTextLoad, amount), 160, 1);
+				UIManager.Inst.QueueDialog("ModuleResources_" + Controller.Id, "UIAssets/Prefabs/UI/BankedResourceText.prefab", Call<GameObject>.Make(this.OnBankedResourceTextLoad, amount), RootView.LAYER_SCENE, 1);
 			}
 			
 			string type;

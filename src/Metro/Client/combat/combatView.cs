@@ -343,7 +343,7 @@ namespace Game
 
         public void InitIndicator(Vector3 scenePosition)
         {
-            Singleton<UIManager>.Inst.QueueDialog("ReusableIndicator", "UIAssets/Prefabs/Indicator.prefab", Call<GameObject>.Make(this.OnIndicatorLoaded, scenePosition), 160, 0);
+            Singleton<UIManager>.Inst.QueueDialog("ReusableIndicator", "UIAssets/Prefabs/Indicator.prefab", Call<GameObject>.Make(this.OnIndicatorLoaded, scenePosition), RootView.LAYER_SCENE, 0);
         }
 
         public void OnIndicatorLoaded(object obj, Vector3 scenePosition)

@@ -79,7 +79,7 @@ namespace Game.Controllers.Base
                 else
                 {
                     Singleton<UIManager>.Inst.CloseDialogWithTag("FWRet");
-                    Singleton<UIManager>.Inst.QueueDialog("FWRet", "UIAssets/Prefabs/FWRetention/FWRetDialog.prefab", Call<UnityEngine.GameObject>.Make<bool>(OnFWRetDialogLoaded, forceCollect), 1, 10);
+                    Singleton<UIManager>.Inst.QueueDialog("FWRet", "UIAssets/Prefabs/FWRetention/FWRetDialog.prefab", Call<UnityEngine.GameObject>.Make<bool>(OnFWRetDialogLoaded, forceCollect), global::Game.Entity.RootView.LAYER_UNCLOSABLE_SYSTEM_DIALOG, 10);
                 }
             }
             else

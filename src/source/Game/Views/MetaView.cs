@@ -366,7 +366,7 @@ namespace Game
 
             Singleton<DataManager>.Inst.Load("UIAssets/Prefabs/UI/MetaHUD/MetaActionNode.prefab", OnShipActionNodeLoaded);
 
-            Singleton<UIManager>.Inst.QueueDialog("MultiObjectSelect", "UIAssets/Prefabs/UI/MultiObjectSelectMenu/MultiSelectMenu.prefab", Call<GameObject>.Make(OnMultiSelectMenuLoaded), 160, 10);
+            Singleton<UIManager>.Inst.QueueDialog("MultiObjectSelect", "UIAssets/Prefabs/UI/MultiObjectSelectMenu/MultiSelectMenu.prefab", Call<GameObject>.Make(OnMultiSelectMenuLoaded), RootView.LAYER_SCENE, 10);
         }
 
         private void OnShipActionNodeLoaded(object obj)

@@ -235,7 +235,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Settings
             SaveSettings();
             Singleton<UIManager>.Inst.QueueDialog("CSDialog", 
                  "UIAssets/Prefabs/CustomerSupport/CustomerSupportForm.prefab",
-                 Call<GameObject>.Make(OnCustomerSupportDialogLoaded), 50);             
+                 Call<GameObject>.Make(OnCustomerSupportDialogLoaded), RootView.LAYER_PRIMARY_DIALOGS);             
         }
 
         private void OnCustomerSupportDialogLoaded(GameObject obj)

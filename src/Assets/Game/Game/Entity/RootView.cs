@@ -149,7 +149,7 @@ namespace Game.Entity
                 "WhatsNew",
                 "UIAssets/Prefabs/WhatsNew/WhatsNewDlg.prefab",
                 Call<GameObject>.Make<FrameworkReleaseNotesDescr>(OnWhatsNewDialogLoad, descr),
-                1,
+                RootView.LAYER_UNCLOSABLE_SYSTEM_DIALOG,
                 5 // "Base"
             );
         }

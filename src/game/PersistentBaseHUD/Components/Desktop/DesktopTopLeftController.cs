@@ -53,7 +53,7 @@ namespace UIControllers.PersistentBaseHUD.Components.Desktop
             Singleton<UIManager>.Inst.QueueDialog("Leaderboard", "UIAssets/Prefabs/Leaderboard/Leaderboard.prefab", Call<UnityEngine.GameObject>.Make((UnityEngine.GameObject g) =>
             {
                 g.GetComponent<LeaderboardController>().Init("Planet");
-            }), 50, 10);
+            }), RootView.LAYER_PRIMARY_DIALOGS, 10);
         }
 
         public override void OnViewSwitch(RootView.ViewType viewType)

@@ -56,7 +56,7 @@ class OverviewTabContent : TabContent
 
     public void OnEditButtonClick()
     {
-        UIManager.Inst.QueueDialog("PlayerList", "UIAssets/Prefabs/Alliance/Edit.prefab", Call<GameObject>.Make(OnEditLoaded), 50);
+        UIManager.Inst.QueueDialog("PlayerList", "UIAssets/Prefabs/Alliance/Edit.prefab", Call<GameObject>.Make(OnEditLoaded), RootView.LAYER_PRIMARY_DIALOGS);
     }
 
     public void OnOpenLeaderboards()
@@ -64,7 +64,7 @@ class OverviewTabContent : TabContent
         UIManager.Inst.QueueDialog("Leaderboard", "UIAssets/Prefabs/Leaderboard/Leaderboard.prefab", Call<GameObject>.Make(delegate(GameObject g)
         {
             g.GetComponent<LeaderboardController>().Init("Alliance");
-        }), 50, 10);
+        }), RootView.LAYER_PRIMARY_DIALOGS, 10);
     }
 
     private void OnEditLoaded(GameObject dialog)

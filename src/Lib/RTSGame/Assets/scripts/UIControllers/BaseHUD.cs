@@ -415,7 +415,7 @@ namespace Game.UIControllers
         public void OnStoreClick()
         {
             Singleton<UIManager>.Inst.QueueDialog("Store", "UIAssets/Prefabs/ConstructDialog/ConstructDialog.prefab",
-                Call<GameObject>.Make(OnStoreDialogLoaded, String.Empty, String.Empty), 50, 10);
+                Call<GameObject>.Make(OnStoreDialogLoaded, String.Empty, String.Empty), RootView.LAYER_PRIMARY_DIALOGS, 10);
         }
         public void OnBattleLogClick()
         {
@@ -430,7 +430,7 @@ namespace Game.UIControllers
         public void OnPlayerSettingsClick()
         {
             Singleton<UIManager>.Inst.QueueDialog("PlayerSettings", "UIAssets/Prefabs/PlayerSettingsDialog/PlayerSettings.prefab",
-                Call<GameObject>.Make(OnPlayerSettingsDialogLoaded), 50, 10);
+                Call<GameObject>.Make(OnPlayerSettingsDialogLoaded), RootView.LAYER_PRIMARY_DIALOGS, 10);
         }
 
         public void setCombatView(bool combat)

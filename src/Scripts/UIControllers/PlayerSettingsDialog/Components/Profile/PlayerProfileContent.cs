@@ -266,7 +266,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Profile
             {
                 g.GetComponent<LeaderboardController>().Init("Planet");
             }),
-                                                  50,
+                                                  RootView.LAYER_PRIMARY_DIALOGS,
                                                   10);
             
             UpdatePlayerName();
@@ -279,7 +279,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Profile
             {
                 g.GetComponent<LeaderboardController>().Init("Planet");
             }),
-                                                  50,
+                                                  RootView.LAYER_PRIMARY_DIALOGS,
                                                   10);
             
             UpdatePlayerName();
@@ -292,7 +292,7 @@ namespace Game.UIControllers.PlayerSettingsDialog.Components.Profile
             {
                 g.GetComponent<LeaderboardController>().Init("Sector");
             }),
-                                                  50,
+                                                  RootView.LAYER_PRIMARY_DIALOGS,
                                                   10);
             
             UpdatePlayerName();

@@ -95,7 +95,7 @@ internal class OfficersTabContent : TabContent {
 	}
 	
 	public void OnStepDownClick(OfficersRowController c) {
-			Singleton<UIManager>.Inst.QueueDialog("PlayerList", "UIAssets/Prefabs/Alliance/PlayerList.prefab", Call<GameObject>.Make(OnStepDownLoaded), 50, 0);
+			Singleton<UIManager>.Inst.QueueDialog("PlayerList", "UIAssets/Prefabs/Alliance/PlayerList.prefab", Call<GameObject>.Make(OnStepDownLoaded), RootView.LAYER_PRIMARY_DIALOGS, 0);
 	}
 	
 	private void OnStepDownLoaded(GameObject dialog) {
@@ -171,7 +171,7 @@ internal class OfficersTabContent : TabContent {
 	}
 
 	public void OnPromotePlayerClick() {
-		Singleton<UIManager>.Inst.QueueDialog("PlayerList", "UIAssets/Prefabs/Alliance/PlayerList.prefab", Call<GameObject>.Make(OnPromoteDialogLoaded), 50, 0);
+		Singleton<UIManager>.Inst.QueueDialog("PlayerList", "UIAssets/Prefabs/Alliance/PlayerList.prefab", Call<GameObject>.Make(OnPromoteDialogLoaded), RootView.LAYER_PRIMARY_DIALOGS, 0);
 	}
 	
 	private void OnPromoteDialogLoaded(GameObject dialog) {

@@ -92,7 +92,7 @@ namespace Game.UIControllers.FleetManagerDialogV2.Components
                     {
                         Singleton<UIManager>.Inst.QueueDialog("Hull Selector",
                             "UIAssets/Prefabs/HullSelector/HullSelectorDialog.prefab",
-                            Call<GameObject>.Make(OnHullSelectorLoaded), 50, 10);
+                            Call<GameObject>.Make(OnHullSelectorLoaded), global::Game.Entity.RootView.LAYER_PRIMARY_DIALOGS, 10);
 
                         this.mClicked = false;
                     }

@@ -31,7 +31,7 @@ namespace Game.UIControllers.FleetManagerDialog.Components.Mobile
 		{
 			
 			UIManager.Inst.QueueDialog("Ship Stats Popup", "UIAssets/Prefabs/Platforms/Mobile/FleetManager/Mobile-ShipStatsPopup.prefab", 
-				Call<GameObject>.Make(new Delegate<GameObject>(OnStatsPopupLoaded)), 40, 0);
+				Call<GameObject>.Make(new Delegate<GameObject>(OnStatsPopupLoaded)), RootView.LAYER_WARNING_DIALOGS, 0);
 		}
 		
 		private void OnStatsPopupLoaded(System.Object obj)

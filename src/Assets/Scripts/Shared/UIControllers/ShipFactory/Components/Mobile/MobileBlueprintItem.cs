@@ -34,7 +34,7 @@ namespace Game.UIControllers.ShipFactory.Components.Mobile
         public void SpawnResearchPopup()
         {
             Singleton<UIManager>.Inst.QueueDialog("BlueprintPopup", "UIAssets/Prefabs/Platforms/Mobile/Blueprint/Mobile-BlueprintPopupDialog.prefab",
-                                                  Call<GameObject>.Make(OnPopupDialogLoaded), 45);
+                                                  Call<GameObject>.Make(OnPopupDialogLoaded), RootView.LAYER_PRIMARY_SUB_DIALOGS);
         }
 
         private void OnPopupDialogLoaded(GameObject obj)

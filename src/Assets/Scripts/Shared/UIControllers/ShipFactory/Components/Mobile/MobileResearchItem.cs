@@ -26,7 +26,7 @@ namespace Game.UIControllers.ShipFactory.Components.Mobile
             }
 
             Singleton<UIManager>.Inst.QueueDialog("ResearchPopup", "UIAssets/Prefabs/Platforms/Mobile/Research/Mobile-ResearchPopupDialog.prefab",
-                Call<GameObject>.Make(OnPopupDialogLoaded), 45);
+                Call<GameObject>.Make(OnPopupDialogLoaded), RootView.LAYER_PRIMARY_SUB_DIALOGS);
         }
 
         protected override void SetResearch(bool isResearching)

@@ -30,7 +30,7 @@ namespace Game.UIControllers.StoreDialog.Components.Events
 		{
 			var call = Call<GameObject>.Make(OnChooseRewardDialogLoad);
 
-			Singleton<UIManager>.Inst.QueueDialog("ChooseReward", "UIAssets/Prefabs/UI/Popups/EventChooseReward.prefab", call, 50, 0);
+			Singleton<UIManager>.Inst.QueueDialog("ChooseReward", "UIAssets/Prefabs/UI/Popups/EventChooseReward.prefab", call, global::Game.Entity.RootView.LAYER_PRIMARY_DIALOGS, 0);
 		}
 
 		private void OnChooseRewardDialogLoad(GameObject obj)

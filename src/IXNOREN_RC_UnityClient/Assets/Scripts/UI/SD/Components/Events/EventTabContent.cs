@@ -135,7 +135,7 @@ namespace Game.UIControllers.StoreDialog.Components.Events
 		{
 			var call = Call<GameObject>.Make(OnConfirmResourcesDialogLoad);
 			
-			Singleton<UIManager>.Inst.QueueDialog("ConvertResources", "UIAssets/Prefabs/UI/Popups/EventConfirmResources.prefab", call, 40, 0);
+			Singleton<UIManager>.Inst.QueueDialog("ConvertResources", "UIAssets/Prefabs/UI/Popups/EventConfirmResources.prefab", call, RootView.LAYER_WARNING_DIALOGS, 0);
 		}
 
 		private void OnConfirmResourcesDialogLoad(GameObject obj)
@@ -173,7 +173,7 @@ namespace Game.UIControllers.StoreDialog.Components.Events
 			
 			var call = Call<GameObject>.Make(OnPotentialLostResourcesLoaded);
 			
-			Singleton<UIManager>.Inst.QueueDialog("ConvertResourcesLostStorage", "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", call, 40, 0);
+			Singleton<UIManager>.Inst.QueueDialog("ConvertResourcesLostStorage", "UIAssets/Prefabs/UI/Popups/GenericPopupDialog.prefab", call, RootView.LAYER_WARNING_DIALOGS, 0);
 		}
 		
 		private void OnPotentialLostResourcesLoaded(GameObject obj)

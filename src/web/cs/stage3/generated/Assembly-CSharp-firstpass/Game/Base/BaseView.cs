@@ -281,7 +281,7 @@ public sealed class BaseView : GameView
 			case ContextMenuController.ContextButton.Upgrade:
 				Lib.Core.Utils.Singleton<Lib.Engine.Entity.UI.UIManagement.UIManager>.Inst.QueueDialog(
 					"Upgrade Module","UIAssets/Prefabs/UI/Dialogs/UpgradeModule/UpgradeModuleDialog.prefab",
-					Call<UnityEngine.GameObject>.Make<ModuleController>(this.OnUpgradeModuleDialogLoaded, mc), 50);				
+					Call<UnityEngine.GameObject>.Make<ModuleController>(this.OnUpgradeModuleDialogLoaded, mc), RootView.LAYER_PRIMARY_DIALOGS);				
 				break;
 			case ContextMenuController.ContextButton.Cancel:
 				Lib.Core.Utils.Singleton<RootView>.Inst.OnCancelProcess(mc, null);
@@ -292,7 +292,7 @@ public sealed class BaseView : GameView
 			case ContextMenuController.ContextButton.Manage_Fleet:
 				Lib.Core.Utils.Singleton<Lib.Engine.Entity.UI.UIManagement.UIManager>.Inst.QueueDialog(
 					"Repair Yard","UIAssets/Prefabs/FleetManager/FleetManagerDialogV2.prefab",
-					Call<UnityEngine.GameObject>.Make<string>(this.OnFleetManagementDialogLoaded, string.Empty), 50, 10);				
+					Call<UnityEngine.GameObject>.Make<string>(this.OnFleetManagementDialogLoaded, string.Empty), RootView.LAYER_PRIMARY_DIALOGS, 10);				
 				break;
 			case ContextMenuController.ContextButton.Build:
 				//forward teh request to RootView since RootView is not associated with a particular player towards so can attribute the heroComms request
@@ -326,7 +326,7 @@ public sealed class BaseView : GameView
 		{
 			Lib.Core.Utils.Singleton<Lib.Engine.Entity.UI.UIManagement.UIManager>.Inst.QueueDialog(
 				"Recycle Module","UIAssets/Prefabs/UI/Dialogs/RecycleModule/RecycleDialog.prefab",
-				Call<UnityEngine.GameObject>.Make<ModuleController>(this.OnModuleRecycleDialogLoaded, controller), 50);
+				Call<UnityEngine.GameObject>.Make<ModuleController>(this.OnModuleRecycleDialogLoaded, controller), RootView.LAYER_PRIMARY_DIALOGS);
 		}
 	}
 	
@@ -336,7 +336,7 @@ public sealed class BaseView : GameView
 			Lib.Core.Utils.Singleton<Lib.Engine.Entity.UI.UIManagement.UIManager>.Inst.QueueDialog(
 				"Scrap Ship",
                 "UIAssets/Prefabs/UI/Popups/ScrapShipConfirmationDialog.prefab",
-				Call<UnityEngine.GameObject>.Make<string>(OnScrapShipConfirmationDialogLoaded, shipID), 40, 0
+				Call<UnityEngine.GameObject>.Make<string>(OnScrapShipConfirmationDialogLoaded, shipID), RootView.LAYER_WARNING_DIALOGS, 0
 			);
 		} //otherwise, ignore it
 		
@@ -510,7 +510,7 @@ public sealed class BaseView : GameView
 	{
 		Lib.Core.Utils.Singleton<Lib.Engine.Entity.UI.UIManagement.UIManager>.Inst.QueueDialog(
 			"Research Lab","UIAssets/Prefabs/ResearchV2/ResearchDialog.prefab",
-			Call<UnityEngine.GameObject>.Make<string>(this.OnResearchDialogLoaded, controllerId), 50);
+			Call<UnityEngine.GameObject>.Make<string>(this.OnResearchDialogLoaded, controllerId), RootView.LAYER_PRIMARY_DIALOGS);
 	}
 		
 	private void ManageModule(ObjectController controller)
@@ -522,7 +522,7 @@ public sealed class BaseView : GameView
 	{
 		Lib.Core.Utils.Singleton<Lib.Engine.Entity.UI.UIManagement.UIManager>.Inst.QueueDialog(
 			"Manage Module", "UIAssets/Prefabs/ManageModule/ManageModuleV2Dialog.prefab",
-			Call<GameObject>.Make<ObjectController>(this.OnManageModuleDialogLoaded, moduleController), 50);				
+			Call<GameObject>.Make<ObjectController>(this.OnManageModuleDialogLoaded, moduleController), RootView.LAYER_PRIMARY_DIALOGS);				
 	}
 
 	public void SetContextMenuTarget(BaseObject target)
@@ -569,7 +569,7 @@ public sealed class BaseView : GameView
 			if (controller.IsPowered) {
 				Lib.Core.Utils.Singleton<Lib.Engine.Entity.UI.UIManagement.UIManager>.Inst.QueueDialog(
 					"Repair Yard","UIAssets/Prefabs/FleetManager/FleetManagerDialogV2.prefab",
-					Call<UnityEngine.GameObject>.Make<string>(this.OnFleetManagementDialogLoaded, fleetId), 50, 10);				
+					Call<UnityEngine.GameObject>.Make<string>(this.OnFleetManagementDialogLoaded, fleetId), RootView.LAYER_PRIMARY_DIALOGS, 10);				
 			}
 			else {
 				Lib.Core.Utils.Singleton<RootView>.Inst.SpawnModuleUnpoweredDialog(controller.FullContextStr, false);
@@ -578,7 +578,7 @@ public sealed class BaseView : GameView
 		else {
 			Lib.Core.Utils.Singleton<Lib.Engine.Entity.UI.UIManagement.UIManager>.Inst.QueueDialog(
 				"Repair Yard","UIAssets/Prefabs/FleetManager/FleetManagerDialogV2.prefab",
-				Call<UnityEngine.GameObject>.Make<string>(this.OnFleetManagementDialogLoaded, fleetId), 50, 10);						
+				Call<UnityEngine.GameObject>.Make<string>(this.OnFleetManagementDialogLoaded, fleetId), RootView.LAYER_PRIMARY_DIALOGS, 10);						
 		}
 
     }

@@ -396,7 +396,7 @@ namespace Game.Entity.Meta
             if (mEffectsUI != null) return;
 
             Singleton<UIManager>.Inst.QueueDialog("MetaUI_" + Id, "UIAssets/Prefabs/UI/MetaHUD/FleetEffects.prefab",
-                Call<GameObject>.Make(new Delegate<GameObject>(OnEffectsLoaded)), 160, 1);
+                Call<GameObject>.Make(new Delegate<GameObject>(OnEffectsLoaded)), RootView.LAYER_SCENE, 1);
         }
 
         private void OnEffectsLoaded(object obj)
