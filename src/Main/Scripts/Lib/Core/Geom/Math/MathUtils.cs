@@ -59,10 +59,10 @@ namespace Lib.Core.Math
 
 		public static float VectorAngle(Vector2 v1, Vector2 v2)
 		{
-			float num = Vector3.Angle(v2, v1);
+			float angle = Vector3.Angle(v2, v1);
 			Vector2 vector = new Vector2(-v1.y, v1.x);
-			float num2 = Mathf.Sign(Vector2.Dot(v2, vector));
-			return num2 * num;
+			float sign = Mathf.Sign(Vector2.Dot(v2, vector));
+			return sign * angle;
 		}
 
 		public static Vector2 Vec2FromAngle(float angle)
@@ -135,19 +135,19 @@ namespace Lib.Core.Math
 		{
 			int i = 0;
 			int index = verts.Count - 1;
-			bool flag = false;
+			bool inside = false;
 			for (i = 0; i < verts.Count; i++)
 			{
 				if (verts[i].y > point.y != verts[index].y > point.y)
 				{
 					if (point.x < (verts[index].x - verts[i].x) * (point.y - verts[i].y) / (verts[index].y - verts[i].y) + verts[i].x)
 					{
-						flag = !flag;
+						inside = !inside;
 					}
 				}
 				index = i;
 			}
-			return flag;
+			return inside;
 		}
 
 		public static bool IsPointInAABB(Rect rect, Vector2 point)
@@ -157,16 +157,16 @@ namespace Lib.Core.Math
 
 		public static bool CrossOverCheck(Vector2 a, Vector2 b, Vector2 c, Vector2 d)
 		{
-			float num = (b.x - a.x) * (d.y - c.y) - (b.y - a.y) * (d.x - c.x);
-			float num2 = (a.y - c.y) * (d.x - c.x) - (a.x - c.x) * (d.y - c.y);
-			float num3 = (a.y - c.y) * (b.x - a.x) - (a.x - c.x) * (b.y - a.y);
-			if (num == 0f)
+			float denominator = (b.x - a.x) * (d.y - c.y) - (b.y - a.y) * (d.x - c.x);
+			float numeratorA = (a.y - c.y) * (d.x - c.x) - (a.x - c.x) * (d.y - c.y);
+			float numeratorB = (a.y - c.y) * (b.x - a.x) - (a.x - c.x) * (b.y - a.y);
+			if (denominator == 0f)
 			{
-				return num2 == 0f && num3 == 0f;
+				return numeratorA == 0f && numeratorB == 0f;
 			}
-			float num4 = num2 / num;
-			float num5 = num3 / num;
-			return num4 >= 0f && num4 <= 1f && (num5 >= 0f && num5 <= 1f);
+			float ratioA = numeratorA / denominator;
+			float ratioB = numeratorB / denominator;
+			return ratioA >= 0f && ratioA <= 1f && (ratioB >= 0f && ratioB <= 1f);
 		}
 	}
 }
