@@ -100,8 +100,8 @@ namespace Game.UIControllers.Bookmarks
 			}
 			list.Sort(delegate(BookmarkController n1, BookmarkController n2)
 			{
-				int num = int.Parse(n1.Id);
-				return int.Parse(n2.Id).CompareTo(num);
+				int firstId = int.Parse(n1.Id);
+				return int.Parse(n2.Id).CompareTo(firstId);
 			});
 			this.mBookmarkItemController.BookmarkCount = list.Count;
 			foreach (BookmarkController current2 in list)
@@ -150,55 +150,55 @@ namespace Game.UIControllers.Bookmarks
 			this.mBookmarkItemController.ResetIndex();
 			List<RecentAttackerData> list = new List<RecentAttackerData>();
 			Lib.Engine.GameData.Context context = Lib.Engine.GameData.Context.Root.Get("dialog.bookmarks");
-			string value = string.Empty;
-			context.TryGetValue("recentattackers", out value);
-			string[] array = value.Split(new char[]
+			string recentAttackers = string.Empty;
+			context.TryGetValue("recentattackers", out recentAttackers);
+			string[] entries = recentAttackers.Split(new char[]
 			{
 				','
 			});
-			for (int i = 0; i < array.Length; i++)
+			for (int i = 0; i < entries.Length; i++)
 			{
-				if (array[i] == string.Empty)
+				if (entries[i] == string.Empty)
 				{
 					break;
 				}
-				string text = array[i];
-				Lib.Engine.GameData.ContextNode contextNode = Lib.Engine.GameData.Context.Root.Get(text);
-				string[] array2 = text.Split(new char[]
+				string entryPath = entries[i];
+				Lib.Engine.GameData.ContextNode contextNode = Lib.Engine.GameData.Context.Root.Get(entryPath);
+				string[] pathParts = entryPath.Split(new char[]
 				{
 					'.'
 				});
-				string battleId = array2[array2.Length - 1];
-				string text2 = string.Empty;
-				string value2 = string.Empty;
-				string value3 = string.Empty;
-				int num = -1;
-				contextNode.TryGetValue("attackerId", out value2);
-				contextNode.TryGetValue("winnerId", out value3);
-				contextNode.TryGetValue("attackcount", out num);
-				if (value2 == value3)
+				string battleId = pathParts[pathParts.Length - 1];
+				string attackerName = string.Empty;
+				string attackerId = string.Empty;
+				string winnerId = string.Empty;
+				int attackCount = -1;
+				contextNode.TryGetValue("attackerId", out attackerId);
+				contextNode.TryGetValue("winnerId", out winnerId);
+				contextNode.TryGetValue("attackcount", out attackCount);
+				if (attackerId == winnerId)
 				{
-					contextNode.TryGetValue("winner", out text2);
+					contextNode.TryGetValue("winner", out attackerName);
 				}
 				else
 				{
-					contextNode.TryGetValue("loser", out text2);
+					contextNode.TryGetValue("loser", out attackerName);
 				}
-				text2 = text2.Replace('_', ' ');
-				contextNode["attackerName"] = text2;
-				if (num > 1)
+				attackerName = attackerName.Replace('_', ' ');
+				contextNode["attackerName"] = attackerName;
+				if (attackCount > 1)
 				{
-					contextNode["attackCount"] = num;
+					contextNode["attackCount"] = attackCount;
 				}
 				else
 				{
-					contextNode["attackCount"] = num;
+					contextNode["attackCount"] = attackCount;
 				}
 				RecentAttackerData recentAttackerData = new RecentAttackerData();
 				recentAttackerData.battleId = battleId;
-				recentAttackerData.playerName = text2;
-				recentAttackerData.timesAttacked = num;
-				recentAttackerData.playerId = value2;
+				recentAttackerData.playerName = attackerName;
+				recentAttackerData.timesAttacked = attackCount;
+				recentAttackerData.playerId = attackerId;
 				list.Add(recentAttackerData);
 			}
 			for (int j = 0; j < list.Count; j++)
