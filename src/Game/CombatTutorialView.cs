@@ -118,7 +118,7 @@ namespace Game
 			if ( !base.IsMoveAndSetEndRotation( action ) )
 				return false;
 
-			Vector2		screenPos	= (Vector3)InputManager.Inst.AbsoluteDownPosition;
+			Vector2		screenPos	= InputManager.Inst.AbsoluteDownPosition;
 			if ( CheckCanMoveShip != null )
 			{
 				if ( !CheckCanMoveShip( MovementType.RotateStart, screenPos ) )
@@ -133,7 +133,7 @@ namespace Game
 			if ( RotateDisabled )
 				return false;
 
-			Vector2		screenPos	= (Vector3)InputManager.Inst.AbsoluteDownPosition;
+			Vector2		screenPos	= InputManager.Inst.AbsoluteDownPosition;
 			if ( CheckCanMoveShip != null )
 			{
 				if ( !CheckCanMoveShip( MovementType.Rotate, screenPos ) )
