@@ -132,10 +132,10 @@ namespace Game
 
             if (!ctx.TryGetValue("mapId", out mapId) || string.IsNullOrEmpty(mapId))
             {
-                return false;
+                return true;
             }
 
-            return true;
+            return false;
         }
 
         private static bool InRange(float val, float min, float max)
