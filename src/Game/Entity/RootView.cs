@@ -288,9 +288,9 @@ namespace Game.Entity
 					log.Info("BASECOMBAT: Hiding Context Menu");
 
 					mContextMenu.Hide();
-
-					FleetManager.Inst.BaseInCombat(value);
 				}
+
+				FleetManager.Inst.BaseInCombat(value);
 
 				if (mFleetTabs != null)
 				{
