@@ -88,10 +88,10 @@ namespace Game.Visual
 
                     DebugUtils.Assert(hud.Targets.Values.Count <= HudMaxBones, "HudMesh ", hudMeshParam.Name, " uses more than max number of bones: ", hud.Targets.Values.Count, ", max: ", HudMaxBones);
                 }
-
-                // Custom textures used to maintain color and alpha
-                hud.mColorsTexture = new GfxDynamicTexture(1, HudColorsRow, false);
             }
+
+            // Custom textures used to maintain color and alpha
+            hud.mColorsTexture = new GfxDynamicTexture(1, HudColorsRow, false);
 
             return hud;
         }
