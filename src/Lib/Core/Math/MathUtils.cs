@@ -93,7 +93,7 @@ namespace Lib.Core.Math
 			return new Vector2(self.x * Mathf.Cos(r) - self.y * Mathf.Sin(r), self.x * Mathf.Sin(r) + self.y * Mathf.Cos(r));
 		}
 
-		public static void Rotate(this Vector2 self, Vector2 rotation)
+		public static void Rotate(ref this Vector2 self, Vector2 rotation)
 		{
 			float x = self.x * rotation.x - self.y * rotation.y;
 			self.y = self.x * rotation.y + self.y * rotation.x;
