@@ -460,6 +460,7 @@ public class AudioStateMixer : Singleton<AudioStateMixer>, IAudioPropertyProvide
 		this.mSoundInitParams_Ambience = null;
 		if (this.mAmbientOneShot != null)
 		{
+			this.mDontRetriggerOneShot = true;
 			if (immediate)
 			{
 				this.mAmbientOneShot.Stop();
@@ -471,7 +472,6 @@ public class AudioStateMixer : Singleton<AudioStateMixer>, IAudioPropertyProvide
 			this.mAmbientOneShot = null;
 		}
 		this.mSoundInitParams_AmbientOneShot = null;
-		this.mDontRetriggerOneShot = true;
 	}
 
 	public void OnAmbiencePlayed(SoundObject so)

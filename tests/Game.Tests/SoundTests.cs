@@ -50,7 +50,8 @@ namespace Game.Tests
 		}
 
 		// The music follows the view (base, sector, base again), the view set on the mixer as RootView's On*ViewLoaded set
-		// it (SectorView.Init still throws before that line with the sector data as it is); the server's "cls" that
+		// it (SectorView.Init still throws before that line with the sector data as it is), and the view's ambient one-shot
+		// plays again each time it ends; the server's "cls" that
 		// sets only the volume leaves music and sound on (their keys are mute flags) and the playing music follows the
 		// volume; the player's music switch in the settings stops the music, and it stays stopped.
 		[Fact]
@@ -69,6 +70,9 @@ namespace Game.Tests
 			Assert.True(Until(delegate { return Music() == "musicsector"; }), "music: " + Music());
 			Singleton<AudioStateMixer>.Inst.CurrentView = "base";
 			Assert.True(Until(delegate { return Music() == "musicbase"; }), "music: " + Music());
+			int ambiencePlays = 0;
+			UiScene.Get<SoundInitParams>(Singleton<AudioStateMixer>.Inst, "mSoundInitParams_AmbientOneShot").OnPlay.Add(delegate { ambiencePlays++; });
+			Assert.True(Until(delegate { return ambiencePlays >= 2; }), "the ambience's one-shot did not play again");
 
 			GameObject settings = new GameObject("Settings");
 			MultiStateButton musicSwitch = UiScene.Button(settings, "MusicSwitch", null, null);
