@@ -36,6 +36,8 @@ namespace Game.Descriptor.Combat
             this.SpeedEnd        = serializer.SerializeFloat(this.SpeedEnd);
             this.CutSpeed        = serializer.SerializeFloat(this.CutSpeed);
             this.Smooth          = serializer.SerializeFloat(this.Smooth);
+            this.ChargeFx        = serializer.SerializeString(this.ChargeFx);
+            this.ChargeUpDuration = serializer.SerializeInt(this.ChargeUpDuration);
             this.TargetLinePos   = serializer.SerializeFloat(this.TargetLinePos);
             this.TargetLineLen   = serializer.SerializeFloat(this.TargetLineLen);
             this.Shapes          = serializer.SerializeArrayOfClasses(this.Shapes);
