@@ -77,7 +77,8 @@ namespace Game.Tests
 		// The HUD's settings (RootView.SpawnPlayerSettings) open the profile: the player's name and experience from the
 		// base's PlayerInfo, the nemesis and the player beaten from the base's battle results. A name with a leading
 		// space is refused with an error and the name comes back; another, confirmed (the first change is free, the next
-		// costs coins), becomes the player's name. The feed lists the base's two persistent events, newest first. The
+		// costs coins), becomes the player's name. The feed lists the base's two persistent events, newest first, and a battle
+		// report that arrives (the raid the player lost, under the player's name). The
 		// settings show the notification switches from the framework's settings; one switched off is saved back when the
 		// tab closes, another when the dialog closes. The missions tab lists the three missions the base offers.
 		[Fact]
@@ -126,6 +127,9 @@ namespace Game.Tests
 			Assert.True(Until(delegate { return (feed = dialog.mFeed.GetComponentsInChildren<FeedItem>()).Length == 2; }, WAIT), "no feed");
 			Array.Sort(feed, (a, b) => b.transform.localPosition.y.CompareTo(a.transform.localPosition.y));
 			Assert.Equal(new[] { "Ore Mine is now level II.", "Defense Turret is built." }, Array.ConvertAll(feed, f => f.mMessage.GetComponent<UILabel>().text));
+			mGame.Server.SendBaseMessage("vp 1700007200000 1 | 501 bxr 501");
+			Assert.True(Until(delegate { return (feed = dialog.mFeed.GetComponentsInChildren<FeedItem>()).Length == 3; }, WAIT), "no battle report in the feed");
+			Assert.Contains("Defeat Commander lost the battle.", Array.ConvertAll(feed, f => f.mMessage.GetComponent<UILabel>().text));
 
 			OpenTab(dialog, "settings");
 			PlayerSettingsContent settings = dialog.GetComponentInChildren<PlayerSettingsContent>();

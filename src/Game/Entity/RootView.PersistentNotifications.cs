@@ -399,7 +399,7 @@ namespace Game.Entity
 									strTitleKey = "[/s.notification_BattleReport_lose_upper]";
 									strMsgKey = "[/s.notification_BattleReport_lose_lower]";
 									
-									if ( myBaseId == opponentName )
+									if ( winnerBaseId != Config.Inst.USER_ID )
 									{
 										battleReportCtx.TryGetValue( "loser", out youName );
 										battleReportCtx.TryGetValue( "loserId", out winnerBaseId );
@@ -417,7 +417,7 @@ namespace Game.Entity
 									strTitleKey = "[/s.notification_BattleReport_win_upper]";
 									strMsgKey = "[/s.notification_BattleReport_win_lower]";					
 				                
-									if ( myBaseId == opponentName )
+									if ( winnerBaseId != Config.Inst.USER_ID )
 									{
 										battleReportCtx.TryGetValue( "winner", out enemyName );
 									}
@@ -435,7 +435,7 @@ namespace Game.Entity
 									strTitleKey = "[/s.notification_BattleReport_draw_upper]";
 									strMsgKey = "[/s.notification_BattleReport_draw_lower]";
 									
-									if ( myBaseId == opponentName )
+									if ( winnerBaseId != Config.Inst.USER_ID )
 									{
 										battleReportCtx.TryGetValue( "winner", out youName );
 									}
