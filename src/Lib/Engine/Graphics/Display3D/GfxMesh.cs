@@ -57,6 +57,7 @@ namespace Lib.Engine.Graphics.Display3D
 				Root = UnityEngine.Object.Instantiate((GameObject)o, new Vector3(0, 0, 0), Quaternion.identity) as GameObject;
                 Root.layer = Viewport.CullingLayer;
 				Root.name = url;
+				Root.SetActive(Visible);
 				Viewport.AddUnityMesh(Root, true);
 
 				LODObjects lod = Root.GetComponent<LODObjects>();
