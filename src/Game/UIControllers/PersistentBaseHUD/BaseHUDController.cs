@@ -70,6 +70,10 @@ namespace Game.UIControllers.PersistentBaseHUD
 			{
 				anchorPoints = MobileAnchorPoints;
 			}
+			else if (Singleton<Gfx>.Inst.QualitySettings.CurrentDevice == Lib.Engine.Graphics.GfxQualitySettings.DeviceType.Desktop)
+			{
+				anchorPoints = DesktopAnchorPoints;
+			}
 			else
 			{
 				anchorPoints = TabletAnchorPoints;
