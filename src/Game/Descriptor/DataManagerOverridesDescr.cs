@@ -66,6 +66,21 @@ namespace Game.Descriptor
                             result[item.Original] = item.HandheldDevice;
                         }
                     }
+                    else if (deviceType == GfxQualitySettings.DeviceType.Desktop)
+                    {
+                        if (!string.IsNullOrEmpty(item.PC))
+                        {
+                            result[item.Original] = item.PC;
+                        }
+                        else if (!string.IsNullOrEmpty(item.Webplayer))
+                        {
+                            result[item.Original] = item.Webplayer;
+                        }
+                        else if (!string.IsNullOrEmpty(item.Standalone))
+                        {
+                            result[item.Original] = item.Standalone;
+                        }
+                    }
                     else
                     {
                         if (!string.IsNullOrEmpty(item.AndroidTablet))
