@@ -162,8 +162,8 @@ namespace Game.Tests
 		}
 
 		// The base's cargo event is on its way again (the server's new timers for it): the store opened before it starts
-		// has no events tab. Once it starts the tab shows: a row per prize tier, the highest first, and only the lowest tier
-		// open until one of its prizes is claimed, with the points the player has. When the event's shop closes the tab goes.
+		// has no events tab. Once it starts the tab shows: a row per prize tier, the highest first, each tier open (the
+		// event's prizes are not sequential), with the points the player has. When the event's shop closes the tab goes.
 		// (The full start: the tab's store music needs the game's audio.)
 		[Fact]
 		public void StoreEventsTabShowsWhileTheEventsShopIsOpen()
@@ -190,7 +190,7 @@ namespace Game.Tests
 			Array.Sort(rows, (a, b) => string.CompareOrdinal(a.name, b.name));
 			Frames(2);
 			Assert.Equal(new[] { "250", "100" }, Array.ConvertAll(rows, r => Label(r, "Cost").text));
-			Assert.Equal(new[] { "0", "1" }, Array.ConvertAll(rows, r => Label(r, "Unlocked").text));
+			Assert.Equal(new[] { "1", "1" }, Array.ConvertAll(rows, r => Label(r, "Unlocked").text));
 			Assert.Equal("250", Label(UnityEngine.Object.FindObjectOfType<EventTabContent>(), "Points").text);
 
 			Assert.True(Until(delegate { return !events.gameObject.activeSelf; }), "the events tab stayed after the shop closed");

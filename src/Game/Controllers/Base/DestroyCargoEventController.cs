@@ -205,7 +205,7 @@ namespace Game.Controllers.Base
 
         public void RefreshActiveTiers()
         {
-            if (!mIsSequentialPrizes && mLoading)
+            if (!mIsSequentialPrizes || mLoading)
             {
                 return;
             }
