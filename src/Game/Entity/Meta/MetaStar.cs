@@ -38,6 +38,11 @@ namespace Game.Entity.Meta
                 mLoopSound.FadeOut();
                 mLoopSound = null;
             }
+            if (mLensFlareId > 0)
+            {
+                Gfx.Inst.FxManager.DisposeFxObjectInternalId(mLensFlareId);
+                mLensFlareId = 0;
+            }
             base.Dispose();
         }
 
