@@ -520,6 +520,7 @@ namespace Lib.Engine.Descriptor {
         public override void Serialize(ISerializer serializer) {
             base.Serialize(serializer);
             ViewportName = serializer.SerializeString(ViewportName);
+            ViewportName1 = serializer.SerializeString(ViewportName1);
             Width = serializer.SerializeFloat(Width);
             FadeInTimeSpeed = serializer.SerializeFloat(FadeInTimeSpeed);
         }
