@@ -381,7 +381,6 @@ namespace Game.Entity
 							ctxH.ClearData( "name" );
 							
 							string myBaseId = "";
-							string opponentName = "";
 							string outcome = "-1";
 							string youName = "";
 							string enemyName = "";
